@@ -1,0 +1,9 @@
+namespace Welbetor.LS.ICM.Views.OperationView.Views.Control
+{
+    public class MeasureControlViewModel
+    {
+        public MeasureControlViewModel()
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Xml.Serialization;
+using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Units.MeasurementIPCModel;
+
+namespace Welbetor.LS.ICM.Model.Models
+{
+    /// <summary>
+    /// Kinds of tube pump that may be mounted; read through TubePumpType.
+    /// </summary>
+    public enum ETubePumpType
+    {
+        Atto_Perista,
+        Welbetor
+    }
+}

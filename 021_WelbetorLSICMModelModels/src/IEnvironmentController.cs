@@ -1,0 +1,97 @@
+using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+
+namespace Welbetor.LS.ICM.Model.Models
+{
+    /// <summary>
+    /// システムが利用する環境制御への唯一のインターフェース
+    /// </summary>
+    public interface IEnvironmentController
+    {
+        /// <summary>
+        /// 定期的な状態取得
+        /// </summary>
+        bool IsStatusCheckEnabled { get; set; }
+
+        /// <summary>
+        /// 設定を保存する
+        /// </summary>
+        void SaveSetting();
+
+        /// <summary>
+        /// 設定を保存する
+        /// </summary>
+        /// <param name="path">保存先</param>
+        void SaveSetting(string path);
+
+        /// <summary>
+        /// 温度制御を設定する
+        /// </summary>
+        /// <param name="targetTemp_degree">設定温度</param>
+        void SetTemperature(float targetTemp_degree);
+
+        /// <summary>
+        /// PIDコントローラへのインターフェース
+        /// </summary>
+        ITemperature2 TemperatureControllerDevice { get; set; }
+
+        /// <summary>
+        /// ユーティリティへのインターフェース
+        /// </summary>
+        IUtility UtilityDevice { get; set; }
+
+
+
+        /// <summary>
+        /// Plain values, unlike the setting items that the accessor exposes.
+        /// </summary>
+        bool IsTemperatureControlEnabled { get; set; }
+
+        /// <summary>
+        /// Target chamber temperature in degrees, held as decimal, while SetTemperature takes a
+        /// float.
+        /// </summary>
+        decimal SettingChamberTemperature_degree { get; set; }
+
+        bool IsCO2ControlEnabled { get; set; }
+
+        /// <summary>
+        /// Target CO2 concentration in percent.
+        /// </summary>
+        decimal SettingCO2Concentration_percent { get; set; }
+
+
+
+        /// <summary>
+        /// インキュベータ及びCO2インキュベータを開始する
+        /// </summary>
+        void RestartAll();
+
+        /// <summary>
+        /// インキュベータ及びCO2インキュベータを停止する
+        /// </summary>
+        void StopAll();
+
+
+        /// <summary>
+        /// カメラ視野内温度の推定値
+        /// </summary>
+        decimal CurrentSampleEstimationTemperature_degree { get; }
+
+        /// <summary>
+        /// 現在の情報
+        /// </summary>
+        EnvironmentControlInfo GetInfo();
+
+
+        /// <summary>
+        /// A second IUtility property besides UtilityDevice.
+        /// </summary>
+        IUtility DevUtil { get; set; }
+
+        /// <summary>
+        /// Returns the accessor for the Specified settings of this controller.
+        /// </summary>
+        IEnvironmentControlParameterAccessor GetAccessor();
+    }
+}

@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows;
+using System.IO;
+
+namespace Welbetor.LS.ICM.Model.Models
+{
+    public class ReportImgInfo
+    {
+        public string Path { get; set; }
+        public string Name { get; set; }
+        public string DataType { get; set; }
+    }
+
+    public class ReportLoader
+    {
+        /// <summary>
+        /// At most maxItemCount items are loaded. Names containing "report", "Report" or "REPORT"
+        /// come first, and the rest follow in the order the folder gives.
+        /// </summary>
+        public static void LoadReportImages(string reportFolder, int maxItemCount, ref ObservableCollection<ReportImgInfo> reportImages)
+        {
+            DirectoryInfo directoryInfo = new DirectoryInfo(reportFolder);
+            if (!directoryInfo.Exists)
+                return;
+
+            FileInfo[] fileInfos = directoryInfo.GetFiles();
+            // An empty or missing folder returns early and leaves the collection unchanged rather
+            // than cleared.
+            if (fileInfos.Length == 0)
+                return;
+
+            string[] supportExts = new string[] { ".png", ".jpg", ".avi", ".wmv",  ".mp4" };
+            // The cast holds because GetReportItems always returns a List.
+            List<ReportImgInfo> lstItems = (List<ReportImgInfo>)GetReportItems(directoryInfo.FullName, supportExts);
+            reportImages.Clear();
+
+            // ToList takes a copy, so the removals from lstItems inside the loop do not break the
+            // enumeration.
+            foreach (var item in lstItems.Where(item => item.Name.Contains("report") || item.Name.Contains("Report") || item.Name.Contains("REPORT")).ToList())
+            {
+                if(reportImages.Count >= maxItemCount)
+                {
+                    break;
+                }
+
+                reportImages.Add(item);
+                lstItems.Remove(item);
+            }
+
+            foreach (var item in lstItems)
+            {
+                if (reportImages.Count >= maxItemCount)
+                {
+                    return;
+                }
+
+                reportImages.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// Same as the overload above, but with no limit on count.
+        /// </summary>
+        public static void LoadReportImages(string reportFolder, ref ObservableCollection<ReportImgInfo> reportImages)
+        {
+            DirectoryInfo directoryInfo = new DirectoryInfo(reportFolder);
+            if (!directoryInfo.Exists)
+                return;
+
+            FileInfo[] fileInfos = directoryInfo.GetFiles();
+            if (fileInfos.Length == 0)
+                return;
+
+            string[] supportExts = new string[] { ".png", ".jpg", ".avi", ".wmv", ".mp4" };
+            List<ReportImgInfo> lstItems = (List<ReportImgInfo>)GetReportItems(directoryInfo.FullName, supportExts);
+            reportImages.Clear();
+
+            foreach (var item in lstItems.Where(item => item.Name.Contains("report") || item.Name.Contains("Report") || item.Name.Contains("REPORT")).ToList())
+            {
+                reportImages.Add(item);
+                lstItems.Remove(item);
+            }
+
+            foreach (var item in lstItems)
+            {
+                reportImages.Add(item);
+            }
+        }
+
+        public static IList<ReportImgInfo> GetReportItems(string directory, string[] supportExts)
+        {
+            if (!Directory.Exists(directory))
+                return new List<ReportImgInfo>();
+
+            DirectoryInfo di = new DirectoryInfo(directory);
+
+            // Extensions are compared with case, so ".PNG" or ".JPG" files are left out.
+            return di.GetFiles().Where(f => supportExts.Contains(f.Extension)).Select(f => new ReportImgInfo { Path = f.FullName, Name = f.Name, DataType = f.Extension }).ToList();
+        }
+    }
+}

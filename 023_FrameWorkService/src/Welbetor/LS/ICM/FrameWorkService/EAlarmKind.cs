@@ -1,0 +1,28 @@
+namespace Welbetor.LS.ICM.FrameWorkService
+{
+    /// <summary>
+    /// アラームの種別
+    /// </summary>
+    public enum EAlarmKind
+    {
+        /// <summary>
+        /// アラーム
+        /// </summary>
+        Alarm,
+
+        /// <summary>
+        /// 注意報
+        /// </summary>
+        Caution,
+
+        /// <summary>
+        /// 警報
+        /// </summary>
+        Error,
+
+        /// <summary>
+        /// メンテナンス情報
+        /// </summary>
+        MaintenanceInfo,
+    }
+}

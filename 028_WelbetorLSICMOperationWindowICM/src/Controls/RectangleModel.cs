@@ -1,0 +1,107 @@
+using GalaSoft.MvvmLight;
+
+namespace Welbetor.LS.ICM.OperationWindowICM.Controls
+{
+    /// <summary>
+    /// 矩形バインディング用
+    /// </summary>
+    public class RectangleModel : ViewModelBase
+    {
+        private double topLeftX;
+        private double topLeftY;
+        private double width;
+        private double height;
+
+        public RectangleModel()
+        {
+        }
+
+        public RectangleModel(double x1, double y1, double width, double height)
+        {
+            topLeftX = x1;
+            topLeftY = y1;
+            this.width = width;
+            this.height = height;
+        }
+
+        public double TopLeftX
+        {
+            get
+            {
+                return topLeftX;
+            }
+
+            set
+            {
+                // BottomRightX depends on TopLeftX but is not raised here, while Width is raised
+                // even though it does not change.
+                topLeftX = value;
+                RaisePropertyChanged("TopLeftX");
+                RaisePropertyChanged("Width");
+            }
+        }
+
+        public double TopLeftY
+        {
+            get
+            {
+                return topLeftY;
+            }
+
+            set
+            {
+                // BottomRightY depends on TopLeftY but is not raised here, while Height is raised.
+                topLeftY = value;
+                RaisePropertyChanged("TopLeftY");
+                RaisePropertyChanged("Height");
+            }
+        }
+
+        public double Width
+        {
+            get
+            {
+                return width;
+            }
+
+            set
+            {
+                width = value;
+                RaisePropertyChanged("Width");
+                RaisePropertyChanged("BottomRightX");
+            }
+        }
+
+        public double Height
+        {
+            get
+            {
+                return height;
+            }
+
+            set
+            {
+                height = value;
+                RaisePropertyChanged("Height");
+                RaisePropertyChanged("BottomRightY");
+            }
+        }
+
+        public double BottomRightX
+        {
+            get
+            {
+                // Inclusive right edge: a width of 10 starting at x 0 ends at pixel 9.
+                return width + topLeftX - 1;
+            }
+        }
+
+        public double BottomRightY
+        {
+            get
+            {
+                return height + topLeftY - 1;
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using Welbetor.LS.ICM.FrameWorkService.SplitScreen;
+namespace Welbetor.LS.ICM.OperationWindowICM.Controls
+{
+    /// <summary>
+    /// ControlPannel is zero, so an unassigned WellPlateMode reads ControlPannel.
+    /// </summary>
+    public enum WellPlateMode
+    {
+        ControlPannel,
+        Viewer,
+        PreAF,
+    }
+}

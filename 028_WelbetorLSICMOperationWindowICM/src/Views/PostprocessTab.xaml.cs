@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Welbetor.LS.ICM.OperationWindowICM.Views
+{
+    /// <summary>
+    /// PostprocessTab.xaml の相互作用ロジック
+    /// </summary>
+    public partial class PostprocessTab : UserControl
+    {
+        /// <summary>
+        /// The layout is defined entirely in the XAML; this only loads it.
+        /// </summary>
+        public PostprocessTab()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using System.Windows;
+using System.Windows.Media;
+using Welbetor.LS.ICM.LocalizeResource.Properties;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
+
+namespace Welbetor.LS.ICM.OperationWindowICM.Views
+{
+    /// <summary>
+    /// waterimeersionlenscleanupdialog.xaml の相互作用ロジック
+    /// </summary>
+    public partial class WaterImeersionLensCleanUpDialog : Window, System.ComponentModel.INotifyPropertyChanged
+    {
+        /// <summary>
+        /// Stays false until Finish is clicked. Window_Closing cancels every other close, including
+        /// the title bar button.
+        /// </summary>
+        private bool isClosed = false;
+
+        /// <summary>
+        /// constructor.
+        /// </summary>
+        public WaterImeersionLensCleanUpDialog()
+        {
+            InitializeComponent();
+            // Used when ResourceSet has no APP_ICON entry. If several entries match, the last one
+            // wins.
+            var fileName = "CQAppIcon.ico";
+            foreach (var i in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
+            {
+                if (i.Name == EResourceFeature.APP_ICON.ToString())
+                {
+                    fileName = i.FileName;
+                }
+            }
+            ImageSourceConverter imageSourceConverter = new ImageSourceConverter();
+
+            ImageSource iconImageSource =
+                (ImageSource)imageSourceConverter.ConvertFromString(
+                    "pack://application:,,,/OperationWindowICM;component/Resources/" + fileName);
+
+            Icon = iconImageSource;
+            // Water supply wins when both flags are set. When neither is set, the water-supply
+            // title is still shown.
+            this.Title = ViewModels.MainViewModel.Current.EquipmentStatusViewModel.IsWaterSupply
+                     ? Welbetor.LS.ICM.LocalizeResource.Properties.Resources.WaterImmersionLensWaterSupply_Title
+                     : ViewModels.MainViewModel.Current.EquipmentStatusViewModel.IsCleanUp
+                     ? Welbetor.LS.ICM.LocalizeResource.Properties.Resources.WaterImmersionLensCleanUp_Title
+                     : Welbetor.LS.ICM.LocalizeResource.Properties.Resources.WaterImmersionLensWaterSupply_Title;
+            // Each label follows its own flag, so both or neither can be visible.
+            lblWaterSupply.Visibility = ViewModels.MainViewModel.Current.EquipmentStatusViewModel.IsWaterSupply
+                     ? Visibility.Visible
+                     : Visibility.Collapsed;
+            lblCleanUp.Visibility = ViewModels.MainViewModel.Current.EquipmentStatusViewModel.IsCleanUp
+                     ? Visibility.Visible
+                     : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Starts with an empty handler, so raising it never needs a null check.
+        /// </summary>
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged
+            = (sender, arg) => { };
+
+        /// <summary>
+        /// Called when  is closing.
+        /// </summary>
+        /// <param name="sender"> the sender.</param>
+        /// <param name="e">"the state of System.ComponentModel.CancelEventArgs"/></param>
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = !this.isClosed;
+        }
+
+        /// <summary>
+        /// Called when  btn finish is clicked.
+        /// </summary>
+        /// <param name="sender"> the sender.</param>
+        /// <param name="e">"the state of RoutedEventArgs"/></param>
+        private void Button_Click_Finish(object sender, RoutedEventArgs e)
+        {
+            this.isClosed = true;
+            this.DialogResult = true;
+            Close();
+        }
+    }
+}
