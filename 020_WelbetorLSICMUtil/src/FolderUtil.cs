@@ -223,6 +223,16 @@ namespace Welbetor.LS.ICM.Util
         public const string SelfDiagnosis_Folder = @"SelfDiagnosis";
 
         /// <summary>
+        /// プリセットチャンネルフォルダ名
+        /// </summary>
+        public const string Preset_Channel_Folder = @"PresetChannel";
+
+        /// <summary>
+        /// ターゲットサーチプロトコルフォルダ名
+        /// </summary>
+        public const string Target_Search_Protocol_Folder = @"TargetSearchProtocol";
+
+        /// <summary>
         /// 簡易的な自己診断フォルダ
         /// </summary>
         public const string SimpleDiagnosis_Folder = @"SimpleDiagnosis";
@@ -667,6 +677,45 @@ namespace Welbetor.LS.ICM.Util
         public static string GetUserHistory()
         {
             string ret = GetUserSettingFolder() + DSC + @"History";
+
+            CheakDirectory(ret);
+
+            return ret;
+        }
+
+        /// <summary>
+        /// システム用プリセットチャンネル格納フォルダを取得
+        /// </summary>
+        /// <returns>システム用プリセットチャンネル格納フォルダ</returns>
+        public static string GetSystemPresetChannel()//システム共通
+        {
+            string ret = GetSystemSettingFolder() + DSC + Preset_Channel_Folder;
+
+            CheakDirectory(ret);
+
+            return ret;
+        }
+
+        /// <summary>
+        /// ユーザのプリセットチャンネル格納フォルダ
+        /// </summary>
+        /// <returns>ユーザプリセットチャンネル格納フォルダ</returns>
+        public static string GetUserPresetChannel()
+        {
+            string ret = GetUserSettingFolder() + DSC + Preset_Channel_Folder;
+
+            CheakDirectory(ret);
+
+            return ret;
+        }
+
+        /// <summary>
+        /// ユーザのターゲットサーチプロトコル格納フォルダ
+        /// </summary>
+        /// <returns>ユーザターゲットサーチプロトコル格納フォルダ</returns>
+        public static string GetUserTargetSearchProtocol()
+        {
+            string ret = GetUserSettingFolder() + DSC + Target_Search_Protocol_Folder;
 
             CheakDirectory(ret);
 

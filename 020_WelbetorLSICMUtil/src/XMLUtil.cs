@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
 using System.Xml;
@@ -17,6 +18,17 @@ namespace Welbetor.LS.ICM.Util
     /// </summary>
     public class XMLUtil
     {
+        /// <summary>
+        /// ラムダ式で指定したプロパティの名前を取得(XML の属性名に使う)
+        /// </summary>
+        /// <typeparam name="T">プロパティの型</typeparam>
+        /// <param name="property">() =&gt; obj.Property の形の式</param>
+        /// <returns>プロパティ名</returns>
+        public static string GetName<T>(Expression<Func<T>> property)
+        {
+            return ((MemberExpression)property.Body).Member.Name;
+        }
+
         /// <summary>
         /// スキーマ情報設定 XmlSchemaSetを取得
         /// </summary>

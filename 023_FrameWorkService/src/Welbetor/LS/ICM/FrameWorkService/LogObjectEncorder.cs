@@ -199,6 +199,43 @@ namespace Welbetor.LS.ICM.FrameWorkService
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Serializes an alarm to an element named after its kind (Alarm, Caution, Error,
+        /// MaintenanceInfo) with the arranged message and action as child elements.
+        /// </summary>
+        public string EncordAlarm(AlarmBase alarm)
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            using (StringWriter strwtr = new StringWriter(sb))
+            using (XmlTextWriter xwtr = new XmlTextWriter(strwtr))
+            {
+                xwtr.WriteStartElement(alarm.GetAlarmKind.ToString());
+                xwtr.WriteAttributeString("Occurred", alarm.Occurred.ToString(DateTimeFormat));
+                if (alarm.Info != null)
+                {
+                    xwtr.WriteAttributeString("Code", alarm.Info.Code.ToString());
+                }
+                if (alarm.CausedCommand != null)
+                {
+                    xwtr.WriteAttributeString("CausedCommand", alarm.CausedCommand);
+                }
+                if (alarm.Title != null)
+                {
+                    xwtr.WriteElementString("Title", alarm.Title);
+                }
+                if (alarm.ArengedMessage != null)
+                {
+                    xwtr.WriteElementString("Message", alarm.ArengedMessage);
+                }
+                if (alarm.ArengedAction != null)
+                {
+                    xwtr.WriteElementString("Action", alarm.ArengedAction);
+                }
+                xwtr.WriteEndElement();
+            }
+
+            return sb.ToString();
+        }
 
     }
 }

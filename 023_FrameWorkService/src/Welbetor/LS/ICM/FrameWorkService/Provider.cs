@@ -130,6 +130,11 @@ namespace Welbetor.LS.ICM.FrameWorkService
 
         public AlarmInfoDictionary AlarmInfoDictionary { get { return alarmInfoDictionary; } }
 
+        /// <summary>
+        /// システムログのファイル名の接頭辞
+        /// </summary>
+        public string SystemLogPrefix { get { return LogManager.SystemLogPrefix; } }
+
 
         /// <summary>
         /// Reopens the system log in the folder that was fixed when the singleton was built.
