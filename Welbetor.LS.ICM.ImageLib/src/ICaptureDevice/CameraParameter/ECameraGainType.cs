@@ -1,0 +1,9 @@
+namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter
+{
+    /// <summary>
+    /// カメラのゲインタイプ
+    /// </summary>
+    public enum ECameraGainType
+    {
+    }
+}

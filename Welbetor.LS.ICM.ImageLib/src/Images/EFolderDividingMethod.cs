@@ -1,0 +1,12 @@
+namespace Welbetor.LS.ICM.ImageLib.Images
+{
+    /// <summary>
+    /// 画像保存フォルダの分割方法
+    /// </summary>
+    public enum EFolderDividingMethod
+    {
+#pragma warning disable 1591
+        None,
+#pragma warning restore 1591
+    }
+}
