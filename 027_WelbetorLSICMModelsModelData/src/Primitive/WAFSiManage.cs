@@ -210,8 +210,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
 
             centerWAFSi.Field.X = temp.Average(item => item.Field.X);
             // The centre is the mean of the neighbouring fields. For example, X values 10 and 20
-            // give 15. Only the clone's coordinates change, but the clone is shallow, so Field may
-            // still be shared with the first entry.
+            // give 15. Only the clone's coordinates change: WAFSi.Clone copies the Field.
             centerWAFSi.Field.Y = temp.Average(item => item.Field.Y);
             // The mean is taken in decimal um, so no precision is lost to float rounding.
             centerWAFSi.Field.BottomOffset = new ZPosition { Value_um = temp.Average(item => item.Field.BottomOffset.Value_um) };

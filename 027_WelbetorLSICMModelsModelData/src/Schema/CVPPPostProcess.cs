@@ -100,7 +100,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema {
 
 		/// <summary>
 		/// Builds a summary such as "Mode:Move, Analysis:P1, P2"; the trailing ", " is cut off.
-		/// With ToAnalysis and an empty list the result is "Analysis" with its colon removed.
+		/// With ToAnalysis and an empty list the result ends with "Analysis:".
 		/// </summary>
 		public override string ToJobStartMessage() {
 			StringBuilder sb = new StringBuilder();
@@ -113,12 +113,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema {
 					sb.Append(s + ", ");
 				}
 			}
-			// An empty builder, or one holding a single character, is returned unchanged so the
-			// cut cannot go negative.
-			if (sb.Length - 2 <= 0) {
-				return sb.ToString();
-			}
-			return sb.ToString(0, sb.Length - 2);
+			// Only a trailing ", " separator is cut.
+			string text = sb.ToString();
+			return text.EndsWith(", ") ? text.Substring(0, text.Length - 2) : text;
 		}
 
 

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.Models.ModelData.Primitive.UI;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {

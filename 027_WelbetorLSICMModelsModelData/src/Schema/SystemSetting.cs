@@ -2,7 +2,6 @@ using System;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.Models.ModelData.Primitive.UI;
 using Welbetor.LS.ICM.Models.ModelData.Schema.Robot;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
@@ -420,8 +419,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary>
         /// The parts written without a null check must all be set first, or this method throws.
-        /// Instances from GenDefault or GetInstance meet this, except for values the loader leaves
-        /// unset, such as a missing ExternalControlSetting.
+        /// Instances from GenDefault or GetInstance meet this. Parts the loader may leave null, such
+        /// as DeploySetting and ExternalControlSetting, are left out when null.
         /// </summary>
         public XElement GetElement()
         {
@@ -445,7 +444,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.Add(this.OtherSystemParameters.GetElement());
             element.Add(this.OMEOptions.GetElement());
             if (this.DeploySetting != null) element.Add(this.DeploySetting.GetElement());
-            element.Add(this.ExternalControlSetting.GetElement());            
+            if (this.ExternalControlSetting != null) element.Add(this.ExternalControlSetting.GetElement());
             // This part uses the property name as its element name, which matches the nameof
             // lookup used when loading.
             element.Add(this.TrimmingParameterLimitOfGeometry.GetElement(nameof(TrimmingParameterLimitOfGeometry)));
@@ -529,7 +528,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 if (el != null)
                 {
                     // A missing element leaves ExternalControlSetting null, because no field
-                    // initializer supplies one. GetElement calls it without a null check.
+                    // initializer supplies one. GetElement then leaves it out.
                     this.ExternalControlSetting = ExternalControlSetting.GetInstance(el);
                 }
             }

@@ -1,0 +1,87 @@
+using System;
+using System.Globalization;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Primitive
+{
+    /// <summary>
+    /// 数値の設定項目(値、既定値、最小値、最大値と表示属性)
+    /// </summary>
+    [Serializable]
+    public class NumericSettingItemBase<T> : ICloneable
+        where T : struct
+    {
+        /// <summary> 表示属性 </summary>
+        public ItemAttr Attribute { get; set; }
+
+        /// <summary> 値 </summary>
+        public T Value { get; set; }
+
+        /// <summary> 既定値 </summary>
+        public T Default { get; set; }
+
+        /// <summary> 最小値 </summary>
+        public T Minimum { get; set; }
+
+        /// <summary> 最大値 </summary>
+        public T Maximum { get; set; }
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(Value は必須、その他は省略可)
+        /// </summary>
+        public static NumericSettingItemBase<T> GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            var item = new NumericSettingItemBase<T>();
+            item.Value = Parse(element.Attribute(ns + "Value").Value);
+            item.Default = ParseOrDefault(element.Attribute(ns + "Default"));
+            item.Minimum = ParseOrDefault(element.Attribute(ns + "Minimum"));
+            item.Maximum = ParseOrDefault(element.Attribute(ns + "Maximum"));
+            XElement attr = element.Element(ns + ItemAttr.Element_Name);
+            if (attr != null)
+            {
+                item.Attribute = ItemAttr.GetInstance(attr);
+            }
+
+            return item;
+        }
+
+        /// <summary>
+        /// 各プロパティを格納したXElementを取得する
+        /// </summary>
+        /// <param name="elementName">要素名</param>
+        public XElement GetElement(string elementName)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + elementName);
+            element.SetAttributeValue(ns + "Value", this.Value);
+            element.SetAttributeValue(ns + "Default", this.Default);
+            element.SetAttributeValue(ns + "Minimum", this.Minimum);
+            element.SetAttributeValue(ns + "Maximum", this.Maximum);
+            if (this.Attribute != null)
+            {
+                element.Add(this.Attribute.GetElement());
+            }
+
+            return element;
+        }
+
+        public object Clone()
+        {
+            var clone = (NumericSettingItemBase<T>)this.MemberwiseClone();
+            clone.Attribute = this.Attribute == null ? null : (ItemAttr)this.Attribute.Clone();
+            return clone;
+        }
+
+        private static T Parse(string text)
+        {
+            return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        }
+
+        private static T ParseOrDefault(XAttribute attribute)
+        {
+            return attribute == null ? default(T) : Parse(attribute.Value);
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using System;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// レーザー光源
+    /// </summary>
+    [Serializable]
+    public class Laser : ILightSource
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "Laser";
+
+        /// <summary> 光源番号 </summary>
+        public int LightSourceIndex { get; set; }
+
+        /// <summary> 光源名(例: "488nm") </summary>
+        public string Name { get; set; }
+
+        /// <summary> 出力設定[%] </summary>
+        public NumericSettingItemBase<decimal> Power { get; set; } = new NumericSettingItemBase<decimal>();
+
+        /// <summary> シャッター設定 </summary>
+        public Shutter Shutter { get; set; } = new Shutter();
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(LightSourceIndex, Name, Power は必須)
+        /// </summary>
+        public static Laser GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new Laser
+            {
+                LightSourceIndex = (int)element.Attribute(ns + nameof(LightSourceIndex)),
+                Name = element.Attribute(ns + nameof(Name)).Value,
+                Power = NumericSettingItemBase<decimal>.GetInstance(element.Element(ns + nameof(Power))),
+                Shutter = new Shutter { DoShutterManagement = (bool?)element.Attribute(ns + nameof(Schema.Shutter.DoShutterManagement)) ?? false },
+            };
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + nameof(LightSourceIndex), this.LightSourceIndex);
+            element.SetAttributeValue(ns + nameof(Name), this.Name);
+            element.SetAttributeValue(ns + nameof(Schema.Shutter.DoShutterManagement), this.Shutter.DoShutterManagement);
+            element.Add(this.Power.GetElement(nameof(Power)));
+            return element;
+        }
+
+        /// <summary>
+        /// 光源パラメータに変換します(出力は現在の設定値)。
+        /// </summary>
+        public LightSourceParameter ToLightSourceParameter()
+        {
+            return new LightSourceParameter
+            {
+                LightSourceIndex = this.LightSourceIndex,
+                Name = this.Name,
+                Power = this.Power.Value,
+            };
+        }
+
+        /// <summary>
+        /// 光源番号と名前が同じなら同じ光源とみなす。
+        /// </summary>
+        public bool Equals(ILightSource other)
+        {
+            return other != null && this.LightSourceIndex == other.LightSourceIndex && this.Name == other.Name;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return this.Equals(obj as ILightSource);
+        }
+
+        public override int GetHashCode()
+        {
+            return this.LightSourceIndex ^ (this.Name == null ? 0 : this.Name.GetHashCode());
+        }
+
+        public object Clone()
+        {
+            var clone = (Laser)this.MemberwiseClone();
+            clone.Power = (NumericSettingItemBase<decimal>)this.Power.Clone();
+            clone.Shutter = (Shutter)this.Shutter.Clone();
+            return clone;
+        }
+
+        /// <summary>405nm レーザー(光源番号 1)</summary>
+        public static Laser GenDefault_405nm()
+        {
+            return GenDefault(1, "405nm");
+        }
+
+        /// <summary>488nm レーザー(光源番号 2)</summary>
+        public static Laser GenDefault_488nm()
+        {
+            return GenDefault(2, "488nm");
+        }
+
+        /// <summary>561nm レーザー(光源番号 3)</summary>
+        public static Laser GenDefault_561nm()
+        {
+            return GenDefault(3, "561nm");
+        }
+
+        /// <summary>640nm レーザー(光源番号 4)</summary>
+        public static Laser GenDefault_640nm()
+        {
+            return GenDefault(4, "640nm");
+        }
+
+        private static Laser GenDefault(int index, string name)
+        {
+            return new Laser
+            {
+                LightSourceIndex = index,
+                Name = name,
+                Power = new NumericSettingItemBase<decimal>
+                {
+                    Attribute = new ItemAttr { Caption = name, Name = name, Unit = "%" },
+                    Value = 10M,
+                    Default = 10M,
+                    Minimum = 0M,
+                    Maximum = 100M,
+                },
+            };
+        }
+    }
+}

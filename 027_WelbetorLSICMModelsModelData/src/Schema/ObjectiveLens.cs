@@ -1,0 +1,81 @@
+using System;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 対物レンズ
+    /// </summary>
+    [Serializable]
+    public class ObjectiveLens : ICloneable
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "ObjectiveLens";
+
+        /// <summary> 製品情報 </summary>
+        public ProductInformation ProductInformation { get; set; } = new ProductInformation();
+
+        /// <summary> 倍率 </summary>
+        public decimal Magnification { get; set; }
+
+        /// <summary> 液浸の種類 </summary>
+        public ImmersionType Immersion { get; set; }
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(すべて必須)
+        /// </summary>
+        public static ObjectiveLens GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new ObjectiveLens
+            {
+                ProductInformation = ProductInformation.GetInstance(element.Element(ns + ProductInformation.Element_Name)),
+                Magnification = (decimal)element.Attribute(ns + "Magnification"),
+                Immersion = (ImmersionType)Enum.Parse(typeof(ImmersionType), element.Attribute(ns + "Immersion").Value),
+            };
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + "Magnification", this.Magnification);
+            element.SetAttributeValue(ns + "Immersion", this.Immersion);
+            element.Add(this.ProductInformation.GetElement());
+            return element;
+        }
+
+        public object Clone()
+        {
+            var clone = (ObjectiveLens)this.MemberwiseClone();
+            clone.ProductInformation = (ProductInformation)this.ProductInformation.Clone();
+            return clone;
+        }
+
+        /// <summary>10倍 ドライ(UPLSAPO10X2)</summary>
+        public static ObjectiveLens GenDefault_UPLSAPO10X2()
+        {
+            return GenDefault("UPLSAPO10X2", 10M, ImmersionType.Dry);
+        }
+
+        /// <summary>10倍 ドライ(UPLXAPO10X)</summary>
+        public static ObjectiveLens GenDefault_UPLXAPO10X()
+        {
+            return GenDefault("UPLXAPO10X", 10M, ImmersionType.Dry);
+        }
+
+        private static ObjectiveLens GenDefault(string name, decimal magnification, ImmersionType immersion)
+        {
+            return new ObjectiveLens
+            {
+                ProductInformation = new ProductInformation { Name = name },
+                Magnification = magnification,
+                Immersion = immersion,
+            };
+        }
+    }
+}
