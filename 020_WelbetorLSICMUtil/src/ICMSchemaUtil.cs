@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Xml.Linq;
 
 namespace Welbetor.LS.ICM.Util
@@ -77,7 +78,7 @@ namespace Welbetor.LS.ICM.Util
                 throw new MissingMethodException(typeof(T).FullName, "GetInstance");
             }
 
-            return (T)method.Invoke(null, new object[] { element });
+            return (T)InvokeStatic(method, element);
         }
 
         /// <summary>
@@ -102,7 +103,23 @@ namespace Welbetor.LS.ICM.Util
                 throw new MissingMethodException(type.FullName, "Parse");
             }
 
-            return (T)method.Invoke(null, new object[] { value });
+            return (T)InvokeStatic(method, value);
+        }
+
+        /// <summary>
+        /// 静的メソッドを呼ぶ。メソッドが投げた例外はそのまま投げ直す。
+        /// </summary>
+        private static object InvokeStatic(MethodInfo method, object argument)
+        {
+            try
+            {
+                return method.Invoke(null, new[] { argument });
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException != null)
+            {
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
+            }
         }
     }
 }

@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Util;
+using Xunit;
+
+namespace ICM.Tests.ModelData
+{
+    public class SchemaRuleTests
+    {
+        private static readonly XNamespace NS = ICMSchemaUtil.NS;
+
+        [Fact]
+        public void CVPPPostProcess_JobMessageCutsOnlyTheTrailingSeparator()
+        {
+            var process = new CVPPPostProcess { FileMoveAction = CVPPFileMoveAction.Move, ToAnalysis = true, SendProtocolList = new List<string> { "P1", "P2" } };
+            Assert.Equal("Mode:Move, Analysis:P1, P2", process.ToJobStartMessage());
+
+            process.SendProtocolList.Clear();
+            Assert.Equal("Mode:Move, Analysis:", process.ToJobStartMessage());
+
+            process.FileMoveAction = CVPPFileMoveAction.Nothing;
+            process.ToAnalysis = false;
+            Assert.Equal(string.Empty, process.ToJobStartMessage());
+        }
+
+        [Fact]
+        public void CVPPPostProcess_ChecksMoveActionNamesAndDestinationFolders()
+        {
+            string message;
+            Assert.True(CVPPPostProcess.CanSetFileMoveAction("COPY", out message));
+            Assert.False(CVPPPostProcess.CanSetFileMoveAction("Delete", out message));
+            Assert.Contains("Delete", message);
+
+            string root = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+            string measurement = Path.Combine(root, "Measurement");
+            Directory.CreateDirectory(measurement);
+            try
+            {
+                Assert.True(CVPPPostProcess.CanSetFolderDestination(Path.Combine(root, "Out", "New"), 1000, out message), message);
+                Assert.False(CVPPPostProcess.CanSetFolderDestination(Path.Combine(root, new string('x', 50)), 20, out message));
+                Assert.Equal("Folder name is too long.", message);
+
+                File.WriteAllText(Path.Combine(measurement, "ImagingResult.xml"), "<ImagingResult/>");
+                Assert.False(CVPPPostProcess.CanSetFolderDestination(Path.Combine(measurement, "Sub"), 1000, out message));
+                Assert.False(CVPPPostProcess.CanSetFolderDestination(string.Empty, 1000, out message));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void PostProcessList_RebuildsKnownProcessesAndSkipsTheRest()
+        {
+            var list = new PostProcessList
+            {
+                new CVPPPostProcess { IsValid = true, FileMoveAction = CVPPFileMoveAction.Copy, DestFolder = "D:\\Out", SendProtocolList = new List<string> { "A" } },
+            };
+            XElement element = list.GetElement();
+            element.Add(new XElement(NS + "UnknownPostProcess", new XAttribute(NS + "IsValid", true)));
+            element.Add(new XElement(NS + "CVPPPostProcess"));
+
+            PostProcessList back = PostProcessList.GetInstance(element);
+
+            var process = Assert.IsType<CVPPPostProcess>(Assert.Single(back));
+            Assert.Equal(CVPPFileMoveAction.Copy, process.FileMoveAction);
+            Assert.Equal("D:\\Out", process.DestFolder);
+            Assert.Equal(new[] { "A" }, process.SendProtocolList);
+            Assert.True(process.IsCloseMeasurementData());
+            Assert.False(process.RemoveSource);
+        }
+
+        [Fact]
+        public void CameraReconnection_CountsImagesUntilResetAndMatchesTheConnectedCamera()
+        {
+            CameraReconnectionParameter parameter = CameraReconnectionParameter.GenDefault();
+            Assert.False(parameter.CheckAcquisitionCount(5000));
+            Assert.True(parameter.CheckAcquisitionCount(1));
+            parameter.Reset();
+            Assert.False(parameter.CheckAcquisitionCount(1));
+            Assert.False(parameter.CheckOperationTime());
+
+            var channels = new ChannelList { new Channel(), new Channel() };
+            channels[1].CameraSetting.CameraConnectionInfo.ProductName = "Zyla_EN_BU";
+            Assert.True(parameter.CheckTargetCamera(channels));
+            Assert.False(parameter.CheckTargetCamera(new ChannelList()));
+
+            parameter.ReconnectAcquisitionCount = -1;
+            Assert.False(parameter.CheckAcquisitionCount(100000));
+
+            XElement element = parameter.GetElement();
+            element.Attribute(NS + "ReconnectWaitTime").Remove();
+            Assert.Throws<ArgumentNullException>(() => CameraReconnectionParameter.GetInstance(element));
+        }
+
+        [Fact]
+        public void TrimmingParameterLimit_RejectsAndClampsParametersOutsideTheLimit()
+        {
+            TrimmingParameterLimit limit = TrimmingParameterLimit.GenDefaultOfGeometryCorrection();
+            StitchParameter stitch = StitchParameter.GenDefault();
+            Assert.True(limit.CheckTrimmingParameter(stitch));
+
+            stitch.NaX = 120;
+            stitch.IsStitchEnabled = false;
+            stitch.IsWritingStitchedImageEnabled = true;
+            Assert.False(limit.CheckTrimmingParameter(stitch));
+
+            limit.ChangeTrimmingParameter(ref stitch);
+            Assert.Equal(99, stitch.NaX);
+            Assert.True(stitch.IsStitchEnabled);
+            Assert.True(stitch.IsWritingStitchedImageEnabled);
+            Assert.True(limit.CheckTrimmingParameter(stitch));
+
+            TrimmingParameterLimit back = TrimmingParameterLimit.GetInstance(limit.GetElement("Limit"));
+            Assert.True(back.IsStitch);
+            Assert.Null(back.IsWritingStitchedImage);
+        }
+
+        [Fact]
+        public void FieldSlideRatio_PicksTheBandThatHoldsTheMagnification()
+        {
+            List<FieldSlideRatioSetting> bands = FlatFieldCorrectionParameter.GenDefault().FieldSlideRatioSettingList;
+            Func<decimal, FieldSlideRatioSetting> find = mag => FieldSlideRatioSetting.GetSlideRatios(new ObjectiveLens { Magnification = mag }, bands);
+
+            Assert.Equal(10, find(10M).LensMagnificationRangeLow);
+            Assert.Equal(40, find(40M).LensMagnificationRangeLow);
+            Assert.Equal(40, find(59.9M).LensMagnificationRangeLow);
+            Assert.Null(find(200M));
+
+            bands.Add(new FieldSlideRatioSetting { LensMagnificationRangeLow = 30, LensMagnificationRangeHigh = 50, SlideRatios = new List<decimal>() });
+            Assert.Throws<InvalidOperationException>(() => find(45M));
+        }
+
+        [Fact]
+        public void FlatFieldCorrection_RoundTripsAndOldFilesKeepTheDefaults()
+        {
+            FlatFieldCorrectionParameter parameter = FlatFieldCorrectionParameter.GenDefault();
+            parameter.DensityOfFluorescentBeads.Value = 64;
+            parameter.ThinningRateSet = new decimal[] { 1, 3 };
+            parameter.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled = true;
+
+            FlatFieldCorrectionParameter back = FlatFieldCorrectionParameter.GetInstance(parameter.GetElement());
+            Assert.Equal(64, back.DensityOfFluorescentBeads.Value);
+            Assert.Equal(1000000, back.DensityOfFluorescentBeads.Maximum);
+            Assert.Equal("count / mm2", back.DensityOfFluorescentBeads.Attribute.Unit);
+            Assert.Equal(new decimal[] { 1, 3 }, back.ThinningRateSet);
+            Assert.True(back.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled);
+            Assert.Equal(5, back.FieldSlideRatioSettingList.Count);
+
+            var old = new XElement(NS + FlatFieldCorrectionParameter.Element_Name,
+                new XAttribute(NS + "IsFlatFieldCorrectionEnabled", false),
+                new XAttribute(NS + "ThresholdMinMaxRatio", 0.2));
+            FlatFieldCorrectionParameter fromOld = FlatFieldCorrectionParameter.GetInstance(old);
+            Assert.Equal(32, fromOld.DensityOfFluorescentBeads.Value);
+            Assert.Empty(fromOld.FieldSlideRatioSettingList);
+            Assert.Equal(60, fromOld.FlatFieldBatchModeParameter.HighMagnification);
+            Assert.Throws<ArgumentNullException>(() => FlatFieldCorrectionParameter.GetInstance(new XElement(NS + "FlatFieldCorrectionParameter")));
+        }
+
+        [Fact]
+        public void AffineCalculate_WritesItsOwnBatchElementAndOldFilesKeepTheDefaults()
+        {
+            AffineCalculateParameter parameter = AffineCalculateParameter.GenDefault();
+            parameter.AffineBatchModeParameter.LowMagnification = 10;
+            XElement element = parameter.GetElement();
+            Assert.NotNull(element.Element(NS + AffineBatchModeParameter.Element_Name));
+
+            AffineCalculateParameter back = AffineCalculateParameter.GetInstance(element);
+            Assert.Equal(10, back.AffineBatchModeParameter.LowMagnification);
+            Assert.Equal(7, back.FieldSlideRatioSettingList.Count);
+            Assert.Equal("BP525/50", back.BaseEmissionName);
+
+            element.Element(NS + AffineBatchModeParameter.Element_Name).Remove();
+            element.Attribute(NS + "Algorithm").Remove();
+            AffineCalculateParameter old = AffineCalculateParameter.GetInstance(element);
+            Assert.Equal(4, old.AffineBatchModeParameter.LowMagnification);
+            Assert.Equal("Ver2", old.Algorithm);
+        }
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Util;
+using Xunit;
+
+namespace ICM.Tests.ModelData
+{
+    /// <summary>
+    /// Settings files written by 027's classes and read back through ICMSchemaUtil.ReadAndCreateDefaultFile,
+    /// the loader AppModel uses at start-up.
+    /// </summary>
+    public class SettingsFileTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+
+        public SettingsFileTests()
+        {
+            Directory.CreateDirectory(this.folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(this.folder, true);
+        }
+
+        [Fact]
+        public void SystemSetting_MissingFileIsCreatedWithDefaultsAndEditsSurviveAReload()
+        {
+            string path = Path.Combine(this.folder, SystemSetting.File_Name);
+
+            SystemSetting created = ICMSchemaUtil.ReadAndCreateDefaultFile<SystemSetting>(path, true);
+            Assert.True(File.Exists(path));
+            Assert.Equal(SystemSetting.Current_Version, created.FileInformation.Version);
+
+            created.BacklashSetting.ZBackDistance = 77;
+            created.OtherSystemParameters.StageCenterOffsetX = 12.5M;
+            created.CVMetadataSystemParameter.OutputTarget = CVMetadataOutputTarget.ImageAndProjection;
+            created.DeploySetting.ProductName = "Product";
+            created.Save(path);
+
+            SystemSetting loaded = ICMSchemaUtil.ReadAndCreateDefaultFile<SystemSetting>(path, true);
+            Assert.Equal(77, loaded.BacklashSetting.ZBackDistance);
+            Assert.Equal(12.5M, loaded.OtherSystemParameters.StageCenterOffsetX);
+            Assert.Equal(CVMetadataOutputTarget.ImageAndProjection, loaded.CVMetadataSystemParameter.OutputTarget);
+            Assert.Equal("Product", loaded.DeploySetting.ProductName);
+            Assert.Equal(Resource.GenDefault().Select(r => r.FileName), loaded.DeploySetting.ResourceSet.Select(r => r.FileName));
+            Assert.Equal(created.FileInformation.CreateTime, loaded.FileInformation.CreateTime);
+            Assert.NotNull(loaded.FileInformation.LastUpdateTime);
+            Assert.Equal(99, loaded.TrimmingParameterLimitOfGeometry.MaxNaX);
+        }
+
+        [Fact]
+        public void SystemSetting_OldFileWithoutLaterPartsLoadsWithFallbacksAndSavesAgain()
+        {
+            string path = Path.Combine(this.folder, SystemSetting.File_Name);
+            XElement root = SystemSetting.GenDefault().GetElement();
+            foreach (string name in new[] { "ExternalControlSetting", "DeploySetting", "GasMixerParameter", "MinThreadParameter", "SampleContainerTestPointList" })
+            {
+                root.Element(ICMSchemaUtil.NS + name).Remove();
+            }
+            ICMSchemaUtil.Save(path, root);
+
+            SystemSetting loaded = SystemSetting.Load(path);
+            Assert.Null(loaded.ExternalControlSetting);
+            Assert.Null(loaded.DeploySetting);
+            Assert.Equal(GasMixerParameter.BaudRateICM, loaded.GasMixerParameter.SerialCommunication.BaudRate);
+            Assert.NotNull(loaded.MinThreadParameter);
+            Assert.Single(loaded.SampleContainerTestPointList);
+
+            loaded.Save(path);
+            XElement saved = ICMSchemaUtil.Load(path);
+            Assert.Null(saved.Element(ICMSchemaUtil.NS + "ExternalControlSetting"));
+            Assert.NotNull(saved.Element(ICMSchemaUtil.NS + "GasMixerParameter"));
+        }
+
+        [Fact]
+        public void UserSetting_RoundTripsThroughTheLoaderAndFallsBackForMissingSections()
+        {
+            string path = Path.Combine(this.folder, UserSetting.File_Name);
+            UserSetting setting = ICMSchemaUtil.ReadAndCreateDefaultFile<UserSetting>(path, true);
+            setting.CV8kMetadataParameter.IsOutput = true;
+            setting.ImageCompressParameter.IsImageCompress = true;
+            setting.ImageCompressParameter.ImageCompressType = EImageCompressType.Zip;
+            setting.AcquisitionParameter.TimelapseWaitParameter.WaitZMotorLocation = 1234;
+            setting.UserFolderInfo.RootPath = @"E:\Data";
+            setting.Save(path);
+
+            UserSetting loaded = ICMSchemaUtil.ReadAndCreateDefaultFile<UserSetting>(path, true);
+            Assert.True(loaded.CV8kMetadataParameter.IsOutput);
+            Assert.True(loaded.ImageCompressParameter.IsImageCompress);
+            Assert.Equal(EImageCompressType.Zip, loaded.ImageCompressParameter.ImageCompressType);
+            Assert.Equal(1234, loaded.AcquisitionParameter.TimelapseWaitParameter.WaitZMotorLocation);
+            Assert.Equal(@"E:\Data", loaded.UserFolderInfo.RootPath);
+
+            XElement root = ICMSchemaUtil.Load(path);
+            root.Element(ICMSchemaUtil.NS + ImageViewerParameter.Element_Name).Remove();
+            root.Element(ICMSchemaUtil.NS + ExitParameter.Element_Name).Remove();
+            UserSetting old = UserSetting.GetInstance(root);
+            Assert.False(old.ImageViewerParameter.IsMoveWithLeftButton);
+            Assert.True(old.ExitParameter.IsStopCO2Control);
+        }
+
+        [Fact]
+        public void ReadAndCreateDefaultFile_OfABrokenFileGivesDefaultsAndLeavesTheFile()
+        {
+            string path = Path.Combine(this.folder, UserSetting.File_Name);
+            File.WriteAllText(path, "<UserSetting");
+
+            UserSetting setting = ICMSchemaUtil.ReadAndCreateDefaultFile<UserSetting>(path, true);
+
+            Assert.Equal(UserSetting.Element_Name, setting.FileInformation.Name);
+            Assert.Equal("<UserSetting", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void LaserCalibrationList_KeepsEachLaserUnderItsKeyAndScalesByTheCameraRatio()
+        {
+            string path = Path.Combine(this.folder, LaserCalibrationList.File_Name);
+            decimal ratio = LaserCalibrationList.GetLaserCalibrationRatio(Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName.CV8000);
+            LaserCalibrationList list = LaserCalibrationList.GenDefault_ICM(ratio);
+            list.Save(path);
+
+            LaserCalibrationList loaded = LaserCalibrationList.Load(path);
+            Assert.Equal(new[] { "405nm", "488nm", "561nm", "640nm" }, loaded.Keys);
+            Assert.Equal(PowerCalibrationSetting.GenDefault_488nm(1.0M).TargetValue * 0.8M, loaded["488nm"].TargetValue);
+
+            XElement root = ICMSchemaUtil.Load(path);
+            root.Add(root.Elements(ICMSchemaUtil.NS + LaserCalibrationList.Laser_Calibration_Element_Name).First());
+            Assert.Throws<ArgumentException>(() => LaserCalibrationList.GetInstance(root));
+        }
+    }
+}
