@@ -1,4 +1,6 @@
 using System;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
@@ -6,9 +8,42 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// チャンネルのカメラ設定
     /// </summary>
     [Serializable]
-    public class CameraSetting
+    public class CameraSetting : ICloneable
     {
-        /// <summary> 接続しているカメラの情報 </summary>
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "CameraSetting";
+
+        /// <summary> ビニング </summary>
+        public int Binning { get; set; } = 1;
+
+        /// <summary> 接続しているカメラの情報(XML には保存しない) </summary>
         public CameraConnectionInfo CameraConnectionInfo { get; set; } = new CameraConnectionInfo();
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(Binning は必須)
+        /// </summary>
+        public static CameraSetting GetInstance(XElement element)
+        {
+            return new CameraSetting { Binning = (int)element.Attribute(ICMSchemaUtil.NS + nameof(Binning)) };
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + nameof(Binning), this.Binning);
+            return element;
+        }
+
+        /// <summary>
+        /// 接続情報は共有する
+        /// </summary>
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
     }
 }

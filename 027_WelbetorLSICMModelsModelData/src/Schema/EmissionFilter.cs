@@ -54,6 +54,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return this.MemberwiseClone();
         }
 
+        /// <summary>
+        /// このフィルタを使うチャンネル用の設定を生成する。
+        /// </summary>
+        public EmissionFilterSetting ToEmissionFilterSetting()
+        {
+            return new EmissionFilterSetting { Name = this.Name, FilterWheelPosition = this.FilterWheelPosition, Target = this };
+        }
+
         /// <summary>バンドパス 525/50</summary>
         public static EmissionFilter GenDefault_BP525_50()
         {

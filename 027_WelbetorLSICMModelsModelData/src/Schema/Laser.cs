@@ -20,6 +20,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 光源名(例: "488nm") </summary>
         public string Name { get; set; }
 
+        /// <summary> 波長[nm] </summary>
+        public int WaveLength { get; set; }
+
         /// <summary> 出力設定[%] </summary>
         public NumericSettingItemBase<decimal> Power { get; set; } = new NumericSettingItemBase<decimal>();
 
@@ -36,6 +39,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 LightSourceIndex = (int)element.Attribute(ns + nameof(LightSourceIndex)),
                 Name = element.Attribute(ns + nameof(Name)).Value,
+                WaveLength = (int)element.Attribute(ns + nameof(WaveLength)),
                 Power = NumericSettingItemBase<decimal>.GetInstance(element.Element(ns + nameof(Power))),
                 Shutter = new Shutter { DoShutterManagement = (bool?)element.Attribute(ns + nameof(Schema.Shutter.DoShutterManagement)) ?? false },
             };
@@ -50,13 +54,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(LightSourceIndex), this.LightSourceIndex);
             element.SetAttributeValue(ns + nameof(Name), this.Name);
+            element.SetAttributeValue(ns + nameof(WaveLength), this.WaveLength);
             element.SetAttributeValue(ns + nameof(Schema.Shutter.DoShutterManagement), this.Shutter.DoShutterManagement);
             element.Add(this.Power.GetElement(nameof(Power)));
             return element;
         }
 
         /// <summary>
-        /// 光源パラメータに変換します(出力は現在の設定値)。
+        /// 光源パラメータに変換します(出力は現在の設定値、露光時間は未設定)。
         /// </summary>
         public LightSourceParameter ToLightSourceParameter()
         {
@@ -64,7 +69,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 LightSourceIndex = this.LightSourceIndex,
                 Name = this.Name,
+                WaveLength = this.WaveLength,
                 Power = this.Power.Value,
+                Target = this,
             };
         }
 
@@ -97,33 +104,34 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>405nm レーザー(光源番号 1)</summary>
         public static Laser GenDefault_405nm()
         {
-            return GenDefault(1, "405nm");
+            return GenDefault(1, "405nm", 405);
         }
 
         /// <summary>488nm レーザー(光源番号 2)</summary>
         public static Laser GenDefault_488nm()
         {
-            return GenDefault(2, "488nm");
+            return GenDefault(2, "488nm", 488);
         }
 
         /// <summary>561nm レーザー(光源番号 3)</summary>
         public static Laser GenDefault_561nm()
         {
-            return GenDefault(3, "561nm");
+            return GenDefault(3, "561nm", 561);
         }
 
         /// <summary>640nm レーザー(光源番号 4)</summary>
         public static Laser GenDefault_640nm()
         {
-            return GenDefault(4, "640nm");
+            return GenDefault(4, "640nm", 640);
         }
 
-        private static Laser GenDefault(int index, string name)
+        private static Laser GenDefault(int index, string name, int waveLength)
         {
             return new Laser
             {
                 LightSourceIndex = index,
                 Name = name,
+                WaveLength = waveLength,
                 Power = new NumericSettingItemBase<decimal>
                 {
                     Attribute = new ItemAttr { Caption = name, Name = name, Unit = "%" },

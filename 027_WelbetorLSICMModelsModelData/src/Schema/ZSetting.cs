@@ -22,6 +22,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> スライス間隔[μm] </summary>
         public decimal StepHeight_um { get; set; }
 
+        /// <summary> Z スタックの範囲[μm] </summary>
+        public decimal Range { get; set; }
+
+        /// <summary> Z スタックの中心の絶対位置[μm](ボトム + 範囲の半分) </summary>
+        public decimal CenterAbs_um
+        {
+            get { return this.BottomAbs_um + (this.Range / 2M); }
+        }
+
         /// <summary>
         /// xmlからインスタンスを生成する(属性はすべて必須)
         /// </summary>
@@ -33,6 +42,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 BottomAbs_um = (decimal)element.Attribute(ns + nameof(BottomAbs_um)),
                 Slices = (int)element.Attribute(ns + nameof(Slices)),
                 StepHeight_um = (decimal)element.Attribute(ns + nameof(StepHeight_um)),
+                Range = (decimal)element.Attribute(ns + nameof(Range)),
             };
         }
 
@@ -46,6 +56,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(BottomAbs_um), this.BottomAbs_um);
             element.SetAttributeValue(ns + nameof(Slices), this.Slices);
             element.SetAttributeValue(ns + nameof(StepHeight_um), this.StepHeight_um);
+            element.SetAttributeValue(ns + nameof(Range), this.Range);
             return element;
         }
 

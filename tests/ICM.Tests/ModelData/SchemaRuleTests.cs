@@ -182,5 +182,25 @@ namespace ICM.Tests.ModelData
             Assert.Equal(4, old.AffineBatchModeParameter.LowMagnification);
             Assert.Equal("Ver2", old.Algorithm);
         }
+        [Fact]
+        public void TotalField_CountsTheFieldsOfTargetWellsOnly()
+        {
+            Func<int, Area> area = n => new Area { Fields = Enumerable.Range(0, n).Select(i => new Field { X = i }).ToList() };
+            var protocol = new ImagingProtocol
+            {
+                Wells = new Wells
+                {
+                    new Well { Number = 1, Areas = { area(3), area(2) } },
+                    new Well { Number = 2, Areas = { area(4) } },
+                    new Well { Number = 3, Areas = { area(7) }, IsEnabled = false },
+                    new Well { Number = 4, Areas = { area(7) }, IsIgnore = true },
+                },
+            };
+            Assert.Equal(9, ImagingProtocol.GetTotalField(protocol));
+
+            protocol.Wells.UsesSameSettingParWell = true;
+            protocol.Wells.SameSetting = new Well { Areas = { area(6) } };
+            Assert.Equal(12, ImagingProtocol.GetTotalField(protocol));
+        }
     }
 }

@@ -131,5 +131,50 @@ namespace ICM.Tests.ModelData
             root.Add(root.Elements(ICMSchemaUtil.NS + LaserCalibrationList.Laser_Calibration_Element_Name).First());
             Assert.Throws<ArgumentException>(() => LaserCalibrationList.GetInstance(root));
         }
+
+        [Fact]
+        public void MeasurementProtocol_SavedFileLoadsBackThroughTheUpdater()
+        {
+            string path = Path.Combine(this.folder, MeasurementProtocol.File_Name);
+            EquipmentConfiguration config = EquipmentConfiguration.GenDefault();
+            var channel = new Channel { Number = 1, LightSource = config.LightSourceList.GetLightSource(2).ToLightSourceParameter(), Emission = config.EmissionFilters.GetFilter("BP525/50").ToEmissionFilterSetting() };
+            channel.LightSource.Exposure = 100M;
+            channel.Name = channel.ToString();
+            var well = new Well { Number = 1, Row = 1, Column = 1, Areas = { new Area { Fields = { new Field { X = 1, Y = 2 } } } } };
+            var protocol = new MeasurementProtocol
+            {
+                MeasurementTarget = new MeasurementTarget { EnvironmentSetting = new EnvironmentSetting { Co2ControlParameter = Co2ControlParameter.GenDefault() } },
+                ImagingProtocol = new ImagingProtocol
+                {
+                    ChannelList = new ChannelList { channel },
+                    ZSetting = new ZSetting { BottomAbs_um = 100M, Slices = 5, StepHeight_um = 2M, Range = 8M },
+                    Wells = new Wells { well },
+                    ObjectiveList = { ObjectiveLens.GenDefault_UPLSAPO10X2() },
+                },
+            };
+            protocol.Save(path);
+
+            MeasurementProtocol seen = null;
+            MeasurementProtocol loaded = MeasurementProtocol.Load(path, p => { seen = p; p.StructVersion = "updated"; return p; });
+
+            Assert.Same(seen, loaded);
+            Assert.Equal("updated", loaded.StructVersion);
+            Channel back = Assert.Single(loaded.ImagingProtocol.ChannelList);
+            Assert.Equal("Ch1_488nm_BP525/50", back.Name);
+            Assert.Equal(488, back.LightSource.WaveLength);
+            Assert.Equal(100M, back.LightSource.Exposure);
+            Assert.Equal(1, back.Emission.FilterWheelPosition);
+            Assert.Equal(104M, loaded.ImagingProtocol.ZSetting.CenterAbs_um);
+            Assert.Equal(2M, loaded.ImagingProtocol.Wells.Single().Areas.Single().Fields.Single().Y);
+            Assert.Equal("UPLSAPO10X2", loaded.ImagingProtocol.ObjectiveList.Single().ProductInformation.Name);
+            Assert.Equal(5.0M, loaded.MeasurementTarget.EnvironmentSetting.Co2ControlParameter.TargetCO2Value);
+            Assert.Null(loaded.MeasurementTarget.EnvironmentSetting.TemperatureControlParameter);
+
+            var clone = (MeasurementProtocol)loaded.Clone();
+            clone.ImagingProtocol.ChannelList[0].LightSource.Exposure = 5M;
+            clone.ImagingProtocol.Wells[0].Areas[0].Fields[0].X = 99M;
+            Assert.Equal(100M, loaded.ImagingProtocol.ChannelList[0].LightSource.Exposure);
+            Assert.Equal(1M, loaded.ImagingProtocol.Wells[0].Areas[0].Fields[0].X);
+        }
     }
 }

@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 装置構成(搭載している光源と蛍光フィルタ)
+    /// </summary>
+    [Serializable]
+    public class EquipmentConfiguration
+    {
+        /// <summary> 構造バージョン </summary>
+        private const string Struct_Version = "1.0";
+
+        /// <summary> 現在のファイルバージョン </summary>
+        public const string Current_Version = "1.0";
+
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "EquipmentConfiguration";
+
+        /// <summary> ファイル名 </summary>
+        public const string File_Name = "EquipmentConfiguration.xml";
+
+        /// <summary> 蛍光フィルタ一覧の要素名 </summary>
+        public const string EmissionFilters_Element_Name = "EmissionFilters";
+
+        /// <summary>
+        /// インスタンスを初期化します。
+        /// </summary>
+        public EquipmentConfiguration()
+        {
+            this.StructVersion = Struct_Version;
+        }
+
+        /// <summary> 構造バージョン </summary>
+        public string StructVersion { get; set; }
+
+        /// <summary> ファイル情報 </summary>
+        public FileInformation FileInformation { get; set; }
+
+        /// <summary> 光源一覧 </summary>
+        public LightSourceList LightSourceList { get; set; } = new LightSourceList();
+
+        /// <summary> 蛍光フィルタ一覧 </summary>
+        public EmissionFilterList EmissionFilters { get; set; } = new EmissionFilterList();
+
+        /// <summary>
+        /// ファイルから読み込みます。
+        /// </summary>
+        public static EquipmentConfiguration Load(string path)
+        {
+            return GetInstance(ICMSchemaUtil.Load(path));
+        }
+
+        /// <summary>
+        /// ファイルに保存します(作成者・作成日時は新しいファイルのときだけ記録)。
+        /// </summary>
+        public void Save(string path)
+        {
+            if (!File.Exists(path))
+            {
+                this.FileInformation.CreateTime = DateTimeOffset.Now;
+                this.FileInformation.CreateUser = Environment.UserName;
+            }
+
+            this.FileInformation.LastUpdateTime = DateTimeOffset.Now;
+            this.FileInformation.LastUpdateUser = Environment.UserName;
+            ICMSchemaUtil.Save(path, this.GetElement());
+        }
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(すべて必須)
+        /// </summary>
+        public static EquipmentConfiguration GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new EquipmentConfiguration
+            {
+                StructVersion = (string)element.Attribute(ns + "StructVersion"),
+                FileInformation = FileInformation.GetInstance(element.Element(ns + "FileInformation")),
+                LightSourceList = LightSourceList.GetInstance(element.Element(ns + LightSourceList.Element_Name)),
+                EmissionFilters = EmissionFilterList.GetInstance(element.Element(ns + EmissionFilters_Element_Name)),
+            };
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + "StructVersion", this.StructVersion);
+            element.Add(this.FileInformation.GetElement("FileInformation"));
+            element.Add(this.LightSourceList.GetElement());
+            XElement filters = this.EmissionFilters.GetElement();
+            filters.Name = ns + EmissionFilters_Element_Name;
+            element.Add(filters);
+            return element;
+        }
+
+        /// <summary>
+        /// 4 本のレーザーと BP525/50 フィルタを持つ構成を生成します。
+        /// </summary>
+        public static EquipmentConfiguration GenDefault()
+        {
+            return new EquipmentConfiguration
+            {
+                StructVersion = Struct_Version,
+                FileInformation = new FileInformation
+                {
+                    Name = Element_Name,
+                    Version = Current_Version,
+                    CreateTime = DateTimeOffset.Now,
+                    CreateUser = "Welbetor",
+                },
+                LightSourceList = new LightSourceList { Laser.GenDefault_405nm(), Laser.GenDefault_488nm(), Laser.GenDefault_561nm(), Laser.GenDefault_640nm() },
+                EmissionFilters = new EmissionFilterList { EmissionFilter.GenDefault_BP525_50() },
+            };
+        }
+    }
+}

@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 測定プロトコル(測定対象と撮影プロトコル)
+    /// </summary>
+    [Serializable]
+    public class MeasurementProtocol : ICloneable
+    {
+        /// <summary> 構造バージョン </summary>
+        public const string Struct_Version = "4.0";
+
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "MeasurementProtocol";
+
+        /// <summary> ファイル名 </summary>
+        public const string File_Name = "MeasurementProtocol.xml";
+
+        /// <summary>
+        /// インスタンスを初期化します。
+        /// </summary>
+        public MeasurementProtocol()
+        {
+            this.StructVersion = Struct_Version;
+        }
+
+        /// <summary> 構造バージョン </summary>
+        public string StructVersion { get; set; }
+
+        /// <summary> 測定対象(無ければ null) </summary>
+        public MeasurementTarget MeasurementTarget { get; set; }
+
+        /// <summary> 撮影プロトコル(無ければ null) </summary>
+        public ImagingProtocol ImagingProtocol { get; set; }
+
+        /// <summary>
+        /// ファイルから読み込み、updater があればそれで現在の形式に更新したものを返します。
+        /// </summary>
+        /// <param name="path">ファイルパス</param>
+        /// <param name="updater">読み込んだプロトコルを更新する処理(null なら更新しない)</param>
+        public static MeasurementProtocol Load(string path, Func<MeasurementProtocol, MeasurementProtocol> updater = null)
+        {
+            MeasurementProtocol protocol = GetInstance(ICMSchemaUtil.Load(path));
+            return updater == null ? protocol : updater(protocol);
+        }
+
+        /// <summary>
+        /// ファイルに保存します。
+        /// </summary>
+        public void Save(string path)
+        {
+            ICMSchemaUtil.Save(path, this.GetElement(), Element_Name);
+        }
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(測定対象、撮影プロトコルは省略可)
+        /// </summary>
+        public static MeasurementProtocol GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement target = element.Element(ns + MeasurementTarget.Element_Name);
+            XElement imaging = element.Element(ns + ImagingProtocol.Element_Name);
+            return new MeasurementProtocol
+            {
+                StructVersion = (string)element.Attribute(ns + "StructVersion"),
+                MeasurementTarget = target == null ? null : MeasurementTarget.GetInstance(target),
+                ImagingProtocol = imaging == null ? null : ImagingProtocol.GetInstance(imaging),
+            };
+        }
+
+        /// <summary>
+        /// XElementを取得する(null の部分は書かない)
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + "StructVersion", this.StructVersion);
+            if (this.MeasurementTarget != null)
+            {
+                element.Add(this.MeasurementTarget.GetElement());
+            }
+
+            if (this.ImagingProtocol != null)
+            {
+                element.Add(this.ImagingProtocol.GetElement());
+            }
+
+            return element;
+        }
+
+        /// <summary>
+        /// 測定対象と撮影プロトコルも複製する
+        /// </summary>
+        public object Clone()
+        {
+            var clone = (MeasurementProtocol)this.MemberwiseClone();
+            clone.MeasurementTarget = (MeasurementTarget)this.MeasurementTarget?.Clone();
+            clone.ImagingProtocol = (ImagingProtocol)this.ImagingProtocol?.Clone();
+            return clone;
+        }
+    }
+}

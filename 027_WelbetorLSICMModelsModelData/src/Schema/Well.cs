@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 試料容器のウェル(番号、行・列の位置と撮影エリア)
+    /// </summary>
+    [Serializable]
+    public class Well : ICloneable
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "Well";
+
+        /// <summary> ウェル番号(1 起点) </summary>
+        public int Number { get; set; }
+
+        /// <summary> 行(1 起点) </summary>
+        public int Row { get; set; }
+
+        /// <summary> 列(1 起点) </summary>
+        public int Column { get; set; }
+
+        /// <summary> 撮影対象かどうか </summary>
+        public bool IsEnabled { get; set; } = true;
+
+        /// <summary> 試料容器上で使えない(無視する)ウェルかどうか </summary>
+        public bool IsIgnore { get; set; }
+
+        /// <summary> 撮影エリア一覧 </summary>
+        public List<Area> Areas { get; set; } = new List<Area>();
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(Number, Row, Column は必須)
+        /// </summary>
+        public static Well GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new Well
+            {
+                Number = (int)element.Attribute(ns + nameof(Number)),
+                Row = (int)element.Attribute(ns + nameof(Row)),
+                Column = (int)element.Attribute(ns + nameof(Column)),
+                IsEnabled = (bool?)element.Attribute(ns + nameof(IsEnabled)) ?? true,
+                IsIgnore = (bool?)element.Attribute(ns + nameof(IsIgnore)) ?? false,
+                Areas = element.Elements(ns + Area.Element_Name).Select(Area.GetInstance).ToList(),
+            };
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + nameof(Number), this.Number);
+            element.SetAttributeValue(ns + nameof(Row), this.Row);
+            element.SetAttributeValue(ns + nameof(Column), this.Column);
+            element.SetAttributeValue(ns + nameof(IsEnabled), this.IsEnabled);
+            element.SetAttributeValue(ns + nameof(IsIgnore), this.IsIgnore);
+            element.Add(this.Areas.Select(a => a.GetElement()));
+            return element;
+        }
+
+        /// <summary>
+        /// エリアも複製する
+        /// </summary>
+        public object Clone()
+        {
+            var clone = (Well)this.MemberwiseClone();
+            clone.Areas = this.Areas.Select(a => (Area)a.Clone()).ToList();
+            return clone;
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 撮影するウェルの一覧。全ウェル共通の設定(SameSetting)を使うこともできる。
+    /// </summary>
+    [Serializable]
+    public class Wells : List<Well>, ICloneable
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "Wells";
+
+        /// <summary> 共通設定の要素名 </summary>
+        public const string SameSetting_Element_Name = "SameSetting";
+
+        /// <summary> 全ウェルで同じエリア設定(SameSetting)を使うかどうか </summary>
+        public bool UsesSameSettingParWell { get; set; }
+
+        /// <summary> 全ウェル共通のエリア設定 </summary>
+        public Well SameSetting { get; set; } = new Well();
+
+        /// <summary>
+        /// 撮影するウェル(無視するウェルと撮影対象外のウェルを除く)。
+        /// </summary>
+        public IEnumerable<Well> GetTargetWells()
+        {
+            return this.Where(well => !well.IsIgnore && well.IsEnabled);
+        }
+
+        /// <summary>
+        /// ウェルの撮影に使うエリア設定を持つウェル(共通設定を使うときは SameSetting)。
+        /// </summary>
+        public Well GetSettingWell(Well well)
+        {
+            return this.UsesSameSettingParWell ? this.SameSetting : well;
+        }
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(共通設定は省略可)
+        /// </summary>
+        public static Wells GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            var wells = new Wells { UsesSameSettingParWell = (bool)element.Attribute(ns + nameof(UsesSameSettingParWell)) };
+            XElement same = element.Element(ns + SameSetting_Element_Name);
+            if (same != null)
+            {
+                wells.SameSetting = Well.GetInstance(same);
+            }
+
+            wells.AddRange(element.Elements(ns + Well.Element_Name).Select(Well.GetInstance));
+            return wells;
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + nameof(UsesSameSettingParWell), this.UsesSameSettingParWell);
+            XElement same = this.SameSetting.GetElement();
+            same.Name = ns + SameSetting_Element_Name;
+            element.Add(same);
+            element.Add(this.Select(w => w.GetElement()));
+            return element;
+        }
+
+        /// <summary>
+        /// 各ウェルも複製する
+        /// </summary>
+        public object Clone()
+        {
+            var clone = new Wells { UsesSameSettingParWell = this.UsesSameSettingParWell, SameSetting = (Well)this.SameSetting.Clone() };
+            clone.AddRange(this.Select(w => (Well)w.Clone()));
+            return clone;
+        }
+    }
+}
