@@ -37,10 +37,13 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
 
     /// <summary>
     /// キャンセルまたはタイムアウトしていれば機器制御例外を送出する。
+    /// 通信の失敗が割り込みによるものかを判定するために使う。
     /// </summary>
     protected void CheckInterrupt()
     {
       Status.CheckCanceling();
+      if (Status.IsTimedout)
+        throw new DeviceControlException(Status, "Device control timed out.");
     }
 
     /// <summary>

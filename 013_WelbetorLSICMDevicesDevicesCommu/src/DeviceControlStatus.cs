@@ -41,14 +41,12 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
     }
 
     /// <summary>
-    /// キャンセルまたはタイムアウトしていれば機器制御例外を送出する。
+    /// キャンセルされていれば機器制御例外を送出する。
     /// </summary>
     public void CheckCanceling()
     {
       if (IsCanceled)
         throw new DeviceControlException(this, "Device control was canceled.");
-      if (IsTimedout)
-        throw new DeviceControlException(this, "Device control timed out.");
     }
 
     /// <summary>

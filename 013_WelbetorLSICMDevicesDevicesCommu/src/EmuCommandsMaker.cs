@@ -695,11 +695,12 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
                 var empVm = new EmurateParamsViewModel(emurateParams);
                 EmuCommandsMaker.AddCommands(empVm);//この時点でemurateParams.Commandsの中のデータは初期化されている
                 // Entries are paired only by equal MatchStr, comparing every fresh command with
-                // every saved one. Saved entries whose MatchStr no longer exists are ignored.
+                // every saved one. Saved entries whose MatchStr no longer exists are ignored. The
+                // saved response, error code and error flag are copied onto the fresh command.
                 foreach (var ca in emurateParams.Commands
                     .SelectMany(f=>temp, (file, tmps) => new {file, tmps})
                     .Where(e => e.file.MatchStr == e.tmps.MatchStr)
-                    .Select(e => new { file = e.tmps, tmps = e.file }))
+                    .Select(e => new { file = e.file, tmps = e.tmps }))
                 {
                     ca.file.ErrCode = ca.tmps.ErrCode;
                     ca.file.ResStr = ca.tmps.ResStr;

@@ -29,11 +29,6 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
     internal static readonly char[] DELIMITERS = new char[] { ',' };
     internal static readonly char[] RETURNCODE = new char[] { '\r' };
 
-    /// <summary>
-    /// The editor window is static, so a newer emulated port overwrites the reference held by an
-    /// older one.
-    /// </summary>
-    private static Window emuParamsEditer;
     private static string iconSource = null;
 
     #endregion
@@ -98,6 +93,9 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
     private void CreateEmuParamsEditer()
     {
       Thread.CurrentThread.Name = "EmulaterWindow";
+      // Each port's thread keeps its own editor window, so two ports opened together do not show
+      // or bind each other's window.
+      Window emuParamsEditer = null;
 
       if (this.portName == ICM_SpecialPortName)
       {
