@@ -11,9 +11,16 @@ namespace ICM.Tests.DevicesCommunication
     /// that keeps the user's edits.
     /// </summary>
     [Collection("Provider")]
-    public class EmulatorTests
+    public class EmulatorTests : IDisposable
     {
-        private static string Query(RemoteDeviceSerial device, string command, int channel)
+        private readonly RemoteDeviceSerial device = new RemoteDeviceSerial(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, 57600);
+
+        public void Dispose()
+        {
+            device.Close();
+        }
+
+        private string Query(string command, int channel)
         {
             RemoteDeviceBaseCommandResult result;
             device.SendBaseCommand(out result, command, null, channel, "?");
@@ -23,40 +30,24 @@ namespace ICM.Tests.DevicesCommunication
         [Fact]
         public void IcmTemperature_FollowsTheSsrControlWrites()
         {
-            var device = new RemoteDeviceSerial(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, 57600);
-            try
-            {
-                RemoteDeviceBaseCommandResult result;
-                device.SendBaseCommand(out result, "TC_SSRTRGTTEMP", null, 4, "37.0");
-                Assert.Equal("TC_CURRTEMP,OK,25.0,0", Query(device, "TC_CURRTEMP", 4));
+            RemoteDeviceBaseCommandResult result;
+            device.SendBaseCommand(out result, "TC_SSRTRGTTEMP", null, 4, "37.0");
+            Assert.Equal("TC_CURRTEMP,OK,25.0,0", Query("TC_CURRTEMP", 4));
 
-                device.SendBaseCommand(out result, "TC_SSRCTRLON", null, 4, 1);
-                Assert.Equal("TC_CURRTEMP,OK,37.0,0", Query(device, "TC_CURRTEMP", 4));
-                // The inner air has no control channel and stays at room temperature.
-                Assert.Equal("TC_CURRTEMP,OK,25.0,0", Query(device, "TC_CURRTEMP", 7));
-            }
-            finally
-            {
-                device.Close();
-            }
+            device.SendBaseCommand(out result, "TC_SSRCTRLON", null, 4, 1);
+            Assert.Equal("TC_CURRTEMP,OK,37.0,0", Query("TC_CURRTEMP", 4));
+            // The inner air has no control channel and stays at room temperature.
+            Assert.Equal("TC_CURRTEMP,OK,25.0,0", Query("TC_CURRTEMP", 7));
         }
 
         [Fact]
         public void IcmLaserPower_IsTheSampleNearestTheIntensitysDacValue()
         {
-            var device = new RemoteDeviceSerial(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, 57600);
-            try
-            {
-                RemoteDeviceBaseCommandResult result;
-                device.SendBaseCommand(out result, "BC_INTENSITY", null, 1, 52);
-                Assert.Equal("BC_INTENSITY,OK,52", Query(device, "BC_INTENSITY", 1));
-                // 52 % of the DAC range 0-4000 is 2080, nearest to the 2000 sample of 10 mW.
-                Assert.Equal("LS_POWER,OK,10", Query(device, "LS_POWER", 1));
-            }
-            finally
-            {
-                device.Close();
-            }
+            RemoteDeviceBaseCommandResult result;
+            device.SendBaseCommand(out result, "BC_INTENSITY", null, 1, 52);
+            Assert.Equal("BC_INTENSITY,OK,52", Query("BC_INTENSITY", 1));
+            // 52 % of the DAC range 0-4000 is 2080, nearest to the 2000 sample of 10 mW.
+            Assert.Equal("LS_POWER,OK,10", Query("LS_POWER", 1));
         }
 
         [Fact]
