@@ -67,9 +67,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             }
             else
             {
-                // The second argument is the message and the first is the parameter name, so the
-                // text reads in reverse order.
-                throw new ArgumentException("param", "the camera already exists in the dictionary");
+                throw new ArgumentException("the camera already exists in the dictionary", "param");
             }
         }
 
@@ -79,7 +77,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
         public void CloseAllCamera()
         {
             // Closes the cameras but keeps them in the dictionary, so GetCamera later finds them
-            // not Opened and resets them.
+            // closed and resets them.
             foreach (CameraAccessor access in cameras.Values)
             {
                 access.IFunction.Close();
@@ -118,10 +116,10 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             {
                 acc = Instace.CreateCamera(param);
             }
-            else if (acc.IFunction.GetStatus() != ECameraStatus.Opened)
+            else if (acc.IProperty.IsClosed)
             {
-                // An accessor that exists but is not Opened is replaced by whatever Reset returns,
-                // which is not written back into the dictionary.
+                // A closed accessor is replaced by the one Reset builds, which ResetCamera also
+                // stores in the dictionary.
                 acc = acc.IFunction.Reset();
             }
             return acc;

@@ -7,7 +7,7 @@ using Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 using Welbetor.LS.ICM.Util.IPC;
 using Welbetor.LS.ICM.Util.Service;
-using Welbetor.LS.ICM.Util.Service.BindingCreator;
+using static Welbetor.LS.ICM.Util.Service.BindingCreator;
 
 namespace Welbetor.LS.ICM.ImageLib.FrameGrabber
 {
@@ -45,7 +45,7 @@ namespace Welbetor.LS.ICM.ImageLib.FrameGrabber
                 using (var mgr = createServiceHostManagerDic[grabberName]())
                 {
                     mgr.Address = e.Args.FirstOrDefault();
-                    mgr.BindingMode = BindingMode.netTcp;
+                    mgr.BindingMode = BindingMode.Async;
                     // With no address on the command line the host is never run, and the finally
                     // shuts down at once.
                     if (!String.IsNullOrEmpty(mgr.Address))

@@ -3,8 +3,6 @@ using System.Xml.Serialization;
 using System.Xml.Linq;
 
 using Welbetor.LS.ICM.Util;
-using Welbetor.LS.ICM.ImageLib.CaptureDevice.Grabber;
-using Welbetor.LS.ICM.ImageLib.CaptureDevice.AccessControlIO;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 
 namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
@@ -82,7 +80,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
 
     public class FileInformation : ElementsConvertible
     {
-        public CameraProviderItems.CameraName Name { get; set; }
+        public ICaptureDevice.CameraProviderItems.CameraName Name { get; set; }
         public string Version { get; set; }
         /// <summary>
         /// Defaults to the creation moment with an offset, for example

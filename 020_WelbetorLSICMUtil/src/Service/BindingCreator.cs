@@ -25,6 +25,10 @@ namespace Welbetor.LS.ICM.Util.Service
             /// Https通信
             /// </summary>
             Https,
+            /// <summary>
+            /// 非同期モードのクライアント用の Pipe通信
+            /// </summary>
+            Async,
         }
 
         /// <summary>
@@ -40,6 +44,7 @@ namespace Welbetor.LS.ICM.Util.Service
             switch (mode)
             {
                 case BindingMode.Pipe:
+                case BindingMode.Async:
                         // The named pipe binding turns transport security off.
                         ret = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                     break;

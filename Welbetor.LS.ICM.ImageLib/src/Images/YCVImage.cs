@@ -1,3 +1,6 @@
+using System;
+using System.Runtime.InteropServices;
+
 namespace Welbetor.LS.ICM.ImageLib.Images
 {
     /// <summary>
@@ -5,6 +8,35 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     /// </summary>
     public class YCVImage
     {
+        /// <summary>
+        /// 画素データの無い画像を作る(派生クラスが値を設定する)
+        /// </summary>
+        public YCVImage()
+        {
+        }
+
+        /// <summary>
+        /// 黒(0)で埋めた画像を作る
+        /// </summary>
+        public YCVImage(int width, int height)
+        {
+            this.Width = width;
+            this.Height = height;
+            this.data = new ushort[width * height];
+            this.Description = new ImageDescription();
+        }
+
+        /// <summary>
+        /// 16bit 画素が行優先で並んだバッファ(グラバのフレームバッファ等)から画像を複製して作る
+        /// </summary>
+        public YCVImage(IntPtr source, int width, int height)
+            : this(width, height)
+        {
+            var copy = new short[this.data.Length];
+            Marshal.Copy(source, copy, 0, copy.Length);
+            Buffer.BlockCopy(copy, 0, this.data, 0, copy.Length * sizeof(short));
+        }
+
         /// <summary>
         /// 画素データ(行優先)
         /// </summary>

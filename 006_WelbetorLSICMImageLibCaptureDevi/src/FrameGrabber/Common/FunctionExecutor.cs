@@ -8,7 +8,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
     /// <summary>
     /// API実行機
     /// </summary>
-    class FunctionExecutor
+    /// <typeparam name="T">APIの戻り値の型</typeparam>
+    class FunctionExecutor<T>
     {
         /// <summary>
         /// areIn wakes the worker to run the stored function; areOut is passed to DoWork, which
@@ -28,7 +29,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
         /// <summary>
         /// FuncToDo
         /// </summary>
-        Func<int> Func;
+        Func<T> Func;
 
         /// <summary>
         /// Executorのスレッド
@@ -56,7 +57,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
         /// <summary>
         /// 呼び出し元はこちら
         /// </summary>
-        public bool Invoke(Func<int> func)
+        public bool Invoke(Func<T> func)
         {
             return Invoke(DefaultCanExecute, func, TimeSpan.FromSeconds(30));
         }
@@ -64,7 +65,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
         /// <summary>
         /// 呼び出し元はこちら
         /// </summary>
-        public bool Invoke( Func<bool> canExecute, Func<int> func )
+        public bool Invoke( Func<bool> canExecute, Func<T> func )
         {
             return Invoke(canExecute, func, TimeSpan.FromSeconds(30));
         }
@@ -72,7 +73,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
         /// <summary>
         /// 呼び出し元はこちら
         /// </summary>
-        public bool Invoke(Func<bool> canExecute, Func<int> func, TimeSpan timeout)
+        public bool Invoke(Func<bool> canExecute, Func<T> func, TimeSpan timeout)
         {
             lock (syncObj)
             {
@@ -97,7 +98,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
                 else
                 {
                     // 処理中断（タイムアウト）
-                    Provider.Current.WriteLog(new TraceLog() { Information = "Error: AndorApiExecutor timeout" });
+                    Provider.Current.WriteLog(new TraceLog() { Information = "Error: " + this.Name + " timeout" });
                     // On timeout the worker may still be running the function and may set areOut
                     // later; the Reset at the start of the next call discards that signal.
                     return false;
@@ -110,7 +111,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
         /// The worker never sets areOut itself; if DoWork is null or never sets the event, every
         /// Invoke waits for the full timeout and returns false.
         /// </summary>
-        public Action<Func<bool>, Func<int>, AutoResetEvent> DoWork { get; set; }
+        public Action<Func<bool>, Func<T>, AutoResetEvent> DoWork { get; set; }
         #endregion
 
         private void Run()

@@ -752,7 +752,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             // The helper receives the pipe address and the grabber name as its two command-line
             // arguments, separated by a space, and it runs at real-time priority.
             if (launcher.TryLaunch(appName,
-                address + " " + CameraProviderItems.GrabberName.Dcam.ToString(),
+                address + " " + ICaptureDevice.CameraProviderItems.GrabberName.Hamamatsu.ToString(),
                 ProcessPriorityClass.RealTime) == true)
             {
                 // The process is kept so that DisposeServer can kill it.

@@ -121,7 +121,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             {
                 // Init also fills m_nDevice, which IsEmpty uses to bound its search; on failure
                 // Status stays Init and null is returned.
-                if (DcamWrapper.Init(ref m_nDevice) == false)
+                if (DcamWrapper.Init(ref m_nDevice, false) == false)
                 {
                     return null;
                 }
@@ -158,7 +158,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 
             // This initialises the SDK again and marks the provider Idle, so a following
             // CreateGrabberDevice does not call Init again.
-            if (DcamWrapper.Init(ref m_nDevice) == true)
+            if (DcamWrapper.Init(ref m_nDevice, false) == true)
             {
                 Status = DcamStatus.Idle;
 

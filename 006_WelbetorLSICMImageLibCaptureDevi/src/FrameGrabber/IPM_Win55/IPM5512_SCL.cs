@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Item;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
-using WelbetorGC = Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.IPM_Win55;
+using WelbetorGC = Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber;
 using WelbetorFramework = Welbetor.LS.ICM.FrameWorkService;
 
 namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.IPM_Win55

@@ -67,6 +67,24 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
 
 
         /// <summary>
+        /// 名前空間 nn の、型名の要素に変換する
+        /// </summary>
+        public XElement GetElement(XNamespace nn)
+        {
+            return GetElement(nn + GetType().Name);
+        }
+
+        /// <summary>
+        /// 要素から T を生成する(要素が無ければ既定値のまま)
+        /// </summary>
+        protected static T CreateFromElement<T>(XElement element) where T : ElementsConvertible, new()
+        {
+            var instance = new T();
+            instance.SetElement(element);
+            return instance;
+        }
+
+        /// <summary>
         /// エレメント情報からインスタンスの初期化値を再現する
         /// このメソッドを外部からコールすることはほぼ無く、 各派生クラスの同名メソッド内で利用される
         /// </summary>
