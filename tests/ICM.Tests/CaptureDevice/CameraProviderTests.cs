@@ -102,6 +102,48 @@ namespace ICM.Tests.CaptureDevice
         }
 
         [Fact]
+        public void SettingsFile_NumbersAreReadTheWayTheyAreWrittenInAnyCulture()
+        {
+            var param = this.DummyParameter();
+            CameraProvider.Instace.CreateCamera(param).IFunction.Close();
+            var file = XElement.Load(param.Camera.CamIniFile);
+            file.Element(ICMSchemaUtil.NS + "CameraBaseSpecification").SetAttributeValue(ICMSchemaUtil.NS + "HorizonalCellSize_um", 3.25m);
+            file.Save(param.Camera.CamIniFile);
+
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            CameraAccessor camera;
+            try
+            {
+                camera = CameraProvider.Instace.ResetCamera(param);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            camera.IFunction.Close();
+            Assert.Equal(3.25m, camera.HorizonalCellSize_um);
+        }
+
+        [Fact]
+        public void SettingsFile_OfAnotherFormatVersionIsRewrittenWithTheModelDefaults()
+        {
+            var param = this.DummyParameter();
+            CameraProvider.Instace.CreateCamera(param).IFunction.Close();
+            var file = XElement.Load(param.Camera.CamIniFile);
+            file.Element(ICMSchemaUtil.NS + "FileInformation").SetAttributeValue(ICMSchemaUtil.NS + "Version", "2000-01-01");
+            file.Element(ICMSchemaUtil.NS + "CameraBaseSpecification").SetAttributeValue(ICMSchemaUtil.NS + "EffectiveHorizontalPixels_pixel", 64);
+            file.Save(param.Camera.CamIniFile);
+
+            var camera = CameraProvider.Instace.ResetCamera(param);
+            camera.IFunction.Close();
+
+            Assert.Equal(2000, camera.EffectiveHorizontalPixels_pixel);
+            var rewritten = XElement.Load(param.Camera.CamIniFile);
+            Assert.Equal("2019-05-01", (string)rewritten.Element(ICMSchemaUtil.NS + "FileInformation").Attribute(ICMSchemaUtil.NS + "Version"));
+        }
+
+        [Fact]
         public void DummyCamera_LiveRunsUntilStoppedThenSignalsCloseEnable()
         {
             var camera = CameraProvider.Instace.CreateCamera(this.DummyParameter());

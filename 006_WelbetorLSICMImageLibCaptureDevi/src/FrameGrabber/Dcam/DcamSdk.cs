@@ -33,9 +33,9 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             // Init.
             Executor.Invoke(() => Provider.Instance.Status == Provider.DcamStatus.Init, () => result = DcamAPI.DcamAPI_Init(ref param));
             // The device count is copied out even on failure, so it holds whatever the driver left
-            // in param.
+            // in param. The result is stored under the zero handle, which no device has yet.
             iDeviceCount = param.iDeviceCount;
-            return result.Success();
+            return (Results[IntPtr.Zero] = result).Success();
         }
 
         private static void InitDcamAPI(bool isIPC, int maxImageByte)
@@ -77,6 +77,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 
             if (result.Failed())
             {
+                // No handle exists, so the failure is stored under the zero handle.
+                Results[IntPtr.Zero] = result;
                 return false;
             }
 

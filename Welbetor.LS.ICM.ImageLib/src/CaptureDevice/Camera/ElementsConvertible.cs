@@ -156,9 +156,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
             var baseType = Nullable.GetUnderlyingType(type) ?? type;
 
 
-            // Conversion uses the current culture, so numbers written in one culture may not parse
-            // in another.
-            return System.Convert.ChangeType(value, baseType);
+            // XElement writes numbers in the invariant culture, so they are read back the same way.
+            return System.Convert.ChangeType(value, baseType, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // 今後の拡張に備えて、Constructorを空でも定義しておく
