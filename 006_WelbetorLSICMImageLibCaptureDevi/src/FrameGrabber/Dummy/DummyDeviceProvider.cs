@@ -12,10 +12,5 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dummy
         {
             return new DummyDevice(param);
         }
-
-        public static new string ToString()
-        {
-            return "DummyGrabber";
-        }
     }
 }
