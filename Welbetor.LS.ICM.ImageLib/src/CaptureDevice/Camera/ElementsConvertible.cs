@@ -67,6 +67,24 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
 
 
         /// <summary>
+        /// 名前空間 nn の、型名の要素に変換する
+        /// </summary>
+        public XElement GetElement(XNamespace nn)
+        {
+            return GetElement(nn + GetType().Name);
+        }
+
+        /// <summary>
+        /// 要素から T を生成する(要素が無ければ既定値のまま)
+        /// </summary>
+        protected static T CreateFromElement<T>(XElement element) where T : ElementsConvertible, new()
+        {
+            var instance = new T();
+            instance.SetElement(element);
+            return instance;
+        }
+
+        /// <summary>
         /// エレメント情報からインスタンスの初期化値を再現する
         /// このメソッドを外部からコールすることはほぼ無く、 各派生クラスの同名メソッド内で利用される
         /// </summary>
@@ -138,9 +156,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
             var baseType = Nullable.GetUnderlyingType(type) ?? type;
 
 
-            // Conversion uses the current culture, so numbers written in one culture may not parse
-            // in another.
-            return System.Convert.ChangeType(value, baseType);
+            // XElement writes numbers in the invariant culture, so they are read back the same way.
+            return System.Convert.ChangeType(value, baseType, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // 今後の拡張に備えて、Constructorを空でも定義しておく
