@@ -6,6 +6,7 @@ using Welbetor.LS.ICM.Models.ModelData.Schema;
 using ImagingProtocol = Welbetor.LS.ICM.Models.ModelData.Schema.ImagingProtocol;
 using Channel = Welbetor.LS.ICM.Models.ModelData.Schema.Channel;
 using ChannelList = Welbetor.LS.ICM.Models.ModelData.Schema.ChannelList;
+using LightSourceList = Welbetor.LS.BTS.Measurement.Data.LightSourceList;
 using R104_TimelapsSetting = Welbetor.LS.ICM.Models.ModelData.Schema.R104.TimelapsSetting;
 using ETimelapseSelectType = Welbetor.LS.ICM.Models.ModelData.Schema.R104.ETimelapseSelectType;
 using System.Windows.Media;

@@ -117,7 +117,7 @@ namespace Welbetor.LS.BTS.Measurement.Data
 
         public string Acquisition { get; set; }
 
-        public double ExposureTime { get; set; }
+        public decimal ExposureTime { get; set; }
 
         public int Binning { get; set; }
 

@@ -16,15 +16,22 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ビニング </summary>
         public int Binning { get; set; } = 1;
 
+        /// <summary> 使うカメラの番号(EquipmentConfiguration.CameraPortInfos の Number) </summary>
+        public int Number { get; set; }
+
         /// <summary> 接続しているカメラの情報(XML には保存しない) </summary>
         public CameraConnectionInfo CameraConnectionInfo { get; set; } = new CameraConnectionInfo();
 
         /// <summary>
-        /// xmlからインスタンスを生成する(Binning は必須)
+        /// xmlからインスタンスを生成する(Binning は必須、Number は省略可)
         /// </summary>
         public static CameraSetting GetInstance(XElement element)
         {
-            return new CameraSetting { Binning = (int)element.Attribute(ICMSchemaUtil.NS + nameof(Binning)) };
+            return new CameraSetting
+            {
+                Binning = (int)element.Attribute(ICMSchemaUtil.NS + nameof(Binning)),
+                Number = (int?)element.Attribute(ICMSchemaUtil.NS + nameof(Number)) ?? 0,
+            };
         }
 
         /// <summary>
@@ -35,6 +42,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(Binning), this.Binning);
+            element.SetAttributeValue(ns + nameof(Number), this.Number);
             return element;
         }
 

@@ -28,6 +28,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> カメラ設定 </summary>
         public CameraSetting CameraSetting { get; set; } = new CameraSetting();
 
+        /// <summary> 観察方法 </summary>
+        public MethodType Method { get; set; }
+
+        /// <summary> 使う対物レンズ(ImagingProtocol.ObjectiveList のインデックス) </summary>
+        public int ObjectiveIndex { get; set; }
+
+        /// <summary> 表示設定(XML には保存しない) </summary>
+        public ViewSetting ViewSetting { get; set; } = new ViewSetting();
+
         /// <summary>
         /// 番号、光源名、フィルタ名からなる表示名(例: "Ch1_488nm_BP525/50")。
         /// </summary>
@@ -37,15 +46,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// xmlからインスタンスを生成する(蛍光フィルタは省略可)
+        /// xmlからインスタンスを生成する(蛍光フィルタ、観察方法、対物レンズ番号は省略可)
         /// </summary>
         public static Channel GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;
             XElement emission = element.Element(ns + EmissionFilterSetting.Element_Name);
+            string method = (string)element.Attribute(ns + nameof(Method));
             return new Channel
             {
                 Number = (int)element.Attribute(ns + nameof(Number)),
+                Method = method == null ? default(MethodType) : (MethodType)Enum.Parse(typeof(MethodType), method),
+                ObjectiveIndex = (int?)element.Attribute(ns + nameof(ObjectiveIndex)) ?? 0,
                 Name = (string)element.Attribute(ns + nameof(Name)),
                 LightSource = LightSourceParameter.GetInstance(element.Element(ns + LightSourceParameter.Element_Name)),
                 Emission = emission == null ? null : EmissionFilterSetting.GetInstance(emission),
@@ -62,6 +74,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(Number), this.Number);
             element.SetAttributeValue(ns + nameof(Name), this.Name);
+            element.SetAttributeValue(ns + nameof(Method), this.Method);
+            element.SetAttributeValue(ns + nameof(ObjectiveIndex), this.ObjectiveIndex);
             element.Add(this.LightSource.GetElement());
             if (this.Emission != null)
             {
@@ -78,6 +92,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.LightSource = (LightSourceParameter)this.LightSource.Clone();
             clone.Emission = (EmissionFilterSetting)this.Emission?.Clone();
             clone.CameraSetting = (CameraSetting)this.CameraSetting.Clone();
+            clone.ViewSetting = (ViewSetting)this.ViewSetting?.Clone();
             return clone;
         }
     }

@@ -15,12 +15,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> XML要素名 </summary>
         public const string Element_Name = "ChannelList";
 
+        /// <summary> レーザー出力の増強を使うかどうか </summary>
+        public bool DoLaserEnhancement { get; set; }
+
         /// <summary>
-        /// xmlからインスタンスを生成する
+        /// xmlからインスタンスを生成する(DoLaserEnhancement は省略可)
         /// </summary>
         public static ChannelList GetInstance(XElement element)
         {
-            var list = new ChannelList();
+            var list = new ChannelList { DoLaserEnhancement = (bool?)element.Attribute(ICMSchemaUtil.NS + nameof(DoLaserEnhancement)) ?? false };
             list.AddRange(element.Elements(ICMSchemaUtil.NS + Channel.Element_Name).Select(Channel.GetInstance));
             return list;
         }
@@ -30,7 +33,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public XElement GetElement()
         {
-            return new XElement(ICMSchemaUtil.NS + Element_Name, this.Select(ch => ch.GetElement()));
+            return new XElement(
+                ICMSchemaUtil.NS + Element_Name,
+                new XAttribute(ICMSchemaUtil.NS + nameof(DoLaserEnhancement), this.DoLaserEnhancement),
+                this.Select(ch => ch.GetElement()));
         }
 
         /// <summary>
@@ -38,7 +44,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public object Clone()
         {
-            var clone = new ChannelList();
+            var clone = new ChannelList { DoLaserEnhancement = this.DoLaserEnhancement };
             clone.AddRange(this.Select(ch => (Channel)ch.Clone()));
             return clone;
         }

@@ -686,6 +686,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         PhaseContrast = 2,
         /// <summary>Bright field.</summary>
         BrightField = 3,
+        /// <summary>Confocal (channel method).</summary>
+        Confocal = 4,
+        /// <summary>Epi-fluorescence (channel method).</summary>
+        Epifluorescence = 5,
+        /// <summary>Bright field (channel method).</summary>
+        Brightfield = 6,
     }
     /// <summary>
     /// Node タイプ
@@ -723,6 +729,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Fluor   = 0,
         DIC     = 1,
         PH      = 2,
+        Differential = 3,
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
@@ -45,6 +46,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 蛍光フィルタ一覧 </summary>
         public EmissionFilterList EmissionFilters { get; set; } = new EmissionFilterList();
+
+        /// <summary> カメラの接続先一覧(XML にはまだ保存しない) </summary>
+        public List<CameraPortInfo> CameraPortInfos { get; set; } = new List<CameraPortInfo>();
 
         /// <summary>
         /// ファイルから読み込みます。

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
@@ -30,6 +31,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 使う対物レンズ(チャンネルはこの一覧のインデックスで指す) </summary>
         public List<ObjectiveLens> ObjectiveList { get; set; } = new List<ObjectiveLens>();
 
+        /// <summary> タイムラプス設定 </summary>
+        public TimelapsSetting TimelapsSetting { get; set; } = new TimelapsSetting();
+
+        /// <summary> フォーカス設定 </summary>
+        public FocusSetting FocusSetting { get; set; } = new FocusSetting();
+
+        /// <summary> 保存する画像の種類 </summary>
+        public SaveImageFileInfo ImageFileInfo { get; set; } = new SaveImageFileInfo();
+
         /// <summary>
         /// 撮影するウェル全体のフィールド数(共通設定を使うときは共通設定のフィールド数 x ウェル数)。
         /// </summary>
@@ -40,7 +50,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// xmlからインスタンスを生成する(ZSetting は必須、チャンネル・ウェル・対物レンズの一覧は省略可)
+        /// xmlからインスタンスを生成する(ZSetting は必須、他は省略可)
         /// </summary>
         public static ImagingProtocol GetInstance(XElement element)
         {
@@ -48,8 +58,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement channels = element.Element(ns + ChannelList.Element_Name);
             XElement wells = element.Element(ns + Wells.Element_Name);
             XElement lenses = element.Element(ns + ObjectiveList_Element_Name);
+            XElement timelapse = element.Element(ns + TimelapsSetting.Element_Name);
+            XElement focus = element.Element(ns + FocusSetting.Element_Name);
+            XElement imageFile = element.Element(ns + SaveImageFileInfo.Element_Name);
             return new ImagingProtocol
             {
+                TimelapsSetting = timelapse == null ? new TimelapsSetting() : TimelapsSetting.GetInstance(timelapse),
+                FocusSetting = focus == null ? new FocusSetting() : FocusSetting.GetInstance(focus),
+                ImageFileInfo = imageFile == null ? new SaveImageFileInfo() : SaveImageFileInfo.GetInstance(imageFile),
                 ChannelList = channels == null ? new ChannelList() : ChannelList.GetInstance(channels),
                 ZSetting = ZSetting.GetInstance(element.Element(ns + ZSetting.Element_Name)),
                 Wells = wells == null ? new Wells() : Wells.GetInstance(wells),
@@ -68,7 +84,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 this.ChannelList.GetElement(),
                 this.ZSetting.GetElement(),
                 this.Wells.GetElement(),
-                new XElement(ns + ObjectiveList_Element_Name, this.ObjectiveList.Select(lens => lens.GetElement())));
+                new XElement(ns + ObjectiveList_Element_Name, this.ObjectiveList.Select(lens => lens.GetElement())),
+                this.TimelapsSetting.GetElement(),
+                this.FocusSetting.GetElement(),
+                this.ImageFileInfo.GetElement());
         }
 
         public object Clone()
@@ -78,6 +97,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.ZSetting = (ZSetting)this.ZSetting.Clone();
             clone.Wells = (Wells)this.Wells.Clone();
             clone.ObjectiveList = this.ObjectiveList.Select(lens => (ObjectiveLens)lens.Clone()).ToList();
+            clone.TimelapsSetting = (TimelapsSetting)this.TimelapsSetting.Clone();
+            clone.FocusSetting = (FocusSetting)this.FocusSetting.Clone();
+            clone.ImageFileInfo = (SaveImageFileInfo)this.ImageFileInfo.Clone();
             return clone;
         }
     }

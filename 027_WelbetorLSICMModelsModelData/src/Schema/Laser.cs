@@ -69,6 +69,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 LightSourceIndex = this.LightSourceIndex,
                 Name = this.Name,
+                Type = LightSourceType.Laser,
+                Caption = this.Name,
                 WaveLength = this.WaveLength,
                 Power = this.Power.Value,
                 Target = this,

@@ -22,14 +22,23 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 液浸の種類 </summary>
         public ImmersionType Immersion { get; set; }
 
+        /// <summary> 長作動距離レンズかどうか </summary>
+        public bool IsLongLens { get; set; }
+
+        /// <summary> 用途 </summary>
+        public PurposeType Purpose { get; set; }
+
         /// <summary>
-        /// xmlからインスタンスを生成する(すべて必須)
+        /// xmlからインスタンスを生成する(IsLongLens, Purpose は省略可、他は必須)
         /// </summary>
         public static ObjectiveLens GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;
+            string purpose = (string)element.Attribute(ns + nameof(Purpose));
             return new ObjectiveLens
             {
+                IsLongLens = (bool?)element.Attribute(ns + nameof(IsLongLens)) ?? false,
+                Purpose = purpose == null ? default(PurposeType) : (PurposeType)Enum.Parse(typeof(PurposeType), purpose),
                 ProductInformation = ProductInformation.GetInstance(element.Element(ns + ProductInformation.Element_Name)),
                 Magnification = (decimal)element.Attribute(ns + "Magnification"),
                 Immersion = (ImmersionType)Enum.Parse(typeof(ImmersionType), element.Attribute(ns + "Immersion").Value),
@@ -45,6 +54,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + "Magnification", this.Magnification);
             element.SetAttributeValue(ns + "Immersion", this.Immersion);
+            element.SetAttributeValue(ns + nameof(IsLongLens), this.IsLongLens);
+            element.SetAttributeValue(ns + nameof(Purpose), this.Purpose);
             element.Add(this.ProductInformation.GetElement());
             return element;
         }

@@ -1,0 +1,54 @@
+using System;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// フォーカス設定
+    /// </summary>
+    [Serializable]
+    public class FocusSetting : ICloneable
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "FocusSetting";
+
+        /// <summary> ソフトウェアフォーカス(画像AF)を使うかどうか </summary>
+        public bool IsSoftFocusEnabled { get; set; }
+
+        /// <summary> ソフトウェアフォーカスのパラメータ </summary>
+        public SFParameter SFParameter { get; set; } = new SFParameter();
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(すべて必須)
+        /// </summary>
+        public static FocusSetting GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new FocusSetting
+            {
+                IsSoftFocusEnabled = (bool)element.Attribute(ns + nameof(IsSoftFocusEnabled)),
+                SFParameter = SFParameter.GetInstance(element.Element(ns + SFParameter.Element_Name)),
+            };
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + nameof(IsSoftFocusEnabled), this.IsSoftFocusEnabled);
+            element.Add(this.SFParameter.GetElement());
+            return element;
+        }
+
+        public object Clone()
+        {
+            var clone = (FocusSetting)this.MemberwiseClone();
+            clone.SFParameter = (SFParameter)this.SFParameter.Clone();
+            return clone;
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 保存する画像の種類(スライス画像、最大値投影、加算投影)
+    /// </summary>
+    [Serializable]
+    public class SaveImageFileInfo : ICloneable
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "SaveImageFileInfo";
+
+        /// <summary> スライス画像を保存するかどうか </summary>
+        public bool ExistsSlice { get; set; } = true;
+
+        /// <summary> 最大値投影(MIP)画像を保存するかどうか </summary>
+        public bool ExistsMIP { get; set; }
+
+        /// <summary> 加算投影(SUM)画像を保存するかどうか </summary>
+        public bool ExistsSUM { get; set; }
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(属性はすべて必須)
+        /// </summary>
+        public static SaveImageFileInfo GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new SaveImageFileInfo
+            {
+                ExistsSlice = (bool)element.Attribute(ns + nameof(ExistsSlice)),
+                ExistsMIP = (bool)element.Attribute(ns + nameof(ExistsMIP)),
+                ExistsSUM = (bool)element.Attribute(ns + nameof(ExistsSUM)),
+            };
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + nameof(ExistsSlice), this.ExistsSlice);
+            element.SetAttributeValue(ns + nameof(ExistsMIP), this.ExistsMIP);
+            element.SetAttributeValue(ns + nameof(ExistsSUM), this.ExistsSUM);
+            return element;
+        }
+
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
+    }
+}
