@@ -116,10 +116,10 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             {
                 acc = Instace.CreateCamera(param);
             }
-            else if (acc.IProperty.IsClosed)
+            else if (acc.IFunction.GetStatus() != ECameraStatus.Opened)
             {
-                // A closed accessor is replaced by the one Reset builds, which ResetCamera also
-                // stores in the dictionary.
+                // An accessor that exists but is not Opened is replaced by the one Reset builds,
+                // which ResetCamera also stores in the dictionary.
                 acc = acc.IFunction.Reset();
             }
             return acc;

@@ -9,6 +9,8 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
         Closed,
         /// <summary>開いていて、取り込んでいない(パラメータを設定できる)</summary>
         Idle,
+        /// <summary>開いている(取り込んでいない状態と同じ)</summary>
+        Opened = Idle,
         /// <summary>取り込み中</summary>
         Busy,
         /// <summary>取り込みを停止した</summary>
