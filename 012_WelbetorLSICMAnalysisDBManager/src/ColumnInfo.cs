@@ -4,8 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using Welbetor.LS.ICM.Analysis.DBManager.Basic;
-using Welbetor.LS.ICM.Analysis.DBManager.BasicAPI;
-using Welbetor.LS.ICM.Core.Basic;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.Analysis.DBManager

@@ -15,10 +15,10 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
     /// </summary>
     public class DBInfo
     {
-        internal static readonly ColumnDefine CID = new ColumnDefine(nameof(ID), typeof(int));
-        internal static readonly ColumnDefine CName = new ColumnDefine(nameof(Name), typeof(string));
+        internal static readonly ColumnDefine CID = new ColumnDefine("ID", typeof(int));
+        internal static readonly ColumnDefine CName = new ColumnDefine("Name", typeof(string));
         internal static readonly ColumnDefine CType = new ColumnDefine(nameof(Type), typeof(Type), typeof(string));
-        internal static readonly ColumnDefine CValue = new ColumnDefine(nameof(Value), typeof(string));
+        internal static readonly ColumnDefine CValue = new ColumnDefine("Value", typeof(string));
 
         public const string FeatureDBVersion = "2";
 

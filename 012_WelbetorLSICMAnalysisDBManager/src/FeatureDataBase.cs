@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 
 using Welbetor.LS.ICM.Analysis.DBManager.Basic;
+using BasicSQLite = Welbetor.LS.ICM.Analysis.DBManager.Basic.SQLite;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.Analysis.DBManager

@@ -5,6 +5,7 @@ using System.Data.SQLite;
 using System.Linq;
 using System.Text;
 using Welbetor.LS.ICM.Analysis.DBManager.Basic;
+using BasicSQLite = Welbetor.LS.ICM.Analysis.DBManager.Basic.SQLite;
 
 namespace Welbetor.LS.ICM.Analysis.DBManager
 {

@@ -407,6 +407,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Sum = 4,
         Min = 5,
         Max = 6,
+        /// <summary>
+        /// The analysis groups whose statistics the feature database is initialized with; they
+        /// name no SQL aggregate of their own.
+        /// </summary>
+        AutoFocus = 7,
+        Classfication = 8,
+        SingleCell = 9,
+        Tracking = 10,
     }
 
     /// <summary>
