@@ -167,15 +167,13 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
             int ty = cvContourChainCode.StartingPoint.Y;
             points.Add(new Point3D(tx + blobOffseX, ty + blobOffsetY, z));
 
-            // Reads the native chain-code vector directly through the extern entry points declared
-            // above, so the CvContourChainCode must still own live native memory when this runs.
-            IntPtr _ccc = CvContourChainCode_chainCode_get(cvContourChainCode.CvPtr);
-            int chainCodeSize = CvChainCodes_Count(_ccc);
+            // The chain code is read from the contour itself; the OpenCvSharp 2 stand-in keeps it
+            // in managed memory, so the native entry points above are not used.
+            CvChainCode[] array = cvContourChainCode.ChainCode.ToArray();
+            int chainCodeSize = array.Length;
             // A contour with no chain codes yields just its starting point.
             if (chainCodeSize <= 0)
                 return points;
-            CvChainCode[] array = new CvChainCode[chainCodeSize];
-            CvChainCodes_CopyTo(_ccc, array, 0);
 
             // The chain code is an enum; the double cast turns it into a small index into the move
             // table, whose entry gives the one-step dx and dy for that direction.

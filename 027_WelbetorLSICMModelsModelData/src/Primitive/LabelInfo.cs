@@ -9,7 +9,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
     /// ストリーム上の大きさは Marshal.SizeOf(typeof(LabelInfo)) (8 バイト) と一致させること。
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct LabelInfo : IEquatable<LabelInfo>
+    public struct LabelInfo : IEquatable<LabelInfo>, IComparable<LabelInfo>
     {
         /// <summary> Z 位置(インデックス) </summary>
         private int z;
@@ -67,6 +67,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
         public override bool Equals(object obj)
         {
             return obj is LabelInfo && this.Equals((LabelInfo)obj);
+        }
+
+        /// <summary>
+        /// Z 位置、次にラベル番号の順に並べる(ラベルをキーにする SortedList の並び順)。
+        /// </summary>
+        public int CompareTo(LabelInfo other)
+        {
+            int result = this.z.CompareTo(other.z);
+            return result != 0 ? result : this.label2D.CompareTo(other.label2D);
         }
 
         public override int GetHashCode()

@@ -1,0 +1,65 @@
+using System.Linq;
+using Welbetor.LS.ICM.Analysis.ImageProcessing;
+using Welbetor.LS.ICM.ImageLib.Images;
+using Xunit;
+
+namespace ICM.Tests.Analysis
+{
+    public class ImageProcessorTests
+    {
+        private const int Width = 40;
+        private const int Height = 30;
+
+        private static void Fill(YCVImage image, int x0, int y0, int width, int height, ushort value)
+        {
+            for (int y = y0; y < y0 + height; y++)
+            {
+                for (int x = x0; x < x0 + width; x++)
+                {
+                    image.data[y * image.Width + x] = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Four objects: a 3x3 square, a 5x2 bar, a 7x7 ring around a 3x3 hole, and two pixels that
+        /// touch only at a corner.
+        /// </summary>
+        private static ImageStack<YCVImage> Objects()
+        {
+            var image = new YCVImage() { Width = Width, Height = Height, data = new ushort[Width * Height] };
+            Fill(image, 2, 2, 3, 3, 1000);
+            Fill(image, 10, 5, 5, 2, 1000);
+            Fill(image, 20, 10, 7, 7, 1000);
+            Fill(image, 22, 12, 3, 3, 0);
+            Fill(image, 30, 25, 1, 1, 1000);
+            Fill(image, 31, 26, 1, 1, 1000);
+            return new ImageStack<YCVImage>() { { 1, image } };
+        }
+
+        [Fact]
+        public void Objects_AreLabelledAndMeasured()
+        {
+            var processor = new ImageProcessor();
+            var image = processor.ConvertYCVImageToIImageData(Objects());
+            var labels = processor.DivideEachRegion(processor.Threshold(image, 500));
+
+            var area = processor.GetArea(labels);
+            Assert.Equal(new double[] { 2, 9, 10, 40 }, area.OrderBy(value => value));
+            var square = processor.GetArea(labels).ToList().IndexOf(9);
+            Assert.Equal(3, processor.GetCentroidX(labels)[square]);
+            Assert.Equal(3, processor.GetCentroidY(labels)[square]);
+        }
+
+        [Fact]
+        public void FillUp_FillsTheHoleOfTheRing()
+        {
+            var processor = new ImageProcessor();
+            var labels = processor.DivideEachRegion(processor.Threshold(processor.ConvertYCVImageToIImageData(Objects()), 500));
+
+            var filled = processor.FillUp(labels);
+
+            Assert.Equal(new double[] { 2, 9, 10, 49 }, processor.GetArea(filled).OrderBy(value => value));
+        }
+    }
+}
