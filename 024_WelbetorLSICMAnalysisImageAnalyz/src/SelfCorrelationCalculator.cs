@@ -1,4 +1,3 @@
-using Welbetor.LS.ICM.Analysis.ImageAnalyzing.ImageSimulation;
 using Welbetor.LS.ICM.Analysis.ImageProcessing;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;

@@ -67,6 +67,17 @@ namespace OpenCvSharp
         }
 
         /// <summary>
+        /// Writes the image to a file whose format the extension names (32-bit images: TIFF).
+        /// </summary>
+        public static void SaveImage(string fileName, IplImage image)
+        {
+            if (!Cv4.Cv2.ImWrite(fileName, image.Mat))
+            {
+                throw new System.IO.IOException("The image could not be written: " + fileName);
+            }
+        }
+
+        /// <summary>
         /// Thresholds src into dst. As in the C API, dst may have the depth of src or be 8-bit.
         /// </summary>
         public static double Threshold(IplImage src, IplImage dst, double threshold, double maxValue, ThresholdType type)
