@@ -923,8 +923,8 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         dt.Dispose();
 
 
-        // Links are attached to a copy in a new list. ObjectData is a nullable struct here, so the
-        // returned value does not carry the links.
+        // Links are attached through a one-item list. The copy in the list shares its DataDic with
+        // the returned value, so the returned value carries the links.
         if (getLink && data != null)
         {
           var list = new List<ObjectData>() { data.Value };
@@ -1309,6 +1309,13 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         return new ResultObj() { Result = false, Exception = new Exception("Non measurement well."), ReturnTime = DateTimeOffset.Now };
       }
 
+      // Statistics already stored for this well and time point are replaced by the new ones.
+      var staKey = new List<IColumnValue>() { TimeSTAData.CWellID.ToColumnValue(well.ID), TimeSTAData.CTimePoint.ToColumnValue(timePoint) };
+      if (!this.DeleteData("WellTimeDataStatistics", staKey))
+      {
+        return new ResultObj() { Result = false, Exception = new Exception("TimeSTAData table delete error."), ReturnTime = DateTimeOffset.Now };
+      }
+
       var STATableColumns = this.GetColumnInfo("WellTimeDataStatistics", true);
 
 
@@ -1638,9 +1645,8 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
     /// <summary>Object data also exists without Link information. It is necessary to remove them.</summary>
     public ResultObj RemoveNoLinkObject(int wellID, int field, int timepoint)
     {
-      // Result stays at its default until a delete runs. When every group has nothing to remove,
-      // the returned Result is never set here.
-      ResultObj returnResult = new ResultObj();
+      // Result starts as success, so a call with nothing to remove succeeds.
+      ResultObj returnResult = new ResultObj() { Result = true };
 
       List<LinkInfo> LinkInfoList = this.GetLinkInfo();
       List<TableInfo> objTables = this.GetTableInfo(EOriginalTableType.ObjectData);

@@ -393,6 +393,14 @@ namespace Welbetor.LS.ICM.Analysis.DBManager.Basic
         /// </summary>
         internal bool DeleteData(string table, IColumnValue where)
         {
+            return DeleteData(table, new List<IColumnValue>() { where });
+        }
+
+        /// <summary>
+        /// 全ての条件に一致する行を削除する
+        /// </summary>
+        internal bool DeleteData(string table, List<IColumnValue> where)
+        {
             try
             {
                 SendSql("DELETE FROM " + table + " WHERE " + CreateSelectWhere(where, ColumnConnectionEnum.AND));

@@ -43,6 +43,8 @@ namespace ICM.Tests.Analysis
                 int wellID = (int)well.AutoSetID.Value;
                 Assert.True(db.InsertData("NucleusObjectData", Place(wellID, 1), new Dictionary<string, Array>() { { "Area", new double[] { 60, 10, 20 } } }).Result);
                 Assert.True(db.InsertData("NucleusObjectData", Place(wellID, 2), new Dictionary<string, Array>() { { "Area", new double[] { 5 } } }).Result);
+                Assert.True(db.CalcTimeSTAData(1, 3, 2, 1, new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), 0).Result);
+                // A second calculation replaces the statistics of the same well and time point.
                 Assert.True(db.CalcTimeSTAData(1, 3, 2, 1, new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero), 0).Result);
                 Assert.True(db.SetFeatureDBInfo(new DBInfo() { DBVersion = DBInfo.FeatureDBVersion, ProtocolName = "nuclei" }).Result);
             }
@@ -65,6 +67,30 @@ namespace ICM.Tests.Analysis
                 var info = db.GetFeatureDBInfo();
                 Assert.Equal(DBInfo.FeatureDBVersion, info.DBVersion);
                 Assert.Equal("nuclei", info.ProtocolName);
+            }
+        }
+
+        [Fact]
+        public void ObjectsWithoutLinks_AreRemovedWithTheirLinkRows()
+        {
+            var protocol = NucleusProtocol();
+            protocol.ObjectLinkSetting = new ObjectLinkSetting() { Name = "Cell", Caption = "Cell" };
+            protocol.ObjectLinkSetting.SubLinkSetting.Add(new SubLinkSetting() { LinkNode = "Nucleus", Relationship = RelationshipType.OneToOne });
+            using (var db = FeatureDB.Create(path))
+            {
+                Assert.True(db.Initialize(protocol).Result);
+                int wellID = (int)db.InsertWellInfo(1, 1, 1, "A1", 0, null, null).AutoSetID.Value;
+                Assert.True(db.InsertData("CellObjectData", Place(wellID, 1), new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } } }).Result);
+                Assert.True(db.InsertData("CellLinkData", null, new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } }, { "NucleusID", new long[] { 5, -1 } } }).Result);
+
+                Assert.True(db.RemoveNoLinkObjectOfFeatureDB(wellID, 1, 1).Result);
+                // Nothing is left to remove, and that is no failure.
+                Assert.True(db.RemoveNoLinkObjectOfFeatureDB(wellID, 1, 1).Result);
+
+                var cell = db.SelectObjectInWell("Cell", 1, 1, 1, 1, null, true).Single();
+                Assert.Equal(1L, cell.ID);
+                Assert.Equal(5L, cell.DataDic["NucleusID"]);
+                Assert.Equal("CellLinkData", db.GetLinkInfo().Single().ObjectLinkTableName);
             }
         }
     }
