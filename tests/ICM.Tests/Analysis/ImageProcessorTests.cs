@@ -61,5 +61,40 @@ namespace ICM.Tests.Analysis
 
             Assert.Equal(new double[] { 2, 9, 10, 49 }, processor.GetArea(filled).OrderBy(value => value));
         }
+        [Fact]
+        public void ExcludeEdge_DropsObjectsTouchingTheBorder()
+        {
+            var processor = new ImageProcessor();
+            var stack = Objects();
+            Fill(stack[1], 0, 20, 4, 4, 1000);
+            var labels = processor.DivideEachRegion(processor.Threshold(processor.ConvertYCVImageToIImageData(stack), 500));
+            Assert.Equal(5, processor.GetArea(labels).Length);
+
+            var inner = processor.ExcludeEdge(labels);
+
+            Assert.Equal(new double[] { 2, 9, 10, 40 }, processor.GetArea(inner).OrderBy(value => value));
+        }
+
+        [Fact]
+        public void ExpandImage3D_GrowsObjectsOverTheBrightAreaAroundThem()
+        {
+            var processor = new ImageProcessor();
+            var seeds = new YCVImage() { Width = Width, Height = Height, data = new ushort[Width * Height] };
+            Fill(seeds, 5, 5, 2, 2, 1000);
+            var area = new YCVImage() { Width = Width, Height = Height, data = new ushort[Width * Height] };
+            Fill(area, 3, 3, 6, 6, 300);
+            Fill(area, 4, 4, 4, 4, 600);
+            // A bright area that no object reaches.
+            Fill(area, 30, 20, 3, 3, 600);
+            var labels = processor.DivideEachRegion(processor.Threshold(processor.ConvertYCVImageToIImageData(new ImageStack<YCVImage>() { { 1, seeds } }), 500));
+            var expandArea = processor.ConvertYCVImageToIImageData(new ImageStack<YCVImage>() { { 1, area } });
+
+            // Two steps: first the pixels of 600, then those of 300.
+            var grown = processor.ExpandImage3D(labels, expandArea, 200, 2, false);
+            var joined = processor.OrExpandImage3D(labels, expandArea, 200, 2, true);
+
+            Assert.Equal(new double[] { 36 }, processor.GetArea(grown));
+            Assert.Equal(new double[] { 9, 36 }, processor.GetArea(joined).OrderBy(value => value));
+        }
     }
 }
