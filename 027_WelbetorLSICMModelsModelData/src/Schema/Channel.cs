@@ -34,8 +34,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 使う対物レンズ(ImagingProtocol.ObjectiveList のインデックス) </summary>
         public int ObjectiveIndex { get; set; }
 
-        /// <summary> 表示設定(XML には保存しない。読み込み側が設定する) </summary>
-        public ViewSetting ViewSetting { get; set; }
+        /// <summary> 表示設定(XML には保存しない) </summary>
+        public ViewSetting ViewSetting { get; set; } = new ViewSetting();
 
         /// <summary>
         /// 番号、光源名、フィルタ名からなる表示名(例: "Ch1_488nm_BP525/50")。
@@ -87,7 +87,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// 光源、蛍光フィルタ、カメラ設定も複製する(表示設定は共有する)
+        /// 光源、蛍光フィルタ、カメラ設定、表示設定も複製する
         /// </summary>
         public object Clone()
         {
@@ -95,6 +95,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.LightSource = (LightSourceParameter)this.LightSource.Clone();
             clone.Emission = (EmissionFilterSetting)this.Emission?.Clone();
             clone.CameraSetting = (CameraSetting)this.CameraSetting.Clone();
+            clone.ViewSetting = (ViewSetting)this.ViewSetting?.Clone();
             return clone;
         }
     }

@@ -7,7 +7,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// チャンネル画像の表示設定(表示色とコントラスト)
     /// </summary>
     [Serializable]
-    public class ViewSetting
+    public class ViewSetting : ICloneable
     {
         /// <summary> 表示色 </summary>
         public Color Color { get; set; }
@@ -23,5 +23,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 画像のビット深度 </summary>
         public int BitDepth { get; set; }
+
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
     }
 }
