@@ -595,7 +595,7 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         /// <param name="getLink">リンク情報を取得するか</param>
         /// <returns></returns>
         public List<ObjectData> SelectObjectInWell(string objName, int measurementID, int column, int row,
-            int timepoint, int? z, bool getLink = false)
+            int timepoint, int? z = null, bool getLink = false)
         {
             if (featureDataBase == null)
             {

@@ -43,6 +43,15 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         /// <summary>カラム名と値</summary>
         public Dictionary<string, object> DataDic { get; }
 
+        /// <summary>ウエルID</summary>
+        public int WellID => Convert.ToInt32(DataDic[CWellID.Name], CultureInfo.InvariantCulture);
+
+        /// <summary>タイムポイント</summary>
+        public int TimePoint => Convert.ToInt32(DataDic[CTimePoint.Name], CultureInfo.InvariantCulture);
+
+        /// <summary>フィールドインデックス</summary>
+        public int FieldIndex => Convert.ToInt32(DataDic[CFieldIndex.Name], CultureInfo.InvariantCulture);
+
         internal static TableStructure GetTableStructure(string objectName, List<ColumnInfo> featureList)
         {
             var ts = InfoTableHelper.CreateStructure(objectName + Suffix_Table_Name, CID);

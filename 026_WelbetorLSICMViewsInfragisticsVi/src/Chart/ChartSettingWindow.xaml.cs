@@ -45,7 +45,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             // entries match, the last one wins.
             string path = "CQ1AppIcon.ico";
             foreach (var s in systemSetting.DeploySetting.ResourceSet) {
-                if (s.Name == EResourceFeature.MainIcon.ToString()) {
+                if (s.Name == EResourceFeature.Icon.ToString()) {
                     path = s.FileName;
                 }
             }

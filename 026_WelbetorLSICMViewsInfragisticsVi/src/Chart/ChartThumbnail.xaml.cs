@@ -265,16 +265,16 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                         string tableName = thumbnailChartViewModel.SelectedTableInfo.SourceName;
                         if (list.Count != 0)
                         {
-                              // In Well mode the well ID is passed as null. Otherwise it is taken
+                              // In Marge mode the well ID is passed as null. Otherwise it is taken
                               // from the first selected object, so the selection is expected to
                               // come from a single well and time point.
                               thumbnailChart.DataBaseAccessToImageViewerFromHistogram(
                                     list.First().TimePoint,
-                                    thumbnailChartViewModel.ShowMode != ShowMode.Well ? list.First().WellID : (int?)null,
+                                    thumbnailChartViewModel.ShowMode != ShowMode.Marge ? list.First().WellID : (int?)null,
                                     null,
                                     tableName,
                                     list);
-                              item_chartConponentViewModel.OutstandChartScatter(list.First().TimePoint, thumbnailChartViewModel.ShowMode != ShowMode.Well ? list.First().WellID : (int?)null, list);
+                              item_chartConponentViewModel.OutstandChartScatter(list.First().TimePoint, thumbnailChartViewModel.ShowMode != ShowMode.Marge ? list.First().WellID : (int?)null, list);
                         }
                         else
                         {
@@ -493,18 +493,18 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                         // objectDatas.First() throws when the chosen bins contain no objects.
                         thumbnailChart.DataBaseAccessToImageViewerFromHistogram(
                               objectDatas.First().TimePoint,
-                              thumbnailChartViewModel.ShowMode != ShowMode.Well ? objectDatas.First().WellID : (int?)null,
+                              thumbnailChartViewModel.ShowMode != ShowMode.Marge ? objectDatas.First().WellID : (int?)null,
                               null,
                               tableName,
                               objectDatas);
-                        item_chartConponentViewModel.OutstandChartHistogram(objectDatas.First().TimePoint, thumbnailChartViewModel.ShowMode != ShowMode.Well ? objectDatas.First().WellID : (int?)null, objectDatas);
+                        item_chartConponentViewModel.OutstandChartHistogram(objectDatas.First().TimePoint, thumbnailChartViewModel.ShowMode != ShowMode.Marge ? objectDatas.First().WellID : (int?)null, objectDatas);
                   }
                   else if (item_chartConponentViewModel != null)
                         item_chartConponentViewModel.NotOutstandChart();
                   isHistogramDrag = false;
             }
             /// <summary>
-            /// In Well mode the panel shows a single chart, so the first component is used.
+            /// In Marge mode the panel shows a single chart, so the first component is used.
             /// Otherwise the component whose real row and column match the counter's well is used.
             /// </summary>
             public void Selected_ThumbnailChart_FieldCounter(FieldIndexCounter fieldIndexCounter)
@@ -512,7 +512,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                   ThumbnailChart thumbnailChart = FindAnchestor<ThumbnailChart>(this);
                   ThumbnailChartViewModel thumbnailChartViewModel = thumbnailChart.DataContext as ThumbnailChartViewModel;
                   ChartConponentViewModel item_chartConponentViewModel;
-                  if (thumbnailChartViewModel.ShowMode == ShowMode.Well && this.ChartThumbnailVM.ChartConponentVMs.Count != 0)
+                  if (thumbnailChartViewModel.ShowMode == ShowMode.Marge && this.ChartThumbnailVM.ChartConponentVMs.Count != 0)
                         item_chartConponentViewModel = this.ChartThumbnailVM.ChartConponentVMs[0];
                   else
                         item_chartConponentViewModel = this.ChartThumbnailVM.ChartConponentVMs.Where(item => fieldIndexCounter.WellInfo.Column == item.RealCol && fieldIndexCounter.WellInfo.Row == item.RealRow).SingleOrDefault();
@@ -535,7 +535,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                   ThumbnailChart thumbnailChart = FindAnchestor<ThumbnailChart>(this);
                   ThumbnailChartViewModel thumbnailChartViewModel = thumbnailChart.DataContext as ThumbnailChartViewModel;
                   ChartConponentViewModel item_chartConponentViewModel;
-                  if (thumbnailChartViewModel.ShowMode == ShowMode.Well && this.ChartThumbnailVM.ChartConponentVMs.Count != 0)
+                  if (thumbnailChartViewModel.ShowMode == ShowMode.Marge && this.ChartThumbnailVM.ChartConponentVMs.Count != 0)
                         item_chartConponentViewModel = this.ChartThumbnailVM.ChartConponentVMs[0];
                   else
                         item_chartConponentViewModel = this.ChartThumbnailVM.ChartConponentVMs.Where(item => wellIndexCounter.WellInfo.Column == item.RealCol && wellIndexCounter.WellInfo.Row == item.RealRow).SingleOrDefault();

@@ -9,7 +9,6 @@ using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System.Collections.Generic;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Welbetor.LS.ICM.Models.Model;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.Analysis;
 

@@ -9,10 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.Utility.WpfControlLibrary;
 using Welbetor.LS.ICM.Analysis.DBManager;
-using Welbetor.LS.ICM.Analysis.DataManagement;
-using Welbetor.LS.ICM.Analysis.Model;
 using System.Collections.Generic;
-using Welbetor.LS.ICM.Analysis.Util;
 
 namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
 {

@@ -186,7 +186,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
         {
             get
             {
-                if ((ShowMode == ShowMode.Lattice && ColorMode != ColorMode.SingleColor) || (ThumbnailMode != ThumbnailMode.ScatterPlot && ThumbnailMode != ThumbnailMode.Histogram))
+                if ((ShowMode == ShowMode.Lattice && ColorMode != ColorMode.SameColor) || (ThumbnailMode != ThumbnailMode.Scatter && ThumbnailMode != ThumbnailMode.Histogram))
                 {
                     return Visibility.Collapsed;
                 }
@@ -725,7 +725,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             FieldIndexCounters.Clear();
 
             if (FeatureDataBase == null)  return;
-            var searchObject = FeatureDataBase.GetTableInfo().Where(item => { return item.OriginalType == EOriginalTableType.MeasuredObject;});
+            var searchObject = FeatureDataBase.GetTableInfo().Where(item => { return item.OriginalType == EOriginalTableType.ObjectData;});
             List<TableInfo> tmpList = searchObject.ToList();
             TableList = tmpList;
             // First() throws when the database has no measured-object table.
@@ -812,7 +812,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                 ChartThumbnailVM.Clear();
                 FieldIndexCounters.Clear();
 
-                if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+                if (ThumbnailMode == ThumbnailMode.Scatter)
                 {
                     if (SelectedXColumnInfo == null || selectedYColumnInfo == null || SelectedXColumnInfo.TableID != SelectedYColumnInfo.TableID)
                     {
@@ -877,7 +877,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                     return;
                 }
 
-                if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+                if (ThumbnailMode == ThumbnailMode.Scatter)
                 {
                     XVals = CalcMinMax(wellKeys, SelectedXColumnInfo);
                     YVals = CalcMinMax(wellKeys, SelectedYColumnInfo);
@@ -888,7 +888,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                     YVals = CalcMinMaxYaxisHistogram(wellKeys, SelectedXColumnInfo);
                 }
 
-                if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+                if (ThumbnailMode == ThumbnailMode.Scatter)
                 {
                     if (XVals == null || YVals == null)
                     {
@@ -1031,7 +1031,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
 
         private void SetCommonViewModel(ChartConponentViewModel scatterComponentVM, double minx, double maxx)
         {
-            if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+            if (ThumbnailMode == ThumbnailMode.Scatter)
             {
                 SetCommonViewModelScatter(scatterComponentVM);
             }
@@ -1128,7 +1128,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
 
         private void SetPoint(ChartConponentViewModel chartComponentVM)
         {
-            if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+            if (ThumbnailMode == ThumbnailMode.Scatter)
             {
                 chartComponentVM.SetScatterData();
             }
@@ -1197,7 +1197,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
 
         private void UpdateChart(ChartConponentViewModel chartComponentViewModel)
         {
-            if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+            if (ThumbnailMode == ThumbnailMode.Scatter)
             {
                 chartComponentViewModel.UpdateScatter();
             }
@@ -1538,7 +1538,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             {
                 foreach (ChartConponentViewModel chartConponentVM in chartThumbnailVM.ChartConponentVMs)
                 {
-                    if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+                    if (ThumbnailMode == ThumbnailMode.Scatter)
                     {
                         chartConponentVM.Color[0] = MinColor;
                     }
@@ -1554,12 +1554,12 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             }
             else
             {
-                if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+                if (ThumbnailMode == ThumbnailMode.Scatter)
                 {
                     ChartConponentViewModel chartConponentVM = ChartThumbnailVM.ChartConponentVMs[0];
                     int count = chartConponentVM.Color.Count;
                     chartConponentVM.Color.Clear();
-                    if (ColorMode == ColorMode.SingleColor)
+                    if (ColorMode == ColorMode.SameColor)
                     {
                         for (int i = 0; i < count; i++)
                         {
@@ -1577,7 +1577,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                 }
                 else if (ThumbnailMode == ThumbnailMode.Histogram)
                 {
-                    if (ColorMode == ColorMode.SingleColor)
+                    if (ColorMode == ColorMode.SameColor)
                     {
                         foreach (StackedFragmentSeries stackedFragment in ChartThumbnailVM.ChartConponentVMs[0].StackedSeriesCollection)
                         {
@@ -1590,7 +1590,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
 
         private void ChangeMaxColor()
         {
-            if (ThumbnailMode == ThumbnailMode.ScatterPlot)
+            if (ThumbnailMode == ThumbnailMode.Scatter)
             {
                 foreach (ChartConponentViewModel chartConponentVM in chartThumbnailVM.ChartConponentVMs)
                 {

@@ -37,6 +37,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 撮影プロトコル(無ければ null) </summary>
         public ImagingProtocol ImagingProtocol { get; set; }
 
+        /// <summary> ゲート解析プロトコル(ファイルには保存しない) </summary>
+        public GateAnalysisProtocol GateAnalysisProtocol { get; set; } = new GateAnalysisProtocol();
+
         /// <summary>
         /// ファイルから読み込み、updater があればそれで現在の形式に更新したものを返します。
         /// </summary>
