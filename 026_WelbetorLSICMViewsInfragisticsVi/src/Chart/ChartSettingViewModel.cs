@@ -408,7 +408,11 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             this.WindowClose = windowClose;
 
             // Bounds are loaded before the log flags so that turning log scale on can lift a
-            // loaded minimum of 0.01 or below.
+            // loaded minimum of 0.01 or below. Each setter clamps against the other bound as it
+            // stands, so the maximum is set on both sides of the minimum: the first lets a
+            // minimum above the old maximum through, the second undoes a clamp to the old minimum.
+            this.MaxX = this.ThumbnailChartViewModel.MaxX;
+            this.MaxY = this.ThumbnailChartViewModel.MaxY;
             this.MinX = this.ThumbnailChartViewModel.MinX;
             this.MinY = this.ThumbnailChartViewModel.MinY;
             this.MaxX = this.ThumbnailChartViewModel.MaxX;

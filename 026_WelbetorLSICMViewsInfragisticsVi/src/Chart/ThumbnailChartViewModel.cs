@@ -1263,9 +1263,9 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             ColumnInfo minCol = minFunc.SingleOrDefault();
             var maxFunc = staColumnInof.Where(staColmun => { return staColmun.STATargetColumnID == selectColumn.ID && (staColmun.GroupFunction != null && staColmun.GroupFunction == Models.ModelData.Schema.GroupFunctionType.Max); });
             ColumnInfo maxCol = maxFunc.SingleOrDefault();
-            var func = staColumnInof.Where(staColmun => { return staColmun.STATargetColumnID == selectColumn.ID && (staColmun.GroupFunction != null && staColmun.GroupFunction == Models.ModelData.Schema.GroupFunctionType.STDEV); });
+            var func = staColumnInof.Where(staColmun => { return staColmun.STATargetColumnID == selectColumn.ID && (staColmun.GroupFunction != null && staColmun.GroupFunction == Models.ModelData.Schema.GroupFunctionType.StandardDeviation); });
             ColumnInfo staCol = func.SingleOrDefault();
-            var avgFunc = staColumnInof.Where(staColmun => { return staColmun.STATargetColumnID == selectColumn.ID && (staColmun.GroupFunction != null && staColmun.GroupFunction == Models.ModelData.Schema.GroupFunctionType.Avg); });
+            var avgFunc = staColumnInof.Where(staColmun => { return staColmun.STATargetColumnID == selectColumn.ID && (staColmun.GroupFunction != null && staColmun.GroupFunction == Models.ModelData.Schema.GroupFunctionType.Average); });
             ColumnInfo avgCol = avgFunc.SingleOrDefault();
 
             if (wellkeys.First() == null) return null;
