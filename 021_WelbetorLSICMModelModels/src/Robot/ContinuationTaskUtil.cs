@@ -15,23 +15,23 @@ namespace Welbetor.LS.ICM.Model.Models.Robot
         public static IDictionary<EAlarmKind, string> ALARM_KIND_MESSAGE_LEVEL_MAP
             = new Dictionary<EAlarmKind, string>
             {
-                { EAlarmKind.ALARM, "ALARM" },
-                { EAlarmKind.CAUTION, "CAUTION" },
-                { EAlarmKind.ERROR, "ERROR" },
-                { EAlarmKind.MAINTENANCE, "MAINTENANCE" }
+                { EAlarmKind.Alarm, "ALARM" },
+                { EAlarmKind.Caution, "CAUTION" },
+                { EAlarmKind.Error, "ERROR" },
+                { EAlarmKind.MaintenanceInfo, "MAINTENANCE" }
             };
 
         private static readonly IDictionary<EDialogButton, PossibleTask> BUTTON_TASK_MAP
             = new Dictionary<EDialogButton, PossibleTask>
             {
-                { EDialogButton.CLOSE, new PossibleTask { TaskType = TaskTypes.CLOSE, TaskText = TaskTexts.CLOSE } },
+                { EDialogButton.Close, new PossibleTask { TaskType = TaskTypes.CLOSE, TaskText = TaskTexts.CLOSE } },
                 { EDialogButton.OK, new PossibleTask { TaskType = TaskTypes.OK, TaskText = TaskTexts.OK } },
-                { EDialogButton.CANCEL, new PossibleTask { TaskType = TaskTypes.CANCEL, TaskText = TaskTexts.CANCEL } },
-                { EDialogButton.ABORT, new PossibleTask { TaskType = TaskTypes.ABORT, TaskText = TaskTexts.ABORT } },
-                { EDialogButton.RETRY, new PossibleTask { TaskType = TaskTypes.RETRY, TaskText = TaskTexts.RETRY } },
-                { EDialogButton.IGNORE, new PossibleTask { TaskType = TaskTypes.IGNORE, TaskText = TaskTexts.IGNORE } },
-                { EDialogButton.ACCEPT, new PossibleTask { TaskType = TaskTypes.ACCEPT, TaskText = TaskTexts.ACCEPT } },
-                { EDialogButton.STOP, new PossibleTask { TaskType = TaskTypes.STOP, TaskText = TaskTexts.STOP } }
+                { EDialogButton.Cancel, new PossibleTask { TaskType = TaskTypes.CANCEL, TaskText = TaskTexts.CANCEL } },
+                { EDialogButton.Abort, new PossibleTask { TaskType = TaskTypes.ABORT, TaskText = TaskTexts.ABORT } },
+                { EDialogButton.Retry, new PossibleTask { TaskType = TaskTypes.RETRY, TaskText = TaskTexts.RETRY } },
+                { EDialogButton.Ignore, new PossibleTask { TaskType = TaskTypes.IGNORE, TaskText = TaskTexts.IGNORE } },
+                { EDialogButton.Accept, new PossibleTask { TaskType = TaskTypes.ACCEPT, TaskText = TaskTexts.ACCEPT } },
+                { EDialogButton.Stop, new PossibleTask { TaskType = TaskTypes.STOP, TaskText = TaskTexts.STOP } }
             };
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace Welbetor.LS.ICM.Model.Models.Robot
             // response.
             if (dialogButtons == null || dialogButtons.Length < 1)
             {
-                dialogButtons = new[] { EDialogButton.CLOSE };
+                dialogButtons = new[] { EDialogButton.Close };
             }
             return dialogButtons.Select(b => GetPossibleTask(b)).ToArray();
         }
