@@ -5,8 +5,6 @@ using Welbetor.LS.ICM.Model.Models.Report.ICEFormat;
 using System.Xml.Schema;
 using System.Xml.XPath;
 
-using ImageAnalyzer;
-
 namespace Welbetor.LS.ICM.Model.Models.Report.FCS
 {
     /// <summary>
