@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.Units.MeasurementIPCModel;
 
 namespace Welbetor.LS.ICM.Model.Models
 {

@@ -1,6 +1,5 @@
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.Units.MeasurementIPCModel;
 
 namespace Welbetor.LS.ICM.Model.Models
 {
