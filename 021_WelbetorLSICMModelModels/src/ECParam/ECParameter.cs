@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Xml.Serialization;
 
-using Welbetor.LS.ICM.Utils;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Model.Models.ECParam
 {

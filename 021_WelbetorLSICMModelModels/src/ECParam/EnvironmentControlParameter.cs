@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Util;
 namespace Welbetor.LS.ICM.Model.Models.ECParam
 {
     /// <summary>

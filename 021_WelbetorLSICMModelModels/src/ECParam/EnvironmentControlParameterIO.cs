@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.IO;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Model.Models.ECParam
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Model.Models.ECParam
 {

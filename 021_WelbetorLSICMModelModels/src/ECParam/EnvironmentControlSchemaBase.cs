@@ -1,5 +1,6 @@
 using System.IO;
 using System.Xml.Schema;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Model.Models.ECParam
 {

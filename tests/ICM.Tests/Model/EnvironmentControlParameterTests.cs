@@ -1,0 +1,141 @@
+using System;
+using System.IO;
+using System.Linq;
+using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Models.ECParam;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Xunit;
+
+namespace ICM.Tests.Model
+{
+    public class EnvironmentControlParameterTests
+    {
+        public EnvironmentControlParameterTests()
+        {
+            // The schema ships next to the assemblies; the test host is not the startup folder.
+            EnvironmentControlSchemaBase.XmlSchemaSetFileInfo = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, EnvironmentControlSchemaBase.File_Name));
+            EnvironmentControlSchemaBase.XmlSchemaSet = null;
+        }
+
+        private static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "icm-ec-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static EnvironmentControlParameter Sample(int attachment)
+        {
+            var param = EnvironmentControlParameter.GenDefault();
+            param.AttachmentType = attachment;
+            var table = param.TemperatureTableList.Single();
+            table.IsChamberMounted = true;
+            table.TubePumpType = ETubePumpType.Atto_Perista;
+            table.IsTemperatureControlEnabled.Value = true;
+            table.SettingChamberTemperature_degree.Value = 37.0M;
+            table.SettingChamberTemperature_degree.Max = 40M;
+            table.TargetTemperatureCalculatorList.Add(new TargetTemperatureCalculator
+            {
+                DeviceType = EPIDControlDeviceType.SSR, Ch = 1,
+                TemperatureFormulaList =
+                {
+                    new TemperatureFormula { TemperatureRangeLow_degree = 20, TemperatureRangeHigh_degree = 45, Expression = "x => 1.5 * x - 10", LensImmersion = ImmersionType.Water, IsWaterSupplyEnbabled = true, GasflowRangeLow_mlPerMin = 0, GasflowRangeHigh_mlPerMin = 20 },
+                    new TemperatureFormula { TemperatureRangeLow_degree = 20, TemperatureRangeHigh_degree = 45, Expression = "x => x" },
+                }
+            });
+            table.SampleTemperatureEstimatorList.Add(new SampleTemperatureEstimator { DeviceType = EPIDControlDeviceType.SSR, Ch = 1, VaryTemperature_degree = 2M });
+            table.CO2ConcentrationFormula.ControlExpression = "(t, c) => c * (273.15 + t) / 310.15";
+            return param;
+        }
+
+        [Fact]
+        public void SaveThenLoad_KeepsTheTableAndItsFormulas_ThroughTheSchema()
+        {
+            string path = Path.Combine(NewDir(), "sub", "EnvironmentControlParameter.xml");
+            EnvironmentControlParameterIO.Save(Sample(3), path);
+
+            var loaded = EnvironmentControlParameterIO.Load(path);
+            loaded.SetDefaultParameter();
+
+            Assert.Equal(3, loaded.AttachmentType);
+            Assert.Equal(ECoverType.BlueWhite, loaded.CoverType);
+            Assert.Equal(37.0M, loaded.ChamberTemperature_degree.Value);
+            Assert.Equal(40M, loaded.ChamberTemperature_degree.Maximum);
+            Assert.Equal("Chamber Temperature", loaded.ChamberTemperature_degree.Attribute.Caption);
+            Assert.Equal("Chamber :", loaded.CurrentTemperatureCaption);
+            Assert.Equal(ETubePumpType.Atto_Perista, loaded.TubePumpType);
+            var board = loaded.SelectedTemperatureTable.TemperatureControllerBoard;
+            Assert.Equal(7, board.PIDControllers.Count);
+            Assert.Equal(14, board.TemperatureSensors.Count);
+            Assert.Equal(TemperatureControlBoard.LENS_CH, board.LensHeaterSwitches.Count);
+            Assert.True(new TemperatureControlBoardComparer().Equals(board, board));
+
+            var queries = loaded.SelectedTemperatureTable.TemperatureFormulaQuerys;
+            Assert.Equal(2, queries.Count);
+            Assert.Equal(45.5, queries[0].Formula.ExpressionFunc(37.0), 6);
+            Assert.Equal(ImmersionType.Water, queries[0].Formula.LensImmersion);
+            Assert.Null(queries[1].Formula.LensImmersion);
+            Assert.Equal(2M, loaded.SelectedTemperatureTable.SampleTemperatureEstimatorQuerys.Single().Estimator.VaryTemperature_degree);
+            Assert.Equal(5.0, loaded.SelectedTemperatureTable.CO2ConcentrationFormula.ControlExpressionFunc(37.0, 5.0), 6);
+        }
+
+        [Fact]
+        public void Save_RefusesAParameterTheSchemaRejects_AndWritesNothing()
+        {
+            var param = Sample(0);
+            param.TemperatureTableList.Clear();
+            string path = Path.Combine(NewDir(), "bad.xml");
+
+            Assert.ThrowsAny<Exception>(() => EnvironmentControlParameterIO.Save(param, path));
+            Assert.False(File.Exists(path));
+        }
+
+        [Fact]
+        public void SearchAll_ReturnsTheValidFiles_AndTheComparersPickByCoverAndAttachment()
+        {
+            string dir = NewDir();
+            EnvironmentControlParameterIO.Save(Sample(1), Path.Combine(dir, "a1.xml"));
+            EnvironmentControlParameterIO.Save(Sample(2), Path.Combine(dir, "a2.xml"));
+            File.WriteAllText(Path.Combine(dir, "broken.xml"), "<EnvironmentControlParameter/>");
+
+            var found = EnvironmentControlParameterIO.SearchAll(dir);
+
+            Assert.Equal(new[] { "a1.xml", "a2.xml" }, found.Select(r => Path.GetFileName(r.Parameter.FilePath)).OrderBy(n => n));
+            var target = new EnvironmentControlParameter { CoverType = ECoverType.BlueWhite, AttachmentType = 2, EnvironmentControlTableType = 1 };
+            Assert.Equal("a2.xml", found.Where(r => new EnvironmentControlParameterAbstractComparer2().Equals(target, r.Parameter)).Single().ResultFileInfo.Name);
+            Assert.Empty(found.Where(r => new EnvironmentControlParameterAbstractComparer1().Equals(new EnvironmentControlParameter { CoverType = ECoverType.CQ1, AttachmentType = 2 }, r.Parameter)));
+            Assert.Empty(EnvironmentControlParameterIO.SearchAll(Path.Combine(dir, "none")));
+        }
+
+        [Fact]
+        public void SetDefaultParameter_SelectsTheTableWithoutStageIncubation()
+        {
+            var param = Sample(0);
+            var stage = new EnvironmentTable { IsStageIncubationEnabled = true, Description = "stage" };
+            param.TemperatureTableList.Insert(0, stage);
+            param.TemperatureTableList[1].IsStageIncubationEnabled = false;
+
+            param.SetDefaultParameter();
+
+            Assert.NotSame(stage, param.SelectedTemperatureTable);
+            param.TemperatureTableList[1].IsStageIncubationEnabled = null;
+            param.TemperatureTableList.Add(new EnvironmentTable());
+            Assert.Throws<InvalidOperationException>(() => param.SetDefaultParameter());
+        }
+
+        [Fact]
+        public void FormulaPriority_PrefersTheMostSpecificMatch_AndTheGasFlowRangeIsHalfOpen()
+        {
+            var queries = Sample(0).TemperatureTableList.Single().TemperatureFormulaQuerys;
+            var specific = queries[0].Formula;
+            var wildcard = queries[1].Formula;
+
+            Assert.Equal(1, specific.GetPriority(ImmersionType.Water, true, 19.9M));
+            Assert.Null(specific.GetPriority(ImmersionType.Water, true, 20M));
+            Assert.Null(specific.GetPriority(ImmersionType.Oil, true, 10M));
+            Assert.Equal(3, wildcard.GetPriority(ImmersionType.Oil, false, 50M));
+            Assert.Equal(-1.0M, new SampleTemperatureEstimator { VaryTemperature_degree = 2M }.AddTargetTempEstimateValue(37M, 36.5M));
+            Assert.Equal(2, new SampleTemperatureEstimator().GetPriority(ImmersionType.Dry));
+        }
+    }
+}
