@@ -12,13 +12,6 @@ using System.Threading;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.Models.ModelData.Data;
-using Welbetor.LS.ICM.Models.ModelData.Database;
-using Welbetor.LS.ICM.Analysis.Model.Data;
-using Welbetor.LS.ICM.Analysis.DB;
-using Welbetor.LS.ICM.Measurement.Model;
-using Welbetor.LS.ICM.Measurement.Model.Data;
-using Welbetor.LS.ICM.Models.ModelData.Data.WaveDataUtils;
-using Welbetor.LS.ICM.Models.Report.ICEFormat;
 
 
 namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat

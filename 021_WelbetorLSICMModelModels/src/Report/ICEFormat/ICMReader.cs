@@ -1000,7 +1000,8 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
             indices.col,
             indices.row,
             indices.fieldIndex,
-            indices.timeIndex);
+            indices.timeIndex,
+            null);
             // Sorted by ascending ID so callers get a stable object order.
             ret.Sort((x, y) => x.ID < y.ID ? -1 : x.ID == y.ID ? 0 : 1);
 
