@@ -103,7 +103,7 @@ namespace ICM.Tests.Model
             Assert.Equal(new[] { "a1.xml", "a2.xml" }, found.Select(r => Path.GetFileName(r.Parameter.FilePath)).OrderBy(n => n));
             var target = new EnvironmentControlParameter { CoverType = ECoverType.BlueWhite, AttachmentType = 2, EnvironmentControlTableType = 1 };
             Assert.Equal("a2.xml", found.Where(r => new EnvironmentControlParameterAbstractComparer2().Equals(target, r.Parameter)).Single().ResultFileInfo.Name);
-            Assert.Empty(found.Where(r => new EnvironmentControlParameterAbstractComparer1().Equals(new EnvironmentControlParameter { CoverType = ECoverType.CQ1, AttachmentType = 2 }, r.Parameter)));
+            Assert.DoesNotContain(found, r => new EnvironmentControlParameterAbstractComparer1().Equals(new EnvironmentControlParameter { CoverType = ECoverType.CQ1, AttachmentType = 2 }, r.Parameter));
             Assert.Empty(EnvironmentControlParameterIO.SearchAll(Path.Combine(dir, "none")));
         }
 
