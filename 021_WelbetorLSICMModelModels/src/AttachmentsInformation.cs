@@ -270,13 +270,13 @@ namespace Welbetor.LS.ICM.Model.Models
 
             schema.Attachment attachment = null;
             // Target = 1
-            if (pathData.Target == ETargetFolder.SystemFolder)
+            if (pathData.Target == ETargetFolder.System)
             {
                 string path = Path.Combine(FolderUtil.GetSystemSettingFolder(true), pathData.Value);
 
                 attachment = GetAttachment_System(pathData, path);
             }
-            else if (pathData.Target == ETargetFolder.SameFolder)
+            else if (pathData.Target == ETargetFolder.Measurement)
             {
                 string path = Path.Combine(protocolFolder, pathData.Value);
 
@@ -360,13 +360,13 @@ namespace Welbetor.LS.ICM.Model.Models
             }
             schema.AdditionalAttachment attachment = null;
             // Target = 1
-            if (pathData.Target == ETargetFolder.SystemFolder)
+            if (pathData.Target == ETargetFolder.System)
             {
                 string path = Path.Combine(FolderUtil.GetSystemSettingFolder(true), pathData.Value);
 
                 attachment = GetAdditionalAttachment_System(pathData, path);
             }
-            else if (pathData.Target == ETargetFolder.SameFolder)
+            else if (pathData.Target == ETargetFolder.Measurement)
             {
                 string path = Path.Combine(protocolFolder, pathData.Value);
 

@@ -110,11 +110,11 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 this.Dish60mms.Add(container as Dish60mm);
             }
-            else if (container.ContainerType == ESampleContainerType.Slide)
+            else if (container.ContainerType == ESampleContainerType.PreparedSlide)
             {
                 this.PreparedSlides.Add(container as PreparedSlide);
             }
-            else if (container.ContainerType == ESampleContainerType.Chamber)
+            else if (container.ContainerType == ESampleContainerType.CoverGlassChamber)
             {
                 this.CoverGlassChambers.Add(container as CoverGlassChamber);
             }
@@ -152,11 +152,11 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 this.Dish60mms.Remove(container as Dish60mm);
             }
-            else if (container.ContainerType == ESampleContainerType.Slide)
+            else if (container.ContainerType == ESampleContainerType.PreparedSlide)
             {
                 this.PreparedSlides.Remove(container as PreparedSlide);
             }
-            else if (container.ContainerType == ESampleContainerType.Chamber)
+            else if (container.ContainerType == ESampleContainerType.CoverGlassChamber)
             {
                 this.CoverGlassChambers.Remove(container as CoverGlassChamber);
             }
@@ -203,7 +203,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 string userFolderPath = Path.Combine(FolderUtil.GetUserSettingFolder(), pathData.Value);
                 container = this.GetSampleContainer_SystemAndUser(pathData, userFolderPath, ETargetFolder.User);
             }
-            else if (pathData.Target == ETargetFolder.SameProtocolFile)
+            else if (pathData.Target == ETargetFolder.Measurement)
             {
                 string sameFolderPath = Path.Combine(protocolFolder, pathData.Value);
                 if (File.Exists(sameFolderPath))
@@ -267,11 +267,11 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 systemContainers.AddRange(this.dishes);
             }
-            else if (protocolContainer.ContainerType == ESampleContainerType.Slide)
+            else if (protocolContainer.ContainerType == ESampleContainerType.PreparedSlide)
             {
                 systemContainers.AddRange(this.preparedSlides);
             }
-            else if (protocolContainer.ContainerType == ESampleContainerType.Chamber)
+            else if (protocolContainer.ContainerType == ESampleContainerType.CoverGlassChamber)
             {
                 systemContainers.AddRange(this.coverGlassChambers);
             }
@@ -544,7 +544,7 @@ namespace Welbetor.LS.ICM.Model.Models
                     returnVal = true;
                 }
             }
-            else if (container.ContainerType == ESampleContainerType.Slide)
+            else if (container.ContainerType == ESampleContainerType.PreparedSlide)
             {
                 if (this.ContainsReadPath(this.PreparedSlides, container.ReadPath, isCheckHash, container.XMLDataHash, out tempTargetIndex) == true)
                 {
@@ -556,7 +556,7 @@ namespace Welbetor.LS.ICM.Model.Models
                     returnVal = true;
                 }
             }
-            else if (container.ContainerType == ESampleContainerType.Chamber)
+            else if (container.ContainerType == ESampleContainerType.CoverGlassChamber)
             {
                 if (this.ContainsReadPath(this.CoverGlassChambers, container.ReadPath, isCheckHash, container.XMLDataHash, out tempTargetIndex) == true)
                 {

@@ -312,7 +312,7 @@ namespace Welbetor.LS.ICM.Model.Models {
             if (attachment != null) {
                 this.measurementProtocol.MeasurementTarget.AttachmentPath = new PathData {
                     Name = attachment.ProductInformation.Name,
-                    Target = ETargetFolder.SystemFolder,
+                    Target = ETargetFolder.System,
                     Value = "SystemConfiguration" + Path.DirectorySeparatorChar + "Attachment" + Path.DirectorySeparatorChar + Path.GetFileName(attachment.ReadPath),
                     DataVersion = attachment.StructVersion,
                     DataHash = attachment.XMLDataHash.ToString()
@@ -341,7 +341,7 @@ namespace Welbetor.LS.ICM.Model.Models {
 
                 this.measurementProtocol.MeasurementTarget.AdditionalAttachmentPath = new PathData {
                     Name = additionalAttachment.ProductInformation.Name,
-                    Target = ETargetFolder.SystemFolder,
+                    Target = ETargetFolder.System,
                     Value = "SystemConfiguration" + Path.DirectorySeparatorChar + "Attachment" + Path.DirectorySeparatorChar + Path.GetFileName(additionalAttachment.ReadPath),
                     DataVersion = additionalAttachment.StructVersion,
                     DataHash = additionalAttachment.XMLDataHash.ToString()
@@ -369,7 +369,7 @@ namespace Welbetor.LS.ICM.Model.Models {
                 this.measurementProtocol.MeasurementTarget.ContainerPath = new PathData {
                     Name = sampleContainer.FileInformation.Name,
                     Target = sampleContainer.TargetFolder,
-                    Value = (sampleContainer.TargetFolder == ETargetFolder.SystemFolder ? "SystemConfiguration" : "UserConfiguration")
+                    Value = (sampleContainer.TargetFolder == ETargetFolder.System ? "SystemConfiguration" : "UserConfiguration")
                             + Path.DirectorySeparatorChar + "Container" + Path.DirectorySeparatorChar + Path.GetFileName(sampleContainer.ReadPath),
                     DataVersion = sampleContainer.StructVersion,
                     DataHash = sampleContainer.XMLDataHash.ToString()

@@ -37,5 +37,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
             get { return this.micron / 1000M; }
             set { this.micron = value * 1000M; }
         }
+    
+        /// <summary>
+        /// モーターのパルス数に換算する(最も近い整数に丸める)。
+        /// </summary>
+        /// <param name="micronParPulse">1パルスあたりの移動量[μm]</param>
+        public int GetPulse(decimal micronParPulse)
+        {
+            return (int)decimal.Round(this.micron / micronParPulse);
+        }
     }
 }

@@ -28,6 +28,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 用途 </summary>
         public PurposeType Purpose { get; set; }
 
+        /// <summary> レンズの観察原点の絶対位置[mm](装置から読み出す値で、保存しない) </summary>
+        public decimal ObserveOrignAbs_mm { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する(IsLongLens, Purpose は省略可、他は必須)
         /// </summary>

@@ -1,0 +1,359 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 試料容器定義の基底クラス。ウェル配置(<see cref="IWellHandling"/> のメンバ)、底面ガラスの厚さ・屈折率と、
+    /// 定義ファイルの入出力・同一性判定(ハッシュ)を持つ。
+    /// </summary>
+    [Serializable]
+    public abstract class SampleContainer : ICloneable
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "SampleContainer";
+
+        /// <summary> 構造バージョン </summary>
+        private const string Struct_Version = "1.0";
+
+        /// <summary> 定義内容のハッシュ値(未計算なら null) </summary>
+        [NonSerialized]
+        private int? xmlDataHash;
+
+        /// <summary> AF で補正したカバーガラス厚(未補正なら null) </summary>
+        private decimal? afCorrectedCoverGlassThickness_mm;
+
+        /// <summary> 構造バージョン </summary>
+        public string StructVersion { get; set; } = Struct_Version;
+
+        /// <summary> ファイル情報 </summary>
+        public FileInformation FileInformation { get; set; }
+
+        /// <summary> 製造元 </summary>
+        public string Manufacturer { get; set; }
+
+        /// <summary> 製品番号 </summary>
+        public string ProductID { get; set; }
+
+        /// <summary> 識別番号 </summary>
+        public string ID_Number { get; set; }
+
+        /// <summary> 容器種別の表示名 </summary>
+        [XmlIgnore]
+        public abstract string ContainerTypeName { get; }
+
+        /// <summary> 容器種別 </summary>
+        [XmlIgnore]
+        public abstract ESampleContainerType ContainerType { get; }
+
+        /// <summary> 読み込んだフォルダの種別(保存しない) </summary>
+        [XmlIgnore]
+        public ETargetFolder TargetFolder { get; set; }
+
+        /// <summary> 読み込んだファイルのパス(保存しない) </summary>
+        [XmlIgnore]
+        public string ReadPath { get; set; }
+
+        /// <summary> 以前の版の定義内容のハッシュ値(プロトコルの参照照合用) </summary>
+        public List<string> LegacyHashList { get; set; } = new List<string>();
+
+        #region ウェル配置(IWellHandling)
+
+        /// <summary> ウェル数 </summary>
+        [XmlIgnore]
+        public int WellCount { get { return this.RowCount * this.ColumnCount; } }
+
+        /// <summary> 行数 </summary>
+        public int RowCount { get; set; } = 1;
+
+        /// <summary> 列数 </summary>
+        public int ColumnCount { get; set; } = 1;
+
+        /// <summary> 容器の幅[mm] </summary>
+        public decimal Width_mm { get; set; }
+
+        /// <summary> 容器の高さ(奥行方向)[mm] </summary>
+        public decimal Height_mm { get; set; }
+
+        /// <summary> 容器の深さ[mm] </summary>
+        public decimal Depth_mm { get; set; }
+
+        /// <summary> 列ピッチ[mm] </summary>
+        public decimal ColumnPitch_mm { get; set; }
+
+        /// <summary> 行ピッチ[mm] </summary>
+        public decimal RowPitch_mm { get; set; }
+
+        /// <summary> 左端ウェル中心の左端からの距離[mm] </summary>
+        public decimal LeftMargin_mm { get; set; }
+
+        /// <summary> 左端ウェル中心の補正値[mm] </summary>
+        public decimal LeftMarginOffset_mm { get; set; }
+
+        /// <summary> 上端ウェル中心の上端からの距離[mm] </summary>
+        public decimal TopMargin_mm { get; set; }
+
+        /// <summary> 上端ウェル中心の補正値[mm] </summary>
+        public decimal TopMarginOffset_mm { get; set; }
+
+        /// <summary> ウェル開口部の幅[mm] </summary>
+        public decimal WellTopWidth_mm { get; set; }
+
+        /// <summary> ウェル開口部の高さ[mm] </summary>
+        public decimal WellTopHeight_mm { get; set; }
+
+        /// <summary> ウェル底面の幅[mm] </summary>
+        public decimal WellBottomWidth_mm { get; set; }
+
+        /// <summary> ウェル底面の高さ[mm] </summary>
+        public decimal WellBottomHeight_mm { get; set; }
+
+        /// <summary> ウェル形状 </summary>
+        public ShapeType WellShape { get; set; }
+
+        /// <summary> ウェル内液量[μl] </summary>
+        public decimal WellVolume_ul { get; set; }
+
+        #endregion
+
+        #region 底面・光学
+
+        /// <summary> 容器の設置面から底面下側までの高さ(スカート高)[mm] </summary>
+        public decimal BottomHeight_mm { get; set; }
+
+        /// <summary> 観察する底面(試料側ガラス)の厚さ[mm] </summary>
+        public decimal SampleThickness_mm { get; set; }
+
+        /// <summary> カバーガラス厚[mm] </summary>
+        public decimal CoverGlassThickness_mm { get; set; }
+
+        /// <summary> カバーガラスの屈折率(0 は未設定でガラスの標準値を使う) </summary>
+        public decimal CoverGlassRefractiveIndex { get; set; }
+
+        /// <summary> 培地の屈折率 </summary>
+        public decimal MediumRefractiveIndex { get; set; } = RefractiveIndexes.Water;
+
+        /// <summary> 材質 </summary>
+        public MaterialType Material { get; set; }
+
+        /// <summary>
+        /// AF で補正したカバーガラス厚[mm]。補正前はカバーガラス厚を返す(保存しない)。
+        /// </summary>
+        [XmlIgnore]
+        public decimal AFCrrectedCoverGlassThickness_mm
+        {
+            get { return this.afCorrectedCoverGlassThickness_mm ?? this.CoverGlassThickness_mm; }
+            set { this.afCorrectedCoverGlassThickness_mm = value; }
+        }
+
+        /// <summary>
+        /// 一般ディッシュの底面を基準とした、この容器の観察面の高さ[mm]。
+        /// </summary>
+        [XmlIgnore]
+        public virtual decimal OffsetFromObservOrigin_mm
+        {
+            get { return -Dish.GeneralDishesBottomOffset_mm + this.BottomHeight_mm + this.SampleThickness_mm; }
+        }
+
+        /// <summary>
+        /// AF の2ピーク目(底面ガラスの上下面)を検出できる容器かどうか。ガラス底面の容器で true。
+        /// </summary>
+        [XmlIgnore]
+        public virtual bool IsAF2ndPeekDetectable
+        {
+            get { return this.Material == MaterialType.Glass; }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// 定義内容のハッシュ値(ファイル情報と旧ハッシュ一覧を除いた内容から求める)。
+        /// 初回の参照で求めた値を保持し、<see cref="UpdateDataHash"/> で求め直す。
+        /// </summary>
+        [XmlIgnore]
+        public int XMLDataHash
+        {
+            get
+            {
+                if (this.xmlDataHash == null)
+                {
+                    this.UpdateDataHash();
+                }
+
+                return this.xmlDataHash.Value;
+            }
+        }
+
+        /// <summary>
+        /// 現在の定義内容からハッシュ値を求め直す。
+        /// </summary>
+        public void UpdateDataHash()
+        {
+            this.xmlDataHash = ComputeHash(this.GetHashInformationElement());
+        }
+
+        /// <summary>
+        /// 要素の内容から、実行環境によらないハッシュ値を求める。
+        /// </summary>
+        internal static int ComputeHash(XElement element)
+        {
+            string text = element.ToString(SaveOptions.DisableFormatting);
+            using (var md5 = MD5.Create())
+            {
+                return BitConverter.ToInt32(md5.ComputeHash(Encoding.UTF8.GetBytes(text)), 0);
+            }
+        }
+
+        /// <summary>
+        /// AF で補正した値を破棄する。
+        /// </summary>
+        public void ClearAFCorrectedItems()
+        {
+            this.afCorrectedCoverGlassThickness_mm = null;
+        }
+
+        /// <summary>
+        /// ファイル名(FileInformation.Name)を容器種別と製品番号による最新の名前にする。
+        /// </summary>
+        public void UpdateFilename()
+        {
+            this.FileInformation.Name = MakeFileName(this.ContainerType, this.ProductID);
+        }
+
+        /// <summary>
+        /// 容器種別と製品番号からファイル名(拡張子なし)を作る。
+        /// </summary>
+        protected static string MakeFileName(ESampleContainerType type, string productID)
+        {
+            var name = new StringBuilder(type + "_" + productID);
+            foreach (char c in Path.GetInvalidFileNameChars())
+            {
+                name.Replace(c, '_');
+            }
+
+            return name.ToString();
+        }
+
+        /// <summary>
+        /// 同一性判定に使う内容の要素(ファイル情報と旧ハッシュ一覧を除く)。
+        /// </summary>
+        public XElement GetHashInformationElement()
+        {
+            XElement element = this.GetElement();
+            XNamespace ns = ICMSchemaUtil.NS;
+            element.Elements(ns + nameof(this.FileInformation)).Remove();
+            element.Elements(ns + nameof(this.LegacyHashList)).Remove();
+            return element;
+        }
+
+        /// <summary>
+        /// XElementを取得する
+        /// </summary>
+        public XElement GetElement()
+        {
+            return SchemaObjectIO.ToElement(this, Element_Name, typeof(SampleContainer));
+        }
+
+        /// <summary>
+        /// xmlからインスタンスを生成する(要素の Type 属性の型で生成)
+        /// </summary>
+        public static SampleContainer GetInstance(XElement element)
+        {
+            return (SampleContainer)SchemaObjectIO.FromElement(element, typeof(SampleContainer));
+        }
+
+        /// <summary>
+        /// ファイルから読み込み、読込パスを記録する。
+        /// </summary>
+        public static SampleContainer Load(string path)
+        {
+            return Load(path, true);
+        }
+
+        /// <summary>
+        /// ファイルから読み込む。
+        /// </summary>
+        /// <param name="path">パス</param>
+        /// <param name="setReadPath">読込パス(<see cref="ReadPath"/>)を記録するか</param>
+        public static SampleContainer Load(string path, bool setReadPath)
+        {
+            SampleContainer container = GetInstance(ICMSchemaUtil.Load(path));
+            if (setReadPath)
+            {
+                container.ReadPath = path;
+            }
+
+            return container;
+        }
+
+        /// <summary>
+        /// ファイルに保存します(作成者・作成日時は新しいファイルのときだけ記録)。
+        /// </summary>
+        public void Save(string path)
+        {
+            if (!File.Exists(path))
+            {
+                this.FileInformation.CreateTime = DateTimeOffset.Now;
+                this.FileInformation.CreateUser = Environment.UserName;
+            }
+
+            this.FileInformation.LastUpdateTime = DateTimeOffset.Now;
+            this.FileInformation.LastUpdateUser = Environment.UserName;
+            ICMSchemaUtil.Save(path, this.GetElement());
+        }
+
+        /// <summary>
+        /// 複製する(ファイル情報と旧ハッシュ一覧も複製する)。
+        /// </summary>
+        public virtual object Clone()
+        {
+            var clone = (SampleContainer)this.MemberwiseClone();
+            clone.FileInformation = (FileInformation)this.FileInformation?.Clone();
+            clone.LegacyHashList = this.LegacyHashList == null ? null : new List<string>(this.LegacyHashList);
+            return clone;
+        }
+
+        public override string ToString()
+        {
+            return this.ContainerTypeName + "#" + this.ID_Number + ", " + this.Manufacturer + ", " + this.ProductID;
+        }
+
+        /// <summary>
+        /// 既定定義の共通項目を設定する。
+        /// </summary>
+        protected static T Create<T>(string manufacturer, string productID, string version) where T : SampleContainer, new()
+        {
+            var item = new T { Manufacturer = manufacturer, ProductID = productID };
+            item.FileInformation = new FileInformation
+            {
+                Name = MakeFileName(item.ContainerType, productID),
+                Version = version,
+                CreateTime = DateTimeOffset.Now,
+                CreateUser = "Welbetor",
+            };
+            return item;
+        }
+
+        /// <summary>
+        /// ウェル配置を設定する。
+        /// </summary>
+        protected void SetGrid(int rows, int columns, decimal pitch_mm, decimal leftMargin_mm, decimal topMargin_mm, decimal wellSize_mm, ShapeType shape)
+        {
+            this.RowCount = rows;
+            this.ColumnCount = columns;
+            this.ColumnPitch_mm = pitch_mm;
+            this.RowPitch_mm = pitch_mm;
+            this.LeftMargin_mm = leftMargin_mm;
+            this.TopMargin_mm = topMargin_mm;
+            this.WellTopWidth_mm = this.WellTopHeight_mm = this.WellBottomWidth_mm = this.WellBottomHeight_mm = wellSize_mm;
+            this.WellShape = shape;
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 試料容器・アタッチメント定義の XML 入出力。公開の読み書き可能なプロパティ
+    /// (<see cref="XmlIgnoreAttribute"/> を除く)を、単純型は属性、クラスは子要素、リストは項目要素として書く。
+    /// 宣言型と実際の型が異なるときは Type 属性に型名を書き、読込時にその型で生成する。
+    /// </summary>
+    internal static class SchemaObjectIO
+    {
+        private const string TypeAttribute = "Type";
+        private const string ItemElement = "Item";
+
+        /// <summary>
+        /// オブジェクトを要素にする。
+        /// </summary>
+        public static XElement ToElement(object source, string name, Type declaredType)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            var element = new XElement(ns + name);
+            Type type = source.GetType();
+            if (type != declaredType)
+            {
+                element.SetAttributeValue(TypeAttribute, type.FullName + ", " + type.Assembly.GetName().Name);
+            }
+
+            foreach (PropertyInfo property in GetProperties(type))
+            {
+                object value = property.GetValue(source, null);
+                if (value == null)
+                {
+                    continue;
+                }
+
+                Type propertyType = property.PropertyType;
+                if (IsSimple(propertyType))
+                {
+                    element.SetAttributeValue(ns + property.Name, ToText(value));
+                }
+                else if (GetItemType(propertyType) is Type itemType)
+                {
+                    var list = new XElement(ns + property.Name);
+                    foreach (object item in (IEnumerable)value)
+                    {
+                        list.Add(IsSimple(itemType) ? new XElement(ns + ItemElement, ToText(item)) : ToElement(item, ItemElement, itemType));
+                    }
+
+                    element.Add(list);
+                }
+                else
+                {
+                    element.Add(ToElement(value, property.Name, propertyType));
+                }
+            }
+
+            return element;
+        }
+
+        /// <summary>
+        /// 要素からオブジェクトを生成する。要素にない項目は生成時の値のまま残る。
+        /// </summary>
+        public static object FromElement(XElement element, Type declaredType)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            string typeName = (string)element.Attribute(TypeAttribute);
+            Type type = typeName == null ? declaredType : Type.GetType(typeName, true);
+            object target = Activator.CreateInstance(type, true);
+
+            foreach (PropertyInfo property in GetProperties(type))
+            {
+                Type propertyType = property.PropertyType;
+                if (IsSimple(propertyType))
+                {
+                    XAttribute attribute = element.Attribute(ns + property.Name);
+                    if (attribute != null)
+                    {
+                        property.SetValue(target, FromText(attribute.Value, propertyType), null);
+                    }
+
+                    continue;
+                }
+
+                XElement child = element.Element(ns + property.Name);
+                if (child == null)
+                {
+                    continue;
+                }
+
+                if (GetItemType(propertyType) is Type itemType)
+                {
+                    IList items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
+                    foreach (XElement itemElement in child.Elements(ns + ItemElement))
+                    {
+                        items.Add(IsSimple(itemType) ? FromText(itemElement.Value, itemType) : FromElement(itemElement, itemType));
+                    }
+
+                    if (propertyType.IsArray)
+                    {
+                        Array array = Array.CreateInstance(itemType, items.Count);
+                        items.CopyTo(array, 0);
+                        property.SetValue(target, array, null);
+                    }
+                    else
+                    {
+                        property.SetValue(target, items, null);
+                    }
+                }
+                else
+                {
+                    property.SetValue(target, FromElement(child, propertyType), null);
+                }
+            }
+
+            return target;
+        }
+
+        private static IEnumerable<PropertyInfo> GetProperties(Type type)
+        {
+            return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.CanRead && p.GetSetMethod() != null && p.GetIndexParameters().Length == 0)
+                .Where(p => !p.IsDefined(typeof(XmlIgnoreAttribute), true))
+                .GroupBy(p => p.Name)
+                .Select(g => g.First());
+        }
+
+        private static Type GetItemType(Type type)
+        {
+            if (type.IsArray)
+            {
+                return type.GetElementType();
+            }
+
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                return type.GetGenericArguments()[0];
+            }
+
+            return null;
+        }
+
+        private static bool IsSimple(Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+                || type == typeof(DateTime) || type == typeof(DateTimeOffset);
+        }
+
+        private static string ToText(object value)
+        {
+            switch (value)
+            {
+                case bool b: return XmlConvert.ToString(b);
+                case DateTime d: return XmlConvert.ToString(d, XmlDateTimeSerializationMode.RoundtripKind);
+                case DateTimeOffset o: return XmlConvert.ToString(o);
+                case IFormattable f: return value is Enum ? value.ToString() : f.ToString(null, CultureInfo.InvariantCulture);
+                default: return value.ToString();
+            }
+        }
+
+        private static object FromText(string text, Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            if (type == typeof(string)) return text;
+            if (type.IsEnum) return Enum.Parse(type, text);
+            if (type == typeof(bool)) return XmlConvert.ToBoolean(text);
+            if (type == typeof(DateTime)) return XmlConvert.ToDateTime(text, XmlDateTimeSerializationMode.RoundtripKind);
+            if (type == typeof(DateTimeOffset)) return XmlConvert.ToDateTimeOffset(text);
+            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+    }
+}
