@@ -39,6 +39,21 @@ namespace Welbetor.LS.ICM.Util
         }
 
         /// <summary>
+        /// 指定したファイルを読み込む。ファイルが無いか読み込めない場合は null を返す。
+        /// </summary>
+        public static T Load(string path)
+        {
+            try
+            {
+                return File.Exists(path) ? XMLUtil.Load<T>(path) : null;
+            }
+            catch (System.InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
         /// 保存対象をファイルに書き込む。
         /// </summary>
         public void Save()

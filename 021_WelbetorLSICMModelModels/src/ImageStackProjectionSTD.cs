@@ -2,7 +2,6 @@ using Welbetor.LS.ICM.Analysis.ImageAnalyzing;
 using System;
 using System.Collections.Generic;
 
-using Welbetor.LS.ICM.ImageLib.Workflows;
 using Welbetor.LS.ICM.ImageLib.Images;
 
 namespace Welbetor.LS.ICM.Model.Models

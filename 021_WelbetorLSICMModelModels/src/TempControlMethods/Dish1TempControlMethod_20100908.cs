@@ -50,7 +50,7 @@ namespace Welbetor.LS.ICM.Model.Models.TempControlMethods
             // Immersion lenses use the higher factor 0.45; a dry lens uses 0.23. An immersion type
             // missing from this table throws KeyNotFoundException.
             var varyTemp = new System.Collections.Generic.Dictionary<ImmersionType, float> {
-                                { ImmersionType.None, 0.23f},
+                                { ImmersionType.Dry, 0.23f},
                                 { ImmersionType.Silicone, 0.45f},
                                 { ImmersionType.Glycerin, 0.45f},
                                 { ImmersionType.Water, 0.45f},

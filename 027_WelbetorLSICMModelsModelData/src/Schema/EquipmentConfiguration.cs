@@ -47,6 +47,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 蛍光フィルタ一覧 </summary>
         public EmissionFilterList EmissionFilters { get; set; } = new EmissionFilterList();
 
+        /// <summary> 搭載オプションユニット(ICM、無ければ null) </summary>
+        public OptionUnitsICM OptionUnitsICM { get; set; }
+
+        /// <summary> 搭載オプションユニット(CV1000、無ければ null) </summary>
+        public OptionUnitsCV1000 OptionUnitsCV1000 { get; set; }
+
         /// <summary> カメラの接続先一覧(XML にはまだ保存しない) </summary>
         public List<CameraPortInfo> CameraPortInfos { get; set; } = new List<CameraPortInfo>();
 
@@ -86,6 +92,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 FileInformation = FileInformation.GetInstance(element.Element(ns + "FileInformation")),
                 LightSourceList = LightSourceList.GetInstance(element.Element(ns + LightSourceList.Element_Name)),
                 EmissionFilters = EmissionFilterList.GetInstance(element.Element(ns + EmissionFilters_Element_Name)),
+                OptionUnitsICM = GetOptional<OptionUnitsICM>(element, OptionUnitsICM.Element_Name),
+                OptionUnitsCV1000 = GetOptional<OptionUnitsCV1000>(element, OptionUnitsCV1000.Element_Name),
             };
         }
 
@@ -102,7 +110,29 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement filters = this.EmissionFilters.GetElement();
             filters.Name = ns + EmissionFilters_Element_Name;
             element.Add(filters);
+            AddOptional(element, this.OptionUnitsICM, OptionUnitsICM.Element_Name);
+            AddOptional(element, this.OptionUnitsCV1000, OptionUnitsCV1000.Element_Name);
             return element;
+        }
+
+        /// <summary>
+        /// 省略可能な子要素を読む(無ければ null)。
+        /// </summary>
+        private static T GetOptional<T>(XElement element, string name) where T : class
+        {
+            XElement child = element.Element(ICMSchemaUtil.NS + name);
+            return child == null ? null : (T)SchemaObjectIO.FromElement(child, typeof(T));
+        }
+
+        /// <summary>
+        /// 省略可能な子要素を書く(null なら書かない)。
+        /// </summary>
+        private static void AddOptional(XElement element, object value, string name)
+        {
+            if (value != null)
+            {
+                element.Add(SchemaObjectIO.ToElement(value, name, value.GetType()));
+            }
         }
 
         /// <summary>
@@ -122,6 +152,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 },
                 LightSourceList = new LightSourceList { Laser.GenDefault_405nm(), Laser.GenDefault_488nm(), Laser.GenDefault_561nm(), Laser.GenDefault_640nm() },
                 EmissionFilters = new EmissionFilterList { EmissionFilter.GenDefault_BP525_50() },
+                OptionUnitsICM = new OptionUnitsICM { IsTemperatureControlUnit = true, IsAutoFocusUnit = true },
             };
         }
     }

@@ -1,26 +1,18 @@
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 
-using Welbetor.LS.ICM.Language;
 using Welbetor.LS.ICM.Models.ModelData;
 
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.Report;
 using System.Windows;
 
 
-using Welbetor.LS.ICM.Consts;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Model.ViewModels;
 
 using Welbetor.LS.ICM.Utility;
 using Welbetor.LS.ICM.Model.Models.R104;
-using Welbetor.LS.ICM.Units.ImageProcessorIpcLib;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.Units.MeasurementIPCModel;
-using Welbetor.LS.ICM.Model.Models.MacroImaging;
-using Welbetor.LS.ICM.Utils;
-using Welbetor.LS.ICM.Model.Messages;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 
 

@@ -1,0 +1,27 @@
+using System;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Primitive
+{
+    /// <summary>
+    /// 平面上の座標(単位は使う側による)
+    /// </summary>
+    [Serializable]
+    public class Coord : ICloneable
+    {
+        /// <summary> X </summary>
+        public decimal X { get; set; }
+
+        /// <summary> Y </summary>
+        public decimal Y { get; set; }
+
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
+
+        public override string ToString()
+        {
+            return "(" + this.X + ", " + this.Y + ")";
+        }
+    }
+}

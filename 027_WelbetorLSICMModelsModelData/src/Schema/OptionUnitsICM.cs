@@ -1,0 +1,34 @@
+using System;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 搭載オプションユニット(ICM)
+    /// </summary>
+    [Serializable]
+    public class OptionUnitsICM : ICloneable
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "OptionUnitsICM";
+
+        /// <summary> 温度制御ユニット </summary>
+        public bool IsTemperatureControlUnit { get; set; }
+
+        /// <summary> オートフォーカスユニット </summary>
+        public bool IsAutoFocusUnit { get; set; }
+
+        /// <summary> 明視野ランプユニット </summary>
+        public bool IsBrightFieldLampUnit { get; set; }
+
+        /// <summary> 位相差ランプユニット </summary>
+        public bool IsPhaseLampUnit { get; set; }
+
+        /// <summary> ガスミキサーユニット </summary>
+        public bool IsGasMixerUnit { get; set; }
+
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
+    }
+}
