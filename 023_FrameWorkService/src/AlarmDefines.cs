@@ -160,4 +160,6 @@ public enum AlarmDefines
     CO2_SUPPLY_FAILURE = 9993,
     /// <summary>アラーム</summary>
     CAMERA_HEATUP = 9994,
+    /// <summary>警報</summary>
+    ENVIRON_TEMPERATURE_CONTROLLER_IS_OUT_OF_RANGE = 9995,
 }

@@ -15,5 +15,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         CHSTAGE_RR = 6,
         /// <summary>庫内空気</summary>
         CHINNERAIR = 7,
+        /// <summary>試料(サンプル近傍)</summary>
+        EICM_THERMOCONT_MATERIAL = 8,
     }
 }
