@@ -4,7 +4,6 @@ using System.Linq;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.ImageLib.ImageProcessing;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Utilities.Math;
 
 namespace Welbetor.LS.ICM.Model.Models
 {

@@ -22,6 +22,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 接続しているカメラの情報(XML には保存しない) </summary>
         public CameraConnectionInfo CameraConnectionInfo { get; set; } = new CameraConnectionInfo();
 
+        /// <summary> 割り当てたカメラ(実行時に割り当て、保存しない) </summary>
+        public Welbetor.LS.ICM.ImageLib.ICaptureDevice.ICameraAccessor Camera { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する(Binning は必須、Number は省略可)
         /// </summary>

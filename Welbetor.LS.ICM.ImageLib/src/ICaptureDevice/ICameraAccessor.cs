@@ -11,7 +11,11 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
         ICameraProperty IProperty { get; }
         /// <summary>連続撮影の前後に実行する処理</summary>
         ICameraSequenceProvider ISequenceProvider { get; }
-        /// <summary>電子回路の水平有効画素数</summary>
+        /// <summary>センサーの水平有効画素数</summary>
+        int DeviceEffectiveHorizontalPixels_pixel { get; }
+        /// <summary>センサーの垂直有効画素数</summary>
+        int DeviceEffectiveVerticalPixels_pixel { get; }
+        /// <summary>電子回路の水平有効画素数(センサーの有効画素を開口率 <see cref="CameraAperture"/> で切り詰めたもの)</summary>
         int EffectiveHorizontalPixels_pixel { get; }
         /// <summary>電子回路の垂直有効画素数</summary>
         int EffectiveVerticalPixels_pixel { get; }
@@ -48,6 +52,8 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
         public ICameraFunction IFunction => this.camera.IFunction;
         public ICameraProperty IProperty => this.camera.IProperty;
         public ICameraSequenceProvider ISequenceProvider => this.camera.ISequenceProvider;
+        public int DeviceEffectiveHorizontalPixels_pixel => this.camera.DeviceEffectiveHorizontalPixels_pixel;
+        public int DeviceEffectiveVerticalPixels_pixel => this.camera.DeviceEffectiveVerticalPixels_pixel;
         public int EffectiveHorizontalPixels_pixel => this.camera.EffectiveHorizontalPixels_pixel;
         public int EffectiveVerticalPixels_pixel => this.camera.EffectiveVerticalPixels_pixel;
         public decimal HorizonalCellSize_um => this.camera.HorizonalCellSize_um;

@@ -14,5 +14,22 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// 画像の識別子
         /// </summary>
         public System.Guid UUID { get; set; }
+
+        /// <summary>
+        /// 有効領域(ROI)で切り出すかどうか
+        /// </summary>
+        public bool IsRoiEnabled { get; set; }
+
+        /// <summary>ROI の左端[pixel]</summary>
+        public int RoiRectX { get; set; }
+
+        /// <summary>ROI の上端[pixel]</summary>
+        public int RoiRectY { get; set; }
+
+        /// <summary>ROI の幅[pixel]</summary>
+        public int RoiRectWidth { get; set; }
+
+        /// <summary>ROI の高さ[pixel]</summary>
+        public int RoiRectHeight { get; set; }
     }
 }
