@@ -149,6 +149,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         ICMAttachment                   = 3000,
         /// <summary>iCys環境制御対応タイプ</summary>
         ICMAttachmentEnviroment         = 3001,
+
+        /// <summary>手動撮影用のフォルダ ID で選ぶタイプ</summary>
+        FolderIDInManual                = 4000,
+        /// <summary>プロトコル撮影用のフォルダ ID で選ぶタイプ</summary>
+        FolderIDInProcedure             = 4001,
     }
 
     /// <summary>
@@ -229,6 +234,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         CV1000  = 0,
         ICM     = 1,
+        /// <summary>アタッチメントを基本種別で選ぶ構成</summary>
+        Based   = 2,
     }
 
     /// <summary>

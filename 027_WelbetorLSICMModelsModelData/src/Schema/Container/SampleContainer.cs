@@ -15,26 +15,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// 定義ファイルの入出力・同一性判定(ハッシュ)を持つ。
     /// </summary>
     [Serializable]
-    public abstract class SampleContainer : ICloneable
+    public abstract class SampleContainer : DefinitionFileBase, ICloneable
     {
         /// <summary> XML要素名 </summary>
         public const string Element_Name = "SampleContainer";
 
-        /// <summary> 構造バージョン </summary>
-        private const string Struct_Version = "1.0";
-
-        /// <summary> 定義内容のハッシュ値(未計算なら null) </summary>
-        [NonSerialized]
-        private int? xmlDataHash;
-
         /// <summary> AF で補正したカバーガラス厚(未補正なら null) </summary>
         private decimal? afCorrectedCoverGlassThickness_mm;
-
-        /// <summary> 構造バージョン </summary>
-        public string StructVersion { get; set; } = Struct_Version;
-
-        /// <summary> ファイル情報 </summary>
-        public FileInformation FileInformation { get; set; }
 
         /// <summary> 製造元 </summary>
         public string Manufacturer { get; set; }
@@ -52,17 +39,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 容器種別 </summary>
         [XmlIgnore]
         public abstract ESampleContainerType ContainerType { get; }
-
-        /// <summary> 読み込んだフォルダの種別(保存しない) </summary>
-        [XmlIgnore]
-        public ETargetFolder TargetFolder { get; set; }
-
-        /// <summary> 読み込んだファイルのパス(保存しない) </summary>
-        [XmlIgnore]
-        public string ReadPath { get; set; }
-
-        /// <summary> 以前の版の定義内容のハッシュ値(プロトコルの参照照合用) </summary>
-        public List<string> LegacyHashList { get; set; } = new List<string>();
 
         #region ウェル配置(IWellHandling)
 
@@ -174,44 +150,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         #endregion
 
         /// <summary>
-        /// 定義内容のハッシュ値(ファイル情報と旧ハッシュ一覧を除いた内容から求める)。
-        /// 初回の参照で求めた値を保持し、<see cref="UpdateDataHash"/> で求め直す。
-        /// </summary>
-        [XmlIgnore]
-        public int XMLDataHash
-        {
-            get
-            {
-                if (this.xmlDataHash == null)
-                {
-                    this.UpdateDataHash();
-                }
-
-                return this.xmlDataHash.Value;
-            }
-        }
-
-        /// <summary>
-        /// 現在の定義内容からハッシュ値を求め直す。
-        /// </summary>
-        public void UpdateDataHash()
-        {
-            this.xmlDataHash = ComputeHash(this.GetHashInformationElement());
-        }
-
-        /// <summary>
-        /// 要素の内容から、実行環境によらないハッシュ値を求める。
-        /// </summary>
-        internal static int ComputeHash(XElement element)
-        {
-            string text = element.ToString(SaveOptions.DisableFormatting);
-            using (var md5 = MD5.Create())
-            {
-                return BitConverter.ToInt32(md5.ComputeHash(Encoding.UTF8.GetBytes(text)), 0);
-            }
-        }
-
-        /// <summary>
         /// AF で補正した値を破棄する。
         /// </summary>
         public void ClearAFCorrectedItems()
@@ -241,25 +179,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return name.ToString();
         }
 
-        /// <summary>
-        /// 同一性判定に使う内容の要素(ファイル情報と旧ハッシュ一覧を除く)。
-        /// </summary>
-        public XElement GetHashInformationElement()
-        {
-            XElement element = this.GetElement();
-            XNamespace ns = ICMSchemaUtil.NS;
-            element.Elements(ns + nameof(this.FileInformation)).Remove();
-            element.Elements(ns + nameof(this.LegacyHashList)).Remove();
-            return element;
-        }
+        protected override string RootElementName { get { return Element_Name; } }
 
-        /// <summary>
-        /// XElementを取得する
-        /// </summary>
-        public XElement GetElement()
-        {
-            return SchemaObjectIO.ToElement(this, Element_Name, typeof(SampleContainer));
-        }
+        protected override Type RootType { get { return typeof(SampleContainer); } }
 
         /// <summary>
         /// xmlからインスタンスを生成する(要素の Type 属性の型で生成)
@@ -284,29 +206,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <param name="setReadPath">読込パス(<see cref="ReadPath"/>)を記録するか</param>
         public static SampleContainer Load(string path, bool setReadPath)
         {
-            SampleContainer container = GetInstance(ICMSchemaUtil.Load(path));
-            if (setReadPath)
-            {
-                container.ReadPath = path;
-            }
-
-            return container;
-        }
-
-        /// <summary>
-        /// ファイルに保存します(作成者・作成日時は新しいファイルのときだけ記録)。
-        /// </summary>
-        public void Save(string path)
-        {
-            if (!File.Exists(path))
-            {
-                this.FileInformation.CreateTime = DateTimeOffset.Now;
-                this.FileInformation.CreateUser = Environment.UserName;
-            }
-
-            this.FileInformation.LastUpdateTime = DateTimeOffset.Now;
-            this.FileInformation.LastUpdateUser = Environment.UserName;
-            ICMSchemaUtil.Save(path, this.GetElement());
+            return Load<SampleContainer>(path, setReadPath);
         }
 
         /// <summary>
@@ -331,13 +231,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         protected static T Create<T>(string manufacturer, string productID, string version) where T : SampleContainer, new()
         {
             var item = new T { Manufacturer = manufacturer, ProductID = productID };
-            item.FileInformation = new FileInformation
-            {
-                Name = MakeFileName(item.ContainerType, productID),
-                Version = version,
-                CreateTime = DateTimeOffset.Now,
-                CreateUser = "Welbetor",
-            };
+            item.FileInformation = CreateFileInformation(MakeFileName(item.ContainerType, productID), version);
             return item;
         }
 
