@@ -11,7 +11,7 @@ using System.Xml;
 using MathNet.Numerics.LinearAlgebra.Double;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
+using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Models.ModelData;

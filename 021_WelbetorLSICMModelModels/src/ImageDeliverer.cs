@@ -18,7 +18,7 @@ using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Events;
 using Welbetor.LS.ICM.Util;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
+using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.FrameWorkService;
 

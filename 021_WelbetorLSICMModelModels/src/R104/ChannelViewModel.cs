@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
+using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Utility;

@@ -54,7 +54,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public OptionUnitsCV1000 OptionUnitsCV1000 { get; set; }
 
         /// <summary> カメラの接続先一覧(XML にはまだ保存しない) </summary>
-        public List<CameraPortInfo> CameraPortInfos { get; set; } = new List<CameraPortInfo>();
+        public List<CameraPortInformation> CameraPortInfos { get; set; } = new List<CameraPortInformation>();
 
         /// <summary>
         /// ファイルから読み込みます。

@@ -50,7 +50,7 @@ namespace ICM.Tests.CV8kMetadata
             result.CameraApertureResults.StitchParameter.IsStitchEnabled = true;
             var equip = EquipmentConfiguration.GenDefault();
             equip.LightSourceList.RemoveAll(source => source.LightSourceIndex > 2);
-            var port = new CameraPortInfo { Number = 1 };
+            var port = new CameraPortInformation { Number = 1 };
             port.CameraParameter.Grabber.DeviceInterfaceType = DeviceInterfaceType.Andor;
             equip.CameraPortInfos.Add(port);
             var parameter = new CV8kMetadataCreateParameter { OutputFolderType = OutputFolderType.Measurement, IsSplitChannelOfSameIndex = true };

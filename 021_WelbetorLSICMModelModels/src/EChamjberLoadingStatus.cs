@@ -1,0 +1,10 @@
+namespace Welbetor.LS.ICM.Model.Models
+{
+    /// <summary>
+    /// アタッチメント(チャンバー)の装填状態
+    /// </summary>
+    public enum EChamjberLoadingStatus
+    {
+        Unloaded,
+    }
+}

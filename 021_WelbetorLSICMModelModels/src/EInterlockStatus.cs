@@ -1,0 +1,10 @@
+namespace Welbetor.LS.ICM.Model.Models
+{
+    /// <summary>
+    /// インターロックの状態
+    /// </summary>
+    public enum EInterlockStatus
+    {
+        On,
+    }
+}

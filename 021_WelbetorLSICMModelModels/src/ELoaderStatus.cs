@@ -1,0 +1,10 @@
+namespace Welbetor.LS.ICM.Model.Models
+{
+    /// <summary>
+    /// ローダーの状態
+    /// </summary>
+    public enum ELoaderStatus
+    {
+        LoaderIdle,
+    }
+}

@@ -1,0 +1,96 @@
+using System;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+
+namespace Welbetor.LS.ICM.Model.ViewModels
+{
+    /// <summary>
+    /// 撮像の現在位置(ウェル W、エリア A、フィールド F、タイムポイント T、Z スライス Z、チャネル C、いずれも 1 始まり)
+    /// と、その各次元の数を持つカーソル。
+    /// </summary>
+    public class FootPrintCursor : ICloneable
+    {
+        /// <summary>ウェル位置</summary>
+        public int W { get; set; } = 1;
+
+        /// <summary>エリア位置</summary>
+        public int A { get; set; } = 1;
+
+        /// <summary>フィールド位置</summary>
+        public int F { get; set; } = 1;
+
+        /// <summary>タイムポイント</summary>
+        public int T { get; set; } = 1;
+
+        /// <summary>Z スライス位置</summary>
+        public int Z { get; set; } = 1;
+
+        /// <summary>チャネル位置</summary>
+        public int C { get; set; } = 1;
+
+        /// <summary>ウェル数</summary>
+        public int W_Count { get; set; } = 1;
+
+        /// <summary>エリア数</summary>
+        public int A_Count { get; set; } = 1;
+
+        /// <summary>フィールド数</summary>
+        public int F_Count { get; set; } = 1;
+
+        /// <summary>タイムポイント数</summary>
+        public int T_Count { get; set; } = 1;
+
+        /// <summary>Z スライス数</summary>
+        public int Z_Count { get; set; } = 1;
+
+        /// <summary>チャネル数</summary>
+        public int C_Count { get; set; } = 1;
+
+        /// <summary>撮像中のチャネル</summary>
+        public Channel CurrentChannel { get; set; }
+
+        /// <summary>ソフトフォーカス(Z を振った合焦用の撮像)中か</summary>
+        public bool IsSoftFocus { get; set; }
+
+        /// <summary>表示画像を必ず更新するか</summary>
+        public bool IsForceImageUpdate { get; set; }
+
+        /// <summary>ライブ画像の取得か</summary>
+        public bool IsLiveAcquisition { get; set; }
+
+        /// <summary>
+        /// タイムポイントを最初(1)に戻す。
+        /// </summary>
+        public void InitTToFirst()
+        {
+            T = 1;
+        }
+
+        /// <summary>
+        /// 記録モードによらない項目(撮像位置、各次元の数、撮像中のチャネル)を target に写す。
+        /// タイムポイントと画像更新の状態は写さない。
+        /// </summary>
+        public void CopyCommonItem(FootPrintCursor target)
+        {
+            target.W = W;
+            target.A = A;
+            target.F = F;
+            target.Z = Z;
+            target.C = C;
+            target.W_Count = W_Count;
+            target.A_Count = A_Count;
+            target.F_Count = F_Count;
+            target.Z_Count = Z_Count;
+            target.C_Count = C_Count;
+            target.CurrentChannel = CurrentChannel;
+            target.IsSoftFocus = IsSoftFocus;
+        }
+
+        /// <summary>
+        /// 値をすべて写した別のカーソルを返す(チャネルは同じものを指す)。
+        /// </summary>
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Welbetor.LS.ICM.Model.ViewModels
+{
+    /// <summary>
+    /// 撮像中の画像(プレビュー表示、MIP/SUM、マップ)をまとめて持つ。
+    /// </summary>
+    public class MeasurementPrevirewData
+    {
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 対物レンズごとの AF パラメータの一覧(システム条件フォルダの AutoFocusParameterList.xml)
+    /// </summary>
+    [Serializable]
+    public class AutoFocusParameterList : List<AutoFocusParameter>
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "AutoFocusParameterList";
+
+        private const string Item_Element_Name = "AutoFocusParameter";
+
+        /// <summary>
+        /// AF を使わない対物レンズの製品名
+        /// </summary>
+        public string[] AFDisableLensNameList { get; set; } = new string[0];
+
+        /// <summary>
+        /// ファイルから読み込みます。
+        /// </summary>
+        public static AutoFocusParameterList Load(string path)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = ICMSchemaUtil.Load(path);
+            var list = new AutoFocusParameterList();
+            XElement disabled = element.Element(ns + nameof(AFDisableLensNameList));
+            if (disabled != null)
+            {
+                list.AFDisableLensNameList = disabled.Elements(ns + "Name").Select(e => e.Value).ToArray();
+            }
+            list.AddRange(element.Elements(ns + Item_Element_Name)
+                .Select(e => (AutoFocusParameter)SchemaObjectIO.FromElement(e, typeof(AutoFocusParameter))));
+            return list;
+        }
+
+        /// <summary>
+        /// ファイルに保存します。
+        /// </summary>
+        public void Save(string path)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            var element = new XElement(ns + Element_Name,
+                new XElement(ns + nameof(AFDisableLensNameList), (AFDisableLensNameList ?? new string[0]).Select(n => new XElement(ns + "Name", n))),
+                this.Select(p => SchemaObjectIO.ToElement(p, Item_Element_Name, typeof(AutoFocusParameter))));
+            ICMSchemaUtil.Save(path, element);
+        }
+
+        /// <summary>
+        /// パラメータの無い一覧(対物レンズごとの値は装置で設定する)
+        /// </summary>
+        public static AutoFocusParameterList GenDefault()
+        {
+            return new AutoFocusParameterList();
+        }
+    }
+
+    /// <summary>
+    /// 一つの対物レンズの AF パラメータ(検出するピークと液浸・レンジの組み合わせごと)
+    /// </summary>
+    [Serializable]
+    public class AutoFocusParameter
+    {
+        /// <summary> 対物レンズの製品名 </summary>
+        public string ProductName { get; set; }
+
+        /// <summary> 第1ピーク(全試料、短レンジ) </summary>
+        public AutoFocusPeakParameter Peak1AnyShortParameter { get; set; }
+
+        /// <summary> 第2ピーク(液体、短レンジ) </summary>
+        public AutoFocusPeakParameter Peak2LiqShortParameter { get; set; }
+
+        /// <summary> 第2ピーク(空気、長レンジ) </summary>
+        public AutoFocusPeakParameter Peak2AirLongParameter { get; set; }
+
+        /// <summary> 第2ピーク(液体、長レンジ) </summary>
+        public AutoFocusPeakParameter Peak2LiqLongParameter { get; set; }
+    }
+
+    /// <summary>
+    /// AF ユニットに送るピーク検出のパラメータ
+    /// </summary>
+    [Serializable]
+    public class AutoFocusPeakParameter
+    {
+        /// <summary> ゲイン </summary>
+        public int GAIN { get; set; }
+
+        /// <summary> 記録しきい値 </summary>
+        public int RECTHRESH { get; set; }
+
+        /// <summary> 平均回数1 </summary>
+        public int AVRGNUM1 { get; set; }
+
+        /// <summary> 平均回数2 </summary>
+        public int AVRGNUM2 { get; set; }
+
+        /// <summary> カバーガラス範囲 </summary>
+        public int CGRANGE { get; set; }
+
+        /// <summary> 観察オフセット </summary>
+        public int OBSOFFSET { get; set; }
+
+        /// <summary> 記録長 </summary>
+        public int RECLEN { get; set; }
+
+        /// <summary> 記録間隔(null なら装置の値のまま) </summary>
+        public int? RECINTERVAL { get; set; }
+    }
+}
