@@ -29,5 +29,51 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             param.Grabber.Name = GrabberName.Nodevice;
             return param;
         }
+
+        /// <summary>
+        /// CameraLink(またはカメラ専用の接続)でつなぐカメラのパラメータ。
+        /// カメラ設定ファイルは cameraDataFolder\cameraDirectory\機種名.xml、グラバ設定ファイルは grabberDataFolder\grabberFile
+        /// (grabberFile が空なら設定ファイル無し)。
+        /// </summary>
+        public static CameraParameter CreateCameraLinkParameter(CameraName cameraName, CameraParameter.ECameraGainType gainType,
+            string cameraDataFolder, string cameraDirectory, GrabberName grabberName, DeviceInterfaceType interfaceType,
+            DeviceInterfaceName interfaceName, int deviceId, int channel, string serialPortName,
+            string grabberDataFolder, string grabberFile, ImageRotation rotation)
+        {
+            var param = new CameraParameter();
+            param.Camera.Name = cameraName;
+            param.Camera.GainType = gainType;
+            param.Camera.DataForlder = cameraDataFolder;
+            param.Camera.CamIniFileRelativePath = Path.Combine(cameraDirectory, cameraName.ToString() + ".xml");
+            param.Grabber.Name = grabberName;
+            param.Grabber.DeviceInterfaceType = interfaceType;
+            param.Grabber.DeviceInterfaceName = interfaceName;
+            param.Grabber.CameraLink.DeviceID = deviceId;
+            param.Grabber.CameraLink.Channel = channel;
+            param.Grabber.CameraLink.SerialPortName = serialPortName;
+            param.Grabber.CameraLink.DataForlder = grabberDataFolder;
+            if (!string.IsNullOrEmpty(grabberFile))
+            {
+                param.Grabber.CameraLink.IniFileRelativePathList.Add(grabberFile);
+            }
+            param.ImageRotation = rotation;
+            return param;
+        }
+
+        /// <summary>
+        /// システムコンフィグレーションフォルダから見たカメラ設定ファイルのフォルダ(Camera\機種名)
+        /// </summary>
+        public static string GetCameraDirectoryOfRelativePath(CameraName cameraName)
+        {
+            return Path.Combine("Camera", cameraName.ToString());
+        }
+
+        /// <summary>
+        /// システムコンフィグレーションフォルダから見たグラバ設定ファイルのパス(FrameGrabber\グラバ名\fileName)
+        /// </summary>
+        public static string GetFrameGrabberDirectoryOfRelativePath(GrabberName grabberName, string fileName)
+        {
+            return Path.Combine("FrameGrabber", grabberName.ToString(), fileName);
+        }
     }
 }

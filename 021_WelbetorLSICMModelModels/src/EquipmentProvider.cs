@@ -8,6 +8,7 @@ using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
+using CameraProviderItems = Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 
 namespace Welbetor.LS.ICM.Model.Models
 {
@@ -464,7 +465,7 @@ namespace Welbetor.LS.ICM.Model.Models
                                                                                                                       )
                                                                                     );
 
-            cParameter.CameraParameterKey = $"Port1," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.EImagingDevice.CMOS58.ToString() + " 2560 x 2160," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName.Zyla_5_5.ToString() + ",S.No.xxx,";
+            cParameter.CameraParameterKey = $"Port1," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.EImagingDevice.CMOS58.ToString() + " 2560 x 2160," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName.C9100_13.ToString() + ",S.No.xxx,";
             return cParameter;
         }
 

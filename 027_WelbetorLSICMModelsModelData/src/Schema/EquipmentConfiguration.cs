@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
 
@@ -26,6 +27,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 蛍光フィルタ一覧の要素名 </summary>
         public const string EmissionFilters_Element_Name = "EmissionFilters";
+
+        /// <summary> 対物レンズ一覧の要素名 </summary>
+        public const string ObjectiveLenses_Element_Name = "ObjectiveLenses";
+
+        /// <summary> カメラ接続先一覧の要素名 </summary>
+        public const string CameraPortInfos_Element_Name = "CameraPortInfos";
+
+        /// <summary> カメラ接続先の要素名 </summary>
+        private const string CameraPortInformation_Element_Name = "CameraPortInformation";
 
         /// <summary>
         /// インスタンスを初期化します。
@@ -53,8 +63,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 搭載オプションユニット(CV1000、無ければ null) </summary>
         public OptionUnitsCV1000 OptionUnitsCV1000 { get; set; }
 
-        /// <summary> カメラの接続先一覧(XML にはまだ保存しない) </summary>
+        /// <summary> カメラの接続先一覧 </summary>
         public List<CameraPortInformation> CameraPortInfos { get; set; } = new List<CameraPortInformation>();
+
+        /// <summary> 機種 </summary>
+        public EMachineType MachineType { get; set; } = EMachineType.ICM;
+
+        /// <summary> 搭載している対物レンズ </summary>
+        public List<ObjectiveLens> ObjectiveLenses { get; set; } = new List<ObjectiveLens>();
 
         /// <summary>
         /// ファイルから読み込みます。
@@ -94,6 +110,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 EmissionFilters = EmissionFilterList.GetInstance(element.Element(ns + EmissionFilters_Element_Name)),
                 OptionUnitsICM = GetOptional<OptionUnitsICM>(element, OptionUnitsICM.Element_Name),
                 OptionUnitsCV1000 = GetOptional<OptionUnitsCV1000>(element, OptionUnitsCV1000.Element_Name),
+                MachineType = (EMachineType?)(int?)element.Attribute(ns + nameof(MachineType)) ?? EMachineType.ICM,
+                ObjectiveLenses = element.Element(ns + ObjectiveLenses_Element_Name)?.Elements(ns + ObjectiveLens.Element_Name).Select(ObjectiveLens.GetInstance).ToList()
+                    ?? new List<ObjectiveLens>(),
+                CameraPortInfos = element.Element(ns + CameraPortInfos_Element_Name)?.Elements(ns + CameraPortInformation_Element_Name)
+                    .Select(e => (CameraPortInformation)SchemaObjectIO.FromElement(e, typeof(CameraPortInformation))).ToList()
+                    ?? new List<CameraPortInformation>(),
             };
         }
 
@@ -105,6 +127,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + "StructVersion", this.StructVersion);
+            element.SetAttributeValue(ns + nameof(MachineType), (int)this.MachineType);
             element.Add(this.FileInformation.GetElement("FileInformation"));
             element.Add(this.LightSourceList.GetElement());
             XElement filters = this.EmissionFilters.GetElement();
@@ -112,6 +135,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.Add(filters);
             AddOptional(element, this.OptionUnitsICM, OptionUnitsICM.Element_Name);
             AddOptional(element, this.OptionUnitsCV1000, OptionUnitsCV1000.Element_Name);
+            element.Add(new XElement(ns + ObjectiveLenses_Element_Name, this.ObjectiveLenses.Select(lens => lens.GetElement())));
+            element.Add(new XElement(ns + CameraPortInfos_Element_Name,
+                this.CameraPortInfos.Select(port => SchemaObjectIO.ToElement(port, CameraPortInformation_Element_Name, typeof(CameraPortInformation)))));
             return element;
         }
 
@@ -153,7 +179,28 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 LightSourceList = new LightSourceList { Laser.GenDefault_405nm(), Laser.GenDefault_488nm(), Laser.GenDefault_561nm(), Laser.GenDefault_640nm() },
                 EmissionFilters = new EmissionFilterList { EmissionFilter.GenDefault_BP525_50() },
                 OptionUnitsICM = new OptionUnitsICM { IsTemperatureControlUnit = true, IsAutoFocusUnit = true },
+                ObjectiveLenses = new List<ObjectiveLens> { ObjectiveLens.GenDefault_UPLSAPO10X2() },
             };
+        }
+
+        /// <summary>
+        /// ICM の既定構成(GenDefault と同じ)
+        /// </summary>
+        public static EquipmentConfiguration GenDefaultICM()
+        {
+            return GenDefault();
+        }
+
+        /// <summary>
+        /// CV1000 の既定構成(光源・フィルタ・レンズは GenDefault と同じで、オプションユニットは CV1000 のもの)
+        /// </summary>
+        public static EquipmentConfiguration GenDefaultCV1000()
+        {
+            var config = GenDefault();
+            config.MachineType = EMachineType.CV1000;
+            config.OptionUnitsICM = null;
+            config.OptionUnitsCV1000 = new OptionUnitsCV1000 { IsTemperatureControlUnit = true };
+            return config;
         }
     }
 }

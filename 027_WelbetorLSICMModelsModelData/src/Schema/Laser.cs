@@ -29,6 +29,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> シャッター設定 </summary>
         public Shutter Shutter { get; set; } = new Shutter();
 
+        /// <summary> 出力校正(LaserCalibrationList から設定し、装置構成ファイルには書かない) </summary>
+        public PowerCalibrationSetting PowerCalibrationSetting { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する(LightSourceIndex, Name, Power は必須)
         /// </summary>

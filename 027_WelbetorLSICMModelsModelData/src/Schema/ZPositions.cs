@@ -13,6 +13,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> XML要素名 </summary>
         public const string Element_Name = "ZPositions";
 
+        /// <summary> ZeroPositionUnderMarginFromObsOrg の既定値[mm](AF ユニットの無い装置の下限と同じ) </summary>
+        private const decimal Default_ZeroPositionUnderMarginFromObsOrg = 0.5M;
+
         /// <summary> 観察原点に対するディッシュ底面の補正オフセット[mm] </summary>
         public decimal ObsOrgCorrentedDishBottomOffset { get; set; }
 
@@ -24,6 +27,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> WD から差し引く AF 終了位置のオフセット[mm] </summary>
         public decimal AfEndMinusOffsetFromWD { get; set; }
+
+        /// <summary> 観察原点から Z 原点(下限)までの余裕[mm] </summary>
+        public decimal ZeroPositionUnderMarginFromObsOrg { get; set; }
 
         /// <summary>
         /// インスタンスを取得します(属性はすべて必須)。
@@ -37,6 +43,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 AfStartOffset = (decimal)element.Attribute(ns + nameof(AfStartOffset)),
                 MaxAfStartOffset = (decimal)element.Attribute(ns + nameof(MaxAfStartOffset)),
                 AfEndMinusOffsetFromWD = (decimal)element.Attribute(ns + nameof(AfEndMinusOffsetFromWD)),
+                ZeroPositionUnderMarginFromObsOrg = (decimal?)element.Attribute(ns + nameof(ZeroPositionUnderMarginFromObsOrg)) ?? Default_ZeroPositionUnderMarginFromObsOrg,
             };
         }
 
@@ -51,6 +58,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(AfStartOffset), this.AfStartOffset);
             element.SetAttributeValue(ns + nameof(MaxAfStartOffset), this.MaxAfStartOffset);
             element.SetAttributeValue(ns + nameof(AfEndMinusOffsetFromWD), this.AfEndMinusOffsetFromWD);
+            element.SetAttributeValue(ns + nameof(ZeroPositionUnderMarginFromObsOrg), this.ZeroPositionUnderMarginFromObsOrg);
             return element;
         }
 
@@ -65,6 +73,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 AfStartOffset = 0.5M,
                 MaxAfStartOffset = 1.0M,
                 AfEndMinusOffsetFromWD = 0.1M,
+                ZeroPositionUnderMarginFromObsOrg = Default_ZeroPositionUnderMarginFromObsOrg,
             };
         }
     }

@@ -32,6 +32,14 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
             return (RotateFlipType)(quarter + (flipX ? 4 : 0));
         }
 
+        /// <summary>
+        /// System.Drawing の回転・反転の種類から作る(ToRotateFlipType の逆、上下反転は使わない)
+        /// </summary>
+        public static ImageRotation CreateImageRotation(RotateFlipType type)
+        {
+            return new ImageRotation { Rotation = (int)type % 4 * 90, HorizontalFrip = (int)type >= 4, VerticalFrip = false };
+        }
+
         /// <summary>同じ回転・反転か</summary>
         public override bool Equals(object obj)
         {

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 
@@ -27,8 +29,26 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
             /// <summary>機種名</summary>
             public CameraName Name { get; set; }
 
-            /// <summary>カメラ設定ファイル(仕様・既定値を保存する XML)のパス</summary>
-            public string CamIniFile { get; set; } = "";
+            /// <summary>カメラ設定ファイル(仕様・既定値を保存する XML)のパス(DataForlder と CamIniFileRelativePath から成る)</summary>
+            [XmlIgnore]
+            public string CamIniFile
+            {
+                get { return Path.Combine(this.DataForlder ?? "", this.CamIniFileRelativePath ?? ""); }
+                set
+                {
+                    this.DataForlder = string.IsNullOrEmpty(value) ? "" : Path.GetDirectoryName(value);
+                    this.CamIniFileRelativePath = string.IsNullOrEmpty(value) ? "" : Path.GetFileName(value);
+                }
+            }
+
+            /// <summary>カメラの設定ファイルを置くフォルダ</summary>
+            public string DataForlder { get; set; } = "";
+
+            /// <summary>DataForlder から見たカメラ設定ファイルのパス</summary>
+            public string CamIniFileRelativePath { get; set; } = "";
+
+            /// <summary>ゲインの種類</summary>
+            public ECameraGainType GainType { get; set; }
 
             /// <summary>現在の仕様(カメラ生成時に設定ファイルから読み込む)</summary>
             [XmlIgnore]
@@ -79,8 +99,17 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
             /// <summary>チャンネル(1 始まり)</summary>
             public int Channel { get; set; } = 1;
 
-            /// <summary>ボードの設定ファイル(先頭を使う)</summary>
-            public List<string> IniFileList { get; set; } = new List<string>();
+            /// <summary>ボードの設定ファイル(先頭を使う、DataForlder と IniFileRelativePathList から成る)</summary>
+            public List<string> IniFileList
+            {
+                get { return this.IniFileRelativePathList.Select(file => Path.Combine(this.DataForlder ?? "", file)).ToList(); }
+            }
+
+            /// <summary>ボードの設定ファイルを置くフォルダ</summary>
+            public string DataForlder { get; set; } = "";
+
+            /// <summary>DataForlder から見たボードの設定ファイルのパス</summary>
+            public List<string> IniFileRelativePathList { get; set; } = new List<string>();
 
             /// <summary>カメラ制御用シリアルポート名</summary>
             public string SerialPortName { get; set; } = "";
