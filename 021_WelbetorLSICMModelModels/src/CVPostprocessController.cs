@@ -204,7 +204,7 @@ namespace Welbetor.LS.ICM.Model.Models
                     // Restart resumes every pending suspension so that queued jobs run again. Pass
                     // resetMode as false to leave the service suspended.
                     if (resetMode)
-                        this.ChangeStatus(CVPPMode.Restart);
+                        this.ChangeStatus(CVPPMode.ForceNormal);
                 }
                 else
                     this.isAvailablePostprocess = this.Accessor.RunPostProcessor(run_exe_timeout);

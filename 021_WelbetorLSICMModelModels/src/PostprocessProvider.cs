@@ -415,7 +415,7 @@ namespace Welbetor.LS.ICM.Model.Models
             var protocolDic = this.GetAnalysisProtocol();
 
             var dirname = new DirectoryInfo(input).Name;
-            this.AddJob(input, this.CreateTestProcess(null, CVPPFileMoveAction.None, protocolDic, 2));
+            this.AddJob(input, this.CreateTestProcess(null, CVPPFileMoveAction.Nothing, protocolDic, 2));
             var destdir2 = Path.Combine(dest, "PP_Copy");
             this.AddJob(input, this.CreateTestProcess(destdir2, CVPPFileMoveAction.Copy, protocolDic, 0));
             var destdir3 = Path.Combine(dest, "PP_CopyAnalysis");

@@ -7,6 +7,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// </summary>
     public class AnalysisProtocol
     {
+        /// <summary> 解析プロトコル名 </summary>
+        public string Name { get; set; }
+
         /// <summary>
         /// 検出するオブジェクトの設定
         /// </summary>
