@@ -5,5 +5,19 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
     /// </summary>
     public interface IStageIncubator
     {
+        /// <summary>
+        /// 現在の CO2 濃度[%]を読む。
+        /// </summary>
+        float GetCurrentCo2();
+
+        /// <summary>
+        /// DA 出力 ch の現在値を読む。
+        /// </summary>
+        int GetDaData(EStageIncubatorDaCtrlChNum ch);
+
+        /// <summary>
+        /// ポンプの状態(0 停止、1 運転)を読む。
+        /// </summary>
+        int GetPumpOn();
     }
 }
