@@ -5,7 +5,7 @@ namespace Welbetor.LS.ICM.WindowsAPI
     /// <summary>
     /// OS のメモリ・プロセス操作
     /// </summary>
-    public static class WinAPI
+    public static partial class WinAPI
     {
         /// <summary>
         /// src から dest へ count バイトを複製する(領域が重なっていてもよい)

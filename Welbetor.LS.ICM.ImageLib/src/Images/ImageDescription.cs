@@ -31,5 +31,32 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>ROI の高さ[pixel]</summary>
         public int RoiRectHeight { get; set; }
+
+        /// <summary>画像ファイルのフルパス</summary>
+        public string FileNameFullPath { get; set; }
+
+        /// <summary>測定フォルダから見た画像ファイルのパス(先頭がウェルのフォルダ)</summary>
+        public string FileNameRelativePath { get; set; }
+
+        /// <summary>ビニング</summary>
+        public int BinningNumber { get; set; } = 1;
+
+        /// <summary>撮像したチャネル(モデルのチャネル)</summary>
+        public object Channel { get; set; }
+
+        /// <summary>ウェル番号</summary>
+        public int WellNumber { get; set; }
+
+        /// <summary>対物レンズの倍率</summary>
+        public double Magnification { get; set; }
+
+        /// <summary>倍率の校正係数</summary>
+        public decimal CalibTableRow { get; set; } = 1m;
+
+        /// <summary>フラットフィールド補正した画像か</summary>
+        public bool IsFlatFieldCorrectedImage { get; set; }
+
+        /// <summary>幾何(色収差)補正した画像か</summary>
+        public bool IsGeometricCorrectedImage { get; set; }
     }
 }
