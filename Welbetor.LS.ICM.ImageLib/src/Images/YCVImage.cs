@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace Welbetor.LS.ICM.ImageLib.Images
@@ -41,6 +42,22 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// 画素データ(行優先)
         /// </summary>
         public ushort[] data;
+
+        /// <summary>
+        /// 画素データ(data と同じ配列)
+        /// </summary>
+        public ushort[] Data
+        {
+            get { return this.data; }
+        }
+
+        /// <summary>
+        /// 画素値の平均
+        /// </summary>
+        public double Mean
+        {
+            get { return this.data.Length == 0 ? 0 : this.data.Average(v => (double)v); }
+        }
 
         /// <summary>
         /// 画像幅

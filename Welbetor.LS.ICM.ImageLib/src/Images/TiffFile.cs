@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Windows.Media.Imaging;
+using BitMiracle.LibTiff.Classic;
+
+namespace Welbetor.LS.ICM.ImageLib.Images
+{
+    /// <summary>
+    /// 16bit グレーの TIFF ファイルの読み書き(NuGet BitMiracle.LibTiff.NET で行う)
+    /// </summary>
+    internal static class TiffFile
+    {
+        /// <summary>
+        /// 画像を path に書く(description があれば ImageDescription タグに入れる)
+        /// </summary>
+        public static void Write(string path, YCVImage image, TiffCompressOption compress, string description)
+        {
+            using (Tiff tiff = Tiff.Open(path, "w"))
+            {
+                if (tiff == null)
+                {
+                    throw new IOException("Cannot write TIFF file [" + path + "].");
+                }
+                tiff.SetField(TiffTag.IMAGEWIDTH, image.Width);
+                tiff.SetField(TiffTag.IMAGELENGTH, image.Height);
+                tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
+                tiff.SetField(TiffTag.BITSPERSAMPLE, 16);
+                tiff.SetField(TiffTag.ORIENTATION, Orientation.TOPLEFT);
+                tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+                tiff.SetField(TiffTag.ROWSPERSTRIP, image.Height);
+                tiff.SetField(TiffTag.COMPRESSION, ToCompression(compress));
+                if (description != null)
+                {
+                    tiff.SetField(TiffTag.IMAGEDESCRIPTION, description);
+                }
+
+                var row = new byte[image.Width * sizeof(ushort)];
+                for (int y = 0; y < image.Height; y++)
+                {
+                    Buffer.BlockCopy(image.data, y * row.Length, row, 0, row.Length);
+                    tiff.WriteScanline(row, y);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 16bit(または 8bit)グレーの TIFF を読む
+        /// </summary>
+        public static YCVImage Read(string path, out TiffCompressOption compress)
+        {
+            using (Tiff tiff = Tiff.Open(path, "r"))
+            {
+                if (tiff == null)
+                {
+                    throw new InvalidDataException("[" + path + "] is not a TIFF file.");
+                }
+                int width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
+                int height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
+                FieldValue[] bitsField = tiff.GetField(TiffTag.BITSPERSAMPLE);
+                int bits = bitsField == null ? 1 : bitsField[0].ToInt();
+                FieldValue[] compressionField = tiff.GetField(TiffTag.COMPRESSION);
+                compress = ToCompressOption(compressionField == null ? Compression.NONE : (Compression)compressionField[0].ToInt());
+                if (bits != 16 && bits != 8)
+                {
+                    throw new InvalidDataException("[" + path + "] is not a gray image of 8 or 16 bits.");
+                }
+
+                var image = new YCVImage(width, height);
+                var row = new byte[tiff.ScanlineSize()];
+                for (int y = 0; y < height; y++)
+                {
+                    tiff.ReadScanline(row, y);
+                    if (bits == 16)
+                    {
+                        Buffer.BlockCopy(row, 0, image.data, y * width * sizeof(ushort), width * sizeof(ushort));
+                    }
+                    else
+                    {
+                        for (int x = 0; x < width; x++)
+                        {
+                            image.data[y * width + x] = row[x];
+                        }
+                    }
+                }
+                image.Description.FileNameFullPath = path;
+                return image;
+            }
+        }
+
+        private static Compression ToCompression(TiffCompressOption compress)
+        {
+            switch (compress)
+            {
+                case TiffCompressOption.Lzw:
+                    return Compression.LZW;
+                case TiffCompressOption.Zip:
+                    return Compression.ADOBE_DEFLATE;
+                case TiffCompressOption.Rle:
+                    return Compression.PACKBITS;
+                default:
+                    return Compression.NONE;
+            }
+        }
+
+        private static TiffCompressOption ToCompressOption(Compression compression)
+        {
+            switch (compression)
+            {
+                case Compression.LZW:
+                    return TiffCompressOption.Lzw;
+                case Compression.ADOBE_DEFLATE:
+                case Compression.DEFLATE:
+                    return TiffCompressOption.Zip;
+                case Compression.PACKBITS:
+                    return TiffCompressOption.Rle;
+                default:
+                    return TiffCompressOption.None;
+            }
+        }
+    }
+}

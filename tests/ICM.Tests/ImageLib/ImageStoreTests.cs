@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Windows.Media.Imaging;
+using Welbetor.LS.ICM.ImageLib.Images;
+using Xunit;
+
+namespace ICM.Tests.ImageLib
+{
+    /// <summary>
+    /// Images written by the image database as 16-bit TIFF and read back by the loader, as the
+    /// flat-field correction keeps its reference images.
+    /// </summary>
+    public class ImageStoreTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(this.folder))
+            {
+                Directory.Delete(this.folder, true);
+            }
+        }
+
+        private static YCVImage Ramp(int width, int height)
+        {
+            var image = new YCVImage(width, height);
+            for (int i = 0; i < image.data.Length; i++)
+            {
+                image.data[i] = (ushort)(i * 1000);
+            }
+            return image;
+        }
+
+        [Fact]
+        public void SaveTiffImage_ThenLoad_GivesThePixelsAndTheCompressionBack()
+        {
+            YCVImage image = Ramp(4, 3);
+            image.Description.FileNameFullPath = Path.Combine(this.folder, "Sub", "a.tif");
+
+            ImageDatabase.SaveTiffImage(image, TiffCompressOption.Lzw);
+            YCVImage loaded = YCVImageLoader.LoadFromStandardTiffFile(new FileInfo(image.Description.FileNameFullPath), out TiffCompressOption compress);
+
+            Assert.Equal(TiffCompressOption.Lzw, compress);
+            Assert.Equal(4, loaded.Width);
+            Assert.Equal(3, loaded.Height);
+            Assert.Equal(image.data, loaded.data);
+        }
+
+        [Fact]
+        public void LoadFromTiffFileScaled_AtHalf_AveragesEachTwoByTwoBlock()
+        {
+            YCVImage image = Ramp(4, 2);
+            image.Description.FileNameFullPath = Path.Combine(this.folder, "b.tif");
+            ImageDatabase.SaveTiffImage(image, TiffCompressOption.None);
+
+            YCVImage half = new YCVImageLoader().LoadFromTiffFileScaled(image.Description.FileNameFullPath, 0.5);
+
+            Assert.Equal(2, half.Width);
+            Assert.Equal(1, half.Height);
+            // (0 + 1000 + 4000 + 5000) / 4 and (2000 + 3000 + 6000 + 7000) / 4
+            Assert.Equal(new ushort[] { 2500, 4500 }, half.data);
+        }
+
+        [Fact]
+        public void LoadFromStandardTiffFile_OfAFileThatIsNoTiff_Throws()
+        {
+            Directory.CreateDirectory(this.folder);
+            string path = Path.Combine(this.folder, "c.tif");
+            File.WriteAllText(path, "not a tiff");
+            Assert.Throws<InvalidDataException>(() => YCVImageLoader.LoadFromStandardTiffFile(new FileInfo(path)));
+        }
+    }
+}
