@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Welbetor.LS.ICM.DBAccessor.DBAccessor;
 using Welbetor.LS.ICM.Model.Models.Report;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
@@ -139,7 +138,7 @@ namespace Welbetor.LS.ICM.Model.Models
             string fileNameFullPath;
             do
             {
-                // Example: well 3, field 12, time 5, z 2, valid default type, one collision, gives
+                // Example: well 3, field 12, time 5, z 2, slice image, one collision, gives
                 // "Image_W03F012T005Z002(1).png". The zero-padded widths set only a minimum, so
                 // 1000 still prints all four digits.
                 string fileName = "Image_" +
@@ -475,12 +474,12 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// For a valid default type the name gets the zero-padded index, for example "Z007". For
+        /// For a slice image the name gets the zero-padded index, for example "Z007". For
         /// any other type it gets the enum name after "Z", and zIndex is ignored.
         /// </summary>
         private string GetZNameStr(int zIndex, ZImageType zImageType)
         {
-            if (zImageType == ZImageType.DefaultValid)
+            if (zImageType == ZImageType.Slice)
             {
                 return "Z" + zIndex.ToString("000");
             }

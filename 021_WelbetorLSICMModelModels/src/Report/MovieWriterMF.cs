@@ -5,10 +5,8 @@ using System.Media;
 using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using ImageProcessingLib.MovieWriter;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib.MediaFoundation;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib.MovieWriter;
-using Welbetor.LS.ICM.Model.Models.ModelDatas;
 
 namespace Welbetor.LS.ICM.Model.Models.Report
 {

@@ -1,0 +1,71 @@
+using System;
+using System.Windows.Media;
+
+namespace Welbetor.LS.ICM.Model.Models.Report
+{
+    /// <summary>
+    /// 画像・動画の書き出し設定(ReportMaker と MovieWriterMF が使う)
+    /// </summary>
+    public class ImageExportSetting
+    {
+        /// <summary>出力フォルダ</summary>
+        public string OutputFolder { get; set; }
+
+        /// <summary>取り込む範囲(ファイル名の先頭になる)</summary>
+        public ECaptureRange CaptureRange { get; set; }
+
+        /// <summary>画像の保存形式</summary>
+        public EImageSavingFormat ImageSavingFormat { get; set; }
+
+        /// <summary>動画の形式</summary>
+        public MovieFileFormat FileFormat { get; set; }
+
+        /// <summary>動画のファイル名(フルパス、ReportMaker が決める)</summary>
+        public string FileName { get; set; }
+
+        /// <summary>動画を作るウィンドウのハンドル</summary>
+        public IntPtr WindowHandle { get; set; }
+
+        /// <summary>動画の最初のタイムポイント</summary>
+        public int StartTimePoint { get; set; }
+
+        /// <summary>動画の最後のタイムポイント</summary>
+        public int EndTimePoint { get; set; }
+
+        /// <summary>動画のフレームレート[fps]</summary>
+        public double FrameRate_fps { get; set; }
+
+        /// <summary>画像の幅[pixel]</summary>
+        public int ImageWidth { get; set; }
+
+        /// <summary>画像の高さ[pixel]</summary>
+        public int ImageHeight { get; set; }
+
+        /// <summary>画像の画素形式</summary>
+        public PixelFormat Format { get; set; }
+
+        /// <summary>横方向の解像度[dpi]</summary>
+        public double DpiX { get; set; }
+
+        /// <summary>縦方向の解像度[dpi]</summary>
+        public double DpiY { get; set; }
+    }
+
+    /// <summary>
+    /// 画像の保存形式
+    /// </summary>
+    public enum EImageSavingFormat
+    {
+        Png,
+        Jpeg,
+    }
+
+    /// <summary>
+    /// 書き出す画面の範囲
+    /// </summary>
+    public enum ECaptureRange
+    {
+        Window,
+        Chart,
+    }
+}
