@@ -14,6 +14,7 @@ using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.ImageLib.ImageProcessing;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
@@ -160,8 +161,8 @@ namespace Welbetor.LS.ICM.Model.Models
                 AffineMatrix = AffineParameter != null && AffineParameter.Use ? AffineParameter.GetBinningMatrix(ch.CameraSetting.Binning) : null;
                 #endregion
             }
-            // Every value other than Q0 maps to Q1.
-            PixelInterpolation = pixelInterpolation == PixelInterpolationType.Q0 ? Correction.ImageAffineConvertor.PixelInterpolationEnum.Q0 : Correction.ImageAffineConvertor.PixelInterpolationEnum.Q1;
+            // Nearest neighbour maps to Q0 and every other value to Q1.
+            PixelInterpolation = pixelInterpolation == PixelInterpolationType.NearestNeighbor ? Correction.ImageAffineConvertor.PixelInterpolationEnum.Q0 : Correction.ImageAffineConvertor.PixelInterpolationEnum.Q1;
         }
 
 

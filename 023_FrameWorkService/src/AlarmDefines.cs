@@ -162,4 +162,10 @@ public enum AlarmDefines
     CAMERA_HEATUP = 9994,
     /// <summary>警報</summary>
     ENVIRON_TEMPERATURE_CONTROLLER_IS_OUT_OF_RANGE = 9995,
+    /// <summary>警報</summary>
+    CAMERA_INTERNAL_ERROR = 9996,
+    /// <summary>アラーム</summary>
+    TARGET_OBSERVING_FF_SC_FILE_NOT_FOUND = 9997,
+    /// <summary>アラーム</summary>
+    TARGET_OBSERVING_FF_DC_FILE_NOT_FOUND = 9998,
 }

@@ -707,6 +707,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Epifluorescence = 5,
         /// <summary>Bright field (channel method).</summary>
         Brightfield = 6,
+        /// <summary>No method set.</summary>
+        None = 7,
+        /// <summary>Spinning-disk confocal imaging.</summary>
+        SD = 8,
+        /// <summary>Widefield imaging.</summary>
+        Widefield = 9,
+        /// <summary>Observation channel (the channel flat-field correction applies to).</summary>
+        Observation = 10,
     }
     /// <summary>
     /// Node タイプ

@@ -40,6 +40,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 保存する画像の種類 </summary>
         public SaveImageFileInfo ImageFileInfo { get; set; } = new SaveImageFileInfo();
 
+        /// <summary> フラットフィールド補正の設定 </summary>
+        public FlatFieldCorrectSetting FlatFieldCorrectSetting { get; set; } = new FlatFieldCorrectSetting();
+
         /// <summary>
         /// 撮影するウェル全体のフィールド数(共通設定を使うときは共通設定のフィールド数 x ウェル数)。
         /// </summary>
@@ -61,11 +64,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement timelapse = element.Element(ns + TimelapsSetting.Element_Name);
             XElement focus = element.Element(ns + FocusSetting.Element_Name);
             XElement imageFile = element.Element(ns + SaveImageFileInfo.Element_Name);
+            XElement flatField = element.Element(ns + FlatFieldCorrectSetting.Element_Name);
             return new ImagingProtocol
             {
                 TimelapsSetting = timelapse == null ? new TimelapsSetting() : TimelapsSetting.GetInstance(timelapse),
                 FocusSetting = focus == null ? new FocusSetting() : FocusSetting.GetInstance(focus),
                 ImageFileInfo = imageFile == null ? new SaveImageFileInfo() : SaveImageFileInfo.GetInstance(imageFile),
+                FlatFieldCorrectSetting = flatField == null ? new FlatFieldCorrectSetting() : FlatFieldCorrectSetting.GetInstance(flatField),
                 ChannelList = channels == null ? new ChannelList() : ChannelList.GetInstance(channels),
                 ZSetting = ZSetting.GetInstance(element.Element(ns + ZSetting.Element_Name)),
                 Wells = wells == null ? new Wells() : Wells.GetInstance(wells),
@@ -87,7 +92,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 new XElement(ns + ObjectiveList_Element_Name, this.ObjectiveList.Select(lens => lens.GetElement())),
                 this.TimelapsSetting.GetElement(),
                 this.FocusSetting.GetElement(),
-                this.ImageFileInfo.GetElement());
+                this.ImageFileInfo.GetElement(),
+                this.FlatFieldCorrectSetting.GetElement());
         }
 
         public object Clone()
@@ -100,6 +106,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.TimelapsSetting = (TimelapsSetting)this.TimelapsSetting.Clone();
             clone.FocusSetting = (FocusSetting)this.FocusSetting.Clone();
             clone.ImageFileInfo = (SaveImageFileInfo)this.ImageFileInfo.Clone();
+            clone.FlatFieldCorrectSetting = (FlatFieldCorrectSetting)this.FlatFieldCorrectSetting.Clone();
             return clone;
         }
     }
