@@ -72,7 +72,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
             if (useDummySerialDevice)
             {
                 Provider.Current.WriteLog(new TraceLog(){Information = "DummySerialDevicesの使用モードで起動されました。"}) ;
-                if (provider.MachineType == EMachineType.LumiTester)
+                if (provider.MachineType == EMachineType.CV1000)
                 {
                     portName = "Emulater";
                 }

@@ -1,14 +1,16 @@
-using Model = Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.Devices.DeviceManager
 {
+    // Inside this namespace, so that it is found before the namespace Welbetor.LS.ICM.Model.
+    using Model = Welbetor.LS.ICM.Model.Models;
+
     /// <summary>
     /// Chooses the manager implementation by machine type.
     /// </summary>
     public class DeviceManagerFactory
     {
-        public static IDeviceManageable Create(Model.EquipmentProvider equipmentProvider, Model.SettingProvider settingProvider)
+        public static IDeviceManageable Create(Model.EquipmentProvider equipmentProvider, Model.SettingProvider settingProvider = null)
         {
             IDeviceManageable target = null;
             // Only CV1000 gets the old manager; any other machine type, including ones added

@@ -72,6 +72,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 搭載している対物レンズ </summary>
         public List<ObjectiveLens> ObjectiveLenses { get; set; } = new List<ObjectiveLens>();
 
+        /// <summary> モーターの仕様(ファイルに無ければ既定値) </summary>
+        public MotorsSpecification MotorsSpecification { get; set; } = MotorsSpecification.GenDefault();
+
         /// <summary>
         /// ファイルから読み込みます。
         /// </summary>
@@ -110,6 +113,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 EmissionFilters = EmissionFilterList.GetInstance(element.Element(ns + EmissionFilters_Element_Name)),
                 OptionUnitsICM = GetOptional<OptionUnitsICM>(element, OptionUnitsICM.Element_Name),
                 OptionUnitsCV1000 = GetOptional<OptionUnitsCV1000>(element, OptionUnitsCV1000.Element_Name),
+                MotorsSpecification = GetOptional<MotorsSpecification>(element, MotorsSpecification.Element_Name) ?? MotorsSpecification.GenDefault(),
                 MachineType = (EMachineType?)(int?)element.Attribute(ns + nameof(MachineType)) ?? EMachineType.ICM,
                 ObjectiveLenses = element.Element(ns + ObjectiveLenses_Element_Name)?.Elements(ns + ObjectiveLens.Element_Name).Select(ObjectiveLens.GetInstance).ToList()
                     ?? new List<ObjectiveLens>(),
@@ -135,6 +139,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.Add(filters);
             AddOptional(element, this.OptionUnitsICM, OptionUnitsICM.Element_Name);
             AddOptional(element, this.OptionUnitsCV1000, OptionUnitsCV1000.Element_Name);
+            AddOptional(element, this.MotorsSpecification, MotorsSpecification.Element_Name);
             element.Add(new XElement(ns + ObjectiveLenses_Element_Name, this.ObjectiveLenses.Select(lens => lens.GetElement())));
             element.Add(new XElement(ns + CameraPortInfos_Element_Name,
                 this.CameraPortInfos.Select(port => SchemaObjectIO.ToElement(port, CameraPortInformation_Element_Name, typeof(CameraPortInformation)))));

@@ -28,11 +28,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 用途 </summary>
         public PurposeType Purpose { get; set; }
 
+        /// <summary> 補正環モーターが付いているかどうか </summary>
+        public bool IsCorrectionCollarMounted { get; set; }
+
+        /// <summary> 補正環の位置一覧(補正環が無ければ null) </summary>
+        public CorrectionCollarPositionList CorrectionCollarPositionList { get; set; }
+
         /// <summary> レンズの観察原点の絶対位置[mm](装置から読み出す値で、保存しない) </summary>
         public decimal ObserveOrignAbs_mm { get; set; }
 
         /// <summary>
-        /// xmlからインスタンスを生成する(IsLongLens, Purpose は省略可、他は必須)
+        /// xmlからインスタンスを生成する(IsLongLens, Purpose, 補正環は省略可、他は必須)
         /// </summary>
         public static ObjectiveLens GetInstance(XElement element)
         {
@@ -41,6 +47,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new ObjectiveLens
             {
                 IsLongLens = (bool?)element.Attribute(ns + nameof(IsLongLens)) ?? false,
+                IsCorrectionCollarMounted = (bool?)element.Attribute(ns + nameof(IsCorrectionCollarMounted)) ?? false,
+                CorrectionCollarPositionList = element.Element(ns + CorrectionCollarPositionList.Element_Name) is XElement collar
+                    ? (CorrectionCollarPositionList)SchemaObjectIO.FromElement(collar, typeof(CorrectionCollarPositionList)) : null,
                 Purpose = purpose == null ? default(PurposeType) : (PurposeType)Enum.Parse(typeof(PurposeType), purpose),
                 ProductInformation = ProductInformation.GetInstance(element.Element(ns + ProductInformation.Element_Name)),
                 Magnification = (decimal)element.Attribute(ns + "Magnification"),
@@ -59,7 +68,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + "Immersion", this.Immersion);
             element.SetAttributeValue(ns + nameof(IsLongLens), this.IsLongLens);
             element.SetAttributeValue(ns + nameof(Purpose), this.Purpose);
+            element.SetAttributeValue(ns + nameof(IsCorrectionCollarMounted), this.IsCorrectionCollarMounted);
             element.Add(this.ProductInformation.GetElement());
+            if (this.CorrectionCollarPositionList != null)
+            {
+                element.Add(SchemaObjectIO.ToElement(this.CorrectionCollarPositionList, CorrectionCollarPositionList.Element_Name, typeof(CorrectionCollarPositionList)));
+            }
             return element;
         }
 
