@@ -1,9 +1,5 @@
 using System;
-using Welbetor.LS.ICM.ActionListMaker;
-using Welbetor.LS.ICM.DeviceManager;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.Manager;
-using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.CoreEngine
 {

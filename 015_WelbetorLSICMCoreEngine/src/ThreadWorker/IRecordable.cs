@@ -1,9 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Collections.Generic;
-using Welbetor.LS.ICM.CoreEngine.DB;
-using Welbetor.LS.ICM.CoreEngine.Base;
-using Welbetor.LS.ICM.DeviceManager.Microscope.Model.Container;
 
 namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
 {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.ComponentModel;
-using Welbetor.LS.ICM.Models;
 using Welbetor.LS.ICM.FrameWorkService;
 
 namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.ComponentModel;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.Util;
 
@@ -170,7 +169,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
             // Speed mode always starts over from the first job, even after a pause.
             switch (TimelapseSelectType)
             {
-                case ETimelapseSelectType.NormalTimelapse:
+                case ETimelapseSelectType.Normal:
                     if (this.processingStatus == EProcessingStatus.Pause)//[一時停止から再開]
                     {
                         Resumed(this, EventArgs.Empty);
@@ -187,7 +186,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
                         this.timelapsJobsIndex = 0;//最初のジョブに戻す
                     }
                     break;
-                case ETimelapseSelectType.SpeedTimelapse:
+                case ETimelapseSelectType.Fast:
                     this.currentJobNumber = 1;//新規開始の場合は、ジョブ順は最初から
                     this.totalJobNumber = this.timelapseJobs.Count;//全ジョブを対象にする
                     timelapsJobsIndex = 0;//最初のジョブに戻す
@@ -259,7 +258,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
         {
             // In Speed mode a cancel takes effect only once no further job can run and
             // CancelRequestEnabled agrees; in Normal mode the request alone decides.
-            if (this.TimelapseSelectType == ETimelapseSelectType.SpeedTimelapse)
+            if (this.TimelapseSelectType == ETimelapseSelectType.Fast)
             {
                 //cancelが要求されて、かつ次のジョブが実行できない、かつ、停止を受け付けられる場合
                 return cancelRequired && CanNextTimeLapExecute() == false && CancelRequestEnabled();
@@ -354,7 +353,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
                         bool initial = !(this.processingStatus == EProcessingStatus.Pause);//一時停止からの再開でなければ、開始アクションも実行する
                         // An empty list throws here, inside the try, so the run ends through the
                         // failure path.
-                        Models.Job job = this.timelapseJobs[this.timelapsJobsIndex];
+                        Job job = this.timelapseJobs[this.timelapsJobsIndex];
                         ExecuteJobPreprocess(job, initial);
                         #endregion
 
@@ -381,7 +380,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
                     finally
                     {
                         // Runs after every pass, also when the pass threw.
-                        if (this.TimelapseSelectType == ETimelapseSelectType.SpeedTimelapse)
+                        if (this.TimelapseSelectType == ETimelapseSelectType.Fast)
                         {
                             this.BlockingWorkForFastTimelapse();
                         }
@@ -430,7 +429,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
                 this.currentJobNumber = 1;
                 this.totalJobNumber = this.timelapseJobs.Count;
                 this.timelapsJobsIndex = 0;//最初のジョブに戻す
-                Models.Job job = this.timelapseJobs[this.timelapsJobsIndex];
+                Job job = this.timelapseJobs[this.timelapsJobsIndex];
                 ExecuteJobPreprocess(job, false);
             }
             isfirstJob = false;
@@ -454,8 +453,8 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
             // In Normal mode a pending cancel blocks the next job; in Speed mode only PauseForced
             // does.
             if ((timelapsJobsIndex + beforeAcq) >= TimelapsJobs.Count //　①配列の末尾に達している
-                || ((bw.CancellationPending == true) && (TimelapseSelectType == ETimelapseSelectType.NormalTimelapse))
-                || ((PauseForced() == true) && (TimelapseSelectType == ETimelapseSelectType.SpeedTimelapse)))//　③実行中断のリクエストがあったとき
+                || ((bw.CancellationPending == true) && (TimelapseSelectType == ETimelapseSelectType.Normal))
+                || ((PauseForced() == true) && (TimelapseSelectType == ETimelapseSelectType.Fast)))//　③実行中断のリクエストがあったとき
             {
                 return false;
             }
@@ -502,7 +501,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
                 this.timelapsJobsIndex++;     //+++++配列内回数++++
             }
 
-            Models.Job job = this.timelapseJobs[this.timelapsJobsIndex];
+            Job job = this.timelapseJobs[this.timelapsJobsIndex];
 			// Begin actions are not rerun for jobs reached here.
 			ExecuteJobPreprocess(job, false);
 		}
@@ -511,7 +510,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
 		/// 各ジョブの前処理
 		/// </summary>
 		/// <param name="job"></param>
-		private void ExecuteJobPreprocess(Models.Job job, bool doBeginAct = false)
+		private void ExecuteJobPreprocess(Job job, bool doBeginAct = false)
 		{
 			// Order: count-up event, Preprocess, Busy, timing, progress, log; begin actions come
 			// last.
@@ -528,7 +527,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
 			job.Begin = DateTime.Now;
 
 			//スピードTimelapseの時は直ぐに次の撮影を行う
-			job.NextBeginTime = job.Begin +　(TimelapseSelectType == ETimelapseSelectType.NormalTimelapse ? this.Interval : TimeSpan.Zero);
+			job.NextBeginTime = job.Begin +　(TimelapseSelectType == ETimelapseSelectType.Normal ? this.Interval : TimeSpan.Zero);
 			NextBeginTime = job.NextBeginTime;
 
             // e.g. job 3 of 10 reports 20.
@@ -558,13 +557,13 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
 		{
 			#region job終了処理(Log残し処理)
 			// The index is not advanced yet, so this is the job that ran last.
-			Models.Job job = this.timelapseJobs[this.timelapsJobsIndex];
+			Job job = this.timelapseJobs[this.timelapsJobsIndex];
 			job.End = DateTime.Now;//１回の測定が終了し
 
 			if (cancelRequired || e.Cancelled)
 			{
 				// Cancellations are logged only in Normal mode.
-				if (TimelapseSelectType == ETimelapseSelectType.NormalTimelapse)
+				if (TimelapseSelectType == ETimelapseSelectType.Normal)
 				{
                     Provider.Current.WriteLog(new Welbetor.LS.ICM.FrameWorkService.OperationLog() { Information = job.JobName + " has Canceled. " + job.Begin.ToString() + "～" + job.End.ToString() });
 				}
@@ -606,7 +605,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
 			}           
             
 			// Only Normal mode advances here; Speed mode restarts from the first job on resume.
-			if (TimelapseSelectType == ETimelapseSelectType.NormalTimelapse)
+			if (TimelapseSelectType == ETimelapseSelectType.Normal)
 			{
 				currentJobNumber++;
                 timelapsJobsIndex++;
@@ -636,7 +635,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
 			this.processingStatus = EProcessingStatus.Idle;
 
             // Final progress goes out on normal completion, and in Speed mode also on a stop.
-            if ((isStopProcess == false) || (this.TimelapseSelectType == ETimelapseSelectType.SpeedTimelapse))
+            if ((isStopProcess == false) || (this.TimelapseSelectType == ETimelapseSelectType.Fast))
 			{
 				// Counts the current job as done, e.g. 10 of 10 gives 100, or a Speed stop at 4 of
 				// 10 gives 40.
