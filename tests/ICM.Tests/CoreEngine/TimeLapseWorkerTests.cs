@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Linq;
+using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
+using Xunit;
+
+namespace ICM.Tests.CoreEngine
+{
+    /// <summary>
+    /// TimeLapseWorker2 runs the time-lapse jobs, each job's steps on a worker thread.
+    /// </summary>
+    [Collection("Provider")]
+    public class TimeLapseWorkerTests
+    {
+        private readonly List<string> log = new List<string>();
+
+        private Job MakeJob(string name, Action firstStep = null)
+        {
+            var job = new Job { JobName = name };
+            job.Acts.Add(firstStep ?? (() => Log(name + ".1")));
+            job.Acts.Add(() => Log(name + ".2"));
+            job.AfterActs.Add(j => Log(j.JobName + " after"));
+            return job;
+        }
+
+        private void Log(string entry)
+        {
+            lock (this.log)
+            {
+                this.log.Add(entry);
+            }
+        }
+
+        /// <summary>
+        /// Starts the worker as the recording command does and waits until it reports the end of
+        /// the run. The interval is long, so no job waits for the timer (which needs a running
+        /// dispatcher).
+        /// </summary>
+        private void Run(Action<TimeLapseWorker2> setUp)
+        {
+            var ended = new ManualResetEventSlim();
+            var worker = new TimeLapseWorker2 { Interval = TimeSpan.FromHours(1) };
+            worker.BlockingWork = () => Log("blocking");
+            worker.Completed += (s, e) => { Log("completed"); ended.Set(); };
+            setUp(worker);
+            worker.StartMeasurement();
+            Assert.True(ended.Wait(TimeSpan.FromSeconds(20)), "the time-lapse did not end");
+            Assert.Equal(EProcessingStatus.Idle, SharedPropertyForRecording.ProcessingStatus);
+        }
+
+        [Fact]
+        public void AJob_RunsItsStepsInOrder_ThenItsAfterActsAndTheBlockingWork()
+        {
+            var progress = new List<ProgressArg>();
+            Run(worker =>
+            {
+                worker.TimelapsJobs = new List<Job> { MakeJob("J1") };
+                worker.ProgressChanged += (s, e) => progress.Add((ProgressArg)e.UserState);
+            });
+
+            Assert.Equal(new[] { "J1.1", "J1.2", "J1 after", "blocking", "completed" }, this.log);
+            Assert.Equal(1, progress.Single().JobCount);
+        }
+
+        [Fact]
+        public void AFailingJob_IsReported_AndItsBlockingWorkStillRuns()
+        {
+            var failure = new InvalidOperationException("stage error");
+            Exception reported = null;
+            Run(worker =>
+            {
+                worker.TimelapsJobs = new List<Job> { MakeJob("J1", () => throw failure) };
+                worker.JobFailed += (s, e) => reported = e.InternalException;
+            });
+
+            Assert.Same(failure, reported);
+            Assert.Equal(new[] { "blocking", "completed" }, this.log);
+        }
+
+        [Fact]
+        public void StopDuringAJob_EndsTheRunAfterIt()
+        {
+            Run(worker =>
+            {
+                worker.TimelapsJobs = new List<Job> { MakeJob("J1", () => { Log("J1.1"); worker.StopMeasurement(); }), MakeJob("J2") };
+            });
+
+            Assert.Equal(new[] { "J1.1", "J1.2", "J1 after", "blocking", "completed" }, this.log);
+        }
+    }
+}

@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceManager;
+using Welbetor.LS.ICM.Devices.DevicesCommunication;
+using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Xunit;
+
+namespace ICM.Tests.DeviceManager
+{
+    /// <summary>
+    /// The ICM device set as the program joins it: DeviceManagerFactory.Create from the equipment
+    /// and settings, then ConnectionManager opens the link and creates the device drivers, which
+    /// talk to the emulated controller board (the misc emulator opens no editor window).
+    /// </summary>
+    [Collection("Provider")]
+    public class DeviceICMManagerTests : IDisposable
+    {
+        private readonly IDeviceManageable manager;
+        private readonly ConnectionManager connection;
+
+        public DeviceICMManagerTests()
+        {
+            var config = EquipmentConfiguration.GenDefault();
+            config.OptionUnitsICM.IsGasMixerUnit = true;
+            this.manager = DeviceManagerFactory.Create(
+                new EquipmentProvider { Config = config },
+                new SettingProvider { System = SystemSetting.GenDefault() });
+            this.connection = new ConnectionManager(this.manager);
+            this.connection.InitMeasurementSite(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, GasMixerParameter.BaudRateICM, true);
+        }
+
+        public void Dispose()
+        {
+            this.connection.DisconnectOtherDevices();
+            this.connection.PortClose();
+        }
+
+        private static EmurateParamsViewModel EmulatorOf(RemoteDeviceSerial remote)
+        {
+            return (EmurateParamsViewModel)((TestSiteEmulatedSerialPort)remote.SerialClient.PortObj).EmurateParams;
+        }
+
+        private EmurateParamsViewModel Emulator => EmulatorOf(this.manager.RemoteDevice);
+
+        private void SetReply(string key, string reply)
+        {
+            this.Emulator.CommandDictionary[key] = new CmdResAct { MatchStr = key, ResStr = reply };
+        }
+
+        [Fact]
+        public void StageAndZMotor_MoveAndReadBackTheirPulses()
+        {
+            this.manager.DeviceStage.SetMove(0, 12000, 34000);
+            Assert.Equal(new List<int> { 12000, 34000 }, this.manager.DeviceStage.GetMove(0));
+
+            this.manager.DeviceZMotor.SetMove(200000);
+            this.manager.DeviceZMotor.SetMovePlus(-500);
+            Assert.Equal(199500, this.manager.DeviceZMotor.GetMove());
+            Assert.Equal("ZM_MOVE,1,?", this.manager.RemoteDevice.SentData);
+        }
+
+        [Fact]
+        public void StageSpeed_IsNotResentWhileCachedAndTheSameValue()
+        {
+            var stage = this.manager.DeviceStage;
+            stage.IsCachedStageSpeed = true;
+            stage.SetSpeed(1, 3);
+            SetReply("ST_SPEED,1", "9");
+
+            stage.SetSpeed(1, 3);
+            Assert.Equal(9, stage.GetSpeed(1));
+            stage.SetSpeed(1, 4);
+            Assert.Equal(4, stage.GetSpeed(1));
+
+            // Ending the cache forgets the last value, so the same speed goes out again.
+            stage.IsCachedStageSpeed = false;
+            SetReply("ST_SPEED,1", "9");
+            stage.SetSpeed(1, 4);
+            Assert.Equal(4, stage.GetSpeed(1));
+        }
+
+        [Fact]
+        public void TemperatureController_ReadsTheControlledTemperatureAndTheSensorStatus()
+        {
+            var controller = this.manager.DeviceTemperatureControl2;
+            controller.SetSSRTargetTemperature(4, 37.5f);
+            controller.SetSSRControlOn(4, 1);
+
+            float temperature = 0;
+            EThermoSensorStatus status = EThermoSensorStatus.NULL;
+            controller.GetCurrentTemperature(4, ref temperature, ref status);
+            Assert.Equal(37.5f, temperature);
+            Assert.Equal(EThermoSensorStatus.NORMAL, status);
+            Assert.Equal(1, controller.GetSSRControlOn(4));
+
+            SetReply("TC_CURRTEMP,7", "25.0,2");
+            controller.GetCurrentTemperature(7, ref temperature, ref status);
+            Assert.Equal(EThermoSensorStatus.NotFound, status);
+            SetReply("TC_CURRTEMP,7", "25.0,9");
+            controller.GetCurrentTemperature(7, ref temperature, ref status);
+            Assert.Equal(EThermoSensorStatus.UnknownError, status);
+        }
+
+        [Fact]
+        public void BeamCheck_ReadsTheAlarmAndTheStability()
+        {
+            bool isAlarm = true;
+            bool isStable = false;
+            this.manager.DeviceBeam.Check(2, ref isAlarm, ref isStable);
+            Assert.False(isAlarm);
+            Assert.True(isStable);
+
+            SetReply("BC_CHECK,2", "ALARM:1,STABLE:0");
+            this.manager.DeviceBeam.Check(2, ref isAlarm, ref isStable);
+            Assert.True(isAlarm);
+            Assert.False(isStable);
+        }
+
+        [Fact]
+        public void Utility_HandsTheLaserItemsToTheBeamCombiner()
+        {
+            var utility = this.manager.DeviceUtility;
+            Assert.True(utility.IsLegacyTypeLaser(utility.GetLaserType(1)));
+            Assert.False(utility.IsLegacyTypeLaser(utility.GetLaserType(2)));
+            Assert.True(utility.IsLaserNone(0));
+
+            utility.SetLaserThreshH(3, 3100);
+            Assert.Equal(3100, utility.GetLaserThreshH(3));
+            Assert.Equal("BC_LASERTHRESHH,3,?", this.manager.RemoteDevice.SentData);
+        }
+
+        [Fact]
+        public void AF_ReadsThePeaksOfTheLastSearch()
+        {
+            this.Emulator.GetAFPeakPosition = peak => 210000 + peak;
+            this.manager.DeviceAF.AF_ExecMode2(250000);
+            Assert.Equal(210002, this.manager.DeviceAF.GetAFResult_pulse(2));
+            Assert.Equal(345, this.manager.DeviceAF.GETBUF(2345));
+        }
+
+        [Fact]
+        public void SampleLoader_OpensTheDoorOnce_AndLocksItWhenClosing()
+        {
+            var loader = this.manager.DeviceSampleLoader;
+            loader.Exec(true);
+            Assert.True(this.Emulator.IsDoorOpened);
+            Assert.False(this.manager.DeviceUtility.GetIsDoorLocked());
+            Assert.Equal(IStage_Pos.Loader1, this.manager.DeviceStage.GetPos(0));
+
+            // The door is already open: the toggling command is not sent again.
+            loader.Exec(true);
+            Assert.True(this.Emulator.IsDoorOpened);
+
+            loader.Exec(false);
+            Assert.False(this.Emulator.IsDoorOpened);
+            Assert.True(this.manager.DeviceUtility.GetIsDoorLocked());
+        }
+
+        [Fact]
+        public void CheckFirmStatus_ReadsTheProtectFlag()
+        {
+            this.connection.CheckFirmStatus();
+            Assert.Equal(EFirmStatus.NORMAL, this.connection.FirmStatus);
+
+            SetReply("SYS_INT,1000", "1");
+            this.connection.CheckFirmStatus();
+            Assert.Equal(EFirmStatus.PROTECTED, this.connection.FirmStatus);
+
+            SetReply("SYS_INT,1000", "2");
+            this.connection.CheckFirmStatus();
+            Assert.Equal(EFirmStatus.NOT_ACCESS, this.connection.FirmStatus);
+
+            this.Emulator.CommandDictionary["SYS_INT,1000"].ReturnsError = true;
+            this.connection.CheckFirmStatus();
+            Assert.Equal(EFirmStatus.NOT_ACCESS, this.connection.FirmStatus);
+        }
+
+        [Fact]
+        public void GasMixer_OpensItsOwnPort_ReconnectsAndSendsTheCalibratedTarget()
+        {
+            var mixer = (IGasMixer)this.manager.GetOtherDevices(typeof(IGasMixer)).Single();
+            Assert.True(mixer.IsDummy);
+            Assert.False(mixer.IsOpen);
+            Assert.Empty(this.manager.GetOtherDevices(typeof(ITemperature2)));
+
+            this.manager.ConnectOtherDevice();
+            Assert.True(mixer.IsOpen);
+            var remote = (RemoteDeviceSerial)mixer.GetDevice();
+            Assert.NotSame(this.manager.RemoteDevice, remote);
+            Assert.Equal("0.90.01", mixer.GetVersion());
+
+            // The target goes out as A x concentration + B with the mixer's own coefficients.
+            EmulatorOf(remote).CommandDictionary["GM_FIXEDNUMA,1"].ResStr = "2";
+            EmulatorOf(remote).CommandDictionary["GM_FIXEDNUMB,1"].ResStr = "0.5";
+            mixer.SetTargetConcentration(5f);
+            Assert.Equal("GM_CO2,1,10.5,5", remote.SentData);
+
+            mixer.Disconnect();
+            var changed = new List<ISerialDevice>();
+            this.connection.OtherDeviceConnectionChanged += changed.Add;
+            Assert.True(this.connection.ReconnectOtherDevices());
+            Assert.True(mixer.IsOpen);
+            Assert.Equal(new ISerialDevice[] { mixer }, changed);
+        }
+
+        [Fact]
+        public void WithoutTheGasMixerUnit_NoOtherDeviceIsMade()
+        {
+            var manager = DeviceManagerFactory.Create(
+                new EquipmentProvider { Config = EquipmentConfiguration.GenDefault() },
+                new SettingProvider { System = SystemSetting.GenDefault() });
+            manager.CreateDeviceObjects(this.manager.RemoteDevice, true);
+            Assert.Null(manager.DeviceGasMixer);
+            Assert.Empty(manager.GetOtherDevices());
+        }
+    }
+}
