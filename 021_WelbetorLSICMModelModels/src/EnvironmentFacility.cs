@@ -579,14 +579,14 @@ namespace Welbetor.LS.ICM.Model.Models
                 if (IsStatusCheckEnabled)
                 {
                     // Read from hw
-                    TemperatureControllerDevice.GetCurrentTemperature(sensor.Ch, ref neoValue, ref status);
+                    TemperatureControllerDevice.GetCurrentTemperature(sensor.Ch, out neoValue, out status);
                 }
                 else
                 {
                     // Alternative way to control vaporizer
                     EThermoSensorStatus status_ = (EThermoSensorStatus)9999;
                     // Read from hw
-                    TemperatureControllerDevice.GetCurrentTemperature(sensor.Ch, ref neoValue, ref status_);
+                    TemperatureControllerDevice.GetCurrentTemperature(sensor.Ch, out neoValue, out status_);
                 }
 
                 sensor.CurrentTemperature_degree = Convert.ToDecimal(neoValue);

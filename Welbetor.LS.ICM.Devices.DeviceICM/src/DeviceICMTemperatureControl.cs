@@ -36,10 +36,10 @@ namespace Welbetor.LS.ICM.Devices.DeviceICM
         /// <summary>
         /// 機器は "温度,状態コード" を返す。
         /// </summary>
-        public void GetCurrentTemperature(int ch, ref float temperature_degree, ref EThermoSensorStatus status)
+        public void GetCurrentTemperature(int ch, out float current, out EThermoSensorStatus status)
         {
             var result = Query("TC_CURRTEMP", ch);
-            temperature_degree = ParseFloat(result.Value(0));
+            current = ParseFloat(result.Value(0));
             status = DeviceTemperatureControl.ToThermoSensorStatus(ParseInt(result.Value(1)));
         }
 

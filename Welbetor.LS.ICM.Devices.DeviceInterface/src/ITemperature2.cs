@@ -18,7 +18,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         /// <summary>
         /// 温度センサーの現在温度と状態を読む。
         /// </summary>
-        void GetCurrentTemperature(int ch, ref float temperature_degree, ref EThermoSensorStatus status);
+        void GetCurrentTemperature(int ch, out float current, out EThermoSensorStatus status);
 
         /// <summary>
         /// SSR が参照する温度センサーのチャンネル番号を読む。

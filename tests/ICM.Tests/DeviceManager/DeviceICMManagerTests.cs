@@ -89,18 +89,18 @@ namespace ICM.Tests.DeviceManager
             controller.SetSSRTargetTemperature(4, 37.5f);
             controller.SetSSRControlOn(4, 1);
 
-            float temperature = 0;
-            EThermoSensorStatus status = EThermoSensorStatus.NULL;
-            controller.GetCurrentTemperature(4, ref temperature, ref status);
+            float temperature;
+            EThermoSensorStatus status;
+            controller.GetCurrentTemperature(4, out temperature, out status);
             Assert.Equal(37.5f, temperature);
             Assert.Equal(EThermoSensorStatus.NORMAL, status);
             Assert.Equal(1, controller.GetSSRControlOn(4));
 
             SetReply("TC_CURRTEMP,7", "25.0,2");
-            controller.GetCurrentTemperature(7, ref temperature, ref status);
+            controller.GetCurrentTemperature(7, out temperature, out status);
             Assert.Equal(EThermoSensorStatus.NotFound, status);
             SetReply("TC_CURRTEMP,7", "25.0,9");
-            controller.GetCurrentTemperature(7, ref temperature, ref status);
+            controller.GetCurrentTemperature(7, out temperature, out status);
             Assert.Equal(EThermoSensorStatus.UnknownError, status);
         }
 
