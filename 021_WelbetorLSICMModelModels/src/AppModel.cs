@@ -235,7 +235,7 @@ namespace Welbetor.LS.ICM.Model.Models
                     ObjectiveIndex = 0,
                     ZParameter = new ZParameter()
                     {
-                        ZStackMode = EChannelZStackMode.NoStack,
+                        ZStackMode = EChannelZStackMode.Center1,
                         ZSliceNumber = 3,
                         ZOffset = 0.0M,
                     },
@@ -409,7 +409,7 @@ namespace Welbetor.LS.ICM.Model.Models
                  Path.Combine(FolderUtil.GetSystemCondition(), "LaserCalibrationList.xml"),
                  SettingProvider.User.DebugParameter.UseDummyCamera,
                  SettingProvider.System.ZPositions,
-                 createDefault: false);
+                 doCreateDefaultFile: false);
             InjectWrapperObjectsDependencyItems();
         }
 

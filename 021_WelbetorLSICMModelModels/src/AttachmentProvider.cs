@@ -216,16 +216,16 @@ namespace Welbetor.LS.ICM.Model.Models
 
             switch (this.WellCountMethod)
             {
-                case EWellCountMethod.Count_entries_of_holdier_info:
+                case EWellCountMethod.HolderCount:
                     // Each holder entry counts as one well.
                     count = this.HolderInfoList.Count;
                     break;
-                case EWellCountMethod.Usable_container_size:
+                case EWellCountMethod.ContainerWellCount:
                     // Example: a 24-well container on a holder with 2 sites counts 48 wells; a
                     // container without well handling falls back to the entry count.
                     count = sampleContainer is IWellHandling ? (sampleContainer as IWellHandling).WellCount * this.HolderInfoList[0].ContainerSites.Count : this.HolderInfoList.Count;
                     break;
-                case EWellCountMethod.One_well:
+                case EWellCountMethod.Single:
                     count = 1;
                     break;
                 default:
@@ -246,18 +246,18 @@ namespace Welbetor.LS.ICM.Model.Models
 
             switch (this.WellCountMethod)
             {
-                case EWellCountMethod.Count_entries_of_holdier_info:
+                case EWellCountMethod.HolderCount:
                     // Entries are laid out as one row, so the entry count becomes the column count
                     // and the row stays 1.
                     col = this.HolderInfoList.Count;
                     break;
-                case EWellCountMethod.Usable_container_size:
+                case EWellCountMethod.ContainerWellCount:
                     // Sites on the first holder are placed side by side, multiplying the columns
                     // but not the rows; only the first holder entry is read.
                     col = sampleContainer is IWellHandling ? (sampleContainer as IWellHandling).ColumnCount * this.HolderInfoList[0].ContainerSites.Count : 1;
                     row = sampleContainer is IWellHandling ? (sampleContainer as IWellHandling).RowCount : 1;
                     break;
-                case EWellCountMethod.One_well:
+                case EWellCountMethod.Single:
                     col = 1;
                     break;
                 default:
@@ -311,8 +311,8 @@ namespace Welbetor.LS.ICM.Model.Models
             {// default VesselJig
                 // Only these vessel jig types and the blank type return true here; other types
                 // return false.
-                return this.AttachmentType == EAttachmentType.DEV_ATTCH_VESSELJIG1
-                    || this.AttachmentType == EAttachmentType.DEV_ATTCH_VESSELJIG3
+                return this.AttachmentType == EAttachmentType.Dish1
+                    || this.AttachmentType == EAttachmentType.Dish3
                     || this.AttachmentType == EAttachmentType.DEV_ATTCHTYPE_BLANK;
             }
         }

@@ -1,3 +1,11 @@
+using System;
+using System.IO;
+using System.Linq;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
+using Welbetor.LS.ICM.Util;
+
 namespace Welbetor.LS.ICM.Model.Models
 {
     /// <summary>
@@ -10,5 +18,93 @@ namespace Welbetor.LS.ICM.Model.Models
 
         /// <summary> データドライブに残す空き容量[byte] </summary>
         public static double FreeMarginDataDrive { get; set; }
+
+        /// <summary>
+        /// 撮影する画像の枚数(フィールド数 x 撮影回数 x チャネルごとの枚数の和)。
+        /// チャネルごとの枚数は撮るスライス数(スライスを保存する時)に MIP と SUM を加えたもの。
+        /// </summary>
+        public static int GetTotalImagesNum(ImagingProtocol protocol)
+        {
+            return ImagingProtocol.GetTotalField(protocol) * GetTimePointCount(protocol)
+                * protocol.EnabledChannels.Sum(ch => GetImagesPerField(protocol, ch));
+        }
+
+        /// <summary>
+        /// 撮影する画像の容量[byte](16bit 画素、カメラの撮像画素数をビニングの二乗で割った画素数)。
+        /// カメラを割り当てていないチャネルは数えない。
+        /// </summary>
+        public static double GetTotalImagesSize_byte(ImagingProtocol protocol)
+        {
+            double perTimePoint = protocol.EnabledChannels.Sum(ch =>
+            {
+                var camera = ch.CameraSetting.Camera;
+                if (camera == null)
+                {
+                    return 0d;
+                }
+                double pixels = (double)camera.EffectiveHorizontalPixels_pixel * camera.EffectiveVerticalPixels_pixel
+                    / (ch.CameraSetting.Binning * ch.CameraSetting.Binning);
+                return pixels * sizeof(ushort) * GetImagesPerField(protocol, ch);
+            });
+            return perTimePoint * ImagingProtocol.GetTotalField(protocol) * GetTimePointCount(protocol);
+        }
+
+        /// <summary>
+        /// 1 回の撮影にかかる時間(露光時間の和。カメラがあればフレームの転送時間を加える)
+        /// </summary>
+        public static TimeSpan GetEstimatedTimeOfOneTimeLapse(ImagingProtocol protocol, bool isAutoFocusUnitMounted)
+        {
+            double perField_ms = protocol.EnabledChannels.Sum(ch =>
+            {
+                double transfer_ms = ch.CameraSetting.Camera?.IProperty == null ? 0 : ch.CameraSetting.Camera.IProperty.FrameTranceferTime_us / 1000.0;
+                return GetSlices(protocol, ch) * ((double)ch.LightSource.Exposure + transfer_ms);
+            });
+            return TimeSpan.FromMilliseconds(perField_ms * ImagingProtocol.GetTotalField(protocol));
+        }
+
+        /// <summary>
+        /// 実験フォルダのドライブに、撮影する画像を置いても残すべき空き容量が残るか
+        /// (システムドライブなら FreeMarginSystemDrive、そうでなければ FreeMarginDataDrive を残す)。
+        /// 空き容量が分からない時は false。
+        /// </summary>
+        public static bool IsEnoughStorageFree(ImagingProtocol protocol, Experiment experiment)
+        {
+            long? free = DriveUtil.GetDriveFreeBytes(experiment.ExperimentFolderPath);
+            if (free == null)
+            {
+                return false;
+            }
+            bool isSystemDrive = Path.GetPathRoot(Path.GetFullPath(experiment.ExperimentFolderPath)) == Path.GetPathRoot(FolderUtil.GetSystemRootFolder());
+            double margin = isSystemDrive ? FreeMarginSystemDrive : FreeMarginDataDrive;
+            return free.Value - margin >= GetTotalImagesSize_byte(protocol);
+        }
+
+        private static int GetTimePointCount(ImagingProtocol protocol)
+        {
+            TimelapsSetting timelapse = protocol.TimelapsSetting;
+            return timelapse.TimelapseSelectType == ETimelapseSelectType.Fast ? timelapse.FastIteration : timelapse.Iteration;
+        }
+
+        private static int GetSlices(ImagingProtocol protocol, Channel ch)
+        {
+            int slices = protocol.ZSetting.Slices;
+            switch (ch.ZParameter.ZStackMode)
+            {
+                case EChannelZStackMode.Center1:
+                    return NumericSequence.GetCenter1(slices).Length;
+                case EChannelZStackMode.NSlices:
+                    return NumericSequence.GetExpressedSequence(slices, ch.ZParameter.ZSliceNumber).Length;
+                case EChannelZStackMode.CenterNSlices:
+                    return NumericSequence.GetCenterNSequence(slices, ch.ZParameter.ZSliceNumber).Length;
+                default:
+                    return slices;
+            }
+        }
+
+        private static int GetImagesPerField(ImagingProtocol protocol, Channel ch)
+        {
+            SaveImageFileInfo info = protocol.ImageFileInfo;
+            return (info.ExistsSlice ? GetSlices(protocol, ch) : 0) + (info.ExistsMIP ? 1 : 0) + (info.ExistsSUM ? 1 : 0);
+        }
     }
 }

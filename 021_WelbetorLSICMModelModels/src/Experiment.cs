@@ -588,7 +588,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 var analysisFullFolderPath = Path.Combine("Analyses", analysisFolderName);
                 // CalcIniFile 作成はMeasurementWindsorViewmodel
                 // DBの作成はCurrentMeasurement.Protocol.AnalysisProtocol初期化時
-                this.CurrentMeasurement.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, isOverWrite: true);
+                this.CurrentMeasurement.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, usingReportFolder: true);
 
                 // For Rec, the analysis times are copied from the measurement times, which are
                 // equal at this point.
@@ -695,7 +695,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 analysisFolderPath = Path.Combine(measurementFolderPath, analysisFullFolderPath);
 
             }
-            target.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, isOverWrite: false);
+            target.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, usingReportFolder: false);
 
         }
 
@@ -712,7 +712,7 @@ namespace Welbetor.LS.ICM.Model.Models
 
             var measurementFolderPath = Path.Combine(this.ExperimentFolderPath, this.SelectedPastMeasurement.RecordingItems.FolderName);
             var analysisFullFolderPath = Path.Combine("Analyses", "Analysis_" + analysisFolderName);
-            this.SelectedPastMeasurement.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, isOverWrite: true);
+            this.SelectedPastMeasurement.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, usingReportFolder: true);
         }
 
 
@@ -735,7 +735,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 var analysisFullFolderPath = FileUtil.GetRelativePath(measurementFolderPath, analysisFullFolder);
                 // analysisFolderDividingMethod must have a value whenever analysisFullFolder is
                 // non-null, or .Value throws.
-                mes.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, "Feature.fdb", analysisFolderDividingMethod.Value);
+                mes.RecordingItems.SetAnalysisItems(measurementFolderPath, analysisFullFolderPath, "Feature.fdb", analysisFolderDividingMethod.Value, true);
             }
             else
             {

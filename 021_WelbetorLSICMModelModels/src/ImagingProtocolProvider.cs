@@ -63,10 +63,10 @@ namespace Welbetor.LS.ICM.Model.Models
         private Dictionary<EChannelZStackMode, Func<Channel, ZSetting, int[]>> GetChannelZIndexesDic
             = new Dictionary<EChannelZStackMode, Func<Channel, ZSetting, int[]>>
             {
-                [EChannelZStackMode.None] = (c, zr) => Enumerable.Range(1, zr.Slices).ToArray(),
-                [EChannelZStackMode.CenterThickness] = (c, zr) => NumericSequence.GetCenter1(zr.Slices),
-                [EChannelZStackMode.EachN] = (c, zr) => NumericSequence.GetExpressedSequence(zr.Slices, c.ZParameter.ZSliceNumber),
-                [EChannelZStackMode.CenterLastN] = (c, zr) => NumericSequence.GetCenterNSequence(zr.Slices, c.ZParameter.ZSliceNumber)
+                [EChannelZStackMode.All] = (c, zr) => Enumerable.Range(1, zr.Slices).ToArray(),
+                [EChannelZStackMode.Center1] = (c, zr) => NumericSequence.GetCenter1(zr.Slices),
+                [EChannelZStackMode.NSlices] = (c, zr) => NumericSequence.GetExpressedSequence(zr.Slices, c.ZParameter.ZSliceNumber),
+                [EChannelZStackMode.CenterNSlices] = (c, zr) => NumericSequence.GetCenterNSequence(zr.Slices, c.ZParameter.ZSliceNumber)
 
             };
 
@@ -145,7 +145,7 @@ namespace Welbetor.LS.ICM.Model.Models
             // Cov_LC takes its Y from the first obstacle's Top, measured downward from the window
             // half-height. Every other type adds GuideWallAll.Top instead. HolderInfoList and
             // ObstacleList must both be non-empty, or First() throws.
-            if (attachmentProvider.Attachment.AttachmentType == EAttachmentType.Cov_LC)
+            if (attachmentProvider.Attachment.AttachmentType == EAttachmentType.CoverGlassChamber)
             {
                 // This cast throws InvalidCastException if a Cov_LC holder's GuideWall is not a
                 // GuideWallAll.
@@ -197,7 +197,7 @@ namespace Welbetor.LS.ICM.Model.Models
         /// Cameraオプション撮像アスペクト比
         /// </summary>
         /// <returns></returns>
-        public static double GetCameraSizeRatio(CameraAccessor camera)
+        public static double GetCameraSizeRatio(ICameraAccessor camera)
         {
             // These are the reference sensor dimensions. The ratio is this camera's effective area
             // over the reference area.
@@ -582,7 +582,7 @@ namespace Welbetor.LS.ICM.Model.Models
                     environmentControlInfo = new EnvironmentControlInfo()
                     {
                         CoverType = ECoverType.CQ1
-                        , AttachmentType = (int)EAttachmentType.CQ1_HOLDER
+                        , AttachmentType = (int)EAttachmentType.ICMAttachment
                         , EnvironmentControlTableType = 1
                     };
                     break;
@@ -649,7 +649,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 }
             }
             else if (attachmentProvider.AdditionalAttachment != null &&
-                attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0] == HolderItemType.Chamber)
+                attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0] == HolderItemType.CoverGlassChamber)
             {
                 var chamber = sampleContainer as CoverGlassChamber;
                 var firstHolder = attachmentProvider.HolderInfoList.First();
@@ -799,8 +799,8 @@ namespace Welbetor.LS.ICM.Model.Models
                         // either is false, only the offset is applied along that axis.
                         bool cond1 = false, cond2 = false;
 
-                        if (attachment.AttachmentType == EAttachmentType.HolderForSlide ||
-                            attachment.AttachmentType == EAttachmentType.HolderForChamberSlide)
+                        if (attachment.AttachmentType == EAttachmentType.PreparedSlide1 ||
+                            attachment.AttachmentType == EAttachmentType.ChamberedSlide)
                         {
                             // 中央+プレート左端
                             centerX = -(holder.GuideWallAll.Left
@@ -927,7 +927,7 @@ namespace Welbetor.LS.ICM.Model.Models
             var c = overlapenchs[chIdx - 1];
             return new ImageLib.Images.ChannelInfo
             {
-                IsAll = c.ZParameter.ZStackMode == EChannelZStackMode.None,
+                IsAll = c.ZParameter.ZStackMode == EChannelZStackMode.All,
                 ZPosNoCollection = GetChannelsZIndexes(wellIx, fieldIx, c),
             };
         }
@@ -957,11 +957,11 @@ namespace Welbetor.LS.ICM.Model.Models
 
             // The sub-item is chosen by the key mode. With any other mode, or when no sub-item is
             // found, the protocol-wide enabled channels are used.
-            if (Protocol.SubItemKeyMode == ESubItemKeyMode.FieldNumber)
+            if (Protocol.SubItemKeyMode == ESubItemKeyMode.Area)
             {
                 MstSubItem = Protocol.GetSubItemByArea(area);
             }
-            else if (Protocol.SubItemKeyMode == ESubItemKeyMode.WellNumber)
+            else if (Protocol.SubItemKeyMode == ESubItemKeyMode.Well)
             {
                 MstSubItem = Protocol.GetSubItemByWell(well);
             }
@@ -1000,9 +1000,9 @@ namespace Welbetor.LS.ICM.Model.Models
                 // The preview ignores the channel's own mode. Stack uses the centre-thickness
                 // sequence and every other case uses all slices, although the channel's mode must
                 // still be a known one.
-                return stackMode == StackMode.Stack
-                    ? GetChannelZIndexesDic[EChannelZStackMode.CenterThickness](ch, subitem?.ZSetting ?? Protocol.ZSetting)
-                    : GetChannelZIndexesDic[EChannelZStackMode.None](ch, subitem?.ZSetting ?? Protocol.ZSetting);
+                return stackMode == StackMode.ZStack
+                    ? GetChannelZIndexesDic[EChannelZStackMode.Center1](ch, subitem?.ZSetting ?? Protocol.ZSetting)
+                    : GetChannelZIndexesDic[EChannelZStackMode.All](ch, subitem?.ZSetting ?? Protocol.ZSetting);
             }
             throw new NotSupportedException("未知のChannel.ZStackModeの値が渡された。");
         }

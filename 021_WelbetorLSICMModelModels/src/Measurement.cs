@@ -6,8 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 
-using Welbetor.LS.ICM.Device;
-using Welbetor.LS.ICM.Model.Models.Analysis;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Analysis.ImageAnalyzing;
 using Welbetor.LS.ICM.Correction;

@@ -5,7 +5,6 @@ using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
-using Welbetor.LS.ICM.Device.Flush;
 using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Model.Models
@@ -260,9 +259,9 @@ namespace Welbetor.LS.ICM.Model.Models
             // Canceled and Exception both count as a forced exit; Exception also sets
             // HasExceptionExit.
             context.HasForcedRecordingExit =
-                imagingResult.ResultInfo.Result == EMeasurementResult.Canceled ||
-                imagingResult.ResultInfo.Result == EMeasurementResult.Exception;
-            context.HasExceptionExit = imagingResult.ResultInfo.Result == EMeasurementResult.Exception;
+                imagingResult.ResultInfo.Result == EMeasurementResult.Aborted ||
+                imagingResult.ResultInfo.Result == EMeasurementResult.UnexpectedAbort;
+            context.HasExceptionExit = imagingResult.ResultInfo.Result == EMeasurementResult.UnexpectedAbort;
             // templateMapParameter is read only when the result has no map parameter, and must
             // then be non-null; the margin falls back to 0 instead.
             context.MapViewUISize_Pixel = imagingResult.MapParameter != null ?
@@ -281,9 +280,9 @@ namespace Welbetor.LS.ICM.Model.Models
             }
             // For specified cycles, an interrupted run drops its last, partial time point. For
             // example, canceled at 5 gives 4; a result of 0 or less, or null, becomes 1.
-            if (timelapsetype == ETimelapseSelectType.SpecifiedCycles)
+            if (timelapsetype == ETimelapseSelectType.Normal)
             {
-                int cycleOffset = imagingResult.ResultInfo.Result == EMeasurementResult.Canceled || imagingResult.ResultInfo.Result == EMeasurementResult.Exception ? -1 : 0;
+                int cycleOffset = imagingResult.ResultInfo.Result == EMeasurementResult.Aborted || imagingResult.ResultInfo.Result == EMeasurementResult.UnexpectedAbort ? -1 : 0;
                 int? cycletotalindex = context.LastTimePoint + cycleOffset;
                 context.LastTimePoint = cycletotalindex > 0 ? cycletotalindex : 1;
             }

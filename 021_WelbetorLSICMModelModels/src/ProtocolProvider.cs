@@ -1,17 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using Welbetor.LS.ICM.Common.Exceptions;
-using Welbetor.LS.ICM.Common.Service;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.Analysis;
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.Model.ViewModels.Analysis;
-using Welbetor.LS.ICM.Model.ViewModels.Common;
-using Welbetor.LS.ICM.Model.ViewModels.Imaging;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.ModelData.Setting;
 using Welbetor.LS.ICM.Analysis.ImageAnalyzing;
 
 namespace Welbetor.LS.ICM.Model.Models {
@@ -123,7 +116,7 @@ namespace Welbetor.LS.ICM.Model.Models {
         public static ZTargetType GetAnalysisZTarget(ZTargetType selectedZTarget, SaveImageFileInfo imageInfo) {
             // WideField is served by slice images, so it counts as available whenever slices
             // exist.
-            if ((selectedZTarget == ZTargetType.Slice || selectedZTarget == ZTargetType.WideField) && imageInfo.ExistsSlice) {
+            if ((selectedZTarget == ZTargetType.AllData || selectedZTarget == ZTargetType.CenterOne) && imageInfo.ExistsSlice) {
                 return selectedZTarget;
             } else if (selectedZTarget == ZTargetType.MIP && imageInfo.ExistsMIP) {
                 return selectedZTarget;
@@ -137,7 +130,7 @@ namespace Welbetor.LS.ICM.Model.Models {
                     if (imageInfo.ExistsSUM) {
                         value = ZTargetType.SUM;
                     } else if (imageInfo.ExistsSlice) {
-                        value = ZTargetType.Slice;
+                        value = ZTargetType.AllData;
                     }
                 }
                 return value;
@@ -182,8 +175,8 @@ namespace Welbetor.LS.ICM.Model.Models {
         /// <summary>測定設定画面に表示するZターゲットのテキストを生成する</summary>
         public static string ToString(ZTargetType val) {
             switch (val) {
-                case ZTargetType.Slice:
-                case ZTargetType.WideField:
+                case ZTargetType.AllData:
+                case ZTargetType.CenterOne:
                     return "Slice";
                 default:
                     return val.ToString();

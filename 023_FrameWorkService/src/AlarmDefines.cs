@@ -168,4 +168,6 @@ public enum AlarmDefines
     TARGET_OBSERVING_FF_SC_FILE_NOT_FOUND = 9997,
     /// <summary>アラーム</summary>
     TARGET_OBSERVING_FF_DC_FILE_NOT_FOUND = 9998,
+    /// <summary>アラーム</summary>
+    File_CannotFindExperimentFolder = 9999,
 }

@@ -7,7 +7,7 @@ using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 
 namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
 {
-    public class Parameter
+    public class Parameter : CameraBaseParameter
     {
         public string StructVersion { get; set; }
 
@@ -17,8 +17,6 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
         [XmlIgnore()]
         public virtual string FixedStructVersion { get; set; } = "1.0";
 
-        public CameraBaseSpecification CameraBaseSpecification { get; set; }
-        public CameraBaseProperty CameraBaseProperty { get; set; }
 
         public FileInformation FileInformation { get; set; } = new FileInformation();
         /// <summary>

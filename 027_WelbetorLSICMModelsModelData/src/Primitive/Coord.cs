@@ -14,6 +14,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
         /// <summary> Y </summary>
         public decimal Y { get; set; }
 
+        /// <summary>
+        /// 原点 (0, 0)(呼ぶたびに新しいインスタンス)
+        /// </summary>
+        public static Coord Zero
+        {
+            get { return new Coord(); }
+        }
+
         public object Clone()
         {
             return this.MemberwiseClone();

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
@@ -24,6 +26,94 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// 特徴量の設定
         /// </summary>
         public FeatureSetting FeatureSetting { get; set; }
+
+        /// <summary> 解析を行うか </summary>
+        public bool DoAnalyze { get; set; }
+
+        /// <summary> 解析する画像の順序(Z の対象と系列) </summary>
+        public AnalysisSequenceSetting AnalysisSequenceSetting { get; set; } = new AnalysisSequenceSetting();
+
+        /// <summary> 解析結果の表示設定 </summary>
+        public AnalysisViewSetting ViewSetting { get; set; }
+
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "AnalysisProtocol";
+
+        public static AnalysisProtocol GetInstance(XElement element)
+        {
+            return (AnalysisProtocol)SchemaObjectIO.FromElement(element, typeof(AnalysisProtocol));
+        }
+
+        public XElement GetElement()
+        {
+            return SchemaObjectIO.ToElement(this, Element_Name, typeof(AnalysisProtocol));
+        }
+
+        /// <summary> 要素を通して全体を複製する </summary>
+        public AnalysisProtocol Clone()
+        {
+            return GetInstance(GetElement());
+        }
+    }
+
+    /// <summary>
+    /// ゲート解析のプロトコル
+    /// </summary>
+    public class GateAnalysisProtocol
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "GateAnalysisProtocol";
+    }
+
+    /// <summary>
+    /// 解析する画像の Z の対象と、解析する Z スライスの系列
+    /// </summary>
+    public class AnalysisSequenceSetting
+    {
+        public ZTargetType ZTarget { get; set; }
+
+        public SeriesSetting ZSeries { get; set; } = new SeriesSetting();
+    }
+
+    /// <summary>
+    /// 系列の指定("1,3,5-7" のような番号の並び。Reset_Value はすべて)
+    /// </summary>
+    public class SeriesSetting
+    {
+        /// <summary> すべてを指す値 </summary>
+        public const string Reset_Value = "All";
+
+        /// <summary> 指定の文字列 </summary>
+        public string Items { get; set; } = Reset_Value;
+
+        /// <summary>
+        /// 指定した番号(すべての時は null)。例: "1,3,5-7" は 1, 3, 5, 6, 7。
+        /// </summary>
+        public int[] ItemValues
+        {
+            get
+            {
+                if (string.IsNullOrWhiteSpace(Items) || Items == Reset_Value)
+                {
+                    return null;
+                }
+                return Items.Split(',').SelectMany(item =>
+                {
+                    string[] range = item.Split('-');
+                    int first = int.Parse(range[0].Trim());
+                    int last = range.Length > 1 ? int.Parse(range[1].Trim()) : first;
+                    return Enumerable.Range(first, last - first + 1);
+                }).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// すべてを指す指定に戻す
+        /// </summary>
+        public void ResetItems()
+        {
+            Items = Reset_Value;
+        }
     }
 
     /// <summary>
@@ -36,6 +126,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary>表示名</summary>
         public string Caption { get; set; }
+
+        /// <summary>検出に使うチャネルの番号</summary>
+        public int RefChannel { get; set; } = 1;
     }
 
     /// <summary>

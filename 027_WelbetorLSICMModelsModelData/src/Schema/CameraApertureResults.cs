@@ -1,14 +1,31 @@
 using System;
+using System.Collections.Generic;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
     /// <summary>
-    /// 撮影結果のカメラに関する結果
+    /// 測定で使ったカメラごとの開口(撮像に使った画素数)と、トリミングの設定
     /// </summary>
     [Serializable]
-    public class CameraApertureResults
+    public class CameraApertureResults : List<CameraApertureResult>
     {
-        /// <summary> 撮影時のスティッチ設定 </summary>
+        /// <summary> トリミング(スティッチ)の設定 </summary>
         public StitchParameter StitchParameter { get; set; } = new StitchParameter();
+    }
+
+    /// <summary>
+    /// 一つのカメラの開口
+    /// </summary>
+    [Serializable]
+    public class CameraApertureResult
+    {
+        /// <summary> カメラ番号 </summary>
+        public int CameraNumber { get; set; }
+
+        /// <summary> 撮像に使った水平画素数 </summary>
+        public int ApertureHorizontalPixels { get; set; }
+
+        /// <summary> 撮像に使った垂直画素数 </summary>
+        public int ApertureVerticalPixels { get; set; }
     }
 }

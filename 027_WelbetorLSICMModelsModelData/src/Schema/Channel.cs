@@ -37,6 +37,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 表示設定(XML には保存しない) </summary>
         public ViewSetting ViewSetting { get; set; } = new ViewSetting();
 
+        /// <summary> 撮像するか </summary>
+        public bool IsEnabled { get; set; } = true;
+
+        /// <summary> Z スタックの撮り方 </summary>
+        public ZParameter ZParameter { get; set; } = new ZParameter();
+
         /// <summary>
         /// 番号、光源名、フィルタ名からなる表示名(例: "Ch1_488nm_BP525/50")。
         /// </summary>
@@ -62,6 +68,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 LightSource = LightSourceParameter.GetInstance(element.Element(ns + LightSourceParameter.Element_Name)),
                 Emission = emission == null ? null : EmissionFilterSetting.GetInstance(emission),
                 CameraSetting = CameraSetting.GetInstance(element.Element(ns + CameraSetting.Element_Name)),
+                IsEnabled = (bool?)element.Attribute(ns + nameof(IsEnabled)) ?? true,
+                ZParameter = element.Element(ns + ZParameter.Element_Name) == null ? new ZParameter() : ZParameter.GetInstance(element.Element(ns + ZParameter.Element_Name)),
             };
         }
 
@@ -83,6 +91,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             }
 
             element.Add(this.CameraSetting.GetElement());
+            element.SetAttributeValue(ns + nameof(IsEnabled), this.IsEnabled);
+            element.Add(this.ZParameter.GetElement());
             return element;
         }
 
@@ -96,6 +106,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.Emission = (EmissionFilterSetting)this.Emission?.Clone();
             clone.CameraSetting = (CameraSetting)this.CameraSetting.Clone();
             clone.ViewSetting = (ViewSetting)this.ViewSetting?.Clone();
+            clone.ZParameter = (ZParameter)this.ZParameter?.Clone();
             return clone;
         }
     }

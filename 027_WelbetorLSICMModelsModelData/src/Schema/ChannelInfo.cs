@@ -18,10 +18,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public int? PixelHeight { get; set; }
 
         /// <summary> 水平方向の画素サイズ[μm] </summary>
-        public decimal? HorizontalPixelSize { get; set; }
+        public decimal HorizontalPixelSize { get; set; }
 
         /// <summary> 垂直方向の画素サイズ[μm] </summary>
-        public decimal? VerticalPixelSize { get; set; }
+        public decimal VerticalPixelSize { get; set; }
 
         /// <summary> スティッチ用切り出し領域の幅[pixel] </summary>
         public int? StitchROIWidth { get; set; }

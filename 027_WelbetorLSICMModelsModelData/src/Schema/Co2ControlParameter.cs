@@ -25,6 +25,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ガス流量[ml/min] </summary>
         public decimal GasflowValue { get; set; }
 
+        /// <summary> 目標 O2 濃度[%](0 は制御しない) </summary>
+        public decimal TargetOValue { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する(属性はすべて必須)
         /// </summary>
@@ -37,6 +40,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 TargetCO2Value = (decimal)element.Attribute(ns + nameof(TargetCO2Value)),
                 IsFlowControlEnabled = (bool)element.Attribute(ns + nameof(IsFlowControlEnabled)),
                 GasflowValue = (decimal)element.Attribute(ns + nameof(GasflowValue)),
+                TargetOValue = (decimal?)element.Attribute(ns + nameof(TargetOValue)) ?? 0m,
             };
         }
 
@@ -51,6 +55,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(TargetCO2Value), this.TargetCO2Value);
             element.SetAttributeValue(ns + nameof(IsFlowControlEnabled), this.IsFlowControlEnabled);
             element.SetAttributeValue(ns + nameof(GasflowValue), this.GasflowValue);
+            element.SetAttributeValue(ns + nameof(TargetOValue), this.TargetOValue);
             return element;
         }
 

@@ -62,7 +62,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new EmissionFilterSetting { Name = this.Name, FilterWheelPosition = this.FilterWheelPosition, Target = this };
         }
 
-        /// <summary>バンドパス 525/50</summary>
+        /// <summary>フィルタ無し(素通し)</summary>
+        public static EmissionFilter GenDefault_Through()
+        {
+            return new EmissionFilter { Name = "Through", WaveLength = 0, FilterWheelPosition = 0 };
+        }
+
+        /// <summary>BP525/50 フィルタ</summary>
         public static EmissionFilter GenDefault_BP525_50()
         {
             return new EmissionFilter { Name = "BP525/50", WaveLength = 525, FilterWheelPosition = 1 };

@@ -154,6 +154,19 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         FolderIDInManual                = 4000,
         /// <summary>プロトコル撮影用のフォルダ ID で選ぶタイプ</summary>
         FolderIDInProcedure             = 4001,
+
+        /// <summary>96 ウェル用のホルダー</summary>
+        GHS96                           = 5000,
+        /// <summary>チャンバー付き容器を載せる型</summary>
+        DEV_ATTCH_CHAMBERED             = 5001,
+        /// <summary>ウェルを観察する型</summary>
+        DEV_ATTCH_WELLOBS               = 5002,
+        /// <summary>空のアタッチメント</summary>
+        DEV_ATTCHTYPE_BLANK             = 5003,
+        /// <summary>チャンバーのホルダー</summary>
+        Chamber                         = 5004,
+        /// <summary>ホルダーを重ねたプレート(ウェルごとにホルダー)</summary>
+        StackPlate                      = 5005,
     }
 
     /// <summary>
@@ -236,6 +249,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         ICM     = 1,
         /// <summary>アタッチメントを基本種別で選ぶ構成</summary>
         Based   = 2,
+        /// <summary>CV8000</summary>
+        CV8000  = 3,
     }
 
     /// <summary>
@@ -446,6 +461,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         CoverGlassChamber   = ESampleContainerType.CoverGlassChamber,
         SlideChamber        = ESampleContainerType.SlideChamber, 
         Dish60mm            = ESampleContainerType.Dish60mm,
+        /// <summary>plate adapter (one well per holder).</summary>
+        PlateAdapter        = 100,
+        /// <summary>cover glass chamber of a non-standard size (one well per holder).</summary>
+        NonStandardCoverGlassChamber = 101,
 #pragma warning restore 1591
     }
 

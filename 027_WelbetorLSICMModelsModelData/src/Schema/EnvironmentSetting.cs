@@ -19,6 +19,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> CO2 濃度制御パラメータ </summary>
         public Co2ControlParameter Co2ControlParameter { get; set; }
 
+        /// <summary> XY ステージの動かし方 </summary>
+        public XYStageControlParameter XYStageControlParameter { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する
         /// </summary>
@@ -27,10 +30,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement temperature = element.Element(ns + TemperatureControlParameter.Element_Name);
             XElement co2 = element.Element(ns + Co2ControlParameter.Element_Name);
+            XElement stage = element.Element(ns + XYStageControlParameter.Element_Name);
             return new EnvironmentSetting
             {
                 TemperatureControlParameter = temperature == null ? null : TemperatureControlParameter.GetInstance(temperature),
                 Co2ControlParameter = co2 == null ? null : Co2ControlParameter.GetInstance(co2),
+                XYStageControlParameter = stage == null ? null : XYStageControlParameter.GetInstance(stage),
             };
         }
 
@@ -50,6 +55,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 element.Add(this.Co2ControlParameter.GetElement());
             }
 
+            if (this.XYStageControlParameter != null)
+            {
+                element.Add(this.XYStageControlParameter.GetElement());
+            }
+
             return element;
         }
 
@@ -59,6 +69,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 TemperatureControlParameter = (TemperatureControlParameter)this.TemperatureControlParameter?.Clone(),
                 Co2ControlParameter = (Co2ControlParameter)this.Co2ControlParameter?.Clone(),
+                XYStageControlParameter = (XYStageControlParameter)this.XYStageControlParameter?.Clone(),
             };
         }
     }

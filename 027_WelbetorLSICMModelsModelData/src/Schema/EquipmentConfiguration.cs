@@ -72,6 +72,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 搭載している対物レンズ </summary>
         public List<ObjectiveLens> ObjectiveLenses { get; set; } = new List<ObjectiveLens>();
 
+        /// <summary> 搭載しているピンホールディスク </summary>
+        public List<PinholeDisk> PinholeDisks { get; set; } = new List<PinholeDisk>();
+
         /// <summary> モーターの仕様(ファイルに無ければ既定値) </summary>
         public MotorsSpecification MotorsSpecification { get; set; } = MotorsSpecification.GenDefault();
 
@@ -117,6 +120,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 MachineType = (EMachineType?)(int?)element.Attribute(ns + nameof(MachineType)) ?? EMachineType.ICM,
                 ObjectiveLenses = element.Element(ns + ObjectiveLenses_Element_Name)?.Elements(ns + ObjectiveLens.Element_Name).Select(ObjectiveLens.GetInstance).ToList()
                     ?? new List<ObjectiveLens>(),
+                PinholeDisks = element.Element(ns + nameof(PinholeDisks))?.Elements(ns + nameof(PinholeDisk))
+                    .Select(e => (PinholeDisk)SchemaObjectIO.FromElement(e, typeof(PinholeDisk))).ToList()
+                    ?? new List<PinholeDisk>(),
                 CameraPortInfos = element.Element(ns + CameraPortInfos_Element_Name)?.Elements(ns + CameraPortInformation_Element_Name)
                     .Select(e => (CameraPortInformation)SchemaObjectIO.FromElement(e, typeof(CameraPortInformation))).ToList()
                     ?? new List<CameraPortInformation>(),
@@ -141,6 +147,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             AddOptional(element, this.OptionUnitsCV1000, OptionUnitsCV1000.Element_Name);
             AddOptional(element, this.MotorsSpecification, MotorsSpecification.Element_Name);
             element.Add(new XElement(ns + ObjectiveLenses_Element_Name, this.ObjectiveLenses.Select(lens => lens.GetElement())));
+            element.Add(new XElement(ns + nameof(PinholeDisks), this.PinholeDisks.Select(disk => SchemaObjectIO.ToElement(disk, nameof(PinholeDisk), typeof(PinholeDisk)))));
             element.Add(new XElement(ns + CameraPortInfos_Element_Name,
                 this.CameraPortInfos.Select(port => SchemaObjectIO.ToElement(port, CameraPortInformation_Element_Name, typeof(CameraPortInformation)))));
             return element;

@@ -44,6 +44,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return element;
         }
 
+        /// <summary>
+        /// CV1000 の既定(CV1000 は AF ユニットを持たないのでソフトフォーカスで合わせる)
+        /// </summary>
+        public static FocusSetting GenDefault_CV1000()
+        {
+            return new FocusSetting { IsSoftFocusEnabled = true };
+        }
+
         public object Clone()
         {
             var clone = (FocusSetting)this.MemberwiseClone();

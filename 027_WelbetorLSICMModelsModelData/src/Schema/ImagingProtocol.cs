@@ -43,6 +43,110 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> フラットフィールド補正の設定 </summary>
         public FlatFieldCorrectSetting FlatFieldCorrectSetting { get; set; } = new FlatFieldCorrectSetting();
 
+        /// <summary> ピンホールディスクの設定 </summary>
+        public PinholeDiskSetting PinholeDiskSetting { get; set; } = new PinholeDiskSetting();
+
+        /// <summary> ウェル・エリアごとの設定の分け方 </summary>
+        public ESubItemKeyMode SubItemKeyMode { get; set; }
+
+        /// <summary> ウェル・エリアごとの設定 </summary>
+        public List<MeasurementSettingSubItem> SubItemList { get; set; } = new List<MeasurementSettingSubItem>();
+
+        /// <summary> 選んでいるウェル(保存しない) </summary>
+        [NonSerialized]
+        private Well selectedWell;
+
+        /// <summary> 選んでいるウェル(保存しない) </summary>
+        public Well SelectedWell
+        {
+            get { return this.selectedWell; }
+            set { this.selectedWell = value; }
+        }
+
+        /// <summary> 今のウェル(選んでいるウェル、無ければ撮像する最初のウェル) </summary>
+        public Well CurrentWell
+        {
+            get { return this.SelectedWell ?? this.Wells.GetTargetWells().FirstOrDefault(); }
+        }
+
+        /// <summary> 撮像するウェル(除外せず有効なもの) </summary>
+        public List<Well> EnabledWells
+        {
+            get { return this.Wells.GetTargetWells().ToList(); }
+        }
+
+        /// <summary> 撮像するチャネル </summary>
+        public List<Channel> EnabledChannels
+        {
+            get { return this.ChannelList.Where(ch => ch.IsEnabled).ToList(); }
+        }
+
+        /// <summary>
+        /// 撮像するウェルの中の位置(1 始まり)のウェル
+        /// </summary>
+        public Well GetWellFromWellIndex(int wellIndex)
+        {
+            return this.EnabledWells[wellIndex - 1];
+        }
+
+        /// <summary>
+        /// ウェルごとに分けた設定(ウェルごとに分けない時や無い時は null)
+        /// </summary>
+        public MeasurementSettingSubItem GetSubItemByWell(Well well)
+        {
+            return well == null ? null : this.SubItemList.FirstOrDefault(s => s.WellNumber == well.Number && s.AreaIndex == null);
+        }
+
+        /// <summary>
+        /// エリアごとに分けた設定(無ければ null)
+        /// </summary>
+        public MeasurementSettingSubItem GetSubItemByArea(Area area)
+        {
+            foreach (Well well in this.Wells)
+            {
+                int index = well.Areas.IndexOf(area);
+                if (index >= 0)
+                {
+                    return this.SubItemList.FirstOrDefault(s => s.WellNumber == well.Number && s.AreaIndex == index);
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 撮像するウェルの位置とフィールド番号(ともに 1 始まり)に使う設定(分けていなければ null)
+        /// </summary>
+        public MeasurementSettingSubItem GetSubItemWellFieldIndex(int wellIndex, int fieldIndex)
+        {
+            Well well = this.GetWellFromWellIndex(wellIndex);
+            switch (this.SubItemKeyMode)
+            {
+                case ESubItemKeyMode.Well:
+                    return this.GetSubItemByWell(well);
+                case ESubItemKeyMode.Area:
+                    return this.GetSubItemByArea(well.GetAreaFromFieldIndexOnWell(fieldIndex));
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// 今のウェル(エリアごとならその最初のエリア)に使う設定(分けていなければ null)
+        /// </summary>
+        public MeasurementSettingSubItem GetCurrentSubItem()
+        {
+            Well well = this.CurrentWell;
+            switch (this.SubItemKeyMode)
+            {
+                case ESubItemKeyMode.Well:
+                    return this.GetSubItemByWell(well);
+                case ESubItemKeyMode.Area:
+                    return this.GetSubItemByArea(well?.Areas.FirstOrDefault());
+                default:
+                    return null;
+            }
+        }
+
         /// <summary>
         /// 撮影するウェル全体のフィールド数(共通設定を使うときは共通設定のフィールド数 x ウェル数)。
         /// </summary>
@@ -65,12 +169,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement focus = element.Element(ns + FocusSetting.Element_Name);
             XElement imageFile = element.Element(ns + SaveImageFileInfo.Element_Name);
             XElement flatField = element.Element(ns + FlatFieldCorrectSetting.Element_Name);
+            XElement pinhole = element.Element(ns + PinholeDiskSetting.Element_Name);
+            string subItemKeyMode = (string)element.Attribute(ns + nameof(SubItemKeyMode));
             return new ImagingProtocol
             {
                 TimelapsSetting = timelapse == null ? new TimelapsSetting() : TimelapsSetting.GetInstance(timelapse),
                 FocusSetting = focus == null ? new FocusSetting() : FocusSetting.GetInstance(focus),
                 ImageFileInfo = imageFile == null ? new SaveImageFileInfo() : SaveImageFileInfo.GetInstance(imageFile),
                 FlatFieldCorrectSetting = flatField == null ? new FlatFieldCorrectSetting() : FlatFieldCorrectSetting.GetInstance(flatField),
+                PinholeDiskSetting = pinhole == null ? new PinholeDiskSetting() : PinholeDiskSetting.GetInstance(pinhole),
+                SubItemKeyMode = subItemKeyMode == null ? ESubItemKeyMode.DontSplit : (ESubItemKeyMode)Enum.Parse(typeof(ESubItemKeyMode), subItemKeyMode),
+                SubItemList = element.Elements(ns + MeasurementSettingSubItem.Element_Name).Select(MeasurementSettingSubItem.GetInstance).ToList(),
                 ChannelList = channels == null ? new ChannelList() : ChannelList.GetInstance(channels),
                 ZSetting = ZSetting.GetInstance(element.Element(ns + ZSetting.Element_Name)),
                 Wells = wells == null ? new Wells() : Wells.GetInstance(wells),
@@ -93,7 +202,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 this.TimelapsSetting.GetElement(),
                 this.FocusSetting.GetElement(),
                 this.ImageFileInfo.GetElement(),
-                this.FlatFieldCorrectSetting.GetElement());
+                this.FlatFieldCorrectSetting.GetElement(),
+                this.PinholeDiskSetting.GetElement(),
+                new XAttribute(ns + nameof(SubItemKeyMode), this.SubItemKeyMode),
+                this.SubItemList.Select(s => s.GetElement()));
         }
 
         public object Clone()
@@ -107,6 +219,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.FocusSetting = (FocusSetting)this.FocusSetting.Clone();
             clone.ImageFileInfo = (SaveImageFileInfo)this.ImageFileInfo.Clone();
             clone.FlatFieldCorrectSetting = (FlatFieldCorrectSetting)this.FlatFieldCorrectSetting.Clone();
+            clone.PinholeDiskSetting = (PinholeDiskSetting)this.PinholeDiskSetting.Clone();
+            clone.SubItemList = this.SubItemList.Select(s => (MeasurementSettingSubItem)s.Clone()).ToList();
             return clone;
         }
     }

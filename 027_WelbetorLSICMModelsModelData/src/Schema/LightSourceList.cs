@@ -29,7 +29,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public static LightSourceList GetInstance(XElement element)
         {
             var list = new LightSourceList();
-            list.AddRange(element.Elements(ICMSchemaUtil.NS + Laser.Element_Name).Select(Laser.GetInstance));
+            list.AddRange(element.Elements().Where(e => e.Name == ICMSchemaUtil.NS + Laser.Element_Name || e.Name == ICMSchemaUtil.NS + Lamp.Element_Name)
+                .Select(e => e.Name.LocalName == Lamp.Element_Name ? (ILightSource)Lamp.GetInstance(e) : Laser.GetInstance(e)));
             return list;
         }
 

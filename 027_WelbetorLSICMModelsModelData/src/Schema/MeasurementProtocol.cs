@@ -37,6 +37,40 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 撮影プロトコル(無ければ null) </summary>
         public ImagingProtocol ImagingProtocol { get; set; }
 
+        /// <summary> 解析プロトコル </summary>
+        public AnalysisProtocol AnalysisProtocol { get; set; }
+
+        /// <summary> ゲート解析のプロトコル </summary>
+        public GateAnalysisProtocol GateAnalysisProtocol { get; set; }
+
+        /// <summary> 撮像後の処理 </summary>
+        public PostProcessList PostProcessList { get; set; }
+
+        /// <summary> 使えるプロトコルか </summary>
+        public bool IsValid { get; set; }
+
+        /// <summary> プロトコルのファイル情報(名前など) </summary>
+        public FileInformation ProtocolInformation { get; set; }
+
+        /// <summary>
+        /// 中身を共有する複製(各プロトコルは同じインスタンスを指す)
+        /// </summary>
+        public object ReferClone()
+        {
+            return this.MemberwiseClone();
+        }
+
+        /// <summary>
+        /// プロトコル名を消す(保存した時の名前ではなくなった時)
+        /// </summary>
+        public void ResetProtocolName()
+        {
+            if (this.ProtocolInformation != null)
+            {
+                this.ProtocolInformation.Name = "";
+            }
+        }
+
         /// <summary>
         /// ファイルから読み込み、updater があればそれで現在の形式に更新したものを返します。
         /// </summary>
@@ -64,11 +98,19 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement target = element.Element(ns + MeasurementTarget.Element_Name);
             XElement imaging = element.Element(ns + ImagingProtocol.Element_Name);
+            XElement analysis = element.Element(ns + AnalysisProtocol.Element_Name);
+            XElement postProcess = element.Element(ns + PostProcessList.Element_Name);
+            XElement information = element.Element(ns + nameof(ProtocolInformation));
             return new MeasurementProtocol
             {
                 StructVersion = (string)element.Attribute(ns + "StructVersion"),
                 MeasurementTarget = target == null ? null : MeasurementTarget.GetInstance(target),
                 ImagingProtocol = imaging == null ? null : ImagingProtocol.GetInstance(imaging),
+                AnalysisProtocol = analysis == null ? null : AnalysisProtocol.GetInstance(analysis),
+                GateAnalysisProtocol = element.Element(ns + GateAnalysisProtocol.Element_Name) == null ? null : new GateAnalysisProtocol(),
+                PostProcessList = postProcess == null ? null : PostProcessList.GetInstance(postProcess),
+                IsValid = (bool?)element.Attribute(ns + nameof(IsValid)) ?? true,
+                ProtocolInformation = information == null ? null : FileInformation.GetInstance(information),
             };
         }
 
@@ -90,6 +132,27 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 element.Add(this.ImagingProtocol.GetElement());
             }
 
+            element.SetAttributeValue(ns + nameof(IsValid), this.IsValid);
+            if (this.AnalysisProtocol != null)
+            {
+                element.Add(this.AnalysisProtocol.GetElement());
+            }
+
+            if (this.GateAnalysisProtocol != null)
+            {
+                element.Add(new XElement(ns + GateAnalysisProtocol.Element_Name));
+            }
+
+            if (this.PostProcessList != null)
+            {
+                element.Add(this.PostProcessList.GetElement());
+            }
+
+            if (this.ProtocolInformation != null)
+            {
+                element.Add(this.ProtocolInformation.GetElement(nameof(ProtocolInformation)));
+            }
+
             return element;
         }
 
@@ -101,6 +164,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             var clone = (MeasurementProtocol)this.MemberwiseClone();
             clone.MeasurementTarget = (MeasurementTarget)this.MeasurementTarget?.Clone();
             clone.ImagingProtocol = (ImagingProtocol)this.ImagingProtocol?.Clone();
+            clone.AnalysisProtocol = this.AnalysisProtocol?.Clone();
+            clone.PostProcessList = (PostProcessList)this.PostProcessList?.Clone();
+            clone.ProtocolInformation = (FileInformation)this.ProtocolInformation?.Clone();
             return clone;
         }
     }

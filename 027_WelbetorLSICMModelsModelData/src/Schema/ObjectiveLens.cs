@@ -16,6 +16,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 製品情報 </summary>
         public ProductInformation ProductInformation { get; set; } = new ProductInformation();
 
+        /// <summary> レンズの識別子(倍率校正を引くキー) </summary>
+        public string ID { get; set; }
+
         /// <summary> 倍率 </summary>
         public decimal Magnification { get; set; }
 
@@ -54,6 +57,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 ProductInformation = ProductInformation.GetInstance(element.Element(ns + ProductInformation.Element_Name)),
                 Magnification = (decimal)element.Attribute(ns + "Magnification"),
                 Immersion = (ImmersionType)Enum.Parse(typeof(ImmersionType), element.Attribute(ns + "Immersion").Value),
+                ID = (string)element.Attribute(ns + nameof(ID)),
             };
         }
 
@@ -69,6 +73,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(IsLongLens), this.IsLongLens);
             element.SetAttributeValue(ns + nameof(Purpose), this.Purpose);
             element.SetAttributeValue(ns + nameof(IsCorrectionCollarMounted), this.IsCorrectionCollarMounted);
+            element.SetAttributeValue(ns + nameof(ID), this.ID);
             element.Add(this.ProductInformation.GetElement());
             if (this.CorrectionCollarPositionList != null)
             {
@@ -101,6 +106,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new ObjectiveLens
             {
                 ProductInformation = new ProductInformation { Name = name },
+                ID = name,
                 Magnification = magnification,
                 Immersion = immersion,
             };

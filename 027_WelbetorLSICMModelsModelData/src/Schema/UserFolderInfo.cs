@@ -56,6 +56,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>
         /// 既定のルート(D:\YRoot)を持つインスタンスを生成します。
         /// </summary>
+        /// <summary>
+        /// 既定の実験フォルダ(既定のルートフォルダの Experiment)
+        /// </summary>
+        public static string GetDefaultExperimentFolder()
+        {
+            return Path.Combine(FolderUtil.Root_Folder_Drive, FolderUtil.Root_Folder, Experiment_Folder);
+        }
+
+        /// <summary>
+        /// drive(ドライブのルート)の上の既定の実験フォルダ
+        /// </summary>
+        public static string GetDefaultExperimentFolder(string drive)
+        {
+            return Path.Combine(drive, FolderUtil.Root_Folder, Experiment_Folder);
+        }
+
+        private const string Experiment_Folder = "Experiment";
+
         public static UserFolderInfo GenDefault()
         {
             string root = Path.Combine(FolderUtil.Root_Folder_Drive, FolderUtil.Root_Folder);

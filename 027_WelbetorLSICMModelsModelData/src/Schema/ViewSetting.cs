@@ -12,6 +12,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 表示色 </summary>
         public Color Color { get; set; }
 
+        /// <summary> チャネル番号(ImageViewSetting に保存する時) </summary>
+        public int Ch { get; set; }
+
+        /// <summary> 表示するか </summary>
+        public bool IsVisible { get; set; } = true;
+
         /// <summary> コントラストを自動で決めるかどうか </summary>
         public bool IsAuto { get; set; }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
@@ -33,6 +34,43 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 撮影エリア一覧 </summary>
         public List<Area> Areas { get; set; } = new List<Area>();
 
+        /// <summary> ウェル中心の座標[mm](決まっていなければ null) </summary>
+        public Coord CenterCoord { get; set; }
+
+        /// <summary> ウェルの識別番号 </summary>
+        public int UniqueID { get; set; }
+
+        /// <summary> 解析するか </summary>
+        public bool IsAnalysis { get; set; }
+
+        /// <summary>
+        /// ウェルの中の通しのフィールド番号(1 始まり、エリアの順に数える)のあるエリア(無ければ null)。
+        /// 例: フィールドが 2 つと 3 つのエリアなら、フィールド 4 は 2 つ目のエリア。
+        /// </summary>
+        public Area GetAreaFromFieldIndexOnWell(int fieldIndex)
+        {
+            int first = 1;
+            foreach (Area area in this.Areas)
+            {
+                if (fieldIndex < first + area.Fields.Count)
+                {
+                    return fieldIndex >= first ? area : null;
+                }
+                first += area.Fields.Count;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// ウェルによらない項目(エリア、中心座標、解析するか)を target に写す(エリアと座標は複製)
+        /// </summary>
+        public void CopyCommonItem(Well target)
+        {
+            target.Areas = this.Areas.Select(a => (Area)a.Clone()).ToList();
+            target.CenterCoord = (Coord)this.CenterCoord?.Clone();
+            target.IsAnalysis = this.IsAnalysis;
+        }
+
         /// <summary>
         /// xmlからインスタンスを生成する(Number, Row, Column は必須)
         /// </summary>
@@ -47,6 +85,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 IsEnabled = (bool?)element.Attribute(ns + nameof(IsEnabled)) ?? true,
                 IsIgnore = (bool?)element.Attribute(ns + nameof(IsIgnore)) ?? false,
                 Areas = element.Elements(ns + Area.Element_Name).Select(Area.GetInstance).ToList(),
+                UniqueID = (int?)element.Attribute(ns + nameof(UniqueID)) ?? 0,
+                IsAnalysis = (bool?)element.Attribute(ns + nameof(IsAnalysis)) ?? false,
+                CenterCoord = element.Attribute(ns + "CenterX") == null ? null
+                    : new Coord { X = (decimal)element.Attribute(ns + "CenterX"), Y = (decimal)element.Attribute(ns + "CenterY") },
             };
         }
 
@@ -62,6 +104,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(Column), this.Column);
             element.SetAttributeValue(ns + nameof(IsEnabled), this.IsEnabled);
             element.SetAttributeValue(ns + nameof(IsIgnore), this.IsIgnore);
+            element.SetAttributeValue(ns + nameof(UniqueID), this.UniqueID);
+            element.SetAttributeValue(ns + nameof(IsAnalysis), this.IsAnalysis);
+            if (this.CenterCoord != null)
+            {
+                element.SetAttributeValue(ns + "CenterX", this.CenterCoord.X);
+                element.SetAttributeValue(ns + "CenterY", this.CenterCoord.Y);
+            }
             element.Add(this.Areas.Select(a => a.GetElement()));
             return element;
         }
@@ -73,6 +122,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             var clone = (Well)this.MemberwiseClone();
             clone.Areas = this.Areas.Select(a => (Area)a.Clone()).ToList();
+            clone.CenterCoord = (Coord)this.CenterCoord?.Clone();
             return clone;
         }
     }

@@ -24,6 +24,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 全ウェル共通のエリア設定 </summary>
         public Well SameSetting { get; set; } = new Well();
 
+        /// <summary> トリミング(スティッチ)の設定 </summary>
+        public StitchParameter StitchParameter { get; set; } = new StitchParameter();
+
         /// <summary>
         /// 撮影するウェル(無視するウェルと撮影対象外のウェルを除く)。
         /// </summary>
@@ -47,6 +50,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             XNamespace ns = ICMSchemaUtil.NS;
             var wells = new Wells { UsesSameSettingParWell = (bool)element.Attribute(ns + nameof(UsesSameSettingParWell)) };
+            XElement stitch = element.Element(ns + StitchParameter.Element_Name);
+            if (stitch != null)
+            {
+                wells.StitchParameter = StitchParameter.GetInstance(stitch);
+            }
+
             XElement same = element.Element(ns + SameSetting_Element_Name);
             if (same != null)
             {
@@ -68,6 +77,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement same = this.SameSetting.GetElement();
             same.Name = ns + SameSetting_Element_Name;
             element.Add(same);
+            element.Add(this.StitchParameter.GetElement());
             element.Add(this.Select(w => w.GetElement()));
             return element;
         }
@@ -77,7 +87,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public object Clone()
         {
-            var clone = new Wells { UsesSameSettingParWell = this.UsesSameSettingParWell, SameSetting = (Well)this.SameSetting.Clone() };
+            var clone = new Wells { UsesSameSettingParWell = this.UsesSameSettingParWell, SameSetting = (Well)this.SameSetting?.Clone(), StitchParameter = (StitchParameter)this.StitchParameter.Clone() };
             clone.AddRange(this.Select(w => (Well)w.Clone()));
             return clone;
         }

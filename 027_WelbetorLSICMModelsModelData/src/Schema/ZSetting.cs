@@ -25,6 +25,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> Z スタックの範囲[μm] </summary>
         public decimal Range { get; set; }
 
+        /// <summary> Z 範囲の上端(下端 + 範囲)[um] </summary>
+        public decimal TopAbs_um
+        {
+            get { return this.BottomAbs_um + this.Range; }
+        }
+
         /// <summary> Z スタックの中心の絶対位置[μm](ボトム + 範囲の半分) </summary>
         public decimal CenterAbs_um
         {

@@ -36,11 +36,13 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
     }
 
     /// <summary>
-    /// 上位に渡すカメラ
+    /// 上位に渡すカメラ。動いているカメラを包むか、カメラの仕様と属性(記録した測定のカメラ)から作る。
     /// </summary>
     public class CameraAccessor : ICameraAccessor
     {
         private readonly ICameraAccessor camera;
+        private readonly CameraBaseSpecification specification;
+        private readonly CameraBaseProperty property;
 
         /// <summary>カメラを包む</summary>
         public CameraAccessor(ICameraAccessor camera)
@@ -48,21 +50,44 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
             this.camera = camera;
         }
 
+        /// <summary>値を後から設定するカメラ(動いているカメラは無い)</summary>
+        public CameraAccessor()
+        {
+        }
+
+        /// <summary>
+        /// 仕様と属性から作るカメラ(動いているカメラは無い)。撮像画素数は開口の画素数。
+        /// </summary>
+        public CameraAccessor(CameraBaseSpecification specification, CameraBaseProperty property, int apertureHorizontalPixels, int apertureVerticalPixels)
+        {
+            this.specification = specification;
+            this.property = property;
+            this.EffectiveHorizontalPixels_pixel = apertureHorizontalPixels;
+            this.EffectiveVerticalPixels_pixel = apertureVerticalPixels;
+            this.HorizonalCellSize_um = specification.HorizonalCellSize_um;
+            this.VerticalCellSize_um = specification.VerticalCellSize_um;
+        }
+
+        private int effectiveHorizontalPixels;
+        private int effectiveVerticalPixels;
+        private decimal horizonalCellSize;
+        private decimal verticalCellSize;
+
 #pragma warning disable 1591
-        public ICameraFunction IFunction => this.camera.IFunction;
-        public ICameraProperty IProperty => this.camera.IProperty;
-        public ICameraSequenceProvider ISequenceProvider => this.camera.ISequenceProvider;
-        public int DeviceEffectiveHorizontalPixels_pixel => this.camera.DeviceEffectiveHorizontalPixels_pixel;
-        public int DeviceEffectiveVerticalPixels_pixel => this.camera.DeviceEffectiveVerticalPixels_pixel;
-        public int EffectiveHorizontalPixels_pixel => this.camera.EffectiveHorizontalPixels_pixel;
-        public int EffectiveVerticalPixels_pixel => this.camera.EffectiveVerticalPixels_pixel;
-        public decimal HorizonalCellSize_um => this.camera.HorizonalCellSize_um;
-        public decimal VerticalCellSize_um => this.camera.VerticalCellSize_um;
-        public int DarkCharge_ADU => this.camera.DarkCharge_ADU;
-        public bool IsFPSSettingDisabled => this.camera.IsFPSSettingDisabled;
-        public bool IsFastTimelaps => this.camera.IsFastTimelaps;
-        public bool IsDisconnectAtPowerOff => this.camera.IsDisconnectAtPowerOff;
-        public DarkOffsetType DarkOffsetType => this.camera.DarkOffsetType;
+        public ICameraFunction IFunction => this.camera?.IFunction;
+        public ICameraProperty IProperty => this.camera?.IProperty;
+        public ICameraSequenceProvider ISequenceProvider => this.camera?.ISequenceProvider;
+        public int DeviceEffectiveHorizontalPixels_pixel => this.camera?.DeviceEffectiveHorizontalPixels_pixel ?? this.specification?.EffectiveHorizontalPixels_pixel ?? this.effectiveHorizontalPixels;
+        public int DeviceEffectiveVerticalPixels_pixel => this.camera?.DeviceEffectiveVerticalPixels_pixel ?? this.specification?.EffectiveVerticalPixels_pixel ?? this.effectiveVerticalPixels;
+        public int EffectiveHorizontalPixels_pixel { get => this.camera?.EffectiveHorizontalPixels_pixel ?? this.effectiveHorizontalPixels; set => this.effectiveHorizontalPixels = value; }
+        public int EffectiveVerticalPixels_pixel { get => this.camera?.EffectiveVerticalPixels_pixel ?? this.effectiveVerticalPixels; set => this.effectiveVerticalPixels = value; }
+        public decimal HorizonalCellSize_um { get => this.camera?.HorizonalCellSize_um ?? this.horizonalCellSize; set => this.horizonalCellSize = value; }
+        public decimal VerticalCellSize_um { get => this.camera?.VerticalCellSize_um ?? this.verticalCellSize; set => this.verticalCellSize = value; }
+        public int DarkCharge_ADU => this.camera?.DarkCharge_ADU ?? this.property?.DarkCharge_ADU ?? 0;
+        public bool IsFPSSettingDisabled => this.camera?.IsFPSSettingDisabled ?? this.property?.IsFPSSettingDisabled ?? false;
+        public bool IsFastTimelaps => this.camera?.IsFastTimelaps ?? this.property?.IsFastTimelaps ?? false;
+        public bool IsDisconnectAtPowerOff => this.camera?.IsDisconnectAtPowerOff ?? this.property?.IsDisconnectAtPowerOff ?? false;
+        public DarkOffsetType DarkOffsetType => this.camera?.DarkOffsetType ?? this.property?.DarkOffsetType ?? default(DarkOffsetType);
 #pragma warning restore 1591
     }
 }

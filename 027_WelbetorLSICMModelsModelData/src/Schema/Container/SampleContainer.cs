@@ -137,6 +137,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             get { return -Dish.GeneralDishesBottomOffset_mm + this.BottomHeight_mm + this.SampleThickness_mm; }
         }
 
+        /// <summary>ステージ中心の補正を行う容器か</summary>
+        public bool DoStageCenterCorrection { get; set; }
+
         /// <summary>
         /// AF の2ピーク目(底面ガラスの上下面)を検出できる容器かどうか。ガラス底面の容器で true。
         /// </summary>

@@ -15,9 +15,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.Models.Util;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Model.Util;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 
 namespace Welbetor.LS.ICM.Model.ViewModels.R104
@@ -186,7 +184,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
         {
             var result = 10000;
 
-            if (this.TimelapseSelectType == ETimelapseSelectType.FPS)
+            if (this.TimelapseSelectType == ETimelapseSelectType.Fast)
             {
                 result = 10000;
             }
@@ -222,7 +220,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
             Decimal devcieFPS = 5;
             maxFPS = GetCanFast100Timelaps() ? max_setting_fast_fps : max_setting_fps;
             detailMsg = string.Empty;
-            if (this.SourceChannel != null && this.TimelapseSelectType == ETimelapseSelectType.FPS)
+            if (this.SourceChannel != null && this.TimelapseSelectType == ETimelapseSelectType.Fast)
             {
                 if (!this.IsFPSSettingEnabled)
                 {
@@ -263,7 +261,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
                 var stitchP = this.MeasurementSettingAlias.Target.Wells.StitchParameter;
                 var ratio = ImagingProtocolProvider.GetCameraSizeRatio(SourceChannel.CameraSetting.Camera);
                 var stitRatio = 1d;
-                if (stitchP.IsStitchEnabled && stitchP.IsWritingStitchedImageEnabled) stitRatio = (stitchP.NaX * stitchP.NaY) / Math.Pow(100, 2); //100=100% / 2=２次元
+                if (stitchP.IsStitchEnabled && stitchP.IsWritingStitchedImageEnabled) stitRatio = (double)(stitchP.NaX * stitchP.NaY) / Math.Pow(100, 2); //100=100% / 2=２次元
                 devcieFPS = GetCanFast100Timelaps() ? GetFPSBaseValue(fps, systemMaxFPS, stitRatio) : 5 / (stitRatio * ratio);
             }
 
@@ -323,7 +321,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
             // Blocks the FPS setter from pushing a new exposure time while this method rewrites
             // FPS from limits rather than from user input; cleared again at the end.
             this.isSusppendUpdateExposureTime = true; //露光時間のタイムラプス間隔自動変更抑止
-            if (this.SourceChannel != null && this.TimelapseSelectType == ETimelapseSelectType.FPS && !this.isSusppendFPSChange)
+            if (this.SourceChannel != null && this.TimelapseSelectType == ETimelapseSelectType.Fast && !this.isSusppendFPSChange)
             {
                 bool buffUseFps, devFpsCntSwD, usefpsControl, devFpsCntSwD1, usefpsControl1;
                 string detailMsg = string.Empty, detailMsg1 = string.Empty;
@@ -473,16 +471,16 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
         bool CheckFPSError()
         {
             bool isFPSError = false;
-            if (this.TimelapseSelectType == ETimelapseSelectType.FPS && !UseFPS && SourceChannel != null)
+            if (this.TimelapseSelectType == ETimelapseSelectType.Fast && !UseFPS && SourceChannel != null)
             {
                 if(GetCanFast100Timelaps())
                 {
-                    decimal curMinUIFPS = CalcUIFPS(UseFPS, 1000.0 / SourceChannel.LightSource.Exposure, true);
+                    decimal curMinUIFPS = CalcUIFPS(UseFPS, 1000.0 / (double)SourceChannel.LightSource.Exposure, true);
                     isFPSError = CalcUIFPS(UseFPS, (double)FPSPresiseMax, true) < curMinUIFPS;                                       
                 }
                 else
                 {
-                    decimal curMinUIFPS = CalcUIFPS(UseFPS, 1000.0 / SourceChannel.LightSource.Exposure);
+                    decimal curMinUIFPS = CalcUIFPS(UseFPS, 1000.0 / (double)SourceChannel.LightSource.Exposure);
                     isFPSError = FPSPresiseMax < curMinUIFPS;
                 }
             }            
@@ -497,7 +495,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
         {
             // Fast mode needs the user option, a camera that supports it and FPS selection
             // together; SourceChannel must not be null here.
-            return (this.IsUsingFastTimeLapseEnabled && SourceChannel.CameraSetting.Camera.IsFastTimelaps && this.TimelapseSelectType == ETimelapseSelectType.FPS);
+            return (this.IsUsingFastTimeLapseEnabled && SourceChannel.CameraSetting.Camera.IsFastTimelaps && this.TimelapseSelectType == ETimelapseSelectType.Fast);
         }
 
         int GetMaxTimepointCount()
@@ -772,7 +770,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
                 RaisePropertyChanged("TotalImagesNum");
                 RaisePropertyChanged("IsDataSizeOverStrage");
 
-                var updR104LightSetting = changeExposure && !this.isSusppendUpdateExposureTime && this.TimelapseSelectType == ETimelapseSelectType.FPS && !this.UseFPS;
+                var updR104LightSetting = changeExposure && !this.isSusppendUpdateExposureTime && this.TimelapseSelectType == ETimelapseSelectType.Fast && !this.UseFPS;
                 SelectedIterationChanged(updR104LightSetting, isUpper);
             }   
         }
@@ -828,7 +826,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
                 RaisePropertyChanged("IsDataSizeOverStrage");
 
                 //FPSを変更したとき時間指定タイムラプスを更新させないため
-                var updR104LightSetting = changeExposure && !this.isSusppendUpdateExposureTime && this.TimelapseSelectType == ETimelapseSelectType.FPS && !this.UseFPS;
+                var updR104LightSetting = changeExposure && !this.isSusppendUpdateExposureTime && this.TimelapseSelectType == ETimelapseSelectType.Fast && !this.UseFPS;
                 SelectedIterationChanged(updR104LightSetting, isUpper);
             }
             else

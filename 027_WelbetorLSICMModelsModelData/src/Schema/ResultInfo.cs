@@ -1,0 +1,67 @@
+using System;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 測定・解析の開始と終了の時刻、終わり方
+    /// </summary>
+    [Serializable]
+    public class ResultInfo
+    {
+        public DateTimeOffset BeginTime { get; set; }
+
+        public DateTimeOffset EndTime { get; set; }
+
+        public EMeasurementResult Result { get; set; }
+    }
+
+    /// <summary>
+    /// 記録した画像データの情報
+    /// </summary>
+    [Serializable]
+    public class ImageDataInfo
+    {
+        /// <summary> フラットフィールド校正の測定か </summary>
+        public bool IsFlatFieldCalibration { get; set; }
+
+        /// <summary> 予定したタイムポイント数 </summary>
+        public int? TotalTimePoint { get; set; }
+
+        /// <summary> 最後に撮ったタイムポイント </summary>
+        public int? LastTimePoint { get; set; }
+    }
+
+    /// <summary>
+    /// 測定した装置の情報
+    /// </summary>
+    [Serializable]
+    public class MachineInfo
+    {
+        public string ProductID { get; set; }
+
+        public string SerialNumber { get; set; }
+
+        public string FirmwareVersion { get; set; }
+
+        public int AutoFocusRevision { get; set; }
+    }
+
+    /// <summary>
+    /// 解析の結果(解析フォルダの AnalysisResult.xml)
+    /// </summary>
+    [Serializable]
+    public class AnalysisResult
+    {
+        public ResultInfo ResultInfo { get; set; } = new ResultInfo();
+    }
+
+    /// <summary>
+    /// 画像解析の出力画像の設定(測定フォルダの OutputImageInfo.xml)
+    /// </summary>
+    [Serializable]
+    public class OutputImageInfo
+    {
+        /// <summary> 保存した画像の種類 </summary>
+        public SaveImageFileInfo ImageFileInfo { get; set; } = new SaveImageFileInfo();
+    }
+}
