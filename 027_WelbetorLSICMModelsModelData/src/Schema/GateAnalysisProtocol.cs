@@ -8,6 +8,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// </summary>
     public class GateAnalysisProtocol
     {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "GateAnalysisProtocol";
+
         /// <summary>ゲートの設定(追加した順)</summary>
         public List<GateSetting> GateSettingList { get; set; } = new List<GateSetting>();
 
