@@ -43,7 +43,7 @@ namespace Welbetor.LS.ICM.ExternalController
             InternalEventReceiverHost = new ServiceHostManager<EventReceiverService2, IEventService>()
             {
                 Address = "net.pipe://localhost/" + Guid.NewGuid().ToString(),
-                BindingMode = BindingCreator.BindingMode.NetNamedPipeBinding,
+                BindingMode = BindingCreator.BindingMode.Pipe,
                 ErrorAct = errorAct
             };
             InternalEventReceiverHost.Run();
@@ -58,7 +58,7 @@ namespace Welbetor.LS.ICM.ExternalController
             InternalDeviceControl = new ServeceProxyManager<IInternalCommandService>()
             {
                 Address = address,
-                BindingMode = BindingCreator.BindingMode.NetNamedPipeBinding,
+                BindingMode = BindingCreator.BindingMode.Pipe,
                 ErrorAct = errorAct
             };
             InternalDeviceControl.Connect();
@@ -129,22 +129,22 @@ namespace Welbetor.LS.ICM.ExternalController
         }
 
         /// <summary>
-        /// Chooses the binding by scheme: "http" gives basic HTTP, "https" gives WS HTTP, and
+        /// Chooses the binding by scheme: "http" gives basic HTTP, "https" gives basic HTTPS, and
         /// anything else, including an unparsable address, gives a named pipe.
         /// </summary>
         private BindingCreator.BindingMode GetBindingMode(string addr)
         {
-            var ret = BindingCreator.BindingMode.NetNamedPipeBinding;
+            var ret = BindingCreator.BindingMode.Pipe;
             Uri uri = null;
             if (Uri.TryCreate(addr, UriKind.Absolute, out uri))
             {
                 if (uri.Scheme == "http")
                 {
-                    ret = BindingCreator.BindingMode.BasicHttpBinding;
+                    ret = BindingCreator.BindingMode.Http;
                 }
                 else if (uri.Scheme == "https")
                 {
-                    ret = BindingCreator.BindingMode.WSHttpBinding;
+                    ret = BindingCreator.BindingMode.Https;
                 }
             }
             return ret;

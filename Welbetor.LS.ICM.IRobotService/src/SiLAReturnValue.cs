@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.Serialization;
 
 namespace Welbetor.LS.ICM.IRobotService
@@ -30,5 +31,26 @@ namespace Welbetor.LS.ICM.IRobotService
     public class ReturnValueMaker
     {
         public int DeviceClassID { get; set; }
+
+        public SiLAReturnValue MakeReturnValue(ReturnCodes code, string message, TimeSpan duration = default(TimeSpan))
+        {
+            return MakeReturnValue((int)code, message, duration);
+        }
+
+        public SiLAReturnValue MakeReturnValue(int code, string message, TimeSpan duration)
+        {
+            return new SiLAReturnValue { returnCode = code, message = message, duration = Util.ConvertToDuraionString(duration), deviceClass = DeviceClassID };
+        }
+    }
+
+    /// <summary>
+    /// SiLA の戻り値コード
+    /// </summary>
+    public enum ReturnCodes
+    {
+        /// <summary>成功</summary>
+        Ok = 1,
+        /// <summary>装置固有のエラー (1000 以降) のうち、その他のエラー</summary>
+        Other = 1000,
     }
 }

@@ -23,6 +23,14 @@ namespace Welbetor.LS.ICM.IRobotService
         }
 
         /// <summary>
+        /// 時間を xs:duration 形式 (例: PT1.5S) の文字列にする。
+        /// </summary>
+        public static string ConvertToDuraionString(TimeSpan duration)
+        {
+            return XmlConvert.ToString(duration);
+        }
+
+        /// <summary>
         /// オブジェクトを XML 宣言なしの XML 文字列にする。
         /// </summary>
         public static string GetXMLSelializedString(Type type, object target)

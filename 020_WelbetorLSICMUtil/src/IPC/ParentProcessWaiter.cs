@@ -17,16 +17,23 @@ namespace Welbetor.LS.ICM.Util.IPC
         /// </summary>
         public Task WaitForParentExitAsync()
         {
-            Process parent = null;
+            return this.WaitForProcess(GetParentProcess());
+        }
+
+        /// <summary>
+        /// 親プロセスを得る(既に終了していれば null)
+        /// </summary>
+        public static Process GetParentProcess()
+        {
             try
             {
-                parent = Process.GetProcessById(GetParentProcessId(Process.GetCurrentProcess().Id));
+                return Process.GetProcessById(GetParentProcessId(Process.GetCurrentProcess().Id));
             }
             catch (ArgumentException)
             {
                 // 親プロセスは既に終了している
+                return null;
             }
-            return this.WaitForProcess(parent);
         }
 
         /// <summary>
