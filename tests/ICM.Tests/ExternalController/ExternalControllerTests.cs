@@ -29,6 +29,7 @@ namespace ICM.Tests.ExternalController
         {
             manager.Abort();
             manager.Dispose();
+            manager.ExternalDeviceControlHostV2?.Dispose();
             receiverHost?.Abort();
             ConnectionManagerHolder.Instance = null;
         }
