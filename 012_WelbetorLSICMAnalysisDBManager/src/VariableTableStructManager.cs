@@ -59,8 +59,8 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
             {
                 string caption = objectLinkSetting.Caption ?? objectLinkSetting.Name;
                 tables.TableNameKeyTablesAddInfo.Add(objectLinkSetting.Name, new TableAddInfo() { Caption = caption, FeatureList = GetFeatures(featureSetting, objectLinkSetting.Name) });
-                var nodes = new List<string>();
-                AddLinkNodes(objectLinkSetting.SubLinkSetting, nodes);
+                // 木のノードが表す検出対象(重複なし、木の順)
+                var nodes = objectLinkSetting.GetNodes().Select(node => node.TrgetNode).Where(name => name != null).Distinct().ToList();
                 var linkNodes = new List<Tuple<string, string>>();
                 foreach (var node in nodes)
                 {
@@ -78,18 +78,6 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
                 tables.ObjectLinkTablesAddInfoList.Add(objectLinkSetting.Name, new ObjectLinkTableAddInfo() { TableCaption = caption, LinkNodeInfoList = linkNodes });
             }
             return tables;
-        }
-
-        private static void AddLinkNodes(List<SubLinkSetting> settings, List<string> nodes)
-        {
-            foreach (var setting in settings ?? new List<SubLinkSetting>())
-            {
-                if (!nodes.Contains(setting.LinkNode))
-                {
-                    nodes.Add(setting.LinkNode);
-                }
-                AddLinkNodes(setting.SubLinkSettingList, nodes);
-            }
         }
 
         /// <summary>

@@ -54,6 +54,26 @@ namespace Welbetor.LS.ICM.Util
         }
 
         /// <summary>
+        /// 型の XML を表示するスタイルシート(「型名.xslt」と「型名.css」)を sourceFolder から destinationFolder に写す
+        /// (写し先に同じファイルがあれば上書きする。写し元に無いものは写さない)。
+        /// </summary>
+        public static void CopyXsltCss(string sourceFolder, string destinationFolder)
+        {
+            if (string.IsNullOrEmpty(sourceFolder) || string.IsNullOrEmpty(destinationFolder) || !Directory.Exists(destinationFolder))
+            {
+                return;
+            }
+            foreach (string extension in new[] { ".xslt", ".css" })
+            {
+                string source = Path.Combine(sourceFolder, typeof(T).Name + extension);
+                if (File.Exists(source))
+                {
+                    File.Copy(source, Path.Combine(destinationFolder, typeof(T).Name + extension), true);
+                }
+            }
+        }
+
+        /// <summary>
         /// 保存対象をファイルに書き込む。
         /// </summary>
         public void Save()

@@ -27,5 +27,21 @@ namespace Welbetor.LS.ICM.Util
                 thread.Join();
             }
         }
+
+        /// <summary>
+        /// 画面のスレッドにたまっている処理(描画など)を今すぐ済ませる。
+        /// </summary>
+        public static void DoEvents()
+        {
+            DoEvents(System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        /// <summary>
+        /// 画面のスレッドにたまっている処理のうち、priority 以上の優先度のものを今すぐ済ませる。
+        /// </summary>
+        public static void DoEvents(System.Windows.Threading.DispatcherPriority priority)
+        {
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(priority, new Action(() => { }));
+        }
     }
 }

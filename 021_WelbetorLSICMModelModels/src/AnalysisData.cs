@@ -60,6 +60,14 @@ namespace Welbetor.LS.ICM.Model.Models
             }
             set { this.reportImages = value; }
         }
+        /// <summary>
+        /// 解析結果のレポート画像(名前に report を含むもの)
+        /// </summary>
+        public ObservableCollection<ReportImgInfo> FilterdReportImage
+        {
+            get { return ReportLoader.FilterReportImages(this.ReportImages); }
+        }
+
         public void LoadReportImages(string reportFolder, int maxItemCount)
         {
             ReportLoader.LoadReportImages(reportFolder, maxItemCount, ref this.reportImages);

@@ -47,6 +47,12 @@ namespace Welbetor.LS.ICM.Model.Models
             get { return cVPPPostProcess; }
         }        
 
+        /// <summary> The protocol's CellPathfinder analysis after recording </summary>
+        public CellPathfinderPostProcess CellPathfinderPostProcess { get; private set; }
+
+        /// <summary> The protocol's cell search </summary>
+        public CellSearchPostProcess CellSearchPostProcess { get; private set; }
+
         public event Action UpdatePostprocessEvent = () => { };
         /// <summary>
         /// The order matters: the source is replaced first, then the cached entry is rebuilt from
@@ -63,6 +69,29 @@ namespace Welbetor.LS.ICM.Model.Models
         private void InitializePostProcessList(bool createDefaultPostProcess)
         {
             cVPPPostProcess = InitializeCVPostProcess(createDefaultPostProcess);
+            CellPathfinderPostProcess = InitializePostProcess(createDefaultPostProcess, CellPathfinderPostProcess.GenDefault);
+            CellSearchPostProcess = InitializePostProcess(createDefaultPostProcess, CellSearchPostProcess.GenDefault);
+        }
+
+        /// <summary>
+        /// The protocol's one entry of type T (matched exactly), created and stored when it is
+        /// missing and createDefaultPostProcess is set, as for the CVPPPostProcess.
+        /// </summary>
+        private T InitializePostProcess<T>(bool createDefaultPostProcess, Func<T> genDefault) where T : PostProcess
+        {
+            if (source == null)
+                return null;
+            if (PostProcessList == null && createDefaultPostProcess)
+            {
+                PostProcessList = new PostProcessList();
+            }
+            var postProcess = PostProcessList?.SingleOrDefault<PostProcess>(item => item.GetType() == typeof(T)) as T;
+            if (postProcess == null && createDefaultPostProcess)
+            {
+                postProcess = genDefault();
+                source.PostProcessList.Add(postProcess);
+            }
+            return postProcess;
         }
         /// <summary>
         /// Returns null when there is no protocol, or when the protocol has no CVPPPostProcess and

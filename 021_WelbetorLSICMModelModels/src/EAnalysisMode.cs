@@ -9,5 +9,9 @@ namespace Welbetor.LS.ICM.Model.Models
         OneFieldAnalyze,
         PreRecAnalyze,
         PastAnalyze,
+        /// <summary>選んだオブジェクト 1 つの解析</summary>
+        SingleObject,
+        /// <summary>記録と同時の解析</summary>
+        SimultaneousMinimumActionRule,
     }
 }

@@ -7,5 +7,7 @@ namespace Welbetor.LS.ICM.Model.Models
     {
         DisConnected,
         Connected,
+        /// <summary>接続中(接続が終わるのを待っている)</summary>
+        Connecting,
     }
 }

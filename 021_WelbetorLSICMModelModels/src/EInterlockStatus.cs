@@ -6,5 +6,7 @@ namespace Welbetor.LS.ICM.Model.Models
     public enum EInterlockStatus
     {
         On,
+        Locked,
+        Cleared,
     }
 }

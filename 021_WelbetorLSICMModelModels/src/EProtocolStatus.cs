@@ -6,5 +6,15 @@ namespace Welbetor.LS.ICM.Model.Models
     public enum EProtocolStatus
     {
         CQ,
+        Draft,
+        History,
+        Unready,
+        /// <summary>保存済みの測定結果を見ている(装置を使わない)</summary>
+        HDD,
+        Idle,
+        Progress,
+        Valid,
+        NotExecuted,
+        Unknown,
     }
 }

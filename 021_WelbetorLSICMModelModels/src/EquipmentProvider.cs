@@ -79,6 +79,22 @@ namespace Welbetor.LS.ICM.Model.Models
         {
             get { return machineType; }
         }
+
+        /// <summary>
+        /// 付いているハンドリング装置(装置構成の値、構成が無ければ無し)
+        /// </summary>
+        public EHandlingMachineType HandlingMachineType
+        {
+            get { return Config?.HandlingMachineType ?? EHandlingMachineType.NotExist; }
+        }
+
+        /// <summary>
+        /// ハンドリング装置が付いているか
+        /// </summary>
+        public bool HasHandling
+        {
+            get { return HandlingMachineType != EHandlingMachineType.NotExist; }
+        }
         public OptionUnitsWrapper OptionUnits
         {
             get { return optionUnits; }

@@ -241,15 +241,7 @@ namespace Welbetor.LS.ICM.Model.Models
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Security", "CA2100:レビュー SQL クエリのセキュリティ脆弱性", Justification = "<保留中>")]
         public YCVImage UpdateDarkImage(Channel ch, bool isThrowingFileNotFoundException = true, bool useCrop = false)
         {
-            // The channel is cloned so that the dark exposure and gain changes below never reach
-            // the caller's channel.
-            var chameraSetting = (Channel)ch.Clone();
-            // Dark files are keyed by the camera's dark exposure, not by the channel's own
-            // exposure, so the file name is built from this value.
-            chameraSetting.LightSource.Exposure = chameraSetting.CameraSetting.Camera.IProperty.ExposureTimeForDarkFrameAcquisition_ms;
-            if (chameraSetting.CameraSetting.Gain.Type == ECameraGainType.CMOS)
-                //Gain値に基づいて、機種ごとのDark取得用Gain値に変更する
-                chameraSetting.CameraSetting.Gain.Value = GetHalfAdjustedGain(chameraSetting);
+            var chameraSetting = CreateDarkFrameChannel(ch);
 
             var fileInfo = CreateDarkImageFileInfo(chameraSetting);
 
@@ -272,6 +264,24 @@ namespace Welbetor.LS.ICM.Model.Models
             }
 
             return DarkImage;
+        }
+
+        /// <summary>
+        /// ダーク画像のチャンネル: ch の複製で、露光時間とゲインをカメラのダーク取得用にしたもの。
+        /// このチャンネルの CreateDarkImageFileInfo がダーク画像のファイル(撮る先、読む元)になる。
+        /// </summary>
+        public Channel CreateDarkFrameChannel(Channel ch)
+        {
+            // The channel is cloned so that the dark exposure and gain changes below never reach
+            // the caller's channel.
+            var chameraSetting = (Channel)ch.Clone();
+            // Dark files are keyed by the camera's dark exposure, not by the channel's own
+            // exposure, so the file name is built from this value.
+            chameraSetting.LightSource.Exposure = chameraSetting.CameraSetting.Camera.IProperty.ExposureTimeForDarkFrameAcquisition_ms;
+            if (chameraSetting.CameraSetting.Gain.Type == ECameraGainType.CMOS)
+                //Gain値に基づいて、機種ごとのDark取得用Gain値に変更する
+                chameraSetting.CameraSetting.Gain.Value = GetHalfAdjustedGain(chameraSetting);
+            return chameraSetting;
         }
 
         private YCVImage LoadDarkImage(Channel srcCh, FileInfo fileInfo, bool doCropOK, StitchHelper sth, bool isThrowingFileNotFoundException)

@@ -29,6 +29,10 @@ namespace Welbetor.LS.ICM.Model.Models
         private Guid measurementUUID;
         private MeasurementContext measurementContext;
         private Analyses analyses;
+        private ObservableCollection<CellSampleData> cellSamples;
+
+        /// <summary>細胞サンプリングの結果を置く、実験フォルダの下のフォルダの名前</summary>
+        public const string CellSamplesFolderName = "CellSamples";
         private Func<string> getExperimentFolderPath;
 
         private MeasurementDescription description;
@@ -103,6 +107,40 @@ namespace Welbetor.LS.ICM.Model.Models
                 return analyses;
             }
             set { analyses = value; }
+        }
+
+        /// <summary>
+        /// この項目が、実験フォルダの下の細胞サンプリング結果のフォルダ(CellSamples)か
+        /// </summary>
+        public bool IsCellSamplesDirectory
+        {
+            get { return string.Equals(this.RecordingItems?.FolderName, CellSamplesFolderName, StringComparison.OrdinalIgnoreCase); }
+        }
+
+        /// <summary>
+        /// 細胞サンプリングの結果(CellSamples フォルダの下のフォルダごと、名前順)。他の項目では空。
+        /// </summary>
+        public ObservableCollection<CellSampleData> CellSamples
+        {
+            get
+            {
+                if (this.cellSamples == null)
+                {
+                    this.cellSamples = new ObservableCollection<CellSampleData>();
+                    if (this.IsCellSamplesDirectory && this.GetExperimentFolderPath != null)
+                    {
+                        var folder = new DirectoryInfo(Path.Combine(this.ExperimentFolderPath, this.RecordingItems.FolderName));
+                        if (folder.Exists)
+                        {
+                            foreach (DirectoryInfo dir in folder.GetDirectories().OrderBy(d => d.Name))
+                            {
+                                this.cellSamples.Add(new CellSampleData { Directory = dir });
+                            }
+                        }
+                    }
+                }
+                return this.cellSamples;
+            }
         }
 
         public Func<string> GetExperimentFolderPath
@@ -505,6 +543,14 @@ namespace Welbetor.LS.ICM.Model.Models
                 return measurementReportImages;
             }
             set { this.measurementReportImages = value; }
+        }
+
+        /// <summary>
+        /// 測定のレポート画像(名前に report を含むもの)
+        /// </summary>
+        public ObservableCollection<ReportImgInfo> MeasurementFilterdReportImage
+        {
+            get { return ReportLoader.FilterReportImages(this.MeasurementReportImages); }
         }
 
         public void LoadReportImages(string reportFolder, int maxItemCount)

@@ -5,6 +5,8 @@ using System.IO;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Util;
 using System.Windows;
 using System.Threading;
 using Welbetor.LS.ICM.Model.Models;
@@ -447,5 +449,100 @@ namespace Welbetor.LS.ICM.Model.Models
             }
             return param;
         }
-    }
+    
+        #region CellPathfinder
+
+        private CellPathfinderSetting CellPathfinderSetting => AppModel.CurrentInstance?.SettingProvider?.System?.CellPathfinderSetting ?? CellPathfinderSetting.GenDefault();
+
+        /// <summary>
+        /// Whether the CellPathfinder program is there to run: its path is set and the file
+        /// exists. The message says why not; with showMessage it is also shown.
+        /// </summary>
+        public Tuple<bool, string> CheckAvailableCellPathfinder(bool showMessage)
+        {
+            string path = CellPathfinderSetting.ExecutablePath;
+            bool available = !string.IsNullOrEmpty(path) && File.Exists(path);
+            string message = available ? null : "CellPathfinder is not installed." + Environment.NewLine + "[" + (path ?? "") + "]";
+            if (!available && showMessage && Application.Current != null)
+            {
+                MessageBox.Show(Application.Current.MainWindow, message, "CellPathfinder", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            return Tuple.Create(available, message);
+        }
+
+        /// <summary>
+        /// The CellPathfinder protocols on disk: the files of the user's analysis protocol folder,
+        /// then those of the system's.
+        /// </summary>
+        public IEnumerable<CellPathfinderProtocolInfo> GetCPfProtocol()
+        {
+            var folders = new[] { Tuple.Create(ETargetFolder.User, FolderUtil.GetUserAnalysisProtocol()), Tuple.Create(ETargetFolder.System, FolderUtil.GetSystemTemplateAnalysisProtocolFolder()) };
+            foreach (var folder in folders)
+            {
+                if (!Directory.Exists(folder.Item2))
+                    continue;
+                foreach (var file in Directory.GetFiles(folder.Item2))
+                {
+                    yield return new CellPathfinderProtocolInfo
+                    {
+                        ProtocolPath = new PathData { Name = Path.GetFileNameWithoutExtension(file), Target = folder.Item1, Value = Path.GetFileName(file) },
+                        FolderInfo = folder.Item1.ToString(),
+                    };
+                }
+            }
+        }
+
+        /// <summary>
+        /// A cell search needs its protocol file, the object link and the gate that pick the
+        /// cells.
+        /// </summary>
+        public Tuple<bool, string> ValidationCellSearchPostProcess(CellSearchPostProcess postProcess)
+        {
+            if (postProcess == null)
+                return Tuple.Create(false, "No cell search setting.");
+            string path = CellPathfinderSetting.GetPath(postProcess.ProtocolPath);
+            if (path == null || !File.Exists(path))
+                return Tuple.Create(false, "The analysis protocol is not found." + Environment.NewLine + "[" + (path ?? "") + "]");
+            if (string.IsNullOrEmpty(postProcess.LinkName) || string.IsNullOrEmpty(postProcess.GateName))
+                return Tuple.Create(false, "Select the object link and the gate.");
+            return Tuple.Create(true, (string)null);
+        }
+
+        /// <summary>
+        /// Opens a measurement (and an analysis of it) in the CellPathfinder window. With wait the
+        /// call returns when the window is closed. A protocol given is opened with it.
+        /// </summary>
+        public void RunCellPathfinderWindowMode(string measurementFolderPath, string analysisFolderName, bool isEditProtocol = false,
+            CellPathfinderPostProcess postProcess = null, bool wait = false)
+        {
+            if (!CheckAvailableCellPathfinder(true).Item1)
+                return;
+            var arguments = new System.Text.StringBuilder("\"" + measurementFolderPath + "\"");
+            if (!string.IsNullOrEmpty(analysisFolderName))
+                arguments.Append(" /analysis \"" + analysisFolderName + "\"");
+            string protocol = postProcess != null ? CellPathfinderSetting.GetPath(postProcess.ProtocolPath) : null;
+            if (protocol != null)
+                arguments.Append(" /protocol \"" + protocol + "\"");
+            if (isEditProtocol)
+                arguments.Append(" /edit");
+            Provider.Current.WriteLog(new OperationLog() { Information = "Run CellPathfinder: " + arguments });
+            using (var process = System.Diagnostics.Process.Start(CellPathfinderSetting.ExecutablePath, arguments.ToString()))
+            {
+                if (wait)
+                    process?.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// Before a measurement folder is deleted: CellPathfinder must not hold it open. The
+        /// program offers no way to close one measurement from outside, so this is logged, and
+        /// a folder it holds fails to delete with its own message.
+        /// </summary>
+        public void CloseMeasurementCQAnalysis(string measurementFolderPath)
+        {
+            Provider.Current.WriteLog(new OperationLog() { Information = "Close in CellPathfinder: " + measurementFolderPath });
+        }
+
+        #endregion
+}
 }

@@ -11,6 +11,23 @@ namespace Welbetor.LS.ICM.Model.Models
         public string Path { get; set; }
         public string Name { get; set; }
         public string DataType { get; set; }
+        /// <summary>この画像を持つ処理結果(細胞サンプリングの結果など、無ければ null)</summary>
+        public ProcessingData Parent { get; set; }
+    }
+
+    /// <summary>
+    /// 変換元(画像ファイルや画像のフォルダ)から変換して作るレポート項目。Path は変換後のファイル。
+    /// </summary>
+    public class ReportImgInfoWithSource : ReportImgInfo
+    {
+        /// <summary>変換元の画像ファイルまたは画像のフォルダ</summary>
+        public string SourcePath { get; set; }
+
+        /// <summary>変換後のファイルがあるか</summary>
+        public bool HasConvertedData
+        {
+            get { return !string.IsNullOrEmpty(Path) && File.Exists(Path); }
+        }
     }
 
     public class ReportLoader
@@ -87,6 +104,18 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 reportImages.Add(item);
             }
+        }
+
+        /// <summary>
+        /// The items whose names contain "report" (in the three casings LoadReportImages looks for),
+        /// in their order: the report images proper, without the other images and movies of the
+        /// folder. A null source gives an empty collection.
+        /// </summary>
+        public static ObservableCollection<ReportImgInfo> FilterReportImages(IEnumerable<ReportImgInfo> reportImages)
+        {
+            if (reportImages == null)
+                return new ObservableCollection<ReportImgInfo>();
+            return new ObservableCollection<ReportImgInfo>(reportImages.Where(item => item.Name.Contains("report") || item.Name.Contains("Report") || item.Name.Contains("REPORT")));
         }
 
         public static IList<ReportImgInfo> GetReportItems(string directory, string[] supportExts)

@@ -78,6 +78,18 @@ public enum AlarmDefines
     CautionOfSendToFunction = 2003,
     /// <summary>注意報</summary>
     Alarm_Of_ImageAF_Using_BrightField = 2004,
+    /// <summary>注意報</summary>
+    WRN_2002 = 2102,
+    /// <summary>警報</summary>
+    WRN_2005 = 2105,
+    /// <summary>アラーム</summary>
+    SEC_ICM_CALIBRATION_ERROR = 2110,
+    /// <summary>警報</summary>
+    E_System = 2111,
+    /// <summary>アラーム</summary>
+    ERR_EXCEPTION1 = 2112,
+    /// <summary>注意報</summary>
+    WARN_SOFT_FOCUS = 2113,
     /// <summary>アラーム</summary>
     CAMERA_GAIN_PROTECTED = 7001,
     /// <summary>アラーム</summary>

@@ -40,6 +40,12 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
         void RunNextField(int currentJob, int totalJob);
 
         /// <summary>
+        /// 新しい測定の前に、前の測定の一時停止や停止要求の状態を消す
+        /// (次の StartMeasurement は再開ではなく最初のジョブから始める)
+        /// </summary>
+        void ResetStatus();
+
+        /// <summary>
         /// These hooks are settable properties and may still be null when a run is started.
         /// </summary>
         Action Work { get; set; }

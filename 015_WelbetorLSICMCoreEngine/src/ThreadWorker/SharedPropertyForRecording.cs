@@ -1,7 +1,7 @@
 namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
 {
     /// <summary>
-    /// 測定ワーカー(TimeLapseWorker2, LiveRecordingWorker)が共有する処理状態
+    /// 測定ワーカー(TimeLapseWorker, LiveRecordingWorker)が共有する処理状態
     /// </summary>
     public static class SharedPropertyForRecording
     {

@@ -12,7 +12,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
     /// intervalプロパティが設定されている時も、timerは単独で、Interval間隔の更新のために使用される。
     /// 個別のジョブが、intervalの時間を待たないで、ExecNextで、定義された処理速度で実行される。
     /// </summary>
-    public class TimeLapseWorker2 : IRecordable
+    public class TimeLapseWorker : IRecordable
     {
         #region イベントの定義
         /// <summary>
@@ -108,7 +108,7 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
         #endregion privete変数
 
        
-        public TimeLapseWorker2()
+        public TimeLapseWorker()
         {
             timer = new DispatcherTimer();
             timer.Tick +=new EventHandler(timer_Tick);
@@ -181,6 +181,14 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
         #endregion Public変数
 
         #region Public関数
+
+        public void ResetStatus()
+        {
+            this.processingStatus = EProcessingStatus.Idle;
+            this.farceCompletedEvent = false;
+            this.isSendedCompletedEvent = false;
+            this.cancelRequired = false;
+        }
 
         public void StartMeasurement()
         {

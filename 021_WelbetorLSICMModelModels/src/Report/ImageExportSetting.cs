@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Media;
 
-namespace Welbetor.LS.ICM.Model.Models.Report
+namespace Welbetor.LS.ICM.Model.Models
 {
     /// <summary>
     /// 画像・動画の書き出し設定(ReportMaker と MovieWriterMF が使う)
@@ -67,5 +67,22 @@ namespace Welbetor.LS.ICM.Model.Models.Report
     {
         Window,
         Chart,
+        AllView,
+        Graphs,
+        Original,
+        Chart1,
+        Chart2,
+        Chart3,
+        ChartOnly1,
+        ChartOnly2,
+        ChartOnly3,
+        Full,
+        ICM,
+        Analysis,
+        ImagingRange,
+        WellRange,
+        ChangingRange,
+        GateRange,
+        GateAndWindowRange,
     }
 }

@@ -20,6 +20,22 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
         public Dictionary<string, string> LinkNameToDetectNameDic { get; set; } = new Dictionary<string, string>();
 
         /// <summary>
+        /// 木の根(子インデックスの並びが空のノード)のリンク先の検出名。根が無ければ null。
+        /// </summary>
+        public string GetRootNodeName()
+        {
+            foreach (var path in this.NodePath)
+            {
+                if (path.Value.Count == 0)
+                {
+                    string detectName;
+                    return this.LinkNameToDetectNameDic.TryGetValue(path.Key, out detectName) ? detectName : path.Key;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
         /// XML 文字列に変換する。
         /// </summary>
         public string ToXML()

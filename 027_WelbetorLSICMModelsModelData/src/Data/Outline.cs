@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows;
+using System.Windows.Media;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Data
 {
@@ -25,6 +29,125 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
 
         /// <summary> 輪郭の点列(外接矩形の起点からの座標) </summary>
         public List<Point> OutlinePoints { get; set; } = new List<Point>();
+
+        private BitArray regionImage;
+
+        /// <summary>
+        /// 輪郭の内側(<see cref="GetOutlineImage"/>)。点列から一度だけ作る。
+        /// </summary>
+        public BitArray RegionImage => this.regionImage ?? (this.regionImage = this.GetOutlineImage());
+
+        /// <summary> 輪郭の内側の画素数 </summary>
+        public int Area => this.RegionImage.Cast<bool>().Count(inside => inside);
+
+        /// <summary> 外接矩形の面積[pixel] </summary>
+        public double MinRectangleArea => (double)this.Width * this.Height;
+
+        /// <summary> 画像上の輪郭線(閉じた多角形) </summary>
+        public Geometry ObjectOutline
+        {
+            get
+            {
+                var geometry = new StreamGeometry();
+                if (this.OutlinePoints.Count > 0)
+                {
+                    using (StreamGeometryContext context = geometry.Open())
+                    {
+                        var offset = new Vector(this.LocationBaseX, this.LocationBaseY);
+                        context.BeginFigure(this.OutlinePoints[0] + offset, false, true);
+                        context.PolyLineTo(this.OutlinePoints.Skip(1).Select(point => point + offset).ToList(), true, false);
+                    }
+                }
+                geometry.Freeze();
+                return geometry;
+            }
+        }
+
+        /// <summary> 画像上の外接矩形 </summary>
+        public Geometry MinRect
+        {
+            get
+            {
+                var geometry = new RectangleGeometry(new Rect(this.LocationBaseX, this.LocationBaseY, this.Width, this.Height));
+                geometry.Freeze();
+                return geometry;
+            }
+        }
+
+        /// <summary>
+        /// 輪郭の内側を true にした Width x Height の画像(行ごと、外接矩形の起点からの座標)。
+        /// 画素の中心が輪郭の多角形の内側(偶奇規則)にあるか、輪郭の点そのものなら内側。
+        /// </summary>
+        public BitArray GetOutlineImage()
+        {
+            var image = new BitArray(Math.Max(0, this.Width * this.Height));
+            int count = this.OutlinePoints.Count;
+            var crossings = new List<double>();
+            for (int y = 0; y < this.Height && count >= 3; y++)
+            {
+                double centerY = y + 0.5;
+                crossings.Clear();
+                for (int i = 0, j = count - 1; i < count; j = i++)
+                {
+                    Point a = this.OutlinePoints[i];
+                    Point b = this.OutlinePoints[j];
+                    if ((a.Y > centerY) != (b.Y > centerY))
+                    {
+                        crossings.Add(a.X + ((centerY - a.Y) * (b.X - a.X) / (b.Y - a.Y)));
+                    }
+                }
+                crossings.Sort();
+                for (int k = 0; k + 1 < crossings.Count; k += 2)
+                {
+                    int from = Math.Max(0, (int)Math.Ceiling(crossings[k] - 0.5));
+                    int to = Math.Min(this.Width - 1, (int)Math.Floor(crossings[k + 1] - 0.5));
+                    for (int x = from; x <= to; x++)
+                    {
+                        image[(y * this.Width) + x] = true;
+                    }
+                }
+            }
+            foreach (Point point in this.OutlinePoints)
+            {
+                int x = (int)point.X;
+                int y = (int)point.Y;
+                if (x >= 0 && x < this.Width && y >= 0 && y < this.Height)
+                {
+                    image[(y * this.Width) + x] = true;
+                }
+            }
+            return image;
+        }
+
+        /// <summary>
+        /// 太さ thickness の輪郭線の画素(外接矩形の起点からの座標)。内側の画素のうち外側と接するものを、
+        /// thickness - 1 画素ずつ四方に広げる(外接矩形の外に出ることがある)。
+        /// </summary>
+        public HashSet<PointInt> GetContourPoints(int thickness)
+        {
+            BitArray image = this.RegionImage;
+            Func<int, int, bool> inside = (x, y) => x >= 0 && y >= 0 && x < this.Width && y < this.Height && image[(y * this.Width) + x];
+            int spread = Math.Max(0, thickness - 1);
+            var result = new HashSet<PointInt>();
+            for (int y = 0; y < this.Height; y++)
+            {
+                for (int x = 0; x < this.Width; x++)
+                {
+                    if (!inside(x, y) || (inside(x - 1, y) && inside(x + 1, y) && inside(x, y - 1) && inside(x, y + 1)))
+                    {
+                        continue;
+                    }
+                    for (int dy = -spread; dy <= spread; dy++)
+                    {
+                        for (int dx = -spread; dx <= spread; dx++)
+                        {
+                            result.Add(new PointInt { X = x + dx, Y = y + dy });
+                        }
+                    }
+                }
+            }
+            return result;
+        }
 
         /// <summary>
         /// バイナリで書いたときの大きさ[byte]

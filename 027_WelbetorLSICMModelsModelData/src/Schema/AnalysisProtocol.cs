@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -49,6 +50,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return SchemaObjectIO.ToElement(this, Element_Name, typeof(AnalysisProtocol));
         }
 
+        /// <summary>
+        /// 中身を共有する複製(設定の一つを差し替えて調べるときに使う)
+        /// </summary>
+        public object ReferClone()
+        {
+            return this.MemberwiseClone();
+        }
+
         /// <summary> 要素を通して全体を複製する </summary>
         public AnalysisProtocol Clone()
         {
@@ -64,6 +73,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public ZTargetType ZTarget { get; set; }
 
         public SeriesSetting ZSeries { get; set; } = new SeriesSetting();
+
+        /// <summary> 解析するタイムポイントの系列 </summary>
+        public SeriesSetting TSeries { get; set; } = new SeriesSetting();
+
+        /// <summary> 視野ごとに解析するか(false: 測定の終わりにまとめて解析する) </summary>
+        public bool FiledAnalysis { get; set; }
     }
 
     /// <summary>
@@ -99,6 +114,26 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// 番号の並びを指定の文字列にする(続く番号は "5-7" にまとめる。例: 1, 3, 5, 6, 7 は "1,3,5-7")。空なら空文字列(すべて)。
+        /// </summary>
+        public static string ConvertToSting(int[] values)
+        {
+            var sorted = (values ?? new int[0]).Distinct().OrderBy(v => v).ToList();
+            var parts = new List<string>();
+            for (int i = 0; i < sorted.Count;)
+            {
+                int j = i;
+                while (j + 1 < sorted.Count && sorted[j + 1] == sorted[j] + 1)
+                {
+                    j++;
+                }
+                parts.Add(j > i ? sorted[i] + "-" + sorted[j] : sorted[i].ToString());
+                i = j + 1;
+            }
+            return string.Join(",", parts);
+        }
+
+        /// <summary>
         /// すべてを指す指定に戻す
         /// </summary>
         public void ResetItems()
@@ -110,7 +145,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// <summary>
     /// 検出するオブジェクトの設定
     /// </summary>
-    public class ObjectDetectSetting
+    public class ObjectDetectSetting : ICloneable
     {
         /// <summary>オブジェクト名</summary>
         public string Name { get; set; }
@@ -119,13 +154,29 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public string Caption { get; set; }
 
         /// <summary>検出に使うチャネルの番号</summary>
-        public int RefChannel { get; set; } = 1;
+        public int ReferenceChannel { get; set; } = 1;
+
+        /// <summary>検出の手順(画像解析メソッドを順に実行する)</summary>
+        public ImagingAlgorithm ImagingAlgorithm { get; set; } = new ImagingAlgorithm();
+
+        /// <summary> 要素を通して全体を複製する </summary>
+        public object Clone()
+        {
+            return SchemaObjectIO.FromElement(SchemaObjectIO.ToElement(this, nameof(ObjectDetectSetting), typeof(ObjectDetectSetting)), typeof(ObjectDetectSetting));
+        }
     }
 
     /// <summary>
-    /// 検出したオブジェクトをまとめたリンクオブジェクトの設定
+    /// 検出の手順: 順に実行する画像解析メソッドの並び
     /// </summary>
-    public class ObjectLinkSetting
+    public class ImagingAlgorithm : List<ImagingMethod>
+    {
+    }
+
+    /// <summary>
+    /// 検出したオブジェクトをまとめたリンクオブジェクトの設定(根のノードと、親の名前で木につながる下位のノード)
+    /// </summary>
+    public class ObjectLinkSetting : ICloneable
     {
         /// <summary>リンクオブジェクト名</summary>
         public string Name { get; set; }
@@ -133,23 +184,89 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>表示名</summary>
         public string Caption { get; set; }
 
-        /// <summary>リンクするオブジェクト</summary>
-        public List<SubLinkSetting> SubLinkSetting { get; set; } = new List<SubLinkSetting>();
+        /// <summary>木の根のノード</summary>
+        public RootLinkSetting Root { get; set; }
+
+        /// <summary>根の下のノード(親が先に並ぶ。各ノードは ParentNode で親のノード名を指す)</summary>
+        public List<SubLinkSetting> SubLinkList { get; set; } = new List<SubLinkSetting>();
+
+        /// <summary>木のノード(根、下位のノードの順)</summary>
+        public IEnumerable<ITargetNode> GetNodes()
+        {
+            if (this.Root != null)
+            {
+                yield return this.Root;
+            }
+            foreach (var link in this.SubLinkList)
+            {
+                yield return link;
+            }
+        }
+
+        /// <summary> 要素を通して全体を複製する </summary>
+        public object Clone()
+        {
+            return SchemaObjectIO.FromElement(SchemaObjectIO.ToElement(this, nameof(ObjectLinkSetting), typeof(ObjectLinkSetting)), typeof(ObjectLinkSetting));
+        }
     }
 
     /// <summary>
-    /// リンクするオブジェクト(入れ子で下位のリンクを持つ)
+    /// リンクの木の根のノード(検出オブジェクトそのもの: 関係は常に 1:1)
     /// </summary>
-    public class SubLinkSetting
+    public class RootLinkSetting : ITargetNode
     {
-        /// <summary>リンクするオブジェクト名</summary>
+        /// <summary>ノード名</summary>
+        public string Name { get; set; }
+
+        /// <summary>表示名</summary>
+        public string Caption { get; set; }
+
+        /// <summary>ノードが表す検出オブジェクトの名前</summary>
+        public string TrgetNode { get; set; }
+
+        /// <summary>根は検出オブジェクトそのもの</summary>
+        public RelationshipType Relationship => RelationshipType.OneToOne;
+
+        /// <summary> 複製 </summary>
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
+    }
+
+    /// <summary>
+    /// リンクの木の下位のノード: 親のノードのオブジェクトに、リンクのメソッドで結び付けた検出オブジェクト
+    /// </summary>
+    public class SubLinkSetting : ITargetNode
+    {
+        /// <summary>ノード名</summary>
+        public string Name { get; set; }
+
+        /// <summary>表示名</summary>
+        public string Caption { get; set; }
+
+        /// <summary>ノードが表す検出オブジェクトの名前</summary>
+        public string TrgetNode { get; set; }
+
+        /// <summary>CellPathfinder のリンクの木から写したノードの、そのリンク先のノード(ICM の編集では使わない)</summary>
         public string LinkNode { get; set; }
 
-        /// <summary>上位のオブジェクトとの関係</summary>
+        /// <summary>親のノード名</summary>
+        public string ParentNode { get; set; }
+
+        /// <summary>親のノードのオブジェクトとの関係</summary>
         public RelationshipType Relationship { get; set; }
 
-        /// <summary>下位のリンク</summary>
-        public List<SubLinkSetting> SubLinkSettingList { get; set; } = new List<SubLinkSetting>();
+        /// <summary>親と結び付けるメソッド(包含、近傍など)</summary>
+        public ImagingMethod ImagingMethod { get; set; }
+
+        /// <summary> 複製(メソッドも複製する) </summary>
+        public object Clone()
+        {
+            var clone = (SubLinkSetting)this.MemberwiseClone();
+            clone.ImagingMethod = this.ImagingMethod?.Clone() as ImagingMethod;
+            return clone;
+        }
     }
 
     /// <summary>

@@ -43,6 +43,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> Z スタックの撮り方 </summary>
         public ZParameter ZParameter { get; set; } = new ZParameter();
 
+        /// <summary> 共焦点ユニット(CSU)を通して撮るか(明視野で使う) </summary>
+        public bool UseCSU { get; set; }
+
+        /// <summary> ランプの手法(共焦点蛍光以外)で、共焦点ユニットを通る光路を使うか </summary>
+        public bool IsConfocalPathWithLampMethod()
+        {
+            return this.UseCSU && this.Method != MethodType.ConfocalFluorescence;
+        }
+
         /// <summary>
         /// 番号、光源名、フィルタ名からなる表示名(例: "Ch1_488nm_BP525/50")。
         /// </summary>
@@ -69,6 +78,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 Emission = emission == null ? null : EmissionFilterSetting.GetInstance(emission),
                 CameraSetting = CameraSetting.GetInstance(element.Element(ns + CameraSetting.Element_Name)),
                 IsEnabled = (bool?)element.Attribute(ns + nameof(IsEnabled)) ?? true,
+                UseCSU = (bool?)element.Attribute(ns + nameof(UseCSU)) ?? false,
                 ZParameter = element.Element(ns + ZParameter.Element_Name) == null ? new ZParameter() : ZParameter.GetInstance(element.Element(ns + ZParameter.Element_Name)),
             };
         }
@@ -92,6 +102,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
             element.Add(this.CameraSetting.GetElement());
             element.SetAttributeValue(ns + nameof(IsEnabled), this.IsEnabled);
+            element.SetAttributeValue(ns + nameof(UseCSU), this.UseCSU);
             element.Add(this.ZParameter.GetElement());
             return element;
         }

@@ -22,6 +22,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 装置構成上のフィルタ(XML には保存しない) </summary>
         public EmissionFilter Target { get; set; }
 
+        /// <summary> 蛍光フィルタの波長[nm](フィルタが無ければ 0) </summary>
+        public int WaveLength
+        {
+            get { return this.Target?.WaveLength ?? 0; }
+        }
+
         /// <summary>
         /// xmlからインスタンスを生成する(Name は必須)
         /// </summary>

@@ -34,6 +34,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         FeatureFilter       = 8,
         Link = 9,
         BinaryOperation = 10,
+        /// <summary>画像のフィルタ・演算</summary>
+        FilterManipulate = 11,
+        /// <summary>画像の補正(背景除去など)</summary>
+        Correction = 12,
+        /// <summary>画像からの物体検出</summary>
+        ObjectDetect = 13,
+        /// <summary>二つの検出物体の合成(共通部分)</summary>
+        ObjectSynthesis = 14,
+        /// <summary>二つの検出物体の併合(和)</summary>
+        ObjectMerge = 15,
+        /// <summary>検出物体を一つずつの領域として読む(ラベル付け)</summary>
+        ObjectRead = 16,
+        /// <summary>領域の形の加工(穴埋め、端の除去など)</summary>
+        Binarize = 17,
+        /// <summary>特徴量による領域の選別</summary>
+        BinarizeDetectFilter = 18,
+        /// <summary>物体間の関係の判定(リンク)</summary>
+        RelatedObjectChecking = 19,
     }
 
     /// <summary>
@@ -72,6 +90,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Resume      = 0,
         Suspend     = 1,
         ForceNormal = 2,
+        /// <summary>測定の終わりの情報の集計</summary>
+        InfomationSummary = 3,
     }
 
     /// <summary>
@@ -266,6 +286,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Stopped             = 1,
         Aborted             = 2,
         UnexpectedAbort     = 3,
+        /// <summary>画像の取得は終わったが、解析が終わらなかった</summary>
+        SuccessImageAcqusitionWithAnalysisFailure = 4,
     }
     
     /// <summary>
@@ -278,6 +300,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         ZStakingPriority = 0,
         ChannelPriority = 1,
+        /// <summary>AF 優先(各チャネルの Z オフセットを 0 にして撮る)</summary>
+        AutoFocus = 2,
     }
 
     /// <summary>
@@ -437,6 +461,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Classfication = 8,
         SingleCell = 9,
         Tracking = 10,
+
+        /// <summary>
+        /// グループ関数なし
+        /// </summary>
+        None = 11,
     }
 
     /// <summary>
@@ -791,7 +820,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>1:1</summary> 
         OneToOne,
         /// <summary>1:many</summary>
-        OneToMany
+        OneToMany,
+        /// <summary>関係の名前が ICM に無いノード(CellPathfinder の木から写したもの): 親と同じに扱う</summary>
+        Parent,
     }
 
     /// <summary>

@@ -69,6 +69,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 機種 </summary>
         public EMachineType MachineType { get; set; } = EMachineType.ICM;
 
+        /// <summary> 付いているハンドリング装置(ファイルに無ければ無し) </summary>
+        public EHandlingMachineType HandlingMachineType { get; set; } = EHandlingMachineType.NotExist;
+
         /// <summary> 搭載している対物レンズ </summary>
         public List<ObjectiveLens> ObjectiveLenses { get; set; } = new List<ObjectiveLens>();
 
@@ -118,6 +121,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 OptionUnitsCV1000 = GetOptional<OptionUnitsCV1000>(element, OptionUnitsCV1000.Element_Name),
                 MotorsSpecification = GetOptional<MotorsSpecification>(element, MotorsSpecification.Element_Name) ?? MotorsSpecification.GenDefault(),
                 MachineType = (EMachineType?)(int?)element.Attribute(ns + nameof(MachineType)) ?? EMachineType.ICM,
+                HandlingMachineType = (EHandlingMachineType?)(int?)element.Attribute(ns + nameof(HandlingMachineType)) ?? EHandlingMachineType.NotExist,
                 ObjectiveLenses = element.Element(ns + ObjectiveLenses_Element_Name)?.Elements(ns + ObjectiveLens.Element_Name).Select(ObjectiveLens.GetInstance).ToList()
                     ?? new List<ObjectiveLens>(),
                 PinholeDisks = element.Element(ns + nameof(PinholeDisks))?.Elements(ns + nameof(PinholeDisk))
@@ -138,6 +142,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + "StructVersion", this.StructVersion);
             element.SetAttributeValue(ns + nameof(MachineType), (int)this.MachineType);
+            element.SetAttributeValue(ns + nameof(HandlingMachineType), (int)this.HandlingMachineType);
             element.Add(this.FileInformation.GetElement("FileInformation"));
             element.Add(this.LightSourceList.GetElement());
             XElement filters = this.EmissionFilters.GetElement();

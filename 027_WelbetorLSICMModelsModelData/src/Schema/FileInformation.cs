@@ -28,6 +28,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 最終更新者(未保存なら null) </summary>
         public string LastUpdateUser { get; set; }
 
+        /// <summary> 説明(無ければ null) </summary>
+        public string Description { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する。Name, Version, CreateTime は必須、他は省略可。
         /// </summary>
@@ -42,6 +45,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 CreateUser = (string)element.Attribute(ns + "CreateUser"),
                 LastUpdateTime = (DateTimeOffset?)element.Attribute(ns + "LastUpdateTime"),
                 LastUpdateUser = (string)element.Attribute(ns + "LastUpdateUser"),
+                Description = (string)element.Attribute(ns + "Description"),
             };
         }
 
@@ -59,6 +63,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + "CreateUser", this.CreateUser);
             element.SetAttributeValue(ns + "LastUpdateTime", this.LastUpdateTime);
             element.SetAttributeValue(ns + "LastUpdateUser", this.LastUpdateUser);
+            element.SetAttributeValue(ns + "Description", this.Description);
             return element;
         }
 

@@ -19,6 +19,25 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ソフトウェアフォーカスのパラメータ </summary>
         public SFParameter SFParameter { get; set; } = new SFParameter();
 
+        /// <summary> Where the laser AF takes its focus </summary>
+        public LaserAFType LaserAFType { get; set; }
+
+        /// <summary> 画像で焦点を探す(Z サーチ)範囲[um] </summary>
+        public decimal ImageFocusRange { get; set; } = Default_ImageFocusRange;
+
+        /// <summary> 画像で焦点を探す(Z サーチ)枚数 </summary>
+        public int ImageFocusSlices { get; set; } = Default_ImageFocusSlices;
+
+        /// <summary> 予測 AF の設定 </summary>
+        public PredictionAFParameter PredictionAFParameter { get; set; } = new PredictionAFParameter();
+
+        /// <summary> Acquisition parameters of the sample Z search (empty until set) </summary>
+        public ZSearchParameter ZSearchParameter { get; set; } = new ZSearchParameter();
+
+        /// <summary> Z サーチの範囲と枚数の既定値(10 um 刻み) </summary>
+        private const decimal Default_ImageFocusRange = 200M;
+        private const int Default_ImageFocusSlices = 21;
+
         /// <summary>
         /// xmlからインスタンスを生成する(すべて必須)
         /// </summary>
@@ -29,6 +48,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 IsSoftFocusEnabled = (bool)element.Attribute(ns + nameof(IsSoftFocusEnabled)),
                 SFParameter = SFParameter.GetInstance(element.Element(ns + SFParameter.Element_Name)),
+                ImageFocusRange = (decimal?)element.Attribute(ns + nameof(ImageFocusRange)) ?? Default_ImageFocusRange,
+                ImageFocusSlices = (int?)element.Attribute(ns + nameof(ImageFocusSlices)) ?? Default_ImageFocusSlices,
+                PredictionAFParameter = element.Element(ns + PredictionAFParameter.Element_Name) == null ? new PredictionAFParameter()
+                    : PredictionAFParameter.GetInstance(element.Element(ns + PredictionAFParameter.Element_Name)),
+                LaserAFType = element.Attribute(ns + nameof(LaserAFType)) == null ? default(LaserAFType)
+                    : (LaserAFType)System.Enum.Parse(typeof(LaserAFType), element.Attribute(ns + nameof(LaserAFType)).Value),
+                ZSearchParameter = element.Element(ns + ZSearchParameter.Element_Name) == null ? new ZSearchParameter()
+                    : ZSearchParameter.GetInstance(element.Element(ns + ZSearchParameter.Element_Name)),
             };
         }
 
@@ -40,7 +67,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(IsSoftFocusEnabled), this.IsSoftFocusEnabled);
+            element.SetAttributeValue(ns + nameof(LaserAFType), this.LaserAFType);
+            element.SetAttributeValue(ns + nameof(ImageFocusRange), this.ImageFocusRange);
+            element.SetAttributeValue(ns + nameof(ImageFocusSlices), this.ImageFocusSlices);
             element.Add(this.SFParameter.GetElement());
+            element.Add(this.PredictionAFParameter.GetElement());
+            element.Add(this.ZSearchParameter.GetElement());
             return element;
         }
 
@@ -52,10 +84,20 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new FocusSetting { IsSoftFocusEnabled = true };
         }
 
+        /// <summary>
+        /// ICM の既定(レーザー AF を使い、ソフトフォーカスは使わない。Z サーチは既定の範囲と枚数)
+        /// </summary>
+        public static FocusSetting GenDefault_ICM()
+        {
+            return new FocusSetting { IsSoftFocusEnabled = false };
+        }
+
         public object Clone()
         {
             var clone = (FocusSetting)this.MemberwiseClone();
             clone.SFParameter = (SFParameter)this.SFParameter.Clone();
+            clone.ZSearchParameter = (ZSearchParameter)this.ZSearchParameter?.Clone();
+            clone.PredictionAFParameter = (PredictionAFParameter)this.PredictionAFParameter.Clone();
             return clone;
         }
     }

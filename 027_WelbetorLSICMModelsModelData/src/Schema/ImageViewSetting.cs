@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows.Media;
 using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
@@ -34,6 +35,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> XML要素名 </summary>
         public const string Element_Name = "AnalysisViewSetting";
 
+        /// <summary> 全オブジェクト共通の表示設定 </summary>
+        public RegionViewCommonSetting CommonSetting { get; set; } = new RegionViewCommonSetting();
+
+        /// <summary> オブジェクトごとの輪郭の表示設定 </summary>
+        public List<RegionViewSetting> RegionViewSettingList { get; set; } = new List<RegionViewSetting>();
+
         /// <summary>
         /// ファイルから読み込みます。
         /// </summary>
@@ -41,5 +48,49 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             return (AnalysisViewSetting)SchemaObjectIO.FromElement(ICMSchemaUtil.Load(path), typeof(AnalysisViewSetting));
         }
+    }
+
+    /// <summary>
+    /// 検出オブジェクトの輪郭を画像に重ねる時の表示設定(オブジェクト名ごと)
+    /// </summary>
+    [Serializable]
+    public class RegionViewSetting
+    {
+        /// <summary> オブジェクト名 </summary>
+        public string Name { get; set; }
+
+        /// <summary> オブジェクトの表示名 </summary>
+        public string Caption { get; set; }
+
+        /// <summary> 表示するか </summary>
+        public bool IsVisible { get; set; } = true;
+
+        /// <summary> 輪郭の内側を塗るか </summary>
+        public bool IsFill { get; set; }
+
+        /// <summary> 単色表示の色 </summary>
+        public Color SingleColor { get; set; } = Color.FromRgb(0, 0, 255);
+
+        /// <summary> 単色か、オブジェクトごとに色を変えるか </summary>
+        public RegionViewModeType ViewMode { get; set; } = RegionViewModeType.SingleColor;
+
+        /// <summary> 輪郭線の太さ(pixel) </summary>
+        public int StrokeThickness { get; set; } = 1;
+
+        /// <summary> 不透明度(0～1) </summary>
+        public double Opacity { get; set; } = 1d;
+    }
+
+    /// <summary>
+    /// 全オブジェクト共通の輪郭表示設定
+    /// </summary>
+    [Serializable]
+    public class RegionViewCommonSetting
+    {
+        /// <summary> オブジェクトIDを表示するか </summary>
+        public bool ShowText { get; set; }
+
+        /// <summary> IDを表示するオブジェクトの最大数 </summary>
+        public int MaxShowTextCount { get; set; } = 100;
     }
 }

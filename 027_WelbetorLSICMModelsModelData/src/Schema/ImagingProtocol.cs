@@ -11,7 +11,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// 撮影プロトコル
     /// </summary>
     [Serializable]
-    public class ImagingProtocol : ICloneable
+    public partial class ImagingProtocol : ICloneable
     {
         /// <summary> XML要素名 </summary>
         public const string Element_Name = "ImagingProtocol";
@@ -46,6 +46,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ピンホールディスクの設定 </summary>
         public PinholeDiskSetting PinholeDiskSetting { get; set; } = new PinholeDiskSetting();
 
+        /// <summary> 撮像の優先順(Z スタックかチャネルか) </summary>
+        public ImagingOption ImagingOption { get; set; } = ImagingOption.GenDefault();
+
+        /// <summary> チャネルの取得設定(同時取得の組、無ければ null) </summary>
+        public AcquisitionSetting AcquisitionSetting { get; set; }
+
         /// <summary> ウェル・エリアごとの設定の分け方 </summary>
         public ESubItemKeyMode SubItemKeyMode { get; set; }
 
@@ -67,6 +73,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public Well CurrentWell
         {
             get { return this.SelectedWell ?? this.Wells.GetTargetWells().FirstOrDefault(); }
+            set { this.SelectedWell = value; }
         }
 
         /// <summary> 撮像するウェル(除外せず有効なもの) </summary>
@@ -170,6 +177,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement imageFile = element.Element(ns + SaveImageFileInfo.Element_Name);
             XElement flatField = element.Element(ns + FlatFieldCorrectSetting.Element_Name);
             XElement pinhole = element.Element(ns + PinholeDiskSetting.Element_Name);
+            XElement imagingOption = element.Element(ns + ImagingOption.Element_Name);
+            XElement acquisition = element.Element(ns + AcquisitionSetting.Element_Name);
             string subItemKeyMode = (string)element.Attribute(ns + nameof(SubItemKeyMode));
             return new ImagingProtocol
             {
@@ -178,6 +187,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 ImageFileInfo = imageFile == null ? new SaveImageFileInfo() : SaveImageFileInfo.GetInstance(imageFile),
                 FlatFieldCorrectSetting = flatField == null ? new FlatFieldCorrectSetting() : FlatFieldCorrectSetting.GetInstance(flatField),
                 PinholeDiskSetting = pinhole == null ? new PinholeDiskSetting() : PinholeDiskSetting.GetInstance(pinhole),
+                ImagingOption = imagingOption == null ? ImagingOption.GenDefault() : ImagingOption.GetInstance(imagingOption),
+                AcquisitionSetting = acquisition == null ? null : AcquisitionSetting.GetInstance(acquisition),
                 SubItemKeyMode = subItemKeyMode == null ? ESubItemKeyMode.DontSplit : (ESubItemKeyMode)Enum.Parse(typeof(ESubItemKeyMode), subItemKeyMode),
                 SubItemList = element.Elements(ns + MeasurementSettingSubItem.Element_Name).Select(MeasurementSettingSubItem.GetInstance).ToList(),
                 ChannelList = channels == null ? new ChannelList() : ChannelList.GetInstance(channels),
@@ -204,6 +215,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 this.ImageFileInfo.GetElement(),
                 this.FlatFieldCorrectSetting.GetElement(),
                 this.PinholeDiskSetting.GetElement(),
+                this.ImagingOption.GetElement(),
+                this.AcquisitionSetting?.GetElement(),
                 new XAttribute(ns + nameof(SubItemKeyMode), this.SubItemKeyMode),
                 this.SubItemList.Select(s => s.GetElement()));
         }
@@ -220,6 +233,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.ImageFileInfo = (SaveImageFileInfo)this.ImageFileInfo.Clone();
             clone.FlatFieldCorrectSetting = (FlatFieldCorrectSetting)this.FlatFieldCorrectSetting.Clone();
             clone.PinholeDiskSetting = (PinholeDiskSetting)this.PinholeDiskSetting.Clone();
+            clone.ImagingOption = (ImagingOption)this.ImagingOption.Clone();
+            clone.AcquisitionSetting = (AcquisitionSetting)this.AcquisitionSetting?.Clone();
             clone.SubItemList = this.SubItemList.Select(s => (MeasurementSettingSubItem)s.Clone()).ToList();
             return clone;
         }

@@ -61,6 +61,26 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// プロトコル名から作る保存ファイル名(名前が無ければ空)。ファイル名に使えない文字は '_' にする。
+        /// withExtension なら ".xml" を付ける。truncateForUserTemplate なら、名前に付いた
+        /// フォルダと拡張子を除く(利用者のテンプレート名の既定値にする)。
+        /// </summary>
+        public string GetFileNameFromProtocolInformation(bool withExtension, bool truncateForUserTemplate)
+        {
+            string name = this.ProtocolInformation?.Name ?? string.Empty;
+            if (truncateForUserTemplate)
+            {
+                string[] parts = name.Replace('\\', '/').Split('/');
+                name = Path.GetFileNameWithoutExtension(parts[parts.Length - 1]);
+            }
+            foreach (char c in Path.GetInvalidFileNameChars())
+            {
+                name = name.Replace(c, '_');
+            }
+            return withExtension && name.Length > 0 ? name + ".xml" : name;
+        }
+
+        /// <summary>
         /// プロトコル名を消す(保存した時の名前ではなくなった時)
         /// </summary>
         public void ResetProtocolName()
@@ -93,6 +113,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>
         /// xmlからインスタンスを生成する(測定対象、撮影プロトコルは省略可)
         /// </summary>
+        /// <summary>
+        /// ファイルから測定対象(試料容器とアタッチメントの参照)だけを読む(無ければ null)。
+        /// </summary>
+        public static MeasurementTarget LoadMeasurementTargetOnly(string path)
+        {
+            XElement target = ICMSchemaUtil.Load(path).Element(ICMSchemaUtil.NS + MeasurementTarget.Element_Name);
+            return target == null ? null : MeasurementTarget.GetInstance(target);
+        }
+
         public static MeasurementProtocol GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;

@@ -43,6 +43,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         private int diskSpaceCheckTime;
         private bool isCheckDisplayDPI = true;
 
+        /// <summary>容器 AF の最適レンズ制限を使うかどうか(乾燥レンズと、給水対象でない水浸レンズに使う)</summary>
+        public bool OptimalLensRestrictionForContainerAF { get; set; }
+
+        /// <summary>チャネルに対する対物レンズの制限を解除するかどうか</summary>
+        public bool CancelChannelRestrictionOfObjectiveLens { get; set; }
+
+        /// <summary>ウェルを撮像できるウェルとみなす、ウェル半径に対する外側の比率(1 ならウェルの縁まで)</summary>
+        public double OuterRatioForDeterminingEnabledWell { get; set; } = 1.0;
+
         /// <summary>システムログファイルの保存数</summary>
         public int SystemLogFileSavingCount
         {
@@ -189,6 +198,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.Add(new XElement(ns + "DataDriveMarginGB", DataDriveMarginGB));
             element.Add(new XElement(ns + "DiskSpaceCheckTime", DiskSpaceCheckTime));
             element.Add(new XElement(ns + "IsCheckDisplayDPI", IsCheckDisplayDPI));
+            element.Add(new XElement(ns + "OptimalLensRestrictionForContainerAF", OptimalLensRestrictionForContainerAF));
+            element.Add(new XElement(ns + "CancelChannelRestrictionOfObjectiveLens", CancelChannelRestrictionOfObjectiveLens));
+            element.Add(new XElement(ns + "OuterRatioForDeterminingEnabledWell", OuterRatioForDeterminingEnabledWell));
             return element;
         }
 
@@ -226,6 +238,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             // This matches the field initializer and GenDefault, so all three creation paths start
             // with the DPI check on.
             this.IsCheckDisplayDPI = checkFlag != null ? (bool)checkFlag : true; // デフォルト値でチェックするように設定
+
+            this.OptimalLensRestrictionForContainerAF = (bool?)element.Element(ns + "OptimalLensRestrictionForContainerAF") ?? false;
+            this.CancelChannelRestrictionOfObjectiveLens = (bool?)element.Element(ns + "CancelChannelRestrictionOfObjectiveLens") ?? false;
+            this.OuterRatioForDeterminingEnabledWell = (double?)element.Element(ns + "OuterRatioForDeterminingEnabledWell") ?? 1.0;
         }
 
         public static OtherSystemParameters GenDefault()

@@ -154,6 +154,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			get { return this.isUsingFast100TimeLapseEnabled; }
 			set { this.isUsingFast100TimeLapseEnabled = value; }
 		}
+
+		/// <summary>
+		/// 明視野(CE)を使用するフラグ(ライセンスの認証結果で決まり、保存しない)
+		/// </summary>
+		[XmlIgnore()]
+		public bool IsUsingCEBrightFieldEnabled { get; set; }
+
+		/// <summary>
+		/// 撮像範囲サーチ(ターゲットサーチ)を使用するフラグ(ライセンスの認証結果で決まり、保存しない)
+		/// </summary>
+		[XmlIgnore()]
+		public bool IsUsingImagingRangeSearchEnabled { get; set; }
 		#endregion
 
 		#region XML読み込みのためのメソッド

@@ -29,6 +29,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 最後に撮ったタイムポイント </summary>
         public int? LastTimePoint { get; set; }
+
+        /// <summary> 記録した画像の次元ごとの番号の範囲 </summary>
+        public DimensionsInfo DimensionsInfo { get; set; } = new DimensionsInfo();
     }
 
     /// <summary>

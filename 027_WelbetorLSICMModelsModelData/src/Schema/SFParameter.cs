@@ -24,6 +24,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 探索のスライス数 </summary>
         public int SFSlices { get; set; }
 
+        /// <summary> Where the image AF takes its focus </summary>
+        public ImageAFType ImageAFType { get; set; }
+
         /// <summary>
         /// フォーカスに使うチャンネル(番号が TargetCh のもの、無ければ先頭)と、その観察方法の撮影条件
         /// (無ければ null)を返す。チャンネル一覧が空なら例外。
@@ -46,6 +49,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 TargetCh = (int)element.Attribute(ns + nameof(TargetCh)),
                 SFRange = (decimal)element.Attribute(ns + nameof(SFRange)),
                 SFSlices = (int)element.Attribute(ns + nameof(SFSlices)),
+                ImageAFType = element.Attribute(ns + nameof(ImageAFType)) == null ? default(ImageAFType)
+                    : (ImageAFType)Enum.Parse(typeof(ImageAFType), element.Attribute(ns + nameof(ImageAFType)).Value),
             };
             parameter.AddRange(element.Elements(ns + SFMethodParameter.Element_Name).Select(SFMethodParameter.GetInstance));
             return parameter;
@@ -61,6 +66,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(TargetCh), this.TargetCh);
             element.SetAttributeValue(ns + nameof(SFRange), this.SFRange);
             element.SetAttributeValue(ns + nameof(SFSlices), this.SFSlices);
+            element.SetAttributeValue(ns + nameof(ImageAFType), this.ImageAFType);
             element.Add(this.Select(item => item.GetElement()));
             return element;
         }
@@ -70,7 +76,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public object Clone()
         {
-            var clone = new SFParameter { TargetCh = this.TargetCh, SFRange = this.SFRange, SFSlices = this.SFSlices };
+            var clone = new SFParameter { TargetCh = this.TargetCh, SFRange = this.SFRange, SFSlices = this.SFSlices, ImageAFType = this.ImageAFType };
             clone.AddRange(this.Select(item => (SFMethodParameter)item.Clone()));
             return clone;
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Welbetor.LS.ICM.Util;
 using System.Xml.Linq;
 
@@ -89,6 +91,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			get { return this.isEnableGCFromViewer; }
 			set { this.isEnableGCFromViewer = value; }
 		}
+
+		/// <summary>
+		/// 高速タイムラプスの負荷の上限の表(一度に撮るチャンネル数とビニングごと)。無ければ制限しない。
+		/// </summary>
+		public List<SequentialAcquisitionLimitParameter> LimitParameterList { get; set; } = new List<SequentialAcquisitionLimitParameter>();
+
+		/// <summary>
+		/// 高速タイムラプスの時点の間に待つ時間
+		/// </summary>
+		public SequentialAcquisitionWaitParameter WaitParameter { get; set; } = new SequentialAcquisitionWaitParameter();
+
+		/// <summary>
+		/// 一度に撮るチャンネル数とビニングの上限(無ければ null)
+		/// </summary>
+		public SequentialAcquisitionLimitParameter GetLimitParameter(int acquisitionCount, int binning)
+		{
+			return LimitParameterList.FirstOrDefault(limit => limit.AcquisitionCount == acquisitionCount && limit.Binning == binning);
+		}
 		#endregion
 
 		#region XML読み込みのためのメソッド
@@ -122,6 +142,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			root.SetAttributeValue(ns + nameof(this.FpsLimitterSetting), this.FpsLimitterSetting);
 			root.SetAttributeValue(ns + nameof(this.IsEnableGCFromViewer), this.IsEnableGCFromViewer);
 			root.SetAttributeValue(ns + nameof(this.FastTimeGCMode), this.FastTimeGCMode);
+			root.Add(new XElement(ns + nameof(this.LimitParameterList), this.LimitParameterList.Select(limit => limit.GetElement(ns))));
+			root.Add(this.WaitParameter.GetElement(ns));
 
 			return root;
 		}
@@ -150,6 +172,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			{
 				this.IsEnableGCFromViewer = (bool)enableGCFromViewerAttr;
 			}
+			// Both are optional: older files have no limit (empty list) and no wait.
+			XElement limits = element.Element(ns + nameof(this.LimitParameterList));
+			if (limits != null)
+			{
+				this.LimitParameterList = limits.Elements(ns + SequentialAcquisitionLimitParameter.Element_Name).Select(e => SequentialAcquisitionLimitParameter.GetInstance(e, ns)).ToList();
+			}
+			XElement wait = element.Element(ns + SequentialAcquisitionWaitParameter.Element_Name);
+			if (wait != null)
+			{
+				this.WaitParameter = SequentialAcquisitionWaitParameter.GetInstance(wait, ns);
+			}
 		}
 
 		#endregion
@@ -175,5 +208,73 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			return result;
 		}
 		#endregion
+	}
+
+	/// <summary>
+	/// 高速タイムラプスの負荷の上限の 1 行: この条件(一度に撮るチャンネル数、ビニング)で撮れる FPS と
+	/// 総時間、スティッチの切り取りが負荷を下げる割合
+	/// </summary>
+	[Serializable]
+	public class SequentialAcquisitionLimitParameter
+	{
+		public const string Element_Name = "SequentialAcquisitionLimitParameter";
+
+		public int AcquisitionCount { get; set; }
+		public int Binning { get; set; }
+		public decimal FPS { get; set; }
+		/// <summary>総時間(秒)</summary>
+		public decimal TotalPeriod { get; set; }
+		public double TrimmingRatio { get; set; }
+
+		public static SequentialAcquisitionLimitParameter GetInstance(XElement element, XNamespace ns)
+		{
+			return new SequentialAcquisitionLimitParameter
+			{
+				AcquisitionCount = (int)element.Attribute(ns + nameof(AcquisitionCount)),
+				Binning = (int)element.Attribute(ns + nameof(Binning)),
+				FPS = (decimal)element.Attribute(ns + nameof(FPS)),
+				TotalPeriod = (decimal)element.Attribute(ns + nameof(TotalPeriod)),
+				TrimmingRatio = (double)element.Attribute(ns + nameof(TrimmingRatio)),
+			};
+		}
+
+		public XElement GetElement(XNamespace ns)
+		{
+			return new XElement(ns + Element_Name,
+				new XAttribute(ns + nameof(AcquisitionCount), AcquisitionCount),
+				new XAttribute(ns + nameof(Binning), Binning),
+				new XAttribute(ns + nameof(FPS), FPS),
+				new XAttribute(ns + nameof(TotalPeriod), TotalPeriod),
+				new XAttribute(ns + nameof(TrimmingRatio), TrimmingRatio));
+		}
+	}
+
+	/// <summary>
+	/// 高速タイムラプスの時点の間に待つ時間(秒): 1 時点にかかった時間が WaitTimeBelowThreshold 秒を
+	/// 超えれば WaitTimeOrAboveThreshold 秒、そうでなければ WaitTimeBelowThreshold 秒待つ(0 なら待たない)
+	/// </summary>
+	[Serializable]
+	public class SequentialAcquisitionWaitParameter
+	{
+		public const string Element_Name = "WaitParameter";
+
+		public decimal WaitTimeBelowThreshold { get; set; }
+		public decimal WaitTimeOrAboveThreshold { get; set; }
+
+		public static SequentialAcquisitionWaitParameter GetInstance(XElement element, XNamespace ns)
+		{
+			return new SequentialAcquisitionWaitParameter
+			{
+				WaitTimeBelowThreshold = (decimal)element.Attribute(ns + nameof(WaitTimeBelowThreshold)),
+				WaitTimeOrAboveThreshold = (decimal)element.Attribute(ns + nameof(WaitTimeOrAboveThreshold)),
+			};
+		}
+
+		public XElement GetElement(XNamespace ns)
+		{
+			return new XElement(ns + Element_Name,
+				new XAttribute(ns + nameof(WaitTimeBelowThreshold), WaitTimeBelowThreshold),
+				new XAttribute(ns + nameof(WaitTimeOrAboveThreshold), WaitTimeOrAboveThreshold));
+		}
 	}
 }

@@ -139,6 +139,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// ポストプロセッサ設定
         /// </summary>
         private PostProcessorSetting postProcessorSetting = PostProcessorSetting.GenDefault();
+        private CellPathfinderSetting cellPathfinderSetting = CellPathfinderSetting.GenDefault();
 
         /// <summary>
         /// その他のシステムパラメータ
@@ -179,6 +180,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// 自己診断パラメータ
         /// </summary>
         private SelfDiagnosisParameter selfDiagnosisParameter = SelfDiagnosisParameter.GenDefault();
+
+        /// <summary>
+        /// 簡易診断パラメータ(無ければ簡易診断のメニューを出さない)
+        /// </summary>
+        private SimpleDiagnosisParameter simpleDiagnosisParameter;
 
         #endregion フィールド
 
@@ -302,6 +308,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// The CellPathfinder analysis program's setting
+        /// </summary>
+        public CellPathfinderSetting CellPathfinderSetting
+        {
+            get { return cellPathfinderSetting; }
+            set { cellPathfinderSetting = value; }
+        }
+
+        /// <summary>
         /// その他のシステムパラメータ
         /// </summary>
         public OtherSystemParameters OtherSystemParameters
@@ -373,6 +388,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             set { this.selfDiagnosisParameter = value; }
         }
 
+        /// <summary>
+        /// 簡易診断パラメータ
+        /// </summary>
+        public SimpleDiagnosisParameter SimpleDiagnosisParameter
+        {
+            get { return this.simpleDiagnosisParameter; }
+            set { this.simpleDiagnosisParameter = value; }
+        }
+
         #endregion プロパティ
 
         #endregion メンバ定義
@@ -441,6 +465,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.Add(this.MapParameter.GetElement());
             if (this.MinThreadParameter != null) element.Add(this.MinThreadParameter.GetElement());
             if (this.PostProcessorSetting != null) element.Add(this.PostProcessorSetting.GetElement());
+            if (this.CellPathfinderSetting != null) element.Add(this.CellPathfinderSetting.GetElement());
             element.Add(this.OtherSystemParameters.GetElement());
             element.Add(this.OMEOptions.GetElement());
             if (this.DeploySetting != null) element.Add(this.DeploySetting.GetElement());
@@ -453,6 +478,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             // initializer, which is why the null check on the next line matters.
             element.Add(this.GasMixerParameter.GetElement());
             if (this.SelfDiagnosisParameter != null) element.Add(this.SelfDiagnosisParameter.GetElement());
+            if (this.SimpleDiagnosisParameter != null) element.Add(this.SimpleDiagnosisParameter.GetElement());
 
             return element;
         }
@@ -511,6 +537,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 var el = element.Element(ns + "PostProcessorSetting");
                 this.PostProcessorSetting = el != null ? Schema.PostProcessorSetting.GetInstance(el) : Schema.PostProcessorSetting.GenDefault();
             }
+            {
+                var el = element.Element(ns + Schema.CellPathfinderSetting.Element_Name);
+                this.CellPathfinderSetting = el != null ? Schema.CellPathfinderSetting.GetInstance(el) : Schema.CellPathfinderSetting.GenDefault();
+            }
             this.OtherSystemParameters = Schema.OtherSystemParameters.GetInstance(element.Element(ns + "OtherSystemParameters"));
             this.OMEOptions = Schema.OMEOptions.GetInstance(element.Element(ns + "OMEOptions"));
 
@@ -556,6 +586,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 var el = element.Element(ns + nameof(SelfDiagnosisParameter));
                 this.SelfDiagnosisParameter = el != null ? Schema.SelfDiagnosisParameter.GetInstance(el) : Schema.SelfDiagnosisParameter.GenDefault();
+            }
+            {
+                var el = element.Element(ns + SimpleDiagnosisParameter.Element_Name);
+                this.SimpleDiagnosisParameter = el != null ? Schema.SimpleDiagnosisParameter.GetInstance(el) : null;
             }
         }
 

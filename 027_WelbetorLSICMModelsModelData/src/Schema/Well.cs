@@ -43,6 +43,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 解析するか </summary>
         public bool IsAnalysis { get; set; }
 
+        /// <summary> ウェルの一覧の中の位置(0 始まり、番号 - 1) </summary>
+        public int ArrayIndex => this.Number - 1;
+
+        /// <summary> 全エリアのフィールド数の合計 </summary>
+        public int GetFieldsTotalCount()
+        {
+            return this.Areas.Sum(area => area.Fields.Count);
+        }
+
         /// <summary>
         /// ウェルの中の通しのフィールド番号(1 始まり、エリアの順に数える)のあるエリア(無ければ null)。
         /// 例: フィールドが 2 つと 3 つのエリアなら、フィールド 4 は 2 つ目のエリア。
@@ -59,6 +68,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 first += area.Fields.Count;
             }
             return null;
+        }
+
+        /// <summary>
+        /// area のフィールドのウェルの中の通しのフィールド番号(1 始まり、エリアの順に数える)。
+        /// 例: フィールドが 2 つと 3 つのエリアなら、2 つ目のエリアは 3, 4, 5。
+        /// </summary>
+        public List<int> GetSerialFieldIndexesOnArea(Area area)
+        {
+            int first = 1 + this.Areas.TakeWhile(a => a != area).Sum(a => a.Fields.Count);
+            return Enumerable.Range(first, area.Fields.Count).ToList();
         }
 
         /// <summary>

@@ -31,14 +31,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 観察原点から Z 原点(下限)までの余裕[mm] </summary>
         public decimal ZeroPositionUnderMarginFromObsOrg { get; set; }
 
+        /// <summary> ステージ中心調整で使う Z の値 </summary>
+        public LensPositionTeachingParameter LensPositionTeachingParameter { get; set; } = LensPositionTeachingParameter.GenDefault();
+
+        /// <summary> 対物レンズごとの Z スタックの推奨刻み幅 </summary>
+        public ZProperStepDic ZProperStepDic { get; set; } = new ZProperStepDic();
+
         /// <summary>
         /// インスタンスを取得します(属性はすべて必須)。
         /// </summary>
         public static ZPositions GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;
+            XElement teaching = element.Element(ns + LensPositionTeachingParameter.Element_Name);
+            XElement properStep = element.Element(ns + ZProperStepDic.Element_Name);
             return new ZPositions
             {
+                LensPositionTeachingParameter = teaching == null ? LensPositionTeachingParameter.GenDefault() : LensPositionTeachingParameter.GetInstance(teaching),
+                ZProperStepDic = properStep == null ? new ZProperStepDic() : ZProperStepDic.GetInstance(properStep),
                 ObsOrgCorrentedDishBottomOffset = (decimal)element.Attribute(ns + nameof(ObsOrgCorrentedDishBottomOffset)),
                 AfStartOffset = (decimal)element.Attribute(ns + nameof(AfStartOffset)),
                 MaxAfStartOffset = (decimal)element.Attribute(ns + nameof(MaxAfStartOffset)),
@@ -59,6 +69,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(MaxAfStartOffset), this.MaxAfStartOffset);
             element.SetAttributeValue(ns + nameof(AfEndMinusOffsetFromWD), this.AfEndMinusOffsetFromWD);
             element.SetAttributeValue(ns + nameof(ZeroPositionUnderMarginFromObsOrg), this.ZeroPositionUnderMarginFromObsOrg);
+            element.Add(this.LensPositionTeachingParameter.GetElement());
+            element.Add(this.ZProperStepDic.GetElement());
             return element;
         }
 

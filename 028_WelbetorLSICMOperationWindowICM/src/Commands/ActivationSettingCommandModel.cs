@@ -21,7 +21,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             bool enabled = false;
             if (!isinitial)
             {
-                if (MeasurementContextViewModel != null) enabled = (MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Stopped
+                if (MeasurementContextViewModel != null) enabled = (MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                                                             || MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Preview);
             }
             else

@@ -1,4 +1,3 @@
-using Correction;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

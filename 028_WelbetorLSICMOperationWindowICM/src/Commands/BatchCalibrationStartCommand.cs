@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Welbetor.LS.ICM.CoreEngine;
-using Welbetor.LS.ICM.CoreEngine.ActivationContext;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Model.Models;
@@ -326,7 +325,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             return result;
                         }
                     }
-                    while ((MeasurementContextViewModel.MeasurementStatus.Status != EMeasurementStatus.Idle) || (cmd.Status != EImageCalibrationStatus.Finish && cmd.Status != EImageCalibrationStatus.Error));
+                    while ((MeasurementContextViewModel.MeasurementStatus.Status != EMeasurementStatus.Idle) || (cmd.Status != EImageCalibrationStatus.Idle && cmd.Status != EImageCalibrationStatus.Error));
                     result.Messages = new List<string> { "Timeout" };
                     result.Status = CalibrationResult.EResultPattern.Error;
                 }

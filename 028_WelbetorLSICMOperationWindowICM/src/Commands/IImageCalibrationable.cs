@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.ImageProcessingLibrary.ImageProcessingLib;
-using Welbetor.LS.ICM.PFAModel.Entity;
-using Welbetor.LS.ICM.Util.Log;
-using Welbetor.LS.ICM.ModelData.Schema;
 using System.Threading;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Correction;

@@ -18,16 +18,13 @@ using Welbetor.LS.ICM.Model.Models.Function;
 
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
-using Welbetor.LS.ICM.Models.ModelData.Schema.R104.Algorithm.Focus;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.ActionList.ActionListCommander;
 using Welbetor.LS.ICM.ActionList.ActionListMaker;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104;
-using Welbetor.LS.ICM.Device.AF;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
@@ -35,14 +32,8 @@ using Welbetor.LS.ICM.OperationWindowICM.Tasks;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Model;
 using Welbetor.LS.ICM.Model.Primitive;
-using Welbetor.LS.ICM.Property;
 using Welbetor.LS.ICM.Devices.DeviceManager;
-using Welbetor.LS.ICM.ActionList.ActionListMaker.ActionListCommands;
-using Welbetor.LS.ICM.Device.Connection;
-using Welbetor.LS.ICM.Device.Loader;
-using Welbetor.LS.ICM.Device.Objective;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
-using Welbetor.LS.ICM.Procedure;
 using Welbetor.LS.ICM.Model.Commands.StartTargetSearch;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using Welbetor.LS.ICM.Util;
@@ -50,12 +41,9 @@ using Welbetor.LS.ICM.Model.Commands.LoaderCommandTasks;
 using Welbetor.LS.ICM.Model.Models.R104;
 using System.Windows.Threading;
 using Welbetor.LS.ICM.Model.Commands.StartRecording;
-using Welbetor.LS.ICM.ActionList.ActionListMaker.ExcusionPrecedingActions;
-using Welbetor.LS.ICM.Devices.DeviceInterface.SS2K;
 using System.Reflection;
-using Welbetor.LS.ICM.Devices.DeviceManager.SR;
-using Welbetor.LS.ICM.Component.Correction;
 using System.Windows.Controls.Primitives;
+using EChamberLoadingStatus = Welbetor.LS.ICM.Model.Models.EChamjberLoadingStatus;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 {
@@ -177,15 +165,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.Idle).Exit += Idle_Exit;
             newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.Recording).Entry += Recording_Entry;
             newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.Recording).Exit += Recording_Exit;
-            newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.RecordingPaused).Entry += Paused_Entry;
-            newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.RecordingPaused).Exit += Paused_Exit;
+            newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.Paused).Entry += Paused_Entry;
+            newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.Paused).Exit += Paused_Exit;
             newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.RecordingIdle).Entry += RecordingIdle_Entry;
             newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.RecordingIdle).Exit += RecordingIdle_Exit;
             newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.LoaderOpen).Entry += LoaderOpen_Entry;
             newValue.MeasurementStatus.GetStatusObject(EMeasurementStatus.LoaderOpen).Exit += LoaderOpen_Exit;
 
             // Only leaving LiveRecording mode clears the preview channel image stacks.
-            newValue.RecordingMode.GetStatusObject(ERecordingMode.LiveRecording).Exit += RecordingMode_Rec_Exit;
+            newValue.RecordingMode.GetStatusObject(ERecordingMode.Rec).Exit += RecordingMode_Rec_Exit;
 
             newValue.RecordingMode.SatusChanged += RecordingMode_SatusChanged;
         }
@@ -254,7 +242,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         private void OperationMode_StatusChanged(object sender, SatusChangedEventArg<EOperationMode> e)
         {
             // Returning to Default mode resets the Z bottom of every area in the current protocol.
-            if (e.NewValue == EOperationMode.Default)
+            if (e.NewValue == EOperationMode.Manual)
             {
                 Experiment.CurrentProtocol.Imaging.Protocol.Wells.ResetZBottomInArea();
             }
@@ -313,7 +301,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             EquipmentProvider epro = MainViewModel.Current.EquipmentProvider;
             // Runs on every loader close, with or without a tube pump, but only on INV machines
             // with a temperature control unit.
-            if (epro.Config.MachineType == EMachineType.INV && epro.OptionUnits.IsTemperatureControlUnit)
+            if (epro.Config.MachineType == EMachineType.ICM && epro.OptionUnits.IsTemperatureControlUnit)
             {
                 MainViewModel.Current.EquipmentStatusViewModel.SetTemperatureController();
             }
@@ -353,7 +341,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     SetDoorLocked.Execute(false);
             }
             // Pausing a live recording sends the current well number to the plate view again.
-            if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.LiveRecording)
+            if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec)
             {
                 int cur = MainViewModel.Current.MeasurementViewModel.CurrentWell.Number;
                 MainViewModel.Current.WellSelecterViewModel.WellPlateViewModel.CurrentWellChangedExcute(cur);
@@ -418,7 +406,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         private void AnalysisWorker_Processing(object sender, EventArgs e)
         {
 
-            MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Analysing;
+            MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Analyzing;
         }
 
         private void AnalysisWorker_Completed(object sender, EventArgs e)
@@ -470,9 +458,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         /// </summary>
         private void PreviewWorker_Completed(object sender, EventArgs e)
         {
-            if (MeasurementStatusPrevRecording == EMeasurementStatus.RecordingPaused)
+            if (MeasurementStatusPrevRecording == EMeasurementStatus.Paused)
             {
-                MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.RecordingPaused;
+                MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Paused;
             }
             else if (MeasurementStatusPrevRecording == EMeasurementStatus.CellSearchPaused)
             {
@@ -533,7 +521,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     };
                     msg = alarm.CausedCommand + " : " + alarm.ArengedMessage + Environment.NewLine + alarm.ArengedAction;
                 }
-                Provider.Current.RaiseAlarm(EAlarmKind.Warning, AlarmDefines.WRN_2002, false, null, null, null, null, msg);
+                Provider.Current.RaiseAlarm(EAlarmKind.Caution, AlarmDefines.WRN_2002, false, null, null, null, null, msg);
             }
             else if (e.InternalException is RiseErrorException)
             {
@@ -544,7 +532,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             }
             else
             {
-                Provider.Current.RaiseAlarm(EAlarmKind.Warning, AlarmDefines.WRN_2002, false, null, null, null, null, msg);
+                Provider.Current.RaiseAlarm(EAlarmKind.Caution, AlarmDefines.WRN_2002, false, null, null, null, null, msg);
             }
 
             // 異なる接続インタファスの切替後のSystenm State再取得
@@ -691,7 +679,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
         private void timelapseWorker_Paused(object sender, EventArgs e)
         {
-            MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.RecordingPaused;
+            MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Paused;
         }
 
         private void timelapseWorker_Completed(object sender, EventArgs e)
@@ -759,11 +747,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 // SuccessImageAcqusitionWithAnalysisFailure. Only a fully completed run gives
                 // Success. HasExceptionExit and HasAnalysisCompleted must hold a value, since
                 // .Value on a null flag throws.
-                var result = EMeasurementResult.Success;
+                var result = EMeasurementResult.Completed;
                 if (ImageAcquisition.Deliverer.ImageDelivererForAnalysis.UnhandledAbortFlag ||
                     MeasurementContextViewModel.HasExceptionExit.Value)
                 {
-                    result = EMeasurementResult.Failure;
+                    result = EMeasurementResult.UnexpectedAbort;
                 }
                 else if (!MeasurementContextViewModel.Source.HasAnalysisCompleted.Value)
                 {
@@ -942,7 +930,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             string compMessage = MeasurementContextViewModel.HasCompleted.Value ? "Completed" : "Stop Completed";
             MainViewModel.Current.StatusNoticeViewModel.SetStatusValue(
-                                            statusMessage: compMessage);
+                                            compMessage, null, null, null, null);
 
             Provider.Current.WriteLog(new OperationLog() { Information = "Recording Exit" });
             Provider.Current.CloseMeasurementLog();
@@ -1071,13 +1059,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             switch (this.MeasurementSetting.TimelapsSetting.TimelapseSelectType)
             {
-                case ETimelapseSelectType.Measurement:
+                case ETimelapseSelectType.Fast:
                     {
                         MeasurementContextViewModel.FootPrintCursor.IncT();
                         MeasurementContextViewModel.LastTimePoint = MeasurementContextViewModel.FootPrintCursor.T;
                     }
                     break;
-                case ETimelapseSelectType.Analysis:
+                case ETimelapseSelectType.Live:
                     {
                         MeasurementContextViewModel.FootPrintCursor.IncT();
                         var final = MeasurementContextViewModel.FootPrintCursor.T;
@@ -1105,7 +1093,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             var consumptionSeconds = DateTime.Now - limit;
             var status = MainViewModel.Current.StatusNoticeViewModel;
-            status.SetStatusValue(progressValue: "");
+            status.SetStatusValue(null, "", null, null, null);
 
             SequentialAcquisitionWaitParameter waitParam = MainViewModel.Current.SystemSetting.SequentialAcquisitionParameter.WaitParameter;
             var usedValue = consumptionSeconds.TotalSeconds > (double)waitParam.WaitTimeBelowThreshold ? waitParam.WaitTimeOrAboveThreshold : waitParam.WaitTimeBelowThreshold;
@@ -1143,7 +1131,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             get
             {
-                if (MeasurementContextViewModel.RecordingMode.Status != ERecordingMode.LiveRecording)
+                if (MeasurementContextViewModel.RecordingMode.Status != ERecordingMode.Rec)
                 {
                     return PreviewWorker;
                 }
@@ -1152,7 +1140,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 ImagingProtocol protocol = this.Experiment.CurrentImagingProtocol;
                 switch (protocol.TimelapsSetting.TimelapseSelectType)
                 {
-                    case ETimelapseSelectType.Measurement:
+                    case ETimelapseSelectType.Fast:
                         // Measurement type needs a zero interval, no time-lapse events and exactly
                         // one field.
                         isLiveRecording =
@@ -1161,7 +1149,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                               && (this.StartRecording.TotalFieldCount == 1)
                               ;
                         break;
-                    case ETimelapseSelectType.Analysis:  // Live Analysis時は固定でLiveRecordingWorkerを使うよ。
+                    case ETimelapseSelectType.Live:  // Live Analysis時は固定でLiveRecordingWorkerを使うよ。
                         isLiveRecording = true;
                         break;
                 }
@@ -1172,7 +1160,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
                     // For Analysis type the live worker is kept only while the analysis protocol's
                     // DoAnalyze is off.
-                    if (protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Analysis)
+                    if (protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live)
                     {
                         // Z-hold focus is not doing by LiveRecordingWorker when live analysis.
                         isLiveRecording &= !this.Experiment.CurrentProtocol.Analysis.Source.AnalysisProtocol.DoAnalyze;
@@ -1258,7 +1246,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             this.ImageAcquisition.EndAcquireFieldImage -= this.LiveRecordingWorker.BlockingWorkForFastTimelapse;
 
             // Analysis type acquires in Analysis mode; every other type uses Live mode.
-            this.ImageAcquisition.AcquisitionMode = mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Analysis ? Model.Models.R104.EAcquisitionMode.Analysis : Model.Models.R104.EAcquisitionMode.Live;
+            this.ImageAcquisition.AcquisitionMode = mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live ? Model.Models.R104.EAcquisitionMode.Analysis : Model.Models.R104.EAcquisitionMode.Live;
             this.ImageAcquisition.CanNextAcquisitionExecuteFunc = this.LiveRecordingWorker.CanNextTimeLapExecute;
             this.ImageAcquisition.ExecuteNextAcquisition = this.LiveRecordingWorker.RunNextTimeLap;
             this.ImageAcquisition.IsEnoughToAcquireed = this.LiveRecordingWorker.IsEnoughToAcquireed;
@@ -1280,7 +1268,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     }
                     f.IsForceImageUpdate = this.LiveRecordingWorker.PauseForced();
                 };
-            if (mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Analysis)
+            if (mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live)
             {
                 this.ImageAcquisition.BeginAcqireFieldImage += this.LiveRecordingWorker.RestartMeasurement;
                 this.ImageAcquisition.EndAcquireFieldImage += this.LiveRecordingWorker.BlockingWorkForFastTimelapse;
@@ -2066,7 +2054,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                         {
                             decimal zofz_um = (decimal)MainViewModel.Current.ZRangeViewModel.ZProfileViewModel.ZCenter.ZPosition_um;
                             MainViewModel.Current.ZRangeViewModel.SetCenterAbs_um(zofz_um);
-                            MainViewModel.Current.ZRangeViewModel.DoPreviewAcquisitionNoWait(SnapMode.SnapShot);
+                            MainViewModel.Current.ZRangeViewModel.DoPreviewAcquisitionNoWait(SnapMode.Center);
                         },
                         () =>
                         {
@@ -2203,7 +2191,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 if (AutoInitialization && stopOneFieldAnalysisCommand == null)
                 {
-                    stopOneFieldAnalysisCommand = new StopAnalysisCommand(analysisMode: EAnalysisMode.OneField);
+                    stopOneFieldAnalysisCommand = new StopAnalysisCommand(analysisMode: EAnalysisMode.OneFieldAnalyze);
                     AppendUpdateableCommands(stopOneFieldAnalysisCommand);
                 }
                 return stopOneFieldAnalysisCommand;

@@ -283,8 +283,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             var aseSetting = FeatureTableViewModel.Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting;
             var zSeries = aseSetting.ZSeries;
             if ( zSeries.ItemValues == null ||
-                 (aseSetting.ZTarget != ZTargetType.Auto &&
-                  aseSetting.ZTarget != ZTargetType.Project))
+                 (aseSetting.ZTarget != ZTargetType.Sum &&
+                  aseSetting.ZTarget != ZTargetType.Projection))
             {
                 return;
             }

@@ -26,10 +26,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         /// </summary>
         List<EMeasurementStatus> ables = new List<EMeasurementStatus>()
         {
-            EMeasurementStatus.NotMeasured,
-            EMeasurementStatus.MeasurementComplete,
-            EMeasurementStatus.Measurementerror,
-            EMeasurementStatus.Measurementinterrupted,
+            EMeasurementStatus.Idle,
+            EMeasurementStatus.Error,
             EMeasurementStatus.Paused
         };
 

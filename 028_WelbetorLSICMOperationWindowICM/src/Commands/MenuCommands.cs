@@ -9,28 +9,20 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
-using Welbetor.LS.CSCM.CellSamplerTool.View;
-using Welbetor.LS.CSCM.CellSamplerTool.ViewModel;
 using Welbetor.LS.ICM.ActivationView;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
-using Welbetor.LS.ICM.Devices.DeviceInterface.SS2K;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
-using Welbetor.LS.ICM.EngineeringTool.View;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.Images;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.Models.ModelData.Recipe;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.ModelData.SubSchema;
 using Welbetor.LS.ICM.OperationWindowICM.Commands.Robot;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.OperationWindowICM.ViewModels.WaterPumpCheck;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Views.InfragisticsView.Controls;
@@ -75,7 +67,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // result sets.
             return (MainViewModel.Current.MeasurementViewModel.IsIdleAndConnected && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens != null
                     && mcvm.ProtocolStatus.Status == EProtocolStatus.Idle
-                    && mcvm.InterlockStatus.Status == EInterlockStatus.Released
+                    && mcvm.InterlockStatus.Status == EInterlockStatus.Cleared
                     && mcvm.SettingProvider.User.OtherUserParameters.IsUsingImagingRangeSearchEnabled);
         }
 
@@ -2298,7 +2290,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             if (Boolean.Parse(param))
             {
                 // Disconnectしたとき。（viewの状態を更新するため）
-                return this.AppModel.MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPausedOrInitial() && this.AppModel.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Disconnected;
+                return this.AppModel.MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPausedOrInitial() && this.AppModel.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.DisConnected;
             }
             else
             {
@@ -2379,7 +2371,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             MeasurementContextViewModel measurementContextViewModel = MainViewModel.Current.MeasurementContextViewModel;
             return (MainViewModel.Current.MeasurementViewModel.IsIdleAndConnected
                     && measurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Idle
-                    && measurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Released
+                    && measurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared
                     && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens != null)
                     || (measurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measurement
                     && MainViewModel.Current.ViewerViewModel.HasMeasurementData);

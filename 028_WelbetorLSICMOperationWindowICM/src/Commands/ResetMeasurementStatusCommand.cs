@@ -50,8 +50,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             var mcvm = Welbetor.LS.ICM.OperationWindowICM.ViewModels.MainViewModel.Current.MeasurementContextViewModel;
             // The mode is set on the context before recording items are rebuilt for Normal mode.
-            mcvm.RecordingMode.Status = Model.Models.ERecordingMode.Normal;
-            Welbetor.LS.ICM.OperationWindowICM.ViewModels.MainViewModel.Current.MainCommands.Experiment.MakeRecordingItems(Model.Models.ERecordingMode.Normal);
+            mcvm.RecordingMode.Status = Model.Models.ERecordingMode.Undetermined;
+            Welbetor.LS.ICM.OperationWindowICM.ViewModels.MainViewModel.Current.MainCommands.Experiment.MakeRecordingItems(Model.Models.ERecordingMode.Undetermined);
 
             mcvm.MeasurementPrevirewData.ClearChannelImageStacks();
 

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.LocalizeResource.Properties;

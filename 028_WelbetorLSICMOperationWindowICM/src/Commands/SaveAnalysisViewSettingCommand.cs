@@ -19,12 +19,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         public bool CanExecute()
         {
             // 計測中または計測が終了していない場合は実行不可。
-            bool isMeasurement = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.NotRunning;
+            bool isMeasurement = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle;
             bool isMeasurementData = MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.OperationRunning
                                     && MainViewModel.Current.ViewerViewModel.HasMeasurementData;
             // Same rule as SaveContrastSettingCommand, with the extra condition that AnalysisMode
             // is Review.
-            bool isPostAnalysis = MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status == EAnalysisMode.Review;
+            bool isPostAnalysis = MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status == EAnalysisMode.PastAnalyze;
             return isMeasurement && isMeasurementData && isPostAnalysis;
         }
 

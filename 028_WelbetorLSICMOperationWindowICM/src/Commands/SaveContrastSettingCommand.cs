@@ -19,7 +19,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         public bool CanExecute()
         {
             // 計測中または計測が終了していない場合は実行不可。
-            bool isMeasurement = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.NotRunning;
+            bool isMeasurement = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle;
             // All three must hold: measurement status NotRunning, protocol status
             // OperationRunning, and viewer data present.
             bool isMeasurementData = MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.OperationRunning

@@ -20,7 +20,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             return
                 // Normal Measurement or Step by Step Measurement
-                (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Process
+                (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                  && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.ConnectionDone
                  && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Current
                  && MainViewModel.Current.MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.New
@@ -149,7 +149,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             bool flag1 = (
                             // Normal Measurement or Step by Step Measurement
-                            (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Process
+                            (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                              && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.ConnectionDone
                              && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Current)
                             // Imaging Only Measurement

@@ -13,17 +13,13 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
-using Welbetor.LS.ICM.Config;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
-using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.MeasurementStatus;
-using Welbetor.LS.ICM.Model.Models.UserState;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
@@ -70,7 +66,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         /// <summary>
         /// The command is enabled only in these measurement states.
         /// </summary>
-        private List<EMeasurementStatus> ables = new List<EMeasurementStatus> { EMeasurementStatus.Ready, EMeasurementStatus.StandBy, EMeasurementStatus.LockOut, EMeasurementStatus.PreCapture, EMeasurementStatus.Exposure };
+        private List<EMeasurementStatus> ables = new List<EMeasurementStatus> { EMeasurementStatus.Idle, EMeasurementStatus.StandBy, EMeasurementStatus.LockOut, EMeasurementStatus.PreCapture, EMeasurementStatus.Exposure };
 
         public bool CanExecute(object parameter)
         {

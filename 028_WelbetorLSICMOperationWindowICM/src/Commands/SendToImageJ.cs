@@ -8,19 +8,15 @@ using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM;
-using Welbetor.LS.ICM.OperationWindowICM.CV1000;
-using Welbetor.LS.ICM.OperationWindowICM.CV1000.Data;
-using Welbetor.LS.ICM.OperationWindowICM.CV1000.ModelHelper;
-using Welbetor.LS.ICM.OperationWindowICM.Config;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 
 using System.Reflection;
 using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.ImageLib.ImageProcessing;
 
 using System.IO;
 using System.Windows.Resources;
-using Welbetor.LS.ICM.Exception;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 {
@@ -304,14 +300,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 EMeasurementStatus status = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status;
                 // Sending is allowed only while the measurement is paused (detected or done) or
                 // stopping, never while it is running.
-                flg &= (status == EMeasurementStatus.PauseDetect || status == EMeasurementStatus.PauseDone || status == EMeasurementStatus.Stopping);
+                flg &= (status == EMeasurementStatus.Pausing || status == EMeasurementStatus.Paused || status == EMeasurementStatus.Stoping);
 
                 // 記録形式のチェック
                 ERecordingMode recordingMode = MainViewModel.Current.MeasurementContextViewModel.RecordingMode.Status;
                 ViewerMode viewerMode = ViewerViewModel.ViewerMode;
                 // Live data is allowed only in Stack recording mode. Measurement-result viewers,
                 // whether online or offline, are accepted in any recording mode.
-                flg &= (recordingMode == ERecordingMode.Stack || viewerMode == ViewerMode.MeasurementResult || viewerMode == ViewerMode.MeasurementResultOffline);
+                flg &= (recordingMode == ERecordingMode.Rec || viewerMode == ViewerMode.MeasurementResult || viewerMode == ViewerMode.MeasurementResultOffline);
                 var mvm = ViewerViewModel.MeasurementViewModel;
 
                 if (flg == false)
@@ -416,7 +412,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
         public bool GetIsProjection()
         {
-            if (ViewerViewModel.ViewZImageType != ZImageType.OneFocus
+            if (ViewerViewModel.ViewZImageType != ZImageType.Slice
                 && ViewerViewModel.TabSelection != ViewerTabSelection.ZStack
                 )
             {
@@ -507,14 +503,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 // YX array and stitching require the channel's Z stack mode to follow the protocol
                 // setting.
-                if (channelSet.RecChannel.ZParameter.ZStackMode != EChannelZStackMode.ProtocolSetting)
+                if (channelSet.RecChannel.ZParameter.ZStackMode != EChannelZStackMode.All)
                 {
                     enabled = false;
                 }
             }
             else if (mode == ESendToIJMode.IJStitiching)
             {
-                if (channelSet.RecChannel.ZParameter.ZStackMode != EChannelZStackMode.ProtocolSetting)
+                if (channelSet.RecChannel.ZParameter.ZStackMode != EChannelZStackMode.All)
                 {
                     enabled = false;
                 }
@@ -545,7 +541,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 mode == ESendToIJMode.IJToZStack
                 )
             {
-                if (channelSet.RecChannel.ZParameter.ZStackMode == EChannelZStackMode.Multi)
+                if (channelSet.RecChannel.ZParameter.ZStackMode == EChannelZStackMode.NSlices)
                 {
                     enabled = false;
                 }
@@ -553,7 +549,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             else if (mode == ESendToIJMode.IJStitiching
                 )
             {
-                if (channelSet.RecChannel.ZParameter.ZStackMode == EChannelZStackMode.Multi)
+                if (channelSet.RecChannel.ZParameter.ZStackMode == EChannelZStackMode.NSlices)
                 {
                     enabled = false;
                 }
@@ -770,8 +766,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     WellIndex = wellNumber,
                     FieldIndex = fieldIndex,
                     TimePointIndex = timeIndex,
-                    Mip = ViewerViewModel.ViewZImageType == ZImageType.Mip,
-                    Sum = ViewerViewModel.ViewZImageType == ZImageType.Sum
+                    Mip = ViewerViewModel.ViewZImageType == ZImageType.MIP,
+                    Sum = ViewerViewModel.ViewZImageType == ZImageType.SUM
                 });
                 sendToIJParameter2.ImageFilePath = System.IO.Path.Combine(ViewerViewModel.Measurement.RecordingItemsFolderName, imageFilePathsProj.First());  //計測結果フォルダが変更可になっても正しく動作するように。
             }
@@ -1023,17 +1019,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                         // continues.
                         if (sr.ReadToEnd().Contains("Pause recording forced."))
                         {
-                            EDialogButton[] btn = { EDialogButton.YES, EDialogButton.CANCEL };
+                            EDialogButton[] btn = { EDialogButton.OK, EDialogButton.Cancel };
                             var isCancel = false;
                             Action<EDialogButton> act = (btn2) =>
                             {
-                                if (btn2 == EDialogButton.CANCEL)
+                                if (btn2 == EDialogButton.Cancel)
                                 {
                                     isCancel = true;
                                 }
                             };
 
-                            Provider.Current.RaiseAlarm(AlarmDefines.AL02003, true, btn, act);
+                            Provider.Current.RaiseAlarm(AlarmDefines.CautionOfSendToFunction, true, btn, act);
 
                             if (isCancel == true)
                             {
@@ -1060,19 +1056,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             switch (ViewerViewModel.Measurement.ImagingProtocol.SelectedObjectiveLens.Immersion)
             {
-                case ImmersionType.Air:
+                case ImmersionType.Dry:
                     ImmersionRefractiveIndex = decimal.One;
                     break;
-                case ImmersionType.GlycerinImmersion:
+                case ImmersionType.Glycerin:
                     ImmersionRefractiveIndex = 1.47m;       // グリセリン（1.4721）
                     break;
-                case ImmersionType.OilImmersion:
+                case ImmersionType.Oil:
                     ImmersionRefractiveIndex = 1.52m;
                     break;
-                case ImmersionType.WaterImmersion:
+                case ImmersionType.Water:
                     ImmersionRefractiveIndex = 1.33m;
                     break;
-                case ImmersionType.SiliconObjective:
+                case ImmersionType.Silicone:
                     ImmersionRefractiveIndex = 1.40m;
                     break;
             }

@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Welbetor.LS.ICM.Analysis.DBManager;
-using Welbetor.LS.ICM.CaptureDevice.Device;
-using Welbetor.LS.ICM.CaptureDevice.Structure;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using Welbetor.LS.ICM.Model.Models;

@@ -6,16 +6,11 @@ using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.VisualBasic;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
-using Welbetor.LS.ICM.CellPathfinderView;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
-using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
-using Welbetor.LS.ICM.DevicesCommunication;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.Models.ModelData.CustomObjects.MachineResources;
-using Welbetor.LS.ICM.Models.ModelData.CustomObjects.RecordingItems;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
@@ -23,17 +18,13 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
-using Welbetor.LS.ICM.OperationWindowICM.Views.Dialogs;
 
 using SettingProvider = Welbetor.LS.ICM.Model.Models.SettingProvider;
 using Welbetor.LS.ICM.ActionList.ActionListMaker;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
-using Welbetor.LS.ICM.Model.Models.ImageGaloreProcessor;
 using static Welbetor.LS.ICM.OperationWindowICM.ViewModels.MainViewModel;
 using System.Collections.Generic;
-using Welbetor.LS.ICM.Model.Models.Extensions;
 using Welbetor.LS.ICM.Devices.DeviceManager;
-using Welbetor.LS.ICM.ImageLib.Images.AnalysisResults;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 {
@@ -84,8 +75,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 bool isSelectedObjectiveLens = MainViewModel.Current.DeviceManager.MSRevolverModel.CurrentObjectiveLens != null;
                 bool isHasFields = _totalFieldCountOfProtocol > 0;
                 if (isIdle && isSelectedObjectiveLens && isHasFields &&
-                    measurementContext.EcquipmentStatus.Status == EEcquipmentStatus.Ready &&
-                    measurementContext.InterlockStatus.Status == EInterlockStatus.ON &&
+                    measurementContext.EcquipmentStatus.Status == EEcquipmentStatus.Connected &&
+                    measurementContext.InterlockStatus.Status == EInterlockStatus.On &&
                     !MainViewModel.Current.MapViewModel.HasFieldSizeError && !MainViewModel.Current.TimelapsConditionViewModel.HasFPSError)
                 {
                     if (MainViewModel.Current.TimelapsConditionViewModel.Source?.SelectedIteration > 0)
@@ -118,7 +109,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             var measurement = AppModel.CurrentInstance.Experiment.CurrentMeasurement;
             // Read before StartRecording changes the status; a paused measurement resumes instead
             // of starting fresh.
-            var isResume = MainViewModel.Current.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Pause;
+            var isResume = MainViewModel.Current.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Paused;
             var isRetry = parameter as string == Retry_Measurement_Parameter;
 
             if (!CheckSettingWithStartRecording(MainViewModel.Current.ExperimentViewModel, measurementContext, setting, isResume, isRetry)) { return; }
@@ -168,7 +159,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 }
             }
             else if (protocolProvider.MeasurementProtocol.PostProcessList != null &&
-                     !postProcessProvider.Validate(experiment.ExperimentFolderPath, protocolProvider.MeasurementProtocol.PostProcessList, ref validatePostProcesseMessage))
+                     !postProcessProvider.Validate(experiment.ExperimentFolderPath, protocolProvider.MeasurementProtocol.PostProcessList, out validatePostProcesseMessage))
             {
                 errorMessageName = Resources.MSG_CommandDefine_APFSettingOrPAError;
                 exception = new Exception(validatePostProcesseMessage);
@@ -232,13 +223,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 MainViewModel.Current.MainCommands.ImageAcquisition.Deliverer.IsDelivarableToAnalysis = false;
                 MainViewModel.Current.MainCommands.ImageAcquisition.Deliverer.IsDelivarableToImageWriter = false;
                 Provider.Current.CloseMeasurementLog();
-                postProcessProvider.ChangeCVPPStatus(CVPPMode.Disable);
+                postProcessProvider.ChangeCVPPStatus(CVPPMode.Suspend);
                 this.ResetGCAndParameterCache();
-                MainViewModel.Current.StatusNoticeViewModel.SetStatusValue(status: "Stop Completed");
+                MainViewModel.Current.StatusNoticeViewModel.SetStatusValue("Stop Completed", null, null, null, null);
 
                 ResultAtLast.UpdateResult(CommandResultType.Failed, "StartRecording Error : " + exp.Message);
 
-                Provider.Current.RaiseAlarm(EAlarmKind.InformingOnly, AlarmDefines.ERR_EXCEPTION1, execute: false, exceptionMessage: exp.Message);
+                Provider.Current.RaiseAlarm(EAlarmKind.Caution, AlarmDefines.ERR_EXCEPTION1, false, null, null, null, null, exp.Message);
             }
         }
 
@@ -265,8 +256,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             MainViewModel.Current.ViewerViewModel.SetMeasurementProtocol();
             // RecordingMode must be Recording before the recording items are made or changed
             // below, because those calls receive this status.
-            measurementContext.RecordingMode.Status = ERecordingMode.Recording;
-            measurementContext.MeasurementStatus.Status = EMeasurementStatus.OnRecording;
+            measurementContext.RecordingMode.Status = ERecordingMode.Rec;
+            measurementContext.MeasurementStatus.Status = EMeasurementStatus.Recording;
             measurementContext.HasCompleted = false;
             measurementContext.HasForcedRecordingExit = false;
             measurementContext.HasStopedRecording = false;
@@ -304,7 +295,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 measurementx.MeasurementUUID = Guid.NewGuid();
                 measurementx.MeasurementUUID_OmeSum = Guid.NewGuid();
                 measurementx.MeasurementUUID_OmeMip = Guid.NewGuid();
-                postProcessProvider.ChangeCVPPStatus(CVPPMode.On);
+                postProcessProvider.ChangeCVPPStatus(CVPPMode.Resume);
                 measurementContext.TotalImageCount = 0;
                 // Now is used as a placeholder end time. With no analysis, the analysis end time
                 // is set to the same value.
@@ -529,12 +520,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     var folderDividingMethod = MainViewModel.Current.UserSetting.OtherUserParameters.FolderDividingMethod;
                     switch (folderDividingMethod)
                     {
-                        case EFolderDividingMethod.FOLDER_DIVIDING_NONE:
-                        case EFolderDividingMethod.FOLDER_DIVIDING_BY_WELL:
-                        case EFolderDividingMethod.FOLDER_DIVIDING_BY_FIELD:
+                        case EFolderDividingMethod.None:
+                        case EFolderDividingMethod.WellSeparate:
+                        case EFolderDividingMethod.Separate:
                             result = false;
                             break;
-                        case EFolderDividingMethod.FOLDER_DIVIDING_BY_TIME_POINT:
+                        case EFolderDividingMethod.Serial:
                             //タイムポイント設定有効のためフォルダー分割無効チェック実施
                             result = true;
                             message = Resources.Global_DisableFolderDividingByTimePointUsingFastTimelapse;
@@ -569,7 +560,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             // When paused, only the remaining time points are counted. For example, 10 iterations
             // with T_Count 4 give 10 - 4 + 1 = 7.
-            int iteration = msStatus == EMeasurementStatus.Pause ? imageignProtocol.TimelapsSetting.SelectedIteration - meaContext.FootPrintCursor.T_Count + 1 : imageignProtocol.TimelapsSetting.SelectedIteration;
+            int iteration = msStatus == EMeasurementStatus.Paused ? imageignProtocol.TimelapsSetting.SelectedIteration - meaContext.FootPrintCursor.T_Count + 1 : imageignProtocol.TimelapsSetting.SelectedIteration;
             bool isOver = !EstimateIndexCalculater.IsEnoughStorageFree(imageignProtocol, exp, iteration, out double totalSizeByte, out double storageFreeByte);
 
             if (isOver == true)
@@ -607,7 +598,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             return MainViewModel.Current.MeasurementSetting.Protocol.EnabledChannels.All(ch =>
             {
-                return ch.ZParameter.ZStackMode == EChannelZStackMode.Center;
+                return ch.ZParameter.ZStackMode == EChannelZStackMode.Center1;
             });
         }
 
@@ -660,7 +651,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             }
             // W, C and T counts come from enabled wells, enabled channels and selected iterations.
             cur.W_Count = settingCache.Protocol.EnabledWells.Count;
-            cur.C_Count = settingCache.Protocol.EnabledChannelsCount;
+            cur.C_Count = settingCache.Protocol.EnabledChannels.Count;
             cur.T_Count = settingCache.Protocol.TimelapsSetting.SelectedIteration;
             cur.InitToFirst();
 
@@ -678,7 +669,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             }
             else
             {
-                if (MainViewModel.Current.EquipmentProvider.MachineType != EMachineType.CQ1)
+                if (MainViewModel.Current.EquipmentProvider.MachineType != EMachineType.ICM)
                 {
                     InitializeTopStageHeaterPosition();
                 }
@@ -689,7 +680,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             // A null job is ignored. On CQ1 no heater step is added.
             if (job == null) { return; }
-            if (MainViewModel.Current.EquipmentProvider.MachineType != EMachineType.CQ1)
+            if (MainViewModel.Current.EquipmentProvider.MachineType != EMachineType.ICM)
             {
                 job.OnJobBegin.Add(() => InitializeTopStageHeaterPosition());
             }
@@ -720,7 +711,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             var statusAfterPreAutoFocus = "Recording";
             switch (AppModel.CurrentInstance.MeasurementContextViewModel.MeasurementStatus.Status)
             {
-                case EMeasurementStatus.OnPauseWaiting:
+                case EMeasurementStatus.Pausing:
                     statusAfterPreAutoFocus = "Pause Waiting";
                     break;
                 case EMeasurementStatus.OnExitWaiting:
@@ -808,7 +799,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // The folder-and-plate dialog is skipped for live mode, search mode, flat-field
             // correction on, resume or retry, or when the user setting hides it.
             if ((setting.User.OtherUserParameters.IsShownSaveSettingWindowAtRec == false ||
-                measurementContext.OperationMode.Status == EOperationMode.Live ||
+                measurementContext.OperationMode.Status == EOperationMode.LiveRecording ||
                 measurementContext.ProtocolOperationMode.Status == EProtocolOperationMode.Search ||
                 setting.StitchParameter.FlatFieldCorrectionMode == EFlatFieldCorrection.On) ||
                 isResume || isRetry)
@@ -885,15 +876,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 var channel = ActionListMaker.GetSoftFocusChannel(imagingProtocol);
                 var sfMethodParam = ActionListMaker.GetSFMethodParameter(channel, imagingProtocol.FocusSetting.SFParameter, equipmentProvider.MachineType);
-                if (channel.Method.AsBase() == MethodType.Confocus && channel.LightSource.Type == LightSourceType.LED && sfMethodParam.Binning > 1)
+                if (channel.Method.AsBase() == MethodType.ConfocalFluorescence && channel.LightSource.Type == LightSourceType.Lamp && sfMethodParam.Binning > 1)
                 {
-                    Provider.Current.RaiseAlarm(AlarmDefines.WARN_SOFT_FOCUS, execute: true, buttons: new EDialogButton[] { EDialogButton.OK });
+                    Provider.Current.RaiseAlarm(AlarmDefines.WARN_SOFT_FOCUS, true, new EDialogButton[] { EDialogButton.OK }, null);
                 }
             }
 
             if (setting.User.CV8kMetadataParameter.IsOutput)
             {
-                CameraAccessor cam = protocolProvider.MeasurementProtocol.ImagingProtocol.ChannelList.First().CameraSetting.Camera;
+                ICameraAccessor cam = protocolProvider.MeasurementProtocol.ImagingProtocol.ChannelList.First().CameraSetting.Camera;
                 bool isStitch = setting.StitchParameter.IsWritingStitchedImageEnabled;
                 // Writing stitched images means no crop. Otherwise the crop is device pixels minus
                 // effective pixels, for example 2048 - 2000 = 48.

@@ -18,7 +18,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             MeasurementContextViewModel viewModel = MainViewModel.Current.MeasurementContextViewModel;
             // Requires connected equipment and a protocol that is not OperationRunning. It also
             // requires either no running measurement or maintenance operation mode.
-            if (viewModel.MeasurementStatus.Status == EMeasurementStatus.NotRunning
+            if (viewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                 || viewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Maintenance)
             {
                 if (viewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected)

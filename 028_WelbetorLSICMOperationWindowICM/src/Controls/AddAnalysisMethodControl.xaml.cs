@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.OperationWindowICM.Models;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Welbetor.LS.ICM.Model.Service;
-using Welbetor.LS.ICM.Model.UserSetting;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 

@@ -1,8 +1,6 @@
 using System.Windows.Controls;
 using System.Windows;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.FrameWorkService.SplitScreen;
-using Welbetor.LS.ICM.PFAModel.Entity;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Model;

@@ -1,11 +1,9 @@
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Welbetor.LS.ICM.Tools;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -340,7 +338,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             // controls.
             return MainViewModel.Current.MeasurementViewModel.IsIdle &&
                AreaViewModel != null
-               && AreaViewModel.AreaMode == AreaModeEnum.CEnable
+               && AreaViewModel.AreaMode == AreaMode.MapView
                && RecSetViewModel != null
                && RecSetViewModel.IsEnableControl;
         }
@@ -354,7 +352,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             // These are the same conditions as CanDragEvent.
             return MainViewModel.Current.MeasurementViewModel.IsIdle &&
                AreaViewModel != null
-               && AreaViewModel.AreaMode == AreaModeEnum.CEnable
+               && AreaViewModel.AreaMode == AreaMode.MapView
                && RecSetViewModel != null
                && RecSetViewModel.IsEnableControl;
         }

@@ -5,30 +5,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.OperationWindowICM.Converter;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.ModelData.Design;
-using Welbetor.LS.ICM.DrawingLib;
-using Welbetor.LS.ICM.DrawingLib.ArrayDrawer;
-using Welbetor.LS.ICM.DBManager.SelectData;
-using Welbetor.LS.ICM.DBManager;
 using Welbetor.LS.ICM.Analysis.DBManager;
-using Welbetor.LS.ICM.Images.Scan;
-using Welbetor.LS.ICM.Localize;
-using Welbetor.LS.ICM.Models.ModelData.Schema.WellPlate;
-using Welbetor.LS.ICM.Helper;
-using Communication = Welbetor.LS.ICM.Model.Models.Communication;
-using Welbetor.LS.ICM.MeasurementData;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.Images;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.Helper.ServiceModel;
-using Welbetor.LS.ICM.OperationWindowICM.Models;
-using Welbetor.LS.ICM.Engineering;
-using Welbetor.LS.ICM.OperationWindowICM.Logics;
-using Welbetor.LS.ICM.OperationWindowICM.Configurations;
-using Welbetor.LS.ICM.Characteristic;
 
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls

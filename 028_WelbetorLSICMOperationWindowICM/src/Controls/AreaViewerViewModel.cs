@@ -5,7 +5,6 @@ using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using CoreEngineLib;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -291,7 +290,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         /// </summary>
         private void measurementViewModel_MeasurementStatusChanged(object sender, EventArgs e)
         {
-            if (this.measurementViewModel.MeasurementStatus == EMeasurementStatus.Stop)
+            if (this.measurementViewModel.MeasurementStatus == EMeasurementStatus.Idle)
             {
                 if (this.imageTileDic.Count != 0) this.UpdateScaleBar(this.imageTileDic.First().Value.ImageWidth, this.imageTileDic.First().Value.ImageHeight, this.ScaleX);
                 this.AreaViewerDataClear();
@@ -360,7 +359,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             {
                 return (this.ViewerMode == ViewerMode.MeasurementResult ||
                        this.ViewerMode == ViewerMode.MeasurementResultOffline) ||
-                       !(this.ViewerMode == ViewerMode.LiveImage && (MeasurementViewModel.RecordingMode == ERecordingMode.Xyz ||
+                       !(this.ViewerMode == ViewerMode.Preview && (MeasurementViewModel.RecordingMode == ERecordingMode.Xyz ||
                        MeasurementViewModel.RecordingMode == ERecordingMode.XyzCt || MeasurementViewModel.RecordingMode == ERecordingMode.XyzJump));
             }
         }
@@ -538,7 +537,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 for (int i = 0; i < this.measurementPrevirewData.ChannelImageStacks.Count; i++)
                 {
                     //Zが注目部分だったらProjectionSumもしくはProjectionMip表示
-                    if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.MipImage != null && this.viewZImageType == ZImageType.Mip)
+                    if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.MipImage != null && this.viewZImageType == ZImageType.MIP)
                     {
                         // Only tiles in view at level 1 get the image at full size. Every other
                         // tile gets a nearest-neighbour copy reduced by the tile's ReducedScale,
@@ -552,7 +551,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                             this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = YCVImageLoader.CreateYCVImageScaledDown(this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.MipImage, 1 / this.imageTileDic[index].ReducedScale, YCVImageLoader.BinningMethod.NearestNeighbor);
                         }
                     }
-                    else if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.SumImage != null && this.viewZImageType == ZImageType.Sum)
+                    else if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.SumImage != null && this.viewZImageType == ZImageType.SUM)
                     {
                         if (this.ReducedScale == 1 && this.ShowIndexes.Contains(index))
                         {
@@ -599,12 +598,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 //Channelのセット
                 for (int i = 0; i < this.measurementPrevirewData.ChannelImageStacks.Count; i++)
                 {
-                    if (this.viewZImageType == ZImageType.Normal)
+                    if (this.viewZImageType == ZImageType.Slice)
                     {
                         if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.ContainsKey(footPrintCursor.Z))
                             this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value[footPrintCursor.Z];
                     }
-                    else if (this.viewZImageType == ZImageType.Mip)
+                    else if (this.viewZImageType == ZImageType.MIP)
                     {
                         if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.MipImage != null)
                             this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.MipImage;

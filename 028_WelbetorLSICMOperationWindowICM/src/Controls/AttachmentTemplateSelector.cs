@@ -75,19 +75,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 // at least one entry.
                 switch (attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0])
                 {
-                    case HolderItemType.DISH:
+                    case HolderItemType.Dish:
                         template = ThisControl.FindResource("DishAttachmentTemplate") as DataTemplate;
                         break;
-                    case HolderItemType.DISH_60mm:
+                    case HolderItemType.Dish60mm:
                         template = ThisControl.FindResource("Dish60mmAttachmentTemplate") as DataTemplate;
                         break;
-                    case HolderItemType.SLIDE:
+                    case HolderItemType.PreparedSlide:
                         template = ThisControl.FindResource("SlidesAttachmentTemplate") as DataTemplate;
                         break;
                     // A WELLPLATE container maps to the cover-glass chamber template.
                     // WellPlateAttachmentTemplate is used here only when there is no additional
                     // attachment.
-                    case HolderItemType.WELLPLATE:
+                    case HolderItemType.Microplate:
                         template = ThisControl.FindResource("CoverGlassChamberAttachmentTemplate") as DataTemplate;
                         break;
                     default:
@@ -110,24 +110,26 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             switch (attachment.AttachmentType)
             {
-                case EAttachmentType.STAGE_JIG:
-                case EAttachmentType.DISH:
-                case EAttachmentType.DISH_35mm:
-                case EAttachmentType.DISH_60mm:
+                case EAttachmentType.Dish1:
+                case EAttachmentType.Dish3:
+                case EAttachmentType.Dish1R2:
                     template = ThisControl.FindResource("DishAttachmentTemplate") as DataTemplate;
                     break;
-                case EAttachmentType.PREPARED_SLIDE:
-                case EAttachmentType.PREPARED_SLIDE_for_PHARMA:
+                case EAttachmentType.PreparedSlide1:
+                case EAttachmentType.PreparedSlide4:
+                case EAttachmentType.PreparedSlide1R2:
+                case EAttachmentType.PreparedSlide1R3:
+                case EAttachmentType.LowTempDish1:
                     template = ThisControl.FindResource("PreparedSlideAttachmentTemplate") as DataTemplate;
                     break;
-                case EAttachmentType.WELLPLATE:
-                case EAttachmentType.WELLPLATE_6:
-                case EAttachmentType.WELLPLATE_24:
-                case EAttachmentType.WELLPLATE_96:
-                case EAttachmentType.TWO_CHAMBER:
-                case EAttachmentType.THREE_CHAMBER:
-                case EAttachmentType.SILICON_CHAMBER:
-                case EAttachmentType.SIX_CHAMBER:
+                case EAttachmentType.Microplate:
+                case EAttachmentType.GHS96:
+                case EAttachmentType.StackPlate:
+                case EAttachmentType.DEV_ATTCH_WELLOBS:
+                case EAttachmentType.ChamberedSlide:
+                case EAttachmentType.CoverGlassChamber:
+                case EAttachmentType.Chamber:
+                case EAttachmentType.DEV_ATTCH_CHAMBERED:
                     // The same plate and chamber attachments show the prepared-slide template
                     // while a prepared slide is being measured.
                     if (MainViewModel.Current.SampleContainerImfomationViewModel.IsMeasuredPreparedSlide == true)
@@ -139,17 +141,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                         template = ThisControl.FindResource("CoverGlassChamberAttachmentTemplate") as DataTemplate;
                     }
                     break;
-                case EAttachmentType.WELLPLATE_8chMicro:
-                case EAttachmentType.WELLPLATE_4chMicro:
-                case EAttachmentType.WELLPLATE_1chMicro:
+                case EAttachmentType.ChamberedMicroplate:
                     template = ThisControl.FindResource("WellPlateAttachmentTemplate") as DataTemplate;
                     break;
-                case EAttachmentType.STAGE_CENTER_ADJUSTER:
+                case EAttachmentType.StageCenterAdjuster:
                     template = ThisControl.FindResource("StageCenterAdjusterTemplate") as DataTemplate;
                     break;
                 // Unknown and any enum value without its own case fall back to the unknown
                 // template, so a new attachment type needs a case here to get its own view.
-                case EAttachmentType.Unknown:
+                case EAttachmentType.UnknownType:
                 default:
                     template = ThisControl.FindResource("UnknownAttachmentTemplate") as DataTemplate;
                     break;

@@ -4,9 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.ComponentModel;
-using Welbetor.LS.ICM.OperationWindowICM.Providers;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.OperationWindowICM.Models;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {

@@ -6,7 +6,6 @@ using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using System.Windows;
-using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using System.Windows.Input;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
@@ -232,7 +231,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             fieldIndex = svm.F_Current;
             fieldX_um = svm.InfoPosX;
             fieldY_um = svm.InfoPosY;
-            fieldZCenterAbs_um = (svm.ViewZImageType == ZImageType.Single) ? svm.InfoPosZ : _measurementSetting.Protocol.ZSetting.CenterAbs_um;
+            fieldZCenterAbs_um = (svm.ViewZImageType == ZImageType.Slice) ? svm.InfoPosZ : _measurementSetting.Protocol.ZSetting.CenterAbs_um;
         }
 
         private double Scale_um

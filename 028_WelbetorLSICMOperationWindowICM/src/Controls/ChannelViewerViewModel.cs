@@ -12,7 +12,6 @@ using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Util;
 using System.Threading;
-using Welbetor.LS.ICM.EngineeringTool.Helpers;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -52,7 +51,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
 
         // モードにて処理を分岐する用
-        Dictionary<MethodType, int> mergeMethodTypeDic = new Dictionary<MethodType, int> { { MethodType.BRIGHT, 0 }, { MethodType.CONFOCAL, -1 } };
+        Dictionary<MethodType, int> mergeMethodTypeDic = new Dictionary<MethodType, int> { { MethodType.BrightField, 0 }, { MethodType.ConfocalFluorescence, -1 } };
         #region ScaleBarData
         /// <summary>
         /// 輝度情報リスト
@@ -314,7 +313,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             // When a measurement starts, the scale bars take the first tile's size and all images
             // are cleared, so the new run starts blank.
-            if (measurementViewModel.MeasurementStatus == EMeasurementStatus.Measuring)
+            if (measurementViewModel.MeasurementStatus == EMeasurementStatus.Recording)
             {
                 // スケールバーの表示修正
                 if (channelImageViewmodelDic.Count != 0)
@@ -487,7 +486,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             foreach (var item in measurementPrevirewData.ChannelImageStacks)
             {
                 YCVImage image = null;
-                if (viewZImageType == ZImageType.Normal)
+                if (viewZImageType == ZImageType.Slice)
                 {
                     if (item.Value.ContainsKey(FootPrintCursor.Z))
                     {

@@ -8,7 +8,6 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Model.Primitive;
-using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -39,7 +38,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             {
                 if (this.propertyChangedNameDic == null)
                 {
-                    this.propertyChangedNameDic = new System.Collections.Generic.Dictionary<string, Action>();
+                    this.propertyChangedNameDic = new System.Collections.Generic.Dictionary<string, Action>
+                    {
+                        { nameof(ViewModels.EquipmentStatusViewModel.CurrentChamberTemperature_degree), this.UpdateChamberTemperatureColor },
+                        { nameof(ViewModels.EquipmentStatusViewModel.CurrentCO2Concentration_percent), this.UpdateCO2Concentration },
+                    };
                 }
                 return this.propertyChangedNameDic;
             }
@@ -100,11 +103,28 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             var vm = this.MeasurementContextViewModel;
 
+            UpdateEquipmentStatus();
             UpdateInterlockStatus();
             UpdateWaterImmersionLensStatus();
 
+            vm.EcquipmentStatus.SatusChanged += EquipmentStatus_Changed;
             vm.InterlockStatus.SatusChanged += InterlockStatus_Changed;
             vm.WaterImmersionLensStatus.SatusChanged += WaterImmersionLensStatus_Changed;
+        }
+
+        private void EquipmentStatus_Changed(object sender, SatusChangedEventArg<EEcquipmentStatus> e)
+        {
+            // Status events can be raised off the UI thread. WPF elements may only be touched on
+            // their owning thread, so the update is marshalled there synchronously.
+            if (Thread.CurrentThread != Dispatcher.Thread)
+            {
+                Action action = UpdateEquipmentStatus;
+                Dispatcher.Invoke(action);
+            }
+            else
+            {
+                UpdateEquipmentStatus();
+            }
         }
 
         private void InterlockStatus_Changed(object sender, SatusChangedEventArg<EInterlockStatus> e)
@@ -163,6 +183,114 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             }
         }
 
+        /// <summary>
+        /// Half-width of the CO2 band that counts as on setpoint, in percentage points. For
+        /// example, setting 5.0 leaves 4.7 through 5.3 uncoloured.
+        /// </summary>
+        private decimal cutoff = 0.3M;
+
+        private void UpdateEquipmentStatus()
+        {
+            switch (this.MeasurementContextViewModel.EcquipmentStatus.Status)
+            {
+                case EEcquipmentStatus.DisConnected:
+                    measurementSite.Text = "OFFLINE";
+                    measurementSite.Background = System.Windows.Media.Brushes.Cyan;
+                    measurementSite.Foreground = System.Windows.Media.Brushes.Black;
+                    break;
+                case EEcquipmentStatus.Connected:
+                    measurementSite.Text = "ONLINE";
+                    measurementSite.Background = System.Windows.Media.Brushes.Transparent;
+                    measurementSite.Foreground = System.Windows.Media.Brushes.Black;
+                    break;
+                // Any other status clears the text and background but leaves the foreground as it
+                // was.
+                default:
+                    measurementSite.Text = "";
+                    measurementSite.Background = System.Windows.Media.Brushes.Transparent;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The caption turns lime while the booster runs, whether or not CO2 control is enabled.
+        /// </summary>
+        private void UpdateCO2Concentration()
+        {
+            if (EquipmentStatusViewModel.Co2ConcentrationBooster.IsBoostRunning)
+            {
+                CO2Caption.Background = System.Windows.Media.Brushes.Lime;
+                CO2Caption.Foreground = System.Windows.Media.Brushes.Black;
+            }
+            else
+            {
+                CO2Caption.Background = System.Windows.Media.Brushes.Transparent;
+                CO2Caption.Foreground = System.Windows.Media.Brushes.Black;
+            }
+
+            // With no reading, or with control disabled, the reading stays neutral and the range
+            // check is skipped.
+            if (!EquipmentStatusViewModel.CurrentCO2Concentration_percent.HasValue ||
+                 !EquipmentStatusViewModel.IsCO2ControlEnabled.Value)
+            {
+                CO2Current.Background = System.Windows.Media.Brushes.Transparent;
+                CO2Current.Foreground = System.Windows.Media.Brushes.Black;
+                return;
+            }
+
+            decimal current = EquipmentStatusViewModel.CurrentCO2Concentration_percent.Value;
+            decimal setting = EquipmentStatusViewModel.CO2Concentration_percent.Value;
+
+            // Both bounds are inclusive, so a reading exactly 0.3 away still counts as in range.
+            if ((setting - cutoff <= current) &&
+                 (setting + cutoff >= current))
+            {
+                CO2Current.Background = System.Windows.Media.Brushes.Transparent;
+                CO2Current.Foreground = System.Windows.Media.Brushes.Black;
+            }
+            else
+            {
+                CO2Current.Background = System.Windows.Media.Brushes.Red;
+                CO2Current.Foreground = System.Windows.Media.Brushes.White;
+            }
+        }
+
+        /// <summary>
+        /// Above setting plus stability shows red, below setting minus stability shows sky blue,
+        /// and anything within the band, inclusive, is neutral. For example, setting 37.0 with
+        /// stability 0.5: 37.6 is red, 36.4 is blue, and 36.5 is neutral.
+        /// </summary>
+        private void UpdateChamberTemperatureColor()
+        {
+            decimal stable = EquipmentStatusViewModel.ChamberTemperatureStability_deg;
+
+            if (!EquipmentStatusViewModel.CurrentChamberTemperature_degree.HasValue
+                 || !EquipmentStatusViewModel.IsTemperatureControlEnabled.Value)
+            {
+                TempCurrent.Background = System.Windows.Media.Brushes.Transparent;
+                TempCurrent.Foreground = System.Windows.Media.Brushes.Black;
+                return;
+            }
+
+            decimal current = EquipmentStatusViewModel.CurrentChamberTemperature_degree.Value;
+            decimal setting = EquipmentStatusViewModel.ChamberTemperature_degree.Value;
+            if (current > setting + stable)
+            {
+                TempCurrent.Background = System.Windows.Media.Brushes.Red;
+                TempCurrent.Foreground = System.Windows.Media.Brushes.White;
+            }
+            else if (current < setting - stable)
+            {
+                TempCurrent.Background = System.Windows.Media.Brushes.SkyBlue;
+                TempCurrent.Foreground = System.Windows.Media.Brushes.Black;
+            }
+            else
+            {
+                TempCurrent.Background = System.Windows.Media.Brushes.Transparent;
+                TempCurrent.Foreground = System.Windows.Media.Brushes.Black;
+            }
+        }
+
         private void UpdateWaterImmersionLensStatus()
         {
             switch (this.MeasurementContextViewModel.WaterImmersionLensStatus.Status)
@@ -170,7 +298,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 // Unknown, NG and Busy all read as "Not Ready" on orange. Only OK shows "Ready".
                 case WILCondition.Unknown:
                 case WILCondition.NG:
-                case WILCondition.Busy:
+                case WILCondition.BUSY:
                     waterimmersionlens.Text = "Not Ready";
                     waterimmersionlens.Background = System.Windows.Media.Brushes.Orange;
                     waterimmersionlens.Foreground = System.Windows.Media.Brushes.Black;

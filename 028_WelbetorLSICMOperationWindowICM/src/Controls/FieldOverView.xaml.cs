@@ -10,7 +10,6 @@ using System;
     using Welbetor.LS.ICM.OperationWindowICM.Controls;
     using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
     using Welbetor.LS.ICM.Utility;
-    using Welbetor.LS.ICM.OperationWindowICM.Common;
     using Welbetor.LS.ICM.Utility.WpfControlLibrary;
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -54,7 +53,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 measurementContextViewModel = value;
                 FVMapControl.MeasurementContextViewModel = measurementContextViewModel;
 
-                measurementContextViewModel.SampleContainerSelected += new EventHandler(measurementContextViewModel_SampleContainerSelected);
+                measurementContextViewModel.SampleContainerSelected += (context, container) => measurementContextViewModel_SampleContainerSelected(context, EventArgs.Empty);
 
                 
             }

@@ -130,7 +130,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         /// set.
         /// </summary>
         public ImagingProtocol MeasurementSetting { get { return MeasurementViewModel.SourceMesurementSettingArias.Target.Imaging.Protocol; } }
-        public bool CanPreviewZ { get { return MeasurementContextViewModel.StackMode == StackMode.Stack; } set { MeasurementContextViewModel.StackMode = value ? StackMode.Stack : StackMode.Normal; } }
+        public bool CanPreviewZ { get { return MeasurementContextViewModel.StackMode == StackMode.ZStack; } set { MeasurementContextViewModel.StackMode = value ? StackMode.ZStack : StackMode.Snap; } }
 
 
         public Field OneField
@@ -447,7 +447,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
            
             return MeasurementViewModel != null && MeasurementViewModel.SourceMeasurementContextViewModel.SelectedSampleContainer != null
-                && MeasurementViewModel.CurrentObjectiveLens != null && MeasurementViewModel.MeasurementStatus == EMeasurementStatus.EditSetting;
+                && MeasurementViewModel.CurrentObjectiveLens != null && MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Idle;
         }
 
     }

@@ -2,26 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.DBManager.LoginData;
-using Welbetor.LS.ICM.DBManager.SelectData;
-using Welbetor.LS.ICM.MeasurementData;
-using Welbetor.LS.ICM.DBManager;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.Helper;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Images.Scan;
 using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Drawing.Imaging;
 using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Images;
-using Welbetor.LS.ICM.Helper.ServiceModel;
-using Welbetor.LS.ICM.Engineering;
-using Welbetor.LS.ICM.Localize;
-using Welbetor.LS.ICM.DBManager.Table;
 
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls

@@ -55,7 +55,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             try {
                 // An item that is not a RelationshipType fails the cast and falls to the catch,
                 // yielding null; any value other than One uses the many template.
-                if ((RelationshipType)item == RelationshipType.One) {
+                if ((RelationshipType)item == RelationshipType.OneToOne) {
                     return (container as FrameworkElement).TryFindResource("relationOneTemplate") as DataTemplate;
                 } else {
                     return (container as FrameworkElement).TryFindResource("relationManyTemplate") as DataTemplate;
@@ -76,10 +76,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             }
 
             try {
-                // OMIT selects methodIncludeTemplate; every other method value selects
+                // Include selects methodIncludeTemplate; every other method value selects
                 // methodNeighborTemplate, and a non-matching item type returns null through the
                 // catch.
-                if ((ObjectLinkSettingViewModel.LinkMethodType)item == ObjectLinkSettingViewModel.LinkMethodType.OMIT) {
+                if ((ObjectLinkSettingViewModel.LinkMethodType)item == ObjectLinkSettingViewModel.LinkMethodType.Include) {
                     return (container as FrameworkElement).TryFindResource("methodIncludeTemplate") as DataTemplate;
                 } else {
                     return (container as FrameworkElement).TryFindResource("methodNeighborTemplate") as DataTemplate;

@@ -12,7 +12,6 @@ using System.Windows;
 using System.Threading;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
@@ -348,7 +347,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
                 // The null-conditional stops only at a missing protocol. A protocol with an empty
                 // channel list makes First() throw.
                 Channel firstChannel = MeasurementSetting?.ChannelList.First();
-                CameraAccessor camera = firstChannel?.CameraSetting.Camera;
+                ICameraAccessor camera = firstChannel?.CameraSetting.Camera;
                 if (camera != null && camera.EffectiveHorizontalPixels_pixel < 1000)
                     return 1.0;
                 else if (camera != null && camera.EffectiveHorizontalPixels_pixel < 1500)
@@ -362,7 +361,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             get
             {
                 Channel firstChannel = MeasurementSetting?.ChannelList.First();
-                CameraAccessor camera = firstChannel?.CameraSetting.Camera;
+                ICameraAccessor camera = firstChannel?.CameraSetting.Camera;
                 if (camera != null && camera.EffectiveHorizontalPixels_pixel > 1000)
                     return 10.0;
                 return 3.0;
@@ -455,7 +454,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             // channel's camera size rather than from ImageWidth and ImageHeight.
             if (measurementViewModel.MeasurementStatus == EMeasurementStatus.Idle) {
                 Channel firstChannel = MeasurementSetting.ChannelList.First();
-                CameraAccessor camera = firstChannel.CameraSetting.Camera;
+                ICameraAccessor camera = firstChannel.CameraSetting.Camera;
                 UpdateScaleBar(camera.EffectiveHorizontalPixels_pixel, camera.EffectiveVerticalPixels_pixel, ScaleX);
             }
             // This is raised on every status change so bindings re-read whether double-click
@@ -570,7 +569,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             try {
                 // NoDefine shows the cursor's Z slice for every channel. A channel without that
                 // slice is removed so that an older slice is not composited with the new ones.
-                if (viewZImageType == ZImageType.NoDefine) {
+                if (viewZImageType == ZImageType.Slice) {
                     foreach (int channelNumber in measurementPrevirewData.ChannelImageStacks.Keys) {
 
                         if (measurementPrevirewData.ChannelImageStacks[channelNumber].ContainsKey(footPrintCursor.Z)) {
@@ -729,8 +728,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             if (Regions == null || Regions.Count == 0) {
                 return;
             }            
-            // Each ObjectNumber is used as the region ID to look up.
-            var reginIds = (from data in ObjectDatas select data.ObjectNumber);
+            // Each object ID is used as the region ID to look up.
+            var reginIds = (from data in ObjectDatas select data.ID);
             var selectRegions = Regions.GetRegionViewModels(ObjectName, reginIds.ToList());
 
             var selectedItemList = new HashSet<RegionViewModel>();
@@ -877,7 +876,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
 
             CellSamplingPositionControlViewModel cellSamplingPositionControlViewModel = null;
             if (MainViewModel.Current.CellSamplerViewModel.Is40xDryLens()) {
-                CameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
+                ICameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
                 cellSamplingPositionControlViewModel =
                 new CellSamplingPositionControlViewModel(ImagingProtocolProvider,
                 camera.EffectiveHorizontalPixels_pixel,
@@ -942,7 +941,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
         /// スケールバー追加
         /// </summary>
         public void AddScaleBar() {           
-            CameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
+            ICameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
             ScaleBarControlViewModel scaleBarControlViewModel = new ScaleBarControlViewModel(ImagingProtocolProvider,  
                 camera.EffectiveHorizontalPixels_pixel, camera.EffectiveVerticalPixels_pixel,ViewerMode,ScaleX);
             scaleBarControlViewModel.Delete = DeleteScaleBar;
@@ -1001,7 +1000,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
 
         public void UpdateCellSamplingPosition() {
             foreach (CellSamplingPositionControlViewModel cellSamplingPositionControlViewModel in CellSamplingPositionContainer) {
-                CameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
+                ICameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
                 cellSamplingPositionControlViewModel.UpdateScale(camera.EffectiveHorizontalPixels_pixel,
                     camera.EffectiveVerticalPixels_pixel, ScaleX);
                 cellSamplingPositionControlViewModel.UpdateCellSamplerViewModel(false);
@@ -1194,7 +1193,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             if (selectedTipType != null) {
                 double od, id;
                 GetSelectedTipInfo(out od, out id);
-                CameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
+                ICameraAccessor camera = ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
                 foreach (var vm in CellSamplingPositionContainer) {
                     // Dispatcher.Invoke runs each marker update on the UI thread and waits for it
                     // to finish. The diameters come from the current tip selection, not from the

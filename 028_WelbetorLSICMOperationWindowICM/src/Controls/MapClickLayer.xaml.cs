@@ -4,7 +4,6 @@ using System.Windows.Input;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.Models;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
@@ -54,7 +53,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 		private void mainCanvas_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
 		{
             this.relPe = Mouse.GetPosition(mainCanvas);
-            if (this.measurementViewModel.MeasurementStatus == Model.Models.EMeasurementStatus.STOP)
+            if (this.measurementViewModel.MeasurementStatus == Model.Models.EMeasurementStatus.Idle)
             {
                 if (this.MapClickViewModel.CheakPositon(relPe) == true)
                 {
@@ -74,7 +73,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             // The Cross cursor reflects the last MouseMove, so the position is checked again at
             // the click point before acting.
-            if (this.measurementViewModel.MeasurementStatus == Model.Models.EMeasurementStatus.STOP &&
+            if (this.measurementViewModel.MeasurementStatus == Model.Models.EMeasurementStatus.Idle &&
                 this.measurementViewModel.SourceMeasurementContextViewModel.SelectedSampleContainer != null &&
                 this.measurementViewModel.CurrentObjectiveLens != null &&
                 mainCanvas.Cursor == System.Windows.Input.Cursors.Cross &&

@@ -1,16 +1,12 @@
 using System;
 using System.Linq;
 using System.Windows;
-using Welbetor.LS.ICM.Models.Models;
 using System.ComponentModel;
-using Welbetor.LS.ICM.OperationWindowICM.Models;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.Correction.ViewModels;
-using Welbetor.LS.ICM.Models.Common.File;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -98,7 +94,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public void ArrowButtonClickAcquision(string parameter, double ratio)
         {
             var tmp = OneField;
-            MUISModel.Calc_um_To_UI(ref tmp, new Point(tmp.X, tmp.Y));
+            MUISModel.Calc_um_To_UI(ref tmp, new Point((double)tmp.X, (double)tmp.Y));
 
             this.BeforePosition = new Point()
             {

@@ -80,6 +80,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             {
                 base.Canvas_MouseMove(sender, e);
 
+                this.MapSetViewModel.MapArea_pixel = new System.Windows.Rect(this.NewStartPoint, this.NewEndPoint);
                 this.MapSetViewModel.DrawingDraggedMapArea();
             }
         }

@@ -58,7 +58,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 return;
             }
             // When no context is set, CanExecute stays false.
-            e.CanExecute = MeasurementContextViewModel.MeasurementStatus.Status == Welbetor.LS.ICM.Model.Models.EMeasurementStatus.IDLE;
+            e.CanExecute = MeasurementContextViewModel.MeasurementStatus.Status == Welbetor.LS.ICM.Model.Models.EMeasurementStatus.Idle;
 
         }
 

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.OperationWindowICM.Model;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Util;
 using System;
@@ -647,6 +646,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             {
                 (sender as ComboBox).SelectedItem = viewModel.ExperimentFolderPath;
             }
+        }
+
+        private void Summary_ToolTipOpening(object sender, ToolTipEventArgs e)
+        {
+            var listItem = (sender as DockPanel).DataContext as MeasurementListItemViewModel;
+            // 解析報告ビューの図を表示
+            listItem.SelectedAnalysis.Source.LoadReportImages(listItem.SelectedAnalysis.Source.ReportFolder, 6);
         }
 
         private void textBoxSummaryOfDescription_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -7,7 +7,6 @@ using Welbetor.LS.ICM.Model.Models.R104;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Utility;
 using Welbetor.LS.ICM.Utility.WpfControlLibrary;
-using Welbetor.LS.ICM.Common.Localize.Service;
 using Welbetor.LS.ICM.IRobotService;
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {

@@ -8,7 +8,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
   using System.Windows.Input;
   using System.Windows.Media;
   using Welbetor.LS.ICM.Models.ModelData.Schema;
-  using Welbetor.LS.ICM.OperationWindowICM.Models;
   using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 
   /// <summary>

@@ -16,10 +16,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
         }
 
-        public RectangleModel(double x1, double y1, double width, double height)
+        public RectangleModel(double x, double y, double width, double height)
         {
-            topLeftX = x1;
-            topLeftY = y1;
+            topLeftX = x;
+            topLeftY = y;
             this.width = width;
             this.height = height;
         }

@@ -234,8 +234,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public int MaxStrokeThickness { get { return 3; } }
         public double Opacity { get { return source.Opacity; } set { source.Opacity = value; RaisePropertyChanged(() => this.Opacity); UpdateRegionView(); } }
         public RegionViewModeType ViewMode { get { return source.ViewMode; } set { source.ViewMode = value; RaisePropertyChanged(() => this.ViewMode); RaisePropertyChanged(() => this.IsMultiColor); RaisePropertyChanged(() => this.IsSingleColor); UpdateRegionView(); } }
-        public bool IsMultiColor { get { return source.ViewMode == RegionViewModeType.MULTI_COLOR; } }
-        public bool IsSingleColor { get { return source.ViewMode == RegionViewModeType.SINGLE_COLOR; } }
+        public bool IsMultiColor { get { return source.ViewMode == RegionViewModeType.MultiColor; } }
+        public bool IsSingleColor { get { return source.ViewMode == RegionViewModeType.SingleColor; } }
         public bool IsEye { get { return source.IsVisible; } set { source.IsVisible = value; RaisePropertyChanged(() => this.IsEye); RaisePropertyChanged(() => this.Visibility); UpdateRegionView(); } }
         public Visibility Visibility { get { return IsEye ? Visibility.Visible : Visibility.Collapsed; } }
 

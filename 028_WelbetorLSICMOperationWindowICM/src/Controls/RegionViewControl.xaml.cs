@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Welbetor.LS.ICM.InterfaceAdapter;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
@@ -925,7 +924,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             if (regions == null)
             {
-                regionsMap = null;
+                this.regionsMap = null;
                 return;
             }
 

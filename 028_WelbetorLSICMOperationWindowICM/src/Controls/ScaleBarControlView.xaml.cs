@@ -159,7 +159,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         private void ContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             this.ScaleBarControlViewModel.IsMaintenanceMode = false;
-            if(this.ScaleBarControlViewModel.ViewerMode == ViewerMode.Normal && AppModel.CurrentInstance.MeasurementContextViewModel.IsMaintenanceMode)
+            if(this.ScaleBarControlViewModel.ViewerMode == ViewerMode.Preview && AppModel.CurrentInstance.MeasurementContextViewModel.IsMaintenanceMode)
             {
                 this.ScaleBarControlViewModel.IsMaintenanceMode = true;
                 return;

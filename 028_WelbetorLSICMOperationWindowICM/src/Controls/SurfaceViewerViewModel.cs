@@ -10,7 +10,6 @@ using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.View.Models;
 
 using System.ComponentModel;
 using Welbetor.LS.ICM.ImageLib.Images;
@@ -444,7 +443,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             // Only a completed measurement refreshes the scale bars. It uses the first channel's
             // camera size, not the selected channel's.
-            if (this.measurementViewModel.MeasurementStatus == EMeasurementStatus.Completed)
+            if (this.measurementViewModel.MeasurementStatus == EMeasurementStatus.Idle)
             {
                 UpdateScaleBar(MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel,
                     MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel,
@@ -591,7 +590,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             this.imagesStack.Clear();
 
-            CameraAccessor camera = MeasurementSetting.ChannelList.First().CameraSetting.Camera;
+            ICameraAccessor camera = MeasurementSetting.ChannelList.First().CameraSetting.Camera;
             int width = camera.EffectiveHorizontalPixels_pixel;
             int height = camera.EffectiveVerticalPixels_pixel;
 
@@ -647,7 +646,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             }
 
 
-            RegionsViewModel regionsvm = this.CreateRegionViewModelList(regions, zIndex, ZImageType.Luminance,zSeries);
+            RegionsViewModel regionsvm = this.CreateRegionViewModelList(regions, zIndex, ZImageType.Slice,zSeries);
 
             if (regionsvm == null)
             {
@@ -840,7 +839,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         public void AddScaleBar()
         {
-            CameraAccessor camera = this.ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
+            ICameraAccessor camera = this.ImagingProtocolProvider.SelectedChannel.CameraSetting.Camera;
 
             ScaleBarControlViewModel viewModel = new ScaleBarControlViewModel(this.ImagingProtocolProvider
                 , camera.EffectiveHorizontalPixels_pixel, camera.EffectiveVerticalPixels_pixel, this.ViewerMode, this.ScaleX);

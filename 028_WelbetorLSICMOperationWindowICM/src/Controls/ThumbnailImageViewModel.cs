@@ -12,7 +12,6 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System.IO;
-using Welbetor.LS.ICM.Models.Interface;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.FrameWorkService;
 
@@ -1103,7 +1102,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             {
                 // Regions are matched by object number within ObjectName; regions not listed are
                 // collapsed.
-                IEnumerable<long> ListObjectNum = ObjectDatas.Select(data => data.ObjectNumber);
+                IEnumerable<long> ListObjectNum = ObjectDatas.Select(data => data.ID);
                 foreach (RegionViewModel regionViewModel in Regions.GetRegionViewModels(ObjectName, ListObjectNum.ToList()))
                 {
                     selectItems.Add(regionViewModel);

@@ -9,7 +9,6 @@ using System.Windows.Media.Effects;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.OperationWindowICM.View;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
@@ -253,8 +252,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 double y = (vm.currentRegionViewModel.MinCanvasTop + vm.currentRegionViewModel.MaxHeight / 2);
                 int measuredWidth = this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel / this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Binning;
                 int measuredHeight = this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel / this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Binning;
-                int imageWidth = vm.ImageWidth;
-                int imageHeight = vm.ImageHeight;
+                int imageWidth = (int)vm.ImageWidth;
+                int imageHeight = (int)vm.ImageHeight;
 
                 // Converts the region centre from measured pixels to extent units, then subtracts
                 // half the viewport to centre it. For example, x = 500, measuredWidth = 1000,

@@ -7,9 +7,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using Welbetor.LS.ICM.Images;
 using Welbetor.LS.ICM.Analysis.DBManager;
-using Welbetor.LS.ICM.ImageLib.Conversion;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
@@ -17,7 +15,6 @@ using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Views.InfragisticsView.Chart;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Data;
-using Welbetor.LS.ICM.Model.Configuration;
 using Microsoft.Win32;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
@@ -257,17 +254,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             // Takes the inter-tile gaps and the caption bands out of the space before the fit.
             // Tile mode has one caption band on top and one on the left. The stack modes have one
             // caption per line of tiles.
-            if (isShowCaption == true && ShowMode == ShowMode.TileMode)
+            if (isShowCaption == true && ShowMode == ShowMode.Lattice)
             {
                 width = width - (maxCol + 1) * offset - captionSize;
                 height = height - (maxRow + 1) * offset - captionSize;
             }
-            else if (IsShowCaption == true && ShowMode == ShowMode.VerticalStackMode)
+            else if (IsShowCaption == true && ShowMode == ShowMode.VerticalStack)
             {
                 width = width - (maxCol + 1) * offset;
                 height = height - (maxRow + 1) * captionSize;
             }
-            else if (IsShowCaption == true && ShowMode == ShowMode.HorizontalStackMode)
+            else if (IsShowCaption == true && ShowMode == ShowMode.HorizontalStack)
             {
                 width = width - (maxCol + 1) * captionSize;
                 height = height - (maxRow + 1) * offset;
@@ -307,7 +304,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void ResizeSetCaption(double offset1, double offset2, double imageWidth, double imageHeight)
         {
-            if (isShowCaption == true && ShowMode == ShowMode.TileMode)
+            if (isShowCaption == true && ShowMode == ShowMode.Lattice)
             {
                 List<int> colNum = ImageTileVMs.Select(item => item.Col).Distinct().ToList();
                 List<int> rowNum = ImageTileVMs.Select(item => item.Row).Distinct().ToList();
@@ -342,7 +339,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                     CaptionVMs.Add(captionVM);
                 }
             }
-            else if (IsShowCaption == true && ShowMode == ShowMode.VerticalStackMode)
+            else if (IsShowCaption == true && ShowMode == ShowMode.VerticalStack)
             {
                 // Each stacked tile gets its own caption, row letter followed by column number,
                 // for example "B3".
@@ -360,7 +357,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                     CaptionVMs.Add(captionVM);
                 }
             }
-            else if (IsShowCaption == true && ShowMode == ShowMode.HorizontalStackMode)
+            else if (IsShowCaption == true && ShowMode == ShowMode.HorizontalStack)
             {
                 foreach (ThumbnailImageViewModel tileVM in ImageTileVMs)
                 {
@@ -412,7 +409,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 tileVM.UpdateRegionScaleWidth();
 
 
-                if (isShowCaption == true && ShowMode == ShowMode.TileMode)
+                if (isShowCaption == true && ShowMode == ShowMode.Lattice)
                 {
                     // One caption band before the first tile, then one gap per preceding tile.
                     // Example: IndexX 3 with width 200, caption 20 and gap 2 gives 2*200 + 20 +
@@ -420,12 +417,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                     tileVM.PositionX = (tileVM.IndexX - 1) * imageWidth + offset1 + (tileVM.IndexX - 1) * offset2;
                     tileVM.PositionY = (tileVM.IndexY - 1) * imageHeight + offset1 + (tileVM.IndexY - 1) * offset2;
                 }
-                else if (IsShowCaption == true && ShowMode == ShowMode.VerticalStackMode)
+                else if (IsShowCaption == true && ShowMode == ShowMode.VerticalStack)
                 {
                     tileVM.PositionX = (tileVM.IndexX - 1) * imageWidth + (tileVM.IndexX) * offset2;
                     tileVM.PositionY = (tileVM.IndexY - 1) * imageHeight + (tileVM.IndexY) * offset1;
                 }
-                else if (IsShowCaption == true && ShowMode == ShowMode.HorizontalStackMode)
+                else if (IsShowCaption == true && ShowMode == ShowMode.HorizontalStack)
                 {
                     tileVM.PositionX = (tileVM.IndexX - 1) * imageWidth + (tileVM.IndexX - 1) * offset1 + offset2;
                     tileVM.PositionY = (tileVM.IndexY - 1) * imageHeight + (tileVM.IndexY) * offset2;
@@ -474,7 +471,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             }
         }
 
-        private ShowMode showMode = ShowMode.TileMode;
+        private ShowMode showMode = ShowMode.Lattice;
 
         private void MakeViewModels()
         {
@@ -538,11 +535,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void Calc_Position()
         {
-            if (ShowMode == ShowMode.TileMode)
+            if (ShowMode == ShowMode.Lattice)
             {
                 Calc_Position_Lattice();
             }
-            else if (ShowMode == ShowMode.HorizontalStackMode)
+            else if (ShowMode == ShowMode.HorizontalStack)
             {
                 Calc_Position_Stack(true);
             }
@@ -822,8 +819,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             cursor.FieldIndex = vm.F;
             cursor.Zindex = vm.Z;
             cursor.ZMax = vm.Z_Max;
-            cursor.Mip = ViewerViewModel.ViewZImageType == ZImageType.Mip;
-            cursor.Sum = ViewerViewModel.ViewZImageType == ZImageType.SumProject;
+            cursor.Mip = ViewerViewModel.ViewZImageType == ZImageType.MIP;
+            cursor.Sum = ViewerViewModel.ViewZImageType == ZImageType.SUM;
             cursor.IsPreviewMode = false;
             ViewerViewModel.DataBaseAccessThreadBase(cursor);
         }
@@ -836,8 +833,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             ret.FieldIndex = container.F;
             ret.Zindex = container.Z;
             ret.ZMax = container.Z_Max;
-            ret.Mip = imageType == ZImageType.Mip;
-            ret.Sum = imageType == ZImageType.SumProject;
+            ret.Mip = imageType == ZImageType.MIP;
+            ret.Sum = imageType == ZImageType.SUM;
             ret.IsPreviewMode = false;
             return ret;
         }

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Welbetor.LS.ICM.Common.Util;
 using Welbetor.LS.ICM.Model.ViewModels.R104;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls

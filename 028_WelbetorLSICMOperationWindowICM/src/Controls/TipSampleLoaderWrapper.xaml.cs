@@ -1,4 +1,3 @@
-using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using System.Windows.Controls;
 using System.Windows;
 

@@ -8,6 +8,7 @@ using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 
 using ModelViewModels = Welbetor.LS.ICM.Model.ViewModels;
+using MeasurementPrevirewData = Welbetor.LS.ICM.Model.ViewModels.MeasurementPrevirewData;
 using System.Collections.Generic;
 using System.ComponentModel;
 
@@ -447,7 +448,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             var isMeasurementStartWakeup = arg == null || ViewerViewModel!.StatusNoticeViewModel.CheckRecordingStatus(arg.PreviousValue, arg.NewValue);
             // The enabled list is cleared only when a measurement is starting and the status
             // notice agrees.
-            if ((measurementViewModel!.MeasurementStatus == EMeasurementStatus.StartingMeasurement) && isMeasurementStartWakeup)
+            if ((measurementViewModel!.MeasurementStatus == EMeasurementStatus.Recording) && isMeasurementStartWakeup)
             {
                 ListEnabledWells = null;
             }

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Welbetor.LS.ICM.FrameWorkService.SplitScreen;
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
     /// <summary>

@@ -149,12 +149,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 // mode is read each time. WellPlateMode must therefore be set before this property
                 // and must not change while a context is assigned, or the old handler stays
                 // attached.
-                if (measurementContextViewModel != null && (WellPlateMode == WellPlateMode.Normal || WellPlateMode == WellPlateMode.PreAF))
+                if (measurementContextViewModel != null && (WellPlateMode == WellPlateMode.ControlPannel || WellPlateMode == WellPlateMode.PreAF))
                 {
                     measurementContextViewModel.MeasurementPrevirewData.LiveImageUpdated -= MeasurementPrevirewData_LiveImageUpdated;
                 }
                 measurementContextViewModel = value;
-                if (measurementContextViewModel != null && (WellPlateMode == WellPlateMode.Normal || WellPlateMode == WellPlateMode.PreAF))
+                if (measurementContextViewModel != null && (WellPlateMode == WellPlateMode.ControlPannel || WellPlateMode == WellPlateMode.PreAF))
                 {
                     measurementContextViewModel.MeasurementPrevirewData.LiveImageUpdated += MeasurementPrevirewData_LiveImageUpdated;
                 }
@@ -367,7 +367,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                     return;
                 }
             }
-            MakeControl_SelectMeasuremetnWell_SampleContainerSelected(sampleContainer, CurrentWellChangedCommand, isPreAF ? WellPlateMode.PreAF : WellPlateMode.Normal, attachment);
+            MakeControl_SelectMeasuremetnWell_SampleContainerSelected(sampleContainer, CurrentWellChangedCommand, isPreAF ? WellPlateMode.PreAF : WellPlateMode.ControlPannel, attachment);
 
             if (sampleContainer == null || attachment == null || attachment.Attachment == null || MeasurementSetting == null || MeasurementSetting.Wells.Count == 0)
             {
@@ -742,7 +742,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             var colRow = attachment.GetColRowCount(sampleContainer);
             int colCount = colRow.Item1;
             int rowCount = colRow.Item2;
-            ShapeType shapeType = ShapeType.Circle;
+            ShapeType shapeType = ShapeType.Round;
             int displayCols;
             int displayRows;
             int holderColCount;
@@ -802,9 +802,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 holderColCount = colCount;
 
                 // サンプルタイプの取得
-                if(attachment.HolderInfoList[0].Shape == ShapeEnum.Square)
+                if(attachment.HolderInfoList[0].Shape == ShapeEnum.Rectangle)
                 {
-                    shapeType = ShapeType.Rect;
+                    shapeType = ShapeType.Rectangle;
                 }
             }
             // 行列数を求める
@@ -924,7 +924,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         /// <param name="selection"></param>
         public void SelectWells(Rect selection)
         {
-            if (WellPlateMode == WellPlateMode.Normal
+            if (WellPlateMode == WellPlateMode.ControlPannel
                 || WellPlateMode == WellPlateMode.PreAF)
             {
                 // Drag selection changes IsEnabled only in same-setting mode. In per-well mode
@@ -963,7 +963,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         /// <param name="selection"></param>
         public void NonSelectWells(Rect selection)
         {
-            if (WellPlateMode == WellPlateMode.Normal 
+            if (WellPlateMode == WellPlateMode.ControlPannel 
                 || WellPlateMode == WellPlateMode.PreAF)
             {
                 if (MeasurementSetting.Wells.UsesSameSettingParWell)
@@ -1133,7 +1133,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             // A null protocol, or one that keys sub items in general, leaves the buttons
             // unchanged. Buttons whose well has no sub item keep their current one.
-            if (mes == null || mes.SubItemKeyMode == ESubItemKeyMode.InGeneral)
+            if (mes == null || mes.SubItemKeyMode == ESubItemKeyMode.DontSplit)
             {
                 return;
             }

@@ -10,14 +10,9 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.ImageLib.Images.Channels;
-using Welbetor.LS.ICM.Model.Measurements.Jobs;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.Model.Windows;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.OperationWindowICM.Controls.WellPlateViewer;
-using Welbetor.LS.ICM.OperationWindowICM.Util;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Util;
 
@@ -443,7 +438,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             // For MIP or Sum views the tile shows the viewer's current Z. Otherwise it keeps the Z
             // stored with the image.
-            if(ViewerViewModel.ViewZImageType != ZImageType.NoZ)
+            if(ViewerViewModel.ViewZImageType != ZImageType.Slice)
                 tmp.Z = ViewerViewModel.Z_Current;
             else
                 tmp.Z = ycv.Description.Z;
@@ -523,7 +518,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             c.ZMax = vm.Z_Max;
 
             c.Mip = ViewerViewModel.ViewZImageType == ZImageType.MIP;
-            c.Sum = ViewerViewModel.ViewZImageType == ZImageType.Sum;
+            c.Sum = ViewerViewModel.ViewZImageType == ZImageType.SUM;
 
             c.IsPreviewMode = false;
 
@@ -551,7 +546,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 cursor.ZMax = imvm.Z_Max;
 
                 cursor.Mip = imageType == ZImageType.MIP;
-                cursor.Sum = imageType == ZImageType.Sum;
+                cursor.Sum = imageType == ZImageType.SUM;
 
                 cursor.IsPreviewMode = false;
             }

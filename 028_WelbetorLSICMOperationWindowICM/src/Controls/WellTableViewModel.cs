@@ -12,12 +12,10 @@ using GalaSoft.MvvmLight.CommandWpf;
 using System.Drawing.Imaging;
 using System.Threading;
 using Welbetor.LS.ICM.Analysis.DBManager;
-using Welbetor.LS.ICM.Model.Managers;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.EventLog;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.FrameWorkService.FrameWorkService.Helpers;
+using MeasurementPrevirewData = Welbetor.LS.ICM.Model.ViewModels.MeasurementPrevirewData;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -583,7 +581,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             foreach (var row in staData)
             {
-                var wellInfo = FeatureDB.GetWellInfo(row.WellID);
+                var wellInfo = row.WellInfo;
                 // SelectedStaColumn must be set here. Its Name is the key into each row's data
                 // dictionary.
                 var datavalue = row.DataDic[this.SelectedStaColumn.Name];

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.Models.Models;
-using Welbetor.LS.ICM.OperationWindowICM.Models;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls

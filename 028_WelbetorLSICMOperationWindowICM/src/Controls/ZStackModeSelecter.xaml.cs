@@ -1,13 +1,11 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Welbetor.LS.ICM.Common.Localize.Service;
 using Welbetor.LS.ICM.IRobotService;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.R104;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Subscriber;
 using Welbetor.LS.ICM.Utility;
 using Welbetor.LS.ICM.Utility.WpfControlLibrary;
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
@@ -101,9 +99,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                     return ThisControl.FindResource("IconAllSlicesTemplate") as System.Windows.DataTemplate;
                 case EChannelZStackMode.Center1:
                     return ThisControl.FindResource("IconCenter1Template") as System.Windows.DataTemplate;
-                case EChannelZStackMode.Spaced:
+                case EChannelZStackMode.NSlices:
                     return ThisControl.FindResource("IconSeveralSlicesTemplate") as System.Windows.DataTemplate;
-                case EChannelZStackMode.CenterN:
+                case EChannelZStackMode.CenterNSlices:
                     return ThisControl.FindResource("IconCenterNSlicesTemplate") as System.Windows.DataTemplate;
                 default:
                     return null;

@@ -115,19 +115,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             menuItem = new MenuItem();
             menuItem.Header = Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MENU_Viewer_SetZRangeTop;
             menuItem.Command = command;
-            menuItem.CommandParameter = SnapMode.TOP;
+            menuItem.CommandParameter = SnapMode.Top;
             contextMenu.Items.Add(menuItem);
 
             menuItem = new MenuItem();
             menuItem.Header = Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MENU_Viewer_SetZRangeCenter;
             menuItem.Command = command;
-            menuItem.CommandParameter = SnapMode.CENTER;
+            menuItem.CommandParameter = SnapMode.Center;
             contextMenu.Items.Add(menuItem);
 
             menuItem = new MenuItem();
             menuItem.Header = Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MENU_Viewer_SetZRangeBottom;
             menuItem.Command = command;
-            menuItem.CommandParameter = SnapMode.BOTTOM;
+            menuItem.CommandParameter = SnapMode.Bottom;
             contextMenu.Items.Add(menuItem);
         }
 

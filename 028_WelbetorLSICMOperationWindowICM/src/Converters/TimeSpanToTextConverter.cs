@@ -8,11 +8,23 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
     public class TimeSpanToTextConverter : IValueConverter
     {
 
+        /// <summary>true なら最も大きい単位一つで表す(例: 1日12時間は "1.5" + 単位)</summary>
+        public bool IsSingleUnit { get; set; }
+
+        /// <summary>単位一つで表すときの日、時間、分の数値書式</summary>
+        public string DayStringFormat { get; set; } = "0.#";
+        public string HourStringFormat { get; set; } = "0.#";
+        public string MinStringFormat { get; set; } = "0.#";
+
+        /// <summary>単位一つで表すときに単位の前後に付ける文字列</summary>
+        public string UnitPrefix { get; set; } = string.Empty;
+        public string UnitSuffix { get; set; } = string.Empty;
+
         #region IValueConverter メンバ
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return Convert((TimeSpan)value);
+            return IsSingleUnit ? ConvertSingleUnit((TimeSpan)value) : Convert((TimeSpan)value);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -52,6 +64,31 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
                 s = t.Milliseconds + "ms";
             }
             return s;
+        }
+
+        /// <summary>
+        /// Shows the span in its largest whole unit, with the fraction in that unit's format. With
+        /// UnitPrefix " [" and UnitSuffix "]", 36 h gives "1.5 [day]".
+        /// </summary>
+        private string ConvertSingleUnit(TimeSpan t)
+        {
+            if ((int)t.TotalDays > 0)
+            {
+                return t.TotalDays.ToString(DayStringFormat) + UnitPrefix + "day" + UnitSuffix;
+            }
+            if ((int)t.TotalHours > 0)
+            {
+                return t.TotalHours.ToString(HourStringFormat) + UnitPrefix + "h" + UnitSuffix;
+            }
+            if ((int)t.TotalMinutes > 0)
+            {
+                return t.TotalMinutes.ToString(MinStringFormat) + UnitPrefix + "min" + UnitSuffix;
+            }
+            if ((int)t.TotalSeconds > 0)
+            {
+                return t.TotalSeconds.ToString("0.#") + UnitPrefix + "sec" + UnitSuffix;
+            }
+            return t.Milliseconds + UnitPrefix + "ms" + UnitSuffix;
         }
     }
 

@@ -1,4 +1,3 @@
-using GlovalResource;
 using Microsoft.VisualBasic.FileIO;
 using System;
 using System.Collections.Generic;

@@ -4,16 +4,13 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
+using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.R104;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.ModelData.Service;
-using Welbetor.LS.ICM.Models.ModelData.Service.TimelapseMeasurement.LogicalData;
-using Welbetor.LS.ICM.Models.ModelData.Service.TimelapseMeasurement.PhysicalData;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

@@ -3,13 +3,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Welbetor.LS.ICM.DeviceInterface;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.SamplerSetting;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.ModelDocumentsManager;
 using Welbetor.LS.ICM.Util;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using static Welbetor.LS.ICM.Model.Models.TargetSearchProtocolValidator;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

@@ -4,18 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
-using Welbetor.LS.ICM.CoreEngine.ActionComponent;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Models.Adapter;
-using Welbetor.LS.ICM.OperationWindowICM.Definition;
-using Welbetor.LS.ICM.DeviceManager;
-using Welbetor.LS.ICM.ActionListMaker;
 using Welbetor.LS.ICM.Model.ViewModels;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using System.Windows.Input;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
-using Welbetor.LS.ICM.Properties;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

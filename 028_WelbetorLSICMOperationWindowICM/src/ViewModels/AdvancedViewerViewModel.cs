@@ -42,6 +42,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         bool isMaster;
         public bool IsMaster { get { return isMaster; } set { isMaster = value; } }
 
+        /// <summary> The viewer settings (which mouse button drags the image); null keeps the defaults. </summary>
+        public ImageViewerParameter ImageViewerParameter { get; set; }
+
         bool isOriginalImage = false;
         public bool IsOriginalImage { get { return isOriginalImage; } set { isOriginalImage = value; RaisePropertyChanged("IsOriginalImage"); } }
 

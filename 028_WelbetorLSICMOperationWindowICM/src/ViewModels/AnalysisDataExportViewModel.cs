@@ -8,9 +8,6 @@ using System.Threading;
 using GalaSoft.MvvmLight;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.Measurement.Protocol.Analysis;
-using Welbetor.LS.ICM.Models.Measurement.Recording;
-using Welbetor.LS.ICM.Models.MeasurementContexts;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 

@@ -1,7 +1,6 @@
 using System;
 using GalaSoft.MvvmLight;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.PFAnalysis.Model;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

@@ -1,11 +1,7 @@
 using System.Windows.Threading;
 using GalaSoft.MvvmLight.Command;
-using Welbetor.LS.ICM.DevicesCommunication;
-using Welbetor.LS.ICM.Models.Models;
-using Welbetor.LS.ICM.MeasurementMetaDataManager.IncubatorMeasurementData;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Model.Common;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

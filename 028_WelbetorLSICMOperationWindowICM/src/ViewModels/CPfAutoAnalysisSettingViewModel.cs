@@ -8,6 +8,7 @@ using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.OperationWindowICM.Converters;
 using Welbetor.LS.ICM.Util;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

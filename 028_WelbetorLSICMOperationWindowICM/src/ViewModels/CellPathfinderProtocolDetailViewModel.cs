@@ -3,9 +3,9 @@ using Welbetor.LS.ICM.CellPathfinderView;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.PFAnalysis.Model;
 using System;
 using Welbetor.LS.ICM.Util;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

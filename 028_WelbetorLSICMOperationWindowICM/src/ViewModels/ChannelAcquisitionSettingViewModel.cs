@@ -1151,7 +1151,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             return new ChannelAcquisitionSettingViewModel(this.SourceMesurementSettingArias, this.EquipmentProvider, this.UserSetting, this.MeasurementContextViewModel);
         }
 
-        protected override void RaisePropertyChanged(string name)
+        public override void RaisePropertyChanged(string name)
         {
             // On a background thread, when an application exists, the event is queued to the
             // dispatcher and fires asynchronously after this call returns. A foreground thread

@@ -12,21 +12,14 @@ using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Analysis;
-using Welbetor.LS.ICM.AnalysisComponent;
-using Welbetor.LS.ICM.Localize;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.ViewInterface;
-using Welbetor.LS.ICM.PresentationCore.Util;
 using System.IO.Compression;
-using Welbetor.LS.ICM.Model.Utils;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.ActionComponent;
-using Welbetor.LS.ICM.Devices.IRobotService;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

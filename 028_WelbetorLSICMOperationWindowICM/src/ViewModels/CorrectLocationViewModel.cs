@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
 using System.Windows;
 using System.Windows.Threading;
-using Welbetor.LS.ICM.EngineeringTool.ViewModel;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Data;

@@ -1224,6 +1224,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
 
         #region ISampleContainerVM member
+        /// <summary>The copy being edited; null outside an edit.</summary>
+        public SampleContainer GetEditingSampleContainer() => editingCopy;
+
         public SampleContainer SourceSampleContainer
         {
             get

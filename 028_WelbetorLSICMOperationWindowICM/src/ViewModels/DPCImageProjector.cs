@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib;
-using Welbetor.LS.ICM.ImageLib.ImageProcessingLib.AutoContrastLoader;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib.DPCCreatorLoader;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.Models.Interface;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.Schema;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels {
     /// <summary>

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using GalaSoft.MvvmLight.Command;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.FrameWorkService.Logger;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib.DPCCreatorLoader;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;

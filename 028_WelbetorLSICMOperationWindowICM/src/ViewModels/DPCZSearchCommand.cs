@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Welbetor.LS.ICM.ImageLib.ImageProcessingLib.AutoContrastLoader;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

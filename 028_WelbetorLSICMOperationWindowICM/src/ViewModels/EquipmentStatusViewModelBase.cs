@@ -2000,7 +2000,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // Opening the door sets any controlled CO2 or temperature state to Unstable and stops
             // its timer. Error and Uncontrolled are left alone.
-            if (newPos == CoverDoorPosition.Open)
+            if (newPos == CoverDoorPosition.OPEN_Position)
             {
                 if (this.CO2Stability != CO2Stability.Uncontrolled && this.CO2Stability != CO2Stability.Error)
                 {
@@ -2013,7 +2013,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     this.TemperatureControlStability = TemperatureControlStability.Unstable;
                 }
             }
-            else if (previousPos == CoverDoorPosition.Open && newPos == CoverDoorPosition.Close)
+            else if (previousPos == CoverDoorPosition.OPEN_Position && newPos == CoverDoorPosition.CLOSE_Position)
             {
                 if (this.CO2Stability != CO2Stability.Uncontrolled && this.CO2Stability != CO2Stability.Error)
                 {
@@ -2044,7 +2044,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         #region メソッド
 
-        protected override void RaisePropertyChanged(string propertyName)
+        public override void RaisePropertyChanged(string propertyName)
         {
             // Without an Application (for example during shutdown) notifications are dropped.
             if (Application.Current == null)
@@ -2600,6 +2600,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         Suspended,
     }
     #endregion
+
+    /// <summary> Which temperature the controller regulates: the sample's or the chamber's </summary>
+    public enum ETemperatureControlMode
+    {
+        Sample,
+        Chamber,
+    }
+
+    public enum WaterPumpCheck
+    {
+        ProtocolLoad = 0,
+        ON = 1
+    }
 
     #region CO2Stability
     public enum CO2Stability

@@ -3,11 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
-using Welbetor.LS.ICM.Model.Command;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Correction;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

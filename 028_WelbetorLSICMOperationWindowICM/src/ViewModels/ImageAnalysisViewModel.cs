@@ -21,10 +21,8 @@ using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.OperationWindowICM.ParameterActivationView;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Welbetor.LS.ICM.Models.ModelData.Data;
-using static Welbetor.LS.ICM.Models.ModelData.Schema.AnalysisMethodType;
 using ProgressCallback = System.Action<object, string, string, int>;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

@@ -5,7 +5,6 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Commands;
 using System.Windows.Input;
 using System.Windows.Forms;
-using Welbetor.LS.ICM.Model.Views;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

@@ -293,7 +293,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 encoder = new TiffBitmapEncoder() { Compression = CompressOption };
             }
-            else if (ImageSavingFormat == EImageSavingFormat.PNG)
+            else if (ImageSavingFormat == EImageSavingFormat.Png)
             {
                 encoder = new PngBitmapEncoder();
             }
@@ -354,8 +354,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private Dictionary<EImageSavingFormat, string> extDic = new Dictionary<EImageSavingFormat, string>()
         {
-            {EImageSavingFormat.PNG, ".png"},
-            {EImageSavingFormat.JPEG, ".jpg"},
+            {EImageSavingFormat.Png, ".png"},
+            {EImageSavingFormat.Jpeg, ".jpg"},
         };
 
         private string reportFolder = "";

@@ -12,22 +12,11 @@ using Welbetor.LS.ICM.Model;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Models.DeviceInterface;
-using Welbetor.LS.ICM.Models.DeviceManager;
-using Welbetor.LS.ICM.Models.DeviceManager.Lens;
-using Welbetor.LS.ICM.Models.Analysis;
-using Welbetor.LS.ICM.Models.AutoProgramming;
-using Welbetor.LS.ICM.Models.Correction;
-using Welbetor.LS.ICM.Models.ImageProcessingLib;
-using Welbetor.LS.ICM.Models.ImageProcessingLib.QFocus;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.OperationWindowICM.ViewModels.UserControls;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.CoreEngine;
-using Welbetor.LS.ICM.Models.DevicesCommunication;
-using Welbetor.LS.ICM.DataAccess.Local;
 
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 

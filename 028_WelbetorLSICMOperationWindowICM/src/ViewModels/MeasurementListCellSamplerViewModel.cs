@@ -1,13 +1,9 @@
-using CellSamplerTool = Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using GalaSoft.MvvmLight;
 using System;
 using System.Collections.ObjectModel;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Primitive.CellSamplerTool;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using static Welbetor.LS.ICM.OperationWindowICM.ViewModels.MultiSamplingListItemViewModel;
-using icon = Welbetor.LS.ICM.Model.Resources.Icon;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

@@ -10,6 +10,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     using Welbetor.LS.ICM.Model.Models;
     using Welbetor.LS.ICM.Util;
     using Welbetor.LS.ICM.Models.ModelData.Schema;
+    using Welbetor.LS.ICM.Models.ModelData.Primitive;
     using System.IO;
     using Welbetor.LS.ICM.FrameWorkService;
     using Welbetor.LS.ICM.CoreEngine;

@@ -15,10 +15,10 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.FrameWorkService;
-using LocalizeResource = Welbetor.LS.ICM.LocalizeResource.Properties.Resources;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
+    using LocalizeResource = Welbetor.LS.ICM.LocalizeResource.Properties.Resources;
     /// <summary>
     /// Lists measurement protocols whose attachment matches the loaded one: system templates first,
     /// then user protocols.
@@ -60,12 +60,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         #endregion
 
         #region protocol-sort
-        public void SortByAttachment()
+        public override void SortByAttachment()
         {
             CollectedProtocols.Sort(ComparisonAttachment);
         }
 
-        public void SortBySample()
+        public override void SortBySample()
         {
             CollectedProtocols.Sort(ComparisonSample);
         }

@@ -3,14 +3,11 @@ using System.Windows;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Analysis;
-using Welbetor.LS.ICM.AnalysisComponent;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
-using Welbetor.LS.ICM.PresentationCore.Util;
 using Welbetor.LS.ICM.Model.ViewModels;
 using GalaSoft.MvvmLight.Command;
-using Welbetor.LS.ICM.Model.Utils;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using System.IO.Compression;
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
-using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
@@ -11,7 +10,6 @@ using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
-using Welbetor.LS.ICM.OperationWindowICM.Parts;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using Welbetor.LS.ICM.Util;
@@ -254,7 +252,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
                 // Every assignment, including the same lens, resets the recording mode to
                 // Initialized.
-                this.SourceMeasurementContextViewModel.RecordingMode.Status = ERecordingMode.Initialized;
+                this.SourceMeasurementContextViewModel.RecordingMode.Status = ERecordingMode.Undetermined;
                 this.CurrentObjectiveLensChanged(this, EventArgs.Empty);
                 this.CurrentObjectiveLensChanged2(this, EventArgs.Empty);
             }
@@ -513,7 +511,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             get
             {
-                return this.ProtocolStatus == EProtocolStatus.CellCulture
+                return this.ProtocolStatus == EProtocolStatus.CQ
                     && this.HandlingProtocolStatus == EHandlingProtocolStatus.CQ;
             }
         }
@@ -522,7 +520,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             get
             {
-                return this.ProtocolStatus == EProtocolStatus.CellCulture
+                return this.ProtocolStatus == EProtocolStatus.CQ
                     && this.HandlingProtocolStatus == EHandlingProtocolStatus.SS;
             }
         }
@@ -827,10 +825,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 //ベースライン測定
                 if (MainViewModel.Current.MeasureAFBottomOffsetOnSampleCenterCommand.CanExecute(null))
                 {
-                    // The baseline measurement runs with the NIR detect type, and the container's
+                    // The baseline measurement runs with the bottom detect type, and the container's
                     // previous type is put back afterwards.
                     var oldDetectType = MainViewModel.Current.SampleContainerImfomationViewModel.SelectedSampleContainer.LaserAFDetectType;
-                    MainViewModel.Current.SampleContainerImfomationViewModel.SelectedSampleContainer.LaserAFDetectType = LaserAFDetectType.NIR;
+                    MainViewModel.Current.SampleContainerImfomationViewModel.SelectedSampleContainer.LaserAFDetectType = LaserAFDetectType.Bottom;
                     MainViewModel.Current.MeasureAFBottomOffsetOnSampleCenterCommand.Execute(null);
                     MainViewModel.Current.SampleContainerImfomationViewModel.SelectedSampleContainer.LaserAFDetectType = oldDetectType;
                 }
@@ -973,12 +971,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         internal void ChannelSettingWindow_RegistChannel(object sender, EventArgs arg)
         {
             //ChannelSettingと排他のため
-            MainViewModel.Current.MeasurementContextViewModel.RecordingMode.Status = ERecordingMode.Initialized;
+            MainViewModel.Current.MeasurementContextViewModel.RecordingMode.Status = ERecordingMode.Undetermined;
 
             //ModelSettingとチャンネルSettingの情報があわないので、ここで更新をする。
 
             MainViewModel.Current.ViewerViewModel.ResetModels();
-            if (MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status == EAnalysisMode.Normal)
+            if (MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status == EAnalysisMode.Undetermined)
             {
                 MainViewModel.Current.WellTableViewModel.InitializeWellInformation();
             }
@@ -1165,7 +1163,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             bool chk = true;
 
             // 水浸対物レンズが選択された場合
-            if (MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.Immersion == ImmersionType.WI && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.IsCorrectWIL)
+            if (MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.Immersion == ImmersionType.Water && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.IsCorrectWIL)
             {
                 // クリーニング中の場合
                 if (MainViewModel.Current.EquipmentStatusViewModel.IsCleanUp || MainViewModel.Current.EquipmentStatusViewModel.IsWaterSupply)
@@ -1215,8 +1213,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // lens with IsCorrectWIL, or any other immersion type, returns false.
                 // CurrentObjectiveLens must not be null here.
                 if (
-                    (this.CurrentObjectiveLens.Immersion != ImmersionType.Air) &&
-                    (this.CurrentObjectiveLens.Immersion != ImmersionType.WI ||
+                    (this.CurrentObjectiveLens.Immersion != ImmersionType.Dry) &&
+                    (this.CurrentObjectiveLens.Immersion != ImmersionType.Water ||
                         this.CurrentObjectiveLens.IsCorrectWIL))
                     return false;
 

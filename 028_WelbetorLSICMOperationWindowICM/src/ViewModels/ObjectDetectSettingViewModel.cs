@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.Analysis;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
@@ -48,12 +47,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 			Provider = provider;
 			Source = source;
 			AllSelectableMethods = selectableMethods;
-			GetGlobalWorkingImages = getGlobalWorkingImages;
+			GetGlovalWorkingImages = getGlobalWorkingImages;
 			// Gives this setting's result image an owner, so the Index comparison in GetWork can
 			// be applied to it.
 			this.ResultImageViewModel.OwnedObjectDetectSetting = this;
-			RaiseUpdateGlobalWorkingImages = raiseUpdateGlobalWorkingImages;
-			RaiseRemoveGlobalInputReference = raiseRemoveGlobalInputReference;
+			RaiseUpdateGlovalWorkingImages = raiseUpdateGlobalWorkingImages;
+			RaiseRemoveGlovalInputReference = raiseRemoveGlobalInputReference;
 			var methodInfoProvider = new ImagingMethodInfoProvider();
 			imagingMethodViewModels.Clear();
 			var i = 1;
@@ -61,7 +60,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 			foreach (var eachM in source.ImagingAlgorithm)
 			{
 				var avm = new ImagingMethodViewModel(eachM, this, GetWork)
-				{ Index = i, GetGlobalWorkingImages = GetGlobalWorkingImages, GetLocalWorkingImages = this.GetLocalWorkingImages };
+				{ Index = i, GetGlovalWorkingImages = GetGlovalWorkingImages, GetLocalWorkingImages = this.GetLocalWorkingImages };
 				i++;
 				imagingMethodViewModels.Add(avm);
 			}
@@ -118,7 +117,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 				{
 					// Only images owned by this detection setting or an earlier one (Index not
 					// greater) can be referenced, so a step never reads a later setting's output.
-					var imageViewModelCandidates = GetGlobalWorkingImages()
+					var imageViewModelCandidates = GetGlovalWorkingImages()
 						.Where(o => o.Name == workName && o.OwnedObjectDetectSetting.Index <= vm.OwnedObjectDetectSetting.Index);
 					if (imageViewModelCandidates.Count() > 0)
 					{
@@ -182,8 +181,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 		{
 			// Returns null when no channel image matches. SingleOrDefault throws if two channel
 			// images share the number.
-			return this.GetGlobalWorkingImages()
-				.SingleOrDefault(w => w.WorkType == EWorkType.Channel && w.SourceChannelNo == ch);
+			return this.GetGlovalWorkingImages()
+				.SingleOrDefault(w => w.WorkType == EWorkType.ChannelSource && w.SourceChannelNo == ch);
 		}
 
 		/// <summary>
@@ -198,11 +197,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 		/// <summary>
 		/// 自身より評価順が後の補正オブジェクトから解析オブジェクトを含めて供給できる作業データのビューモデルを提供するデリゲートを取得/設定する。
 		/// </summary>
-		public Func<IEnumerable<WorkingDataViewModel>> GetGlobalWorkingImages { get; set; }
+		public Func<IEnumerable<WorkingDataViewModel>> GetGlovalWorkingImages { get; set; }
 
-		public Action RaiseUpdateGlobalWorkingImages { get; set; }
+		public Action RaiseUpdateGlovalWorkingImages { get; set; }
 
-		public Action<WorkingDataViewModel> RaiseRemoveGlobalInputReference { get; set; }
+		public Action<WorkingDataViewModel> RaiseRemoveGlovalInputReference { get; set; }
 
 
 		/// <summary>
@@ -253,7 +252,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 				this.editPreviousImagingAlgorithm.Add(eachModel.Clone() as ImagingMethod);
 				var avm = new ImagingMethodViewModel(eachModel.Clone() as ImagingMethod, this, GetWork);
 				avm.Index = i;
-				avm.GetGlobalWorkingImages = GetGlobalWorkingImages;
+				avm.GetGlovalWorkingImages = GetGlovalWorkingImages;
 				avm.GetLocalWorkingImages = this.GetLocalWorkingImages;
 				i++;
 				methodViewModels.Add(avm);
@@ -341,7 +340,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 			foreach (var eachM in Source.ImagingAlgorithm)
 			{
 				var avm = new ImagingMethodViewModel(eachM, this, GetWork);
-				avm.GetGlobalWorkingImages = GetGlobalWorkingImages;
+				avm.GetGlovalWorkingImages = GetGlovalWorkingImages;
 				avm.GetLocalWorkingImages = this.GetLocalWorkingImages;
 				avm.Index = index;
 				ImagingMethodViewModels.Add(avm);
@@ -376,7 +375,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 				each.UpdateUsableWorkingImages();
 			}
 			// Per-step lists are refreshed first, and then other settings are notified.
-			this.RaiseUpdateGlobalWorkingImages();
+			this.RaiseUpdateGlovalWorkingImages();
 		}
 		#endregion
 

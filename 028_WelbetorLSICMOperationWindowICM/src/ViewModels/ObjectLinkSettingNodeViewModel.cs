@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
-using Welbetor.LS.ICM.Controls;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.OperationWindowICM.Controls.LinkNodeTemplateSelector;
+using static Welbetor.LS.ICM.OperationWindowICM.Controls.LinkNodeTemplateSelector;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using System.Collections.ObjectModel;
 using System.Linq;

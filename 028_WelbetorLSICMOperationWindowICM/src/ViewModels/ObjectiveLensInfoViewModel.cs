@@ -180,7 +180,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// Background threads post the notification to the UI dispatcher and return before it is
         /// raised. All other cases raise directly.
         /// </summary>
-        protected override void RaisePropertyChanged(string name)
+        public override void RaisePropertyChanged(string name)
         {
             // Background スレッドの場合はUIスレッドで処理する
             if (Application.Current != null &&

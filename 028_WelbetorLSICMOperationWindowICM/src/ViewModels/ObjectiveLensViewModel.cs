@@ -240,6 +240,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return Source.Immersion;
             }
         }
+        /// <summary>
+        /// A water immersion lens, which the instrument's water supply serves: water is supplied
+        /// before it is used and stopped when it is taken off.
+        /// </summary>
+        public bool IsCorrectWIL
+        {
+            get { return Source != null && Source.Immersion == ImmersionType.Water; }
+        }
         public decimal NA
         {
             get

@@ -1,7 +1,6 @@
 using System;
 using GalaSoft.MvvmLight;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.ModelData.Catalog;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.OperationWindowICM.Commands;
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
 using System;
 using Welbetor.LS.ICM.Model;
-using Welbetor.LS.ICM.Model.Managers;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;

@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight;
-using Welbetor.LS.ICM.Devices.DeviceCommunication;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System;

@@ -1,5 +1,6 @@
 using System;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using System.IO;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Model.Models;

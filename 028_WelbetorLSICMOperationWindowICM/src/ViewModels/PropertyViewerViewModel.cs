@@ -410,20 +410,21 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
 
         /// <summary>
-        /// Maps the Kind attribute text to a display level. debug_error maps to Worning, not Error.
-        /// An unlisted kind throws KeyNotFoundException when looked up.
+        /// Maps the Kind attribute text (the LogKind names the log writer puts there) to a display
+        /// level. Alarm maps to Worning, not Error. An unlisted kind throws KeyNotFoundException
+        /// when looked up.
         /// </summary>
         private static readonly Dictionary<string, MessageDialogLevel> LogKindToMessageDialogLevelDic =
             new Dictionary<string, MessageDialogLevel>
             {
-                {LogKind.operation_info.ToString(), MessageDialogLevel.Information },
-                {LogKind.operation_warning.ToString(), MessageDialogLevel.Worning },
-                {LogKind.operation_error.ToString(), MessageDialogLevel.Error },
-                {LogKind.command_error.ToString(), MessageDialogLevel.Error },
-                {LogKind.unhandle_exepstion.ToString(), MessageDialogLevel.Error },
-                {LogKind.debug_info.ToString(), MessageDialogLevel.Information },
-                {LogKind.debug_warning.ToString(), MessageDialogLevel.Worning },
-                {LogKind.debug_error.ToString(), MessageDialogLevel.Worning }
+                {LogKind.Infomation.ToString(), MessageDialogLevel.Information },
+                {LogKind.Warning.ToString(), MessageDialogLevel.Worning },
+                {LogKind.Error.ToString(), MessageDialogLevel.Error },
+                {LogKind.SoftwareException.ToString(), MessageDialogLevel.Error },
+                {LogKind.NonHandledException.ToString(), MessageDialogLevel.Error },
+                {LogKind.DebugInfo.ToString(), MessageDialogLevel.Information },
+                {LogKind.Caution.ToString(), MessageDialogLevel.Worning },
+                {LogKind.Alarm.ToString(), MessageDialogLevel.Worning }
             };
         /// <summary>
         /// ログビューの更新を行います

@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight;
 using System;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.Button;
 using Welbetor.LS.ICM.Model;
 using Welbetor.LS.ICM.Model.Primitive;
 
@@ -183,13 +182,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                                                            this.ExperimentViewModel.PlateID,
                                                                            false);
 
-                // In Standby the editor opens at once. In Ready the flag is set instead, so the
-                // editor opens when OperationMode returns to Standby.
-                if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Standby)
+                // In Manual the editor opens at once. In Measurement the flag is set instead, so the
+                // editor opens when OperationMode returns to Manual.
+                if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Manual)
                 {
                     OpenSequentalProtocolEditor();
                 }
-                else if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Ready)
+                else if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Measurement)
                 {
                     ReOpenTargetSearchSettingWindow = true;
                 }
@@ -242,7 +241,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private void OperationMode_SatusChanged(object sender, SatusChangedEventArg<EOperationMode> e)
         {
-            if (e.NewValue == EOperationMode.Standby)
+            if (e.NewValue == EOperationMode.Manual)
             {
                 // A sequential run still in progress keeps the window closed until its end event.
                 if (this.TargetSearchProvider.IsIdle)
@@ -250,7 +249,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     OpenTargetSearchSettingWindowFromCache();
                 }
             }
-            else if (e.NewValue == EOperationMode.Ready)
+            else if (e.NewValue == EOperationMode.Measurement)
             {
                 CloseTargetSearchSettingWindow();
             }
@@ -259,8 +258,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private void TargetSearchProvider_BeginSequentialMeasurementEvent(string _)
         {
-            // In Ready the window is already closed by the OperationMode handler.
-            if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Standby)
+            // In Measurement the window is already closed by the OperationMode handler.
+            if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Manual)
             {
                 CloseTargetSearchSettingWindow();
             }
@@ -274,7 +273,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.ExperimentViewModel.ResetDescription();
             }
 
-            if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Standby)
+            if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Manual)
             {
                 OpenTargetSearchSettingWindowFromCache();
             }

@@ -22,10 +22,10 @@ using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.OperationWindowICM;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
-using LocalizeResource = Welbetor.LS.ICM.LocalizeResource.Properties.Resources;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
+    using LocalizeResource = Welbetor.LS.ICM.LocalizeResource.Properties.Resources;
     /// <summary>
     /// Base for the protocol lists. It holds the collected protocols, the selection, sorting and
     /// the commands. Derived classes supply the folder search, the save path and the reaction to
@@ -135,6 +135,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             CollectedProtocols.Sort(ComparisonVersion);
         }
+
+        public virtual void SortByAttachment()
+        {
+            CollectedProtocols.Sort((x, y) => string.Compare(x.Attachment, y.Attachment));
+        }
+
+        public virtual void SortBySample()
+        {
+            CollectedProtocols.Sort((x, y) => string.Compare(x.Sample, y.Sample));
+        }
         #endregion protocol-sort
 
         #region IsFocused, SelectedProtocol
@@ -173,7 +183,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 var attachment = MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.Attachment;
                 var additionalAttachment = MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.AdditionalAttachment;
 
-                string name = AttachmentProvider.GetHolderName(attachment, additionalAttachment, showAlias: true);
+                string name = AttachmentProvider.GetHolderName(attachment, additionalAttachment, useSuffix: true);
 
                 return name;
             }
@@ -184,7 +194,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var attachment = MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.Attachment;
             var additionalAttachment = MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.AdditionalAttachment;
 
-            string name = AttachmentProvider.GetHolderName(attachment, additionalAttachment, showAlias: false);
+            string name = AttachmentProvider.GetHolderName(attachment, additionalAttachment, useSuffix: false);
 
             return name;
         }

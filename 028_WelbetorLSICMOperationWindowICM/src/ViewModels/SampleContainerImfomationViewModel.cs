@@ -758,10 +758,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// Computed. It is re-raised by the three status handlers and ObjectiveLensChanged, which
         /// are the inputs it reads.
         /// </summary>
-        public bool IsEnabledOnIdle => (MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Active
-                                      && MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Stop
+        public bool IsEnabledOnIdle => (MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected
+                                      && MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                                       && MainViewModel.Current.MeasurementSetting.SelectedObjectiveLens != null
-                                      && MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Active
+                                      && MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared
                                       );
 
 
@@ -2075,7 +2075,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             MainViewModel.Current.MainCommands.UpdateCommnads();
             isSSMode =
                 (MainViewModel.Current.MeasurementContextViewModel.HandlingProtocolStatus.Status == EHandlingProtocolStatus.Active);
-            MainViewModel.Current.ChangeProtocolMode(EProtocolStatus.Standard, isSSMode);
+            MainViewModel.Current.ChangeProtocolMode(EProtocolStatus.CQ, isSSMode);
         }
 
         /// <summary>
@@ -2100,7 +2100,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     {
                         ChangeSampleContainer();
                     },
-                    () => this.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Stop
+                    () => this.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Idle
                     );
                 }
                 return this.changeSampleContainaerCommand;

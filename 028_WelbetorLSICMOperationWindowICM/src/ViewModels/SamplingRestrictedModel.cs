@@ -346,7 +346,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
 
             var targetField = new Field { X = fieldX, Y = fieldY };
-            if (recordingMode == ERecordingMode.SingleWellMap || recordingMode == ERecordingMode.MultiWellMap)
+            if (recordingMode == ERecordingMode.Map)
             {
                 // スケジュールモードの時、フォーカスをフィールドで実施する設定で、フィールドの番号が足りなかったとき、近傍値のチェックをフィールドの中央で実施する。
                 if (focusSetting.AFFocusLocation == FocusLocationType.Field)
@@ -354,7 +354,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     targetField = wells.GetAreaFromFieldIndex(well, fIndex).GetAroundTheCenterField();
                 }
             }
-            else if (recordingMode == ERecordingMode.Preview)
+            else if (recordingMode == ERecordingMode.PreviewImage)
             {
                 if (focusSetting.AFFocusLocation == FocusLocationType.Field)
                 {

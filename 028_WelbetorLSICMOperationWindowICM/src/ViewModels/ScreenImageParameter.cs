@@ -24,4 +24,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             return this.MemberwiseClone();
         }
     }
+
+    /// <summary>
+    /// The colour modes ScreenImageParameter.Mode takes: the channel colour alone, the pseudo-colour
+    /// ramp, or the channel colour running to white.
+    /// </summary>
+    public static class ColorScreenMode
+    {
+        public const int Single = 0;
+        public const int Monochrome = 1;
+        public const int Highlight = 2;
+    }
 }

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
-using Welbetor.LS.ICM.Models.PluginAttribute.Imaging;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
@@ -148,25 +147,25 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// These flags look at all channels, including ones hidden because they are linked into
         /// another group.
         /// </summary>
-        public bool VisiblityConfocal { get { return channels.Any(ch => ch.Method == MethodType.Confocal); } }
+        public bool VisiblityConfocal { get { return channels.Any(ch => ch.Method == MethodType.ConfocalFluorescence); } }
 
-        public bool VisiblityEpi { get { return channels.Any(ch => ch.Method == MethodType.Epi); } }
+        public bool VisiblityEpi { get { return channels.Any(ch => ch.Method == MethodType.EpiFluorescence); } }
 
-        public bool VisiblityBFCSU { get { return channels.Any(ch => ch.Method == MethodType.BF && ch.UseCSU); } }
+        public bool VisiblityBFCSU { get { return channels.Any(ch => ch.Method == MethodType.BrightField && ch.UseCSU); } }
 
-        public bool VisiblityBF { get { return channels.Any(ch => ch.Method == MethodType.BF && !ch.UseCSU); } }
+        public bool VisiblityBF { get { return channels.Any(ch => ch.Method == MethodType.BrightField && !ch.UseCSU); } }
 
         public bool VisiblityCEBFCSU { get { return channels.Any(ch => ch.Method == MethodType.CEBF && ch.UseCSU); } }
 
         public bool VisiblityCEBF { get { return channels.Any(ch => ch.Method == MethodType.CEBF && !ch.UseCSU); } }
 
-        public List<WrapedChannel> ConfocalFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.Confocal && ch.Visibility).ToList(); } }
+        public List<WrapedChannel> ConfocalFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.ConfocalFluorescence && ch.Visibility).ToList(); } }
 
-        public List<WrapedChannel> EpiFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.Epi && ch.Visibility).ToList(); } }
+        public List<WrapedChannel> EpiFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.EpiFluorescence && ch.Visibility).ToList(); } }
 
-        public List<WrapedChannel> BFCSUChannels { get { return channels.Where(ch => ch.Method == MethodType.BF && ch.UseCSU).ToList(); } }
+        public List<WrapedChannel> BFCSUChannels { get { return channels.Where(ch => ch.Method == MethodType.BrightField && ch.UseCSU).ToList(); } }
 
-        public List<WrapedChannel> BFChannels { get { return channels.Where(ch => ch.Method == MethodType.BF && !ch.UseCSU).ToList(); } }
+        public List<WrapedChannel> BFChannels { get { return channels.Where(ch => ch.Method == MethodType.BrightField && !ch.UseCSU).ToList(); } }
 
         public List<WrapedChannel> CEBFCSUChannels { get { return channels.Where(ch => ch.Method == MethodType.CEBF && ch.UseCSU).ToList(); } }
 
@@ -333,7 +332,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // With MOS time-lapse selected, saving is allowed only when the list holds exactly
                 // one item, so every channel must sit in one simultaneous group. An empty list
                 // also blocks saving.
-                if (MainViewModel.Current.MeasurementSetting.Protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.MOS)
+                if (MainViewModel.Current.MeasurementSetting.Protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live)
                 {
                     if(_viewModel.AcqSetting.AcquisitionList.Count != 1)
                     {

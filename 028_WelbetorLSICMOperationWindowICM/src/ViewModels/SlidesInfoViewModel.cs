@@ -3,17 +3,11 @@ using System.Collections.Generic;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using Welbetor.LS.ICM.CoreEngine.DataManager;
-using Welbetor.LS.ICM.DBManager;
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.FrameWorkService.Extention;
-using Welbetor.LS.ICM.GalaSoftMvvmLight;
 using Welbetor.LS.ICM.GlovalResource;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.Commands;
-using Welbetor.LS.ICM.OperationWindowICM.ViewModels.Features.SavingFeature;
-using Welbetor.LS.ICM.OperationWindowICM.ViewModels.TreeViews;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
-using Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
@@ -17,7 +16,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
-using Welbetor.LS.ICM.Util.MessageManager;
 using Welbetor.LS.ICM.OperationWindowICM;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using GalaSoft.MvvmLight.CommandWpf;
@@ -442,7 +440,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // carry a ProgressArg.
             switch ((this.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol.TimelapsSetting.TimelapseSelectType))
             {
-                case ETimelapseSelectType.Long:
+                case ETimelapseSelectType.Normal:
                     startOneFiledTime = System.DateTime.Now;
                     break;
                 case ETimelapseSelectType.Fast:
@@ -579,12 +577,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return;
             }
             // As with MainCommands, each assignment adds another set of handlers.
-            var pauseWaiting = measurementContextViewModel.MeasurementStatus.GetStatusObject(EMeasurementStatus.PauseWaiting);
+            var pauseWaiting = measurementContextViewModel.MeasurementStatus.GetStatusObject(EMeasurementStatus.Pausing);
             pauseWaiting.Entry += pauseWaiting_Entry;
             pauseWaiting.Exit += pauseWaiting_Exit;
             measurementContextViewModel.MeasurementStatus.GetStatusObject(EMeasurementStatus.Recording).Entry += recording_Entry;
             measurementContextViewModel.MeasurementStatus.GetStatusObject(EMeasurementStatus.Paused).Entry += paused_Entry;
-            var measurementIdling = measurementContextViewModel.MeasurementStatus.GetStatusObject(EMeasurementStatus.Idling);
+            var measurementIdling = measurementContextViewModel.MeasurementStatus.GetStatusObject(EMeasurementStatus.Idle);
             measurementIdling.Entry += idle_Entry;
             measurementIdling.Exit += idle_Exit;
             var measurementAnalyze = measurementContextViewModel.MeasurementStatus.GetStatusObject(EMeasurementStatus.Analyzing);
@@ -619,7 +617,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// </summary>
         private void recording_Entry(object sender, EventArgs e)
         {
-            if (MainViewModel.Current.MeasurementViewModel.RecordingMode == ERecordingMode.Recording)
+            if (MainViewModel.Current.MeasurementViewModel.RecordingMode == ERecordingMode.Rec)
             {
                 if (MainViewModel.Current.AutofocusConditionViewModel.SelectedLaserAFType.Item1 != LaserAFType.Prediction)
                 {
@@ -716,7 +714,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     switch (this.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol.TimelapsSetting.TimelapseSelectType)
                     {
-                        case ETimelapseSelectType.Long:
+                        case ETimelapseSelectType.Normal:
                             this.progressControlViewModel.CompletedJobCount++;
                             break;
                         case ETimelapseSelectType.Fast:
@@ -735,7 +733,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     }
                 }
 
-                if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Recording)
+                if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec)
                 {
                     DateTime nowTime = System.DateTime.Now;
 
@@ -804,7 +802,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// <param name="status">ステータス</param>
         public void UpdateParameterFromRecording(string status, bool isPreAF = false)
         {
-            if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Recording)
+            if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec)
             {
                 ImagingProtocol imagingProtocol = CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol;
                 // File info is only passed for Z stacks with more than one slice. Null hides the
@@ -815,25 +813,25 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 StartActions(status, true, true, imageFileInfo, isPreAF);
                 this.SetRecordingMaxJobCount();
             }
-            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.PreRecording)
+            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.PreRec)
             {
                 StartActions(status, true, false, null);
                 this.totalFieldCount = mainCommands.StartPreRecording.TotalFieldCount;
                 this.progressControlViewModel.MaxJobCount = totalFieldCount;
             }
-            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.CurrentAreaAcquisition)
+            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.CurrentArea)
             {
                 StartActions(status, true, false, null);
                 this.totalFieldCount = mainCommands.StartCurrentAreaAquision.TotalFieldCount;
                 this.progressControlViewModel.MaxJobCount = totalFieldCount;
             }
-            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.MapAquisition)
+            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Map)
             {
                 StartActions(status, true, false, null);
                 this.totalFieldCount = mainCommands.StartMapAcquision.TotalFieldCount;
                 this.progressControlViewModel.MaxJobCount = totalFieldCount;
             }
-            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Preview ||
+            else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.PreviewImage ||
                      measurementContextViewModel.RecordingMode.Status == ERecordingMode.BrightImageAcquisition ||
                      measurementContextViewModel.RecordingMode.Status == ERecordingMode.StandardCoatedPlateAcquisition)
             {
@@ -963,7 +961,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             // The remaining time counts down except when recording is paused or pausing and the
             // next time point is already due.
-            if (!((this.measurementContextViewModel.RecordingMode.Status == ERecordingMode.Recording) &&
+            if (!((this.measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec) &&
                   (this.measurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Paused ||
                    this.measurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Pausing) &&
                   nowTime >= this.nextTimeLapStartingDateTime))
@@ -1093,7 +1091,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public void UpdateRemainingTimeToRecording()
         {
             // Skipped while paused so the frozen estimate is kept.
-            if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Recording &&
+            if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec &&
                 measurementContextViewModel.MeasurementStatus.Status != EMeasurementStatus.Paused)
             {
                 //作業中のReRecording等を考慮して安全に実施するため
@@ -1144,7 +1142,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             
             switch (this.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol.TimelapsSetting.TimelapseSelectType)
             {
-                case ETimelapseSelectType.Long:
+                case ETimelapseSelectType.Normal:
                     calcedRemainingTime = this.CalcRemainingTimeToRecording(nowTime, jobIndex, jobCount, 0);
                     break;
                 case ETimelapseSelectType.Fast:
@@ -1281,12 +1279,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
 
             // & and && bind tighter than ||. This reads: forced, or (protocol valid and visibility
-            // changed), or standard coated plate, or (Preview and Bilevel).
+            // changed), or standard coated plate, or (Preview and ZStack).
             return isForceUpdate ||
                     this.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Valid & isChangeProgressVisibility ||
                     this.MeasurementContextViewModel.RecordingMode.Status == ERecordingMode.StandardCoatedPlateAcquisition ||
-                    this.MeasurementContextViewModel.RecordingMode.Status == ERecordingMode.Preview &&
-                    this.MeasurementContextViewModel.StackMode == Model.Models.StackMode.Bilevel;
+                    this.MeasurementContextViewModel.RecordingMode.Status == ERecordingMode.PreviewImage &&
+                    this.MeasurementContextViewModel.StackMode == Model.Models.StackMode.ZStack;
         }
         #endregion
     }

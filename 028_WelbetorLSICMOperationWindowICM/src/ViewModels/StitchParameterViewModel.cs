@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight;
-using Welbetor.LS.ICM.Model.Command;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 

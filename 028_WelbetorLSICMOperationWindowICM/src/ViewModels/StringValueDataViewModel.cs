@@ -1,5 +1,4 @@
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.OperationWindowICM.Util;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

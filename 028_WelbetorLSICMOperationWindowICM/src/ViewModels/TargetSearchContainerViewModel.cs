@@ -6,7 +6,6 @@ using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models;
-using Welbetor.LS.ICM.Logger;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

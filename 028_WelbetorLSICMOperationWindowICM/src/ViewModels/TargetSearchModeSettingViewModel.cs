@@ -6,16 +6,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Collections.ObjectModel;
-using Welbetor.LS.ICM.Util.Utilities;
-using Welbetor.LS.ICM.Device.Interface;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using GalaSoft.MvvmLight;
-using Welbetor.LS.ICM.FrameworkService;
-using Welbetor.LS.ICM.Logger;
-using Welbetor.LS.ICM.Util.Primitive;
 using System.Windows.Threading;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

@@ -102,7 +102,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             SubStatus = subStatus;
             // Local values always update. The base view updates only when forced or while the
             // measurement is running.
-            if (forceUpdate || MeasurementStatus == EMeasurementStatus.Running)
+            if (forceUpdate || MeasurementStatus == EMeasurementStatus.Recording)
             {
                 // A forced update sends an empty job message; otherwise the job message is null.
                 var jobMessage = forceUpdate ? "" : null;

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.ModelData.Schema.Services;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.FrameWorkService;
 using System.Linq;

@@ -4,14 +4,11 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Util.Primitive;
 using System.Windows.Threading;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using GalaSoft.MvvmLight;
-using Welbetor.LS.ICM.Util.Utilities;
 using Welbetor.LS.ICM.Model.Primitive;
-using Welbetor.LS.ICM.Logger;
 using Welbetor.LS.ICM.Models;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
@@ -131,12 +128,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// measurementViewModel must be set before this is read, and both status handlers below
         /// raise its change.
         /// </summary>
-        public bool IsEnable => this.measurementViewModel.IsIdle && this.OperationMode == EOperationMode.None;
+        public bool IsEnable => this.measurementViewModel.IsIdle && this.OperationMode == EOperationMode.Manual;
 
         /// <summary>
-        /// A missing context counts as EOperationMode.None.
+        /// A missing context counts as EOperationMode.Manual.
         /// </summary>
-        public EOperationMode OperationMode => this.MeasurementContextViewModel?.OperationMode.Status ?? EOperationMode.None;
+        public EOperationMode OperationMode => this.MeasurementContextViewModel?.OperationMode.Status ?? EOperationMode.Manual;
 
 
         /// <summary>

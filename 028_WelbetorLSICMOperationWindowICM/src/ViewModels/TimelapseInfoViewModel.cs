@@ -62,9 +62,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public bool HasSource { get { return source != null; } }
 
-        public bool IsNormalMode { get { return (Source != null) && (Source.TimelapseSelectType == ETimelapseSelectType.NormalTimelapse); } }
+        public bool IsNormalMode { get { return (Source != null) && (Source.TimelapseSelectType == ETimelapseSelectType.Normal); } }
 
-        public bool IsFastTimeMode { get { return (Source != null) && (Source.TimelapseSelectType == ETimelapseSelectType.FastTime); } }
+        public bool IsFastTimeMode { get { return (Source != null) && (Source.TimelapseSelectType == ETimelapseSelectType.Fast); } }
 
         /// <summary>
         /// One iteration or fewer is a single acquisition, so it is not shown as a time-lapse even
@@ -221,7 +221,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// asynchronously, so it arrives later and in posting order. Foreground threads raise
         /// directly, and so does any thread when there is no Application.
         /// </summary>
-        protected override void RaisePropertyChanged(string name)
+        public override void RaisePropertyChanged(string name)
         {
             // Background スレッドの場合はUIスレッドで処理する
             if (Application.Current != null &&

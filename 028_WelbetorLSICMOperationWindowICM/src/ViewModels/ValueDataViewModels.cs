@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text;
-using Welbetor.LS.ICM.OperationWindowICM.Utility;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using System.Xml.Linq;
-using Model.Connector;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

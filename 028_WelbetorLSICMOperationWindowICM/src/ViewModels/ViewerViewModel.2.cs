@@ -280,10 +280,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// </summary>
         private bool IsMeasurementStatusIdelOrNull()
         {
-            // A null view model counts as idle. Idle means PreMeasurement or AfterMeasurement
-            // only.
+            // A null view model counts as idle. Idle is the state before and after a measurement
+            // alike.
             if (MeasurementViewModel == null) return true;             //viewModelがnullの場合の対処
-            return MeasurementViewModel.MeasurementStatus == EMeasurementStatus.AfterMeasurement || MeasurementViewModel.MeasurementStatus == EMeasurementStatus.PreMeasurement;
+            return MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Idle;
         }
 
         /// <summary>
@@ -591,7 +591,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     .GetZStackSlicesWellAreaIndex(this.W_Current, this.A_Current);
                 return;
             }
-            if(measurementContextViewModel.StackMode==StackMode.Single)
+            if(measurementContextViewModel.StackMode==StackMode.Snap)
             {
                 Z_Max =1;
                 // This area version also resets Z_Current to 1 directly. The field version leaves
@@ -622,7 +622,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     .GetZStackSlicesWellFieldIndex(this.W_Current, this.F_Current);
                 return;
             }
-            if (measurementContextViewModel.StackMode == StackMode.Single)
+            if (measurementContextViewModel.StackMode == StackMode.Snap)
             {
                 // Z_Current is not set here and is clamped only through the Z_Max setter while
                 // idle.

@@ -5,33 +5,18 @@ using System.Linq;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Welbetor.LS.ICM.Common;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.Model.JobResource;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.ModelData.Schema.R103;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
-using Welbetor.LS.ICM.OperationWindowICM.Consts;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
-using Welbetor.LS.ICM.OperationWindowICM.Windows;
-using Welbetor.LS.ICM.Util.Network;
-using Welbetor.LS.ICM.View.Elements;
-using Welbetor.LS.ICM.View.Interface;
-using Welbetor.LS.ICM.View.Models;
-using Welbetor.LS.ICM.OperationWindowICM.Common;
-using Welbetor.LS.ICM.MeasurementMetaDataManager.MetaData.Common;
-using Welbetor.LS.ICM.DBManager.MySql;
-using Welbetor.LS.Framework.Interface;
 using Application = System.Windows.Application;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using Welbetor.LS.ICM.Util.StartupProcess;
 using Welbetor.LS.ICM.Model.Primitive;
-using Welbetor.LS.ICM.OperationWindowICM.Exceptions;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
@@ -277,7 +262,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         ViewZImageType = ZImageType.SUM;
                         break;
                     default:
-                        ViewZImageType = ZImageType.Single;
+                        ViewZImageType = ZImageType.Slice;
                         break;
                 }
             }

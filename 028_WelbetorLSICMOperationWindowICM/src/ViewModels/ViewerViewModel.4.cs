@@ -9,20 +9,15 @@ using System.Windows.Threading;
 using GalaSoft.MvvmLight.Command;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Model.Commands;
-using Welbetor.LS.ICM.Model.Core.Resources;
-using Welbetor.LS.ICM.Model.HelperClasses;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.Model.TableModel;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.Commands;
-using Welbetor.LS.ICM.OperationWindowICM.Models;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Views.InfragisticsView.Controls;
-using LocRes = Welbetor.LS.ICM.OperationWindowICM.Properties.Resources;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
@@ -695,7 +690,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return false;
             // Opening is allowed while measuring with recording on, or in either result mode, and
             // only with a non-empty folder.
-            if ((ViewerMode == ViewerMode.Measuring && MeasurementContextViewModel.RecordingMode.Status != ERecordingMode.Off) ||
+            if ((ViewerMode == ViewerMode.Measuring && MeasurementContextViewModel.RecordingMode.Status != ERecordingMode.Undetermined) ||
                 (ViewerMode == ViewerMode.MeasurementResult || ViewerMode == ViewerMode.MeasurementResultOffline))
             {
                 return ImageExportSetting.OutputFolder != null && ImageExportSetting.OutputFolder != "";
@@ -816,7 +811,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
                                 // The Z index is passed only when the view shows a single Z plane;
                                 // otherwise 0 is sent.
-                                this.ReportMaker.SaveImage(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Z ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
+                                this.ReportMaker.SaveImage(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Slice ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
                             }
                         },
                         {ViewerTabSelection.ZStack,
@@ -828,25 +823,25 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         {ViewerTabSelection.Channel,
                             (bmp) => {
 
-                                this.ReportMaker.SaveChannel(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Z ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
+                                this.ReportMaker.SaveChannel(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Slice ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
                             }
                         },
                         {ViewerTabSelection.Area,
                             (bmp) => {
-                                this.ReportMaker.SaveImageArea(bmp, W_Enabled_Current, A_Current, viewZImageType == ZImageType.Z ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
+                                this.ReportMaker.SaveImageArea(bmp, W_Enabled_Current, A_Current, viewZImageType == ZImageType.Slice ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
                             }
                         },
                         {ViewerTabSelection.WellPlate,
                             (bmp) => {
 
-                                this.ReportMaker.SaveWellPlate(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Z ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
+                                this.ReportMaker.SaveWellPlate(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Slice ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
                             }
                         },
                         { ViewerTabSelection.Thumbnail,
                             (bmp) => {
                                 // Thumbnail captures are saved through the same SaveWellPlate call
                                 // as the well plate tab.
-                                this.ReportMaker.SaveWellPlate(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Z ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
+                                this.ReportMaker.SaveWellPlate(bmp, W_Enabled_Current, F_Current, viewZImageType == ZImageType.Slice ? Z_Current : 0, T_Current, viewZImageType, ImageExportSetting);
                             }
                         },
                     };
@@ -869,7 +864,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (this.ViewerMode == ViewerMode.Measuring
                 && this.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Idle)
             {
-                return this.MeasurementViewModel.RecordingMode != ERecordingMode.Off;
+                return this.MeasurementViewModel.RecordingMode != ERecordingMode.Undetermined;
             }
             return false;
         }

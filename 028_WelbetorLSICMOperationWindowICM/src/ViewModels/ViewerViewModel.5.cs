@@ -3,48 +3,26 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Welbetor.LS.ICM.CoreEngine.Models;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Acquisition = Welbetor.LS.ICM.Models.ModelData.Schema.Acquisition;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Model.Primitive;
-using OvalArea = Welbetor.LS.ICM.CoreEngine.Models.EI.OvalArea;
 using System.Windows.Threading;
 using System.Windows;
-using Welbetor.LS.ICM.OperationWindowICM.Ima;
 using PointF = System.Drawing.PointF;
-using Welbetor.LS.ICM.Model.Locator;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Util;
-using Welbetor.LS.ICM.OperationWindowICM.Views.MeasurementOption;
-using Welbetor.LS.ICM.EngineeringTool.Models.OutputData;
-using Welbetor.LS.ICM.EngineeringTool.Models.Base;
-using Welbetor.LS.ICM.OperationWindowICM.MeasurementError;
-using EM = Welbetor.LS.ICM.OperationWindowICM.MeasurementError.Error.ErrorDetailsMessage;
-using Welbetor.LS.ICM.FrameWorkService.Exceptions;
 using Microsoft.Win32;
 using System.IO.Compression;
-using Welbetor.LS.ICM.PreferencesView.Settings;
-using static Welbetor.LS.ICM.OperationWindowICM.ViewModels.ViewerModel.ImageInfoForPiP;
-using Welbetor.LS.ICM.Devices.CellSampler;
-using Welbetor.LS.ICM.CoreEngine.Models.Timing;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using static Welbetor.LS.ICM.PreferencesView.Settings.InspectionDefinitionParameter;
-using Welbetor.LS.ICM.InfragisticsView.OverlayPanel.EventArgs;
-using Welbetor.LS.ICM.CoreEngine.Imaging;
 using System.IO;
-using Welbetor.LS.ICM.CoreEngine.Enums;
 using System.Threading;
-using Welbetor.LS.ICM.OperationWindowICM.Views.ImageAnalysis;
-using Welbetor.LS.ICM.Devices.CameraBase;
-using Welbetor.LS.ICM.ViewData;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
@@ -366,7 +344,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 return true;
             }
-            return MeasurementViewModel is { MeasurementStatus: Models.EMeasurementStatus.Stoped, RecordingMode: not Models.ERecordingMode.None };
+            return MeasurementViewModel is { MeasurementStatus: Model.Models.EMeasurementStatus.Idle, RecordingMode: not Model.Models.ERecordingMode.Undetermined };
         }
         public void UpdateCameraParams()
         {
@@ -503,7 +481,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 return true;
             }
-            return MeasurementViewModel is { MeasurementStatus: Models.EMeasurementStatus.Stoped, RecordingMode: not Models.ERecordingMode.None };
+            return MeasurementViewModel is { MeasurementStatus: Model.Models.EMeasurementStatus.Idle, RecordingMode: not Model.Models.ERecordingMode.Undetermined };
         }
         #endregion
         #region ExportMicoroscopeSnapShotCommand
@@ -623,10 +601,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return true;
             }
             if (ViewerMode == ViewerMode.Measurement &&
-                MeasurementViewModel.MeasurementStatus == Models.EMeasurementStatus.Stoped &&
-                (MeasurementViewModel.RecordingMode == Models.ERecordingMode.Single ||
-                 MeasurementViewModel.RecordingMode == Models.ERecordingMode.Recording ||
-                 MeasurementViewModel.RecordingMode == Models.ERecordingMode.AutoFocus))
+                MeasurementViewModel.MeasurementStatus == Model.Models.EMeasurementStatus.Idle &&
+                (MeasurementViewModel.RecordingMode == Model.Models.ERecordingMode.Single ||
+                 MeasurementViewModel.RecordingMode == Model.Models.ERecordingMode.Rec ||
+                 MeasurementViewModel.RecordingMode == Model.Models.ERecordingMode.AutoFocus))
             {
                 return true;
             }

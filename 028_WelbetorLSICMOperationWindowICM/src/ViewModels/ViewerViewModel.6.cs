@@ -10,16 +10,10 @@ using GalaSoft.MvvmLight;
 
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.ImageLib.OBJECT;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
-using Welbetor.LS.ICM.EngineeringTool.Common;
-using Welbetor.LS.ICM.EngineeringTool.Dialogs;
-using Welbetor.LS.ICM.EngineeringTool.ViewModel;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.CellPathfinderView.ViewModel;
-using Welbetor.LS.ICM.FrameWorkService.Messages;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
@@ -55,11 +49,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 // For MIP or sum views the cursor carries no Z index and instead flags the
                 // projection wanted. At most one of Mip and Sum is set.
-                if(viewZImageType != ZImageType.OriginalImage)
+                if(viewZImageType != ZImageType.Slice)
                 {
                     localCursor.Zindex = null;
-                    localCursor.Mip = viewZImageType == ZImageType.MipImage ? true : false;
-                    localCursor.Sum = viewZImageType == ZImageType.SumImage ? true : false;
+                    localCursor.Mip = viewZImageType == ZImageType.MIP ? true : false;
+                    localCursor.Sum = viewZImageType == ZImageType.SUM ? true : false;
                 } else
                 {
                     localCursor.Zindex = cursor.Zindex;
@@ -131,11 +125,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (IsSuspendLiveImageUpdatedEvent) return;
 
             YCVImage image;
-            if (viewZImageType == ZImageType.MipImage && TabSelection != ViewerTabSelection.ZStack)
+            if (viewZImageType == ZImageType.MIP && TabSelection != ViewerTabSelection.ZStack)
             {
                 image = MeasurementPreviewData.ChannelImageStacks[e.FootPrintCursor.CurrentChannel.Number].MipImage;
             }
-            else if (viewZImageType == ZImageType.SumImage && TabSelection != ViewerTabSelection.ZStack)
+            else if (viewZImageType == ZImageType.SUM && TabSelection != ViewerTabSelection.ZStack)
             {
                 image = MeasurementPreviewData.ChannelImageStacks[e.FootPrintCursor.CurrentChannel.Number].SumImage;
             }
@@ -185,7 +179,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     else if (tabSelection == ViewerTabSelection.Area)
                     {
                         // The area tab is refreshed only while recording is not stopped.
-                        if (MeasurementViewModel.RecordingMode != ERecordingMode.Stopped)
+                        if (MeasurementViewModel.RecordingMode != ERecordingMode.Undetermined)
                         {
                             AreaViewerViewModel.LiveImageUpdate(e.FootPrintCursor);
                         }
@@ -225,7 +219,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 Z_Max = e.FootPrintCursor.Z_Count;
                 cursor.IsPreviewMode = true;
             }
-            else if (MeasurementContextViewModel.StackMode == StackMode.OneSlice || this.MeasurementViewModel.RecordingMode == ERecordingMode.Both)
+            else if (MeasurementContextViewModel.StackMode == StackMode.Snap || this.MeasurementViewModel.RecordingMode == ERecordingMode.Both)
             {
                 Z_Max = 1;
                 cursor.IsPreviewMode = true;
@@ -301,7 +295,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            if (viewZImageType != ZImageType.OriginalImage)
+                            if (viewZImageType != ZImageType.Slice)
                             {
                                 EnableDataBaseZ = false;
                             }
@@ -359,7 +353,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
                 else
                 {
-                    if (viewZImageType != ZImageType.OriginalImage)
+                    if (viewZImageType != ZImageType.Slice)
                     {
                         EnableDataBaseZ = false;
                     }

@@ -429,7 +429,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         // ZSeries keep their defaults.
                         if (isReadRegion)
                         {
-                            if (measurement.Protocol.MeasurementProtocol.AnalysisProtocol != null && MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != Welbetor.LS.ICM.Model.Models.EAnalysisMode.None)
+                            if (measurement.Protocol.MeasurementProtocol.AnalysisProtocol != null && MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != Welbetor.LS.ICM.Model.Models.EAnalysisMode.Undetermined)
                             {
                                 var listRegion = this.GetYRegions(cursor, measurement.Protocol.MeasurementProtocol.AnalysisProtocol.ObjectDetectSettingList);
                                 result.Regions = listRegion;
@@ -445,7 +445,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // Region reading is also skipped when no measurement is loaded.
                 if (isReadRegion && measurement != null)
                 {
-                    if (measurement.Protocol.MeasurementProtocol.AnalysisProtocol != null && MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != Welbetor.LS.ICM.Model.Models.EAnalysisMode.None)
+                    if (measurement.Protocol.MeasurementProtocol.AnalysisProtocol != null && MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != Welbetor.LS.ICM.Model.Models.EAnalysisMode.Undetermined)
                     {
                         var listRegion = this.GetYRegions(cursor, measurement.Protocol.MeasurementProtocol.AnalysisProtocol.ObjectDetectSettingList);
                         result.Regions = listRegion;

@@ -9,10 +9,8 @@ using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Welbetor.LS.ICM.OperationWindowICM.Properties;
 using System.Windows.Controls.Primitives;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.Model.Models.Function;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System.Windows.Media.Animation;
 using Welbetor.LS.ICM.Models.ModelData.Data;
@@ -35,24 +33,24 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
 
         /// <summary>
-        /// Maps a view type to the ZTarget values it shows. 2D covers both None and Focus.
+        /// Maps a view type to the ZTarget values it shows. Slice covers both AllData and CenterOne.
         /// </summary>
         public static Dictionary<ZImageType, ZTargetType[]> viewZImageConvertZTargetTypeDic = new Dictionary<ZImageType, ZTargetType[]> 
         { 
-            {ZImageType.TwoD, new ZTargetType[]{ZTargetType.None, ZTargetType.Focus}},
-            {ZImageType.Mip, new ZTargetType[]{ZTargetType.Mip}},
-            {ZImageType.Sum, new ZTargetType[]{ZTargetType.Sum}}
+            {ZImageType.Slice, new ZTargetType[]{ZTargetType.AllData, ZTargetType.CenterOne}},
+            {ZImageType.MIP, new ZTargetType[]{ZTargetType.MIP}},
+            {ZImageType.SUM, new ZTargetType[]{ZTargetType.Sum}}
         };
         /// <summary>
-        /// Reverse of the map above, and both must stay in sync. None and Focus both map back to
-        /// 2D.
+        /// Reverse of the map above, and both must stay in sync. AllData and CenterOne both map back to
+        /// Slice.
         /// </summary>
         public static Dictionary<ZTargetType, ZImageType> viewZTargetConvertZImageTypeDic = new Dictionary<ZTargetType, ZImageType>
         {
-            {ZTargetType.None, ZImageType.TwoD },
-            {ZTargetType.Focus, ZImageType.TwoD },
-            {ZTargetType.Mip, ZImageType.Mip },
-            {ZTargetType.Sum, ZImageType.Sum }
+            {ZTargetType.AllData, ZImageType.Slice },
+            {ZTargetType.CenterOne, ZImageType.Slice },
+            {ZTargetType.MIP, ZImageType.MIP },
+            {ZTargetType.Sum, ZImageType.SUM }
         };
 
         /// <summary>
@@ -237,7 +235,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             try
             {
 
-                bool isAnalysisMode = MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != EAnalysisMode.Manual;
+                bool isAnalysisMode = MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != EAnalysisMode.PastAnalyze;
                 if (measurement.RecordingItems.ImageDatabase != null)
                 {
                     // Unset Mip or Sum flags count as false. When both are set, MIP takes
@@ -310,12 +308,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private ViewerImageData DataBaseAccessImageView(ImageCursor cursor_local)
         {
-            if (viewZImageType != ZImageType.TwoD)
+            if (viewZImageType != ZImageType.Slice)
             {
                 // A projection covers all z planes, so no single z index is set.
                 cursor_local.Zindex = null;
-                cursor_local.Mip = viewZImageType == ZImageType.Mip;
-                cursor_local.Sum = viewZImageType == ZImageType.Sum;
+                cursor_local.Mip = viewZImageType == ZImageType.MIP;
+                cursor_local.Sum = viewZImageType == ZImageType.SUM;
             }
             else
             {
@@ -335,11 +333,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private ViewerImageData DataBaseAccessChannel(ImageCursor cursor_local)
         {
-            if (viewZImageType != ZImageType.TwoD)
+            if (viewZImageType != ZImageType.Slice)
             {
                 cursor_local.Zindex = null;
-                cursor_local.Mip = viewZImageType == ZImageType.Mip;
-                cursor_local.Sum = viewZImageType == ZImageType.Sum;
+                cursor_local.Mip = viewZImageType == ZImageType.MIP;
+                cursor_local.Sum = viewZImageType == ZImageType.SUM;
             }
             else
             {
@@ -355,11 +353,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (AreaViewerViewModel.ShowIndexes.Count == 0)
                 return null;
 
-            if (viewZImageType != ZImageType.TwoD)
+            if (viewZImageType != ZImageType.Slice)
             {
                 cursor_local.Zindex = null;
-                cursor_local.Mip = viewZImageType == ZImageType.Mip;
-                cursor_local.Sum = viewZImageType == ZImageType.Sum;
+                cursor_local.Mip = viewZImageType == ZImageType.MIP;
+                cursor_local.Sum = viewZImageType == ZImageType.SUM;
             }
             else
             {
@@ -397,11 +395,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private ViewerImageData DataBaseAccessWellPlate(ImageCursor cursor_local, int i)
         {
-            if (viewZImageType != ZImageType.TwoD)
+            if (viewZImageType != ZImageType.Slice)
             {
                 cursor_local.Zindex = null;
-                cursor_local.Mip = viewZImageType == ZImageType.Mip;
-                cursor_local.Sum = viewZImageType == ZImageType.Sum;
+                cursor_local.Mip = viewZImageType == ZImageType.MIP;
+                cursor_local.Sum = viewZImageType == ZImageType.SUM;
             }
             else
             {
@@ -452,11 +450,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private ViewerImageData DataBaseAccessThumbnail(ImageCursor cursor_local, int index)
         {
-            if (viewZImageType != ZImageType.TwoD)
+            if (viewZImageType != ZImageType.Slice)
             {
                 cursor_local.Zindex = null;
-                cursor_local.Mip = viewZImageType == ZImageType.Mip;
-                cursor_local.Sum = viewZImageType == ZImageType.Sum;
+                cursor_local.Mip = viewZImageType == ZImageType.MIP;
+                cursor_local.Sum = viewZImageType == ZImageType.SUM;
             }
             else
             {

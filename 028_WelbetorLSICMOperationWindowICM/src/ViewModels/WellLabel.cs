@@ -1,15 +1,6 @@
 using GalaSoft.MvvmLight;
-using Welbetor.LS.ICM.ImageProcessing.ImageDataAccess;
 using Welbetor.LS.ICM.Model.Primitive;
-using Welbetor.LS.ICM.Analysis.Engine.Core.EnvironmentSetting;
-using Welbetor.LS.ICM.Analysis.Engine.Core.ExecutSetting;
-using Welbetor.LS.ICM.Analysis.Engine.Lib.Core.Constant;
-using Welbetor.LS.ICM.Analysis.Engine.Lib.Core.ObjectModel;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.Measurement.Protocol.Analysis;
-using Welbetor.LS.ICM.Models.Measurement.Recording;
-using Welbetor.LS.ICM.OperationWindowICM.CommandHelpers;
-using Welbetor.LS.ICM.OperationWindowICM.DataModel;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Model.Models;
 

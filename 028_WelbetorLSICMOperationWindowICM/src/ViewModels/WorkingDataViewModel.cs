@@ -1,7 +1,7 @@
 using GalaSoft.MvvmLight;
 using System;
 using System.Collections.Generic;
-using Welbetor.LS.ICM.Model.Models.Analysis;
+using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

@@ -67,7 +67,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             set { zStackPositions = value; }
         }
 
-        public IntensityProfire IntensityProfire { get; set; }
+        public IntensityProfire IntensityProfire { get; set; } = new IntensityProfire();
+
+        private ZSearchSettingViewModel zSearchSettingViewModel;
+        /// <summary>
+        /// The range, slices and acquisition parameters the sample Z search uses. Made on first
+        /// use, once the main view model exists.
+        /// </summary>
+        public ZSearchSettingViewModel ZSearchSettingViewModel
+        {
+            get { return zSearchSettingViewModel ?? (zSearchSettingViewModel = new ZSearchSettingViewModel()); }
+        }
         
         public MeasurementViewModel MeasurementViewModel
         {
@@ -377,7 +387,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
         }
 
-        public Commands MainCommands => MainViewModel.Current.MainCommands;
+        public Commands.MainCommands MainCommands => MainViewModel.Current.MainCommands;
 
         private DelegateCommand setRangeCommand;
         public ICommand SetRangeCommand
@@ -497,13 +507,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return;
             }
 
-            Point p = FitToGUISize(aI, minC, aZ, minZ, max, height);
+            Point centerP = FitToGUISize(aI, minC, aZ, minZ, max, height);
             ZCenter =
                 new ZPosInfo
                 {
                     ZPosition_um = max.X,
                     Contrast_pct = max.Y,
-                    GuiPosY = p.Y
+                    GuiPosY = centerP.Y
                 };
 
             IsCenterSetButtonEnabled = true;

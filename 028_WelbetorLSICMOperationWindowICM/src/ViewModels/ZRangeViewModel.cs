@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Welbetor.LS.ICM.Correction.Lens;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
@@ -56,6 +55,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             this.zRangeAlias = zRangeAlias;
             previewTimer = new ParameterCacheTimer(DoPreviewAcquisitionOnPositionChanged_Main) { WaitTime = 30 };
+            // The Z profile of the sample Z search belongs to this range: its centre and range
+            // buttons move this range.
+            ZProfileViewModel = new ZProfileViewModel { SetNewCenter = center => CenterAbs_um = center, SetNewRange = range => Range_um = range };
         }
 
         public ZSetting Source { get { return zRangeAlias.Target; } }
@@ -407,7 +409,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             get
             {
                 return !IsEnabledOnIdle ? false
-                    : MeasurementSetting.TimelapsSetting.TimelapseSelectType != ETimelapseSelectType.TimeInterval;
+                    : MeasurementSetting.TimelapsSetting.TimelapseSelectType != ETimelapseSelectType.Fast;
             }
         }
 
@@ -528,10 +530,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 var coordinateSystemPrev = coordinateSystem;
                 // AF coordinates are chosen only when AF is available, a lens is set and its AF
                 // origin is above zero.
-                var coordinateSystemNext = IsAfAbailable && CurrentObjectiveLens != null && AfOriginZeroOrg_um > 0 ? ECoordinateSystem.AF : ECoordinateSystem.Observ;
+                var coordinateSystemNext = IsAfAbailable && CurrentObjectiveLens != null && AfOriginZeroOrg_um > 0 ? ECoordinateSystem.FromAFGlassSurface : ECoordinateSystem.FromObservOrgin;
                 // The stored system is set only while it is still NA. Later lens changes only
                 // compare the new choice with it.
-                if (coordinateSystem == ECoordinateSystem.NA) coordinateSystem = coordinateSystemNext;
+                if (coordinateSystem == ECoordinateSystem.Uninitialized) coordinateSystem = coordinateSystemNext;
 
                 RaisePropertyChanged("CurrentObjectiveLens");
 
@@ -1362,7 +1364,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                             var modelName = MainCommands.MeasurementViewModel.CurrentObjectiveLens.ProductName;
                             var hasValue = ZProperStepDic.HasValue(modelName, ZProperStepMode);
 
-                            return isEnbledEquipState && hasValue && MeasurementSetting.TimelapsSetting.TimelapseSelectType != ETimelapseSelectType.TimeInterval;
+                            return isEnbledEquipState && hasValue && MeasurementSetting.TimelapsSetting.TimelapseSelectType != ETimelapseSelectType.Fast;
                         });
                 }
                 return zStepSetProperlyCommand;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.LCS;
 using Welbetor.LS.ICM.Model.Models.R104;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;

@@ -9,6 +9,14 @@ namespace Welbetor.LS.ICM.ImageLib.ImageProcessing
     public class Stitcher
     {
         /// <summary>
+        /// 付帯情報の ROI が有効で、切り出してタイルに貼り合わせられる画像か
+        /// </summary>
+        public static bool IsStitchEnabledImage(ImageDescription description)
+        {
+            return description != null && description.IsRoiEnabled;
+        }
+
+        /// <summary>
         /// ROI が有効なら、その範囲を切り出した新しい画像を返す(付帯情報は引き継ぐ)。
         /// 無効なら元の画像の複製を返す。
         /// </summary>

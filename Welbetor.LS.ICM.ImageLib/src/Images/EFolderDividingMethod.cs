@@ -8,5 +8,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 #pragma warning disable 1591
         None,
 #pragma warning restore 1591
+        /// <summary>時点ごとに続き番号のフォルダに分ける</summary>
+        Serial,
+        /// <summary>フィールドごとのフォルダに分ける</summary>
+        Separate,
+        /// <summary>ウェルごとのフォルダに分ける</summary>
+        WellSeparate,
     }
 }

@@ -13,5 +13,23 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>タイムポイント(1 始まり)</summary>
         public int? TimePointIndex { get; set; }
+
+        /// <summary> 撮像するウェルの中の位置(1 始まり) </summary>
+        public int? WellIndex { get; set; }
+
+        /// <summary> Z スライスの位置(1 始まり) </summary>
+        public int? Zindex { get; set; }
+
+        /// <summary> Z スライスの数 </summary>
+        public int? ZMax { get; set; }
+
+        /// <summary> 最大値投影(MIP)の画像を指す </summary>
+        public bool Mip { get; set; }
+
+        /// <summary> 積算投影(SUM)の画像を指す </summary>
+        public bool Sum { get; set; }
+
+        /// <summary> プレビュー(保存前)の画像を指す </summary>
+        public bool IsPreviewMode { get; set; }
     }
 }

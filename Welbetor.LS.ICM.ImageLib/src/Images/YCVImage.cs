@@ -73,5 +73,15 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// 画像の付帯情報
         /// </summary>
         public ImageDescription Description { get; set; }
+
+        /// <summary>
+        /// 画素データを複製した画像を作る(付帯情報は同じものを参照する)
+        /// </summary>
+        public virtual object Clone()
+        {
+            var clone = (YCVImage)this.MemberwiseClone();
+            clone.data = this.data == null ? null : (ushort[])this.data.Clone();
+            return clone;
+        }
     }
 }

@@ -25,6 +25,14 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         }
 
         /// <summary>
+        /// TIFF ファイルを元の大きさのまま読む(付帯情報を含む)
+        /// </summary>
+        public static YCVImage LoadFromTiffFileOrg(string path)
+        {
+            return TiffFile.Read(path, out _);
+        }
+
+        /// <summary>
         /// TIFF ファイルを読み、縦横を scale 倍にする。縮小は 1/scale 画素四方の平均
         /// (例: scale 0.5 で 2x2 画素の平均)、拡大は近い画素の値。
         /// </summary>

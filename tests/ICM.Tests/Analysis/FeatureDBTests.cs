@@ -74,8 +74,7 @@ namespace ICM.Tests.Analysis
         public void ObjectsWithoutLinks_AreRemovedWithTheirLinkRows()
         {
             var protocol = NucleusProtocol();
-            protocol.ObjectLinkSetting = new ObjectLinkSetting() { Name = "Cell", Caption = "Cell" };
-            protocol.ObjectLinkSetting.SubLinkSetting.Add(new SubLinkSetting() { LinkNode = "Nucleus", Relationship = RelationshipType.OneToOne });
+            protocol.ObjectLinkSetting = new ObjectLinkSetting() { Name = "Cell", Caption = "Cell", Root = new RootLinkSetting() { Name = "Nucleus", TrgetNode = "Nucleus" } };
             using (var db = FeatureDB.Create(path))
             {
                 Assert.True(db.Initialize(protocol).Result);

@@ -8,7 +8,7 @@ using Xunit;
 namespace ICM.Tests.CoreEngine
 {
     /// <summary>
-    /// TimeLapseWorker2 runs the time-lapse jobs, each job's steps on a worker thread.
+    /// TimeLapseWorker runs the time-lapse jobs, each job's steps on a worker thread.
     /// </summary>
     [Collection("Provider")]
     public class TimeLapseWorkerTests
@@ -37,10 +37,10 @@ namespace ICM.Tests.CoreEngine
         /// the run. The interval is long, so no job waits for the timer (which needs a running
         /// dispatcher).
         /// </summary>
-        private void Run(Action<TimeLapseWorker2> setUp)
+        private void Run(Action<TimeLapseWorker> setUp)
         {
             var ended = new ManualResetEventSlim();
-            var worker = new TimeLapseWorker2 { Interval = TimeSpan.FromHours(1) };
+            var worker = new TimeLapseWorker { Interval = TimeSpan.FromHours(1) };
             worker.BlockingWork = () => Log("blocking");
             worker.Completed += (s, e) => { Log("completed"); ended.Set(); };
             setUp(worker);

@@ -119,6 +119,12 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
         private List<Job> timelapseJobs;
 
         private TimeSpan interval;//JOBとJOBの間の指定時間。この時間になったら次回のJOBの実行に入る
+
+        public void ResetStatus()
+        {
+            this.processingStatus = EProcessingStatus.Idle;
+        }
+
         /// <summary>
         /// コンストラクタ
         /// </summary>

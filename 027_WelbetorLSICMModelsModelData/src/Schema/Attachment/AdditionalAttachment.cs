@@ -20,6 +20,30 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> スライド4枚用の ID </summary>
         public const string ID_4Slide = "4Slide";
 
+        /// <summary> ステージ中心に置くスライド治具の ID </summary>
+        public const string ID_Center_Slide_Jig = "CenterSlideJig";
+
+        /// <summary> 左側のディッシュ治具の ID </summary>
+        public const string ID_Left_Dish_Jig = "LeftDishJig";
+
+        /// <summary> 右側のスライド治具の ID </summary>
+        public const string ID_Right_Slide_Jig = "RightSlideJig";
+
+        /// <summary> 清掃用アタッチメントの ID </summary>
+        public const string ID_Cleaning = "Cleaning";
+
+        /// <summary> 左側のディッシュ治具(CQV 用)の ID </summary>
+        public const string ID_Left_Dish_Jig_CQV = "LeftDishJigCQV";
+
+        /// <summary> ステージ中心に置くスライド治具(CQV 用)の ID </summary>
+        public const string ID_Center_Slide_Jig_CQV = "CenterSlideJigCQV";
+
+        public static bool IsCenterSlideJigID(string id) => id == ID_Center_Slide_Jig;
+
+        public static bool IsLeftDishJigID(string id) => id == ID_Left_Dish_Jig;
+
+        public static bool IsRightSlideJigID(string id) => id == ID_Right_Slide_Jig;
+
         /// <summary> 定義の版 </summary>
         private const string Version = "1.0";
 

@@ -23,6 +23,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public override ESampleContainerType ContainerType { get { return ESampleContainerType.Dish; } }
 
+        /// <summary> 観察できる円(底面のガラス窓)の直径[mm] </summary>
+        public decimal ObservableCircleDiameter_mm { get; set; }
+
         /// <summary>
         /// 治具の定義かどうか。治具は装置に固定のため、既定定義ファイルを常に最新の値で書き直す。
         /// </summary>
@@ -42,6 +45,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             dish.Depth_mm = 10m;
             dish.LeftMargin_mm = dish.TopMargin_mm = diameter_mm / 2;
             dish.WellTopWidth_mm = dish.WellTopHeight_mm = dish.WellBottomWidth_mm = dish.WellBottomHeight_mm = windowDiameter_mm;
+            dish.ObservableCircleDiameter_mm = windowDiameter_mm;
             dish.WellShape = ShapeType.Round;
             dish.SampleThickness_mm = dish.CoverGlassThickness_mm = bottomThickness_mm;
             dish.Material = material;

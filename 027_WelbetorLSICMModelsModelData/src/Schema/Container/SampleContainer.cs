@@ -141,6 +141,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public bool DoStageCenterCorrection { get; set; }
 
         /// <summary>
+        /// 装着した容器の底面のオフセットを AF で測ったか(保存しない。AF で補正した値を破棄すると false)
+        /// </summary>
+        [XmlIgnore]
+        public bool IsBottomOffsetMeasured { get; set; }
+
+        /// <summary>
         /// AF の2ピーク目(底面ガラスの上下面)を検出できる容器かどうか。ガラス底面の容器で true。
         /// </summary>
         [XmlIgnore]
@@ -157,6 +163,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public void ClearAFCorrectedItems()
         {
             this.afCorrectedCoverGlassThickness_mm = null;
+            this.IsBottomOffsetMeasured = false;
         }
 
         /// <summary>
@@ -225,6 +232,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public override string ToString()
         {
             return this.ContainerTypeName + "#" + this.ID_Number + ", " + this.Manufacturer + ", " + this.ProductID;
+        }
+
+        /// <summary>
+        /// 一覧に添える容器の説明(例: "Dish, ibidi 81158")
+        /// </summary>
+        public string ToInformation()
+        {
+            return this.ContainerTypeName + ", " + this.Manufacturer + " " + this.ProductID;
         }
 
         /// <summary>

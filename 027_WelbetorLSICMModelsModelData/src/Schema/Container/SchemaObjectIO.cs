@@ -98,7 +98,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
                 if (GetItemType(propertyType) is Type itemType)
                 {
-                    IList items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
+                    // A list type of its own (one deriving from List<T>) is made as itself.
+                    IList items = (IList)Activator.CreateInstance(propertyType.IsArray ? typeof(List<>).MakeGenericType(itemType) : propertyType);
                     foreach (XElement itemElement in child.Elements(ns + ItemElement))
                     {
                         items.Add(IsSimple(itemType) ? FromText(itemElement.Value, itemType) : FromElement(itemElement, itemType));
@@ -140,9 +141,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 return type.GetElementType();
             }
 
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
             {
-                return type.GetGenericArguments()[0];
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    return t.GetGenericArguments()[0];
+                }
             }
 
             return null;

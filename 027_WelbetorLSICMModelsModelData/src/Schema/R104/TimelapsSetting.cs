@@ -55,6 +55,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema.R104
         }
 
         /// <summary>
+        /// 選んだ撮り方での撮影回数(加速タイムラプスとライブは FastIteration、他は Iteration)
+        /// </summary>
+        public int SelectedIteration
+        {
+            get
+            {
+                return this.TimelapseSelectType == ETimelapseSelectType.Fast || this.TimelapseSelectType == ETimelapseSelectType.Live
+                    ? this.FastIteration : this.Iteration;
+            }
+        }
+
+        /// <summary>
         /// xmlからインスタンスを生成する(属性はすべて必須)
         /// </summary>
         public static TimelapsSetting GetInstance(XElement element)

@@ -1,23 +1,9 @@
 using Welbetor.LS.ICM.FrameWorkService;
-using Welbetor.LS.ICM.ImageProcessingLib.AnalysisMain.XMLModels.CVPP.V6.fileMove;
 using Welbetor.LS.ICM.IRobotService;
-using Welbetor.LS.ICM.Model.Helpers;
-using Welbetor.LS.ICM.Model.Interfaces.ModelData;
-using Welbetor.LS.ICM.Model.Job.ProtocolFile;
 
 
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.IandF;
-using Welbetor.LS.ICM.Model.Models.ImagingRange;
-using Welbetor.LS.ICM.Model.Models.MeasurementMetaData;
-using Welbetor.LS.ICM.Model.Models.MeasurementMetaData.MeasurementMetaDatas;
-using Welbetor.LS.ICM.Model.Models.MeasurementMetaData.Results;
 using Welbetor.LS.ICM.Model.Models.Robot;
-using Welbetor.LS.ICM.Model.Models.Robot.FileTransfer.Recieve;
-using Welbetor.LS.ICM.Model.Models.Robot.FileTransfer.Remote;
-using Welbetor.LS.ICM.Model.Models.Robot.FileTransfer.Remote.XmlModels;
-using Welbetor.LS.ICM.Model.Models.Robot.FileTransfer.Remote.XmlModels.Accepted;
-using Welbetor.LS.ICM.Model.Models.ZRange;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
@@ -31,8 +17,6 @@ using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Util.Service;
-using Welbetor.LS.ICM.Util.Service.Compressor.ICMv1;
-using Welbetor.LS.ICM.Util.Service.Timer;
 
 
 using System;

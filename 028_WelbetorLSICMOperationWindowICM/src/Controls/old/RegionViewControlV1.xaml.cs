@@ -13,7 +13,6 @@ using System.Collections.ObjectModel;
 using System;
 using System.Linq;
 using System.Threading;
-using Welbetor.LS.ICM.OperationWindowICM.Util;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls.old
 {

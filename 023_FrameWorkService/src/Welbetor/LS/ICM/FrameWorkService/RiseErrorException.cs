@@ -30,6 +30,16 @@ namespace Welbetor.LS.ICM.FrameWorkService
         public string[] MsgArgs { get; set; }
 
         /// <summary>
+        /// 通知するアラームの種類
+        /// </summary>
+        public EAlarmKind AlarmLevel { get; set; } = EAlarmKind.Alarm;
+
+        /// <summary>
+        /// 対処の書式に埋め込む引数
+        /// </summary>
+        public string[] ActArgs { get; set; }
+
+        /// <summary>
         /// 異常の原因となったコマンド
         /// </summary>
         public string CauseCommand { get; set; }

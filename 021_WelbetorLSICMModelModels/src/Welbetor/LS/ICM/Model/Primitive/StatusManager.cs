@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Welbetor.LS.ICM.Model.Primitive
 {
@@ -9,11 +10,15 @@ namespace Welbetor.LS.ICM.Model.Primitive
     {
         private T status;
 
+        /// <summary>状態ごとの入退出通知</summary>
+        private readonly Dictionary<T, StatusObject<T>> statusObjects = new Dictionary<T, StatusObject<T>>();
+
         /// <summary>状態が変わったときに、前の値と新しい値を通知する</summary>
         public event EventHandler<SatusChangedEventArg<T>> SatusChanged = (sender, e) => { };
 
         /// <summary>
         /// 現在の状態。同じ値を設定したときは通知しない。
+        /// 前の状態の Exit、新しい状態の Entry、SatusChanged の順に通知する。
         /// </summary>
         public T Status
         {
@@ -26,8 +31,63 @@ namespace Welbetor.LS.ICM.Model.Primitive
                 }
                 var old = status;
                 status = value;
+                StatusObject<T> oldObject, newObject;
+                lock (statusObjects)
+                {
+                    statusObjects.TryGetValue(old, out oldObject);
+                    statusObjects.TryGetValue(value, out newObject);
+                }
+                oldObject?.OnExit(this);
+                newObject?.OnEntry(this);
                 SatusChanged(this, new SatusChangedEventArg<T>(old, value));
             }
+        }
+
+        /// <summary>
+        /// 指定した状態に入ったとき、出たときを通知するオブジェクトを取得する(同じ状態には同じオブジェクトを返す)
+        /// </summary>
+        public StatusObject<T> GetStatusObject(T target)
+        {
+            lock (statusObjects)
+            {
+                StatusObject<T> statusObject;
+                if (!statusObjects.TryGetValue(target, out statusObject))
+                {
+                    statusObject = new StatusObject<T>(target);
+                    statusObjects.Add(target, statusObject);
+                }
+                return statusObject;
+            }
+        }
+    }
+
+    /// <summary>
+    /// StatusManager の一つの状態。その状態に入ったとき Entry、出たとき Exit を通知する。
+    /// </summary>
+    public class StatusObject<T>
+    {
+        public StatusObject(T status)
+        {
+            Status = status;
+        }
+
+        /// <summary>この状態</summary>
+        public T Status { get; }
+
+        /// <summary>この状態に入ったとき(sender は StatusManager)</summary>
+        public event EventHandler Entry = (sender, e) => { };
+
+        /// <summary>この状態から出たとき(sender は StatusManager)</summary>
+        public event EventHandler Exit = (sender, e) => { };
+
+        internal void OnEntry(object sender)
+        {
+            Entry(sender, EventArgs.Empty);
+        }
+
+        internal void OnExit(object sender)
+        {
+            Exit(sender, EventArgs.Empty);
         }
     }
 
@@ -47,5 +107,8 @@ namespace Welbetor.LS.ICM.Model.Primitive
 
         /// <summary>変化した後の状態</summary>
         public T NewValue { get; }
+
+        /// <summary> OldValue の別名 </summary>
+        public T PreviousValue => OldValue;
     }
 }

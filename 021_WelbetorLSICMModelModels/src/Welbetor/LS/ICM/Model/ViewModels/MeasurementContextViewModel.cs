@@ -32,6 +32,8 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         private StatusManager<ELoaderStatus> loaderStatus = new StatusManager<ELoaderStatus> { Status = ELoaderStatus.LoaderIdle };
         private StatusManager<EWaterLevelStatus> waterLevelStatus = new StatusManager<EWaterLevelStatus> { Status = EWaterLevelStatus.Unknown };
         private StatusManager<EOperationMode> operationMode = new StatusManager<EOperationMode> { Status = EOperationMode.Manual };
+        private StatusManager<EProtocolOperationMode> protocolOperationMode = new StatusManager<EProtocolOperationMode> { Status = EProtocolOperationMode.Normal };
+        private StatusManager<EHandlingProtocolStatus> handlingProtocolStatus = new StatusManager<EHandlingProtocolStatus> { Status = EHandlingProtocolStatus.CQ };
         private StatusManager<ERecordingMode> recordingMode = new StatusManager<ERecordingMode> { Status = ERecordingMode.Undetermined };
         private StatusManager<EAnalysisMode> analysisMode = new StatusManager<EAnalysisMode> { Status = EAnalysisMode.Undetermined };
         private bool skipsAutoFocus;
@@ -118,7 +120,10 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         public StatusManager<EEcquipmentStatus> EcquipmentStatus { get => ecquipmentStatus; set => ecquipmentStatus = value; }
         public StatusManager<EInterlockStatus> InterlockStatus { get => interlockStatus; set => interlockStatus = value; }
         public StatusManager<EWaterLevelStatus> WaterLevelStatus { get => waterLevelStatus; set => waterLevelStatus = value; }
+        public StatusManager<WILCondition> WaterImmersionLensStatus { get; set; } = new StatusManager<WILCondition> { Status = WILCondition.Unknown };
         public StatusManager<EOperationMode> OperationMode { get => operationMode; set => operationMode = value; }
+        public StatusManager<EProtocolOperationMode> ProtocolOperationMode { get => protocolOperationMode; set => protocolOperationMode = value; }
+        public StatusManager<EHandlingProtocolStatus> HandlingProtocolStatus { get => handlingProtocolStatus; set => handlingProtocolStatus = value; }
 
 
         public bool HasAFObjectiveLensChanged { get => hasAFObjectiveLensChanged; set => hasAFObjectiveLensChanged = value; }

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// How one observation method is acquired for a focus or search step: light power,
+    /// exposure, binning and camera gain (a gain value or a selected gain).
+    /// </summary>
+    [Serializable]
+    public class AcquisitionMethodParameter : ICloneable
+    {
+        public const string Element_Name = "AcquisitionMethodParameter";
+
+        public MethodType Method { get; set; }
+
+        public decimal Power { get; set; }
+
+        public decimal Exposure { get; set; }
+
+        public int Binning { get; set; } = 1;
+
+        public GainValueParameter GainValue { get; set; }
+
+        public GainSelectParameter GainSelect { get; set; }
+
+        /// <summary> The gain in use: the selected gain when there is one, else the gain value </summary>
+        public IGainParameter Gain => GainSelect != null ? (IGainParameter)GainSelect : GainValue;
+
+        public static AcquisitionMethodParameter GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            var parameter = new AcquisitionMethodParameter
+            {
+                Method = (MethodType)Enum.Parse(typeof(MethodType), element.Attribute(ns + nameof(Method)).Value),
+                Power = (decimal)element.Attribute(ns + nameof(Power)),
+                Exposure = (decimal)element.Attribute(ns + nameof(Exposure)),
+                Binning = (int)element.Attribute(ns + nameof(Binning)),
+            };
+            IGainParameter gain = GainParameterIO.GetInstance(element.Element(ns + GainParameterIO.Element_Name));
+            parameter.GainSelect = gain as GainSelectParameter;
+            parameter.GainValue = gain as GainValueParameter;
+            return parameter;
+        }
+
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = new XElement(ns + Element_Name);
+            element.SetAttributeValue(ns + nameof(Method), this.Method);
+            element.SetAttributeValue(ns + nameof(Power), this.Power);
+            element.SetAttributeValue(ns + nameof(Exposure), this.Exposure);
+            element.SetAttributeValue(ns + nameof(Binning), this.Binning);
+            if (this.Gain != null)
+            {
+                element.Add(GainParameterIO.GetElement(this.Gain));
+            }
+            return element;
+        }
+
+        public object Clone()
+        {
+            var clone = (AcquisitionMethodParameter)this.MemberwiseClone();
+            clone.GainValue = (GainValueParameter)this.GainValue?.Clone();
+            clone.GainSelect = (GainSelectParameter)this.GainSelect?.Clone();
+            return clone;
+        }
+    }
+
+    /// <summary>
+    /// The acquisition parameters of a focus or search step, one for each observation method.
+    /// </summary>
+    [Serializable]
+    public class AcquisitionMethodParameterList : List<AcquisitionMethodParameter>, ICloneable
+    {
+        public virtual object Clone()
+        {
+            var clone = (AcquisitionMethodParameterList)Activator.CreateInstance(GetType());
+            clone.AddRange(this.Select(item => (AcquisitionMethodParameter)item.Clone()));
+            return clone;
+        }
+    }
+
+    /// <summary>
+    /// Acquisition parameters of the sample Z search, with the defaults of each machine.
+    /// </summary>
+    [Serializable]
+    public class ZSearchParameter : AcquisitionMethodParameterList
+    {
+        public const string Element_Name = "ZSearchParameter";
+
+        private static readonly MethodType[] SearchMethods =
+            { MethodType.ConfocalFluorescence, MethodType.EpiFluorescence, MethodType.PhaseContrast, MethodType.BrightField };
+
+        /// <summary> One parameter each method: power 10 %, exposure 100 ms, the largest binning the camera offers </summary>
+        private static ZSearchParameter GenDefault(int[] availableBinnings)
+        {
+            int binning = availableBinnings != null && availableBinnings.Length > 0 ? availableBinnings.Max() : 1;
+            var parameter = new ZSearchParameter();
+            parameter.AddRange(SearchMethods.Select(method => new AcquisitionMethodParameter
+            {
+                Method = method,
+                Power = 10,
+                Exposure = 100,
+                Binning = binning,
+                GainValue = new GainValueParameter(),
+            }));
+            return parameter;
+        }
+
+        public static ZSearchParameter GenDefault_ICM(int[] availableBinnings)
+        {
+            return GenDefault(availableBinnings);
+        }
+
+        public static ZSearchParameter GenDefault_SS2000(int[] availableBinnings)
+        {
+            return GenDefault(availableBinnings);
+        }
+
+        /// <summary> The CV1000's cameras do not bin for the search </summary>
+        public static ZSearchParameter GenDefault_CV1000()
+        {
+            return GenDefault(new[] { 1 });
+        }
+
+        public static ZSearchParameter GetInstance(XElement element)
+        {
+            var parameter = new ZSearchParameter();
+            parameter.AddRange(element.Elements(ICMSchemaUtil.NS + AcquisitionMethodParameter.Element_Name).Select(AcquisitionMethodParameter.GetInstance));
+            return parameter;
+        }
+
+        public XElement GetElement()
+        {
+            return new XElement(ICMSchemaUtil.NS + Element_Name, this.Select(item => item.GetElement()));
+        }
+    }
+
+    public static class MethodTypeExtensions
+    {
+        /// <summary> The method a parameter list is keyed by; each method of the enum is its own base. </summary>
+        public static MethodType AsBase(this MethodType method)
+        {
+            return method;
+        }
+    }
+}

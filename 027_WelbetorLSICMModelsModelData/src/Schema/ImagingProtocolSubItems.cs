@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Welbetor.LS.ICM.Models.ModelData.Schema
+{
+    /// <summary>
+    /// 撮影プロトコルの、画面で編集中のエリアと、ウェル・エリアごとの設定を辞書として扱う部分。
+    /// 辞書は SubItemList(ウェル番号とエリア位置で引く)から作り、変更は SubItemList に書く。
+    /// </summary>
+    public partial class ImagingProtocol
+    {
+        /// <summary> 選んでいるエリア(保存しない) </summary>
+        [NonSerialized]
+        private Area currentArea;
+
+        /// <summary> 一視野撮像のエリア(保存しない) </summary>
+        [NonSerialized]
+        private Area oneArea;
+
+        /// <summary> 今のエリア(選んでいるエリア、無ければ今のウェルの最初のエリア)(保存しない) </summary>
+        public Area CurrentArea
+        {
+            get { return this.currentArea ?? this.CurrentWell?.Areas.FirstOrDefault(); }
+            set { this.currentArea = value; }
+        }
+
+        /// <summary> 一視野撮像に使うエリア(フィールド一つ)(保存しない) </summary>
+        public Area OneArea
+        {
+            get { return this.oneArea ?? (this.oneArea = new Area { Fields = new List<Field> { new Field() } }); }
+            set { this.oneArea = value; }
+        }
+
+        /// <summary>
+        /// Z スタックを撮るとき、進み具合に残して見せる画像の種類(保存する投影画像があれば MIP、無ければ SUM、
+        /// どちらも無ければスライス)
+        /// </summary>
+        public ZImageType GetImageFileInfoForOutput()
+        {
+            if (this.ImageFileInfo.ExistsMIP)
+            {
+                return ZImageType.MIP;
+            }
+            return this.ImageFileInfo.ExistsSUM ? ZImageType.SUM : ZImageType.Slice;
+        }
+
+        /// <summary> ウェル・エリアごとの設定(SubItemList と同じもの) </summary>
+        public List<MeasurementSettingSubItem> MeasurementSettingSubItems
+        {
+            get { return this.SubItemList; }
+            set { this.SubItemList = value ?? new List<MeasurementSettingSubItem>(); }
+        }
+
+        /// <summary>
+        /// ウェルごとに分けた設定。設定すると、ウェルごとの設定をその内容で置き換える。
+        /// </summary>
+        public Dictionary<Well, MeasurementSettingSubItem> WellSubItemDic
+        {
+            get
+            {
+                var dic = new Dictionary<Well, MeasurementSettingSubItem>();
+                foreach (Well well in this.Wells)
+                {
+                    MeasurementSettingSubItem subItem = this.GetSubItemByWell(well);
+                    if (subItem != null)
+                    {
+                        dic[well] = subItem;
+                    }
+                }
+                return dic;
+            }
+            set
+            {
+                this.SubItemList.RemoveAll(s => s.AreaIndex == null);
+                foreach (var pair in value ?? new Dictionary<Well, MeasurementSettingSubItem>())
+                {
+                    this.AddWellSubItem(pair.Key, pair.Value);
+                }
+            }
+        }
+
+        /// <summary>
+        /// エリアごとに分けた設定。設定すると、エリアごとの設定をその内容で置き換える。
+        /// </summary>
+        public Dictionary<Area, MeasurementSettingSubItem> AreaSubItemDic
+        {
+            get
+            {
+                var dic = new Dictionary<Area, MeasurementSettingSubItem>();
+                foreach (Well well in this.Wells)
+                {
+                    foreach (Area area in well.Areas)
+                    {
+                        MeasurementSettingSubItem subItem = this.GetSubItemByArea(area);
+                        if (subItem != null)
+                        {
+                            dic[area] = subItem;
+                        }
+                    }
+                }
+                return dic;
+            }
+            set
+            {
+                this.SubItemList.RemoveAll(s => s.AreaIndex != null);
+                foreach (var pair in value ?? new Dictionary<Area, MeasurementSettingSubItem>())
+                {
+                    this.AddAreaSubItem(pair.Key, pair.Value);
+                }
+            }
+        }
+
+        /// <summary>
+        /// ウェルに設定を割り当てる(そのウェルの前の設定は外す)。
+        /// 別のウェルやエリアが使っている設定は複製して割り当てる。
+        /// </summary>
+        public void AddWellSubItem(Well well, MeasurementSettingSubItem subItem)
+        {
+            this.RemoveWellSubItem(well);
+            MeasurementSettingSubItem item = this.SubItemList.Contains(subItem) ? (MeasurementSettingSubItem)subItem.Clone() : subItem;
+            item.WellNumber = well.Number;
+            item.AreaIndex = null;
+            this.SubItemList.Add(item);
+        }
+
+        /// <summary> ウェルの設定を外す </summary>
+        public void RemoveWellSubItem(Well well)
+        {
+            this.SubItemList.RemoveAll(s => s.WellNumber == well.Number && s.AreaIndex == null);
+        }
+
+        /// <summary>
+        /// エリアに設定を割り当てる(そのエリアの前の設定は外す)。エリアがどのウェルにも無ければ何もしない。
+        /// 別のウェルやエリアが使っている設定は複製して割り当てる。
+        /// </summary>
+        public void AddAreaSubItem(Area area, MeasurementSettingSubItem subItem)
+        {
+            Well well = this.Wells.FirstOrDefault(w => w.Areas.Contains(area));
+            if (well == null)
+            {
+                return;
+            }
+            this.RemoveAreaSubItem(area);
+            MeasurementSettingSubItem item = this.SubItemList.Contains(subItem) ? (MeasurementSettingSubItem)subItem.Clone() : subItem;
+            item.WellNumber = well.Number;
+            item.AreaIndex = well.Areas.IndexOf(area);
+            this.SubItemList.Add(item);
+        }
+
+        /// <summary> エリアの設定を外す </summary>
+        public void RemoveAreaSubItem(Area area)
+        {
+            Well well = this.Wells.FirstOrDefault(w => w.Areas.Contains(area));
+            if (well == null)
+            {
+                return;
+            }
+            int index = well.Areas.IndexOf(area);
+            this.SubItemList.RemoveAll(s => s.WellNumber == well.Number && s.AreaIndex == index);
+        }
+    }
+}

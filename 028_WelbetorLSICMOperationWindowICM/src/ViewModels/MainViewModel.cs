@@ -1,0 +1,799 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+
+using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.Messaging;
+
+using Welbetor.LS.ICM.ActionList.ActionListMaker;
+using Welbetor.LS.ICM.Devices.DeviceManager;
+using Welbetor.LS.ICM.FrameWorkService;
+using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Primitive;
+using Welbetor.LS.ICM.Model.ViewModels;
+using Welbetor.LS.ICM.Model.ViewModels.R104;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
+using Welbetor.LS.ICM.OperationWindowICM.Commands;
+using Welbetor.LS.ICM.OperationWindowICM.Controls;
+using Welbetor.LS.ICM.OperationWindowICM.Views;
+using Welbetor.LS.ICM.Views.InfragisticsView.Chart;
+using Welbetor.LS.ICM.Views.InfragisticsView.Controls;
+
+namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
+{
+    /// <summary>
+    /// The main window's view model: the one instance (Current) that holds the window's view
+    /// models and commands. The view models that need no model are made with it; those bound to
+    /// the protocol, the measurement context and the equipment are made when the start-up
+    /// (017's LoaderICM) hands over the AppModel. The device manager and the action and analysis
+    /// list makers are handed over the same way and passed on to the commands.
+    /// </summary>
+    public class MainViewModel : ViewModelBase
+    {
+        private const int ProtocolTabIndex = 0;
+        private const int SampleTabIndex = 1;
+
+        private static MainViewModel current;
+
+        /// <summary>
+        /// The one instance the program runs with. It is made on first use; an instance made by
+        /// the designer's container before that becomes the current one.
+        /// </summary>
+        public static MainViewModel Current
+        {
+            get
+            {
+                if (current == null)
+                {
+                    new MainViewModel();
+                }
+                return current;
+            }
+        }
+
+        private AppModel appModel;
+        private IDeviceManageable deviceManager;
+        private ActionListMaker actionListMaker;
+        private AnalysisListMaker analysisListMaker;
+        private bool showApplicationTab = true;
+        private bool showAnalysisTab = true;
+        private int controlPanelSelectedTabIndex;
+        private string driveFreeInfo;
+        private string windowTitle;
+        private ICommand measureAFBottomOffsetOnSampleCenterCommand;
+
+        public MainViewModel()
+        {
+            // Set first, so the view models made below already find this instance through
+            // Current.
+            if (current == null)
+            {
+                current = this;
+            }
+
+            this.ConnectionManagerViewModel = new ConnectionManagerViewModel();
+            this.ConnectionManagerViewModel.Connected += (sender, arg) => this.MainCommands.UpdateCommnads();
+            this.MainCommands = new MainCommands();
+            this.MenuCommands = new MenuCommands() { ConnectionManagerViewModel = this.ConnectionManagerViewModel };
+            this.StatusNoticeViewModel = new StatusNoticeViewModel();
+            this.IndicatorController = new IndicatorController();
+
+            this.ViewerViewModel = new ViewerViewModel();
+            this.MenuCommands.ViewerViewModel = this.ViewerViewModel;
+            this.MeasurementListViewModel = new MeasurementListViewModel();
+            this.WellTableViewModel = new WellTableViewModel();
+            this.FieldOverViewModel = new FieldOverViewModel();
+            this.MapViewModel = new MapViewModel();
+            this.MapRestrictedModel = new MapRestrictedModel();
+            this.SamplingRestrictedModel = new SamplingRestrictedModel(this.MapRestrictedModel);
+            this.MapUISizeModel = new MapUISizeModel();
+            this.LensMovingRangeCalculator = new LensMovingRangeCalculator();
+            this.AdvancedPreviewPaneViewModel = new AdvancedPreviewPaneViewModel();
+            this.ImageAnalysisViewModel = new ImageAnalysisViewModel();
+            this.WellAnalysisSelecterViewModel = new WellAnalysisSelecterViewModel();
+            this.WellSelecterViewModel = new WellSelecterViewModel(new WellPlateViewModel());
+            this.PastMapViewerViewModel = new PastMapViewerViewModel();
+            this.AllMapViewerViewModel = new AllMapViewerViewModel();
+            this.AnalysisProtocolViewModel = new AnalysisProtocolViewModel();
+            this.ProtocolCVViewModel = new ProtocolCVViewModel();
+            this.ProtocolLoadViewModel = new ProtocolLoadViewModel();
+            this.TargetSearchProtocolLoadViewModel = new TargetSearchProtocolLoadViewModel();
+            this.TargetSearchSettingControlViewModel = new TargetSearchSettingControlViewModel();
+            this.FeatureTableViewModel = new FeatureTableViewModel();
+            this.AnalysisDataExportViewModel = new AnalysisDataExportViewModel();
+            this.PropertyViewerViewModel = new PropertyViewerViewModel();
+            this.CellSamplerPropertyViewerViewModel = new CellSamplerPropertyViewerViewModel();
+            this.PostprocessListViewModel = new PostprocessListViewModel();
+            this.ThumbnailChartViewModel1 = new ThumbnailChartViewModel();
+            this.ThumbnailChartViewModel2 = new ThumbnailChartViewModel();
+            this.ThumbnailChartViewModel3 = new ThumbnailChartViewModel();
+            this.GateTableViewModel = new GateTableViewModel();
+            this.GateChartScatterViewModel = new GateChartScatterViewModel();
+            this.ExperimentViewModel = new ExperimentViewModel();
+            this.CellSamplerViewModel = new CellSamplerViewModel();
+            this.TipSampleLoaderViewModel = new TipSampleLoaderViewModel();
+
+            this.IncrementAlarmOccuredEvent();
+        }
+
+        #region model handed over by the start-up
+
+        /// <summary>
+        /// Setting the AppModel makes the view models bound to its protocol, measurement context
+        /// and equipment, and hands the model to the commands.
+        /// </summary>
+        public AppModel AppModel
+        {
+            get { return this.appModel; }
+            set
+            {
+                this.appModel = value;
+                if (value != null)
+                {
+                    this.InitializeModelViewModels(value);
+                }
+                this.RaisePropertyChanged("AppModel");
+            }
+        }
+
+        public IDeviceManageable DeviceManager
+        {
+            get { return this.deviceManager; }
+            set
+            {
+                this.deviceManager = value;
+                this.MainCommands.DeviceManager = value;
+                this.MainCommands.ExtendedDeviceManager = this.ExtendedDeviceManager;
+                this.MenuCommands.DeviceManager = value;
+            }
+        }
+
+        /// <summary>The device manager's extended devices (null when it has none).</summary>
+        public IExtendedDeviceManageable ExtendedDeviceManager => this.deviceManager as IExtendedDeviceManageable;
+
+        public ActionListMaker ActionListMaker
+        {
+            get { return this.actionListMaker; }
+            set
+            {
+                this.actionListMaker = value;
+                this.MainCommands.ActionListMaker = value;
+            }
+        }
+
+        public AnalysisListMaker AnalysisListMaker
+        {
+            get { return this.analysisListMaker; }
+            set
+            {
+                this.analysisListMaker = value;
+                this.MainCommands.AnalysisListMaker = value;
+            }
+        }
+
+        public MeasurementContextViewModel MeasurementContextViewModel => this.appModel?.MeasurementContextViewModel;
+        public EquipmentProvider EquipmentProvider => this.appModel?.EquipmentProvider;
+        public SystemSetting SystemSetting => this.appModel?.SettingProvider?.System;
+        public UserSetting UserSetting => this.appModel?.SettingProvider?.User;
+
+        /// <summary>The protocol of the experiment's current measurement.</summary>
+        public ProtocolProvider ProtocolProvider => this.appModel?.Experiment?.CurrentProtocol;
+
+        /// <summary>The imaging part of the current protocol, with its selected lens and channel.</summary>
+        public ImagingProtocolProvider MeasurementSetting => this.ProtocolProvider?.Imaging;
+
+        #endregion
+
+        #region view models and commands
+
+        public MainCommands MainCommands { get; private set; }
+        public MenuCommands MenuCommands { get; private set; }
+        public ConnectionManagerViewModel ConnectionManagerViewModel { get; private set; }
+        public StatusNoticeViewModel StatusNoticeViewModel { get; private set; }
+        public IndicatorController IndicatorController { get; private set; }
+
+        public MeasurementViewModel MeasurementViewModel { get; private set; }
+        public ZRangeViewModel ZRangeViewModel { get; private set; }
+        public AutofocusConditionViewModel AutofocusConditionViewModel { get; private set; }
+        public OutputFileSettingViewModel OutputFileSettingViewModel { get; private set; }
+        public ChannelAcquisitionSettingViewModel ChannelAcquisitionSettingViewModel { get; private set; }
+        public TimelapseConditionViewModel TimelapsConditionViewModel { get; private set; }
+        public EquipmentStatusViewModel EquipmentStatusViewModel { get; private set; }
+
+        public ViewerViewModel ViewerViewModel { get; private set; }
+        public MeasurementListViewModel MeasurementListViewModel { get; private set; }
+        public WellTableViewModel WellTableViewModel { get; private set; }
+        public FieldOverViewModel FieldOverViewModel { get; private set; }
+        public MapViewModel MapViewModel { get; private set; }
+        public MapRestrictedModel MapRestrictedModel { get; private set; }
+        public SamplingRestrictedModel SamplingRestrictedModel { get; private set; }
+        public MapUISizeModel MapUISizeModel { get; private set; }
+        public LensMovingRangeCalculator LensMovingRangeCalculator { get; private set; }
+        public AdvancedPreviewPaneViewModel AdvancedPreviewPaneViewModel { get; private set; }
+        public ImageAnalysisViewModel ImageAnalysisViewModel { get; private set; }
+        public WellAnalysisSelecterViewModel WellAnalysisSelecterViewModel { get; private set; }
+        public WellSelecterViewModel WellSelecterViewModel { get; private set; }
+        public PastMapViewerViewModel PastMapViewerViewModel { get; private set; }
+        public AllMapViewerViewModel AllMapViewerViewModel { get; private set; }
+        public AnalysisProtocolViewModel AnalysisProtocolViewModel { get; private set; }
+        public ProtocolCVViewModel ProtocolCVViewModel { get; private set; }
+        public ProtocolLoadViewModel ProtocolLoadViewModel { get; private set; }
+        public TargetSearchProtocolLoadViewModel TargetSearchProtocolLoadViewModel { get; private set; }
+        public TargetSearchSettingControlViewModel TargetSearchSettingControlViewModel { get; private set; }
+        public FeatureTableViewModel FeatureTableViewModel { get; private set; }
+        public AnalysisDataExportViewModel AnalysisDataExportViewModel { get; private set; }
+        public PropertyViewerViewModel PropertyViewerViewModel { get; private set; }
+        public CellSamplerPropertyViewerViewModel CellSamplerPropertyViewerViewModel { get; private set; }
+        public PostprocessListViewModel PostprocessListViewModel { get; private set; }
+        public ThumbnailChartViewModel ThumbnailChartViewModel1 { get; private set; }
+        public ThumbnailChartViewModel ThumbnailChartViewModel2 { get; private set; }
+        public ThumbnailChartViewModel ThumbnailChartViewModel3 { get; private set; }
+        public GateTableViewModel GateTableViewModel { get; private set; }
+        public GateChartScatterViewModel GateChartScatterViewModel { get; private set; }
+        public ExperimentViewModel ExperimentViewModel { get; private set; }
+        public SampleContainerImfomationViewModel SampleContainerImfomationViewModel { get; private set; }
+        public CellSamplerViewModel CellSamplerViewModel { get; private set; }
+        public TipSampleLoaderViewModel TipSampleLoaderViewModel { get; private set; }
+        public ITipLoaderViewModel TipLoaderViewModel => this.TipSampleLoaderViewModel;
+
+        /// <summary>Name of the cell sampling information files and of their stylesheet.</summary>
+        public string CellSamplingInfoName => "CellSamplingInfo";
+
+        /// <summary>Set by the main panel: rebuilds the viewers for a measurement.</summary>
+        public Action<ViewerMode, Measurement, MeasurementContextViewModel, MapUISizeModel> InitializeCurrentViewerPannel { get; set; }
+
+        /// <summary>Set by the main panel: points the viewers at this view model's viewer models.</summary>
+        public Action<MainViewModel> SetDataContextViewerViewModel { get; set; }
+
+        /// <summary>
+        /// Runs the laser AF on the sample holder to measure the container's bottom offset.
+        /// </summary>
+        public ICommand MeasureAFBottomOffsetOnSampleCenterCommand
+        {
+            get
+            {
+                return this.measureAFBottomOffsetOnSampleCenterCommand ?? (this.measureAFBottomOffsetOnSampleCenterCommand = new RelayCommand(
+                    () => this.MainCommands.AutoFocusExec.Execute(AFExecMode.CheckSampleHolder),
+                    () => this.MainCommands.AutoFocusExec != null && this.MainCommands.AutoFocusExec.CanExecute(AFExecMode.CheckSampleHolder)));
+            }
+        }
+
+        /// <summary>
+        /// Makes the view models that read the protocol, the measurement context and the
+        /// equipment, and hands them and the model to the commands.
+        /// </summary>
+        private void InitializeModelViewModels(AppModel model)
+        {
+            var protocolAlias = new AliasObject<ProtocolProvider>() { TargetObjectProvider = model };
+            var context = model.MeasurementContextViewModel;
+
+            this.MeasurementViewModel = new MeasurementViewModel(protocolAlias, context, model.EquipmentProvider);
+            this.ZRangeViewModel = new ZRangeViewModel(new AliasObject<ZSetting>() { TargetObjectProvider = this.MeasurementViewModel });
+            this.AutofocusConditionViewModel = new AutofocusConditionViewModel(new AliasObject<FocusSetting>() { TargetObjectProvider = this.MeasurementViewModel });
+            this.OutputFileSettingViewModel = new OutputFileSettingViewModel(new AliasObject<SaveImageFileInfo>() { TargetObjectProvider = this.MeasurementViewModel });
+            this.ChannelAcquisitionSettingViewModel = new ChannelAcquisitionSettingViewModel(protocolAlias, model.EquipmentProvider, model.SettingProvider.User, context)
+            {
+                MainCommands = this.MainCommands,
+            };
+            this.TimelapsConditionViewModel = new TimelapseConditionViewModel()
+            {
+                TimelapsConditionAlias = new AliasObject<TimelapsSetting>() { TargetObjectProvider = this.MeasurementViewModel },
+                MeasurementSettingAlias = new AliasObject<ImagingProtocol>() { TargetObjectProvider = model },
+            };
+            this.TimelapsConditionViewModel.SourceChannelDelg = () => this.MeasurementSetting?.SelectedChannel;
+            this.TimelapsConditionViewModel.GetDeviceMaxFPS = this.ReadDeviceMaxFPS;
+            this.TimelapsConditionViewModel.UpdateCanExcute = () => this.MainCommands.UpdateCommnads();
+            this.MeasurementViewModel.MeasurementSettingReloaded += this.TimelapsConditionViewModel.SourceReloaded;
+            this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
+            this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
+
+            this.ExperimentViewModel.Source = model.Experiment;
+            this.MainCommands.AppModel = model;
+            this.MainCommands.Experiment = model.Experiment;
+            this.MainCommands.EquipmentConfiguration = model.EquipmentProvider.Config;
+            this.MainCommands.MeasurementPrevirewData = context.MeasurementPrevirewData;
+            this.MainCommands.MeasurementContextViewModel = context;
+            this.MainCommands.MeasurementViewModel = this.MeasurementViewModel;
+            this.MenuCommands.AppModel = model;
+            this.MenuCommands.MeasurementViewModel = this.MeasurementViewModel;
+            this.MenuCommands.ZRangeViewModel = this.ZRangeViewModel;
+            this.UpdateWindowTitle();
+        }
+
+        /// <summary>
+        /// Reads the highest frame rate the channel's camera allows, through the action list.
+        /// Zero when no action list maker is set yet.
+        /// </summary>
+        private double ReadDeviceMaxFPS(Channel channel)
+        {
+            double maxFPS = 0;
+            if (this.actionListMaker != null && channel != null)
+            {
+                this.actionListMaker.MakeReadCameraMaxFPS(fps => maxFPS = fps, channel).Exec();
+            }
+            return maxFPS;
+        }
+
+        #endregion
+
+        #region window state
+
+        public bool ShowApplicationTab
+        {
+            get { return this.showApplicationTab; }
+            set
+            {
+                this.showApplicationTab = value;
+                this.RaisePropertyChanged("ShowApplicationTab");
+            }
+        }
+
+        public bool ShowAnalysisTab
+        {
+            get { return this.showAnalysisTab; }
+            set
+            {
+                this.showAnalysisTab = value;
+                this.RaisePropertyChanged("ShowAnalysisTab");
+            }
+        }
+
+        public int ControlPanelSelectedTabIndex
+        {
+            get { return this.controlPanelSelectedTabIndex; }
+            set
+            {
+                this.controlPanelSelectedTabIndex = value;
+                this.RaisePropertyChanged("ControlPanelSelectedTabIndex");
+            }
+        }
+
+        /// <summary>The control panel is hidden while the measurement list fills the window.</summary>
+        public bool IsControlPanelVisible => !this.MeasurementListViewModel.IsPanelFullViewMode;
+
+        /// <summary>Free space of the drive holding the experiment folder, as shown to the user.</summary>
+        public string DriveFreeInfo
+        {
+            get { return this.driveFreeInfo; }
+            private set
+            {
+                this.driveFreeInfo = value;
+                this.RaisePropertyChanged("DriveFreeInfo");
+            }
+        }
+
+        public string WindowTitle
+        {
+            get { return this.windowTitle; }
+            private set
+            {
+                this.windowTitle = value;
+                this.RaisePropertyChanged("WindowTitle");
+            }
+        }
+
+        public void SelectProtocolTab()
+        {
+            this.ControlPanelSelectedTabIndex = ProtocolTabIndex;
+        }
+
+        public void SelectSampleTab()
+        {
+            this.ControlPanelSelectedTabIndex = SampleTabIndex;
+        }
+
+        /// <summary>A door of the sample loader moved: the sample tab, which holds the loader, is shown.</summary>
+        public void SelectLoaderTab(object door)
+        {
+            this.ControlPanelSelectedTabIndex = SampleTabIndex;
+        }
+
+        public void RaiseTabItemsPropertyChanged()
+        {
+            this.RaisePropertyChanged("ShowApplicationTab");
+            this.RaisePropertyChanged("ShowAnalysisTab");
+            this.RaisePropertyChanged("ControlPanelSelectedTabIndex");
+        }
+
+        public void RaiseTabVisiblePropertyChanged()
+        {
+            this.RaiseTabItemsPropertyChanged();
+        }
+
+        public void RaisePanelVisiblePropertyChanged()
+        {
+            this.RaisePropertyChanged("IsControlPanelVisible");
+        }
+
+        /// <summary>Product model, protocol name and language-independent parts of the title.</summary>
+        public void UpdateWindowTitle()
+        {
+            var model = this.EquipmentProvider?.Config?.ProductInformation?.Model;
+            var protocolName = this.ProtocolProvider?.MeasurementProtocol?.ProtocolInformation?.Name;
+            this.WindowTitle = string.IsNullOrEmpty(protocolName) ? model : model + " - " + protocolName;
+            if (Application.Current?.MainWindow != null && this.WindowTitle != null)
+            {
+                Application.Current.MainWindow.Title = this.WindowTitle;
+            }
+        }
+
+        public void UpdateDriveFreeInfo()
+        {
+            var freeGB = this.appModel?.Experiment?.GetDiskFreeGB();
+            this.DriveFreeInfo = freeGB.HasValue ? string.Format("Free: {0:F1} GB", freeGB.Value) : "Free: ---";
+        }
+
+        #endregion
+
+        #region measurement
+
+        /// <summary>
+        /// The measurement the status bar follows: the experiment's current one, with the
+        /// context it runs in.
+        /// </summary>
+        public Measurement GetActiveMeasurement(out MeasurementContextViewModel measurementContextViewModel)
+        {
+            measurementContextViewModel = this.MeasurementContextViewModel;
+            return this.appModel?.Experiment?.CurrentMeasurement;
+        }
+
+        /// <summary>
+        /// Switches the protocol mode. In SS mode the handling protocol is switched to SS too.
+        /// </summary>
+        public void ChangeProtocolMode(EProtocolStatus protocolStatus, bool isSSMode = false)
+        {
+            this.MeasurementContextViewModel.ProtocolStatus.Status = protocolStatus;
+            if (isSSMode)
+            {
+                this.MeasurementContextViewModel.HandlingProtocolStatus.Status = EHandlingProtocolStatus.SS;
+            }
+            this.RaiseTabItemsPropertyChanged();
+            this.MainCommands.UpdateCommnads();
+        }
+
+        /// <summary>Clears what the viewers, the well table and the feature table show.</summary>
+        public void ResetViewItems()
+        {
+            this.ViewerViewModel.ResetModels();
+            this.WellTableViewModel.Reset();
+            this.FeatureTableViewModel.ResetData();
+        }
+
+        /// <summary>
+        /// Closes the past measurement open in the viewer and shows the current measurement's
+        /// preview again.
+        /// </summary>
+        public void ResetPastMeasurement()
+        {
+            if (this.appModel?.Experiment == null)
+            {
+                return;
+            }
+            this.appModel.Experiment.SelectedPastMeasurement = null;
+            this.ResetViewItems();
+            this.InitializeCurrentViewerPannel?.Invoke(ViewerMode.Preview, this.appModel.Experiment.CurrentMeasurement,
+                this.MeasurementContextViewModel, this.MapUISizeModel);
+            this.RaiseTabVisiblePropertyChanged();
+            this.MainCommands.UpdateCommnads();
+        }
+
+        /// <summary>Measures the bottom offset again, on the sample holder's center.</summary>
+        public void RemeasureBottomOffset()
+        {
+            if (this.MeasureAFBottomOffsetOnSampleCenterCommand.CanExecute(null))
+            {
+                this.MeasureAFBottomOffsetOnSampleCenterCommand.Execute(null);
+            }
+        }
+
+        /// <summary>
+        /// Before the lenses are taken off: the water supply of a water immersion lens is
+        /// stopped.
+        /// </summary>
+        public void DisposeWaterImmersionLens(IEnumerable<ObjectiveLensViewModel> objectiveLenses)
+        {
+            if (objectiveLenses != null && objectiveLenses.Any(lens => lens.Source != null && lens.Source.Immersion == ImmersionType.Water))
+            {
+                this.EquipmentStatusViewModel.SetWaterImmersionWaterSupplyCommand_Execute("STOP");
+            }
+        }
+
+        /// <summary>
+        /// Stops whatever acquisition, recording or analysis runs, through the stop commands
+        /// that can execute now. The first failure is handed back; the other stops still run.
+        /// </summary>
+        public bool StopMeasurementImmediately(out Exception innerException)
+        {
+            innerException = null;
+            var stopCommands = new ICommand[]
+            {
+                this.MainCommands.StopRecording,
+                this.MainCommands.StopPreRecording,
+                this.MainCommands.StopMapAcquision,
+                this.MainCommands.StopCurrentAreaAcquision,
+                this.MainCommands.StopOneClickAcquision,
+                this.MainCommands.StopTargetSearch,
+                this.MainCommands.StopPreAnalysisCommand,
+                this.MainCommands.StopPastAnalysisCommand,
+                this.MainCommands.LiveStop,
+            };
+            foreach (var command in stopCommands.Where(command => command != null))
+            {
+                try
+                {
+                    if (command.CanExecute(null))
+                    {
+                        command.Execute(null);
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Provider.Current.WriteLog(new HandledException() { Information = "StopMeasurementImmediately", InnerException = exception });
+                    innerException = innerException ?? exception;
+                }
+            }
+            return innerException == null;
+        }
+
+        #endregion
+
+        #region messages
+
+        /// <summary>
+        /// While set, message boxes are not shown: the default result is returned, and the
+        /// message goes to the log (and to the status bar when asked).
+        /// </summary>
+        public bool SuppressMessageWindow { get; set; }
+
+        public MessageBoxResult ShowMessageBox(Window owner, string message, string caption, MessageBoxButton button, MessageBoxImage icon, bool isSendMessageToGlowBar)
+        {
+            return this.ShowMessageBox(owner, message, caption, button, icon, MessageBoxResult.None, isSendMessageToGlowBar);
+        }
+
+        /// <summary>
+        /// Shows a message box on the UI thread. isModal keeps the box above the owner even
+        /// when the owner is not active.
+        /// </summary>
+        public MessageBoxResult ShowMessageBox(Window owner, string message, string caption, MessageBoxButton button, MessageBoxImage icon,
+            MessageBoxResult defaultResult = MessageBoxResult.None, bool isSendMessageToGlowBar = false, bool isModal = false)
+        {
+            if (isSendMessageToGlowBar)
+            {
+                this.StatusNoticeViewModel.SetStatusValue(null, null, message, null, null);
+            }
+            if (this.SuppressMessageWindow)
+            {
+                Provider.Current.WriteLog(new OperationLog() { Information = "Suppressed message: " + caption + ": " + message });
+                return defaultResult;
+            }
+            Func<MessageBoxResult> show = () =>
+            {
+                var window = owner ?? Application.Current?.MainWindow;
+                if (window == null)
+                {
+                    return MessageBox.Show(message, caption, button, icon, defaultResult);
+                }
+                bool topmost = window.Topmost;
+                window.Topmost = isModal || topmost;
+                try
+                {
+                    return MessageBox.Show(window, message, caption, button, icon, defaultResult);
+                }
+                finally
+                {
+                    window.Topmost = topmost;
+                }
+            };
+            var dispatcher = Application.Current?.Dispatcher;
+            return dispatcher == null || dispatcher.CheckAccess() ? show() : dispatcher.Invoke(show);
+        }
+
+        public MessageBoxResult ShowMessageBox(string message, string caption, MessageBoxButton button, MessageBoxImage icon,
+            MessageBoxResult defaultResult = MessageBoxResult.None, bool isSendMessageToGlowBar = false, Window owner = null)
+        {
+            return this.ShowMessageBox(owner, message, caption, button, icon, defaultResult, isSendMessageToGlowBar);
+        }
+
+        /// <summary>
+        /// Sends the message to the main window, which shows it and hands the answer to the
+        /// callback. Suppressed messages answer with the button's first choice.
+        /// </summary>
+        public void ShowDialogMessage(object sender, string message, string caption, Action<MessageBoxResult> callback,
+            MessageBoxButton button, MessageBoxImage icon, bool isSendMessageToGlowBar = false)
+        {
+            if (isSendMessageToGlowBar)
+            {
+                this.StatusNoticeViewModel.SetStatusValue(null, null, message, null, null);
+            }
+            if (this.SuppressMessageWindow)
+            {
+                Provider.Current.WriteLog(new OperationLog() { Information = "Suppressed message: " + caption + ": " + message });
+                callback?.Invoke(button == MessageBoxButton.YesNo || button == MessageBoxButton.YesNoCancel ? MessageBoxResult.Yes : MessageBoxResult.OK);
+                return;
+            }
+            this.MessengerInstance.Send(new DialogMessage(sender, message, callback ?? (result => { }))
+            {
+                Caption = caption,
+                Button = button,
+                Icon = icon,
+            });
+        }
+
+        /// <summary>
+        /// Runs the action on a worker thread while a dialog shows the message. With isModal the
+        /// caller waits until the action has ended, and an exception of the action is thrown
+        /// again here.
+        /// </summary>
+        public void RunActionWithDialogMessage(Action action, string message, bool isModal)
+        {
+            var dialog = new CVMessageDialog()
+            {
+                Title = message,
+                Message = message,
+                WorningLevel = CVMessageDialog.Level.Information,
+                Buttons = new EDialogButton[0],
+                IsCloseBoxEnabled = false,
+                Owner = Application.Current?.MainWindow,
+            };
+            ExceptionDispatchInfo error = null;
+            dialog.Loaded += async (sender, arg) =>
+            {
+                try
+                {
+                    await Task.Run(action);
+                }
+                catch (Exception exception)
+                {
+                    error = ExceptionDispatchInfo.Capture(exception);
+                }
+                dialog.Close();
+            };
+            if (isModal)
+            {
+                dialog.ShowDialog();
+                error?.Throw();
+            }
+            else
+            {
+                dialog.Show();
+            }
+        }
+
+        /// <summary>Alarms are shown again after ReduceAlarmOccuredEvent stopped them.</summary>
+        public void IncrementAlarmOccuredEvent()
+        {
+            Provider.Current.AlarmOccurred -= this.OnAlarmOccurred;
+            Provider.Current.AlarmOccurred += this.OnAlarmOccurred;
+        }
+
+        /// <summary>Alarms stop being shown, for a run that reports its own results.</summary>
+        public void ReduceAlarmOccuredEvent()
+        {
+            Provider.Current.AlarmOccurred -= this.OnAlarmOccurred;
+        }
+
+        /// <summary>
+        /// Shows a raised alarm in the alarm dialog, with its buttons; the pressed button goes to
+        /// the alarm's callback.
+        /// </summary>
+        private void OnAlarmOccurred(object sender, AlarmBase alarm)
+        {
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null)
+            {
+                return;
+            }
+            Action show = () =>
+            {
+                CVMessageDialog.Level level;
+                var dialog = new CVMessageDialog()
+                {
+                    WorningLevel = CVMessageDialog.AlarmTypeToLevelDic.TryGetValue(alarm.GetType(), out level) ? level : CVMessageDialog.Level.Worning,
+                    AlarmTitle = alarm.Title,
+                    Message = alarm.ArengedMessage,
+                    Action = alarm.ArengedAction,
+                    Command = alarm.CausedCommand,
+                    Buttons = alarm.DialogButtons,
+                    Owner = Application.Current.MainWindow,
+                    ClosedCallbackDelegate = (dlg, button) => alarm.DialogResultCallback?.Invoke(button),
+                };
+                if (alarm.ShowsOnModalDialog == true)
+                {
+                    dialog.ShowDialog();
+                }
+                else
+                {
+                    dialog.Show();
+                }
+            };
+            if (dispatcher.CheckAccess())
+            {
+                show();
+            }
+            else
+            {
+                dispatcher.Invoke(show);
+            }
+        }
+
+        #endregion
+
+        #region start and end
+
+        /// <summary>
+        /// After the main window is shown: connects to the instrument (the connection initializes
+        /// the devices) and starts watching its environment and the free disk space.
+        /// </summary>
+        public void ShowInitialWindow()
+        {
+            this.UpdateWindowTitle();
+            this.UpdateDriveFreeInfo();
+            this.SelectProtocolTab();
+            this.ConnectionManagerViewModel.MakeConnection();
+            this.EquipmentStatusViewModel.StartWatchEnvironment();
+        }
+
+        /// <summary>
+        /// The main window is closing: while a measurement runs the user is asked first; a
+        /// closing that goes on ends the processing.
+        /// </summary>
+        public void OnClosing(object sender, CancelEventArgs e)
+        {
+            var status = this.MeasurementContextViewModel?.MeasurementStatus.Status;
+            bool isRunning = status.HasValue && status != EMeasurementStatus.Idle && status != EMeasurementStatus.Initial
+                && status != EMeasurementStatus.NotConnect;
+            if (isRunning && this.ShowMessageBox(sender as Window, "A measurement is running. It will be stopped. Exit anyway?", "Exit",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
+            {
+                e.Cancel = true;
+                return;
+            }
+            this.TerminateProcess();
+        }
+
+        public void OnClosed(object sender, EventArgs e)
+        {
+            this.ReduceAlarmOccuredEvent();
+            this.MessengerInstance.Unregister(this);
+            Application.Current?.Shutdown();
+        }
+
+        /// <summary>
+        /// Ends the processing before the program exits: stops the running work, the environment
+        /// watch and the device connection, and saves the user settings.
+        /// </summary>
+        public void TerminateProcess()
+        {
+            Exception innerException;
+            this.StopMeasurementImmediately(out innerException);
+            try
+            {
+                this.EquipmentStatusViewModel?.StopWatchEnvironment();
+                this.ConnectionManagerViewModel.CancelMakeConnection();
+                if (this.ConnectionManagerViewModel.Source != null)
+                {
+                    this.ConnectionManagerViewModel.ShutDownCamera();
+                    this.ConnectionManagerViewModel.DisconnectReader();
+                }
+                if (this.appModel?.SettingProvider?.User != null)
+                {
+                    this.appModel.SettingProvider.User.Save(this.appModel.UserSettingPath);
+                }
+            }
+            catch (Exception exception)
+            {
+                Provider.Current.WriteLog(new HandledException() { Information = "TerminateProcess", InnerException = exception });
+            }
+        }
+
+        #endregion
+    }
+}
