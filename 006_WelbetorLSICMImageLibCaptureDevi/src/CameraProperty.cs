@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 
@@ -39,6 +40,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
         public double? TempStability_degC => this.property.TempStability_degC;
 
         public int[] AvailableBinnings => this.Parameter.Camera.Spec.AvailableBinnings;
+        public System.Collections.Generic.Dictionary<int, string> AvailableGainDetails =>
+            (this.Parameter.Camera.Spec.AvailableGainDetails ?? new string[0]).Select((label, index) => new { label, index }).ToDictionary(g => g.index, g => g.label);
         public int FrameTranceferTime_us => this.Parameter.Camera.Property.FrameTranceferTime_us;
         public int ThreshLimitForFlatFieldCalibration_ADU => this.Parameter.Camera.Property.ThreshLimitForFlatFieldCalibration_ADU;
         public int ExposureTimeForDarkFrameAcquisition_ms => this.Parameter.Camera.Property.ExposureTimesForDarkFrameAcquisition_ms;

@@ -1,4 +1,3 @@
-using Welbetor.LS.ICM.DBAccessor.DBAccessor;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System;
 using System.Collections.Generic;

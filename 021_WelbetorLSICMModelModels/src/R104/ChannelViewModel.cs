@@ -95,7 +95,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         {
             get
             {
-                if(this.SourceChannel.Method == MethodType.BrightField || this.SourceChannel.Method == MethodType.Phase)
+                if(this.SourceChannel.Method == MethodType.BrightField || this.SourceChannel.Method == MethodType.PhaseContrast)
                 {
                     return Visibility.Visible;
                 }
@@ -574,7 +574,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         {
             get
             {
-                return this.SourceChannel.LightSource.Exposure;
+                return (int)this.SourceChannel.LightSource.Exposure;
             }
             set
             {
@@ -678,19 +678,19 @@ namespace Welbetor.LS.ICM.Model.Models.R104
 
             // MethodKeys
             this.MethodKeys = new List<string>();
-            var methods = new List<string> { MethodType.Fluorescence.ToString() };
-            if (equipmentProvider.MachineType == EMachineType.Microscope)
+            var methods = new List<string> { MethodType.ConfocalFluorescence.ToString() };
+            if (equipmentProvider.MachineType == EMachineType.ICM)
             {
                 if (equipmentProvider.OptionUnits.IsPhaseLampUnit)
                 {
-                    methods.Add(MethodType.Phase.ToString());
+                    methods.Add(MethodType.PhaseContrast.ToString());
                 }
                 if (equipmentProvider.OptionUnits.IsBrightFieldLampUnit)
                 {
                     methods.Add(MethodType.BrightField.ToString());
                 }
             }
-            else if (equipmentProvider.MachineType == EMachineType.CV8k)
+            else if (equipmentProvider.MachineType == EMachineType.CV8000)
             {
                 // CV8k machines always offer bright-field; other machine types offer only
                 // fluorescence, plus phase and bright-field when their lamp units are fitted.

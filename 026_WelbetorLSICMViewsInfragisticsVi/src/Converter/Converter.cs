@@ -193,22 +193,4 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Converter
 
     }
 
-    /// <summary>
-    /// <para>列挙値とラジオボタンのチェック状態の変換クラス</para>
-    /// <para>用途:</para>
-    /// <para>ThumbnailChart: パラメータに列挙値の名前を指定する。チェックでその値を書き戻し、チェックを外したときは何もしない。</para>
-    /// </summary>
-    [ValueConversion(typeof(Enum), typeof(bool))]
-    public class EnumToBooleanConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value != null && value.ToString() == (string)parameter;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return true.Equals(value) ? Enum.Parse(targetType, (string)parameter) : Binding.DoNothing;
-        }
-    }
 }

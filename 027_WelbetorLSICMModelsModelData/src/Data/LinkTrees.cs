@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -20,6 +21,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
         public Dictionary<string, string> LinkNameToDetectNameDic { get; set; } = new Dictionary<string, string>();
 
         /// <summary>
+        /// リンク先オブジェクトの番号(特徴量テーブルの ID)から、そのオブジェクトを起点とする木
+        /// </summary>
+        public Dictionary<int, LinkTree> TreeFromLinkOIDDic { get; set; } = new Dictionary<int, LinkTree>();
+
+        /// <summary>
+        /// リンクのユニーク番号から、その木
+        /// </summary>
+        public Dictionary<int, LinkTree> TreeFromLinkUIDDic { get; set; } = new Dictionary<int, LinkTree>();
+
+        /// <summary>
         /// XML 文字列に変換する。
         /// </summary>
         public string ToXML()
@@ -31,6 +42,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
                 this.LinkNameToDetectNameDic.Select(p => new XElement("Link",
                     new XAttribute("Name", p.Key),
                     new XAttribute("DetectName", p.Value))));
+            var trees = this.TreeFromLinkOIDDic.Values.Concat(this.TreeFromLinkUIDDic.Values).Distinct().ToList();
+            root.Add(trees.Select(t => new XElement("Tree", new XAttribute("UniqueID", t.UniqueID), t.Root.ToElement())));
+            root.Add(this.TreeFromLinkOIDDic.Select(p => new XElement("LinkOID", new XAttribute("Key", p.Key), new XAttribute("Tree", trees.IndexOf(p.Value)))));
+            root.Add(this.TreeFromLinkUIDDic.Select(p => new XElement("LinkUID", new XAttribute("Key", p.Key), new XAttribute("Tree", trees.IndexOf(p.Value)))));
             return root.ToString(SaveOptions.DisableFormatting);
         }
 
@@ -51,7 +66,74 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
                 trees.LinkNameToDetectNameDic.Add((string)link.Attribute("Name"), (string)link.Attribute("DetectName"));
             }
 
+            var treeList = root.Elements("Tree").Select(e => new LinkTree { UniqueID = (int)e.Attribute("UniqueID"), Root = LinkTreeNode.FromElement(e.Element("Node")) }).ToList();
+            foreach (XElement link in root.Elements("LinkOID"))
+            {
+                trees.TreeFromLinkOIDDic.Add((int)link.Attribute("Key"), treeList[(int)link.Attribute("Tree")]);
+            }
+
+            foreach (XElement link in root.Elements("LinkUID"))
+            {
+                trees.TreeFromLinkUIDDic.Add((int)link.Attribute("Key"), treeList[(int)link.Attribute("Tree")]);
+            }
+
             return trees;
+        }
+    }
+
+    /// <summary>
+    /// 起点オブジェクトからリンクを辿った木。ノードは根からの子インデックスの並び(<see cref="LinkTrees.NodePath"/>)で指す。
+    /// </summary>
+    public class LinkTree
+    {
+        /// <summary>木のユニーク番号(関連付け番号)</summary>
+        public int UniqueID { get; set; }
+
+        /// <summary>根(起点オブジェクト)</summary>
+        public LinkTreeNode Root { get; set; } = new LinkTreeNode();
+
+        /// <summary>
+        /// 根から子インデックスを順に辿ったノード
+        /// </summary>
+        public LinkTreeNode GetNode(List<int> path)
+        {
+            LinkTreeNode node = this.Root;
+            foreach (int index in path)
+            {
+                node = node.Children[index];
+            }
+            return node;
+        }
+    }
+
+    /// <summary>
+    /// 木の 1 ノード: そこに属するオブジェクトの領域ラベルと特徴量テーブルの ID。
+    /// </summary>
+    public class LinkTreeNode
+    {
+        public List<int> ObjectIndices { get; set; } = new List<int>();
+
+        public List<int> UniqueIndices { get; set; } = new List<int>();
+
+        public List<LinkTreeNode> Children { get; set; } = new List<LinkTreeNode>();
+
+        internal XElement ToElement()
+        {
+            return new XElement("Node",
+                new XAttribute("Objects", string.Join(" ", this.ObjectIndices)),
+                new XAttribute("Uniques", string.Join(" ", this.UniqueIndices)),
+                this.Children.Select(c => c.ToElement()));
+        }
+
+        internal static LinkTreeNode FromElement(XElement element)
+        {
+            Func<string, List<int>> ints = name => ((string)element.Attribute(name)).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+            return new LinkTreeNode
+            {
+                ObjectIndices = ints("Objects"),
+                UniqueIndices = ints("Uniques"),
+                Children = element.Elements("Node").Select(FromElement).ToList(),
+            };
         }
     }
 }

@@ -26,6 +26,21 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
         /// <summary> 輪郭の点列(外接矩形の起点からの座標) </summary>
         public List<Point> OutlinePoints { get; set; } = new List<Point>();
 
+        /// <summary> 輪郭の図形(点列を結んだ閉じた多角形、外接矩形の起点からの座標) </summary>
+        public System.Windows.Media.Geometry ObjectOutline
+        {
+            get
+            {
+                var figure = new System.Windows.Media.PathFigure { IsClosed = true, IsFilled = true };
+                if (this.OutlinePoints.Count > 0)
+                {
+                    figure.StartPoint = this.OutlinePoints[0];
+                    figure.Segments.Add(new System.Windows.Media.PolyLineSegment(this.OutlinePoints.GetRange(1, this.OutlinePoints.Count - 1), true));
+                }
+                return new System.Windows.Media.PathGeometry(new[] { figure });
+            }
+        }
+
         /// <summary>
         /// バイナリで書いたときの大きさ[byte]
         /// </summary>

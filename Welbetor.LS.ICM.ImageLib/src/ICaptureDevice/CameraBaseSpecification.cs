@@ -33,5 +33,8 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
 
         /// <summary>設定可能なビニング</summary>
         public int[] AvailableBinnings { get; set; }
+
+        /// <summary>選択式ゲインの選択肢の表示名(番号は並び順)</summary>
+        public string[] AvailableGainDetails { get; set; }
     }
 }

@@ -43,6 +43,9 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
         /// <summary>設定可能なビニング</summary>
         int[] AvailableBinnings { get; }
 
+        /// <summary>選択式ゲインの選択肢(番号と表示名)</summary>
+        System.Collections.Generic.Dictionary<int, string> AvailableGainDetails { get; }
+
         /// <summary>1 フレームの転送時間</summary>
         int FrameTranceferTime_us { get; }
 

@@ -857,17 +857,17 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                 {
                     // linked object
                     linkedObjectDictionary = new Dictionary<long, YRegion>();
-                    // With links, each object of the table is keyed by its ObjectNumber and mapped
+                    // With links, each object of the table is keyed by its ID and mapped
                     // to the region its linked node points to.
                     foreach (var sib in this.GetFeatureValues(tableInfo, indices))
                     {
-                        // ObjectNumber is cast to int to match the dictionary key type.
-                        if (!regions.LinkTrees.TreeFromLinkOIDDic.ContainsKey((int)sib.ObjectNumber))
+                        // The ID is cast to int to match the dictionary key type.
+                        if (!regions.LinkTrees.TreeFromLinkOIDDic.ContainsKey((int)sib.ID))
                         {
                             continue;
                         }
 
-                        var linkTree = regions.LinkTrees.TreeFromLinkOIDDic[(int)sib.ObjectNumber];
+                        var linkTree = regions.LinkTrees.TreeFromLinkOIDDic[(int)sib.ID];
 
                         foreach (var nodePath in paths)
                         {
@@ -884,7 +884,7 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                             var index = node.ObjectIndices[0];
                             if (regionDic.ContainsKey(index))
                             {
-                                linkedObjectDictionary[sib.ObjectNumber] = regionDic[index];
+                                linkedObjectDictionary[sib.ID] = regionDic[index];
                             }
                         }
                     }
