@@ -43,26 +43,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
         /// <summary> 外接矩形の面積[pixel] </summary>
         public double MinRectangleArea => (double)this.Width * this.Height;
 
-        /// <summary> 画像上の輪郭線(閉じた多角形) </summary>
-        public Geometry ObjectOutline
-        {
-            get
-            {
-                var geometry = new StreamGeometry();
-                if (this.OutlinePoints.Count > 0)
-                {
-                    using (StreamGeometryContext context = geometry.Open())
-                    {
-                        var offset = new Vector(this.LocationBaseX, this.LocationBaseY);
-                        context.BeginFigure(this.OutlinePoints[0] + offset, false, true);
-                        context.PolyLineTo(this.OutlinePoints.Skip(1).Select(point => point + offset).ToList(), true, false);
-                    }
-                }
-                geometry.Freeze();
-                return geometry;
-            }
-        }
-
         /// <summary> 画像上の外接矩形 </summary>
         public Geometry MinRect
         {
@@ -147,6 +127,21 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
                 }
             }
             return result;
+        }
+
+        /// <summary> 輪郭の図形(点列を結んだ閉じた多角形、外接矩形の起点からの座標) </summary>
+        public System.Windows.Media.Geometry ObjectOutline
+        {
+            get
+            {
+                var figure = new System.Windows.Media.PathFigure { IsClosed = true, IsFilled = true };
+                if (this.OutlinePoints.Count > 0)
+                {
+                    figure.StartPoint = this.OutlinePoints[0];
+                    figure.Segments.Add(new System.Windows.Media.PolyLineSegment(this.OutlinePoints.GetRange(1, this.OutlinePoints.Count - 1), true));
+                }
+                return new System.Windows.Media.PathGeometry(new[] { figure });
+            }
         }
 
         /// <summary>
