@@ -130,7 +130,7 @@ namespace Welbetor.LS.ICM.CalibrationProtocolUpdater
         /// Sorted by wavelength, then wheel position, so WaveList is ascending and each wavelength
         /// list starts with the lowest wheel position. A repeated filter name makes Add throw.
         /// </summary>
-        private EmissionInfo GetEmissionInfo()
+        public EmissionInfo GetEmissionInfo()
         {
             var info = new EmissionInfo();
             foreach (var emission
@@ -184,6 +184,16 @@ namespace Welbetor.LS.ICM.CalibrationProtocolUpdater
             // The first entry is the lowest wheel position for that wavelength, from the sort in
             // GetEmissionInfo.
             ch.Emission = emissionInfo.WaveToEmissionDic[match].First().ToEmissionFilterSetting(); ;
+        }
+
+        /// <summary>
+        /// The emission filter UpdateEmissionFilter would give ch, without changing ch.
+        /// </summary>
+        public EmissionFilterSetting GetEmissionFilterSetting(Channel ch, EmissionInfo emissionInfo)
+        {
+            var copy = (Channel)ch.Clone();
+            UpdateEmissionFilter(copy, emissionInfo);
+            return copy.Emission;
         }
 
         public void UpdateChName(ChannelList chList)

@@ -292,6 +292,33 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
 
 
         /// <summary>
+        /// Nearest reliable entry around a field of the given well (not only the current one), at
+        /// any time point.
+        /// </summary>
+        public AutoFocusData GetNearFieldData(Well well, Field field)
+        {
+            // The field's pulses with the current well's centre, moved to the given well's centre.
+            var current = FieldStageWrap.WellCenterOffset_mm;
+            int x = field.GetStageX_pulse() + (int)decimal.Round((well.CenterCoord.X - current.X) * 1000 / FieldStageWrap.MicronParPulse);
+            int y = field.GetStageY_pulse() + (int)decimal.Round((well.CenterCoord.Y - current.Y) * 1000 / FieldStageWrap.MicronParPulse);
+            return GetNearFieldData(x, y);
+        }
+
+        /// <summary>
+        /// Nearest reliable entry strictly inside MaxNearDistance_Pulse of the stage position, from
+        /// the given time point or, with none, from any.
+        /// </summary>
+        public AutoFocusData GetNearFieldData(int stageXPulse, int stageYPulse, int? tIndex = null)
+        {
+            double range = Math.Pow(MaxNearDistance_Pulse, 2);
+            Func<AutoFocusData, double> distance = item => Math.Pow(item.StageX_Pulse - stageXPulse, 2) + Math.Pow(item.StageY_Pulse - stageYPulse, 2);
+            return this.CoordAFOffsetDic.Values
+                .Where(item => (tIndex == null || item.T_Index == tIndex) && item.IsReliable && distance(item) < range)
+                .OrderBy(distance)
+                .FirstOrDefault();
+        }
+
+        /// <summary>
         /// Same nearest search over the previous lens's results, without a time point filter.
         /// </summary>
         public AutoFocusData GetNearFieldDataBeforeObjectiveLens(Field field)

@@ -28,6 +28,8 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         public int ID { get; set; }
         /// <summary>ウェル情報</summary>
         public WellInfo WellInfo { get; set; }
+        /// <summary>ウェルの ID(WellID カラム。ウェル情報が無ければ 0)</summary>
+        public int WellID => this.WellInfo?.ID ?? 0;
         /// <summary>タイムポイント</summary>
         public int TimePoint { get; set; }
         /// <summary>測定日時</summary>

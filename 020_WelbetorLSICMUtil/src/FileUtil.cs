@@ -15,12 +15,41 @@ namespace Welbetor.LS.ICM.Util
         /// </summary>
         public static string RemoveInvalidCharAndCheckLength(string value, int maxLength)
         {
+            return RemoveInvalidCharAndCheckLength(value, maxLength, null);
+        }
+
+        /// <summary>
+        /// ファイル名に使えない文字を replacement に置き換え(null なら取り除き)、maxLength 文字を超える分を切り捨てた文字列を返す(null は空文字列)。
+        /// </summary>
+        public static string RemoveInvalidCharAndCheckLength(string value, int maxLength, string replacement)
+        {
             if (value == null)
             {
                 return "";
             }
-            var valid = new string(value.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray());
+            var valid = string.Concat(value.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? replacement ?? "" : c.ToString()));
             return valid.Length > maxLength ? valid.Substring(0, maxLength) : valid;
+        }
+
+        /// <summary>
+        /// ファイル名に使えない文字があったときのメッセージ
+        /// </summary>
+        public const string Error_InvalidChar_Message = "The name contains characters that cannot be used in a file name.";
+
+        /// <summary>
+        /// ファイル名に使えない文字を含まなければ true(null は false)。
+        /// </summary>
+        public static bool CheckInvalidCharInFileName(string value)
+        {
+            return value != null && value.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
+        }
+
+        /// <summary>
+        /// ファイルのパスから file スキームの絶対 URI を作る('#' や '%' を含むパスもそのファイルを指す)。
+        /// </summary>
+        public static Uri CreateFileUri(string path)
+        {
+            return new UriBuilder(Uri.UriSchemeFile, string.Empty) { Path = Path.GetFullPath(path) }.Uri;
         }
 
         /// <summary>

@@ -53,6 +53,15 @@ namespace Welbetor.LS.ICM.Util
             return Color.FromArgb(255, ToByte(r * factor), ToByte(g * factor), ToByte(b * factor));
         }
 
+        /// <summary>
+        /// 波長[nm]の色。見える範囲の外(近赤外など)や暗くなる両端の波長は、明るく見える範囲(420～700nm)の
+        /// 端の色にする(例: 750nm は 700nm の赤、350nm は 420nm の紫)。
+        /// </summary>
+        public static Color GetColorFromWavelengthLimit(int wavelength)
+        {
+            return GetColorFromWavelength(Math.Min(700, Math.Max(420, wavelength)));
+        }
+
         private static byte ToByte(double value)
         {
             return (byte)Math.Round(255 * value);

@@ -7,10 +7,10 @@ namespace Welbetor.LS.ICM.Model.Models
     /// <summary>
     /// 解析データを扱うクラス
     /// </summary>
-    public class AnalysisData
+    public class AnalysisData : ProcessingData
     {
         private DirectoryInfo directory;
-        public DirectoryInfo Directory
+        public override DirectoryInfo Directory
         {
             get { return this.directory; }
             set { this.directory = value; }

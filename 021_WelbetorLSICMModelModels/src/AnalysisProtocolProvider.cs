@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.Model.Models
@@ -202,6 +203,44 @@ namespace Welbetor.LS.ICM.Model.Models
                 result[node] = Tuple.Create(!mixed, oneToOne <= 1);
             }
             return result;
+        }
+
+        /// <summary>
+        /// 検出対象 objectName のラベル label の領域が属するリンクの木: 見つかれば true と、その木のユニーク番号(関連付け番号)
+        /// uniqueId と、そのオブジェクトの特徴量テーブルの ID objectId。見つからなければ false(値は変えない)。
+        /// </summary>
+        public static bool GetTargetTableID(LinkTrees linkTrees, string objectName, int label, ref int uniqueId, ref int objectId)
+        {
+            if (linkTrees == null)
+            {
+                return false;
+            }
+            var trees = linkTrees.TreeFromLinkUIDDic.Values.Concat(linkTrees.TreeFromLinkOIDDic.Values).Distinct();
+            var paths = linkTrees.LinkNameToDetectNameDic.Where(p => p.Value == objectName && linkTrees.NodePath.ContainsKey(p.Key)).Select(p => linkTrees.NodePath[p.Key]).ToList();
+            foreach (var tree in trees)
+            {
+                foreach (var path in paths)
+                {
+                    LinkTreeNode node;
+                    try
+                    {
+                        node = tree.GetNode(path);
+                    }
+                    catch (ArgumentOutOfRangeException)
+                    {
+                        // この木にはそのノードまでの枝が無い
+                        continue;
+                    }
+                    int index = node.ObjectIndices.IndexOf(label);
+                    if (index >= 0 && index < node.UniqueIndices.Count)
+                    {
+                        uniqueId = tree.UniqueID;
+                        objectId = node.UniqueIndices[index];
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>

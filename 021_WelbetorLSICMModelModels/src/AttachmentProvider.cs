@@ -207,6 +207,78 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
+        /// The holder of the well: for a stack plate, wellNumber counts from 1 and picks that
+        /// holder; for any other attachment the first holder is returned.
+        /// </summary>
+        public HolderInfo GetCurrentSampleHolder(int wellNumber)
+        {
+            if (this.AttachmentType == EAttachmentType.StackPlate)
+            {
+                return this.HolderInfoList[wellNumber - 1];
+            }
+            return this.HolderInfoList.First();
+        }
+
+        /// <summary>
+        /// The obstacles of the holder's lens access window, each as the inset [mm] it takes from
+        /// the one window edge it is nearest to (the side that loses the least of the window).
+        /// </summary>
+        public List<RestrictRange> GetObstacleList(HolderInfo holderInfo)
+        {
+            var width = holderInfo.LensAccessWindowSize.X;
+            var height = holderInfo.LensAccessWindowSize.Y;
+            var list = new List<RestrictRange>();
+            foreach (var obstacle in holderInfo.ObstacleList)
+            {
+                var left = obstacle.Left + obstacle.Width;
+                var right = width - obstacle.Left;
+                var top = obstacle.Top + obstacle.Height;
+                var bottom = height - obstacle.Top;
+                var min = new[] { left, right, top, bottom }.Min();
+                var range = new RestrictRange();
+                if (min == left) range.Left = left;
+                else if (min == right) range.Right = right;
+                else if (min == top) range.Top = top;
+                else range.Bottom = bottom;
+                list.Add(range);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// The stage centre offset [μm] of the system setting, or zero for a container that does
+        /// not ask for stage centre correction.
+        /// </summary>
+        public static Coord GetStageCenterOffsetFromSystemSetting(bool doStageCenterCorrection, OtherSystemParameters systemParameters)
+        {
+            return doStageCenterCorrection ? new Coord { X = systemParameters.StageCenterOffsetX, Y = systemParameters.StageCenterOffsetY } : new Coord();
+        }
+
+        /// <summary>細胞採取で、ウェルの縁から離す距離[mm]</summary>
+        public decimal GetRestrictionDistanceWell()
+        {
+            return this.Attachment.RestrictionDistanceWell;
+        }
+
+        /// <summary>細胞採取で、採取範囲の判定に使う撮影範囲の倍率</summary>
+        public decimal GetRestrictionImageAreaScale()
+        {
+            return this.Attachment.RestrictionImageAreaScale;
+        }
+
+        /// <summary>細胞採取で設定できる Z の下限[μm]</summary>
+        public decimal GetRestrictionMinimumZBottom()
+        {
+            return this.Attachment.RestrictionMinimumZBottom;
+        }
+
+        /// <summary>細胞採取で設定できる Z の上限[μm]</summary>
+        public decimal GetRestrictionMaximumZTop()
+        {
+            return this.Attachment.RestrictionMaximumZTop;
+        }
+
+        /// <summary>
         /// Gets wells count value.
         /// </summary>
         /// <returns>wells count value.</returns>

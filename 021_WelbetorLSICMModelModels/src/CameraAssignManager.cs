@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Welbetor.LS.ICM.ImageLib.CaptureDevice;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
@@ -36,6 +37,42 @@ namespace Welbetor.LS.ICM.Model.Models
                 ch.CameraSetting.Camera = port == null ? null : CameraProvider.Instace.GetCamera(port.CameraParameter);
             }
             AssignedCameraToChannel(protocol);
+        }
+
+        /// <summary>
+        /// 渡したチャネル(null なら今の撮像プロトコルのチャネル)に、そのカメラキーのカメラを割り当てる
+        /// </summary>
+        public void AssignCameraToEachChannel(IEnumerable<Channel> channels)
+        {
+            if (channels == null)
+            {
+                AssignCameraToEachChannel();
+                return;
+            }
+            var ports = AppModel.CurrentInstance.EquipmentProvider.Config.CameraPortInfos;
+            foreach (Channel ch in channels)
+            {
+                CameraPortInformation port = ports.FirstOrDefault(p => p.CameraParameterKey == ch.CameraSetting.Key) ?? ports.FirstOrDefault();
+                ch.CameraSetting.Camera = port == null ? null : CameraProvider.Instace.GetCamera(port.CameraParameter);
+            }
+        }
+
+        /// <summary>
+        /// 今の撮像プロトコルの各チャネルのカメラを閉じて、チャネルをカメラの無い状態にする
+        /// (次の割り当てで開き直す)
+        /// </summary>
+        public void CloseCameraInEachChannel()
+        {
+            ImagingProtocol protocol = GetCurrentMeasurementSettingDelig?.Invoke();
+            if (protocol == null)
+            {
+                return;
+            }
+            foreach (Channel ch in protocol.ChannelList)
+            {
+                ch.CameraSetting.Camera?.IFunction.Close();
+                ch.CameraSetting.Camera = null;
+            }
         }
 
         /// <summary>

@@ -10,20 +10,26 @@ namespace Welbetor.LS.ICM.Model.Models
     /// </summary>
     public class ProcessingData
     {
-        private bool doLoadingReportFolder = true;
-        private ObservableCollection<ReportImgInfo> reportImages = new ObservableCollection<ReportImgInfo>();
-
         /// <summary>結果のフォルダ</summary>
-        public DirectoryInfo Directory { get; set; }
+        public virtual DirectoryInfo Directory { get; set; }
 
         /// <summary>フォルダ名</summary>
         public string FolderName
         {
             get { return this.Directory?.Name; }
         }
+    }
+
+    /// <summary>
+    /// 細胞サンプリングの一回分の結果(CellSamples フォルダの下の一つのフォルダ)
+    /// </summary>
+    public class CellSampleData : ProcessingData
+    {
+        private bool doLoadingReportFolder = true;
+        private ObservableCollection<ReportImgInfo> reportImages = new ObservableCollection<ReportImgInfo>();
 
         /// <summary>
-        /// フォルダの画像と動画。最初に読んだとき、または ReloadReportImages の後に、フォルダから読む。
+        /// フォルダの画像と動画。最初に読んだとき、または OnUpdateReportFolder(true) の後に、フォルダから読む。
         /// 各項目の Parent はこのデータ。
         /// </summary>
         public ObservableCollection<ReportImgInfo> ReportImages
@@ -49,18 +55,6 @@ namespace Welbetor.LS.ICM.Model.Models
             get { return ReportLoader.FilterReportImages(this.ReportImages); }
         }
 
-        /// <summary>次に ReportImages を読むときにフォルダから読み直す</summary>
-        protected void ReloadReportImages()
-        {
-            this.doLoadingReportFolder = true;
-        }
-    }
-
-    /// <summary>
-    /// 細胞サンプリングの一回分の結果(CellSamples フォルダの下の一つのフォルダ)
-    /// </summary>
-    public class CellSampleData : ProcessingData
-    {
         /// <summary>レポートフォルダが変わったとき</summary>
         public event Action<CellSampleData> UpdateReportFolder = (data) => { };
 
@@ -77,7 +71,7 @@ namespace Welbetor.LS.ICM.Model.Models
         {
             if (reload)
             {
-                this.ReloadReportImages();
+                this.doLoadingReportFolder = true;
             }
             this.UpdateReportFolder(this);
         }

@@ -42,6 +42,23 @@ namespace Welbetor.LS.ICM.Model.Models
 
         #region メソッド
 
+        /// <summary>
+        /// Whether the container can be imaged in the current mode: in SS mode (the handling
+        /// machine carries the containers) only microplates, otherwise any container.
+        /// </summary>
+        public bool CanUseContainer(SampleContainer container, bool isSS)
+        {
+            return !isSS || container is Microplate;
+        }
+
+        /// <summary>
+        /// The containers that can be imaged in the current mode (see CanUseContainer).
+        /// </summary>
+        public IEnumerable<T> FilterdContainer<T>(IEnumerable<T> containers, bool isSS) where T : SampleContainer
+        {
+            return containers.Where(container => this.CanUseContainer(container, isSS));
+        }
+
         public void LoadContainer(string path, ETargetFolder targetFolder)
         {
             SampleContainer container = SampleContainer.Load(path);

@@ -5,9 +5,11 @@ namespace Welbetor.LS.ICM.Model.Models
     /// </summary>
     public enum EEcquipmentStatus
     {
-        DisConnected,
+        NotConnected,
         Connected,
         /// <summary>接続中(接続が終わるのを待っている)</summary>
         Connecting,
+        /// <summary>接続が切れた、または再接続に失敗した</summary>
+        Error,
     }
 }

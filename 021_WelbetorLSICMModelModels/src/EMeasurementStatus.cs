@@ -34,6 +34,14 @@ namespace Welbetor.LS.ICM.Model.Models
         LockOut,
         PreCapture,
         Exposure,
+        /// <summary>装置に接続していない(接続に失敗した、または取りやめた)</summary>
+        NotConnect,
+        /// <summary>装置を修復している(電源が切れたカメラを閉じ、戻ると割り当て直す)</summary>
+        Repairing,
+        /// <summary>チャネルを Z 範囲の設定を通さずに見せている</summary>
+        PassThrowRange,
+        /// <summary>ICR の準備ができて待機している</summary>
+        ICRReadyIdle,
     }
 
     /// <summary>

@@ -14,13 +14,7 @@ namespace Welbetor.LS.ICM.Model.Models
         CellQuarryMode,
         ExperimentRecording,
         Edit,
-
-        // 同じモードを別の名前で読むファイルのための別名(値のない名前はこの前に足す:
-        // 後ろに足すと、別名の値の続きの値になる)
-        NormalMode = Normal,
-        New = Normal,
-        Ready = Normal,
-        Search = TargetSearch,
-        SearchTarget = TargetSearch,
+        /// <summary>外部制御からのターゲットサーチだけの実行</summary>
+        TargetSearchAlone,
     }
 }

@@ -16,5 +16,11 @@ namespace Welbetor.LS.ICM.Model.Models
         Valid,
         NotExecuted,
         Unknown,
+        /// <summary>測定を始めていない(プロトコルを編集できる)</summary>
+        NONE,
+        /// <summary>画像を撮っている</summary>
+        TAKING,
+        /// <summary>測定している</summary>
+        Measuring,
     }
 }

@@ -61,5 +61,15 @@ namespace Welbetor.LS.ICM.Model.Models
         Auto1SearchManual2,
         Auto1SearchAuto2,
         CellSamplingMode,
+        /// <summary>解析(撮った画像を解析しながらの記録)</summary>
+        Analysis,
+        /// <summary>保存した画像を見ている</summary>
+        Browse,
+        /// <summary>ビューアで画像を見ている</summary>
+        Viewer,
+        /// <summary>並列の撮影と解析(CellPathfinder の後処理つき)</summary>
+        HYPER_PARALLEL,
+        /// <summary>並列の撮影と解析を続けて行う</summary>
+        HYPER_PARALLEL_CNTD,
     }
 }

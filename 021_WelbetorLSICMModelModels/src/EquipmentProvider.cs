@@ -80,6 +80,15 @@ namespace Welbetor.LS.ICM.Model.Models
             get { return machineType; }
         }
 
+        /// <summary>CQ1(ICM)か</summary>
+        public bool IsCQ1 => MachineType == EMachineType.ICM;
+
+        /// <summary>CQV か</summary>
+        public bool IsCQV => MachineType == EMachineType.CQV;
+
+        /// <summary>SS2000 のハンドリング装置が付いているか</summary>
+        public bool IsSS2000 => HandlingMachineType.IsSS2000();
+
         /// <summary>
         /// 付いているハンドリング装置(装置構成の値、構成が無ければ無し)
         /// </summary>

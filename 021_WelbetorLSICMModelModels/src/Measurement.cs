@@ -565,6 +565,19 @@ namespace Welbetor.LS.ICM.Model.Models
             UpdateReportFolder();
         }
 
+        /// <summary>
+        /// The report images with the folder they are read from: the recording's report folder,
+        /// or the report folder of the analysis the recording points at (null with no images).
+        /// </summary>
+        public ObservableCollection<ReportImgInfo> GetReportImages(out string folderName)
+        {
+            var reportImages = GetReportImages();
+            folderName = reportImages == null ? null
+                : string.IsNullOrEmpty(recordingItems.AnalysisRelativePath) ? this.MeasurementReportFolder
+                : Path.Combine(this.ExperimentFolderPath, recordingItems.FolderName, recordingItems.AnalysisRelativePath, ReportMaker.REPORT_DIRECTORY_NAME);
+            return reportImages;
+        }
+
         public ObservableCollection<ReportImgInfo> GetReportImages()
         {
             // Null means "no report folder", which is different from an empty collection.

@@ -26,6 +26,9 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary> The file name without its extension </summary>
         public string Name => Path.GetFileNameWithoutExtension(this.FileNameFullPath);
 
+        /// <summary> プリセットの番号(一覧での並び順。1 から。保存しない) </summary>
+        public int Number { get; set; }
+
         public FileInformation FileInformation { get; set; } = new FileInformation();
 
         public ChannelList Channels { get; set; } = new ChannelList();

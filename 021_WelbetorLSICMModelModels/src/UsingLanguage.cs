@@ -20,5 +20,10 @@ namespace Welbetor.LS.ICM.Model.Models
                 Attribute = new ItemAttr { Name = "UsingLanguage", Caption = "Language", Description = "Using Language" }
             };
         }
+
+        /// <summary>
+        /// 表示言語のカルチャ名(JP なら ja-JP、それ以外は en-US)
+        /// </summary>
+        public string CultureInfo => this.Value == "JP" ? "ja-JP" : "en-US";
     }
 }

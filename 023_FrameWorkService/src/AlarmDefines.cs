@@ -90,6 +90,10 @@ public enum AlarmDefines
     ERR_EXCEPTION1 = 2112,
     /// <summary>注意報</summary>
     WARN_SOFT_FOCUS = 2113,
+    /// <summary>注意報</summary>
+    DNR_OOP_LENS_WILL_BE_MOVED_DUE_TO_NOT_AVAILABLE = 2114,
+    /// <summary>注意報</summary>
+    INFO_DeviceReset = 2115,
     /// <summary>アラーム</summary>
     CAMERA_GAIN_PROTECTED = 7001,
     /// <summary>アラーム</summary>

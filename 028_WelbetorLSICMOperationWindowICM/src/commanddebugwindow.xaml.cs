@@ -1,8 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using Welbetor.LS.ICM.Model.ViewModels;
-using Welbetor.LS.ICM.DeviceManager;
-using Welbetor.LS.ICM.DevicesCommunication;
+using Welbetor.LS.ICM.Devices.DeviceManager;
+using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
  
 namespace Welbetor.LS.ICM.OperationWindowICM

@@ -52,5 +52,11 @@ namespace Welbetor.LS.ICM.IRobotService
         Ok = 1,
         /// <summary>装置固有のエラー (1000 以降) のうち、その他のエラー</summary>
         Other = 1000,
+        /// <summary>パラメーターやメソッド名が正しくない</summary>
+        InvalidData = 1001,
+        /// <summary>決められた時間の内に終わらなかった</summary>
+        Timeout = 1002,
+        /// <summary>状態が分からない</summary>
+        Unknown = 1003,
     }
 }

@@ -33,7 +33,28 @@ namespace Welbetor.LS.ICM.Model.Models
         public int EndTimePoint { get; set; }
 
         /// <summary>動画のフレームレート[fps]</summary>
-        public double FrameRate_fps { get; set; }
+        public decimal FrameRate_fps { get; set; }
+
+        /// <summary>測定のタイムポイントの数</summary>
+        public int TimePointCount { get; set; }
+
+        /// <summary>タイムポイントを間引いて(Express 個に)書き出すか</summary>
+        public bool IsExpressModeSelected { get; set; }
+
+        /// <summary>間引いて書き出す時のタイムポイントの数</summary>
+        public int Express { get; set; }
+
+        /// <summary>動画の画質(0 から 100)</summary>
+        public decimal Quality { get; set; } = 100;
+
+        /// <summary>測定結果のフォルダに書き出すか</summary>
+        public bool IsOutputFolderMeasurementResult { get; set; } = true;
+
+        /// <summary>指定したフォルダ(SpecifiedFolderPath)に書き出すか</summary>
+        public bool IsOutputFolderSpecified { get; set; }
+
+        /// <summary>書き出し先に指定したフォルダ</summary>
+        public string SpecifiedFolderPath { get; set; }
 
         /// <summary>画像の幅[pixel]</summary>
         public int ImageWidth { get; set; }
@@ -43,6 +64,15 @@ namespace Welbetor.LS.ICM.Model.Models
 
         /// <summary>画像の画素形式</summary>
         public PixelFormat Format { get; set; }
+
+        /// <summary>画像の1画素のビット数</summary>
+        public int BitsPerPixel { get; set; }
+
+        /// <summary>動画の1フレームの大きさ[MB](幅 x 高さ x 画素のビット数)</summary>
+        public double FrameSizeMB
+        {
+            get { return (double)this.ImageWidth * this.ImageHeight * this.BitsPerPixel / 8 / 1000000; }
+        }
 
         /// <summary>横方向の解像度[dpi]</summary>
         public double DpiX { get; set; }

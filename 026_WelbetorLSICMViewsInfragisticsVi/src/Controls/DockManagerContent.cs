@@ -52,6 +52,14 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Controls
         /// <summary>
         /// èÓïÒ
         /// </summary>
-        Information
+        Information,
+        /// <summary>
+        /// cell sampler (handling) view, only with a handling machine
+        /// </summary>
+        CellCultureToolView,
+        /// <summary>
+        /// property viewer of the cell sampler
+        /// </summary>
+        CellCultureToolPropertyViewer
     }
 }

@@ -22,6 +22,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
             get { return new Coord(); }
         }
 
+        public static explicit operator Coord<decimal>(Coord source)
+        {
+            return new Coord<decimal> { X = source.X, Y = source.Y };
+        }
+
         public object Clone()
         {
             return this.MemberwiseClone();

@@ -38,6 +38,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
             set { this.micron = value * 1000M; }
         }
     
+        public static Position operator +(Position left, Position right)
+        {
+            return new Position { micron = left.micron + right.micron };
+        }
+
+        public static Position operator -(Position left, Position right)
+        {
+            return new Position { micron = left.micron - right.micron };
+        }
+
         /// <summary>
         /// モーターのパルス数に換算する(最も近い整数に丸める)。
         /// </summary>

@@ -19,7 +19,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public decimal Power { get; set; }
 
-        public decimal Exposure { get; set; }
+        /// <summary> Exposure time [ms] </summary>
+        public int Exposure { get; set; }
 
         public int Binning { get; set; } = 1;
 
@@ -27,29 +28,53 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public GainSelectParameter GainSelect { get; set; }
 
-        /// <summary> The gain in use: the selected gain when there is one, else the gain value </summary>
-        public IGainParameter Gain => GainSelect != null ? (IGainParameter)GainSelect : GainValue;
+        /// <summary>
+        /// The gain in use: the selected gain when there is one, else the gain value. Setting it
+        /// keeps the gain as the kind it is.
+        /// </summary>
+        public IGainParameter Gain
+        {
+            get
+            {
+                return GainSelect != null ? (IGainParameter)GainSelect : GainValue;
+            }
+
+            set
+            {
+                GainSelect = value as GainSelectParameter;
+                GainValue = value as GainValueParameter;
+            }
+        }
 
         public static AcquisitionMethodParameter GetInstance(XElement element)
         {
-            XNamespace ns = ICMSchemaUtil.NS;
-            var parameter = new AcquisitionMethodParameter
-            {
-                Method = (MethodType)Enum.Parse(typeof(MethodType), element.Attribute(ns + nameof(Method)).Value),
-                Power = (decimal)element.Attribute(ns + nameof(Power)),
-                Exposure = (decimal)element.Attribute(ns + nameof(Exposure)),
-                Binning = (int)element.Attribute(ns + nameof(Binning)),
-            };
-            IGainParameter gain = GainParameterIO.GetInstance(element.Element(ns + GainParameterIO.Element_Name));
-            parameter.GainSelect = gain as GainSelectParameter;
-            parameter.GainValue = gain as GainValueParameter;
+            var parameter = new AcquisitionMethodParameter();
+            parameter.SetValues(element);
             return parameter;
+        }
+
+        /// <summary> Reads the method, power, exposure, binning and gain from element </summary>
+        protected void SetValues(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            this.Method = (MethodType)Enum.Parse(typeof(MethodType), element.Attribute(ns + nameof(Method)).Value);
+            this.Power = (decimal)element.Attribute(ns + nameof(Power));
+            this.Exposure = (int)(decimal)element.Attribute(ns + nameof(Exposure));
+            this.Binning = (int)element.Attribute(ns + nameof(Binning));
+            XElement gain = element.Element(ns + GainParameterIO.Element_Name);
+            this.Gain = gain == null ? null : GainParameterIO.GetInstance(gain);
         }
 
         public XElement GetElement()
         {
+            return this.GetElement(Element_Name);
+        }
+
+        /// <summary> The element of name elementName holding the values </summary>
+        protected XElement GetElement(string elementName)
+        {
             XNamespace ns = ICMSchemaUtil.NS;
-            XElement element = new XElement(ns + Element_Name);
+            XElement element = new XElement(ns + elementName);
             element.SetAttributeValue(ns + nameof(Method), this.Method);
             element.SetAttributeValue(ns + nameof(Power), this.Power);
             element.SetAttributeValue(ns + nameof(Exposure), this.Exposure);
@@ -146,6 +171,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public static MethodType AsBase(this MethodType method)
         {
             return method;
+        }
+
+        /// <summary> The method lights the sample with the bright-field lamp </summary>
+        public static bool UsesLamp(this MethodType method)
+        {
+            return method == MethodType.BrightField || method == MethodType.PhaseContrast || method == MethodType.DPC;
         }
     }
 }

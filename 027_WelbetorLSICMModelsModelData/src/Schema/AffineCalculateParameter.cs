@@ -68,6 +68,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// <summary>基準のエミッション名</summary>
     private string baseEmissionName = EmissionFilter.GenDefault_BP525_50().Name;
 
+    /// <summary>基準にする観察方法の決め方(AutoSelect: 自動で選ぶ、Manual: BaseEmissionName の蛍光フィルタ)</summary>
+    public MethodType BaseMethodType { get; set; } = MethodType.AutoSelect;
+
     /// <summary>基準のエミッション名</summary>
     public string BaseEmissionName
     {
@@ -203,6 +206,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
       result.SetAttributeValue(ns + "ScaleOfSlideRatio", this.ScaleOfSlideRatio);
       result.SetAttributeValue(ns + "UseManualArea", this.UseManualArea);
       result.SetAttributeValue(ns + "BaseEmissionName", this.BaseEmissionName);
+      result.SetAttributeValue(ns + "BaseMethodType", this.BaseMethodType);
       result.SetAttributeValue(ns + "AutoMorphologyPixel", this.AutoMorphologyPixel);
       result.SetAttributeValue(ns + "MorphologyPixel", this.MorphologyPixel);
       result.SetAttributeValue(ns + "PairDistancePixel", this.PairDistancePixel);
@@ -237,6 +241,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
       this.ScaleOfSlideRatio = (int)element.Attribute(ns + "ScaleOfSlideRatio");
       this.UseManualArea = (bool)element.Attribute(ns + "UseManualArea");
       this.BaseEmissionName = (string)element.Attribute(ns + "BaseEmissionName");
+      if (element.Attribute(ns + "BaseMethodType") is XAttribute baseMethodType)
+      {
+        this.BaseMethodType = (MethodType)System.Enum.Parse(typeof(MethodType), baseMethodType.Value);
+      }
       this.AutoMorphologyPixel = (bool)element.Attribute(ns + "AutoMorphologyPixel");
       this.MorphologyPixel = (int)element.Attribute(ns + "MorphologyPixel");
       this.PairDistancePixel = (int)element.Attribute(ns + "PairDistancePixel");

@@ -25,6 +25,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 撮影時に決まる Z のボトムオフセット(XML には保存しない) </summary>
         public ZPosition ZBottomOffset { get; set; }
 
+        /// <summary> エリアの識別番号 </summary>
+        public int UniqueID { get; set; }
+
+        /// <summary> エリアの表示名(無ければ null) </summary>
+        public string Label { get; set; }
+
         /// <summary>
         /// フィールドの格子の行数と列数を求める。
         /// 列数は先頭行で X が増え続ける間のフィールド数、行数はフィールド数を列数で割った値(切り捨て)。
@@ -67,6 +73,22 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// エリアの中央の位置のフィールド(フィールドの範囲の中心。フィールドが無ければ null)
+        /// </summary>
+        public Field GetAroundTheCenterField()
+        {
+            if (this.Fields.Count == 0)
+            {
+                return null;
+            }
+            return new Field
+            {
+                X = (this.Fields.Min(f => f.X) + this.Fields.Max(f => f.X)) / 2,
+                Y = (this.Fields.Min(f => f.Y) + this.Fields.Max(f => f.Y)) / 2,
+            };
+        }
+
+        /// <summary>
         /// xmlからインスタンスを生成する
         /// </summary>
         public static Area GetInstance(XElement element)
@@ -75,18 +97,22 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new Area
             {
                 BottomAbs_um = (decimal?)element.Attribute(ns + "BottomAbs_um"),
+                UniqueID = (int?)element.Attribute(ns + nameof(UniqueID)) ?? 0,
+                Label = (string)element.Attribute(ns + nameof(Label)),
                 Fields = element.Elements(ns + Field.Element_Name).Select(Field.GetInstance).ToList(),
             };
         }
 
         /// <summary>
-        /// XElementを取得する(BottomAbs_um は値があるときだけ書く)
+        /// XElementを取得する(BottomAbs_um と Label は値があるときだけ書く)
         /// </summary>
         public XElement GetElement()
         {
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + "BottomAbs_um", this.BottomAbs_um);
+            element.SetAttributeValue(ns + nameof(UniqueID), this.UniqueID);
+            element.SetAttributeValue(ns + nameof(Label), this.Label);
             element.Add(this.Fields.Select(f => f.GetElement()));
             return element;
         }

@@ -46,6 +46,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 共焦点ユニット(CSU)を通して撮るか(明視野で使う) </summary>
         public bool UseCSU { get; set; }
 
+        /// <summary> 撮れるチャネルか(カメラが割り当てられている) </summary>
+        public bool IsAvailable => this.CameraSetting?.Camera != null;
+
+        /// <summary> DPC 画像を作るパラメータ(DPC のチャネルだけ。他は null) </summary>
+        public DPCParameter DPCParameter { get; set; }
+
         /// <summary> ランプの手法(共焦点蛍光以外)で、共焦点ユニットを通る光路を使うか </summary>
         public bool IsConfocalPathWithLampMethod()
         {
@@ -80,6 +86,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 IsEnabled = (bool?)element.Attribute(ns + nameof(IsEnabled)) ?? true,
                 UseCSU = (bool?)element.Attribute(ns + nameof(UseCSU)) ?? false,
                 ZParameter = element.Element(ns + ZParameter.Element_Name) == null ? new ZParameter() : ZParameter.GetInstance(element.Element(ns + ZParameter.Element_Name)),
+                DPCParameter = element.Element(ns + DPCParameter.Element_Name) == null ? null : DPCParameter.GetInstance(element.Element(ns + DPCParameter.Element_Name)),
             };
         }
 
@@ -104,6 +111,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(IsEnabled), this.IsEnabled);
             element.SetAttributeValue(ns + nameof(UseCSU), this.UseCSU);
             element.Add(this.ZParameter.GetElement());
+            if (this.DPCParameter != null)
+            {
+                element.Add(this.DPCParameter.GetElement());
+            }
             return element;
         }
 
@@ -118,6 +129,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.CameraSetting = (CameraSetting)this.CameraSetting.Clone();
             clone.ViewSetting = (ViewSetting)this.ViewSetting?.Clone();
             clone.ZParameter = (ZParameter)this.ZParameter?.Clone();
+            clone.DPCParameter = (DPCParameter)this.DPCParameter?.Clone();
             return clone;
         }
     }

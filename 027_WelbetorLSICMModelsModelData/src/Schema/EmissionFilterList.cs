@@ -24,6 +24,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// 蛍光を通すフィルタ(波長のあるもの。素通しの位置を除く)
+        /// </summary>
+        public IEnumerable<EmissionFilter> GetEmissionFilter()
+        {
+            return this.Where(filter => filter.WaveLength > 0);
+        }
+
+        /// <summary>
         /// xmlからインスタンスを生成する
         /// </summary>
         public static EmissionFilterList GetInstance(XElement element)

@@ -160,6 +160,65 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>プリペアドスライドグラスR3 オート生物</summary>
         PreparedSlide1R3        = 11,
 
+        /// <summary>アタッチメント無し</summary>
+        None                            = 20,
+        /// <summary>ディッシュ</summary>
+        Dish                            = 21,
+        /// <summary>13mm ディッシュ</summary>
+        Dish13mm                        = 22,
+        /// <summary>30mm ディッシュ</summary>
+        Dish30mm                        = 23,
+        /// <summary>30mm ペトリディッシュ</summary>
+        PetriDish30mm                   = 24,
+        /// <summary>60mm ディッシュ</summary>
+        Dish60mm                        = 25,
+        /// <summary>ディッシュ3枚</summary>
+        Dish3dish                       = 26,
+        /// <summary>スライドチャンバー1枚</summary>
+        OneSlideChamber                 = 27,
+        /// <summary>スライドチャンバー1枚(DPF 追加機構: 観察範囲 35x15mm)</summary>
+        OneSlideChamber1                = 28,
+        /// <summary>スライドグラス</summary>
+        SlideGlass                      = 29,
+        /// <summary>スライドグラス(iCys)</summary>
+        ICMSlideGlass                   = 30,
+        /// <summary>ウェルプレート</summary>
+        WellPlate                       = 31,
+        /// <summary>ウェルプレート(iCys)</summary>
+        ICMWellPlate                    = 32,
+        /// <summary>マイクロプレートとプリペアドスライド</summary>
+        MicroplateAndPrepared           = 33,
+        /// <summary>チャンバーグラス</summary>
+        ChamberGlass                    = 34,
+        /// <summary>チャンバーグラス 4ウェル</summary>
+        ChamberGlass_4_Wells            = 35,
+        /// <summary>チャンバーグラス 8ウェル</summary>
+        ChamberGlass_8_Wells            = 36,
+        /// <summary>左ディッシュ治具 14mm</summary>
+        CQ1DishJigLeft14mm              = 37,
+        /// <summary>左ディッシュ治具 35mm(プレセル)</summary>
+        CQ1DishJigLeft35mmPreCell       = 38,
+        /// <summary>左ディッシュ治具 35mm(プレセル 15mm 窓)</summary>
+        CQ1DishJigLeft35mmPreCell15mm   = 39,
+        /// <summary>右スライド治具</summary>
+        CQ1SlideJigRight                = 40,
+        /// <summary>左ディッシュ治具 14mm(CV1000)</summary>
+        CV1000DishJigLeft14mm           = 41,
+        /// <summary>治具</summary>
+        JIG                             = 42,
+        /// <summary>治具2</summary>
+        JIG2                            = 43,
+        /// <summary>治具2(プリペアド)</summary>
+        JIG2P                           = 44,
+        /// <summary>実験用 100mm 浅型ディッシュ</summary>
+        Experiment_100mmShallowDish     = 45,
+        /// <summary>実験用 35mm 浅型ディッシュ</summary>
+        Experiment_35mmShallowDish      = 46,
+        /// <summary>実験用 S2 小型</summary>
+        Experiment_S2Small              = 47,
+        /// <summary>実験用 25x75mm スライドグラス</summary>
+        Experiment_Glass25x75mmMicroscopeSlide = 48,
+
         /// <summary>ステージ台座アジャスター</summary>
         StageCenterAdjuster     = 100,
         /// <summary>シェーディング測定ホルダー</summary>
@@ -271,6 +330,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Based   = 2,
         /// <summary>CV8000</summary>
         CV8000  = 3,
+        /// <summary>CQV</summary>
+        CQV     = 4,
+        /// <summary>R104(シャッター管理を行う機種)</summary>
+        R104    = 5,
+        /// <summary>R150(レーザーエンハンスメントを行う機種)</summary>
+        R150    = 6,
+        /// <summary>R155(レーザーエンハンスメントを行う機種)</summary>
+        R155    = 7,
     }
 
     /// <summary>
@@ -352,6 +419,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         LensTeachPosPulse   = 0,
         /// <summary>メモリ優先でレーザー閾値を優先登録する</summary>
         LaserThresh         = 1,
+        /// <summary>メカニカル原点(ステージセンター)とレンズ位置を書き戻して保存する</summary>
+        MechanicalOrigin    = 2,
+        /// <summary>レーザー閾値を書き戻して保存する</summary>
+        Lens                = 3,
     }
 
     /// <summary>
@@ -376,6 +447,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Well = 1,
         /// <summary>複数分割エリア番号</summary> 
         Area = 2,
+        /// <summary>設定の一覧(ウェルに一覧の設定を割り当てる)</summary>
+        SubItemList = 3,
     }
 
     /// <summary>
@@ -763,6 +836,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Widefield = 9,
         /// <summary>Observation channel (the channel flat-field correction applies to).</summary>
         Observation = 10,
+        /// <summary>DPC (differential phase contrast) made from bright-field images (CE bright field).</summary>
+        DPC = 11,
+        /// <summary>Chosen automatically (the base method of the affine calculation).</summary>
+        AutoSelect = 12,
+        /// <summary>Chosen by hand (the base method of the affine calculation: its emission filter).</summary>
+        Manual = 13,
     }
     /// <summary>
     /// Node タイプ

@@ -81,6 +81,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> モーターの仕様(ファイルに無ければ既定値) </summary>
         public MotorsSpecification MotorsSpecification { get; set; } = MotorsSpecification.GenDefault();
 
+        /// <summary> 装置の製品情報(機種名 ModelType、ファイルに無ければ空) </summary>
+        public ProductInformation ProductInformation { get; set; } = new ProductInformation();
+
+        /// <summary> 装着した対物レンズ(レボルバーの位置)を装置が検出するか </summary>
+        public bool ObjectiveLensAutomaticDetection { get; set; }
+
         /// <summary>
         /// ファイルから読み込みます。
         /// </summary>
@@ -120,6 +126,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 OptionUnitsICM = GetOptional<OptionUnitsICM>(element, OptionUnitsICM.Element_Name),
                 OptionUnitsCV1000 = GetOptional<OptionUnitsCV1000>(element, OptionUnitsCV1000.Element_Name),
                 MotorsSpecification = GetOptional<MotorsSpecification>(element, MotorsSpecification.Element_Name) ?? MotorsSpecification.GenDefault(),
+                ProductInformation = element.Element(ns + ProductInformation.Element_Name) is XElement product ? ProductInformation.GetInstance(product) : new ProductInformation(),
+                ObjectiveLensAutomaticDetection = (bool?)element.Attribute(ns + nameof(ObjectiveLensAutomaticDetection)) ?? false,
                 MachineType = (EMachineType?)(int?)element.Attribute(ns + nameof(MachineType)) ?? EMachineType.ICM,
                 HandlingMachineType = (EHandlingMachineType?)(int?)element.Attribute(ns + nameof(HandlingMachineType)) ?? EHandlingMachineType.NotExist,
                 ObjectiveLenses = element.Element(ns + ObjectiveLenses_Element_Name)?.Elements(ns + ObjectiveLens.Element_Name).Select(ObjectiveLens.GetInstance).ToList()
@@ -143,7 +151,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + "StructVersion", this.StructVersion);
             element.SetAttributeValue(ns + nameof(MachineType), (int)this.MachineType);
             element.SetAttributeValue(ns + nameof(HandlingMachineType), (int)this.HandlingMachineType);
+            element.SetAttributeValue(ns + nameof(ObjectiveLensAutomaticDetection), this.ObjectiveLensAutomaticDetection);
             element.Add(this.FileInformation.GetElement("FileInformation"));
+            if (this.ProductInformation.Name != null)
+            {
+                element.Add(this.ProductInformation.GetElement());
+            }
             element.Add(this.LightSourceList.GetElement());
             XElement filters = this.EmissionFilters.GetElement();
             filters.Name = ns + EmissionFilters_Element_Name;

@@ -20,6 +20,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ファイル情報 </summary>
         public FileInformation FileInformation { get; set; }
 
+        /// <summary> フラットフィールド補正のパラメータ </summary>
+        public FlatFieldCorrectionParameter FlatFieldCorrectionParameter { get; set; } = FlatFieldCorrectionParameter.GenDefault();
+
+        /// <summary> アフィン(位置合わせ)パラメータの算出のパラメータ </summary>
+        public AffineCalculateParameter AffineCalculateParameter { get; set; } = AffineCalculateParameter.GenDefault();
+
         /// <summary>
         /// ファイルから読み込みます。
         /// </summary>
@@ -45,13 +51,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// xmlからインスタンスを生成する
+        /// xmlからインスタンスを生成する(補正と算出のパラメータは省略可: 既定値)
         /// </summary>
         public static FlatFieldCalibrationParameter GetInstance(XElement element)
         {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement flatField = element.Element(ns + FlatFieldCorrectionParameter.Element_Name);
+            XElement affine = element.Element(ns + AffineCalculateParameter.Element_Name);
             return new FlatFieldCalibrationParameter
             {
-                FileInformation = FileInformation.GetInstance(element.Element(ICMSchemaUtil.NS + "FileInformation")),
+                FileInformation = FileInformation.GetInstance(element.Element(ns + "FileInformation")),
+                FlatFieldCorrectionParameter = flatField == null ? FlatFieldCorrectionParameter.GenDefault() : FlatFieldCorrectionParameter.GetInstance(flatField),
+                AffineCalculateParameter = affine == null ? AffineCalculateParameter.GenDefault() : AffineCalculateParameter.GetInstance(affine),
             };
         }
 
@@ -62,6 +73,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             var element = new XElement(ICMSchemaUtil.NS + Element_Name);
             element.Add(this.FileInformation.GetElement("FileInformation"));
+            element.Add(this.FlatFieldCorrectionParameter.GetElement());
+            element.Add(this.AffineCalculateParameter.GetElement());
             return element;
         }
 

@@ -19,6 +19,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ソフトウェアフォーカスのパラメータ </summary>
         public SFParameter SFParameter { get; set; } = new SFParameter();
 
+        /// <summary> レーザー AF を使うかどうか </summary>
+        public bool IsUseAF { get; set; }
+
+        /// <summary> AF 済みの視野でも、視野が変わるたびに AF し直すかどうか </summary>
+        public bool IsAutoFocusEnabled { get; set; }
+
+        /// <summary> ソフトウェアフォーカスをタイムポイントごとに(全ウェルで毎回)行うかどうか </summary>
+        public bool IsSoftFocusRunEveryTimepoint { get; set; }
+
         /// <summary> Where the laser AF takes its focus </summary>
         public LaserAFType LaserAFType { get; set; }
 
@@ -39,7 +48,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         private const int Default_ImageFocusSlices = 21;
 
         /// <summary>
-        /// xmlからインスタンスを生成する(すべて必須)
+        /// xmlからインスタンスを生成する(IsUseAF, IsAutoFocusEnabled, IsSoftFocusRunEveryTimepoint 他の追加の項目は省略可)
         /// </summary>
         public static FocusSetting GetInstance(XElement element)
         {
@@ -48,6 +57,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 IsSoftFocusEnabled = (bool)element.Attribute(ns + nameof(IsSoftFocusEnabled)),
                 SFParameter = SFParameter.GetInstance(element.Element(ns + SFParameter.Element_Name)),
+                IsUseAF = (bool?)element.Attribute(ns + nameof(IsUseAF)) ?? false,
+                IsAutoFocusEnabled = (bool?)element.Attribute(ns + nameof(IsAutoFocusEnabled)) ?? false,
+                IsSoftFocusRunEveryTimepoint = (bool?)element.Attribute(ns + nameof(IsSoftFocusRunEveryTimepoint)) ?? false,
                 ImageFocusRange = (decimal?)element.Attribute(ns + nameof(ImageFocusRange)) ?? Default_ImageFocusRange,
                 ImageFocusSlices = (int?)element.Attribute(ns + nameof(ImageFocusSlices)) ?? Default_ImageFocusSlices,
                 PredictionAFParameter = element.Element(ns + PredictionAFParameter.Element_Name) == null ? new PredictionAFParameter()
@@ -67,6 +79,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(IsSoftFocusEnabled), this.IsSoftFocusEnabled);
+            element.SetAttributeValue(ns + nameof(IsUseAF), this.IsUseAF);
+            element.SetAttributeValue(ns + nameof(IsAutoFocusEnabled), this.IsAutoFocusEnabled);
+            element.SetAttributeValue(ns + nameof(IsSoftFocusRunEveryTimepoint), this.IsSoftFocusRunEveryTimepoint);
             element.SetAttributeValue(ns + nameof(LaserAFType), this.LaserAFType);
             element.SetAttributeValue(ns + nameof(ImageFocusRange), this.ImageFocusRange);
             element.SetAttributeValue(ns + nameof(ImageFocusSlices), this.ImageFocusSlices);

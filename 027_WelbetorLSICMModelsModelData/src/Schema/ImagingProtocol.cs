@@ -82,6 +82,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             get { return this.Wells.GetTargetWells().ToList(); }
         }
 
+        /// <summary>
+        /// 全ウェルが無視するウェル(撮影できるウェルが無い)か
+        /// </summary>
+        public bool IsAllWellIgnored => this.Wells.All(well => well.IsIgnore);
+
         /// <summary> 撮像するチャネル </summary>
         public List<Channel> EnabledChannels
         {

@@ -45,6 +45,40 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return this.ImageFileInfo.ExistsSUM ? ZImageType.SUM : ZImageType.Slice;
         }
 
+        /// <summary>
+        /// 撮像するウェルの位置とフィールド番号(ともに 1 始まり)の Z スライス数(分けた設定があればその値)
+        /// </summary>
+        public int GetZStackSlicesWellFieldIndex(int wellIndex, int fieldIndex)
+        {
+            return (this.GetSubItemWellFieldIndex(wellIndex, fieldIndex)?.ZSetting ?? this.ZSetting).Slices;
+        }
+
+        /// <summary>
+        /// 撮像するウェルの位置とエリア番号(ともに 1 始まり)の Z スライス数(分けた設定があればその値)
+        /// </summary>
+        public int GetZStackSlicesWellAreaIndex(int wellIndex, int areaIndex)
+        {
+            Well well = this.GetWellFromWellIndex(wellIndex);
+            MeasurementSettingSubItem subItem = null;
+            if (this.SubItemKeyMode == ESubItemKeyMode.Well)
+            {
+                subItem = this.GetSubItemByWell(well);
+            }
+            else if (this.SubItemKeyMode == ESubItemKeyMode.Area)
+            {
+                subItem = this.GetSubItemByArea(well.Areas.ElementAtOrDefault(areaIndex - 1));
+            }
+            return (subItem?.ZSetting ?? this.ZSetting).Slices;
+        }
+
+        /// <summary>
+        /// 全体の設定とウェル・エリアごとの設定のうち最も多い Z スライス数
+        /// </summary>
+        public int GetZStackSlicesFromAllSubItem()
+        {
+            return this.SubItemList.Select(subItem => subItem.ZSetting.Slices).Append(this.ZSetting.Slices).Max();
+        }
+
         /// <summary> ウェル・エリアごとの設定(SubItemList と同じもの) </summary>
         public List<MeasurementSettingSubItem> MeasurementSettingSubItems
         {

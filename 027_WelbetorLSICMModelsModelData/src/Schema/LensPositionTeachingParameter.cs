@@ -19,6 +19,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ティーチング中に動かせる Z の範囲[mm] </summary>
         public decimal TeachingZRange { get; set; }
 
+        /// <summary> ステージ底面(観察面)の Z 位置[mm](省略時 0) </summary>
+        public decimal StageBottomZPosition { get; set; }
+
         public static LensPositionTeachingParameter GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;
@@ -26,6 +29,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 TeachingZOrigin = (decimal)element.Attribute(ns + nameof(TeachingZOrigin)),
                 TeachingZRange = (decimal)element.Attribute(ns + nameof(TeachingZRange)),
+                StageBottomZPosition = (decimal?)element.Attribute(ns + nameof(StageBottomZPosition)) ?? 0M,
             };
         }
 
@@ -35,6 +39,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(TeachingZOrigin), this.TeachingZOrigin);
             element.SetAttributeValue(ns + nameof(TeachingZRange), this.TeachingZRange);
+            element.SetAttributeValue(ns + nameof(StageBottomZPosition), this.StageBottomZPosition);
             return element;
         }
 

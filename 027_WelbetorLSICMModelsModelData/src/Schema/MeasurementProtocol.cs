@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
@@ -51,6 +53,22 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> プロトコルのファイル情報(名前など) </summary>
         public FileInformation ProtocolInformation { get; set; }
+
+        /// <summary>
+        /// CellPathfinder で解析する後処理(後処理の並び順。無ければ空)
+        /// </summary>
+        public List<CellPathfinderPostProcess> GetCellPathfinderAnalysisWithProcess()
+        {
+            return this.PostProcessList?.OfType<CellPathfinderPostProcess>().ToList() ?? new List<CellPathfinderPostProcess>();
+        }
+
+        /// <summary>
+        /// CV の後処理(後処理の並び順。無ければ空)
+        /// </summary>
+        public List<CVPPPostProcess> GetCVPPPostProcess()
+        {
+            return this.PostProcessList?.OfType<CVPPPostProcess>().ToList() ?? new List<CVPPPostProcess>();
+        }
 
         /// <summary>
         /// 中身を共有する複製(各プロトコルは同じインスタンスを指す)

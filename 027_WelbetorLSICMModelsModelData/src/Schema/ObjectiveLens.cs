@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
 
@@ -37,11 +39,44 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 補正環の位置一覧(補正環が無ければ null) </summary>
         public CorrectionCollarPositionList CorrectionCollarPositionList { get; set; }
 
+        /// <summary> 開口数 </summary>
+        public decimal NA { get; set; }
+
+        /// <summary> 視野数 </summary>
+        public decimal FN { get; set; }
+
+        /// <summary> 焦点距離[mm] </summary>
+        public decimal FocalLength { get; set; }
+
+        /// <summary> レンズ全高(取付面から先端まで)[mm] </summary>
+        public decimal LensHeight { get; set; }
+
+        /// <summary> 設計上のカバーガラス厚[mm] </summary>
+        public decimal TargetCoverGlassThickness { get; set; }
+
+        /// <summary> レンズ外形(先端からの高さと直径の組、高さ順) </summary>
+        public List<ObjectiveLensShapeInfo> ObjectiveLensShapeInfoList { get; set; } = new List<ObjectiveLensShapeInfo>();
+
         /// <summary> レンズの観察原点の絶対位置[mm](装置から読み出す値で、保存しない) </summary>
         public decimal ObserveOrignAbs_mm { get; set; }
 
+        /// <summary> AF で求めた観察原点の絶対位置[mm](保存しない) </summary>
+        public decimal AFObserveOrignAbs_mm { get; set; }
+
+        /// <summary> 水平方向 X の接眼補正値[μm](装置から読み出す値で、保存しない) </summary>
+        public decimal OffsetX_um { get; set; }
+
+        /// <summary> 水平方向 Y の接眼補正値[μm](装置から読み出す値で、保存しない) </summary>
+        public decimal OffsetY_um { get; set; }
+
+        /// <summary> レボルバーの位置番号(1 起点、未設定なら null) </summary>
+        public int? RevolverPosition { get; set; }
+
+        /// <summary> 作動距離[mm] </summary>
+        public decimal WorkingDistance { get; set; }
+
         /// <summary>
-        /// xmlからインスタンスを生成する(IsLongLens, Purpose, 補正環は省略可、他は必須)
+        /// xmlからインスタンスを生成する(IsLongLens, Purpose, 補正環, RevolverPosition, WorkingDistance は省略可、他は必須)
         /// </summary>
         public static ObjectiveLens GetInstance(XElement element)
         {
@@ -50,6 +85,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new ObjectiveLens
             {
                 IsLongLens = (bool?)element.Attribute(ns + nameof(IsLongLens)) ?? false,
+                NA = (decimal?)element.Attribute(ns + nameof(NA)) ?? 0M,
+                FN = (decimal?)element.Attribute(ns + nameof(FN)) ?? 0M,
+                FocalLength = (decimal?)element.Attribute(ns + nameof(FocalLength)) ?? 0M,
+                LensHeight = (decimal?)element.Attribute(ns + nameof(LensHeight)) ?? 0M,
+                TargetCoverGlassThickness = (decimal?)element.Attribute(ns + nameof(TargetCoverGlassThickness)) ?? 0M,
+                ObjectiveLensShapeInfoList = element.Elements(ns + ObjectiveLensShapeInfo.Element_Name).Select(ObjectiveLensShapeInfo.GetInstance).ToList(),
                 IsCorrectionCollarMounted = (bool?)element.Attribute(ns + nameof(IsCorrectionCollarMounted)) ?? false,
                 CorrectionCollarPositionList = element.Element(ns + CorrectionCollarPositionList.Element_Name) is XElement collar
                     ? (CorrectionCollarPositionList)SchemaObjectIO.FromElement(collar, typeof(CorrectionCollarPositionList)) : null,
@@ -58,6 +99,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 Magnification = (decimal)element.Attribute(ns + "Magnification"),
                 Immersion = (ImmersionType)Enum.Parse(typeof(ImmersionType), element.Attribute(ns + "Immersion").Value),
                 ID = (string)element.Attribute(ns + nameof(ID)),
+                RevolverPosition = (int?)element.Attribute(ns + nameof(RevolverPosition)),
+                WorkingDistance = (decimal?)element.Attribute(ns + nameof(WorkingDistance)) ?? 0M,
             };
         }
 
@@ -70,22 +113,39 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + "Magnification", this.Magnification);
             element.SetAttributeValue(ns + "Immersion", this.Immersion);
+            element.SetAttributeValue(ns + nameof(NA), this.NA);
+            element.SetAttributeValue(ns + nameof(FN), this.FN);
+            element.SetAttributeValue(ns + nameof(FocalLength), this.FocalLength);
+            element.SetAttributeValue(ns + nameof(LensHeight), this.LensHeight);
+            element.SetAttributeValue(ns + nameof(TargetCoverGlassThickness), this.TargetCoverGlassThickness);
             element.SetAttributeValue(ns + nameof(IsLongLens), this.IsLongLens);
             element.SetAttributeValue(ns + nameof(Purpose), this.Purpose);
             element.SetAttributeValue(ns + nameof(IsCorrectionCollarMounted), this.IsCorrectionCollarMounted);
             element.SetAttributeValue(ns + nameof(ID), this.ID);
+            element.SetAttributeValue(ns + nameof(RevolverPosition), this.RevolverPosition);
+            element.SetAttributeValue(ns + nameof(WorkingDistance), this.WorkingDistance);
             element.Add(this.ProductInformation.GetElement());
             if (this.CorrectionCollarPositionList != null)
             {
                 element.Add(SchemaObjectIO.ToElement(this.CorrectionCollarPositionList, CorrectionCollarPositionList.Element_Name, typeof(CorrectionCollarPositionList)));
             }
+            element.Add(this.ObjectiveLensShapeInfoList.Select(item => item.GetElement()));
             return element;
+        }
+
+        /// <summary>
+        /// 表示用のレンズ情報(製品名、倍率、液浸、NA、作動距離)
+        /// </summary>
+        public string GetLensInfoString()
+        {
+            return string.Format("{0} {1:0.##}x {2} NA{3:0.00} WD{4:0.00}mm", this.ProductInformation?.Name, this.Magnification, this.Immersion, this.NA, this.WorkingDistance);
         }
 
         public object Clone()
         {
             var clone = (ObjectiveLens)this.MemberwiseClone();
             clone.ProductInformation = (ProductInformation)this.ProductInformation.Clone();
+            clone.ObjectiveLensShapeInfoList = this.ObjectiveLensShapeInfoList.Select(item => item.Clone()).ToList();
             return clone;
         }
 
@@ -106,10 +166,53 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new ObjectiveLens
             {
                 ProductInformation = new ProductInformation { Name = name },
+                LensHeight = 45M,
+                ObjectiveLensShapeInfoList = new List<ObjectiveLensShapeInfo>
+                {
+                    new ObjectiveLensShapeInfo { Height = 5M, Diameter = 8M },
+                    new ObjectiveLensShapeInfo { Height = 15M, Diameter = 20M },
+                    new ObjectiveLensShapeInfo { Height = 45M, Diameter = 26M },
+                },
                 ID = name,
                 Magnification = magnification,
                 Immersion = immersion,
+                RevolverPosition = 1,
             };
+        }
+    }
+
+    /// <summary>
+    /// 対物レンズ外形の1点(先端からの高さ[mm]とその高さでの直径[mm])
+    /// </summary>
+    [Serializable]
+    public class ObjectiveLensShapeInfo
+    {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "ObjectiveLensShapeInfo";
+
+        public decimal Height { get; set; }
+
+        public decimal Diameter { get; set; }
+
+        public static ObjectiveLensShapeInfo GetInstance(XElement element)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new ObjectiveLensShapeInfo
+            {
+                Height = (decimal)element.Attribute(ns + nameof(Height)),
+                Diameter = (decimal)element.Attribute(ns + nameof(Diameter)),
+            };
+        }
+
+        public XElement GetElement()
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            return new XElement(ns + Element_Name, new XAttribute(ns + nameof(Height), this.Height), new XAttribute(ns + nameof(Diameter), this.Diameter));
+        }
+
+        public ObjectiveLensShapeInfo Clone()
+        {
+            return (ObjectiveLensShapeInfo)this.MemberwiseClone();
         }
     }
 }

@@ -13,6 +13,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public DateTimeOffset EndTime { get; set; }
 
         public EMeasurementResult Result { get; set; }
+
+        /// <summary> 測定したプレートの ID </summary>
+        public string PlateID { get; set; }
     }
 
     /// <summary>
@@ -29,6 +32,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 最後に撮ったタイムポイント </summary>
         public int? LastTimePoint { get; set; }
+
+        /// <summary> スティッチで重ねる画像の端の幅(X, Y の片側[pixel]、無ければ null) </summary>
+        public Primitive.Coord EnableArea { get; set; }
 
         /// <summary> 記録した画像の次元ごとの番号の範囲 </summary>
         public DimensionsInfo DimensionsInfo { get; set; } = new DimensionsInfo();

@@ -1,62 +1,27 @@
 using System;
 using System.Xml.Linq;
-using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
     /// <summary>
-    /// ソフトウェアフォーカスの、観察方法ごとの撮影条件
+    /// How one observation method is acquired for the software (image) focus: the acquisition
+    /// parameters of a focus step, kept in the SFParameter element under this name.
     /// </summary>
     [Serializable]
-    public class SFMethodParameter : ICloneable
+    public class SFMethodParameter : AcquisitionMethodParameter
     {
-        /// <summary> XML要素名 </summary>
-        public const string Element_Name = "SFMethodParameter";
+        public new const string Element_Name = "SFMethodParameter";
 
-        /// <summary> 観察方法 </summary>
-        public MethodType Method { get; set; }
-
-        /// <summary> 光源の出力 </summary>
-        public decimal Power { get; set; }
-
-        /// <summary> 露光時間[ms] </summary>
-        public decimal Exposure { get; set; }
-
-        /// <summary> ビニング </summary>
-        public int Binning { get; set; } = 1;
-
-        /// <summary>
-        /// xmlからインスタンスを生成する(属性はすべて必須)
-        /// </summary>
-        public static SFMethodParameter GetInstance(XElement element)
+        public static new SFMethodParameter GetInstance(XElement element)
         {
-            XNamespace ns = ICMSchemaUtil.NS;
-            return new SFMethodParameter
-            {
-                Method = (MethodType)Enum.Parse(typeof(MethodType), element.Attribute(ns + nameof(Method)).Value),
-                Power = (decimal)element.Attribute(ns + nameof(Power)),
-                Exposure = (decimal)element.Attribute(ns + nameof(Exposure)),
-                Binning = (int)element.Attribute(ns + nameof(Binning)),
-            };
+            var parameter = new SFMethodParameter();
+            parameter.SetValues(element);
+            return parameter;
         }
 
-        /// <summary>
-        /// XElementを取得する
-        /// </summary>
-        public XElement GetElement()
+        public new XElement GetElement()
         {
-            XNamespace ns = ICMSchemaUtil.NS;
-            XElement element = new XElement(ns + Element_Name);
-            element.SetAttributeValue(ns + nameof(Method), this.Method);
-            element.SetAttributeValue(ns + nameof(Power), this.Power);
-            element.SetAttributeValue(ns + nameof(Exposure), this.Exposure);
-            element.SetAttributeValue(ns + nameof(Binning), this.Binning);
-            return element;
-        }
-
-        public object Clone()
-        {
-            return this.MemberwiseClone();
+            return this.GetElement(Element_Name);
         }
     }
 }

@@ -7,40 +7,81 @@ using Welbetor.LS.ICM.Util;
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
     /// <summary>
-    /// ソフトウェアフォーカスのパラメータ(対象チャンネル、探索範囲と、観察方法ごとの撮影条件)
+    /// ソフトウェアフォーカスのパラメータ(対象チャンネル、探索範囲と、観察方法ごとの撮影条件)。
+    /// 撮影条件の一覧はフォーカスの撮影条件の一覧(AcquisitionMethodParameterList)で、項目は SFMethodParameter。
+    /// 項目を SFMethodParameter として読む SingleOrDefault と Where を持つ。
     /// </summary>
     [Serializable]
-    public class SFParameter : List<SFMethodParameter>, ICloneable
+    public class SFParameter : AcquisitionMethodParameterList
     {
-        /// <summary> XML要素名 </summary>
         public const string Element_Name = "SFParameter";
 
         /// <summary> フォーカスに使うチャンネルの番号 </summary>
         public int TargetCh { get; set; }
 
-        /// <summary> 探索範囲[μm] </summary>
+        /// <summary> 探索範囲 [um] </summary>
         public decimal SFRange { get; set; }
 
         /// <summary> 探索のスライス数 </summary>
         public int SFSlices { get; set; }
 
-        /// <summary> Where the image AF takes its focus </summary>
+        /// <summary> ソフトウェアフォーカスを行う場所 </summary>
+        public FocusLocationType SFFocusLocation { get; set; } = FocusLocationType.EveryField;
+
+        /// <summary> 画像 AF の焦点の取り方 </summary>
         public ImageAFType ImageAFType { get; set; }
 
+        /// <summary> 観察方法ごとの撮影条件のうち、predicate を満たす一つ(無ければ null) </summary>
+        public SFMethodParameter SingleOrDefault(Func<SFMethodParameter, bool> predicate)
+        {
+            return this.Cast<SFMethodParameter>().SingleOrDefault(predicate);
+        }
+
+        /// <summary> 観察方法ごとの撮影条件のうち、predicate を満たすもの </summary>
+        public IEnumerable<SFMethodParameter> Where(Func<SFMethodParameter, bool> predicate)
+        {
+            return this.Cast<SFMethodParameter>().Where(predicate);
+        }
+
         /// <summary>
-        /// フォーカスに使うチャンネル(番号が TargetCh のもの、無ければ先頭)と、その観察方法の撮影条件
-        /// (無ければ null)を返す。チャンネル一覧が空なら例外。
+        /// ICM の、観察方法ごとの既定の撮影条件: ビニングは使えるうちの最大(明るく速く撮る)、ゲインは先頭の選択肢。
+        /// </summary>
+        public static SFParameter GenDefault_ICM(int[] availableBinnings)
+        {
+            int binning = availableBinnings == null || availableBinnings.Length == 0 ? 1 : availableBinnings.Max();
+            return GenDefault(binning, () => new GainSelectParameter { Index = 0 });
+        }
+
+        /// <summary> SS2000 を付けた装置の既定(ICM と同じ) </summary>
+        public static SFParameter GenDefault_SS2000(int[] availableBinnings)
+        {
+            return GenDefault_ICM(availableBinnings);
+        }
+
+        /// <summary> CV1000 の既定: ビニング 2、ゲイン値 20 </summary>
+        public static SFParameter GenDefault_CV1000()
+        {
+            return GenDefault(2, () => new GainValueParameter { Value = 20 });
+        }
+
+        private static SFParameter GenDefault(int binning, Func<IGainParameter> gain)
+        {
+            var parameter = new SFParameter();
+            parameter.AddRange(Enum.GetValues(typeof(MethodType)).Cast<MethodType>()
+                .Select(method => new SFMethodParameter { Method = method, Power = 50M, Exposure = 100, Binning = binning, Gain = gain() }));
+            return parameter;
+        }
+
+        /// <summary>
+        /// 対象チャンネル(無ければ先頭のチャンネル)ch の観察方法の撮影条件
         /// </summary>
         public SFMethodParameter GetSFMethodParameter(ChannelList chList, out Channel ch)
         {
             ch = chList.FirstOrDefault(item => item.Number == this.TargetCh) ?? chList.First();
             var method = ch.Method;
-            return this.FirstOrDefault(item => item.Method == method);
+            return this.Where(item => item.Method == method).FirstOrDefault();
         }
 
-        /// <summary>
-        /// xmlからインスタンスを生成する(属性はすべて必須)
-        /// </summary>
         public static SFParameter GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;
@@ -49,16 +90,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 TargetCh = (int)element.Attribute(ns + nameof(TargetCh)),
                 SFRange = (decimal)element.Attribute(ns + nameof(SFRange)),
                 SFSlices = (int)element.Attribute(ns + nameof(SFSlices)),
-                ImageAFType = element.Attribute(ns + nameof(ImageAFType)) == null ? default(ImageAFType)
-                    : (ImageAFType)Enum.Parse(typeof(ImageAFType), element.Attribute(ns + nameof(ImageAFType)).Value),
+                SFFocusLocation = element.Attribute(ns + nameof(SFFocusLocation)) is XAttribute location
+                    ? (FocusLocationType)Enum.Parse(typeof(FocusLocationType), location.Value) : FocusLocationType.EveryField,
+                ImageAFType = element.Attribute(ns + nameof(ImageAFType)) is XAttribute imageAF
+                    ? (ImageAFType)Enum.Parse(typeof(ImageAFType), imageAF.Value) : default(ImageAFType),
             };
             parameter.AddRange(element.Elements(ns + SFMethodParameter.Element_Name).Select(SFMethodParameter.GetInstance));
             return parameter;
         }
 
-        /// <summary>
-        /// XElementを取得する
-        /// </summary>
         public XElement GetElement()
         {
             XNamespace ns = ICMSchemaUtil.NS;
@@ -66,18 +106,20 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(TargetCh), this.TargetCh);
             element.SetAttributeValue(ns + nameof(SFRange), this.SFRange);
             element.SetAttributeValue(ns + nameof(SFSlices), this.SFSlices);
+            element.SetAttributeValue(ns + nameof(SFFocusLocation), this.SFFocusLocation);
             element.SetAttributeValue(ns + nameof(ImageAFType), this.ImageAFType);
-            element.Add(this.Select(item => item.GetElement()));
+            element.Add(this.Cast<SFMethodParameter>().Select(item => item.GetElement()));
             return element;
         }
 
-        /// <summary>
-        /// 各撮影条件も複製する
-        /// </summary>
-        public object Clone()
+        public override object Clone()
         {
-            var clone = new SFParameter { TargetCh = this.TargetCh, SFRange = this.SFRange, SFSlices = this.SFSlices, ImageAFType = this.ImageAFType };
-            clone.AddRange(this.Select(item => (SFMethodParameter)item.Clone()));
+            var clone = (SFParameter)base.Clone();
+            clone.TargetCh = this.TargetCh;
+            clone.SFRange = this.SFRange;
+            clone.SFSlices = this.SFSlices;
+            clone.SFFocusLocation = this.SFFocusLocation;
+            clone.ImageAFType = this.ImageAFType;
             return clone;
         }
     }

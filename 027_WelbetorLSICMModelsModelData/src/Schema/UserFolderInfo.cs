@@ -26,6 +26,28 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public List<string> RootPathHistory { get; set; } = new List<string>();
 
         /// <summary>
+        /// path を履歴の先頭に置く(同じパスが履歴にあれば、そこから先頭へ移す)
+        /// </summary>
+        public void AddRootPathHistory(string path)
+        {
+            this.RootPathHistory.Remove(path);
+            this.RootPathHistory.Insert(0, path);
+            this.ChangeRootPathHistory();
+        }
+
+        /// <summary>履歴が変わった</summary>
+        public event Action ChangeRootPathHistory = delegate { };
+
+        /// <summary>
+        /// 履歴からパスを除き、変更を通知する。
+        /// </summary>
+        public void RemoveRootPathHistory(string path)
+        {
+            this.RootPathHistory.Remove(path);
+            this.ChangeRootPathHistory();
+        }
+
+        /// <summary>
         /// インスタンスを取得します。RootPath は必須、履歴は省略可。
         /// </summary>
         public static UserFolderInfo GetInstance(XElement element)

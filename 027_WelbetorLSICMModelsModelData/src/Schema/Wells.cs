@@ -44,6 +44,51 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// 全エリア(共通設定を含む)の測った底面の Z を消す(次の測定で測り直す)
+        /// </summary>
+        public void ResetZBottomInArea()
+        {
+            foreach (Area area in this.Append(this.SameSetting).SelectMany(well => well.Areas))
+            {
+                area.BottomAbs_um = null;
+            }
+        }
+
+        /// <summary>
+        /// other と、ウェルごとのエリアとフィールドの数と位置が同じか
+        /// </summary>
+        public bool IsSameFiled(Wells other)
+        {
+            Func<Wells, IEnumerable<string>> fields = wells => wells.Append(wells.SameSetting).SelectMany(
+                (well, w) => well.Areas.SelectMany((area, a) => area.Fields.Select(field => w + "/" + a + "/" + field.X + "/" + field.Y)).DefaultIfEmpty(w + "/"));
+            return other != null && fields(this).SequenceEqual(fields(other));
+        }
+
+        /// <summary>
+        /// 撮影するウェルのうち最も多いフィールド数(撮影するウェルが無ければ 0)
+        /// </summary>
+        public int GetFieldMaxCount()
+        {
+            return this.GetTargetWells().Select(well => this.GetSettingWell(well).GetFieldsTotalCount()).DefaultIfEmpty(0).Max();
+        }
+
+        /// <summary>
+        /// 番号のウェル(無ければ null)
+        /// </summary>
+        public Well GetWell(int wellNumber)
+        {
+            return this.FirstOrDefault(well => well.Number == wellNumber);
+        }
+
+        /// <summary>
+        /// ウェルの通しのフィールド番号(1 始まり)のあるエリア。共通設定を使うときは共通設定のエリア。
+        /// </summary>
+        public Area GetAreaFromFieldIndex(Well well, int fieldIndex)
+        {
+            return this.GetSettingWell(well).GetAreaFromFieldIndexOnWell(fieldIndex);
+        }
+
+        /// <summary>
         /// xmlからインスタンスを生成する(共通設定は省略可)
         /// </summary>
         public static Wells GetInstance(XElement element)

@@ -136,14 +136,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             ImagingProtocol mes = experiment.CurrentMeasurement.ImagingProtocol.Protocol;
             if (MainViewModel.Current.MeasurementViewModel.IsIdleAndConnected
-                && MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.MODEL__READY
-                && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.MODEL__PASS
+                && MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Normal
+                && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared
                 && MeasurementContextViewModel.SelectedSampleContainer != null
                 && MeasurementViewModel.CurrentObjectiveLens != null)
             {
                 // Enabled only when at least one channel can be calibrated, the system is idle,
                 // connected and ready, and a container and lens are selected.
-                var executableChannels = mes.ChannelList.Where(val => val.IsCalibrationExecutable());
+                var executableChannels = mes.ChannelList.Where(val => FlatFieldCalibrationParameter.IsCalibrationExecutable(val));
                 int channelCountP = executableChannels.Count();
                 if (channelCountP > 0)
                 {
@@ -157,7 +157,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     if (canUseRecord)
                     {
                         // Only standard timelapse settings are accepted.
-                        return mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Standard;
+                        return mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal;
                     }
                 }
             }
@@ -219,17 +219,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 var setting = experiment.CurrentImagingProtocol.FlatFieldCorrectSetting;
                 foreach (Channel chPt in experiment.CurrentMeasurement.ImagingProtocol.Protocol.ChannelList)
                 {
-                    var dImage = FlatFieldCorrector.GetDarkImage(chPt, true);
+                    var dImage = FlatFieldCorrector.UpdateDarkImage(chPt, true);
                     if (dImage == null)
                     {
                         throw new Exception("Dark Image not found.");
                     }
 
-                    var corSetting = this.FlatFieldCorrector.ImageCorrectionSetting.GetImageCorrectionMethodSetting(chPt.Method);
-                    if (Model.Models.FlatFieldCorrection.FlatFieldCorrctionCanExecute(setting, corSetting))
+                    if (Model.Models.FlatFieldCorrection.FlatFieldCorrctionCanExecute(chPt, setting))
                     {
                         var objPt = experiment.CurrentMeasurement.ImagingProtocol.Protocol.ObjectiveList[chPt.ObjectiveIndex];
-                        var lImage = FlatFieldCorrector.GetLightImage(chPt, objPt);
+                        var lImage = FlatFieldCorrector.UpdateLightImage(chPt, objPt);
                         if (lImage == null)
                         {
                             throw new Exception("Light Image not found.");
@@ -267,7 +266,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             this.experiment.ExperimentFolderPath = analysisFolderPath;
 
             TempFolderDividingMethod = SettingProvider.User.OtherUserParameters.FolderDividingMethod;
-            SettingProvider.User.OtherUserParameters.FolderDividingMethod = EFolderDividingMethod.Normal;
+            SettingProvider.User.OtherUserParameters.FolderDividingMethod = EFolderDividingMethod.None;
 
             UserMesFilePath = Path.Combine(analysisFolderPath, "UserSettingForAffineParameterCalculation.xml");
 
@@ -275,7 +274,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // only in Normal mode.
             MainViewModel.Current.ProtocolProvider.MeasurementProtocol.Save(UserMesFilePath);
             // Restoring sets this to None regardless of the value it had before.
-            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.DarkFiled;
+            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.Calibration;
             MainViewModel.Current.ProtocolProvider.MeasurementProtocol.AnalysisProtocol = null;
             MainViewModel.Current.ProtocolProvider.MeasurementProtocol.PostProcessList = null;
 
@@ -362,7 +361,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             foreach (var ch in mes.ChannelList)
             {
                 // キャリブレーションのチャンネルになれないチャンネルは、測定再設定から除外する
-                if (ch.IsCalibrationExecutable() == false)
+                if (FlatFieldCalibrationParameter.IsCalibrationExecutable(ch) == false)
                 {
                     continue;
                 }
@@ -379,11 +378,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 ch.Number = chacc;
 
                 //「左・右視野一括撮影」のチェック状態と無関係にキャリブレーション用の画像を撮影できるようにする
-                CameraSettingSave camSetting = ch.CameraSetting;
+                CameraSetting camSetting = ch.CameraSetting;
                 camSetting.Binning = 1;                         // ビン数を1になるように再設定
                 // Z stacking is turned off per channel, as is binning above 1, for the calibration
                 // capture.
-                ch.ZParameter.ZStackMode = EChannelZStackMode.Disable;
+                ch.ZParameter.ZStackMode = EChannelZStackMode.Center1;
 
                 enabledChannelsForDiv.Add(ch);
                 dupulicateRemoveWaveLengthList.Add(ch.Emission.Name);
@@ -531,7 +530,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             // 退避しておいたフォルダーパスにもどす
             FlatFieldCorrector.WorkDirectory = FlatFieldCorrector.DefaultWorkDirectory;
-            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.None;
+            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.Normal;
             this.FlatFieldCorrector.ResetCache();
 
             this.experiment.ExperimentFolderPath = TempExprimentFolderPath;

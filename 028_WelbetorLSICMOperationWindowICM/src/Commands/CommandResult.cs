@@ -2,19 +2,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 {
     /// <summary>
     /// コマンド実行結果の種類。Success から始まり、失敗や警告で上書きされる。
-    /// Normal と OK は Success の、Failed と NG は Error の別名。
     /// </summary>
     public enum CommandResultType
     {
         Success,
         Warning,
         Error,
-        SkipRequired,
-
-        Normal = Success,
-        OK = Success,
-        Failed = Error,
-        NG = Error,
     }
 
     /// <summary>
@@ -25,6 +18,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         public CommandResultType Result { get; private set; } = CommandResultType.Success;
 
         public string Message { get; private set; } = string.Empty;
+
+        /// <summary>失敗(Error)でないか</summary>
+        public bool IsSuccess => Result != CommandResultType.Error;
 
         /// <summary>実行前に成功の状態に戻す。</summary>
         public void Reset()

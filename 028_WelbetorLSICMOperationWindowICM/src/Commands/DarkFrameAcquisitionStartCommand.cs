@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
+using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;

@@ -27,10 +27,11 @@ namespace Welbetor.LS.ICM.Model.Commands
         public override void Execute(object parameter)
         {
             Provider.Current.WriteLog(new TraceLog { ClassName = GetType().ToString(), MethodName = "Execute()", Information = (parameter ?? "").ToString() });
+            LastResult = null;
             try
             {
                 ActionComponent action = MakeAction(parameter);
-                action?.Exec();
+                LastResult = action?.Exec();
                 OnExecuted(parameter);
             }
             catch (Exception ex)
@@ -41,6 +42,9 @@ namespace Welbetor.LS.ICM.Model.Commands
         }
 
         protected abstract ActionComponent MakeAction(object parameter);
+
+        /// <summary>最後に実行したアクションの結果(実行しなかった、または例外で終わったときは null)</summary>
+        protected ExecResult LastResult { get; private set; }
 
         protected virtual void OnExecuted(object parameter)
         {
@@ -90,6 +94,9 @@ namespace Welbetor.LS.ICM.Model.Commands
     {
         public MeasurementContextViewModel MeasurementContextViewModel { get; set; }
 
+        /// <summary>最後のオートフォーカスが合焦したか</summary>
+        public bool IsLatestAfSuccessed => LastResult != null && LastResult.Result == EResult.OK;
+
         public override bool CanExecute(object parameter)
         {
             var main = MainViewModel.Current;
@@ -126,6 +133,9 @@ namespace Welbetor.LS.ICM.Model.Commands
     /// <summary>ドアのロック(true)と解除(false)</summary>
     public class SetDoorLockedCommand : CommandBase
     {
+        /// <summary>実行できる状態かを確かめずに実行する(外部制御が扉を閉めるとき)</summary>
+        public bool IsForceExecution { get; set; }
+
         public override bool CanExecute(object parameter)
         {
             var main = MainViewModel.Current;
@@ -137,7 +147,7 @@ namespace Welbetor.LS.ICM.Model.Commands
         public override void Execute(object parameter)
         {
             Provider.Current.WriteLog(new TraceLog { ClassName = GetType().ToString(), MethodName = "Execute()", Information = (parameter ?? "").ToString() });
-            if (!(parameter is bool isLocked) || !CanExecute(parameter))
+            if (!(parameter is bool isLocked) || !(IsForceExecution || CanExecute(parameter)))
             {
                 return;
             }
@@ -219,6 +229,11 @@ namespace Welbetor.LS.ICM.Model.Commands
         {
             var protocol = MainViewModel.Current.MeasurementSetting.Protocol;
             List<Channel> channels = protocol.ChannelList.ToList();
+            // 設定の画面を閉じるとき(CloseOnlyLightSource)は光源を止めるだけ
+            if (parameter is OperationWindowICM.Views.ExcitationSettingContext context && context == OperationWindowICM.Views.ExcitationSettingContext.CloseOnlyLightSource)
+            {
+                return ActionListMaker.MakeExcitationStart(channels, 0, false);
+            }
             int laserChannel = parameter is int number ? number : 0;
             return ActionListMaker.MakeExcitationStart(channels, laserChannel, IsStart);
         }

@@ -65,8 +65,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             if (MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Busy) return false;
             if (   MeasurementViewModel.IsIdleAndConnected  //機能接続状態
-                && MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Ready    //稼動準備中
-                && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Safty //インターロック解除
+                && MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Normal    //稼動準備中
+                && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared //インターロック解除
                 && MeasurementContextViewModel.SelectedSampleContainer != null    //検体容器形状選択あり
                 && MeasurementViewModel.CurrentObjectiveLens != null      //対物レンズ選択あり
                 )
@@ -159,7 +159,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 //シェーディング補正用のダークフレームの存在確認
                 //存在しなければエラー通知
-                if (FlatFieldCorrector.GetDarkImage(item, false, false) == null)
+                if (FlatFieldCorrector.UpdateDarkImage(item, false, false) == null)
                 {
                     string mes = Resources.MSG_CalibrationCommand_DarkFrameMSG1 + Environment.NewLine + Resources.MSG_CalibrationCommand_DarkFrameMSG2;
                     MessageBox.Show(Application.Current.MainWindow, mes, title,
@@ -189,7 +189,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             MainViewModel.Current.ProtocolProvider.MeasurementProtocol.Save(userMesFilePath);
 
             // ステッチ補正をなしにする。
-            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.NONE;
+            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.Calibration;
             // 画像補正項目をなしにする。
             experiment.CurrentImagingProtocol.FlatFieldCorrectSetting.DoCorrection = false;
             // 領域消去
@@ -458,7 +458,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 if (isCalibarationExecutable && !lightSources.Contains(item.LightSource.Name))
                 {
                     item.Number = channelNumber;
-                    item.ZParameter.ZStackMode = EChannelZStackMode.OFF;
+                    item.ZParameter.ZStackMode = EChannelZStackMode.Center1;
                     validChList.Add(item);
                     lightSources.Add(item.LightSource.Name);
 
@@ -505,7 +505,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         public System.Collections.Generic.List<Welbetor.LS.ICM.Models.ModelData.Schema.Field> MakeTilingFields(Welbetor.LS.ICM.Model.Models.ImagingProtocolProvider provider)
         {
             ImagingProtocol mpro = provider.Protocol;
-            Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraAccessor cam = provider.SelectedChannel.CameraSetting.Camera;
+            Welbetor.LS.ICM.ImageLib.ICaptureDevice.ICameraAccessor cam = provider.SelectedChannel.CameraSetting.Camera;
             ObjectiveLens objLens = mpro.ObjectiveList[provider.SelectedChannel.ObjectiveIndex];
 
             // x-y
@@ -827,7 +827,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                                 //ダーク画像を追加
                                 FlatFieldCorrector.WorkDirectory = FlatFieldCorrector.DefaultWorkDirectory;
                                 // The dark frame is read while the default work directory is set.
-                                var readDarkFrame = FlatFieldCorrector.GetDarkImage(ch, true, false);
+                                var readDarkFrame = FlatFieldCorrector.UpdateDarkImage(ch, true, false);
 
 
                                 //LightImageと同じ変換をする。
@@ -1117,7 +1117,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             MainViewModel.Current.MeasurementContextViewModel.Source.IsFlatFieldCalibration =(result.Status == CalibrationResult.EResultPattern.OK);
 
             FlatFieldCorrector.WorkDirectory = FlatFieldCorrector.DefaultWorkDirectory;
-            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.OFFLINE;
+            AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.Normal;
             // Cleared so later corrections do not use images cached before this run.
             FlatFieldCorrector.ResetCache();
 

@@ -528,7 +528,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 var ex = e.InternalException as RiseErrorException;
                 // This exception carries its own alarm level, code and message arguments, which
                 // are passed on unchanged.
-                Provider.Current.RaiseAlarm(ex.AlarmLevel, ex.AlarmCode, isWriteLog: true, msgArgs: ex.MsgArgs, actArgs: ex.ActArgs, causeCommand: ex.CauseCommand);
+                Provider.Current.RaiseAlarm(ex.AlarmLevel, ex.AlarmCode, false, null, null, ex.MsgArgs, ex.ActArgs, ex.CauseCommand);
             }
             else
             {
@@ -1956,7 +1956,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                         new DelegateCommand<string>((prm) => ShowOilSettingWindowCommand_Execute(prm),
                         (prm) => this.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                                     && this.DeviceManager.MSRevolverModel.CurrentObjectiveLens != null
-                                    && this.DeviceManager.MSRevolverModel.CurrentObjectiveLens.Immersion != ImmersionType.Air
+                                    && this.DeviceManager.MSRevolverModel.CurrentObjectiveLens.Immersion != ImmersionType.Dry
                         );
                     this.MeasurementContextViewModel.MeasurementStatus.SatusChanged += (object sender, SatusChangedEventArg<EMeasurementStatus> arg) => { showOilSettingWindow.RaiseCanExecuteChanged(); };
                     this.DeviceManager.MSRevolverModel.CurrentObjectiveLensChanged += (object sender, EventArgs arg) => { showOilSettingWindow.RaiseCanExecuteChanged(); };

@@ -153,7 +153,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             this.AppModel.TargetSearchMeasurementProvider.ProtocolProvider.SetProtocol(loadedProtocol);
 
             //Update ALC
-            LoadTargetSearchProtocolCommandResultAtLast.UpdateResult(CommandResultType.Normal, path);
+            LoadTargetSearchProtocolCommandResultAtLast.UpdateResult(CommandResultType.Success, path);
         }
 
         /// <summary>
@@ -1096,7 +1096,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             foreach (var resource in this.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
                 // Only the first ManufacturerLogo resource is used; later matches are ignored.
-                if (resource.Name == EResourceFeature.ManufacturerLogo.ToString())
+                if (resource.Name == EResourceFeature.AbtPict.ToString())
                 {
                     if (vic.ResourcePict == null)
                     {
@@ -2290,7 +2290,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             if (Boolean.Parse(param))
             {
                 // Disconnectしたとき。（viewの状態を更新するため）
-                return this.AppModel.MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPausedOrInitial() && this.AppModel.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.DisConnected;
+                return this.AppModel.MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPausedOrInitial() && this.AppModel.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.NotConnected;
             }
             else
             {
@@ -2749,7 +2749,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     MainViewModel.Current.ShowMessageBox(Application.Current.MainWindow, stitchMessage, Resources.COMMON_MSG_Information, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, true);
 
                     //Update ALC
-                    LoadMeasurementProtocolResultAtLast.UpdateResult(CommandResultType.Normal, stitchMessage);
+                    LoadMeasurementProtocolResultAtLast.UpdateResult(CommandResultType.Success, stitchMessage);
                 }
 
                 // Name restored from the value read before any step here ran.
@@ -2767,7 +2767,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     MainViewModel.Current.ShowMessageBox(fieldMessage, MessageBoxImage.Exclamation.ToString(), MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, true);
 
                     //Update ALC
-                    LoadMeasurementProtocolResultAtLast.UpdateResult(CommandResultType.Normal, fieldMessage);
+                    LoadMeasurementProtocolResultAtLast.UpdateResult(CommandResultType.Success, fieldMessage);
                 }
             }
             else

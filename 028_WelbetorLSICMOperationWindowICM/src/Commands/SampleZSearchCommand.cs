@@ -9,6 +9,7 @@ using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib;
 using Welbetor.LS.ICM.ImageLib.Images;
+using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.LocalizeResource.Properties;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
@@ -116,7 +117,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // condition here holds.
             bool isCalculable =
                    this.MeasurementViewModel.IsIdleAndConnected
-                && this.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.False
+                && this.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared
                 && this.MeasurementContextViewModel.SelectedSampleContainer != null
                 && this.MeasurementViewModel.CurrentObjectiveLens != null
                 && !MainViewModel.Current.MapViewModel.HasFieldSizeError;
@@ -325,7 +326,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // saved and reselected at the end.
             Channel sfCh = (Channel)this.ImagingProtocolProvider.SelectedChannel.Clone();
             sfCh.IsEnabled = true;
-            sfCh.ZParameter.ZStackMode = EChannelZStackMode.Single;
+            sfCh.ZParameter.ZStackMode = EChannelZStackMode.Center1;
 
             //装置から取得できるBinning
             var param = Welbetor.LS.ICM.Model.Models.AppModel.CurrentInstance.Experiment.CurrentImagingProtocol.FocusSetting

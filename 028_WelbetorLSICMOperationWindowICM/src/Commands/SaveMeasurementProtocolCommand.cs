@@ -21,9 +21,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             return
                 // Normal Measurement or Step by Step Measurement
                 (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
-                 && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.ConnectionDone
+                 && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected
                  && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Current
-                 && MainViewModel.Current.MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.New
+                 && MainViewModel.Current.MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Normal
                  && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens != null
                  && MainViewModel.Current.MeasurementContextViewModel.SelectedSampleContainer != null
                  && MainViewModel.Current.ChannelAcquisitionSettingViewModel.IsAvailableAllChannel)
@@ -150,7 +150,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             bool flag1 = (
                             // Normal Measurement or Step by Step Measurement
                             (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
-                             && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.ConnectionDone
+                             && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected
                              && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Current)
                             // Imaging Only Measurement
                             || (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Past

@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
     {
         public event EventHandler CanExecuteChanged = (sender, arg) => { };
 
-        public List<CameraAccessor> CameraList = new List<CameraAccessor>();
+        public List<ICameraAccessor> CameraList = new List<ICameraAccessor>();
         public List<CameraSetting> CameraSettingList = new List<CameraSetting>();
         public List<CameraParameter> CameraParameterList = new List<CameraParameter>();
 
@@ -82,7 +82,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
         public IExtendedDeviceManageable ExtendedDeviceManager { get; set; }
 
-        public CameraAccessor Camera { get; set; }
+        public ICameraAccessor Camera { get; set; }
         public CameraParameter CameraParameter { get; set; }
 
         public EquipmentConfiguration EquipmentConfiguration { get; set; }
@@ -140,7 +140,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // Self-diagnosis needs a 488 nm laser and a 10x dry, non-long observation objective.
             // The map and reticle steps later select that lens with First.
             bool hasLaserNecessaryForSelfDiagnosis = EquipmentConfiguration.LightSourceList.Any(l => (l is Laser) && (l as Laser).WaveLength == 488);
-            bool hasLensNecessaryForSelfDiagnosis_10x = ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.Any(lens => (int)lens.Magnification == 10 && lens.Immersion == ImmersionType.Dry && lens.Source.IsLongLens == false && lens.Purpose == PurposeType.Observation);
+            bool hasLensNecessaryForSelfDiagnosis_10x = ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.Any(lens => (int)lens.Magnification == 10 && lens.Immersion == ImmersionType.Dry && lens.Source.IsLongLens == false && lens.Purpose == PurposeType.Fluor);
 
             if (!(hasLaserNecessaryForSelfDiagnosis && hasLensNecessaryForSelfDiagnosis_10x))
             {
@@ -180,7 +180,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // The run uses these channels (488 confocal for the whole run, bright-field confocal
             // for the Z search), so both must be in the channel list.
             bool isContainChannel_488Confocal_525_50 = IsContainChannel(Models.ModelData.Schema.MethodType.Confocal, true, 488, "BP525/50");
-            bool isContainChannel_BrightFieldConfocal = IsContainChannel(Models.ModelData.Schema.MethodType.BrightFieldConfocal, true);
+            bool isContainChannel_BrightFieldConfocal = IsContainChannel(Models.ModelData.Schema.MethodType.BrightField, true);
             if (!isContainChannel_488Confocal_525_50 || !isContainChannel_BrightFieldConfocal)
             {
                 string message = "Please contain the following channel(s) in Channel Setting List." + Environment.NewLine
@@ -296,7 +296,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                         }
                     };
 
-                DoorLock? beforeLockState = SetDoorLock(DeviceManager, DoorLock.Locked);
+                bool? beforeLockState = SetDoorLock(DeviceManager, true);
 
                 decimal range;
                 int slices;
@@ -651,9 +651,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         /// Returns the lock state read before the change, or null when reading failed, in which
         /// case nothing is set. A failure to set is only logged.
         /// </summary>
-        internal static DoorLock? SetDoorLock(IDeviceManageable deviceManager, DoorLock lockState)
+        internal static bool? SetDoorLock(IDeviceManageable deviceManager, bool lockState)
         {
-            DoorLock? beforeState = null;
+            bool? beforeState = null;
 
             try
             {
@@ -1387,7 +1387,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             var list = new MapImageDiagnosisList();
 
-            ObjectiveLensViewModel lens_10x = ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.First(lens => (int)lens.Magnification == 10 && lens.Immersion == ImmersionType.Dry && lens.Source.IsLongLens == false && lens.Purpose == PurposeType.Observation);
+            ObjectiveLensViewModel lens_10x = ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.First(lens => (int)lens.Magnification == 10 && lens.Immersion == ImmersionType.Dry && lens.Source.IsLongLens == false && lens.Purpose == PurposeType.Fluor);
 
             Application.Current.Dispatcher.Invoke(new Action(() => { ViewModels.MainViewModel.Current.MeasurementViewModel.SelectObjectiveLens(lens_10x.Source, true); }));
 
@@ -1449,7 +1449,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 ViewModels.MainViewModel.Current.AutofocusConditionViewModel.UseAF = false;
                 EquipmentConfiguration.OptionUnitsICM.IsAutoFocusUnit = false;
-                ViewModels.MainViewModel.Current.MenuCommands.JigModeChangeCommand.Execute(JigModeType.Observation);
+                ViewModels.MainViewModel.Current.MenuCommands.JigModeChangeCommand.Execute(JigModeType.Center_Slide);
                 if (ViewModels.MainViewModel.Current.EquipmentStatusViewModel.GetEquipmentStasutCommand_CanExecute(null))
                 {
                     ViewModels.MainViewModel.Current.EquipmentStatusViewModel.GetEquipmentStasutCommand_Execute(null);
@@ -1467,7 +1467,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             foreach (var eachCh in ViewModels.MainViewModel.Current.MeasurementSetting.Source.ImagingProtocol.ChannelList)
             {
-                if (eachCh.Method == MethodType.BrightFieldConfocal && eachCh.UseCSU)
+                if (eachCh.Method == MethodType.BrightField && eachCh.UseCSU)
                 {
                     ViewModels.MainViewModel.Current.MeasurementSetting.SelectedChannel = eachCh;
                     break;
@@ -1579,8 +1579,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             decimal toggle_width = (width_magin / (ViewModels.MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.Magnification * ViewModels.MainViewModel.Current.MeasurementViewModel.CurrentMagnificationRatio.Coefficient));
             decimal toggle_height = (height_magin / (ViewModels.MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.Magnification * ViewModels.MainViewModel.Current.MeasurementViewModel.CurrentMagnificationRatio.Coefficient));
 
-            cameraMarginX = (Camera.SensorHorizontalPixels - Camera.DeviceEffectiveHorizontalPixels_pixel) / 2;
-            cameraMarginY = (Camera.SensorVerticalPixels - Camera.DeviceEffectiveVerticalPixels_pixel) / 2;
+            cameraMarginX = (Camera.DeviceEffectiveHorizontalPixels_pixel - Camera.EffectiveHorizontalPixels_pixel) / 2;
+            cameraMarginY = (Camera.DeviceEffectiveVerticalPixels_pixel - Camera.EffectiveVerticalPixels_pixel) / 2;
 
             // Fields are added row by row from the top left. X runs -w, 0, +w across the columns
             // and Y runs +h, 0, -h down the rows, so index 4 is the centre field. MakeTileImage
@@ -1642,7 +1642,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                ViewModels.MainViewModel.Current.MenuCommands.JigModeChangeCommand.Execute(JigModeType.AUTOFOCUS);
+                ViewModels.MainViewModel.Current.MenuCommands.JigModeChangeCommand.Execute(JigModeType.Left_Dish);
                 if (ViewModels.MainViewModel.Current.EquipmentStatusViewModel.GetEquipmentStasutCommand_CanExecute(null))
                 {
                     ViewModels.MainViewModel.Current.EquipmentStatusViewModel.GetEquipmentStasutCommand_Execute(null);
@@ -1800,7 +1800,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             System.Drawing.RotateFlipType rotationimageType = CameraParameter.ImageRotation.ToRotateFlipType();
 
             Camera.IProperty.CaptureIdleEvent.WaitOne();
-            Camera.IFunction.SetParameter(Convert.ToUInt32(msExposure * 1000), (uint)0, (uint)1, ECameraAcquireMode.Normal, null, null);
+            Camera.IFunction.SetParameter(Convert.ToUInt32(msExposure * 1000), 0, 1, ECameraAcquireMode.Normal, null, null);
             Camera.IFunction.CaptureStart(1);
             Camera.IProperty.ExposureFinishEvent.WaitOne();
             WaitHandle.WaitAny(Camera.IProperty.ImageBuffer.SyncEvents.AutoEventArray);
@@ -1831,7 +1831,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             System.Drawing.RotateFlipType rotationimageType = CameraParameter.ImageRotation.ToRotateFlipType();
             // Waits for the camera to be idle before the exposure is changed.
             Camera.IProperty.CaptureIdleEvent.WaitOne();
-            Camera.IFunction.SetParameter(Convert.ToUInt32(msExposure * 1000), (uint)0, (uint)1, ECameraAcquireMode.Normal, null, null);
+            Camera.IFunction.SetParameter(Convert.ToUInt32(msExposure * 1000), 0, 1, ECameraAcquireMode.Normal, null, null);
             Camera.IFunction.CaptureStart(1);
             Camera.IProperty.ExposureFinishEvent.WaitOne();
             WaitHandle.WaitAny(Camera.IProperty.ImageBuffer.SyncEvents.AutoEventArray);
@@ -2714,7 +2714,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         private List<Tuple<CameraSetting, YCVImage>> AcquireReticleImages()
         {
 
-            ObjectiveLensViewModel lens_10x = ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.First(lens => (int)lens.Magnification == 10 && lens.Immersion == ImmersionType.Dry && lens.Source.IsLongLens == false && lens.Purpose == PurposeType.Observation);
+            ObjectiveLensViewModel lens_10x = ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.First(lens => (int)lens.Magnification == 10 && lens.Immersion == ImmersionType.Dry && lens.Source.IsLongLens == false && lens.Purpose == PurposeType.Fluor);
 
 
             Application.Current.Dispatcher.Invoke(new Action(() => { ViewModels.MainViewModel.Current.MeasurementViewModel.SelectObjectiveLens(lens_10x.Source, true); }));

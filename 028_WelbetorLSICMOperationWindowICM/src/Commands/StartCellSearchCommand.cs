@@ -64,12 +64,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             if (cspp is null) return false;
 
             return this.MeasurementViewModel.IsIdleAndConnected // Connected device in an IDLE state
-                && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Normal // No interlock
+                && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared // No interlock
                 && MeasurementContextViewModel.SelectedSampleContainer != null // Slide is select
                 && MeasurementViewModel.CurrentObjectiveLens != null // Objective lens is available
                 && !MainViewModel.Current.MapViewModel.HasFieldSizeError // Imaging field is available
                 && experiment.CurrentMeasurement.ImagingProtocol.Protocol.ChannelList.Where(val => CellSearchPostProcess.IsCellSearchExecutable(val)).Count() > 0 // At least one acquisition channel is enabled. 
-                && MeasurementSetting.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Off // TimeLaps is not available
+                && MeasurementSetting.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal // TimeLaps is not available
                 && cspp.ProtocolPath?.Name != null && cspp.ProtocolPath.Name != ""  // Analysis protocol is selected
                 && (cspp.MeasureParameter.IsAutoField
                     ? experiment.CurrentMeasurement.ImagingProtocol.Protocol.Wells.Any(well => (well.IsEnabled && !well.IsIgnore)) // 「Auto Field」のチェックがonでも一つ以上のWell（well.IsIgnore: Exclude From List で一つも選択されていない場合はボタンdisabled）

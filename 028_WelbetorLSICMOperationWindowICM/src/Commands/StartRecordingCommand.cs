@@ -69,7 +69,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 bool isValidParamFromPostProcessCellSearch = parameter as string == "TargetSearchMode" || parameter as string == Retry_Measurement_Parameter;
                 var measurementContext = MainViewModel.Current.MeasurementContextViewModel;
                 bool isIdle = MainViewModel.Current.MeasurementViewModel.MeasurementStatus.IsIdleOrPaused() || (isValidParamFromPostProcessCellSearch &&
-                    measurementContext.ProtocolOperationMode.Status == EProtocolOperationMode.Search);
+                    measurementContext.ProtocolOperationMode.Status == EProtocolOperationMode.TargetSearch);
 
                 var _totalFieldCountOfProtocol = this.TotalFieldCount;
                 bool isSelectedObjectiveLens = MainViewModel.Current.DeviceManager.MSRevolverModel.CurrentObjectiveLens != null;
@@ -128,14 +128,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             if (IsFolderDividingNG(ref message))
             {
                 Provider.Current.WriteLog(new TraceLog() { ClassName = this.GetType().ToString(), MethodName = "Execute()", Information = "Canceled. " + message });
-                ResultAtLast.UpdateResult(CommandResultType.Failed, "Canceled. " + message);
+                ResultAtLast.UpdateResult(CommandResultType.Error, "Canceled. " + message);
                 return;
             }
 
             if (IsDataSizeOverStrage())
             {
                 Provider.Current.WriteLog(new TraceLog() { ClassName = this.GetType().ToString(), MethodName = "Execute()", Information = "Canceled. Is not enough disk free." });
-                ResultAtLast.UpdateResult(CommandResultType.Failed, "Canceled. Is not enough disk free." + message);
+                ResultAtLast.UpdateResult(CommandResultType.Error, "Canceled. Is not enough disk free." + message);
                 return;
             }
             string errorMessageName = null;
@@ -193,7 +193,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     MessageBoxButton.OK,
                     MessageBoxImage.Hand, MessageBoxResult.OK);
 
-                ResultAtLast.UpdateResult(CommandResultType.Failed, exception.Message);
+                ResultAtLast.UpdateResult(CommandResultType.Error, exception.Message);
                 return;
             }
 
@@ -204,12 +204,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             if (!MainViewModel.Current.AppModel.Experiment.IsMeasurementFolderReady(true))
             {
-                ResultAtLast.UpdateResult(CommandResultType.Failed, "Measurement folder is not ready.");
+                ResultAtLast.UpdateResult(CommandResultType.Error, "Measurement folder is not ready.");
                 return;
             }
             if (!MainViewModel.Current.MeasurementViewModel.CheckWaterImmersionLensPreparation())
             {
-                ResultAtLast.UpdateResult(CommandResultType.Failed, "Water lens is not ready.");
+                ResultAtLast.UpdateResult(CommandResultType.Error, "Water lens is not ready.");
                 return;
             }
             try
@@ -227,7 +227,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 this.ResetGCAndParameterCache();
                 MainViewModel.Current.StatusNoticeViewModel.SetStatusValue("Stop Completed", null, null, null, null);
 
-                ResultAtLast.UpdateResult(CommandResultType.Failed, "StartRecording Error : " + exp.Message);
+                ResultAtLast.UpdateResult(CommandResultType.Error, "StartRecording Error : " + exp.Message);
 
                 Provider.Current.RaiseAlarm(EAlarmKind.Caution, AlarmDefines.ERR_EXCEPTION1, false, null, null, null, null, exp.Message);
             }
@@ -258,6 +258,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // below, because those calls receive this status.
             measurementContext.RecordingMode.Status = ERecordingMode.Rec;
             measurementContext.MeasurementStatus.Status = EMeasurementStatus.Recording;
+            measurementContext.LastRecordingOperation = measurementContext.ProtocolOperationMode.Status;
             measurementContext.HasCompleted = false;
             measurementContext.HasForcedRecordingExit = false;
             measurementContext.HasStopedRecording = false;
@@ -800,8 +801,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // correction on, resume or retry, or when the user setting hides it.
             if ((setting.User.OtherUserParameters.IsShownSaveSettingWindowAtRec == false ||
                 measurementContext.OperationMode.Status == EOperationMode.LiveRecording ||
-                measurementContext.ProtocolOperationMode.Status == EProtocolOperationMode.Search ||
-                setting.StitchParameter.FlatFieldCorrectionMode == EFlatFieldCorrection.On) ||
+                measurementContext.ProtocolOperationMode.Status == EProtocolOperationMode.TargetSearch ||
+                setting.StitchParameter.FlatFieldCorrectionMode == EFlatFieldCorrection.Calibration) ||
                 isResume || isRetry)
             {
                 ret = true;

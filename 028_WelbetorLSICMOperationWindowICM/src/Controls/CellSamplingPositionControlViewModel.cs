@@ -6,6 +6,7 @@ using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using System.Windows;
+using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using System.Windows.Input;
 using Welbetor.LS.ICM.Models.ModelData.Schema;

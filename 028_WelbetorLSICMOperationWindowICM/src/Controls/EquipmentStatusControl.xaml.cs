@@ -8,6 +8,7 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Model.Primitive;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -193,7 +194,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             switch (this.MeasurementContextViewModel.EcquipmentStatus.Status)
             {
-                case EEcquipmentStatus.DisConnected:
+                case EEcquipmentStatus.NotConnected:
                     measurementSite.Text = "OFFLINE";
                     measurementSite.Background = System.Windows.Media.Brushes.Cyan;
                     measurementSite.Foreground = System.Windows.Media.Brushes.Black;

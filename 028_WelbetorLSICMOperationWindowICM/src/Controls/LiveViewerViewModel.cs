@@ -12,6 +12,7 @@ using System.Windows;
 using System.Threading;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
+using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.LocalizeResource.Properties;

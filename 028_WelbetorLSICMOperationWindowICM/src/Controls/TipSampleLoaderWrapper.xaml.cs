@@ -1,3 +1,4 @@
+using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using System.Windows.Controls;
 using System.Windows;
 

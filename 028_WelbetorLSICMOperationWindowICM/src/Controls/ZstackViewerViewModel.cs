@@ -47,6 +47,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         public MeasurementViewModel MeasurementViewModel { get; set; }
 
+        public MeasurementContextViewModel MeasurementContextViewModel { get; set; }
+
         public ZRangeViewModel ZRangeViewModel { get; set; }
 
         public EnumViewerMode ViewerMode { get; set; } = EnumViewerMode.Measurement;

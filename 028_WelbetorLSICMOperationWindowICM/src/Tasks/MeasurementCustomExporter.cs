@@ -420,7 +420,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
                 ImageLib.ICaptureDevice.CameraParameter measCamPar = null;
                 ImageLib.ICaptureDevice.CameraConnectionInfo camConInfo = null;
 
-                ChannelInfo imgChInfo = imgRes.ChannelInfoList.Where(ch => ch.CameraNumber == caminfo.Number).First();
+                var imgChInfo = imgRes.ChannelInfoList.Where(ch => ch.CameraNumber == caminfo.Number).First();
                 Channel mesChInfo = mesProt.ImagingProtocol.ChannelList.Where(ch => ch.CameraSetting.Number == caminfo.Number).First();
                 decimal magnification = mesProt.ImagingProtocol.ObjectiveList[(int)mesChInfo.ObjectiveIndex].Magnification;
 
@@ -460,7 +460,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
             imgRes.ImageFileInfo.ExistsSlice = Option.IsSlices;
             imgRes.ImageFileInfo.ExistsMIP = Option.IsMIP;
             imgRes.ImageFileInfo.ExistsSUM = Option.IsSUM;
-            if (imgRes.ImageDataInfo.FolderDividingMethod == EFolderDividingMethod.NotUse && Option.IsTile)
+            if (imgRes.ImageDataInfo.FolderDividingMethod == EFolderDividingMethod.None && Option.IsTile)
             {
                 imgRes.ImageDataInfo.FolderDividingMethod = EFolderDividingMethod.ByTheMinute;
             }
@@ -641,7 +641,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
             // A tiled export of a source that stores no sub-folders is written into per-minute
             // folders; CopySettingFileForTile makes the same change in the saved ImagingResult so
             // the two stay in step.
-            destFolderDividingMethod = imgRes.ImageDataInfo.FolderDividingMethod == EFolderDividingMethod.NotUse && Option.IsTile
+            destFolderDividingMethod = imgRes.ImageDataInfo.FolderDividingMethod == EFolderDividingMethod.None && Option.IsTile
                 ? EFolderDividingMethod.ByTheMinute
                 : folderDividingMethod;
 
@@ -1159,17 +1159,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
                         if (
                                  (
                                     info.MeasurementFiles.OutputImageInfo.ImageFileInfo.ExistsSlice
-                                    && mesProtocol.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.FromAllSlices
+                                    && mesProtocol.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.AllData
                                  )
                                  ||
                                  (
                                     info.MeasurementFiles.OutputImageInfo.ImageFileInfo.ExistsMIP
-                                    && mesProtocol.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.FromMIP
+                                    && mesProtocol.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.MIP
                                  )
                                  ||
                                 (
                                     info.MeasurementFiles.OutputImageInfo.ImageFileInfo.ExistsSUM
-                                    && mesProtocol.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.SUMProjection
+                                    && mesProtocol.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.Sum
                                  )
                              )
                         {
@@ -1572,7 +1572,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
         private bool CanMakeTimelapsConverter2(List<MeasurementFiles> measFiles)
         {
             // One of the select a measurement is unfinished
-            if (measFiles.Any(mesf => mesf.ImagingResult.ResultInfo.Result == EMeasurementResult.Cancelled))
+            if (measFiles.Any(mesf => mesf.ImagingResult.ResultInfo.Result == EMeasurementResult.Stopped))
             {
                 return false;
             }

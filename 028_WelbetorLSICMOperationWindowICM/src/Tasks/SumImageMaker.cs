@@ -195,7 +195,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
                     bool isStitch = imgResult.CameraApertureResults.StitchParameter.IsStitchEnabled
                         && imgResult.CameraApertureResults.StitchParameter.IsWritingStitchedImageEnabled;
 
-                    YCVImage flatImage = flatFieldCorrection.GetDarkImage(ch, false, isStitch);
+                    YCVImage flatImage = flatFieldCorrection.UpdateDarkImage(ch, false, isStitch);
                     flatDic.Add(chCalibInfo.Ch, flatImage);
                     flatFieldCorrection.ResetCache();
                 }

@@ -355,7 +355,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // The sender must be a StatusManager<EEcquipmentStatus>, otherwise the cast yields
             // null and this throws. Gain and binning are refreshed only on entering Measurement.
-            if ((sender as StatusManager<EEcquipmentStatus>).Status == EEcquipmentStatus.Measurement)
+            if ((sender as StatusManager<EEcquipmentStatus>).Status == EEcquipmentStatus.Connected)
             {
                 ResetGainSelecter();
                 UpdateBinning();

@@ -245,6 +245,48 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
 
         /// <summary>
+        /// 画像のヒストグラムから、コントラスト値(下限と上限の画素値)を返します。
+        /// 全画像を、各画像の skipCount 画素おきに一つのヒストグラムに数え、上限は上から (1 - maxPerPix) の割合、
+        /// 下限は下から minPerPix の割合の画素値(Otsu の時は判別分析法のしきい値)にします。maxValue は最大の画素値です。
+        /// </summary>
+        private unsafe static int[] GetContrastValue(UInt16*[] imageList, List<HistParameter> histParamList, double minPerPix, double maxPerPix, out int maxValue, Mode minMode)
+        {
+            // With no images, the result is [0, 0] and maxValue is 0.
+            if (imageList.Length == 0)
+            {
+                maxValue = 0;
+                return new int[2];
+            }
+
+            uint[] hist = new uint[UInt16.MaxValue + 1];
+            int countPix = 0;
+            for (int i = 0; i < imageList.Length; i++)
+            {
+                HistParameter param = histParamList[i];
+                int pixelCount = param.width * param.height;
+                for (int p = 0; p < pixelCount; p += param.skipCount + 1)
+                {
+                    UInt16* row = (UInt16*)((byte*)imageList[i] + (p / param.width) * param.stride);
+                    hist[row[p % param.width]]++;
+                    countPix++;
+                }
+            }
+
+            maxValue = hist.Length - 1;
+            while (maxValue > 0 && hist[maxValue] == 0)
+            {
+                maxValue--;
+            }
+
+            fixed (uint* histPointer = hist)
+            {
+                int min = minMode == Mode.Otsu ? Otsu(histPointer, maxValue + 1) : GetMinContrastU16(minPerPix, histPointer, countPix);
+                int max = GetMaxContrastU16(maxPerPix, histPointer, countPix, maxValue);
+                return new int[] { min, max };
+            }
+        }
+
+        /// <summary>
         /// 最小ヒストグラム値を取得する
         /// </summary>
         /// <param name="minPerPix"></param>

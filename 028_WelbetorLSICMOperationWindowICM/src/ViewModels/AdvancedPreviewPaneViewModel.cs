@@ -18,7 +18,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     /// Holds four preview viewers that share one ScalingInfo so zoom stays in step, and maps the
     /// selected layout page to which viewers show images and which get analysis jobs.
     /// </summary>
-    public  class AdvancedPreviewPaneViewModel : ViewModelBase
+    public  class AdvancedPreviewPaneViewModel : PropertyChangingViewModelBase
     {
        
         private ObjectDetectSettingViewModel selectedObjectDetectSettingViewModel;
@@ -78,7 +78,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             MeasurementContextViewModel measurementContext = MainViewModel.Current.ViewerViewModel.MeasurementContextViewModel;
             // Preview needs a measurement context; with one, it is on in any non-Standard viewer
             // mode, and in Standard mode only while recording is in Analysis.
-            bool rp = (measurementContext != null) && ((viewerMode != Models.ModelData.Data.ViewerMode.Standard) || measurementContext.RecordingMode.Status == ERecordingMode.Analysis);
+            bool rp = (measurementContext != null) && ((viewerMode != ViewerMode.Preview) || measurementContext.RecordingMode.Status == ERecordingMode.Analysis);
             this.IsPreviewEnabled = rp;
         }
 

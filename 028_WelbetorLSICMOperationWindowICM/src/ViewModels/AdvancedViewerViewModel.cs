@@ -595,7 +595,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             
             // In optional-setting mode, images are read only while browsing. Otherwise the list
             // stays null, which callers treat as no image.
-            if (ViewerMode == ViewerMode.OptionalSetting)
+            if (ViewerMode == ViewerMode.Preview)
             {
                 var status = MeasurementContextViewModel.RecordingMode.Status;
                 if (status == ERecordingMode.Browse)

@@ -164,9 +164,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             List<GroupFunctionType> viewGroupFuncList = new List<GroupFunctionType>()
             {// 表示対象の集計関数
-                GroupFunctionType.COUNT,
-                GroupFunctionType.MEAN,
-                GroupFunctionType.MEDIAN,
+                GroupFunctionType.Count,
+                GroupFunctionType.Average,
+                GroupFunctionType.Median,
             };
 
             // Columns without a group function (identifiers) are always kept; grouped columns are

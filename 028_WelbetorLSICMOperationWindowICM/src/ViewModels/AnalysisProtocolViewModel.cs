@@ -795,7 +795,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             // After a run has started, the timelapse type is treated as NONE, so on-the-fly
             // analysis is not locked out by the protocol's timelapse choice.
-            var mode = MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.NONE ? Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType : ETimelapseSelectType.NONE;
+            var mode = MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.NONE ? Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType : ETimelapseSelectType.Normal;
             ChangeTimelapseMode(mode);
 
             // Re-announces the flags and the mode, since they were changed partly through backing
@@ -1058,7 +1058,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // A custom timelapse disables on-the-fly analysis. The order matters: turning the
             // master switch off first clears every flag, so the later switch to AutoAnalysis only
             // preselects that mode and leaves it disabled.
-            if (mode == ETimelapseSelectType.CUSTOM)
+            if (mode == ETimelapseSelectType.Live)
             {
                 IsEnableOnTheFlyAnalysis = false;
                 if (AnalysisMode == AnalysisModeEnum.OnTheFly)
@@ -1113,7 +1113,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // Before a run, defining a protocol also requires that no timelapse type is selected.
             // After that, only idleness matters.
             if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.NONE)
-                can = can && Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.NONE;
+                can = can && Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal;
 
             return can;
         }
@@ -1346,7 +1346,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var measurementViewModel = ExperimentViewModel.MeasurementViewModel;
             // Editing is allowed only outside any viewer mode, and only for hyper-parallel
             // recording modes.
-            var editableMode = viewerMode == ViewerMode.NONE &&
+            var editableMode = viewerMode == ViewerMode.Preview &&
                 (measurementViewModel.RecordingMode == ERecordingMode.HYPER_PARALLEL ||
                 measurementViewModel.RecordingMode == ERecordingMode.HYPER_PARALLEL_CNTD);
             var can = IsIdle && DoAutoAnalysisWithProcess

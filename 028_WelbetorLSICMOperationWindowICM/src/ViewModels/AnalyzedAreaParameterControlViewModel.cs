@@ -1,6 +1,8 @@
 using System;
 using GalaSoft.MvvmLight;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.PFAnalysis.Model;
+using AnalysisProtocol = Welbetor.LS.PFAnalysis.Model.AnalysisProtocol;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

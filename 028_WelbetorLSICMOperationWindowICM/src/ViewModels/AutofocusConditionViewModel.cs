@@ -317,7 +317,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // WellVirtual is offered only for a well plate with at least 96 wells. For example, a
             // 384-well plate gives 384, while a 24-well plate, another container type or no
             // container gives 0.
-            int totalWell = container != null && container.ContainerType == ESampleContainerType.WellPlate &&
+            int totalWell = container != null && container.ContainerType == ESampleContainerType.Microplate &&
                             (container as IWellHandling).WellCount >= 96 ? (container as IWellHandling).WellCount : 0;
 
             LaserAFTypeDic.Clear();

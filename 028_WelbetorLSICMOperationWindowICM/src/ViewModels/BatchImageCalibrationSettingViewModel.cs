@@ -10,7 +10,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     /// <summary>
     /// バッチ画像校正設定ビューモデル
     /// </summary>
-    public class BatchImageCalibrationSettingViewModel : ViewModelBase
+    public class BatchImageCalibrationSettingViewModel : PropertyChangingViewModelBase
     {
         private bool doFlatFieldCorrection = true;
 

@@ -29,7 +29,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         internal readonly string MAIN_SCREEN_ALARM_PNG = "AlarmDisplayScreen.png";
         internal readonly string SYSTEM_INFOMATION_NAME = "SystemInfomation";
 
-        internal readonly string SYSTEM_INFOMATION_STYLESHEET = $"{nameof(CQSystemProf)}.xslt";
+        internal readonly string SYSTEM_INFOMATION_STYLESHEET = $"{nameof(CVSystemProf)}.xslt";
 
         internal readonly string ALARM_TEMPORARY = "AlarmTemporary";
 

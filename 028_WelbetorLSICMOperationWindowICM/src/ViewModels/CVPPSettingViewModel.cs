@@ -17,7 +17,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     public class CVPPSettingViewModel : ViewModelBase
     {
         /// <summary>cvppのポスト処理プロバイダ</summary>
-        public PostprocessProvider PostprocessProvider { get => Models.AppModel.CurrentInstance.PostprocessProvider; }
+        public PostprocessProvider PostprocessProvider { get => Model.Models.AppModel.CurrentInstance.PostprocessProvider; }
 
         /// <summary>操作している元データ</summary>
         private CVPPPostProcess source = null;
@@ -70,7 +70,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// <summary>ファイル移動設定</summary>
         public CVPPFileMoveAction FileMoveAction
         {
-            get { return this.source?.FileMoveAction ?? CVPPFileMoveAction.NoMove; }
+            get { return this.source?.FileMoveAction ?? CVPPFileMoveAction.Nothing; }
             set
             {
                 if(this.source!=null)
@@ -89,7 +89,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
 
         /// <summary>ファイル移動設定先を変更できます</summary>
-        public bool IsEnableDestFolder { get => FileMoveAction != CVPPFileMoveAction.NoMove; }
+        public bool IsEnableDestFolder { get => FileMoveAction != CVPPFileMoveAction.Nothing; }
 
         /// <summary>移動先ファイル・フォルダ</summary>
         public string DestFolder
@@ -245,7 +245,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 // Valid when files are moved, or when sending with at least one protocol. For
                 // example, NoMove with ToAnalysis true and an empty list gives false.
-                this.IsValid = (FileMoveAction != CVPPFileMoveAction.NoMove) || (ToAnalysis && SendProtocolList.Count > 0);
+                this.IsValid = (FileMoveAction != CVPPFileMoveAction.Nothing) || (ToAnalysis && SendProtocolList.Count > 0);
             }
             else
             {

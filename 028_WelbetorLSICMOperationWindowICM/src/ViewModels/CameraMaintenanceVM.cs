@@ -3,7 +3,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     public enum TargetImageOfXYTille
     {
         SUM,
-        MIP
+        MIP,
+        Slice,
     }
 
     /// <summary>

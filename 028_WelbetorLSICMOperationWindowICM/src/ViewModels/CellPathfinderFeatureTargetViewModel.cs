@@ -7,11 +7,15 @@ using Welbetor.LS.ICM.CellPathfinderView;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.PFAnalysis.Model;
 using ImagingMethod = Welbetor.LS.ICM.Models.ModelData.Schema.ImagingMethod;
 using ObjectDetectSetting = Welbetor.LS.ICM.Models.ModelData.Schema.ObjectDetectSetting;
-using ObjectLinkSetting = Welbetor.LS.ICM.Models.ModelData.Schema.ObjectLinkSetting;
-using RelationshipType = Welbetor.LS.ICM.Models.ModelData.Schema.RelationshipType;
-using SubLinkSetting = Welbetor.LS.ICM.Models.ModelData.Schema.SubLinkSetting;
+using ObjectLinkSetting = Welbetor.LS.PFAnalysis.Model.ObjectLinkSetting;
+using RelationshipType = Welbetor.LS.PFAnalysis.Model.RelationshipType;
+using SubLinkSetting = Welbetor.LS.PFAnalysis.Model.SubLinkSetting;
+using AnalysisProtocol = Welbetor.LS.PFAnalysis.Model.AnalysisProtocol;
+using GateSetting = Welbetor.LS.PFAnalysis.Model.GateSetting;
+using NodeType = Welbetor.LS.PFAnalysis.Model.NodeType;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

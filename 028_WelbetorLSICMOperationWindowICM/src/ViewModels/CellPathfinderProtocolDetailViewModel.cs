@@ -3,9 +3,11 @@ using Welbetor.LS.ICM.CellPathfinderView;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.PFAnalysis.Model;
 using System;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using AnalysisProtocol = Welbetor.LS.PFAnalysis.Model.AnalysisProtocol;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {

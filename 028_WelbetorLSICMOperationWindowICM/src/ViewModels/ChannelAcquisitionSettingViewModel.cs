@@ -427,9 +427,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     // When the mix rule fails, the changed channel's mode is dropped to Off before
                     // the slice-count check runs.
-                    if (!ContainsNSliceAndAll(chvm)) chvm.ChannelZStackMode = EChannelZStackMode.ZStack_Off;
+                    if (!ContainsNSliceAndAll(chvm)) chvm.ChannelZStackMode = EChannelZStackMode.All;
 
-                    if (chvm.ChannelZStackMode == EChannelZStackMode.ZStack_NSlicesAndAll || chvm.ChannelZStackMode == EChannelZStackMode.ZStack_NSlices)
+                    if (chvm.ChannelZStackMode == EChannelZStackMode.CenterNSlices || chvm.ChannelZStackMode == EChannelZStackMode.NSlices)
                     {
                         // The N-slice modes may not ask for more slices than the common Z setting.
                         // For example, 7 slices against a common 5 shows the message and resets
@@ -437,7 +437,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         if (CheackNSlicesSmallThenAll(chvm.ZSliceNumber))
                         {
                             MessageBox.Show(LocalizeResource.MSG_ChannelAcqusition_ZsliceMSG, LocalizeResource.MSG_ChannelAcqusition_Zslice, MessageBoxButton.OK, MessageBoxImage.Information);
-                            chvm.ChannelZStackMode = EChannelZStackMode.ZStack_Off;
+                            chvm.ChannelZStackMode = EChannelZStackMode.All;
                         }
                     }
                 };
@@ -544,11 +544,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // the RemoveAll below edits that list in place.
             var filteredChannels = lens.Magnification >= 10
                 && lens.Magnification <= 20
-                && lens.Purpose != PurposeType.Phase
+                && lens.Purpose != PurposeType.PH
                 && protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal
                 && isUsingCEBrightFieldEnabled
                 ? channels
-                : channels.Where(x => x.Method != MethodType.CE_BrightField).ToList();
+                : channels.Where(x => x.Method != MethodType.DPC).ToList();
 
             // IsUniformizer is compared with true, so both null and false count as no uniformizer.
             // In that case only channels with UseCSU survive.
@@ -629,18 +629,18 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // rule holds. On failure it shows a message and repairs the state: the given channel
             // is set to Off if it is enabled; otherwise the first channel is enabled with Z-stack
             // Off.
-            bool containsNSlice = this.ChannelViews.Any((chvm2) => chvm2.IsEnabled && (chvm2.ChannelZStackMode == EChannelZStackMode.ZStack_NSlicesAndAll || chvm2.ChannelZStackMode == EChannelZStackMode.ZStack_NSlices || chvm2.ChannelZStackMode == EChannelZStackMode.ZStack_Current));
-            bool containsAll = this.ChannelViews.Any((chvm2) => chvm2.IsEnabled && (chvm2.ChannelZStackMode == EChannelZStackMode.ZStack_Off));
+            bool containsNSlice = this.ChannelViews.Any((chvm2) => chvm2.IsEnabled && (chvm2.ChannelZStackMode == EChannelZStackMode.CenterNSlices || chvm2.ChannelZStackMode == EChannelZStackMode.NSlices || chvm2.ChannelZStackMode == EChannelZStackMode.Center1));
+            bool containsAll = this.ChannelViews.Any((chvm2) => chvm2.IsEnabled && (chvm2.ChannelZStackMode == EChannelZStackMode.All));
             bool r = !containsNSlice ? true : containsAll;
             if (!r)
             {
                 MessageBox.Show(LocalizeResource.MSG_ChannelAcqusition_ZstackingMSG, LocalizeResource.MSG_ChannelAcqusition_Zstacking, MessageBoxButton.OK, MessageBoxImage.Information);
-                if (chvm.IsEnabled) chvm.ChannelZStackMode = EChannelZStackMode.ZStack_Off;
+                if (chvm.IsEnabled) chvm.ChannelZStackMode = EChannelZStackMode.All;
                 else
                 {
                     var channel = this.ChannelViews.First();
                     channel.IsEnabled = true;
-                    channel.ChannelZStackMode = EChannelZStackMode.ZStack_Off;
+                    channel.ChannelZStackMode = EChannelZStackMode.All;
                 }
 
             }
@@ -681,12 +681,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 if (channel.IsEnabled)
                 {
-                    if (channel.ChannelZStackMode == EChannelZStackMode.ZStack_NSlicesAndAll || channel.ChannelZStackMode == EChannelZStackMode.ZStack_NSlices)
+                    if (channel.ChannelZStackMode == EChannelZStackMode.CenterNSlices || channel.ChannelZStackMode == EChannelZStackMode.NSlices)
                     {
                         // Fall back when the channel's slice count exceeds the given number of slices
                         if (channel.ZSliceNumber > number)
                         {
-                            channel.ChannelZStackMode = EChannelZStackMode.ZStack_Current;
+                            channel.ChannelZStackMode = EChannelZStackMode.Center1;
                         }
                     }
                 }

@@ -173,7 +173,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 // In Z priority mode every Z offset is zeroed after the equipment check.
                 item.Channels = ChannelUtil.CheckAndUpdateChannels(item.Channels, equip, setting);
-                if (MainViewModel.Current.MeasurementViewModel.PriorityMode == EPriorityMode.Z)
+                if (MainViewModel.Current.MeasurementViewModel.PriorityMode == EPriorityMode.AutoFocus)
                 {
                     item.Channels.ForEach(ch => ch.ZParameter.ZOffset = 0);
                 }

@@ -11,6 +11,7 @@ using System.IO;
 using System.Windows;
 using System.ComponentModel;
 using R104 = Welbetor.LS.ICM.Model.Models.R104;
+using EmissionInfo = Welbetor.LS.ICM.CalibrationProtocolUpdater.EmissionInfo;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 
@@ -276,7 +277,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
       UpdateChannelNumberAndName(ChannelsWork);
 
         // 最大チャンネル数
-        MaxChannelCount = ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.NormalTimelapse ? 10: EquipmentProvider.Config.CameraPortInfos.Count;
+        MaxChannelCount = ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal ? 10: EquipmentProvider.Config.CameraPortInfos.Count;
       // This runs after equipmentProvider is set, because CreateMenuItemChannels reads the field.
       MenuItemChannels = CreateMenuItemChannels(equipment, setting);
     }
@@ -319,13 +320,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
       // is fitted, then the lamp methods.
       foreach (ILightSource l in equipment.Config.LightSourceList.Where(src => src is Laser))
       {
-        methods.Add((MethodType.Epi, l, true));
+        methods.Add((MethodType.ConfocalFluorescence, l, true));
       }
       if (equipment.Config.OptionUnitsICM.IsUniformizer ?? false)
       {
         foreach (ILightSource l in equipment.Config.LightSourceList.Where(src => src is Laser))
         {
-          methods.Add((MethodType.ICM, l, false));
+          methods.Add((MethodType.EpiFluorescence, l, false));
         }
       }
       ILightSource brightFieldLamp = equipment.Config.LightSourceList.FirstOrDefault(src => src is Lamp);
@@ -333,10 +334,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
       // is configured.
       if (equipment.OptionUnits.IsBrightFieldLampUnit && brightFieldLamp != null)
       {
-        methods.Add((MethodType.Transmit, brightFieldLamp, true));
+        methods.Add((MethodType.BrightField, brightFieldLamp, true));
         if (equipment.Config.OptionUnitsICM.IsUniformizer ?? false)
         {
-          methods.Add((MethodType.Transmit, brightFieldLamp, false));
+          methods.Add((MethodType.BrightField, brightFieldLamp, false));
         }
         if (setting.OtherUserParameters.IsUsingCEBrightFieldEnabled)
         {
@@ -363,7 +364,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
           ObjectiveIndex = 0,
           ZParameter = new ZParameter
           {
-            ZStackMode = EChannelZStackMode.SingleSlice,
+            ZStackMode = EChannelZStackMode.Center1,
             ZSliceNumber = 3,
             ZOffset = 0,
           },
@@ -388,7 +389,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
         // Camera numbers are used as 1-based positions in CameraPortInfos. First throws when no
         // camera sits at the emission filter wheel's position.
-        int cameraNum = config.CameraPortInfos.First(cam => cam.CameraParameter.CameraPosition.Position == ch.Emission.FilterWheelIndex.Value).Number;
+        int cameraNum = config.CameraPortInfos.First(cam => cam.CameraParameter.CameraPosition.Position == ch.Emission.FilterWheelPosition.Value).Number;
         // New menu channels follow the binning of the protocol's selected channel, or 1 when none
         // is selected.
         int binning = imagingProtocolProvider.SelectedChannel?.CameraSetting.Binning ?? 1;
@@ -561,7 +562,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
       MainViewModel.Current.ChannelAcquisitionSettingViewModel.DoShutterManagement = DoShutterManagement;
       MainViewModel.Current.ChannelAcquisitionSettingViewModel.DoLaserEnhancement = DoLaserEnhancement;
 
-      if (ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Sequence)
+      if (ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live)
       {
         decimal fps = MainViewModel.Current.TimelapsConditionViewModel.FPS;
         // In sequence time-lapse the exposure of every channel is derived from the time-lapse
@@ -612,7 +613,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
       bool over = ChannelsWork.Count > MaxChannelCount;
 
       bool isValidChannelsCount = true;
-      if (ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Sequence)
+      if (ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live)
       {
         // The check runs on a clone, so the dialog's AcquisitionSetting is not modified by merely
         // evaluating whether Save is enabled.
@@ -742,7 +743,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
           string s = string.Format(Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MSG_ChannelSetting_CheckLamp, item.Number, item.SourceChannel.Method);
           sb.AppendLine(s);
         }
-        else if (item.Excitation.Type == LightSourceType.Laser && !(item.SourceChannel.Method == MethodType.Epi || item.SourceChannel.Method == MethodType.ICM))
+        else if (item.Excitation.Type == LightSourceType.Laser && !(item.SourceChannel.Method == MethodType.ConfocalFluorescence || item.SourceChannel.Method == MethodType.EpiFluorescence))
         {
           string s = string.Format(Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MSG_ChannelSetting_CheckLaser, item.Number, item.SourceChannel.Method);
           sb.AppendLine(s);

@@ -5,10 +5,16 @@ using Welbetor.LS.ICM.Models.ModelData.Schema;
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
     /// <summary>
-    /// Channel list helpers of the channel presets.
+    /// Channel helpers of the channel settings and presets: the equipment's emission filters for a
+    /// channel (the calibration updater's channel helpers), and renumbering and checking a channel
+    /// list against the equipment.
     /// </summary>
-    public static class ChannelUtil
+    public class ChannelUtil : Welbetor.LS.ICM.CalibrationProtocolUpdater.ChannelUtil
     {
+        public ChannelUtil(EquipmentConfiguration config) : base(config)
+        {
+        }
+
         /// <summary> Numbers the channels 1, 2, ... in list order and renames them after it. </summary>
         public static void UpdateChannelsNumber(ChannelList channels)
         {

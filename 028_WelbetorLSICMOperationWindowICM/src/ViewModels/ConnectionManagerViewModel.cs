@@ -151,7 +151,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
                 else
                 {
-                    MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Normal;
+                    MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Idle;
                 }
             }
             else
@@ -163,7 +163,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
                 else
                 {
-                    MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Normal;
+                    MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Idle;
                 }
             }
             // Connected is raised whenever Result is null, whether or not Cancelled is set.
@@ -313,7 +313,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
             }
             //シリアル通信OKならFirmStatusをRunnningに変更.
-            MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status = EEcquipmentStatus.Running;
+            MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status = EEcquipmentStatus.Connecting;
             // Firmware stateがInterlockOpen or SampleExistの場合リトライ数だけチェック
             bool success = false;
             // Starts as a TimeoutException, so if every attempt only returned false from
@@ -347,7 +347,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     MainViewModel.Current.MeasurementContextViewModel.FirmwareVersion = firmVer;
                     MainViewModel.Current.MeasurementContextViewModel.AutoFocusRevision = afRev;
                     MainViewModel.Current.MeasurementContextViewModel.Dichroic = dichroic;
-                    string modelName = EquipmentProvider.Config.ProductInformation.Model;
+                    string modelName = EquipmentProvider.Config.ProductInformation.ModelType;
                     Provider.Current.WriteLog(new OperationLog()
                     {
                         Information = modelName + " connection has established., FirmVer: " + firmVer +
@@ -355,7 +355,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     });
                     success = true;
                     MainViewModel.Current.DeviceManager.DeviceUtility.SetINT(1);   //IntLockTimerを有効にする
-                    ConnectionWorker.ReportProgress(50, EEcquipmentStatus.Running);
+                    ConnectionWorker.ReportProgress(50, EEcquipmentStatus.Connecting);
                     // Once connected, the short probe timeout is replaced: 300000 ms (5 minutes)
                     // for SS2000 handling machines, otherwise the device manager default.
                     if (EquipmentProvider.HandlingMachineType.IsSS2000())
@@ -403,7 +403,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             try
             {
                 EDialogButton selectButton = EDialogButton.Retry;
-                MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status = Source.DeviceManager.DeviceUtility.GetInterlock() == 1 ? EInterlockStatus.Locked : EInterlockStatus.Unlocked;
+                MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status = Source.DeviceManager.DeviceUtility.GetInterlock() == 1 ? EInterlockStatus.Locked : EInterlockStatus.Cleared;
                 //リトライ以外のボタンが押されるまでインタロックチェック
                 while ((MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Locked) && (selectButton == EDialogButton.Retry))
                 {
@@ -416,7 +416,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     Provider.Current.RaiseAlarm(AlarmDefines.Warning_InternalLockingOpen, true, new EDialogButton[] { EDialogButton.Retry, EDialogButton.Cancel }, onAlarmButton);//開放している場合、エラーダイアログ表示(Retry/Cancel)
                     if (selectButton == EDialogButton.Retry)
                     {
-                        MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status = Source.DeviceManager.DeviceUtility.GetInterlock() == 1 ? EInterlockStatus.Locked : EInterlockStatus.Unlocked;//リトライ時に再チェック
+                        MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status = Source.DeviceManager.DeviceUtility.GetInterlock() == 1 ? EInterlockStatus.Locked : EInterlockStatus.Cleared;//リトライ時に再チェック
                     }
                     else
                     {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib;
+using DPCCreatorLoader = Welbetor.LS.ICM.ImageLib.ImageProcessingLib.DPCCreatorLoader;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels

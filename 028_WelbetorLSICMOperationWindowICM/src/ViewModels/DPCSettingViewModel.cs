@@ -9,6 +9,7 @@ using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ImageProcessingLib.DPCCreatorLoader;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
+using R104 = Welbetor.LS.ICM.Model.Models.R104;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.Views.Dialog;
 using Welbetor.LS.ICM.Util.Extensions;

@@ -13,7 +13,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     /// Edits the bead-slide calibration, covering both the flat-field correction values and the
     /// affine calculation values. CopySave writes both back and saves the file.
     /// </summary>
-    public class FlatFieldParameterViewModel : ViewModelBase
+    public class FlatFieldParameterViewModel : PropertyChangingViewModelBase
     {
         private decimal fluorescentBeadsDiameter;
         private int scaleOfSlideRatio;

@@ -570,7 +570,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             ViewerMode viewMode = MainViewModel.Current.ViewerViewModel.ViewerMode;
             MeasurementContextViewModel mvm = MainViewModel.Current.ViewerViewModel.MeasurementContextViewModel;
             bool isPreviewEnabled =
-                viewMode == ViewerMode.Live
+                viewMode == ViewerMode.Preview
                 ||
                 mvm.RecordingMode.Status == ERecordingMode.Viewer
                 ;

@@ -39,7 +39,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 string fullPath = null;
                 // Both branches build the same path, so viewer mode and preview mode do not affect
                 // it here.
-                if (ViewerMode == ViewerMode.Default && cursor.IsPreviewMode)
+                if (ViewerMode == ViewerMode.Preview && cursor.IsPreviewMode)
                 {
                     fullPath = Path.Combine(RecordingItemsFolderName, tiffFilePath);
                 }

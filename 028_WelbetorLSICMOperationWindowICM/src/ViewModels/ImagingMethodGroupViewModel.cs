@@ -294,7 +294,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// example, Binarize gives DetectionXY from the ObjectRead group, and ObjectDetect gives
         /// Image. A type found in no group also gives Image.
         /// </summary>
-        public static EAnalysisObjectType GetPreviousGroupsOutputType(AnalysisMethodType analysisMethod)
+        public EAnalysisObjectType GetPreviousGroupsOutputType(AnalysisMethodType analysisMethod)
         {
             var current = EAnalysisObjectType.Image;
             foreach (var group in Default)

@@ -544,6 +544,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public bool HasParameter { get { return this.Parameters.Count > 0; } }
 
         public AnalysisMethodType AnalysisMethodType { get { return this.Source.MethodType; } }
+
+        /// <summary>
+        /// The rule of the step group this step belongs to (the first group's when none holds its
+        /// kind).
+        /// </summary>
+        public GroupingRule GroupingRule
+        {
+            get
+            {
+                return ViewModels.GroupingRule.Default.FirstOrDefault(rule => rule.AnalysisMethodTypes.Contains(this.AnalysisMethodType))
+                    ?? ViewModels.GroupingRule.Default.First();
+            }
+        }
         public string Description { get { return Info.Description; } }
 
         public ImagingMethodInfo Info { get; private set; }

@@ -15,6 +15,7 @@ using GalaSoft.MvvmLight.Messaging;
 using Welbetor.LS.ICM.ActionList.ActionListMaker;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.FrameWorkService;
+using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;
@@ -104,7 +105,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.AllMapViewerViewModel = new AllMapViewerViewModel();
             this.AnalysisProtocolViewModel = new AnalysisProtocolViewModel();
             this.ProtocolCVViewModel = new ProtocolCVViewModel();
-            this.ProtocolLoadViewModel = new ProtocolLoadViewModel();
+            this.ProtocolLoadViewModel = new MeasurementProtocolLoadViewModel();
             this.TargetSearchProtocolLoadViewModel = new TargetSearchProtocolLoadViewModel();
             this.TargetSearchSettingControlViewModel = new TargetSearchSettingControlViewModel();
             this.FeatureTableViewModel = new FeatureTableViewModel();
@@ -416,7 +417,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// <summary>Product model, protocol name and language-independent parts of the title.</summary>
         public void UpdateWindowTitle()
         {
-            var model = this.EquipmentProvider?.Config?.ProductInformation?.Model;
+            var model = this.EquipmentProvider?.Config?.ProductInformation?.ModelType;
             var protocolName = this.ProtocolProvider?.MeasurementProtocol?.ProtocolInformation?.Name;
             this.WindowTitle = string.IsNullOrEmpty(protocolName) ? model : model + " - " + protocolName;
             if (Application.Current?.MainWindow != null && this.WindowTitle != null)
@@ -791,6 +792,55 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             catch (Exception exception)
             {
                 Provider.Current.WriteLog(new HandledException() { Information = "TerminateProcess", InnerException = exception });
+            }
+        }
+
+        #endregion
+
+        #region Report items made from a source
+
+        /// <summary>
+        /// Writes the source image file as the report image at outputPath (JPEG for a .jpg path,
+        /// PNG otherwise).
+        /// </summary>
+        public static void ConvertImage(string sourcePath, string outputPath)
+        {
+            var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(new Uri(System.IO.Path.GetFullPath(sourcePath)),
+                System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+            System.Windows.Media.Imaging.BitmapEncoder encoder = string.Equals(System.IO.Path.GetExtension(outputPath), ".jpg", StringComparison.OrdinalIgnoreCase)
+                ? (System.Windows.Media.Imaging.BitmapEncoder)new System.Windows.Media.Imaging.JpegBitmapEncoder() : new System.Windows.Media.Imaging.PngBitmapEncoder();
+            encoder.Frames.Add(frame);
+            using (var stream = System.IO.File.Create(outputPath))
+            {
+                encoder.Save(stream);
+            }
+        }
+
+        /// <summary>
+        /// Makes a movie named name in outputDirectory from the images of the source folder, in
+        /// file name order, up to lastTime frames when it is a number. Without a setting the movie
+        /// is a 1 fps WMV.
+        /// </summary>
+        public static void ConvertMovie(string sourceFolder, string outputDirectory, string lastTime, string name, ImageExportSetting setting)
+        {
+            var files = new System.IO.DirectoryInfo(sourceFolder).GetFiles().OrderBy(f => f.Name).Select(f => f.FullName).ToList();
+            int frameCount;
+            if (int.TryParse(lastTime, out frameCount))
+            {
+                files = files.Take(frameCount).ToList();
+            }
+            setting = setting ?? new ImageExportSetting { FileFormat = MovieFileFormat.Wmv, FrameRate_fps = 1 };
+            setting.FileName = System.IO.Path.Combine(outputDirectory, name + (setting.FileFormat == MovieFileFormat.Mp4 ? ".mp4" : ".wmv"));
+            using (var writer = MovieWriterMF.CreateMovieWriter(setting))
+            {
+                foreach (var file in files)
+                {
+                    using (var stream = System.IO.File.OpenRead(file))
+                    {
+                        writer.AddMovieFrame(stream);
+                    }
+                }
+                writer.Close();
             }
         }
 

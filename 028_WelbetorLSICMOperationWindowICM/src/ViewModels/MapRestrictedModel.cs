@@ -1162,14 +1162,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else if (sampleContainer is Dish)
             {
-                shape = ShapeType.Circle;
+                shape = ShapeType.Round;
             }
 
             //U-15782
             //rectの原点は左上で、このメソッド仕様ではcenterの集合になっている為、調整する必要あり。
 
             var result = false;
-            if (shape == ShapeType.Circle)
+            if (shape == ShapeType.Round)
             {
                 var r = mapUISizeModel.RealSCLenghtX_um / 2d - restrictionDistance;
                 var p = new Point() { X = r, Y = r };

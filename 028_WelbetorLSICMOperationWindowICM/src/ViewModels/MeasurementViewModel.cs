@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;

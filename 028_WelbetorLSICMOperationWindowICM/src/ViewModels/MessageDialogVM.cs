@@ -50,7 +50,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
     public enum EFeatureTimepointSelection
     {
-        Individual,
+        Current,
         Each,
         Total,
     }
@@ -101,6 +101,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         ObjectDetectSettingChangedOnAppTab,           //!< アプリケーションタブからの検出設定変更
         AnalysisProtocolLoaded,                       //!< アナリシスプロトコルのロード
         ProtocolLoaded,                               //!< プロトコルのロード
+        SettingChangedOnMeasurementResult,            //!< 測定結果を見ている時の設定変更
+        ResetAppTabToIdleState,                       //!< アプリケーションタブを待機の状態に戻す
     }
 
     public enum EZRelationMode

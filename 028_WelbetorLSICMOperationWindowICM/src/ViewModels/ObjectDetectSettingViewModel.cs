@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Models.Analysis;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
@@ -106,7 +107,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 				// ImagingMethodViewModels still holds the pre-edit steps. A local output with the
 				// same name wins over a global one.
 				var localImages = (this.IsEditingMode ?
-					MethodGroups.SelectMany(gr => gr).SelectMany(me => me)
+					MethodGroups.SelectMany(gr => gr)
 					: ImagingMethodViewModels)
 					.Where(me => me.Output.Name == workName).Select(me => me.Output).ToList();
 				if (localImages.Count() > 0)
@@ -212,7 +213,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 			// Numbering is 1-based and continuous across groups. For example, groups of 2 and 3
 			// steps get 1 to 5.
 			var allImgMethod = this.MethodGroups
-				.SelectMany(gr => gr).SelectMany(me => me).ToList();
+				.SelectMany(gr => gr).ToList();
 			var i = 1;
 			foreach (var eachMethod in allImgMethod)
 				eachMethod.Index = i++;
@@ -290,8 +291,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
 			// 新規群を登録する
 			var setS = this.MethodGroups
-				.SelectMany(gr => gr)
-				.SelectMany(met => met);
+				.SelectMany(gr => gr);
 			// Source order becomes group order, then order within each group, not the order before
 			// editing.
 			foreach (var each in setS)
@@ -314,7 +314,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 			Source.ImagingAlgorithm.Clear();
 
 			// 新規群を登録する
-			var setS = this.MethodGroups.SelectMany(gr => gr).SelectMany(met => met);
+			var setS = this.MethodGroups.SelectMany(gr => gr);
 			// Writes steps up to and including terminateMethod, then stops. It returns false if
 			// terminateMethod is not found, after writing every step. ImagingMethodViewModels is
 			// not touched.
@@ -360,7 +360,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 		{
 			// Snapshotted with ToList before the per-step checks run.
 			foreach (var each in this.MethodGroups
-				.SelectMany(grp => grp).SelectMany(met => met)
+				.SelectMany(grp => grp)
 				.ToList())
 			{
 				each.CheckOrderInputReference();
@@ -370,7 +370,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
 		internal void RaiseUpdateUsableWorkingImages()
 		{
-			foreach (var each in this.MethodGroups.SelectMany(grp => grp).SelectMany(met => met))
+			foreach (var each in this.MethodGroups.SelectMany(grp => grp))
 			{
 				each.UpdateUsableWorkingImages();
 			}

@@ -245,7 +245,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // Relationship is null only when source is null.
                 if (Relationship.HasValue)
                 {
-                    if (Relationship.Value == RelationshipType.Different)
+                    if (Relationship.Value == RelationshipType.OneToMany)
                     {
                         builder.AppendLine();
                         builder.Append(LocalizeResource.Properties.Resources.ObjectLinkSettingNode_Description_Target + TrgetNodeCaption);
@@ -328,10 +328,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // A null result here is still written to Caption by UpdateCaption.
             if (detectSetting == null || link == null) return null;
-            // Only Same returns the detect setting's caption unchanged. Any other relationship
+            // Only OneToOne returns the detect setting's caption unchanged. Any other relationship
             // appends the parent caption, e.g. "Nucleus" under "Cell" gives "Nucleus (Cell)". A
             // null parentCaption gives "Nucleus ()".
-            if (link.Relationship == RelationshipType.Same)
+            if (link.Relationship == RelationshipType.OneToOne)
             {
                 return detectSetting.Caption;
             }

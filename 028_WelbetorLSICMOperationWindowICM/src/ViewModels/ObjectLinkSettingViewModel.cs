@@ -178,6 +178,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         #region method
 
         /// <summary>
+        /// Shows the link tree linkSetting over the objects detectSettingList, a tree that is not
+        /// the current protocol's (a CellPathfinder protocol's, for example).
+        /// </summary>
+        public void InitializeSetting(List<ObjectDetectSetting> detectSettingList, ObjectLinkSetting linkSetting)
+        {
+            var provider = new AnalysisProtocolProvider();
+            provider.SetProtocol(new MeasurementProtocol { AnalysisProtocol = new AnalysisProtocol { ObjectDetectSettingList = detectSettingList, ObjectLinkSetting = linkSetting } });
+            this.InitializeSetting(provider);
+        }
+
+        /// <summary>
         /// Builds the view tree from the stored link setting: the root node first, then children
         /// breadth-first by matching each sub link's ParentNode to a node Name.
         /// </summary>

@@ -198,7 +198,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // A phase lens shows as, for example, "40xPH", with no immersion suffix. Other
                 // lenses show the magnification, "(L)" when the lens has a long working distance,
                 // and then the immersion name.
-                if (Purpose == PurposeType.ForPhase)
+                if (Purpose == PurposeType.PH)
                 {
                     // The "#" format drops the fraction, so a magnification of 2.5 shows as "3"
                     // (rounded, not cut off).

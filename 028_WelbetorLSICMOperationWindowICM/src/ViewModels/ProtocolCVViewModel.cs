@@ -107,7 +107,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             get { return this.ProtocolOperationMode == EProtocolOperationMode.SequentialMode; }
             set 
             { 
-                var opMode = value ? EProtocolOperationMode.SequentialMode : EProtocolOperationMode.NormalMode;
+                var opMode = value ? EProtocolOperationMode.SequentialMode : EProtocolOperationMode.Normal;
                 MeasurementContextViewModel.ProtocolOperationMode.Status = opMode;
 
                 RaisePropertyChanged("IsSequentialMode");                
@@ -166,7 +166,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private void ProtocolOperationMode_SatusChanged(object sender, SatusChangedEventArg<EProtocolOperationMode> e)
         {
-            if (e.NewValue == EProtocolOperationMode.NormalMode)
+            if (e.NewValue == EProtocolOperationMode.Normal)
             {
                 if (this.targetSearchSettingWindow != null)
                 {

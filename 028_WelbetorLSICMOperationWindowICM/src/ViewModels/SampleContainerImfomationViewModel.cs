@@ -61,7 +61,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// </summary>
         public SampleContainerImfomationViewModel()
         {
-            // Lambdas read the collections at call time. HolderItemType.None has no entry, so it
+            // Lambdas read the collections at call time. HolderItemType.Unknown has no entry, so it
             // never produces a container message.
             this.GetSampleContainerViewModelListDic = new Dictionary<HolderItemType, Func<IList>>(){
                 { HolderItemType.Dish, () => DishInfoViewModels },
@@ -130,11 +130,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var types = this.LoadedAttachmentProvider.UsableContainerTypeList;
             if (types == null)
             {
-                this.HolderItemType = HolderItemType.None;
+                this.HolderItemType = HolderItemType.Unknown;
             }
             else if (types.Count == 1)
             {
-                this.HolderItemType = types?.First() ?? HolderItemType.None;
+                this.HolderItemType = types?.First() ?? HolderItemType.Unknown;
                 Action act = () =>
                 {
                     switch (this.HolderItemType)
@@ -237,7 +237,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (chamber != null && chamber.AdditionalAttachment != null)
             {
                 var types = chamber.AdditionalAttachment.UsableContainerTypeList;
-                var type = (types == null || types.Count == 0) ? HolderItemType.None : types.First();
+                var type = (types == null || types.Count == 0) ? HolderItemType.Unknown : types.First();
 
                 this.HolderItemType = type;
                 UpdateSampleSelectList();
@@ -1087,11 +1087,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             if (mainViewModel.MeasurementContextViewModel.AttachmentProvider.AttachmentType == EAttachmentType.ChamberGlass)
             {
-                if (mainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType == EGasketType.Proper)
+                if (mainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType == EGasketType.SlideGlassType)
                 {
                     filtedDishes = filtedDishes.Where(source => source.Width_mm > 70M);
                 }
-                else if (mainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType == EGasketType.Small)
+                else if (mainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType == EGasketType.CoverGlassType)
                 {
                     filtedDishes = filtedDishes.Where(source => source.Width_mm < 70M);
                 }
@@ -1164,7 +1164,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
                 if (value)
                 {
-                    this.MainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType = EGasketType.Small;
+                    this.MainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType = EGasketType.CoverGlassType;
                     this.IsEnabledToSelectSampleContainaer = false;
                 }
                 RaisePropertyChanged("IsCoverGlassType");
@@ -1187,7 +1187,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.isSlideGlassType = value;
                 if (value)
                 {
-                    this.MainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType = EGasketType.Proper;
+                    this.MainViewModel.MeasurementContextViewModel.CoverGlassChamberGasketType = EGasketType.SlideGlassType;
                     this.IsEnabledToSelectSampleContainaer = true;
 
                 }

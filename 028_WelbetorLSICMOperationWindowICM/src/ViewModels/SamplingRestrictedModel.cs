@@ -214,7 +214,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// </summary>
         private static bool IsEnableWellPoints(ref Rect rect, Tuple<double, double> wellRestrictionSize, double restrictionDistance_mm, SampleContainer sampleContainer)
         {
-            var wellShape = ShapeType.rectangle;
+            var wellShape = ShapeType.Rectangle;
 
             // Millimetres to micrometres, to match the well size.
             double restriction_um = restrictionDistance_mm * 1000;
@@ -224,11 +224,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else if (sampleContainer is Dish)
             {
-                wellShape = ShapeType.circle;
+                wellShape = ShapeType.Round;
             }
 
             bool insideWell = false;
-            if (wellShape == ShapeType.circle)
+            if (wellShape == ShapeType.Round)
             {
                 // Item1 is the diameter, e.g. 35000 µm with a 1 mm restriction gives centre
                 // (17500, 17500) and inner radius 16500.
@@ -237,7 +237,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 double innerRadius = radius - restriction_um;
                 insideWell = MapRestrictedModel.IsInnerOnCircle(ref rect, innerRadius, wellCenter);
             }
-            else if (wellShape == ShapeType.rectangle)
+            else if (wellShape == ShapeType.Rectangle)
             {
                 // Inset on every side, e.g. 6000 × 6000 µm with 0.5 mm spans 500–5500. A
                 // restriction above half the size gives a negative width, and Rect throws

@@ -155,9 +155,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public bool VisiblityBF { get { return channels.Any(ch => ch.Method == MethodType.BrightField && !ch.UseCSU); } }
 
-        public bool VisiblityCEBFCSU { get { return channels.Any(ch => ch.Method == MethodType.CEBF && ch.UseCSU); } }
+        public bool VisiblityCEBFCSU { get { return channels.Any(ch => ch.Method == MethodType.DPC && ch.UseCSU); } }
 
-        public bool VisiblityCEBF { get { return channels.Any(ch => ch.Method == MethodType.CEBF && !ch.UseCSU); } }
+        public bool VisiblityCEBF { get { return channels.Any(ch => ch.Method == MethodType.DPC && !ch.UseCSU); } }
 
         public List<WrapedChannel> ConfocalFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.ConfocalFluorescence && ch.Visibility).ToList(); } }
 
@@ -167,9 +167,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public List<WrapedChannel> BFChannels { get { return channels.Where(ch => ch.Method == MethodType.BrightField && !ch.UseCSU).ToList(); } }
 
-        public List<WrapedChannel> CEBFCSUChannels { get { return channels.Where(ch => ch.Method == MethodType.CEBF && ch.UseCSU).ToList(); } }
+        public List<WrapedChannel> CEBFCSUChannels { get { return channels.Where(ch => ch.Method == MethodType.DPC && ch.UseCSU).ToList(); } }
 
-        public List<WrapedChannel> CEBFChannels { get { return channels.Where(ch => ch.Method == MethodType.CEBF && !ch.UseCSU).ToList(); } }
+        public List<WrapedChannel> CEBFChannels { get { return channels.Where(ch => ch.Method == MethodType.DPC && !ch.UseCSU).ToList(); } }
 
 
 

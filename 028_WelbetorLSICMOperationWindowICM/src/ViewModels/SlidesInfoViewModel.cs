@@ -907,6 +907,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             return Source;
         }
 
+        /// <summary>The copy being edited; null outside an edit.</summary>
+        public SampleContainer GetEditingSampleContainer() => editingCopy;
+
         public SampleContainer SourceSampleContainer
         {
             get

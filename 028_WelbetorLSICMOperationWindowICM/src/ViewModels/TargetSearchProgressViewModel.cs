@@ -121,7 +121,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // Visible only in target search mode while the provider is busy. Initialize must have
             // supplied a provider first, or this throws.
-            Visibility = MainViewModel.Current.MeasurementViewModel.ProtocolOperationModeStatus == EProtocolOperationMode.SearchTarget && ! this.TargetSearchMeasurementProvider.IsIdle;
+            Visibility = MainViewModel.Current.MeasurementViewModel.ProtocolOperationModeStatus == EProtocolOperationMode.TargetSearch && ! this.TargetSearchMeasurementProvider.IsIdle;
         }
     }
 }

@@ -203,7 +203,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 this.viewerMode = value;
                 this.LiveViewerViewModel.ViewerMode = value;
-                this.ZstackViewerViewModel.ViewerMode = value;
+                this.ZstackViewerViewModel.ViewerMode = value == ViewerMode.Preview ? ZstackViewerViewModel.EnumViewerMode.Measurement : ZstackViewerViewModel.EnumViewerMode.Result;
                 this.ChannelViewerViewModel.ViewerMode = value;
                 this.AreaViewerViewModel.ViewerMode = value;
                 this.WellPlateViewerViewModel.ViewerMode = value;
@@ -584,7 +584,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {            
             // Z_maxが正しく取られていることを確認
             if (
-                  (this.ViewerMode == ViewerMode.InMeasurement && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording)) 
+                  (this.ViewerMode == ViewerMode.Preview && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording)) 
                || this.ViewerMode == ViewerMode.MeasurementResult || this.ViewerMode == ViewerMode.MeasurementResultOffline)
             {
                 Z_Max = MeasurementSetting.Protocol
@@ -615,7 +615,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private void SetZMaxCurrentWellField()
         {
             // Z_maxが正しく取られていることを確認
-            if ((this.ViewerMode == ViewerMode.InMeasurement && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording))
+            if ((this.ViewerMode == ViewerMode.Preview && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording))
                  || (this.ViewerMode == ViewerMode.MeasurementResult || this.ViewerMode == ViewerMode.MeasurementResultOffline))
             {
                 this.Z_Max = this.MeasurementSetting.Protocol
@@ -731,7 +731,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // (stack recordings excepted). The check ensures wIndex is at most Count but not that
             // it is at least 1, so wIndex 0 throws on the lookups below.
             if (this.MeasurementViewModel == null || (this.MeasurementViewModel != null && (this.MeasurementViewModel.MeasurementStatus.IsIdleOrPausedOrRecordingIdle()
-                && (this.ViewerMode != ViewerMode.InMeasurement || (measurementContextViewModel != null && (measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording)))))
+                && (this.ViewerMode != ViewerMode.Preview || (measurementContextViewModel != null && (measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording)))))
                 && ListEnabledWells != null && ListEnabledWells.Count >= wIndex)
             {
                 Well currentWell;
@@ -1109,7 +1109,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // 現在表示しているものが選択可能であれば、表示を切り替えなくてよいため、Returnする。
             if (this.ViewZImageType == ZImageType.Slice && isEnableSlice
                 || this.ViewZImageType == ZImageType.MIP && isEnableMIP
-                || this.ViewZImageType == ZImageType.Sum && isEnableSum)
+                || this.ViewZImageType == ZImageType.SUM && isEnableSum)
             {
                 return;
             }
@@ -1126,7 +1126,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else if (isEnableSum)
             {
-                viewZImageType = ZImageType.Sum;
+                viewZImageType = ZImageType.SUM;
             }
 
             if (viewZImageType.HasValue)
@@ -1444,12 +1444,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
                 this.measurementContextViewModel = value;
                 // The wiring is chosen from ViewerMode at the moment this is set, so set
-                // ViewerMode first. In InMeasurement mode only this viewer listens for
+                // ViewerMode first. In Preview mode only this viewer listens for
                 // SampleContainerSelected and the child viewers get null. In every other mode the
                 // children share the context and this viewer does not subscribe. Changing
-                // ViewerMode later does not redo this wiring, and in InMeasurement mode a null
+                // ViewerMode later does not redo this wiring, and in Preview mode a null
                 // value throws on the subscription.
-                if (this.viewerMode == ViewerMode.InMeasurement)
+                if (this.viewerMode == ViewerMode.Preview)
                 {
                     this.measurementContextViewModel.SampleContainerSelected += measurementContextViewModel_SampleContainerSelected;
                     LiveViewerViewModel.MeasurementContextViewModel = null;

@@ -6,7 +6,7 @@ using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
+using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
@@ -216,7 +216,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
         }
 
-        private void OnMeasurementViewModelChanged(Model.ViewModels.MeasurementViewModel measurementViewModel)
+        private void OnMeasurementViewModelChanged(MeasurementViewModel measurementViewModel)
         {
             // The setting is applied at once as well as on every later reload, so the viewers do
             // not wait for the first reload.
@@ -243,7 +243,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             //アイドル状態かつTimeタイムラプスの場合は触らない
             if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Idle
                 && Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType
-                == ETimelapseSelectType.Time)
+                == ETimelapseSelectType.Normal)
             {
                 return;
             }
@@ -447,7 +447,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // The sender must be a MeasurementViewModel; with another sender the as cast yields
             // null and the property access throws.
             if (
-                (sender as Model.ViewModels.MeasurementViewModel).MeasurementStatus ==
+                (sender as MeasurementViewModel).MeasurementStatus ==
                 EMeasurementStatus.Idle
                 )
             {

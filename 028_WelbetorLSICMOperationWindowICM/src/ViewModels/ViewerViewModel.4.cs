@@ -690,7 +690,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return false;
             // Opening is allowed while measuring with recording on, or in either result mode, and
             // only with a non-empty folder.
-            if ((ViewerMode == ViewerMode.Measuring && MeasurementContextViewModel.RecordingMode.Status != ERecordingMode.Undetermined) ||
+            if ((ViewerMode == ViewerMode.Preview && MeasurementContextViewModel.RecordingMode.Status != ERecordingMode.Undetermined) ||
                 (ViewerMode == ViewerMode.MeasurementResult || ViewerMode == ViewerMode.MeasurementResultOffline))
             {
                 return ImageExportSetting.OutputFolder != null && ImageExportSetting.OutputFolder != "";
@@ -757,17 +757,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else if (captureRange == ECaptureRange.Chart1)
             {
-                ActivateDockManagerContent(DockManagerContent.DotPlot);
+                ActivateDockManagerContent(DockManagerContent.ThumbnailChart1);
                 return GetCaptureChartOnly1();
             }
             else if (captureRange == ECaptureRange.Chart2)
             {
-                ActivateDockManagerContent(DockManagerContent.Histogram);
+                ActivateDockManagerContent(DockManagerContent.ThumbnailChart2);
                 return GetCaptureChartOnly2();
             }
             else if (captureRange == ECaptureRange.Chart3)
             {
-                ActivateDockManagerContent(DockManagerContent.Measurement);
+                ActivateDockManagerContent(DockManagerContent.ThumbnailChart3);
                 return GetCaptureChartOnly3();
             }
             else
@@ -861,7 +861,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return true;
             }
             // While measuring, saving needs an idle measurement with recording on.
-            if (this.ViewerMode == ViewerMode.Measuring
+            if (this.ViewerMode == ViewerMode.Preview
                 && this.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Idle)
             {
                 return this.MeasurementViewModel.RecordingMode != ERecordingMode.Undetermined;

@@ -146,7 +146,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // size, rounded down. Example: FrameSizeMB 30 and split 100 give totals 30, 60, 90 →
             // file 0, then 120, 150, 180 → file 1, then 210 → file 2. Other formats put every
             // frame in file 0, which means one file.
-            if (setting.FileFormat == MovieFileFormat.MP4)
+            if (setting.FileFormat == MovieFileFormat.Mp4)
             {
                 double totalFrameSizeMb = 0;
 
@@ -391,7 +391,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             imageThumbnailSettingViewModel.IsOneZSlices = (Measurement.Protocol.Imaging.Protocol.ZSetting.Slices == 1);
 
             // The current viewer image path is needed only when the CopyTiff option is selected.
-            if (imageThumbnailSettingViewModel.ThumbnailFileOption == ThumbnailFileOptionEnum.CopyTiff)
+            if (imageThumbnailSettingViewModel.ThumbnailFileOption == EThumbnailFileOption.CurrentImage)
             {
                 imageThumbnailSettingViewModel.CurrrentImageFromImageViewerFilePath = GetFilePathForExportTiffImage();
             }
@@ -600,7 +600,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 return true;
             }
-            if (ViewerMode == ViewerMode.Measurement &&
+            if (ViewerMode == ViewerMode.Preview &&
                 MeasurementViewModel.MeasurementStatus == Model.Models.EMeasurementStatus.Idle &&
                 (MeasurementViewModel.RecordingMode == Model.Models.ERecordingMode.Single ||
                  MeasurementViewModel.RecordingMode == Model.Models.ERecordingMode.Rec ||

@@ -280,7 +280,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// </summary>
         private bool CheckDataBaseAccess()
         {
-            if (viewerMode == ViewerMode.Transmission)
+            if (viewerMode == ViewerMode.Preview)
             {
                 if (MeasurementViewModel != null)
                 {
@@ -431,7 +431,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         var objData = objectDatas.Where(item2 => item2.WellID == well.Number).ToList();
                         if(ThumbnailViewerViewModel.SelectCurrentThumbnailImageViewModel(well.Column, well.Row))
                         {
-                            ThumbnailViewerViewModel.DataBaseAcessMultiCellJump(well.Column, well.Row, objectName, objData);
+                            ThumbnailViewerViewModel.DataBaseAcessMultiCellJump(well.Column, well.Row, objectName, objData, false);
                         }
                     }
                     // Regions are refreshed on every tile after all jumps, including the cleared

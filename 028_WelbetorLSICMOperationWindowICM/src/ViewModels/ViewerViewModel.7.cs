@@ -150,7 +150,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             cursor_local.ZMax = this.Z_Max;
 
-            if (this.viewerMode == ViewerMode.Live && (this.MeasurementViewModel.RecordingMode == ERecordingMode.PreViewOnly || this.MeasurementViewModel.RecordingMode == ERecordingMode.LiveImageOnly))
+            if (this.viewerMode == ViewerMode.Preview && (this.MeasurementViewModel.RecordingMode == ERecordingMode.PreViewOnly || this.MeasurementViewModel.RecordingMode == ERecordingMode.LiveImageOnly))
             {
                 // Assumes MeasurementSetting is set. If neither branch matches, the preview
                 // indexes keep the defaults of the new cursor.
@@ -403,7 +403,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             var result = new ViewerImageData();
             List<YCVImage> img = null;
-            if (this.ViewerMode == ViewerMode.Live)
+            if (this.ViewerMode == ViewerMode.Preview)
             {
                 // In live mode the recording status picks the image source. A status not listed
                 // here leaves img null.

@@ -12,6 +12,7 @@ using Welbetor.LS.ICM.ImageLib;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.LocalizeResource;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
@@ -81,8 +82,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private ObservableCollection<Brightness> listBrightness = new ObservableCollection<Brightness>();
 
-        private ObservableCollection<Welbetor.LS.ICM.EngineeringTool.ViewModel.ChannelImagePresentationParamViewModel> channelImagePresentationParams = new ObservableCollection<Welbetor.LS.ICM.EngineeringTool.ViewModel.ChannelImagePresentationParamViewModel>();
-        public ObservableCollection<Welbetor.LS.ICM.EngineeringTool.ViewModel.ChannelImagePresentationParamViewModel> ChannelImagePresentationParams { get { return channelImagePresentationParams; } }
+        private ObservableCollection<ChannelImagePresentationParamViewModel> channelImagePresentationParams = new ObservableCollection<ChannelImagePresentationParamViewModel>();
+        public ObservableCollection<ChannelImagePresentationParamViewModel> ChannelImagePresentationParams { get { return channelImagePresentationParams; } }
 
         private void SetupImagePresentationParams()
         {

@@ -1264,7 +1264,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (null == MeasurementContextViewModel.SelectedSampleContainer) return;
 
             TopBottomLimitsOffset = MeasurementSetting.ChannelList
-                .Where(x => x.Method == MethodType.DiffCont)
+                .Where(x => x.Method == MethodType.DPC)
                 .Select(x => x?.DPCParameter?.DeltaZ ?? 0)
                 .DefaultIfEmpty(0)
                 .Max();

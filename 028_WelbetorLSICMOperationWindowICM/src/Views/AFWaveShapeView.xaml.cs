@@ -45,11 +45,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             AFWaveShapeViewModel.MakeCVSList();
 
             string iconName = "CQAppIcon.ico";
-            // The last resource named after OutputWaveProcess wins; with none, the default icon
+            // The last resource named Icon wins; with none, the default icon
             // stays.
             foreach (Welbetor.LS.ICM.Models.ModelData.Schema.Resource r in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (r.Name == Models.ModelData.Schema.EResourceFeature.OutputWaveProcess.ToString())
+                if (r.Name == Models.ModelData.Schema.EResourceFeature.Icon.ToString())
                 {
                     iconName = r.FileName;
                 }
@@ -60,7 +60,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             // 创建 ImageSourceConverter 实例
             ImageSourceConverter converter = new ImageSourceConverter();
             // 使用 pack URI 指定资源字符串
-            imageSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + iconName);
+            imageSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconName);
             // 将 Source 属性设置为创建的 ImageSource
             this.Icon = imageSource;
 
@@ -118,11 +118,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         /// <summary>
         /// Null until the constructor sets DataContext, or if another type is assigned there.
         /// </summary>
-        public Welbetor.LS.ICM.OperationWindowICM.ViewModels.MeasureAFWaveShapeViewModel AFWaveShapeViewModel
+        public MeasureAFWaveShapeViewModel AFWaveShapeViewModel
         {
             get
             {
-                return this.DataContext as Welbetor.LS.ICM.OperationWindowICM.ViewModels.MeasureAFWaveShapeViewModel;
+                return this.DataContext as MeasureAFWaveShapeViewModel;
             }
         }
 

@@ -26,7 +26,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             var fileName = "CQAppIcon.ico";
             foreach (var i in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (i.Name == EResourceFeature.APP_ICON.ToString())
+                if (i.Name == EResourceFeature.Icon.ToString())
                 {
                     fileName = i.FileName;
                 }
@@ -35,7 +35,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             ImageSource iconImageSource =
                 (ImageSource)imageSourceConverter.ConvertFromString(
-                    "pack://application:,,,/OperationWindowICM;component/Resources/" + fileName);
+                    "pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + fileName);
 
             Icon = iconImageSource;
         }

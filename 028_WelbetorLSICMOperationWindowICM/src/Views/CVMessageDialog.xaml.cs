@@ -60,7 +60,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             ImageSourceConverter i
                = new ImageSourceConverter();
             var newIcon
-               = (ImageSource)i.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + IconFile);
+               = (ImageSource)i.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + IconFile);
             // ErrorMessageDialog is this window's own x:Name, so this sets the dialog's icon.
             ErrorMessageDialog.Icon = newIcon;
         }
@@ -250,11 +250,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
                 var buttonDictionary = new Dictionary<EDialogButton, Button>()
                 {
-                    { EDialogButton.Yes, buttonOk },
-                    { EDialogButton.No, buttonCancel },
+                    { EDialogButton.OK, buttonOk },
+                    { EDialogButton.Cancel, buttonCancel },
                     { EDialogButton.Close, buttonClose },
                     { EDialogButton.Retry, buttonRetry },
-                    { EDialogButton.Ingnore, buttonIgnore },
+                    { EDialogButton.Ignore, buttonIgnore },
                     { EDialogButton.Abort, buttonAbort },
                     { EDialogButton.Accept, buttonAccept },
                     { EDialogButton.Stop, buttonStop },
@@ -269,8 +269,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                     buttonDictionary[btn].Tag = btn;
                 }
 
-                // Close stays visible only when listed or when the array is empty. Example: {Yes,
-                // No} shows OK and Cancel with Close collapsed, while {} leaves only Close.
+                // Close stays visible only when listed or when the array is empty. Example: {OK,
+                // Cancel} shows OK and Cancel with Close collapsed, while {} leaves only Close.
                 if (value.Count() > 0)
                 {
                     this.buttonClose.Visibility = value.Contains(EDialogButton.Close) ? Visibility.Visible : Visibility.Collapsed;

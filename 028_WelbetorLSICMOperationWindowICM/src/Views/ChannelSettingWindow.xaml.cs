@@ -50,9 +50,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         }
         private void CloseWindow(object sender, EventArgs e)
         {
-            // Only on CQ1 machines, and only when the command can run, closing this window turns
+            // Only on ICM machines, and only when the command can run, closing this window turns
             // off the light source.
-            if (MainViewModel.Current.EquipmentProvider.MachineType == EMachineType.CQ1
+            if (MainViewModel.Current.EquipmentProvider.MachineType == EMachineType.ICM
                 && MainViewModel.Current.MainCommands.StartExcitation.CanExecute((int)ExcitationSettingContext.CloseOnlyLightSource))
             {
                 MainViewModel.Current.MainCommands.StartExcitation.Execute((int)ExcitationSettingContext.CloseOnlyLightSource);

@@ -5,17 +5,12 @@ using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System.Windows.Media;
-using Welbetor.LS.ICM.ActionListMaker.Schema;
 using System;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Welbetor.LS.ICM.Corrections;
-using Welbetor.LS.ICM.Images;
-using Welbetor.LS.ICM.AnalysisSettings;
-using Welbetor.LS.ICM.Model.Extensions;
 using System.Reflection;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Views
@@ -25,7 +20,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         public DebugWindow()
         {
             InitializeComponent();
-            var imageName = EResourceFeature.ConfigWindow.ToString();
+            var imageName = EResourceFeature.Icon.ToString();
             var iconFileName = "CQ1AppIcon.ico";
             // The last resource whose name matches wins; if none matches, the default icon stays.
             foreach (var resource in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
@@ -35,7 +30,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                     iconFileName = resource.FileName;
                 }
             }
-            var urlPath = "pack://application:,,,/OperationWindowICM;component/Resources/" + iconFileName;
+            var urlPath = "pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconFileName;
             var i = new ImageSourceConverter();
             ImageSource newicon = (ImageSource)i.ConvertFromString(urlPath);
             this.Icon = newicon;
@@ -57,10 +52,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                 MessageBox.Show(btn.ToString() + " selected.");
             };
             
-            // Raises the same alarm twice: once with Yes/No buttons and once with OK, to exercise
-            // both overloads.
-            Provider.Current.RaiseAlarm(AlarmDefines.INFO_DeviceReset, true, EDialogButton.YES, EDialogButton.NO, action);
-            Provider.Current.RaiseAlarm(AlarmDefines.INFO_DeviceReset, true, EDialogButton.OK, action);
+            // Raises the same alarm twice: once with OK/Cancel buttons and once with OK only.
+            Provider.Current.RaiseAlarm(AlarmDefines.INFO_DeviceReset, true, new[] { EDialogButton.OK, EDialogButton.Cancel }, action);
+            Provider.Current.RaiseAlarm(AlarmDefines.INFO_DeviceReset, true, new[] { EDialogButton.OK }, action);
         }
 
         private void ButtonCaution_Click(object sender, RoutedEventArgs e)
@@ -70,7 +64,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                 MessageBox.Show(btn.ToString() + " selected.");
             };
 
-            Provider.Current.RaiseCaution(AlarmDefines.INFO_DeviceReset, false, EDialogButton.OK, action);
+            Provider.Current.RaiseCaution(AlarmDefines.INFO_DeviceReset, false, new[] { EDialogButton.OK }, action);
             // new EDialogButton[1] holds one default-valued button, which tests the array
             // overload.
             Provider.Current.RaiseCaution(AlarmDefines.INFO_DeviceReset, false, new EDialogButton[1], action);

@@ -43,12 +43,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 		/// </summary>
 		List<string> pathList = new List<string>
 		{
-			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOff.png",
-			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/OpenDoor.png",
-			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/ExchangeLens.png",
-			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/CloseDoor.png",
-			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOn.png",
-			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/PFPowerOn.png",
+			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOff.png",
+			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/OpenDoor.png",
+			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/ExchangeLens.png",
+			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/CloseDoor.png",
+			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOn.png",
+			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/PFPowerOn.png",
 		};
 
 		public ExchangeObjectiveLensDialog()
@@ -59,7 +59,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 			string imageSourcePath = "CQAppIcon.ico";
             foreach (Resource indRes in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (indRes.Name == EResourceFeature.MainSoftwareIcon.ToString())
+                if (indRes.Name == EResourceFeature.Icon.ToString())
                 {
 					imageSourcePath = indRes.FileName;
 				}
@@ -67,7 +67,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
 			ImageSourceConverter conv = new ImageSourceConverter();
 
-			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
 			this.Icon = img;
 		}

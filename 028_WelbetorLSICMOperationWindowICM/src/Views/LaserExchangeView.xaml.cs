@@ -33,14 +33,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             // file is used.
             foreach (var item in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (item.Name == Welbetor.LS.ICM.Models.ModelData.Schema.EResourceFeature.ProductIcon.ToString())
+                if (item.Name == Welbetor.LS.ICM.Models.ModelData.Schema.EResourceFeature.Icon.ToString())
                 {
                     iconFile = item.FileName;
                 }
             }
             var converter = new System.Windows.Media.ImageSourceConverter();
             // Resolved as a pack URI into the Resources folder of the OperationWindowICM assembly.
-            var iconPath = converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + iconFile);
+            var iconPath = converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconFile);
             System.Windows.Media.ImageSource icon = (System.Windows.Media.ImageSource)iconPath;
             this.Icon = icon;
             

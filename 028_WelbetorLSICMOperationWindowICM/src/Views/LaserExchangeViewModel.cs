@@ -180,8 +180,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             var lightsourcelist = new Dictionary<int, string>();
             foreach (ILightSource lightsource in MainViewModel.Current.EquipmentProvider.Config.LightSourceList)
             {
-                // Only LD light sources are listed.
-                if (lightsource.ToLightSourceParameter().Type == LightSourceType.LD)
+                // Only laser light sources are listed.
+                if (lightsource.ToLightSourceParameter().Type == LightSourceType.Laser)
                 {
                     lightsourcelist.Add(lightsource.LightSourceIndex, lightsource.Name);
                 }

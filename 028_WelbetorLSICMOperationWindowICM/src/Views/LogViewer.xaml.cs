@@ -125,13 +125,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views {
             foreach (Resource resource in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet) {
                 // Resources are matched by the enum member's name as a string, so renaming the
                 // enum member changes the match.
-                if (resource.Name == Enum.GetName(typeof(EResourceFeature), EResourceFeature.LOGVIEWER_WINDOW_ICON)) {
+                if (resource.Name == Enum.GetName(typeof(EResourceFeature), EResourceFeature.Icon)) {
                     filename = resource.FileName;
                 }
             }
 
             var converter = new ImageSourceConverter();
-            ImageSource myImageSource = (ImageSource)converter.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/Resources/" + filename);
+            ImageSource myImageSource = (ImageSource)converter.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + filename);
             this.Icon = myImageSource;
         }
         #endregion
@@ -229,7 +229,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views {
         /// <param name="st">保存先File状態</param>
         private void SaveAFGraphImage(LogViewerGraphAFData LogViewerGraphAFData, ChartImageFormat format, FileStream st) {
             Chart tempChart = null;
-            if (LogViewerGraphAFData == LogViewerGraphAFData.Autofocus) {
+            if (LogViewerGraphAFData == LogViewerGraphAFData.AFGetResult) {
                 tempChart = this.ChartAF;
             } else if (LogViewerGraphAFData == LogViewerGraphAFData.Stage) {
                 tempChart = this.ChartAF_ST;

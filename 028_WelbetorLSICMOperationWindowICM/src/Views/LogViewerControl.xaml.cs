@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows;
-using Welbetor.LS.ICM.FrameWorkService.SplitScreen;
 using System;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Views

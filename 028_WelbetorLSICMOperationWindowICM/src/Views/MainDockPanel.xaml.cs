@@ -75,6 +75,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             ThumbnailChartViewer3 = new ICM.Views.InfragisticsView.Chart.ThumbnailChart();
             // PropertyView
             this.PropertyViewer = new PropertyViewer();
+            this.PropertyViewer.DataContext = ViewModels.MainViewModel.Current.PropertyViewerViewModel;
             // FeatureTable
             this.FeatureTable = new FeatureTable();
 
@@ -84,6 +85,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             {
                 this.CellSamplerView = ViewModels.MainViewModel.GetCellSamplerView();
                 this.CellSamplerPropertyView = new PropertyViewer();
+                this.CellSamplerPropertyView.DataContext = ViewModels.MainViewModel.Current.CellSamplerPropertyViewerViewModel;
             }
 
             this.AllMapViewer = new AllMapViewer();
@@ -105,15 +107,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         /// </summary>
         public FrameworkElement GetFrameworkElement(DockManagerContent dockManagerContent)
         {
-            if (dockManagerContent == DockManagerContent.AllImageViewer)
+            if (dockManagerContent == DockManagerContent.ImageViewer)
             { return AllImageViewer; }
-            else if (dockManagerContent == DockManagerContent.GraphViewer)
+            else if (dockManagerContent == DockManagerContent.GateChart)
             { return GateChartScatter; }
-            else if (dockManagerContent == DockManagerContent.ThumbnailTableLeft)
+            else if (dockManagerContent == DockManagerContent.ThumbnailChart1)
             { return ThumbnailChartViewer1; }
-            else if (dockManagerContent == DockManagerContent.ThumbnailTableCenter)
+            else if (dockManagerContent == DockManagerContent.ThumbnailChart2)
             { return ThumbnailChartViewer2; }
-            else if (dockManagerContent == DockManagerContent.ThumbnailTableRight)
+            else if (dockManagerContent == DockManagerContent.ThumbnailChart3)
             { return ThumbnailChartViewer3; }
             else if (dockManagerContent == DockManagerContent.GateTable)
             { return GateTable; }
@@ -121,9 +123,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             { return WellTable; }
             else if (dockManagerContent == DockManagerContent.FeatureTable)
             { return FeatureTable; }
-            else if (dockManagerContent == DockManagerContent.AllMapView)
+            else if (dockManagerContent == DockManagerContent.Map)
             { return AllMapViewer; }
-            else if (dockManagerContent == DockManagerContent.PropertyViewer)
+            else if (dockManagerContent == DockManagerContent.Information)
             { return PropertyViewer; }
             else if (dockManagerContent == DockManagerContent.CellCultureToolView)
             { return CellSamplerView; }
@@ -169,7 +171,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         /// <returns></returns>
         private bool HasViewr(string type)
         {
-            return this.myDockManager.HasViewr(type, true);
+            return this.myDockManager.HasViewr(type);
         }
 
         private void MakeViewer(string type, FrameworkElement element)

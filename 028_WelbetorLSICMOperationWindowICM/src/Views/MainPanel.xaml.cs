@@ -6,17 +6,13 @@ using System.Windows.Input;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
-using Welbetor.LS.ICM.OperationWindowICM.Services;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Analysis.DBManager;
-using Welbetor.LS.ICM.Model.ViewModels.Message;
 using System.Diagnostics;
 using System.Windows.Interactivity;
 using System.Windows.Media.Effects;
-using Welbetor.LS.ICM.OperationWindowICM.Controls.CaptureWindow;
 using Welbetor.LS.ICM.Util;
-using Welbetor.LS.ICM.Models.Configuration;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Views
 {

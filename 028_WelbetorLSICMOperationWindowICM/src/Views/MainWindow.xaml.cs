@@ -9,7 +9,7 @@ using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.LocalizeResource;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.OperationWindowICM.Commands.MenuCommands;
+using static Welbetor.LS.ICM.OperationWindowICM.Commands.MenuCommands;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views.Dialog;
 
@@ -28,8 +28,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         {
 
             //Language Change
-            Thread.CurrentThread.CurrentUICulture = new CultureInfo(AppModel.CurrentInstance.SettingProvider.User.Language.CultureInfo);
-            LanguageSwitch.Current.ChangeCulture(AppModel.CurrentInstance.SettingProvider.User.Language.CultureInfo);
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(AppModel.CurrentInstance.SettingProvider.UsingLanguage.CultureInfo);
+            LanguageSwitch.Current.ChangeCulture(AppModel.CurrentInstance.SettingProvider.UsingLanguage.CultureInfo);
 
             // The culture is switched above before the XAML loads, so resources resolved during
             // InitializeComponent use the user's language.
@@ -53,7 +53,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             ImageSourceConverter i
                 = new ImageSourceConverter();
             var newIcon
-                = (ImageSource)i.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + icoName);
+                = (ImageSource)i.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + icoName);
             mainWindow.Icon = newIcon;
         }
 
@@ -121,7 +121,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             ImageSourceConverter i
                = new ImageSourceConverter();
             var newIcon
-               = (ImageSource)i.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + icoName);
+               = (ImageSource)i.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + icoName);
             dialog.Icon = newIcon;
 
             dialog.ShowDialog();

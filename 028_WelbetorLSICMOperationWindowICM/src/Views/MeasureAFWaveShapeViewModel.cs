@@ -375,7 +375,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             {
                 // Without a provider the pulse size stays 0, so Z in micrometres would put every
                 // point at 0.
-                this.zMotorMicroMeterPerPulse = equipmentProvider.Config.MotorsSpecification.ZMotorResolution;
+                this.zMotorMicroMeterPerPulse = (double)equipmentProvider.Config.MotorsSpecification.ZMotorResolution;
             }
 
 
@@ -479,7 +479,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         }
 
         /// <summary>
-        /// A device command error is turned into a GeneralError result, so the caller still gets
+        /// A device command error is turned into an Error result, so the caller still gets
         /// peaks to record. Any other exception propagates.
         /// </summary>
         public static AFPeaks QueryAFResult(IAF af, ObjectiveLens lens, SampleContainer sample)
@@ -488,9 +488,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             var afMethod = new AFSurfaceDetectionProcess();
 
-            afMethod.ReadAFPeak = (num) =>
+            afMethod.ReadAFPeakPulse = (num) =>
             {
-                return af.GetPeak(num);
+                return af.GetAFResult_pulse(num);
+            };
+            afMethod.ReadAFPeakIntensity = (num) =>
+            {
+                return af.GetAFResultI(num);
             };
 
             AFPeaks result;
@@ -509,7 +513,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                             });
                 return new AFPeaks
                 {
-                    Pattern = EPattern.GeneralError
+                    Pattern = EPattern.Error
                 };
             }
 
@@ -744,7 +748,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             bool successed = AFResultAnalysis.IsAFSuccessed(pulse);
 
             var observOrigin = AFResultAnalysis.CalculateObservOrigin(
-                lens, sampleContainer, pulse, out var wtopFindCnt);
+                sampleContainer, pulse, out var wtopFindCnt);
 
             return new Tuple<string, AFPeaks, bool>(successed? observOrigin.ToString() : pulse.Pattern.ToString(), pulse, successed);
         }
@@ -904,7 +908,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             // volt factor. For example, 1000 pulses at 0.1 µm/pulse plot at 100 µm. 10000 AUD at
             // 0.00015273704 V/AUD plots at about 1.53 V.
             var microMetarPerPulse = this.ZMoterUnit == ZMoterUnit.Pulse ? 1.0 : this.zMotorMicroMeterPerPulse;
-            var signalVoltPerAUD = this.SignalUnit == SignalUnit.Aud ? 1.0 : this.AUDToVolt;
+            var signalVoltPerAUD = this.SignalUnit == SignalUnit.ADU ? 1.0 : this.AUDToVolt;
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 DataPoint point = new DataPoint(Int32.Parse(dt.Rows[i].ItemArray[0].ToString()) * microMetarPerPulse, Int32.Parse(dt.Rows[i].ItemArray[number].ToString()) * signalVoltPerAUD); 

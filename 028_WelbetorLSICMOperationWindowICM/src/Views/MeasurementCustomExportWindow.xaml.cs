@@ -20,7 +20,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             var imageSourcePath = "CQAppIcon.ico";
             foreach (var indRes in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (indRes.Name == EResourceFeature.MainSoftwareIcon.ToString())
+                if (indRes.Name == EResourceFeature.Icon.ToString())
                 {
                     imageSourcePath = indRes.FileName;
                 }
@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             // The file name is resolved as a resource built into the OperationWindowICM assembly
             // under Resources, not as a file on disk.
-            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
             this.Icon = img;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
-using Welbetor.LS.ICM.Model.ModelDataUtility.Logging;
 using Welbetor.LS.ICM.LocalizeResource;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Views

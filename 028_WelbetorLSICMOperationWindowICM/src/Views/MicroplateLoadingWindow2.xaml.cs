@@ -21,7 +21,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             // There is no break, so if several entries match AppIcon, the last one wins.
             foreach (var res in ViewModels.MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (res.Name == Models.ModelData.Schema.EResourceFeature.AppIcon.ToString())
+                if (res.Name == Models.ModelData.Schema.EResourceFeature.Icon.ToString())
                 {
                     icon = res.FileName;
                 }
@@ -29,7 +29,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             var converter = new ImageSourceConverter();
             // The file name is resolved inside the Resources folder of the OperationWindowICM
             // assembly, so the deployed name must exist there as a resource.
-            ImageSource iconSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + icon);
+            ImageSource iconSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + icon);
             Icon = iconSource;
         }
 

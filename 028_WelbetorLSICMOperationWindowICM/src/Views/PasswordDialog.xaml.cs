@@ -24,7 +24,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             var imageSourcePath = "CQAppIcon.ico";
             foreach (var indRes in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (indRes.Name == EResourceFeature.MainSoftwareIcon.ToString())
+                if (indRes.Name == EResourceFeature.Icon.ToString())
                 {
                     imageSourcePath = indRes.FileName;
                 }
@@ -32,7 +32,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             var conv = new ImageSourceConverter();
 
-            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
             this.Icon = img;
         }

@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             // is kept.
             foreach (Resource indRes in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (indRes.Name == EResourceFeature.MainSoftwareIcon.ToString())
+                if (indRes.Name == EResourceFeature.Icon.ToString())
                 {
 					imageSourcePath = indRes.FileName;
 				}
@@ -38,7 +38,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
 			ImageSourceConverter conv = new ImageSourceConverter();
 
-			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
 			this.Icon = img;
 			InitializeTimer();
@@ -56,8 +56,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
 		private void Timer_Tick(object sender, EventArgs e)
         {
-			// Any status other than Object keeps the dialog waiting for the next tick.
-			if (MainViewModel.Current.MeasurementContextViewModel.WaterImmersionLensStatus.Status == WILCondition.Object)
+			// Any status other than PrepareComplete keeps the dialog waiting for the next tick.
+			if (MainViewModel.Current.MeasurementContextViewModel.WaterImmersionLensStatus.Status == WILCondition.PrepareComplete)
             {
 				this.timer.Stop();
 				this.timer = null;

@@ -110,11 +110,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             // several match, the last one wins.
             foreach (Resource item in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (item.Name == EResourceFeature.AppIcon.ToString()) iconFileName = item.FileName;
+                if (item.Name == EResourceFeature.Icon.ToString()) iconFileName = item.FileName;
             }
             var converter = new ImageSourceConverter();
 
-            var img = (ImageSource)converter.ConvertFromString($"pack://application:,,,/OperationWindowICM;component/Resources/{iconFileName}");
+            var img = (ImageSource)converter.ConvertFromString($"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/{iconFileName}");
             this.Icon = img;
         }
         /// <summary>

@@ -12,7 +12,6 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
-using Welbetor.LS.ICM.Util.DateTimeHelper;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Views
 {
@@ -321,7 +320,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                         //装置情報再保存
 
                         MainViewModel.Current.ActionListMaker.MakeSaveMemory(
-                            MainViewModel.Current.EquipmentProvider.Config.MachineType, ESaveMemoryMode.SaveControlSetting,
+                            MainViewModel.Current.EquipmentProvider.Config.MachineType, ESaveMemoryMode.MechanicalOrigin,
                             MainViewModel.Current.AppModel.EquipmentProvider.OptionUnits.IsTemperatureControlUnit).Exec();
 
                         MainViewModel.Current.ZRangeViewModel.SetCenterAbs_um(0);

@@ -35,11 +35,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             InitializeComponent();
 
             string imagefileName = "CQ1AppIcon.ico";
-            // If several Search resources match, the last one wins; with none, the default icon
+            // If several Icon resources match, the last one wins; with none, the default icon
             // stays.
             foreach (Resource resource in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (resource.Name == EResourceFeature.Search.ToString())
+                if (resource.Name == EResourceFeature.Icon.ToString())
                 {
                     imagefileName = resource.FileName;
                 }
@@ -47,7 +47,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             ImageSourceConverter converter = new ImageSourceConverter();
             //UriSchemePackに依存しない絶対パス指定が不明な為 UriSchemePackでのリソース読込を採用
-            ImageSource wpfLogoImage = (ImageSource)converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + imagefileName);
+            ImageSource wpfLogoImage = (ImageSource)converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + imagefileName);
             this.Icon = wpfLogoImage;
 
             // Reuses the position saved by an earlier instance; on the first opening nothing is

@@ -28,7 +28,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             var fileName = "CQAppIcon.ico";
             foreach (var i in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (i.Name == EResourceFeature.APP_ICON.ToString())
+                if (i.Name == EResourceFeature.Icon.ToString())
                 {
                     fileName = i.FileName;
                 }
@@ -37,7 +37,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             ImageSource iconImageSource =
                 (ImageSource)imageSourceConverter.ConvertFromString(
-                    "pack://application:,,,/OperationWindowICM;component/Resources/" + fileName);
+                    "pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + fileName);
 
             Icon = iconImageSource;
             // Water supply wins when both flags are set. When neither is set, the water-supply

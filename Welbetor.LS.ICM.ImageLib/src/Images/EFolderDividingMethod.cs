@@ -14,5 +14,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         Separate,
         /// <summary>ウェルごとのフォルダに分ける</summary>
         WellSeparate,
+        /// <summary>記録した時刻の 1 分ごとのフォルダに分ける</summary>
+        ByTheMinute,
     }
 }

@@ -3,7 +3,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     /// <summary>
     /// 画像の付帯情報
     /// </summary>
-    public class ImageDescription
+    public class ImageDescription : System.ICloneable
     {
         /// <summary>
         /// 画像を取り込んだ日時
@@ -58,5 +58,20 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>幾何(色収差)補正した画像か</summary>
         public bool IsGeometricCorrectedImage { get; set; }
+
+        /// <summary>チャネル番号</summary>
+        public int C { get; set; }
+
+        /// <summary>浮動小数点の画像(0 から 1)が表す輝度の範囲の下限</summary>
+        public int MinIntensity { get; set; }
+
+        /// <summary>浮動小数点の画像(0 から 1)が表す輝度の範囲の上限</summary>
+        public int MaxIntensity { get; set; }
+
+        /// <summary>複製</summary>
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
     }
 }

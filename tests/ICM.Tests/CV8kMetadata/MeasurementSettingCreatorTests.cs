@@ -25,7 +25,7 @@ namespace ICM.Tests.CV8kMetadata
             confocal.ViewSetting = new ViewSetting { Color = Color.FromRgb(0, 255, 0), MinContrast = 0, MaxContrast = 2047, BitDepth = 12 };
             var bright = NewChannel(2, MethodType.Brightfield, "LED", LightSourceType.Lamp, 0, 50M, 20M, "Open", null, binning: 1, camera: 2);
             var sf = new SFParameter { TargetCh = 1, SFRange = 20M, SFSlices = 5 };
-            sf.Add(new SFMethodParameter { Method = MethodType.Confocal, Power = 5M, Exposure = 30.6M, Binning = 4 });
+            sf.Add(new SFMethodParameter { Method = MethodType.Confocal, Power = 5M, Exposure = 30, Binning = 4 });
             var wells = new Wells
             {
                 UsesSameSettingParWell = true,

@@ -20,6 +20,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> スライド4枚用の ID </summary>
         public const string ID_4Slide = "4Slide";
 
+        /// <summary> 60mm ディッシュ用の ID </summary>
+        public const string ID_Dish60mm = "Dish60mm";
+
+        /// <summary> カバーガラスチャンバー用の ID </summary>
+        public const string ID_CoverGlassChamber = "CoverGlassChamber";
+
         /// <summary> ステージ中心に置くスライド治具の ID </summary>
         public const string ID_Center_Slide_Jig = "CenterSlideJig";
 
@@ -37,6 +43,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> ステージ中心に置くスライド治具(CQV 用)の ID </summary>
         public const string ID_Center_Slide_Jig_CQV = "CenterSlideJigCQV";
+
+        public static bool Is3DishID(string id) => id == ID_3Dish;
 
         public static bool IsCenterSlideJigID(string id) => id == ID_Center_Slide_Jig;
 
@@ -137,9 +145,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return item;
         }
 
-        public static AdditionalAttachment GenDefault_CoverGlassChamber() { return Create("CoverGlassChamber", "Cover Glass Chamber Holder", HolderItemType.CoverGlassChamber, EWellCountMethod.ContainerWellCount, 38m); }
+        public static AdditionalAttachment GenDefault_CoverGlassChamber() { return Create(ID_CoverGlassChamber, "Cover Glass Chamber Holder", HolderItemType.CoverGlassChamber, EWellCountMethod.ContainerWellCount, 38m); }
 
-        public static AdditionalAttachment GenDefault_Dish60mm() { return Create("Dish60mm", "60mm Dish Holder", HolderItemType.Dish60mm, EWellCountMethod.Single, 30m); }
+        public static AdditionalAttachment GenDefault_Dish60mm() { return Create(ID_Dish60mm, "60mm Dish Holder", HolderItemType.Dish60mm, EWellCountMethod.Single, 30m); }
 
         public static AdditionalAttachment GenDefault_Left_Dish_Jig() { return Create("Left_Dish_Jig", "Left Dish Jig", HolderItemType.Dish, EWellCountMethod.Single, -30m); }
 

@@ -46,6 +46,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> カバーガラスチャンバー用ガスケット(無ければ null) </summary>
         public CoverGlassChamberGasket[] CoverGlassChamberGasket { get; set; }
 
+        /// <summary> 細胞採取で、ウェルの縁から離す距離[mm] </summary>
+        public decimal RestrictionDistanceWell { get; set; }
+
+        /// <summary> 細胞採取で、採取範囲の判定に使う撮影範囲の倍率 </summary>
+        public decimal RestrictionImageAreaScale { get; set; } = 1M;
+
+        /// <summary> 細胞採取で設定できる Z の下限[μm] </summary>
+        public decimal RestrictionMinimumZBottom { get; set; }
+
+        /// <summary> 細胞採取で設定できる Z の上限[μm] </summary>
+        public decimal RestrictionMaximumZTop { get; set; }
+
         protected override string RootElementName { get { return Element_Name; } }
 
         protected override Type RootType { get { return typeof(Attachment); } }

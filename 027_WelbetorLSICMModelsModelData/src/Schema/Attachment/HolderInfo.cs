@@ -57,6 +57,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public decimal Bottom { get; set; }
 
+        /// <summary> ガイド壁の高さ(アタッチメント底面から[mm]、未定義なら null) </summary>
+        public decimal? Z { get; set; }
+
         public System.Xml.Linq.XElement GetElement()
         {
             return SchemaObjectIO.ToElement(this, nameof(GuideWallAll), typeof(GuideWallAll));
@@ -103,5 +106,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> アタッチメント底面からの試料保持面の高さ[mm] </summary>
         public decimal SampleHoldingSurfaceFromBottom_mm { get; set; }
+
+        /// <summary> このガスケットでのレンズアクセス窓(X:幅, Y:高さ[mm]、ホルダーの窓と同じなら null) </summary>
+        public Coord LensAccessWindowSize { get; set; }
     }
 }

@@ -26,6 +26,20 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 観察できる円(底面のガラス窓)の直径[mm] </summary>
         public decimal ObservableCircleDiameter_mm { get; set; }
 
+        /// <summary> ディッシュの外径[mm](丸型なので幅と高さ) </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public decimal OuterDiameter_mm
+        {
+            get { return this.Width_mm; }
+            set { this.Width_mm = this.Height_mm = value; }
+        }
+
+        /// <summary> このディッシュの底面の観察原点補正量[mm] </summary>
+        public decimal BottomOffset_mm { get; set; }
+
+        /// <summary> ディッシュを載せるリングアダプターの型番(無ければ null) </summary>
+        public string RingType { get; set; }
+
         /// <summary>
         /// 治具の定義かどうか。治具は装置に固定のため、既定定義ファイルを常に最新の値で書き直す。
         /// </summary>

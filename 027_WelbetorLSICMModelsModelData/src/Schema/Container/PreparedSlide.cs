@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
@@ -21,6 +22,43 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> スライドガラス厚[mm] </summary>
         public decimal SlideGlassThickness_mm { get; set; }
 
+        /// <summary> カバーガラス(観察範囲)の左端[mm](スライドガラスの左端から) </summary>
+        public decimal ObservableAreaRectX_mm { get; set; }
+
+        /// <summary> カバーガラス(観察範囲)の上端[mm](スライドガラスの上端から) </summary>
+        public decimal ObservableAreaRectY_mm { get; set; }
+
+        /// <summary> カバーガラス(観察範囲)の幅[mm] </summary>
+        public decimal ObservableAreaRectWidth_mm { get; set; }
+
+        /// <summary> カバーガラス(観察範囲)の高さ[mm] </summary>
+        public decimal ObservableAreaRectHeight_mm { get; set; }
+
+        /// <summary> カバーガラス面の Z オフセット[mm] </summary>
+        public decimal CoverGlassZOffset_mm { get; set; }
+
+        /// <summary> 観察範囲の中心のスライドガラス中心からの X のずれ[mm] </summary>
+        [XmlIgnore]
+        public decimal XOffset_mm
+        {
+            get { return this.ObservableAreaRectX_mm + this.ObservableAreaRectWidth_mm / 2 - this.Width_mm / 2; }
+        }
+
+        /// <summary> 観察範囲の中心のスライドガラス中心からの Y のずれ[mm] </summary>
+        [XmlIgnore]
+        public decimal YOffset_mm
+        {
+            get { return this.ObservableAreaRectY_mm + this.ObservableAreaRectHeight_mm / 2 - this.Depth_mm / 2; }
+        }
+
+        /// <summary>
+        /// ウェルを持たないプレパラートか(ウェル付きスライドは false)。
+        /// </summary>
+        public static bool IsPreparedSlide(PreparedSlide slide)
+        {
+            return slide != null && slide.WellCount <= 1;
+        }
+
         /// <summary>
         /// スライドの定義を作る。
         /// </summary>
@@ -37,6 +75,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             slide.WellTopWidth_mm = slide.WellBottomWidth_mm = 50m;
             slide.WellTopHeight_mm = slide.WellBottomHeight_mm = 24m;
             slide.WellShape = ShapeType.Rectangle;
+            slide.ObservableAreaRectWidth_mm = slide.WellTopWidth_mm;
+            slide.ObservableAreaRectHeight_mm = slide.WellTopHeight_mm;
+            slide.ObservableAreaRectX_mm = (slide.Width_mm - slide.ObservableAreaRectWidth_mm) / 2;
+            slide.ObservableAreaRectY_mm = (slide.Height_mm - slide.ObservableAreaRectHeight_mm) / 2;
             slide.Material = MaterialType.Glass;
             return slide;
         }

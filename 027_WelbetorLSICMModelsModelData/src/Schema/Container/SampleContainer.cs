@@ -31,6 +31,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 識別番号 </summary>
         public string ID_Number { get; set; }
 
+        /// <summary> 出荷時の定義か(ユーザーが登録した定義は false で、編集・削除できる) </summary>
+        public bool IsOriginalData { get; set; }
+
         /// <summary> 容器種別の表示名 </summary>
         [XmlIgnore]
         public abstract string ContainerTypeName { get; }
@@ -109,6 +112,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> カバーガラス厚[mm] </summary>
         public decimal CoverGlassThickness_mm { get; set; }
 
+        /// <summary> カバーガラス厚の下限[mm](無ければ null) </summary>
+        public decimal? CoverGlassThicknessMin_mm { get; set; }
+
+        /// <summary> カバーガラスの材質 </summary>
+        public MaterialType CoverGlassMaterial { get; set; }
+
         /// <summary> カバーガラスの屈折率(0 は未設定でガラスの標準値を使う) </summary>
         public decimal CoverGlassRefractiveIndex { get; set; }
 
@@ -140,11 +149,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>ステージ中心の補正を行う容器か</summary>
         public bool DoStageCenterCorrection { get; set; }
 
-        /// <summary>
-        /// 装着した容器の底面のオフセットを AF で測ったか(保存しない。AF で補正した値を破棄すると false)
-        /// </summary>
-        [XmlIgnore]
-        public bool IsBottomOffsetMeasured { get; set; }
+        /// <summary>レーザー AF の検出対象(Nothing なら AF しない)</summary>
+        public LaserAFDetectType LaserAFDetectType { get; set; }
 
         /// <summary>
         /// AF の2ピーク目(底面ガラスの上下面)を検出できる容器かどうか。ガラス底面の容器で true。
@@ -153,6 +159,22 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public virtual bool IsAF2ndPeekDetectable
         {
             get { return this.Material == MaterialType.Glass; }
+        }
+
+        /// <summary>
+        /// 装着した容器の底面のオフセットを AF で測ったか(保存しない。AF で補正した値を破棄すると false)
+        /// </summary>
+        [XmlIgnore]
+        public bool IsBottomOffsetMeasured { get; set; }
+
+        /// <summary>
+        /// レーザー AF で底面を検出するか(<see cref="LaserAFDetectType"/> の別表現: null は Default、true は Bottom、false は Nothing)
+        /// </summary>
+        [XmlIgnore]
+        public bool? IsBottomDetect
+        {
+            get { return this.LaserAFDetectType == LaserAFDetectType.Default ? (bool?)null : this.LaserAFDetectType == LaserAFDetectType.Bottom; }
+            set { this.LaserAFDetectType = value == null ? LaserAFDetectType.Default : value.Value ? LaserAFDetectType.Bottom : LaserAFDetectType.Nothing; }
         }
 
         #endregion
@@ -247,7 +269,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         protected static T Create<T>(string manufacturer, string productID, string version) where T : SampleContainer, new()
         {
-            var item = new T { Manufacturer = manufacturer, ProductID = productID };
+            var item = new T { Manufacturer = manufacturer, ProductID = productID, IsOriginalData = true };
             item.FileInformation = CreateFileInformation(MakeFileName(item.ContainerType, productID), version);
             return item;
         }

@@ -28,7 +28,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema.Robot
 
         /// <summary> 起動元プロセスの ID(保存しない) </summary>
         [XmlIgnore]
-        public int ProcessID { get; set; }
+        public int? ProcessID { get; set; }
 
         /// <summary> 起動元との通信パイプのアドレス(保存しない) </summary>
         [XmlIgnore]

@@ -142,17 +142,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                 return false;
             }
 
-            return (MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle && MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Online && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Closed);
+            return (MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle && MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared);
         }
 
-        private void SetDoorLock(DoorLock doorLock)
+        private void SetDoorLock(bool isLocked)
         {
             if (!MeasurementContextViewModel.EquipmentStatusMonitor.IsExternalShutDown)
             {
                 var opCommand = MainViewModel.Current.MainCommands.SetDoorLocked;
                 var isForceExecution = opCommand.IsForceExecution;
                 opCommand.IsForceExecution = true;
-                opCommand.Execute(doorLock);
+                opCommand.Execute(isLocked);
                 opCommand.IsForceExecution = isForceExecution;
             }
         }
@@ -170,7 +170,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
 
                 MainViewModel.Current.SystemSetting.ExternalControlSetting.ProcessID = null;
                 MainViewModel.Current.SystemSetting.ExternalControlSetting.PipeAddress = null;
-                SetDoorLock(DoorLock.ForceLock);
+                SetDoorLock(true);
 
                 using (var serviceHost = new RobotServiceHost(pipeAddress))
                 {
@@ -197,7 +197,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                     SetExperimentFolderPath(previousOutputFolder.ExperimentFolder, false);
                     SetTargetSearchFolderPath(previousOutputFolder.TargetSearchFolder, false);
                 }
-                var lockDoor = MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPaused()? DoorLock.Unlock : DoorLock.Lock;
+                var lockDoor = MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPaused()? false : true;
                 SetDoorLock(lockDoor);
             }
             catch (Exception ex)
@@ -423,8 +423,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             Exception excep = null;
             var isOK = false;
             var dm = MainViewModel.Current.DeviceManager;
-            dm.DeviceAttachment.GetType(DeviceType.IncubatorDevice);
-            dm.DeviceAttachment.GetType(DeviceType.LoaderDevice);
+            dm.DeviceAttachment.GetType((int)DeviceType.IncubatorDevice);
+            dm.DeviceAttachment.GetType((int)DeviceType.LoaderDevice);
 
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -453,7 +453,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
 
             if (!MainViewModel.Current.EquipmentProvider.IsCQV)
             {
-                SetDoorLock(DoorLock.Lock);
+                SetDoorLock(true);
             }
             //DockPaz Homeへの移動をさせるために２つってのは冷静に考えるとおかしいけど
             //IUlocコマンドはシステムの液晶に加えて　ConmMacroに操作が指示されるのでFWサービス上からはコマンド送信完了と見做される
@@ -461,8 +461,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             //Battery Chargerも別途呼び出し処理が必要
             if (isOK)
             {
-                dm.DeviceAttachment.GetType(DeviceType.IncubatorDevice);
-                dm.DeviceAttachment.GetType(DeviceType.LoaderDevice);
+                dm.DeviceAttachment.GetType((int)DeviceType.IncubatorDevice);
+                dm.DeviceAttachment.GetType((int)DeviceType.LoaderDevice);
                 var nowtime = System.DateTime.Now;
                 MainViewModel.Current.EquipmentStatusViewModel.WaitUpdateSampleHolderInIncubator(nowtime);
             }
@@ -945,7 +945,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         private SiLAReturnValue CheckFolderDestination(Parameter para, Parameter para2)
         {
             // disable
-            if (para?.Item as string == CVPPFileMoveAction.DataTransfer_Disable.ToString())
+            if (para?.Item as string == CVPPFileMoveAction.Nothing.ToString())
             {
                 var methodname = MethodBase.GetCurrentMethod().Name;
                 return ReturnValueMaker.MakeReturnValue(ReturnCodes.Ok, methodname);
@@ -979,7 +979,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             {
                 try
                 {
-                    isok = CVPPPostProcess.CanSetFolderDestination(item as string, out message);
+                    isok = CVPPPostProcess.CanSetFolderDestination(item as string, MainViewModel.Current.SystemSetting.PostProcessorSetting.CVPostProcessorSetting.MaxFolderLength, out message);
                     if (!isok)
                     {
                         throw new ArgumentException(message);
@@ -1198,7 +1198,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             var isOK = false;
             if (!MainViewModel.Current.EquipmentProvider.IsCQV)
             {
-                SetDoorLock(DoorLock.Unlock);
+                SetDoorLock(false);
             }
 
             Application.Current.Dispatcher.Invoke(() =>
@@ -1804,20 +1804,20 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             commandResult = GetErrorTargetSearchMode();
             if (commandResult != null) { return; }
             if (CheckSetPostAcquisitionSetting().returnCode != (int)ReturnCodes.Ok) { return; }
-            var action = CVPPFileMoveAction.DataTransfer_Disable;
-            if (Paramholder.file_move_action.Value == CVPPFileMoveAction.DataTransfer_Move.ToString())
+            var action = CVPPFileMoveAction.Nothing;
+            if (Paramholder.file_move_action.Value == CVPPFileMoveAction.Move.ToString())
             {
-                action = CVPPFileMoveAction.DataTransfer_Move;
+                action = CVPPFileMoveAction.Move;
             }
-            else if (Paramholder.file_move_action.Value == CVPPFileMoveAction.DataTransfer_Copy.ToString())
+            else if (Paramholder.file_move_action.Value == CVPPFileMoveAction.Copy.ToString())
             {
-                action = CVPPFileMoveAction.DataTransfer_Copy;
+                action = CVPPFileMoveAction.Copy;
             }
 
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 MainViewModel.Current.AnalysisProtocolViewModel.CVPPSettingViewModel.FileMoveAction = action;
-                if (action != CVPPFileMoveAction.DataTransfer_Disable)
+                if (action != CVPPFileMoveAction.Nothing)
                 {
                     MainViewModel.Current.AnalysisProtocolViewModel.CVPPSettingViewModel.DestFolder = Paramholder.folder_destination.Value;
                     MainViewModel.Current.AnalysisProtocolViewModel.CVPPSettingViewModel.IsSynchronizationWaiting = Paramholder.synchronization_waiting.Value;
@@ -2028,7 +2028,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                 MainViewModel.Current.SuppressMessageWindow = before;
                 var executionResult = MainViewModel.Current.MenuCommands.LoadMeasurementProtocolResultAtLast;
                 commandResult = new Tuple<ReturnCodes, string>(
-                    executionResult.Result == CommandResultType.Success ? ReturnCodes.Ok : ReturnCodes.OtherErr,
+                    executionResult.Result == CommandResultType.Success ? ReturnCodes.Ok : ReturnCodes.Other,
                     executionResult.Message);
             }
             else
@@ -2050,7 +2050,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                 MainViewModel.Current.SuppressMessageWindow = before;
                 var executionResult = MainViewModel.Current.MenuCommands.LoadTargetSearchProtocolCommandResultAtLast;
                 commandResult = new Tuple<ReturnCodes, string>(
-                    executionResult.Result == CommandResultType.Success ? ReturnCodes.Ok : ReturnCodes.OtherErr,
+                    executionResult.Result == CommandResultType.Success ? ReturnCodes.Ok : ReturnCodes.Other,
                     executionResult.Message);
             }
             else
@@ -2293,7 +2293,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         {
             return new Tuple<ReturnCodes, string>
                 (excuteResult.Result == CommandResultType.Success ?
-                    ReturnCodes.Ok : ReturnCodes.OtherErr
+                    ReturnCodes.Ok : ReturnCodes.Other
                 , excuteResult.Message);
         }
 
@@ -2320,14 +2320,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             var log = string.Empty;
             if (ex == null)
             {
-                var type = (result == ReturnCodes.OtherErr) || (result == ReturnCodes.InvalidData) || (result == ReturnCodes.Timeout) ? ",WARNING":",OK";
+                var type = (result == ReturnCodes.Other) || (result == ReturnCodes.InvalidData) || (result == ReturnCodes.Timeout) ? ",WARNING":",OK";
                 log = "RobotCommand_" + commandName + type
                                 + (!string.IsNullOrEmpty(message) ? ", [ " + message + " ]" : string.Empty);
             }
             else
             {
                 log = "RobotCommand_" + commandName + ",ERROR"
-                                + (ex != null ? ", [ " + ex.MakeExceptionAndInnerExceptionMessage() + " ]" : string.Empty);
+                                + (ex != null ? ", [ " + ExceptionUtil.MakeExceptionAndInnerExceptionMessage(ex) + " ]" : string.Empty);
             }
             Provider.Current.WriteLog(new TraceLog { Information = "RobotCommand MakeMessage. " + log });
             return log;
@@ -2343,7 +2343,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         {
             get
             {
-                return MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Open;
+                return MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.On;
             }
             set
             {
@@ -2401,7 +2401,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
 
             var userFolderPath = FolderUtil.GetUserProtocol();
             var userFiles = MainViewModel.Current.ProtocolLoadViewModel.LookupProtocolFiles(userFolderPath, "*.xml")
-                .Select((fn) => ProtocolFileInfo.FromFileName(fn));
+                .Select((fn) => ProtocolFileInfo.FromFileName(fn, false));
             foreach (var item in userFiles)
             {
                 yield return item;
@@ -2412,7 +2412,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         {
             var userFolderPath = FolderUtil.GetUserTargetSearchProtocol();
             var userFiles = MainViewModel.Current.TargetSearchProtocolLoadViewModel.LookupProtocolFiles(userFolderPath, "*.tpr")
-                .Select((fn) => TargetSearchProtocolFileInfo.FromFileName(fn));
+                .Select((fn) => TargetSearchProtocolFileInfo.FromFileName(fn, false));
             foreach (var item in userFiles)
             {
                 yield return item;
@@ -2424,11 +2424,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             AdditionalAttachment additionalAttachment = MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.AdditionalAttachment;
             if (useAdditionalAttachment)
             {
-                return AttachmentProvider.GetHolderName(attachment, additionalAttachment);
+                return AttachmentProvider.GetHolderName(attachment, additionalAttachment, false);
             }
             else
             {
-                return AttachmentProvider.GetHolderName(attachment, null);
+                return AttachmentProvider.GetHolderName(attachment, null, false);
             }
         }
         private void ExecuteActionInMainThread(Action act, out Exception exception)

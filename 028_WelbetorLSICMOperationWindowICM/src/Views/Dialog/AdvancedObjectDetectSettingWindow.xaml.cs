@@ -26,11 +26,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
 
             string iconName = "CQAppIcon.ico";
 
-            // There is no break, so when several WindowIcon entries exist the last one wins. With
+            // There is no break, so when several Icon entries exist the last one wins. With
             // none, CQAppIcon.ico is used.
             foreach (Resource item in MainViewModel.Current.AppModel.SettingProvider.System.DeploySetting.ResourceSet)
             {
-                if (item.Name == nameof(EResourceFeature.WindowIcon))
+                if (item.Name == nameof(EResourceFeature.Icon))
                 {
                     iconName = item.FileName;
                 }
@@ -38,7 +38,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
 
             ImageSourceConverter c = new ImageSourceConverter();
             // The file must be a resource of the OperationWindowICM assembly under Resources.
-            ImageSource icon = (ImageSource)c.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + iconName); // アイコン画像指定
+            ImageSource icon = (ImageSource)c.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconName); // アイコン画像指定
             this.advancedObjectDetectSettingWindow.Icon = icon;
         }
 

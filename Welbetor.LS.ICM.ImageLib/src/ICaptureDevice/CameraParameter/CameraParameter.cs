@@ -21,6 +21,18 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
         /// <summary>画像の回転・反転</summary>
         public ImageRotation ImageRotation { get; set; } = new ImageRotation();
 
+        /// <summary>カメラの取り付け位置(どの蛍光フィルタホイールの後ろか)</summary>
+        public CameraPositionItem CameraPosition { get; set; } = new CameraPositionItem();
+
+        /// <summary>
+        /// カメラの取り付け位置
+        /// </summary>
+        public class CameraPositionItem
+        {
+            /// <summary>カメラの前にある蛍光フィルタホイールの番号(チャネルの蛍光フィルタの位置と照らし合わせる)</summary>
+            public int Position { get; set; }
+        }
+
         /// <summary>
         /// カメラの機種と、その仕様・既定値
         /// </summary>

@@ -64,6 +64,12 @@ namespace Welbetor.LS.ICM.FrameWorkService
         public static string SystemLogOutputFolder { get; set; }
 
         /// <summary>
+        /// プログラム起動からのレーザーごとの照射時間[ms](光源番号ごと)。レーザー交換画面と自己診断が
+        /// レーザーログの積算時間に足して読む。
+        /// </summary>
+        public System.Collections.Generic.Dictionary<int, long> LaserTotalEmissionTimeDic { get; } = new System.Collections.Generic.Dictionary<int, long>();
+
+        /// <summary>
         /// アラームが発生した際に通知するイベント
         /// </summary>
         public event EventHandler<AlarmBase> AlarmOccurred = delegate { };

@@ -7,6 +7,7 @@ using GalaSoft.MvvmLight;
 
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 
 using DataSchema = Welbetor.LS.ICM.Models.ModelData.Schema;
 using DataPrimitive = Welbetor.LS.ICM.Models.ModelData.Primitive;
@@ -26,7 +27,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         private StatusManager<EProtocolStatus> protocolStatus = new StatusManager<EProtocolStatus>() { Status = EProtocolStatus.CQ };
         private StatusManager<EMeasurementStatus> measurementStatus = new StatusManager<EMeasurementStatus> { Status = EMeasurementStatus.Initial };
         private StatusManager<EChamjberLoadingStatus> chamberLoadingStatus = new StatusManager<EChamjberLoadingStatus> { Status = EChamjberLoadingStatus.Unloaded };
-        private StatusManager<EEcquipmentStatus> ecquipmentStatus = new StatusManager<EEcquipmentStatus> { Status = EEcquipmentStatus.DisConnected };
+        private StatusManager<EEcquipmentStatus> ecquipmentStatus = new StatusManager<EEcquipmentStatus> { Status = EEcquipmentStatus.NotConnected };
         private StatusManager<EInterlockStatus> interlockStatus = new StatusManager<EInterlockStatus> { Status = EInterlockStatus.On };
 
         private StatusManager<ELoaderStatus> loaderStatus = new StatusManager<ELoaderStatus> { Status = ELoaderStatus.LoaderIdle };
@@ -123,6 +124,18 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         public StatusManager<WILCondition> WaterImmersionLensStatus { get; set; } = new StatusManager<WILCondition> { Status = WILCondition.Unknown };
         public StatusManager<EOperationMode> OperationMode { get => operationMode; set => operationMode = value; }
         public StatusManager<EProtocolOperationMode> ProtocolOperationMode { get => protocolOperationMode; set => protocolOperationMode = value; }
+
+        /// <summary>装置のシステムの状態(装置から読んだ値)</summary>
+        public StatusManager<Welbetor.LS.ICM.Devices.DeviceInterface.SystemState> EquipmentSystemState { get; } = new StatusManager<Welbetor.LS.ICM.Devices.DeviceInterface.SystemState> { Status = Welbetor.LS.ICM.Devices.DeviceInterface.SystemState.Unknown };
+
+        /// <summary>装置から読んだシステムの状態を入れる</summary>
+        public void SetEquipmentSystemState(Welbetor.LS.ICM.Devices.DeviceInterface.SystemState state)
+        {
+            EquipmentSystemState.Status = state;
+        }
+
+        /// <summary>最後に記録を始めたときのプロトコルの運用モード</summary>
+        public EProtocolOperationMode LastRecordingOperation { get; set; } = EProtocolOperationMode.Normal;
         public StatusManager<EHandlingProtocolStatus> HandlingProtocolStatus { get => handlingProtocolStatus; set => handlingProtocolStatus = value; }
 
 

@@ -5,5 +5,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels
     /// </summary>
     public class MeasurementPrevirewData
     {
+        /// <summary>設定を変えるたびにプレビューを撮り直すか</summary>
+        public bool AutoPreviewMode { get; set; }
     }
 }

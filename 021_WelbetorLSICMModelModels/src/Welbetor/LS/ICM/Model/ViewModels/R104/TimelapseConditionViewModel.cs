@@ -177,6 +177,14 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
         // H/W全力 add ED
 
         /// <summary>
+        /// FPS の露光時間[ms](1 フレームの時間を切り捨てた値。FPS が 0 以下なら 0)
+        /// </summary>
+        public static int GetExposureTime(decimal fps)
+        {
+            return fps > 0 ? (int)Math.Floor(1000 / fps) : 0;
+        }
+
+        /// <summary>
         /// 露光时间最大值
         /// </summary>
         /// <returns></returns>

@@ -1,7 +1,7 @@
-namespace Welbetor.LS.ICM.Model.Models
+namespace Welbetor.LS.ICM.Devices.DeviceInterface.CQV
 {
     /// <summary>
-    /// 水浸レンズ(給水装置)の状態
+    /// 水浸レンズ(給水装置)の状態(CQV の水浸レンズ装置の準備状態)
     /// </summary>
     public enum WILCondition
     {

@@ -1,4 +1,4 @@
-namespace Welbetor.LS.ICM.OperationWindowICM.Controls
+namespace Welbetor.LS.ICM.Model.CellSamplerToolInterface
 {
     /// <summary>
     /// The tip the cell sampler picks cells with. No file names the tip kinds or their sizes, so
@@ -37,6 +37,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
     /// The tip and sample loader tab's view model; the tab template selectors pick its template.
     /// </summary>
     public interface ITipSampleLoaderViewModel : ITipLoaderViewModel
+    {
+    }
+
+    /// <summary>
+    /// The sampling restrictions (where the cell sampler may pick) that the main program hands to
+    /// the cell sampler tool. No caller in this program reads it through the interface.
+    /// </summary>
+    public interface ISamplingRestrictedModel
     {
     }
 }

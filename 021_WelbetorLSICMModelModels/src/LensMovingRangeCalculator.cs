@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+
+namespace Welbetor.LS.ICM.Model.Models
+{
+    /// <summary>
+    /// How the objective lens may move under the attachment.
+    /// </summary>
+    public enum ELensMoveingMode
+    {
+        /// <summary>The lens stays below the attachment's underside.</summary>
+        Normal,
+        /// <summary>The lens rises into the attachment's window, so it is moved down before the stage moves.</summary>
+        CauseErrorMovingDown,
+    }
+
+    /// <summary>
+    /// Z positions of the objective lens against the attachment and the sample container.
+    /// Positions are Z motor positions [mm], larger is higher (nearer the sample). Heights are
+    /// taken from the jig observation origin: at the lens's ObserveOrignAbs_mm it focuses there,
+    /// and its tip is the working distance below the plane it focuses.
+    /// </summary>
+    public class LensMovingRangeCalculator
+    {
+        /// <summary>Clearance kept between the lens tip and the attachment or container underside.</summary>
+        public Position AttachmentBottomZLensClearance { get; } = new Position(0.5M);
+
+        /// <summary>Clearance kept sideways between the lens body and the attachment.</summary>
+        public Position StageXYLensClearance { get; } = new Position(0.5M);
+
+        /// <summary>
+        /// The position at which the lens tip reaches the given height above the jig observation origin.
+        /// </summary>
+        private static Position TipReaches(ObjectiveLens lens, decimal height_mm)
+        {
+            return new Position(lens.ObserveOrignAbs_mm + lens.WorkingDistance + height_mm);
+        }
+
+        /// <summary>
+        /// The position at which the lens tip touches the attachment's underside.
+        /// </summary>
+        public Position GetAttachmentBasalBottomLensTopHitPosMOrg(ObjectiveLens lens, AttachmentProvider attachment)
+        {
+            return TipReaches(lens, attachment.BottomFromJigObsOrg_mm);
+        }
+
+        /// <summary>
+        /// The position at which the lens tip touches the container's underside. zTumblerLim is
+        /// the travel from focusing the container's observed bottom face up to that position,
+        /// zBottomLim the part of it the lens may use (the bottom clearance kept, never below 0).
+        /// </summary>
+        public Position GetAFTopLimMOrg(ObjectiveLens lens, AttachmentProvider attachment, SampleContainer container, out Position zTumblerLim, out Position zBottomLim)
+        {
+            var underside = attachment.GetSampleHoldingSurfaceDifferenceFromJig_mm(container) + (container?.BottomHeight_mm ?? 0M);
+            var hit = TipReaches(lens, underside);
+            var focus = new Position(lens.ObserveOrignAbs_mm + underside + (container?.SampleThickness_mm ?? 0M));
+            zTumblerLim = hit - focus;
+            zBottomLim = zTumblerLim - this.AttachmentBottomZLensClearance;
+            if (zBottomLim.Milli < 0M)
+            {
+                zBottomLim = new Position(0M);
+            }
+            return hit;
+        }
+
+        /// <summary>
+        /// Normal while the highest position the lens may take under the container keeps its tip
+        /// below the attachment's underside; otherwise the lens enters the attachment's window.
+        /// </summary>
+        public ELensMoveingMode GetLensMoveingMode(ObjectiveLens lens, AttachmentProvider attachment, SampleContainer container)
+        {
+            Position tumbler, bottom;
+            var top = this.GetAFTopLimMOrg(lens, attachment, container, out tumbler, out bottom) - this.AttachmentBottomZLensClearance;
+            return top.Milli > this.GetAttachmentBasalBottomLensTopHitPosMOrg(lens, attachment).Milli ? ELensMoveingMode.CauseErrorMovingDown : ELensMoveingMode.Normal;
+        }
+
+        /// <summary>
+        /// How far the lens may rise above its observation origin: up to the container's underside
+        /// less the bottom clearance, or with isUnlimited the whole working distance. Never below 0.
+        /// </summary>
+        public Position GetRange(ObjectiveLens lens, AttachmentProvider attachment, SampleContainer container, bool isUnlimited)
+        {
+            decimal range_mm;
+            if (isUnlimited || attachment == null || attachment.Attachment == null)
+            {
+                range_mm = lens.WorkingDistance;
+            }
+            else
+            {
+                Position tumbler, bottom;
+                var top = this.GetAFTopLimMOrg(lens, attachment, container, out tumbler, out bottom) - this.AttachmentBottomZLensClearance;
+                range_mm = Math.Min(lens.WorkingDistance, top.Milli - lens.ObserveOrignAbs_mm);
+            }
+            return new Position(Math.Max(0M, range_mm));
+        }
+    }
+
+    /// <summary>
+    /// Insets [mm] from the four edges of a lens access window that the lens axis must keep,
+    /// and the Z limits [mm] they were worked out for.
+    /// </summary>
+    [Serializable]
+    public class RestrictRange : ICloneable
+    {
+        public decimal Left { get; set; }
+
+        public decimal Top { get; set; }
+
+        public decimal Right { get; set; }
+
+        public decimal Bottom { get; set; }
+
+        /// <summary>The highest lens position above the lens's observation origin.</summary>
+        public decimal LensObservationZLimit { get; set; }
+
+        /// <summary>The highest lens position above the stage bottom.</summary>
+        public decimal ObservationZLimit { get; set; }
+
+        public void SetAll(decimal value)
+        {
+            this.Left = this.Top = this.Right = this.Bottom = value;
+        }
+
+        /// <summary>
+        /// Each edge takes the deeper of its inset and the obstacles' insets on it.
+        /// </summary>
+        public void CheckObstacle(List<RestrictRange> obstacleList)
+        {
+            foreach (var obstacle in obstacleList)
+            {
+                this.Left = Math.Max(this.Left, obstacle.Left);
+                this.Top = Math.Max(this.Top, obstacle.Top);
+                this.Right = Math.Max(this.Right, obstacle.Right);
+                this.Bottom = Math.Max(this.Bottom, obstacle.Bottom);
+            }
+        }
+
+        /// <summary>
+        /// True when every inset is less than the value.
+        /// </summary>
+        public bool IsAllBelowValue(decimal value)
+        {
+            return this.Left < value && this.Top < value && this.Right < value && this.Bottom < value;
+        }
+
+        /// <summary>
+        /// Adds the value to every inset, or with isAdd false raises every inset to at least the value.
+        /// </summary>
+        public void UpdateValue(decimal value, bool isAdd)
+        {
+            if (isAdd)
+            {
+                this.Left += value;
+                this.Top += value;
+                this.Right += value;
+                this.Bottom += value;
+            }
+            else
+            {
+                this.Left = Math.Max(this.Left, value);
+                this.Top = Math.Max(this.Top, value);
+                this.Right = Math.Max(this.Right, value);
+                this.Bottom = Math.Max(this.Bottom, value);
+            }
+        }
+
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
+    }
+}
