@@ -170,12 +170,12 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             }
             else if (param.Camera.Name == CameraName.C4742_80)
             {
-                // Width and height differ here (1344 x 1024), so code that assumes square frames
+                // Width and height differ here (1024 x 1344), so code that assumes square frames
                 // does not hold for this model.
                 param.Camera.Spec = param.Camera.SpecDefault = new CameraBaseSpecification()
                 {
-                    EffectiveHorizontalPixels_pixel = 1344,
-                    EffectiveVerticalPixels_pixel = 1024,
+                    EffectiveHorizontalPixels_pixel = 1024,
+                    EffectiveVerticalPixels_pixel = 1344,
                     HorizonalCellSize_um = 6.45m,
                     VerticalCellSize_um = 6.45m,
                     GainType = CameraParameter.ECameraGainType.GainIndex,

@@ -77,7 +77,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
         public void CloseAllCamera()
         {
             // Closes the cameras but keeps them in the dictionary, so GetCamera later finds them
-            // closed and resets them.
+            // not Opened and resets them.
             foreach (CameraAccessor access in cameras.Values)
             {
                 access.IFunction.Close();
@@ -118,8 +118,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             }
             else if (acc.IFunction.GetStatus() != ECameraStatus.Opened)
             {
-                // An accessor that exists but is not Opened is replaced by the one Reset builds,
-                // which ResetCamera also stores in the dictionary.
+                // An accessor that exists but is not Opened is replaced by whatever Reset returns,
+                // which Reset also writes back into the dictionary.
                 acc = acc.IFunction.Reset();
             }
             return acc;

@@ -31,25 +31,19 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
         /// <summary>ユーザー属性</summary>
         public ICameraProperty IProperty { get; private set; }
         /// <summary>電子回路の水平有効画素数</summary>
-        public int DeviceEffectiveHorizontalPixels_pixel
-        {
-            get { return this.camParam.Camera.Spec.EffectiveHorizontalPixels_pixel; }
-        }
-
-        public int DeviceEffectiveVerticalPixels_pixel
-        {
-            get { return this.camParam.Camera.Spec.EffectiveVerticalPixels_pixel; }
-        }
-
         public int EffectiveHorizontalPixels_pixel
         {
-            get { return (int)(this.DeviceEffectiveHorizontalPixels_pixel * CameraAperture.HolizontalNA); }
+            get { return this.camParam.Camera.Spec.EffectiveHorizontalPixels_pixel; }
         }
         /// <summary>電子回路の垂直有効画素数</summary>
         public int EffectiveVerticalPixels_pixel
         {
-            get { return (int)(this.DeviceEffectiveVerticalPixels_pixel * CameraAperture.VerticalNA); }
+            get { return this.camParam.Camera.Spec.EffectiveVerticalPixels_pixel; }
         }
+        /// <summary>センサーの水平有効画素数(カメラ自身は電子回路の有効画素数と同じ)</summary>
+        public int DeviceEffectiveHorizontalPixels_pixel => this.EffectiveHorizontalPixels_pixel;
+        /// <summary>センサーの垂直有効画素数</summary>
+        public int DeviceEffectiveVerticalPixels_pixel => this.EffectiveVerticalPixels_pixel;
         /// <summary>対物レンズ 1倍時または同等の状態 での水平画素サイズ</summary>
         public decimal HorizonalCellSize_um
         {

@@ -15,9 +15,9 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
         int DeviceEffectiveHorizontalPixels_pixel { get; }
         /// <summary>センサーの垂直有効画素数</summary>
         int DeviceEffectiveVerticalPixels_pixel { get; }
-        /// <summary>電子回路の水平有効画素数(センサーの有効画素を開口率 <see cref="CameraAperture"/> で切り詰めたもの)</summary>
+        /// <summary>電子回路の水平有効画素数(<see cref="CameraAccessor"/> では開口の画素数)</summary>
         int EffectiveHorizontalPixels_pixel { get; }
-        /// <summary>電子回路の垂直有効画素数</summary>
+        /// <summary>電子回路の垂直有効画素数(<see cref="CameraAccessor"/> では開口の画素数)</summary>
         int EffectiveVerticalPixels_pixel { get; }
         /// <summary>水平画素サイズ</summary>
         decimal HorizonalCellSize_um { get; }
@@ -37,6 +37,8 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
 
     /// <summary>
     /// 上位に渡すカメラ。動いているカメラを包むか、カメラの仕様と属性(記録した測定のカメラ)から作る。
+    /// EffectiveHorizontalPixels_pixel / EffectiveVerticalPixels_pixel は撮像する開口の画素数で、包んだカメラでは
+    /// その有効画素数を開口率 <see cref="CameraAperture"/> で切り詰めたもの。センサー全体は DeviceEffective* が示す。
     /// </summary>
     public class CameraAccessor : ICameraAccessor
     {
@@ -79,8 +81,8 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
         public ICameraSequenceProvider ISequenceProvider => this.camera?.ISequenceProvider;
         public int DeviceEffectiveHorizontalPixels_pixel => this.camera?.DeviceEffectiveHorizontalPixels_pixel ?? this.specification?.EffectiveHorizontalPixels_pixel ?? this.effectiveHorizontalPixels;
         public int DeviceEffectiveVerticalPixels_pixel => this.camera?.DeviceEffectiveVerticalPixels_pixel ?? this.specification?.EffectiveVerticalPixels_pixel ?? this.effectiveVerticalPixels;
-        public int EffectiveHorizontalPixels_pixel { get => this.camera?.EffectiveHorizontalPixels_pixel ?? this.effectiveHorizontalPixels; set => this.effectiveHorizontalPixels = value; }
-        public int EffectiveVerticalPixels_pixel { get => this.camera?.EffectiveVerticalPixels_pixel ?? this.effectiveVerticalPixels; set => this.effectiveVerticalPixels = value; }
+        public int EffectiveHorizontalPixels_pixel { get => this.camera == null ? this.effectiveHorizontalPixels : (int)(this.camera.EffectiveHorizontalPixels_pixel * CameraAperture.HolizontalNA); set => this.effectiveHorizontalPixels = value; }
+        public int EffectiveVerticalPixels_pixel { get => this.camera == null ? this.effectiveVerticalPixels : (int)(this.camera.EffectiveVerticalPixels_pixel * CameraAperture.VerticalNA); set => this.effectiveVerticalPixels = value; }
         public decimal HorizonalCellSize_um { get => this.camera?.HorizonalCellSize_um ?? this.horizonalCellSize; set => this.horizonalCellSize = value; }
         public decimal VerticalCellSize_um { get => this.camera?.VerticalCellSize_um ?? this.verticalCellSize; set => this.verticalCellSize = value; }
         public int DarkCharge_ADU => this.camera?.DarkCharge_ADU ?? this.property?.DarkCharge_ADU ?? 0;
