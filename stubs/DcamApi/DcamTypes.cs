@@ -43,6 +43,9 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
         IMAGE_ROWBYTES,
         BUFFER_PIXELTYPE,
         TIMING_READOUTTIME,
+        SENSORTEMPERATURE,
+        SENSORTEMPERATURETARGET,
+        SENSORCOOLERSTATUS,
     }
 
     /// <summary>プロパティ値</summary>
@@ -59,6 +62,16 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
         {
             OFF = 1,
             ON = 2,
+        }
+
+        public enum SENSORCOOLERSTATUS : int
+        {
+            NONE = 0,
+            OFF = 1,
+            READY = 2,
+            BUSY = 3,
+            ALWAYS = 4,
+            WARNING = 5,
         }
     }
 

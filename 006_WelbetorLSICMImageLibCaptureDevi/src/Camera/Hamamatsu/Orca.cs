@@ -1,10 +1,12 @@
 using System.Collections.Generic;
+using Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 
 namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera.Hamamatsu
 {
     /// <summary>
     /// ORCA(sCMOS、DCAM で取り込む)
+    /// 冷却温度・冷却の状態は DCAM のプロパティで読み、ゲインは DCAM に渡す(閉じている時は読まない)
     /// </summary>
     public class Orca : GrabberCamera
     {
@@ -12,6 +14,37 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera.Hamamatsu
         public Orca(CameraParameter param)
             : base(param)
         {
+        }
+
+        private DcamGrabber Dcam => this.Grabber as DcamGrabber;
+
+        /// <summary>センサーの温度</summary>
+        public override double? ActualCoolingTemp_degC => this.Dcam?.GetPropertyValue(DCAMIDPROP.SENSORTEMPERATURE);
+
+        /// <summary>センサーの目標温度</summary>
+        public override double? SettingCoolingTemp_degC => this.Dcam?.GetPropertyValue(DCAMIDPROP.SENSORTEMPERATURETARGET);
+
+        /// <summary>冷却の状態の名前(冷却していなければ NotControlling、閉じていれば NA)</summary>
+        public override void GetTemperatureStatus(ref string statusText, ref ECameraTemperatureStatus status)
+        {
+            var dcam = this.Dcam;
+            if (dcam == null)
+            {
+                base.GetTemperatureStatus(ref statusText, ref status);
+                return;
+            }
+            var cooler = (DCAMPROP.SENSORCOOLERSTATUS)(int)dcam.GetPropertyValue(DCAMIDPROP.SENSORCOOLERSTATUS);
+            statusText = cooler.ToString();
+            if (cooler == DCAMPROP.SENSORCOOLERSTATUS.NONE || cooler == DCAMPROP.SENSORCOOLERSTATUS.OFF)
+            {
+                status = ECameraTemperatureStatus.NotControlling;
+            }
+        }
+
+        /// <summary>ゲインを DCAM に渡す</summary>
+        protected override void SetGain(int gain)
+        {
+            this.Dcam?.SetGain(gain);
         }
     }
 

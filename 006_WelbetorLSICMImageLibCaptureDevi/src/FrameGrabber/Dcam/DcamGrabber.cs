@@ -121,6 +121,20 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
         {
         }
 
+        /// <summary>カメラのプロパティの値(温度など)</summary>
+        internal double GetPropertyValue(DCAMIDPROP property)
+        {
+            double value = 0;
+            DcamWrapper.GetPropertyValue(this.deviceID, property, ref value);
+            return value;
+        }
+
+        /// <summary>ゲインを設定する</summary>
+        internal void SetGain(int gain)
+        {
+            DcamWrapper.SetGain(this.deviceID, CHANNEL, gain);
+        }
+
         public void SuspendCapturing()
         {
             DcamWrapper.SuspendCapturing(this.deviceID, CHANNEL);
