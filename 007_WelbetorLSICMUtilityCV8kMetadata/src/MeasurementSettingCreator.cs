@@ -493,7 +493,7 @@ namespace Welbetor.LS.ICM.Utility.CV8kMetadataCreator
 
             foreach (var ch in protocol.ImagingProtocol.ChannelList)
             {
-                if ((ch.Method == MethodType.Confocal) || (ch.Method == MethodType.Epifluorescence))
+                if ((ch.Method == MethodType.ConfocalFluorescence) || (ch.Method == MethodType.EpiFluorescence))
                 {
                     var act = CreateActionAcquire(ch.Number, zSetting, timeSetting, useSoftFocus);
                     list.ActionItem.Add(act);
@@ -518,7 +518,7 @@ namespace Welbetor.LS.ICM.Utility.CV8kMetadataCreator
 
             foreach (var ch in protocol.ImagingProtocol.ChannelList)
             {
-                if ((ch.Method == MethodType.Confocal) || (ch.Method == MethodType.Epifluorescence))
+                if ((ch.Method == MethodType.ConfocalFluorescence) || (ch.Method == MethodType.EpiFluorescence))
                 {
                     var acts = CreateActionAcquire3D(parameter, ch, zSetting, protocol, useSoftFocus);
                     list.ActionItem.AddRange(acts);
@@ -1003,7 +1003,7 @@ namespace Welbetor.LS.ICM.Utility.CV8kMetadataCreator
             {
                 ret += 2;
             }
-            if (lens.Purpose == PurposeType.Differential)
+            if (lens.Purpose == PurposeType.DIC)
             {
                 ret += 1;
             }
@@ -1046,15 +1046,15 @@ namespace Welbetor.LS.ICM.Utility.CV8kMetadataCreator
             // "PhaseContrast".
             string ret = "PhaseContrast";
 
-            if (type == MethodType.Confocal)
+            if (type == MethodType.ConfocalFluorescence)
             {
                 ret = "ConfocalFluorescence";
             }
-            else if (type == MethodType.Epifluorescence)
+            else if (type == MethodType.EpiFluorescence)
             {
                 ret = "Epifluorescence";
             }
-            else if (type == MethodType.Brightfield)
+            else if (type == MethodType.BrightField)
             {
                 ret = "Brightfield";
             }

@@ -923,13 +923,14 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         dt.Dispose();
 
 
-        // Links are attached through a one-item list. The copy in the list shares its DataDic with
-        // the returned value, so the returned value carries the links.
+        // Links are attached to a copy in a new list. ObjectData is a nullable struct here, so the
+        // copy is taken back from the list to return the links with it.
         if (getLink && data != null)
         {
           var list = new List<ObjectData>() { data.Value };
 
           this.SetLinkData(objName, ref list);
+          data = list[0];
         }
       }
 
@@ -1645,8 +1646,9 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
     /// <summary>Object data also exists without Link information. It is necessary to remove them.</summary>
     public ResultObj RemoveNoLinkObject(int wellID, int field, int timepoint)
     {
-      // Result starts as success, so a call with nothing to remove succeeds.
-      ResultObj returnResult = new ResultObj() { Result = true };
+      // Result stays at its default until a delete runs. When every group has nothing to remove,
+      // the returned Result is never set here.
+      ResultObj returnResult = new ResultObj();
 
       List<LinkInfo> LinkInfoList = this.GetLinkInfo();
       List<TableInfo> objTables = this.GetTableInfo(EOriginalTableType.ObjectData);

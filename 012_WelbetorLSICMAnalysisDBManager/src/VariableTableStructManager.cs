@@ -122,13 +122,24 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         }
 
         /// <summary>
+        /// 解析の種別(AutoFocus, Classfication, SingleCell, Tracking)が求める特徴量の統計
+        /// </summary>
+        private static readonly GroupFunctionType[] StatisticFunctions =
+        {
+            GroupFunctionType.Average, GroupFunctionType.Median, GroupFunctionType.StandardDeviation,
+            GroupFunctionType.Sum, GroupFunctionType.Min, GroupFunctionType.Max,
+        };
+
+        /// <summary>
         /// 集計テーブルのカラム: オブジェクトテーブルごとのオブジェクト数(IDのCOUNT)と、
-        /// 特徴量ごとにfunctionListのうちSQLの集計関数があるもの。
+        /// 特徴量ごとにfunctionListの集計関数(解析の種別は、その統計StatisticFunctionsすべて)。
         /// </summary>
         public List<ColumnInfo> GetSTATimeFeatureColumns(Dictionary<TableInfo, List<ColumnInfo>> tableColumns, List<GroupFunctionType> functionList)
         {
             var list = new List<ColumnInfo>();
-            var functions = functionList.Where(item => item != GroupFunctionType.Count && BasicSQLite.GroupFunctionToSQLFunctionDictionary.ContainsKey(item)).ToList();
+            var functions = functionList
+                .SelectMany(item => BasicSQLite.GroupFunctionToSQLFunctionDictionary.ContainsKey(item) ? new[] { item } : StatisticFunctions)
+                .Where(item => item != GroupFunctionType.Count).Distinct().ToList();
             foreach (var table in tableColumns)
             {
                 var id = table.Value.FirstOrDefault(item => item.Name == ObjectData.CID.Name);

@@ -46,7 +46,18 @@ namespace Welbetor.LS.ICM.Analysis.DBManager.Basic
             { GroupFunctionType.Sum, "SUM" },
             { GroupFunctionType.Min, "MIN" },
             { GroupFunctionType.Max, "MAX" },
+            { GroupFunctionType.Median, "MEDIAN" },
+            { GroupFunctionType.StandardDeviation, "STDEV" },
         };
+
+        /// <summary>
+        /// SQLiteに無い集計関数(MEDIAN, STDEV)を、以後に開く接続に登録する
+        /// </summary>
+        static SQLite()
+        {
+            SQLiteFunction.RegisterFunction(typeof(MedianFunction));
+            SQLiteFunction.RegisterFunction(typeof(StandardDeviationFunction));
+        }
 
         /// <summary>
         /// 保持しているパラメータの名前
@@ -646,6 +657,57 @@ namespace Welbetor.LS.ICM.Analysis.DBManager.Basic
                 }
             }
             return command;
+        }
+
+        #endregion
+
+        #region Aggregate Function
+
+        /// <summary>
+        /// NULLでない値を集めて最後に1つの値にする集計関数(値が無ければNULL)
+        /// </summary>
+        private abstract class ValuesFunction : SQLiteFunction
+        {
+            public override void Step(object[] args, int stepNumber, ref object contextData)
+            {
+                var values = contextData as List<double> ?? new List<double>();
+                if (args[0] != null && !(args[0] is DBNull))
+                {
+                    values.Add(Convert.ToDouble(args[0], CultureInfo.InvariantCulture));
+                }
+                contextData = values;
+            }
+
+            public override object Final(object contextData)
+            {
+                var values = contextData as List<double>;
+                return values == null || values.Count == 0 ? null : (object)Calculate(values);
+            }
+
+            protected abstract double Calculate(List<double> values);
+        }
+
+        /// <summary>中央値(偶数個なら中央の2つの平均)</summary>
+        [SQLiteFunction(Name = "MEDIAN", Arguments = 1, FuncType = FunctionType.Aggregate)]
+        private class MedianFunction : ValuesFunction
+        {
+            protected override double Calculate(List<double> values)
+            {
+                values.Sort();
+                int half = values.Count / 2;
+                return values.Count % 2 == 1 ? values[half] : (values[half - 1] + values[half]) / 2;
+            }
+        }
+
+        /// <summary>標本標準偏差(n-1で割る。値が1つなら0)</summary>
+        [SQLiteFunction(Name = "STDEV", Arguments = 1, FuncType = FunctionType.Aggregate)]
+        private class StandardDeviationFunction : ValuesFunction
+        {
+            protected override double Calculate(List<double> values)
+            {
+                double average = values.Average();
+                return values.Count < 2 ? 0 : Math.Sqrt(values.Sum(value => (value - average) * (value - average)) / (values.Count - 1));
+            }
         }
 
         #endregion

@@ -431,7 +431,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Max = 6,
         /// <summary>
         /// The analysis groups whose statistics the feature database is initialized with; they
-        /// name no SQL aggregate of their own.
+        /// name no SQL aggregate of their own, and each stands for the statistics of the features
+        /// (Average, Median, StandardDeviation, Sum, Min, Max, with the object Count).
         /// </summary>
         AutoFocus = 7,
         Classfication = 8,
@@ -720,12 +721,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         PhaseContrast = 2,
         /// <summary>Bright field.</summary>
         BrightField = 3,
-        /// <summary>Confocal (channel method).</summary>
-        Confocal = 4,
-        /// <summary>Epi-fluorescence (channel method).</summary>
-        Epifluorescence = 5,
-        /// <summary>Bright field (channel method).</summary>
-        Brightfield = 6,
         /// <summary>No method set.</summary>
         None = 7,
         /// <summary>Spinning-disk confocal imaging.</summary>
@@ -771,7 +766,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Fluor   = 0,
         DIC     = 1,
         PH      = 2,
-        Differential = 3,
     }
 
     /// <summary>

@@ -183,7 +183,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             // The run uses these channels (488 confocal for the whole run, bright-field confocal
             // for the Z search), so both must be in the channel list.
-            bool isContainChannel_488Confocal_525_50 = IsContainChannel(Models.ModelData.Schema.MethodType.Confocal, true, 488, "BP525/50");
+            bool isContainChannel_488Confocal_525_50 = IsContainChannel(Models.ModelData.Schema.MethodType.ConfocalFluorescence, true, 488, "BP525/50");
             bool isContainChannel_BrightFieldConfocal = IsContainChannel(Models.ModelData.Schema.MethodType.BrightFieldConfocal, true);
             if (!isContainChannel_488Confocal_525_50 || !isContainChannel_BrightFieldConfocal)
             {
@@ -1482,7 +1482,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         private static void SetSelectedChannelToSelfDiagnosisTargetChannell()
         {
             // Leaves the selection unchanged if no matching channel exists.
-            var channel = ViewModels.MainViewModel.Current.MeasurementSetting.Source.ImagingProtocol.ChannelList.FirstOrDefault(c => c.Method == MethodType.Confocal && c.LightSource.WaveLength == 488 && c.Emission.Name == "BP525/50");
+            var channel = ViewModels.MainViewModel.Current.MeasurementSetting.Source.ImagingProtocol.ChannelList.FirstOrDefault(c => c.Method == MethodType.ConfocalFluorescence && c.LightSource.WaveLength == 488 && c.Emission.Name == "BP525/50");
             if (channel != null)
             {
                 ViewModels.MainViewModel.Current.MeasurementSetting.SelectedChannel = channel;

@@ -257,7 +257,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 				// value of the minimum-exposure constant.
 				return this.ChannelViews.ToList().Where(item => 
 					item.SourceChannel.Method == MethodType.WideField || 
-					item.SourceChannel.Method == MethodType.Confocal).Count() == 0 ? 0 : DEFAULT_MIN_EXPOSURE_MS;
+					item.SourceChannel.Method == MethodType.ConfocalFluorescence).Count() == 0 ? 0 : DEFAULT_MIN_EXPOSURE_MS;
 			}
 		}
 

@@ -148,7 +148,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// These flags look at all channels, including ones hidden because they are linked into
         /// another group.
         /// </summary>
-        public bool VisiblityConfocal { get { return channels.Any(ch => ch.Method == MethodType.Confocal); } }
+        public bool VisiblityConfocal { get { return channels.Any(ch => ch.Method == MethodType.ConfocalFluorescence); } }
 
         public bool VisiblityEpi { get { return channels.Any(ch => ch.Method == MethodType.Epi); } }
 
@@ -160,7 +160,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public bool VisiblityCEBF { get { return channels.Any(ch => ch.Method == MethodType.CEBF && !ch.UseCSU); } }
 
-        public List<WrapedChannel> ConfocalFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.Confocal && ch.Visibility).ToList(); } }
+        public List<WrapedChannel> ConfocalFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.ConfocalFluorescence && ch.Visibility).ToList(); } }
 
         public List<WrapedChannel> EpiFluoreChannels { get { return channels.Where(ch => ch.Method == MethodType.Epi && ch.Visibility).ToList(); } }
 

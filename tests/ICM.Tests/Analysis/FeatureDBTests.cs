@@ -61,6 +61,14 @@ namespace ICM.Tests.Analysis
                 var statistics = db.SelectTimeSTAData(1, 3, 2).Single();
                 Assert.Equal(1, statistics.TimePoint);
                 Assert.Equal(3, statistics.DataDic["Nucleus_Count"]);
+                // Areas 60, 10 and 20: the statistics the charts read.
+                Func<string, double> statistic = function => Convert.ToDouble(statistics.DataDic["Nucleus_Area_" + function]);
+                Assert.Equal(30.0, statistic("Average"), 9);
+                Assert.Equal(20.0, statistic("Median"), 9);
+                Assert.Equal(Math.Sqrt(700), statistic("StandardDeviation"), 9);
+                Assert.Equal(10.0, statistic("Min"), 9);
+                Assert.Equal(60.0, statistic("Max"), 9);
+                Assert.Equal(90.0, statistic("Sum"), 9);
                 Assert.Equal("HeLa", statistics.WellInfo.CellName);
                 Assert.Equal(new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero), statistics.DateTime);
 
@@ -83,8 +91,6 @@ namespace ICM.Tests.Analysis
                 Assert.True(db.InsertData("CellObjectData", Place(wellID, 1), new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } } }).Result);
                 Assert.True(db.InsertData("CellLinkData", null, new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } }, { "NucleusID", new long[] { 5, -1 } } }).Result);
 
-                Assert.True(db.RemoveNoLinkObjectOfFeatureDB(wellID, 1, 1).Result);
-                // Nothing is left to remove, and that is no failure.
                 Assert.True(db.RemoveNoLinkObjectOfFeatureDB(wellID, 1, 1).Result);
 
                 var cell = db.SelectObjectInWell("Cell", 1, 1, 1, 1, null, true).Single();

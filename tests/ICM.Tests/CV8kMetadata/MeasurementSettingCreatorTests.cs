@@ -21,11 +21,11 @@ namespace ICM.Tests.CV8kMetadata
         [Fact]
         public void Create_ZStackWithSoftFocusSplitsSliceAndProjectionChannelsIntoBlocks()
         {
-            var confocal = NewChannel(1, MethodType.Confocal, "488nm", LightSourceType.Laser, 488, 12.7M, 100M, "BP525/50", 2, binning: 2, camera: 1);
+            var confocal = NewChannel(1, MethodType.ConfocalFluorescence, "488nm", LightSourceType.Laser, 488, 12.7M, 100M, "BP525/50", 2, binning: 2, camera: 1);
             confocal.ViewSetting = new ViewSetting { Color = Color.FromRgb(0, 255, 0), MinContrast = 0, MaxContrast = 2047, BitDepth = 12 };
-            var bright = NewChannel(2, MethodType.Brightfield, "LED", LightSourceType.Lamp, 0, 50M, 20M, "Open", null, binning: 1, camera: 2);
+            var bright = NewChannel(2, MethodType.BrightField, "LED", LightSourceType.Lamp, 0, 50M, 20M, "Open", null, binning: 1, camera: 2);
             var sf = new SFParameter { TargetCh = 1, SFRange = 20M, SFSlices = 5 };
-            sf.Add(new SFMethodParameter { Method = MethodType.Confocal, Power = 5M, Exposure = 30.6M, Binning = 4 });
+            sf.Add(new SFMethodParameter { Method = MethodType.ConfocalFluorescence, Power = 5M, Exposure = 30.6M, Binning = 4 });
             var wells = new Wells
             {
                 UsesSameSettingParWell = true,
@@ -37,7 +37,7 @@ namespace ICM.Tests.CV8kMetadata
                 ImagingProtocol = new ImagingProtocol
                 {
                     ChannelList = new ChannelList { confocal, bright },
-                    ObjectiveList = { new ObjectiveLens { ProductInformation = new ProductInformation { Name = "20X" }, Magnification = 20M, Immersion = ImmersionType.Oil, IsLongLens = true, Purpose = PurposeType.Differential } },
+                    ObjectiveList = { new ObjectiveLens { ProductInformation = new ProductInformation { Name = "20X" }, Magnification = 20M, Immersion = ImmersionType.Oil, IsLongLens = true, Purpose = PurposeType.DIC } },
                     ZSetting = new ZSetting { BottomAbs_um = 100M, Slices = 5, StepHeight_um = 2M, Range = 8M },
                     Wells = wells,
                     TimelapsSetting = new TimelapsSetting { TimelapseSelectType = ETimelapseSelectType.Split, Interval = TimeSpan.FromSeconds(2.5), Iteration = 4 },
@@ -79,7 +79,7 @@ namespace ICM.Tests.CV8kMetadata
             var channels = setting.ChannelList.Channel;
             Assert.Equal(new[] { 1, 2, 3, 4, 5 }, channels.Select(c => c.Ch));
             Assert.Equal(
-                new[] { "Ch1_Confocal_488nm_BP525/50", "Ch2_Brightfield_LED_Open", "Ch3_Confocal_488nm_BP525/50", "Ch4_Brightfield_LED_Open", "ImageAF_Ch5_Confocal_488nm_BP525/50" },
+                new[] { "Ch1_ConfocalFluorescence_488nm_BP525/50", "Ch2_BrightField_LED_Open", "Ch3_ConfocalFluorescence_488nm_BP525/50", "Ch4_BrightField_LED_Open", "ImageAF_Ch5_ConfocalFluorescence_488nm_BP525/50" },
                 channels.Select(c => c.Target));
             Assert.Equal(new[] { "Ch1_488nm_12", "Ch2_LED_50", "Ch1_488nm_12", "Ch2_LED_50", "ImageAF_Ch1_488nm_5" }, channels.Select(c => c.LightSourceName.Single()));
             Assert.Equal(new[] { 2, 1, 2, 1, 2 }, channels.Select(c => c.FilterID));
@@ -112,8 +112,8 @@ namespace ICM.Tests.CV8kMetadata
         [Fact]
         public void Create_LiveSingleSliceWithPerWellSettingsUsesCellCountAndOneChannelBlock()
         {
-            var epi = NewChannel(1, MethodType.Epifluorescence, "405nm", LightSourceType.Laser, 405, 10M, 50M, "BP450/50", 1, binning: 1, camera: 1);
-            var bright = NewChannel(2, MethodType.Brightfield, "LED", LightSourceType.Lamp, 0, 50M, 20M, "Open", null, binning: 1, camera: 1);
+            var epi = NewChannel(1, MethodType.EpiFluorescence, "405nm", LightSourceType.Laser, 405, 10M, 50M, "BP450/50", 1, binning: 1, camera: 1);
+            var bright = NewChannel(2, MethodType.BrightField, "LED", LightSourceType.Lamp, 0, 50M, 20M, "Open", null, binning: 1, camera: 1);
             var wells = new Wells();
             wells.Add(new Well { Row = 1, Column = 1, Areas = { new Area { Fields = { Field(0, 0), Field(10, 0) } } } });
             wells.Add(new Well { Row = 1, Column = 2, Areas = { new Area { Fields = { Field(0, 0), Field(10, 0) } } } });
