@@ -49,8 +49,12 @@ namespace Welbetor.LS.ICM.Model.Models
             return perTimePoint * ImagingProtocol.GetTotalField(protocol) * GetTimePointCount(protocol);
         }
 
+        /// <summary> 1 フィールドの自動焦点にかかる時間の見積もり[ms] </summary>
+        public const double AutoFocusTimePerField_ms = 1000;
+
         /// <summary>
-        /// 1 回の撮影にかかる時間(露光時間の和。カメラがあればフレームの転送時間を加える)
+        /// 1 回の撮影にかかる時間(露光時間の和。カメラがあればフレームの転送時間を加える。
+        /// 自動焦点ユニットがあればフィールドごとに自動焦点の時間を加える)
         /// </summary>
         public static TimeSpan GetEstimatedTimeOfOneTimeLapse(ImagingProtocol protocol, bool isAutoFocusUnitMounted)
         {
@@ -58,7 +62,7 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 double transfer_ms = ch.CameraSetting.Camera?.IProperty == null ? 0 : ch.CameraSetting.Camera.IProperty.FrameTranceferTime_us / 1000.0;
                 return GetSlices(protocol, ch) * ((double)ch.LightSource.Exposure + transfer_ms);
-            });
+            }) + (isAutoFocusUnitMounted ? AutoFocusTimePerField_ms : 0);
             return TimeSpan.FromMilliseconds(perField_ms * ImagingProtocol.GetTotalField(protocol));
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
 using Xunit;
@@ -151,14 +152,18 @@ namespace ICM.Tests.ModelData
                     Wells = new Wells { well },
                     ObjectiveList = { ObjectiveLens.GenDefault_UPLSAPO10X2() },
                 },
+                // An older analysis protocol: detection objects alone, no link.
+                AnalysisProtocol = new AnalysisProtocol { ObjectDetectSettingList = { new ObjectDetectSetting { Name = "Nucleus", Caption = "Nucleus" } } },
             };
+            protocol.StructVersion = "3.0";
             protocol.Save(path);
 
-            MeasurementProtocol seen = null;
-            MeasurementProtocol loaded = MeasurementProtocol.Load(path, p => { seen = p; p.StructVersion = "updated"; return p; });
+            MeasurementProtocol loaded = MeasurementProtocol.Load(path, ProtocolUpdater.Execution);
 
-            Assert.Same(seen, loaded);
-            Assert.Equal("updated", loaded.StructVersion);
+            Assert.Equal("3.0", loaded.StructVersion);
+            Assert.Equal("Link_Nucleus", loaded.AnalysisProtocol.ObjectLinkSetting.Name);
+            Assert.Equal("Nucleus", loaded.AnalysisProtocol.ObjectLinkSetting.SubLinkSetting.Single().LinkNode);
+            Assert.Equal("Link_Nucleus", loaded.AnalysisProtocol.FeatureSetting.FeatureTargetList.Single().TargetNode);
             Channel back = Assert.Single(loaded.ImagingProtocol.ChannelList);
             Assert.Equal("Ch1_488nm_BP525/50", back.Name);
             Assert.Equal(488, back.LightSource.WaveLength);
