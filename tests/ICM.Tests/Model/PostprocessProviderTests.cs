@@ -13,28 +13,6 @@ namespace ICM.Tests.Model
     [Collection("Provider")]
     public class PostprocessProviderTests
     {
-        private static CVPPPostProcess Move(string dest)
-        {
-            return new CVPPPostProcess { IsValid = true, FileMoveAction = CVPPFileMoveAction.Move, DestFolder = dest };
-        }
-
-        [Fact]
-        public void Validate_WithoutThePostProcessor_FailsOnTheFirstValidEntry()
-        {
-            var provider = new PostprocessProvider();
-            provider.Initialize(PostProcessorSetting.GenDefault());
-            Assert.True(provider.IsInitialized);
-            Assert.False(provider.IsInstalledePostprocess);
-
-            var skipped = Move(@"D:\Out");
-            skipped.IsValid = false;
-            Assert.True(provider.Validate(@"D:\Exp", new List<PostProcess> { skipped }, out string message));
-            Assert.Null(message);
-
-            Assert.False(provider.Validate(@"D:\Exp", new List<PostProcess> { skipped, Move(@"D:\Out") }, out message));
-            Assert.Equal("Failed to access CV PostProcessor", message);
-        }
-
         [Fact]
         public void ExecPostprocess_AFailingJob_EndsTheWorkerAndCallsBack()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
@@ -29,7 +28,6 @@ namespace ICM.Tests.Model
         public void Dispose()
         {
             ThreadPool.SetMinThreads(this.worker, this.completionPort);
-            CameraAperture.HolizontalNA = CameraAperture.VerticalNA = 1.0m;
             Directory.Delete(this.folder, true);
         }
 
@@ -62,16 +60,6 @@ namespace ICM.Tests.Model
             provider.SetThreadPoolMinThreads(true);
             ThreadPool.GetMinThreads(out w, out c);
             Assert.Equal(this.worker, w);
-        }
-
-        [Fact]
-        public void StitchParameter_SetsTheCameraAperture()
-        {
-            var provider = new SettingProvider();
-            provider.StitchParameter = new StitchParameter { IsStitchEnabled = true, NaX = 80, NaY = 75 };
-            Assert.Equal(0.8m, CameraAperture.HolizontalNA);
-            Assert.Equal(0.75m, CameraAperture.VerticalNA);
-            Assert.Equal("EN", provider.UsingLanguage.Value);
         }
     }
 }

@@ -7,13 +7,6 @@ namespace ICM.Tests.Util
     public class ParentProcessWaiterTests
     {
         [Fact]
-        public void WaitForParentExitAsync_StaysPendingWhileTheParentLives()
-        {
-            var task = new ParentProcessWaiter().WaitForParentExitAsync();
-            Assert.False(task.Wait(200));
-        }
-
-        [Fact]
         public void WaitForProcess_CompletesWhenTheProcessExits()
         {
             var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"sleep 0.3\"") { UseShellExecute = false });

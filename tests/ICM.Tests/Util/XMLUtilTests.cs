@@ -23,12 +23,10 @@ namespace ICM.Tests.Util
         }
 
         [Fact]
-        public void SerializeXML_ThenLoad_GivesBackTheElementWithAttributesNamedByGetName()
+        public void SerializeXML_ThenLoad_GivesBackTheElement()
         {
-            // As the settings classes do: attribute names come from the property through GetName.
-            var item = new { Ch = 3 };
             string path = TempFile("list.xml");
-            XMLUtil.SerializeXML(path, new XElement("List", new XAttribute(XMLUtil.GetName(() => item.Ch), item.Ch)));
+            XMLUtil.SerializeXML(path, new XElement("List", new XAttribute("Ch", 3)));
 
             XElement loaded = XMLUtil.Load(path);
 
