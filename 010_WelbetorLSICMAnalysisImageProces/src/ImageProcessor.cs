@@ -403,9 +403,9 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
             // 最初から定義しておく
             HashSet<double> ths = new HashSet<double>() { threshold };
             int level = 1;
-            // The step is an exact fraction of the pixel count. Example: with sum = 10 and n = 3,
-            // the limits are 3.33 and then 6.67.
-            double equalizeRatio = (double)sum / n * level;
+            // sum / n is integer division, and it happens before the multiplication. Example: with
+            // sum = 10 and n = 3, the step is 3, giving limits of 3 and then 6.
+            double equalizeRatio = sum / n * level;
             // The scan starts at the integer part of threshold. Because counted values are above
             // threshold, no lower bins hold data.
             for (int i = (int)threshold; i < 65536; i++)
@@ -420,7 +420,7 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
                 {
                     ths.Add(i);
                     level++;
-                    equalizeRatio = (double)sum / n * level;
+                    equalizeRatio = sum / n * level;
                 }
 
                 if (level >= n)

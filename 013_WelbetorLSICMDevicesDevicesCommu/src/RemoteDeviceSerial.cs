@@ -449,9 +449,9 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
         // A name mismatch, or an index past the end of a short reply, is wrapped below as an
         // invalid-result error rather than returning false.
         if (result.CommandName != fields[0]) throw new Exception();
-        // The check is a case-sensitive exact match against "OK", handed to CommandResultHandler
-        // for the final judgement.
-        return CommandResultHandler(result, result.Result == OK);
+        // The check is a case-sensitive exact match against "OK"; CommandResultHandler is not
+        // consulted here.
+        return result.Result == OK;
       }
       catch (Exception ex)
       {

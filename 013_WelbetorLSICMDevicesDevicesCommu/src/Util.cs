@@ -45,16 +45,13 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
         {
           if (c != pending)
           {
+            // A trailing single H or h at the end of the pattern is never doubled, because the
+            // loop ends with the character still pending.
             builder.Append(pending);
           }
           builder.Append(c);
           pending = '\0';
         }
-      }
-      // A single H or h at the end of the pattern is doubled too.
-      if (pending != '\0')
-      {
-        builder.Append(pending);
       }
       dateTimeFormatInfo.LongTimePattern = builder.ToString();
     }

@@ -197,7 +197,7 @@ namespace Welbetor.LS.ICM.Model.Models
         /// Cameraオプション撮像アスペクト比
         /// </summary>
         /// <returns></returns>
-        public static double GetCameraSizeRatio(ICameraAccessor camera)
+        public static double GetCameraSizeRatio(CameraAccessor camera)
         {
             // These are the reference sensor dimensions. The ratio is this camera's effective area
             // over the reference area.

@@ -4,10 +4,11 @@ using System.Xml.Linq;
 
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
+using CameraProviderItems = Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 
 namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
 {
-    public class Parameter : CameraBaseParameter
+    public class Parameter
     {
         public string StructVersion { get; set; }
 
@@ -17,6 +18,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
         [XmlIgnore()]
         public virtual string FixedStructVersion { get; set; } = "1.0";
 
+        public CameraBaseSpecification CameraBaseSpecification { get; set; }
+        public CameraBaseProperty CameraBaseProperty { get; set; }
 
         public FileInformation FileInformation { get; set; } = new FileInformation();
         /// <summary>
@@ -78,7 +81,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
 
     public class FileInformation : ElementsConvertible
     {
-        public ICaptureDevice.CameraProviderItems.CameraName Name { get; set; }
+        public CameraProviderItems.CameraName Name { get; set; }
         public string Version { get; set; }
         /// <summary>
         /// Defaults to the creation moment with an offset, for example

@@ -100,7 +100,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema {
 
 		/// <summary>
 		/// Builds a summary such as "Mode:Move, Analysis:P1, P2"; the trailing ", " is cut off.
-		/// With ToAnalysis and an empty list the result ends with "Analysis:".
+		/// With ToAnalysis and an empty list the result is "Analysis" with its colon removed.
 		/// </summary>
 		public override string ToJobStartMessage() {
 			StringBuilder sb = new StringBuilder();
@@ -113,9 +113,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema {
 					sb.Append(s + ", ");
 				}
 			}
-			// Only a trailing ", " separator is cut.
-			string text = sb.ToString();
-			return text.EndsWith(", ") ? text.Substring(0, text.Length - 2) : text;
+			// An empty builder, or one holding a single character, is returned unchanged so the
+			// cut cannot go negative.
+			if (sb.Length - 2 <= 0) {
+				return sb.ToString();
+			}
+			return sb.ToString(0, sb.Length - 2);
 		}
 
 

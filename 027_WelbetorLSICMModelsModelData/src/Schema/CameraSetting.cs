@@ -23,7 +23,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public CameraConnectionInfo CameraConnectionInfo { get; set; } = new CameraConnectionInfo();
 
         /// <summary> 割り当てたカメラ(実行時に割り当て、保存しない) </summary>
-        public Welbetor.LS.ICM.ImageLib.ICaptureDevice.ICameraAccessor Camera { get; set; }
+        public Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraAccessor Camera { get; set; }
 
         /// <summary> カメラ名 </summary>
         public string Name { get; set; } = "";

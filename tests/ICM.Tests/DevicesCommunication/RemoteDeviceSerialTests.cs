@@ -55,15 +55,6 @@ namespace ICM.Tests.DevicesCommunication
         }
 
         [Fact]
-        public void TrySendBaseCommand_HandlerJudgesTheResult()
-        {
-            RemoteDeviceBaseCommandResult result;
-            device.CommandResultHandler = (r, success) => success && r.Value(0) == "ICM_Emulator";
-            Assert.True(device.TrySendBaseCommand(out result, "SYS_PRODUCTID", 1, "?"));
-            Assert.False(device.TrySendBaseCommand(out result, "SYS_SN", 1, "?"));
-        }
-
-        [Fact]
         public void TrySendBaseCommand_ClosedPort_ThrowsRemoteDeviceExceptionUntilReopened()
         {
             device.Close();

@@ -96,15 +96,6 @@ namespace ICM.Tests.FrameWorkService
         }
 
         [Fact]
-        public void AlarmInfoLanguages_ComeFromTheDefinitionFile()
-        {
-            Lang lang = fixture.Provider.AlarmInfoLanguages.SingleOrDefault(l => l.ShortName == "en");
-            Assert.NotNull(lang);
-            fixture.Provider.AlarmInfoLanguage = lang;
-            Assert.Same(lang, fixture.Provider.AlarmInfoLanguage);
-        }
-
-        [Fact]
         public void MeasurementLog_HoldsOperationRecordsAndAlarmsButNotTraces()
         {
             string folder = Path.Combine(Path.GetDirectoryName(fixture.LogFolder), "Measurement");

@@ -43,7 +43,7 @@ namespace ICM.Tests.Model
 
             var channel = new Channel();
             channel.CameraSetting.Binning = 1;
-            channel.CameraSetting.Camera = new SensorOf8x6();
+            channel.CameraSetting.Camera = new CameraAccessor(new SensorOf8x6());
 
             YCVImage cut = new StitchHelper { Stitcher = new Stitcher() }.CreateStitchedImage(frame, channel);
 

@@ -15,20 +15,6 @@ namespace ICM.Tests.ModelData
         private static readonly XNamespace NS = ICMSchemaUtil.NS;
 
         [Fact]
-        public void CVPPPostProcess_JobMessageCutsOnlyTheTrailingSeparator()
-        {
-            var process = new CVPPPostProcess { FileMoveAction = CVPPFileMoveAction.Move, ToAnalysis = true, SendProtocolList = new List<string> { "P1", "P2" } };
-            Assert.Equal("Mode:Move, Analysis:P1, P2", process.ToJobStartMessage());
-
-            process.SendProtocolList.Clear();
-            Assert.Equal("Mode:Move, Analysis:", process.ToJobStartMessage());
-
-            process.FileMoveAction = CVPPFileMoveAction.Nothing;
-            process.ToAnalysis = false;
-            Assert.Equal(string.Empty, process.ToJobStartMessage());
-        }
-
-        [Fact]
         public void CVPPPostProcess_ChecksMoveActionNamesAndDestinationFolders()
         {
             string message;

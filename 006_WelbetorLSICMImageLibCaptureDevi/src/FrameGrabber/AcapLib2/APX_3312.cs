@@ -317,10 +317,9 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.AcapLib2
             // ボードのクローズ
             if (this.hDevice != -1)
             {
-                // hDevice is reset to -1 so that a second Close, such as the finalizer's after an
-                // explicit Close, does not close a handle the board may have given out again.
+                // hDevice is not reset to -1 here, so a second Close calls AcapClose again with
+                // the same handle.
                 AcapLib2.AcapClose(this.hDevice, (int)this.channel);
-                this.hDevice = -1;
             }
         }
 

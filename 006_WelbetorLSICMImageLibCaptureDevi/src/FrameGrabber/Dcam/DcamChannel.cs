@@ -480,8 +480,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 				// unrecovarable leading time.
 				// cannot ignore leading signal time at once.
 				this.Callback(1);
-				// The frame-end notification carries the DCAM_EVENT_FRAMEEND value, which is the 2
-				// that the normal path passes.
+				// The frame-end notification carries the DCAM_EVENT_FRAMEEND value here, while the
+				// normal path passes 2. Listeners receive both codes for the same kind of event.
 				this.Callback((uint)DCAM_EVENT.DCAM_EVENT_FRAMEEND);
 				this.capturedFrameCount++;
 			}

@@ -159,12 +159,14 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
         }
 
         /// <summary>
+        /// チャンネルはフレーム転送終了を 2 でも DCAM_EVENT_FRAMEEND でも知らせるので、2 に揃えて渡す。
         /// ソフトウェアトリガは 1 回で 1 枚なので、指定枚数に達するまでフレーム毎にトリガし直す
         /// </summary>
         private void OnChannelEvent(uint ulEvent)
         {
+            ulEvent = ulEvent == (uint)DCAM_EVENT.DCAM_EVENT_FRAMEEND ? CameraFunction.EVENT_FRAME_END : ulEvent;
             this.callback?.Invoke(ulEvent);
-            if (ulEvent == (uint)DCAM_EVENT.DCAM_EVENT_FRAMEEND && this.acquireMode == ECameraAcquireMode.Software && --this.remainingFrames > 0)
+            if (ulEvent == CameraFunction.EVENT_FRAME_END && this.acquireMode == ECameraAcquireMode.Software && --this.remainingFrames > 0)
             {
                 DcamWrapper.GrabStart(this.deviceID, CHANNEL, 1);
             }
