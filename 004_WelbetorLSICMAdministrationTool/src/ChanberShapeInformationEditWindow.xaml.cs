@@ -1,6 +1,5 @@
 using Welbetor.LS.ICM.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Models.PropertyObjects;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -848,7 +848,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
 			// feature is used, and its file is published through Provider.
 			foreach(Resource resource in this.ResourceSet)
 			{
-				if(resource.Name.Equals(EResourceFeature.AlarmDefine.ToString()))
+				if(resource.Name.Equals(EResourceFeature.AlmDef.ToString()))
 				{
 					Provider.AlarmDefineFile = resource.FileName;
 					break;
@@ -901,7 +901,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
 
 			foreach(Resource resource in this.ResourceSet)
 			{
-				if(resource.Name.Equals(EResourceFeature.AlarmDefine.ToString()))
+				if(resource.Name.Equals(EResourceFeature.AlmDef.ToString()))
 				{
 					Provider.AlarmDefineFile = resource.FileName;
 					break;

@@ -74,7 +74,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 if( argModel.Setting8dot3 )
                 {
                     //8dot3形式の指定
-                    AdministrationToolModel.Setting8dot3Value = argModel.Setting8dot3Value;
+                    AdministrationToolModel.Setting8dot3Value = (int)argModel.Setting8dot3Value;
                 }
 
                 // The match is exact and case-sensitive. "CV1000" selects CV1000S2, and any other

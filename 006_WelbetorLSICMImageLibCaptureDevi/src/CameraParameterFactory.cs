@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.AndorSDK3.NativeDLLWrapper;
+using Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 using Welbetor.LS.ICM.Util;
@@ -58,6 +62,73 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             }
             param.ImageRotation = rotation;
             return param;
+        }
+
+        /// <summary>
+        /// DCAM で見つかったカメラのパラメータ(DCAM が使えない・カメラが無い時は空)。
+        /// 機種は DCAM の機種名から決める(分からない時は ORCA-Flash4.0)。
+        /// </summary>
+        /// <param name="isIPC">DCAM を FrameGrabber.exe のプロセスで動かす</param>
+        public static List<CameraParameter> GetDcamCameraParameter(bool isIPC)
+        {
+            var list = new List<CameraParameter>();
+            try
+            {
+                int count = 0;
+                if (!DcamWrapper.Init(ref count, isIPC))
+                {
+                    return list;
+                }
+                for (int i = 0; i < count; i++)
+                {
+                    var param = new CameraParameter();
+                    param.Grabber.Name = GrabberName.DCamSDK4GrabberTB;
+                    param.Grabber.Dcam.information = DcamWrapper.GetModelInfo(i, ",");
+                    param.Grabber.Dcam.IsIPC = isIPC;
+                    param.Camera.Name = param.Grabber.Dcam.information.Contains("C14440") ? CameraName.ORCA_Fusion
+                        : param.Grabber.Dcam.information.Contains("C11440-22CU") ? CameraName.ORCA_Flash4V2 : CameraName.ORCA_Flash_40;
+                    list.Add(param);
+                }
+                DcamSdk.DcamUninit();
+            }
+            catch (Exception)
+            {
+                // DCAM-API(または FrameGrabber.exe)が無い
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Andor SDK3 で見つかったカメラのパラメータ(SDK が使えない・カメラが無い時は空)。番号は CameraLink.DeviceID に持つ。
+        /// </summary>
+        public static List<CameraParameter> GetAndorSDK3CameraParameter()
+        {
+            var list = new List<CameraParameter>();
+            try
+            {
+                var core = new AtCoreService();
+                if (core.InitialiseLibrary() != AtCoreLib.AT_SUCCESS)
+                {
+                    return list;
+                }
+                if (core.GetInt(AtCoreLib.AT_HANDLE_SYSTEM, "DeviceCount", out long count) == AtCoreLib.AT_SUCCESS)
+                {
+                    for (int i = 0; i < count; i++)
+                    {
+                        var param = new CameraParameter();
+                        param.Camera.Name = CameraName.Zyla_5_5;
+                        param.Grabber.Name = GrabberName.AndorSDK3Grabber;
+                        param.Grabber.CameraLink.DeviceID = i;
+                        list.Add(param);
+                    }
+                }
+                core.FinaliseLibrary();
+            }
+            catch (DllNotFoundException)
+            {
+                // atcore が無い
+            }
+            return list;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.AccessControl;
 using System.Linq;
 using Welbetor.LS.ICM.WindowsAPI;
 
@@ -54,6 +55,30 @@ namespace Welbetor.LS.ICM.Util
         public static void FileCopy(string source, string dest)
         {
             File.Copy(source, dest, true);
+        }
+
+        /// <summary>
+        /// ファイルに利用者(グループ名)の変更権限を加える
+        /// </summary>
+        /// <param name="path">ファイル</param>
+        /// <param name="e">失敗した時の例外(成功した時は null)</param>
+        /// <param name="user">利用者またはグループの名前</param>
+        /// <returns>加えられた時 true</returns>
+        public static bool AddFilePermissionForModify(string path, out Exception e, string user)
+        {
+            e = null;
+            try
+            {
+                var security = File.GetAccessControl(path);
+                security.AddAccessRule(new FileSystemAccessRule(user, FileSystemRights.Modify, AccessControlType.Allow));
+                File.SetAccessControl(path, security);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                e = ex;
+                return false;
+            }
         }
     }
 }

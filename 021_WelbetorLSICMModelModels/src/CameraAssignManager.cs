@@ -39,6 +39,21 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
+        /// 接続先のカメラを開けるか(開いたカメラはそのまま使える)
+        /// </summary>
+        public bool CameraHasConnected(CameraPortInformation port)
+        {
+            try
+            {
+                return CameraProvider.Instace.GetCamera(port.CameraParameter) != null;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// 各チャネルをカメラの無い状態にする
         /// </summary>
         public void SetNotAssignedCameraToEachChannel()

@@ -17,6 +17,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         private const string Item_Element_Name = "AutoFocusParameter";
 
+        /// <summary> 現在のファイルバージョン </summary>
+        public const string Current_Version = "5.0";
+
+        /// <summary> ファイル情報(古いファイルで無ければバージョン無し) </summary>
+        public FileInformation FileInformation { get; set; } = new FileInformation { Name = Element_Name };
+
         /// <summary>
         /// AF を使わない対物レンズの製品名
         /// </summary>
@@ -30,6 +36,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = ICMSchemaUtil.Load(path);
             var list = new AutoFocusParameterList();
+            XElement info = element.Element(ns + "FileInformation");
+            if (info != null)
+            {
+                list.FileInformation = FileInformation.GetInstance(info);
+            }
             XElement disabled = element.Element(ns + nameof(AFDisableLensNameList));
             if (disabled != null)
             {
@@ -47,6 +58,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             XNamespace ns = ICMSchemaUtil.NS;
             var element = new XElement(ns + Element_Name,
+                this.FileInformation.GetElement("FileInformation"),
                 new XElement(ns + nameof(AFDisableLensNameList), (AFDisableLensNameList ?? new string[0]).Select(n => new XElement(ns + "Name", n))),
                 this.Select(p => SchemaObjectIO.ToElement(p, Item_Element_Name, typeof(AutoFocusParameter))));
             ICMSchemaUtil.Save(path, element);
@@ -57,7 +69,28 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public static AutoFocusParameterList GenDefault()
         {
-            return new AutoFocusParameterList();
+            return new AutoFocusParameterList { FileInformation = new FileInformation { Name = Element_Name, Version = Current_Version, CreateTime = DateTimeOffset.Now, CreateUser = "Welbetor" } };
+        }
+
+        /// <summary>
+        /// CV1000 用(ICM と同じく対物レンズごとの値は装置で設定する)
+        /// </summary>
+        public static AutoFocusParameterList GenDefault_CV1000()
+        {
+            return GenDefault();
+        }
+
+        /// <summary>
+        /// 古い一覧の値を新しい一覧に移す(同じ製品名のレンズは置き換え、無いものは加える)
+        /// </summary>
+        public static void UpdateParameterList(AutoFocusParameterList newParam, AutoFocusParameterList oldParam)
+        {
+            foreach (AutoFocusParameter item in oldParam)
+            {
+                newParam.RemoveAll(p => p.ProductName == item.ProductName);
+                newParam.Add(item);
+            }
+            newParam.AFDisableLensNameList = newParam.AFDisableLensNameList.Union(oldParam.AFDisableLensNameList ?? new string[0]).ToArray();
         }
     }
 

@@ -100,6 +100,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// 近くのフィールドとの差の許容値を持たない古いシステム設定(7.0 より前)のとき、それらを既定値にする。
+        /// </summary>
+        /// <param name="version">更新前のシステム設定のバージョン</param>
+        /// <param name="parameter">更新するリトライ設定</param>
+        public static void UpdateAFRetryParameter(string version, AutoFocusRetryParameter parameter)
+        {
+            if (parameter == null || !decimal.TryParse(version, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal number) || number >= 7.0m)
+            {
+                return;
+            }
+            AutoFocusRetryParameter def = GenDefault();
+            parameter.MaxAutoFocusNeighborDifference = def.MaxAutoFocusNeighborDifference;
+            parameter.MinAutoFocusNeighborDifference = def.MinAutoFocusNeighborDifference;
+            parameter.MaxNeighborDistance = def.MaxNeighborDistance;
+            parameter.MinNeighborDistance = def.MinNeighborDistance;
+        }
+
+        /// <summary>
         /// デフォルト値を生成します。
         /// </summary>
         public static AutoFocusRetryParameter GenDefault()

@@ -19,6 +19,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 中心波長[nm] </summary>
         public int WaveLength { get; set; }
 
+        /// <summary> フィルタホイールの番号(ファイルに無ければ 1) </summary>
+        public int FilterWheelIndex { get; set; } = 1;
+
+        /// <summary> 特性チャートのファイル名(無ければ null) </summary>
+        public string CharacteristicChartFileName { get; set; }
+
         /// <summary> フィルタホイール上の位置 </summary>
         public int FilterWheelPosition { get; set; }
 
@@ -33,6 +39,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 Name = element.Attribute(ns + nameof(Name)).Value,
                 WaveLength = (int)element.Attribute(ns + nameof(WaveLength)),
                 FilterWheelPosition = (int)element.Attribute(ns + nameof(FilterWheelPosition)),
+                FilterWheelIndex = (int?)element.Attribute(ns + nameof(FilterWheelIndex)) ?? 1,
+                CharacteristicChartFileName = (string)element.Attribute(ns + nameof(CharacteristicChartFileName)),
             };
         }
 
@@ -46,6 +54,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(Name), this.Name);
             element.SetAttributeValue(ns + nameof(WaveLength), this.WaveLength);
             element.SetAttributeValue(ns + nameof(FilterWheelPosition), this.FilterWheelPosition);
+            element.SetAttributeValue(ns + nameof(FilterWheelIndex), this.FilterWheelIndex);
+            element.SetAttributeValue(ns + nameof(CharacteristicChartFileName), this.CharacteristicChartFileName);
             return element;
         }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
@@ -19,6 +21,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> ファイル情報 </summary>
         public FileInformation FileInformation { get; set; }
+
+        /// <summary> 蛍光横ズレ(アフィン)補正の算出パラメータ </summary>
+        public AffineCalculateParameter AffineCalculateParameter { get; set; } = AffineCalculateParameter.GenDefault();
 
         /// <summary>
         /// ファイルから読み込みます。
@@ -49,9 +54,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public static FlatFieldCalibrationParameter GetInstance(XElement element)
         {
+            XElement affine = element.Element(ICMSchemaUtil.NS + AffineCalculateParameter.Element_Name);
             return new FlatFieldCalibrationParameter
             {
                 FileInformation = FileInformation.GetInstance(element.Element(ICMSchemaUtil.NS + "FileInformation")),
+                AffineCalculateParameter = affine != null ? AffineCalculateParameter.GetInstance(affine) : AffineCalculateParameter.GenDefault(),
             };
         }
 
@@ -62,7 +69,25 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             var element = new XElement(ICMSchemaUtil.NS + Element_Name);
             element.Add(this.FileInformation.GetElement("FileInformation"));
+            element.Add(this.AffineCalculateParameter.GetElement());
             return element;
+        }
+
+        /// <summary>
+        /// 搭載している蛍光フィルタに合わせる: 基準のエミッションが無くなっていれば、波長の最も短いフィルタにする。
+        /// </summary>
+        /// <param name="parameter">更新する設定</param>
+        /// <param name="emissionFilters">搭載している蛍光フィルタ(波長順)</param>
+        /// <returns>変更したとき true</returns>
+        public static bool Update(FlatFieldCalibrationParameter parameter, List<EmissionFilter> emissionFilters)
+        {
+            var affine = parameter.AffineCalculateParameter;
+            if (emissionFilters.Count == 0 || emissionFilters.Any(filter => filter.Name == affine.BaseEmissionName))
+            {
+                return false;
+            }
+            affine.BaseEmissionName = emissionFilters[0].Name;
+            return true;
         }
 
         public static FlatFieldCalibrationParameter GenDefault()

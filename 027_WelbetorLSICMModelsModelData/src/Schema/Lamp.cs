@@ -72,11 +72,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// 光源番号と名前が同じなら同じ光源とみなす。
+        /// 種類と名前が同じなら同じ光源とみなす(どの光源番号に置いたかは問わない。管理ツールが
+        /// 装置構成の光源を選択可能な光源の一覧から探す)。
         /// </summary>
         public bool Equals(ILightSource other)
         {
-            return other != null && this.LightSourceIndex == other.LightSourceIndex && this.Name == other.Name;
+            return other is Lamp && this.Name == other.Name;
         }
 
         public override bool Equals(object obj)
@@ -86,7 +87,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public override int GetHashCode()
         {
-            return this.LightSourceIndex ^ (this.Name == null ? 0 : this.Name.GetHashCode());
+            return this.Name == null ? 0 : this.Name.GetHashCode();
         }
 
         public object Clone()

@@ -20,6 +20,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 補正環モーターの分解能[degree/pulse](補正環モーターが無ければ null) </summary>
         public decimal? MSCorrectionCollarResolution { get; set; }
 
+        /// <summary> Z モーターの移動限界[um] </summary>
+        public decimal ZMotorLimit { get; set; }
+
+        /// <summary> ND フィルタモーターの分解能(ND フィルタモーターが無ければ null) </summary>
+        public decimal? NDFilterMotorResolution { get; set; }
+
         /// <summary>
         /// XY ステージと Z モーターが 0.1um/pulse、補正環モーター無しの仕様を生成します。
         /// </summary>

@@ -29,6 +29,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 純正ハウジング </summary>
         public bool OfficialHousing { get; set; }
 
+        /// <summary>
+        /// 温度制御ユニットを搭載した構成
+        /// </summary>
+        public static OptionUnitsCV1000 GenDefault()
+        {
+            return new OptionUnitsCV1000 { IsTemperatureControlUnit = true };
+        }
+
         public object Clone()
         {
             return this.MemberwiseClone();

@@ -26,6 +26,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ガスミキサーユニット </summary>
         public bool IsGasMixerUnit { get; set; }
 
+        /// <summary>
+        /// 温度制御ユニットと AF ユニットを搭載した構成
+        /// </summary>
+        public static OptionUnitsICM GenDefault()
+        {
+            return new OptionUnitsICM { IsTemperatureControlUnit = true, IsAutoFocusUnit = true };
+        }
+
         public object Clone()
         {
             return this.MemberwiseClone();

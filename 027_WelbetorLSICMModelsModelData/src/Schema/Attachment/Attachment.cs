@@ -90,6 +90,25 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             };
         }
 
+        /// <summary>
+        /// ディッシュ1個用のアタッチメント(円形のホルダー)
+        /// </summary>
+        public static Attachment GenDefault_1Dish()
+        {
+            var attachment = Create(EAttachmentType.Dish1, "1 Dish Holder", EIncubationMode.NoCO2Control);
+            attachment.UsableContainerTypeList = new List<HolderItemType> { HolderItemType.Dish };
+            attachment.HolderInfoList[0].Shape = ShapeEnum.Circle;
+            return attachment;
+        }
+
+        /// <summary>
+        /// 複製(保存する項目をすべて写す)
+        /// </summary>
+        public object Clone()
+        {
+            return SchemaObjectIO.FromElement(SchemaObjectIO.ToElement(this, Element_Name, typeof(Attachment)), typeof(Attachment));
+        }
+
         public static Attachment GenDefault_ICMAttachment()
         {
             return Create(EAttachmentType.ICMAttachment, "Standard Attachment", EIncubationMode.NoCO2Control);

@@ -27,6 +27,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             get { return this.GuideWall as GuideWallAll; }
         }
 
+        /// <summary> ホルダーの形 </summary>
+        public ShapeEnum Shape { get; set; }
+
         /// <summary> 窓の中の障害物 </summary>
         public List<Obstacle> ObstacleList { get; set; } = new List<Obstacle>();
 

@@ -26,6 +26,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema.Robot
         /// <summary> アラームを自動で抑止するかどうか </summary>
         public bool AutoSuppressAlarmMode { get; set; }
 
+        /// <summary> 管理ツールで編集を始めたときの URI(予約を消すために覚える。保存しない) </summary>
+        [XmlIgnore]
+        public string TempServiceURI { get; set; }
+
         /// <summary> 起動元プロセスの ID(保存しない) </summary>
         [XmlIgnore]
         public int ProcessID { get; set; }
@@ -64,14 +68,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema.Robot
         }
 
         /// <summary>
-        /// ICM 用のデフォルト値(外部制御なし、このマシン上のサービス)を生成します。
+        /// ICM 用のデフォルト値(外部制御なし、URI 無し: 管理ツールで http か https の URI を設定する)を生成します。
         /// </summary>
         public static ExternalControlSetting GenDefaultICM()
         {
             return new ExternalControlSetting
             {
                 IsEnabled = false,
-                ServiceURI = "net.pipe://localhost/ICMExternalControl",
                 AutoSuppressAlarmMode = false,
             };
         }
