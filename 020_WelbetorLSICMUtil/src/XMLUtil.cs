@@ -293,7 +293,7 @@ namespace Welbetor.LS.ICM.Util
         /// <param name="path">読み込みたいファイルのパス</param>
         /// <param name="createFile">ファイルを生成するかのフラグ</param>
         /// <returns>変換後のオブジェクト</returns>
-        public static T ReadAndCreateDefaultFile<T>(string path, bool createFile)
+        public static T ReadAndCreateDefaultFile<T>(string path, bool createFile = true)
             where T : class
         {
             // T must expose static Load(string) and GenDefault() and an instance Save(string),

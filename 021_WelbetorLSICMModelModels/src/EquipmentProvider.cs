@@ -322,7 +322,7 @@ namespace Welbetor.LS.ICM.Model.Models
         /// An existing file always wins. Any machine type other than ICM gets the CV1000 defaults.
         /// The generated list is saved only when isCreate is true.
         /// </summary>
-        public static LaserCalibrationList LoadLaserCalibrationList(string path,EMachineType machineType,Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName cameraName,bool isCreate)
+        public static LaserCalibrationList LoadLaserCalibrationList(string path,EMachineType machineType,Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName cameraName,bool isCreate = true)
         {
             LaserCalibrationList laserCalibrationList = null;
             if (File.Exists(path))
