@@ -564,32 +564,6 @@ namespace Welbetor.LS.ICM.AdministrationTool
 		}
 
 
-		public class RadioButtonData : ViewModelBase
-		{
-			
-			public string Name { get; set; }
-
-			public ELampUnit Enum { get; set; }
-
-			public ICommand Command { get; set; }
-
-			public bool IsBrightFieldEnabled { get; set; }
-
-			public bool IsPhaseLampEnabled { get; set; }
-
-			private bool isSelected;
-			public bool IsSelected
-			{
-				get { return isSelected; }
-				set
-				{
-					isSelected = value;
-					RaisePropertyChanged("IsSelected");
-				}
-			}
-		}
-
-
 		/// <summary>
 		/// Initialize the lamp unit.
 		/// </summary>
@@ -613,15 +587,6 @@ namespace Welbetor.LS.ICM.AdministrationTool
 			source.IsSelected = true;
 
 		}		
-
-
-		public enum ELampUnit
-		{
-			Nothing,
-			Phase,
-			Bright,
-			PhaseAndBright,
-		}
 
 
 		/// <summary>

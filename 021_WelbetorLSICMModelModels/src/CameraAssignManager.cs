@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Welbetor.LS.ICM.ImageLib.CaptureDevice;
+using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.Model.Models
@@ -36,6 +38,73 @@ namespace Welbetor.LS.ICM.Model.Models
                 ch.CameraSetting.Camera = port == null ? null : CameraProvider.Instace.GetCamera(port.CameraParameter);
             }
             AssignedCameraToChannel(protocol);
+        }
+
+        private List<CameraParameter> cameraParameterList = new List<CameraParameter>();
+
+        /// <summary>カメラのライブラリを終了した(再開するまで true)</summary>
+        public bool IsAborted { get; set; }
+
+        /// <summary>
+        /// 今の装置構成のカメラ接続先のパラメータを読み込む(useDummyCamera ならダミーカメラ1台)
+        /// </summary>
+        public void LoadCameraParameterList(bool useDummyCamera)
+        {
+            var ports = AppModel.CurrentInstance?.EquipmentProvider?.Config?.CameraPortInfos;
+            this.cameraParameterList = useDummyCamera
+                ? new List<CameraParameter> { CameraParameterFactory.CreateDummyCameraParameter() }
+                : ports?.Select(port => port.CameraParameter).ToList() ?? new List<CameraParameter>();
+            this.IsAborted = false;
+        }
+
+        /// <summary>
+        /// 読み込んだカメラのパラメータ
+        /// </summary>
+        public List<CameraParameter> GetCameraList()
+        {
+            return this.cameraParameterList;
+        }
+
+        /// <summary>
+        /// カメラを開く(開けなければ作り直して retryCount 回まで試し、最後の失敗を投げる)
+        /// </summary>
+        public CameraAccessor GetCameraWithRetry(CameraParameter param, int retryCount)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    return i == 0 ? CameraProvider.Instace.GetCamera(param) : CameraProvider.Instace.ResetCamera(param);
+                }
+                catch (Exception) when (i < retryCount)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 開いたカメラをすべて閉じる
+        /// </summary>
+        public void CloseAllCamera()
+        {
+            CameraProvider.Instace.CloseAllCamera();
+        }
+
+        /// <summary>
+        /// カメラのライブラリを終了する(isDispose なら、FrameGrabber.exe を含めて後始末する)
+        /// </summary>
+        public void AbortDeviceInterface(bool isDispose)
+        {
+            this.IsAborted = true;
+            if (isDispose)
+            {
+                CameraProvider.Instace.Dispose();
+            }
+            else
+            {
+                CameraProvider.Instace.AbortDeviceInterface();
+            }
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
+using EAttachmentType = Welbetor.LS.ICM.Models.ModelData.Schema.EAttachmentType;
 
 namespace Welbetor.LS.ICM.Model.Models
 {

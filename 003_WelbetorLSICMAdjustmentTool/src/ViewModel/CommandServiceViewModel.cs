@@ -57,6 +57,35 @@ namespace Welbetor.LS.ICM.AdjustmentTool.ViewModel
 
         private int dis2 = 30000;
 
+        /// <summary>
+        /// 装置構成の対物レンズ(位置は並び順)、蛍光フィルタ(フィルタホイールの位置)、光源を選択肢にする。
+        /// </summary>
+        public CommandServiceViewModel(EquipmentConfiguration config, IDeviceManageable deviceManager, AdjustmentTool.Model.CommandServiceSetting setting)
+        {
+            this.DeviceManager = deviceManager;
+            this.setting = setting;
+            this.zMoveLimitDic = setting.ZMoveLimitList.ToDictionary(item => item.LensName ?? string.Empty, item => item.Limit_pulse);
+            this.ObjectiveLensSources = config.ObjectiveLenses.Select((lens, i) => new RadioButtonData
+            {
+                Name = lens.ProductInformation.Name,
+                Index = i + 1,
+                ObjectiveLens = lens,
+                Command = this.LensChangeCommand,
+            }).ToList();
+            this.FilterSources = config.EmissionFilters.Select(filter => new RadioButtonData
+            {
+                Name = filter.Name,
+                Index = filter.FilterWheelPosition,
+                Command = this.FilterWheelCommand,
+            }).ToList();
+            this.LightSources = config.LightSourceList.Select(source => new LightSourceData
+            {
+                Name = source.Name,
+                Index = source.LightSourceIndex,
+                IsLaser = source is Laser,
+            }).ToList();
+        }
+
         #region Property
 
         private bool isEnableMonterControl = false;

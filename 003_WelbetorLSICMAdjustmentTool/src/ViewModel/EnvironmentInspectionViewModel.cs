@@ -14,6 +14,7 @@ using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.ECParam;
+using ECParam = Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
 

@@ -6,10 +6,8 @@ using Welbetor.LS.ICM.Model;
 using Welbetor.LS.ICM.Model.Commands;
 using FTD2XX_NET;
 using System.Windows.Input;
-using WpfControlLibrary.Toggle;
 using System.Windows;
 using System.Windows.Forms;
-using Welbetor.LS.ICM.Util.Language;
 
 namespace Welbetor.LS.ICM.AdjustmentTool.ViewModel
 {

@@ -12,6 +12,28 @@ namespace Welbetor.LS.ICM.Model.Models.ECParam
         White,
         BlueWhite,
         CQ1,
+        /// <summary>蓋をした状態(調整ツールの環境検査)</summary>
+        LidOn,
+    }
+
+    /// <summary>
+    /// 環境制御パラメータを選ぶアタッチメントの種類(値は Schema.EAttachmentType と同じ)
+    /// </summary>
+    public enum EAttachmentType
+    {
+        /// <summary>アタッチメントなし</summary>
+        NONE = Welbetor.LS.ICM.Models.ModelData.Schema.EAttachmentType.UnknownType,
+        /// <summary>特殊ホルダ</summary>
+        SPECIALHOLDER = Welbetor.LS.ICM.Models.ModelData.Schema.EAttachmentType.SPECIALHOLDER,
+    }
+
+    /// <summary>
+    /// 環境制御パラメータの表の種類
+    /// </summary>
+    public enum EEnvironmentControlTableType
+    {
+        /// <summary>湿度制御盤</summary>
+        Humidity,
     }
 
     public enum EFormatType {

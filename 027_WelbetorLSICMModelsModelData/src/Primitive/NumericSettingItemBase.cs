@@ -18,14 +18,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
         /// <summary> 値 </summary>
         public T Value { get; set; }
 
-        /// <summary> 既定値 </summary>
-        public T Default { get; set; }
+        /// <summary> 既定値(無ければ null) </summary>
+        public T? Default { get; set; }
 
-        /// <summary> 最小値 </summary>
-        public T Minimum { get; set; }
+        /// <summary> 最小値(無ければ null) </summary>
+        public T? Minimum { get; set; }
 
-        /// <summary> 最大値 </summary>
-        public T Maximum { get; set; }
+        /// <summary> 最大値(無ければ null) </summary>
+        public T? Maximum { get; set; }
 
         /// <summary>
         /// xmlからインスタンスを生成する(Value は必須、その他は省略可)
@@ -79,9 +79,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
             return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
         }
 
-        private static T ParseOrDefault(XAttribute attribute)
+        private static T? ParseOrDefault(XAttribute attribute)
         {
-            return attribute == null ? default(T) : Parse(attribute.Value);
+            return attribute == null ? (T?)null : Parse(attribute.Value);
         }
     }
 }

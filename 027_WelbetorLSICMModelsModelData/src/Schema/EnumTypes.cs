@@ -167,6 +167,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Chamber                         = 5004,
         /// <summary>ホルダーを重ねたプレート(ウェルごとにホルダー)</summary>
         StackPlate                      = 5005,
+        /// <summary>特殊ホルダ(調整ツールの環境検査)</summary>
+        SPECIALHOLDER                   = 6000,
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
     {
 #pragma warning disable 1591
         CMOS58,
+        CVSPEED,
 #pragma warning restore 1591
     }
 }

@@ -9,6 +9,19 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     public static class ImageHistogramMaker
     {
         /// <summary>
+        /// 画素値の分布を求める
+        /// </summary>
+        public static Histogram CreateHistogram(ushort[] data)
+        {
+            var counts = new int[ushort.MaxValue + 1];
+            foreach (ushort value in data)
+            {
+                counts[value]++;
+            }
+            return new Histogram(counts);
+        }
+
+        /// <summary>
         /// 画素値の最小値と最大値を並列に求める。min と max は初期値から更新する
         /// (全体を求めるには min に 65535、max に 0 を渡す)。
         /// </summary>

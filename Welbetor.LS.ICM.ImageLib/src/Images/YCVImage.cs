@@ -73,5 +73,38 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// 画像の付帯情報
         /// </summary>
         public ImageDescription Description { get; set; }
+
+        /// <summary>
+        /// 時計回りに回転してから左右反転する(System.Drawing の回転・反転の種類と同じ)。データを置き換える。
+        /// </summary>
+        public void RotateFlip(System.Drawing.RotateFlipType type)
+        {
+            int quarter = (int)type & 3;
+            bool flipX = ((int)type & 4) != 0;
+            int width = this.Width;
+            int height = this.Height;
+            int newWidth = quarter % 2 == 0 ? width : height;
+            int newHeight = quarter % 2 == 0 ? height : width;
+            var result = new ushort[this.data.Length];
+            for (int y = 0; y < newHeight; y++)
+            {
+                for (int x = 0; x < newWidth; x++)
+                {
+                    int rx = flipX ? newWidth - 1 - x : x;
+                    int sx, sy;
+                    switch (quarter)
+                    {
+                        case 1: sx = y; sy = height - 1 - rx; break;
+                        case 2: sx = width - 1 - rx; sy = height - 1 - y; break;
+                        case 3: sx = width - 1 - y; sy = rx; break;
+                        default: sx = rx; sy = y; break;
+                    }
+                    result[y * newWidth + x] = this.data[sy * width + sx];
+                }
+            }
+            this.data = result;
+            this.Width = newWidth;
+            this.Height = newHeight;
+        }
     }
 }
