@@ -472,7 +472,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 systemSetting = SystemSetting.GenDefault();
 
                 // CQ1固有の処理
-                if (this.source.CurrentMachineType == EMachineType.CQ1)
+                if (this.source.CurrentMachineType == EMachineType.ICM)
                 {
                     systemSetting.ZPositions.ObsOrgCorrentedDishBottomOffset = 0.0m;
                     systemSetting.SequentialAcquisitionParameter.IsFPSLimitterEnabled = false;
@@ -523,7 +523,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
             if (!File.Exists(afPath))
             {
                 // CQ1固有の処理
-                if (this.source.CurrentMachineType == EMachineType.CQ1)
+                if (this.source.CurrentMachineType == EMachineType.ICM)
                 {
                     AutoFocusParameterList.GenDefault().Save(afPath);
                 }
@@ -1058,7 +1058,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
         private bool CheckLampValue()
         {
             // CQ1のときのみチェックを行う
-            if (this.source.CurrentMachineType == EMachineType.CQ1)
+            if (this.source.CurrentMachineType == EMachineType.ICM)
             {
                 // LightSourceListにLampがあるか
                 var lamp_lightSourceList = this.source.CurrentEquipmentInfo.Config.LightSourceList.SingleOrDefault(item => item is Lamp) != null ? true : false;
@@ -1088,7 +1088,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
         private bool CheckExternalControlSettingValue()
         {
             // CQ1のときのみチェックを行う
-            if (this.source.CurrentMachineType == EMachineType.CQ1)
+            if (this.source.CurrentMachineType == EMachineType.ICM)
             {
                 var serviceUri = this.source.CurrentEquipmentInfo.ExternalControlSetting.ServiceURI;
                 var crlSerialNumber = this.source.CurrentEquipmentInfo.ExternalControlSetting.CrlSerialNumberOfEventReceiver;

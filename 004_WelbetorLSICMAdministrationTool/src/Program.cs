@@ -85,7 +85,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 }
                 else if (argModel.MacineType == ARGUMENT_MACHINE_CV1000)
                 {
-                    AdministrationToolModel.Initialize(Models.ModelData.Schema.EMachineType.CV1000S2);
+                    AdministrationToolModel.Initialize(Models.ModelData.Schema.EMachineType.CV1000);
                 }
                 else
                 {

@@ -285,7 +285,7 @@ namespace Welbetor.LS.ICM.PDCalibrationTool
             var _equipmentConfig = EquipmentConfiguration.Load(Path.Combine(FolderUtil.GetSystemSettingFolder(true),
                                                                                      "EquipmentConfiguration.xml"));
 
-            if (_equipmentConfig.MachineType == EMachineType.ICM_G2) return true;
+            if (_equipmentConfig.MachineType == EMachineType.ICM) return true;
             return false;
         }
 

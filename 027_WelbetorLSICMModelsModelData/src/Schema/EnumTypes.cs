@@ -253,12 +253,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Based   = 2,
         /// <summary>CV8000</summary>
         CV8000  = 3,
-        /// <summary>CQ1(ICM の製品名。管理ツールが ICM と同じに扱う)</summary>
-        CQ1      = ICM,
-        /// <summary>ICM 第2世代(PD 校正ツールが ICM と同じに扱う)</summary>
-        ICM_G2   = ICM,
-        /// <summary>CV1000 S2(管理ツールの /Macine CV1000)</summary>
-        CV1000S2 = CV1000,
     }
 
     /// <summary>
