@@ -564,32 +564,6 @@ namespace Welbetor.LS.ICM.AdministrationTool
 		}
 
 
-		public class RadioButtonData : ViewModelBase
-		{
-			
-			public string Name { get; set; }
-
-			public ELampUnit Enum { get; set; }
-
-			public ICommand Command { get; set; }
-
-			public bool IsBrightFieldEnabled { get; set; }
-
-			public bool IsPhaseLampEnabled { get; set; }
-
-			private bool isSelected;
-			public bool IsSelected
-			{
-				get { return isSelected; }
-				set
-				{
-					isSelected = value;
-					RaisePropertyChanged("IsSelected");
-				}
-			}
-		}
-
-
 		/// <summary>
 		/// Initialize the lamp unit.
 		/// </summary>
@@ -613,15 +587,6 @@ namespace Welbetor.LS.ICM.AdministrationTool
 			source.IsSelected = true;
 
 		}		
-
-
-		public enum ELampUnit
-		{
-			Nothing,
-			Phase,
-			Bright,
-			PhaseAndBright,
-		}
 
 
 		/// <summary>
@@ -848,7 +813,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
 			// feature is used, and its file is published through Provider.
 			foreach(Resource resource in this.ResourceSet)
 			{
-				if(resource.Name.Equals(EResourceFeature.AlarmDefine.ToString()))
+				if(resource.Name.Equals(EResourceFeature.AlmDef.ToString()))
 				{
 					Provider.AlarmDefineFile = resource.FileName;
 					break;
@@ -901,7 +866,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
 
 			foreach(Resource resource in this.ResourceSet)
 			{
-				if(resource.Name.Equals(EResourceFeature.AlarmDefine.ToString()))
+				if(resource.Name.Equals(EResourceFeature.AlmDef.ToString()))
 				{
 					Provider.AlarmDefineFile = resource.FileName;
 					break;

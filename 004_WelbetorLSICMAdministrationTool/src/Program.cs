@@ -74,7 +74,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 if( argModel.Setting8dot3 )
                 {
                     //8dot3形式の指定
-                    AdministrationToolModel.Setting8dot3Value = argModel.Setting8dot3Value;
+                    AdministrationToolModel.Setting8dot3Value = (int)argModel.Setting8dot3Value;
                 }
 
                 // The match is exact and case-sensitive. "CV1000" selects CV1000S2, and any other
@@ -85,7 +85,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 }
                 else if (argModel.MacineType == ARGUMENT_MACHINE_CV1000)
                 {
-                    AdministrationToolModel.Initialize(Models.ModelData.Schema.EMachineType.CV1000S2);
+                    AdministrationToolModel.Initialize(Models.ModelData.Schema.EMachineType.CV1000);
                 }
                 else
                 {

@@ -347,7 +347,7 @@ namespace Welbetor.LS.ICM.Model.Models
         /// An existing file always wins. Any machine type other than ICM gets the CV1000 defaults.
         /// The generated list is saved only when isCreate is true.
         /// </summary>
-        public static LaserCalibrationList LoadLaserCalibrationList(string path,EMachineType machineType,Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName cameraName,bool isCreate)
+        public static LaserCalibrationList LoadLaserCalibrationList(string path,EMachineType machineType,Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName cameraName,bool isCreate = true)
         {
             LaserCalibrationList laserCalibrationList = null;
             if (File.Exists(path))
@@ -490,7 +490,7 @@ namespace Welbetor.LS.ICM.Model.Models
                                                                                                                       )
                                                                                     );
 
-            cParameter.CameraParameterKey = $"Port1," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.EImagingDevice.CMOS58.ToString() + " 2560 x 2160," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName.C9100_13.ToString() + ",S.No.xxx,";
+            cParameter.CameraParameterKey = $"Port1," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.EImagingDevice.CMOS58.ToString() + " 2560 x 2160," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName.Zyla_5_5.ToString() + ",S.No.xxx,";
             return cParameter;
         }
 

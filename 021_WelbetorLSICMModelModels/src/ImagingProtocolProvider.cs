@@ -8,6 +8,7 @@ using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
+using EAttachmentType = Welbetor.LS.ICM.Models.ModelData.Schema.EAttachmentType;
 
 namespace Welbetor.LS.ICM.Model.Models
 {
@@ -197,7 +198,7 @@ namespace Welbetor.LS.ICM.Model.Models
         /// Cameraオプション撮像アスペクト比
         /// </summary>
         /// <returns></returns>
-        public static double GetCameraSizeRatio(ICameraAccessor camera)
+        public static double GetCameraSizeRatio(CameraAccessor camera)
         {
             // These are the reference sensor dimensions. The ratio is this camera's effective area
             // over the reference area.

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Xml.Linq;
 using Welbetor.LS.ICM.Util;
@@ -76,6 +78,23 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.Add(this.FlatFieldCorrectionParameter.GetElement());
             element.Add(this.AffineCalculateParameter.GetElement());
             return element;
+        }
+
+        /// <summary>
+        /// 搭載している蛍光フィルタに合わせる: 基準のエミッションが無くなっていれば、波長の最も短いフィルタにする。
+        /// </summary>
+        /// <param name="parameter">更新する設定</param>
+        /// <param name="emissionFilters">搭載している蛍光フィルタ(波長順)</param>
+        /// <returns>変更したとき true</returns>
+        public static bool Update(FlatFieldCalibrationParameter parameter, List<EmissionFilter> emissionFilters)
+        {
+            var affine = parameter.AffineCalculateParameter;
+            if (emissionFilters.Count == 0 || emissionFilters.Any(filter => filter.Name == affine.BaseEmissionName))
+            {
+                return false;
+            }
+            affine.BaseEmissionName = emissionFilters[0].Name;
+            return true;
         }
 
         public static FlatFieldCalibrationParameter GenDefault()

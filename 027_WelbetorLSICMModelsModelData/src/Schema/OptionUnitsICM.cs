@@ -28,6 +28,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> ユニフォーマイザー(共焦点ユニットを通さない照明)を搭載しているか(構成ファイルに無ければ null) </summary>
         public bool? IsUniformizer { get; set; }
+        /// <summary>
+        /// 温度制御ユニットと AF ユニットを搭載した構成
+        /// </summary>
+        public static OptionUnitsICM GenDefault()
+        {
+            return new OptionUnitsICM { IsTemperatureControlUnit = true, IsAutoFocusUnit = true };
+        }
 
         public object Clone()
         {

@@ -1654,7 +1654,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         controllerAccessor.CopyBoolSettingItem(environmentControlInfo.IsTemperatureControlEnabled, controllerAccessor.IsTemperatureControlEnabled);
                         this.CurrentTemperatureCaption = controllerAccessor.CurrentTemperatureCaption;
                         break;
-                    case EMachineType.CQ1 or EMachineType.CQ2:
+                    case EMachineType.ICM:
                         if (MainViewModel.Current.EquipmentProvider.Config.HandlingMachineType.IsSS2000())
                         {
                             ChamberTemperatureStability_deg = this.IncubatorType == ECoverType.Ss2000i ? new decimal(5, 0, 0, false, 1) : new decimal(10, 0, 0, false, 1);
@@ -1687,7 +1687,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     this.SettingChamberTemperature_degree = environmentControlInfo.ChamberTemperature_degree.Value;
                     this.TextSettingChamberTemperature_degree = environmentControlInfo.ChamberTemperature_degree.Value;
                     break;
-                case EMachineType.CQ1 or EMachineType.CQ2:
+                case EMachineType.ICM:
                     // CQ machines take the target temperature from the protocol's temperature
                     // parameter, not from the controller range item.
                     var value = this.EnvironmentSetting.TemperatureControlParameter.TargetValue;
@@ -1707,7 +1707,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 case EMachineType.SCF:
                     this.IsTemperatureGroupBoxEnabled = true;
                     break;
-                case EMachineType.CQ1 or EMachineType.CQ2:
+                case EMachineType.ICM:
                     this.IsTemperatureGroupBoxEnabled = this.IsChamberMounted;
                     // On CQ the protocol's DoControl overrides the enabled flag just assigned from
                     // the environment protocol.

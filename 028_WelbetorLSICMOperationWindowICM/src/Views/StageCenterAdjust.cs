@@ -40,7 +40,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             {
                 // Every lens gets a machine-dependent observation origin while the dialog is open;
                 // RestoreLensesObserveOrign later overwrites it from the backed-up Z value.
-                if (MainViewModel.Current.EquipmentProvider.MachineType == EMachineType.CQ1)
+                if (MainViewModel.Current.EquipmentProvider.MachineType == EMachineType.ICM)
                 {
                     lens.ObserveOrignAbs_mm = 16.8m;
                 }
