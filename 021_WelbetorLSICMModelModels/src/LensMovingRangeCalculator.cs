@@ -18,9 +18,11 @@ namespace Welbetor.LS.ICM.Model.Models
 
     /// <summary>
     /// Z positions of the objective lens against the attachment and the sample container.
-    /// Positions are Z motor positions [mm], larger is higher (nearer the sample). Heights are
-    /// taken from the jig observation origin: at the lens's ObserveOrignAbs_mm it focuses there,
-    /// and its tip is the working distance below the plane it focuses.
+    /// Positions are Z motor positions [mm], larger is higher (nearer the sample). Heights [mm]
+    /// are taken from the lens's observation origin: at ObserveOrignAbs_mm the lens focuses
+    /// there, its tip the working distance below. As in SampleContainer.OffsetFromObservOrigin_mm,
+    /// the attachment's holding surface is GeneralDishesBottomOffset_mm below the origin and a
+    /// container's observed bottom face BottomHeight_mm + SampleThickness_mm above that surface.
     /// </summary>
     public class LensMovingRangeCalculator
     {
@@ -31,7 +33,7 @@ namespace Welbetor.LS.ICM.Model.Models
         public Position StageXYLensClearance { get; } = new Position(0.5M);
 
         /// <summary>
-        /// The position at which the lens tip reaches the given height above the jig observation origin.
+        /// The position at which the lens tip reaches the given height.
         /// </summary>
         private static Position TipReaches(ObjectiveLens lens, decimal height_mm)
         {
@@ -43,20 +45,20 @@ namespace Welbetor.LS.ICM.Model.Models
         /// </summary>
         public Position GetAttachmentBasalBottomLensTopHitPosMOrg(ObjectiveLens lens, AttachmentProvider attachment)
         {
-            return TipReaches(lens, attachment.BottomFromJigObsOrg_mm);
+            return TipReaches(lens, -Dish.GeneralDishesBottomOffset_mm - attachment.SampleHoldingSurfaceFromBottom_mm);
         }
 
         /// <summary>
         /// The position at which the lens tip touches the container's underside. zTumblerLim is
         /// the travel from focusing the container's observed bottom face up to that position,
         /// zBottomLim the part of it the lens may use (the bottom clearance kept, never below 0).
+        /// Without a container the observation origin stands for the bottom face.
         /// </summary>
         public Position GetAFTopLimMOrg(ObjectiveLens lens, AttachmentProvider attachment, SampleContainer container, out Position zTumblerLim, out Position zBottomLim)
         {
-            var underside = attachment.GetSampleHoldingSurfaceDifferenceFromJig_mm(container) + (container?.BottomHeight_mm ?? 0M);
-            var hit = TipReaches(lens, underside);
-            var focus = new Position(lens.ObserveOrignAbs_mm + underside + (container?.SampleThickness_mm ?? 0M));
-            zTumblerLim = hit - focus;
+            var face = container?.OffsetFromObservOrigin_mm ?? 0M;
+            var hit = TipReaches(lens, face - (container?.SampleThickness_mm ?? 0M));
+            zTumblerLim = hit - new Position(lens.ObserveOrignAbs_mm + face);
             zBottomLim = zTumblerLim - this.AttachmentBottomZLensClearance;
             if (zBottomLim.Milli < 0M)
             {
@@ -66,8 +68,9 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// Normal while the highest position the lens may take under the container keeps its tip
-        /// below the attachment's underside; otherwise the lens enters the attachment's window.
+        /// Normal while the highest position the lens may take under the container (the bottom
+        /// clearance kept) leaves its tip below the attachment's underside; otherwise the lens
+        /// rises into the attachment's window.
         /// </summary>
         public ELensMoveingMode GetLensMoveingMode(ObjectiveLens lens, AttachmentProvider attachment, SampleContainer container)
         {
@@ -78,20 +81,17 @@ namespace Welbetor.LS.ICM.Model.Models
 
         /// <summary>
         /// How far the lens may rise above its observation origin: up to the container's underside
-        /// less the bottom clearance, or with isUnlimited the whole working distance. Never below 0.
+        /// less the bottom clearance, and no further than its working distance; with isUnlimited
+        /// the whole working distance. Never below 0.
         /// </summary>
         public Position GetRange(ObjectiveLens lens, AttachmentProvider attachment, SampleContainer container, bool isUnlimited)
         {
-            decimal range_mm;
-            if (isUnlimited || attachment == null || attachment.Attachment == null)
-            {
-                range_mm = lens.WorkingDistance;
-            }
-            else
+            decimal range_mm = lens.WorkingDistance;
+            if (!isUnlimited)
             {
                 Position tumbler, bottom;
                 var top = this.GetAFTopLimMOrg(lens, attachment, container, out tumbler, out bottom) - this.AttachmentBottomZLensClearance;
-                range_mm = Math.Min(lens.WorkingDistance, top.Milli - lens.ObserveOrignAbs_mm);
+                range_mm = Math.Min(range_mm, top.Milli - lens.ObserveOrignAbs_mm);
             }
             return new Position(Math.Max(0M, range_mm));
         }

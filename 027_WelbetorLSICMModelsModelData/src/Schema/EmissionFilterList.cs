@@ -18,11 +18,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>
         /// 名前でフィルタを探す(無ければ null)。
         /// </summary>
-        public List<EmissionFilter> GetEmissionFilter()
-        {
-            return new List<EmissionFilter>(this);
-        }
-
         public EmissionFilter GetFilter(string name)
         {
             return this.FirstOrDefault(filter => filter.Name == name);

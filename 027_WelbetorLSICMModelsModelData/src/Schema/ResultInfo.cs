@@ -34,7 +34,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public int? LastTimePoint { get; set; }
 
         /// <summary> スティッチで重ねる画像の端の幅(X, Y の片側[pixel]、無ければ null) </summary>
-        public Primitive.Coord EnableArea { get; set; }
+        public Primitive.Coord<int> EnableArea { get; set; }
 
         /// <summary> 記録した画像の次元ごとの番号の範囲 </summary>
         public DimensionsInfo DimensionsInfo { get; set; } = new DimensionsInfo();

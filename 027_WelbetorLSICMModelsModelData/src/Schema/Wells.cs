@@ -64,6 +64,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return other != null && fields(this).SequenceEqual(fields(other));
         }
 
+        /// <summary> ウェルの最大の行番号(ウェルが無ければ 0) </summary>
+        public int GetRowMax()
+        {
+            return this.Count == 0 ? 0 : this.Max(well => well.Row);
+        }
+
+        /// <summary> ウェルの最大の列番号(ウェルが無ければ 0) </summary>
+        public int GetColumnMax()
+        {
+            return this.Count == 0 ? 0 : this.Max(well => well.Column);
+        }
+
         /// <summary>
         /// 撮影するウェルのうち最も多いフィールド数(撮影するウェルが無ければ 0)
         /// </summary>

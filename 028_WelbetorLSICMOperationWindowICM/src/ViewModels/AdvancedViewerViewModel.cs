@@ -23,9 +23,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         static Dictionary<ZTargetType, ZImageType> zTargetConvertMap =
             new Dictionary<ZTargetType, ZImageType>()
             {
-                { ZTargetType.Focus, ZImageType.Single },
+                { ZTargetType.CenterOne, ZImageType.Slice },
                 { ZTargetType.MIP, ZImageType.MIP },
-                { ZTargetType.Sum, ZImageType.Sum },
+                { ZTargetType.Sum, ZImageType.SUM },
             };
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         static Dictionary<ZTargetType, Tuple<bool, bool>> convertZTargetToBoolMap =
             new Dictionary<ZTargetType, Tuple<bool, bool>>()
             {
-                { ZTargetType.Focus, Tuple.Create(false, false) },
+                { ZTargetType.CenterOne, Tuple.Create(false, false) },
                 { ZTargetType.MIP, Tuple.Create(true ,false) },
                 { ZTargetType.Sum, Tuple.Create(false, true) },
             };
@@ -143,7 +143,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public void SetIndexZ(int z, int zMax)
         {
             ZTargetType zTarget = Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZTarget;            
-            if (zTarget == ZTargetType.Focus)
+            if (zTarget == ZTargetType.CenterOne)
             {
                 if (ZIndexMax != zMax)
                 {
@@ -373,7 +373,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // For example, X=10 and Y=2 in a 512-wide image gives 10 + 2*512 = 1034.
             int locationOfArrayPixelDataByPoint = (int)imageotiginalSizePoint.X + (int)imageotiginalSizePoint.Y * showingImage.Width;
 
-            if (showingImage.ImageType == EImageType.Float32)
+            if (showingImage.ImageType == EImageType.Float)
             {
                 var float32Value = showingImage.FloatData[locationOfArrayPixelDataByPoint];
                 int diff = showingImage.Description.MaxIntensity - showingImage.Description.MinIntensity;
@@ -667,11 +667,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // Only the master sets the float scaling. UpdateProcessedImage_ reads it, so this
             // block has to run before the calls below.
             if (IsMaster == true &&
-                inf.OutputImage.First().ImageType == EImageType.Float32)
+                inf.OutputImage.First().ImageType == EImageType.Float)
             {
                 int center = 1;
                 var analysisSSetting = Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting;
-                if (analysisSSetting.ZTarget == ZTargetType.Focus)
+                if (analysisSSetting.ZTarget == ZTargetType.CenterOne)
                 {                    
                     // Without a Z series, the center is the middle slice index. With one, it
                     // becomes the 1-based position of the series value closest to the series
@@ -761,11 +761,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             });
             // First() throws on an empty list, so every source list must hold at least one image.
             // The first image's type decides which of the three branches runs.
-            if (sourceImgL.First().ImageType == EImageType.Float32)
+            if (sourceImgL.First().ImageType == EImageType.Float)
             {
                 // In Focus mode, one image per slice is expected. MIP and Sum give a single image.
                 var originalImage = 
-                    Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.Focus ?
+                    Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.CenterOne ?
                     sourceImgL.Where((FilteredImage x, int index) => index == getZindex(ZIndex) - 1).FirstOrDefault() :
                     sourceImgL.First();
 
@@ -779,7 +779,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (sourceImgL.First().ImageType == EImageType.Binary)
             {
                 var originalImage =
-                    Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.Focus ?
+                    Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.CenterOne ?
                     sourceImgL.Where((FilteredImage x, int index) => index == getZindex(ZIndex) - 1).FirstOrDefault() :
                     sourceImgL.First();
                 BitmapSource excludedB = null;
@@ -806,7 +806,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
                 // A Z index is passed only in Focus mode. Projections have no slice.
                 int? zIndexlist = null;
-                if (Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.Focus)
+                if (Measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZTarget == ZTargetType.CenterOne)
                 {
                     zIndexlist = zIndex;
                 }

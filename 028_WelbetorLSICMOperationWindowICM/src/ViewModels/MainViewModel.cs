@@ -60,6 +60,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
         }
 
+        /// <summary>
+        /// The cell sampler pane the main dock panel shows on a machine with a handling unit.
+        /// </summary>
+        public static FrameworkElement GetCellSamplerView()
+        {
+            return new CellSamplerView { DataContext = Current.CellSamplerViewModel };
+        }
+
         private AppModel appModel;
         private IDeviceManageable deviceManager;
         private ActionListMaker actionListMaker;

@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
+using Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;

@@ -23,11 +23,17 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary> Z スライスの数 </summary>
         public int? ZMax { get; set; }
 
-        /// <summary> 最大値投影(MIP)の画像を指す </summary>
-        public bool Mip { get; set; }
+        /// <summary> チャネルの位置(1 始まり) </summary>
+        public int? ChannelIndex { get; set; }
 
-        /// <summary> 積算投影(SUM)の画像を指す </summary>
-        public bool Sum { get; set; }
+        /// <summary> チャネル番号 </summary>
+        public int? ChannelNumber { get; set; }
+
+        /// <summary> 最大値投影(MIP)の画像を指す(指定が無ければ null: 投影でない) </summary>
+        public bool? Mip { get; set; }
+
+        /// <summary> 積算投影(SUM)の画像を指す(指定が無ければ null: 投影でない) </summary>
+        public bool? Sum { get; set; }
 
         /// <summary> プレビュー(保存前)の画像を指す </summary>
         public bool IsPreviewMode { get; set; }
