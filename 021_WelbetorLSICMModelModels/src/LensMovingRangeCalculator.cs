@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
@@ -10,9 +11,9 @@ namespace Welbetor.LS.ICM.Model.Models
     /// </summary>
     public enum ELensMoveingMode
     {
-        /// <summary>The lens stays below the attachment's underside.</summary>
+        /// <summary>The lens stays below the attachment's underside or fits its window.</summary>
         Normal,
-        /// <summary>The lens rises into the attachment's window, so it is moved down before the stage moves.</summary>
+        /// <summary>The lens would hit the attachment's window, so it is moved down.</summary>
         CauseErrorMovingDown,
     }
 
@@ -68,15 +69,43 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// Normal while the highest position the lens may take under the container (the bottom
-        /// clearance kept) leaves its tip below the attachment's underside; otherwise the lens
-        /// rises into the attachment's window.
+        /// CauseErrorMovingDown when the lens, at the highest position it may take under the
+        /// container (the bottom clearance kept), rises into the attachment's window with a body
+        /// wider there than the window's narrower side (the XY clearance kept on both sides);
+        /// Normal otherwise, and for a lens without outline data.
         /// </summary>
         public ELensMoveingMode GetLensMoveingMode(ObjectiveLens lens, AttachmentProvider attachment, SampleContainer container)
         {
             Position tumbler, bottom;
             var top = this.GetAFTopLimMOrg(lens, attachment, container, out tumbler, out bottom) - this.AttachmentBottomZLensClearance;
-            return top.Milli > this.GetAttachmentBasalBottomLensTopHitPosMOrg(lens, attachment).Milli ? ELensMoveingMode.CauseErrorMovingDown : ELensMoveingMode.Normal;
+            var entered = top.Milli - this.GetAttachmentBasalBottomLensTopHitPosMOrg(lens, attachment).Milli;
+            var window = attachment.HolderInfoList?.FirstOrDefault()?.LensAccessWindowSize;
+            if (entered <= 0M || window == null || lens.ObjectiveLensShapeInfoList.Count == 0)
+            {
+                return ELensMoveingMode.Normal;
+            }
+            var radius = GetLensRadius(lens, entered) + this.StageXYLensClearance.Milli;
+            return radius * 2 > Math.Min(window.X, window.Y) ? ELensMoveingMode.CauseErrorMovingDown : ELensMoveingMode.Normal;
+        }
+
+        /// <summary>
+        /// The lens radius [mm] at a height above its tip, along its outline (straight between the
+        /// outline points, the first point's radius below it, the last one's above it).
+        /// </summary>
+        private static decimal GetLensRadius(ObjectiveLens lens, decimal height_mm)
+        {
+            var shape = lens.ObjectiveLensShapeInfoList.OrderBy(item => item.Height).ToList();
+            var upper = shape.FirstOrDefault(item => item.Height >= height_mm);
+            if (upper == null)
+            {
+                return shape.Last().Diameter / 2;
+            }
+            var lower = shape.LastOrDefault(item => item.Height < height_mm);
+            if (lower == null)
+            {
+                return upper.Diameter / 2;
+            }
+            return (lower.Diameter + (upper.Diameter - lower.Diameter) * (height_mm - lower.Height) / (upper.Height - lower.Height)) / 2;
         }
 
         /// <summary>

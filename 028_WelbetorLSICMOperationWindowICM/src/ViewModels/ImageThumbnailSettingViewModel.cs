@@ -45,10 +45,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             string projecionFolder = Path.Combine(this.MeasurementFolder, "Projection");
 
             FileInfo[] projectionFileInfos;
-            // AllWell takes the keys of CurrrentImageFromImageViewerFilePath as file names
+            // CurrentImage takes the keys of CurrrentImageFromImageViewerFilePath as file names
             // relative to MeasurementFolder; other options list the Projection folder, or the
             // per-Z folders when there is only one Z slice.
-            if (ThumbnailFileOption == EThumbnailFileOption.AllWell)
+            if (ThumbnailFileOption == EThumbnailFileOption.CurrentImage)
             {
                 var list = new List<FileInfo>();
                 foreach (var pair in this.CurrrentImageFromImageViewerFilePath)
@@ -222,7 +222,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private static YCVImage Convert(Measurement measurement, KeyValuePair<String, ImageCursor> filePathCursor, List<Channel> channels, bool doCrop = true)
         {
             // The flag passed on is true when any analysis mode is active.
-            return SelectedProjectionImageConverter.Convert(measurement, filePathCursor, channels, MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != AnalysisMode.EStatus.None, doCrop);
+            return SelectedProjectionImageConverter.Convert(measurement, filePathCursor, channels, MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != EAnalysisMode.Undetermined, doCrop);
         }
 
         /// <summary>
@@ -242,14 +242,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             switch (this.FolderDividingMethod)
             {
-                case EFolderDividingMethod.WFOutZTP:
+                case EFolderDividingMethod.None:
                     firstIndex = 1;
                     lastIndex = 1;
-                    // The lambda ignores its index, so WFOutZTP always reads a single fixed
+                    // The lambda ignores its index, so the undivided layout always reads a single fixed
                     // folder.
                     func = index => ImageUtility.CreateCVFolderName(1, 1, 1, 0, 0, false, this.FolderDividingMethod);
                     break;
-                case EFolderDividingMethod.FTOutWZP:
+                case EFolderDividingMethod.WellSeparate:
                     firstIndex = vw.W_Min;
                     lastIndex = vw.W_Max;
                     var enableWells = vw.MeasurementSetting.Protocol.Wells.Where(w => w.IsEnabled == true).ToList();
@@ -257,12 +257,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     // number of enabled wells or this throws.
                     func = index => ImageUtility.CreateCVFolderName(enableWells[index - 1].Number, 1, 1, 0, 0, false, this.FolderDividingMethod);
                     break;
-                case EFolderDividingMethod.WTOutFZP:
+                case EFolderDividingMethod.Separate:
                     firstIndex = vw.F_Min;
                     lastIndex = vw.F_Max;
                     func = index => ImageUtility.CreateCVFolderName(1, index, 1, 0, 0, false, this.FolderDividingMethod);
                     break;
-                case EFolderDividingMethod.WFOutTZP:
+                case EFolderDividingMethod.Serial:
                     firstIndex = vw.T_Min;
                     lastIndex = vw.T_Max;
                     func = index => ImageUtility.CreateCVFolderName(1, 1, index, 0, 0, false, this.FolderDividingMethod);

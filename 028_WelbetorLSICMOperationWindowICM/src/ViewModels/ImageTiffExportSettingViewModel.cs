@@ -59,7 +59,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var zipPath = Path.Combine(tiffFolder, this.prefixFileName + fileName);
 
             var cursor = filePathCursor.Value;
-            var isE = MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != AnalysisMode.EStatus.None;
+            var isE = MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != EAnalysisMode.Undetermined;
             int[] aryZ = measurement.Protocol.Analysis.AnalysisProtocol.AnalysisSequenceSetting.ZSeries.ItemValues;
 
             bool mip = cursor.Mip.HasValue ? cursor.Mip.Value : false;

@@ -839,7 +839,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             setting = setting ?? new ImageExportSetting { FileFormat = MovieFileFormat.Wmv, FrameRate_fps = 1 };
             setting.FileName = System.IO.Path.Combine(outputDirectory, name + (setting.FileFormat == MovieFileFormat.Mp4 ? ".mp4" : ".wmv"));
-            using (var writer = MovieWriterMF.CreateMovieWriter(setting))
+            using (var writer = Welbetor.LS.ICM.Model.Models.Report.MovieWriterMF.CreateMovieWriter(setting))
             {
                 foreach (var file in files)
                 {

@@ -73,6 +73,26 @@ namespace ICM.Tests.DeviceManager
         }
 
         [Fact]
+        public void NearData_ForAFieldOfAnotherWell_IsLookedUpAtThatWellsStagePosition_AtAnyTimePoint()
+        {
+            var wellCenter = FieldStageWrap.WellCenterOffset_mm;
+            try
+            {
+                FieldStageWrap.WellCenterOffset_mm = new Welbetor.LS.ICM.Models.ModelData.Primitive.Coord();
+                SetAF(11000, 2000, 1.5m, 3, true);
+                // Field (1000, 2000) of a well centred 10 mm to the right is that stage position.
+                var well = new Well { CenterCoord = new Welbetor.LS.ICM.Models.ModelData.Primitive.Coord { X = 10m, Y = 0m } };
+                Assert.Equal(1.5m, this.model.GetNearFieldData(well, new Field { X = 1000, Y = 2000 }).ObserveOrignAbs_mm);
+                Assert.Null(this.model.GetNearFieldData(new Well { CenterCoord = new Welbetor.LS.ICM.Models.ModelData.Primitive.Coord() }, new Field { X = 1000, Y = 2000 }));
+                Assert.Null(this.model.GetNearFieldData(11000, 2000, 1));
+            }
+            finally
+            {
+                FieldStageWrap.WellCenterOffset_mm = wellCenter;
+            }
+        }
+
+        [Fact]
         public void LensChange_CarriesTheResultsOver_OnlyFromALensOfFiveTimesOrMore()
         {
             var near = new Field { X = 1200, Y = 2000 };

@@ -1,0 +1,29 @@
+namespace Welbetor.LS.ICM.Devices.DeviceInterface.SS2K
+{
+    // The SS2000 handling unit's channels and states, with the names the program uses. No file of
+    // this program drives the unit.
+
+    /// <summary>ガスミキサーのコントローラー</summary>
+    public enum GasMixerControllerCh { Ch1, Ch2, Ch3 }
+
+    /// <summary>ガスミキサーの流量チャンネル</summary>
+    public enum GasMixerFlowCh { Ch1, T_CONT }
+
+    /// <summary>電磁弁</summary>
+    public enum SolenoidValveCh { Container1 }
+
+    /// <summary>デジタルセンサー</summary>
+    public enum DigitalSensorID { DS6, DS7, DS11, DS15 }
+
+    /// <summary>アナログセンサー</summary>
+    public enum AnalogSensorID { AS1 }
+
+    /// <summary>冷却ファン</summary>
+    public enum CoolingFanCh { Ch5, Ch6 }
+
+    /// <summary>サンプルラックの位置の種類</summary>
+    public enum SampleRackType { FBPosition, BlockSpace, NormalSpace, MicroSpace }
+
+    /// <summary>ペルチェの状態</summary>
+    public enum PeltierStatus { HeatSinkOverheating }
+}
