@@ -17,7 +17,6 @@ using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Util.Extensions;
-using Welbetor.LS.ICM.Util.Logging;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -687,7 +686,7 @@ namespace Welbetor.LS.ICM.StartUpView
                     foreach (Resource resource in currentDeploySetting.ResourceSet)
                     {
                         // Only the first AlarmDefine resource is used.
-                        if (resource.Name.Equals(EResourceFeature.AlarmDefine.ToString()))
+                        if (resource.Name.Equals(EResourceFeature.AlmDef.ToString()))
                         {
                             FrameWorkService.Provider.AlarmDefineFile = resource.FileName;
                             break;
@@ -730,7 +729,7 @@ namespace Welbetor.LS.ICM.StartUpView
             MainViewModel.Current.AnalysisDataExportViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
             MainViewModel.Current.ViewerViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
             MainViewModel.Current.ViewerViewModel.ImageExportSettingViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
-            MainViewModel.Current.WellTableViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
+            MainViewModel.Current.WellTableViewModel.IsAnalysisFeatureEnabled = currentAnalysisEnabled;
             MainViewModel.Current.MeasurementListViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
             MainViewModel.Current.ShowApplicationTab = currentAnalysisEnabled;
             MainViewModel.Current.ShowAnalysisTab = currentAnalysisEnabled;
@@ -817,12 +816,12 @@ namespace Welbetor.LS.ICM.StartUpView
             // 強制シャットダウン
             Exception innerException;
             MainViewModel.Current?.StopMeasurementImmediately(out innerException);
-            FrameWorkService.Provider.Current.RaiseError(AlarmDefines.S0033VERE, true, new[] { EDialogButton.OK },
+            FrameWorkService.Provider.Current.RaiseError(AlarmDefines.SYSTEM_LOG_EXCEPTION, true, new[] { EDialogButton.OK },
                 dialogButton =>
                 {
                     //NOP
                 },
-                messageReplaceValue: new string[] { exception.Message });
+                new string[] { exception.Message }, null);
 
             ((MainWindow)WindowManager.Current.MainWindow).Closing -= MainViewModel.Current.OnClosing;
 
@@ -844,14 +843,14 @@ namespace Welbetor.LS.ICM.StartUpView
             MainViewModel.Current.StopMeasurementImmediately(out innerException);
             FrameWorkService.Provider.Current.WriteLog(new HandledException() { InnerException = exception });
 
-            if (status != EMeasurementStatus.IdleStandby)
+            if (status != EMeasurementStatus.Idle)
             {
-                FrameWorkService.Provider.Current.RaiseError(AlarmDefines.S0035VERE, false, new EDialogButton[1],
+                FrameWorkService.Provider.Current.RaiseError(AlarmDefines.MEASUREMENT_LOG_EXCEPTION, false, new EDialogButton[1],
                     dialogButton =>
                     {
                         //NOP
                     },
-                    messageReplaceValue: new string[] { exception.Message });
+                    new string[] { exception.Message }, null);
             }
         }
         #endregion

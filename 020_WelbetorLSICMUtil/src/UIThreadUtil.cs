@@ -29,6 +29,14 @@ namespace Welbetor.LS.ICM.Util
         }
 
         /// <summary>
+        /// method を STA スレッドで実行し、終わるまで待つ。
+        /// </summary>
+        public static void ExecInSTAThread(Action method)
+        {
+            ExecInSTAThread(method, null, true);
+        }
+
+        /// <summary>
         /// 画面のスレッドにたまっている処理(描画など)を今すぐ済ませる。
         /// </summary>
         public static void DoEvents()

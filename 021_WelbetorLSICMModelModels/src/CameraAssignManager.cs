@@ -45,6 +45,17 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>カメラのライブラリを終了した(再開するまで true)</summary>
         public bool IsAborted { get; set; }
 
+        /// <summary>ダミーカメラを使うか(引数のない LoadCameraParameterList が読む)</summary>
+        public bool UseDummyCamera { get; set; }
+
+        /// <summary>
+        /// 今の装置構成のカメラ接続先のパラメータを UseDummyCamera に従って読み込む
+        /// </summary>
+        public void LoadCameraParameterList()
+        {
+            LoadCameraParameterList(UseDummyCamera);
+        }
+
         /// <summary>
         /// 今の装置構成のカメラ接続先のパラメータを読み込む(useDummyCamera ならダミーカメラ1台)
         /// </summary>

@@ -182,7 +182,7 @@ namespace Welbetor.LS.ICM.Model.Models
             var valid = true;
             foreach (var item in processList)
             {
-                if (!item.IsValid)
+                if (!item.IsValid || IsSkipped(item))
                     continue;
 
                 var type = item.GetType();
@@ -238,7 +238,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 // the controller's IsStop.
                 if (this.isStop)
                     return;
-                if (!item.IsValid)
+                if (!item.IsValid || IsSkipped(item))
                     continue;
 
                 var type = item.GetType();
@@ -259,6 +259,14 @@ namespace Welbetor.LS.ICM.Model.Models
                     Provider.Current.WriteLog(new TraceLog() { Information = "End Post-Acquisition[" + index.ToString() + "]:" + res.Item1.ToString() + msg1 });
                 }
             }
+        }
+
+        /// <summary>
+        /// Whether the entry is a CV post-process that the maintenance mode skips.
+        /// </summary>
+        private static bool IsSkipped(PostProcess item)
+        {
+            return (item as CVPPPostProcess)?.FileMoveAction == CVPPFileMoveAction.SkipProcess;
         }
 
         /// <summary>

@@ -1,21 +1,8 @@
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.SS2K;
 
 namespace Welbetor.LS.ICM.Model.CellSamplerToolInterface
 {
-    /// <summary>
-    /// The device functions of the handling (cell sampler) unit. No file of this program drives a
-    /// handling unit or creates an implementation: without one the program runs with the unit not
-    /// mounted (CellSamplerViewModel.IHandlingAccessor is null).
-    /// </summary>
-    public interface IHandlingDeviceFunctions
-    {
-        /// <summary>The unit's gas mixer.</summary>
-        IGasMixer GasMixer { get; }
-
-        /// <summary>The unit's stage incubator.</summary>
-        IStageIncubator StageIncubator { get; }
-    }
-
     /// <summary>
     /// Access to the handling unit: its device functions and its cover sensors. Handed in by the
     /// cell sampler tool; nothing in this program creates one.
@@ -27,5 +14,13 @@ namespace Welbetor.LS.ICM.Model.CellSamplerToolInterface
 
         /// <summary>Where the cover door of a channel is.</summary>
         CoverDoorPosition GetCoverSensor(CoverDoorCh doorCh);
+    }
+
+    /// <summary>
+    /// The environment (temperature, CO2, humidity) monitor the cell sampler tool reads; the
+    /// equipment status implements it. No caller here reads through the interface.
+    /// </summary>
+    public interface IEnvironmentMonitor
+    {
     }
 }

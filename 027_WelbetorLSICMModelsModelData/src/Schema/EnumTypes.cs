@@ -79,6 +79,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Nothing = 0,
         Move    = 1,
         Copy    = 2,
+        /// <summary>後処理を行わない(メンテナンスモードで起動した時)</summary>
+        SkipProcess = 3,
     }
 
     /// <summary>

@@ -4,6 +4,12 @@ using System.Windows.Input;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
+    /// <summary>Handler of ImageViewControl.ScrollChanged.</summary>
+    public delegate void ImageViewScrollChangedHandler(Rect? scrollViewerArea, Rect? imageArea);
+
+    /// <summary>Handler of ImageViewControl.ImageArea_MouseMove.</summary>
+    public delegate void ImageAreaMouseMoveHandler(int x, int y);
+
     /// <summary>
     /// Shows one image (the ViewImage of its DataContext) in a scroll viewer. Scrolling and the
     /// pointer's image position are reported, and the view can be moved to a location, so several
@@ -11,12 +17,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
     /// </summary>
     public partial class ImageViewControl : UserControl
     {
-        /// <summary>Handler of <see cref="ScrollChanged"/>.</summary>
-        public delegate void ScrollChangedHandler(Rect? scrollViewerArea, Rect? imageArea);
-
-        /// <summary>Handler of <see cref="ImageArea_MouseMove"/>.</summary>
-        public delegate void ImageAreaMouseMoveHandler(int x, int y);
-
         public ImageViewControl()
         {
             InitializeComponent();
@@ -26,7 +26,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         /// Raised when the view scrolls: the visible area in the scroll viewer and the image's area
         /// (null when no image is shown).
         /// </summary>
-        public event ScrollChangedHandler ScrollChanged;
+        public event ImageViewScrollChangedHandler ScrollChanged;
 
         /// <summary>Raised when the pointer moves over the image, with its image pixel (x, y).</summary>
         public event ImageAreaMouseMoveHandler ImageArea_MouseMove;
