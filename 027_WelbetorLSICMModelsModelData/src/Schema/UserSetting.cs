@@ -173,6 +173,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			get { return this.exitParameter; }
 			set { this.exitParameter = value; }
 		}
+
+		/// <summary>
+		/// ターゲットサーチの設定(ファイルに無ければ既定値)
+		/// </summary>
+		public TargetSearchParameter TargetSearchParameter { get; set; } = new TargetSearchParameter();
 		#endregion
 
 		#region 名前空間
@@ -284,6 +289,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			root.Add(this.ExitParameter.GetElement());
 			root.Add(this.OtherUserParameters.GetElement());
 			root.Add(this.DebugParameter.GetElement());
+			root.Add(this.TargetSearchParameter.GetElement());
 
 			return root;
 		}
@@ -306,6 +312,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			this.UserFolderInfo = UserFolderInfo.GetInstance(element.Element(ns + "UserFolderInfo"));
 			this.OtherUserParameters = OtherUserParameters.GetInstance(element.Element(ns + "OtherUserParameters"));
 			this.DebugParameter = DebugParameter.GetInstance(element.Element(ns + "DebugParameter"));
+			this.TargetSearchParameter = TargetSearchParameter.GetInstance(element.Element(ns + TargetSearchParameter.Element_Name));
 
 			XElement jpegProcessingParameterElement = element.Element(ns + "ImageCompressParameter");
 			if (jpegProcessingParameterElement != null)

@@ -129,7 +129,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         public bool CanExecute(object parameter)
         {
             // インターロック確認
-            if (MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.MODEL__ACTIVE)
+            if (MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Progress)
             {
                 return false;
             }

@@ -63,7 +63,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         /// </summary>
         public bool CanExecute(object parameter)
         {
-            if (MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Busy) return false;
+            if (MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Progress) return false;
             if (   MeasurementViewModel.IsIdleAndConnected  //機能接続状態
                 && MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Normal    //稼動準備中
                 && MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared //インターロック解除

@@ -331,7 +331,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 // Raised from ProtocolStatus_SatusChanged, because the status lives in the
                 // context, not in this class.
-                return MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measurement;
+                return MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD;
             }
         }
 
@@ -622,7 +622,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             channelSetingWindow.ShowDialog();
                         },
                         () => this.MeasurementViewModel.IsIdleAndConnected && this.ProtocolOperationMode == EProtocolOperationMode.CellQuarryMode &&
-                            !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measurement)
+                            !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD)
                     );
                 }
                 return this.showChannelSettingWindowCommand;
@@ -665,7 +665,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             vm.RegistEventHandler -= me.ChannelSettingWindow_RegistChannel;
                             vm.ClearChannelsWork();
                         },
-                        () => this.MeasurementViewModel.IsIdleAndConnected && !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measurement));
+                        () => this.MeasurementViewModel.IsIdleAndConnected && !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD));
                 }
                 return this.showChannelPresetWindowCommand;
             }
@@ -693,7 +693,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             simultaneousSetingWindow.ShowDialog();
                         },
                         () => this.MeasurementViewModel.IsIdleAndConnected && this.ProtocolOperationMode == EProtocolOperationMode.CellQuarryMode
-                              && !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measurement)
+                              && !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD)
                     );
                 }
                 return this.showSimultaneousSettingWindowCommand;
@@ -720,7 +720,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             window.ShowDialog();
                         },
                         () => this.MeasurementViewModel.IsIdleAndConnected && this.ProtocolOperationMode == EProtocolOperationMode.CellQuarryMode
-                              && !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measurement)
+                              && !(MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD)
                     );
                 }
                 return this.showStitchParameterWindowCommand;
@@ -750,7 +750,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             editFlatFieldCorrectionParameterWindow.Owner = Application.Current.MainWindow;
                             editFlatFieldCorrectionParameterWindow.ShowDialog();
                         },
-                        () => this.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.Measurement && Welbetor.LS.ICM.OperationWindowICM.ViewModels.MainViewModel.Current.DeviceManager.MSRevolverModel.CurrentObjectiveLens != null && this.MeasurementContextViewModel.MeasurementStatus.Status.IsIdelOrInitial()
+                        () => this.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.HDD && Welbetor.LS.ICM.OperationWindowICM.ViewModels.MainViewModel.Current.DeviceManager.MSRevolverModel.CurrentObjectiveLens != null && this.MeasurementContextViewModel.MeasurementStatus.Status.IsIdelOrInitial()
                     );
                 }
                 return this.showEditFlatFieldCorrectionParameterWindowCommand;
@@ -970,7 +970,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     // must be assigned before it executes.
                     this.addControlToDockMangerCommand = new DelegateCommand<DockManagerContent>(
                         (DockManagerContent paramter) => { this.AddControlToDockManger(paramter); },
-                        (DockManagerContent paramter) => MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.Measurement
+                        (DockManagerContent paramter) => MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.HDD
                 );
                 }
                 return this.addControlToDockMangerCommand;
@@ -2373,7 +2373,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     && measurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Idle
                     && measurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared
                     && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens != null)
-                    || (measurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measurement
+                    || (measurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD
                     && MainViewModel.Current.ViewerViewModel.HasMeasurementData);
         }
 

@@ -20,7 +20,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             // 計測中または計測が終了していない場合は実行不可。
             bool isMeasurement = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle;
-            bool isMeasurementData = MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.OperationRunning
+            bool isMeasurementData = MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD
                                     && MainViewModel.Current.ViewerViewModel.HasMeasurementData;
             // Same rule as SaveContrastSettingCommand, with the extra condition that AnalysisMode
             // is Review.

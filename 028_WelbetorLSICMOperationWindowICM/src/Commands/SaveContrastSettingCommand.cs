@@ -22,7 +22,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             bool isMeasurement = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle;
             // All three must hold: measurement status NotRunning, protocol status
             // OperationRunning, and viewer data present.
-            bool isMeasurementData = MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.OperationRunning
+            bool isMeasurementData = MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD
                                     && MainViewModel.Current.ViewerViewModel.HasMeasurementData;
             return isMeasurement && isMeasurementData;
         }

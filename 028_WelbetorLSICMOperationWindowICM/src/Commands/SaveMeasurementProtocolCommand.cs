@@ -22,13 +22,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 // Normal Measurement or Step by Step Measurement
                 (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                  && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected
-                 && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Current
+                 && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Idle
                  && MainViewModel.Current.MeasurementContextViewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Normal
                  && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens != null
                  && MainViewModel.Current.MeasurementContextViewModel.SelectedSampleContainer != null
                  && MainViewModel.Current.ChannelAcquisitionSettingViewModel.IsAvailableAllChannel)
                 // Imaging Only Measurement
-                || (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Past
+                || (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD
                     && MainViewModel.Current.ViewerViewModel.HasMeasurementData);
         }
 
@@ -80,7 +80,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // before it is overwritten.
             UpdateProtocolInfo(protocol, path);
 
-            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Current)
+            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Idle)
             {
                 SaveCurrentMeasurementProtocol(path);
             }
@@ -151,9 +151,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             // Normal Measurement or Step by Step Measurement
                             (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                              && MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected
-                             && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Current)
+                             && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Idle)
                             // Imaging Only Measurement
-                            || (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Past
+                            || (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD
                                 && MainViewModel.Current.ViewerViewModel.HasMeasurementData)
                         );
 
@@ -197,11 +197,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         private MeasurementProtocol GetTargetMeasurementProtocol()
         {
             MeasurementProtocol protocol = null;
-            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Current)
+            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Idle)
             {
                 protocol = MainViewModel.Current.ProtocolProvider.MeasurementProtocol;
             }
-            else if (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Past
+            else if (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD
                      && MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement != null)
             {
                 protocol = MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement.Protocol.MeasurementProtocol;

@@ -50,7 +50,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         public bool CanExecute(object parameter)
         {
             // Judging the state of the State machine is ready to accept this command
-            if (this.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Busy)
+            if (this.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Progress)
             {
                 return false;
             }

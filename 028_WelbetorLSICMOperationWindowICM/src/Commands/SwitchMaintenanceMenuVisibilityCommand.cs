@@ -22,7 +22,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         public bool CanExecute()
         {
             // 計測中の場合は実行不可。
-            return MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.OperationRunning
+            return MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.HDD
                 || MainViewModel.Current.MeasurementListViewModel.IsEnabledOnIdle;
         }
 
@@ -176,7 +176,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         /// </summary>
         private static void SelectedAnalysis(bool isEnabled)
         {
-            if (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.OperationRunning)
+            if (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD)
             {
                 // 測定リストをクリア
                 foreach (var measurement in MainViewModel.Current.MeasurementListViewModel.Measurements)

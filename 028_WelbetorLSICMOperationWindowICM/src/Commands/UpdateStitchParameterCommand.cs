@@ -23,7 +23,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 if (viewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected)
                 {
-                    return viewModel.ProtocolStatus.Status != EProtocolStatus.OperationRunning;
+                    return viewModel.ProtocolStatus.Status != EProtocolStatus.HDD;
                 }
             }
             return false;

@@ -222,7 +222,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // ViewExecuteAnalysis and ViewAnalysisFolderSuffix are always opposites. One
                 // applies before a run, the other once one has started.
                 return MainViewModel.Current.MeasurementViewModel.ProtocolStatus ==
-                       EProtocolStatus.NONE;
+                       EProtocolStatus.Idle;
             }
         }
 
@@ -231,7 +231,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             get
             {
                 return MainViewModel.Current.MeasurementViewModel.ProtocolStatus !=
-                       EProtocolStatus.NONE;
+                       EProtocolStatus.Idle;
             }
         }
 
@@ -324,7 +324,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // Before a run the slice option is always offered. After a run it depends on the
                 // output containing slices, and unknown output info counts as present.
                 return MainViewModel.Current.MeasurementViewModel.ProtocolStatus ==
-                       EProtocolStatus.NONE ||
+                       EProtocolStatus.Idle ||
                        outputImageInfo == null ||
                        outputImageInfo.ExistsSlice;
             }
@@ -342,7 +342,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // needs more than one slice and, if the output info is known, an existing MIP. For
                 // example, z = 1 after a run gives false.
                 return MainViewModel.Current.MeasurementViewModel.ProtocolStatus ==
-                       EProtocolStatus.NONE ||
+                       EProtocolStatus.Idle ||
                        z > 1 &&
                        (outputImageInfo == null ||
                         outputImageInfo.ExistsMIP);
@@ -360,7 +360,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // Same rule as MIP, applied to the SUM output. Unknown output info counts as
                 // present.
                 return MainViewModel.Current.MeasurementViewModel.ProtocolStatus ==
-                       EProtocolStatus.NONE ||
+                       EProtocolStatus.Idle ||
                        z > 1 &&
                        (outputImageInfo == null || outputImageInfo.ExistsSUM);
             }
@@ -795,7 +795,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             // After a run has started, the timelapse type is treated as NONE, so on-the-fly
             // analysis is not locked out by the protocol's timelapse choice.
-            var mode = MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.NONE ? Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType : ETimelapseSelectType.Normal;
+            var mode = MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Idle ? Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType : ETimelapseSelectType.Normal;
             ChangeTimelapseMode(mode);
 
             // Re-announces the flags and the mode, since they were changed partly through backing
@@ -1005,7 +1005,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 var lastIndex = int.MinValue;
                 lastIndex = imagingProtocol.TimelapsSetting.SelectedIteration;
                 if (MeasurementViewModel.SourceMeasurementContextViewModel.ProtocolStatus.Status ==
-                    EProtocolStatus.TAKING)
+                    EProtocolStatus.Progress)
                 {
                     // While images are being taken, the range is capped at the last time point
                     // reached. For example, with 10 iterations planned and LastTimePoint 4,
@@ -1112,7 +1112,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var can = IsIdle;
             // Before a run, defining a protocol also requires that no timelapse type is selected.
             // After that, only idleness matters.
-            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.NONE)
+            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Idle)
                 can = can && Measurement.ImagingProtocol.Protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal;
 
             return can;
@@ -1131,7 +1131,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             // Only hyper-parallel recording before a run also resets the ignored/enabled state of
             // the wells.
-            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.NONE &&
+            if (MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Idle &&
                 MainViewModel.Current.MeasurementViewModel.RecordingMode ==
                 ERecordingMode.HYPER_PARALLEL)
             {

@@ -2040,7 +2040,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private void QueryEquipmentStatus()
         {
             // Update MeasurementStatus in EquipmentStatus
-            if (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.Auto)
+            if (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.Progress)
             {
                 if ( MainViewModel.Current.EquipmentProvider.OptionUnits.IsSCUnit)
                 {
@@ -2054,7 +2054,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.UpdateLaserInterlock();
             this.UpdateWaterImmersionLensStatus();
             if (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status != EMeasurementStatus.ChangeSampleTray
-                && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.Auto)
+                && MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status != EProtocolStatus.Progress)
             {
                 ReadChamberAttachmentStatus();
             }

@@ -600,7 +600,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // selected container and the environment settings are not reset in the middle of that
             // work.
             if (MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Handling ||
-                MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Executing) { return; }
+                MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Progress) { return; }
             ReadCollectionAttachmentStatus();
         }
 

@@ -349,7 +349,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     MessengerInstance.Send(new DialogMessage(this, serr, r => { }) { Caption = "Object detection setting error", Button = MessageBoxButton.OK, Icon = MessageBoxImage.Exclamation });
 
                     //UI AdvancedObjectDetectSettingWindow to Correct Error
-                    bool IsMeasuring = triggre == ProtocolUpdateTrigger.SettingChangedOnMeasurementResult && (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Measuring);
+                    bool IsMeasuring = triggre == ProtocolUpdateTrigger.SettingChangedOnMeasurementResult && (MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD);
 
                     // Passing null opens the editor without fix mode, so Cancel stays enabled
                     // during a measurement.

@@ -150,7 +150,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     // Before execution the current protocol is saved; otherwise the protocol of
                     // the selected past measurement is saved.
-                    var protocol = MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.NotExecuted ? MainViewModel.Current.ProtocolProvider.MeasurementProtocol : MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement.Protocol.MeasurementProtocol;
+                    var protocol = MainViewModel.Current.MeasurementViewModel.ProtocolStatus == EProtocolStatus.Idle ? MainViewModel.Current.ProtocolProvider.MeasurementProtocol : MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement.Protocol.MeasurementProtocol;
                     String initialName = protocol.GetFileNameFromProtocolInformation(false, truncateForUserTemplate: true);
                     String saveFileName;
                     String saveDescription;

@@ -136,7 +136,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
 
         public bool CanExecute(object parameter)
         {
-            if (MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Running)
+            if (MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.Progress)
             {
                 // 測定中の場合にはロボット使用不可（ロボット起動で測定状態に移行しない前提）
                 return false;
