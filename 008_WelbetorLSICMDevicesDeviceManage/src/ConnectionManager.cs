@@ -31,6 +31,15 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
 
         public IDeviceManageable DeviceManager { get; set; }
 
+        /// <summary>The device manager with the CQV's extended devices (null: the manager has none).</summary>
+        public IExtendedDeviceManageable ExtendedDeviceManager => DeviceManager as IExtendedDeviceManageable;
+
+        /// <summary>
+        /// The handling unit's device manager. No file of this program drives a handling unit, so
+        /// it is null (not mounted) unless one is handed in.
+        /// </summary>
+        public IHandlingDeviceManageable HandlingDeviceManager { get; set; }
+
         private RemoteDeviceSerial remoteDevice;
 
         private IEnumerable<SerialDeviceStatus> _otherDevices;

@@ -1,6 +1,7 @@
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Devices.DeviceICM;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System;
@@ -11,9 +12,10 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
 {
     /// <summary>
     /// Device set for every machine type other than CV1000; Equipment and SystemSetting should be
-    /// set before creating devices, because HasGasMixer reads them.
+    /// set before creating devices, because HasGasMixer reads them. Of the CQV's extended devices
+    /// no file of this program drives one, so they are all null (not mounted).
     /// </summary>
-    public class DeviceICMManager : IDeviceManageable
+    public class DeviceICMManager : IExtendedDeviceManageable
     {
         #region EquipmentConfiguration
 
@@ -126,6 +128,19 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
         }
 
         public IGasMixer DeviceGasMixer { get; private set; }
+        #endregion
+
+        #region CQV extended devices (not mounted)
+        public IWaterImmersionLens DeviceWaterImmersionLens => null;
+        public ISystemUtility DeviceSystemUtility => null;
+        public ITemperatureControlSensor DeviceTemperatureContorolSensor => null;
+        public ITemperatureControlHeater DeviceTemperatureControlHeater => null;
+        public ITemperatureControlBoard DeviceTemperatureControlBoard => null;
+        public IFilterWheelExtended DeviceFWExtended => null;
+        public IDiskRefuge DeviceDiskRefuge => null;
+        public IWaterSupply DeviceWaterSupply => null;
+        public ISolenoidValve DeviceSolenoidValve => null;
+        public ICoolingFan DeviceCoolingFan => null;
         #endregion
 
         #region CreateObject

@@ -3,9 +3,10 @@ using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 namespace Welbetor.LS.ICM.Devices.DeviceManager
 {
     /// <summary>
-    /// A device manager with the CQV's extended devices. The program's DeviceManager does not
-    /// implement it, so MainViewModel.ExtendedDeviceManager is null: the extended devices are not
-    /// mounted.
+    /// A device manager with the CQV's extended devices. The ICM's DeviceICMManager implements it
+    /// with every extended device null (no file of this program drives one: not mounted), so the
+    /// callers reach its gas mixer and temperature devices through it; the CV1000's DeviceManager
+    /// does not implement it.
     /// </summary>
     public interface IExtendedDeviceManageable : IDeviceManageable
     {

@@ -53,6 +53,15 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
             }
         }
 
+        /// <summary>
+        /// The stage was moved away from the current field (for example to the water supply
+        /// position): no field is current until the next move sets one.
+        /// </summary>
+        public void InvalidateStagePosition()
+        {
+            CurrentField = null;
+        }
+
         public Dictionary<Coord<int>, AutoFocusData> CoordAFOffsetDic
         {
             get

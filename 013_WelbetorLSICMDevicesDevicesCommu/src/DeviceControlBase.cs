@@ -43,7 +43,7 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
     {
       Status.CheckCanceling();
       if (Status.IsTimedout)
-        throw new DeviceControlException(Status, "Device control timed out.");
+        throw new DeviceControlTimeoutException(Status, "Device control timed out.");
     }
 
     /// <summary>

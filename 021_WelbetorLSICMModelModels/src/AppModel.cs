@@ -143,7 +143,11 @@ namespace Welbetor.LS.ICM.Model.Models
         public AppModel()
         {
             CurrentInstance = this;
+            this.TargetSearchMeasurementProvider = new TargetSearchProvider(this);
         }
+
+        /// <summary>The target search (sequential measurement) of this model</summary>
+        public TargetSearchProvider TargetSearchMeasurementProvider { get; }
 
         public SettingProvider SettingProvider { get; set; }
         public EquipmentProvider EquipmentProvider { get; set; }

@@ -47,6 +47,41 @@ namespace Welbetor.LS.ICM.Model.Models
             }
         }
 
+        /// <summary>
+        /// The attachments of a handling unit's collection side. No file of this program loads
+        /// them (no handling unit is driven), so the list is empty unless one is handed in.
+        /// </summary>
+        public List<schema.CollectionAttachment> CollectionAttachmentList { get; set; } = new List<schema.CollectionAttachment>();
+
+        /// <summary>
+        /// The collection attachment with the ID the sample rack reports at the place (0 and
+        /// unknown IDs: null).
+        /// </summary>
+        public schema.CollectionAttachment GetCollectionAttachment(decimal id, schema.CollectionAttachmentType type)
+        {
+            return CollectionAttachmentList.SingleOrDefault(item => item.CollectionAttachmentType == type && item.ID == id.ToString());
+        }
+
+        /// <summary>
+        /// The collection attachment a protocol names: the file at the path (the system folder or
+        /// the protocol's folder) gives the ID and place looked up in the list (null: none).
+        /// </summary>
+        public schema.CollectionAttachment GetCollectionAttachment(PathData pathData, string protocolFolder)
+        {
+            if (pathData == null)
+            {
+                return null;
+            }
+            string folder = pathData.Target == ETargetFolder.Measurement ? protocolFolder : FolderUtil.GetSystemSettingFolder(true);
+            string path = Path.Combine(folder, pathData.Value);
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+            var loaded = schema.CollectionAttachment.Load(path);
+            return CollectionAttachmentList.FirstOrDefault(item => item.CollectionAttachmentType == loaded.CollectionAttachmentType && item.ID == loaded.ID);
+        }
+
         public List<schema.AdditionalAttachment> AdditionalAttachmentList
         {
             get

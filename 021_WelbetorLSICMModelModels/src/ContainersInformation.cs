@@ -34,6 +34,11 @@ namespace Welbetor.LS.ICM.Model.Models
         public List<Microplate> WellPlates { get { return this.wellPlates; } set { this.wellPlates = value; } }
         public List<Dish> Jigs { get { return this.jigs; } set { this.jigs = value; } }
         /// <summary>
+        /// The containers of a handling unit's collection side. No file of this program defines
+        /// one, so the list is empty.
+        /// </summary>
+        public List<HandlingSampleContainer> HandlingSampleContainers { get; set; } = new List<HandlingSampleContainer>();
+        /// <summary>
         /// Computed on each read from the six lists; there is no cached count.
         /// </summary>
         public int TotalCount { get { return this.CoverGlassChambers.Count()+this.Dishes.Count()+this.Dish60mms.Count()+this.WellPlates.Count()+this.PreparedSlides.Count()+this.Jigs.Count(); } }
@@ -189,6 +194,14 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 Provider.Current.WriteLog(new TraceLog() { ClassName = this.GetType().ToString(), MethodName = "RemoveContainer()", Information = "Remove error is" + container.ReadPath + "," + ex.Message });
             }
+        }
+
+        /// <summary>
+        /// The collection-side container a protocol names (null: none, or not a handling container).
+        /// </summary>
+        public HandlingSampleContainer GetCollectionContainer(PathData pathData, string protocolFolder)
+        {
+            return GetSampleContainer(pathData, protocolFolder) as HandlingSampleContainer;
         }
 
         /// <summary>

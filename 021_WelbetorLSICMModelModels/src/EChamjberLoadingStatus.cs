@@ -6,5 +6,7 @@ namespace Welbetor.LS.ICM.Model.Models
     public enum EChamjberLoadingStatus
     {
         Unloaded,
+        /// <summary>アタッチメントを読み込んだ</summary>
+        Loaded,
     }
 }

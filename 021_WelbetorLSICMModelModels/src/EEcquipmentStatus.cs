@@ -12,4 +12,13 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>接続が切れた、または再接続に失敗した</summary>
         Error,
     }
+
+    public static class EEcquipmentStatusExtensions
+    {
+        /// <summary>接続しているか</summary>
+        public static bool IsConnected(this EEcquipmentStatus status)
+        {
+            return status == EEcquipmentStatus.Connected;
+        }
+    }
 }

@@ -42,6 +42,10 @@ namespace Welbetor.LS.ICM.Model.Models
         PassThrowRange,
         /// <summary>ICR の準備ができて待機している</summary>
         ICRReadyIdle,
+        /// <summary>水浸レンズへの給水中</summary>
+        WaterSupply,
+        /// <summary>ハンドリング装置が動いている</summary>
+        Handling,
     }
 
     /// <summary>

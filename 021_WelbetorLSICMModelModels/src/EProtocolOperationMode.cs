@@ -9,12 +9,9 @@ namespace Welbetor.LS.ICM.Model.Models
         TargetSearch,
         Maintenance,
         HandMeasurement,
-        SequentialMode,
         AutoExchange,
         CellQuarryMode,
         ExperimentRecording,
         Edit,
-        /// <summary>外部制御からのターゲットサーチだけの実行</summary>
-        TargetSearchAlone,
     }
 }

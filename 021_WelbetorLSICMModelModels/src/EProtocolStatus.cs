@@ -11,16 +11,11 @@ namespace Welbetor.LS.ICM.Model.Models
         Unready,
         /// <summary>保存済みの測定結果を見ている(装置を使わない)</summary>
         HDD,
+        /// <summary>今のプロトコル(まだ実行していない)</summary>
         Idle,
+        /// <summary>実行している</summary>
         Progress,
         Valid,
-        NotExecuted,
         Unknown,
-        /// <summary>測定を始めていない(プロトコルを編集できる)</summary>
-        NONE,
-        /// <summary>画像を撮っている</summary>
-        TAKING,
-        /// <summary>測定している</summary>
-        Measuring,
     }
 }

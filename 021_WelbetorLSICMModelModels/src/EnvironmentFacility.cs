@@ -5,6 +5,8 @@ using System.IO;
 
 using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Model.Models
@@ -719,6 +721,31 @@ namespace Welbetor.LS.ICM.Model.Models
         public IEnvironmentControlParameterAccessor GetAccessor()
         {
             return this.Parameter;
+        }
+
+        public ITemperatureControlHeater TemperatureControlHeater { get; set; }
+        public ITemperatureControlSensor TemperatureContorolSensor { get; set; }
+        public ITemperatureControlBoard TemperatureControlBoard { get; set; }
+        public MinMax<double> ConcentrationMinMax { get; set; }
+
+        /// <summary>
+        /// The selected table's CO2 control formula of (gas flow, concentration); a table without
+        /// one sends the target as it is.
+        /// </summary>
+        public double GetControlConcentration_pct(int gasflow_mlPerMin, double concentration_percent)
+        {
+            var formula = this.Parameter.SelectedTemperatureTable.CO2ConcentrationFormula;
+            return formula.ControlExpression == null ? concentration_percent : formula.ControlExpressionFunc(gasflow_mlPerMin, concentration_percent);
+        }
+
+        /// <summary>
+        /// The selected table's CO2 estimate formula of (gas flow, measured concentration); a table
+        /// without one takes the reading as it is.
+        /// </summary>
+        public double GetEstimateConcentration_pct(int gasflow_mlPerMin, double measured_percent)
+        {
+            var formula = this.Parameter.SelectedTemperatureTable.CO2ConcentrationFormula;
+            return formula.EstimateExpression == null ? measured_percent : formula.EstimateExpressionFunc(gasflow_mlPerMin, measured_percent);
         }
         public void SaveSetting()
         {

@@ -70,6 +70,11 @@ namespace Welbetor.LS.ICM.Model.Models
         string CurrentTemperatureCaption { get; }
 
         /// <summary>
+        /// CO2 の流量制御を表示するか(表が決めていなければ null)
+        /// </summary>
+        bool? IsCO2FlowControlVisible { get; }
+
+        /// <summary>
         /// パラメータコピー(数値パラメータ)
         /// </summary>
         /// <param name="dst">コピー先</param>

@@ -1,4 +1,5 @@
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
 namespace Welbetor.LS.ICM.Model.Models
@@ -93,5 +94,29 @@ namespace Welbetor.LS.ICM.Model.Models
         /// Returns the accessor for the Specified settings of this controller.
         /// </summary>
         IEnvironmentControlParameterAccessor GetAccessor();
+
+        /// <summary>
+        /// CQV の温調ヒーター、温度センサー、温調ボード(付いていなければ null)
+        /// </summary>
+        ITemperatureControlHeater TemperatureControlHeater { get; set; }
+
+        ITemperatureControlSensor TemperatureContorolSensor { get; set; }
+
+        ITemperatureControlBoard TemperatureControlBoard { get; set; }
+
+        /// <summary>
+        /// 設定できる CO2 濃度の範囲[%](プロトコルの設定項目の最小と最大)
+        /// </summary>
+        MinMax<double> ConcentrationMinMax { get; set; }
+
+        /// <summary>
+        /// 目標の CO2 濃度[%]を得るためにガスミキサーへ送る濃度(流量[ml/min]で変わる)
+        /// </summary>
+        double GetControlConcentration_pct(int gasflow_mlPerMin, double concentration_percent);
+
+        /// <summary>
+        /// 読んだ CO2 濃度[%]から推定するインキュベータ内の濃度(流量[ml/min]で変わる)
+        /// </summary>
+        double GetEstimateConcentration_pct(int gasflow_mlPerMin, double measured_percent);
     }
 }

@@ -222,6 +222,41 @@ namespace Welbetor.LS.ICM.Model.Models
             set { environmentControlInfo = value; }
         }
         #endregion
+
+        private EnvironmentProtocol environmentProtocol;
+        private EnvironmentProtocol handlingEnvironmentProtocol;
+
+        /// <summary>
+        /// ステージのインキュベータの環境制御(このプロバイダーの環境制御情報と設定項目そのもの)
+        /// </summary>
+        public EnvironmentProtocol EnvironmentProtocol => this.environmentProtocol ?? (this.environmentProtocol = new ProviderEnvironmentProtocol(this));
+
+        /// <summary>
+        /// ハンドリング装置のインキュベータの環境制御(ステージの設定項目の複製から始める)
+        /// </summary>
+        public EnvironmentProtocol HandlingEnvironmentProtocol => this.handlingEnvironmentProtocol ?? (this.handlingEnvironmentProtocol = this.EnvironmentProtocol.Copy());
+
+        /// <summary>
+        /// The provider's own environment items seen as an EnvironmentProtocol.
+        /// </summary>
+        private class ProviderEnvironmentProtocol : EnvironmentProtocol
+        {
+            private readonly ImagingProtocolProvider provider;
+
+            public ProviderEnvironmentProtocol(ImagingProtocolProvider provider)
+            {
+                this.provider = provider;
+            }
+
+            public override EnvironmentControlInfo EnvironmentControlInfo { get => provider.EnvironmentControlInfo; set => provider.EnvironmentControlInfo = value; }
+            public override BoolSettingItemBase IsTemperatureControlEnabled { get => provider.IsTemperatureControlEnabled; set => provider.IsTemperatureControlEnabled = value; }
+            public override NumericSettingItemBase<decimal> ChamberTemperature_degree { get => provider.ChamberTemperature_degree; set => provider.ChamberTemperature_degree = value; }
+            public override BoolSettingItemBase IsCO2ControlEnabled { get => provider.IsCO2ControlEnabled; set => provider.IsCO2ControlEnabled = value; }
+            public override BoolSettingItemBase IsFlowControlEnabled { get => provider.IsFlowControlEnabled; set => provider.IsFlowControlEnabled = value; }
+            public override NumericSettingItemBase<decimal> CO2Concentration_percent { get => provider.CO2Concentration_percent; set => provider.CO2Concentration_percent = value; }
+            public override NumericSettingItemBase<decimal> CO2Gasflow_mlPerMin { get => provider.CO2Gasflow_mlPerMin; set => provider.CO2Gasflow_mlPerMin = value; }
+            public override BoolSettingItemBase IsWaterSupplyEnabled { get => provider.IsWaterSupplyEnabled; set => provider.IsWaterSupplyEnabled = value; }
+        }
         #region 環境制御生データから変換したデータ
 
         /// <summary>

@@ -188,6 +188,46 @@ namespace Welbetor.LS.ICM.Model.Models
                 }
                 return false;
             }
+            set
+            {
+                // Written to the block the getter reads.
+                if (source != null && source.OptionUnitsCV1000 != null)
+                {
+                    source.OptionUnitsCV1000.IsCO2ControlUnit = value;
+                }
+                else if (source != null && source.OptionUnitsICM != null)
+                {
+                    source.OptionUnitsICM.IsGasMixerUnit = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// IsHumidityControlUnit プロパティ
+        /// </summary>
+        /// <return>湿度制御ユニット(加湿器への給水)の有無</return>
+        public bool IsHumidityControlUnit
+        {
+            get
+            {
+                if (source == null || source.OptionUnitsICM == null) return false;
+
+                return source.OptionUnitsICM.IsHumidityControlUnit;
+            }
+            set
+            {
+                if (source != null && source.OptionUnitsICM != null)
+                    source.OptionUnitsICM.IsHumidityControlUnit = value;
+            }
+        }
+
+        /// <summary>
+        /// IsSCUnit プロパティ
+        /// </summary>
+        /// <return>ハンドリング装置(SS2000、回収側のインキュベータ)の有無</return>
+        public bool IsSCUnit
+        {
+            get { return source != null && source.HandlingMachineType.IsSS2000(); }
         }
 
         /// <summary>

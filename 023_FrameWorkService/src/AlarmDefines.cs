@@ -78,6 +78,8 @@ public enum AlarmDefines
     CautionOfSendToFunction = 2003,
     /// <summary>注意報</summary>
     Alarm_Of_ImageAF_Using_BrightField = 2004,
+    /// <summary>警報(ハンドリング装置の給水の漏れ)</summary>
+    PFA_AL_2005 = 2005,
     /// <summary>注意報</summary>
     WRN_2002 = 2102,
     /// <summary>警報</summary>
@@ -94,6 +96,16 @@ public enum AlarmDefines
     DNR_OOP_LENS_WILL_BE_MOVED_DUE_TO_NOT_AVAILABLE = 2114,
     /// <summary>注意報</summary>
     INFO_DeviceReset = 2115,
+    /// <summary>アラーム</summary>
+    DoorCoverIsOpen = 2116,
+    /// <summary>警報</summary>
+    DeviceCommunicationRetry = 2117,
+    /// <summary>警報</summary>
+    WaterSupplierWarning = 2118,
+    /// <summary>警報</summary>
+    TEMPERATURE_CANNOT_CALCULATE_SAMPLE_TEMPERATURE = 2119,
+    /// <summary>警報</summary>
+    EXCEPTION_NOT_DEFINED = 2120,
     /// <summary>アラーム</summary>
     CAMERA_GAIN_PROTECTED = 7001,
     /// <summary>アラーム</summary>

@@ -28,6 +28,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceICM
             {
                 utility.SetIsDoorLocked(true);
             }
+            RecordDoor(isOpen);
         }
     }
 }

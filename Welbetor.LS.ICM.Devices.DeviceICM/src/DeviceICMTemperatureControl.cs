@@ -1,5 +1,7 @@
 using Welbetor.LS.ICM.Devices.DeviceCV1k;
+using System;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.ICM;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 
 namespace Welbetor.LS.ICM.Devices.DeviceICM
@@ -131,6 +133,15 @@ namespace Welbetor.LS.ICM.Devices.DeviceICM
         public void SetRPROOF(float resistance)
         {
             Write("TC_RPROOF", 1, resistance);
+        }
+
+        /// <summary>
+        /// The board's fan status command is not among the commands this program knows, so the
+        /// status cannot be read.
+        /// </summary>
+        public bool GetFanErrorStatus(ETCCoolingFanChNum ch)
+        {
+            throw new NotSupportedException("The temperature control board's fan status command is not known.");
         }
     }
 }

@@ -1,5 +1,7 @@
 using Welbetor.LS.ICM.Devices.DeviceCV1k;
+using System;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.ICM;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 
 namespace Welbetor.LS.ICM.Devices.DeviceICM
@@ -36,6 +38,15 @@ namespace Welbetor.LS.ICM.Devices.DeviceICM
         public void SetIsDoorLocked(bool isLocked)
         {
             Write("UB_DOORLOCK", 1, isLocked ? 1 : 0);
+        }
+
+        /// <summary>
+        /// The box's fan status command is not among the commands this program knows, so the
+        /// status cannot be read.
+        /// </summary>
+        public bool GetFanErrorStatus(EUBCoolingFanChNum ch)
+        {
+            throw new NotSupportedException("The utility box's fan status command is not known.");
         }
     }
 }

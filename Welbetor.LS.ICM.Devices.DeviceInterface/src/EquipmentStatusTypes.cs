@@ -1,11 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Welbetor.LS.ICM.Devices.DeviceInterface
 {
-    /// <summary> The incubation unit attached to the instrument, if any </summary>
+    /// <summary> The incubation unit attached to the instrument, if any (flags: several units at once) </summary>
+    [Flags]
     public enum IncubationUnit
     {
-        None,
-        SS2000,
-        SS300,
+        None = 0,
+        SS2000 = 1,
+        SS300 = 2,
+    }
+
+    public static class IncubationUnitExtensions
+    {
+        /// <summary> The units together as one set of flags </summary>
+        public static IncubationUnit ToFlags(this IEnumerable<IncubationUnit> units)
+        {
+            return units.Aggregate(IncubationUnit.None, (all, unit) => all | unit);
+        }
     }
 
     /// <summary> Readiness level of a unit (Level3: ready) </summary>

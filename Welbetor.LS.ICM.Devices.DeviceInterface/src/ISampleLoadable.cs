@@ -9,5 +9,10 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         /// isOpen が true なら試料を出し入れできる状態にし、false なら測定できる状態に戻す。
         /// </summary>
         void Exec(bool isOpen);
+
+        /// <summary>
+        /// 前に読んでから試料扉が開いたか(clear が true なら読んだ履歴を消す)。
+        /// </summary>
+        DoorHistory GetSampleDoorOpenHistory(bool clear);
     }
 }

@@ -1,3 +1,5 @@
+using Welbetor.LS.ICM.Devices.DeviceInterface.ICM;
+
 namespace Welbetor.LS.ICM.Devices.DeviceInterface
 {
     /// <summary>
@@ -99,5 +101,10 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         /// 校正用基準抵抗の値を設定する。
         /// </summary>
         void SetRPROOF(float resistance);
+
+        /// <summary>
+        /// ファンが異常なら true
+        /// </summary>
+        bool GetFanErrorStatus(ETCCoolingFanChNum ch);
     }
 }

@@ -1,3 +1,5 @@
+using Welbetor.LS.ICM.Devices.DeviceInterface.ICM;
+
 namespace Welbetor.LS.ICM.Devices.DeviceInterface
 {
     /// <summary>
@@ -14,5 +16,10 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         /// ボックス内の温度と状態を読む。
         /// </summary>
         void GetCurrentTemperature(out float temperature_degree, out EThermoSensorStatus status);
+
+        /// <summary>
+        /// ファンが異常なら true
+        /// </summary>
+        bool GetFanErrorStatus(EUBCoolingFanChNum ch);
     }
 }

@@ -12,4 +12,13 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         /// <summary>On の別名</summary>
         ON = On,
     }
+
+    public static class OnOffExtensions
+    {
+        /// <summary>On なら true</summary>
+        public static bool ToBool(this OnOff value)
+        {
+            return value == OnOff.On;
+        }
+    }
 }

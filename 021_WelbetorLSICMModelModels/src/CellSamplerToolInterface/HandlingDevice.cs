@@ -14,6 +14,12 @@ namespace Welbetor.LS.ICM.Model.CellSamplerToolInterface
 
         /// <summary>Where the cover door of a channel is.</summary>
         CoverDoorPosition GetCoverSensor(CoverDoorCh doorCh);
+
+        /// <summary>Moves the dispenser to the position.</summary>
+        void MoveOnPosition(DispenserXPosition x, DispenserYPosition y);
+
+        /// <summary>Moves the dispenser back to the observation position.</summary>
+        void MoveOnObservationPosition();
     }
 
     /// <summary>

@@ -14,6 +14,16 @@ namespace Welbetor.LS.ICM.Model.Models.ECParam
         CQ1,
         /// <summary>蓋をした状態(調整ツールの環境検査)</summary>
         LidOn,
+        /// <summary>グローブボックス(ステージのインキュベータ)</summary>
+        GloveBox,
+        /// <summary>ハンドリング装置の回収側</summary>
+        SC,
+        /// <summary>SS2000 のインキュベータ(内側)</summary>
+        Ss2000i,
+        /// <summary>SS2000 のインキュベータ(外側)</summary>
+        Ss2000e,
+        /// <summary>SS300 のインキュベータ</summary>
+        Ss300i,
     }
 
     /// <summary>

@@ -241,6 +241,11 @@ namespace Welbetor.LS.ICM.Model.Models.ECParam
                 return false;
             }
         }
+        /// <summary>
+        /// The environment tables do not say whether the CO2 flow control is shown.
+        /// </summary>
+        public bool? IsCO2FlowControlVisible => null;
+
         public string CurrentTemperatureCaption
         {
             get

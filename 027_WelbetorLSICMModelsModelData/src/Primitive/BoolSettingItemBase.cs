@@ -16,8 +16,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
         /// <summary> 値 </summary>
         public bool Value { get; set; }
 
-        /// <summary> 既定値 </summary>
-        public bool Default { get; set; }
+        /// <summary> 既定値(無ければ null) </summary>
+        public bool? Default { get; set; }
 
         /// <summary>
         /// xmlからインスタンスを生成する(Value は必須、Default は省略可)
@@ -27,7 +27,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
             XNamespace ns = ICMSchemaUtil.NS;
             var item = new BoolSettingItemBase();
             item.Value = (bool)element.Attribute(ns + "Value");
-            item.Default = (bool?)element.Attribute(ns + "Default") ?? false;
+            item.Default = (bool?)element.Attribute(ns + "Default");
             XElement attr = element.Element(ns + ItemAttr.Element_Name);
             if (attr != null)
             {

@@ -67,6 +67,22 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
             return element;
         }
 
+        /// <summary>
+        /// 値を最小値と最大値の範囲に収める(無い方の端では収めない)。
+        /// </summary>
+        public void Clamp()
+        {
+            var comparer = System.Collections.Generic.Comparer<T>.Default;
+            if (this.Minimum.HasValue && comparer.Compare(this.Value, this.Minimum.Value) < 0)
+            {
+                this.Value = this.Minimum.Value;
+            }
+            else if (this.Maximum.HasValue && comparer.Compare(this.Value, this.Maximum.Value) > 0)
+            {
+                this.Value = this.Maximum.Value;
+            }
+        }
+
         public object Clone()
         {
             var clone = (NumericSettingItemBase<T>)this.MemberwiseClone();

@@ -14,6 +14,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// <summary>要素名</summary>
     public new const string Element_Name = "AffineBatchModeParameter";
 
+    /// <summary>高倍率(HighMagnification 以上)のレンズでは HighMagnificationAlgorithm で計算するか</summary>
+    public bool IsChangeAlgorithmAtHighMagnification { get; set; }
+
+    /// <summary>高倍率のレンズのアルゴリズム名(AffineAlgorithm の名前)</summary>
+    public string HighMagnificationAlgorithm { get; set; } = nameof(AffineAlgorithm.RemoveOutlier);
+
     /// <summary>xmlの要素からインスタンスを生成します。</summary>
     /// <param name="element">元になる要素</param>
     /// <returns>生成されたインスタンス</returns>
@@ -21,6 +27,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     {
       AffineBatchModeParameter instance = new AffineBatchModeParameter();
       instance.SetValuesFromXElement(element, ICMSchemaUtil.NS);
+      // Both are optional: files without them keep the defaults.
+      instance.IsChangeAlgorithmAtHighMagnification = (bool?)element.Attribute(ICMSchemaUtil.NS + "IsChangeAlgorithmAtHighMagnification") ?? false;
+      instance.HighMagnificationAlgorithm = (string)element.Attribute(ICMSchemaUtil.NS + "HighMagnificationAlgorithm") ?? instance.HighMagnificationAlgorithm;
       return instance;
     }
 
@@ -30,6 +39,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     {
       XElement result = base.GetElement();
       result.Name = ICMSchemaUtil.NS + Element_Name;
+      result.SetAttributeValue(ICMSchemaUtil.NS + "IsChangeAlgorithmAtHighMagnification", this.IsChangeAlgorithmAtHighMagnification);
+      result.SetAttributeValue(ICMSchemaUtil.NS + "HighMagnificationAlgorithm", this.HighMagnificationAlgorithm);
       return result;
     }
 

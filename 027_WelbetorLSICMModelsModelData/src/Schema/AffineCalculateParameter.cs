@@ -168,6 +168,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
       set { this.doZSearchAtLowMgnification = value; }
     }
      
+    /// <summary>ビーズ画像をシェーディング補正して撮るか(ファイルに無ければ補正する)</summary>
+    public bool IsRequiredCorrection { get; set; } = true;
+
+    /// <summary>
+    /// 同じアフィンパラメータを使う観察法の組(計算した観察法のパラメータを、組の観察法にも書く。ファイルに無ければ空)
+    /// </summary>
+    public List<AffineParameterSameMethod> AffineParameterSameMethodList { get; set; } = new List<AffineParameterSameMethod>();
+
     /// <summary>フォーカスマップ付きアフィン変換計算のパラメータ</summary>
     private AffineBatchModeParameter affineBatchModeParameter;
 
@@ -216,6 +224,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
       result.SetAttributeValue(ns + "PairAreaMinRatio", this.PairAreaMinRatio);
       result.SetAttributeValue(ns + "PairAreaMaxRatio", this.pairAreaMaxRatio);
       result.SetAttributeValue(ns + "DoZSearchAtLowMgnification", this.DoZSearchAtLowMgnification);
+      result.SetAttributeValue(ns + "IsRequiredCorrection", this.IsRequiredCorrection);
+      foreach (var sameMethod in this.AffineParameterSameMethodList)
+      {
+        result.Add(sameMethod.GetElement());
+      }
 
       // The list must be non-null here. Both GenDefault and the reader always assign one, but a
       // null set through the property throws at this point.
@@ -270,6 +283,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
       if (element.Attribute(ns + "DoZSearchAtLowMgnification") != null)
       {
         this.DoZSearchAtLowMgnification = (bool)element.Attribute(ns + "DoZSearchAtLowMgnification");
+      }
+      this.IsRequiredCorrection = (bool?)element.Attribute(ns + "IsRequiredCorrection") ?? true;
+      this.AffineParameterSameMethodList = new List<AffineParameterSameMethod>();
+      foreach (XElement sameMethod in element.Elements(ns + AffineParameterSameMethod.Element_Name))
+      {
+        this.AffineParameterSameMethodList.Add(AffineParameterSameMethod.GetInstance(sameMethod));
       }
 
       // The list is rebuilt from the child elements and replaces the default bands entirely. A

@@ -24,6 +24,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return machineType == EMachineType.ICM;
         }
 
+        /// <summary>CQV か</summary>
+        public static bool IsCQV(this EMachineType machineType)
+        {
+            return machineType == EMachineType.CQV;
+        }
+
         /// <summary>ハンドリング装置が SS2000 か</summary>
         public static bool IsSS2000(this EHandlingMachineType handlingMachineType)
         {

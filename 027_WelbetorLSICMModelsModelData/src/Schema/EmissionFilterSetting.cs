@@ -28,6 +28,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             get { return this.Target?.WaveLength ?? 0; }
         }
 
+        /// <summary> 蛍光フィルタのあるフィルタホイール(フィルタが無ければ 1) </summary>
+        public int FilterWheelIndex
+        {
+            get { return this.Target?.FilterWheelIndex ?? 1; }
+        }
+
         /// <summary>
         /// xmlからインスタンスを生成する(Name は必須)
         /// </summary>

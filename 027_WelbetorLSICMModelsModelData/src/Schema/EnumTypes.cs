@@ -220,6 +220,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Experiment_S2Small              = 47,
         /// <summary>実験用 25x75mm スライドグラス</summary>
         Experiment_Glass25x75mmMicroscopeSlide = 48,
+        /// <summary>プリペアドスライド(スライドグラスの標本)</summary>
+        PreparedSlide                   = 49,
+        /// <summary>高倍率の直接観察台</summary>
+        HighMagDirectObservTable        = 50,
+        /// <summary>標準アタッチメント</summary>
+        Standard                        = 51,
+        /// <summary>IC ファーストボード</summary>
+        ICFirstBoard                    = 52,
+        /// <summary>IC ファーストボード(治具として扱うとき)</summary>
+        ICFirstBoard_JigMode            = 53,
 
         /// <summary>ステージ台座アジャスター</summary>
         StageCenterAdjuster     = 100,
@@ -342,6 +352,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         R150    = 6,
         /// <summary>R155(レーザーエンハンスメントを行う機種)</summary>
         R155    = 7,
+        /// <summary>SCF(インキュベータの温度表示をアクセッサが決める機種)</summary>
+        SCF     = 8,
+        /// <summary>ISI(ステージインキュベータの種類を装置から読む機種)</summary>
+        ISI     = 9,
     }
 
     /// <summary>
@@ -767,7 +781,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
 #pragma warning disable 1591
     /// <summary>
-    /// No values are given, so these are numbered 0, 1, 2 in declaration order; reordering the
+    /// No values are given, so these are numbered 0, 1, 2, 3 in declaration order; reordering the
     /// members changes the stored numbers.
     /// </summary>
     public enum JigModeType
@@ -775,6 +789,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Left_Dish,
         Center_Slide,
         Right_Slide,
+        /// <summary>治具として扱わない(最初の状態)</summary>
+        NotJig,
     }
 #pragma warning restore 1591
 

@@ -22,6 +22,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> XY ステージの動かし方 </summary>
         public XYStageControlParameter XYStageControlParameter { get; set; }
 
+        /// <summary> 湿度制御パラメータ </summary>
+        public HumidityControlParameter HumidityControlParameter { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する
         /// </summary>
@@ -31,11 +34,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement temperature = element.Element(ns + TemperatureControlParameter.Element_Name);
             XElement co2 = element.Element(ns + Co2ControlParameter.Element_Name);
             XElement stage = element.Element(ns + XYStageControlParameter.Element_Name);
+            XElement humidity = element.Element(ns + HumidityControlParameter.Element_Name);
             return new EnvironmentSetting
             {
                 TemperatureControlParameter = temperature == null ? null : TemperatureControlParameter.GetInstance(temperature),
                 Co2ControlParameter = co2 == null ? null : Co2ControlParameter.GetInstance(co2),
                 XYStageControlParameter = stage == null ? null : XYStageControlParameter.GetInstance(stage),
+                HumidityControlParameter = humidity == null ? null : HumidityControlParameter.GetInstance(humidity),
             };
         }
 
@@ -60,6 +65,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 element.Add(this.XYStageControlParameter.GetElement());
             }
 
+            if (this.HumidityControlParameter != null)
+            {
+                element.Add(this.HumidityControlParameter.GetElement());
+            }
+
             return element;
         }
 
@@ -70,6 +80,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 TemperatureControlParameter = (TemperatureControlParameter)this.TemperatureControlParameter?.Clone(),
                 Co2ControlParameter = (Co2ControlParameter)this.Co2ControlParameter?.Clone(),
                 XYStageControlParameter = (XYStageControlParameter)this.XYStageControlParameter?.Clone(),
+                HumidityControlParameter = (HumidityControlParameter)this.HumidityControlParameter?.Clone(),
             };
         }
     }

@@ -97,6 +97,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return true;
         }
 
+        /// <summary>
+        /// 校正(フラットフィールド、アフィン)できるチャンネルか: 有効で、蛍光のビーズを光源で照らして撮る
+        /// 観察法(透過光の明視野、位相差、DPC は除く)
+        /// </summary>
+        public static bool IsCalibrationExecutable(Channel channel)
+        {
+            switch (channel.Method)
+            {
+                case MethodType.ConfocalFluorescence:
+                case MethodType.EpiFluorescence:
+                case MethodType.SD:
+                case MethodType.Widefield:
+                    return channel.IsEnabled && channel.LightSource != null;
+                default:
+                    return false;
+            }
+        }
+
         public static FlatFieldCalibrationParameter GenDefault()
         {
             return new FlatFieldCalibrationParameter

@@ -36,6 +36,21 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 測定対象(無ければ null) </summary>
         public MeasurementTarget MeasurementTarget { get; set; }
 
+        /// <summary> XML要素名(セルサンプリングの対象) </summary>
+        public const string CellSamplingTarget_Element_Name = "CellSamplingTarget";
+
+        private MeasurementTarget cellSamplingTarget;
+
+        /// <summary>
+        /// セルサンプリングの対象(回収側の容器、アタッチメントと環境制御)。
+        /// 無ければ測定対象の複製から始める(測定対象も無ければ null)。
+        /// </summary>
+        public MeasurementTarget CellSamplingTarget
+        {
+            get { return this.cellSamplingTarget ?? (this.cellSamplingTarget = (MeasurementTarget)this.MeasurementTarget?.Clone()); }
+            set { this.cellSamplingTarget = value; }
+        }
+
         /// <summary> 撮影プロトコル(無ければ null) </summary>
         public ImagingProtocol ImagingProtocol { get; set; }
 
@@ -144,6 +159,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             XNamespace ns = ICMSchemaUtil.NS;
             XElement target = element.Element(ns + MeasurementTarget.Element_Name);
+            XElement cellSampling = element.Element(ns + CellSamplingTarget_Element_Name);
             XElement imaging = element.Element(ns + ImagingProtocol.Element_Name);
             XElement analysis = element.Element(ns + AnalysisProtocol.Element_Name);
             XElement postProcess = element.Element(ns + PostProcessList.Element_Name);
@@ -152,6 +168,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 StructVersion = (string)element.Attribute(ns + "StructVersion"),
                 MeasurementTarget = target == null ? null : MeasurementTarget.GetInstance(target),
+                CellSamplingTarget = cellSampling == null ? null : MeasurementTarget.GetInstance(cellSampling),
                 ImagingProtocol = imaging == null ? null : ImagingProtocol.GetInstance(imaging),
                 AnalysisProtocol = analysis == null ? null : AnalysisProtocol.GetInstance(analysis),
                 GateAnalysisProtocol = new GateAnalysisProtocol(),
@@ -172,6 +189,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             if (this.MeasurementTarget != null)
             {
                 element.Add(this.MeasurementTarget.GetElement());
+            }
+
+            if (this.cellSamplingTarget != null)
+            {
+                XElement cellSampling = this.cellSamplingTarget.GetElement();
+                cellSampling.Name = ns + CellSamplingTarget_Element_Name;
+                element.Add(cellSampling);
             }
 
             if (this.ImagingProtocol != null)
@@ -210,6 +234,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             var clone = (MeasurementProtocol)this.MemberwiseClone();
             clone.MeasurementTarget = (MeasurementTarget)this.MeasurementTarget?.Clone();
+            clone.cellSamplingTarget = (MeasurementTarget)this.cellSamplingTarget?.Clone();
             clone.ImagingProtocol = (ImagingProtocol)this.ImagingProtocol?.Clone();
             clone.AnalysisProtocol = this.AnalysisProtocol?.Clone();
             clone.PostProcessList = (PostProcessList)this.PostProcessList?.Clone();

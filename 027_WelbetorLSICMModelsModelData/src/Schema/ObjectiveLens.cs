@@ -72,6 +72,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> レボルバーの位置番号(1 起点、未設定なら null) </summary>
         public int? RevolverPosition { get; set; }
 
+        /// <summary> レンズの組の中のこのレンズのビット(レボルバ位置 n なら 1 &lt;&lt; (n - 1)、位置が無ければ 0) </summary>
+        public int BitValue => this.RevolverPosition > 0 ? 1 << (this.RevolverPosition.Value - 1) : 0;
+
         /// <summary> 作動距離[mm] </summary>
         public decimal WorkingDistance { get; set; }
 

@@ -26,6 +26,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ガスミキサーユニット </summary>
         public bool IsGasMixerUnit { get; set; }
 
+        /// <summary> 湿度制御ユニット(加湿器への給水) </summary>
+        public bool IsHumidityControlUnit { get; set; }
+
         /// <summary> ユニフォーマイザー(共焦点ユニットを通さない照明)を搭載しているか(構成ファイルに無ければ null) </summary>
         public bool? IsUniformizer { get; set; }
         /// <summary>

@@ -19,8 +19,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 目標温度[℃] </summary>
         public decimal TargetValue { get; set; }
 
+        /// <summary> 試料とチャンバーのどちらの温度を制御するか(省略可、既定は Sample) </summary>
+        public ETemperatureControlMode ControlMode { get; set; }
+
         /// <summary>
-        /// xmlからインスタンスを生成する(属性はすべて必須)
+        /// xmlからインスタンスを生成する(ControlMode のほかは必須)
         /// </summary>
         public static TemperatureControlParameter GetInstance(XElement element)
         {
@@ -29,6 +32,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 DoControl = (bool)element.Attribute(ns + nameof(DoControl)),
                 TargetValue = (decimal)element.Attribute(ns + nameof(TargetValue)),
+                ControlMode = element.Attribute(ns + nameof(ControlMode)) is XAttribute mode
+                    ? (ETemperatureControlMode)Enum.Parse(typeof(ETemperatureControlMode), mode.Value) : ETemperatureControlMode.Sample,
             };
         }
 
@@ -41,6 +46,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(DoControl), this.DoControl);
             element.SetAttributeValue(ns + nameof(TargetValue), this.TargetValue);
+            element.SetAttributeValue(ns + nameof(ControlMode), this.ControlMode);
             return element;
         }
 
@@ -54,5 +60,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             return new TemperatureControlParameter { DoControl = true, TargetValue = 37.0M };
         }
+    }
+
+    /// <summary> Which temperature the controller regulates: the sample's or the chamber's </summary>
+    public enum ETemperatureControlMode
+    {
+        Sample,
+        Chamber,
     }
 }

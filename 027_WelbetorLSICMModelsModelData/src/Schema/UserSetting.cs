@@ -178,6 +178,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 		/// ターゲットサーチの設定(ファイルに無ければ既定値)
 		/// </summary>
 		public TargetSearchParameter TargetSearchParameter { get; set; } = new TargetSearchParameter();
+
+		/// <summary>
+		/// 水浸レンズの設定(ファイルに無ければ既定値)
+		/// </summary>
+		public WaterImmersionLensParameter WaterImmersionLensParameter { get; set; } = new WaterImmersionLensParameter();
 		#endregion
 
 		#region 名前空間
@@ -290,6 +295,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			root.Add(this.OtherUserParameters.GetElement());
 			root.Add(this.DebugParameter.GetElement());
 			root.Add(this.TargetSearchParameter.GetElement());
+			root.Add(SchemaObjectIO.ToElement(this.WaterImmersionLensParameter, nameof(WaterImmersionLensParameter), typeof(WaterImmersionLensParameter)));
 
 			return root;
 		}
@@ -313,6 +319,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 			this.OtherUserParameters = OtherUserParameters.GetInstance(element.Element(ns + "OtherUserParameters"));
 			this.DebugParameter = DebugParameter.GetInstance(element.Element(ns + "DebugParameter"));
 			this.TargetSearchParameter = TargetSearchParameter.GetInstance(element.Element(ns + TargetSearchParameter.Element_Name));
+			XElement waterImmersionLens = element.Element(ns + nameof(WaterImmersionLensParameter));
+			this.WaterImmersionLensParameter = waterImmersionLens == null ? new WaterImmersionLensParameter()
+				: (WaterImmersionLensParameter)SchemaObjectIO.FromElement(waterImmersionLens, typeof(WaterImmersionLensParameter));
 
 			XElement jpegProcessingParameterElement = element.Element(ns + "ImageCompressParameter");
 			if (jpegProcessingParameterElement != null)

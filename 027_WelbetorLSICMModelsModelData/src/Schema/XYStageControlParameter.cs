@@ -42,5 +42,13 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             return this.MemberwiseClone();
         }
+
+        /// <summary>
+        /// 速度番号 3(速度一覧の既定の速い速度)で動かす設定
+        /// </summary>
+        public static XYStageControlParameter GenDefault()
+        {
+            return new XYStageControlParameter { MoveMode = (EXYStageMoveMode)3 };
+        }
     }
 }

@@ -1,3 +1,4 @@
+using Correction;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -21,6 +22,7 @@ using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Util;
+using Welbetor.LS.ICM.Correction;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 {
@@ -889,7 +891,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 return null;
             }
-            IXVALINImage baseImage = IXVALINImageLoader.LoadFromStandardTiffFile(new FileInfo(basePath));
+            YCVImage baseImage = YCVImageLoader.LoadFromStandardTiffFile(new FileInfo(basePath));
             int width = baseImage.Width;
             int height = baseImage.Height;
 
@@ -907,7 +909,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
         private void CreateDummyImage(string path, int width, int height, ushort value)
         {
-            var img = new IXVALINImage(width, height);
+            var img = new YCVImage(width, height);
             img.Description.PixelFormat = System.Windows.Media.PixelFormats.Gray16;
             if (value != 0)
             {
@@ -916,7 +918,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     img.data[i] = value;
                 }
             }
-            IXVALINImageWriter.SaveTiffImage(img, path, null, System.Windows.Media.Imaging.TiffCompressOption.Lzw);
+            YCVImageWriter.SaveTiffImage(img, path, null, System.Windows.Media.Imaging.TiffCompressOption.Lzw);
         }
 
         private AffineAlgorithm GetAffineAlgorithm(ObjectiveLens lens, AffineCalculateParameter parameter, EImageCalibrationMode mode)

@@ -17,6 +17,7 @@ using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
+using Correction;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Model.Primitive;

@@ -1014,26 +1014,26 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // still passed on.
             if (para == "ImageMap")
             {
-                argact.Add(DockManagerContent.MainViewer);
-                argact.Add(DockManagerContent.MSRWell);
+                argact.Add(DockManagerContent.ImageViewer);
+                argact.Add(DockManagerContent.Map);
             }
             else if (para == "ImageChart")
             {
-                argact.Add(DockManagerContent.MainViewer);
-                argact.Add(DockManagerContent.Chart1);
-                argact.Add(DockManagerContent.PostProcess);
-                argact.Add(DockManagerContent.ImageParameterSetting);
+                argact.Add(DockManagerContent.ImageViewer);
+                argact.Add(DockManagerContent.ThumbnailChart1);
+                argact.Add(DockManagerContent.GateChart);
+                argact.Add(DockManagerContent.Information);
             }
             else if (para == "Chart")
             {
-                argact.Add(DockManagerContent.Chart1);
-                argact.Add(DockManagerContent.Chart2);
-                argact.Add(DockManagerContent.Chart3);
-                argact.Add(DockManagerContent.PostProcess);
+                argact.Add(DockManagerContent.ThumbnailChart1);
+                argact.Add(DockManagerContent.ThumbnailChart2);
+                argact.Add(DockManagerContent.ThumbnailChart3);
+                argact.Add(DockManagerContent.GateChart);
             }
             else if (para == "Info")
             {
-                argact.Add(DockManagerContent.MsrInfo);
+                argact.Add(DockManagerContent.Information);
             }
             // ChangeLayoutToDockManeger must be assigned before a layout is changed.
             ChangeLayoutToDockManeger(argact);

@@ -20,8 +20,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             // 計測中または計測が終了していない場合は実行不可。
             bool isMeasurement = MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Idle;
-            // All three must hold: measurement status NotRunning, protocol status
-            // OperationRunning, and viewer data present.
+            // All three must hold: measurement status Idle, a saved measurement's protocol
+            // (HDD), and viewer data present.
             bool isMeasurementData = MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD
                                     && MainViewModel.Current.ViewerViewModel.HasMeasurementData;
             return isMeasurement && isMeasurementData;

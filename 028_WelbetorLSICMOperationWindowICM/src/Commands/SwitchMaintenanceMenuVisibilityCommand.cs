@@ -170,7 +170,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
 
         /// <summary>
-        /// Changes data only while the protocol is OperationRunning and analysis is disabled. In
+        /// Changes data only while a saved measurement's protocol (HDD) is shown and analysis is disabled. In
         /// that case every analysis loses its current and selected marks, and the measurement's
         /// selection is cleared. With isEnabled true this method does nothing.
         /// </summary>

@@ -41,8 +41,8 @@ namespace Welbetor.LS.ICM.Model.Commands.StartTargetSearch
             }
             string validateMessage = null;
             var experimentFolder = AppModel.CurrentInstance.Experiment.ExperimentFolderPath;
-            var postProcessList = TargetSearchProvider.ProtocolProvider.MeasurementProtocol.PostProcessList;
-            if (postProcessList != null && PostprocessProvider != null && !PostprocessProvider.Validate(experimentFolder, postProcessList, ref validateMessage))
+            var postProcessList = TargetSearchProvider.ProtocolProvider.MeasurementProtocol?.PostProcessList;
+            if (postProcessList != null && PostprocessProvider != null && !PostprocessProvider.Validate(experimentFolder, postProcessList, out validateMessage))
             {
                 ResultAtLast.UpdateResult(CommandResultType.Error, validateMessage);
                 return;

@@ -16,7 +16,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             // 計測中の場合は実行不可。
             MeasurementContextViewModel viewModel = MainViewModel.Current.MeasurementContextViewModel;
-            // Requires connected equipment and a protocol that is not OperationRunning. It also
+            // Requires connected equipment and a protocol that is not a saved measurement's (HDD). It also
             // requires either no running measurement or maintenance operation mode.
             if (viewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                 || viewModel.ProtocolOperationMode.Status == EProtocolOperationMode.Maintenance)

@@ -16,7 +16,6 @@ using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
-using Welbetor.LS.ICM.Devices.DeviceInterface.CV1K;
 using Welbetor.LS.ICM.Devices.DeviceInterface.SS2K;
 using Welbetor.LS.ICM.Devices.DeviceInterface.ICM;
 using Welbetor.LS.ICM.Devices.DeviceManager;
@@ -43,6 +42,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using EAttachmentType = Welbetor.LS.ICM.Models.ModelData.Schema.EAttachmentType;
 
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
@@ -303,13 +303,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private void AirBubbleDetectionDisplayAlarmOrWriteLog(string methodName)
         {
             if (MainViewModel.Current.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Recording
-                || MainViewModel.Current.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Suspend)
+                || MainViewModel.Current.MeasurementViewModel.MeasurementStatus == EMeasurementStatus.Paused)
             {
                 Provider.Current.WriteLog(new TraceLog() { ClassName = this.GetType().Name, MethodName = methodName, Information = AlarmDefines.WaterSupplierWarning.ToString() });
             }
             else
             {
-                Provider.Current.RaiseAlarm(EAlarmKind.AlarmWarning, AlarmDefines.WaterSupplierWarning, true);
+                Provider.Current.RaiseAlarm(EAlarmKind.Caution, AlarmDefines.WaterSupplierWarning, true);
             }
         }
 
@@ -586,7 +586,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     if (isCompleted == false)
                     {
-                        if (selectedBtn == EDialogButton.Cancel || selectedBtn == EDialogButton.None) //Close
+                        if (selectedBtn == EDialogButton.Cancel || selectedBtn == EDialogButton.Close) //Close
                         {
                             if (exceptions.Count == 0) // CB : cancel
                             {
@@ -805,7 +805,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         (param) =>
                         {
                             return MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status.IsIdelOrInitial()
-                                && MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status != EInterlockStatus.Open
+                                && MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status != EInterlockStatus.Locked
                                 && MainViewModel.Current.EquipmentProvider.MachineType.IsCQV()
                                 && MainViewModel.Current.EquipmentProvider.Config.ObjectiveLensAutomaticDetection;
                         });
@@ -864,10 +864,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             while (!ObjectiveLensExchangeCommand.CanExecute(null) && returnToObserbation)
             {
                 Provider.Current.RaiseAlarm(AlarmDefines.DeviceCommunicationRetry, true,
-                     new EDialogButton[] { EDialogButton.Yes, EDialogButton.Cancel },
+                     new EDialogButton[] { EDialogButton.OK, EDialogButton.Cancel },
                     (button) =>
                     {
-                        returnToObserbation = button == EDialogButton.Yes;
+                        returnToObserbation = button == EDialogButton.OK;
                     });
             }
             FinalizeObjectiveLensExchange(mVm.CurrentObjectiveLens, tempXYStagePosition);
@@ -1121,7 +1121,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
                 SetXYStageSpeed(selectedSpeedSettingInfo.Number);
                 // save xystage setting in protocol
-                MainViewModel.Current.ProtocolProvider.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode = this.XYStageSpeed;
+                MainViewModel.Current.ProtocolProvider.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode = (XYStageControlParameter.EXYStageMoveMode)this.XYStageSpeed;
             }
             catch (Exception except)
             {
@@ -1187,7 +1187,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 SpeedSettingInfoList = new ObservableCollection<SpeedSettingInfo>(SpeedSettingInfo.GenDefaultList());
             }
-            var p = MainViewModel.Current.ProtocolProvider.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode;
+            var p = (int)MainViewModel.Current.ProtocolProvider.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode;
             if (p != (int)MotorSpeedForWaterImmersionLens.Original)
             {
                 XYStageSpeed = p;
@@ -1195,7 +1195,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else
             {
-                var initialSpeed = XYStageControlParameter.GenDefault().MoveMode;
+                var initialSpeed = (int)XYStageControlParameter.GenDefault().MoveMode;
                 XYStageSpeed = initialSpeed;
                 PreviousXYStageSpeed = initialSpeed;
             }
@@ -1719,7 +1719,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             var viewModel = MainViewModel.Current.MeasurementContextViewModel;
             return viewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected
-                && viewModel.InterlockStatus.Status == EInterlockStatus.Close
+                && viewModel.InterlockStatus.Status == EInterlockStatus.Cleared
                 && (viewModel.MeasurementStatus.Status == EMeasurementStatus.Idle
                     || viewModel.MeasurementStatus.Status == EMeasurementStatus.WaterSupply);
         }
@@ -1915,8 +1915,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             catch (Exception e)
             {
-                var to = new EDialogButton[] { EDialogButton.Yes };
-                Provider.Current.RaiseAlarm(EAlarmKind.AlarmWarning,
+                var to = new EDialogButton[] { EDialogButton.OK };
+                Provider.Current.RaiseAlarm(EAlarmKind.Caution,
                     AlarmDefines.DeviceCommunicationRetry, true, to, null,
                     new string[] { e.Message });
             }
@@ -1931,7 +1931,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 MainViewModel.Current.DeviceManager.DeviceUtilityBox.GetCurrentTemperature(
                     out tempOfUb, out statusOfUb);
 
-                var status = Welbetor.LS.ICM.Devices.DeviceInterface.ThermoSensorStatus.UnknownError;
+                var status = Welbetor.LS.ICM.Devices.DeviceInterface.EThermoSensorStatus.UnknownError;
                 var tempSensor = MainViewModel.Current.ExtendedDeviceManager.DeviceTemperatureContorolSensor;
                 tempOfUb = tempSensor.GetCurrentTemp((ThermoSensorID)ThermoSensorID.HousingMemory, out status);
                 tempOfUb = tempSensor.GetCurrentTemp((ThermoSensorID)ThermoSensorID.HousingDown, out status);
@@ -1939,8 +1939,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             catch (Exception e)
             {
                 var dialogButtons = new EDialogButton[]
-                { EDialogButton.Yes, };
-                Provider.Current.RaiseAlarm(EAlarmKind.AlarmWarning,
+                { EDialogButton.OK, };
+                Provider.Current.RaiseAlarm(EAlarmKind.Caution,
                     AlarmDefines.DeviceCommunicationRetry, true, dialogButtons, null, new string[] { e.Message });
             }
         }
@@ -2102,7 +2102,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             if (incubatorType.HasValue)
             {
-                if (MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status != EChamberLoadingStatus.Loaded) // to load
+                if (MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status != EChamjberLoadingStatus.Loaded) // to load
                 {
                     MainViewModel.Current.MeasurementContextViewModel.SelectedSampleContainer = null;
                     OnAtattchmentLoaded(incubatorType.Value, addtionalAttachmentID);
@@ -2118,7 +2118,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else
             {
-                if (MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status == EChamberLoadingStatus.Loaded) // to unload
+                if (MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status == EChamjberLoadingStatus.Loaded) // to unload
                 {
                     ChangeAttachmentUnloaded();
                     previousIncubatorType = -1;
@@ -2139,16 +2139,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private void ChangeAttachmentUnloaded()
         {
-            MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status = EChamberLoadingStatus.Unload;
+            MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status = EChamjberLoadingStatus.Unloaded;
             MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.SetAttachment(null, null);
             MainViewModel.Current.MeasurementContextViewModel.SelectedSampleContainer = null;
-            UpdateEnvironmentController(EAttachmentType.NotAttachment);
+            UpdateEnvironmentController(EAttachmentType.None);
         }
 
         private void UpdateSampleContainer(int incubatorType, string addtionalAttachmentID)
         {
             var attachment = MainViewModel.Current.EquipmentProvider.AttachmentsInformation.GetAttachmentFromID(incubatorType.ToString());
-            var additionalAttachment = MainViewModel.Current.EquipmentProvider.AttachmentsInformation.GetAdditionalAttachmentFromID(addtionalAttachmentID);
+            var additionalAttachment = MainViewModel.Current.EquipmentProvider.AttachmentsInformation.GeAdditionalAttachmentListFromID(addtionalAttachmentID);
             if (attachment != null &&
                 attachment.AttachmentType == EAttachmentType.ICFirstBoard &&
                 MainViewModel.Current.MeasurementContextViewModel.IsRegardedJIG == true)
@@ -2157,7 +2157,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 attachment = MainViewModel.Current.EquipmentProvider.AttachmentsInformation.GetAttachmentFromID(icFirstBoardForJig, ((int)icFirstBoardForJig).ToString());
             }
             MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.SetAttachment(attachment, additionalAttachment);
-            MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status = EChamberLoadingStatus.Loaded;
+            MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status = EChamjberLoadingStatus.Loaded;
 
             if (attachment == null)
             {
@@ -2186,7 +2186,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 // set max temp value matching by equipment
                 int temptype = 0;
-                if (siType != EAttachmentType.NotAttachment)
+                if (siType != EAttachmentType.None)
                 {
                     temptype = GetTempTableType();
                 }
@@ -2283,8 +2283,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private void UpdateLaserInterlock()
         {
             EInterlockStatus status = MainViewModel.Current.DeviceManager.DeviceUtility.GetInterlock() == 1
-                ? EInterlockStatus.Open
-                : EInterlockStatus.Close;
+                ? EInterlockStatus.Locked
+                : EInterlockStatus.Cleared;
 
             if (MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status != status)
             {
@@ -2315,7 +2315,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     var history = deviceManager.DeviceSampleLoader.GetSampleDoorOpenHistory(true);
                     MainViewModel.Current.MeasurementContextViewModel.UpdateCoverDoorStatus(CoverDoorCh.Door1, CoverDoorPosition.CLOSE_Position, history);
                     // check tab selection because it can't be called for the resume condition, according to pausing or stopping measurement
-                    if (MainViewModel.Current.MeasurementContextViewModel.LoaderStatus.Status == ELoaderStatus.Idle && MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.ChangeSampleTray)
+                    if (MainViewModel.Current.MeasurementContextViewModel.LoaderStatus.Status == ELoaderStatus.LoaderIdle && MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.ChangeSampleTray)
                     {
                         MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.ReturnToHistory();
                         MainViewModel.Current.SelectSampleTab();// tab is sample tab
@@ -2349,7 +2349,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else
             {
-                if (MainViewModel.Current.MeasurementContextViewModel.LoaderStatus.Status == ELoaderStatus.Idle
+                if (MainViewModel.Current.MeasurementContextViewModel.LoaderStatus.Status == ELoaderStatus.LoaderIdle
                     && MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.ChangeSampleTray)
                 {
                     MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.ReturnToHistory();
@@ -2371,7 +2371,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private void UpdateWaterImmersionLensStatus()
         {
             var contiViewModel = this.MeasurementContextViewModel;
-            var objLensViewModels = MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.Where((x) => x.Immersion == ImmersionType.WaterImmersion && x.IsCorrectWIL);
+            var objLensViewModels = MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.Where((x) => x.Immersion == ImmersionType.Water && x.IsCorrectWIL);
 
             this.IsWaterImmersionLensMounted = HasWaterSupplySyringe && HasDrainageSyringe && (objLensViewModels.Count() > 0);
 
@@ -2560,11 +2560,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     var accessor = CameraProvider.Instace.GetCamera(portInfo.CameraParameter, () => Model.Models.AppModel.CurrentInstance.SettingProvider.StitchParameter.IsRunCalibration);
                     if (accessor != null)
                     {
-                        this.CurrentCameraTemperature_degree[portInfo.Number - 1] = accessor.IProperty.ActualCoolingTemp_degC.Value;
-                        this.SettingCameraTemperature_degree[portInfo.Number - 1] = accessor.IProperty.SettingCoolingTemp_degC.Value;
+                        this.CurrentCameraTemperature_degree[portInfo.Number - 1] = (decimal)accessor.IProperty.ActualCoolingTemp_degC.Value;
+                        this.SettingCameraTemperature_degree[portInfo.Number - 1] = (decimal)accessor.IProperty.SettingCoolingTemp_degC.Value;
                         if (accessor.IProperty.TempStability_degC != null)
                         { 
-                            this.CameraTemperatureStability_deg[portInfo.Number - 1] = accessor.IProperty.TempStability_degC.Value;
+                            this.CameraTemperatureStability_deg[portInfo.Number - 1] = (decimal)accessor.IProperty.TempStability_degC.Value;
                         }
                         
                         var statusString = string.Empty;
@@ -2895,7 +2895,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public void SetEnvironmentSetting(string protocolLoad = null)
         {
             SetChamberControl(protocolLoad);
-            SetXYStageSpeed(MainViewModel.Current.ProtocolProvider.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode);
+            SetXYStageSpeed((int)MainViewModel.Current.ProtocolProvider.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode);
             DataContextOfHandler?.SetEnvironmentSetting();
         }
 
@@ -3023,7 +3023,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public bool CheckWaterImmersionLensPreparation()
         {
             bool result = true;
-            if (MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.Immersion == ImmersionType.WaterImmersion
+            if (MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.Immersion == ImmersionType.Water
                 && MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.IsCorrectWIL)
             {
                 if (MainViewModel.Current.EquipmentStatusViewModel.IsCleanUp)

@@ -27,7 +27,6 @@ using Welbetor.LS.ICM.Model.CellSamplerToolInterface;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Devices.DeviceInterface.ICM;
 using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
-using Welbetor.LS.ICM.Devices.DeviceInterface.Robot;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
@@ -87,7 +86,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public BoolSettingItemBase GasMixerWarning => SCDeviceInfo.GasMixerInfo.WarningDisplay;
 
-        public static IHandlingDeviceManageable Device => MainViewModel.Current.CellSamplerViewModel?.IHandlingAccessor.Function as IHandlingDeviceManageable;
+        public static IHandlingDeviceManageable Device => MainViewModel.Current.CellSamplerViewModel?.IHandlingAccessor?.Function as IHandlingDeviceManageable;
 
         public static IExtendedDeviceManageable ExtDevice => MainViewModel.Current.MenuCommands.ConnectionManagerViewModel.Source.ExtendedDeviceManager;
 
@@ -102,14 +101,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     // SS2000 defaults are used whatever the incubator type. On first access an
                     // existing file is loaded, and a missing one is created from the defaults.
-                    var environmentCalibration = EnvironmentCalibration.GenDefault(EHandlingMachineType.SS2000);
-                    if (File.Exists(environmentCalibration.GetFilePath()))
+                    var environmentCalibration = EnvironmentCalibration.GenDefault();
+                    if (File.Exists(EnvironmentCalibration.GetFilePath()))
                     {
-                        environmentCalibration.Load(null);
+                        environmentCalibration = EnvironmentCalibration.Load(EnvironmentCalibration.GetFilePath());
                     }
                     else
                     {
-                        environmentCalibration.Save(null);
+                        environmentCalibration.Save(EnvironmentCalibration.GetFilePath());
                     }
                     _environmentCalibration = environmentCalibration;
                 }
@@ -2223,14 +2222,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             catch (RiseErrorException exc)
             {
                 this.TemperatureControlStability = TemperatureControlStability.Error;
-                var dialogBtns = new EDialogButton[] { EDialogButton.Ok, EDialogButton.Cancel };
+                var dialogBtns = new EDialogButton[] { EDialogButton.OK, EDialogButton.Cancel };
                 Action<EDialogButton> onClosed = (EDialogButton btn) =>
                 {
                     switch (btn)
                     {
                         // OK retries applying the controller. Cancel turns temperature control and
                         // status checks off before applying, which stops the controller.
-                        case EDialogButton.Ok:
+                        case EDialogButton.OK:
                             SetTemperatureControllerWithTryCatch();
                             break;
                         case EDialogButton.Cancel:
@@ -2244,9 +2243,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     }
                 };
                 Provider.Current.RaiseAlarm(
-                    EAlarmKind.Warning,
+                    EAlarmKind.Caution,
                     AlarmDefines.TEMPERATURE_CANNOT_CALCULATE_SAMPLE_TEMPERATURE,
-                    isModal: true, dialogBtns, onClosed: onClosed,
+                    showsOnModalDialog: true, dialogBtns, dialogResultCallback: onClosed,
                     exc.MsgArgs,
                     exc.ActArgs,
                     exc.CauseCommand);
@@ -2294,7 +2293,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
                     EDialogButton[] dialogBtns = new EDialogButton[1];
                     Provider.Current.RaiseAlarm(
-                        EAlarmKind.Warning,
+                        EAlarmKind.Caution,
                         AlarmDefines.EXCEPTION_NOT_DEFINED,
                         false, dialogBtns, null,
                         new string[] { rEx.Message });
@@ -2340,7 +2339,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 Provider.Current.WriteLog(new HandledException() { InnerException = rEx, Information = "Command error returned about CO2Unit" });
                 EDialogButton[] dialogBtns = new EDialogButton[1];
                 Provider.Current.RaiseAlarm(
-                    EAlarmKind.Warning,
+                    EAlarmKind.Caution,
                     AlarmDefines.EXCEPTION_NOT_DEFINED,
                     false, dialogBtns, null,
                     new string[] { rEx.Message });
@@ -2376,7 +2375,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 Provider.Current.WriteLog(new HandledException() { InnerException = rEx, Information = "Command error returned about Humidity Control Unit" });
                 EDialogButton[] dialogBtns = new EDialogButton[1];
                 Provider.Current.RaiseAlarm(
-                    EAlarmKind.Warning,
+                    EAlarmKind.Caution,
                     AlarmDefines.EXCEPTION_NOT_DEFINED,
                     false, dialogBtns, null,
                     new string[] { rEx.Message });
@@ -2600,13 +2599,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         Suspended,
     }
     #endregion
-
-    /// <summary> Which temperature the controller regulates: the sample's or the chamber's </summary>
-    public enum ETemperatureControlMode
-    {
-        Sample,
-        Chamber,
-    }
 
     public enum WaterPumpCheck
     {

@@ -12,6 +12,7 @@ using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
+using Welbetor.LS.ICM.OperationWindowICM.Converters;
 using Welbetor.LS.ICM.Util.Extensions;
 using Base = Welbetor.LS.ICM.Model.ViewModels;
 using System.ComponentModel;
@@ -553,7 +554,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                 FrameWorkService
                                     .Provider
                                     .Current
-                                    .RaiseAlarm(AlarmDefines.PFA_AL_30010,
+                                    .RaiseAlarm(AlarmDefines.CCVErrorManager_E_Interlocked,
                                                 true,
                                                 new[]
                                                 {
@@ -577,9 +578,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         {
                             // The interlock must not be Close and the measurement must be idle or
                             // initial. Only CQ-series machines offer this command.
-                            return MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Available
+                            return MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status == EEcquipmentStatus.Connected
                                 && MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.Status.IsIdelOrInitial()
-                                && MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status != EInterlockStatus.Close
+                                && MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status != EInterlockStatus.Cleared
                                 && MainViewModel.Current.EquipmentProvider.MachineType.IsCQSeries();
                         });
 
@@ -611,7 +612,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 string warningMessage = string.Empty;
                 var equipmentInformation = MainViewModel.Current.EquipmentProvider.AttachmentsInformation;
                 var additionalId = Convert.ToDecimal(((IHandlingDeviceFunctions)Device).Attchment.GetSampleRackType(SampleRackType.FBPosition));
-                var additional = equipmentInformation.GetAdditionalAttachment(additionalId);
+                // The rack reports an additional attachment's ID as a number (0: none), written with
+                // six digits as the stage's additional attachments are.
+                var additional = additionalId == 0 ? null : equipmentInformation.GeAdditionalAttachmentListFromID($"{additionalId:000000}");
 
                 CollectionAttachment block = null;
                 // When an additional attachment is present at the FB position, the block and
@@ -636,7 +639,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     optional = equipmentInformation.GetCollectionAttachment(microId, CollectionAttachmentType.MicroTray);
                 }
 
-                SetCollectionAttachment(attachment, additional, block, optional, warningMessage);
+                SetCollectionAttachment(attachment, additional, optional, block, warningMessage);
             }
             catch(Exception ex)
             {
@@ -675,8 +678,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // from the constructor, which calls UpdateEnvironmentControllerSetting.
             viewModel.CollectionAttachmentLoadingStatus.Status =
                     attachment is null && additional is null && optional is null && block is null ?
-                    EChamberLoadingStatus.Unloaded :
-                    EChamberLoadingStatus.Loaded;
+                    EChamjberLoadingStatus.Unloaded :
+                    EChamjberLoadingStatus.Loaded;
 
             if (!IsSame) UpdateEnvironmentController(attachment);
         }
@@ -860,7 +863,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     .Provider
                     .Current
                     .RaiseAlarm(
-                        EAlarmKind.Warning, AlarmDefines.PFA_AL_2005, true);
+                        EAlarmKind.Caution, AlarmDefines.PFA_AL_2005, true);
                 return;
             }
 
@@ -882,7 +885,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             bool WasteContainerNotExists = ((IHandlingDeviceFunctions)Device).Utility.GetDigitalSensorStatus(DigitalSensorID.DS6).ToBool();
             bool InterlockClosed =
-                    MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Close;
+                    MainViewModel.Current.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared;
             bool MaintenanceDoorOpened
                     = InterlockClosed && ((IHandlingDeviceFunctions)Device).Utility.GetDigitalSensorStatus(DigitalSensorID.DS15).ToBool();
             // The state is rebuilt from Safety on every poll, so a flag whose condition has

@@ -314,7 +314,33 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.MenuCommands.AppModel = model;
             this.MenuCommands.MeasurementViewModel = this.MeasurementViewModel;
             this.MenuCommands.ZRangeViewModel = this.ZRangeViewModel;
+            this.InitializeTargetSearch(model.TargetSearchMeasurementProvider, context);
             this.UpdateWindowTitle();
+        }
+
+        /// <summary>
+        /// The target search runs its passes through the menu's protocol load and the recording
+        /// commands; its setting window, progress and commands follow it.
+        /// </summary>
+        private void InitializeTargetSearch(TargetSearchProvider targetSearch, MeasurementContextViewModel context)
+        {
+            targetSearch.ProtocolLoader = this.MenuCommands;
+            targetSearch.StartRecordingCommand = this.MainCommands.StartRecording;
+            targetSearch.StopRecordingCommand = this.MainCommands.StopRecording;
+            this.MainCommands.TargetSearchProtocolProvider = targetSearch.ProtocolProvider;
+            this.StatusNoticeViewModel.Initialize(targetSearch);
+
+            this.TargetSearchSettingControlViewModel.MeasurementViewModel = this.MeasurementViewModel;
+            this.TargetSearchSettingControlViewModel.MeasurementContextViewModel = context;
+            this.TargetSearchSettingControlViewModel.ProtocolLoadViewModel = this.ProtocolLoadViewModel;
+            this.TargetSearchSettingControlViewModel.Initialize(targetSearch.ProtocolProvider);
+
+            this.ProtocolCVViewModel.TargetSearchSettingControlViewModel = this.TargetSearchSettingControlViewModel;
+            this.ProtocolCVViewModel.TargetSearchProtocolLoadViewModel = this.TargetSearchProtocolLoadViewModel;
+            this.ProtocolCVViewModel.ProtocolLoadViewModel = this.ProtocolLoadViewModel;
+            this.ProtocolCVViewModel.ExperimentViewModel = this.ExperimentViewModel;
+            this.ProtocolCVViewModel.MeasurementContextViewModel = context;
+            this.ProtocolCVViewModel.TargetSearchProvider = targetSearch;
         }
 
         /// <summary>

@@ -104,10 +104,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public bool IsSequentialMode
         { 
-            get { return this.ProtocolOperationMode == EProtocolOperationMode.SequentialMode; }
+            get { return this.ProtocolOperationMode == EProtocolOperationMode.TargetSearch; }
             set 
             { 
-                var opMode = value ? EProtocolOperationMode.SequentialMode : EProtocolOperationMode.Normal;
+                var opMode = value ? EProtocolOperationMode.TargetSearch : EProtocolOperationMode.Normal;
                 MeasurementContextViewModel.ProtocolOperationMode.Status = opMode;
 
                 RaisePropertyChanged("IsSequentialMode");                
@@ -173,7 +173,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     this.targetSearchSettingWindow.Close();
                 }
             }
-            else if (e.NewValue == EProtocolOperationMode.SequentialMode)
+            else if (e.NewValue == EProtocolOperationMode.TargetSearch)
             {               
                 // Pushes the current experiment folder, user folder name and plate ID into the
                 // settings before the window can show them.
@@ -201,7 +201,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // Reopen only when no window exists, a close was recorded, and the mode is still
             // sequential. A switch to normal mode during the run keeps it closed.
-            if (this.targetSearchSettingWindow == null && reOpenTargetSearchSettingWindow && ProtocolOperationMode == EProtocolOperationMode.SequentialMode)
+            if (this.targetSearchSettingWindow == null && reOpenTargetSearchSettingWindow && ProtocolOperationMode == EProtocolOperationMode.TargetSearch)
             {
                 // WPF windows belong to the thread that created them, so creation goes through the
                 // STA thread.

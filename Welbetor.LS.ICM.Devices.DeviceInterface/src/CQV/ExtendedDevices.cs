@@ -77,7 +77,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface.CQV
     }
 
     /// <summary>システムユーティリティ(センサーとエラー)</summary>
-    public interface ISystemUtility
+    public interface ISystemUtility : IAirBubbleSensor
     {
         OnOff GetDigitalSensorState(DigitalSensor sensor);
         int GetErrorID(int index);
@@ -116,12 +116,12 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface.CQV
     }
 
     /// <summary>給水装置</summary>
-    public interface IWaterSupply
+    public interface IWaterSupply : IWaterSupplier
     {
     }
 
     /// <summary>電磁弁</summary>
-    public interface ISolenoidValve
+    public interface ISolenoidValve : IWaterLineValve
     {
     }
 

@@ -26,4 +26,13 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface.SS2K
 
     /// <summary>ペルチェの状態</summary>
     public enum PeltierStatus { HeatSinkOverheating }
+
+    /// <summary>冷却ファンの状態</summary>
+    public enum CoolingFanStatus { AbnormalEnd }
+
+    /// <summary>ディスペンサーの X 位置</summary>
+    public enum DispenserXPosition { FilterReplace }
+
+    /// <summary>ディスペンサーの Y 位置</summary>
+    public enum DispenserYPosition { FilterReplace }
 }

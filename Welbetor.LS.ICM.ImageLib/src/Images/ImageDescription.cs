@@ -41,6 +41,12 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary>ビニング</summary>
         public int BinningNumber { get; set; } = 1;
 
+        /// <summary>シェーディング画像: その曲面をどう当てはめたか(校正の解析の報告。それ以外は null)</summary>
+        public string ShadingAnalizerOutput { get; set; }
+
+        /// <summary>画素の形式(画像を作る側が設定する)</summary>
+        public System.Windows.Media.PixelFormat PixelFormat { get; set; }
+
         /// <summary>撮像したチャネル(モデルのチャネル)</summary>
         public object Channel { get; set; }
 

@@ -52,6 +52,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public static bool IsRightSlideJigID(string id) => id == ID_Right_Slide_Jig;
 
+        /// <summary> 治具の ID(装置がどれを読んでも、治具の使い方で ID が決まる) </summary>
+        public static bool IsJigID(string id) => IsCenterSlideJigID(id) || IsLeftDishJigID(id) || IsRightSlideJigID(id);
+
+        /// <summary>
+        /// 読んだ治具の ID と治具の使い方から、使う追加アタッチメントの ID を引く。
+        /// 治具として扱わない(NotJig)ときは読んだ ID のまま。
+        /// </summary>
+        public static readonly Dictionary<Tuple<string, JigModeType>, string> JigID_Dic =
+            new[] { ID_Center_Slide_Jig, ID_Left_Dish_Jig, ID_Right_Slide_Jig }
+            .SelectMany(jig => new[]
+            {
+                Tuple.Create(Tuple.Create(jig, JigModeType.Left_Dish), ID_Left_Dish_Jig),
+                Tuple.Create(Tuple.Create(jig, JigModeType.Center_Slide), ID_Center_Slide_Jig),
+                Tuple.Create(Tuple.Create(jig, JigModeType.Right_Slide), ID_Right_Slide_Jig),
+                Tuple.Create(Tuple.Create(jig, JigModeType.NotJig), jig),
+            })
+            .ToDictionary(pair => pair.Item1, pair => pair.Item2);
+
         /// <summary> 定義の版 </summary>
         private const string Version = "1.0";
 

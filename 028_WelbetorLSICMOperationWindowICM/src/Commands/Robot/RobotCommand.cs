@@ -2041,7 +2041,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         private Tuple<ReturnCodes, string> LoadTargetSearchProtocol(ProtocolFileInfo targetProtocol)
         {
             Tuple<ReturnCodes, string> commandResult = null;
-            if (ChangeProtocolOperationMode(TargetSearchAlone)
+            if (ChangeProtocolOperationMode(TargetSearch)
                 && MainViewModel.Current.MenuCommands.LoadTargetSearchProtocol.CanExecute(null))
             {
                 var before = MainViewModel.Current.SuppressMessageWindow;
@@ -2450,7 +2450,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         private Tuple<ReturnCodes, string> GetErrorTargetSearchMode()
         {
             Tuple<ReturnCodes, string> commandResult = null;
-            if (ProtocolOperationMode == TargetSearchAlone)
+            if (ProtocolOperationMode == TargetSearch)
             {
                 commandResult = new Tuple<ReturnCodes, string>(
                      ReturnCodes.Timeout

@@ -271,7 +271,7 @@ namespace Welbetor.LS.ICM.FrameWorkService
         /// <summary>
         /// 指定したコードの警報を通知する。
         /// </summary>
-        public void RaiseAlarm(EAlarmKind kind, AlarmDefines code, bool? showsOnModalDialog, EDialogButton[] dialogButtons, Action<EDialogButton> dialogResultCallback, string[] msgArgs, string[] actArgs, string causedCommand)
+        public void RaiseAlarm(EAlarmKind kind, AlarmDefines code, bool? showsOnModalDialog, EDialogButton[] dialogButtons = null, Action<EDialogButton> dialogResultCallback = null, string[] msgArgs = null, string[] actArgs = null, string causedCommand = null)
         {
             // If the code has no definition, the result depends on GetAlarmInfo. Reading
             // info.Title below throws when that result is null.

@@ -10,6 +10,8 @@ namespace Welbetor.LS.ICM.Model.Primitive
     {
         private T status;
 
+        private T previous;
+
         /// <summary>状態ごとの入退出通知</summary>
         private readonly Dictionary<T, StatusObject<T>> statusObjects = new Dictionary<T, StatusObject<T>>();
 
@@ -30,6 +32,7 @@ namespace Welbetor.LS.ICM.Model.Primitive
                     return;
                 }
                 var old = status;
+                previous = old;
                 status = value;
                 StatusObject<T> oldObject, newObject;
                 lock (statusObjects)
@@ -46,6 +49,14 @@ namespace Welbetor.LS.ICM.Model.Primitive
         /// <summary>
         /// 指定した状態に入ったとき、出たときを通知するオブジェクトを取得する(同じ状態には同じオブジェクトを返す)
         /// </summary>
+        /// <summary>
+        /// 最後に変わる前の状態に戻す(変わったことが無ければ既定値)。
+        /// </summary>
+        public void ReturnToHistory()
+        {
+            Status = previous;
+        }
+
         public StatusObject<T> GetStatusObject(T target)
         {
             lock (statusObjects)

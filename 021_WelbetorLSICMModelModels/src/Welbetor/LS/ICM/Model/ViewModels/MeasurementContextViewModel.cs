@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 
 using GalaSoft.MvvmLight;
@@ -7,6 +8,7 @@ using GalaSoft.MvvmLight;
 
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
+using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 
 using DataSchema = Welbetor.LS.ICM.Models.ModelData.Schema;
@@ -497,5 +499,82 @@ namespace Welbetor.LS.ICM.Model.ViewModels
             set => coverGlassChamberGasketType = value;
         }
         private DataSchema.EGasketType coverGlassChamberGasketType;
+
+        #region 回収側(ハンドリング装置)
+        /// <summary> 回収側のアタッチメントの読み込み状態 </summary>
+        public StatusManager<EChamjberLoadingStatus> CollectionAttachmentLoadingStatus { get; set; } = new StatusManager<EChamjberLoadingStatus> { Status = EChamjberLoadingStatus.Unloaded };
+
+        /// <summary> 回収側のアタッチメント </summary>
+        public CollectionAttachmentProvider CollectionAttachmentProvider { get; } = new CollectionAttachmentProvider();
+
+        private DataSchema.HandlingSampleContainer selectedCollectionSampleContainer;
+
+        /// <summary> 回収側で選んだ容器(無ければ null) </summary>
+        public DataSchema.HandlingSampleContainer SelectedCollectionSampleContainer
+        {
+            get => selectedCollectionSampleContainer;
+            set
+            {
+                selectedCollectionSampleContainer = value;
+                RaisePropertyChanged(nameof(SelectedCollectionSampleContainer));
+            }
+        }
+        #endregion
+
+        #region 扉
+        /// <summary>
+        /// インキュベータの扉(Door1)が動いた(前の位置、新しい位置)。
+        /// </summary>
+        public event Action<CoverDoorPosition, CoverDoorPosition> IncubatorDoorPositionChanged = (previous, current) => { };
+
+        /// <summary>
+        /// サンプルラックの扉が動いた(前の位置、新しい位置)。CoverDoorCh はインキュベータの扉だけを持つので、
+        /// このプログラムでは起きない。
+        /// </summary>
+        public event Action<CoverDoorPosition, CoverDoorPosition> SampleRackDoorPositionChanged = (previous, current) => { };
+
+        /// <summary> 扉ごとの最後に読んだ位置(最初は閉) </summary>
+        public Dictionary<CoverDoorCh, CoverDoorPosition> CoverDoorPositions { get; } =
+            ((CoverDoorCh[])Enum.GetValues(typeof(CoverDoorCh))).ToDictionary(ch => ch, ch => CoverDoorPosition.CLOSE_Position);
+
+        /// <summary>
+        /// 読んだ扉の位置を入れる。前に読んでから開いていた(history が Opened)なら、閉じていても一度開いたものとして知らせる。
+        /// </summary>
+        public void UpdateCoverDoorStatus(CoverDoorCh doorCh, CoverDoorPosition position, DoorHistory history)
+        {
+            var previous = CoverDoorPositions[doorCh];
+            if (history == DoorHistory.Opened && previous == CoverDoorPosition.CLOSE_Position && position == CoverDoorPosition.CLOSE_Position)
+            {
+                RaiseDoorPositionChanged(doorCh, previous, CoverDoorPosition.OPEN_Position);
+                previous = CoverDoorPosition.OPEN_Position;
+            }
+            CoverDoorPositions[doorCh] = position;
+            if (previous != position)
+            {
+                RaiseDoorPositionChanged(doorCh, previous, position);
+            }
+        }
+
+        /// <summary> 読んだすべての扉の位置(と履歴)を入れる </summary>
+        public void UpdateCoverDoorStatus(Dictionary<CoverDoorCh, Tuple<CoverDoorPosition, DoorHistory>> positions)
+        {
+            foreach (var position in positions)
+            {
+                UpdateCoverDoorStatus(position.Key, position.Value.Item1, position.Value.Item2);
+            }
+        }
+
+        private void RaiseDoorPositionChanged(CoverDoorCh doorCh, CoverDoorPosition previous, CoverDoorPosition current)
+        {
+            if (doorCh == CoverDoorCh.Door1)
+            {
+                IncubatorDoorPositionChanged(previous, current);
+            }
+            else
+            {
+                SampleRackDoorPositionChanged(previous, current);
+            }
+        }
+        #endregion
     }
 }
