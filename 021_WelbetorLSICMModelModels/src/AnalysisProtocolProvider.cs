@@ -40,7 +40,7 @@ namespace Welbetor.LS.ICM.Model.Models
         /// </summary>
         public static AnalysisProtocol GetDefaultAnalysisProtocol(int channelNumber)
         {
-            var detect = new ObjectDetectSetting { Name = Default_Object_Name, Caption = Default_Object_Name, RefChannel = channelNumber };
+            var detect = new ObjectDetectSetting { Name = Default_Object_Name, Caption = Default_Object_Name, ReferenceChannel = channelNumber };
             var protocol = new AnalysisProtocol { DoAnalyze = true };
             protocol.ObjectDetectSettingList.Add(detect);
             string linkName = AnalysisProtocolNameManager.GetLinkTreeName(protocol);
@@ -76,9 +76,9 @@ namespace Welbetor.LS.ICM.Model.Models
         {
             var usable = GetCanUseChannel(protocol.ImagingProtocol).Select(ch => ch.Number).ToList();
             int first = usable.Count > 0 ? usable[0] : 1;
-            foreach (var detect in protocol.AnalysisProtocol.ObjectDetectSettingList.Where(d => !usable.Contains(d.RefChannel)))
+            foreach (var detect in protocol.AnalysisProtocol.ObjectDetectSettingList.Where(d => !usable.Contains(d.ReferenceChannel)))
             {
-                detect.RefChannel = first;
+                detect.ReferenceChannel = first;
             }
             foreach (var target in protocol.AnalysisProtocol.FeatureSetting?.FeatureTargetList
                 ?? Enumerable.Empty<FeatureTarget>())
@@ -147,10 +147,10 @@ namespace Welbetor.LS.ICM.Model.Models
 
             var usable = AnalysisProtocolProvider.GetCanUseChannel(protocol.ImagingProtocol).Select(ch => ch.Number).ToList();
             var objectNames = analysis.ObjectDetectSettingList.Select(d => d.Name).ToList();
-            var badChannel = analysis.ObjectDetectSettingList.FirstOrDefault(d => !usable.Contains(d.RefChannel));
+            var badChannel = analysis.ObjectDetectSettingList.FirstOrDefault(d => !usable.Contains(d.ReferenceChannel));
             if (badChannel != null)
             {
-                exception = new InvalidOperationException("Object [" + badChannel.Name + "] refers to channel " + badChannel.RefChannel + ", which is not imaged.");
+                exception = new InvalidOperationException("Object [" + badChannel.Name + "] refers to channel " + badChannel.ReferenceChannel + ", which is not imaged.");
                 return false;
             }
 

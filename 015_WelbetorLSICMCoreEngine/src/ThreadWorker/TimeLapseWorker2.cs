@@ -425,7 +425,8 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
         void TimelapseThread_DoWork(object sender, DoWorkEventArgs e)
         {
             Job job = e.Argument as Job;
-            Thread.CurrentThread.Name="TimeLapseWorker-" + job.JobName;
+            // A pool thread keeps the name of an earlier job, and a name can be set only once.
+            if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name="TimeLapseWorker-" + job.JobName;
 
             BackgroundWorker ba = sender as BackgroundWorker;
             int count = 0;

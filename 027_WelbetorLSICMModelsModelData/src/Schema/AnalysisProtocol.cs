@@ -119,7 +119,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public string Caption { get; set; }
 
         /// <summary>検出に使うチャネルの番号</summary>
-        public int RefChannel { get; set; } = 1;
+        public int ReferenceChannel { get; set; } = 1;
     }
 
     /// <summary>

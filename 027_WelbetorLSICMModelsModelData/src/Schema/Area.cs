@@ -75,7 +75,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new Area
             {
                 BottomAbs_um = (decimal?)element.Attribute(ns + "BottomAbs_um"),
-                Fields = element.Elements(ns + Field.Element_Name).Select(Field.GetInstance).ToList(),
+                Fields = element.Elements(ns + nameof(Fields)).Elements(ns + Field.Element_Name).Select(Field.GetInstance).ToList(),
             };
         }
 
@@ -87,7 +87,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + "BottomAbs_um", this.BottomAbs_um);
-            element.Add(this.Fields.Select(f => f.GetElement()));
+            element.Add(new XElement(ns + nameof(Fields), this.Fields.Select(f => f.GetElement())));
             return element;
         }
 

@@ -84,7 +84,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 Column = (int)element.Attribute(ns + nameof(Column)),
                 IsEnabled = (bool?)element.Attribute(ns + nameof(IsEnabled)) ?? true,
                 IsIgnore = (bool?)element.Attribute(ns + nameof(IsIgnore)) ?? false,
-                Areas = element.Elements(ns + Area.Element_Name).Select(Area.GetInstance).ToList(),
+                Areas = element.Elements(ns + nameof(Areas)).Elements(ns + Area.Element_Name).Select(Area.GetInstance).ToList(),
                 UniqueID = (int?)element.Attribute(ns + nameof(UniqueID)) ?? 0,
                 IsAnalysis = (bool?)element.Attribute(ns + nameof(IsAnalysis)) ?? false,
                 CenterCoord = element.Attribute(ns + "CenterX") == null ? null
@@ -111,7 +111,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 element.SetAttributeValue(ns + "CenterX", this.CenterCoord.X);
                 element.SetAttributeValue(ns + "CenterY", this.CenterCoord.Y);
             }
-            element.Add(this.Areas.Select(a => a.GetElement()));
+            element.Add(new XElement(ns + nameof(Areas), this.Areas.Select(a => a.GetElement())));
             return element;
         }
 

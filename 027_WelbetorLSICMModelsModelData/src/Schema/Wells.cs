@@ -16,7 +16,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public const string Element_Name = "Wells";
 
         /// <summary> 共通設定の要素名 </summary>
-        public const string SameSetting_Element_Name = "SameSetting";
+        public const string SameSetting_Element_Name = "SameSettingWell";
 
         /// <summary> 全ウェルで同じエリア設定(SameSetting)を使うかどうか </summary>
         public bool UsesSameSettingParWell { get; set; }

@@ -336,7 +336,8 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker.R104
         {
             // Each pass of the outer loop runs the job at the current index; the loop ends only by
             // break after the last job or on cancellation, or by returning on an exception.
-            Thread.CurrentThread.Name = "LiveRecordingWorker";
+            // A pool thread keeps the name of an earlier run, and a name can be set only once.
+            if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "LiveRecordingWorker";
             #region new
             while (true)
             {

@@ -13,7 +13,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
     /// <summary>
     /// 試料容器・アタッチメント定義の XML 入出力。公開の読み書き可能なプロパティ
-    /// (<see cref="XmlIgnoreAttribute"/> を除く)を、単純型は属性、クラスは子要素、リストは項目要素として書く。
+    /// (<see cref="XmlIgnoreAttribute"/> を除く)を、単純型は属性、クラスは子要素、リストは項目要素(クラスは型名、単純型は Item。
+    /// プロパティ名が項目の型名と同じリストは包む要素なしで並べる)として書く。
     /// 宣言型と実際の型が異なるときは Type 属性に型名を書き、読込時にその型で生成する。
     /// </summary>
     internal static class SchemaObjectIO
@@ -49,13 +50,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 }
                 else if (GetItemType(propertyType) is Type itemType)
                 {
-                    var list = new XElement(ns + property.Name);
+                    string itemName = ItemName(itemType);
+                    var list = property.Name == itemName ? element : new XElement(ns + property.Name);
                     foreach (object item in (IEnumerable)value)
                     {
-                        list.Add(IsSimple(itemType) ? new XElement(ns + ItemElement, ToText(item)) : ToElement(item, ItemElement, itemType));
+                        list.Add(IsSimple(itemType) ? new XElement(ns + itemName, ToText(item)) : ToElement(item, itemName, itemType));
                     }
 
-                    element.Add(list);
+                    if (list != element)
+                    {
+                        element.Add(list);
+                    }
                 }
                 else
                 {
@@ -90,16 +95,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                     continue;
                 }
 
-                XElement child = element.Element(ns + property.Name);
+                Type itemType = GetItemType(propertyType);
+                XElement child = itemType != null && property.Name == ItemName(itemType) ? element : element.Element(ns + property.Name);
                 if (child == null)
                 {
                     continue;
                 }
 
-                if (GetItemType(propertyType) is Type itemType)
+                if (itemType != null)
                 {
                     IList items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
-                    foreach (XElement itemElement in child.Elements(ns + ItemElement))
+                    foreach (XElement itemElement in child.Elements(ns + ItemName(itemType)))
                     {
                         items.Add(IsSimple(itemType) ? FromText(itemElement.Value, itemType) : FromElement(itemElement, itemType));
                     }
@@ -131,6 +137,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 .Where(p => !p.IsDefined(typeof(XmlIgnoreAttribute), true))
                 .GroupBy(p => p.Name)
                 .Select(g => g.First());
+        }
+
+        /// <summary>
+        /// リストの項目要素の名前: クラスは型名、単純型は Item。
+        /// </summary>
+        private static string ItemName(Type itemType)
+        {
+            return IsSimple(itemType) ? ItemElement : itemType.Name;
         }
 
         private static Type GetItemType(Type type)
