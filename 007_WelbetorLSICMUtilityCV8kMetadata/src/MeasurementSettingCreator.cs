@@ -19,7 +19,7 @@ namespace Welbetor.LS.ICM.Utility.CV8kMetadataCreator
   /// <summary>
   /// 測定設定生成.
   /// </summary>
-  internal class MeasurementSettingCreator
+  public class MeasurementSettingCreator
   {
         #region private static fields
 
