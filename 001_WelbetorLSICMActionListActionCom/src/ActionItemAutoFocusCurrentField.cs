@@ -5,8 +5,6 @@ using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Devices.DeviceManager;
-using Welbetor.LS.ICM.ActionList.Processors;
-using Welbetor.LS.ICM.Model.Devices;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
@@ -257,7 +255,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 double edgeY = (double)wellHandling.WellBottomHeight_mm * 1000.0 / 2.0;
 
                 bool isOut = false;
-                if (wellHandling.WellShape == ShapeType.Circle)
+                if (wellHandling.WellShape == ShapeType.Round)
                 {
                     if ((Math.Pow((double)currentField.X, 2) + Math.Pow((double)currentField.Y, 2)) > Math.Pow(edge, 2))
                         isOut = true;
@@ -294,7 +292,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                             this.previeosField = currentField;
 
                             double moveDistance = ((double)AutoFocusRetry.MoveInnerDistance) * 1000;
-                            if (wellHandling.WellShape == ShapeType.Circle)
+                            if (wellHandling.WellShape == ShapeType.Round)
                             {
                                 // Projects the field radially onto a circle MoveInnerDistance
                                 // inside the well wall, keeping its direction from the centre. A
@@ -460,7 +458,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             SampleContainer sampleContainer = this.MeasurementContextViewModel.SelectedSampleContainer;
             // Without a laser, or with AF disabled, the result is a synthetic failure so the
             // teaching position is used.
-            bool isUseLaserAF = sampleContainer.LaserAFDetectType != LaserAFDetectType.NoAFLaser && UseAF;
+            bool isUseLaserAF = sampleContainer.LaserAFDetectType != LaserAFDetectType.Nothing && UseAF;
             if (isUseLaserAF)
             {
                 afPeaks = this.AFProcess(ref isReliable, currentField, out doneRetry);
@@ -524,7 +522,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
 
             decimal? cgThick;
             // Glass thickness is only measured for a successful AF on a non-top target surface.
-            if (!isAFSuccess || !this.MeasureWithGlassThick || afPeaks.TergetSurface == ESurface.Top)
+            if (!isAFSuccess || !this.MeasureWithGlassThick || afPeaks.TergetSurface == ESurface.Medium_Air)
             {
                 cgThick = null;
             }
@@ -657,7 +655,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             {
                 case ImmersionType.Oil:
                 case ImmersionType.Glycerin:
-                case ImmersionType.SiliconOil:
+                case ImmersionType.Silicone:
                     return true;
             }
             return false;

@@ -6,20 +6,14 @@ using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.FrameWorkService.DataAccess;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 
 
-using Welbetor.LS.ICM.Contracts.ServiceStrage;
-using Welbetor.LS.ICM.Contracts.LMILog;
-using Welbetor.LS.ICM.ActionList.ActionServiceContracts;
-using Welbetor.LS.ICM.ActionList.ActionServiceInstances;
 using Welbetor.LS.ICM.Models.ModelData;
 
 
 
 using System.Resources;
-using Welbetor.LS.ICM.Resources;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.R104;
 
@@ -263,7 +257,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 BeamModel.Beams[targetChannel.LightSource.LightSourceIndex].Power = targetChannel.LightSource.Power;
             }
             //BF
-            else if (targetChannel.LightSource.Type == LightSourceType.BF)
+            else if (targetChannel.LightSource.Type == LightSourceType.Lamp)
             {
                 try
                 {

@@ -7,10 +7,6 @@ using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Model.Primitive;
 
 
-using Welbetor.LS.ICM.Contracts.ServiceStrage;
-using Welbetor.LS.ICM.Contracts.LMILog;
-using Welbetor.LS.ICM.ActionList.ActionServiceContracts;
-using Welbetor.LS.ICM.ActionList.ActionServiceInstances;
 using Welbetor.LS.ICM.Models.ModelData;
 
 
@@ -18,7 +14,6 @@ using Welbetor.LS.ICM.Models.ModelData;
 
 
 
-using Welbetor.LS.ICM.Resources;
 
 namespace Welbetor.LS.ICM.ActionList.ActionComponents
 {
@@ -231,7 +226,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 //異常がなかったら、現在設定値を保存
                 BeamModel.Beams[targetChannel.LightSource.LightSourceIndex].UnderEmission = IsOpen;
             }
-            else if (targetChannel.LightSource.Type == LightSourceType.BF)
+            else if (targetChannel.LightSource.Type == LightSourceType.Lamp)
             {
                 try
                 {

@@ -8,16 +8,11 @@ using Welbetor.LS.ICM.Devices.DevicesCommunication;
 
 using Welbetor.LS.ICM.Models.ModelData;
 
-using Welbetor.LS.ICM.Contracts.ServiceStrage;
-using Welbetor.LS.ICM.Contracts.LMILog;
-using Welbetor.LS.ICM.ActionList.ActionServiceContracts;
-using Welbetor.LS.ICM.ActionList.ActionServiceInstances;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 
 
 
 
-using Welbetor.LS.ICM.Resources;
 
 namespace Welbetor.LS.ICM.ActionList.ActionComponents
 {

@@ -5,13 +5,8 @@ using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
-using Welbetor.LS.ICM.FrameWorkService.DataAccess;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
-using Welbetor.LS.ICM.Contracts.ServiceStrage;
-using Welbetor.LS.ICM.Contracts.LMILog;
-using Welbetor.LS.ICM.ActionList.ActionServiceContracts;
-using Welbetor.LS.ICM.ActionList.ActionServiceInstances;
 using Welbetor.LS.ICM.Models.ModelData;
 
 
@@ -20,7 +15,6 @@ using Welbetor.LS.ICM.Models.ModelData;
 
 
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Resources;
 
 namespace Welbetor.LS.ICM.ActionList.ActionComponents
 {
@@ -327,7 +321,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             }
 
             FieldStageWrap.WellCenterOffset_mm = wafsi.Well.CenterCoord;
-            if (WAFSiManage.MeasurementSetting.FocusSetting.AFFocusLocation == FocusLocationType.Field)
+            if (WAFSiManage.MeasurementSetting.FocusSetting.AFFocusLocation == FocusLocationType.EveryField)
             {
                 if (WAFSiManage.MeasurementSetting.FocusSetting.IsUseAF == true)
                 {

@@ -2,17 +2,12 @@ using System;
 
 using Welbetor.LS.ICM.Models.ModelData;
 
-using Welbetor.LS.ICM.Contracts.ServiceStrage;
-using Welbetor.LS.ICM.Contracts.LMILog;
-using Welbetor.LS.ICM.ActionList.ActionServiceContracts;
-using Welbetor.LS.ICM.ActionList.ActionServiceInstances;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 
 
 
 
-using Welbetor.LS.ICM.Resources;
 
 
 

@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
         /// <summary>
         /// モードの設定
         /// </summary>
-        public ESaveMemoryMode Mode { get; set; } = ESaveMemoryMode.Lens;
+        public ESaveMemoryMode Mode { get; set; } = ESaveMemoryMode.LaserThresh;
 
         /// <summary>
         /// 温調ユニット搭載ユニットかどうか
@@ -80,7 +80,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                     {
                         var pidController = new PIDController()
                         {
-                            DeviceType = EPIDControlDeviceType.Temperature,
+                            DeviceType = EPIDControlDeviceType.SSR,
                             Ch = i,
                             ControlOn = this.DeviceTemperature.GetSSRControlOn(i),
                             TargetTemperature_degree = (decimal)DeviceTemperature.GetSSRTargetTemperature(i),
@@ -151,10 +151,10 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 // saves the reloaded memory as it stands.
                 switch (this.Mode)
                 {
-                    case ESaveMemoryMode.MechanicalOrigin:
+                    case ESaveMemoryMode.LensTeachPosPulse:
                         saveMechOrigin();
                         break;
-                    case ESaveMemoryMode.Lens:
+                    case ESaveMemoryMode.LaserThresh:
                         saveLaser();
                         break;
                 }

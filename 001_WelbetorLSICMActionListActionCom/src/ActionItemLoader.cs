@@ -138,9 +138,9 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 // Abort some other way.
                 Provider.Current.RaiseAlarm(
                         (AlarmDefines)code,
-                        isTopmost:true,
-                        buttons: new[] { EDialogButton.Retry },
-                        responseAction: (btn) =>
+                        showsOnModalDialog: true,
+                        dialogButtons: new[] { EDialogButton.Retry },
+                        dialogResultCallback: (btn) =>
                         {
                             switch (btn)
                             {

@@ -240,7 +240,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 {
                     Sample = ESampleKindAs.ThickGlass,
                     LensImmersion = ImmersionType.Dry,
-                    Surface = ESurface.BetweenSampleAndCoverGlass,
+                    Surface = ESurface.GlassUpper,
                     PeakN = 2,
                     PeakDetectionMode = EPeakDetectionMode.MaxPeak,
                 };
@@ -283,7 +283,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
 
                 Provider.Current.WriteLog(new Welbetor.LS.ICM.FrameWorkService.ComLog()
                 {
-                    Direction = Welbetor.LS.ICM.FrameWorkService.ComLog.EDirection.Rx,
+                    Direction = Welbetor.LS.ICM.FrameWorkService.ComLog.EDirection.Receive,
                     TimeStamp = DateTime.Now,
                     Message = logMessage
                 });

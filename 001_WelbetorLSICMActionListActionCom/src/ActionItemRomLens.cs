@@ -90,7 +90,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                         // A device error raises an error naming the lens and moves on to the next
                         // lens without stopping the loop.
                         Provider.Current.RaiseError(
-                            ErrorCodes.E_LENS_OFFSET_FROM_MECHANICAL_ORIGIN_ERROR,
+                            AlarmDefines.LENS_ROM_INITIALIZ_EERROR,
                             true, null, null, new string[] { "#" + lens.ID.ToString() + "  '" +
                                 lens.ProductInformation.Name + "'" }, null, rdbce.Message);
                     }

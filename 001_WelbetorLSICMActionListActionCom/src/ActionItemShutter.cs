@@ -196,7 +196,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
 					throw e;
 				}
 			}
-			else if ( LightSourceType.SetTrans == ( LightSourceType )channel.LightSource.Type )
+			else if ( LightSourceType.Lamp == ( LightSourceType )channel.LightSource.Type )
 			{
 				try
 				{

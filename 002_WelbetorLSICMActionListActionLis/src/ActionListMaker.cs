@@ -616,9 +616,9 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
             if (recordingMode == ERecordingMode.DensityMapRecording || recordingMode == ERecordingMode.DensityMapPreview || recordingMode == ERecordingMode.Snap)
             {
                 var isAF = this.EquipmentProvider.OptionUnits.IsAutoFocusUnit && !this.MeasurementContextViewModel.SkipsAutoFocus && !canNotDetectAFPeek
-                    && mes.FocusSetting.AFFocusLocation == FocusLocationType.Area;
+                    && mes.FocusSetting.AFFocusLocation == FocusLocationType.CenterArea;
 
-                var isSF = this.EquipmentProvider.OptionUnits.IsAutoFocusUnit && mes.FocusSetting.IsSoftFocusEnabled && mes.FocusSetting.SFParameter.SFFocusLocation == FocusLocationType.Area;
+                var isSF = this.EquipmentProvider.OptionUnits.IsAutoFocusUnit && mes.FocusSetting.IsSoftFocusEnabled && mes.FocusSetting.SFParameter.SFFocusLocation == FocusLocationType.CenterArea;
 
                 if (isAF || isSF)
                 {

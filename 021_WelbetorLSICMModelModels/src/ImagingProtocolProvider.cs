@@ -60,13 +60,14 @@ namespace Welbetor.LS.ICM.Model.Models
         /// ContainsKey first and throws NotSupportedException for a mode with no entry, so a new
         /// EChannelZStackMode value needs an entry here.
         /// </summary>
-        private Dictionary<EChannelZStackMode, Func<Channel, ZSetting, int[]>> GetChannelZIndexesDic
+        public static Dictionary<EChannelZStackMode, Func<Channel, ZSetting, int[]>> GetChannelZIndexesDic
             = new Dictionary<EChannelZStackMode, Func<Channel, ZSetting, int[]>>
             {
                 [EChannelZStackMode.All] = (c, zr) => Enumerable.Range(1, zr.Slices).ToArray(),
                 [EChannelZStackMode.Center1] = (c, zr) => NumericSequence.GetCenter1(zr.Slices),
                 [EChannelZStackMode.NSlices] = (c, zr) => NumericSequence.GetExpressedSequence(zr.Slices, c.ZParameter.ZSliceNumber),
-                [EChannelZStackMode.CenterNSlices] = (c, zr) => NumericSequence.GetCenterNSequence(zr.Slices, c.ZParameter.ZSliceNumber)
+                [EChannelZStackMode.CenterNSlices] = (c, zr) => NumericSequence.GetCenterNSequence(zr.Slices, c.ZParameter.ZSliceNumber),
+                [EChannelZStackMode.OneImageAtBottom] = (c, zr) => new[] { 1 },
 
             };
 

@@ -27,6 +27,11 @@ namespace Welbetor.LS.ICM.Devices.DeviceCV1k
             return QueryInt("CSU_MS", 1);
         }
 
+        public void SetMS(int speed_rpm)
+        {
+            Write("CSU_MS", 1, speed_rpm);
+        }
+
         public void Run()
         {
             Write("CSU_RUN", 1, 1);

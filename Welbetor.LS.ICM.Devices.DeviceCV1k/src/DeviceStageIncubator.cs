@@ -30,5 +30,15 @@ namespace Welbetor.LS.ICM.Devices.DeviceCV1k
         {
             return QueryInt("SI_PUMPON", 1);
         }
+
+        public void SetMFCTarget(int value)
+        {
+            Write("SI_MFCTRGT", 1, value);
+        }
+
+        public void SetCo2Target(float co2)
+        {
+            Write("SI_CO2TRGT", 1, co2.ToString(CultureInfo.InvariantCulture));
+        }
     }
 }

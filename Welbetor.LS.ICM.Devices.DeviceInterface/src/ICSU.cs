@@ -11,6 +11,11 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         int GetMS();
 
         /// <summary>
+        /// ディスクの回転数[rpm]を設定する。
+        /// </summary>
+        void SetMS(int speed_rpm);
+
+        /// <summary>
         /// ディスクの回転を始める。
         /// </summary>
         void Run();

@@ -19,5 +19,15 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         /// ポンプの状態(0 停止、1 運転)を読む。
         /// </summary>
         int GetPumpOn();
+
+        /// <summary>
+        /// CO2 ガス流量(マスフローコントローラの目標値)を設定する。
+        /// </summary>
+        void SetMFCTarget(int value);
+
+        /// <summary>
+        /// CO2 濃度の目標値[%]を設定する。
+        /// </summary>
+        void SetCo2Target(float co2);
     }
 }

@@ -23,6 +23,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public string[] AFDisableLensNameList { get; set; } = new string[0];
 
         /// <summary>
+        /// AF パラメータの上下限(ファイルに無ければ既定値)
+        /// </summary>
+        public AutoFocusParameterLimit Limit { get; set; } = new AutoFocusParameterLimit();
+
+        /// <summary>
         /// ファイルから読み込みます。
         /// </summary>
         public static AutoFocusParameterList Load(string path)
@@ -34,6 +39,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             if (disabled != null)
             {
                 list.AFDisableLensNameList = disabled.Elements(ns + "Name").Select(e => e.Value).ToArray();
+            }
+            XElement limit = element.Element(ns + nameof(Limit));
+            if (limit != null)
+            {
+                list.Limit = (AutoFocusParameterLimit)SchemaObjectIO.FromElement(limit, typeof(AutoFocusParameterLimit));
             }
             list.AddRange(element.Elements(ns + Item_Element_Name)
                 .Select(e => (AutoFocusParameter)SchemaObjectIO.FromElement(e, typeof(AutoFocusParameter))));
@@ -48,6 +58,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             var element = new XElement(ns + Element_Name,
                 new XElement(ns + nameof(AFDisableLensNameList), (AFDisableLensNameList ?? new string[0]).Select(n => new XElement(ns + "Name", n))),
+                SchemaObjectIO.ToElement(this.Limit, nameof(Limit), typeof(AutoFocusParameterLimit)),
                 this.Select(p => SchemaObjectIO.ToElement(p, Item_Element_Name, typeof(AutoFocusParameter))));
             ICMSchemaUtil.Save(path, element);
         }
@@ -59,6 +70,27 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             return new AutoFocusParameterList();
         }
+    }
+
+    /// <summary>
+    /// AF パラメータの上下限
+    /// </summary>
+    [Serializable]
+    public class AutoFocusParameterLimit
+    {
+        /// <summary> AF のゲイン(既定 0 から 3) </summary>
+        public AutoFocusParameterRange GAINLimit { get; set; } = new AutoFocusParameterRange { Min = 0, Max = 3 };
+    }
+
+    /// <summary>
+    /// AF パラメータの範囲
+    /// </summary>
+    [Serializable]
+    public class AutoFocusParameterRange
+    {
+        public int Min { get; set; }
+
+        public int Max { get; set; }
     }
 
     /// <summary>

@@ -193,6 +193,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         NSlices     = 2,
         /// <summary>Center位置からN枚スライスを選択。</summary>
         CenterNSlices = 3,
+        /// <summary>ボトム位置の 1 枚のみ選択(ソフトフォーカスのチャンネル)。</summary>
+        OneImageAtBottom = 4,
     }
 
     /// <summary>
@@ -656,6 +658,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Glycerin = 3,
         /// <summary>シリコーン：4</summary>
         Silicone = 4,
+        /// <summary>P1000</summary>
+        P1000 = 5,
     }
 
 #pragma warning disable 1591
@@ -734,6 +738,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Widefield = 9,
         /// <summary>Observation channel (the channel flat-field correction applies to).</summary>
         Observation = 10,
+        /// <summary>画像(シェーディング補正の対象)</summary>
+        Image = 11,
+        /// <summary>最小値投影</summary>
+        Min = 12,
+        /// <summary>時間方向の最小値投影</summary>
+        TemporalMin = 13,
     }
     /// <summary>
     /// Node タイプ

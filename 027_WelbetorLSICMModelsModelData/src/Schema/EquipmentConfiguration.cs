@@ -75,6 +75,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 搭載しているピンホールディスク </summary>
         public List<PinholeDisk> PinholeDisks { get; set; } = new List<PinholeDisk>();
 
+        /// <summary> 装置の製品情報(機種名 ModelType、ファイルに無ければ空) </summary>
+        public ProductInformation ProductInformation { get; set; } = new ProductInformation();
+
         /// <summary> モーターの仕様(ファイルに無ければ既定値) </summary>
         public MotorsSpecification MotorsSpecification { get; set; } = MotorsSpecification.GenDefault();
 
@@ -118,6 +121,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 OptionUnitsCV1000 = GetOptional<OptionUnitsCV1000>(element, OptionUnitsCV1000.Element_Name),
                 MotorsSpecification = GetOptional<MotorsSpecification>(element, MotorsSpecification.Element_Name) ?? MotorsSpecification.GenDefault(),
                 MachineType = (EMachineType?)(int?)element.Attribute(ns + nameof(MachineType)) ?? EMachineType.ICM,
+                ProductInformation = element.Element(ns + ProductInformation.Element_Name) is XElement product ? ProductInformation.GetInstance(product) : new ProductInformation(),
                 ObjectiveLenses = element.Element(ns + ObjectiveLenses_Element_Name)?.Elements(ns + ObjectiveLens.Element_Name).Select(ObjectiveLens.GetInstance).ToList()
                     ?? new List<ObjectiveLens>(),
                 PinholeDisks = element.Element(ns + nameof(PinholeDisks))?.Elements(ns + nameof(PinholeDisk))
@@ -139,6 +143,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + "StructVersion", this.StructVersion);
             element.SetAttributeValue(ns + nameof(MachineType), (int)this.MachineType);
             element.Add(this.FileInformation.GetElement("FileInformation"));
+            if (this.ProductInformation.Name != null)
+            {
+                element.Add(this.ProductInformation.GetElement());
+            }
             element.Add(this.LightSourceList.GetElement());
             XElement filters = this.EmissionFilters.GetElement();
             filters.Name = ns + EmissionFilters_Element_Name;
@@ -191,6 +199,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 LightSourceList = new LightSourceList { Laser.GenDefault_405nm(), Laser.GenDefault_488nm(), Laser.GenDefault_561nm(), Laser.GenDefault_640nm() },
                 EmissionFilters = new EmissionFilterList { EmissionFilter.GenDefault_BP525_50() },
                 OptionUnitsICM = new OptionUnitsICM { IsTemperatureControlUnit = true, IsAutoFocusUnit = true },
+                ProductInformation = new ProductInformation { Name = "ICM", ModelType = "ICM" },
                 ObjectiveLenses = new List<ObjectiveLens> { ObjectiveLens.GenDefault_UPLSAPO10X2() },
             };
         }
@@ -212,6 +221,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             config.MachineType = EMachineType.CV1000;
             config.OptionUnitsICM = null;
             config.OptionUnitsCV1000 = new OptionUnitsCV1000 { IsTemperatureControlUnit = true };
+            config.ProductInformation = new ProductInformation { Name = "CV1000", ModelType = "CV1000" };
             return config;
         }
     }

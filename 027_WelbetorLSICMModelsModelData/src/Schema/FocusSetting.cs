@@ -19,8 +19,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ソフトウェアフォーカスのパラメータ </summary>
         public SFParameter SFParameter { get; set; } = new SFParameter();
 
+        /// <summary> レーザー AF を使うかどうか </summary>
+        public bool IsUseAF { get; set; }
+
+        /// <summary> AF 済みの視野でも、視野が変わるたびに AF し直すかどうか </summary>
+        public bool IsAutoFocusEnabled { get; set; }
+
+        /// <summary> AF を行う場所 </summary>
+        public FocusLocationType AFFocusLocation { get; set; } = FocusLocationType.EveryField;
+
         /// <summary>
-        /// xmlからインスタンスを生成する(すべて必須)
+        /// xmlからインスタンスを生成する(IsUseAF, IsAutoFocusEnabled, AFFocusLocation は省略可、他は必須)
         /// </summary>
         public static FocusSetting GetInstance(XElement element)
         {
@@ -29,6 +38,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 IsSoftFocusEnabled = (bool)element.Attribute(ns + nameof(IsSoftFocusEnabled)),
                 SFParameter = SFParameter.GetInstance(element.Element(ns + SFParameter.Element_Name)),
+                IsUseAF = (bool?)element.Attribute(ns + nameof(IsUseAF)) ?? false,
+                IsAutoFocusEnabled = (bool?)element.Attribute(ns + nameof(IsAutoFocusEnabled)) ?? false,
+                AFFocusLocation = element.Attribute(ns + nameof(AFFocusLocation)) is XAttribute location
+                    ? (FocusLocationType)Enum.Parse(typeof(FocusLocationType), location.Value) : FocusLocationType.EveryField,
             };
         }
 
@@ -40,6 +53,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(IsSoftFocusEnabled), this.IsSoftFocusEnabled);
+            element.SetAttributeValue(ns + nameof(IsUseAF), this.IsUseAF);
+            element.SetAttributeValue(ns + nameof(IsAutoFocusEnabled), this.IsAutoFocusEnabled);
+            element.SetAttributeValue(ns + nameof(AFFocusLocation), this.AFFocusLocation);
             element.Add(this.SFParameter.GetElement());
             return element;
         }

@@ -32,6 +32,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 出力校正(LaserCalibrationList から設定し、装置構成ファイルには書かない) </summary>
         public PowerCalibrationSetting PowerCalibrationSetting { get; set; }
 
+        /// <summary> 出力を位置で設定する ND フィルタ(無ければ null) </summary>
+        public ProductInformation NDFilter { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する(LightSourceIndex, Name, Power は必須)
         /// </summary>
@@ -45,6 +48,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 WaveLength = (int)element.Attribute(ns + nameof(WaveLength)),
                 Power = NumericSettingItemBase<decimal>.GetInstance(element.Element(ns + nameof(Power))),
                 Shutter = new Shutter { DoShutterManagement = (bool?)element.Attribute(ns + nameof(Schema.Shutter.DoShutterManagement)) ?? false },
+                NDFilter = element.Element(ns + nameof(NDFilter)) is XElement ndFilter ? ProductInformation.GetInstance(ndFilter) : null,
             };
         }
 
@@ -60,6 +64,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(WaveLength), this.WaveLength);
             element.SetAttributeValue(ns + nameof(Schema.Shutter.DoShutterManagement), this.Shutter.DoShutterManagement);
             element.Add(this.Power.GetElement(nameof(Power)));
+            if (this.NDFilter != null)
+            {
+                XElement ndFilter = this.NDFilter.GetElement();
+                ndFilter.Name = ns + nameof(NDFilter);
+                element.Add(ndFilter);
+            }
             return element;
         }
 

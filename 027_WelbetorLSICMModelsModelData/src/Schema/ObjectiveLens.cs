@@ -40,8 +40,23 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> レンズの観察原点の絶対位置[mm](装置から読み出す値で、保存しない) </summary>
         public decimal ObserveOrignAbs_mm { get; set; }
 
+        /// <summary> AF で求めた観察原点の絶対位置[mm](保存しない) </summary>
+        public decimal AFObserveOrignAbs_mm { get; set; }
+
+        /// <summary> 水平方向 X の接眼補正値[μm](装置から読み出す値で、保存しない) </summary>
+        public decimal OffsetX_um { get; set; }
+
+        /// <summary> 水平方向 Y の接眼補正値[μm](装置から読み出す値で、保存しない) </summary>
+        public decimal OffsetY_um { get; set; }
+
+        /// <summary> レボルバーの位置番号(1 起点、未設定なら null) </summary>
+        public int? RevolverPosition { get; set; }
+
+        /// <summary> 作動距離[mm] </summary>
+        public decimal WorkingDistance { get; set; }
+
         /// <summary>
-        /// xmlからインスタンスを生成する(IsLongLens, Purpose, 補正環は省略可、他は必須)
+        /// xmlからインスタンスを生成する(IsLongLens, Purpose, 補正環, RevolverPosition, WorkingDistance は省略可、他は必須)
         /// </summary>
         public static ObjectiveLens GetInstance(XElement element)
         {
@@ -58,6 +73,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 Magnification = (decimal)element.Attribute(ns + "Magnification"),
                 Immersion = (ImmersionType)Enum.Parse(typeof(ImmersionType), element.Attribute(ns + "Immersion").Value),
                 ID = (string)element.Attribute(ns + nameof(ID)),
+                RevolverPosition = (int?)element.Attribute(ns + nameof(RevolverPosition)),
+                WorkingDistance = (decimal?)element.Attribute(ns + nameof(WorkingDistance)) ?? 0M,
             };
         }
 
@@ -74,6 +91,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(Purpose), this.Purpose);
             element.SetAttributeValue(ns + nameof(IsCorrectionCollarMounted), this.IsCorrectionCollarMounted);
             element.SetAttributeValue(ns + nameof(ID), this.ID);
+            element.SetAttributeValue(ns + nameof(RevolverPosition), this.RevolverPosition);
+            element.SetAttributeValue(ns + nameof(WorkingDistance), this.WorkingDistance);
             element.Add(this.ProductInformation.GetElement());
             if (this.CorrectionCollarPositionList != null)
             {
@@ -109,6 +128,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 ID = name,
                 Magnification = magnification,
                 Immersion = immersion,
+                RevolverPosition = 1,
             };
         }
     }

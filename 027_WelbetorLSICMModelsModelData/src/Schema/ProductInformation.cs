@@ -19,8 +19,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 説明 </summary>
         public string Description { get; set; }
 
+        /// <summary> 機種名(装置構成のみ、省略可) </summary>
+        public string ModelType { get; set; }
+
         /// <summary>
-        /// xmlからインスタンスを生成する(Name は必須、Description は省略可)
+        /// xmlからインスタンスを生成する(Name は必須、Description, ModelType は省略可)
         /// </summary>
         public static ProductInformation GetInstance(XElement element)
         {
@@ -29,6 +32,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 Name = element.Attribute(ns + "Name").Value,
                 Description = (string)element.Attribute(ns + "Description"),
+                ModelType = (string)element.Attribute(ns + nameof(ModelType)),
             };
         }
 
@@ -41,6 +45,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + "Name", this.Name);
             element.SetAttributeValue(ns + "Description", this.Description);
+            element.SetAttributeValue(ns + nameof(ModelType), this.ModelType);
             return element;
         }
 

@@ -25,8 +25,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ビニング </summary>
         public int Binning { get; set; } = 1;
 
+        /// <summary> カメラのゲイン(無ければ null) </summary>
+        public IGainParameter Gain { get; set; }
+
         /// <summary>
-        /// xmlからインスタンスを生成する(属性はすべて必須)
+        /// xmlからインスタンスを生成する(属性はすべて必須、ゲインは省略可)
         /// </summary>
         public static SFMethodParameter GetInstance(XElement element)
         {
@@ -37,6 +40,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 Power = (decimal)element.Attribute(ns + nameof(Power)),
                 Exposure = (decimal)element.Attribute(ns + nameof(Exposure)),
                 Binning = (int)element.Attribute(ns + nameof(Binning)),
+                Gain = element.Element(ns + GainParameterIO.Element_Name) is XElement gain ? GainParameterIO.GetInstance(gain) : null,
             };
         }
 
@@ -51,12 +55,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(Power), this.Power);
             element.SetAttributeValue(ns + nameof(Exposure), this.Exposure);
             element.SetAttributeValue(ns + nameof(Binning), this.Binning);
+            if (this.Gain != null)
+            {
+                element.Add(GainParameterIO.GetElement(this.Gain));
+            }
             return element;
         }
 
         public object Clone()
         {
-            return this.MemberwiseClone();
+            var clone = (SFMethodParameter)this.MemberwiseClone();
+            clone.Gain = (IGainParameter)this.Gain?.Clone();
+            return clone;
         }
     }
 }

@@ -24,6 +24,38 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 探索のスライス数 </summary>
         public int SFSlices { get; set; }
 
+        /// <summary> ソフトウェアフォーカスを行う場所 </summary>
+        public FocusLocationType SFFocusLocation { get; set; } = FocusLocationType.EveryField;
+
+        /// <summary>
+        /// ICM の、観察方法ごとの既定の撮影条件: ビニングは使えるうちの最大(明るく速く撮る)、
+        /// ゲインは先頭の選択肢。
+        /// </summary>
+        public static SFParameter GenDefault_ICM(int[] availableBinnings)
+        {
+            int binning = availableBinnings == null || availableBinnings.Length == 0 ? 1 : availableBinnings.Max();
+            return GenDefault(binning, () => new GainSelectParameter { Index = 0 });
+        }
+
+        /// <summary>
+        /// CV1000 の、観察方法ごとの既定の撮影条件: ビニング 2、ゲイン値 20。
+        /// </summary>
+        public static SFParameter GenDefault_CV1000()
+        {
+            return GenDefault(2, () => new GainValueParameter { Value = 20 });
+        }
+
+        /// <summary>
+        /// 各観察方法に、出力 50、露光 100 ms の撮影条件を作る。
+        /// </summary>
+        private static SFParameter GenDefault(int binning, Func<IGainParameter> gain)
+        {
+            var parameter = new SFParameter();
+            parameter.AddRange(Enum.GetValues(typeof(MethodType)).Cast<MethodType>()
+                .Select(method => new SFMethodParameter { Method = method, Power = 50M, Exposure = 100M, Binning = binning, Gain = gain() }));
+            return parameter;
+        }
+
         /// <summary>
         /// フォーカスに使うチャンネル(番号が TargetCh のもの、無ければ先頭)と、その観察方法の撮影条件
         /// (無ければ null)を返す。チャンネル一覧が空なら例外。
@@ -36,7 +68,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// xmlからインスタンスを生成する(属性はすべて必須)
+        /// xmlからインスタンスを生成する(SFFocusLocation は省略可、他の属性は必須)
         /// </summary>
         public static SFParameter GetInstance(XElement element)
         {
@@ -46,6 +78,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 TargetCh = (int)element.Attribute(ns + nameof(TargetCh)),
                 SFRange = (decimal)element.Attribute(ns + nameof(SFRange)),
                 SFSlices = (int)element.Attribute(ns + nameof(SFSlices)),
+                SFFocusLocation = element.Attribute(ns + nameof(SFFocusLocation)) is XAttribute location
+                    ? (FocusLocationType)Enum.Parse(typeof(FocusLocationType), location.Value) : FocusLocationType.EveryField,
             };
             parameter.AddRange(element.Elements(ns + SFMethodParameter.Element_Name).Select(SFMethodParameter.GetInstance));
             return parameter;
@@ -61,6 +95,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(TargetCh), this.TargetCh);
             element.SetAttributeValue(ns + nameof(SFRange), this.SFRange);
             element.SetAttributeValue(ns + nameof(SFSlices), this.SFSlices);
+            element.SetAttributeValue(ns + nameof(SFFocusLocation), this.SFFocusLocation);
             element.Add(this.Select(item => item.GetElement()));
             return element;
         }
@@ -70,7 +105,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public object Clone()
         {
-            var clone = new SFParameter { TargetCh = this.TargetCh, SFRange = this.SFRange, SFSlices = this.SFSlices };
+            var clone = new SFParameter { TargetCh = this.TargetCh, SFRange = this.SFRange, SFSlices = this.SFSlices, SFFocusLocation = this.SFFocusLocation };
             clone.AddRange(this.Select(item => (SFMethodParameter)item.Clone()));
             return clone;
         }

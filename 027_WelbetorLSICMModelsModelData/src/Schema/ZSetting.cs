@@ -37,6 +37,24 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             get { return this.BottomAbs_um + (this.Range / 2M); }
         }
 
+        /// <summary> Z スタックの下端の、ボトムからの位置[μm](0) </summary>
+        public decimal BottomRel_um
+        {
+            get { return 0M; }
+        }
+
+        /// <summary> Z スタックの中心の、ボトムからの位置[μm](範囲の半分) </summary>
+        public decimal CenterRel_um
+        {
+            get { return this.Range / 2M; }
+        }
+
+        /// <summary> Z スタックの上端の、ボトムからの位置[μm](範囲) </summary>
+        public decimal TopRel_um
+        {
+            get { return this.Range; }
+        }
+
         /// <summary>
         /// xmlからインスタンスを生成する(属性はすべて必須)
         /// </summary>

@@ -140,6 +140,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>ステージ中心の補正を行う容器か</summary>
         public bool DoStageCenterCorrection { get; set; }
 
+        /// <summary>レーザー AF の検出対象(Nothing なら AF しない)</summary>
+        public LaserAFDetectType LaserAFDetectType { get; set; }
+
         /// <summary>
         /// AF の2ピーク目(底面ガラスの上下面)を検出できる容器かどうか。ガラス底面の容器で true。
         /// </summary>

@@ -1,7 +1,8 @@
 using System;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
-namespace Welbetor.LS.ICM.Model.ViewModels
+namespace Welbetor.LS.ICM.Model.Models
 {
     /// <summary>
     /// 撮像の現在位置(ウェル W、エリア A、フィールド F、タイムポイント T、Z スライス Z、チャネル C、いずれも 1 始まり)
@@ -48,6 +49,27 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         /// <summary>撮像中のチャネル</summary>
         public Channel CurrentChannel { get; set; }
 
+        /// <summary>撮像中のウェル</summary>
+        public Well CurrentWell { get; set; }
+
+        /// <summary>撮像中のウェルの行</summary>
+        public int? Row { get; set; }
+
+        /// <summary>撮像中のウェルの列</summary>
+        public int? Col { get; set; }
+
+        /// <summary>撮像中のエリア</summary>
+        public Area CurrentArea { get; set; }
+
+        /// <summary>撮像中のフィールド</summary>
+        public Field CurrentField { get; set; }
+
+        /// <summary>撮像中の Z 位置(フィールドのボトムからの位置)</summary>
+        public ZPosition CurrentZPosition { get; set; }
+
+        /// <summary>撮像中のフィールドの撮影条件(無ければ null: プロトコル全体の条件)</summary>
+        public MeasurementSettingSubItem CurrentMeasurementSettingSubItem { get; set; }
+
         /// <summary>ソフトフォーカス(Z を振った合焦用の撮像)中か</summary>
         public bool IsSoftFocus { get; set; }
 
@@ -66,7 +88,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         }
 
         /// <summary>
-        /// 記録モードによらない項目(撮像位置、各次元の数、撮像中のチャネル)を target に写す。
+        /// 記録モードによらない項目(撮像位置、各次元の数、撮像中のチャネル・ウェル・エリア・フィールド)を target に写す。
         /// タイムポイントと画像更新の状態は写さない。
         /// </summary>
         public void CopyCommonItem(FootPrintCursor target)
@@ -82,6 +104,13 @@ namespace Welbetor.LS.ICM.Model.ViewModels
             target.Z_Count = Z_Count;
             target.C_Count = C_Count;
             target.CurrentChannel = CurrentChannel;
+            target.CurrentWell = CurrentWell;
+            target.Row = Row;
+            target.Col = Col;
+            target.CurrentArea = CurrentArea;
+            target.CurrentField = CurrentField;
+            target.CurrentZPosition = CurrentZPosition;
+            target.CurrentMeasurementSettingSubItem = CurrentMeasurementSettingSubItem;
             target.IsSoftFocus = IsSoftFocus;
         }
 
