@@ -297,7 +297,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 case EPriorityMode.ChannelPriority:
                     ZPositionMotorWrap.CurrentChannelZOffset_um = targetChannel.ZParameter.ZOffset;
                     break;
-                case EPriorityMode.FocusPoint:
+                case EPriorityMode.ZStakingPriority:
                     ZPositionMotorWrap.CurrentChannelZOffset_um = 0;
                     break;
             }

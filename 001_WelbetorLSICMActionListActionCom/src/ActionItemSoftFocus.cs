@@ -119,7 +119,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             shootingSeq.Exec();
 
             /// シーケンス終了待ち
-            ImageAcquistion.WaitTaskCompletionForSoftFocus(EWaitTaskMode.Strict/*画像が来るまで待つ*/);
+            ImageAcquistion.WaitTaskCompletionForSoftFocus(EWaitTaskMode.UIOnly/*画像が来るまで待つ*/);
 
 
             int targetChan = this.MeasurementSetting.FocusSetting.SFParameter.TargetCh;

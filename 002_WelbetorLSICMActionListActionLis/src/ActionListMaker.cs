@@ -55,9 +55,9 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
 
         Dictionary<SnapMode, Func<ZSetting, decimal>> ZSnapPosDic = new Dictionary<SnapMode, Func<ZSetting, decimal>>()
         {
-             {SnapMode.TOP        , zRange => zRange.TopRel_um     }
-            ,{SnapMode.MIDDLE     , zRange => zRange.CenterRel_um  }
-            ,{SnapMode.BOTTOM     , zRange => zRange.BottomRel_um  }
+             {SnapMode.Top        , zRange => zRange.TopRel_um     }
+            ,{SnapMode.Center     , zRange => zRange.CenterRel_um  }
+            ,{SnapMode.Bottom     , zRange => zRange.BottomRel_um  }
         };
 
 		public ActionListMaker(IDeviceManageable measurementManager, AliasObject<ProtocolProvider> measurementSettingAlias, AliasObject<Channel> channelAlias, SettingProvider settingProvider, MeasurementContextViewModel measurementContextViewModel, EquipmentProvider equipmentProvider)
@@ -167,7 +167,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
 			ActionComposite reterun = new ActionComposite();
 			switch (machineType)
 			{
-				case EMachineType.Tunable:
+				case EMachineType.CV1000:
 					reterun.Add(this.makeActionItemSave());
 					break;
 				case EMachineType.ICM:
@@ -188,7 +188,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
 			ActionItemLoader ac = this.makeActionItemLoader();
 			ac.IsOpen = isOpen;
 
-			int movemode = this.MeasurementSettingAlias.Target.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode;
+			int movemode = (int)this.MeasurementSettingAlias.Target.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode;
 			ActionItemStageSpeed asItemStageSpeed = this.makeActionItemStageSpeed(movemode);
 
 			ActionComposite reterun = new ActionComposite();
@@ -416,7 +416,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
             }
             WAFSiManage wafsiManage = af.WAFSiManage;
 
-            ActionItemStageSpeed acMVSpd = this.makeActionItemStageSpeed(this.MeasurementSettingAlias.Target.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode);
+            ActionItemStageSpeed acMVSpd = this.makeActionItemStageSpeed((int)this.MeasurementSettingAlias.Target.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode);
             var actionCompositeFields = new ActionComposite()
             {
                 IsCancelledPending = isCancelledPending,
@@ -521,7 +521,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
 
             WAFSiManage wafsiManage = af.WAFSiManage;
 
-            ActionItemStageSpeed acMVSpd = this.makeActionItemStageSpeed(this.MeasurementSettingAlias.Target.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode);
+            ActionItemStageSpeed acMVSpd = this.makeActionItemStageSpeed((int)this.MeasurementSettingAlias.Target.MeasurementProtocol.MeasurementTarget.EnvironmentSetting.XYStageControlParameter.MoveMode);
             ActionItemZMoveToBottomOnTheCurrentField acZMoveToBottom = this.makeActionItemZMoveToBottomOnTheCurrentField();
             var actionCompositeFields = new ActionComposite()
             {
@@ -898,7 +898,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
                 result.Add(this.makeActionItemRomLnes(equipmentProvider.Config));
             }
 
-            if (equipmentProvider.MachineType == EMachineType.Tunable)
+            if (equipmentProvider.MachineType == EMachineType.CV1000)
             {
                 if (temperatureControlUnitMounted)
                 {
@@ -955,7 +955,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
             lightSourceInitializer.HasLaserEnhancement = (equipmentProvider.Config.MachineType == EMachineType.ICM);
             lightSourceInitializer.LightSourceList = equipmentProvider.Config.LightSourceList;
             result.Add(lightSourceInitializer);
-            if (equipmentProvider.MachineType == EMachineType.Tunable)
+            if (equipmentProvider.MachineType == EMachineType.CV1000)
             {
                 ActionComponent newAC = this.MakeExcitationStart(this.ImagingProtocol.ChannelList, 3, true);
                 result.Add(newAC);

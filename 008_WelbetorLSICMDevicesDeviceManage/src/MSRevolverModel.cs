@@ -31,6 +31,8 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
             {
                 // Raised on every assignment, even when the lens is unchanged.
                 this.currentObjectiveLens = value;
+                // The Z positions are computed from the lens on the device.
+                Model.Models.ZPositionMotorWrap.CurrentObjectiveLensDevice = value;
                 CurrentObjectiveLensChanged(this, EventArgs.Empty);
             }
         }

@@ -16,6 +16,9 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>今の撮像プロトコルを返す(設定されるまでは割り当てを行わない)</summary>
         public Func<ImagingProtocol> GetCurrentMeasurementSettingDelig { get; set; }
 
+        /// <summary>カメラのデバイスインターフェースを止めたか(止めている間は割り当てない)</summary>
+        public bool IsAborted { get; set; }
+
         /// <summary>チャネルにカメラを割り当てた後に、その撮像プロトコルを通知する</summary>
         public event Action<ImagingProtocol> AssignedCameraToChannel = protocol => { };
 
@@ -25,7 +28,7 @@ namespace Welbetor.LS.ICM.Model.Models
         public void AssignCameraToEachChannel()
         {
             ImagingProtocol protocol = GetCurrentMeasurementSettingDelig?.Invoke();
-            if (protocol == null)
+            if (protocol == null || this.IsAborted)
             {
                 return;
             }
@@ -36,6 +39,28 @@ namespace Welbetor.LS.ICM.Model.Models
                 ch.CameraSetting.Camera = port == null ? null : CameraProvider.Instace.GetCamera(port.CameraParameter);
             }
             AssignedCameraToChannel(protocol);
+        }
+
+        /// <summary>すべてのカメラを閉じる</summary>
+        public void CloseAllCamera()
+        {
+            CameraProvider.Instace.CloseAllCamera();
+        }
+
+        /// <summary>
+        /// カメラのデバイスインターフェース(SDK)を止める。isShutDown なら SDK も解放する(終了時)。
+        /// </summary>
+        public void AbortDeviceInterface(bool isShutDown)
+        {
+            if (isShutDown)
+            {
+                CameraProvider.Instace.Dispose();
+            }
+            else
+            {
+                CameraProvider.Instace.AbortDeviceInterface();
+            }
+            this.IsAborted = true;
         }
 
         /// <summary>

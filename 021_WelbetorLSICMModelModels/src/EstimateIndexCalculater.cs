@@ -50,6 +50,18 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
+        /// 1 枚の画像の容量[byte](カメラの撮像画素数をビニングの二乗で割った画素数、画素は bitDepth を
+        /// 収めるバイト数)。切り出し(isCameraCropEnabled)の範囲はカメラの撮像範囲の内なので、全体で見積もる。
+        /// </summary>
+        public static double GetImageDataSize_byte(CameraSetting cameraSetting, bool isCameraCropEnabled, int bitDepth)
+        {
+            var camera = cameraSetting.Camera;
+            double pixels = (double)camera.EffectiveHorizontalPixels_pixel * camera.EffectiveVerticalPixels_pixel
+                / (cameraSetting.Binning * cameraSetting.Binning);
+            return pixels * Math.Ceiling(bitDepth / 8.0);
+        }
+
+        /// <summary>
         /// 1 回の撮影にかかる時間(露光時間の和。カメラがあればフレームの転送時間を加える)
         /// </summary>
         public static TimeSpan GetEstimatedTimeOfOneTimeLapse(ImagingProtocol protocol, bool isAutoFocusUnitMounted)

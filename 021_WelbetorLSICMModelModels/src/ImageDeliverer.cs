@@ -16,7 +16,6 @@ using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
-using Welbetor.LS.ICM.Models.ModelData.Events;
 using Welbetor.LS.ICM.Util;
 using static Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraParameter;
 using Welbetor.LS.ICM.Model.ViewModels;
@@ -176,8 +175,8 @@ namespace Welbetor.LS.ICM.Model.Models
 
     public void DeliverNewImage(DelivererDataPackage imageForView, DelivererDataPackage imageForWriter, FootPrintCursor cursor)
     {
-      FillImageDescriptionDelig(imageForView.Image, ZImageType.Z, cursor);
-      FillImageDescriptionDelig(imageForWriter.Image, ZImageType.Z, cursor);
+      FillImageDescriptionDelig(imageForView.Image, ZImageType.Slice, cursor);
+      FillImageDescriptionDelig(imageForWriter.Image, ZImageType.Slice, cursor);
 
       ImageDelivererEventArgs ea = new ImageDelivererEventArgs
       {
@@ -216,7 +215,7 @@ namespace Welbetor.LS.ICM.Model.Models
             // During interval time-lapse, every time point except the first and last is throttled:
             // the worker sleeps for 5% of the time the viewer took. The first and last time points
             // are always shown at full speed.
-            double viewerBlockingRatio = experiment.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.TimeInterval &&
+            double viewerBlockingRatio = experiment.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal &&
                                          ea.FootPrintCursor.T != 1 && ea.FootPrintCursor.T != ea.FootPrintCursor.T_Count ? 0.05 : 0;
             var sw = Stopwatch.StartNew();
             deliverEventUI(this, ea);
@@ -714,7 +713,7 @@ namespace Welbetor.LS.ICM.Model.Models
     /// </summary>
     private void SetImageUpdateFlg(YCVImage img, FootPrintCursor footPrintCursor)
     {
-      if (experiment.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.TimeInterval)
+      if (experiment.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal)
       {
         if (previousWellIndex != footPrintCursor.W || previousAreaIndex != footPrintCursor.A || previousFieldIndex != footPrintCursor.F)
         {
@@ -1015,10 +1014,10 @@ namespace Welbetor.LS.ICM.Model.Models
     private void SaveSUMImage(FootPrintCursor footPrintCursor)
     {
       YCVImage img = MeasurementContextViewModel.MeasurementPrevirewData.ChannelImageStacks[footPrintCursor.CurrentChannel.Number].SumImage;
-      FillImageDescriptionDelig(img, ZImageType.Sum, footPrintCursor);
+      FillImageDescriptionDelig(img, ZImageType.SUM, footPrintCursor);
 
       YCVImage imgOriginal = MeasurementContextViewModel.MeasurementPrevirewData.ChannelOriginalImageStacks[footPrintCursor.CurrentChannel.Number].SumImage;
-      FillImageDescriptionDelig(imgOriginal, ZImageType.Sum, footPrintCursor);
+      FillImageDescriptionDelig(imgOriginal, ZImageType.SUM, footPrintCursor);
 
       if (deliverEventProjectionSUM != null)
       {
@@ -1104,7 +1103,7 @@ namespace Welbetor.LS.ICM.Model.Models
         if (MeasurementContextViewModel.RecordingMode.Status == ERecordingMode.Map
           || (MeasurementContextViewModel.RecordingMode.Status == ERecordingMode.CurrentArea && MeasurementContextViewModel.LaserMode == LaserMode.Multicolor))
         {
-          if (MeasurementContextViewModel.StackMode == StackMode.SingleFocal)
+          if (MeasurementContextViewModel.StackMode == StackMode.Snap)
           {
             return true;
           }
@@ -1151,9 +1150,9 @@ namespace Welbetor.LS.ICM.Model.Models
     /// </summary>
     void FillImageDescriptionDef(YCVImage image, ZImageType zType, FootPrintCursor footPrintCursor)
     {
-      bool is2D = zType != ZImageType.Z;
+      bool is2D = zType != ZImageType.Slice;
       image.Description.Mip = zType == ZImageType.MIP ? true : false;
-      image.Description.Sum = zType == ZImageType.Sum ? true : false;
+      image.Description.Sum = zType == ZImageType.SUM ? true : false;
       image.Description.C = footPrintCursor.C;
       image.Description.T = footPrintCursor.T;
       image.Description.F = footPrintCursor.F;
@@ -1171,12 +1170,12 @@ namespace Welbetor.LS.ICM.Model.Models
       image.Description.ExpotureTime_ms = footPrintCursor.CurrentChannel.LightSource.Exposure;
       IGainParameter gain = footPrintCursor.CurrentChannel.CameraSetting.Gain;
       image.Description.GainType = gain.Type.ToString();
-      if (gain.Type == ECameraGainType.PercentGain)
+      if (gain.Type == ECameraGainType.PhysicalValue)
       {
         image.Description.Gain = gain.Value;
         image.Description.GainString = gain.Value.ToString() + "%";
       }
-      else if (gain.Type == ECameraGainType.InvolatileString)
+      else if (gain.Type == ECameraGainType.Index)
       {
         image.Description.GainString = gain.Text;
       }

@@ -19,7 +19,8 @@ using Microsoft.VisualBasic.Devices;
 
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.ImageLib;
-using Welbetor.LS.ICM.Model.Messages;
+using Welbetor.LS.ICM.ImageLib.ImageProcessing;
+using CameraProviderItems = Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 using GalaSoft.MvvmLight.Threading;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 
@@ -309,7 +310,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                     // When only probing the maximum live rate, a very low fps of 0.01 is
                     // requested. Otherwise the timelapse FPS is used when enabled, and null lets
                     // the camera derive the rate from the shutter.
-                    fps = timeLapse.UseFPS ? (isgetLiveMaxFps ? 0.01 : timeLapse.FPS) : (double?)null;// shutterSpeedから算出
+                    fps = timeLapse.UseFPS ? (isgetLiveMaxFps ? 0.01 : (double)timeLapse.FPS) : (double?)null;// shutterSpeedから算出
                     // When trimmed stitched images are saved, live capture is cropped on the
                     // camera to the merged stitch area.
                     if (this.setting.StitchParameter.CanSaveTrimedImage)
@@ -593,7 +594,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                         // ソフトフォーカスが中途で中断されている場合のため、失敗したPositionを消す処理を実行する
                         FootPrintCursor cursor = deliverer.MeasurementContextViewModel.FootPrintCursor.Clone() as FootPrintCursor;
                         var failCount = 0;
-                        this.deliverer.DeleteImageIndexElementsOfSpecifiedOneField(cursor, out failCount);
+                        this.deliverer.DeleteImageIndexElementsOfSpecifiedOneField(cursor, ref failCount);
                         this.deliverer.SetImageDelivForImageWriterDoCancelParam(false);
                         deliverer.MeasurementContextViewModel.FootPrintCursor.InitTToFirst();
 
@@ -857,13 +858,13 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         private string ReleaseMemory(ModelData.CameraSetting aqs, FastTimeGCMode mode)
         {
             // CaptureTimeOnly skips any forced collection here.
-            if (mode == FastTimeGCMode.CaptureTimeOnly)
+            if (mode == FastTimeGCMode.None)
             {
                 return "No Action";
             }
 
             Func<string> op = new Func<string>(() => { return "No Action"; });
-            if (mode == FastTimeGCMode.Normal)
+            if (mode == FastTimeGCMode.NormalCollection)
             {
                 op = new Func<string>(ReleaseMemoryNormalGC);
             }
@@ -871,7 +872,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
             {
                 op = new Func<string>(ReleaseMemoryLOHCompaction);
             }
-            else if (mode == FastTimeGCMode.DPU_LOCCompaction_else_normal)
+            else if (mode == FastTimeGCMode.Default)
             {
                 // This camera model uses the normal collection; every other model gets LOH
                 // compaction.
@@ -1020,7 +1021,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
             camera.IFunction.CaptureStop();
             this.OffLightSourcePower();
             camera.IProperty.ImageBuffer.Clear();
-            this.deliverer.SetImageDelivForImageWriterDoCancelParam(isSoftFocus: true);
+            this.deliverer.SetImageDelivForImageWriterDoCancelParam(flg: true);
             this.WaitTaskCompletion();
         }
 
@@ -1080,7 +1081,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                             // Minimum and maximum intensity are computed over the full pixel array
                             // and stored in the description.
                             ushort min = 65535, max = 0;
-                            ImageHistogramMaker.CalcMinMax(img.data, 0, img.data.Length, out min, out max);
+                            ImageHistogramMaker.CalcMinMax(img.data, 0, img.data.Length, ref min, ref max);
                             img.Description.MinIntensity = (int)min;
                             img.Description.MaxIntensity = (int)max;
                         };
@@ -1254,7 +1255,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                 {
                     chs.Add((ModelData.Channel)ch.Clone());
                 }
-                foreach (var item in m.ImagingProtocol.Protocol.MeasurementSettingSubItems)
+                foreach (var item in m.ImagingProtocol.Protocol.SubItemList)
                 {
                     foreach (var ch in item.Channels)
                     {

@@ -64,6 +64,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public ZTargetType ZTarget { get; set; }
 
         public SeriesSetting ZSeries { get; set; } = new SeriesSetting();
+
+        /// <summary> 解析するタイムポイントの系列 </summary>
+        public SeriesSetting TSeries { get; set; } = new SeriesSetting();
     }
 
     /// <summary>

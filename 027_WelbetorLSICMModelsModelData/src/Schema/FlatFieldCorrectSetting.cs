@@ -19,6 +19,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 幾何(色収差)補正も行うか </summary>
         public bool DoGeometricCorrection { get; set; }
 
+        /// <summary> 幾何補正の画素補間 </summary>
+        public PixelInterpolationType PixelInterpolation { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する(無い属性は false)
         /// </summary>
@@ -29,6 +32,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             {
                 DoCorrection = (bool?)element.Attribute(ns + nameof(DoCorrection)) ?? false,
                 DoGeometricCorrection = (bool?)element.Attribute(ns + nameof(DoGeometricCorrection)) ?? false,
+                PixelInterpolation = element.Attribute(ns + nameof(PixelInterpolation)) is XAttribute interpolation
+                    ? (PixelInterpolationType)Enum.Parse(typeof(PixelInterpolationType), interpolation.Value) : PixelInterpolationType.NearestNeighbor,
             };
         }
 
@@ -41,6 +46,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement element = new XElement(ns + Element_Name);
             element.SetAttributeValue(ns + nameof(DoCorrection), this.DoCorrection);
             element.SetAttributeValue(ns + nameof(DoGeometricCorrection), this.DoGeometricCorrection);
+            element.SetAttributeValue(ns + nameof(PixelInterpolation), this.PixelInterpolation);
             return element;
         }
 

@@ -52,6 +52,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> ウェル・エリアごとの設定 </summary>
         public List<MeasurementSettingSubItem> SubItemList { get; set; } = new List<MeasurementSettingSubItem>();
 
+        /// <summary> 撮像の順序などの選択(省略時は既定) </summary>
+        public ImagingOption ImagingOption { get; set; } = ImagingOption.GenDefault();
+
+        /// <summary> 1 視野だけを撮るエリア(ウェル中心の 1 フィールド、保存しない) </summary>
+        public Area OneArea { get; set; } = new Area { Fields = new List<Field> { new Field() } };
+
+        /// <summary> 今のエリア(保存しない) </summary>
+        public Area CurrentArea { get; set; }
+
         /// <summary> 選んでいるウェル(保存しない) </summary>
         [NonSerialized]
         private Well selectedWell;
@@ -67,6 +76,58 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public Well CurrentWell
         {
             get { return this.SelectedWell ?? this.Wells.GetTargetWells().FirstOrDefault(); }
+        }
+
+        /// <summary>
+        /// 撮像するウェルを、ステージが行を折り返して進む順に並べたもの(奇数行は番号の小さい順、
+        /// 偶数行は大きい順)
+        /// </summary>
+        public List<Well> ZigZagWells
+        {
+            get
+            {
+                return this.EnabledWells.OrderBy(w => w.Row)
+                    .ThenBy(w => w.Row % 2 == 1 ? w.Number : -w.Number).ToList();
+            }
+        }
+
+        /// <summary> エリアごとに分けた設定(設定のあるエリアだけ) </summary>
+        public Dictionary<Area, MeasurementSettingSubItem> AreaSubItemDic
+        {
+            get
+            {
+                var dic = new Dictionary<Area, MeasurementSettingSubItem>();
+                foreach (Well well in this.Wells)
+                {
+                    foreach (Area area in well.Areas)
+                    {
+                        MeasurementSettingSubItem subItem = this.SubItemList.FirstOrDefault(s => s.WellNumber == well.Number && s.AreaIndex == well.Areas.IndexOf(area));
+                        if (subItem != null && !dic.ContainsKey(area))
+                        {
+                            dic.Add(area, subItem);
+                        }
+                    }
+                }
+                return dic;
+            }
+        }
+
+        /// <summary> ウェルごとに分けた設定(設定のあるウェルだけ) </summary>
+        public Dictionary<Well, MeasurementSettingSubItem> WellSubItemDic
+        {
+            get
+            {
+                var dic = new Dictionary<Well, MeasurementSettingSubItem>();
+                foreach (Well well in this.Wells)
+                {
+                    MeasurementSettingSubItem subItem = this.GetSubItemByWell(well);
+                    if (subItem != null && !dic.ContainsKey(well))
+                    {
+                        dic.Add(well, subItem);
+                    }
+                }
+                return dic;
+            }
         }
 
         /// <summary> 撮像するウェル(除外せず有効なもの) </summary>
@@ -148,6 +209,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// channel が、ウェル・フィールド(通し番号)で撮る有効なチャネルの最後か
+        /// </summary>
+        public bool IsLastChannel(int wellIndex, int fieldIndex, Channel channel)
+        {
+            MeasurementSettingSubItem subItem = GetSubItemWellFieldIndex(wellIndex, fieldIndex);
+            List<Channel> channels = subItem != null ? subItem.Channels.Where(c => c.IsEnabled).ToList() : EnabledChannels;
+            return channels.Count > 0 && channels.Last().Number == channel.Number;
+        }
+
+        /// <summary>
         /// 撮影するウェル全体のフィールド数(共通設定を使うときは共通設定のフィールド数 x ウェル数)。
         /// </summary>
         public static int GetTotalField(ImagingProtocol protocol)
@@ -184,6 +255,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 ZSetting = ZSetting.GetInstance(element.Element(ns + ZSetting.Element_Name)),
                 Wells = wells == null ? new Wells() : Wells.GetInstance(wells),
                 ObjectiveList = lenses == null ? new List<ObjectiveLens>() : lenses.Elements(ns + ObjectiveLens.Element_Name).Select(ObjectiveLens.GetInstance).ToList(),
+                ImagingOption = element.Element(ns + ImagingOption.Element_Name) is XElement option ? ImagingOption.GetInstance(option) : ImagingOption.GenDefault(),
             };
         }
 
@@ -204,6 +276,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 this.ImageFileInfo.GetElement(),
                 this.FlatFieldCorrectSetting.GetElement(),
                 this.PinholeDiskSetting.GetElement(),
+                this.ImagingOption.GetElement(),
                 new XAttribute(ns + nameof(SubItemKeyMode), this.SubItemKeyMode),
                 this.SubItemList.Select(s => s.GetElement()));
         }
@@ -221,6 +294,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.FlatFieldCorrectSetting = (FlatFieldCorrectSetting)this.FlatFieldCorrectSetting.Clone();
             clone.PinholeDiskSetting = (PinholeDiskSetting)this.PinholeDiskSetting.Clone();
             clone.SubItemList = this.SubItemList.Select(s => (MeasurementSettingSubItem)s.Clone()).ToList();
+            clone.ImagingOption = (ImagingOption)this.ImagingOption.Clone();
             return clone;
         }
     }

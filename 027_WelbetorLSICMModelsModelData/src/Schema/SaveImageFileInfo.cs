@@ -49,6 +49,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return element;
         }
 
+        /// <summary>
+        /// スライス画像だけを保存する設定
+        /// </summary>
+        public static SaveImageFileInfo GenDefault()
+        {
+            return new SaveImageFileInfo { ExistsSlice = true, ExistsMIP = false, ExistsSUM = false };
+        }
+
         public object Clone()
         {
             return this.MemberwiseClone();

@@ -5,6 +5,21 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
     /// </summary>
     public class CameraAOI
     {
+        /// <summary>全画面</summary>
+        public CameraAOI()
+        {
+        }
+
+        /// <summary>画像の有効領域(ROI)の範囲</summary>
+        public CameraAOI(Images.ImageDescription description)
+        {
+            this.UseAOI = description.IsRoiEnabled;
+            this.AoiLeft = description.RoiRectX;
+            this.AoiTop = description.RoiRectY;
+            this.AoiWidth = description.RoiRectWidth;
+            this.AoiHeight = description.RoiRectHeight;
+        }
+
         /// <summary>AOI を使うか(false なら全画面)</summary>
         public bool UseAOI { get; set; }
         /// <summary>左端</summary>

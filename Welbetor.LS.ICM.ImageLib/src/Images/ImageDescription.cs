@@ -58,5 +58,65 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>幾何(色収差)補正した画像か</summary>
         public bool IsGeometricCorrectedImage { get; set; }
+        /// <summary>最大値投影画像か</summary>
+        public bool Mip { get; set; }
+        /// <summary>積算画像か</summary>
+        public bool Sum { get; set; }
+        /// <summary>ウェルの通し番号(1 始まり)</summary>
+        public int W { get; set; }
+        /// <summary>エリアの通し番号(1 始まり)</summary>
+        public int A { get; set; }
+        /// <summary>フィールドの通し番号(1 始まり)</summary>
+        public int F { get; set; }
+        /// <summary>タイムポイント(1 始まり)</summary>
+        public int T { get; set; }
+        /// <summary>Z スライス(1 始まり、投影画像は 0)</summary>
+        public int Z { get; set; }
+        /// <summary>チャネルの通し番号(1 始まり)</summary>
+        public int C { get; set; }
+        /// <summary>チャネル番号</summary>
+        public int ChannelNumber { get; set; }
+        /// <summary>ウェルの行</summary>
+        public int RowIndex { get; set; }
+        /// <summary>ウェルの列</summary>
+        public int ColumnIndex { get; set; }
+        /// <summary>光源の名前</summary>
+        public string LightSource { get; set; }
+        /// <summary>光源の出力</summary>
+        public decimal LaserPower { get; set; }
+        /// <summary>露光時間[ms]</summary>
+        public decimal ExpotureTime_ms { get; set; }
+        /// <summary>ゲインの種類</summary>
+        public string GainType { get; set; }
+        /// <summary>ゲイン[%]</summary>
+        public int Gain { get; set; }
+        /// <summary>ゲインの表示</summary>
+        public string GainString { get; set; }
+        /// <summary>フィールド中心の X[μm]</summary>
+        public decimal CenterPositionX { get; set; }
+        /// <summary>フィールド中心の Y[μm]</summary>
+        public decimal CenterPositionY { get; set; }
+        /// <summary>Z 位置[μm]</summary>
+        public decimal PositionZ { get; set; }
+        /// <summary>撮像範囲の幅[μm]</summary>
+        public int SideRangeX { get; set; }
+        /// <summary>撮像範囲の高さ[μm]</summary>
+        public int SideRangeY { get; set; }
+        /// <summary>画素の大きさ[μm]</summary>
+        public decimal XYResolution_um { get; set; }
+        /// <summary>Z の間隔[μm]</summary>
+        public decimal ZResolution_um { get; set; }
+        /// <summary>画素値の最小値</summary>
+        public int MinIntensity { get; set; }
+        /// <summary>画素値の最大値</summary>
+        public int MaxIntensity { get; set; }
+        /// <summary>ダミーカメラの画像に撮像位置の文字を描くか</summary>
+        public bool IsDrawingTextUsingDummyCameraEnabled { get; set; } = true;
+
+        /// <summary>値を写した付帯情報(チャネルは同じものを指す)</summary>
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
     }
 }

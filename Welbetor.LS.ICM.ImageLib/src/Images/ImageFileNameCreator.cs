@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Welbetor.LS.ICM.ImageLib.Images
 {
     /// <summary>
@@ -12,5 +14,27 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>画像保存フォルダの分割方法</summary>
         public EFolderDividingMethod FolderDividingMethod { get; }
+
+        /// <summary>
+        /// 記録する画像の置き場所(experimentFolder\folderName の下)と、ファイル名
+        /// </summary>
+        public string CreateFilePathRec(string experimentFolder, string folderName, ImageDescription description, int fieldCount, out string fileName)
+        {
+            fileName = ImageUtility.GetFileName(description);
+            return Path.Combine(experimentFolder, folderName, ImageUtility.CreateCVFolderName(description.WellNumber, description.F, description.T,
+                description.Z, description.ChannelNumber, description.Mip || description.Sum, this.FolderDividingMethod));
+        }
+
+        /// <summary>
+        /// プレビューで保存する画像の置き場所(experimentFolder\folderName\Preview)と、ファイル名
+        /// </summary>
+        public string CreateFilePathPreview(string experimentFolder, string folderName, ImageDescription description, out string fileName)
+        {
+            fileName = ImageUtility.GetFileName(description);
+            return Path.Combine(experimentFolder, folderName, Preview_Folder_Name);
+        }
+
+        /// <summary>プレビューで保存する画像のフォルダ名</summary>
+        public const string Preview_Folder_Name = "Preview";
     }
 }

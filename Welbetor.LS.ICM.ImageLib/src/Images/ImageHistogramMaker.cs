@@ -9,6 +9,18 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     public static class ImageHistogramMaker
     {
         /// <summary>
+        /// data[start] から length 個の画素値で min と max を更新する
+        /// </summary>
+        public static void CalcMinMax(ushort[] data, int start, int length, ref ushort min, ref ushort max)
+        {
+            for (int i = start; i < start + length; i++)
+            {
+                if (data[i] < min) min = data[i];
+                if (data[i] > max) max = data[i];
+            }
+        }
+
+        /// <summary>
         /// 画素値の最小値と最大値を並列に求める。min と max は初期値から更新する
         /// (全体を求めるには min に 65535、max に 0 を渡す)。
         /// </summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Drawing;
 using System.Runtime.InteropServices;
 
 namespace Welbetor.LS.ICM.ImageLib.Images
@@ -73,5 +74,70 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// 画像の付帯情報
         /// </summary>
         public ImageDescription Description { get; set; }
+
+        /// <summary>
+        /// マップ画像のデータベースに一緒に記録する画像(無ければ null)
+        /// </summary>
+        public YCVImage AttachedImageForMapDatabase { get; set; }
+
+        /// <summary>
+        /// 画素と付帯情報を複製する
+        /// </summary>
+        public object Clone()
+        {
+            var clone = (YCVImage)this.MemberwiseClone();
+            clone.data = (ushort[])this.data?.Clone();
+            clone.Description = (ImageDescription)this.Description?.Clone();
+            return clone;
+        }
+
+        /// <summary>
+        /// 画像を回転・反転する(90/270 度では幅と高さが入れ替わる)
+        /// </summary>
+        public void RotateFlip(RotateFlipType type)
+        {
+            int quarterTurns = 0;
+            bool flipX = false;
+            switch (type)
+            {
+                case RotateFlipType.RotateNoneFlipNone: return;
+                case RotateFlipType.Rotate90FlipNone: quarterTurns = 1; break;
+                case RotateFlipType.Rotate180FlipNone: quarterTurns = 2; break;
+                case RotateFlipType.Rotate270FlipNone: quarterTurns = 3; break;
+                case RotateFlipType.RotateNoneFlipX: flipX = true; break;
+                case RotateFlipType.Rotate90FlipX: quarterTurns = 1; flipX = true; break;
+                case RotateFlipType.Rotate180FlipX: quarterTurns = 2; flipX = true; break;
+                case RotateFlipType.Rotate270FlipX: quarterTurns = 3; flipX = true; break;
+            }
+            int w = this.Width;
+            int h = this.Height;
+            var source = this.data;
+            int newW = quarterTurns % 2 == 1 ? h : w;
+            int newH = quarterTurns % 2 == 1 ? w : h;
+            var result = new ushort[source.Length];
+            for (int y = 0; y < h; y++)
+            {
+                for (int x = 0; x < w; x++)
+                {
+                    // Clockwise turns, as System.Drawing rotates, then the mirror about the vertical axis.
+                    int nx, ny;
+                    switch (quarterTurns)
+                    {
+                        case 1: nx = h - 1 - y; ny = x; break;
+                        case 2: nx = w - 1 - x; ny = h - 1 - y; break;
+                        case 3: nx = y; ny = w - 1 - x; break;
+                        default: nx = x; ny = y; break;
+                    }
+                    if (flipX)
+                    {
+                        nx = newW - 1 - nx;
+                    }
+                    result[ny * newW + nx] = source[y * w + x];
+                }
+            }
+            this.data = result;
+            this.Width = newW;
+            this.Height = newH;
+        }
     }
 }

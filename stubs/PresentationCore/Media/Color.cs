@@ -1,4 +1,4 @@
-// Stand-in for System.Windows.Media.Color and ColorConverter (PresentationCore) for runs under Mono:
+// Stand-in for System.Windows.Media.Color, Colors and ColorConverter (PresentationCore) for runs under Mono:
 // only the members that the program's library code and the tests call.
 using System.ComponentModel;
 using System.Globalization;
@@ -32,6 +32,16 @@ namespace System.Windows.Media
         {
             return string.Format(CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}{3:X2}", A, R, G, B);
         }
+    }
+
+    /// <summary>Named colours.</summary>
+    public static class Colors
+    {
+        public static Color Cyan => Color.FromRgb(0x00, 0xFF, 0xFF);
+
+        public static Color Magenta => Color.FromRgb(0xFF, 0x00, 0xFF);
+
+        public static Color White => Color.FromRgb(0xFF, 0xFF, 0xFF);
     }
 
     /// <summary>Converts a Color to its "#AARRGGBB" text.</summary>

@@ -1,0 +1,74 @@
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace Welbetor.LS.ICM.ImageLib.Images
+{
+    /// <summary>
+    /// 画像ファイルの名前(例: W0001F001T0001Z001C1.tif、投影画像は Z000 に _MIP / _SUM を付ける)
+    /// </summary>
+    public static class ImageUtility
+    {
+        /// <summary>画像ファイルの拡張子</summary>
+        public const string Extension = ".tif";
+
+        private static readonly Regex NamePattern = new Regex(@"^W(\d{4})F(\d{3,4})T(\d{4})Z(\d{3})C(\d+)(_MIP|_SUM)?\.tif$", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// ウェル番号、フィールド、タイムポイント、Z スライス、チャネル番号と投影の種類からファイル名を作る
+        /// </summary>
+        public static string CreateCVFileName(int wellNumber, int field, int timePoint, int z, int channel, bool isMIP, bool isSUM)
+        {
+            return "W" + wellNumber.ToString("0000") + "F" + field.ToString("000") + "T" + timePoint.ToString("0000")
+                + "Z" + z.ToString("000") + "C" + channel + (isMIP ? "_MIP" : isSUM ? "_SUM" : "") + Extension;
+        }
+
+        /// <summary>
+        /// 画像を置く、測定フォルダの下のフォルダ(分割しない場合は測定フォルダそのもの: 空)
+        /// </summary>
+        public static string CreateCVFolderName(int wellNumber, int field, int timePoint, int z, int channel, bool isProjection, EFolderDividingMethod folderDividingMethod)
+        {
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// 画像の付帯情報(ウェル番号、F、T、Z、チャネル番号、投影の種類)からファイル名を作る
+        /// </summary>
+        public static string GetFileName(ImageDescription description)
+        {
+            return CreateCVFileName(description.WellNumber, description.F, description.T, description.Z, description.ChannelNumber, description.Mip, description.Sum);
+        }
+
+        /// <summary>
+        /// ファイル名のチャネル番号(画像の名前でなければ 0)
+        /// </summary>
+        public static int GetChannelNumber(string fileName)
+        {
+            Match m = NamePattern.Match(Path.GetFileName(fileName));
+            return m.Success ? int.Parse(m.Groups[5].Value) : 0;
+        }
+
+        /// <summary>
+        /// ファイル名から付帯情報を読む(画像の名前でなければ null)
+        /// </summary>
+        public static ImageDescription ParseFileName(string path)
+        {
+            Match m = NamePattern.Match(Path.GetFileName(path));
+            if (!m.Success)
+            {
+                return null;
+            }
+            return new ImageDescription
+            {
+                WellNumber = int.Parse(m.Groups[1].Value),
+                F = int.Parse(m.Groups[2].Value),
+                T = int.Parse(m.Groups[3].Value),
+                Z = int.Parse(m.Groups[4].Value),
+                ChannelNumber = int.Parse(m.Groups[5].Value),
+                C = int.Parse(m.Groups[5].Value),
+                Mip = m.Groups[6].Value.ToUpperInvariant() == "_MIP",
+                Sum = m.Groups[6].Value.ToUpperInvariant() == "_SUM",
+                FileNameFullPath = path,
+            };
+        }
+    }
+}
