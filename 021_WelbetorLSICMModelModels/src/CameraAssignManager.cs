@@ -18,6 +18,9 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>今の撮像プロトコルを返す(設定されるまでは割り当てを行わない)</summary>
         public Func<ImagingProtocol> GetCurrentMeasurementSettingDelig { get; set; }
 
+        /// <summary>カメラのデバイスインターフェースを止めたか(止めている間は割り当てない)</summary>
+        public bool IsAborted { get; set; }
+
         /// <summary>チャネルにカメラを割り当てた後に、その撮像プロトコルを通知する</summary>
         public event Action<ImagingProtocol> AssignedCameraToChannel = protocol => { };
 
@@ -27,7 +30,7 @@ namespace Welbetor.LS.ICM.Model.Models
         public void AssignCameraToEachChannel()
         {
             ImagingProtocol protocol = GetCurrentMeasurementSettingDelig?.Invoke();
-            if (protocol == null)
+            if (protocol == null || this.IsAborted)
             {
                 return;
             }
@@ -41,9 +44,6 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         private List<CameraParameter> cameraParameterList = new List<CameraParameter>();
-
-        /// <summary>カメラのライブラリを終了した(再開するまで true)</summary>
-        public bool IsAborted { get; set; }
 
         /// <summary>
         /// 今の装置構成のカメラ接続先のパラメータを読み込む(useDummyCamera ならダミーカメラ1台)
