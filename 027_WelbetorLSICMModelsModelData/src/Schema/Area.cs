@@ -99,7 +99,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 BottomAbs_um = (decimal?)element.Attribute(ns + "BottomAbs_um"),
                 UniqueID = (int?)element.Attribute(ns + nameof(UniqueID)) ?? 0,
                 Label = (string)element.Attribute(ns + nameof(Label)),
-                Fields = element.Elements(ns + Field.Element_Name).Select(Field.GetInstance).ToList(),
+                Fields = element.Elements(ns + nameof(Fields)).Elements(ns + Field.Element_Name).Select(Field.GetInstance).ToList(),
             };
         }
 
@@ -113,7 +113,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + "BottomAbs_um", this.BottomAbs_um);
             element.SetAttributeValue(ns + nameof(UniqueID), this.UniqueID);
             element.SetAttributeValue(ns + nameof(Label), this.Label);
-            element.Add(this.Fields.Select(f => f.GetElement()));
+            element.Add(new XElement(ns + nameof(Fields), this.Fields.Select(f => f.GetElement())));
             return element;
         }
 

@@ -276,6 +276,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         NSlices     = 2,
         /// <summary>Center位置からN枚スライスを選択。</summary>
         CenterNSlices = 3,
+        /// <summary>ボトム位置の 1 枚のみ選択(ソフトフォーカスのチャンネル)。</summary>
+        OneImageAtBottom = 4,
     }
 
     /// <summary>
@@ -763,6 +765,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Glycerin = 3,
         /// <summary>シリコーン：4</summary>
         Silicone = 4,
+        /// <summary>P1000</summary>
+        P1000 = 5,
     }
 
 #pragma warning disable 1591
@@ -841,6 +845,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         AutoSelect = 12,
         /// <summary>Chosen by hand (the base method of the affine calculation: its emission filter).</summary>
         Manual = 13,
+        /// <summary>画像(シェーディング補正の対象)</summary>
+        Image = 14,
+        /// <summary>最小値投影</summary>
+        Min = 15,
+        /// <summary>時間方向の最小値投影</summary>
+        TemporalMin = 16,
     }
     /// <summary>
     /// Node タイプ

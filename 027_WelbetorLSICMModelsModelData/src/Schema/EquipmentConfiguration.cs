@@ -78,11 +78,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 搭載しているピンホールディスク </summary>
         public List<PinholeDisk> PinholeDisks { get; set; } = new List<PinholeDisk>();
 
-        /// <summary> モーターの仕様(ファイルに無ければ既定値) </summary>
-        public MotorsSpecification MotorsSpecification { get; set; } = MotorsSpecification.GenDefault();
-
         /// <summary> 装置の製品情報(機種名 ModelType、ファイルに無ければ空) </summary>
         public ProductInformation ProductInformation { get; set; } = new ProductInformation();
+
+        /// <summary> モーターの仕様(ファイルに無ければ既定値) </summary>
+        public MotorsSpecification MotorsSpecification { get; set; } = MotorsSpecification.GenDefault();
 
         /// <summary> 装着した対物レンズ(レボルバーの位置)を装置が検出するか </summary>
         public bool ObjectiveLensAutomaticDetection { get; set; }
@@ -209,6 +209,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 LightSourceList = new LightSourceList { Laser.GenDefault_405nm(), Laser.GenDefault_488nm(), Laser.GenDefault_561nm(), Laser.GenDefault_640nm() },
                 EmissionFilters = new EmissionFilterList { EmissionFilter.GenDefault_BP525_50() },
                 OptionUnitsICM = new OptionUnitsICM { IsTemperatureControlUnit = true, IsAutoFocusUnit = true },
+                ProductInformation = new ProductInformation { Name = "ICM", ModelType = "ICM" },
                 ObjectiveLenses = new List<ObjectiveLens> { ObjectiveLens.GenDefault_UPLSAPO10X2() },
             };
         }
@@ -230,6 +231,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             config.MachineType = EMachineType.CV1000;
             config.OptionUnitsICM = null;
             config.OptionUnitsCV1000 = new OptionUnitsCV1000 { IsTemperatureControlUnit = true };
+            config.ProductInformation = new ProductInformation { Name = "CV1000", ModelType = "CV1000" };
             return config;
         }
     }

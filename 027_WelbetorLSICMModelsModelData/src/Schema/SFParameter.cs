@@ -82,6 +82,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return this.Where(item => item.Method == method).FirstOrDefault();
         }
 
+        /// <summary>
+        /// xmlからインスタンスを生成する(SFFocusLocation, ImageAFType は省略可、他の属性は必須)
+        /// </summary>
         public static SFParameter GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;

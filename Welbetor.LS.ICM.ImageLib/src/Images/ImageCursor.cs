@@ -17,6 +17,9 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary> 撮像するウェルの中の位置(1 始まり) </summary>
         public int? WellIndex { get; set; }
 
+        /// <summary> エリアの通し番号(1 始まり) </summary>
+        public int? AreaIndex { get; set; }
+
         /// <summary> Z スライスの位置(1 始まり) </summary>
         public int? Zindex { get; set; }
 
