@@ -76,6 +76,19 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             set { this.SelectedWell = value; }
         }
 
+        /// <summary>
+        /// 撮像するウェルを、ステージが行を折り返して進む順に並べたもの(奇数行は番号の小さい順、
+        /// 偶数行は大きい順)
+        /// </summary>
+        public List<Well> ZigZagWells
+        {
+            get
+            {
+                return this.EnabledWells.OrderBy(w => w.Row)
+                    .ThenBy(w => w.Row % 2 == 1 ? w.Number : -w.Number).ToList();
+            }
+        }
+
         /// <summary> 撮像するウェル(除外せず有効なもの) </summary>
         public List<Well> EnabledWells
         {
@@ -157,6 +170,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 default:
                     return null;
             }
+        }
+
+        /// <summary>
+        /// channel が、ウェル・フィールド(通し番号)で撮る有効なチャネルの最後か
+        /// </summary>
+        public bool IsLastChannel(int wellIndex, int fieldIndex, Channel channel)
+        {
+            MeasurementSettingSubItem subItem = GetSubItemWellFieldIndex(wellIndex, fieldIndex);
+            List<Channel> channels = subItem != null ? subItem.Channels.Where(c => c.IsEnabled).ToList() : EnabledChannels;
+            return channels.Count > 0 && channels.Last().Number == channel.Number;
         }
 
         /// <summary>

@@ -162,7 +162,7 @@ namespace ICM.Tests.ModelData
 
             Assert.Equal("3.0", loaded.StructVersion);
             Assert.Equal("Link_Nucleus", loaded.AnalysisProtocol.ObjectLinkSetting.Name);
-            Assert.Equal("Nucleus", loaded.AnalysisProtocol.ObjectLinkSetting.SubLinkSetting.Single().LinkNode);
+            Assert.Equal("Nucleus", loaded.AnalysisProtocol.ObjectLinkSetting.Root.TrgetNode);
             Assert.Equal("Link_Nucleus", loaded.AnalysisProtocol.FeatureSetting.FeatureTargetList.Single().TargetNode);
             Channel back = Assert.Single(loaded.ImagingProtocol.ChannelList);
             Assert.Equal("Ch1_488nm_BP525/50", back.Name);
