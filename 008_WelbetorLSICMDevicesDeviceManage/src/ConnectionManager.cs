@@ -220,7 +220,13 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
             return true;
         }
 
-        public void CheckFirmStatus()
+        /// <summary>
+        /// Reads the firmware status (FirmStatus) and returns the system state it stands for: the
+        /// interlock timer this program sets once connected (PROTECTED) is a board that is initialized
+        /// and idle; the flag cleared (NORMAL) is a board that has restarted and is not initialized;
+        /// null when the status could not be read.
+        /// </summary>
+        public SystemState? CheckFirmStatus()
         {
             // Stays NOT_ACCESS when the read throws or returns a value other than 0 or 1.
             firmstatus = EFirmStatus.NOT_ACCESS;
@@ -240,6 +246,52 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
             }
             catch
             {
+            }
+            switch (firmstatus)
+            {
+                case EFirmStatus.PROTECTED:
+                    return SystemState.Idle;
+                case EFirmStatus.NORMAL:
+                    return SystemState.NotInitialized;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// Before the devices are initialized: sets the link's timeout and reads the firmware status
+        /// into systemState. False when the board gave no status (the caller tries again).
+        /// </summary>
+        public bool CheckPreCondition(ref SystemState? systemState, int timeout_ms)
+        {
+            SetTimeout(timeout_ms);
+            systemState = CheckFirmStatus();
+            return systemState.HasValue;
+        }
+
+        /// <summary>
+        /// Reads the firmware status with the link's timeouts set to timeout_ms for this read only and
+        /// returns the system state it stands for (see CheckFirmStatus); null before initialization.
+        /// </summary>
+        public SystemState? GetSystemStatus(int timeout_ms)
+        {
+            if (remoteDevice == null)
+            {
+                return null;
+            }
+            int timeout = remoteDevice.Timeout;
+            int readTimeout = remoteDevice.SerialClient.PropReadTimeout;
+            int writeTimeout = remoteDevice.SerialClient.PropWriteTimeout;
+            SetTimeout(timeout_ms);
+            try
+            {
+                return CheckFirmStatus();
+            }
+            finally
+            {
+                remoteDevice.Timeout = timeout;
+                remoteDevice.SerialClient.PropReadTimeout = readTimeout;
+                remoteDevice.SerialClient.PropWriteTimeout = writeTimeout;
             }
         }
     }

@@ -54,6 +54,9 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
         public ITemperature2 DeviceTemperatureControl2 { get; private set; }
         public ITopStageHeater DeviceTopTopStageHeater { get; private set; }
         public ILaserPowerMonitor DeviceLaserPowerMonitor { get; private set; }
+        /// <summary>The time-out of a device command once connected: the serial link's own default (120 s).</summary>
+        public int DefaultCommandTimeOutMs => 120000;
+
         public IUtility DeviceUtility { get; private set; }
         public IAF DeviceAF { get; private set; }
         public IChakerBoard DeviceChakerBoard { get; private set; }

@@ -79,6 +79,9 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
             get => deviceTemperatureControl;
             set => deviceTemperatureControl = value;
         }
+        /// <summary>The time-out of a device command once connected: the serial link's own default (120 s).</summary>
+        public int DefaultCommandTimeOutMs => 120000;
+
         public IUtility DeviceUtility
         {
             get => deviceUtility;

@@ -28,6 +28,9 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
 
         ITopStageHeater DeviceTopTopStageHeater { get; }
 
+        /// <summary>The time-out of a device command once connected [ms].</summary>
+        int DefaultCommandTimeOutMs { get; }
+
         IUtility DeviceUtility { get; }
         IUtilityBox DeviceUtilityBox { get; }
         ILaserPowerMonitor DeviceLaserPowerMonitor { get; }

@@ -184,5 +184,36 @@ namespace Welbetor.LS.ICM.Model.Models
                 ch.CameraSetting.Camera = null;
             }
         }
+
+        /// <summary>
+        /// 撮像プロトコル(null なら今の撮像プロトコル)のチャネルのうち、カメラキーがこの装置のどの接続先のものでも
+        /// ないチャネルに、装置の先頭の接続先のキーを入れる(他の装置のプロトコルを読んだとき、起動したとき)
+        /// </summary>
+        public void SetEquipmentFirstKeyToChannelCameraKey(ImagingProtocol protocol = null)
+        {
+            protocol = protocol ?? GetCurrentMeasurementSettingDelig?.Invoke();
+            var ports = AppModel.CurrentInstance.EquipmentProvider.Config.CameraPortInfos;
+            if (protocol == null || ports.Count == 0)
+            {
+                return;
+            }
+            foreach (Channel ch in protocol.ChannelList)
+            {
+                if (!ports.Any(p => p.CameraParameterKey == ch.CameraSetting.Key))
+                {
+                    ch.CameraSetting.Key = ports[0].CameraParameterKey;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 撮像プロトコルのチャネルのカメラキーのうち、この装置のどの接続先のものでもないキー(重複なし)
+        /// </summary>
+        public IEnumerable<string> GetCanNotAssignedCamKeys(ImagingProtocol protocol)
+        {
+            var ports = AppModel.CurrentInstance.EquipmentProvider.Config.CameraPortInfos;
+            return protocol.ChannelList.Select(ch => ch.CameraSetting.Key)
+                .Where(key => !ports.Any(p => p.CameraParameterKey == key)).Distinct().ToList();
+        }
     }
 }

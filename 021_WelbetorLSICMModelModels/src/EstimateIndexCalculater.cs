@@ -35,6 +35,15 @@ namespace Welbetor.LS.ICM.Model.Models
         /// </summary>
         public static double GetTotalImagesSize_byte(ImagingProtocol protocol)
         {
+            return GetImagesCountAndSizePer1Time(protocol).Item2 * GetTimePointCount(protocol);
+        }
+
+        /// <summary>
+        /// 1 回(1 タイムポイント)に撮影する画像の枚数と容量[byte]
+        /// </summary>
+        public static Tuple<int, double> GetImagesCountAndSizePer1Time(ImagingProtocol protocol)
+        {
+            int count = ImagingProtocol.GetTotalField(protocol) * protocol.EnabledChannels.Sum(ch => GetImagesPerField(protocol, ch));
             double perTimePoint = protocol.EnabledChannels.Sum(ch =>
             {
                 var camera = ch.CameraSetting.Camera;
@@ -46,7 +55,7 @@ namespace Welbetor.LS.ICM.Model.Models
                     / (ch.CameraSetting.Binning * ch.CameraSetting.Binning);
                 return pixels * sizeof(ushort) * GetImagesPerField(protocol, ch);
             });
-            return perTimePoint * ImagingProtocol.GetTotalField(protocol) * GetTimePointCount(protocol);
+            return Tuple.Create(count, perTimePoint * ImagingProtocol.GetTotalField(protocol));
         }
 
         /// <summary> 1 フィールドの自動焦点にかかる時間の見積もり[ms] </summary>
@@ -85,14 +94,28 @@ namespace Welbetor.LS.ICM.Model.Models
         /// </summary>
         public static bool IsEnoughStorageFree(ImagingProtocol protocol, Experiment experiment)
         {
+            return IsEnoughStorageFree(protocol, experiment, GetTimePointCount(protocol), out double totalSizeByte, out double storageFreeByte);
+        }
+
+        /// <summary>
+        /// timePointCount 回の撮影の画像を置いても、実験フォルダのドライブに残すべき空き容量が残るか。
+        /// totalSizeByte にその容量、storageFreeByte にドライブの空き容量(分からない時は 0 で、結果は false)。
+        /// </summary>
+        public static bool IsEnoughStorageFree(ImagingProtocol protocol, Experiment experiment, int timePointCount, out double totalSizeByte, out double storageFreeByte)
+        {
+            totalSizeByte = GetImagesCountAndSizePer1Time(protocol).Item2 * timePointCount;
             long? free = DriveUtil.GetDriveFreeBytes(experiment.ExperimentFolderPath);
-            if (free == null)
-            {
-                return false;
-            }
-            bool isSystemDrive = Path.GetPathRoot(Path.GetFullPath(experiment.ExperimentFolderPath)) == Path.GetPathRoot(FolderUtil.GetSystemRootFolder());
-            double margin = isSystemDrive ? FreeMarginSystemDrive : FreeMarginDataDrive;
-            return free.Value - margin >= GetTotalImagesSize_byte(protocol);
+            storageFreeByte = free ?? 0;
+            return free != null && free.Value - GetMargin(experiment.ExperimentFolderPath) >= totalSizeByte;
+        }
+
+        /// <summary>
+        /// folderPath のドライブに残す空き容量[byte](システムドライブなら FreeMarginSystemDrive、そうでなければ FreeMarginDataDrive)
+        /// </summary>
+        public static double GetMargin(string folderPath)
+        {
+            bool isSystemDrive = Path.GetPathRoot(Path.GetFullPath(folderPath)) == Path.GetPathRoot(FolderUtil.GetSystemRootFolder());
+            return isSystemDrive ? FreeMarginSystemDrive : FreeMarginDataDrive;
         }
 
         private static int GetTimePointCount(ImagingProtocol protocol)

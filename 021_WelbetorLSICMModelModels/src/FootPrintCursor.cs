@@ -46,6 +46,9 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>チャネル数</summary>
         public int C_Count { get; set; } = 1;
 
+        /// <summary>撮像するチャネルの取得のしかた(一回の取得で一緒に撮るチャネルの組。C は組を代表するチャネルの番号まで進む)</summary>
+        public AcquisitionSetting AcqSetting { get; set; }
+
         /// <summary>撮像中のチャネル</summary>
         public Channel CurrentChannel { get; set; }
 
@@ -112,6 +115,7 @@ namespace Welbetor.LS.ICM.Model.Models
             target.CurrentZPosition = CurrentZPosition;
             target.CurrentMeasurementSettingSubItem = CurrentMeasurementSettingSubItem;
             target.IsSoftFocus = IsSoftFocus;
+            target.AcqSetting = AcqSetting;
         }
 
         /// <summary>

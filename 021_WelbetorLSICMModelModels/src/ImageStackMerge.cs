@@ -41,55 +41,16 @@ namespace Welbetor.LS.ICM.Model.Models
         /// </summary>
         public BitmapSource GetColorCompositImage(IEnumerable<Channel> channels)
         {
-            var layers = channels
+            var shown = channels
                 .Where(ch => ch.ViewSetting == null || ch.ViewSetting.IsVisible)
                 .Where(ch => ChannelImageDic.ContainsKey(ch.Number) && ChannelImageDic[ch.Number]?.data != null)
-                .Select(ch => new { Image = ChannelImageDic[ch.Number], Setting = ch.ViewSetting ?? new ViewSetting { Color = Colors.White, IsAuto = true } })
                 .ToList();
-            if (layers.Count == 0)
+            var bitmap = Function.ScreenImageManager.MergeImage(shown.Select(ch => ChannelImageDic[ch.Number]).ToList(), shown.Select(ch => ch.ViewSetting).ToList());
+            if (bitmap != null)
             {
-                return null;
+                CountMerge();
             }
-            int width = layers[0].Image.Width;
-            int height = layers[0].Image.Height;
-            var sum = new int[width * height * 3];
-            foreach (var layer in layers)
-            {
-                var data = layer.Image.data;
-                int min, max;
-                GetContrast(layer.Setting, data, out min, out max);
-                double range = Math.Max(1, max - min);
-                var color = layer.Setting.Color;
-                int count = Math.Min(data.Length, width * height);
-                for (int i = 0; i < count; i++)
-                {
-                    double level = Math.Min(1d, Math.Max(0d, (data[i] - min) / range));
-                    sum[i * 3] += (int)(color.B * level);
-                    sum[i * 3 + 1] += (int)(color.G * level);
-                    sum[i * 3 + 2] += (int)(color.R * level);
-                }
-            }
-            var pixels = new byte[sum.Length];
-            for (int i = 0; i < sum.Length; i++)
-            {
-                pixels[i] = (byte)Math.Min(255, sum[i]);
-            }
-            var bitmap = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgr24, null, pixels, width * 3);
-            bitmap.Freeze();
-            CountMerge();
             return bitmap;
-        }
-
-        private static void GetContrast(ViewSetting setting, ushort[] data, out int min, out int max)
-        {
-            if (setting.IsAuto || setting.MaxContrast <= setting.MinContrast)
-            {
-                min = data.Length == 0 ? 0 : data.Min(value => (int)value);
-                max = data.Length == 0 ? 0 : data.Max(value => (int)value);
-                return;
-            }
-            min = setting.MinContrast;
-            max = setting.MaxContrast;
         }
 
         private static void CountMerge()

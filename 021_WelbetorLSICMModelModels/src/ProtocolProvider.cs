@@ -81,6 +81,46 @@ namespace Welbetor.LS.ICM.Model.Models {
             return new Tuple<decimal, bool, decimal>(newBottom, enable, maxRange);
         }
 
+        /// <summary>
+        /// 測定プロトコルファイルを読み込みます(今の構造に更新)。読めないときはログに残して null を返します。
+        /// </summary>
+        public static MeasurementProtocol LoadProtocol(string path) {
+            try {
+                return MeasurementProtocol.Load(path, ProtocolUpdater.Execution);
+            }
+            catch (Exception ex) {
+                FrameWorkService.Provider.Current.WriteLog(new FrameWorkService.HandledException { Information = "LoadProtocol " + path, InnerException = ex });
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// 読み込んだプロトコルのチャンネルを搭載機器につなぎます(光源とエミッションフィルタの Target、フィルタの位置)。
+        /// 装置に無い光源・フィルタを使うチャンネルがあれば、その種類を errorType に入れて false を返します。
+        /// </summary>
+        public static bool CheckAndUpdateChannelAndAcquisitionSetting(ref MeasurementProtocol protocol, EquipmentProvider equipmentProvider, UserSetting userSetting, out string errorType) {
+            errorType = null;
+            var config = equipmentProvider.Config;
+            foreach (Channel ch in protocol.ImagingProtocol.ChannelList) {
+                var source = config.LightSourceList.GetLightSource(ch.LightSource.LightSourceIndex);
+                if (source == null) {
+                    errorType = "a light source that is not mounted (" + ch.LightSource.Name + ")";
+                    return false;
+                }
+                ch.LightSource.Target = source;
+                if (ch.Emission != null) {
+                    var filter = config.EmissionFilters.GetFilter(ch.Emission.Name);
+                    if (filter == null) {
+                        errorType = "an emission filter that is not mounted (" + ch.Emission.Name + ")";
+                        return false;
+                    }
+                    ch.Emission.Target = filter;
+                    ch.Emission.FilterWheelPosition = filter.FilterWheelPosition;
+                }
+            }
+            return true;
+        }
+
         /// <summary>protocolFileからプロトコルを読み込みます。</summary>
         public static MeasurementProtocol ReadProtocolFromMeasurementData(string measurementFolderPath, string analysisFolderPath, out string loadProtocolFolder) {
             // The analysis folder takes priority, so a re-analysis loads its own protocol copy.

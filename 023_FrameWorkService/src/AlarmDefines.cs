@@ -106,6 +106,10 @@ public enum AlarmDefines
     TEMPERATURE_CANNOT_CALCULATE_SAMPLE_TEMPERATURE = 2119,
     /// <summary>警報</summary>
     EXCEPTION_NOT_DEFINED = 2120,
+    /// <summary>警告: 装置のインターロックが開いている</summary>
+    Warning_InternalLockingOpen = 2121,
+    /// <summary>アラーム: 想定していないエラー</summary>
+    UnintendedErrorOccurred_ICM_PleaseTellTheErrorTo_ = 2122,
     /// <summary>アラーム</summary>
     CAMERA_GAIN_PROTECTED = 7001,
     /// <summary>アラーム</summary>

@@ -48,9 +48,11 @@ namespace Welbetor.LS.ICM.Devices.DeviceCV1k
             return QueryString("SYS_DMNAME", ch);
         }
 
-        public int GetINT(int ch)
+        public int GetINT(int timeout_ms)
         {
-            return QueryInt("SYS_INT", ch);
+            RemoteDeviceBaseCommandResult result;
+            Remote.SendBaseCommand(out result, "SYS_INT", timeout_ms, Ch, QUERY);
+            return ParseInt(result.Value(0));
         }
 
         public void SetINT(int value)

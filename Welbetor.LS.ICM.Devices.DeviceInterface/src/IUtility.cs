@@ -18,9 +18,10 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         string GetDmName(int ch);
 
         /// <summary>
-        /// 内部状態 ch を読む(1000 はファームウェアの状態: 0 通常、1 プロテクト)。
+        /// ファームウェアの状態(0 通常、1 プロテクト: SetINT(1) でインターロック監視タイマーを有効にした後)を、
+        /// 応答を timeout_ms まで待って読む。
         /// </summary>
-        int GetINT(int ch);
+        int GetINT(int timeout_ms);
 
         /// <summary>インターロック監視タイマーを有効(1)/無効(0)にする。</summary>
         void SetINT(int value);

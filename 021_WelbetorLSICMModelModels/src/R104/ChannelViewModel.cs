@@ -584,7 +584,28 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                 // Exposure edits are debounced: ExposureChanged fires only after the value stays
                 // unchanged for the timer's wait time.
                 this.cacheTimer.SetCache(new object[] { value });
+
+                // Channels taken together in one acquisition share one exposure.
+                if (this.AcqSetting != null && this.AcqSetting.AcquisitionList.Any(item => item.ChannelNumberList.Count > 1 && item.ChannelNumberList.Contains(this.SourceChannel.Number)))
+                {
+                    this.UpdateAllChannelExposure?.Invoke(value);
+                }
             }
+        }
+
+        /// <summary>Sets the exposure of all channels (the channel list's handler).</summary>
+        public delegate void UpdateAllChaneExposureDeleg(int exposure);
+
+        /// <summary>Called with the new exposure when this channel shares its acquisition with other channels.</summary>
+        public UpdateAllChaneExposureDeleg UpdateAllChannelExposure { get; set; }
+
+        /// <summary>The protocol's acquisition setting: which channels are taken together.</summary>
+        public AcquisitionSetting AcqSetting { get; set; }
+
+        /// <summary>Tells the view that the exposure was set on the source channel directly.</summary>
+        public void RaiseExposureChanged()
+        {
+            this.RaisePropertyChanged("Exposure");
         }
 
         public Action<int, int> ExposureRangeChanged = (min, max) => { };
@@ -601,6 +622,31 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         }
         #endregion
 
+
+        #region DPC
+
+        /// <summary>The channel's DPC parameter (null: the channel makes no DPC image).</summary>
+        public DPCParameter DPCParameter
+        {
+            get { return this.SourceChannel.DPCParameter; }
+            set
+            {
+                this.SourceChannel.DPCParameter = value;
+                this.RaisePropertyChanged("DPCParameter");
+            }
+        }
+
+        /// <summary>The DPC parameter's alpha (the kind of DPC image); 0 when the channel has no DPC parameter.</summary>
+        public decimal Alpha
+        {
+            get { return this.SourceChannel.DPCParameter?.Alpha ?? 0m; }
+            set
+            {
+                this.SourceChannel.DPCParameter.Alpha = value;
+                this.RaisePropertyChanged("Alpha");
+            }
+        }
+        #endregion
 
         // LightSources
         public List<LightSourceParameter> LightSources { get; set; }
@@ -635,6 +681,15 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         /// offered by the config is cleared.
         /// </summary>
         public ChannelViewModel(Channel channel, EquipmentProvider equipmentProvider)
+            : this(channel, equipmentProvider, null)
+        {
+        }
+
+        /// <summary>
+        /// As the two-argument constructor; the user's setting also offers the DPC method beside
+        /// bright field when the user has turned the CE bright field on.
+        /// </summary>
+        public ChannelViewModel(Channel channel, EquipmentProvider equipmentProvider, UserSetting userSetting)
         {
             this.SourceChannel = channel;
 
@@ -695,6 +750,10 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                 // CV8k machines always offer bright-field; other machine types offer only
                 // fluorescence, plus phase and bright-field when their lamp units are fitted.
                 methods.Add(MethodType.BrightField.ToString());
+            }
+            if (userSetting != null && userSetting.OtherUserParameters.IsUsingCEBrightFieldEnabled && methods.Contains(MethodType.BrightField.ToString()))
+            {
+                methods.Add(MethodType.DPC.ToString());
             }
 
             exist = false;

@@ -106,6 +106,16 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Controls
             else
                 return false;
         }
+
+        /// <summary>
+        /// Whether a pane with that header is shown now; unlike HasViewr it changes no pane.
+        /// </summary>
+        public bool IsVisibleViewer(string type)
+        {
+            return xamDockManager1.GetPanes(PaneNavigationOrder.ActivationOrder)
+                .Any(item => (String)item.Header == type && item.Visibility == System.Windows.Visibility.Visible);
+        }
+
         public void MakeViewer(string type, System.Windows.FrameworkElement element)
         {
             var pane = xamDockManager1.AddDocument(type, element);

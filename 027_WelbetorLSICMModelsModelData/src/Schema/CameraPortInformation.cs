@@ -27,5 +27,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             get { return CameraSetting.GetSimpleKey(this.CameraParameterKey); }
         }
+
+        private CameraConnectionInfo cameraConnectionInfo;
+
+        /// <summary>
+        /// 接続しているカメラの情報(設定されるまではカメラを指すキーから読む)
+        /// </summary>
+        public CameraConnectionInfo CameraConnectionInfo
+        {
+            get { return this.cameraConnectionInfo ?? CameraConnectionInfo.Parse(this.CameraParameterKey); }
+            set { this.cameraConnectionInfo = value; }
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Xml.Linq;
+using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema

@@ -33,6 +33,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 解析機能を使うかどうか </summary>
         public bool AnalysisEnabled { get; set; }
 
+        /// <summary> 解析の特徴量表示(特徴量チャート・テーブル)を使うかどうか(省略時は AnalysisEnabled と同じ) </summary>
+        public bool AnalysisFeatureEnabled { get; set; }
+
         /// <summary> オンザフライ撮影を使うかどうか </summary>
         public bool OnTheFlyEnabled { get; set; }
 
@@ -62,6 +65,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 Manufacturer = (string)element.Attribute(ns + nameof(Manufacturer)) ?? string.Empty,
                 Password = (string)element.Attribute(ns + nameof(Password)) ?? string.Empty,
                 AnalysisEnabled = (bool)element.Attribute(ns + nameof(AnalysisEnabled)),
+                AnalysisFeatureEnabled = (bool?)element.Attribute(ns + nameof(AnalysisFeatureEnabled)) ?? (bool)element.Attribute(ns + nameof(AnalysisEnabled)),
                 OnTheFlyEnabled = (bool)element.Attribute(ns + nameof(OnTheFlyEnabled)),
                 AnalysisOnTheFlyEnabled = (bool)element.Attribute(ns + nameof(AnalysisOnTheFlyEnabled)),
             };
@@ -85,6 +89,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(Manufacturer), this.Manufacturer);
             element.SetAttributeValue(ns + nameof(Password), this.Password);
             element.SetAttributeValue(ns + nameof(AnalysisEnabled), this.AnalysisEnabled);
+            element.SetAttributeValue(ns + nameof(AnalysisFeatureEnabled), this.AnalysisFeatureEnabled);
             element.SetAttributeValue(ns + nameof(OnTheFlyEnabled), this.OnTheFlyEnabled);
             element.SetAttributeValue(ns + nameof(AnalysisOnTheFlyEnabled), this.AnalysisOnTheFlyEnabled);
             element.Add(new XElement(ns + ResourceSet_Element_Name, this.ResourceSet.Select(r => r.GetElement())));
@@ -99,6 +104,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new DeploySetting
             {
                 AnalysisEnabled = true,
+                AnalysisFeatureEnabled = true,
                 OnTheFlyEnabled = false,
                 AnalysisOnTheFlyEnabled = false,
                 ResourceSet = Resource.GenDefault(),

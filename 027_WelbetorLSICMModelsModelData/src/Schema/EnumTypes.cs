@@ -230,6 +230,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         ICFirstBoard                    = 52,
         /// <summary>IC ファーストボード(治具として扱うとき)</summary>
         ICFirstBoard_JigMode            = 53,
+        /// <summary>96 ウェルの回収ステージ(セルサンプラーの回収先)</summary>
+        CollectingStage96               = 54,
 
         /// <summary>ステージ台座アジャスター</summary>
         StageCenterAdjuster     = 100,

@@ -113,6 +113,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return new FocusSetting { IsSoftFocusEnabled = false };
         }
 
+        /// <summary>
+        /// 予測 AF(Pre AF)の設定(AF の種類と予測 AF の点)を source のものに戻す
+        /// </summary>
+        public void RestorePreAFSetting(FocusSetting source)
+        {
+            this.LaserAFType = source.LaserAFType;
+            this.PredictionAFParameter = (PredictionAFParameter)source.PredictionAFParameter.Clone();
+        }
+
         public object Clone()
         {
             var clone = (FocusSetting)this.MemberwiseClone();

@@ -78,6 +78,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 作動距離[mm] </summary>
         public decimal WorkingDistance { get; set; }
 
+        /// <summary> 水浸レンズなら、給水する水浸レンズユニットの番号(省略可、無ければ null) </summary>
+        public int? WaterImmersionLensIndex { get; set; }
+
         /// <summary>
         /// xmlからインスタンスを生成する(IsLongLens, Purpose, 補正環, RevolverPosition, WorkingDistance は省略可、他は必須)
         /// </summary>
@@ -104,6 +107,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 ID = (string)element.Attribute(ns + nameof(ID)),
                 RevolverPosition = (int?)element.Attribute(ns + nameof(RevolverPosition)),
                 WorkingDistance = (decimal?)element.Attribute(ns + nameof(WorkingDistance)) ?? 0M,
+                WaterImmersionLensIndex = (int?)element.Attribute(ns + nameof(WaterImmersionLensIndex)),
             };
         }
 
@@ -127,6 +131,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(ID), this.ID);
             element.SetAttributeValue(ns + nameof(RevolverPosition), this.RevolverPosition);
             element.SetAttributeValue(ns + nameof(WorkingDistance), this.WorkingDistance);
+            element.SetAttributeValue(ns + nameof(WaterImmersionLensIndex), this.WaterImmersionLensIndex);
             element.Add(this.ProductInformation.GetElement());
             if (this.CorrectionCollarPositionList != null)
             {

@@ -57,6 +57,21 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return element;
         }
 
+        /// <summary>
+        /// Z が zSlices 枚のときに実際に保存する種類(1 枚なら投影はスライスと同じなので、スライスだけ保存する)
+        /// </summary>
+        public SaveImageFileInfo GetActualSaveSetting(int zSlices)
+        {
+            var actual = (SaveImageFileInfo)this.Clone();
+            if (zSlices <= 1)
+            {
+                actual.ExistsSlice = true;
+                actual.ExistsMIP = false;
+                actual.ExistsSUM = false;
+            }
+            return actual;
+        }
+
         public object Clone()
         {
             return this.MemberwiseClone();

@@ -43,7 +43,6 @@ using System.Windows.Threading;
 using Welbetor.LS.ICM.Model.Commands.StartRecording;
 using System.Reflection;
 using System.Windows.Controls.Primitives;
-using EChamberLoadingStatus = Welbetor.LS.ICM.Model.Models.EChamjberLoadingStatus;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 {
@@ -224,14 +223,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             updateableCommands.ForEach(command => command.RaiseCanExecuteChanged());
         }
-        private void AttachmentLoadingtStatus_StatusChanged(object sender, SatusChangedEventArg<EChamberLoadingStatus> e)
+        private void AttachmentLoadingtStatus_StatusChanged(object sender, SatusChangedEventArg<EChamjberLoadingStatus> e)
         {
             updateableCommands.ForEach(command => command.RaiseCanExecuteChanged());
             // CleaningCommand is not in updateableCommands, so attachment changes must refresh it
             // explicitly. Its CanExecute depends on the attachment IDs.
             CleaningCommand.RaiseCanExecuteChanged();
         }
-        private void CollectionAttachmentLoadingtStatus_StatusChanged(object sender, SatusChangedEventArg<EChamberLoadingStatus> e)
+        private void CollectionAttachmentLoadingtStatus_StatusChanged(object sender, SatusChangedEventArg<EChamjberLoadingStatus> e)
         {
             CleaningCommand.RaiseCanExecuteChanged();
         }

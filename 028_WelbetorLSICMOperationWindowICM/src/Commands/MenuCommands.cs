@@ -1410,7 +1410,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 EMachineType machineType = MainViewModel.Current.EquipmentProvider.MachineType;
                 bool useDummySerialDevices = AppModel.CurrentInstance.SettingProvider.User.DebugParameter.UseDummySerialDevices;
 
-                ConnectionManagerViewModel.Source.InitMeasurementSite(port, baudRate, machineType, useDummySerialDevices);
+                // InitSerialDevice opens the port, or the emulator of this machine type with dummy devices.
+                ConnectionManagerViewModel.Source.InitSerialDevice(useDummySerialDevices, port, baudRate, MainViewModel.Current.EquipmentProvider);
                 // Environment watching starts only after the site is initialized.
                 MainViewModel.Current.EquipmentStatusViewModel.StartWatchEnvironment();
                 this.IsPortOpened = true;
@@ -1531,7 +1532,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 this.RaisePropertyChanged("IsRegardedJIG");
                 MainViewModel.Current.MeasurementContextViewModel.AttachmentProvider.SetAttachment(null, null);
                 MainViewModel.Current.MeasurementContextViewModel.SelectedSampleContainer = null;
-                MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status = EChamberLoadingStatus.Unloaded;
+                MainViewModel.Current.MeasurementContextViewModel.AttachmentLoadingStatus.Status = EChamjberLoadingStatus.Unloaded;
             }
         }
 
@@ -1554,7 +1555,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 {
                     return MainViewModel.Current.MeasurementViewModel.IsIdle
                         && MeasurementContextViewModel.AttachmentProvider.Attachment != null
-                        && (MeasurementContextViewModel.AttachmentProvider.AttachmentType == EAttachmentType.Jig
+                        && (MeasurementContextViewModel.AttachmentProvider.AttachmentType == EAttachmentType.JIG
                         || MeasurementContextViewModel.AttachmentProvider.AttachmentType == EAttachmentType.CollectingStage96
                         || (MeasurementContextViewModel.AttachmentProvider.AdditionalAttachment != null
                         && AdditionalAttachment.IsCenterSlideJigID(MeasurementContextViewModel.AttachmentProvider.AdditionalAttachment.ID)));
@@ -2509,7 +2510,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     finally
                     {
                         // Runs on success and failure alike, before the handlers are reattached.
-                        MainViewModel.Current.TimelapsConditionViewModel.ChangeFPS(true);
+                        MainViewModel.Current.TimelapsConditionViewModel.ChangeFPS();
                     }
                     MeasurementViewModel.CurrentObjectiveLensChangeCompleted += new EventHandler(MainViewModel.Current.ChannelAcquisitionSettingViewModel.OnCurrentObjectiveLensChangeCompleted);
                     MainViewModel.Current.ChannelAcquisitionSettingViewModel.AcquisitionSettingChanged = MainViewModel.Current.TimelapsConditionViewModel.ChangeFPS;
@@ -2841,9 +2842,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // A stage speed the equipment does not offer falls back to the current XY stage speed.
             // Number must be unique in SpeedSettingInfoList, since SingleOrDefault throws on two
             // matches.
-            if (vm.SpeedSettingInfoList.SingleOrDefault(item => item.Number == stageSpeedParameter.MoveMode) == null)
+            if (vm.SpeedSettingInfoList.SingleOrDefault(item => item.Number == (int)stageSpeedParameter.MoveMode) == null)
             {
-                stageSpeedParameter.MoveMode = vm.XYStageSpeed;
+                stageSpeedParameter.MoveMode = (XYStageControlParameter.EXYStageMoveMode)vm.XYStageSpeed;
             }
         }
 

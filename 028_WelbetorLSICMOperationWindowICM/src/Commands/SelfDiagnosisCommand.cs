@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
@@ -180,7 +181,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // The run uses these channels (488 confocal for the whole run, bright-field confocal
             // for the Z search), so both must be in the channel list.
             bool isContainChannel_488Confocal_525_50 = IsContainChannel(Models.ModelData.Schema.MethodType.ConfocalFluorescence, true, 488, "BP525/50");
-            bool isContainChannel_BrightFieldConfocal = IsContainChannel(Models.ModelData.Schema.MethodType.BrightFieldConfocal, true);
+            bool isContainChannel_BrightFieldConfocal = IsContainChannel(Models.ModelData.Schema.MethodType.BrightField, true);
             if (!isContainChannel_488Confocal_525_50 || !isContainChannel_BrightFieldConfocal)
             {
                 string message = "Please contain the following channel(s) in Channel Setting List." + Environment.NewLine
@@ -866,7 +867,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
                 string failedMessage = string.Empty;
 
-                bool isOk = adjuster.CalibrateLaserPowerAutomatically(ref failedMessage);
+                bool isOk = adjuster.CalibrateLaserPowerAutomatically(out failedMessage);
                 if (!isOk)
                 {
                     if (message.Length > 0)
@@ -1057,7 +1058,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 if (kv.Value.IsOutput(kv.Key))
                 {
-                    ThermoSensorStatus status = (ThermoSensorStatus)9999;
+                    EThermoSensorStatus status = (EThermoSensorStatus)9999;
                     double actual = 0;
                     double? target = null;
 
@@ -1065,7 +1066,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     // same numeric value. Otherwise SetTemperature stays null and HeaterNumber is
                     // empty.
                     bool useHeaterTarget = (int)kv.Key == (int)kv.Value.HeaterID;
-                    actual = Math.Round(ExtendedDeviceManager.DeviceTemperatureContorolSensor.GetCurrentTemp(kv.Key, ref status), 1, MidpointRounding.AwayFromZero);
+                    actual = Math.Round(ExtendedDeviceManager.DeviceTemperatureContorolSensor.GetCurrentTemp(kv.Key, out status), 1, MidpointRounding.AwayFromZero);
 
                     if (useHeaterTarget)
                     {

@@ -8,6 +8,7 @@ using Microsoft.VisualBasic;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
+using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.ImageLib.Images;
@@ -219,6 +220,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             catch (Exception exp)
             {
                 measurementContext.MeasurementStatus.Status = EMeasurementStatus.Idle;
+                measurementContext.ProtocolStatus.Status = EProtocolStatus.Idle;
                 MainViewModel.Current.StatusNoticeViewModel.SetTimelapsTimerStatus(false);
                 MainViewModel.Current.MainCommands.ImageAcquisition.Deliverer.IsDelivarableToAnalysis = false;
                 MainViewModel.Current.MainCommands.ImageAcquisition.Deliverer.IsDelivarableToImageWriter = false;
@@ -250,7 +252,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // These device caches stay on for the whole recording. ResetGCAndParameterCache turns
             // them off on exit or on a failed start, so the two must stay paired.
             MainViewModel.Current.DeviceManager.DeviceAF.IsCachedAFLDLaserPowerON = true;
-            MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = true;
+            // The extended filter wheel is mounted only on the CQV (null on the ICM).
+            if (MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended != null)
+            {
+                MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = true;
+            }
             MainViewModel.Current.DeviceManager.DeviceStage.IsCachedStageSpeed = true;
 
             MainViewModel.Current.ViewerViewModel.SetMeasurementProtocol();
@@ -258,6 +264,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // below, because those calls receive this status.
             measurementContext.RecordingMode.Status = ERecordingMode.Rec;
             measurementContext.MeasurementStatus.Status = EMeasurementStatus.Recording;
+            // The protocol runs until OnExitRecordingEvent (or a failed start) sets it back to Idle.
+            measurementContext.ProtocolStatus.Status = EProtocolStatus.Progress;
             measurementContext.LastRecordingOperation = measurementContext.ProtocolOperationMode.Status;
             measurementContext.HasCompleted = false;
             measurementContext.HasForcedRecordingExit = false;
@@ -491,13 +499,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             ImageStackMerge.isUpdateGCCorrectCounter = true;
             MainViewModel.Current.AppModel.SettingProvider.SetThreadPoolMinThreads(false);
             MainViewModel.Current.DeviceManager.DeviceAF.IsCachedAFLDLaserPowerON = false;
-            MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = false;
+            if (MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended != null)
+            {
+                MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = false;
+            }
             MainViewModel.Current.DeviceManager.DeviceStage.IsCachedStageSpeed = false;
         }
 
         public void OnExitRecordingEvent()
         {
             ResetGCAndParameterCache();
+            MainViewModel.Current.MeasurementContextViewModel.ProtocolStatus.Status = EProtocolStatus.Idle;
             ExitRecording();
         }
 
@@ -653,6 +665,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // W, C and T counts come from enabled wells, enabled channels and selected iterations.
             cur.W_Count = settingCache.Protocol.EnabledWells.Count;
             cur.C_Count = settingCache.Protocol.EnabledChannels.Count;
+            // The status line reads which enabled channels are taken together (the protocol's own may be null).
+            cur.AcqSetting = AcquisitionSetting.RegenerateSetting(settingCache.Protocol.AcquisitionSetting, settingCache.Protocol.EnabledChannels.ToList(), MainViewModel.Current.EquipmentProvider.Config.CameraPortInfos.Count);
             cur.T_Count = settingCache.Protocol.TimelapsSetting.SelectedIteration;
             cur.InitToFirst();
 
@@ -675,6 +689,43 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     InitializeTopStageHeaterPosition();
                 }
             }
+        }
+
+        /// <summary>
+        /// One job per time point still to take: all of them at a fresh start, from the paused one
+        /// on resume (the cursor's T counts the started time points from 1). Each job runs the
+        /// prediction AF when the protocol uses it, the acquisition of every well, field, channel
+        /// and slice in the protocol's priority, then queries the environment; the incubator wait
+        /// follows each job, and the first job initializes the top stage heater.
+        /// </summary>
+        private List<Job> MakeTimelapsSequence(bool isFirst, IRecordable worker)
+        {
+            var measurementSetting = MainViewModel.Current.MeasurementSetting;
+            var cursor = MainViewModel.Current.MeasurementContextViewModel.FootPrintCursor;
+            int count = isFirst ? cursor.T_Count : cursor.T_Count - (cursor.T - 1);
+            var jobs = new List<Job>();
+            for (int i = 0; i < count; i++)
+            {
+                var job = new Job { JobName = "TimeLapse " + (cursor.T_Count - count + i + 1) };
+                var focusSetting = measurementSetting.Protocol.FocusSetting;
+                if (focusSetting.IsUseAF && focusSetting.LaserAFType == LaserAFType.Prediction)
+                {
+                    job.Acts.Add(ExecPreAutoFocus);
+                }
+                job.Acts.Add(() =>
+                {
+                    var recordingMode = MainViewModel.Current.MeasurementContextViewModel.RecordingMode.Status;
+                    ActionComponent sequence = measurementSetting.Protocol.ImagingOption.PriorityMode == EPriorityMode.ChannelPriority
+                        ? MainViewModel.Current.ActionListMaker.MakeSequenceCHFirstPriority(recordingMode, worker.IsStopActionCompositeFunc)
+                        : MainViewModel.Current.ActionListMaker.MakeSequenceZFirstPriority(recordingMode, true, false, null, worker.IsStopActionCompositeFunc);
+                    sequence.Exec();
+                });
+                job.Acts.Add(QueryEnvInfoAndGC);
+                job.AfterActs.Add(IncubatorHeatRetention);
+                jobs.Add(job);
+            }
+            SetOnJobBeginOfFirst(jobs.FirstOrDefault(), measurementSetting);
+            return jobs;
         }
 
         private void SetOnJobBeginOfFirst(Job job, ImagingProtocolProvider measurementSetting)
@@ -769,7 +820,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 var extDeviceManager = MainViewModel.Current.ExtendedDeviceManager;
 
                 // 水没レンズなら引き脱待ち中の場合、対物を上げてから、ステージとZ軸を退避する。
-                if(MainViewModel.Current.MeasurementSetting.SelectedObjectiveLens.Immersion == ImmersionType.Water)
+                // The water immersion lens unit is a CQV device (null on the ICM).
+                if(MainViewModel.Current.MeasurementSetting.SelectedObjectiveLens.Immersion == ImmersionType.Water && extDeviceManager.DeviceWaterImmersionLens != null)
                 {
                     var index = (WIL)MainViewModel.Current.MeasurementSetting.SelectedObjectiveLens.WaterImmersionLensIndex.Value;
                     if (extDeviceManager.DeviceWaterImmersionLens.GetState(index) == WILState.Disconnected)
@@ -894,7 +946,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 var result = CV8kMetadataManager.CheckOutputCVFormat(setting.System, setting.User, protocolProvider.MeasurementProtocol, cropWidth, cropHeight);
                 if (result != null)
                 {
-                    Provider.Current.RaiseAlarm(result.Value, execute: true, buttons: new EDialogButton[] { EDialogButton.OK });
+                    Provider.Current.RaiseAlarm(result.Value, true, new EDialogButton[] { EDialogButton.OK }, null);
                 }
             }
         }

@@ -212,40 +212,39 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 // The rules below only take panes away.
                 var manager = MainViewModel.Current.MeasurementListViewModel.GetMainPanel().mainDockPanel.myDockManager;
                 // ContentPane(開いているウィンドウ)
-                if (manager.IsVisibleViewer(DockManagerContent.MeasurementList.ToString())) { contentList.Add(DockManagerContent.MeasurementList); }
-                if (manager.IsVisibleViewer(DockManagerContent.WellSelection.ToString())) { contentList.Add(DockManagerContent.WellSelection); }
-                if (manager.IsVisibleViewer(DockManagerContent.Analysis.ToString())) { contentList.Add(DockManagerContent.Analysis); }
-                if (manager.IsVisibleViewer(DockManagerContent.Raw.ToString())) { contentList.Add(DockManagerContent.Raw); }
-                if (manager.IsVisibleViewer(DockManagerContent.Image.ToString())) { contentList.Add(DockManagerContent.Image); }
-                if (manager.IsVisibleViewer(DockManagerContent.Protocol.ToString())) { contentList.Add(DockManagerContent.Protocol); }
-                if (manager.IsVisibleViewer(DockManagerContent.Contrast.ToString())) { contentList.Add(DockManagerContent.Contrast); }
-                if (manager.IsVisibleViewer(DockManagerContent.Export.ToString())) { contentList.Add(DockManagerContent.Export); }
-                if (manager.IsVisibleViewer(DockManagerContent.Channel.ToString())) { contentList.Add(DockManagerContent.Channel); }
-                if (manager.IsVisibleViewer(DockManagerContent.Message.ToString())) { contentList.Add(DockManagerContent.Message); }
-                if (manager.IsVisibleViewer(DockManagerContent.HandlingAnalysis.ToString())) { contentList.Add(DockManagerContent.HandlingAnalysis); }
-                if (manager.IsVisibleViewer(DockManagerContent.HandlingRaw.ToString())) { contentList.Add(DockManagerContent.HandlingRaw); }
+                if (manager.IsVisibleViewer(DockManagerContent.ImageViewer.ToString())) { contentList.Add(DockManagerContent.ImageViewer); }
+                if (manager.IsVisibleViewer(DockManagerContent.Map.ToString())) { contentList.Add(DockManagerContent.Map); }
+                if (manager.IsVisibleViewer(DockManagerContent.WellTable.ToString())) { contentList.Add(DockManagerContent.WellTable); }
+                if (manager.IsVisibleViewer(DockManagerContent.FeatureTable.ToString())) { contentList.Add(DockManagerContent.FeatureTable); }
+                if (manager.IsVisibleViewer(DockManagerContent.GateTable.ToString())) { contentList.Add(DockManagerContent.GateTable); }
+                if (manager.IsVisibleViewer(DockManagerContent.ThumbnailChart1.ToString())) { contentList.Add(DockManagerContent.ThumbnailChart1); }
+                if (manager.IsVisibleViewer(DockManagerContent.ThumbnailChart2.ToString())) { contentList.Add(DockManagerContent.ThumbnailChart2); }
+                if (manager.IsVisibleViewer(DockManagerContent.ThumbnailChart3.ToString())) { contentList.Add(DockManagerContent.ThumbnailChart3); }
+                if (manager.IsVisibleViewer(DockManagerContent.GateChart.ToString())) { contentList.Add(DockManagerContent.GateChart); }
+                if (manager.IsVisibleViewer(DockManagerContent.Dose.ToString())) { contentList.Add(DockManagerContent.Dose); }
+                if (manager.IsVisibleViewer(DockManagerContent.Log.ToString())) { contentList.Add(DockManagerContent.Log); }
+                if (manager.IsVisibleViewer(DockManagerContent.Information.ToString())) { contentList.Add(DockManagerContent.Information); }
+                if (manager.IsVisibleViewer(DockManagerContent.CellCultureToolView.ToString())) { contentList.Add(DockManagerContent.CellCultureToolView); }
+                if (manager.IsVisibleViewer(DockManagerContent.CellCultureToolPropertyViewer.ToString())) { contentList.Add(DockManagerContent.CellCultureToolPropertyViewer); }
 
-                // Analysis 無効の場合、その項目を削除する
-                if (!isAnalysisEnabled && contentList.Contains(DockManagerContent.Export))
-                {
-                    // Export is removed only by the analysis flag; Analysis, Raw and Image are
-                    // removed only by the feature flag.
-                    contentList.Remove(DockManagerContent.Export);
-                }
                 // FeatureEnabled　無効の場合
                 if (!isFeatureEnabled)
                 {
-                    if (contentList.Contains(DockManagerContent.Analysis))
+                    if (contentList.Contains(DockManagerContent.ThumbnailChart1))
                     {
-                        contentList.Remove(DockManagerContent.Analysis);
+                        contentList.Remove(DockManagerContent.ThumbnailChart1);
                     }
-                    if (contentList.Contains(DockManagerContent.Raw))
+                    if (contentList.Contains(DockManagerContent.ThumbnailChart2))
                     {
-                        contentList.Remove(DockManagerContent.Raw);
+                        contentList.Remove(DockManagerContent.ThumbnailChart2);
                     }
-                    if (contentList.Contains(DockManagerContent.Image))
+                    if (contentList.Contains(DockManagerContent.ThumbnailChart3))
                     {
-                        contentList.Remove(DockManagerContent.Image);
+                        contentList.Remove(DockManagerContent.ThumbnailChart3);
+                    }
+                    if (contentList.Contains(DockManagerContent.FeatureTable))
+                    {
+                        contentList.Remove(DockManagerContent.FeatureTable);
                     }
                 }
 
@@ -254,13 +253,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 {
                     // Handling panes are removed only when handling is absent, not when analysis
                     // is disabled.
-                    if (contentList.Contains(DockManagerContent.HandlingAnalysis))
+                    if (contentList.Contains(DockManagerContent.CellCultureToolView))
                     {
-                        contentList.Remove(DockManagerContent.HandlingAnalysis);
+                        contentList.Remove(DockManagerContent.CellCultureToolView);
                     }
-                    if (contentList.Contains(DockManagerContent.HandlingRaw))
+                    if (contentList.Contains(DockManagerContent.CellCultureToolPropertyViewer))
                     {
-                        contentList.Remove(DockManagerContent.HandlingRaw);
+                        contentList.Remove(DockManagerContent.CellCultureToolPropertyViewer);
                     }
                 }
 

@@ -52,7 +52,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             MainViewModel.Current.ViewerViewModel.UpdateMeasurementSetting();
             MainViewModel.Current.MeasurementViewModel.UpdateOneArea();
             MainViewModel.Current.WellAnalysisSelecterViewModel.ResetAnalysisStatus();
-            MainViewModel.Current.TimelapsConditionViewModel.ChangeFPS(true);
+            MainViewModel.Current.TimelapsConditionViewModel.ChangeFPS();
             MainViewModel.Current.ChannelAcquisitionSettingViewModel.UpdateMinExposure();
             MainViewModel.Current.ChannelAcquisitionSettingViewModel.UpdateMaxExposure();
         }

@@ -548,7 +548,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                         }
                         else
                         {
-                            this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = YCVImageLoader.CreateYCVImageScaledDown(this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.MipImage, 1 / this.imageTileDic[index].ReducedScale, YCVImageLoader.BinningMethod.NearestNeighbor);
+                            this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = YCVImageLoader.CreateYCVImageScaledDown(this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.MipImage, 1.0 / this.imageTileDic[index].ReducedScale, YCVImageLoader.BinningMethod.NearestNeighbor);
                         }
                     }
                     else if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.SumImage != null && this.viewZImageType == ZImageType.SUM)
@@ -559,7 +559,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                         }
                         else
                         {
-                            this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = YCVImageLoader.CreateYCVImageScaledDown(this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.SumImage, 1 / this.imageTileDic[index].ReducedScale, YCVImageLoader.BinningMethod.NearestNeighbor);
+                            this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = YCVImageLoader.CreateYCVImageScaledDown(this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.SumImage, 1.0 / this.imageTileDic[index].ReducedScale, YCVImageLoader.BinningMethod.NearestNeighbor);
                         }
                     }
                     else
@@ -574,7 +574,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                         else
                         {
                             if (this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value.ContainsKey(footPrintCursor.Z_Count))
-                                this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = YCVImageLoader.CreateYCVImageScaledDown(this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value[footPrintCursor.Z_Count], 1 / this.imageTileDic[index].ReducedScale, YCVImageLoader.BinningMethod.NearestNeighbor);
+                                this.imageTileDic[index].ImageStackMerge.ChannelImageDic[this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Key] = YCVImageLoader.CreateYCVImageScaledDown(this.measurementPrevirewData.ChannelImageStacks.ElementAt(i).Value[footPrintCursor.Z_Count], 1.0 / this.imageTileDic[index].ReducedScale, YCVImageLoader.BinningMethod.NearestNeighbor);
                         }
                     }
                 }

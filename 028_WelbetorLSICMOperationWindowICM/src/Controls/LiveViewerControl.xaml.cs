@@ -260,7 +260,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             // The chart jump happens only when a table is found for the region's label. Otherwise
             // the click does nothing more.
-            if (Model.Models.AnalysisProtocolProvider.GetTargetTableID(region.ParentSource.LinkTrees, protocolName, (int)id, out tableId, out measurementItemId))
+            if (Model.Models.AnalysisProtocolProvider.GetTargetTableID(region.ParentSource.LinkTrees, protocolName, (int)id, ref tableId, ref measurementItemId))
             {
                 ViewModels.MainViewModel.Current.ViewerViewModel.JumpToChartFromImageView(region.ParentSource.TableName, tableId, measurementItemId);
             }

@@ -754,7 +754,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             DataBaseImageUpdate(databaseimages, MeasurementSetting.ChannelList, regions, zIndex, zSeries);
         }
 
-        public void DataBaseImageUpdate(List<YCVImage> databaseimages, List<Channel> channels, List<YRegions> regions, int? zIndex, int[] zSeries) {
+        public void DataBaseImageUpdate(List<YCVImage> databaseimages, List<Channel> channels, List<YRegions> regions, int? zIndex, int[] zSeries = null) {
             BmpSource = null;
             if (databaseimages != null && databaseimages.Count > 0) {
                 // Images are keyed by channel number. Entries from earlier calls remain unless

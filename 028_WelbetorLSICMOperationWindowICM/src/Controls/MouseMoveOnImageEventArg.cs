@@ -35,6 +35,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         public decimal? ExposureTime { get; set; }
 
-        public decimal? Gain { get; set; }
+        /// <summary>The gain as the image's description tells it (its gain text, or the percentage)</summary>
+        public string Gain { get; set; }
     }
 }

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Model.Models.SamplerSetting;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;

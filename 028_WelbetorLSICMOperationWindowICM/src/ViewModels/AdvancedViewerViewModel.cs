@@ -10,6 +10,7 @@ using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.Analysis;
+using Function = Welbetor.LS.ICM.Model.Models.Function;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;

@@ -470,6 +470,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
 
         /// <summary>
+        /// Applies the latest histogram again (after the auto contrast setting changed).
+        /// </summary>
+        public void UpdateHistogramPlotPoints()
+        {
+            this.UpdateHistogramPlotPoints(this.histogram);
+        }
+
+        /// <summary>
         /// Stores the latest histogram. In auto mode the plot range becomes the full histogram
         /// range and contrast is set to the histogram's Minσ..Maxσ. A null histogram returns before
         /// anything else changes.

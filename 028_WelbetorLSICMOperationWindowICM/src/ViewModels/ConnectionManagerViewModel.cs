@@ -179,7 +179,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 };
                 MainViewModel.Current.RunActionWithDialogMessage(action, Resources.MSG_ConnectManager_InitializingSoftware, true);
             }
-            // This pairs with the increment made when CheckAndTransit sees a Blank firmware
+            // This pairs with the increment made when CheckAndTransit sees a NORMAL firmware
             // status.
             if (this.IsEnteringResumeConnection)
             {
@@ -227,7 +227,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             Welbetor.LS.ICM.Models.ModelData.Schema.ObjectiveLens currentObjectiveLensAtGetPeakPattern = null;
             Welbetor.LS.ICM.Models.ModelData.Schema.SampleContainer selectedSampleContainer = null;
-            EPattern abnormalCase = EPattern.Normal;
+            EPattern abnormalCase = EPattern.Fine;
             // The current objective lens and sample container are read again on every call, so
             // emulated peaks follow lens and container changes. First throws if no pattern
             // matches.
@@ -396,7 +396,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (!success)
             {//リトライしきった.エラー終了.
                 this.Source.PortClose();
-                Provider.Current.RaiseAlarm(AlarmDefines.CMD_TimeOutError);
+                Provider.Current.RaiseAlarm(AlarmDefines.NOT_CONNECTREADER);
                 e.Result = lastException;
                 return;
             }
@@ -439,13 +439,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     var alarmInfo = Provider.Current.GetAlarmInfo(undefinedOperationLog);
                     additional = new string[] { alarmInfo.Message + alarmInfo.Action };
                 }
-                Provider.Current.RaiseAlarm(FrameWorkService.EAlarmKind.All,
-                                                AlarmDefines.IO_ReadStageDataError, true, null, null, null, additional, bUndefinedEx.Result.ReceivedData);
+                Provider.Current.RaiseAlarm(FrameWorkService.EAlarmKind.Alarm,
+                                                AlarmDefines.DEVICE_INIT_ERROR, true, null, null, null, additional, bUndefinedEx.Result.ReceivedData);
                 e.Result = bUndefinedEx;
             }
             catch (Exception ex)
             {
-                Provider.Current.RaiseAlarm(AlarmDefines.IO_ReadStageDataError, true);
+                Provider.Current.RaiseAlarm(AlarmDefines.DEVICE_INIT_ERROR, true);
                 Provider.Current.WriteLog(new HandledException() { Information = "Device Initialization Error", InnerException = ex });
                 e.Result = ex;
             }
@@ -468,7 +468,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             get
             {
-                return this.Source.IsOpened && this.Source.FirmStatus == EFirmStatus.Run;
+                return this.Source.IsOpened && this.Source.FirmStatus == EFirmStatus.PROTECTED;
             }
         }
 
@@ -500,8 +500,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             switch (this.Source.FirmStatus)
             {
-                case EFirmStatus.Blank:
-                    // The counter goes up once per Blank status and comes down once in
+                case EFirmStatus.NORMAL:
+                    // The board has restarted (the interlock timer this program sets is cleared).
+                    // The counter goes up once per NORMAL status and comes down once in
                     // RunWorkerCompleted. It still goes up if MakeConnection returns because the
                     // worker is already busy.
                     System.Threading.Interlocked.Increment(ref this.EnteringResumeConnectionCount);
@@ -512,13 +513,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     this.MakeConnection();
                     this.disconnectedTime = null;
                     break;
-                case EFirmStatus.Busy:
+                case EFirmStatus.NOT_ACCESS:
                     //一時不通状態でEquipmentStatusを変更しない、InitializeStatus->Unknownへの変更を防ぐ
                     if (prevEquipmentStatus != EEcquipmentStatus.NotConnected)
                     {
-                        // The timer starts at the first Busy seen and is cleared only by Run or
-                        // Blank. If Busy is first seen at t and still seen at t+61 s, the status
-                        // becomes NotConnected.
+                        // The timer starts at the first NOT_ACCESS seen and is cleared only by
+                        // PROTECTED or NORMAL. If NOT_ACCESS is first seen at t and still seen at
+                        // t+61 s, the status becomes NotConnected.
                         if (!this.disconnectedTime.HasValue)
                         {
                             this.disconnectedTime = DateTime.Now;
@@ -533,7 +534,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                     }
                     break;
-                case EFirmStatus.Run:
+                case EFirmStatus.PROTECTED:
                     if (prevEquipmentStatus != EEcquipmentStatus.Connected)
                     {
                         MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status = EEcquipmentStatus.Connected;
@@ -569,7 +570,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             catch (Exception ex)
             {
-                Provider.Current.RaiseAlarm(AlarmDefines.IO_SerialCloseError);
+                Provider.Current.RaiseAlarm(AlarmDefines.NOT_CONNECTTASKERROR);
                 Provider.Current.WriteLog(new OperationLog() { Information = "Reader Connect Task Error" + ex.Message });
             }
         }
@@ -593,7 +594,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             catch (Exception ex)
             {
-                Provider.Current.RaiseAlarm(AlarmDefines.IO_SerialCloseError);
+                Provider.Current.RaiseAlarm(AlarmDefines.NOT_CONNECTTASKERROR);
                 Provider.Current.WriteLog(new OperationLog() { Information = "Reader Connect Task Async Error" + ex.Message });
             }
         }
@@ -643,7 +644,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 var utility = MainViewModel.Current.DeviceManager.DeviceUtility;
                 if (utility != null)
                 {
-                    utility.SetIsDoorLocked(DoorLock.Togo);
+                    utility.SetIsDoorLocked(false);
                 }
             }
             catch

@@ -670,7 +670,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                         {
                                             MainViewModel.Current.ActionListMaker.MakeSaveMemory(
                                                 MainViewModel.Current.EquipmentProvider.Config.MachineType
-                                                , ESaveMemoryMode.Standard
+                                                , ESaveMemoryMode.Lens
                                                 , MainViewModel.Current.AppModel.EquipmentProvider.OptionUnits.IsTemperatureControlUnit
                                                 ).Exec();
                                         }

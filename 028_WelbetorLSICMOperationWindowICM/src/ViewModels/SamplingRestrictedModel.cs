@@ -349,14 +349,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (recordingMode == ERecordingMode.Map)
             {
                 // スケジュールモードの時、フォーカスをフィールドで実施する設定で、フィールドの番号が足りなかったとき、近傍値のチェックをフィールドの中央で実施する。
-                if (focusSetting.AFFocusLocation == FocusLocationType.Field)
+                if (focusSetting.AFFocusLocation == FocusLocationType.EveryField)
                 {
                     targetField = wells.GetAreaFromFieldIndex(well, fIndex).GetAroundTheCenterField();
                 }
             }
             else if (recordingMode == ERecordingMode.PreviewImage)
             {
-                if (focusSetting.AFFocusLocation == FocusLocationType.Field)
+                if (focusSetting.AFFocusLocation == FocusLocationType.EveryField)
                 {
                     targetField = previewCurrentArea.GetAroundTheCenterField();
                 }

@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.Model.Models.Function;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System.Windows.Media.Animation;
 using Welbetor.LS.ICM.Models.ModelData.Data;
@@ -230,7 +231,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
         }
 
-        private List<YCVImage> GetImageWrap(ImageCursor cursor, double reducedScale = 1, YCVImageLoader.BinningMethod method = YCVImageLoader.BinningMethod.AVERAGE)
+        private List<YCVImage> GetImageWrap(ImageCursor cursor, double reducedScale = 1, YCVImageLoader.BinningMethod method = YCVImageLoader.BinningMethod.Average)
         {
             try
             {

@@ -68,12 +68,34 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface.CQV
         Configuration,
     }
 
+    /// <summary>水浸レンズユニットの番号(ObjectiveLens.WaterImmersionLensIndex をキャストして使う)</summary>
+    public enum WIL
+    {
+    }
+
+    /// <summary>水浸レンズユニットのレンズの状態</summary>
+    public enum WILState
+    {
+        Connected,
+        /// <summary>レンズが水から離れている(引き離し待ち)</summary>
+        Disconnected,
+    }
+
+    /// <summary>水浸レンズユニットへの動作指示</summary>
+    public enum WILActionMode
+    {
+        /// <summary>レンズを上げる(水から離す)</summary>
+        Up,
+    }
+
     /// <summary>水浸レンズ装置</summary>
     public interface IWaterImmersionLens
     {
         WILCondition GetSetupState();
         void SetSetupState(WILCondition state);
         void SetAutoSetupState(OnOff state);
+        WILState GetState(WIL unit);
+        void SetActionMode(WIL unit, WILActionMode mode);
     }
 
     /// <summary>システムユーティリティ(センサーとエラー)</summary>

@@ -3,7 +3,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     /// <summary>
     /// 画像データベースの中の位置(指定の無い次元は null)
     /// </summary>
-    public class ImageCursor
+    public class ImageCursor : System.ICloneable
     {
         /// <summary>ウェル番号</summary>
         public int? WellNumber { get; set; }
@@ -40,5 +40,17 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary> プレビュー(保存前)の画像を指す </summary>
         public bool IsPreviewMode { get; set; }
+
+        /// <summary> プレビューの画像のフィールド番号(ウェルの中の通し番号、null: FieldIndex のまま) </summary>
+        public int? PreviewFieldIndex { get; set; }
+
+        /// <summary> プレビューの画像のウェル番号(null: ウェルの指定のまま) </summary>
+        public int? PreviewWellIndex { get; set; }
+
+        /// <summary> 同じ位置を指す別のカーソル </summary>
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
     }
 }

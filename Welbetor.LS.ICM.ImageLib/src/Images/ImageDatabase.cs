@@ -17,7 +17,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public ImageDatabase(string sourceFolder)
         {
             this.SourceFolder = sourceFolder;
-            this.ImageIndex = new ImageIndex();
+            this.ImageIndex = new ImageIndex { SourceFolder = sourceFolder };
         }
 
         /// <summary>測定フォルダ</summary>
@@ -31,6 +31,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// </summary>
         public void OpenViewerMode(ImageIndex imageIndex)
         {
+            imageIndex.SourceFolder = this.SourceFolder;
             this.ImageIndex = imageIndex;
         }
 
@@ -56,38 +57,36 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         }
 
         /// <summary>
-        /// 位置の画像を読む。指定の無い次元(null)はすべて、ウェルは番号か通し番号で指す。投影画像
-        /// (Mip/Sum)は Z を持たない。ウェル、フィールド、タイムポイント、Z、チャネル番号の順に並ぶ。
+        /// 位置の画像を読む(どの画像を指すかは ImageIndex.FindImages)。ウェル、フィールド、タイムポイント、Z、
+        /// チャネル番号の順に並ぶ。
         /// </summary>
         public List<YCVImage> GetImage(ImageCursor cursor)
         {
-            string folder = cursor.IsPreviewMode ? Path.Combine(this.SourceFolder, ImageFileNameCreator.Preview_Folder_Name) : this.SourceFolder;
-            if (!Directory.Exists(folder))
-            {
-                return new List<YCVImage>();
-            }
-            int? wellNumber = cursor.WellNumber ?? (cursor.WellIndex.HasValue ? this.ImageIndex.GetWellNumber(cursor.WellIndex.Value) : (int?)null);
-            bool isMip = cursor.Mip == true;
-            bool isSum = cursor.Sum == true;
-            bool isProjection = isMip || isSum;
-            return Directory.EnumerateFiles(folder, "*" + ImageUtility.Extension, SearchOption.AllDirectories)
-                .Select(ImageUtility.ParseFileName)
-                .Where(d => d != null
-                    && (wellNumber == null || d.WellNumber == wellNumber)
-                    && (cursor.FieldIndex == null || d.F == cursor.FieldIndex)
-                    && (cursor.TimePointIndex == null || d.T == cursor.TimePointIndex)
-                    && d.Mip == isMip && d.Sum == isSum
-                    && (isProjection || cursor.Zindex == null || d.Z == cursor.Zindex))
-                .OrderBy(d => d.WellNumber).ThenBy(d => d.F).ThenBy(d => d.T).ThenBy(d => d.Z).ThenBy(d => d.ChannelNumber)
+            return this.ImageIndex.FindImages(cursor)
                 .Select(d =>
                 {
                     TiffCompressOption compress;
                     YCVImage image = TiffFile.Read(d.FileNameFullPath, out compress);
-                    d.FileNameRelativePath = d.FileNameFullPath.Substring(this.SourceFolder.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     image.Description = d;
                     return image;
                 })
                 .ToList();
+        }
+
+        /// <summary>
+        /// 位置の画像を縦横 1/reducedScale に縮小して読む(reducedScale 1 はそのまま)
+        /// </summary>
+        public List<YCVImage> GetImage(ImageCursor cursor, double reducedScale, YCVImageLoader.BinningMethod method)
+        {
+            return this.GetImage(cursor).Select(image => YCVImageLoader.CreateYCVImageScaledDown(image, 1.0 / reducedScale, method)).ToList();
+        }
+
+        /// <summary>
+        /// 位置の画像を読む。doCrop なら、付帯情報の有効領域(ROI)が有効な画像をその範囲に切り出す。
+        /// </summary>
+        public List<YCVImage> GetDyanmicImage(ImageCursor cursor, bool doCrop)
+        {
+            return this.GetImage(cursor).Select(image => doCrop ? YCVImageLoader.CropToRoi(image) : image).ToList();
         }
     }
 }

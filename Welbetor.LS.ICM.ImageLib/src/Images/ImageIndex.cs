@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace Welbetor.LS.ICM.ImageLib.Images
 {
@@ -49,6 +52,72 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public int GetWellNumber(int wellIndex)
         {
             return this.GetWellNumberDelegate == null ? wellIndex : this.GetWellNumberDelegate(wellIndex);
+        }
+
+        /// <summary>画像を置いた測定フォルダ(この索引で開いた画像データベースが設定する)</summary>
+        public string SourceFolder { get; set; }
+
+        /// <summary>
+        /// カーソルが指す画像ファイルの、測定フォルダから見たパス。並びは GetImage と同じ。
+        /// </summary>
+        public List<string> GetImageFileNames(ImageCursor cursor)
+        {
+            return FindImages(cursor).Select(d => d.FileNameRelativePath).ToList();
+        }
+
+        /// <summary>
+        /// 測定フォルダ(プレビューはその Preview フォルダ、プレビューでなければ Preview フォルダの外)にある画像のうち、カーソルが指すものの付帯情報(ファイル名から読んだもの)。
+        /// 指定の無い次元(null)はすべて、ウェルは番号か通し番号で指す。投影画像(Mip/Sum)は Z を持たない。
+        /// プレビューでは PreviewWellIndex / PreviewFieldIndex があればそのウェル番号・フィールドを指す。
+        /// チャネルは番号(ChannelNumber)か、見つかったチャネル番号の小さい順の位置(ChannelIndex)で指す。
+        /// ウェル、フィールド、タイムポイント、Z、チャネル番号の順に並ぶ。
+        /// </summary>
+        public List<ImageDescription> FindImages(ImageCursor cursor)
+        {
+            if (this.SourceFolder == null)
+            {
+                return new List<ImageDescription>();
+            }
+            string folder = cursor.IsPreviewMode ? Path.Combine(this.SourceFolder, ImageFileNameCreator.Preview_Folder_Name) : this.SourceFolder;
+            if (!Directory.Exists(folder))
+            {
+                return new List<ImageDescription>();
+            }
+            int? wellNumber = cursor.WellNumber ?? (cursor.WellIndex.HasValue ? this.GetWellNumber(cursor.WellIndex.Value) : (int?)null);
+            int? field = cursor.FieldIndex;
+            if (cursor.IsPreviewMode)
+            {
+                wellNumber = cursor.PreviewWellIndex ?? wellNumber;
+                field = cursor.PreviewFieldIndex ?? field;
+            }
+            bool isMip = cursor.Mip == true;
+            bool isSum = cursor.Sum == true;
+            bool isProjection = isMip || isSum;
+            string previewFolder = Path.Combine(this.SourceFolder, ImageFileNameCreator.Preview_Folder_Name) + Path.DirectorySeparatorChar;
+            var found = Directory.EnumerateFiles(folder, "*" + ImageUtility.Extension, SearchOption.AllDirectories)
+                .Where(path => cursor.IsPreviewMode || !path.StartsWith(previewFolder, StringComparison.OrdinalIgnoreCase))
+                .Select(ImageUtility.ParseFileName)
+                .Where(d => d != null
+                    && (wellNumber == null || d.WellNumber == wellNumber)
+                    && (field == null || d.F == field)
+                    && (cursor.TimePointIndex == null || d.T == cursor.TimePointIndex)
+                    && d.Mip == isMip && d.Sum == isSum
+                    && (isProjection || cursor.Zindex == null || d.Z == cursor.Zindex))
+                .ToList();
+            int? channelNumber = cursor.ChannelNumber;
+            if (channelNumber == null && cursor.ChannelIndex.HasValue)
+            {
+                var numbers = found.Select(d => d.ChannelNumber).Distinct().OrderBy(n => n).ToList();
+                channelNumber = cursor.ChannelIndex.Value >= 1 && cursor.ChannelIndex.Value <= numbers.Count ? numbers[cursor.ChannelIndex.Value - 1] : -1;
+            }
+            foreach (var d in found)
+            {
+                d.FileNameRelativePath = d.FileNameFullPath.Substring(this.SourceFolder.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            }
+            return found
+                .Where(d => channelNumber == null || d.ChannelNumber == channelNumber)
+                .OrderBy(d => d.WellNumber).ThenBy(d => d.F).ThenBy(d => d.T).ThenBy(d => d.Z).ThenBy(d => d.ChannelNumber)
+                .ToList();
         }
     }
 }

@@ -11,6 +11,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     public class YCVImage
     {
         /// <summary>
+        /// 画像を表示するときの解像度[dpi]
+        /// </summary>
+        public const double Dpi = 96;
+
+        /// <summary>
         /// 画素データの無い画像を作る(派生クラスが値を設定する)
         /// </summary>
         public YCVImage()

@@ -162,19 +162,22 @@ namespace ICM.Tests.DeviceManager
         [Fact]
         public void CheckFirmStatus_ReadsTheProtectFlag()
         {
-            this.connection.CheckFirmStatus();
+            // A board without the flag this program sets once connected has restarted.
+            Assert.Equal(SystemState.NotInitialized, this.connection.CheckFirmStatus());
             Assert.Equal(EFirmStatus.NORMAL, this.connection.FirmStatus);
 
-            SetReply("SYS_INT,1000", "1");
-            this.connection.CheckFirmStatus();
+            this.manager.DeviceUtility.SetINT(1);
+            Assert.Equal(SystemState.Idle, this.connection.CheckFirmStatus());
             Assert.Equal(EFirmStatus.PROTECTED, this.connection.FirmStatus);
 
-            SetReply("SYS_INT,1000", "2");
-            this.connection.CheckFirmStatus();
+            SetReply("SYS_INT,1", "2");
+            Assert.Null(this.connection.CheckFirmStatus());
             Assert.Equal(EFirmStatus.NOT_ACCESS, this.connection.FirmStatus);
 
-            this.Emulator.CommandDictionary["SYS_INT,1000"].ReturnsError = true;
-            this.connection.CheckFirmStatus();
+            this.Emulator.CommandDictionary["SYS_INT,1"].ReturnsError = true;
+            SystemState? state = SystemState.Idle;
+            Assert.False(this.connection.CheckPreCondition(ref state, 1000));
+            Assert.Null(state);
             Assert.Equal(EFirmStatus.NOT_ACCESS, this.connection.FirmStatus);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Xunit;
@@ -69,6 +70,30 @@ namespace ICM.Tests.ImageLib
             string path = Path.Combine(this.folder, "c.tif");
             File.WriteAllText(path, "not a tiff");
             Assert.Throws<InvalidDataException>(() => YCVImageLoader.LoadFromStandardTiffFile(new FileInfo(path)));
+        }
+
+        [Fact]
+        public void TheViewersCursor_PicksTheFilesOfAChannelThePreviewFieldAndAReducedScale()
+        {
+            foreach (var name in new[] { "W0001F001T0001Z002C3.tif", "W0001F001T0001Z001C3.tif", "W0001F001T0001Z001C1.tif", "W0002F001T0001Z001C3.tif", "Preview/W0001F004T0001Z001C1.tif" })
+            {
+                YCVImage image = Ramp(4, 2);
+                image.Description.FileNameFullPath = Path.Combine(this.folder, name);
+                ImageDatabase.SaveTiffImage(image, TiffCompressOption.None);
+            }
+            var database = new ImageDatabase(this.folder);
+
+            // The second channel of those recorded (numbers 1 and 3) at well 1, field 1, time point 1, in Z order.
+            var names = database.ImageIndex.GetImageFileNames(new ImageCursor { WellNumber = 1, FieldIndex = 1, TimePointIndex = 1, ChannelIndex = 2 });
+            Assert.Equal(new[] { "W0001F001T0001Z001C3.tif", "W0001F001T0001Z002C3.tif" }, names);
+
+            // A preview cursor reads the preview's own field, and the reduced scale halves the image.
+            var preview = database.GetImage(new ImageCursor { IsPreviewMode = true, FieldIndex = 1, PreviewFieldIndex = 4 }, 2, YCVImageLoader.BinningMethod.Average).Single();
+            Assert.Equal(4, preview.Description.F);
+            Assert.Equal(new ushort[] { 2500, 4500 }, preview.data);
+
+            Assert.Empty(database.GetImage(new ImageCursor { WellNumber = 1, FieldIndex = 1, ChannelNumber = 2 }));
+            Assert.Empty(database.GetImage(new ImageCursor { WellNumber = 1, FieldIndex = 4 }));
         }
     }
 }

@@ -24,5 +24,10 @@ namespace Welbetor.LS.ICM.FrameWorkService
         /// メンテナンス情報
         /// </summary>
         MaintenanceInfo,
+
+        /// <summary>
+        /// 続けるか止めるかを問うアラーム(ダイアログの種類の無い表示では Alarm と同じ)
+        /// </summary>
+        ContinueOrQuit,
     }
 }

@@ -45,6 +45,11 @@ namespace Welbetor.LS.ICM.FrameWorkService
         /// <summary>
         /// 注意報
         /// </summary>
-        Caution
+        Caution,
+
+        /// <summary>
+        /// Log of errors that may leave the measurement data incomplete.
+        /// </summary>
+        ErrorCriticalToData
     }
 }

@@ -269,6 +269,14 @@ namespace Welbetor.LS.ICM.FrameWorkService
         }
 
         /// <summary>
+        /// 指定したコードの警報を、メッセージの {0} に information1 を入れて通知する。
+        /// </summary>
+        public void RaiseAlarm(EAlarmKind kind, AlarmDefines code, bool? showsOnModalDialog, string information1)
+        {
+            RaiseAlarm(kind, code, showsOnModalDialog, null, null, new[] { information1 }, null, null);
+        }
+
+        /// <summary>
         /// 指定したコードの警報を通知する。
         /// </summary>
         public void RaiseAlarm(EAlarmKind kind, AlarmDefines code, bool? showsOnModalDialog, EDialogButton[] dialogButtons = null, Action<EDialogButton> dialogResultCallback = null, string[] msgArgs = null, string[] actArgs = null, string causedCommand = null)

@@ -130,10 +130,10 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         /// <summary>装置のシステムの状態(装置から読んだ値)</summary>
         public StatusManager<Welbetor.LS.ICM.Devices.DeviceInterface.SystemState> EquipmentSystemState { get; } = new StatusManager<Welbetor.LS.ICM.Devices.DeviceInterface.SystemState> { Status = Welbetor.LS.ICM.Devices.DeviceInterface.SystemState.Unknown };
 
-        /// <summary>装置から読んだシステムの状態を入れる</summary>
-        public void SetEquipmentSystemState(Welbetor.LS.ICM.Devices.DeviceInterface.SystemState state)
+        /// <summary>装置から読んだシステムの状態を入れる(読めなかった null は Unknown)</summary>
+        public void SetEquipmentSystemState(Welbetor.LS.ICM.Devices.DeviceInterface.SystemState? state)
         {
-            EquipmentSystemState.Status = state;
+            EquipmentSystemState.Status = state ?? Welbetor.LS.ICM.Devices.DeviceInterface.SystemState.Unknown;
         }
 
         /// <summary>最後に記録を始めたときのプロトコルの運用モード</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
@@ -35,6 +36,12 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         /// <summary>マップ画像が更新された(位置)</summary>
         public event Action<FootPrintCursor> MapImageUpdated = cursor => { };
 
+        /// <summary>ウェルごとの解析で、一つのウェルのあるタイムポイントの解析が終わった(ウェルの行・列とタイムポイント)</summary>
+        public event EventHandler<WellTableUpdateEventArg> UpdateWellTableAfterAnalysisByWell = (sender, e) => { };
+
+        /// <summary>フィールド一覧で隣のフィールドへ送る量(フィールドの大きさに対する比)</summary>
+        public decimal SlideRatio { get; set; } = 1m;
+
         /// <summary>各スタックの画像を捨てる(スタックと暗画像の設定は残す)</summary>
         public void ClearChannelImageStacks()
         {
@@ -65,6 +72,33 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         public void UpdataMapImage(FootPrintCursor cursor)
         {
             MapImageUpdated(cursor);
+        }
+
+        /// <summary>
+        /// カーソルが指す、撮像中の画像(チャネル番号の順)。投影(Mip/Sum)は各スタックの投影画像、Z の指定は
+        /// スタックのその Z の画像(その Z がどのスタックにも無ければ、あるいは Z の指定が無ければ最新のライブ画像)。チャネル番号の指定があればそのチャネルだけ。
+        /// </summary>
+        public List<YCVImage> GetImage(ImageCursor cursor)
+        {
+            IEnumerable<KeyValuePair<int, YCVImage>> images;
+            if (cursor.Mip == true || cursor.Sum == true)
+            {
+                images = ChannelImageStacks.Select(stack => new KeyValuePair<int, YCVImage>(stack.Key, cursor.Mip == true ? stack.Value.MipImage : stack.Value.SumImage));
+            }
+            else if (cursor.Zindex.HasValue && ChannelImageStacks.Values.Any(stack => stack.ContainsKey(cursor.Zindex.Value)))
+            {
+                int z = cursor.Zindex.Value;
+                images = ChannelImageStacks.Where(stack => stack.Value.ContainsKey(z)).Select(stack => new KeyValuePair<int, YCVImage>(stack.Key, stack.Value[z]));
+            }
+            else
+            {
+                images = LiveImages;
+            }
+            return images
+                .Where(image => image.Value != null && (cursor.ChannelNumber == null || image.Key == cursor.ChannelNumber))
+                .OrderBy(image => image.Key)
+                .Select(image => image.Value)
+                .ToList();
         }
     }
 }
