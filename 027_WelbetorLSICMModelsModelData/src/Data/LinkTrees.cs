@@ -31,6 +31,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
         public Dictionary<int, LinkTree> TreeFromLinkUIDDic { get; set; } = new Dictionary<int, LinkTree>();
 
         /// <summary>
+        /// リンク名ごとの、そのノードのオブジェクトの領域ラベルから、そのオブジェクトが属する木
+        /// </summary>
+        public Dictionary<string, Dictionary<int, LinkTree>> TreeFromNodeOIDDic { get; set; } = new Dictionary<string, Dictionary<int, LinkTree>>();
+
+        /// <summary>
         /// XML 文字列に変換する。
         /// </summary>
         public string ToXML()
@@ -42,10 +47,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
                 this.LinkNameToDetectNameDic.Select(p => new XElement("Link",
                     new XAttribute("Name", p.Key),
                     new XAttribute("DetectName", p.Value))));
-            var trees = this.TreeFromLinkOIDDic.Values.Concat(this.TreeFromLinkUIDDic.Values).Distinct().ToList();
-            root.Add(trees.Select(t => new XElement("Tree", new XAttribute("UniqueID", t.UniqueID), t.Root.ToElement())));
+            var trees = this.TreeFromLinkOIDDic.Values.Concat(this.TreeFromLinkUIDDic.Values).Concat(this.TreeFromNodeOIDDic.Values.SelectMany(d => d.Values)).Distinct().ToList();
+            root.Add(trees.Select(t => new XElement("Tree", new XAttribute("UniqueID", t.UniqueID), new XAttribute("Name", t.Name ?? ""), new XAttribute("ObjectID", t.ObjectID), t.Root.ToElement())));
             root.Add(this.TreeFromLinkOIDDic.Select(p => new XElement("LinkOID", new XAttribute("Key", p.Key), new XAttribute("Tree", trees.IndexOf(p.Value)))));
             root.Add(this.TreeFromLinkUIDDic.Select(p => new XElement("LinkUID", new XAttribute("Key", p.Key), new XAttribute("Tree", trees.IndexOf(p.Value)))));
+            root.Add(this.TreeFromNodeOIDDic.SelectMany(n => n.Value.Select(p => new XElement("NodeOID", new XAttribute("Name", n.Key), new XAttribute("Key", p.Key), new XAttribute("Tree", trees.IndexOf(p.Value))))));
             return root.ToString(SaveOptions.DisableFormatting);
         }
 
@@ -66,7 +72,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
                 trees.LinkNameToDetectNameDic.Add((string)link.Attribute("Name"), (string)link.Attribute("DetectName"));
             }
 
-            var treeList = root.Elements("Tree").Select(e => new LinkTree { UniqueID = (int)e.Attribute("UniqueID"), Root = LinkTreeNode.FromElement(e.Element("Node")) }).ToList();
+            var treeList = root.Elements("Tree").Select(e => new LinkTree { UniqueID = (int)e.Attribute("UniqueID"), Name = (string)e.Attribute("Name"), ObjectID = (int)e.Attribute("ObjectID"), Root = LinkTreeNode.FromElement(e.Element("Node")) }).ToList();
             foreach (XElement link in root.Elements("LinkOID"))
             {
                 trees.TreeFromLinkOIDDic.Add((int)link.Attribute("Key"), treeList[(int)link.Attribute("Tree")]);
@@ -75,6 +81,16 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
             foreach (XElement link in root.Elements("LinkUID"))
             {
                 trees.TreeFromLinkUIDDic.Add((int)link.Attribute("Key"), treeList[(int)link.Attribute("Tree")]);
+            }
+
+            foreach (XElement link in root.Elements("NodeOID"))
+            {
+                string name = (string)link.Attribute("Name");
+                if (!trees.TreeFromNodeOIDDic.ContainsKey(name))
+                {
+                    trees.TreeFromNodeOIDDic.Add(name, new Dictionary<int, LinkTree>());
+                }
+                trees.TreeFromNodeOIDDic[name].Add((int)link.Attribute("Key"), treeList[(int)link.Attribute("Tree")]);
             }
 
             return trees;
@@ -88,6 +104,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
     {
         /// <summary>木のユニーク番号(関連付け番号)</summary>
         public int UniqueID { get; set; }
+
+        /// <summary>起点木名</summary>
+        public string Name { get; set; }
+
+        /// <summary>起点オブジェクトの番号</summary>
+        public int ObjectID { get; set; }
 
         /// <summary>根(起点オブジェクト)</summary>
         public LinkTreeNode Root { get; set; } = new LinkTreeNode();

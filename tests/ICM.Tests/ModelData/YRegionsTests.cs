@@ -49,6 +49,12 @@ namespace ICM.Tests.ModelData
             };
             regions.LinkTrees.NodePath.Add("Cell", new List<int> { 0, 2 });
             regions.LinkTrees.LinkNameToDetectNameDic.Add("Cell", "Nuclei");
+            // One tree, reached from its linked object, its link and its node's object.
+            var tree = new LinkTree { UniqueID = 3, Name = "Tree1", ObjectID = 7 };
+            tree.Root.Children.Add(new LinkTreeNode { Children = { new LinkTreeNode(), new LinkTreeNode(), new LinkTreeNode { ObjectIndices = { 5 }, UniqueIndices = { 7 } } } });
+            regions.LinkTrees.TreeFromLinkOIDDic.Add(7, tree);
+            regions.LinkTrees.TreeFromLinkUIDDic.Add(7, tree);
+            regions.LinkTrees.TreeFromNodeOIDDic.Add("Cell", new Dictionary<int, LinkTree> { { 5, tree } });
             regions.Add(new YRegion
             {
                 LocationBaseX = 10, LocationBaseY = 20, LocationBaseZ = 1, Width = 30, Height = 40, Depth = 2,
@@ -85,6 +91,11 @@ namespace ICM.Tests.ModelData
             Assert.Equal(ZTargetType.MIP, loaded.ZTarget);
             Assert.Equal(new List<int> { 0, 2 }, loaded.LinkTrees.NodePath["Cell"]);
             Assert.Equal("Nuclei", loaded.LinkTrees.LinkNameToDetectNameDic["Cell"]);
+            LinkTree tree = loaded.LinkTrees.TreeFromNodeOIDDic["Cell"][5];
+            Assert.Same(tree, loaded.LinkTrees.TreeFromLinkOIDDic[7]);
+            Assert.Same(tree, loaded.LinkTrees.TreeFromLinkUIDDic[7]);
+            Assert.Equal(new object[] { 3, "Tree1", 7 }, new object[] { tree.UniqueID, tree.Name, tree.ObjectID });
+            Assert.Equal(new List<int> { 5 }, tree.GetNode(loaded.LinkTrees.NodePath["Cell"]).ObjectIndices);
 
             YRegion region = Assert.Single(loaded);
             Assert.Equal(new[] { 10, 20, 1, 30, 40, 2 }, new[] { region.LocationBaseX, region.LocationBaseY, region.LocationBaseZ, region.Width, region.Height, region.Depth });
