@@ -207,6 +207,24 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
+        /// folder に fileName のダミーカメラの設定ファイルを baseParameter で書き、そのカメラのパラメータと、ポート
+        /// portNumber につながったダミーカメラの接続情報を返す(カメラのつながっていない画像、例えばタイル画像の
+        /// 測定データに付けるカメラ)。
+        /// </summary>
+        public static void WriteDummyCameraParameter(string folder, string fileName, CameraBaseParameter baseParameter, int portNumber,
+            ref CameraParameter cameraParameter, ref CameraConnectionInfo connectionInfo)
+        {
+            cameraParameter = CameraParameterFactory.CreateDummyCameraParameter(folder, fileName);
+            baseParameter.Save(cameraParameter.Camera.CamIniFile);
+            connectionInfo = new CameraConnectionInfo
+            {
+                Port = "Port" + portNumber,
+                ProductName = cameraParameter.Camera.Name.ToString(),
+                IsNoConnection = false,
+            };
+        }
+
+        /// <summary>
         /// 撮像プロトコルのチャネルのカメラキーのうち、この装置のどの接続先のものでもないキー(重複なし)
         /// </summary>
         public IEnumerable<string> GetCanNotAssignedCamKeys(ImagingProtocol protocol)

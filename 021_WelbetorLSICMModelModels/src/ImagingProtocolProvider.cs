@@ -199,7 +199,7 @@ namespace Welbetor.LS.ICM.Model.Models
         /// Cameraオプション撮像アスペクト比
         /// </summary>
         /// <returns></returns>
-        public static double GetCameraSizeRatio(CameraAccessor camera)
+        public static double GetCameraSizeRatio(ICameraAccessor camera)
         {
             // These are the reference sensor dimensions. The ratio is this camera's effective area
             // over the reference area.

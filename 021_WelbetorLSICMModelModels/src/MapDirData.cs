@@ -34,13 +34,42 @@ namespace Welbetor.LS.ICM.Model.Models
         /// </summary>
         public void SaveMapDirIndex(string measurementFolderName, string folder)
         {
+            this.MeasurementFolderName = measurementFolderName;
+            Save(Path.Combine(folder, File_Name));
+        }
+
+        /// <summary>測定フォルダ名(書いた、または読んだ MapDir.xml のもの)</summary>
+        public string MeasurementFolderName { get; set; }
+
+        /// <summary>
+        /// MapDir.xml を読み、一覧をその内容にする
+        /// </summary>
+        public void ReadMapDirXML(string path)
+        {
+            XElement root = XElement.Load(path);
+            this.MeasurementFolderName = (string)root.Attribute("MeasurementFolderName");
+            ListMapIndex.Clear();
+            ListMapIndex.AddRange(root.Elements(nameof(MapDirIndex)).Select(e => new MapDirIndex
+            {
+                WellNumber = (int)e.Attribute(nameof(MapDirIndex.WellNumber)),
+                IsMip = (bool)e.Attribute(nameof(MapDirIndex.IsMip)),
+                Magnification = decimal.Parse((string)e.Attribute(nameof(MapDirIndex.Magnification)), CultureInfo.InvariantCulture),
+                DirPath = (string)e.Attribute(nameof(MapDirIndex.DirPath)),
+            }));
+        }
+
+        /// <summary>
+        /// 一覧を path に書く
+        /// </summary>
+        public void Save(string path)
+        {
             new XElement("MapDir",
-                new XAttribute("MeasurementFolderName", measurementFolderName ?? ""),
+                new XAttribute("MeasurementFolderName", this.MeasurementFolderName ?? ""),
                 ListMapIndex.Select(i => new XElement(nameof(MapDirIndex),
                     new XAttribute(nameof(MapDirIndex.WellNumber), i.WellNumber),
                     new XAttribute(nameof(MapDirIndex.IsMip), i.IsMip),
                     new XAttribute(nameof(MapDirIndex.Magnification), i.Magnification.ToString(CultureInfo.InvariantCulture)),
-                    new XAttribute(nameof(MapDirIndex.DirPath), i.DirPath ?? "")))).Save(Path.Combine(folder, File_Name));
+                    new XAttribute(nameof(MapDirIndex.DirPath), i.DirPath ?? "")))).Save(path);
         }
     }
 

@@ -869,6 +869,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         Min = 15,
         /// <summary>時間方向の最小値投影</summary>
         TemporalMin = 16,
+        /// <summary>スポット(反射光の点)で試料面を探す Z サーチ(隣り合うスライスの差の広がりで焦点を見る)</summary>
+        SpotSearch = 17,
     }
     /// <summary>
     /// Node タイプ

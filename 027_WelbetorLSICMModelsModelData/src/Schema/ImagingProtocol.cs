@@ -237,7 +237,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 this.ChannelList.GetElement(),
                 this.ZSetting.GetElement(),
                 this.Wells.GetElement(),
-                new XElement(ns + ObjectiveList_Element_Name, this.ObjectiveList.Select(lens => lens.GetElement())),
+                this.GetElementObjectiveList(),
                 this.TimelapsSetting.GetElement(),
                 this.FocusSetting.GetElement(),
                 this.ImageFileInfo.GetElement(),
@@ -247,6 +247,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 this.AcquisitionSetting?.GetElement(),
                 new XAttribute(ns + nameof(SubItemKeyMode), this.SubItemKeyMode),
                 this.SubItemList.Select(s => s.GetElement()));
+        }
+
+        /// <summary> 構造のバージョン(測定プロトコルのもの) </summary>
+        public string StructVersion => MeasurementProtocol.Struct_Version;
+
+        /// <summary>
+        /// 対物レンズ一覧の要素
+        /// </summary>
+        public XElement GetElementObjectiveList()
+        {
+            return new XElement(ICMSchemaUtil.NS + ObjectiveList_Element_Name, this.ObjectiveList.Select(lens => lens.GetElement()));
         }
 
         public object Clone()

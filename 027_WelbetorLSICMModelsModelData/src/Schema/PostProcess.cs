@@ -65,6 +65,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// このポストプロセスを有効(実行する)/無効にします。
+        /// </summary>
+        public void ChangeValidPostProcess(bool isValid)
+        {
+            this.IsValid = isValid;
+        }
+
+        /// <summary>
         /// 撮影後同期待ちの取得、設定を行います。
         /// </summary>
         public bool IsSynchronizationWaiting

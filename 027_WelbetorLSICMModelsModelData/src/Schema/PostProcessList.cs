@@ -38,6 +38,28 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema {
 		}
 
 
+		/// <summary>
+		/// Enables or disables every post-process of type T.
+		/// </summary>
+		public void ChangeValidPostProcess<T>(bool isValid) where T : PostProcess {
+			foreach (var item in this.OfType<T>()) {
+				item.ChangeValidPostProcess(isValid);
+			}
+		}
+
+		/// <summary>
+		/// Takes over the post-processes and flags of source (copies of them), keeping this list
+		/// object, which the protocol holds.
+		/// </summary>
+		public void CopyValue(PostProcessList source) {
+			this.Clear();
+			foreach (var item in source) {
+				this.Add((PostProcess)item.Clone());
+			}
+			this.IsValid = source.IsValid;
+			this.IsSynchronizationWaiting = source.IsSynchronizationWaiting;
+		}
+
 		public IEnumerable<PostProcess> GetPostProcess(Type type) {
 			foreach (var item in this) {
 				// The match uses the exact runtime type, so subclasses of the given type are not

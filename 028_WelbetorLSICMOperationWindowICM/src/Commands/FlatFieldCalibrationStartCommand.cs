@@ -803,7 +803,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                                         FlatFieldCorrector.CreateLightImageFileInfo(ch, objLens).Name) + "*").Single();
 
                                     ImageDatabase.SaveTiffImage(
-                                    FlatFieldCorrection.MaskByHighCutOffThreshold(ch, objLens,
+                                    FlatFieldCorrection.MaskByHighCutOffThreshold(
                                     resultFilInfo.FullName,
                                     Path.Combine(workDirP,aParam.MaskFileName),
                                     Path.Combine(workDirP, aParam.CorrectionFileName),

@@ -45,7 +45,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             bool ret = false;
 
-            if (FeatureTableViewModel.FeatureTableTarget == EFeatureTableTarget.AnalysisWell)
+            if (FeatureTableViewModel.FeatureTableTarget == EFeatureTableTarget.Objective)
             {
                 if (FeatureTableViewModel.FeatureTableRange == EFeatureTableRange.All ||
                     FeatureTableViewModel.FeatureTableRange == EFeatureTableRange.Wells ||
@@ -314,7 +314,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                         FeatureTableViewModel.Measurement,
                         sy,
                         map,
-                        MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != ParameterSetting.AnalysisStatus.Setup,
+                        MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status != Welbetor.LS.ICM.Model.Models.EAnalysisMode.Undetermined,
                         false);
                     image.Description.FileNameFullPath = spInfo.FullName;
                     ImageDatabase.SaveTiffImage(image, TiffCompressOption.None);

@@ -1047,7 +1047,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
             {
                 // The image is loaded without trimming and saved under the new T and path. The
                 // timestamp is then written back onto the new file.
-                YCVImage img = YCVImageLoader.LoadFromTiffFileOrgWithoutTrimming(Path.Combine(sourceDirName, stoFloderName, streaSouFileName));
+                YCVImage img = YCVImageLoader.LoadFromTiffFileOrg(Path.Combine(sourceDirName, stoFloderName, streaSouFileName));
                 img.Description.T = t_new;
                 img.Description.FileNameFullPath = outputPath;
                 ImageDatabase.SaveTiffImage(img, compressOption);

@@ -170,7 +170,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
     /// </summary>
     private void CopyMapImageFiles(string sourceDirName, string sourceExperiment, Func<bool> CancellationPending)
     {
-      MapPreDir mapPreDir = new MapPreDir();
+      MapDirData mapPreDir = new MapDirData();
       {
         //ディレクトリ構成ファイルの読み込み
         string mapFile = Path.Combine(sourceDirName, "MapDir.xml");

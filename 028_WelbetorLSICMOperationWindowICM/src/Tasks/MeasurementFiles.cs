@@ -88,7 +88,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
       { // ファイルがない場合は生成して返す
         return new OutputImageInfo()
         {
-          FileInformation = new Util.FileInformation()
+          FileInformation = new FileInformation()
           {
             Version = "1.0",
             Name = "OutputImageInfo",

@@ -301,7 +301,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
 
                 string z_FileNameFullPath = Path.Combine(sourceDirName, zFolderName, zFileName);
                 zFileNames.Add(z_FileNameFullPath);
-                zImages.Add(YCVImageLoader.LoadFromTiffFileOrgWithoutTrimming(z_FileNameFullPath));
+                zImages.Add(YCVImageLoader.LoadFromTiffFileOrg(z_FileNameFullPath));
             }
             #endregion
 

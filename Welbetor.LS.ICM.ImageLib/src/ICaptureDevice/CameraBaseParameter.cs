@@ -27,5 +27,14 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
                 CameraBaseProperty = CameraBaseProperty.GetInstance(element.Element(nn + "CameraBaseProperty"), nn),
             };
         }
+
+        /// <summary>
+        /// 仕様と属性をカメラ設定ファイルに書く(Load で読める形)
+        /// </summary>
+        public void Save(string path)
+        {
+            XNamespace nn = ICMSchemaUtil.NS;
+            ICMSchemaUtil.Save(path, new XElement(nn + nameof(CameraBaseParameter), CameraBaseSpecification?.GetElement(nn), CameraBaseProperty?.GetElement(nn)));
+        }
     }
 }

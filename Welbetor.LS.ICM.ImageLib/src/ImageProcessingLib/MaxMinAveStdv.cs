@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Welbetor.LS.ICM.ImageLib.ImageProcessingLib
 {
@@ -28,20 +30,35 @@ namespace Welbetor.LS.ICM.ImageLib.ImageProcessingLib
             {
                 throw new ArgumentException("No pixels.", nameof(data));
             }
-            ushort max = ushort.MinValue;
-            ushort min = ushort.MaxValue;
+            return Compute(data.Select(value => (double)value), data.Length);
+        }
+
+        /// <summary>実数の画素(シェーディングのモデル画像など)の統計値</summary>
+        public static MaxMinAveStdv<double> GetMaxMinAveStdv(double[] data)
+        {
+            if (data == null || data.Length == 0)
+            {
+                throw new ArgumentException("No pixels.", nameof(data));
+            }
+            return Compute(data, data.Length);
+        }
+
+        private static MaxMinAveStdv<double> Compute(IEnumerable<double> data, int count)
+        {
+            double max = double.MinValue;
+            double min = double.MaxValue;
             double sum = 0;
             double sumSq = 0;
-            foreach (ushort value in data)
+            foreach (double value in data)
             {
                 if (value > max) max = value;
                 if (value < min) min = value;
                 sum += value;
-                sumSq += (double)value * value;
+                sumSq += value * value;
             }
-            double ave = sum / data.Length;
+            double ave = sum / count;
             // E[x^2] - mean^2 can fall a little below zero by rounding.
-            double variance = Math.Max(sumSq / data.Length - ave * ave, 0);
+            double variance = Math.Max(sumSq / count - ave * ave, 0);
             return new MaxMinAveStdv<double> { Max = max, Min = min, Ave = ave, StDv = Math.Sqrt(variance) };
         }
     }

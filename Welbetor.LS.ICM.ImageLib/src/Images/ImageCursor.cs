@@ -47,6 +47,30 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary> プレビューの画像のウェル番号(null: ウェルの指定のまま) </summary>
         public int? PreviewWellIndex { get; set; }
 
+        /// <summary> 撮影日時(画像の索引に書く値。位置の指定には使わない) </summary>
+        public System.DateTime? TimeStamp { get; set; }
+
+        /// <summary> ウェルの列番号(索引に書く値) </summary>
+        public int? ColumnIndex { get; set; }
+
+        /// <summary> ウェルの行番号(索引に書く値) </summary>
+        public int? RowIndex { get; set; }
+
+        /// <summary> 画像の中心の X 座標[um](索引に書く値) </summary>
+        public decimal? XPos_um { get; set; }
+
+        /// <summary> 画像の中心の Y 座標[um](索引に書く値) </summary>
+        public decimal? YPos_um { get; set; }
+
+        /// <summary> 画像の Z 座標[um](索引に書く値) </summary>
+        public decimal? ZPos_um { get; set; }
+
+        /// <summary> 画像の UUID(索引に書く値) </summary>
+        public System.Guid? GUID { get; set; }
+
+        /// <summary> 測定フォルダから見た画像ファイルのパス(索引に書く値) </summary>
+        public string FilePath { get; set; }
+
         /// <summary> 同じ位置を指す別のカーソル </summary>
         public object Clone()
         {

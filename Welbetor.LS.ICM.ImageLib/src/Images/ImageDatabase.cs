@@ -46,6 +46,35 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public static Func<YCVImage, string> EncodeImageDescriptionOriginalDeligate { get; set; }
 
         /// <summary>
+        /// ファイルの作成・更新日時を timeStamp にする。ほかが開いていて書けなければ 100 ms おきに retryCount 回まで
+        /// 試し、それでも書けなければ throwsOnFailure なら例外を投げ、そうでなければ日時はそのまま。
+        /// </summary>
+        public static void UpdateTimeStamp(string path, DateTime timeStamp, int retryCount, bool throwsOnFailure)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    File.SetCreationTime(path, timeStamp);
+                    File.SetLastWriteTime(path, timeStamp);
+                    return;
+                }
+                catch (IOException)
+                {
+                    if (i >= retryCount)
+                    {
+                        if (throwsOnFailure)
+                        {
+                            throw;
+                        }
+                        return;
+                    }
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+
+        /// <summary>
         /// 画像をその Description.FileNameFullPath に TIFF で書く(フォルダが無ければ作る)
         /// </summary>
         public static void SaveTiffImage(YCVImage image, TiffCompressOption compress)

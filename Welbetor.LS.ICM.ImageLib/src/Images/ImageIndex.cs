@@ -57,6 +57,52 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary>画像を置いた測定フォルダ(この索引で開いた画像データベースが設定する)</summary>
         public string SourceFolder { get; set; }
 
+        private string indexFilePath;
+        private System.Xml.Linq.XElement indexElement;
+
+        /// <summary>
+        /// 画像の一覧ファイル(ImageIndex.xml)を書き始める。Add で画像を加え、Close で path に書く。
+        /// </summary>
+        public void Open(string path)
+        {
+            this.indexFilePath = path;
+            this.indexElement = new System.Xml.Linq.XElement("ImageIndex");
+        }
+
+        /// <summary>
+        /// カーソルの画像(位置、撮影日時、座標、UUID、ファイルのパス)を一覧に加える。値の無い項目は書かない。
+        /// </summary>
+        public void Add(ImageCursor cursor)
+        {
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            Func<string, object, System.Xml.Linq.XAttribute> attribute = (name, value) =>
+                value == null ? null : new System.Xml.Linq.XAttribute(name, value is IFormattable f ? f.ToString(null, c) : value.ToString());
+            this.indexElement.Add(new System.Xml.Linq.XElement("Image",
+                attribute(nameof(cursor.TimeStamp), cursor.TimeStamp?.ToString("o")),
+                attribute(nameof(cursor.RowIndex), cursor.RowIndex),
+                attribute(nameof(cursor.ColumnIndex), cursor.ColumnIndex),
+                attribute(nameof(cursor.TimePointIndex), cursor.TimePointIndex),
+                attribute(nameof(cursor.FieldIndex), cursor.FieldIndex),
+                attribute(nameof(cursor.Zindex), cursor.Zindex),
+                attribute(nameof(cursor.ChannelNumber), cursor.ChannelNumber),
+                attribute(nameof(cursor.XPos_um), cursor.XPos_um),
+                attribute(nameof(cursor.YPos_um), cursor.YPos_um),
+                attribute(nameof(cursor.ZPos_um), cursor.ZPos_um),
+                attribute(nameof(cursor.Mip), cursor.Mip),
+                attribute(nameof(cursor.Sum), cursor.Sum),
+                attribute(nameof(cursor.GUID), cursor.GUID),
+                attribute(nameof(cursor.FilePath), cursor.FilePath)));
+        }
+
+        /// <summary>
+        /// Open からの一覧をファイルに書いて閉じる
+        /// </summary>
+        public void Close()
+        {
+            this.indexElement.Save(this.indexFilePath);
+            this.indexElement = null;
+        }
+
         /// <summary>
         /// カーソルが指す画像ファイルの、測定フォルダから見たパス。並びは GetImage と同じ。
         /// </summary>

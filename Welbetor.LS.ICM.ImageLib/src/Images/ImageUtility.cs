@@ -11,6 +11,14 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary>画像ファイルの拡張子</summary>
         public const string Extension = ".tif";
 
+        /// <summary>
+        /// 縦横を scale 倍にした画像(例: 0.5 で半分。縮小は入る画素の平均、拡大は近い画素)。付帯情報は写しを持つ。
+        /// </summary>
+        public static YCVImage Transform(YCVImage source, double scale)
+        {
+            return YCVImageLoader.CreateYCVImageScaledDown(source, scale, YCVImageLoader.BinningMethod.Average);
+        }
+
         private static readonly Regex NamePattern = new Regex(@"^W(\d{4})F(\d{3,4})T(\d{4})Z(\d{3})C(\d+)(_MIP|_SUM)?\.tif$", RegexOptions.IgnoreCase);
 
         /// <summary>

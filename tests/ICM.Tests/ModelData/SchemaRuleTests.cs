@@ -129,14 +129,15 @@ namespace ICM.Tests.ModelData
             FlatFieldCorrectionParameter parameter = FlatFieldCorrectionParameter.GenDefault();
             parameter.DensityOfFluorescentBeads.Value = 64;
             parameter.ThinningRateSet = new decimal[] { 1, 3 };
-            parameter.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled = true;
+            parameter.AbnormalValueFilterParameter.PeakCutFilterLensMagnifications.Add(60);
 
             FlatFieldCorrectionParameter back = FlatFieldCorrectionParameter.GetInstance(parameter.GetElement());
             Assert.Equal(64, back.DensityOfFluorescentBeads.Value);
             Assert.Equal(1000000, back.DensityOfFluorescentBeads.Maximum);
             Assert.Equal("count / mm2", back.DensityOfFluorescentBeads.Attribute.Unit);
             Assert.Equal(new decimal[] { 1, 3 }, back.ThinningRateSet);
-            Assert.True(back.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled);
+            Assert.True(back.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled(60));
+            Assert.False(back.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled(10));
             Assert.Equal(5, back.FieldSlideRatioSettingList.Count);
 
             var old = new XElement(NS + FlatFieldCorrectionParameter.Element_Name,

@@ -130,6 +130,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// 複製(保存する項目をすべて写す。Attachment.Clone と同じ)
+        /// </summary>
+        public object Clone()
+        {
+            return SchemaObjectIO.FromElement(SchemaObjectIO.ToElement(this, Element_Name, typeof(AdditionalAttachment)), typeof(AdditionalAttachment));
+        }
+
+        /// <summary>
         /// 容器の置き場所を X 方向に並べた既定定義を作る(窓 110 x 75 mm)。
         /// </summary>
         private static AdditionalAttachment Create(string id, string name, HolderItemType usable, EWellCountMethod method, params decimal[] siteOriginX)
