@@ -65,7 +65,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             this.cutOffData.Clear();
         }
 
-        /// <param name="inverseMatrix">the fitted coefficients a0, a1, a2 of y = a0 + a1 u + a2 u^2, u = z - z of the highest point</param>
+        /// <param name="inverseMatrix">the fitted coefficients a0, a1, a2 of y = a0 + a1 z + a2 z^2</param>
         /// <param name="inverseMatrixDebugLog">the normal equations and their solution, for the log</param>
         /// <param name="inverseMatrixCoffLog">a2, the curvature (negative for a peak)</param>
         public Point GetCenter(ref double[] inverseMatrix, ref string inverseMatrixDebugLog, ref double inverseMatrixCoffLog)
@@ -125,7 +125,8 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 log.AppendFormat(CultureInfo.InvariantCulture, "[{0},{1},{2}|{3}]", m[r, 0], m[r, 1], m[r, 2], m[r, 3]);
             }
             double[] a = Solve(m);
-            inverseMatrix = a;
+            // The fit is made in u = z - z0; the coefficients are handed on in z.
+            inverseMatrix = a == null ? null : new[] { a[0] - a[1] * z0 + a[2] * z0 * z0, a[1] - 2 * a[2] * z0, a[2] };
             if (a == null)
             {
                 inverseMatrixDebugLog = log.Append(" singular").ToString();

@@ -4,12 +4,12 @@ using System.Windows.Threading;
 namespace Welbetor.LS.ICM.Util
 {
     /// <summary>
-    /// スレッドの判定
+    /// スレッドに関する小さなユーティリティ
     /// </summary>
     public static class UtilExpress
     {
         /// <summary>
-        /// thread が Dispatcher を持つ(画面の)スレッドか
+        /// thread が画面(Dispatcher)のスレッドなら true。画面の要素はそのスレッドでしか触れない。
         /// </summary>
         public static bool IsDispatcherThread(Thread thread)
         {

@@ -88,6 +88,22 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
+        /// すべての位置(W, A, F, T, Z, C)を最初(1)に戻す。
+        /// </summary>
+        public void InitToFirst()
+        {
+            W = A = F = T = Z = C = 1;
+        }
+
+        /// <summary>
+        /// 次のタイムポイントに進める。
+        /// </summary>
+        public void IncT()
+        {
+            T++;
+        }
+
+        /// <summary>
         /// 記録モードによらない項目(撮像位置、各次元の数、撮像中のチャネル・ウェル・エリア・フィールド)を target に写す。
         /// タイムポイントと画像更新の状態は写さない。
         /// </summary>

@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 if (this.MipImage == null || this.Count == 1)
                 {
-                    this.MipImage = (YCVImage)image.Clone();
+                    this.MipImage = CloneWithDescription(image);
                 }
                 else
                 {
@@ -42,7 +42,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 if (this.sumProjector == null || this.Count == 1)
                 {
                     this.sumProjector = new SumImageProjector(image.data);
-                    this.SumImage = (YCVImage)image.Clone();
+                    this.SumImage = CloneWithDescription(image);
                 }
                 else if (this.DarkImage != null)
                 {
@@ -56,6 +56,13 @@ namespace Welbetor.LS.ICM.Model.Models
                 this.sumProjector.SetSumImageToUshort(ref data);
                 this.SumImage.data = data;
             }
+        }
+
+        private static YCVImage CloneWithDescription(YCVImage image)
+        {
+            var clone = (YCVImage)image.Clone();
+            clone.Description = (ImageDescription)image.Description.Clone();
+            return clone;
         }
 
         public new void Clear()

@@ -739,11 +739,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>Observation channel (the channel flat-field correction applies to).</summary>
         Observation = 10,
         /// <summary>画像(シェーディング補正の対象)</summary>
-        Image = 11,
+        Image = 14,
         /// <summary>最小値投影</summary>
-        Min = 12,
+        Min = 15,
         /// <summary>時間方向の最小値投影</summary>
-        TemporalMin = 13,
+        TemporalMin = 16,
     }
     /// <summary>
     /// Node タイプ

@@ -23,6 +23,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public bool ExistsSUM { get; set; }
 
         /// <summary>
+        /// 既定値(スライス画像のみ保存)のインスタンスを生成する
+        /// </summary>
+        public static SaveImageFileInfo GenDefault()
+        {
+            return new SaveImageFileInfo();
+        }
+
+        /// <summary>
         /// xmlからインスタンスを生成する(属性はすべて必須)
         /// </summary>
         public static SaveImageFileInfo GetInstance(XElement element)
@@ -47,14 +55,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(ExistsMIP), this.ExistsMIP);
             element.SetAttributeValue(ns + nameof(ExistsSUM), this.ExistsSUM);
             return element;
-        }
-
-        /// <summary>
-        /// スライス画像だけを保存する設定
-        /// </summary>
-        public static SaveImageFileInfo GenDefault()
-        {
-            return new SaveImageFileInfo { ExistsSlice = true, ExistsMIP = false, ExistsSUM = false };
         }
 
         public object Clone()

@@ -13,19 +13,29 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>タイムポイント(1 始まり)</summary>
         public int? TimePointIndex { get; set; }
-        /// <summary>ウェルの通し番号(1 始まり、番号は画像索引が求める)</summary>
+
+        /// <summary> 撮像するウェルの中の位置(1 始まり) </summary>
         public int? WellIndex { get; set; }
-        /// <summary>エリアの通し番号(1 始まり)</summary>
-        public int? AreaIndex { get; set; }
-        /// <summary>Z スライス(1 始まり)</summary>
+
+        /// <summary> Z スライスの位置(1 始まり) </summary>
         public int? Zindex { get; set; }
-        /// <summary>Z スライスの数</summary>
+
+        /// <summary> Z スライスの数 </summary>
         public int? ZMax { get; set; }
-        /// <summary>最大値投影画像を指すか</summary>
-        public bool Mip { get; set; }
-        /// <summary>積算画像を指すか</summary>
-        public bool Sum { get; set; }
-        /// <summary>プレビューで保存した画像を指すか</summary>
+
+        /// <summary> チャネルの位置(1 始まり) </summary>
+        public int? ChannelIndex { get; set; }
+
+        /// <summary> チャネル番号 </summary>
+        public int? ChannelNumber { get; set; }
+
+        /// <summary> 最大値投影(MIP)の画像を指す(指定が無ければ null: 投影でない) </summary>
+        public bool? Mip { get; set; }
+
+        /// <summary> 積算投影(SUM)の画像を指す(指定が無ければ null: 投影でない) </summary>
+        public bool? Sum { get; set; }
+
+        /// <summary> プレビュー(保存前)の画像を指す </summary>
         public bool IsPreviewMode { get; set; }
     }
 }

@@ -67,14 +67,16 @@ namespace Welbetor.LS.ICM.ImageLib.Images
                 return new List<YCVImage>();
             }
             int? wellNumber = cursor.WellNumber ?? (cursor.WellIndex.HasValue ? this.ImageIndex.GetWellNumber(cursor.WellIndex.Value) : (int?)null);
-            bool isProjection = cursor.Mip || cursor.Sum;
+            bool isMip = cursor.Mip == true;
+            bool isSum = cursor.Sum == true;
+            bool isProjection = isMip || isSum;
             return Directory.EnumerateFiles(folder, "*" + ImageUtility.Extension, SearchOption.AllDirectories)
                 .Select(ImageUtility.ParseFileName)
                 .Where(d => d != null
                     && (wellNumber == null || d.WellNumber == wellNumber)
                     && (cursor.FieldIndex == null || d.F == cursor.FieldIndex)
                     && (cursor.TimePointIndex == null || d.T == cursor.TimePointIndex)
-                    && d.Mip == cursor.Mip && d.Sum == cursor.Sum
+                    && d.Mip == isMip && d.Sum == isSum
                     && (isProjection || cursor.Zindex == null || d.Z == cursor.Zindex))
                 .OrderBy(d => d.WellNumber).ThenBy(d => d.F).ThenBy(d => d.T).ThenBy(d => d.Z).ThenBy(d => d.ChannelNumber)
                 .Select(d =>

@@ -3,7 +3,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     /// <summary>
     /// 画像の付帯情報
     /// </summary>
-    public class ImageDescription
+    public class ImageDescription : System.ICloneable
     {
         /// <summary>
         /// 画像を取り込んだ日時
@@ -38,26 +38,6 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary>測定フォルダから見た画像ファイルのパス(先頭がウェルのフォルダ)</summary>
         public string FileNameRelativePath { get; set; }
 
-        /// <summary>ビニング</summary>
-        public int BinningNumber { get; set; } = 1;
-
-        /// <summary>撮像したチャネル(モデルのチャネル)</summary>
-        public object Channel { get; set; }
-
-        /// <summary>ウェル番号</summary>
-        public int WellNumber { get; set; }
-
-        /// <summary>対物レンズの倍率</summary>
-        public double Magnification { get; set; }
-
-        /// <summary>倍率の校正係数</summary>
-        public decimal CalibTableRow { get; set; } = 1m;
-
-        /// <summary>フラットフィールド補正した画像か</summary>
-        public bool IsFlatFieldCorrectedImage { get; set; }
-
-        /// <summary>幾何(色収差)補正した画像か</summary>
-        public bool IsGeometricCorrectedImage { get; set; }
         /// <summary>最大値投影画像か</summary>
         public bool Mip { get; set; }
         /// <summary>積算画像か</summary>
@@ -72,8 +52,6 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public int T { get; set; }
         /// <summary>Z スライス(1 始まり、投影画像は 0)</summary>
         public int Z { get; set; }
-        /// <summary>チャネルの通し番号(1 始まり)</summary>
-        public int C { get; set; }
         /// <summary>チャネル番号</summary>
         public int ChannelNumber { get; set; }
         /// <summary>ウェルの行</summary>
@@ -106,14 +84,40 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public decimal XYResolution_um { get; set; }
         /// <summary>Z の間隔[μm]</summary>
         public decimal ZResolution_um { get; set; }
-        /// <summary>画素値の最小値</summary>
-        public int MinIntensity { get; set; }
-        /// <summary>画素値の最大値</summary>
-        public int MaxIntensity { get; set; }
         /// <summary>ダミーカメラの画像に撮像位置の文字を描くか</summary>
         public bool IsDrawingTextUsingDummyCameraEnabled { get; set; } = true;
 
-        /// <summary>値を写した付帯情報(チャネルは同じものを指す)</summary>
+        /// <summary>ビニング</summary>
+        public int BinningNumber { get; set; } = 1;
+
+        /// <summary>撮像したチャネル(モデルのチャネル)</summary>
+        public object Channel { get; set; }
+
+        /// <summary>ウェル番号</summary>
+        public int WellNumber { get; set; }
+
+        /// <summary>対物レンズの倍率</summary>
+        public double Magnification { get; set; }
+
+        /// <summary>倍率の校正係数</summary>
+        public decimal CalibTableRow { get; set; } = 1m;
+
+        /// <summary>フラットフィールド補正した画像か</summary>
+        public bool IsFlatFieldCorrectedImage { get; set; }
+
+        /// <summary>幾何(色収差)補正した画像か</summary>
+        public bool IsGeometricCorrectedImage { get; set; }
+
+        /// <summary>チャネル番号</summary>
+        public int C { get; set; }
+
+        /// <summary>浮動小数点の画像(0 から 1)が表す輝度の範囲の下限</summary>
+        public int MinIntensity { get; set; }
+
+        /// <summary>浮動小数点の画像(0 から 1)が表す輝度の範囲の上限</summary>
+        public int MaxIntensity { get; set; }
+
+        /// <summary>複製</summary>
         public object Clone()
         {
             return this.MemberwiseClone();

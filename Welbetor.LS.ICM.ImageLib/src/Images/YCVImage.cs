@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Drawing;
 using System.Runtime.InteropServices;
 
 namespace Welbetor.LS.ICM.ImageLib.Images
@@ -45,6 +44,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public ushort[] data;
 
         /// <summary>
+        /// マップ画像のデータベースに一緒に記録する画像(無ければ null)
+        /// </summary>
+        public YCVImage AttachedImageForMapDatabase { get; set; }
+
+        /// <summary>
         /// 画素データ(data と同じ配列)
         /// </summary>
         public ushort[] Data
@@ -76,68 +80,46 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public ImageDescription Description { get; set; }
 
         /// <summary>
-        /// マップ画像のデータベースに一緒に記録する画像(無ければ null)
+        /// 画素データを複製した画像を作る(付帯情報は同じものを参照する)
         /// </summary>
-        public YCVImage AttachedImageForMapDatabase { get; set; }
-
-        /// <summary>
-        /// 画素と付帯情報を複製する
-        /// </summary>
-        public object Clone()
+        public virtual object Clone()
         {
             var clone = (YCVImage)this.MemberwiseClone();
-            clone.data = (ushort[])this.data?.Clone();
-            clone.Description = (ImageDescription)this.Description?.Clone();
+            clone.data = this.data == null ? null : (ushort[])this.data.Clone();
             return clone;
         }
 
         /// <summary>
-        /// 画像を回転・反転する(90/270 度では幅と高さが入れ替わる)
+        /// 時計回りに回転してから左右反転する(System.Drawing の回転・反転の種類と同じ)。データを置き換える。
         /// </summary>
-        public void RotateFlip(RotateFlipType type)
+        public void RotateFlip(System.Drawing.RotateFlipType type)
         {
-            int quarterTurns = 0;
-            bool flipX = false;
-            switch (type)
+            int quarter = (int)type & 3;
+            bool flipX = ((int)type & 4) != 0;
+            int width = this.Width;
+            int height = this.Height;
+            int newWidth = quarter % 2 == 0 ? width : height;
+            int newHeight = quarter % 2 == 0 ? height : width;
+            var result = new ushort[this.data.Length];
+            for (int y = 0; y < newHeight; y++)
             {
-                case RotateFlipType.RotateNoneFlipNone: return;
-                case RotateFlipType.Rotate90FlipNone: quarterTurns = 1; break;
-                case RotateFlipType.Rotate180FlipNone: quarterTurns = 2; break;
-                case RotateFlipType.Rotate270FlipNone: quarterTurns = 3; break;
-                case RotateFlipType.RotateNoneFlipX: flipX = true; break;
-                case RotateFlipType.Rotate90FlipX: quarterTurns = 1; flipX = true; break;
-                case RotateFlipType.Rotate180FlipX: quarterTurns = 2; flipX = true; break;
-                case RotateFlipType.Rotate270FlipX: quarterTurns = 3; flipX = true; break;
-            }
-            int w = this.Width;
-            int h = this.Height;
-            var source = this.data;
-            int newW = quarterTurns % 2 == 1 ? h : w;
-            int newH = quarterTurns % 2 == 1 ? w : h;
-            var result = new ushort[source.Length];
-            for (int y = 0; y < h; y++)
-            {
-                for (int x = 0; x < w; x++)
+                for (int x = 0; x < newWidth; x++)
                 {
-                    // Clockwise turns, as System.Drawing rotates, then the mirror about the vertical axis.
-                    int nx, ny;
-                    switch (quarterTurns)
+                    int rx = flipX ? newWidth - 1 - x : x;
+                    int sx, sy;
+                    switch (quarter)
                     {
-                        case 1: nx = h - 1 - y; ny = x; break;
-                        case 2: nx = w - 1 - x; ny = h - 1 - y; break;
-                        case 3: nx = y; ny = w - 1 - x; break;
-                        default: nx = x; ny = y; break;
+                        case 1: sx = y; sy = height - 1 - rx; break;
+                        case 2: sx = width - 1 - rx; sy = height - 1 - y; break;
+                        case 3: sx = width - 1 - y; sy = rx; break;
+                        default: sx = rx; sy = y; break;
                     }
-                    if (flipX)
-                    {
-                        nx = newW - 1 - nx;
-                    }
-                    result[ny * newW + nx] = source[y * w + x];
+                    result[y * newWidth + x] = this.data[sy * width + sx];
                 }
             }
             this.data = result;
-            this.Width = newW;
-            this.Height = newH;
+            this.Width = newWidth;
+            this.Height = newHeight;
         }
     }
 }

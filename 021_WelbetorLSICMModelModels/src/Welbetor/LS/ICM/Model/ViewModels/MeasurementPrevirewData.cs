@@ -23,8 +23,11 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         /// <summary>プレビューの広域画像を撮るエリア</summary>
         public Area BroadRangePreviewArea { get; set; }
 
-        /// <summary>ライブ画像が更新された(位置、画像、表示を飛ばした枚数)</summary>
-        public event Action<FootPrintCursor, YCVImage, int> LiveImageUpdated = (cursor, image, skipCount) => { };
+        /// <summary>ライブ画像が更新された(画像、位置、表示を飛ばした枚数)</summary>
+        public event EventHandler<ImageUpdateEventArg> LiveImageUpdated = (sender, e) => { };
+
+        /// <summary>各スタックの画像を捨てた</summary>
+        public event EventHandler ChannelImageStacksCleared = (sender, e) => { };
 
         /// <summary>マップ画像が更新された(位置)</summary>
         public event Action<FootPrintCursor> MapImageUpdated = cursor => { };
@@ -40,6 +43,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels
             {
                 stack.Clear();
             }
+            ChannelImageStacksCleared(this, EventArgs.Empty);
         }
 
         /// <summary>スタックそのものを捨てる(次の画像で作り直す)</summary>
@@ -52,7 +56,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels
         public void UpdateLiveImage(FootPrintCursor cursor, YCVImage image, int skipCount)
         {
             LiveImages[cursor.CurrentChannel.Number] = image;
-            LiveImageUpdated(cursor, image, skipCount);
+            LiveImageUpdated(this, new ImageUpdateEventArg { Image = image, FootPrintCursor = cursor, ImageUpdateSkipCount = skipCount });
         }
 
         public void UpdataMapImage(FootPrintCursor cursor)
