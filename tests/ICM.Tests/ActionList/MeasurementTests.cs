@@ -1,0 +1,168 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using ICM.Tests.FrameWorkService;
+using Welbetor.LS.ICM.ActionList.ActionComponents;
+using Welbetor.LS.ICM.ActionList.ActionListMaker;
+using Welbetor.LS.ICM.Devices.DeviceManager;
+using Welbetor.LS.ICM.Devices.DevicesCommunication;
+using Welbetor.LS.ICM.ImageLib.CaptureDevice;
+using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Models.R104;
+using Welbetor.LS.ICM.Model.Primitive;
+using Welbetor.LS.ICM.Models.ModelData;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.Util;
+using Xunit;
+
+namespace ICM.Tests.ActionList
+{
+    /// <summary>
+    /// One recording as the program runs it: the models, the device set on the emulated controller
+    /// board and the dummy camera joined as the loader joins them, the protocol's action list made
+    /// by ActionListMaker (one well, one area of two fields, two channels, a Z stack of three) and
+    /// executed, the images handed through ImageAcquisition to the image writer, then read back
+    /// from the measurement folder through the image store.
+    /// </summary>
+    [Collection("Provider")]
+    public class MeasurementTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+        private readonly AppModel appModel;
+        private readonly ConnectionManager connection;
+        private readonly ImageAcquisition acquisition;
+        private readonly ActionListMaker maker;
+
+        public MeasurementTests(ProviderFixture fixture)
+        {
+            Directory.CreateDirectory(this.folder);
+            this.appModel = new AppModel
+            {
+                SettingProvider = new SettingProvider { System = SystemSetting.GenDefault(), User = UserSetting.GenDefault() },
+                EquipmentProvider = this.LoadEquipment(),
+            };
+            var config = this.appModel.EquipmentProvider.Config;
+            FieldStageWrap.MicronParPulse = config.MotorsSpecification.XYStageResolution;
+            ZPositionMotorWrap.MicronParPulse = config.MotorsSpecification.ZMotorResolution;
+            ChannelCamportInfoWrap.EquipmentConfiguration = config;
+
+            this.appModel.CreateDefaultExperiment(this.folder);
+            MeasurementProtocol protocol = this.Protocol();
+            this.appModel.SettingProvider.StitchParameter = protocol.ImagingProtocol.Wells.StitchParameter;
+            this.appModel.OnMeasurementSettingUpdated(protocol);
+            this.appModel.Experiment.CurrentMeasurement.MeasurementContext = this.appModel.MeasurementContextViewModel.Source;
+            this.appModel.MeasurementContextViewModel.AttachmentProvider.SetAttachment(this.appModel.EquipmentProvider.AttachmentsInformation.AttachmentList.First(), null);
+            CameraAssignManager.Current.GetCurrentMeasurementSettingDelig = () => this.appModel.Experiment.CurrentImagingProtocol;
+            CameraAssignManager.Current.AssignCameraToEachChannel();
+
+            var manager = DeviceManagerFactory.Create(this.appModel.EquipmentProvider, this.appModel.SettingProvider);
+            manager.InitDeviceModelObjects(config);
+            manager.InitDeviceModelStage(config, this.appModel.SettingProvider.System.AutoFocusRetryParameter);
+            this.connection = new ConnectionManager(manager);
+            this.connection.InitMeasurementSite(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, GasMixerParameter.BaudRateICM, true);
+
+            this.maker = new ActionListMaker(manager,
+                new AliasObject<ProtocolProvider> { TargetObjectProvider = this.appModel },
+                new AliasObject<Channel> { TargetObjectProvider = manager.SelectedChannelModel },
+                this.appModel.SettingProvider, this.appModel.MeasurementContextViewModel, this.appModel.EquipmentProvider);
+            this.acquisition = new ImageAcquisition(this.appModel.MeasurementContextViewModel, this.appModel.Experiment, this.appModel.SettingProvider);
+            this.maker.ImageAquisition = this.acquisition;
+            this.maker.MakeChangeObjectiveLens(config.ObjectiveLenses.First(), false).Exec();
+        }
+
+        public void Dispose()
+        {
+            this.acquisition.Dispose();
+            this.connection.DisconnectOtherDevices();
+            this.connection.PortClose();
+            CameraAssignManager.Current.CloseAllCamera();
+            Directory.Delete(this.folder, true);
+        }
+
+        /// <summary>The equipment of the first start, two lasers with their filters, no AF unit, the dummy camera at 64 x 48.</summary>
+        private EquipmentProvider LoadEquipment()
+        {
+            var provider = new EquipmentProvider();
+            Func<string, string> sub = name => Directory.CreateDirectory(Path.Combine(this.folder, name)).FullName;
+            provider.LoadEquipmentFiles(Path.Combine(this.folder, "EquipmentConfiguration.xml"), sub("Attachment"), sub("Container"), sub("UserContainer"),
+                Path.Combine(this.folder, "ObjectiveLensCalibrationList.xml"), Path.Combine(this.folder, "AutoFocusParameterList.xml"),
+                Path.Combine(this.folder, "LaserCalibrationList.xml"), true, ZPositions.GenDefault());
+            provider.Config.OptionUnitsICM.IsAutoFocusUnit = false;
+            provider.Config.EmissionFilters.Add(EmissionFilter.GenDefault_BP525_50());
+
+            var camera = CameraParameterFactory.CreateDummyCameraParameter(this.folder, "DummyCamera.xml");
+            CameraProvider.Instace.GetCamera(camera).IFunction.Close();
+            var file = XElement.Load(camera.Camera.CamIniFile);
+            var spec = file.Element(ICMSchemaUtil.NS + "CameraBaseSpecification");
+            spec.SetAttributeValue(ICMSchemaUtil.NS + "EffectiveHorizontalPixels_pixel", 64);
+            spec.SetAttributeValue(ICMSchemaUtil.NS + "EffectiveVerticalPixels_pixel", 48);
+            file.Save(camera.Camera.CamIniFile);
+            provider.Config.CameraPortInfos[0].CameraParameter = camera;
+            return provider;
+        }
+
+        /// <summary>Well 1, one area of two fields, the first two channels over a Z stack of three slices 2 um apart.</summary>
+        private MeasurementProtocol Protocol()
+        {
+            MeasurementProtocol protocol = this.appModel.FillDefaultMeasurementSetting();
+            ImagingProtocol imaging = protocol.ImagingProtocol;
+            imaging.ZSetting = new ZSetting { Slices = 3, Range = 4, StepHeight_um = 2 };
+            foreach (Channel ch in imaging.ChannelList)
+            {
+                ch.IsEnabled = ch.Number <= 2;
+                ch.ZParameter.ZStackMode = EChannelZStackMode.All;
+                ch.LightSource.Exposure = 2;
+            }
+            var area = new Area { Fields = { new Field { X = -100 }, new Field { X = 100 } } };
+            imaging.Wells.Add(new Well { Number = 1, Row = 1, Column = 1, CenterCoord = new Coord(), Areas = { area } });
+            return protocol;
+        }
+
+        /// <summary>Starts a recording as the recording command does, runs the list and waits for the writer.</summary>
+        private ExecResult Record(Func<bool> isCancelledPending)
+        {
+            var context = this.appModel.MeasurementContextViewModel;
+            context.RecordingMode.Status = ERecordingMode.Rec;
+            this.appModel.Experiment.MakeRecordingItems(ERecordingMode.Rec);
+            context.FootPrintCursor.W_Count = 1;
+            context.FootPrintCursor.Z_Count = 3;
+            context.FootPrintCursor.C_Count = 2;
+            this.acquisition.ResetSequentialAcquisitionSetting();
+            this.acquisition.Deliverer.IsDelivarableToImageWriter = true;
+
+            ActionComposite list = this.maker.MakeSequenceZFirstPriority(ERecordingMode.DensityMapRecording, true, false, null, isCancelledPending);
+            ExecResult result = list.Exec();
+            this.acquisition.WaitTaskCompletion();
+            this.acquisition.Deliverer.IsDelivarableToImageWriter = false;
+            return result;
+        }
+
+        private ImageDatabase Images => this.appModel.Experiment.CurrentMeasurement.RecordingItems.ImageDatabase;
+
+        [Fact]
+        public void ARecording_WritesEveryFieldChannelAndSlice_AndTheImageStoreReadsThemBack()
+        {
+            ExecResult result = this.Record(() => false);
+
+            Assert.Equal(EResult.OK, result.Result);
+            var images = this.Images.GetImage(new ImageCursor { WellIndex = 1, TimePointIndex = 1 });
+            Assert.Equal(12, images.Count);
+            Assert.All(images, image => Assert.Equal((64, 48), (image.Width, image.Height)));
+            var expected = from f in new[] { 1, 2 } from z in new[] { 1, 2, 3 } from c in new[] { 1, 2 } select (f, z, c);
+            Assert.Equal(expected, images.Select(i => (i.Description.F, i.Description.Z, i.Description.ChannelNumber)));
+            Assert.Equal(2, this.Images.GetImage(new ImageCursor { WellIndex = 1, FieldIndex = 2, TimePointIndex = 1, Zindex = 3 }).Count);
+        }
+
+        [Fact]
+        public void ACancelInTheMiddle_StopsTheListAndReportsTheAbort()
+        {
+            ExecResult result = this.Record(() => this.appModel.MeasurementContextViewModel.FootPrintCursor.F == 2);
+
+            Assert.Equal(EResult.AbortSequence, result.Result);
+            Assert.Equal(6, this.Images.GetImage(new ImageCursor { WellIndex = 1 }).Count);
+        }
+    }
+}
