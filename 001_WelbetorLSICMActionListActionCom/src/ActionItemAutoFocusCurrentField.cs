@@ -676,7 +676,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             if (nearData != null)
             {
                 //AF_Retry_error
-                this.RaiseMessage(AlarmDefines.ICM_AF_RETRY_ERROR_2, nearData.ToMessageString(), "AF_RETRY_ERROR_0_NEARDATA");
+                this.RaiseMessage(AlarmDefines.AutoFocusCurrentFieldFaild_Nearest, nearData.ToMessageString(), "AF_RETRY_ERROR_0_NEARDATA");
 
                 res1.MainResult = new PeakInfo { P = nearData.AfGetResult };
                 res1.AFFailStatus = EAFFailStatus.AFSucceedAndAutoFocusDataFail;
@@ -684,7 +684,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             else if (oldData != null)
             {
                 //[Warning,可動域範囲限界エラー,AF_OldData_error]	
-                this.RaiseMessage(AlarmDefines.ICM_AF_RETRY_ERROR_7, oldData.ToMessageString(), "AF_RETRY_ERROR_0_OLDDATA");
+                this.RaiseMessage(AlarmDefines.AutoFocusCurrentFieldFaild_Previous, oldData.ToMessageString(), "AF_RETRY_ERROR_0_OLDDATA");
 
                 res1.MainResult = new PeakInfo { P = oldData.AfGetResult };
                 res1.AFFailStatus = EAFFailStatus.AFSucceedAndAoutFocusDataFail2;
@@ -693,7 +693,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             {
                 //[Warning,可動域範囲限界エラー,AF_NoData_error]
                 //AF_Retry_error
-                this.RaiseMessage(AlarmDefines.ICM_AF_RETRY_ERROR8, null, "AF_RETRY_ERROR_0_NOTHINGAF");
+                this.RaiseMessage(AlarmDefines.AutoFocusCurrentFieldFaild_Teaching, null, "AF_RETRY_ERROR_0_NOTHINGAF");
 
                 res1.AFFailStatus = EAFFailStatus.BothFail3;
             }
@@ -911,7 +911,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             {
                 isReliable = false;
                 //AF_Retry_error
-                this.RaiseMessage(AlarmDefines.ICM_AF_RETRY_ERROR_2, Near_pulse.ToString(), "AF_RETRY_ERROR_12_Near");
+                this.RaiseMessage(AlarmDefines.AutoFocusCurrentFieldFaild_Nearest, Near_pulse.ToString(), "AF_RETRY_ERROR_12_Near");
                 PeakInfo pkInfo = new PeakInfo();
                 pkInfo.P = Near_pulse;
                 // Keeps New2's pattern and surfaces so the caller's log still reflects the last

@@ -180,11 +180,11 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             {
                 //setting ND fillter and ExOnPower
                 Laser laser = ((Laser)targetChannel.LightSource.Target);
-                // A laser missing from BeamModel.Beams is reported with the warm-up alarm, and
+                // A laser missing from BeamModel.Beams is reported as not found, and
                 // nothing has been sent to the beam combiner yet.
                 if (!BeamModel.Beams.ContainsKey(laser.LightSourceIndex))
                 {
-                    RiseErrorException reab = new RiseErrorException(AlarmDefines.LaserWarmUpOperationInProgressAlarm_iCMPlus, "Laser " + laser.Name + " not found.");
+                    RiseErrorException reab = new RiseErrorException(AlarmDefines.LaserNotFound, "Laser " + laser.Name + " not found.");
                     reab.MsgArgs = new string[] {
                             laser.Name
                         };
@@ -200,7 +200,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                     , ref isLaserExceedOrEqualErrorLCthreshold, ref isLaserExcessiveLC);
                 if (isLaserExceedOrEqualErrorLCthreshold)
                 {
-                    RiseErrorException reab = new RiseErrorException(AlarmDefines.LaserEmissionStopAlarm_iCMPlus, "Laser " + laser.Name + " alarm.");
+                    RiseErrorException reab = new RiseErrorException(AlarmDefines.CCVErrorManager_E_LaserAlarm, "Laser " + laser.Name + " alarm.");
                     reab.MsgArgs = new string[] {
                             laser.Name
                         };
@@ -210,7 +210,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 // raises the unstable alarm.
                 if (!isLaserExcessiveLC)
                 {
-                    RiseErrorException reab = new RiseErrorException(AlarmDefines.LaserUnstableAlarm_iCMPlus, "Laser " + laser.Name + " unstable.");
+                    RiseErrorException reab = new RiseErrorException(AlarmDefines.CCVErrorManager_E_LaserUnstable, "Laser " + laser.Name + " unstable.");
                     reab.MsgArgs = new string[] {
                             laser.Name
                         };

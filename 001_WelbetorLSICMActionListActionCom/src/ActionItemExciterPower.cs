@@ -155,7 +155,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                         catch (RemoteDeviceBaseCommandException reex)
                         {
                             //インターロック解除前のエラー
-                            if (reex.Result.ErrorInfo.Code == (int)AlarmDefines.LgiComplete_SH_ShutterInterlockAlarm_iCMPlus)
+                            if (reex.Result.ErrorInfo.Code == (int)AlarmDefines.CCVErrorManager_E_LaserShutterFail)
                             {
                                 Provider.Current.WriteLog(new HandledException() { Information = "Shutter interlocked error has occurred. Continue.", InnerException = reex });
                                 return new ExecResult() { Result = EResult.ErrRetry, ErrCode = reex.Result.ErrorCode, OccurredException = reex };
@@ -186,7 +186,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                             catch (RemoteDeviceBaseCommandException reex)
                             {
                                 //インターロック解除前のエラー
-                                if (reex.Result.ErrorInfo.Code == (int)AlarmDefines.LgiComplete_SH_ShutterInterlockAlarm_iCMPlus)
+                                if (reex.Result.ErrorInfo.Code == (int)AlarmDefines.CCVErrorManager_E_LaserShutterFail)
                                 {
                                     Provider.Current.WriteLog(new HandledException() { Information = "Shutter interlocked error has occurred. Continue.", InnerException = reex });
                                     return new ExecResult() { Result = EResult.ErrRetry, ErrCode = reex.Result.ErrorCode, OccurredException = reex };
@@ -292,7 +292,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             switch (code)
             {
                 //ND Filter インターロック角度未達（Retry）
-                case (int)AlarmDefines.LgiComplete_SH_ShutterInterlockAlarm_iCMPlus:
+                case (int)AlarmDefines.CCVErrorManager_E_LaserShutterFail:
                     Provider.Current.RaiseAlarm((AlarmDefines)code, true, new EDialogButton[] { EDialogButton.Retry }, btn =>
                     {
                         switch (btn)

@@ -268,13 +268,13 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 switch (reex.Result.ErrorInfo.Code)
                 {
                     //原点移動失敗エラー
-                    case (int)AlarmDefines.Stage_MotorControllerTimeoutError_iCMPlus:
+                    case (int)AlarmDefines.CCVErrorManager_E_DevMotTimeout:
                         Provider.Current.WriteLog(new HandledException() { Information = "Stage motor timeout error has occurred. Continue.", InnerException = reex });
                         // A timeout is logged and execution continues into the rest of Exec as if
                         // the move succeeded.
                         break;
                     //サーボインターロック渋滞
-                    case (int)AlarmDefines.Stage_InterlockAlarm_iCMPlus:
+                    case (int)AlarmDefines.CCVErrorManager_E_DevMotorILockAbort:
                         Provider.Current.WriteLog(new HandledException() { Information = "Stage motor servo interlock has occurred. Continue.", InnerException = reex });
                         return new ExecResult() { Result = EResult.ErrRetry, ErrCode = reex.Result.ErrorCode, OccurredException = reex };
 
@@ -368,7 +368,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             switch (code)
             {
                 //サーボインターロック渋滞
-                case (int)AlarmDefines.Stage_InterlockAlarm_iCMPlus:
+                case (int)AlarmDefines.CCVErrorManager_E_DevMotorILockAbort:
                     Provider.Current.RaiseAlarm((AlarmDefines)code, true, new EDialogButton[] { EDialogButton.Retry }, btn =>
                     {
                         switch (btn)

@@ -162,7 +162,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
 				{
 					// An interlock is only logged and gives ErrRetry, so the sequence can handle
 					// it through ErrExec. Any other device error ends the sequence.
-					if ( rdce.Result.ErrorInfo.Code == ( int )AlarmDefines.AlarmInterlocked )	// Interlocked error
+					if ( rdce.Result.ErrorInfo.Code == ( int )AlarmDefines.CCVErrorManager_E_Interlocked )	// Interlocked error
 					{
 						// エラーログを記録
 						Provider.Current.WriteLog( new HandledException
@@ -225,7 +225,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
 			// calls back before this method returns. Otherwise OK is returned.
 			ExecResult result = ExecResult.OK;	// for closure
 			// Only the interlock code raises a dialog; every other code returns OK.
-			if ( ( int )AlarmDefines.AlarmInterlocked == code )
+			if ( ( int )AlarmDefines.CCVErrorManager_E_Interlocked == code )
 			{
 				// Only a Retry button is offered, so the Abort branch is reached only if the
 				// dialog gives that button some other way.

@@ -200,24 +200,4 @@ public enum AlarmDefines
     File_CannotFindExperimentFolder = 9999,
     /// <summary>アラーム</summary>
     BUFFER_OVERRUN = 7006,
-    /// <summary>Interlocked (device error)</summary>
-    AlarmInterlocked = CCVErrorManager_E_Interlocked,
-    /// <summary>Stage motor timeout (device error)</summary>
-    Stage_MotorControllerTimeoutError_iCMPlus = CCVErrorManager_E_DevMotTimeout,
-    /// <summary>Stage motor servo interlock (device error)</summary>
-    Stage_InterlockAlarm_iCMPlus = CCVErrorManager_E_DevMotorILockAbort,
-    /// <summary>Laser shutter (ND filter) interlock (device error)</summary>
-    LgiComplete_SH_ShutterInterlockAlarm_iCMPlus = CCVErrorManager_E_LaserShutterFail,
-    /// <summary>Laser alarm: emission stopped (device error)</summary>
-    LaserEmissionStopAlarm_iCMPlus = CCVErrorManager_E_LaserAlarm,
-    /// <summary>Laser unstable (device error)</summary>
-    LaserUnstableAlarm_iCMPlus = CCVErrorManager_E_LaserUnstable,
-    /// <summary>The channel's laser is not ready (not in the beam model)</summary>
-    LaserWarmUpOperationInProgressAlarm_iCMPlus = LaserNotFound,
-    /// <summary>AF failed: the nearest field's focus is used</summary>
-    ICM_AF_RETRY_ERROR_2 = AutoFocusCurrentFieldFaild_Nearest,
-    /// <summary>AF failed: the previous time point's focus is used</summary>
-    ICM_AF_RETRY_ERROR_7 = AutoFocusCurrentFieldFaild_Previous,
-    /// <summary>AF failed: the teaching position is used</summary>
-    ICM_AF_RETRY_ERROR8 = AutoFocusCurrentFieldFaild_Teaching,
 }

@@ -19,16 +19,6 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         /// リアルタイム撮像
         /// </summary>
         Live,
-
-        /// <summary>
-        /// 単発撮像の連続実行(SnapLoop)
-        /// </summary>
-        Sequential = SnapLoop,
-
-        /// <summary>
-        /// 解析タイムラプスのリアルタイム撮像(Live)
-        /// </summary>
-        Analysis = Live,
     }
    
 }

@@ -302,7 +302,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
             switch (mode)
             {
                 case EAcquisitionMode.Snap:
-                case EAcquisitionMode.Sequential:
+                case EAcquisitionMode.SnapLoop:
                     acqmode = ECameraAcquireMode.SingleAcquisition;
                     break;
                 case EAcquisitionMode.Live:
@@ -353,7 +353,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                 case EAcquisitionMode.Snap:
                     controller = new SingleAcquisition(parent, mode);
                     break;
-                case EAcquisitionMode.Sequential:
+                case EAcquisitionMode.SnapLoop:
                 case EAcquisitionMode.Live:
                     controller = new SequentialAcquisition(parent, mode);
                     break;

@@ -1245,8 +1245,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             this.ImageAcquisition.BeginAcqireFieldImage -= this.LiveRecordingWorker.RestartMeasurement;
             this.ImageAcquisition.EndAcquireFieldImage -= this.LiveRecordingWorker.BlockingWorkForFastTimelapse;
 
-            // Analysis type acquires in Analysis mode; every other type uses Live mode.
-            this.ImageAcquisition.AcquisitionMode = mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live ? Model.Models.R104.EAcquisitionMode.Analysis : Model.Models.R104.EAcquisitionMode.Live;
+            // Every time-lapse type acquires in Live mode (the acquisition takes the frame rate
+            // from the time-lapse setting when that uses one).
+            this.ImageAcquisition.AcquisitionMode = Model.Models.R104.EAcquisitionMode.Live;
             this.ImageAcquisition.CanNextAcquisitionExecuteFunc = this.LiveRecordingWorker.CanNextTimeLapExecute;
             this.ImageAcquisition.ExecuteNextAcquisition = this.LiveRecordingWorker.RunNextTimeLap;
             this.ImageAcquisition.IsEnoughToAcquireed = this.LiveRecordingWorker.IsEnoughToAcquireed;
