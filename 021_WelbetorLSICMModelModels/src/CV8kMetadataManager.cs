@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -5,6 +6,8 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using Welbetor.LS.BTS.Measurement.Data;
 using Welbetor.LS.ICM.FrameWorkService;
+using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.Model.Models.R104;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Utility.CV8kMetadataCreator;
@@ -13,7 +16,7 @@ namespace Welbetor.LS.ICM.Model.Models
 {
     /// <summary>
     /// CV8000 互換のメタデータ(MeasurementMetaData.xml、ImageMetaData.zip)を測定の間作る。
-    /// 出力先フォルダ(計測、画像、射影)ごとに 1 つ作り、開始時に測定設定を書き、撮った画像を記録して、
+    /// 出力先フォルダ(計測、画像、射影)ごとに 1 つ作り、開始時に測定設定を書き、記録用に書いた画像を 1 枚ずつ記録して、
     /// 終了時に測定設定を書き直して画像の記録を書く。
     /// </summary>
     public class CV8kMetadataManager
@@ -34,6 +37,7 @@ namespace Welbetor.LS.ICM.Model.Models
         private EquipmentConfiguration config;
         private CV8kMetadataOption option;
         private readonly List<XElement> images = new List<XElement>();
+        private ImagingProtocol imagingProtocol;
 
         /// <summary>メタデータを書くフォルダ</summary>
         public string OutputFolder { get; private set; }
@@ -72,41 +76,130 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// 出力先フォルダを決め、測定開始時の測定設定を書き、画像の記録を始める。
+        /// 出力先フォルダを決め、測定開始時の測定設定を書き、記録用の画像の書き込み(画像取得の配信)から画像の記録を始める。
         /// </summary>
-        public void Open(CV8kMetadataCreateParameter parameter, string measurementFolder, Measurement measurement, EquipmentConfiguration config, ImagingResult imagingResult, SettingProvider setting)
+        public void InitializeCV8kMetadataOfMeasurementStart(CV8kMetadataCreateParameter parameter, string measurementFolder, Experiment experiment, Measurement measurement,
+            EquipmentConfiguration config, ImagingResult imagingResult, SettingProvider setting, ImageAcquisition imageAcquisition)
         {
             this.parameter = parameter;
             this.measurementFolder = measurementFolder;
             this.config = config;
             this.option = setting.System.CVMetadataSystemParameter.Option;
-            this.images.Clear();
+            this.imagingProtocol = measurement.Protocol.MeasurementProtocol.ImagingProtocol;
+            lock (this.images)
+            {
+                this.images.Clear();
+            }
             this.OutputFolder = parameter.OutputFolderType == OutputFolderType.Measurement ? measurementFolder : Path.Combine(measurementFolder, parameter.OutputFolderType.ToString());
             Directory.CreateDirectory(this.OutputFolder);
             this.SaveMeasurementMetaData(measurement, imagingResult);
+            imageAcquisition.Deliverer.AddImageIndexForImageWriterRec += this.AddImage;
+            imageAcquisition.Deliverer.RollbackImageIndexForImageWriterRec += this.RollbackImage;
         }
 
         /// <summary>
-        /// 測定終了時の撮像結果で測定設定を書き直し、記録した画像を書く。
+        /// 測定終了時の撮像結果で測定設定を書き直し、記録した画像を書いて、記録をやめる。
         /// </summary>
-        public void Save(Measurement measurement, ImagingResult imagingResult)
+        public void SaveCV8kMetadataOfMeasurementEnd(Measurement measurement, ImagingResult imagingResult, ImageAcquisition imageAcquisition)
         {
+            this.StopRecordingImages(imageAcquisition);
             this.SaveMeasurementMetaData(measurement, imagingResult);
             string path = Path.Combine(this.OutputFolder, ImageMetaData_File_Name);
             using (var zip = new Ionic.Zip.ZipFile())
             {
-                zip.AddEntry(Path.ChangeExtension(ImageMetaData_File_Name, ".xml"), new XElement("ImageMetaData", this.images).ToString());
+                lock (this.images)
+                {
+                    zip.AddEntry(Path.ChangeExtension(ImageMetaData_File_Name, ".xml"), new XElement("ImageMetaData", this.images).ToString());
+                    this.images.Clear();
+                }
                 zip.Save(path);
             }
-            this.images.Clear();
         }
 
         /// <summary>
         /// 画像の記録をやめる(書かない)。
         /// </summary>
-        public void Close()
+        public void CloseMeasurementLogCreator(ImageAcquisition imageAcquisition)
         {
-            this.images.Clear();
+            this.StopRecordingImages(imageAcquisition);
+            lock (this.images)
+            {
+                this.images.Clear();
+            }
+        }
+
+        private void StopRecordingImages(ImageAcquisition imageAcquisition)
+        {
+            imageAcquisition.Deliverer.AddImageIndexForImageWriterRec -= this.AddImage;
+            imageAcquisition.Deliverer.RollbackImageIndexForImageWriterRec -= this.RollbackImage;
+        }
+
+        /// <summary>
+        /// 書いた画像 1 枚を記録する(この出力先フォルダの対象でない種類の画像は記録しない)。チャネルは、この出力先で
+        /// スライスと射影のチャネルを分けるなら、測定設定と同じく種類ごとのチャネル数ずつずらした番号。
+        /// </summary>
+        public void AddImage(ImageDescription description)
+        {
+            int offset = this.GetChannelOffset(description);
+            if (offset < 0)
+            {
+                return;
+            }
+            string fullPath = Path.GetFullPath(description.FileNameFullPath);
+            string folder = Path.GetFullPath(this.OutputFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string file = fullPath.StartsWith(folder, StringComparison.OrdinalIgnoreCase) ? fullPath.Substring(folder.Length) : description.FileNameRelativePath;
+            var record = new XElement("Image",
+                new XAttribute("Row", description.RowIndex), new XAttribute("Column", description.ColumnIndex),
+                new XAttribute("Field", description.F), new XAttribute("TimePoint", description.T), new XAttribute("ZIndex", description.Z),
+                new XAttribute("Ch", description.ChannelNumber + offset),
+                new XAttribute("Type", description.Mip ? "MIP" : description.Sum ? "SUM" : "Slice"),
+                new XAttribute("X_um", description.CenterPositionX), new XAttribute("Y_um", description.CenterPositionY), new XAttribute("Z_um", description.PositionZ),
+                new XAttribute("ExposureTime_ms", description.ExpotureTime_ms), new XAttribute("Time", description.TimeStamp),
+                new XAttribute("File", (file ?? "").Replace('\\', '/')));
+            lock (this.images)
+            {
+                this.images.Add(record);
+            }
+        }
+
+        /// <summary>
+        /// 最後に記録した画像を取り消す(撮り直すフィールドの画像を消すとき、1 枚ごとに呼ばれる)。
+        /// </summary>
+        public void RollbackImage()
+        {
+            lock (this.images)
+            {
+                if (this.images.Count > 0)
+                {
+                    this.images.RemoveAt(this.images.Count - 1);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 画像の種類のチャネル番号のずれ(この出力先の対象でなければ -1)。測定設定(007 MeasurementSettingCreator)と同じく、
+        /// Z が 1 枚ならずれ無し、それ以外はスライス、MIP、SUM の順に、この出力先で保存する種類の並びの位置にチャネル数を掛ける。
+        /// </summary>
+        private int GetChannelOffset(ImageDescription description)
+        {
+            SaveImageFileInfo saved = this.imagingProtocol.ImageFileInfo;
+            OutputFolderType folder = this.parameter.OutputFolderType;
+            bool isProjection = description.Mip || description.Sum;
+            if ((folder == OutputFolderType.Image && isProjection) || (folder == OutputFolderType.Projection && !isProjection))
+            {
+                return -1;
+            }
+            if (this.imagingProtocol.ZSetting.Slices < 2)
+            {
+                return 0;
+            }
+            var kinds = new List<string>();
+            if (folder != OutputFolderType.Projection && saved.ExistsSlice) kinds.Add("Slice");
+            if (folder != OutputFolderType.Image && saved.ExistsMIP) kinds.Add("MIP");
+            if (folder != OutputFolderType.Image && saved.ExistsSUM) kinds.Add("SUM");
+            int index = kinds.IndexOf(description.Mip ? "MIP" : description.Sum ? "SUM" : "Slice");
+            int channelCount = this.parameter.IsSplitChannelOfSameIndex ? this.imagingProtocol.ChannelList.Count : 0;
+            return index < 0 ? -1 : channelCount * index;
         }
 
         private void SaveMeasurementMetaData(Measurement measurement, ImagingResult imagingResult)

@@ -8,10 +8,9 @@ namespace Welbetor.LS.ICM.Model.Models
     using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
     using Util;
     using Welbetor.LS.ICM.Models.ModelData.Primitive;
-    using Welbetor.LS.ICM.Models.ModelData.Schema.VM;
-    using Welbetor.LS.ICM.Model.Models.VM;
     using Welbetor.LS.ICM.Utility.CV8kMetadataCreator;
     using Welbetor.LS.ICM.Model.Models.R104;
+    using Welbetor.LS.ICM.Model.ViewModels;
 
     /// <summary>
     /// 計測/情報解析結果の保存を行うクラス
@@ -23,6 +22,23 @@ namespace Welbetor.LS.ICM.Model.Models
         /// results through the same instance.
         /// </summary>
         private MeasurementResultMaker resultMaker = new MeasurementResultMaker();
+
+        /// <summary>
+        /// 計測開始時につくるファイルの作成処理(記録コマンドから)。ターゲットサーチの途中の計測では、
+        /// そのターゲットサーチのプロトコルも計測フォルダに残す。
+        /// </summary>
+        public void SaveFilesOfMeasurementStart(MeasurementContextViewModel context, Experiment experiment, Measurement measurement, EquipmentProvider equipmentProvider, SettingProvider setting, IEnvironmentController environmentController, ImageAcquisition imageAcquisition, TargetSearchProvider targetSearchProvider)
+        {
+            this.SaveFilesOfMeasurementStart(experiment, measurement, equipmentProvider, setting, environmentController, imageAcquisition);
+            if (context.ProtocolOperationMode.Status == EProtocolOperationMode.TargetSearch && targetSearchProvider.ProtocolProvider.Source != null)
+            {
+                string measurementFolder = Path.Combine(experiment.ExperimentFolderPath, measurement.RecordingItems.FolderName);
+                targetSearchProvider.ProtocolProvider.Source.Save(Path.Combine(measurementFolder, TargetSearch_Protocol_File_Name));
+            }
+        }
+
+        /// <summary>ターゲットサーチの途中の計測で、計測フォルダに残すそのプロトコルのファイル名</summary>
+        public const string TargetSearch_Protocol_File_Name = "TargetSearchProtocol.tpr";
 
         /// <summary>
         /// 計測開始時につくるファイルの作成処理. 
@@ -132,9 +148,9 @@ namespace Welbetor.LS.ICM.Model.Models
 
                 Dictionary<int, string> FlatFieldCorrectionInfo = null;
                 Dictionary<int, string> FlatFieldCorrectionTileInfo = null;
-                // Flat field images and geometry parameters are copied only when correction is on;
-                // otherwise both tables stay null for SaveImagingResult.
-                if (setting.StitchParameter.FlatFieldCorrectionMode != EFlatFieldCorrection.OFF)
+                // Flat field images and geometry parameters are copied only in a flat-field
+                // calibration recording; otherwise both tables stay null for SaveImagingResult.
+                if (setting.StitchParameter.FlatFieldCorrectionMode != EFlatFieldCorrection.Normal)
                 {
                     var workDirectory = experiment.CurrentMeasurement.FlatFieldCorrector.DefaultWorkDirectory;
                     imageAcquisition.CopyFlatFieldCorrectionImagesToCurrentRecordingItemsFolder(workDirectory, out FlatFieldCorrectionInfo, out FlatFieldCorrectionTileInfo);

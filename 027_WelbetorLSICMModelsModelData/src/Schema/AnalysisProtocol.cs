@@ -63,6 +63,35 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             return GetInstance(GetElement());
         }
+
+        /// <summary>
+        /// 解析結果の表示設定(このプロトコルの表示設定の複製、無ければ既定の設定)
+        /// </summary>
+        public AnalysisViewSetting GetAnalysisViewSetting()
+        {
+            var viewSetting = new AnalysisViewSetting();
+            this.ToViewSetting(ref viewSetting);
+            return viewSetting;
+        }
+
+        /// <summary>
+        /// 表示設定のうち、このプロトコルの持つ部分(共通設定と、このプロトコルのオブジェクトの輪郭の設定)を置き換える
+        /// </summary>
+        public void ToViewSetting(ref AnalysisViewSetting viewSetting)
+        {
+            if (this.ViewSetting == null)
+            {
+                return;
+            }
+            AnalysisViewSetting own = (AnalysisViewSetting)SchemaObjectIO.FromElement(
+                SchemaObjectIO.ToElement(this.ViewSetting, AnalysisViewSetting.Element_Name, typeof(AnalysisViewSetting)), typeof(AnalysisViewSetting));
+            viewSetting.CommonSetting = own.CommonSetting;
+            foreach (RegionViewSetting region in own.RegionViewSettingList)
+            {
+                viewSetting.RegionViewSettingList.RemoveAll(r => r.Name == region.Name);
+                viewSetting.RegionViewSettingList.Add(region);
+            }
+        }
     }
 
     /// <summary>

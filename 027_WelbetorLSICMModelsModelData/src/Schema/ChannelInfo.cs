@@ -34,5 +34,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> スティッチ用切り出し領域の左上 Y[pixel] </summary>
         public int? StitchROITopLeftY { get; set; }
+
+        /// <summary> フラットフィールド補正の暗画像のファイル名(計測フォルダの Calibration の中、無ければ null) </summary>
+        public string DarkImageFileName { get; set; }
+
+        /// <summary> フラットフィールド補正のシェーディング画像のファイル名(計測フォルダの Calibration の中、無ければ null) </summary>
+        public string ShadingImageFileName { get; set; }
     }
 }

@@ -24,6 +24,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             return (ImageViewSetting)SchemaObjectIO.FromElement(ICMSchemaUtil.Load(path), typeof(ImageViewSetting));
         }
+
+        /// <summary>
+        /// ファイルに保存します。
+        /// </summary>
+        public void Save(string path)
+        {
+            ICMSchemaUtil.Save(path, SchemaObjectIO.ToElement(this, Element_Name, typeof(ImageViewSetting)));
+        }
     }
 
     /// <summary>
@@ -47,6 +55,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public static AnalysisViewSetting Load(string path)
         {
             return (AnalysisViewSetting)SchemaObjectIO.FromElement(ICMSchemaUtil.Load(path), typeof(AnalysisViewSetting));
+        }
+
+        /// <summary>
+        /// ファイルに保存します。
+        /// </summary>
+        public void Save(string path)
+        {
+            ICMSchemaUtil.Save(path, SchemaObjectIO.ToElement(this, Element_Name, typeof(AnalysisViewSetting)));
         }
     }
 

@@ -33,16 +33,44 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// Z スタックを撮るとき、進み具合に残して見せる画像の種類(保存する投影画像があれば MIP、無ければ SUM、
-        /// どちらも無ければスライス)
+        /// 出力する(保存する)画像の種類の複製。文字列にすると種類の名前が並ぶ(Z スタックの進み具合に見せる)。
         /// </summary>
-        public ZImageType GetImageFileInfoForOutput()
+        public SaveImageFileInfo GetImageFileInfoForOutput()
         {
-            if (this.ImageFileInfo.ExistsMIP)
+            return (SaveImageFileInfo)this.ImageFileInfo.Clone();
+        }
+
+        /// <summary>
+        /// 画像解析の出力画像の設定(測定フォルダの OutputImageInfo.xml)
+        /// </summary>
+        public OutputImageInfo GetOutputImageInfo()
+        {
+            return new OutputImageInfo { ImageFileInfo = this.GetImageFileInfoForOutput() };
+        }
+
+        /// <summary>
+        /// チャネルごとの画像表示設定(Ch はチャネル番号)
+        /// </summary>
+        public ImageViewSetting GetImageViewSetting()
+        {
+            var viewSetting = new ImageViewSetting();
+            this.ToImageViewSetting(ref viewSetting);
+            return viewSetting;
+        }
+
+        /// <summary>
+        /// 画像表示設定のうち、このプロトコルのチャネルの設定を置き換える(他のチャネルの設定は残す)
+        /// </summary>
+        public void ToImageViewSetting(ref ImageViewSetting viewSetting)
+        {
+            foreach (Channel ch in this.ChannelList)
             {
-                return ZImageType.MIP;
+                var setting = (ViewSetting)ch.ViewSetting.Clone();
+                setting.Ch = ch.Number;
+                viewSetting.ChannelViewSettingList.RemoveAll(v => v.Ch == ch.Number);
+                viewSetting.ChannelViewSettingList.Add(setting);
             }
-            return this.ImageFileInfo.ExistsSUM ? ZImageType.SUM : ZImageType.Slice;
+            viewSetting.ChannelViewSettingList.Sort((a, b) => a.Ch.CompareTo(b.Ch));
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
@@ -9,6 +11,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     [Serializable]
     public class ImagingResult
     {
+        /// <summary> XML要素名 </summary>
+        public const string Element_Name = "ImagingResult";
+
         /// <summary> チャンネルごとの画像情報 </summary>
         public List<ChannelInfo> ChannelInfoList { get; set; } = new List<ChannelInfo>();
 
@@ -29,5 +34,51 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 保存した画像の種類 </summary>
         public SaveImageFileInfo ImageFileInfo { get; set; } = new SaveImageFileInfo();
+
+        /// <summary>
+        /// ファイルから読み込みます。
+        /// </summary>
+        public static ImagingResult Load(string path)
+        {
+            return GetInstance(ICMSchemaUtil.Load(path));
+        }
+
+        /// <summary>
+        /// ファイルに保存します。
+        /// </summary>
+        public void Save(string path)
+        {
+            ICMSchemaUtil.Save(path, this.GetElement());
+        }
+
+        /// <summary>
+        /// インスタンスを取得します(カメラの結果のトリミング設定はカメラの結果の要素の中)。
+        /// </summary>
+        public static ImagingResult GetInstance(XElement element)
+        {
+            var result = (ImagingResult)SchemaObjectIO.FromElement(element, typeof(ImagingResult));
+            XElement stitch = element.Element(ICMSchemaUtil.NS + nameof(CameraApertureResults))?.Element(ICMSchemaUtil.NS + StitchParameter.Element_Name);
+            if (stitch != null)
+            {
+                result.CameraApertureResults.StitchParameter = StitchParameter.GetInstance(stitch);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// XElement を取得します。
+        /// </summary>
+        public XElement GetElement()
+        {
+            XElement element = SchemaObjectIO.ToElement(this, Element_Name, typeof(ImagingResult));
+            XElement cameraResults = element.Element(ICMSchemaUtil.NS + nameof(CameraApertureResults));
+            if (cameraResults == null)
+            {
+                cameraResults = new XElement(ICMSchemaUtil.NS + nameof(CameraApertureResults));
+                element.Add(cameraResults);
+            }
+            cameraResults.AddFirst(this.CameraApertureResults.StitchParameter.GetElement());
+            return element;
+        }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
@@ -38,6 +40,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 記録した画像の次元ごとの番号の範囲 </summary>
         public DimensionsInfo DimensionsInfo { get; set; } = new DimensionsInfo();
+
+        /// <summary> 画像を分けたフォルダの作り方 </summary>
+        public EFolderDividingMethod FolderDividingMethod { get; set; }
     }
 
     /// <summary>
@@ -62,6 +67,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     public class AnalysisResult
     {
         public ResultInfo ResultInfo { get; set; } = new ResultInfo();
+
+        /// <summary> ファイルから読み込みます。 </summary>
+        public static AnalysisResult Load(string path)
+        {
+            return (AnalysisResult)SchemaObjectIO.FromElement(ICMSchemaUtil.Load(path), typeof(AnalysisResult));
+        }
+
+        /// <summary> ファイルに保存します。 </summary>
+        public void Save(string path)
+        {
+            ICMSchemaUtil.Save(path, SchemaObjectIO.ToElement(this, nameof(AnalysisResult), typeof(AnalysisResult)));
+        }
     }
 
     /// <summary>
@@ -72,5 +89,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     {
         /// <summary> 保存した画像の種類 </summary>
         public SaveImageFileInfo ImageFileInfo { get; set; } = new SaveImageFileInfo();
+
+        /// <summary> ファイルから読み込みます。 </summary>
+        public static OutputImageInfo Load(string path)
+        {
+            return (OutputImageInfo)SchemaObjectIO.FromElement(ICMSchemaUtil.Load(path), typeof(OutputImageInfo));
+        }
+
+        /// <summary> ファイルに保存します。 </summary>
+        public void Save(string path)
+        {
+            ICMSchemaUtil.Save(path, SchemaObjectIO.ToElement(this, nameof(OutputImageInfo), typeof(OutputImageInfo)));
+        }
     }
 }

@@ -61,5 +61,17 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             return this.MemberwiseClone();
         }
+
+        /// <summary>
+        /// 保存する種類の名前(Slice, MIP, SUM の順にカンマで区切る)
+        /// </summary>
+        public override string ToString()
+        {
+            var kinds = new System.Collections.Generic.List<string>();
+            if (this.ExistsSlice) kinds.Add("Slice");
+            if (this.ExistsMIP) kinds.Add("MIP");
+            if (this.ExistsSUM) kinds.Add("SUM");
+            return string.Join(", ", kinds);
+        }
     }
 }

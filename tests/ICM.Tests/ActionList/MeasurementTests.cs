@@ -10,12 +10,14 @@ using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.ImageLib.CaptureDevice;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Model.Models.R104;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
+using Welbetor.LS.ICM.Utility.CV8kMetadataCreator;
 using Xunit;
 
 namespace ICM.Tests.ActionList
@@ -122,7 +124,7 @@ namespace ICM.Tests.ActionList
         }
 
         /// <summary>Starts a recording as the recording command does, runs the list and waits for the writer.</summary>
-        private ExecResult Record(Func<bool> isCancelledPending)
+        private ExecResult Record(Func<bool> isCancelledPending, Action saveStartFiles = null)
         {
             var context = this.appModel.MeasurementContextViewModel;
             context.RecordingMode.Status = ERecordingMode.Rec;
@@ -132,6 +134,7 @@ namespace ICM.Tests.ActionList
             context.FootPrintCursor.C_Count = 2;
             this.acquisition.ResetSequentialAcquisitionSetting();
             this.acquisition.Deliverer.IsDelivarableToImageWriter = true;
+            saveStartFiles?.Invoke();
 
             ActionComposite list = this.maker.MakeSequenceZFirstPriority(ERecordingMode.DensityMapRecording, true, false, null, isCancelledPending);
             ExecResult result = list.Exec();
@@ -163,6 +166,55 @@ namespace ICM.Tests.ActionList
 
             Assert.Equal(EResult.AbortSequence, result.Result);
             Assert.Equal(6, this.Images.GetImage(new ImageCursor { WellIndex = 1 }).Count);
+        }
+
+        [Fact]
+        public void TheResultsWriter_DescribesTheRecordingInItsResultFiles()
+        {
+            SettingProvider setting = this.appModel.SettingProvider;
+            setting.User.CV8kMetadataParameter.IsOutput = true;
+            setting.System.CVMetadataSystemParameter.OutputTarget = CVMetadataOutputTarget.Measurement;
+            this.appModel.Experiment.CurrentMeasurement.MeasurementContext.SelectedSampleContainer = this.appModel.EquipmentProvider.ContainersInformation.WellPlates.First();
+            Experiment experiment = this.appModel.Experiment;
+            Measurement measurement = experiment.CurrentMeasurement;
+            measurement.PlateID = "Plate1";
+            var writer = new MeasurementResultsWriter();
+
+            ExecResult result = this.Record(() => false, () => writer.SaveFilesOfMeasurementStart(experiment, measurement, this.appModel.EquipmentProvider, setting,
+                new EnvironmentController(EnvironmentControlParameter.GenDefault()), this.acquisition));
+            string folder = Path.Combine(experiment.ExperimentFolderPath, measurement.RecordingItems.FolderName);
+            Assert.Equal(EMeasurementResult.UnexpectedAbort, ImagingResult.Load(Path.Combine(folder, "ImagingResult.xml")).ResultInfo.Result);
+            // The end save (SaveFilesOfMeasurementEnd) also saves the description, whose error path
+            // shows a WPF message box, which Mono cannot load: its result and metadata steps run here.
+            new MeasurementResultMaker().SaveImagingResult(folder, measurement.PlateID, true, measurement, this.appModel.EquipmentProvider, setting, null, null, this.acquisition);
+            ImagingResult imaging = ImagingResult.Load(Path.Combine(folder, "ImagingResult.xml"));
+            measurement.CV8kMetaDataManagerList.ForEach(manager => manager.SaveCV8kMetadataOfMeasurementEnd(measurement, imaging, this.acquisition));
+
+            Assert.Equal(EResult.OK, result.Result);
+            Assert.Equal((EMeasurementResult.Completed, "Plate1"), (imaging.ResultInfo.Result, imaging.ResultInfo.PlateID));
+            Assert.Equal((2, 3), (imaging.ImageDataInfo.DimensionsInfo.F.Max, imaging.ImageDataInfo.DimensionsInfo.Z.Max));
+            Assert.Equal(new int?[] { 64, 64 }, imaging.ChannelInfoList.Select(ch => ch.PixelWidth));
+            Assert.Equal("12", XElement.Load(Path.Combine(folder, "MeasurementResult.xml")).Element("TotalImageCount").Value);
+            using (var zip = Ionic.Zip.ZipFile.Read(Path.Combine(folder, CV8kMetadataManager.ImageMetaData_File_Name)))
+            using (var entry = zip.First().OpenReader())
+            {
+                var records = XElement.Load(entry).Elements("Image").ToList();
+                Assert.Equal(12, records.Count);
+                Assert.Equal(new[] { "1", "2" }, records.Select(r => r.Attribute("Ch").Value).Distinct().OrderBy(c => c));
+            }
+
+            YCVImage image = this.Images.GetImage(new ImageCursor { WellIndex = 1, FieldIndex = 2, TimePointIndex = 1, Zindex = 3 }).First();
+            string ome = new OMEImageDescriptionMaker(experiment, this.appModel.MeasurementContextViewModel, setting.System, true).GenOMEDescriptionForEachImage(image);
+            XNamespace ns = OMEImageDescriptionMaker.OME_Namespace;
+            XElement pixels = XElement.Parse(ome).Element(ns + "Image").Element(ns + "Pixels");
+            Assert.Equal(("64", "48", "1"), (pixels.Attribute("SizeX").Value, pixels.Attribute("SizeY").Value, pixels.Attribute("SizeZ").Value));
+            Assert.Equal(Path.GetFileName(image.Description.FileNameFullPath), pixels.Element(ns + "TiffData").Element(ns + "UUID").Attribute("FileName").Value);
+            Assert.NotNull(OMEVersionConverter.DecodeOME(ome));
+
+            new MeasurementResultMaker().MakeOMEFromCustomExport(folder, measurement, this.appModel.EquipmentProvider, setting, true, false, false);
+            var exported = XElement.Load(Path.Combine(folder, MeasurementResultMaker.OME_Slice_File_Name)).Elements(ns + "Image").ToList();
+            Assert.Equal(2, exported.Count);
+            Assert.All(exported, field => Assert.Equal(6, field.Element(ns + "Pixels").Elements(ns + "TiffData").Count()));
         }
     }
 }
