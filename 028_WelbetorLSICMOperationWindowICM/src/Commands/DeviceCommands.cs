@@ -50,7 +50,7 @@ namespace Welbetor.LS.ICM.Model.Commands
         {
         }
 
-        protected static ActionListMaker.ActionListMaker ActionListMaker => MainViewModel.Current.ActionListMaker;
+        protected static Welbetor.LS.ICM.ActionList.ActionListMaker.ActionListMaker ActionListMaker => MainViewModel.Current.ActionListMaker;
 
         protected static bool IsTemperatureControlUnitMounted
             => AppModel.CurrentInstance.EquipmentProvider.Config.OptionUnitsICM.IsTemperatureControlUnit;
