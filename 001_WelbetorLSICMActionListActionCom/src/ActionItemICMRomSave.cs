@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
         /// <summary>
         /// モードの設定
         /// </summary>
-        public ESaveMemoryMode Mode { get; set; } = ESaveMemoryMode.LaserThresh;
+        public ESaveMemoryMode Mode { get; set; } = ESaveMemoryMode.Lens;
 
         /// <summary>
         /// 温調ユニット搭載ユニットかどうか
@@ -151,10 +151,10 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 // saves the reloaded memory as it stands.
                 switch (this.Mode)
                 {
-                    case ESaveMemoryMode.LensTeachPosPulse:
+                    case ESaveMemoryMode.MechanicalOrigin:
                         saveMechOrigin();
                         break;
-                    case ESaveMemoryMode.LaserThresh:
+                    case ESaveMemoryMode.Lens:
                         saveLaser();
                         break;
                 }

@@ -184,5 +184,54 @@ namespace Welbetor.LS.ICM.Model.Models
                 ch.CameraSetting.Camera = null;
             }
         }
+
+        /// <summary>
+        /// 撮像プロトコル(null なら今の撮像プロトコル)のチャネルのうち、カメラキーがこの装置のどの接続先のものでも
+        /// ないチャネルに、装置の先頭の接続先のキーを入れる(他の装置のプロトコルを読んだとき、起動したとき)
+        /// </summary>
+        public void SetEquipmentFirstKeyToChannelCameraKey(ImagingProtocol protocol = null)
+        {
+            protocol = protocol ?? GetCurrentMeasurementSettingDelig?.Invoke();
+            var ports = AppModel.CurrentInstance.EquipmentProvider.Config.CameraPortInfos;
+            if (protocol == null || ports.Count == 0)
+            {
+                return;
+            }
+            foreach (Channel ch in protocol.ChannelList)
+            {
+                if (!ports.Any(p => p.CameraParameterKey == ch.CameraSetting.Key))
+                {
+                    ch.CameraSetting.Key = ports[0].CameraParameterKey;
+                }
+            }
+        }
+
+        /// <summary>
+        /// folder に fileName のダミーカメラの設定ファイルを baseParameter で書き、そのカメラのパラメータと、ポート
+        /// portNumber につながったダミーカメラの接続情報を返す(カメラのつながっていない画像、例えばタイル画像の
+        /// 測定データに付けるカメラ)。
+        /// </summary>
+        public static void WriteDummyCameraParameter(string folder, string fileName, CameraBaseParameter baseParameter, int portNumber,
+            ref CameraParameter cameraParameter, ref CameraConnectionInfo connectionInfo)
+        {
+            cameraParameter = CameraParameterFactory.CreateDummyCameraParameter(folder, fileName);
+            baseParameter.Save(cameraParameter.Camera.CamIniFile);
+            connectionInfo = new CameraConnectionInfo
+            {
+                Port = "Port" + portNumber,
+                ProductName = cameraParameter.Camera.Name.ToString(),
+                IsNoConnection = false,
+            };
+        }
+
+        /// <summary>
+        /// 撮像プロトコルのチャネルのカメラキーのうち、この装置のどの接続先のものでもないキー(重複なし)
+        /// </summary>
+        public IEnumerable<string> GetCanNotAssignedCamKeys(ImagingProtocol protocol)
+        {
+            var ports = AppModel.CurrentInstance.EquipmentProvider.Config.CameraPortInfos;
+            return protocol.ChannelList.Select(ch => ch.CameraSetting.Key)
+                .Where(key => !ports.Any(p => p.CameraParameterKey == key)).Distinct().ToList();
+        }
     }
 }

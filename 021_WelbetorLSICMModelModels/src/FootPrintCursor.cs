@@ -46,6 +46,9 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>チャネル数</summary>
         public int C_Count { get; set; } = 1;
 
+        /// <summary>撮像するチャネルの取得のしかた(一回の取得で一緒に撮るチャネルの組。C は組を代表するチャネルの番号まで進む)</summary>
+        public AcquisitionSetting AcqSetting { get; set; }
+
         /// <summary>撮像中のチャネル</summary>
         public Channel CurrentChannel { get; set; }
 
@@ -88,6 +91,22 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
+        /// すべての位置(W, A, F, T, Z, C)を最初(1)に戻す。
+        /// </summary>
+        public void InitToFirst()
+        {
+            W = A = F = T = Z = C = 1;
+        }
+
+        /// <summary>
+        /// 次のタイムポイントに進める。
+        /// </summary>
+        public void IncT()
+        {
+            T++;
+        }
+
+        /// <summary>
         /// 記録モードによらない項目(撮像位置、各次元の数、撮像中のチャネル・ウェル・エリア・フィールド)を target に写す。
         /// タイムポイントと画像更新の状態は写さない。
         /// </summary>
@@ -112,6 +131,7 @@ namespace Welbetor.LS.ICM.Model.Models
             target.CurrentZPosition = CurrentZPosition;
             target.CurrentMeasurementSettingSubItem = CurrentMeasurementSettingSubItem;
             target.IsSoftFocus = IsSoftFocus;
+            target.AcqSetting = AcqSetting;
         }
 
         /// <summary>

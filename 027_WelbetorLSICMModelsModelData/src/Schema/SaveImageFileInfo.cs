@@ -57,9 +57,36 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             return element;
         }
 
+        /// <summary>
+        /// Z が zSlices 枚のときに実際に保存する種類(1 枚なら投影はスライスと同じなので、スライスだけ保存する)
+        /// </summary>
+        public SaveImageFileInfo GetActualSaveSetting(int zSlices)
+        {
+            var actual = (SaveImageFileInfo)this.Clone();
+            if (zSlices <= 1)
+            {
+                actual.ExistsSlice = true;
+                actual.ExistsMIP = false;
+                actual.ExistsSUM = false;
+            }
+            return actual;
+        }
+
         public object Clone()
         {
             return this.MemberwiseClone();
+        }
+
+        /// <summary>
+        /// 保存する種類の名前(Slice, MIP, SUM の順にカンマで区切る)
+        /// </summary>
+        public override string ToString()
+        {
+            var kinds = new System.Collections.Generic.List<string>();
+            if (this.ExistsSlice) kinds.Add("Slice");
+            if (this.ExistsMIP) kinds.Add("MIP");
+            if (this.ExistsSUM) kinds.Add("SUM");
+            return string.Join(", ", kinds);
         }
     }
 }

@@ -3,7 +3,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
     /// <summary>
     /// 画像データベースの中の位置(指定の無い次元は null)
     /// </summary>
-    public class ImageCursor
+    public class ImageCursor : System.ICloneable
     {
         /// <summary>ウェル番号</summary>
         public int? WellNumber { get; set; }
@@ -40,5 +40,41 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary> プレビュー(保存前)の画像を指す </summary>
         public bool IsPreviewMode { get; set; }
+
+        /// <summary> プレビューの画像のフィールド番号(ウェルの中の通し番号、null: FieldIndex のまま) </summary>
+        public int? PreviewFieldIndex { get; set; }
+
+        /// <summary> プレビューの画像のウェル番号(null: ウェルの指定のまま) </summary>
+        public int? PreviewWellIndex { get; set; }
+
+        /// <summary> 撮影日時(画像の索引に書く値。位置の指定には使わない) </summary>
+        public System.DateTime? TimeStamp { get; set; }
+
+        /// <summary> ウェルの列番号(索引に書く値) </summary>
+        public int? ColumnIndex { get; set; }
+
+        /// <summary> ウェルの行番号(索引に書く値) </summary>
+        public int? RowIndex { get; set; }
+
+        /// <summary> 画像の中心の X 座標[um](索引に書く値) </summary>
+        public decimal? XPos_um { get; set; }
+
+        /// <summary> 画像の中心の Y 座標[um](索引に書く値) </summary>
+        public decimal? YPos_um { get; set; }
+
+        /// <summary> 画像の Z 座標[um](索引に書く値) </summary>
+        public decimal? ZPos_um { get; set; }
+
+        /// <summary> 画像の UUID(索引に書く値) </summary>
+        public System.Guid? GUID { get; set; }
+
+        /// <summary> 測定フォルダから見た画像ファイルのパス(索引に書く値) </summary>
+        public string FilePath { get; set; }
+
+        /// <summary> 同じ位置を指す別のカーソル </summary>
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
     }
 }
