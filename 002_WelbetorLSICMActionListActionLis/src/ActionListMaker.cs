@@ -84,12 +84,12 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
 			return reterun;
 		}
 
-		public ActionComponent MakeChangeObjectiveLens(ObjectiveLens newValue, bool temperatureControlUnitMounted, bool isAllowChangingModel = true)
+		public ActionComponent MakeChangeObjectiveLens(ObjectiveLens newValue, bool temperatureControlUnitMounted, bool isAllowChangingModel = true, bool isAllowMovingZFirstPos = true)
 		{
 			ActionItemMSRevolver ac = this.makeActionItemMSRevolver();
             ac.TemperatureControlUnitMounted = temperatureControlUnitMounted;
             ac.ObjectiveLens = newValue;
-			ac.IsAllowMovingZFirstPos = true;
+			ac.IsAllowMovingZFirstPos = isAllowMovingZFirstPos;
             ac.IsAllowChangingModel = isAllowChangingModel;
 			ActionComposite reterun = new ActionComposite();
 			reterun.Add(ac);
@@ -793,6 +793,55 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
             reterun.Add(actPre);
             reterun.Add(actAF);
             reterun.Add(actAFPostProcess);
+            return reterun;
+        }
+
+        /// <summary>
+        /// 予測AF(Prediction)のタイムポイント前の事前フォーカス: 予測に使うウェル(PredictionWells の有効なウェル)の中央へ
+        /// ジグザグの順に移り、それぞれでAFを実行してAF原点を記録する。記録の視野ごとのAFはこれを近くの視野の結果として使う。
+        /// 予測に使うウェルが無ければ何もしない。
+        /// </summary>
+        public ActionComposite MakeActionItemPreAutoFocus()
+        {
+            var mes = this.ImagingProtocol;
+            List<Well> wells = (mes.FocusSetting.PredictionAFParameter.PredictionWells ?? new Wells()).Where(well => well.IsEnabled).OrderBy(well => well.Row).ToList();
+            ActionComposite reterun = new ActionComposite() { IndexCount = wells.Count };
+            if (wells.Count == 0)
+            {
+                return reterun;
+            }
+
+            var center = new Area() { Fields = { new Field() { BottomOffset = new ZPosition() } } };
+            List<WAFSi> wafsiList = ZigZagWellAreaSort(wells).Select((well, index) => new WAFSi()
+            {
+                Well = well,
+                Area = center,
+                Field = center.Fields[0],
+                WellIndex = index + 1,
+                AreaIndex = 1,
+                AreaIndexCount = 1,
+                EachFieldIndex = 1,
+                FieldIndex = 1,
+                FieldIndexCount = 1,
+                MeasurementSettingSubItem = mes.GetCurrentSubItem(),
+            }).ToList();
+            ActionItemFields af = this.MakeActionItemField1();
+            af.WAFSiManage = new WAFSiManage(wafsiList, mes);
+
+            ActionItemWell aiWell = new ActionItemWell()
+            {
+                ZPosDownWhenWellMoving = this.MeasurementContextViewModel.AttachmentProvider.IsZposDownWhenWellMoving,
+                DeviceZMotor = this.MeasurementManager.DeviceZMotor,
+                GetCurrentWAFSi = af.WAFSiManage.GetCurrentFieldWAFSi,
+            };
+
+            // The AF runs at each prediction well, also where one was found at an earlier time point.
+            ActionItemAutoFocusCurrentField.InvalidatdCurrentFieldsAfPos();
+            ActionItemAutoFocusCurrentField.IsAutoChecked = true;
+            ActionItemAutoFocusCurrentField.IsBackRushAfterAFRetry = false;
+            reterun.Add(aiWell);
+            reterun.Add(af);
+            reterun.Add(this.MakeActionItemAutoFocusCurrentField(false));
             return reterun;
         }
 

@@ -127,6 +127,24 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
         }
 
         /// <summary>
+        /// カメラの取得。isCameraInUse が true の間(校正の実行中など)は生成も再開放もせず、
+        /// 開いている既存のアクセサだけを返す(無ければ null)。false なら GetCamera(param) と同じ。
+        /// </summary>
+        /// <param name="param">カメラパラメータ</param>
+        /// <param name="isCameraInUse">カメラを使っている処理があるか</param>
+        /// <returns>カメラアクセサ(null もある)</returns>
+        public CameraAccessor GetCamera(CameraParameter param, Func<bool> isCameraInUse)
+        {
+            if (!isCameraInUse())
+            {
+                return GetCamera(param);
+            }
+            CameraAccessor acc = null;
+            cameras.TryGetValue(param, out acc);
+            return acc != null && acc.IFunction.GetStatus() == ECameraStatus.Opened ? acc : null;
+        }
+
+        /// <summary>
         /// ライブラリの初期化処理
         /// DCAM・・・ DCAMの初期化 
         /// AndorSDK3・・・ AndorSDK3の初期化

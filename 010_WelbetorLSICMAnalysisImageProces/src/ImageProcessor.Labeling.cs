@@ -126,6 +126,75 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
             GetMinMaxXYZ(imgLabel, out _, out max);
         }
 
+        /// <summary>
+        /// 画像の画素値(Zスライス、行、列の順)
+        /// </summary>
+        public unsafe float[] GetVoxelValues(IImageData image)
+        {
+            var img = image as OcvImageData;
+            int plane = img.Width * img.Height;
+            var values = new float[plane * img.NumImages];
+            for (int z = 0; z < img.NumImages; z++)
+            {
+                for (int y = 0; y < img.Height; y++)
+                {
+                    float* line = (float*)(img.OImage[z].ImageDataPtr + y * img.OImage[z].WidthStep);
+                    for (int x = 0; x < img.Width; x++)
+                    {
+                        values[z * plane + y * img.Width + x] = line[x];
+                    }
+                }
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// ラベル画像の画素(Zスライス、行、列の順)ごとの3D物体の番号(ZstackLinkの順に1から、背景は0)
+        /// </summary>
+        public unsafe int[] GetObjectIndexImage(IImageData imgLabel)
+        {
+            if (imgLabel == null || imgLabel.Type != ImageType.F32)
+            {
+                throw new ArgumentException("Invalid Parameter", nameof(imgLabel));
+            }
+            var img = imgLabel as OcvImageData;
+            var number = new Dictionary<LabelInfo, int>();
+            for (int i = 0; i < img.ZstackLink.Count; i++)
+            {
+                foreach (var label in img.ZstackLink.Values[i])
+                {
+                    number[label] = i + 1;
+                }
+            }
+            int plane = img.Width * img.Height;
+            var result = new int[plane * img.NumImages];
+            for (int z = 0; z < img.NumImages; z++)
+            {
+                for (int y = 0; y < img.Height; y++)
+                {
+                    uint* line = (uint*)(img.OImage[z].ImageDataPtr + y * img.OImage[z].WidthStep);
+                    for (int x = 0; x < img.Width; x++)
+                    {
+                        if (line[x] != 0 && number.TryGetValue(new LabelInfo(z, line[x]), out int n))
+                        {
+                            result[z * plane + y * img.Width + x] = n;
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 3D物体ごと(ZstackLinkの順)の輪郭: その2Dラベルの外輪郭の点列(画像の座標、ZはZスライス)
+        /// </summary>
+        public List<List<List<Point3D>>> GetContours(IImageData imgLabel)
+        {
+            var img = imgLabel as OcvImageData;
+            var contours = img.Feature2D.BlobsContourPolygon;
+            return img.ZstackLink.Values.Select(labels => labels.Where(contours.ContainsKey).Select(label => contours[label]).ToList()).ToList();
+        }
+
         private Point3D Scale(Point3D point)
         {
             return new Point3D(pixelRate.X * point.X, pixelRate.Y * point.Y, pixelRate.Z * point.Z);

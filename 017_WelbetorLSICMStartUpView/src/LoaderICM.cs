@@ -506,6 +506,11 @@ namespace Welbetor.LS.ICM.StartUpView
             appModel.PostprocessProvider.Initialize(appModel.SettingProvider.System.PostProcessorSetting);
 
             MainViewModel.Current.MainCommands.ShowLicenseAgreementAct = AppNP.ShowLicenseAgreement;
+            // Started by the external controller (/EXTCTRL): the robot command opens the service it calls.
+            if (appModel.SettingProvider.System.ExternalControlSetting?.ProcessID != null && MainViewModel.Current.MenuCommands.RobotCommand.CanExecute(null))
+            {
+                MainViewModel.Current.MenuCommands.RobotCommand.Execute(null);
+            }
 
             #endregion
             return EInitializeICMStatus.InitalizeSuccess;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
@@ -53,6 +54,17 @@ namespace Welbetor.LS.ICM.Model.Models
         public ObservableCollection<ReportImgInfo> FilterdReportImage
         {
             get { return ReportLoader.FilterReportImages(this.ReportImages); }
+        }
+
+        /// <summary>
+        /// CellSamples フォルダの下のフォルダごとの結果(名前順。フォルダが無ければ空)
+        /// </summary>
+        public static List<CellSampleData> GetCellSamples(string cellSamplesFolder)
+        {
+            var folder = new DirectoryInfo(cellSamplesFolder);
+            return folder.Exists
+                ? folder.GetDirectories().OrderBy(d => d.Name).Select(d => new CellSampleData { Directory = d }).ToList()
+                : new List<CellSampleData>();
         }
 
         /// <summary>レポートフォルダが変わったとき</summary>

@@ -5,14 +5,13 @@ namespace Welbetor.LS.ICM.Model.Models
     /// </summary>
     public enum EProtocolStatus
     {
-        CQ,
+        /// <summary>今のプロトコル(まだ実行していない)。初期値</summary>
+        Idle,
         Draft,
         History,
         Unready,
         /// <summary>保存済みの測定結果を見ている(装置を使わない)</summary>
         HDD,
-        /// <summary>今のプロトコル(まだ実行していない)</summary>
-        Idle,
         /// <summary>実行している</summary>
         Progress,
         Valid,

@@ -1,12 +1,8 @@
-// Stand-in for the image analysis engine: the analysis protocol's object detection and feature
-// methods run in an engine that no file of this program holds (the protocol names its objects and
-// reference channels only). This deliverer keeps the real queueing of the fields to analyse on a
-// thread of its own, and each field it is handed fails with the engine's absence, reported through
-// ErrorOccurredImageAnalyzer, so that a recording with analysis ends with that error.
 using System;
 using System.Collections.Generic;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.Model.Models.Analysis;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
@@ -15,14 +11,21 @@ namespace Welbetor.LS.ICM.Model.Models
 {
     /// <summary>
     /// Analyses the fields of a measurement on a thread of its own, one field's channel stacks at a
-    /// time; at most MaxWaitingFieldCount fields wait (WaitForNextFieldAnalysisPossible holds the
-    /// acquisition back until one is done).
+    /// time, through the analysis engine (ImageAnalyzer: objects, links and statistics into the
+    /// feature database, outlines to the region writer), and tells the well table when a well's time
+    /// point has new statistics; at most MaxWaitingFieldCount fields wait
+    /// (WaitForNextFieldAnalysisPossible holds the acquisition back until one is done). A field that
+    /// fails raises ErrorOccurredImageAnalyzer, and the fields after it are not analysed.
     /// </summary>
     public class ImageDelivererForAnalysis
     {
         public const int MaxWaitingFieldCount = 2;
 
         private BlockingTaskWorker worker;
+
+        private ImageAnalyzer analyzer;
+
+        private MeasurementPrevirewData previewData;
 
         /// <summary>An analysis of a field failed; the recording is to stop.</summary>
         public event Action<Exception> ErrorOccurredImageAnalyzer = e => { };
@@ -35,6 +38,12 @@ namespace Welbetor.LS.ICM.Model.Models
             Dictionary<int, UnitConverter> unitConverters, Dictionary<int, SourceImageInfo> sourceImageInfoDic)
         {
             this.UnhandledAbortFlag = false;
+            this.previewData = previewData;
+            this.analyzer = new ImageAnalyzer(protocol.AnalysisProtocol, protocol.ImagingProtocol, featureDB, unitConverters, sourceImageInfoDic)
+            {
+                RegionPathCreator = regionPathCreator,
+                ResultToWriter = resultToWriter,
+            };
             this.worker = new BlockingTaskWorker(1) { Name = "ImageAnalyzer", MaxReadyQueueCount = MaxWaitingFieldCount };
         }
 
@@ -68,8 +77,20 @@ namespace Welbetor.LS.ICM.Model.Models
 
         private void Analyze(ChannelImageStack<YCVImage> channelImageStack)
         {
-            this.UnhandledAbortFlag = true;
-            ErrorOccurredImageAnalyzer(new NotSupportedException("Image analysis during the measurement is not available: the analysis engine is not part of this program."));
+            if (this.UnhandledAbortFlag)
+            {
+                return;
+            }
+            try
+            {
+                WellTableUpdateEventArg analyzed = this.analyzer.AnalyzeField(channelImageStack);
+                this.previewData?.RaiseUpdateWellTableAfterAnalysisByWell(analyzed);
+            }
+            catch (Exception e)
+            {
+                this.UnhandledAbortFlag = true;
+                ErrorOccurredImageAnalyzer(e);
+            }
         }
     }
 }

@@ -126,18 +126,9 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 if (this.cellSamples == null)
                 {
-                    this.cellSamples = new ObservableCollection<CellSampleData>();
-                    if (this.IsCellSamplesDirectory && this.GetExperimentFolderPath != null)
-                    {
-                        var folder = new DirectoryInfo(Path.Combine(this.ExperimentFolderPath, this.RecordingItems.FolderName));
-                        if (folder.Exists)
-                        {
-                            foreach (DirectoryInfo dir in folder.GetDirectories().OrderBy(d => d.Name))
-                            {
-                                this.cellSamples.Add(new CellSampleData { Directory = dir });
-                            }
-                        }
-                    }
+                    this.cellSamples = this.IsCellSamplesDirectory && this.GetExperimentFolderPath != null
+                        ? new ObservableCollection<CellSampleData>(CellSampleData.GetCellSamples(Path.Combine(this.ExperimentFolderPath, this.RecordingItems.FolderName)))
+                        : new ObservableCollection<CellSampleData>();
                 }
                 return this.cellSamples;
             }

@@ -47,6 +47,7 @@ namespace Welbetor.LS.ICM.Model.Models
             string path = Path.Combine(measurementFolder, "ImagingResult.xml");
             var result = new ImagingResult
             {
+                FileInformation = new FileInformation { Name = ImagingResult.Element_Name, Version = "1.0", CreateTime = DateTimeOffset.Now, CreateUser = Environment.UserName },
                 MachineInfo = new MachineInfo { ProductID = context.ProductID ?? equipmentProvider.Config?.ProductInformation?.Name, SerialNumber = context.SerialNumber, FirmwareVersion = context.FirmwareVersion, AutoFocusRevision = context.AutoFocusRevision },
                 MapParameter = (MapParameter)setting.System.MapParameter?.Clone(),
                 ImageFileInfo = (SaveImageFileInfo)imaging.ImageFileInfo.Clone(),
@@ -66,7 +67,8 @@ namespace Welbetor.LS.ICM.Model.Models
                 var camera = ch.CameraSetting.Camera;
                 int binning = Math.Max(1, ch.CameraSetting.Binning);
                 decimal magnification = imaging.ObjectiveList.Count > ch.ObjectiveIndex ? imaging.ObjectiveList[ch.ObjectiveIndex].Magnification : 0m;
-                var info = new ChannelInfo { Ch = ch.Number };
+                var info = new ChannelInfo { Ch = ch.Number, CameraNumber = ch.CameraSetting.Number };
+                result.CalibrationInfoList.Add(new CalibrationInfo { Ch = ch.Number, BaseIntensityOffset = camera?.DarkCharge_ADU, CameraPrameterKey = ch.CameraSetting.Key });
                 if (camera != null)
                 {
                     info.PixelWidth = camera.EffectiveHorizontalPixels_pixel / binning;
@@ -81,9 +83,11 @@ namespace Welbetor.LS.ICM.Model.Models
                         cameras.Add(ch.CameraSetting.Key);
                         result.CameraApertureResults.Add(new CameraApertureResult
                         {
-                            CameraNumber = cameras.Count,
+                            CameraNumber = ch.CameraSetting.Number,
                             ApertureHorizontalPixels = camera.EffectiveHorizontalPixels_pixel,
                             ApertureVerticalPixels = camera.EffectiveVerticalPixels_pixel,
+                            HorizontalPixels = camera.DeviceEffectiveHorizontalPixels_pixel,
+                            VerticalPixels = camera.DeviceEffectiveVerticalPixels_pixel,
                         });
                     }
                 }
@@ -98,6 +102,7 @@ namespace Welbetor.LS.ICM.Model.Models
             data.TotalTimePoint = context.TotalTimePoint ?? imaging.TimelapsSetting.SelectedIteration;
             data.LastTimePoint = isEnd ? context.LastTimePoint : null;
             data.FolderDividingMethod = setting.User.OtherUserParameters.FolderDividingMethod;
+            data.ImageCompressParameter = (ImageCompressParameter)setting.User.ImageCompressParameter.Clone();
             IEnumerable<Well> layouts = imaging.Wells.UsesSameSettingParWell ? new[] { imaging.Wells.SameSetting } : imaging.Wells.GetTargetWells();
             data.DimensionsInfo.W.Max = Math.Max(1, imaging.Wells.GetTargetWells().Count());
             data.DimensionsInfo.T.Max = Math.Max(1, data.LastTimePoint ?? data.TotalTimePoint ?? 1);

@@ -50,6 +50,8 @@ namespace Welbetor.LS.ICM.IRobotService
     {
         /// <summary>成功</summary>
         Ok = 1,
+        /// <summary>受け付けた (結果は後で ResponseEvent で返す)</summary>
+        AsynchronousCommandAccepted = 2,
         /// <summary>装置固有のエラー (1000 以降) のうち、その他のエラー</summary>
         Other = 1000,
         /// <summary>パラメーターやメソッド名が正しくない</summary>

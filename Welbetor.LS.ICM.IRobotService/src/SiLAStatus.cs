@@ -8,6 +8,17 @@ namespace Welbetor.LS.ICM.IRobotService
     [DataContract(Namespace = "http://sila.coop")]
     public class SiLA_DeviceIdentification
     {
+        [DataMember]
+        public string DeviceManufacturer { get; set; }
+
+        [DataMember]
+        public string DeviceName { get; set; }
+
+        [DataMember]
+        public string DeviceSerialNumber { get; set; }
+
+        [DataMember]
+        public string DeviceFirmwareVersion { get; set; }
     }
 
     /// <summary>

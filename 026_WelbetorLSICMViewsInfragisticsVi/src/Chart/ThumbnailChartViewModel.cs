@@ -14,6 +14,7 @@ using Welbetor.LS.ICM.Analysis.DBManager;
 using Infragistics.Controls.Charts;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
 {
@@ -271,6 +272,9 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             get { return chartThumbnailVM; }
             set { chartThumbnailVM = value; }
         }
+
+        /// <summary> The range of the chart's values of the cells taken for sampling </summary>
+        public ExtractionToolViewModel ExtractionToolViewModel { get; } = new ExtractionToolViewModel();
 
         public ChartSettingViewModel ChartSettingViewModel
         {
@@ -738,6 +742,50 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             {
                 SelectedYColumnInfo = YColumnsList.First();            
             }
+        }
+
+        /// <summary> What the chart shows, as the cell sampling protocol keeps it </summary>
+        public ChartViewParameter GetChartViewParameter()
+        {
+            return new ChartViewParameter
+            {
+                ThumbnailMode = ThumbnailMode.ToString(),
+                TableName = SelectedTableInfo?.Name,
+                XColumnName = SelectedXColumnInfo?.Name,
+                YColumnName = SelectedYColumnInfo?.Name,
+                IsLogScaleX = IsLogScaleX,
+                IsLogScaleY = IsLogScaleY,
+            };
+        }
+
+        /// <summary>
+        /// Shows what a cell sampling protocol kept: the table and columns are taken from the
+        /// current database's lists (UpdateColumnList first); a name the lists lack, or none,
+        /// leaves the current choice.
+        /// </summary>
+        public void SetChartViewParameter(ChartViewParameter parameter)
+        {
+            if (Enum.TryParse(parameter.ThumbnailMode, out ThumbnailMode mode))
+            {
+                ThumbnailMode = mode;
+            }
+            TableInfo table = TableList.FirstOrDefault(item => item.Name == parameter.TableName);
+            if (table != null)
+            {
+                SelectedTableInfo = table;
+            }
+            ColumnInfo xColumn = XColumnsList.FirstOrDefault(item => item.Name == parameter.XColumnName);
+            if (xColumn != null)
+            {
+                SelectedXColumnInfo = xColumn;
+            }
+            ColumnInfo yColumn = YColumnsList.FirstOrDefault(item => item.Name == parameter.YColumnName);
+            if (yColumn != null)
+            {
+                SelectedYColumnInfo = yColumn;
+            }
+            IsLogScaleX = parameter.IsLogScaleX;
+            IsLogScaleY = parameter.IsLogScaleY;
         }
 
         public void ClearColumnList()

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Welbetor.LS.ICM.Util;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
@@ -11,6 +14,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     {
         /// <summary> トリミング(スティッチ)の設定 </summary>
         public StitchParameter StitchParameter { get; set; } = new StitchParameter();
+
+        /// <summary>
+        /// XElement を取得します(トリミング設定が先、続いてカメラごとの開口)。
+        /// </summary>
+        public XElement GetElement()
+        {
+            return new XElement(ICMSchemaUtil.NS + nameof(CameraApertureResults), this.StitchParameter.GetElement(),
+                this.Select(result => SchemaObjectIO.ToElement(result, nameof(CameraApertureResult), typeof(CameraApertureResult))));
+        }
     }
 
     /// <summary>
@@ -27,5 +39,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 撮像に使った垂直画素数 </summary>
         public int ApertureVerticalPixels { get; set; }
+
+        /// <summary> カメラの水平画素数 </summary>
+        public int HorizontalPixels { get; set; }
+
+        /// <summary> カメラの垂直画素数 </summary>
+        public int VerticalPixels { get; set; }
     }
 }

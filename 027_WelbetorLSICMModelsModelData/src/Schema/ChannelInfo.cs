@@ -11,6 +11,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> チャンネル番号 </summary>
         public int Ch { get; set; }
 
+        /// <summary> 撮ったカメラの番号(EquipmentConfiguration.CameraPortInfos の Number) </summary>
+        public int CameraNumber { get; set; }
+
         /// <summary> 画像の幅[pixel] </summary>
         public int? PixelWidth { get; set; }
 

@@ -45,7 +45,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public OutputImageInfo GetOutputImageInfo()
         {
-            return new OutputImageInfo { ImageFileInfo = this.GetImageFileInfoForOutput() };
+            var fileInformation = new FileInformation { Name = nameof(OutputImageInfo), Version = "1.0", CreateTime = DateTimeOffset.Now, CreateUser = Environment.UserName };
+            return new OutputImageInfo { FileInformation = fileInformation, ImageFileInfo = this.GetImageFileInfoForOutput() };
         }
 
         /// <summary>

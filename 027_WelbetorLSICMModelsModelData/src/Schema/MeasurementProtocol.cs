@@ -63,6 +63,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 撮像後の処理 </summary>
         public PostProcessList PostProcessList { get; set; }
 
+        /// <summary> セルサンプリングのプロトコル(ファイルに無ければ既定値) </summary>
+        public CellSamplingProtocol CellSamplingProtocol { get; set; } = CellSamplingProtocol.GenDefault();
+
         /// <summary> 使えるプロトコルか </summary>
         public bool IsValid { get; set; }
 
@@ -163,6 +166,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             XElement imaging = element.Element(ns + ImagingProtocol.Element_Name);
             XElement analysis = element.Element(ns + AnalysisProtocol.Element_Name);
             XElement postProcess = element.Element(ns + PostProcessList.Element_Name);
+            XElement cellSamplingProtocol = element.Element(ns + CellSamplingProtocol.Element_Name);
             XElement information = element.Element(ns + nameof(ProtocolInformation));
             return new MeasurementProtocol
             {
@@ -173,6 +177,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 AnalysisProtocol = analysis == null ? null : AnalysisProtocol.GetInstance(analysis),
                 GateAnalysisProtocol = new GateAnalysisProtocol(),
                 PostProcessList = postProcess == null ? null : PostProcessList.GetInstance(postProcess),
+                CellSamplingProtocol = cellSamplingProtocol == null ? CellSamplingProtocol.GenDefault() : CellSamplingProtocol.GetInstance(cellSamplingProtocol),
                 IsValid = (bool?)element.Attribute(ns + nameof(IsValid)) ?? true,
                 ProtocolInformation = information == null ? null : FileInformation.GetInstance(information),
             };
@@ -219,6 +224,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 element.Add(this.PostProcessList.GetElement());
             }
 
+            if (this.CellSamplingProtocol != null)
+            {
+                element.Add(this.CellSamplingProtocol.GetElement());
+            }
+
             if (this.ProtocolInformation != null)
             {
                 element.Add(this.ProtocolInformation.GetElement(nameof(ProtocolInformation)));
@@ -238,6 +248,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.ImagingProtocol = (ImagingProtocol)this.ImagingProtocol?.Clone();
             clone.AnalysisProtocol = this.AnalysisProtocol?.Clone();
             clone.PostProcessList = (PostProcessList)this.PostProcessList?.Clone();
+            clone.CellSamplingProtocol = (CellSamplingProtocol)this.CellSamplingProtocol?.Clone();
             clone.ProtocolInformation = (FileInformation)this.ProtocolInformation?.Clone();
             return clone;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Linq;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Util;
 
@@ -43,6 +44,25 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         /// <summary> 画像を分けたフォルダの作り方 </summary>
         public EFolderDividingMethod FolderDividingMethod { get; set; }
+
+        /// <summary> 画像の圧縮(古い結果には無い: 圧縮なし) </summary>
+        public ImageCompressParameter ImageCompressParameter { get; set; } = ImageCompressParameter.GenDefault(false);
+
+        /// <summary>
+        /// XElement を取得します。excludesTimePoints ならタイムポイント(予定数、最後、次元の T)を書きません。
+        /// </summary>
+        public XElement GetElement(bool excludesTimePoints)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            XElement element = SchemaObjectIO.ToElement(this, nameof(ImageDataInfo), typeof(ImageDataInfo));
+            if (excludesTimePoints)
+            {
+                element.Attribute(ns + nameof(TotalTimePoint))?.Remove();
+                element.Attribute(ns + nameof(LastTimePoint))?.Remove();
+                element.Element(ns + nameof(DimensionsInfo))?.Element(ns + nameof(DimensionsInfo.T))?.Remove();
+            }
+            return element;
+        }
     }
 
     /// <summary>
@@ -58,6 +78,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public string FirmwareVersion { get; set; }
 
         public int AutoFocusRevision { get; set; }
+
+        /// <summary> XElement を取得します。 </summary>
+        public XElement GetElement()
+        {
+            return SchemaObjectIO.ToElement(this, nameof(MachineInfo), typeof(MachineInfo));
+        }
     }
 
     /// <summary>
@@ -87,6 +113,9 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     [Serializable]
     public class OutputImageInfo
     {
+        /// <summary> ファイルの基本情報(古いファイルには無い) </summary>
+        public FileInformation FileInformation { get; set; }
+
         /// <summary> 保存した画像の種類 </summary>
         public SaveImageFileInfo ImageFileInfo { get; set; } = new SaveImageFileInfo();
 

@@ -92,6 +92,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 		}
 
 		/// <summary>
+		/// 校正(フラットフィールド、アフィン)の実行中か: 校正の間だけ補正のモードが Calibration になる
+		/// </summary>
+		public bool IsRunCalibration
+		{
+			get { return this.FlatFieldCorrectionMode == EFlatFieldCorrection.Calibration; }
+		}
+
+		/// <summary>
 		/// Stitching is refused while flat-field correction is in Calibration mode, even when
 		/// IsStitchEnabled is true.
 		/// </summary>

@@ -140,6 +140,19 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
+        /// XElementを取得する。excludesZBottom ならエリアの Z ボトム(BottomAbs_um)を書かない。
+        /// </summary>
+        public XElement GetElement(bool excludesZBottom)
+        {
+            XElement element = this.GetElement();
+            if (excludesZBottom)
+            {
+                element.Descendants(ICMSchemaUtil.NS + Area.Element_Name).Attributes(ICMSchemaUtil.NS + nameof(Area.BottomAbs_um)).Remove();
+            }
+            return element;
+        }
+
+        /// <summary>
         /// 各ウェルも複製する
         /// </summary>
         public object Clone()

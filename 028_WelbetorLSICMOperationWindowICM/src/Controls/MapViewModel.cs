@@ -177,14 +177,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         }
 
         /// <summary>
-        /// The fields of the map area within the first colLimit columns and rowLimit rows.
+        /// The fields of the map area within the first colLimit columns and rowLimit rows (null: no limit).
         /// </summary>
-        public List<Field> GetMapbasedFields(int colLimit, int rowLimit)
+        public List<Field> GetMapbasedFields(int? colLimit, int? rowLimit)
         {
             var result = new List<Field>();
             for (int index = 0; index < MapFields.Count; index++)
             {
-                if (index % Column < colLimit && index / Column < rowLimit)
+                if ((colLimit == null || index % Column < colLimit) && (rowLimit == null || index / Column < rowLimit))
                 {
                     result.Add(MapFields[index]);
                 }

@@ -504,7 +504,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         /// <summary>
         /// Closes the past measurement open in the viewer and shows the current measurement's
-        /// preview again.
+        /// preview again: a saved measurement's protocol (HDD) gives way to the current one (Idle).
         /// </summary>
         public void ResetPastMeasurement()
         {
@@ -513,6 +513,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 return;
             }
             this.appModel.Experiment.SelectedPastMeasurement = null;
+            if (this.MeasurementContextViewModel.ProtocolStatus.Status == EProtocolStatus.HDD)
+            {
+                this.MeasurementContextViewModel.ProtocolStatus.Status = EProtocolStatus.Idle;
+            }
             this.ResetViewItems();
             this.InitializeCurrentViewerPannel?.Invoke(ViewerMode.Preview, this.appModel.Experiment.CurrentMeasurement,
                 this.MeasurementContextViewModel, this.MapUISizeModel);

@@ -512,7 +512,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             get
             {
-                return this.ProtocolStatus == EProtocolStatus.CQ
+                return this.ProtocolStatus == EProtocolStatus.Idle
                     && this.HandlingProtocolStatus == EHandlingProtocolStatus.CQ;
             }
         }
@@ -521,7 +521,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             get
             {
-                return this.ProtocolStatus == EProtocolStatus.CQ
+                return this.ProtocolStatus == EProtocolStatus.Idle
                     && this.HandlingProtocolStatus == EHandlingProtocolStatus.SS;
             }
         }

@@ -2075,7 +2075,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             MainViewModel.Current.MainCommands.UpdateCommnads();
             isSSMode =
                 (MainViewModel.Current.MeasurementContextViewModel.HandlingProtocolStatus.Status == EHandlingProtocolStatus.Active);
-            MainViewModel.Current.ChangeProtocolMode(EProtocolStatus.CQ, isSSMode);
+            MainViewModel.Current.ChangeProtocolMode(EProtocolStatus.Idle, isSSMode);
         }
 
         /// <summary>

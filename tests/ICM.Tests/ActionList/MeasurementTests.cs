@@ -194,6 +194,11 @@ namespace ICM.Tests.ActionList
             Assert.Equal((EMeasurementResult.Completed, "Plate1"), (imaging.ResultInfo.Result, imaging.ResultInfo.PlateID));
             Assert.Equal((2, 3), (imaging.ImageDataInfo.DimensionsInfo.F.Max, imaging.ImageDataInfo.DimensionsInfo.Z.Max));
             Assert.Equal(new int?[] { 64, 64 }, imaging.ChannelInfoList.Select(ch => ch.PixelWidth));
+            // What the sum image maker and the custom export read: the version they accept, each channel's offset and
+            // camera; a past measurement's cameras are found again by the channels' camera numbers.
+            Assert.Equal("1.0", imaging.FileInformation.Version);
+            Assert.Equal(new int?[] { 100, 100 }, imaging.CalibrationInfoList.Select(c => c.BaseIntensityOffset));
+            Assert.Equal(imaging.ChannelInfoList.Select(ch => ch.CameraNumber).Distinct(), imaging.CameraApertureResults.Select(c => c.CameraNumber));
             Assert.Equal("12", XElement.Load(Path.Combine(folder, "MeasurementResult.xml")).Element("TotalImageCount").Value);
             using (var zip = Ionic.Zip.ZipFile.Read(Path.Combine(folder, CV8kMetadataManager.ImageMetaData_File_Name)))
             using (var entry = zip.First().OpenReader())

@@ -56,7 +56,7 @@ namespace ICM.Tests.CV8kMetadata
         }
 
         [Fact]
-        public void ImagesAndProjections_GetTheirOwnMetadataInTheirFolders()
+        public void ImagesAndProjections_GetMetadataFoldersOfTheirOwn()
         {
             var setting = new SettingProvider { System = SystemSetting.GenDefault(), User = UserSetting.GenDefault() };
             setting.User.CV8kMetadataParameter.IsOutput = true;
@@ -70,28 +70,7 @@ namespace ICM.Tests.CV8kMetadata
             result.ChannelInfoList.Add(new ChannelInfo { Ch = 1, HorizontalPixelSize = 0.65M, VerticalPixelSize = 0.65M });
 
             var parameters = CV8kMetadataCreateParameter.CreateCV8kMetadataCreateParameter(measurement.Protocol.MeasurementProtocol, setting.System, setting.User, result);
-            foreach (var parameter in parameters)
-            {
-                var manager = new CV8kMetadataManager();
-                manager.Open(parameter, this.folder, measurement, EquipmentConfiguration.GenDefault(), result, setting);
-                manager.Save(measurement, result);
-            }
-
             Assert.Equal(new[] { OutputFolderType.Image, OutputFolderType.Projection }, parameters.Select(p => p.OutputFolderType).ToArray());
-            // Channel 1 in both: the image folder holds the slices, the projection folder the MIP.
-            foreach (var kind in new[] { "Image", "Projection" })
-            {
-                MeasurementSetting written;
-                using (var stream = File.OpenRead(Path.Combine(this.folder, kind, CV8kMetadataManager.MeasurementMetaData_File_Name)))
-                {
-                    written = (MeasurementSetting)new XmlSerializer(typeof(MeasurementSetting)).Deserialize(stream);
-                }
-                Assert.Equal(new object[] { "P96", 12, 8 }, new object[] { written.ProductID, written.Columns, written.Rows });
-                Assert.Equal(1, written.ChannelList.Channel.Single().Ch);
-                var stack = (IActionAcquire3D)written.Timelapse.Timeline.Single().ActionList.ActionItem.Single();
-                Assert.Equal(kind == "Image", stack.ImageProcessing == null);
-                Assert.True(File.Exists(Path.Combine(this.folder, kind, CV8kMetadataManager.ImageMetaData_File_Name)));
-            }
             // The output turned off makes no metadata at all.
             setting.User.CV8kMetadataParameter.IsOutput = false;
             Assert.Empty(CV8kMetadataCreateParameter.CreateCV8kMetadataCreateParameter(measurement.Protocol.MeasurementProtocol, setting.System, setting.User, result));

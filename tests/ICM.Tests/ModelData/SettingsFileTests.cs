@@ -181,5 +181,33 @@ namespace ICM.Tests.ModelData
             Assert.Equal(100M, loaded.ImagingProtocol.ChannelList[0].LightSource.Exposure);
             Assert.Equal(1M, loaded.ImagingProtocol.Wells[0].Areas[0].Fields[0].X);
         }
+
+        [Fact]
+        public void MeasurementProtocol_CellSamplingProtocolLoadsBackAndAnOlderFileGetsTheDefault()
+        {
+            string path = Path.Combine(this.folder, MeasurementProtocol.File_Name);
+            var protocol = new MeasurementProtocol();
+            protocol.CellSamplingProtocol.ChartViewParameter = new ChartViewParameter { ThumbnailMode = "Histogram", TableName = "Nucleus", XColumnName = "Area", IsLogScaleY = true };
+            protocol.CellSamplingProtocol.ExtractionParameter = new ExtractionParameter { MinX = 1.5, MaxX = 20 };
+            protocol.Save(path);
+
+            MeasurementProtocol loaded = MeasurementProtocol.Load(path);
+            ChartViewParameter chart = loaded.CellSamplingProtocol.ChartViewParameter;
+            Assert.Equal(new object[] { "Histogram", "Nucleus", "Area", null, false, true },
+                new object[] { chart.ThumbnailMode, chart.TableName, chart.XColumnName, chart.YColumnName, chart.IsLogScaleX, chart.IsLogScaleY });
+            ExtractionParameter range = loaded.CellSamplingProtocol.ExtractionParameter;
+            Assert.Equal(new double?[] { 1.5, 20, null, null }, new[] { range.MinX, range.MaxX, range.MinY, range.MaxY });
+
+            var clone = (MeasurementProtocol)loaded.Clone();
+            clone.CellSamplingProtocol.ExtractionParameter.MinX = 3;
+            Assert.Equal(1.5, loaded.CellSamplingProtocol.ExtractionParameter.MinX);
+
+            // A file saved before the cell sampling protocol existed: the cell search reads the default.
+            XElement root = ICMSchemaUtil.Load(path);
+            root.Element(ICMSchemaUtil.NS + CellSamplingProtocol.Element_Name).Remove();
+            ICMSchemaUtil.Save(path, root, MeasurementProtocol.Element_Name);
+            ChartViewParameter none = MeasurementProtocol.Load(path).CellSamplingProtocol.ChartViewParameter;
+            Assert.Null(none.TableName);
+        }
     }
 }

@@ -23,10 +23,10 @@ namespace Welbetor.LS.ICM.Model.ViewModels
     {
         #region BackingField
         /// <summary>
-        /// The protocol status starts at CQ; each StatusManager below also has its own initial
+        /// The protocol status starts at Idle; each StatusManager below also has its own initial
         /// value, which holds until the first assignment.
         /// </summary>
-        private StatusManager<EProtocolStatus> protocolStatus = new StatusManager<EProtocolStatus>() { Status = EProtocolStatus.CQ };
+        private StatusManager<EProtocolStatus> protocolStatus = new StatusManager<EProtocolStatus>() { Status = EProtocolStatus.Idle };
         private StatusManager<EMeasurementStatus> measurementStatus = new StatusManager<EMeasurementStatus> { Status = EMeasurementStatus.Initial };
         private StatusManager<EChamjberLoadingStatus> chamberLoadingStatus = new StatusManager<EChamjberLoadingStatus> { Status = EChamjberLoadingStatus.Unloaded };
         private StatusManager<EEcquipmentStatus> ecquipmentStatus = new StatusManager<EEcquipmentStatus> { Status = EEcquipmentStatus.NotConnected };

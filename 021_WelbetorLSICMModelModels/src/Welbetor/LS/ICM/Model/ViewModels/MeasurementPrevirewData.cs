@@ -74,6 +74,12 @@ namespace Welbetor.LS.ICM.Model.ViewModels
             MapImageUpdated(cursor);
         }
 
+        /// <summary>一つのウェルのあるタイムポイントの解析が終わった(その特徴量を表に出す)</summary>
+        public void RaiseUpdateWellTableAfterAnalysisByWell(WellTableUpdateEventArg e)
+        {
+            UpdateWellTableAfterAnalysisByWell(this, e);
+        }
+
         /// <summary>
         /// カーソルが指す、撮像中の画像(チャネル番号の順)。投影(Mip/Sum)は各スタックの投影画像、Z の指定は
         /// スタックのその Z の画像(その Z がどのスタックにも無ければ、あるいは Z の指定が無ければ最新のライブ画像)。チャネル番号の指定があればそのチャネルだけ。

@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Media.Imaging;
+using Welbetor.LS.ICM.ActionList.ActionListMaker;
+using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
+using Welbetor.LS.ICM.ImageLib.Images;
+using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Models.Analysis;
+using Welbetor.LS.ICM.Models.ModelData.Data;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Xunit;
+
+namespace ICM.Tests.Analysis
+{
+    /// <summary>
+    /// The analysis of a recorded field as the analysis commands run it: a past measurement of one
+    /// field (well B3), two channels, two Z slices, analysed on their MIP. Channel 1 shows a 3 x 3
+    /// spot on the first slice and a 5 x 2 bar on the second; channel 2 is 300 everywhere and 700
+    /// under the spot, which the second detection finds and the link ties to the spot.
+    /// </summary>
+    [Collection("Provider")]
+    public class AnalysisSequenceTests : IDisposable
+    {
+        private const int Width = 40;
+        private const int Height = 30;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+        private readonly AppModel appModel = new AppModel { SettingProvider = new SettingProvider { System = SystemSetting.GenDefault(), User = UserSetting.GenDefault() } };
+        private readonly Measurement measurement;
+
+        public AnalysisSequenceTests()
+        {
+            // The image descriptions a recording writes with each image are not wanted here.
+            ImageDatabase.EncodeImageDescriptionDeligate = null;
+            ImageDatabase.EncodeImageDescriptionOriginalDeligate = null;
+            this.appModel.CreateDefaultExperiment(this.folder);
+            var analysis = AnalysisProtocolProvider.GetDefaultAnalysisProtocol(1);
+            analysis.AnalysisSequenceSetting.ZTarget = ZTargetType.MIP;
+            var spot = AnalysisProtocolProvider.GetDefaultObjectDetectSetting("Object2", "Bright", 2);
+            spot.ImagingAlgorithm.RemoveAt(1);
+            ((ValueData<decimal>)spot.ImagingAlgorithm[0].ParameterList.Single(p => p.Name == "Threshold")).Value = 500;
+            analysis.ObjectDetectSettingList.Add(spot);
+            var link = AnalysisProtocolProvider.GetDefaultSubLinkSetting("Link1", spot);
+            link.ParentNode = analysis.ObjectLinkSetting.Root.Name;
+            analysis.ObjectLinkSetting.SubLinkList.Add(link);
+            analysis.FeatureSetting.FeatureTargetList.Add(new FeatureTarget { TargetNode = "Object1", FeatureType = "Area" });
+            analysis.FeatureSetting.FeatureTargetList.Add(new FeatureTarget { TargetNode = "Object1", FeatureType = ImageAnalyzer.MeanIntensity_Feature, TargetChannel = 2 });
+            var imaging = new ImagingProtocol();
+            imaging.Wells.Add(new Well { Number = 1, Row = 2, Column = 3, Areas = { new Area { Fields = { new Field() } } } });
+
+            this.measurement = new Measurement { GetExperimentFolderPath = () => this.folder };
+            this.measurement.Protocol.MeasurementProtocol = new MeasurementProtocol { ImagingProtocol = imaging, AnalysisProtocol = analysis };
+            this.measurement.RecordingItems.SetImagingItems(this.folder, "M1", EFolderDividingMethod.None);
+            // The measurement list has read the measurement's analyses: none yet.
+            this.measurement.Analyses = new Analyses();
+            this.appModel.Experiment.SelectedPastMeasurement = this.measurement;
+
+            Write(1, 1, (x, y) => x >= 4 && x <= 6 && y >= 4 && y <= 6 ? 1000 : 0);
+            Write(2, 1, (x, y) => x >= 20 && x <= 24 && y >= 10 && y <= 11 ? 1000 : 0);
+            Write(1, 2, (x, y) => x >= 4 && x <= 6 && y >= 4 && y <= 6 ? 700 : 300);
+            Write(2, 2, (x, y) => 300);
+        }
+
+        public void Dispose()
+        {
+            this.measurement.RecordingItems.DisposeFeatureDB();
+            Directory.Delete(this.folder, true);
+        }
+
+        private void Write(int z, int channel, Func<int, int, int> pixel)
+        {
+            var image = new YCVImage(Width, Height);
+            for (int i = 0; i < image.data.Length; i++)
+            {
+                image.data[i] = (ushort)pixel(i % Width, i / Width);
+            }
+            image.Description = new ImageDescription { WellNumber = 1, F = 1, T = 1, Z = z, ChannelNumber = channel };
+            string path = this.measurement.RecordingItems.ImageFileNameCreator.CreateFilePathRec(this.folder, "M1", image.Description, 1, out string fileName);
+            image.Description.FileNameFullPath = Path.Combine(path, fileName);
+            ImageDatabase.SaveTiffImage(image, TiffCompressOption.None);
+        }
+
+        [Fact]
+        public void PastAnalysis_WritesTheSpotsTheirFeaturesLinksAndStatistics()
+        {
+            var progress = new List<int>();
+            var sequence = new AnalysisListMaker().MakeAnalysisSequence(EAnalysisMode.PastAnalyze, this.measurement, () => false, (done, total) => progress.Add(done * 100 / total));
+            sequence.Exec();
+
+            var db = this.measurement.RecordingItems.FeatureDataBase;
+            var objects = db.SelectObjectInField("Object1", 1, 3, 2, 1, 1, null).OrderBy(o => (double)o.DataDic["Area"]).ToList();
+            Assert.Equal(new[] { 9.0, 10.0 }, objects.Select(o => (double)o.DataDic["Area"]));
+            Assert.Equal(new[] { 700.0, 300.0 }, objects.Select(o => (double)o.DataDic["MeanIntensity_Ch2"]));
+            long bright = db.SelectObjectInField("Object2", 1, 3, 2, 1, 1, null).Single().ID;
+
+            // The link object of the spot holds the bright object, the bar's none.
+            var links = db.SelectObjectInWell("Link_Object1", 1, 3, 2, 1, null, true).ToDictionary(l => (long)l.DataDic["Object1ID"]);
+            Assert.Equal(bright, (long)links[objects[0].ID].DataDic["Object2ID"]);
+            Assert.Equal(-1L, (long)links[objects[1].ID].DataDic["Object2ID"]);
+            Assert.Equal(2.0, (double)links[objects[0].ID].DataDic["Count"]);
+
+            Assert.Equal(2, Convert.ToInt32(db.SelectTimeSTAData(1, 3, 2).Single().DataDic["Object1_Count"]));
+            Assert.Equal(new[] { 100 }, progress);
+            var regions = this.measurement.RecordingItems.RegionDataBase.GetYRegions(new ImageCursor { WellNumber = 1, FieldIndex = 1, TimePointIndex = 1 }, this.measurement.Protocol.MeasurementProtocol.AnalysisProtocol.ObjectDetectSettingList.Take(1).ToList());
+            Assert.Equal(objects.Select(o => (int)o.ID).OrderBy(id => id), regions.Single().Select(r => r.ObjectDataID.Value).OrderBy(id => id));
+            Assert.Equal(this.measurement.RecordingItems.AnalysisRelativePath, Path.Combine("Analyses", this.measurement.Analyses.Single().Directory.Name));
+        }
+
+        [Fact]
+        public void MethodPreview_GivesEachMethodsOutput()
+        {
+            var outputs = new List<MethodPreviewCallbackInfo>();
+            var job = new JobAnalysisOneField { JobNumber = 1, objName = "Object1", TIndex = 1, WellNumber = 1, FieldIndex = 1 };
+            new AnalysisListMaker().MakeMethodPreviewSequence(this.measurement, job, default, (sender, method, name, percent) => { }, outputs.Add).Exec();
+
+            Assert.Equal(new[] { "Threshold", "Labeling" }, outputs.Select(o => o.Method.MethodName));
+            Assert.Equal(EImageType.Float, outputs[0].InputImage.Single().ImageType);
+            Assert.Equal(19, outputs[0].OutputImage.Single().BinaryData.Count(value => value == 1));
+            Assert.Equal(2, outputs[1].OutputImage.Single().LabelData.Count);
+        }
+
+        [Fact]
+        public void AMethodTheImageProcessingLacks_StopsTheRecordingsAnalysisWithItsName()
+        {
+            var protocol = this.measurement.Protocol.MeasurementProtocol;
+            protocol.AnalysisProtocol.ObjectDetectSettingList[0].ImagingAlgorithm.Insert(0, ImagingMethodInfoProvider.GetImagingMethodInfo("GaussianFilter").ToImagingMethod());
+            var stacks = new ChannelImageStack<YCVImage>();
+            foreach (var channel in this.measurement.RecordingItems.ImageDatabase.GetImage(new ImageCursor { WellNumber = 1, FieldIndex = 1, TimePointIndex = 1 }).GroupBy(i => i.Description.ChannelNumber))
+            {
+                var stack = new ImageStack<YCVImage>();
+                foreach (var image in channel)
+                {
+                    stack.Add(image.Description.Z, image);
+                }
+                stacks.Add(channel.Key, stack);
+            }
+            var errors = new List<Exception>();
+            var deliverer = new ImageDelivererForAnalysis();
+            deliverer.ErrorOccurredImageAnalyzer += errors.Add;
+
+            deliverer.StartAnalysisThread(protocol, null, null, null, null, null, null);
+            deliverer.DelivertToAnalysis(stacks);
+            deliverer.DelivertToAnalysis(stacks);
+            deliverer.ExitAnalysisThread();
+
+            // The first field's failure is told once; the field after it is not analysed.
+            Assert.Contains("GaussianFilter", Assert.IsType<NotSupportedException>(errors.Single()).Message);
+            Assert.True(deliverer.UnhandledAbortFlag);
+        }
+    }
+}
