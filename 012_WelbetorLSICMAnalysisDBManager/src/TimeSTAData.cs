@@ -108,12 +108,11 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
             {
                 data.DateTime = DateTimeOffset.Parse(dateTime, CultureInfo.InvariantCulture);
             }
+            // Every selected column, the fixed ones (ID, well, time point, dates) too: the statistics
+            // CSV export reads each kept column of the table from here.
             foreach (var column in columns)
             {
-                if (column.IsFeature)
-                {
-                    data.DataDic[column.Name] = ObjectData.ToValue(value(column.Name), column.Type);
-                }
+                data.DataDic[column.Name] = ObjectData.ToValue(value(column.Name), column.Type);
             }
             return data;
         }

@@ -1,6 +1,7 @@
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
 using System;
@@ -144,6 +145,17 @@ namespace Welbetor.LS.ICM.Model.Models
         {
             CurrentInstance = this;
             this.TargetSearchMeasurementProvider = new TargetSearchProvider(this);
+
+            // The auto focus and soft focus read these Z positions [motor origin] for the lens on
+            // the revolver and the selected container: Z 0 (the observation origin, or the field's
+            // AF origin once found), the AF search's top (the lens tip at the container's underside)
+            // and the lens's top (the Z range's upper limit).
+            var context = this.measurementContextViewModel;
+            var lensRange = new LensMovingRangeCalculator();
+            context.GetZ0PosMOrg = () => ZPosition.Zero.GetMotorOrgValue();
+            context.GetAfSerchTopLimitMOrg = () => lensRange.GetAFTopLimMOrg(ZPositionMotorWrap.CurrentObjectiveLensDevice, context.AttachmentProvider, context.SelectedSampleContainer, out _, out _);
+            context.GetLensTopLimitMOrg = () => new Position(ZPositionMotorWrap.CurrentObjectiveLensDevice.ObserveOrignAbs_mm)
+                + lensRange.GetRange(ZPositionMotorWrap.CurrentObjectiveLensDevice, context.AttachmentProvider, context.SelectedSampleContainer, false);
         }
 
         /// <summary>The target search (sequential measurement) of this model</summary>

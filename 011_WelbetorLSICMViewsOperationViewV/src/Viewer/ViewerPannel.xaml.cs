@@ -3,6 +3,8 @@ using System.Windows.Controls;
 using Welbetor.LS.ICM.Views.OperationView.Views.Layout;
 using Welbetor.LS.ICM.Views.OperationView.Views.Viewer;
 using Welbetor.LS.ICM.Views.InfragisticsView.Controls;
+using Welbetor.LS.ICM.OperationWindowICM.Controls;
+using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
 {
     /// <summary>
@@ -57,7 +59,7 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
                     // Each branch pairs a viewer control with one of the view models the panel
                     // model creates, so viewers of the same kind share state.
                     MakeViewer(typeName,
-                               new SimpleViewer()
+                               new LiveViewerControl()
                                {
                                    DataContext = ViewerPannelViewModel.SimpleViewerViewModel
                                });
@@ -65,7 +67,7 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
                 else if (type == ViewerType.Z)
                 {
                     MakeViewer(typeName,
-                               new ZViewer()
+                               new ZStackViewerControl()
                                {
                                    DataContext = ViewerPannelViewModel.ZViewerViewModel
                                });
@@ -73,7 +75,7 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
                 else if (type == ViewerType.Channel)
                 {
                     MakeViewer(typeName,
-                               new ChannelViewer()
+                               new ChannelViewerControl()
                                {
                                    DataContext = ViewerPannelViewModel.ChannelViewerViewModel
                                });
@@ -81,7 +83,7 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
                 else if (type == ViewerType.Area)
                 {
                     MakeViewer(typeName,
-                               new AreaViewer()
+                               new AreaViewerControl()
                                {
                                    DataContext = ViewerPannelViewModel.AreaViewerViewModel
                                });
@@ -106,7 +108,7 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
                     // Line opens a ChannelViewer bound to the Simple viewer's model, not to
                     // ChannelViewerViewModel.
                     MakeViewer(typeName,
-                               new ChannelViewer()
+                               new ChannelViewerControl()
                                {
                                    DataContext = ViewerPannelViewModel.SimpleViewerViewModel
                                });
@@ -116,7 +118,7 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
                 {
                     // Table opens the same control and model pairing as Line.
                     MakeViewer(typeName,
-                               new ChannelViewer()
+                               new ChannelViewerControl()
                                {
                                    DataContext = ViewerPannelViewModel.SimpleViewerViewModel
                                });
@@ -166,22 +168,22 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
         /// LayoutPannelControl_LayoutChnaged throws.
         /// </summary>
         public System.Action<ViewerType> ViewerShow { get; set; }
-        public SimpleViewerViewModel SimpleViewerViewModel { get; set; }
-        public ZViewerViewModel ZViewerViewModel { get; set; }
+        public LiveViewerViewModel SimpleViewerViewModel { get; set; }
+        public ZstackViewerViewModel ZViewerViewModel { get; set; }
         public ChannelViewerViewModel ChannelViewerViewModel { get; set; }
         public AreaViewerViewModel AreaViewerViewModel { get; set; }
-        public ThumbnailViewerViewModel ThumbnailViewerViewModel { get; set; }
-        public MapViewerViewModel MapViewerViewModel { get; set; }
+        public OperationWindowICM.Controls.ThumbnailViewerViewModel ThumbnailViewerViewModel { get; set; }
+        public MapViewModel MapViewerViewModel { get; set; }
         public PropertyViewerViewModel PropertyViewerViewModel { get; set; }
 
         public ViewerPannelViewModel()
         {
-            SimpleViewerViewModel = new SimpleViewerViewModel();
-            ZViewerViewModel = new ZViewerViewModel();
+            SimpleViewerViewModel = new LiveViewerViewModel();
+            ZViewerViewModel = new ZstackViewerViewModel();
             ChannelViewerViewModel = new ChannelViewerViewModel();
             AreaViewerViewModel = new AreaViewerViewModel();
-            ThumbnailViewerViewModel = new ThumbnailViewerViewModel();
-            MapViewerViewModel = new MapViewerViewModel();
+            ThumbnailViewerViewModel = new OperationWindowICM.Controls.ThumbnailViewerViewModel();
+            MapViewerViewModel = new MapViewModel();
             PropertyViewerViewModel = new PropertyViewerViewModel();
         }
         /// <summary>
@@ -194,14 +196,14 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
 
     }
     /// <summary>
-    /// No members yet; ThumbnailViewer binds to it.
+    /// No members; ThumbnailViewer binds to 028's ThumbnailViewerViewModel, which the panel model holds.
     /// </summary>
     public class ThumbnailViewerViewModel
     {
 
     }
     /// <summary>
-    /// No members yet; ZViewer binds to it.
+    /// No members; the Z viewer (ZStackViewerControl) binds to 028's ZstackViewerViewModel, which the panel model holds.
     /// </summary>
     public class ZViewerViewModel
     {

@@ -49,15 +49,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 main.MainCommands.ResetAnalysisStatusCommand.Execute(false);
                 context.AnalysisMode.Status = AnalysisMode;
-                ActionComponent sequence = main.AnalysisListMaker.MakeAnalysisSequence(AnalysisMode, measurement, () => worker.IsStopRequested);
+                ActionComponent sequence = main.AnalysisListMaker.MakeAnalysisSequence(AnalysisMode, measurement, () => worker.IsStopRequested, worker.ReportProgress);
+                // A field that fails ends the analysis; the worker has logged it, the user is told here.
+                EventHandler<JobFailEventArgs> failed = (sender, e) => main.ShowMessageBox(Application.Current?.MainWindow, e.InternalException.Message, GetType().Name, MessageBoxButton.OK, MessageBoxImage.Error, false);
                 worker.Work = () => sequence.Exec();
                 worker.CompletedWork = isStopped =>
                 {
+                    worker.JobFailed -= failed;
                     worker.Work = null;
                     worker.CompletedWork = null;
                     main.ViewerViewModel.DataBaseAccess();
                     main.MainCommands.UpdateCommnads();
                 };
+                worker.JobFailed += failed;
                 worker.StartAnalysis();
             }
             catch (Exception ex)

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using ICM.Tests.FrameWorkService;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
@@ -157,6 +159,31 @@ namespace ICM.Tests.ActionList
             var expected = from f in new[] { 1, 2 } from z in new[] { 1, 2, 3 } from c in new[] { 1, 2 } select (f, z, c);
             Assert.Equal(expected, images.Select(i => (i.Description.F, i.Description.Z, i.Description.ChannelNumber)));
             Assert.Equal(2, this.Images.GetImage(new ImageCursor { WellIndex = 1, FieldIndex = 2, TimePointIndex = 1, Zindex = 3 }).Count);
+        }
+
+        [Fact]
+        public void TheAutoFocus_SearchesFromBelowZ0UpToTheContainersUnderside_AndTheLensStopsShortOfIt()
+        {
+            var context = this.appModel.MeasurementContextViewModel;
+            Dish dish = this.appModel.EquipmentProvider.ContainersInformation.Dishes.First();
+            // The Z offsets that selecting the dish in the window sets (its setter needs WPF); no AF origin yet.
+            context.Source.SelectedSampleContainer = dish;
+            ZPositionMotorWrap.SampleContainerOffsetFromGeneral_mm = dish.OffsetFromObservOrigin_mm;
+            ZPositionMotorWrap.AttachmentBottomDifferenceFrom1Dish_mm = 0;
+            ZPositionMotorWrap.CurrentFieldsAFZeroPosition_mm = null;
+            ObjectiveLens lens = ZPositionMotorWrap.CurrentObjectiveLensDevice;
+            lens.ObserveOrignAbs_mm = 10m;
+            lens.WorkingDistance = 2m;
+            decimal micronParPulse = this.appModel.EquipmentProvider.Config.MotorsSpecification.ZMotorResolution;
+            var actions = (IList<ActionComponent>)typeof(ActionComposite).GetProperty("Actions", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(this.maker.MakeActionItemAutoFocusCurrentField(false));
+            ActionItemAutoFocusCurrentField autoFocus = actions.OfType<ActionItemAutoFocusCurrentField>().Single();
+
+            decimal z0 = lens.ObserveOrignAbs_mm + dish.OffsetFromObservOrigin_mm;
+            Assert.Equal(new Position(z0 - this.appModel.SettingProvider.System.ZPositions.AfStartOffset).GetPulse(micronParPulse), autoFocus.AfStartingPos_pulse);
+            decimal underside = lens.ObserveOrignAbs_mm + lens.WorkingDistance + dish.OffsetFromObservOrigin_mm - dish.SampleThickness_mm;
+            Assert.Equal(new Position(underside).GetPulse(micronParPulse), autoFocus.AfSerchTopLimit_pulse);
+            Assert.Equal(Math.Min(lens.ObserveOrignAbs_mm + lens.WorkingDistance, underside - 0.5m), context.GetLensTopLimitMOrg().Milli);
         }
 
         [Fact]

@@ -87,12 +87,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 FileInformation = CreateFileInformation("Base_" + type, Version),
                 ProductInformation = new ProductInformation { Name = name, Description = name },
                 IncubationMode = mode,
-                WellCountMethod = EWellCountMethod.Single,
+                // A microplate's wells are the attachment's wells (one plate site on the holder).
+                WellCountMethod = EWellCountMethod.ContainerWellCount,
                 UsableContainerTypeList = new List<HolderItemType> { HolderItemType.Microplate },
                 HolderInfoList = new List<HolderInfo>
                 {
                     new HolderInfo
                     {
+                        ContainerSites = new List<ContainerSite> { new ContainerSite() },
                         LensAccessWindowSize = new Primitive.Coord { X = 110m, Y = 75m },
                         GuideWall = new GuideWallAll { Left = 8.88m, Right = 8.88m, Top = 5.24m, Bottom = 5.24m },
                     },
@@ -108,6 +110,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public static Attachment GenDefault_1Dish()
         {
             var attachment = Create(EAttachmentType.Dish1, "1 Dish Holder", EIncubationMode.NoCO2Control);
+            attachment.WellCountMethod = EWellCountMethod.Single;
             attachment.UsableContainerTypeList = new List<HolderItemType> { HolderItemType.Dish };
             attachment.HolderInfoList[0].Shape = ShapeEnum.Circle;
             return attachment;

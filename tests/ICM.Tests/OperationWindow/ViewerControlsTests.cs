@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Linq;
+using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
+using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.OperationWindowICM;
+using Welbetor.LS.ICM.OperationWindowICM.Controls;
+using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
+using Xunit;
+
+namespace ICM.Tests.OperationWindow
+{
+    /// <summary>
+    /// Control-side logic of the main window that runs without WPF: the scale bar a viewer lays
+    /// over its image, and the well map with its row and column labels. (The converters all
+    /// implement PresentationFramework's IValueConverter, which Mono cannot load.)
+    /// </summary>
+    public class ViewerControlsTests
+    {
+        [Fact]
+        public void ScaleBar_StepLengthFollowsPixelSizeAndZoom_AndIsZeroWithoutACamera()
+        {
+            // 6.5 µm cells, 2048 sensor pixels, a 20x lens with ratio 1, as the viewers create it.
+            var camera = new CameraAccessor { HorizonalCellSize_um = 6.5m, EffectiveHorizontalPixels_pixel = 2048 };
+            var provider = new ImagingProtocolProvider
+            {
+                Source = new MeasurementProtocol { ImagingProtocol = new ImagingProtocol { ObjectiveList = { new ObjectiveLens { Magnification = 20m } } } },
+                SelectedChannel = new Channel { CameraSetting = new CameraSetting { Camera = camera } },
+            };
+            var bar = new ScaleBarControlViewModel(provider, 1024, 1024, ViewerMode.MeasurementResult, 0.5)
+            {
+                PastMagnificationRatio = new LensMagnificationCoefficient { Coefficient = 1m },
+            };
+            // A binned 1024 frame: 0.65 µm a pixel, so 10 µm is 15.38 frame pixels, 7.69 at zoom 0.5.
+            Assert.Equal(0.65, bar.PixelSize_um, 6);
+            Assert.Equal(7.6923, bar.Space_pixel_Calibed, 3);
+
+            var changed = new List<string>();
+            bar.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            bar.UpdateScale(2048, 2048, 1.0);
+            Assert.Contains(nameof(ScaleBarControlViewModel.Space_pixel_Calibed), changed);
+            Assert.Equal(30.769, bar.Space_pixel_Calibed, 2);
+            bar.ScaleStep = EScaleStep.S5;
+            Assert.Equal(15.385, bar.Space_pixel_Calibed, 2);
+
+            provider.SelectedChannel.CameraSetting.Camera = null;
+            Assert.Equal(0d, bar.Space_pixel_Calibed);
+        }
+
+        [Fact]
+        public void WellMap_OneButtonAWellWithLetteredRowsAndNumberedColumns_AndEmptyWithoutAContainer()
+        {
+            // An eight-well chamber (2 x 4) on the cover glass chamber holder; the protocol's wells
+            // are made as the program makes them, and the target search map is built from a clone.
+            CoverGlassChamber chamber = CoverGlassChamber.GenDefault_Lab_TekI_155411();
+            var attachment = new AttachmentProvider();
+            attachment.SetAttachment(Attachment.GenDefault_ICMAttachment(), AdditionalAttachment.GenDefault_CoverGlassChamber());
+            var imaging = new ImagingProtocolProvider { Source = new MeasurementProtocol { ImagingProtocol = new ImagingProtocol() } };
+            imaging.InitializeWells(chamber, attachment, EMachineType.ICM);
+            var map = new TargetSearchContainerViewModel { MeasurementSetting = imaging.Protocol };
+            map.InitializeControl(chamber, attachment);
+
+            Assert.Equal(8, map.WellBtnViewModels.Count);
+            Assert.Equal(new[] { "1", "2", "3", "4", "A", "B" }, map.WellTableWellIndexViewModels.Select(label => label.Label));
+            WellBtnViewModel sixth = map.WellBtnViewModels[5];
+            Assert.Equal(6, sixth.Well.Number);
+            Assert.Equal(2, sixth.Row);
+            Assert.Equal(2, sixth.Col);
+            Assert.Equal(6, sixth.CommandParameter);
+
+            map.InitializeControl(null, attachment);
+            Assert.Empty(map.WellBtnViewModels);
+            Assert.Empty(map.WellTableWellIndexViewModels);
+        }
+    }
+}
