@@ -63,21 +63,26 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
             }
         }
 
-        /// <summary>取り込みを止めてグラバを閉じる</summary>
+        /// <summary>
+        /// 取り込みを止めてグラバを閉じる(枚数指定の取り込みが終わっても、グラバのスレッドは取り込み終了を
+        /// 通知するまで動くので、CaptureStop と同じくコールバックが使うロックの外で閉じる)
+        /// </summary>
         public virtual void Close()
         {
             this.CaptureStop();
+            IFrameGrabber grabber;
             lock (this.syncObj)
             {
-                if (this.Grabber == null)
+                grabber = this.Grabber;
+                if (grabber == null)
                 {
                     return;
                 }
-                this.Grabber.Close();
                 this.Grabber = null;
                 this.status = ECameraStatus.Closed;
                 this.captureIdleEvent.Set();
             }
+            grabber.Close();
         }
 
         public ECameraStatus GetStatus()
