@@ -285,7 +285,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var context = model.MeasurementContextViewModel;
 
             this.MeasurementViewModel = new MeasurementViewModel(protocolAlias, context, model.EquipmentProvider);
-            this.ZRangeViewModel = new ZRangeViewModel(new AliasObject<ZSetting>() { TargetObjectProvider = this.MeasurementViewModel });
+            this.ZRangeViewModel = new ZRangeViewModel(new AliasObject<ZSetting>() { TargetObjectProvider = this.MeasurementViewModel })
+            {
+                MeasurementContextViewModel = context,
+                MeasurementViewModel = this.MeasurementViewModel,
+                ZeroPositionUnderMarginFromObsOrg = model.EquipmentProvider.GetZBottomLimit(),
+            };
+            this.ZRangeViewModel.ZProfileViewModel.MeasurementViewModel = this.MeasurementViewModel;
+            this.ZRangeViewModel.ZProfileViewModel.ZeroPositionUnderMarginFromObsOrg = this.ZRangeViewModel.ZeroPositionUnderMarginFromObsOrg;
             this.AutofocusConditionViewModel = new AutofocusConditionViewModel(new AliasObject<FocusSetting>() { TargetObjectProvider = this.MeasurementViewModel });
             this.OutputFileSettingViewModel = new OutputFileSettingViewModel(new AliasObject<SaveImageFileInfo>() { TargetObjectProvider = this.MeasurementViewModel });
             this.ChannelAcquisitionSettingViewModel = new ChannelAcquisitionSettingViewModel(protocolAlias, model.EquipmentProvider, model.SettingProvider.User, context)
@@ -300,6 +307,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.TimelapsConditionViewModel.SourceChannelDelg = () => this.MeasurementSetting?.SelectedChannel;
             this.TimelapsConditionViewModel.GetDeviceMaxFPS = this.ReadDeviceMaxFPS;
             this.TimelapsConditionViewModel.UpdateCanExcute = () => this.MainCommands.UpdateCommnads();
+            this.TimelapsConditionViewModel.MeasurementStatus = context.MeasurementStatus;
+            this.ZRangeViewModel.NumberOfSlicesChanged = (slices, fromSampleSearch) => this.TimelapsConditionViewModel.UpdateEstimateIndexes();
             this.MeasurementViewModel.MeasurementSettingReloaded += this.TimelapsConditionViewModel.SourceReloaded;
             this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
             this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
