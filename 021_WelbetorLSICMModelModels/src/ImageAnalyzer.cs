@@ -202,7 +202,9 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
                     }
                     var watch = Stopwatch.StartNew();
                     Work input = GetInput(method, previous, works, source);
-                    var output = new Work { Type = GetOutputType(method), Image = Execute(setting, method, input.Image) };
+                    Work previousOutput = previous;
+                    Func<IImageData> input2 = () => GetInput(method, previousOutput, works, source, ImagingMethodInfoProvider.Input2_Name).Image;
+                    var output = new Work { Type = GetOutputType(method), Image = Execute(setting, method, input.Image, input2) };
                     works[setting.Name + "[" + index++ + "]" + method.MethodName] = output;
                     if (setting.Name == previewObject)
                     {
@@ -257,9 +259,9 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
             return projection;
         }
 
-        private Work GetInput(ImagingMethod method, Work previous, Dictionary<string, Work> works, Func<int, IImageData> source)
+        private Work GetInput(ImagingMethod method, Work previous, Dictionary<string, Work> works, Func<int, IImageData> source, string parameter = ImagingMethodInfoProvider.Input_Name)
         {
-            string name = GetParameter(method, ImagingMethodInfoProvider.Input_Name) as string;
+            string name = GetParameter(method, parameter) as string;
             if (string.IsNullOrEmpty(name) || name == AnalysisProtocolNameManager.PREVIOUSOUTPUT)
             {
                 return previous;
@@ -281,10 +283,18 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
         }
 
         /// <summary>One method on the image processing</summary>
-        private IImageData Execute(ObjectDetectSetting setting, ImagingMethod method, IImageData input)
+        private IImageData Execute(ObjectDetectSetting setting, ImagingMethod method, IImageData input, Func<IImageData> input2)
         {
             switch (method.MethodName)
             {
+                case "BackgroundSubtraction":
+                    return this.processor.BackgroundSubtraction(input, (int)GetNumber(method, "Radius"));
+                case "GaussianFilter":
+                    return this.processor.GaussianFilter(input, GetNumber(method, "Sigma"));
+                case "And":
+                    return this.processor.And(input, input2());
+                case "Or":
+                    return this.processor.Or(input, input2());
                 case "Threshold":
                     return this.processor.Threshold(input, GetNumber(method, "Threshold"));
                 case "Labeling":

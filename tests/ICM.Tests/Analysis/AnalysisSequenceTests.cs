@@ -125,7 +125,7 @@ namespace ICM.Tests.Analysis
         public void AMethodTheImageProcessingLacks_StopsTheRecordingsAnalysisWithItsName()
         {
             var protocol = this.measurement.Protocol.MeasurementProtocol;
-            protocol.AnalysisProtocol.ObjectDetectSettingList[0].ImagingAlgorithm.Insert(0, ImagingMethodInfoProvider.GetImagingMethodInfo("GaussianFilter").ToImagingMethod());
+            protocol.AnalysisProtocol.ObjectDetectSettingList[0].ImagingAlgorithm.Insert(0, new ImagingMethod { MethodName = "Watershed" });
             var stacks = new ChannelImageStack<YCVImage>();
             foreach (var channel in this.measurement.RecordingItems.ImageDatabase.GetImage(new ImageCursor { WellNumber = 1, FieldIndex = 1, TimePointIndex = 1 }).GroupBy(i => i.Description.ChannelNumber))
             {
@@ -146,7 +146,7 @@ namespace ICM.Tests.Analysis
             deliverer.ExitAnalysisThread();
 
             // The first field's failure is told once; the field after it is not analysed.
-            Assert.Contains("GaussianFilter", Assert.IsType<NotSupportedException>(errors.Single()).Message);
+            Assert.Contains("Watershed", Assert.IsType<NotSupportedException>(errors.Single()).Message);
             Assert.True(deliverer.UnhandledAbortFlag);
         }
     }

@@ -96,5 +96,34 @@ namespace ICM.Tests.Analysis
             Assert.Equal(new double[] { 36 }, processor.GetArea(grown));
             Assert.Equal(new double[] { 9, 36 }, processor.GetArea(joined).OrderBy(value => value));
         }
+
+        [Fact]
+        public void CorrectionsAndCombinations_WorkOnEachSlice()
+        {
+            var processor = new ImageProcessor();
+            var raised = Objects().Values.Single();
+            raised.data = raised.data.Select(value => (ushort)(value + 200)).ToArray();
+            var spot = new YCVImage() { Width = Width, Height = Height, data = new ushort[Width * Height] };
+            Fill(spot, 20, 15, 1, 1, 1000);
+            var shifted = new YCVImage() { Width = Width, Height = Height, data = new ushort[Width * Height] };
+            Fill(shifted, 3, 3, 3, 3, 1000);
+            var objects = processor.Threshold(processor.ConvertYCVImageToIImageData(Objects()), 500);
+            var others = processor.Threshold(processor.ConvertYCVImageToIImageData(new ImageStack<YCVImage>() { { 1, shifted } }), 500);
+
+            // The background (the local minimum, 200) is taken away.
+            var flat = processor.GetVoxelValues(processor.BackgroundSubtraction(processor.ConvertYCVImageToIImageData(new ImageStack<YCVImage>() { { 1, raised } }), 5));
+            Assert.Equal(1000f, flat[3 * Width + 3]);
+            Assert.Equal(0f, flat[0]);
+            // The Gaussian spreads the spot evenly and keeps its sum.
+            var blurred = processor.GetVoxelValues(processor.GaussianFilter(processor.ConvertYCVImageToIImageData(new ImageStack<YCVImage>() { { 1, spot } }), 1));
+            Assert.Equal(1000, blurred.Sum(), 0);
+            Assert.InRange(blurred[15 * Width + 20], 100, 999);
+            Assert.Equal(blurred[15 * Width + 19], blurred[15 * Width + 21], 3);
+            Assert.Equal(blurred[14 * Width + 20], blurred[15 * Width + 21], 3);
+            // The 3x3 square at (2, 2) and the one at (3, 3) share 2x2 pixels.
+            Assert.Equal(4, processor.GetVoxelValues(processor.And(objects, others)).Count(value => value == 255));
+            Assert.Equal(9 + 10 + 40 + 2 + 9 - 4, processor.GetVoxelValues(processor.Or(objects, others)).Count(value => value == 255));
+            Assert.Throws<System.ArgumentException>(() => processor.And(objects, processor.ConvertYCVImageToIImageData(new ImageStack<YCVImage>() { { 1, new YCVImage(10, 10) } })));
+        }
     }
 }
