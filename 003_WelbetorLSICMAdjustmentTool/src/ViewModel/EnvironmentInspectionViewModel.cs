@@ -1343,6 +1343,18 @@ namespace Welbetor.LS.ICM.AdjustmentTool.ViewModel
             AdjustmentToolViewModel.Current.ReleaseMenuItem();
             this.IsEnabledCQ1Operation = true;
         }
+        private RelayCommand<decimal> setTargetTempCommand;
+        public RelayCommand<decimal> SetTargetTempCommand
+        {
+            get
+            {
+                if (setTargetTempCommand == null)
+                {
+                    setTargetTempCommand = new RelayCommand<decimal>(SetTargetTempCommand_Execute, SetTargetTempCommand_CanExecute);
+                }
+                return setTargetTempCommand;
+            }
+        }
         public bool SetTargetTempCommand_CanExecute(decimal parameter)
         {
             return true;
