@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Welbetor.LS.ICM.Analysis.ImageProcessing
 {
@@ -39,18 +40,13 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
         /// </summary>
         public IImageData GaussianFilter(IImageData src, double sigma)
         {
-            if (sigma <= 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(sigma));
-            }
             int radius = (int)Math.Ceiling(3 * sigma);
             var kernel = new float[2 * radius + 1];
             for (int i = -radius; i <= radius; i++)
             {
                 kernel[i + radius] = (float)Math.Exp(-i * i / (2 * sigma * sigma));
             }
-            float total = 0;
-            Array.ForEach(kernel, k => total += k);
+            float total = kernel.Sum();
             return MapSlices(src, (plane, width, height) =>
             {
                 var rows = new float[plane.Length];

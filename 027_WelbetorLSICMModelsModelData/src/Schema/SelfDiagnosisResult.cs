@@ -263,14 +263,4 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     public class ThumbnailPositionList : List<ThumbnailPosition>
     {
     }
-
-    /// <summary>
-    /// カメラ間のずれの診断の組(表示名と、保存した 2 台のカメラの画像のファイル名。保存しないときは null)
-    /// </summary>
-    public class CameraShiftDiagnosisCorrespondingNames
-    {
-        public string caption { get; set; }
-        public string firstCameraName { get; set; }
-        public string secondCameraName { get; set; }
-    }
 }
