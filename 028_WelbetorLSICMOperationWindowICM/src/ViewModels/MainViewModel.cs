@@ -40,7 +40,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     public class MainViewModel : ViewModelBase
     {
         private const int ProtocolTabIndex = 0;
-        private const int SampleTabIndex = 1;
+        /// <summary>The sample tab and the sample loader stand in the protocol tab.</summary>
+        private const int SampleTabIndex = 0;
 
         private static MainViewModel current;
 
@@ -321,8 +322,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.MainCommands.MeasurementContextViewModel = context;
             this.MainCommands.MeasurementViewModel = this.MeasurementViewModel;
             this.MenuCommands.AppModel = model;
+            this.MenuCommands.MeasurementContextViewModel = context;
             this.MenuCommands.MeasurementViewModel = this.MeasurementViewModel;
             this.MenuCommands.ZRangeViewModel = this.ZRangeViewModel;
+            this.MeasurementListViewModel.UserSetting = model.SettingProvider.User;
+            this.MeasurementListViewModel.MeasurementContextViewModel = context;
+            this.MeasurementListViewModel.Experiment = model.Experiment;
             this.InitializeTargetSearch(model.TargetSearchMeasurementProvider, context);
             this.UpdateWindowTitle();
         }
@@ -400,9 +405,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
         }
 
-        /// <summary>The control panel is hidden while the measurement list fills the window.</summary>
-        public bool IsControlPanelVisible => !this.MeasurementListViewModel.IsPanelFullViewMode;
-
         /// <summary>Free space of the drive holding the experiment folder, as shown to the user.</summary>
         public string DriveFreeInfo
         {
@@ -452,9 +454,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.RaiseTabItemsPropertyChanged();
         }
 
+        /// <summary>The list's full view mode changes only the list, which sits in the control panel's third tab.</summary>
         public void RaisePanelVisiblePropertyChanged()
         {
-            this.RaisePropertyChanged("IsControlPanelVisible");
         }
 
         /// <summary>Product model, protocol name and language-independent parts of the title.</summary>
@@ -463,10 +465,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var model = this.EquipmentProvider?.Config?.ProductInformation?.ModelType;
             var protocolName = this.ProtocolProvider?.MeasurementProtocol?.ProtocolInformation?.Name;
             this.WindowTitle = string.IsNullOrEmpty(protocolName) ? model : model + " - " + protocolName;
-            if (Application.Current?.MainWindow != null && this.WindowTitle != null)
-            {
-                Application.Current.MainWindow.Title = this.WindowTitle;
-            }
         }
 
         public void UpdateDriveFreeInfo()
