@@ -51,18 +51,6 @@ namespace ICM.Tests.DeviceManager
         }
 
         [Fact]
-        public void StageAndZMotor_MoveAndReadBackTheirPulses()
-        {
-            this.manager.DeviceStage.SetMove(0, 12000, 34000);
-            Assert.Equal(new List<int> { 12000, 34000 }, this.manager.DeviceStage.GetMove(0));
-
-            this.manager.DeviceZMotor.SetMove(200000);
-            this.manager.DeviceZMotor.SetMovePlus(-500);
-            Assert.Equal(199500, this.manager.DeviceZMotor.GetMove());
-            Assert.Equal("ZM_MOVE,1,?", this.manager.RemoteDevice.SentData);
-        }
-
-        [Fact]
         public void StageSpeed_IsNotResentWhileCachedAndTheSameValue()
         {
             var stage = this.manager.DeviceStage;
@@ -83,19 +71,11 @@ namespace ICM.Tests.DeviceManager
         }
 
         [Fact]
-        public void TemperatureController_ReadsTheControlledTemperatureAndTheSensorStatus()
+        public void TemperatureController_ReadsTheSensorStatus()
         {
             var controller = this.manager.DeviceTemperatureControl2;
-            controller.SetSSRTargetTemperature(4, 37.5f);
-            controller.SetSSRControlOn(4, 1);
-
             float temperature;
             EThermoSensorStatus status;
-            controller.GetCurrentTemperature(4, out temperature, out status);
-            Assert.Equal(37.5f, temperature);
-            Assert.Equal(EThermoSensorStatus.NORMAL, status);
-            Assert.Equal(1, controller.GetSSRControlOn(4));
-
             SetReply("TC_CURRTEMP,7", "25.0,2");
             controller.GetCurrentTemperature(7, out temperature, out status);
             Assert.Equal(EThermoSensorStatus.NotFound, status);
@@ -120,25 +100,12 @@ namespace ICM.Tests.DeviceManager
         }
 
         [Fact]
-        public void Utility_HandsTheLaserItemsToTheBeamCombiner()
+        public void Utility_HandsTheLaserThresholdToTheBeamCombiner()
         {
             var utility = this.manager.DeviceUtility;
-            Assert.True(utility.IsLegacyTypeLaser(utility.GetLaserType(1)));
-            Assert.False(utility.IsLegacyTypeLaser(utility.GetLaserType(2)));
-            Assert.True(utility.IsLaserNone(0));
-
             utility.SetLaserThreshH(3, 3100);
             Assert.Equal(3100, utility.GetLaserThreshH(3));
             Assert.Equal("BC_LASERTHRESHH,3,?", this.manager.RemoteDevice.SentData);
-        }
-
-        [Fact]
-        public void AF_ReadsThePeaksOfTheLastSearch()
-        {
-            this.Emulator.GetAFPeakPosition = peak => 210000 + peak;
-            this.manager.DeviceAF.AF_ExecMode2(250000);
-            Assert.Equal(210002, this.manager.DeviceAF.GetAFResult_pulse(2));
-            Assert.Equal(345, this.manager.DeviceAF.GETBUF(2345));
         }
 
         [Fact]

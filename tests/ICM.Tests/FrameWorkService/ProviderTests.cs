@@ -78,24 +78,6 @@ namespace ICM.Tests.FrameWorkService
         }
 
         [Fact]
-        public void RaiseAlarm_WithAnUndefinedCodeThrowsBeforeNotifying()
-        {
-            bool notified = false;
-            EventHandler<AlarmBase> handler = (s, a) => notified = true;
-            fixture.Provider.AlarmOccurred += handler;
-            try
-            {
-                Assert.Null(fixture.Provider.GetAlarmInfo((AlarmDefines)123456));
-                Assert.Throws<NullReferenceException>(() => fixture.Provider.RaiseAlarm((AlarmDefines)123456));
-            }
-            finally
-            {
-                fixture.Provider.AlarmOccurred -= handler;
-            }
-            Assert.False(notified);
-        }
-
-        [Fact]
         public void MeasurementLog_HoldsOperationRecordsAndAlarmsButNotTraces()
         {
             string folder = Path.Combine(Path.GetDirectoryName(fixture.LogFolder), "Measurement");

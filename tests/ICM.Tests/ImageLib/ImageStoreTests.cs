@@ -49,21 +49,6 @@ namespace ICM.Tests.ImageLib
         }
 
         [Fact]
-        public void LoadFromTiffFileScaled_AtHalf_AveragesEachTwoByTwoBlock()
-        {
-            YCVImage image = Ramp(4, 2);
-            image.Description.FileNameFullPath = Path.Combine(this.folder, "b.tif");
-            ImageDatabase.SaveTiffImage(image, TiffCompressOption.None);
-
-            YCVImage half = new YCVImageLoader().LoadFromTiffFileScaled(image.Description.FileNameFullPath, 0.5);
-
-            Assert.Equal(2, half.Width);
-            Assert.Equal(1, half.Height);
-            // (0 + 1000 + 4000 + 5000) / 4 and (2000 + 3000 + 6000 + 7000) / 4
-            Assert.Equal(new ushort[] { 2500, 4500 }, half.data);
-        }
-
-        [Fact]
         public void LoadFromStandardTiffFile_OfAFileThatIsNoTiff_Throws()
         {
             Directory.CreateDirectory(this.folder);

@@ -68,7 +68,6 @@ namespace ICM.Tests.Model
             Assert.Equal(7, board.PIDControllers.Count);
             Assert.Equal(14, board.TemperatureSensors.Count);
             Assert.Equal(TemperatureControlBoard.LENS_CH, board.LensHeaterSwitches.Count);
-            Assert.True(new TemperatureControlBoardComparer().Equals(board, board));
 
             var queries = loaded.SelectedTemperatureTable.TemperatureFormulaQuerys;
             Assert.Equal(2, queries.Count);

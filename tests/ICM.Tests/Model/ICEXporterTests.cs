@@ -8,7 +8,6 @@ using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.Report.ICEFormat;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.Util;
 using Xunit;
 
 namespace ICM.Tests.Model
@@ -37,13 +36,9 @@ namespace ICM.Tests.Model
             Directory.CreateDirectory(measurement);
             Directory.CreateDirectory(Path.Combine(analysis, @"..\..\Image"));
             Directory.CreateDirectory(Path.Combine(analysis, "Region"));
-            XNamespace ns = ICMSchemaUtil.NS;
-            new XElement(ns + "ImagingResult",
-                new XElement(ns + "ChannelInfoList", new XElement(ns + "ChannelInfo", new XAttribute(ns + "PixelWidth", 64), new XAttribute(ns + "PixelHeight", 48))),
-                new XElement(ns + "ImageDataInfo", new XAttribute(ns + "FolderDividingMethod", "None"),
-                    new XElement(ns + "DimensionsInfo", new XElement(ns + "T", new XAttribute(ns + "Min", 1), new XAttribute(ns + "Max", 1)))))
-                .Save(Path.Combine(measurement, "ImagingResult.xml"));
-            new XElement(ns + "AnalysisResult").Save(Path.Combine(analysis, "AnalysisResult.xml"));
+            // The result files as the recording writes them (MeasurementResultMaker): one channel of 64 x 48 pixels, one time point.
+            new ImagingResult { ChannelInfoList = { new ChannelInfo { Ch = 1, PixelWidth = 64, PixelHeight = 48 } } }.Save(Path.Combine(measurement, "ImagingResult.xml"));
+            new AnalysisResult().Save(Path.Combine(analysis, "AnalysisResult.xml"));
 
             var detect = new AnalysisProtocol();
             detect.ObjectDetectSettingList.Add(new ObjectDetectSetting { Name = "Nucleus", Caption = "Nucleus", ReferenceChannel = 1 });

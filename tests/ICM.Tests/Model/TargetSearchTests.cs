@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Input;
 using Welbetor.LS.ICM.Analysis.DBManager;
+using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
@@ -11,6 +14,7 @@ using static Welbetor.LS.ICM.Model.Models.TargetSearchProtocolValidator;
 
 namespace ICM.Tests.Model
 {
+    [Collection("Provider")]
     public class TargetSearchTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "icm-targetsearch-" + Guid.NewGuid().ToString("N"));
@@ -33,13 +37,83 @@ namespace ICM.Tests.Model
             return imaging;
         }
 
+        /// <summary>
+        /// What the main window hands the search: loading a pass's protocol makes it the current
+        /// one, its channels on the connected camera (1000 x 750 pixels of 4 um); the recording
+        /// command starts the measurement, which the test then ends.
+        /// </summary>
+        private class MainWindow : ILoadMeasurementProtocol, ICommand
+        {
+            public AppModel Model;
+            public readonly List<MeasurementProtocol> Loaded = new List<MeasurementProtocol>();
+
+            public event EventHandler CanExecuteChanged = delegate { };
+
+            public void LoadMeasurementProtocolFromInstance(MeasurementProtocol protocol, bool suppressMessageWindow, bool changeOperationMode)
+            {
+                this.Loaded.Add(protocol);
+                this.Model.Experiment.CurrentProtocol.SetProtocol(protocol, null);
+                var camera = new CameraAccessor { EffectiveHorizontalPixels_pixel = 1000, EffectiveVerticalPixels_pixel = 750, HorizonalCellSize_um = 4, VerticalCellSize_um = 4 };
+                protocol.ImagingProtocol.ChannelList.ForEach(ch => ch.CameraSetting.Camera = camera);
+            }
+
+            public bool CanExecute(object parameter) => parameter as string == TargetSearchProvider.Recording_Parameter;
+
+            public void Execute(object parameter)
+            {
+                this.Model.Experiment.MakeRecordingItems(ERecordingMode.Rec);
+                this.Model.MeasurementContextViewModel.MeasurementStatus.Status = EMeasurementStatus.Recording;
+            }
+        }
+
+        /// <summary>One well-plate pass: wells 1 and 2 with the fields given, one channel through the lens given, one time point.</summary>
+        private string SavePass(string name, ObjectiveLens lens, params Field[] fields)
+        {
+            var imaging = Plate(fields);
+            imaging.ObjectiveList.Add(lens);
+            imaging.ChannelList.Add(new Channel { Number = 1, LightSource = new LightSourceParameter { Name = "405" }, Emission = new EmissionFilterSetting { Name = "BP447/60" } });
+            imaging.TimelapsSetting.Iteration = 1;
+            var analysis = new AnalysisProtocol();
+            analysis.ObjectDetectSettingList.Add(new ObjectDetectSetting { Name = "Nucleus", Caption = "Nucleus" });
+            string path = Path.Combine(folder, name + ".xml");
+            new MeasurementProtocol { ImagingProtocol = imaging, AnalysisProtocol = analysis }.Save(path);
+            return path;
+        }
+
         [Fact]
         public void SecondPass_AreasArePlacedOnTheFirstPassTargets_LargestFirst_AndAWellWithoutTargetIsLeftOut()
         {
-            // First pass: one 400 x 300 um field at (1000, 500) in each well; its analysis found
-            // three nuclei in well 1 and none in well 2.
-            string path = Path.Combine(folder, "Feature.fdb");
-            using (var db = FeatureDB.Create(path))
+            // First pass: one field at (1000, 500) in each well through the 10x lens (400 x 300 um);
+            // the second through a 20x lens, with at most two areas a well.
+            var lens20 = ObjectiveLens.GenDefault_UPLSAPO10X2();
+            lens20.Magnification = 20;
+            var first = new MeasurementJobSetting { ProtocolPath = MeasurementJobSetting.GetPathData(SavePass("Pass1", ObjectiveLens.GenDefault_UPLSAPO10X2(), new Field { X = 1000, Y = 500 })) };
+            var second = new MeasurementJobSetting
+            {
+                ProtocolPath = MeasurementJobSetting.GetPathData(SavePass("Pass2", lens20, new Field())),
+                UpdateProtocolOption = new UpdateProtocolOption { Mode = ProtocolUpdateMode.AnalyzedArea },
+            };
+            var parameter = second.UpdateProtocolOption.AnalyzedAreaParameter;
+            parameter.ObjectCenterParameter.IsLimitMaxNumAreas = true;
+            parameter.ObjectCenterParameter.LimitMaxNumAreasCount = 2;
+
+            var model = new AppModel { SettingProvider = new SettingProvider { System = SystemSetting.GenDefault(), User = UserSetting.GenDefault() } };
+            model.CreateDefaultExperiment(folder);
+            model.Experiment.CurrentMeasurement.MeasurementContext = model.MeasurementContextViewModel.Source;
+            var window = new MainWindow { Model = model };
+            var search = model.TargetSearchMeasurementProvider;
+            search.ProtocolLoader = window;
+            search.StartRecordingCommand = window;
+            search.ProtocolProvider.SetProtocol(new TargetSearchProtocol { MeasurementJobSettingList = { first, second } });
+            // The window's thread runs each step the search posts; here they run at once.
+            SynchronizationContext.SetSynchronizationContext(null);
+            search.StartSequentialMeasurement();
+
+            // The first pass's CellPathfinder analysis found three nuclei in well 1 and none in well 2.
+            var setting = model.SettingProvider.System.CellPathfinderSetting;
+            string analysisFolder = Path.Combine(model.Experiment.CurrentMeasurement.RecordingItemsFolderName, setting.ParentFolder, setting.AnslysisText + "_1");
+            Directory.CreateDirectory(analysisFolder);
+            using (var db = FeatureDB.Create(Path.Combine(analysisFolder, setting.DatabaseName)))
             {
                 var analysis = new AnalysisProtocol { FeatureSetting = new FeatureSetting() };
                 analysis.ObjectDetectSettingList.Add(new ObjectDetectSetting { Name = "Nucleus", Caption = "Nucleus" });
@@ -58,29 +132,23 @@ namespace ICM.Tests.Model
                     { "Area", new double[] { 50, 80, 10 } },
                 }).Result);
             }
+            var context = model.MeasurementContextViewModel;
+            context.HasCompleted = true;
+            context.MeasurementStatus.Status = EMeasurementStatus.OnRetryWaiting;
 
-            var parameter = new AnalyzedAreaParameter();
-            parameter.ObjectCenterParameter.IsLimitMaxNumAreas = true;
-            parameter.ObjectCenterParameter.LimitMaxNumAreasCount = 2;
-            var next = Plate(new Field { X = 0, Y = 0 }).Wells;
-            int count;
-            using (var db = FeatureDB.Open(path))
-            {
-                var features = TargetAreaMaker.GetTargetFeatures(db, parameter, new[] { "Nucleus" });
-                var targets = TargetAreaMaker.CollectTargets(Plate(new Field { X = 1000, Y = 500 }), db, features, 400, 300, 1);
-                // The second pass images at twice the magnification: 200 x 150 um fields.
-                count = TargetAreaMaker.MakeAreas(next, targets, parameter, 200, 150, null);
-            }
-
-            // Largest first, at most two: the 80 um2 nucleus, not the 50 one whose field would cross
-            // it, then the 10 one. The image's top left is (-200, +150) um from the field centre, and
-            // down in the image is -Y on the stage.
-            Assert.Equal(2, count);
+            // Largest first, at most two 200 x 150 um fields: the 80 um2 nucleus, not the 50 one
+            // whose field would cross it, then the 10 one. The image's top left is (-200, +150) um
+            // from the field centre, and down in the image is -Y on the stage.
+            Assert.Equal(2, window.Loaded.Count);
+            var next = window.Loaded[1].ImagingProtocol.Wells;
             var fields = next[0].Areas.Select(area => area.Fields.Single()).ToList();
             Assert.Equal(new[] { (810m, 630m), (1190m, 360m) }, fields.Select(f => (f.X, f.Y)));
             Assert.False(next[0].IsIgnore);
             Assert.Empty(next[1].Areas);
             Assert.True(next[1].IsIgnore);
+
+            context.MeasurementStatus.Status = EMeasurementStatus.Idle;
+            Assert.True(search.ResultAtLast.IsCompleted);
         }
 
         [Fact]

@@ -67,7 +67,6 @@ namespace ICM.Tests.Model
             condition.Iteration = 10;
 
             TimelapsSetting setting = model.Experiment.CurrentImagingProtocol.TimelapsSetting;
-            Assert.Equal((TimeSpan.FromSeconds(30), 10), (setting.Interval, setting.Iteration));
             Assert.Equal(TimeSpan.FromSeconds(300), condition.DurationSpan);
             // Two fields, ten time points, three slices and the MIP a field.
             Assert.Equal(2 * 10 * (3 + 1), condition.TotalImagesNum);

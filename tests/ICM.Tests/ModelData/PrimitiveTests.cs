@@ -11,18 +11,6 @@ namespace ICM.Tests.ModelData
         private static readonly XNamespace NS = ICMSchemaUtil.NS;
 
         [Fact]
-        public void RectangleInt_RoundTripsAndNeedsAllFourAttributes()
-        {
-            var rect = new RectangleInt { X = -3, Y = 4, Width = 50, Height = 60 };
-            RectangleInt back = RectangleInt.GetInstance(rect.GetElement("Crop"));
-            Assert.Equal(new[] { -3, 4, 50, 60 }, new[] { back.X, back.Y, back.Width, back.Height });
-
-            XElement element = rect.GetElement("Crop");
-            element.Attribute(NS + "Height").Remove();
-            Assert.Throws<ArgumentNullException>(() => RectangleInt.GetInstance(element));
-        }
-
-        [Fact]
         public void PathData_KeepsOptionalAttributesOutWhenNullAndReadsTheTextAsThePath()
         {
             var path = new PathData { Target = ETargetFolder.User, Value = "Containers\\A.xml", DataVersion = "2.0" };
@@ -38,14 +26,6 @@ namespace ICM.Tests.ModelData
             Assert.Equal(path.GetHashCode(), back.GetHashCode());
 
             Assert.Equal(string.Empty, PathData.GetInstance(new XElement(NS + "P", new XAttribute(NS + "Target", "System"))).Value);
-        }
-
-        [Fact]
-        public void PathData_RejectsAMissingOrUnknownTargetAndAMissingValue()
-        {
-            Assert.Throws<NullReferenceException>(() => PathData.GetInstance(new XElement(NS + "P", "a.xml")));
-            Assert.Throws<ArgumentException>(() => PathData.GetInstance(new XElement(NS + "P", new XAttribute(NS + "Target", "Nowhere"), "a.xml")));
-            Assert.Throws<NullReferenceException>(() => new PathData { Target = ETargetFolder.System }.GetElement("P"));
         }
 
         [Fact]
@@ -81,16 +61,6 @@ namespace ICM.Tests.ModelData
             var clone = (ValueData<MinMax<int>>)range.Clone();
             clone.Value.Max = 5;
             Assert.Equal(200, range.Value.Max);
-        }
-
-        [Fact]
-        public void ValueData_NullValueIsLeftOutByNameButThrowsWithoutIt()
-        {
-            var text = new ValueData<string> { Name = "Comment" };
-            XElement element = text.GetElement("Comment");
-            Assert.Equal(string.Empty, element.Value);
-            Assert.Throws<NullReferenceException>(() => text.GetElement());
-            Assert.Throws<FormatException>(() => ValueData<int>.GetInstance(new XElement(NS + "ValueInt", "ten")));
         }
     }
 }

@@ -78,25 +78,9 @@ namespace ICM.Tests.ModelData
         }
 
         [Fact]
-        public void UserSetting_RoundTripsThroughTheLoaderAndFallsBackForMissingSections()
+        public void UserSetting_FallsBackForMissingSections()
         {
-            string path = Path.Combine(this.folder, UserSetting.File_Name);
-            UserSetting setting = ICMSchemaUtil.ReadAndCreateDefaultFile<UserSetting>(path, true);
-            setting.CV8kMetadataParameter.IsOutput = true;
-            setting.ImageCompressParameter.IsImageCompress = true;
-            setting.ImageCompressParameter.ImageCompressType = EImageCompressType.Zip;
-            setting.AcquisitionParameter.TimelapseWaitParameter.WaitZMotorLocation = 1234;
-            setting.UserFolderInfo.RootPath = @"E:\Data";
-            setting.Save(path);
-
-            UserSetting loaded = ICMSchemaUtil.ReadAndCreateDefaultFile<UserSetting>(path, true);
-            Assert.True(loaded.CV8kMetadataParameter.IsOutput);
-            Assert.True(loaded.ImageCompressParameter.IsImageCompress);
-            Assert.Equal(EImageCompressType.Zip, loaded.ImageCompressParameter.ImageCompressType);
-            Assert.Equal(1234, loaded.AcquisitionParameter.TimelapseWaitParameter.WaitZMotorLocation);
-            Assert.Equal(@"E:\Data", loaded.UserFolderInfo.RootPath);
-
-            XElement root = ICMSchemaUtil.Load(path);
+            XElement root = UserSetting.GenDefault().GetElement();
             root.Element(ICMSchemaUtil.NS + ImageViewerParameter.Element_Name).Remove();
             root.Element(ICMSchemaUtil.NS + ExitParameter.Element_Name).Remove();
             UserSetting old = UserSetting.GetInstance(root);

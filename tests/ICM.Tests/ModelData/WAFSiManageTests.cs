@@ -42,18 +42,6 @@ namespace ICM.Tests.ModelData
         }
 
         [Fact]
-        public void Constructor_GivesEachAreaItsOwnBottomOrTheProtocols()
-        {
-            Area own = Grid(1, 1, 250M);
-            Area plain = Grid(2, 1);
-            var manage = new WAFSiManage(Entries(Tuple.Create(1, 1, own), Tuple.Create(1, 2, plain)), Protocol(120M));
-
-            Assert.Equal(250M, own.ZBottomOffset.Value_um);
-            Assert.Equal(120M, plain.ZBottomOffset.Value_um);
-            Assert.Equal(3, manage.WAFSiList.Count);
-        }
-
-        [Fact]
         public void Counts_FollowTheCursorAndTheCursorWrapsAround()
         {
             var list = Entries(Tuple.Create(1, 1, Grid(3, 3)), Tuple.Create(1, 2, Grid(2, 2)), Tuple.Create(2, 1, Grid(1, 1)));

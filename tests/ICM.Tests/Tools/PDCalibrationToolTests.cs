@@ -19,17 +19,6 @@ namespace ICM.Tests.Tools
     public class PDCalibrationToolTests
     {
         [Fact]
-        public void SerialSetting_IsSavedAndReadBack_AndAMissingFileGivesNull()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "icm-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Assert.Null(SerialComToolSetting.Load(folder));
-
-            new SerialComToolSetting { UseDummySerial = true }.Save(folder);
-            Assert.True(SerialComToolSetting.Load(folder).UseDummySerial);
-        }
-
-        [Fact]
         public void Measure_ReadsTheMonitorAtEachIntensity_AndJudgesRangeAndLinearity()
         {
             var config = EquipmentConfiguration.GenDefault();

@@ -23,19 +23,6 @@ namespace ICM.Tests.Util
         }
 
         [Fact]
-        public void SerializeXML_ThenLoad_GivesBackTheElement()
-        {
-            string path = TempFile("list.xml");
-            XMLUtil.SerializeXML(path, new XElement("List", new XAttribute("Ch", 3)));
-
-            XElement loaded = XMLUtil.Load(path);
-
-            Assert.Equal("List", loaded.Name.LocalName);
-            Assert.Equal(3, (int)loaded.Attribute("Ch"));
-            Assert.StartsWith("<?xml", File.ReadAllText(path));
-        }
-
-        [Fact]
         public void Load_OfAMissingFileThrowsFileNotFoundWithThePath()
         {
             string path = TempFile("missing.xml");

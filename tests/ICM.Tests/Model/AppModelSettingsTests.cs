@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.StartUpView;
+using Welbetor.LS.ICM.Util;
+using Xunit;
+
+namespace ICM.Tests.Model
+{
+    /// <summary>
+    /// The settings as the main program loads them at start (LoaderICM calls
+    /// AppModel.LoadSettingFromFile), in the folders named after the main program's assembly.
+    /// </summary>
+    [Collection("Provider")]
+    public class AppModelSettingsTests : IDisposable
+    {
+        private readonly Assembly savedMainAssembly = VersionInfoCollecter.MainAssembly;
+        private readonly decimal stageMicronParPulse = FieldStageWrap.MicronParPulse;
+        private readonly decimal zMicronParPulse = ZPositionMotorWrap.MicronParPulse;
+        private readonly decimal dishBottomOffset = Dish.GeneralDishesBottomOffset_mm;
+
+        public AppModelSettingsTests()
+        {
+            VersionInfoCollecter.MainAssembly = typeof(CQ1ArgumentsManagerCreator).Assembly;
+            Directory.Delete(FolderUtil.GetSystemSettingFolder(true), true);
+            Directory.Delete(FolderUtil.GetUserSettingFolder(), true);
+        }
+
+        public void Dispose()
+        {
+            VersionInfoCollecter.MainAssembly = this.savedMainAssembly;
+            FieldStageWrap.MicronParPulse = this.stageMicronParPulse;
+            ZPositionMotorWrap.MicronParPulse = this.zMicronParPulse;
+            Dish.GeneralDishesBottomOffset_mm = this.dishBottomOffset;
+        }
+
+        [Fact]
+        public void LoadSettingFromFile_WritesTheDefaultsAtTheFirstStart_AndHandsWrittenSettingsToTheParts()
+        {
+            var model = new AppModel();
+            model.LoadSettingFromFile();
+
+            // The next start finds the settings; the lens that the start requires is there.
+            Assert.True(File.Exists(model.SystemSettingPath));
+            Assert.True(File.Exists(model.UserSettingPath));
+            Assert.True(File.Exists(model.EquipmentConfigPath));
+            Assert.NotEmpty(model.EquipmentProvider.Config.ObjectiveLenses);
+            Assert.Equal(model.EquipmentProvider.Config.MotorsSpecification.XYStageResolution, FieldStageWrap.MicronParPulse);
+
+            // Written settings: the dummy camera, the dish bottom and the motors' resolutions.
+            UserSetting user = model.SettingProvider.User;
+            user.DebugParameter.UseDummyCamera = true;
+            user.Save(model.UserSettingPath);
+            SystemSetting system = model.SettingProvider.System;
+            system.ZPositions.ObsOrgCorrentedDishBottomOffset = 1.25M;
+            system.Save(model.SystemSettingPath);
+            EquipmentConfiguration config = EquipmentConfiguration.Load(model.EquipmentConfigPath);
+            config.MotorsSpecification.XYStageResolution = 0.25M;
+            config.MotorsSpecification.ZMotorResolution = 0.05M;
+            config.Save(model.EquipmentConfigPath);
+
+            model = new AppModel();
+            model.LoadSettingFromFile();
+
+            Assert.StartsWith("Port1,Dummy", model.EquipmentProvider.Config.CameraPortInfos.Single().CameraParameterKey);
+            Assert.Equal(1.25M, Dish.GeneralDishesBottomOffset_mm);
+            Assert.Equal((0.25M, 0.05M), (FieldStageWrap.MicronParPulse, ZPositionMotorWrap.MicronParPulse));
+        }
+    }
+}
