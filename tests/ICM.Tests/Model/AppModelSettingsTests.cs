@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.StartUpView;
 using Welbetor.LS.ICM.Util;
 using Xunit;
 
@@ -12,7 +11,9 @@ namespace ICM.Tests.Model
 {
     /// <summary>
     /// The settings as the main program loads them at start (LoaderICM calls
-    /// AppModel.LoadSettingFromFile), in the folders named after the main program's assembly.
+    /// AppModel.LoadSettingFromFile). The folders are named after the main assembly; this test
+    /// names them after its own, folders that no other test and no installed program uses,
+    /// emptied here.
     /// </summary>
     [Collection("Provider")]
     public class AppModelSettingsTests : IDisposable
@@ -24,7 +25,7 @@ namespace ICM.Tests.Model
 
         public AppModelSettingsTests()
         {
-            VersionInfoCollecter.MainAssembly = typeof(CQ1ArgumentsManagerCreator).Assembly;
+            VersionInfoCollecter.MainAssembly = typeof(AppModelSettingsTests).Assembly;
             Directory.Delete(FolderUtil.GetSystemSettingFolder(true), true);
             Directory.Delete(FolderUtil.GetUserSettingFolder(), true);
         }
