@@ -182,7 +182,7 @@ namespace Welbetor.LS.ICM.Model.Models
             var valid = true;
             foreach (var item in processList)
             {
-                if (!item.IsValid || IsSkipped(item))
+                if (!item.IsValid)
                     continue;
 
                 var type = item.GetType();
@@ -238,7 +238,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 // the controller's IsStop.
                 if (this.isStop)
                     return;
-                if (!item.IsValid || IsSkipped(item))
+                if (!item.IsValid)
                     continue;
 
                 var type = item.GetType();
@@ -259,14 +259,6 @@ namespace Welbetor.LS.ICM.Model.Models
                     Provider.Current.WriteLog(new TraceLog() { Information = "End Post-Acquisition[" + index.ToString() + "]:" + res.Item1.ToString() + msg1 });
                 }
             }
-        }
-
-        /// <summary>
-        /// Whether the entry is a CV post-process that the maintenance mode skips.
-        /// </summary>
-        private static bool IsSkipped(PostProcess item)
-        {
-            return (item as CVPPPostProcess)?.FileMoveAction == CVPPFileMoveAction.SkipProcess;
         }
 
         /// <summary>
@@ -462,15 +454,16 @@ namespace Welbetor.LS.ICM.Model.Models
 
         private CellPathfinderSetting CellPathfinderSetting => AppModel.CurrentInstance?.SettingProvider?.System?.CellPathfinderSetting ?? CellPathfinderSetting.GenDefault();
 
+        private static Welbetor.LS.PFAnalysis.Model.CellPathfinderApplication CellPathfinder => Welbetor.LS.PFAnalysis.Model.CellPathfinderApplication.Instance;
+
         /// <summary>
-        /// Whether the CellPathfinder program is there to run: its path is set and the file
-        /// exists. The message says why not; with showMessage it is also shown.
+        /// Whether the CellPathfinder program is installed. The message says why not; with
+        /// showMessage it is also shown.
         /// </summary>
         public Tuple<bool, string> CheckAvailableCellPathfinder(bool showMessage)
         {
-            string path = CellPathfinderSetting.ExecutablePath;
-            bool available = !string.IsNullOrEmpty(path) && File.Exists(path);
-            string message = available ? null : "CellPathfinder is not installed." + Environment.NewLine + "[" + (path ?? "") + "]";
+            bool available = CellPathfinder.IsInstalled;
+            string message = available ? null : Welbetor.LS.PFAnalysis.Model.CellPathfinderApplication.Not_Installed;
             if (!available && showMessage && Application.Current != null)
             {
                 MessageBox.Show(Application.Current.MainWindow, message, "CellPathfinder", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -525,30 +518,19 @@ namespace Welbetor.LS.ICM.Model.Models
         {
             if (!CheckAvailableCellPathfinder(true).Item1)
                 return;
-            var arguments = new System.Text.StringBuilder("\"" + measurementFolderPath + "\"");
-            if (!string.IsNullOrEmpty(analysisFolderName))
-                arguments.Append(" /analysis \"" + analysisFolderName + "\"");
             string protocol = postProcess != null ? CellPathfinderSetting.GetPath(postProcess.ProtocolPath) : null;
-            if (protocol != null)
-                arguments.Append(" /protocol \"" + protocol + "\"");
-            if (isEditProtocol)
-                arguments.Append(" /edit");
-            Provider.Current.WriteLog(new OperationLog() { Information = "Run CellPathfinder: " + arguments });
-            using (var process = System.Diagnostics.Process.Start(CellPathfinderSetting.ExecutablePath, arguments.ToString()))
-            {
-                if (wait)
-                    process?.WaitForExit();
-            }
+            var result = CellPathfinder.OpenWindow(measurementFolderPath, analysisFolderName, protocol, isEditProtocol, wait);
+            Provider.Current.WriteLog(new OperationLog() { Information = "Run CellPathfinder: " + measurementFolderPath + (result.Item1 ? "" : ": " + result.Item2) });
         }
 
         /// <summary>
-        /// Before a measurement folder is deleted: CellPathfinder must not hold it open. The
-        /// program offers no way to close one measurement from outside, so this is logged, and
-        /// a folder it holds fails to delete with its own message.
+        /// Before a measurement folder is deleted: CellPathfinder is asked to close it. A folder
+        /// it still holds fails to delete with its own message.
         /// </summary>
         public void CloseMeasurementCQAnalysis(string measurementFolderPath)
         {
-            Provider.Current.WriteLog(new OperationLog() { Information = "Close in CellPathfinder: " + measurementFolderPath });
+            var result = CellPathfinder.CloseMeasurement(measurementFolderPath);
+            Provider.Current.WriteLog(new OperationLog() { Information = "Close in CellPathfinder: " + measurementFolderPath + (result.Item1 ? "" : ": " + result.Item2) });
         }
 
         #endregion

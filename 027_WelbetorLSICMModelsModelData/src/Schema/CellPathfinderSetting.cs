@@ -6,7 +6,7 @@ using Welbetor.LS.ICM.Util;
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
     /// <summary>
-    /// Where the CellPathfinder analysis program is and where it keeps its protocols and its
+    /// Where the CellPathfinder analysis program keeps its protocols and its
     /// results: the results of a measurement lie in ParentFolder of the measurement's recording
     /// folder, in a folder whose name contains AnslysisText, as the database DatabaseName.
     /// </summary>
@@ -14,7 +14,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     {
         public const string Element_Name = "CellPathfinderSetting";
 
-        public string ExecutablePath { get; set; } = "";
         public string ParentFolder { get; set; } = "Analysis";
         public string AnslysisText { get; set; } = "CellPathfinder";
         public string DatabaseName { get; set; } = "Analysis.db";
@@ -50,7 +49,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             XNamespace ns = ICMSchemaUtil.NS;
             var setting = GenDefault();
-            setting.ExecutablePath = (string)element.Attribute(ns + nameof(ExecutablePath)) ?? setting.ExecutablePath;
             setting.ParentFolder = (string)element.Attribute(ns + nameof(ParentFolder)) ?? setting.ParentFolder;
             setting.AnslysisText = (string)element.Attribute(ns + nameof(AnslysisText)) ?? setting.AnslysisText;
             setting.DatabaseName = (string)element.Attribute(ns + nameof(DatabaseName)) ?? setting.DatabaseName;
@@ -61,7 +59,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             XNamespace ns = ICMSchemaUtil.NS;
             XElement element = new XElement(ns + Element_Name);
-            element.SetAttributeValue(ns + nameof(ExecutablePath), ExecutablePath);
             element.SetAttributeValue(ns + nameof(ParentFolder), ParentFolder);
             element.SetAttributeValue(ns + nameof(AnslysisText), AnslysisText);
             element.SetAttributeValue(ns + nameof(DatabaseName), DatabaseName);

@@ -27,22 +27,5 @@ namespace ICM.Tests.Model
             Assert.False(provider.IsRunning);
             Assert.False(provider.IsStop);
         }
-
-        /// <summary>
-        /// A start in maintenance mode marks the protocol's CV post-processes SkipProcess
-        /// (LoaderICM): they are neither validated against nor sent to the post-processor.
-        /// </summary>
-        [Fact]
-        public void Validate_AnEntryTheMaintenanceModeSkips_IsNotAskedOfThePostProcessor()
-        {
-            var provider = new PostprocessProvider();
-            provider.Initialize(PostProcessorSetting.GenDefault());
-            var process = new CVPPPostProcess { IsValid = true, FileMoveAction = CVPPFileMoveAction.Copy, ToAnalysis = true };
-            string message;
-            Assert.False(provider.Validate(@"D:\Exp", new List<PostProcess> { process }, out message));
-
-            process.FileMoveAction = CVPPFileMoveAction.SkipProcess;
-            Assert.True(provider.Validate(@"D:\Exp", new List<PostProcess> { process }, out message));
-        }
     }
 }
