@@ -2,6 +2,7 @@ using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Devices.DeviceICM;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Devices.DeviceInterface.CQV;
+using Welbetor.LS.ICM.Devices.StandIn;
 using Welbetor.LS.ICM.FrameWorkService;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using System;
@@ -13,7 +14,8 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
     /// <summary>
     /// Device set for every machine type other than CV1000; Equipment and SystemSetting should be
     /// set before creating devices, because HasGasMixer reads them. Of the CQV's extended devices
-    /// no file of this program drives one, so they are all null (not mounted).
+    /// no file of this program drives one: they are stand-ins (stubs/Devices) that answer as not
+    /// mounted.
     /// </summary>
     public class DeviceICMManager : IExtendedDeviceManageable
     {
@@ -134,16 +136,16 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
         #endregion
 
         #region CQV extended devices (not mounted)
-        public IWaterImmersionLens DeviceWaterImmersionLens => null;
-        public ISystemUtility DeviceSystemUtility => null;
-        public ITemperatureControlSensor DeviceTemperatureContorolSensor => null;
-        public ITemperatureControlHeater DeviceTemperatureControlHeater => null;
-        public ITemperatureControlBoard DeviceTemperatureControlBoard => null;
-        public IFilterWheelExtended DeviceFWExtended => null;
-        public IDiskRefuge DeviceDiskRefuge => null;
-        public IWaterSupply DeviceWaterSupply => null;
-        public ISolenoidValve DeviceSolenoidValve => null;
-        public ICoolingFan DeviceCoolingFan => null;
+        public IWaterImmersionLens DeviceWaterImmersionLens { get; } = new WaterImmersionLensUnit();
+        public ISystemUtility DeviceSystemUtility { get; } = new SystemUtility();
+        public ITemperatureControlSensor DeviceTemperatureContorolSensor { get; } = new TemperatureControlBoard();
+        public ITemperatureControlHeater DeviceTemperatureControlHeater { get; } = new TemperatureControlBoard();
+        public ITemperatureControlBoard DeviceTemperatureControlBoard { get; } = new TemperatureControlBoard();
+        public IFilterWheelExtended DeviceFWExtended { get; } = new ExtendedFilterWheel();
+        public IDiskRefuge DeviceDiskRefuge { get; } = new DiskRefuge();
+        public IWaterSupply DeviceWaterSupply { get; } = new WaterSupply();
+        public ISolenoidValve DeviceSolenoidValve { get; } = new SolenoidValve();
+        public ICoolingFan DeviceCoolingFan { get; } = new CoolingFan();
         #endregion
 
         #region CreateObject

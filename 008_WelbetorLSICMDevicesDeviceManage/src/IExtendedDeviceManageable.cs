@@ -4,9 +4,9 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
 {
     /// <summary>
     /// A device manager with the CQV's extended devices. The ICM's DeviceICMManager implements it
-    /// with every extended device null (no file of this program drives one: not mounted), so the
-    /// callers reach its gas mixer and temperature devices through it; the CV1000's DeviceManager
-    /// does not implement it.
+    /// with the stand-ins of the extended devices (no file of this program drives one: they answer
+    /// as not mounted), so the callers reach its gas mixer and temperature devices through it; the
+    /// CV1000's DeviceManager does not implement it.
     /// </summary>
     public interface IExtendedDeviceManageable : IDeviceManageable
     {

@@ -1,11 +1,12 @@
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Devices.DeviceInterface.SS2K;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
 
 namespace Welbetor.LS.ICM.Model.CellSamplerToolInterface
 {
     /// <summary>
-    /// Access to the handling unit: its device functions and its cover sensors. Handed in by the
-    /// cell sampler tool; nothing in this program creates one.
+    /// Access to the handling unit: its device functions and its cover sensors. No file of this
+    /// program drives the unit: the cell sampler creates its stand-in (stubs/Devices).
     /// </summary>
     public interface IHandlingDeviceAccessor
     {
@@ -20,6 +21,9 @@ namespace Welbetor.LS.ICM.Model.CellSamplerToolInterface
 
         /// <summary>Moves the dispenser back to the observation position.</summary>
         void MoveOnObservationPosition();
+
+        /// <summary>Looks at each tip of the holder for the sample it took up; says what was found, or why not.</summary>
+        string CheckTips(EHandlingSampleContainerType holder);
     }
 
     /// <summary>

@@ -16,8 +16,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
     /// <summary>
     /// Gives the cleaning function of the handling unit's incubator of a type. The function is the
-    /// one the incubator's device offers (IIncubatorFunction); no device of this program has a
-    /// cleaning command, so Get gives null and the cleaning command cleans nothing.
+    /// one the incubator's device offers (IIncubatorFunction).
     /// </summary>
     public class IncubatorFunctionSelector
     {

@@ -2523,12 +2523,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             {
                                 return false;
                             }
-                            // Execute reaches the incubators through the handling unit; without
-                            // one (nothing in this program hands one in) there is nothing to clean.
-                            if (MainViewModel.Current.CellSamplerViewModel.IHandlingAccessor == null)
-                            {
-                                return false;
-                            }
                             if (!(parameter is IncubatorType))
                             {
                                 return false;

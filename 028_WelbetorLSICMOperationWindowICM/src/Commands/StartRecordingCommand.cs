@@ -252,11 +252,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // These device caches stay on for the whole recording. ResetGCAndParameterCache turns
             // them off on exit or on a failed start, so the two must stay paired.
             MainViewModel.Current.DeviceManager.DeviceAF.IsCachedAFLDLaserPowerON = true;
-            // The extended filter wheel is mounted only on the CQV (null on the ICM).
-            if (MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended != null)
-            {
-                MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = true;
-            }
+            MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = true;
             MainViewModel.Current.DeviceManager.DeviceStage.IsCachedStageSpeed = true;
 
             MainViewModel.Current.ViewerViewModel.SetMeasurementProtocol();
@@ -499,10 +495,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             ImageStackMerge.isUpdateGCCorrectCounter = true;
             MainViewModel.Current.AppModel.SettingProvider.SetThreadPoolMinThreads(false);
             MainViewModel.Current.DeviceManager.DeviceAF.IsCachedAFLDLaserPowerON = false;
-            if (MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended != null)
-            {
-                MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = false;
-            }
+            MainViewModel.Current.ExtendedDeviceManager.DeviceFWExtended.IsCachedFilterWheelPosition = false;
             MainViewModel.Current.DeviceManager.DeviceStage.IsCachedStageSpeed = false;
         }
 
@@ -820,8 +813,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 var extDeviceManager = MainViewModel.Current.ExtendedDeviceManager;
 
                 // 水没レンズなら引き脱待ち中の場合、対物を上げてから、ステージとZ軸を退避する。
-                // The water immersion lens unit is a CQV device (null on the ICM).
-                if(MainViewModel.Current.MeasurementSetting.SelectedObjectiveLens.Immersion == ImmersionType.Water && extDeviceManager.DeviceWaterImmersionLens != null)
+                if(MainViewModel.Current.MeasurementSetting.SelectedObjectiveLens.Immersion == ImmersionType.Water)
                 {
                     var index = (WIL)MainViewModel.Current.MeasurementSetting.SelectedObjectiveLens.WaterImmersionLensIndex.Value;
                     if (extDeviceManager.DeviceWaterImmersionLens.GetState(index) == WILState.Disconnected)

@@ -35,9 +35,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
     /// <summary>
     /// The cell sampler: the list of sampling targets, the target being edited on the viewer and
-    /// how the cells are picked. The handling unit itself is reached through IHandlingAccessor,
-    /// which the cell sampler tool hands in; nothing in this program creates one, so without it
-    /// the unit is not mounted and IHandlingAccessor is null.
+    /// how the cells are picked. The handling unit itself is reached through IHandlingAccessor:
+    /// no file of this program drives the unit, so it is the stand-in that answers as not mounted.
     /// </summary>
     public class CellSamplerViewModel : ViewModelBase
     {
@@ -50,8 +49,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             return MainViewModel.Current.CellSamplerViewModel;
         }
 
-        /// <summary>The handling unit (null: not mounted).</summary>
-        public IHandlingDeviceAccessor IHandlingAccessor { get; set; }
+        /// <summary>The handling unit.</summary>
+        public IHandlingDeviceAccessor IHandlingAccessor { get; set; } = new Welbetor.LS.ICM.Devices.StandIn.HandlingUnit();
 
         public ObservableCollection<CellSamplingTarget> TargetList { get; } = new ObservableCollection<CellSamplingTarget>();
 

@@ -86,7 +86,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public BoolSettingItemBase GasMixerWarning => SCDeviceInfo.GasMixerInfo.WarningDisplay;
 
-        public static IHandlingDeviceManageable Device => MainViewModel.Current.CellSamplerViewModel?.IHandlingAccessor?.Function as IHandlingDeviceManageable;
+        public static IHandlingDeviceManageable Device => MainViewModel.Current.CellSamplerViewModel?.IHandlingAccessor.Function as IHandlingDeviceManageable;
 
         public static IExtendedDeviceManageable ExtDevice => MainViewModel.Current.MenuCommands.ConnectionManagerViewModel.Source.ExtendedDeviceManager;
 

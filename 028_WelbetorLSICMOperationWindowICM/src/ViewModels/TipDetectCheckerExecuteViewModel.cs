@@ -9,10 +9,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     /// The tip detection check of the cell sampler (canvas loop or rescue sampling, pooled): which
     /// tips of the 96/48 tip holder took up the targets' sample. The window shows what is checked:
     /// the targets, the tip holder and its container. The check itself is the handling unit's
-    /// (it looks at each tip) and no file of this program holds it; with the unit absent
-    /// (CellSamplerViewModel.IHandlingAccessor null: nothing here hands one in) the check does not
-    /// run, as the equipment status skips the unit's functions when its Device is null, and the
-    /// window says so.
+    /// (it looks at each tip), and the window shows what the unit answers.
     /// </summary>
     public class TipDetectCheckerExecuteViewModel : ViewModelBase, IDisposable
     {
@@ -22,9 +19,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.Targets = sampler.TargetList;
             this.Holder = MainViewModel.Current.TipSampleLoaderViewModel.SelectedHolder;
             this.Container = MainViewModel.Current.TipSampleLoaderViewModel.SelectedContainer;
-            this.Message = sampler.IHandlingAccessor == null
-                ? "The handling unit is not mounted: the tips cannot be checked."
-                : "This program has no tip detection of the handling unit: the tips cannot be checked.";
+            this.Message = sampler.IHandlingAccessor.CheckTips(this.Holder);
         }
 
         /// <summary> The sampling targets whose sample the tips hold </summary>
@@ -36,7 +31,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// <summary> The container of the tip holder </summary>
         public SampleContainer Container { get; }
 
-        /// <summary> Why the check does not run </summary>
+        /// <summary> What the check found, or why it did not run </summary>
         public string Message { get; }
 
         /// <summary> The view model holds nothing to release (the lists are the cell sampler's). </summary>

@@ -3,8 +3,8 @@ using Welbetor.LS.ICM.Devices.DeviceInterface.ICM;
 namespace Welbetor.LS.ICM.Devices.DeviceInterface.CQV
 {
     // The CQV's extended devices, with the members the program calls. No file of this program
-    // drives them or creates an implementation (IExtendedDeviceManageable is null): the program
-    // runs as with the devices not mounted.
+    // drives them: DeviceICMManager creates their stand-ins (stubs/Devices), which answer as
+    // devices that are not mounted.
 
     /// <summary>デジタルセンサー</summary>
     public enum DigitalSensor

@@ -1,7 +1,7 @@
 namespace Welbetor.LS.ICM.Devices.DeviceInterface.SS2K
 {
-    // The SS2000 handling unit's channels and states, with the names the program uses. No file of
-    // this program drives the unit.
+    // The SS2000 handling unit's channels and states, with the names the program uses (NotConnected:
+    // the stand-in's answer for a unit that is not mounted).
 
     /// <summary>ガスミキサーのコントローラー</summary>
     public enum GasMixerControllerCh { Ch1, Ch2, Ch3 }
@@ -25,10 +25,10 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface.SS2K
     public enum SampleRackType { FBPosition, BlockSpace, NormalSpace, MicroSpace }
 
     /// <summary>ペルチェの状態</summary>
-    public enum PeltierStatus { HeatSinkOverheating }
+    public enum PeltierStatus { HeatSinkOverheating, NotConnected }
 
     /// <summary>冷却ファンの状態</summary>
-    public enum CoolingFanStatus { AbnormalEnd }
+    public enum CoolingFanStatus { AbnormalEnd, NotConnected }
 
     /// <summary>ディスペンサーの X 位置</summary>
     public enum DispenserXPosition { FilterReplace }

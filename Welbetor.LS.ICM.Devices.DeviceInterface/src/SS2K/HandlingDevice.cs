@@ -4,8 +4,8 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
 {
     /// <summary>
     /// The device functions of the handling (cell sampler) unit. No file of this program drives a
-    /// handling unit or creates an implementation: without one the program runs with the unit not
-    /// mounted (the cell sampler's IHandlingAccessor is null).
+    /// handling unit: the cell sampler's IHandlingAccessor is a stand-in (stubs/Devices) that
+    /// answers as a unit that is not mounted.
     /// </summary>
     public interface IHandlingDeviceFunctions
     {
@@ -39,7 +39,6 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
 
     /// <summary>
     /// The handling unit as the equipment status reads it (the device manager of the unit).
-    /// Nothing in this program creates one.
     /// </summary>
     public interface IHandlingDeviceManageable : IHandlingDeviceFunctions
     {
