@@ -17,10 +17,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
         /// <summary>
         /// Relative pack paths to images built into the OperationWindowICM assembly.
         /// </summary>
-        Uri uriSourceR = new Uri("/Welbetor.LS.ICM.OperationWindowICM;component/Resources/FlagRed.png", UriKind.Relative);
-        Uri uriSourceG = new Uri("/Welbetor.LS.ICM.OperationWindowICM;component/Resources/FlagGreen.png", UriKind.Relative);
-        Uri uriSourceB = new Uri("/Welbetor.LS.ICM.OperationWindowICM;component/Resources/FlagBlue.png", UriKind.Relative);
-        Uri uriSourceY = new Uri("/Welbetor.LS.ICM.OperationWindowICM;component/Resources/FlagYellow.png", UriKind.Relative);
+        Uri uriSourceR = new Uri("/OperationWindowICM;component/Resources/FlagRed.png", UriKind.Relative);
+        Uri uriSourceG = new Uri("/OperationWindowICM;component/Resources/FlagGreen.png", UriKind.Relative);
+        Uri uriSourceB = new Uri("/OperationWindowICM;component/Resources/FlagBlue.png", UriKind.Relative);
+        Uri uriSourceY = new Uri("/OperationWindowICM;component/Resources/FlagYellow.png", UriKind.Relative);
 
         /// <summary>
         ///  インスタンスを初期化します。

@@ -21,12 +21,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
 
 
         /// <summary>
-        /// The "/Welbetor.LS.ICM.OperationWindowICM;component/..." form points at resources built into the
+        /// The "/OperationWindowICM;component/..." form points at resources built into the
         /// OperationWindowICM assembly, so the images must stay in that assembly under these paths.
         /// </summary>
-        Uri uriSourceMaintenance = new Uri("/Welbetor.LS.ICM.OperationWindowICM;component/Resources/LensMaintenance.png", UriKind.Relative);
-        Uri uriSourceOilDrop = new Uri("/Welbetor.LS.ICM.OperationWindowICM;component/Resources/LensOilDrop.png", UriKind.Relative);
-        Uri uriSourceOilWipe = new Uri("/Welbetor.LS.ICM.OperationWindowICM;component/Resources/LensOilWipe.png", UriKind.Relative);
+        Uri uriSourceMaintenance = new Uri("/OperationWindowICM;component/Resources/LensMaintenance.png", UriKind.Relative);
+        Uri uriSourceOilDrop = new Uri("/OperationWindowICM;component/Resources/LensOilDrop.png", UriKind.Relative);
+        Uri uriSourceOilWipe = new Uri("/OperationWindowICM;component/Resources/LensOilWipe.png", UriKind.Relative);
 
         /// <summary>
         /// レンズメンテナンス状態に対応した画像ファイルパスの辞書を初期化する

@@ -60,7 +60,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             // 创建 ImageSourceConverter 实例
             ImageSourceConverter converter = new ImageSourceConverter();
             // 使用 pack URI 指定资源字符串
-            imageSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconName);
+            imageSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + iconName);
             // 将 Source 属性设置为创建的 ImageSource
             this.Icon = imageSource;
 

@@ -35,7 +35,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             ImageSource iconImageSource =
                 (ImageSource)imageSourceConverter.ConvertFromString(
-                    "pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + fileName);
+                    "pack://application:,,,/OperationWindowICM;component/Resources/" + fileName);
 
             Icon = iconImageSource;
         }

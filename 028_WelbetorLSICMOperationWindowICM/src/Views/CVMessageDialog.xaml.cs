@@ -60,7 +60,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             ImageSourceConverter i
                = new ImageSourceConverter();
             var newIcon
-               = (ImageSource)i.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + IconFile);
+               = (ImageSource)i.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + IconFile);
             // ErrorMessageDialog is this window's own x:Name, so this sets the dialog's icon.
             ErrorMessageDialog.Icon = newIcon;
         }

@@ -23,7 +23,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             System.Windows.Media.ImageSourceConverter converter = new System.Windows.Media.ImageSourceConverter();
             // The name is resolved inside this assembly's Resources folder, so the file must be
             // compiled in there as a resource.
-            System.Windows.Media.ImageSource iconSource = (System.Windows.Media.ImageSource)converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconName);
+            System.Windows.Media.ImageSource iconSource = (System.Windows.Media.ImageSource)converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + iconName);
             this.Icon = iconSource;
         }
 

@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                     iconFileName = resource.FileName;
                 }
             }
-            var urlPath = "pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconFileName;
+            var urlPath = "pack://application:,,,/OperationWindowICM;component/Resources/" + iconFileName;
             var i = new ImageSourceConverter();
             ImageSource newicon = (ImageSource)i.ConvertFromString(urlPath);
             this.Icon = newicon;

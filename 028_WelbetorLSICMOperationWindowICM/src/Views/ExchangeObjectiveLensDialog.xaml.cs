@@ -43,12 +43,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 		/// </summary>
 		List<string> pathList = new List<string>
 		{
-			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOff.png",
-			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/OpenDoor.png",
-			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/ExchangeLens.png",
-			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/CloseDoor.png",
-			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOn.png",
-			@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/PFPowerOn.png",
+			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOff.png",
+			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/OpenDoor.png",
+			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/ExchangeLens.png",
+			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/CloseDoor.png",
+			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/UBPowerOn.png",
+			@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/ExchangeObjectiveLens/PFPowerOn.png",
 		};
 
 		public ExchangeObjectiveLensDialog()
@@ -67,7 +67,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
 			ImageSourceConverter conv = new ImageSourceConverter();
 
-			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
 			this.Icon = img;
 		}

@@ -40,7 +40,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             }
             var converter = new System.Windows.Media.ImageSourceConverter();
             // Resolved as a pack URI into the Resources folder of the OperationWindowICM assembly.
-            var iconPath = converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconFile);
+            var iconPath = converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + iconFile);
             System.Windows.Media.ImageSource icon = (System.Windows.Media.ImageSource)iconPath;
             this.Icon = icon;
             

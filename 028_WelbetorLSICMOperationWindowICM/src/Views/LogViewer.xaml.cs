@@ -131,7 +131,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views {
             }
 
             var converter = new ImageSourceConverter();
-            ImageSource myImageSource = (ImageSource)converter.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + filename);
+            ImageSource myImageSource = (ImageSource)converter.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/Resources/" + filename);
             this.Icon = myImageSource;
         }
         #endregion

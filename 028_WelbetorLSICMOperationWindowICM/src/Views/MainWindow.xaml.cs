@@ -53,7 +53,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             ImageSourceConverter i
                 = new ImageSourceConverter();
             var newIcon
-                = (ImageSource)i.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + icoName);
+                = (ImageSource)i.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + icoName);
             mainWindow.Icon = newIcon;
         }
 
@@ -121,7 +121,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             ImageSourceConverter i
                = new ImageSourceConverter();
             var newIcon
-               = (ImageSource)i.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + icoName);
+               = (ImageSource)i.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + icoName);
             dialog.Icon = newIcon;
 
             dialog.ShowDialog();

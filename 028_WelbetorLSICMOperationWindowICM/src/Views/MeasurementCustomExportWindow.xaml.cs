@@ -30,7 +30,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             // The file name is resolved as a resource built into the OperationWindowICM assembly
             // under Resources, not as a file on disk.
-            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
             this.Icon = img;
         }

@@ -29,7 +29,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             var converter = new ImageSourceConverter();
             // The file name is resolved inside the Resources folder of the OperationWindowICM
             // assembly, so the deployed name must exist there as a resource.
-            ImageSource iconSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + icon);
+            ImageSource iconSource = (ImageSource)converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + icon);
             Icon = iconSource;
         }
 

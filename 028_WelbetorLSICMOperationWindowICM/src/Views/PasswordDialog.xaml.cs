@@ -32,7 +32,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             var conv = new ImageSourceConverter();
 
-            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+            var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
             this.Icon = img;
         }

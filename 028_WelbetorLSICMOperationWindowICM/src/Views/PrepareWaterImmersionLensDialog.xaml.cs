@@ -38,7 +38,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
 			ImageSourceConverter conv = new ImageSourceConverter();
 
-			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
+			var img = (ImageSource)conv.ConvertFromString(@"pack://application:,,,/OperationWindowICM;component/" + $@"Resources/{@imageSourcePath}");
 
 			this.Icon = img;
 			InitializeTimer();

@@ -114,7 +114,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             }
             var converter = new ImageSourceConverter();
 
-            var img = (ImageSource)converter.ConvertFromString($"pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/{iconFileName}");
+            var img = (ImageSource)converter.ConvertFromString($"pack://application:,,,/OperationWindowICM;component/Resources/{iconFileName}");
             this.Icon = img;
         }
         /// <summary>

@@ -47,7 +47,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
 
             ImageSourceConverter converter = new ImageSourceConverter();
             //UriSchemePackに依存しない絶対パス指定が不明な為 UriSchemePackでのリソース読込を採用
-            ImageSource wpfLogoImage = (ImageSource)converter.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + imagefileName);
+            ImageSource wpfLogoImage = (ImageSource)converter.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + imagefileName);
             this.Icon = wpfLogoImage;
 
             // Reuses the position saved by an earlier instance; on the first opening nothing is

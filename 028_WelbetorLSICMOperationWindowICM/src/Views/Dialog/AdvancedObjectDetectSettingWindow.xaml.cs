@@ -38,7 +38,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
 
             ImageSourceConverter c = new ImageSourceConverter();
             // The file must be a resource of the OperationWindowICM assembly under Resources.
-            ImageSource icon = (ImageSource)c.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + iconName); // アイコン画像指定
+            ImageSource icon = (ImageSource)c.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + iconName); // アイコン画像指定
             this.advancedObjectDetectSettingWindow.Icon = icon;
         }
 

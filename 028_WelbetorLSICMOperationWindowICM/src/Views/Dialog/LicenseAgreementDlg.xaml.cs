@@ -39,7 +39,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
             ImageSourceConverter c = new ImageSourceConverter();
             // LicenseAgreementViewModel.IconName is static and must be set before construction. If
             // it is null, the concatenation gives only the folder path.
-            ImageSource icon = (ImageSource)c.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + LicenseAgreementViewModel.IconName); // アイコン画像指定
+            ImageSource icon = (ImageSource)c.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + LicenseAgreementViewModel.IconName); // アイコン画像指定
             this.licenseAgreementWindow.Icon = icon;
         }
 
@@ -106,7 +106,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
 
         public static string ProductName { set { productName = value; } get { return productName; } }
         public static string IconName { set { iconName = value; } get { return iconName; } }
-        public static string PictName { set { pictName = "pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + value; } get { return pictName; } }
+        public static string PictName { set { pictName = "pack://application:,,,/OperationWindowICM;component/Resources/" + value; } get { return pictName; } }
 
         private bool isViewMode;
         /// <summary>

@@ -29,7 +29,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
         static public string PictName
         {
             set {
-                pictName = "pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + value;
+                pictName = "pack://application:,,,/OperationWindowICM;component/Resources/" + value;
             }
             get { return pictName; }
         }

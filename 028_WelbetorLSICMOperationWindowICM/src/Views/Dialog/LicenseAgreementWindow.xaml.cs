@@ -40,7 +40,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
             var convertTool = new System.Windows.Media.ImageSourceConverter();
             // IconName is static and has to be set before this window is constructed, since the
             // URI is built here only once.
-            var iconFile = (ImageSource)convertTool.ConvertFromString("pack://application:,,,/Welbetor.LS.ICM.OperationWindowICM;component/Resources/" + LicenseAgreementViewModel.IconName);
+            var iconFile = (ImageSource)convertTool.ConvertFromString("pack://application:,,,/OperationWindowICM;component/Resources/" + LicenseAgreementViewModel.IconName);
             this.licenseAgreementWindow.Icon = iconFile;
         }
 
