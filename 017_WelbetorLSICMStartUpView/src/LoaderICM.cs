@@ -734,7 +734,7 @@ namespace Welbetor.LS.ICM.StartUpView
             MainViewModel.Current.AnalysisDataExportViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
             MainViewModel.Current.ViewerViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
             MainViewModel.Current.ViewerViewModel.ImageExportSettingViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
-            MainViewModel.Current.WellTableViewModel.IsAnalysisFeatureEnabled = currentAnalysisEnabled;
+            MainViewModel.Current.WellTableViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
             MainViewModel.Current.MeasurementListViewModel.IsAnalysisEnabled = currentAnalysisEnabled;
             MainViewModel.Current.ShowApplicationTab = currentAnalysisEnabled;
             MainViewModel.Current.ShowAnalysisTab = currentAnalysisEnabled;

@@ -144,24 +144,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             }
         }
 
-        private void ScrollViewer_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
-        {
-            scroolViewMouseDown = false;
-            Mouse.Capture(null);
-        }
-
-        private void ScrollViewer_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
-        {
-            ScrollViewer s = afterScrollViewer;
-            scroolViewMouseDown = true;
-            // Records the pointer and the offsets at the start, so each move applies the total
-            // displacement rather than an incremental one.
-            DragStartPos = Mouse.GetPosition(this);
-            DragStartScrollPos.X = s.HorizontalOffset;
-            DragStartScrollPos.Y = s.VerticalOffset;
-            Mouse.Capture(sender as ScrollViewer);
-        }
-
         /// <summary>
         /// Keeps the same image point at the viewport centre after a zoom. For example, with an old
         /// extent of 1000, an offset of 100, a viewport of 400 and a new extent of 1100, the old

@@ -93,6 +93,24 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             }
         }
 
+        private void ScrollViewer_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            scroolViewMouseDown = false;
+            Mouse.Capture( null );
+        }
+
+        private void ScrollViewer_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            ScrollViewer myScrollViewer = mainScrollViewer;
+            scroolViewMouseDown = true;
+            // The start point and start offsets are the fixed reference for the whole drag, so the
+            // pan does not build up rounding drift.
+            DragStartPos = Mouse.GetPosition( this );
+            DragStartScrollPos.X = myScrollViewer.HorizontalOffset;
+            DragStartScrollPos.Y = myScrollViewer.VerticalOffset;
+            Mouse.Capture( sender as ScrollViewer );
+        }
+
         private void scrollViewer_MouseWheel(object sender, MouseWheelEventArgs e)
         {
             if (this.SurfaceViewerViewModel.BmpSource != null)

@@ -56,8 +56,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         private bool isCheckedChart2 = false;
         private bool isCheckedChart3 = false;
 
-        private bool isAnalysisEnabled = true;
-
 		private List<IFeatureColumn> staColumnsList = new List<IFeatureColumn>();
         public IFeatureColumn selectedStaColumn;
 		private bool isOnMouseStackPanel = false;
@@ -949,15 +947,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public Boolean CheckedChart2() { return IsCheckedChart2; }
         public Boolean CheckedChart3() { return IsCheckedChart3; }
 		
-        public bool IsAnalysisEnabled
-		{
-			get { return this.isAnalysisEnabled; }
-			set 
-			{ 
-				this.isAnalysisEnabled = value;
-				RaisePropertyChanged("IsAnalysisEnabled");
-			}
-		}
         
 		public List<IFeatureColumn> StaColumnsList
 		{

@@ -1158,6 +1158,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 RaisePropertyChanged("IsAnalysisFeatureEnabled");
             }
         }
+        private bool isAnalysisEnabled = true;
+        public bool IsAnalysisEnabled
+		{
+			get { return this.isAnalysisEnabled; }
+			set 
+			{ 
+				this.isAnalysisEnabled = value;
+				RaisePropertyChanged("IsAnalysisEnabled");
+			}
+		}
 
         public bool CheckedChart2()
         {
