@@ -169,20 +169,20 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
         /// </summary>
         public System.Action<ViewerType> ViewerShow { get; set; }
         public LiveViewerViewModel SimpleViewerViewModel { get; set; }
-        public ZstackViewerViewModel ZViewerViewModel { get; set; }
+        public ZViewerViewModel ZViewerViewModel { get; set; }
         public ChannelViewerViewModel ChannelViewerViewModel { get; set; }
         public AreaViewerViewModel AreaViewerViewModel { get; set; }
-        public OperationWindowICM.Controls.ThumbnailViewerViewModel ThumbnailViewerViewModel { get; set; }
+        public ThumbnailViewerViewModel ThumbnailViewerViewModel { get; set; }
         public MapViewModel MapViewerViewModel { get; set; }
         public PropertyViewerViewModel PropertyViewerViewModel { get; set; }
 
         public ViewerPannelViewModel()
         {
             SimpleViewerViewModel = new LiveViewerViewModel();
-            ZViewerViewModel = new ZstackViewerViewModel();
+            ZViewerViewModel = new ZViewerViewModel();
             ChannelViewerViewModel = new ChannelViewerViewModel();
             AreaViewerViewModel = new AreaViewerViewModel();
-            ThumbnailViewerViewModel = new OperationWindowICM.Controls.ThumbnailViewerViewModel();
+            ThumbnailViewerViewModel = new ThumbnailViewerViewModel();
             MapViewerViewModel = new MapViewModel();
             PropertyViewerViewModel = new PropertyViewerViewModel();
         }
@@ -196,14 +196,14 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
 
     }
     /// <summary>
-    /// No members; ThumbnailViewer binds to 028's ThumbnailViewerViewModel, which the panel model holds.
+    /// No members yet; ThumbnailViewer binds to it.
     /// </summary>
     public class ThumbnailViewerViewModel
     {
 
     }
     /// <summary>
-    /// No members; the Z viewer (ZStackViewerControl) binds to 028's ZstackViewerViewModel, which the panel model holds.
+    /// No members yet; ZViewer binds to it.
     /// </summary>
     public class ZViewerViewModel
     {
