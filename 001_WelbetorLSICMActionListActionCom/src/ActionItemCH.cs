@@ -180,7 +180,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             {
                 //setting ND fillter and ExOnPower
                 Laser laser = ((Laser)targetChannel.LightSource.Target);
-                // A laser missing from BeamModel.Beams is reported as not found, and
+                // A laser missing from BeamModel.Beams is reported with the warm-up alarm, and
                 // nothing has been sent to the beam combiner yet.
                 if (!BeamModel.Beams.ContainsKey(laser.LightSourceIndex))
                 {

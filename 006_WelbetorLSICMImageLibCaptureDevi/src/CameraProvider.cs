@@ -67,6 +67,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
             }
             else
             {
+                // The first argument is the message and the second is the parameter name.
                 throw new ArgumentException("the camera already exists in the dictionary", "param");
             }
         }

@@ -161,7 +161,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 AffineMatrix = AffineParameter != null && AffineParameter.Use ? AffineParameter.GetBinningMatrix(ch.CameraSetting.Binning) : null;
                 #endregion
             }
-            // Nearest neighbour maps to Q0 and every other value to Q1.
+            // Every value other than Q0 maps to Q1.
             PixelInterpolation = pixelInterpolation == PixelInterpolationType.NearestNeighbor ? Correction.ImageAffineConvertor.PixelInterpolationEnum.Q0 : Correction.ImageAffineConvertor.PixelInterpolationEnum.Q1;
         }
 

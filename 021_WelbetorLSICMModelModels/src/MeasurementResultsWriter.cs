@@ -148,8 +148,8 @@ namespace Welbetor.LS.ICM.Model.Models
 
                 Dictionary<int, string> FlatFieldCorrectionInfo = null;
                 Dictionary<int, string> FlatFieldCorrectionTileInfo = null;
-                // Flat field images and geometry parameters are copied only in a flat-field
-                // calibration recording; otherwise both tables stay null for SaveImagingResult.
+                // Flat field images and geometry parameters are copied only when correction is on;
+                // otherwise both tables stay null for SaveImagingResult.
                 if (setting.StitchParameter.FlatFieldCorrectionMode != EFlatFieldCorrection.Normal)
                 {
                     var workDirectory = experiment.CurrentMeasurement.FlatFieldCorrector.DefaultWorkDirectory;

@@ -138,7 +138,7 @@ namespace Welbetor.LS.ICM.Model.Models
             string fileNameFullPath;
             do
             {
-                // Example: well 3, field 12, time 5, z 2, slice image, one collision, gives
+                // Example: well 3, field 12, time 5, z 2, valid default type, one collision, gives
                 // "Image_W03F012T005Z002(1).png". The zero-padded widths set only a minimum, so
                 // 1000 still prints all four digits.
                 string fileName = "Image_" +
@@ -474,7 +474,7 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// For a slice image the name gets the zero-padded index, for example "Z007". For
+        /// For a valid default type the name gets the zero-padded index, for example "Z007". For
         /// any other type it gets the enum name after "Z", and zIndex is ignored.
         /// </summary>
         private string GetZNameStr(int zIndex, ZImageType zImageType)

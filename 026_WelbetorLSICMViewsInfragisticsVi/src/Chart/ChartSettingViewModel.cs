@@ -408,9 +408,8 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             this.WindowClose = windowClose;
 
             // Bounds are loaded before the log flags so that turning log scale on can lift a
-            // loaded minimum of 0.01 or below. Each setter clamps against the other bound as it
-            // stands, so the maximum is set on both sides of the minimum: the first lets a
-            // minimum above the old maximum through, the second undoes a clamp to the old minimum.
+            // loaded minimum of 0.01 or below.
+            // The maximum goes first too, so a minimum above the old maximum is not clamped.
             this.MaxX = this.ThumbnailChartViewModel.MaxX;
             this.MaxY = this.ThumbnailChartViewModel.MaxY;
             this.MinX = this.ThumbnailChartViewModel.MinX;

@@ -265,7 +265,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                         string tableName = thumbnailChartViewModel.SelectedTableInfo.SourceName;
                         if (list.Count != 0)
                         {
-                              // In Marge mode the well ID is passed as null. Otherwise it is taken
+                              // In Well mode the well ID is passed as null. Otherwise it is taken
                               // from the first selected object, so the selection is expected to
                               // come from a single well and time point.
                               thumbnailChart.DataBaseAccessToImageViewerFromHistogram(
@@ -504,7 +504,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                   isHistogramDrag = false;
             }
             /// <summary>
-            /// In Marge mode the panel shows a single chart, so the first component is used.
+            /// In Well mode the panel shows a single chart, so the first component is used.
             /// Otherwise the component whose real row and column match the counter's well is used.
             /// </summary>
             public void Selected_ThumbnailChart_FieldCounter(FieldIndexCounter fieldIndexCounter)

@@ -1244,9 +1244,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             this.ImageAcquisition.BeginAcqireFieldImage -= this.LiveRecordingWorker.RestartMeasurement;
             this.ImageAcquisition.EndAcquireFieldImage -= this.LiveRecordingWorker.BlockingWorkForFastTimelapse;
 
-            // Every time-lapse type acquires in Live mode (the acquisition takes the frame rate
-            // from the time-lapse setting when that uses one).
-            this.ImageAcquisition.AcquisitionMode = Model.Models.R104.EAcquisitionMode.Live;
+            // Analysis type acquires in Analysis mode; every other type uses Live mode.
+            this.ImageAcquisition.AcquisitionMode = mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live ? Model.Models.R104.EAcquisitionMode.Live : Model.Models.R104.EAcquisitionMode.Live;
             this.ImageAcquisition.CanNextAcquisitionExecuteFunc = this.LiveRecordingWorker.CanNextTimeLapExecute;
             this.ImageAcquisition.ExecuteNextAcquisition = this.LiveRecordingWorker.RunNextTimeLap;
             this.ImageAcquisition.IsEnoughToAcquireed = this.LiveRecordingWorker.IsEnoughToAcquireed;

@@ -96,7 +96,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         #region event
 
         /// <summary>
-        /// Paints both indicators from the current status first, then subscribes. This way the
+        /// Paints the indicators from the current status first, then subscribes. This way the
         /// panel shows the state at once instead of waiting for the next change event.
         /// InterlockStatus and WaterImmersionLensStatus must be non-null.
         /// </summary>

@@ -179,7 +179,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 };
                 MainViewModel.Current.RunActionWithDialogMessage(action, Resources.MSG_ConnectManager_InitializingSoftware, true);
             }
-            // This pairs with the increment made when CheckAndTransit sees a NORMAL firmware
+            // This pairs with the increment made when CheckAndTransit sees a Blank firmware
             // status.
             if (this.IsEnteringResumeConnection)
             {
@@ -501,8 +501,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             switch (this.Source.FirmStatus)
             {
                 case EFirmStatus.NORMAL:
-                    // The board has restarted (the interlock timer this program sets is cleared).
-                    // The counter goes up once per NORMAL status and comes down once in
+                    // The counter goes up once per Blank status and comes down once in
                     // RunWorkerCompleted. It still goes up if MakeConnection returns because the
                     // worker is already busy.
                     System.Threading.Interlocked.Increment(ref this.EnteringResumeConnectionCount);
@@ -517,9 +516,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     //一時不通状態でEquipmentStatusを変更しない、InitializeStatus->Unknownへの変更を防ぐ
                     if (prevEquipmentStatus != EEcquipmentStatus.NotConnected)
                     {
-                        // The timer starts at the first NOT_ACCESS seen and is cleared only by
-                        // PROTECTED or NORMAL. If NOT_ACCESS is first seen at t and still seen at
-                        // t+61 s, the status becomes NotConnected.
+                        // The timer starts at the first Busy seen and is cleared only by Run or
+                        // Blank. If Busy is first seen at t and still seen at t+61 s, the status
+                        // becomes NotConnected.
                         if (!this.disconnectedTime.HasValue)
                         {
                             this.disconnectedTime = DateTime.Now;

@@ -410,9 +410,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
 
         /// <summary>
-        /// Maps the Kind attribute text (the LogKind names the log writer puts there) to a display
-        /// level. Alarm maps to Worning, not Error. An unlisted kind throws KeyNotFoundException
-        /// when looked up.
+        /// Maps the Kind attribute text to a display level. debug_error maps to Worning, not Error.
+        /// An unlisted kind throws KeyNotFoundException when looked up.
         /// </summary>
         private static readonly Dictionary<string, MessageDialogLevel> LogKindToMessageDialogLevelDic =
             new Dictionary<string, MessageDialogLevel>

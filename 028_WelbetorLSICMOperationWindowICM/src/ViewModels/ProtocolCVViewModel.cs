@@ -182,8 +182,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                                                            this.ExperimentViewModel.PlateID,
                                                                            false);
 
-                // In Manual the editor opens at once. In Measurement the flag is set instead, so the
-                // editor opens when OperationMode returns to Manual.
+                // In Standby the editor opens at once. In Ready the flag is set instead, so the
+                // editor opens when OperationMode returns to Standby.
                 if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Manual)
                 {
                     OpenSequentalProtocolEditor();
@@ -258,7 +258,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private void TargetSearchProvider_BeginSequentialMeasurementEvent(string _)
         {
-            // In Measurement the window is already closed by the OperationMode handler.
+            // In Ready the window is already closed by the OperationMode handler.
             if (this.MeasurementContextViewModel.OperationMode.Status == EOperationMode.Manual)
             {
                 CloseTargetSearchSettingWindow();

@@ -34,7 +34,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
 
         /// <summary>
-        /// Maps a view type to the ZTarget values it shows. Slice covers both AllData and CenterOne.
+        /// Maps a view type to the ZTarget values it shows. 2D covers both None and Focus.
         /// </summary>
         public static Dictionary<ZImageType, ZTargetType[]> viewZImageConvertZTargetTypeDic = new Dictionary<ZImageType, ZTargetType[]> 
         { 
@@ -43,8 +43,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {ZImageType.SUM, new ZTargetType[]{ZTargetType.Sum}}
         };
         /// <summary>
-        /// Reverse of the map above, and both must stay in sync. AllData and CenterOne both map back to
-        /// Slice.
+        /// Reverse of the map above, and both must stay in sync. None and Focus both map back to
+        /// 2D.
         /// </summary>
         public static Dictionary<ZTargetType, ZImageType> viewZTargetConvertZImageTypeDic = new Dictionary<ZTargetType, ZImageType>
         {

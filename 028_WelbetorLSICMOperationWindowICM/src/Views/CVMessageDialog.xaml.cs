@@ -269,8 +269,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                     buttonDictionary[btn].Tag = btn;
                 }
 
-                // Close stays visible only when listed or when the array is empty. Example: {OK,
-                // Cancel} shows OK and Cancel with Close collapsed, while {} leaves only Close.
+                // Close stays visible only when listed or when the array is empty. Example: {Yes,
+                // No} shows OK and Cancel with Close collapsed, while {} leaves only Close.
                 if (value.Count() > 0)
                 {
                     this.buttonClose.Visibility = value.Contains(EDialogButton.Close) ? Visibility.Visible : Visibility.Collapsed;

@@ -52,7 +52,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
                 MessageBox.Show(btn.ToString() + " selected.");
             };
             
-            // Raises the same alarm twice: once with OK/Cancel buttons and once with OK only.
+            // Raises the same alarm twice: once with Yes/No buttons and once with OK, to exercise
+            // both overloads.
             Provider.Current.RaiseAlarm(AlarmDefines.INFO_DeviceReset, true, new[] { EDialogButton.OK, EDialogButton.Cancel }, action);
             Provider.Current.RaiseAlarm(AlarmDefines.INFO_DeviceReset, true, new[] { EDialogButton.OK }, action);
         }

@@ -98,7 +98,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
                 else
                 {
                     // 処理中断（タイムアウト）
-                    Provider.Current.WriteLog(new TraceLog() { Information = "Error: " + this.Name + " timeout" });
+                    Provider.Current.WriteLog(new TraceLog() { Information = "Error: AndorApiExecutor timeout" });
                     // On timeout the worker may still be running the function and may set areOut
                     // later; the Reset at the start of the next call discards that signal.
                     return false;

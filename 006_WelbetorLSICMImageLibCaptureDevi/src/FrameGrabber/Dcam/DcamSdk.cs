@@ -33,7 +33,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             // Init.
             Executor.Invoke(() => Provider.Instance.Status == Provider.DcamStatus.Init, () => result = DcamAPI.DcamAPI_Init(ref param));
             // The device count is copied out even on failure, so it holds whatever the driver left
-            // in param. The result is stored under the zero handle, which no device has yet.
+            // in param.
             iDeviceCount = param.iDeviceCount;
             return (Results[IntPtr.Zero] = result).Success();
         }
@@ -77,7 +77,6 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 
             if (result.Failed())
             {
-                // No handle exists, so the failure is stored under the zero handle.
                 Results[IntPtr.Zero] = result;
                 return false;
             }

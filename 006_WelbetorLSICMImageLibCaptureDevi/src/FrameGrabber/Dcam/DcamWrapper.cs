@@ -573,7 +573,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
         {
             var sbuf = new StringBuilder(256);
             // The error code is the last result cached for this handle, not one freshly queried
-            // from the driver. Init and a failed open store theirs under the zero handle.
+            // from the driver. Results holds an entry for the zero handle used by Init.
             var errID = DcamSdk.DcamGetLastError(pHandle, sbuf);
             FrameWorkService.Provider.Current.WriteLog(new FrameWorkService.TraceLog
             {

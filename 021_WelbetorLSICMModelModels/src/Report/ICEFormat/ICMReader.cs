@@ -857,11 +857,11 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                 {
                     // linked object
                     linkedObjectDictionary = new Dictionary<long, YRegion>();
-                    // With links, each object of the table is keyed by its ID and mapped
+                    // With links, each object of the table is keyed by its ObjectNumber and mapped
                     // to the region its linked node points to.
                     foreach (var sib in this.GetFeatureValues(tableInfo, indices))
                     {
-                        // The ID is cast to int to match the dictionary key type.
+                        // ObjectNumber is cast to int to match the dictionary key type.
                         if (!regions.LinkTrees.TreeFromLinkOIDDic.ContainsKey((int)sib.ID))
                         {
                             continue;

@@ -156,7 +156,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.Camera
             var baseType = Nullable.GetUnderlyingType(type) ?? type;
 
 
-            // XElement writes numbers in the invariant culture, so they are read back the same way.
+            // Conversion uses the invariant culture, in which XElement writes numbers, so they
+            // read back alike in any culture.
             return System.Convert.ChangeType(value, baseType, System.Globalization.CultureInfo.InvariantCulture);
         }
 

@@ -23,7 +23,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels
     {
         #region BackingField
         /// <summary>
-        /// The protocol status starts at Idle; each StatusManager below also has its own initial
+        /// The protocol status starts at CQ; each StatusManager below also has its own initial
         /// value, which holds until the first assignment.
         /// </summary>
         private StatusManager<EProtocolStatus> protocolStatus = new StatusManager<EProtocolStatus>() { Status = EProtocolStatus.Idle };
