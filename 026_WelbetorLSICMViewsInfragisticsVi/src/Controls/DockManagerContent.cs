@@ -60,6 +60,10 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Controls
         /// <summary>
         /// property viewer of the cell sampler
         /// </summary>
-        CellCultureToolPropertyViewer
+        CellCultureToolPropertyViewer,
+        /// <summary>
+        /// analysis export, removed by the maintenance switch when analysis is off; no pane shows it yet
+        /// </summary>
+        Export
     }
 }

@@ -170,7 +170,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
 
         /// <summary>
-        /// Changes data only while a saved measurement's protocol (HDD) is shown and analysis is disabled. In
+        /// Changes data only while the protocol is OperationRunning and analysis is disabled. In
         /// that case every analysis loses its current and selected marks, and the measurement's
         /// selection is cleared. With isEnabled true this method does nothing.
         /// </summary>
@@ -226,7 +226,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 if (manager.IsVisibleViewer(DockManagerContent.Information.ToString())) { contentList.Add(DockManagerContent.Information); }
                 if (manager.IsVisibleViewer(DockManagerContent.CellCultureToolView.ToString())) { contentList.Add(DockManagerContent.CellCultureToolView); }
                 if (manager.IsVisibleViewer(DockManagerContent.CellCultureToolPropertyViewer.ToString())) { contentList.Add(DockManagerContent.CellCultureToolPropertyViewer); }
+                if (manager.IsVisibleViewer(DockManagerContent.Export.ToString())) { contentList.Add(DockManagerContent.Export); }
 
+                // Analysis 無効の場合、その項目を削除する
+                if (!isAnalysisEnabled && contentList.Contains(DockManagerContent.Export))
+                {
+                    // Export is removed only by the analysis flag; Analysis, Raw and Image are
+                    // removed only by the feature flag.
+                    contentList.Remove(DockManagerContent.Export);
+                }
                 // FeatureEnabled　無効の場合
                 if (!isFeatureEnabled)
                 {
