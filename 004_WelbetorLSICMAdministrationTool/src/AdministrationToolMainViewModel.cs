@@ -418,6 +418,9 @@ namespace Welbetor.LS.ICM.AdministrationTool
             // AF系パラメーター
             this.SaveAFParameter();
 
+            // 既定の試料容器
+            this.SaveDefaultContainers();
+
             // レーザーキャリブレーション
             this.SaveLaserCalibrationList();
 
@@ -545,6 +548,24 @@ namespace Welbetor.LS.ICM.AdministrationTool
                     newParam.Save(afPath);
 
                 }
+            }
+        }
+
+        /// <summary>
+        /// The machine type's default sample containers are written to the system container
+        /// folder where a file is missing or older (the main program counts them at its start).
+        /// </summary>
+        private void SaveDefaultContainers()
+        {
+            var containerFolder = FolderUtil.GetSystemConfigurationContainer(true);
+
+            if (this.source.CurrentMachineType == EMachineType.ICM)
+            {
+                ContainersInformation.GenDefault(containerFolder);
+            }
+            else
+            {
+                ContainersInformation.GenDefaultCV1000(containerFolder);
             }
         }
 

@@ -97,7 +97,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             this.ViewerViewModel = new ViewerViewModel();
             this.MenuCommands.ViewerViewModel = this.ViewerViewModel;
-            this.MeasurementListViewModel = new MeasurementListViewModel();
             this.WellTableViewModel = new WellTableViewModel();
             this.FieldOverViewModel = new FieldOverViewModel();
             this.MapViewModel = new MapViewModel();
@@ -283,6 +282,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             var protocolAlias = new AliasObject<ProtocolProvider>() { TargetObjectProvider = model };
             var context = model.MeasurementContextViewModel;
+
+            // Its export window reads the deploy setting's icon from the AppModel when it is made.
+            this.MeasurementListViewModel = new MeasurementListViewModel();
 
             this.MeasurementViewModel = new MeasurementViewModel(protocolAlias, context, model.EquipmentProvider);
             this.ZRangeViewModel = new ZRangeViewModel(new AliasObject<ZSetting>() { TargetObjectProvider = this.MeasurementViewModel })
