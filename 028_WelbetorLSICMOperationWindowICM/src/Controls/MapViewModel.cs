@@ -25,7 +25,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         public MapViewModel()
         {
-            RecSetViewModel = new RecSetViewModel(MapControlMode.MapView);
+            // The imaging areas read the main view model (a drawn area's channel settings, the
+            // special settings).
+            RecSetViewModel = new RecSetViewModel(MapControlMode.MapView) { MainViewModel = MainViewModel.Current };
             MapSetViewModel = new MapSetViewModel();
             CVMapViewModel = new CVMapViewModel(MapControlMode.MapView);
             RemoveAllAreaCommand = new RelayCommand(() => RecSetViewModel.DeleteAllWellAllArea());
