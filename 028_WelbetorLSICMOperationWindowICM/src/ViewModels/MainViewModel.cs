@@ -98,7 +98,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             this.ViewerViewModel = new ViewerViewModel();
             this.MenuCommands.ViewerViewModel = this.ViewerViewModel;
-            this.MeasurementListViewModel = new MeasurementListViewModel();
             this.WellTableViewModel = new WellTableViewModel();
             this.FieldOverViewModel = new FieldOverViewModel();
             this.MapViewModel = new MapViewModel();
@@ -284,6 +283,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             var protocolAlias = new AliasObject<ProtocolProvider>() { TargetObjectProvider = model };
             var context = model.MeasurementContextViewModel;
+
+            // Its export window reads the deploy setting's icon from the AppModel when it is made.
+            this.MeasurementListViewModel = new MeasurementListViewModel();
 
             this.MeasurementViewModel = new MeasurementViewModel(protocolAlias, context, model.EquipmentProvider);
             this.ZRangeViewModel = new ZRangeViewModel(new AliasObject<ZSetting>() { TargetObjectProvider = this.MeasurementViewModel })
