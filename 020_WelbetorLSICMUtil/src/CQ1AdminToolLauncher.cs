@@ -33,16 +33,11 @@ namespace Welbetor.LS.ICM.Util
         /// <param name="timeout_ms">待つ時間[ms]</param>
         /// <param name="isTimeout">時間内に終わらなかった時 true</param>
         /// <param name="option">8.3形式ファイル名の設定(/S83)。null なら変えない</param>
-        /// <param name="machineType">装置種別(/Macine ICM または CV1000)。null なら現在の設定のまま</param>
         /// <returns>ツールの終了コード(タイムアウトの時は -1)</returns>
-        public static int LaunchSilentMode(int timeout_ms, ref bool isTimeout, Setting8dot3Option? option = null, string machineType = null)
+        public static int LaunchSilentMode(int timeout_ms, ref bool isTimeout, Setting8dot3Option? option = null)
         {
             string folder = FolderUtil.GetAppStartupFolder();
             string args = "/S";
-            if (machineType != null)
-            {
-                args += " /Macine " + machineType;
-            }
             if (option.HasValue)
             {
                 args += " /S83 " + option.Value.ToString();

@@ -24,21 +24,12 @@ namespace Welbetor.LS.ICM.Model.Models
         private MeasurementResultMaker resultMaker = new MeasurementResultMaker();
 
         /// <summary>
-        /// 計測開始時につくるファイルの作成処理(記録コマンドから)。ターゲットサーチの途中の計測では、
-        /// そのターゲットサーチのプロトコルも計測フォルダに残す。
+        /// 計測開始時につくるファイルの作成処理(記録コマンドから)
         /// </summary>
         public void SaveFilesOfMeasurementStart(MeasurementContextViewModel context, Experiment experiment, Measurement measurement, EquipmentProvider equipmentProvider, SettingProvider setting, IEnvironmentController environmentController, ImageAcquisition imageAcquisition, TargetSearchProvider targetSearchProvider)
         {
             this.SaveFilesOfMeasurementStart(experiment, measurement, equipmentProvider, setting, environmentController, imageAcquisition);
-            if (context.ProtocolOperationMode.Status == EProtocolOperationMode.TargetSearch && targetSearchProvider.ProtocolProvider.Source != null)
-            {
-                string measurementFolder = Path.Combine(experiment.ExperimentFolderPath, measurement.RecordingItems.FolderName);
-                targetSearchProvider.ProtocolProvider.Source.Save(Path.Combine(measurementFolder, TargetSearch_Protocol_File_Name));
-            }
         }
-
-        /// <summary>ターゲットサーチの途中の計測で、計測フォルダに残すそのプロトコルのファイル名</summary>
-        public const string TargetSearch_Protocol_File_Name = "TargetSearchProtocol.tpr";
 
         /// <summary>
         /// 計測開始時につくるファイルの作成処理. 

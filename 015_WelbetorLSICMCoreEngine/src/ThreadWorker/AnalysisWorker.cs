@@ -65,7 +65,8 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
 
         private void DoWork(object sender, DoWorkEventArgs e)
         {
-            Thread.CurrentThread.Name = "AnalysisWorker";
+            // A pool thread keeps the name of an earlier run, and a name can be set only once.
+            if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "AnalysisWorker";
             try
             {
                 Work?.Invoke();

@@ -39,7 +39,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             return main.MeasurementViewModel.IsIdleAndConnected
                 && main.MeasurementContextViewModel.SelectedSampleContainer != null
                 && main.MeasurementViewModel.CurrentObjectiveLens != null
-                && main.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.On
+                && main.MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared
                 && main.ChannelAcquisitionSettingViewModel.IsAvailableAllChannel;
         }
 

@@ -77,7 +77,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 bool isHasFields = _totalFieldCountOfProtocol > 0;
                 if (isIdle && isSelectedObjectiveLens && isHasFields &&
                     measurementContext.EcquipmentStatus.Status == EEcquipmentStatus.Connected &&
-                    measurementContext.InterlockStatus.Status == EInterlockStatus.On &&
+                    measurementContext.InterlockStatus.Status == EInterlockStatus.Cleared &&
                     !MainViewModel.Current.MapViewModel.HasFieldSizeError && !MainViewModel.Current.TimelapsConditionViewModel.HasFPSError)
                 {
                     if (MainViewModel.Current.TimelapsConditionViewModel.Source?.SelectedIteration > 0)

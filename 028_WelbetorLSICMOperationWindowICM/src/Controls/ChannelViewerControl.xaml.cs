@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -22,8 +23,25 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             return new Size(grid.ActualWidth, grid.ActualHeight);
         }
 
+        /// <summary> Releases each channel's image and effect before the channel list is rebuilt. </summary>
         public void EffectClear()
         {
+            foreach (var item in this.channelItemControl.Items)
+            {
+                var presenter = (ContentPresenter)this.channelItemControl.ItemContainerGenerator.ContainerFromItem(item);
+                DataTemplate template = presenter?.ContentTemplate;
+                if (template == null) return;
+                try
+                {
+                    // FindName throws while the template is not yet applied (the tab not shown).
+                    if (template.FindName("image1", presenter) is Image image)
+                    {
+                        image.Source = null;
+                        image.Effect = null;
+                    }
+                }
+                catch (InvalidOperationException) { }
+            }
         }
 
         private void Grid_SizeChanged(object sender, SizeChangedEventArgs e)

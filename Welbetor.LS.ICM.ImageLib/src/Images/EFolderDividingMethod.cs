@@ -8,13 +8,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 #pragma warning disable 1591
         None,
 #pragma warning restore 1591
-        /// <summary>時点ごとに続き番号のフォルダに分ける</summary>
+        /// <summary>タイムポイントごとのフォルダに分ける</summary>
         Serial,
         /// <summary>フィールドごとのフォルダに分ける</summary>
         Separate,
         /// <summary>ウェルごとのフォルダに分ける</summary>
         WellSeparate,
-        /// <summary>記録した時刻の 1 分ごとのフォルダに分ける</summary>
-        ByTheMinute,
     }
 }

@@ -31,11 +31,22 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         }
 
         /// <summary>
-        /// 画像を置く、測定フォルダの下のフォルダ(分割しない場合は測定フォルダそのもの: 空)
+        /// 画像を置く、測定フォルダの下のフォルダ(例: Well0001、Field0002、TimePoint0003。
+        /// 分割しない場合は測定フォルダそのもの: 空)。Z、チャネル、投影の種類では分けない。
         /// </summary>
         public static string CreateCVFolderName(int wellNumber, int field, int timePoint, int z, int channel, bool isProjection, EFolderDividingMethod folderDividingMethod)
         {
-            return string.Empty;
+            switch (folderDividingMethod)
+            {
+                case EFolderDividingMethod.WellSeparate:
+                    return "Well" + wellNumber.ToString("0000");
+                case EFolderDividingMethod.Separate:
+                    return "Field" + field.ToString("0000");
+                case EFolderDividingMethod.Serial:
+                    return "TimePoint" + timePoint.ToString("0000");
+                default:
+                    return string.Empty;
+            }
         }
 
         /// <summary>

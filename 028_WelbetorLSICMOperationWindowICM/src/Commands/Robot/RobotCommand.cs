@@ -2343,7 +2343,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         {
             get
             {
-                return MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.On;
+                return MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Locked;
             }
             set
             {
