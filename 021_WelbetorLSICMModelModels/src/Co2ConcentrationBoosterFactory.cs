@@ -1,3 +1,4 @@
+using System;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 
 namespace Welbetor.LS.ICM.Model.Models
@@ -12,28 +13,36 @@ namespace Welbetor.LS.ICM.Model.Models
         public Co2ConcentrationBoostParameter Parameter { get; set; }
 
         /// <summary>
-        /// The booster; withoutBoost is true for machines that have no boost (all but the ISI).
-        /// The stage incubator's CO2_BOOST output can be read (IStageIncubator.GetDaData) but no
-        /// command of this program drives it, so no machine boosts here: the booster is off on
-        /// either path and the CO2 is set the usual way.
+        /// The booster; withoutBoost is true for machines that have no boost (all but the ISI):
+        /// that booster is not enabled, and the callers set the CO2 the usual way.
         /// </summary>
         public ICO2ConcentrationBooster CreateBooster(bool withoutBoost)
         {
-            return new Co2ConcentrationBooster { IStageIncubator = this.IStageIncubator, Parameter = this.Parameter };
+            return new Co2ConcentrationBooster(!withoutBoost) { IStageIncubator = this.IStageIncubator, Parameter = this.Parameter };
         }
 
         /// <summary>
-        /// A booster that is off: it never boosts, so it is always steady and idle.
+        /// Feeds the gas at the boost concentration until the incubator reads the target
+        /// concentration (Completed), or until the boost time limit passes (Timeout); either way the
+        /// target concentration is then set.
         /// </summary>
         private class Co2ConcentrationBooster : ICO2ConcentrationBooster
         {
-            public bool IsEnabled => false;
+            private float target_percent;
+            private DateTime startTime;
 
-            public bool IsSteady => true;
+            public Co2ConcentrationBooster(bool isEnabled)
+            {
+                this.IsEnabled = isEnabled;
+            }
 
-            public bool IsBoostRunning => false;
+            public bool IsEnabled { get; }
 
-            public EStatusOfCo2Booster Status => EStatusOfCo2Booster.Idle;
+            public bool IsSteady => !this.IsBoostRunning;
+
+            public bool IsBoostRunning => this.Status == EStatusOfCo2Booster.Running;
+
+            public EStatusOfCo2Booster Status { get; private set; } = EStatusOfCo2Booster.Init;
 
             public IStageIncubator IStageIncubator { get; set; }
 
@@ -41,15 +50,38 @@ namespace Welbetor.LS.ICM.Model.Models
 
             public void StartBoost(float concentration_percent, int gasflow_mlPerMin)
             {
+                this.target_percent = concentration_percent;
+                this.IStageIncubator.SetMFCTarget(gasflow_mlPerMin);
+                this.IStageIncubator.SetCo2Target(this.Parameter.BoostConcentration_percent);
+                this.startTime = DateTime.Now;
+                this.Status = EStatusOfCo2Booster.Running;
             }
 
             public void StopBoost()
             {
+                this.EndBoost(EStatusOfCo2Booster.Idle);
             }
 
             public EStatusOfCo2Booster UpdateStatus()
             {
+                if (this.IsBoostRunning && this.IStageIncubator.GetCurrentCo2() >= this.target_percent)
+                {
+                    this.EndBoost(EStatusOfCo2Booster.Completed);
+                }
+                else if (this.IsBoostRunning && (DateTime.Now - this.startTime).TotalMinutes > this.Parameter.BoostTimeLimit_min)
+                {
+                    this.EndBoost(EStatusOfCo2Booster.Timeout);
+                }
                 return this.Status;
+            }
+
+            private void EndBoost(EStatusOfCo2Booster status)
+            {
+                if (this.IsBoostRunning)
+                {
+                    this.IStageIncubator.SetCo2Target(this.target_percent);
+                }
+                this.Status = status;
             }
         }
     }
