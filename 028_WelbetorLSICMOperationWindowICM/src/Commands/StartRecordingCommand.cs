@@ -534,11 +534,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     switch (folderDividingMethod)
                     {
                         case EFolderDividingMethod.None:
-                        case EFolderDividingMethod.WellSeparate:
-                        case EFolderDividingMethod.Separate:
+                        case EFolderDividingMethod.ByWell:
+                        case EFolderDividingMethod.ByField:
                             result = false;
                             break;
-                        case EFolderDividingMethod.Serial:
+                        case EFolderDividingMethod.ByTimePoint:
                             //タイムポイント設定有効のためフォルダー分割無効チェック実施
                             result = true;
                             message = Resources.Global_DisableFolderDividingByTimePointUsingFastTimelapse;

@@ -1,7 +1,7 @@
 namespace Welbetor.LS.ICM.ImageLib.Images
 {
     /// <summary>
-    /// 画像保存フォルダの分割方法
+    /// 画像保存フォルダの分割方法(名前は測定結果の ImageDataInfo に書かれ、ICE 出力が読む)
     /// </summary>
     public enum EFolderDividingMethod
     {
@@ -9,10 +9,10 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         None,
 #pragma warning restore 1591
         /// <summary>タイムポイントごとのフォルダに分ける</summary>
-        Serial,
+        ByTimePoint,
         /// <summary>フィールドごとのフォルダに分ける</summary>
-        Separate,
+        ByField,
         /// <summary>ウェルごとのフォルダに分ける</summary>
-        WellSeparate,
+        ByWell,
     }
 }

@@ -38,11 +38,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         {
             switch (folderDividingMethod)
             {
-                case EFolderDividingMethod.WellSeparate:
+                case EFolderDividingMethod.ByWell:
                     return "Well" + wellNumber.ToString("0000");
-                case EFolderDividingMethod.Separate:
+                case EFolderDividingMethod.ByField:
                     return "Field" + field.ToString("0000");
-                case EFolderDividingMethod.Serial:
+                case EFolderDividingMethod.ByTimePoint:
                     return "TimePoint" + timePoint.ToString("0000");
                 default:
                     return string.Empty;
