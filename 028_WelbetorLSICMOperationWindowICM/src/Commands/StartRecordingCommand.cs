@@ -77,7 +77,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 bool isHasFields = _totalFieldCountOfProtocol > 0;
                 if (isIdle && isSelectedObjectiveLens && isHasFields &&
                     measurementContext.EcquipmentStatus.Status == EEcquipmentStatus.Connected &&
-                    measurementContext.InterlockStatus.Status == EInterlockStatus.On &&
+                    measurementContext.InterlockStatus.Status == EInterlockStatus.Cleared &&
                     !MainViewModel.Current.MapViewModel.HasFieldSizeError && !MainViewModel.Current.TimelapsConditionViewModel.HasFPSError)
                 {
                     if (MainViewModel.Current.TimelapsConditionViewModel.Source?.SelectedIteration > 0)
@@ -527,11 +527,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     switch (folderDividingMethod)
                     {
                         case EFolderDividingMethod.None:
-                        case EFolderDividingMethod.WellSeparate:
-                        case EFolderDividingMethod.Separate:
+                        case EFolderDividingMethod.ByWell:
+                        case EFolderDividingMethod.ByField:
                             result = false;
                             break;
-                        case EFolderDividingMethod.Serial:
+                        case EFolderDividingMethod.ByTimePoint:
                             //タイムポイント設定有効のためフォルダー分割無効チェック実施
                             result = true;
                             message = Resources.Global_DisableFolderDividingByTimePointUsingFastTimelapse;

@@ -1,20 +1,18 @@
 namespace Welbetor.LS.ICM.ImageLib.Images
 {
     /// <summary>
-    /// 画像保存フォルダの分割方法
+    /// 画像保存フォルダの分割方法(名前は測定結果の ImageDataInfo に書かれ、ICE 出力が読む)
     /// </summary>
     public enum EFolderDividingMethod
     {
 #pragma warning disable 1591
         None,
 #pragma warning restore 1591
-        /// <summary>時点ごとに続き番号のフォルダに分ける</summary>
-        Serial,
+        /// <summary>タイムポイントごとのフォルダに分ける</summary>
+        ByTimePoint,
         /// <summary>フィールドごとのフォルダに分ける</summary>
-        Separate,
+        ByField,
         /// <summary>ウェルごとのフォルダに分ける</summary>
-        WellSeparate,
-        /// <summary>記録した時刻の 1 分ごとのフォルダに分ける</summary>
-        ByTheMinute,
+        ByWell,
     }
 }
