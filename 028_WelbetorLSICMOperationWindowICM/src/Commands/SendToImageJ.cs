@@ -187,7 +187,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     ;
 
                 // CV1000固有
-                if (viewerViewModel.Measurement.ImagingProtocol.FolderDividingMethod == EFolderDividingMethod.ByTimePoint
+                if (viewerViewModel.Measurement.ImagingProtocol.FolderDividingMethod == EFolderDividingMethod.Serial
                     && check == true)
                 {
                     flg = false;
@@ -249,7 +249,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 }
                 else if (viewerViewModel.AreaViewerViewModel.FieldIndexes.Count() > 1)
                 {
-                    if (viewerViewModel.Measurement.ImagingProtocol.FolderDividingMethod == EFolderDividingMethod.ByField)
+                    if (viewerViewModel.Measurement.ImagingProtocol.FolderDividingMethod == EFolderDividingMethod.Separate)
                     {
                         flg = false;
                     }
@@ -275,7 +275,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 {
                     flg = false;
                 }
-                if (buttonType == ESendToIJMode.IJToMontage && viewerViewModel.Measurement.ImagingProtocol.FolderDividingMethod == EFolderDividingMethod.ByWell)
+                if (buttonType == ESendToIJMode.IJToMontage && viewerViewModel.Measurement.ImagingProtocol.FolderDividingMethod == EFolderDividingMethod.WellSeparate)
                 {
                     flg = false;
                 }

@@ -527,11 +527,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     switch (folderDividingMethod)
                     {
                         case EFolderDividingMethod.None:
-                        case EFolderDividingMethod.ByWell:
-                        case EFolderDividingMethod.ByField:
+                        case EFolderDividingMethod.WellSeparate:
+                        case EFolderDividingMethod.Separate:
                             result = false;
                             break;
-                        case EFolderDividingMethod.ByTimePoint:
+                        case EFolderDividingMethod.Serial:
                             //タイムポイント設定有効のためフォルダー分割無効チェック実施
                             result = true;
                             message = Resources.Global_DisableFolderDividingByTimePointUsingFastTimelapse;

@@ -462,7 +462,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
             imgRes.ImageFileInfo.ExistsSUM = Option.IsSUM;
             if (imgRes.ImageDataInfo.FolderDividingMethod == EFolderDividingMethod.None && Option.IsTile)
             {
-                imgRes.ImageDataInfo.FolderDividingMethod = EFolderDividingMethod.ByTimePoint;
+                imgRes.ImageDataInfo.FolderDividingMethod = EFolderDividingMethod.Serial;
             }
 
             // Each area becomes a single field, so the field range takes on the area range and the
@@ -642,7 +642,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
             // folders; CopySettingFileForTile makes the same change in the saved ImagingResult so
             // the two stay in step.
             destFolderDividingMethod = imgRes.ImageDataInfo.FolderDividingMethod == EFolderDividingMethod.None && Option.IsTile
-                ? EFolderDividingMethod.ByTimePoint
+                ? EFolderDividingMethod.Serial
                 : folderDividingMethod;
 
             // The offset of the first calibration entry is used for every channel; when it is not

@@ -249,7 +249,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     // folder.
                     func = index => ImageUtility.CreateCVFolderName(1, 1, 1, 0, 0, false, this.FolderDividingMethod);
                     break;
-                case EFolderDividingMethod.ByWell:
+                case EFolderDividingMethod.WellSeparate:
                     firstIndex = vw.W_Min;
                     lastIndex = vw.W_Max;
                     var enableWells = vw.MeasurementSetting.Protocol.Wells.Where(w => w.IsEnabled == true).ToList();
@@ -257,12 +257,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     // number of enabled wells or this throws.
                     func = index => ImageUtility.CreateCVFolderName(enableWells[index - 1].Number, 1, 1, 0, 0, false, this.FolderDividingMethod);
                     break;
-                case EFolderDividingMethod.ByField:
+                case EFolderDividingMethod.Separate:
                     firstIndex = vw.F_Min;
                     lastIndex = vw.F_Max;
                     func = index => ImageUtility.CreateCVFolderName(1, index, 1, 0, 0, false, this.FolderDividingMethod);
                     break;
-                case EFolderDividingMethod.ByTimePoint:
+                case EFolderDividingMethod.Serial:
                     firstIndex = vw.T_Min;
                     lastIndex = vw.T_Max;
                     func = index => ImageUtility.CreateCVFolderName(1, 1, index, 0, 0, false, this.FolderDividingMethod);

@@ -1,7 +1,7 @@
 namespace Welbetor.LS.ICM.ImageLib.Images
 {
     /// <summary>
-    /// 画像保存フォルダの分割方法(名前は測定結果の ImageDataInfo に書かれ、ICE 出力が読む)
+    /// 画像保存フォルダの分割方法
     /// </summary>
     public enum EFolderDividingMethod
     {
@@ -9,10 +9,10 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         None,
 #pragma warning restore 1591
         /// <summary>タイムポイントごとのフォルダに分ける</summary>
-        ByTimePoint,
+        Serial,
         /// <summary>フィールドごとのフォルダに分ける</summary>
-        ByField,
+        Separate,
         /// <summary>ウェルごとのフォルダに分ける</summary>
-        ByWell,
+        WellSeparate,
     }
 }

@@ -38,11 +38,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         {
             switch (folderDividingMethod)
             {
-                case EFolderDividingMethod.ByWell:
+                case EFolderDividingMethod.WellSeparate:
                     return "Well" + wellNumber.ToString("0000");
-                case EFolderDividingMethod.ByField:
+                case EFolderDividingMethod.Separate:
                     return "Field" + field.ToString("0000");
-                case EFolderDividingMethod.ByTimePoint:
+                case EFolderDividingMethod.Serial:
                     return "TimePoint" + timePoint.ToString("0000");
                 default:
                     return string.Empty;

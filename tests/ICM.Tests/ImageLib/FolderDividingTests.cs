@@ -22,9 +22,9 @@ namespace ICM.Tests.ImageLib
 
         [Theory]
         [InlineData(EFolderDividingMethod.None, "")]
-        [InlineData(EFolderDividingMethod.ByWell, "Well0002")]
-        [InlineData(EFolderDividingMethod.ByField, "Field0003")]
-        [InlineData(EFolderDividingMethod.ByTimePoint, "TimePoint0004")]
+        [InlineData(EFolderDividingMethod.WellSeparate, "Well0002")]
+        [InlineData(EFolderDividingMethod.Separate, "Field0003")]
+        [InlineData(EFolderDividingMethod.Serial, "TimePoint0004")]
         public void ImagesAndRegions_GoInTheFolderOfTheirDividing(EFolderDividingMethod method, string subFolder)
         {
             var items = new RecordingItems();
