@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Models.Report.ICEFormat;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 
 namespace ICM.Tests.ImageLib
@@ -37,6 +39,18 @@ namespace ICM.Tests.ImageLib
             items.SetAnalysisItems(measurement, "Analysis_1", false);
             Assert.Equal(Path.Combine(measurement, "Analysis_1", "Region", subFolder, "W0002F003T0004_Cells.rgn"), items.RegionPathCreator.CreateFilePath(2, 3, 4, "Cells"));
             items.ResetAnalysisItem();
+        }
+
+        [Fact]
+        public void TheImagingResult_NamesTheDividingAsTheICEReaderReadsIt()
+        {
+            string path = Path.Combine(this.folder, "ImagingResult.xml");
+            Directory.CreateDirectory(this.folder);
+            var result = new ImagingResult();
+            result.ImageDataInfo.FolderDividingMethod = EFolderDividingMethod.Separate;
+            result.Save(path);
+            Assert.Contains("FolderDividingMethod=\"" + ICMReader.FOLDERDIVIDING_FIELD + "\"", File.ReadAllText(path));
+            Assert.Equal(EFolderDividingMethod.Separate, ImagingResult.Load(path).ImageDataInfo.FolderDividingMethod);
         }
     }
 }

@@ -180,7 +180,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 case bool b: return XmlConvert.ToString(b);
                 case DateTime d: return XmlConvert.ToString(d, XmlDateTimeSerializationMode.RoundtripKind);
                 case DateTimeOffset o: return XmlConvert.ToString(o);
-                case IFormattable f: return value is Enum ? value.ToString() : f.ToString(null, CultureInfo.InvariantCulture);
+                case Enum e: return value.GetType().GetField(e.ToString())?.GetCustomAttribute<XmlEnumAttribute>()?.Name ?? e.ToString();
+                case IFormattable f: return f.ToString(null, CultureInfo.InvariantCulture);
                 default: return value.ToString();
             }
         }
@@ -189,7 +190,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         {
             type = Nullable.GetUnderlyingType(type) ?? type;
             if (type == typeof(string)) return text;
-            if (type.IsEnum) return Enum.Parse(type, text);
+            if (type.IsEnum) return type.GetFields().FirstOrDefault(f => f.GetCustomAttribute<XmlEnumAttribute>()?.Name == text)?.GetValue(null) ?? Enum.Parse(type, text);
             if (type == typeof(bool)) return XmlConvert.ToBoolean(text);
             if (type == typeof(DateTime)) return XmlConvert.ToDateTime(text, XmlDateTimeSerializationMode.RoundtripKind);
             if (type == typeof(DateTimeOffset)) return XmlConvert.ToDateTimeOffset(text);
