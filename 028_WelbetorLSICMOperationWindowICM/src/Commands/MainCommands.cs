@@ -2422,8 +2422,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 if (AutoInitialization && fieldMoveAcqCommand == null)
                 {
+                    // The field first moves by the slide ratio in the button's direction.
                     fieldMoveAcqCommand = new RelayCommand<object>(
-                        (direction) => { StartOneClickAcquision.Execute(direction); },
+                        (direction) => { MeasurementViewModel.GetOneArea(direction as string, (double)MeasurementPrevirewData.SlideRatio); StartOneClickAcquision.Execute(direction); },
                         (direction) => { return StartOneClickAcquision.CanExecute(direction); });
                 }
                 return fieldMoveAcqCommand;

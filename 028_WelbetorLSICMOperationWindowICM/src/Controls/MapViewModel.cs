@@ -29,6 +29,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             MapSetViewModel = new MapSetViewModel();
             CVMapViewModel = new CVMapViewModel(MapControlMode.MapView);
             RemoveAllAreaCommand = new RelayCommand(() => RecSetViewModel.DeleteAllWellAllArea());
+            ChangeMapModeCommand = new RelayCommand<MapMode>(mode => MapMode = mode);
         }
 
         public RecSetViewModel RecSetViewModel { get; private set; }
@@ -41,6 +42,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public ObservableCollection<SubItemViewModel> SubItemViewModels { get; } = new ObservableCollection<SubItemViewModel> { new SubItemViewModel() };
 
         public ICommand RemoveAllAreaCommand { get; private set; }
+
+        /// <summary> The map mode buttons: the parameter is the mode to show. </summary>
+        public ICommand ChangeMapModeCommand { get; private set; }
+
+        public Welbetor.LS.ICM.OperationWindowICM.Commands.MainCommands MainCommands => MainViewModel.Current.MainCommands;
 
         public double ScaleX { get => scaleX; set { scaleX = value; RaisePropertyChanged(nameof(ScaleX)); } }
 

@@ -310,6 +310,18 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.TimelapsConditionViewModel.MeasurementStatus = context.MeasurementStatus;
             this.ZRangeViewModel.NumberOfSlicesChanged = (slices, fromSampleSearch) => this.TimelapsConditionViewModel.UpdateEstimateIndexes();
             this.MeasurementViewModel.MeasurementSettingReloaded += this.TimelapsConditionViewModel.SourceReloaded;
+            // The channel list of the image tab follows the protocol, and is built once for the one loaded at start.
+            this.MeasurementViewModel.MeasurementSettingReloaded += this.ChannelAcquisitionSettingViewModel.measurementViewModel_MeasurementSettingReloaded;
+            this.MeasurementViewModel.MeasurementSettingReloadedCompleted += this.ChannelAcquisitionSettingViewModel.MeasurementViewModel_MeasurementSettingReloadedComplete;
+            this.MeasurementViewModel.ChannelRegisted += this.ChannelAcquisitionSettingViewModel.ChannelRegisted;
+            this.MeasurementViewModel.MeasurementStatusChanged += this.ChannelAcquisitionSettingViewModel.measurementViewModel_MeasurementStatusChanged;
+            this.ChannelAcquisitionSettingViewModel.UpdateMeasurementSetting();
+            // The field overview moves the one field on the map of the measurement window.
+            this.FieldOverViewModel.MapRestrictedModel = this.MapRestrictedModel;
+            this.FieldOverViewModel.MUISModel = this.MapUISizeModel;
+            this.FieldOverViewModel.MapViewModel = this.MapViewModel;
+            this.FieldOverViewModel.RecSetViewModel = this.MapViewModel.RecSetViewModel;
+            this.FieldOverViewModel.MeasurementViewModel = this.MeasurementViewModel;
             this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
             this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
 

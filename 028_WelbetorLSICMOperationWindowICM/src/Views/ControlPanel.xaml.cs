@@ -34,6 +34,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
  	        // inherited.
  	        this.imageTab.fieldOverView.FVMapControl.DataContext = vm.FieldOverViewModel;
             this.imageTab.WellSelecter.DataContext = vm.WellSelecterViewModel;
+            this.imageTab.channelUserControl1.DataContext = vm.ChannelAcquisitionSettingViewModel;
             // These bindings use MainViewModel.Current as their source, not the DataContext, so
             // they track the current instance whatever the DataContext holds.
             this.SetBinding(MeasurementViewModelProperty, new Binding("MeasurementViewModel") { Source = MainViewModel.Current });
