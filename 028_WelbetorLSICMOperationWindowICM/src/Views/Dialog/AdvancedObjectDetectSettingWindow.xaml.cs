@@ -74,6 +74,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
 
         public bool CloseBoxDisabled { get; set; }
 
+        /// <summary>
+        /// OK is enabled only while every setting is verified; the window then closes as accepted and the
+        /// button's command commits the edits.
+        /// </summary>
+        private void OKButton_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = true;
+        }
+
         private void regionViewControl_Mouse_LeftClick(object arg1, RegionViewModel arg2)
         {
         }
