@@ -124,7 +124,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 RecSetLayer.DataContext = viewModel.RecSetViewModel;
                 MapSetLayer.DataContext = viewModel.MapSetViewModel;
                 CVMapLayer.DataContext = viewModel.CVMapViewModel;
+                ApplyMapMode(viewModel.MapMode);
+                viewModel.PropertyChanged += (s, arg) => { if (arg.PropertyName == nameof(MapViewModel.MapMode)) ApplyMapMode(viewModel.MapMode); };
             };
+        }
+
+        /// <summary>
+        /// The map mode decides which layer takes the mouse: the map acquisition area in Map mode,
+        /// the imaging areas in RecSet mode. A layer with no background lets clicks pass.
+        /// </summary>
+        private void ApplyMapMode(MapMode mode)
+        {
+            MapSetLayer.Background = mode == MapMode.Map ? Brushes.Transparent : null;
+            RecSetLayer.mainCanvas.Background = mode == MapMode.RecSet ? Brushes.Transparent : null;
         }
 
         public MapDishLayer MapDishLayer { get; } = new MapDishLayer { MapControlMode = MapControlMode.MapView };
