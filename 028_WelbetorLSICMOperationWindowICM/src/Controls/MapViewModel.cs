@@ -29,6 +29,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             MapSetViewModel = new MapSetViewModel();
             CVMapViewModel = new CVMapViewModel(MapControlMode.MapView);
             RemoveAllAreaCommand = new RelayCommand(() => RecSetViewModel.DeleteAllWellAllArea());
+            RemoveAreaCommand = new RelayCommand(() => RecSetViewModel.DeleteArea());
             ChangeMapModeCommand = new RelayCommand<MapMode>(mode => MapMode = mode);
         }
 
@@ -42,6 +43,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public ObservableCollection<SubItemViewModel> SubItemViewModels { get; } = new ObservableCollection<SubItemViewModel> { new SubItemViewModel() };
 
         public ICommand RemoveAllAreaCommand { get; private set; }
+
+        /// <summary> Removes the current area of the current well. </summary>
+        public ICommand RemoveAreaCommand { get; private set; }
 
         /// <summary> The map mode buttons: the parameter is the mode to show. </summary>
         public ICommand ChangeMapModeCommand { get; private set; }

@@ -316,6 +316,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.MeasurementViewModel.ChannelRegisted += this.ChannelAcquisitionSettingViewModel.ChannelRegisted;
             this.MeasurementViewModel.MeasurementStatusChanged += this.ChannelAcquisitionSettingViewModel.measurementViewModel_MeasurementStatusChanged;
             this.ChannelAcquisitionSettingViewModel.UpdateMeasurementSetting();
+            // The map's imaging areas are the areas of the measurement window's protocol.
+            this.MapViewModel.RecSetViewModel.MainViewModel = this;
+            this.MapViewModel.RecSetViewModel.MeasurementContextViewModel = context;
+            this.MapViewModel.RecSetViewModel.MUISModel = this.MapUISizeModel;
+            this.MapViewModel.RecSetViewModel.MapRestrictedModel = this.MapRestrictedModel;
+            this.MapViewModel.RecSetViewModel.MeasurementViewModel = this.MeasurementViewModel;
             // The field overview moves the one field on the map of the measurement window.
             this.FieldOverViewModel.MapRestrictedModel = this.MapRestrictedModel;
             this.FieldOverViewModel.MUISModel = this.MapUISizeModel;
