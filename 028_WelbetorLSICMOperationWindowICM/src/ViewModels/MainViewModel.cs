@@ -313,6 +313,24 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.TimelapsConditionViewModel.MeasurementStatus = context.MeasurementStatus;
             this.ZRangeViewModel.NumberOfSlicesChanged = (slices, fromSampleSearch) => this.TimelapsConditionViewModel.UpdateEstimateIndexes();
             this.MeasurementViewModel.MeasurementSettingReloaded += this.TimelapsConditionViewModel.SourceReloaded;
+            // The channel list of the image tab follows the protocol, and is built once for the one loaded at start.
+            this.MeasurementViewModel.MeasurementSettingReloaded += this.ChannelAcquisitionSettingViewModel.measurementViewModel_MeasurementSettingReloaded;
+            this.MeasurementViewModel.MeasurementSettingReloadedCompleted += this.ChannelAcquisitionSettingViewModel.MeasurementViewModel_MeasurementSettingReloadedComplete;
+            this.MeasurementViewModel.ChannelRegisted += this.ChannelAcquisitionSettingViewModel.ChannelRegisted;
+            this.MeasurementViewModel.MeasurementStatusChanged += this.ChannelAcquisitionSettingViewModel.measurementViewModel_MeasurementStatusChanged;
+            this.ChannelAcquisitionSettingViewModel.UpdateMeasurementSetting();
+            // The map's imaging areas are the areas of the measurement window's protocol.
+            this.MapViewModel.RecSetViewModel.MainViewModel = this;
+            this.MapViewModel.RecSetViewModel.MeasurementContextViewModel = context;
+            this.MapViewModel.RecSetViewModel.MUISModel = this.MapUISizeModel;
+            this.MapViewModel.RecSetViewModel.MapRestrictedModel = this.MapRestrictedModel;
+            this.MapViewModel.RecSetViewModel.MeasurementViewModel = this.MeasurementViewModel;
+            // The field overview moves the one field on the map of the measurement window.
+            this.FieldOverViewModel.MapRestrictedModel = this.MapRestrictedModel;
+            this.FieldOverViewModel.MUISModel = this.MapUISizeModel;
+            this.FieldOverViewModel.MapViewModel = this.MapViewModel;
+            this.FieldOverViewModel.RecSetViewModel = this.MapViewModel.RecSetViewModel;
+            this.FieldOverViewModel.MeasurementViewModel = this.MeasurementViewModel;
             this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
             this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
 
