@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Welbetor.LS.ICM.ImageLib.Images
 {
     /// <summary>
-    /// 画像ファイルの名前(例: W0001F001T0001Z001C1.tif、投影画像は Z000 に _MIP / _SUM を付ける)
+    /// 画像ファイルの名前(例: W0001F0001T0001Z001C1.tif、ICE 出力の ICEWriter / ICMReader と同じ桁、投影画像は Z000 に _MIP / _SUM を付ける)
     /// </summary>
     public static class ImageUtility
     {
@@ -26,7 +26,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// </summary>
         public static string CreateCVFileName(int wellNumber, int field, int timePoint, int z, int channel, bool isMIP, bool isSUM)
         {
-            return "W" + wellNumber.ToString("0000") + "F" + field.ToString("000") + "T" + timePoint.ToString("0000")
+            return "W" + wellNumber.ToString("0000") + "F" + field.ToString("0000") + "T" + timePoint.ToString("0000")
                 + "Z" + z.ToString("000") + "C" + channel + (isMIP ? "_MIP" : isSUM ? "_SUM" : "") + Extension;
         }
 

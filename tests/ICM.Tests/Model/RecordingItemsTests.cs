@@ -37,7 +37,7 @@ namespace ICM.Tests.Model
             string analysis = Path.Combine(measurement, "Analyses", "Analysis_1");
             Assert.True(File.Exists(Path.Combine(analysis, RecordingItems.Feature_DB_Name)));
             Assert.Equal(Path.Combine(analysis, ReportMaker.REPORT_DIRECTORY_NAME), items.ReportFolder);
-            Assert.EndsWith(Path.Combine("Analysis_1", "Region", "W0001F001T0001_Cells.rgn"), items.RegionPathCreator.CreateFilePath(1, 1, 1, "Cells"));
+            Assert.EndsWith(Path.Combine("Analysis_1", "Region", "W0001F0001T0001_Cells.rgn"), items.RegionPathCreator.CreateFilePath(1, 1, 1, "Cells"));
 
             items.ResetAnalysisItem();
             Assert.Null(items.FeatureDataBase);
