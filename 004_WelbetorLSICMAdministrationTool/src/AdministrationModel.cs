@@ -113,7 +113,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
             {
                 MachineType = type,
                 MachineData = isICM ? MachineDataDefine.ICM : MachineDataDefine.CV1000,
-                GetDefaultConfig = isICM ? (Func<EquipmentConfiguration>)EquipmentConfiguration.GenDefaultICM : EquipmentConfiguration.GenDefaultCV1000,
+                GetDefaultConfig = isICM ? (Func<EquipmentConfiguration>)EquipmentProvider.GenDefaultEquipmentConfigurationICM : EquipmentProvider.GenDefaultEquipmentConfigurationCV1000,
                 GetDefaultSerialCommunication = isICM ? (Func<SerialCommunication>)SerialCommunication.GenDefaultICM : SerialCommunication.GenDefaultCV1000,
                 GetDefaultGasMixerParameter = GasMixerParameter.GenDefault,
                 GenDefaultLaserCalibrationList = isICM ? (Func<decimal, LaserCalibrationList>)(ratio => LaserCalibrationList.GenDefault_ICM(ratio)) : (ratio => LaserCalibrationList.GenDefault_CV1000(ratio)),

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Welbetor.LS.ICM.AdministrationTool;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
@@ -69,6 +70,29 @@ namespace ICM.Tests.Model
             Assert.StartsWith("Port1,Dummy", model.EquipmentProvider.Config.CameraPortInfos.Single().CameraParameterKey);
             Assert.Equal(1.25M, Dish.GeneralDishesBottomOffset_mm);
             Assert.Equal((0.25M, 0.05M), (FieldStageWrap.MicronParPulse, ZPositionMotorWrap.MicronParPulse));
+        }
+
+        /// <summary>
+        /// A new machine: the administration tool's silent save writes its equipment configuration
+        /// first (the save is its main view model's OK, which needs WMI for its COM port lists and
+        /// WPF for its checks at run time); the start's settings load then builds the default
+        /// measurement protocol (LoaderICM's first start) on the written camera port.
+        /// </summary>
+        [Fact]
+        public void AfterTheAdministrationToolsSilentSave_TheDefaultProtocolUsesTheWrittenCameraPort()
+        {
+            var tool = new AdministrationModel { IsSilentMode = true };
+            tool.Initialize();
+            string path = Path.Combine(FolderUtil.GetSystemSettingFolder(true), EquipmentConfiguration.File_Name);
+            tool.CurrentEquipmentInfo.Config.Save(path);
+            string port = EquipmentConfiguration.Load(path).CameraPortInfos.Single().CameraParameterKey;
+
+            var model = new AppModel();
+            model.LoadSettingFromFile();
+            ChannelList channels = model.FillDefaultMeasurementSetting().ImagingProtocol.ChannelList;
+
+            Assert.NotEmpty(channels);
+            Assert.All(channels, ch => Assert.Equal(port, ch.CameraSetting.Key));
         }
     }
 }
