@@ -2421,9 +2421,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 if (AutoInitialization && fieldMoveAcqCommand == null)
                 {
-                    // The field first moves by the slide ratio in the button's direction.
                     fieldMoveAcqCommand = new RelayCommand<object>(
-                        (direction) => { MeasurementViewModel.GetOneArea(direction as string, (double)MeasurementPrevirewData.SlideRatio); StartOneClickAcquision.Execute(direction); },
+                        (direction) => { StartOneClickAcquision.Execute(direction); },
                         (direction) => { return StartOneClickAcquision.CanExecute(direction); });
                 }
                 return fieldMoveAcqCommand;

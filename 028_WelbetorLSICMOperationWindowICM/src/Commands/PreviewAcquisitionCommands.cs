@@ -140,11 +140,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
     /// <summary>
     /// ワンクリック取込: 1 エリアを撮る。"SamePlaceColor" は有効な全チャンネルを同じ場所で撮る。
+    /// 視野移動ボタンの方向("LeftUp" ～ "SamePlace")を受けたときは、先に視野をスライド比だけその方向へ動かす。
     /// IsNoResetFeature が true の間は、特徴量の表示を消さない。
     /// </summary>
     public class StartOneClickAcquisionCommand : PreviewAcquisitionCommandBase
     {
         public const string ParamSamePlaceColor = "SamePlaceColor";
+
+        /// <summary>視野移動ボタン(FieldMoveAcqCommand)の方向</summary>
+        static readonly string[] Directions = { "LeftUp", "Up", "RightUp", "Left", "Right", "LeftDown", "Down", "RightDown", "SamePlace" };
 
         public bool IsNoResetFeature { get; set; }
 
@@ -158,6 +162,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             if (!IsNoResetFeature)
             {
                 MainViewModel.Current.FeatureTableViewModel.ResetData();
+            }
+            var direction = parameter as string;
+            if (Directions.Contains(direction) && CanExecute(parameter))
+            {
+                var main = MainViewModel.Current;
+                main.MeasurementViewModel.GetOneArea(direction, (double)main.MeasurementContextViewModel.MeasurementPrevirewData.SlideRatio);
             }
             base.Execute(parameter);
         }

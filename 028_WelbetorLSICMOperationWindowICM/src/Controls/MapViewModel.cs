@@ -25,9 +25,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         public MapViewModel()
         {
-            // The imaging areas read the main view model (a drawn area's channel settings, the
-            // special settings).
-            RecSetViewModel = new RecSetViewModel(MapControlMode.MapView) { MainViewModel = MainViewModel.Current };
+            RecSetViewModel = new RecSetViewModel(MapControlMode.MapView);
             MapSetViewModel = new MapSetViewModel();
             CVMapViewModel = new CVMapViewModel(MapControlMode.MapView);
             RemoveAllAreaCommand = new RelayCommand(() => RecSetViewModel.DeleteAllWellAllArea());
