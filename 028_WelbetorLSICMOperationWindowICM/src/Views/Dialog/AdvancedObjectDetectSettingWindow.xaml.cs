@@ -83,6 +83,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
             this.DialogResult = true;
         }
 
+        /// <summary>
+        /// A Cancel button with a command does not close the dialog by itself: the window closes as
+        /// cancelled (its close callback rolls the edits back), and the command rolls them back too.
+        /// </summary>
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = false;
+        }
+
         private void regionViewControl_Mouse_LeftClick(object arg1, RegionViewModel arg2)
         {
         }
