@@ -9,7 +9,7 @@ using Welbetor.LS.ICM.Models.ModelData.Schema;
 namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 {
     /// <summary>
-    /// The system setting window: the root folder of the measurements and the language. The
+    /// The system setting window: the root folder of the measurements, the CV8000 metadata output and the language. The
     /// window edits working copies; they are applied (and the user setting saved) only when the
     /// window closes after OK.
     /// </summary>
@@ -18,6 +18,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private readonly SettingProvider setting;
         private string cvRootfolderPathWork;
         private string selectedLanguage;
+        private bool outputCVFormatWork;
 
         public SystemSettingViewModel(SettingProvider setting)
         {
@@ -38,6 +39,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 this.cvRootfolderPathWork = value;
                 this.RaisePropertyChanged(nameof(CVRootfolderPathWork));
+            }
+        }
+
+        /// <summary>Whether a recording writes the CV8000 metadata (applied on OK).</summary>
+        public bool OutputCVFormatWork
+        {
+            get => this.outputCVFormatWork;
+            set
+            {
+                this.outputCVFormatWork = value;
+                this.RaisePropertyChanged(nameof(OutputCVFormatWork));
             }
         }
 
@@ -71,12 +83,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public void WindowLoaded()
         {
             this.CVRootfolderPathWork = this.setting.User.UserFolderInfo.RootPath;
+            this.OutputCVFormatWork = this.setting.User.CV8kMetadataParameter.IsOutput;
             this.SelectedLanguage = this.setting.UsingLanguage.Value;
             this.IsLanguageChanged = false;
         }
 
         /// <summary>
-        /// After OK, applies the working copies: the root folder is saved with the user setting,
+        /// After OK, applies the working copies: the root folder and the metadata output are saved with the user setting,
         /// and a new language switches the program's texts and raises ChangeLanguage.
         /// </summary>
         public void WindowClosing()
@@ -85,10 +98,20 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 return;
             }
+            bool userChanged = false;
             if (!string.IsNullOrEmpty(this.CVRootfolderPathWork) && this.CVRootfolderPathWork != this.setting.User.UserFolderInfo.RootPath)
             {
                 this.setting.User.UserFolderInfo.AddRootPathHistory(this.CVRootfolderPathWork);
                 this.setting.User.UserFolderInfo.RootPath = this.CVRootfolderPathWork;
+                userChanged = true;
+            }
+            if (this.OutputCVFormatWork != this.setting.User.CV8kMetadataParameter.IsOutput)
+            {
+                this.setting.User.CV8kMetadataParameter.IsOutput = this.OutputCVFormatWork;
+                userChanged = true;
+            }
+            if (userChanged)
+            {
                 this.setting.User.Save(AppModel.CurrentInstance.UserSettingPath);
             }
             if (this.SelectedLanguage != null && this.SelectedLanguage != this.setting.UsingLanguage.Value)

@@ -289,6 +289,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             this.mainDockPanel.AllImageViewer.DataContext = viewerViewModel;
             this.mainDockPanel.AllImageViewer.liveViewerControl.DataContext = viewerViewModel.LiveViewerViewModel;
             mainViewModel.ViewerViewModel.LiveViewerViewModel.MoveToSingleRegion = this.mainDockPanel.AllImageViewer.liveViewerControl.ScrollChangeToRegion;
+            // Joined before the view model is its DataContext, so the first value applies nothing (the
+            // control applies an index only once its view model is there).
+            this.mainDockPanel.AllImageViewer.zStackViewerControl.SetBinding(ZStackViewerControl.ReducedScaleIndexProperty,
+                new System.Windows.Data.Binding(nameof(Slider.Value)) { Source = this.toolPanel.ReducedSizeSlider_ZStack });
             this.mainDockPanel.AllImageViewer.zStackViewerControl.DataContext = viewerViewModel.ZstackViewerViewModel;
             this.mainDockPanel.AllImageViewer.channelViewerControl.DataContext = viewerViewModel.ChannelViewerViewModel;
             viewerViewModel.ChannelViewerViewModel.GetGridSize = this.mainDockPanel.AllImageViewer.channelViewerControl.GetGridSize;

@@ -143,11 +143,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             set;
         }
 
+        /// <summary>The step of the buffer read; the list's first choice until one is picked (0 would never advance).</summary>
         public int BiningNumber
         {
             get;
             set;
-        }
+        } = 1;
 
         private int dataProgressValue;
         public int DataProgressValue
