@@ -578,6 +578,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
 				this.LampUnitSources.Add(new RadioButtonData { Name = "Phase Contrast",Enum = ELampUnit.Phase, Command = this.LampCommand, IsBrightFieldEnabled = false, IsPhaseLampEnabled = true });
 				this.LampUnitSources.Add(new RadioButtonData { Name = "Bright Field",Enum = ELampUnit.Bright, Command = this.LampCommand, IsBrightFieldEnabled = true, IsPhaseLampEnabled = false });
 				this.LampUnitSources.Add(new RadioButtonData { Name = "Phase Contrast and Bright Field", Enum= ELampUnit.PhaseAndBright, Command = this.LampCommand, IsBrightFieldEnabled = true, IsPhaseLampEnabled = true });
+				this.RaisePropertyChanged("LampUnitSources");
 			
 			}
 			// Single always finds exactly one match, because the four options cover every

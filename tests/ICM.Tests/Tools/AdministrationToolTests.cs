@@ -74,6 +74,15 @@ namespace ICM.Tests.Tools
             Assert.False(lights.LightSources[4].IsEnable);
             Assert.Contains(lights.LightSources[4].SelectableList, l => l is Lamp);
 
+            // The equipment tab's OK waits for a valid list: one light source in two slots is
+            // not. Each chosen light source is saved under its slot's number.
+            lights.LightSources[1].SelectedItem = lights.LightSources[0].SelectedItem;
+            Assert.False(lights.IsValid);
+            lights.LightSources[1].SelectedItem = SelectableLightSourceList.NothingLightSource;
+            lights.LightSources[4].SelectedItem = lights.LightSources[4].SelectableList.First(l => l is Lamp);
+            Assert.True(lights.IsValid);
+            Assert.Equal(new[] { 1, 3, 4, 5 }, lights.GetLightSourceList().Select(l => l.LightSourceIndex));
+
             // Settings written before (a CV1000 configuration and a system setting) are read back.
             string system = FolderUtil.GetSystemSettingFolder(true);
             var config = EquipmentConfiguration.GenDefaultCV1000();
