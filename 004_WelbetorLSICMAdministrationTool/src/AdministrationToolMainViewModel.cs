@@ -552,8 +552,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
         }
 
         /// <summary>
-        /// The machine type's default sample containers are written to the system container
-        /// folder where a file is missing or older (the main program counts them at its start).
+        /// 既定のサンプル容器情報を保存する
         /// </summary>
         private void SaveDefaultContainers()
         {
