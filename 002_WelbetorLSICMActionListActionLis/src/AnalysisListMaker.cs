@@ -45,7 +45,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
             AppModel appModel = AppModel.CurrentInstance;
             Experiment experiment = appModel.Experiment;
             bool isPast = measurement != experiment.CurrentMeasurement || mode == EAnalysisMode.PastAnalyze;
-            if (isPast && measurement != experiment.SelectedPastMeasurement)
+            if (isPast && measurement != this.SelectedPastMeasurement)
             {
                 throw new InvalidOperationException("The measurement to analyse is not the current one (past analysis: not the selected past one).");
             }

@@ -13,5 +13,9 @@ namespace Welbetor.LS.ICM.Model.Models
         SingleObject,
         /// <summary>記録と同時の解析</summary>
         SimultaneousMinimumActionRule,
+        /// <summary>過去測定を解析フォルダ付きで開いている</summary>
+        AnalysisPath,
+        /// <summary>過去測定を測定フォルダだけで開いている</summary>
+        MasurementPath,
     }
 }

@@ -10,12 +10,14 @@ using System.Windows;
 using System.Windows.Input;
 
 using Welbetor.LS.ICM.FrameWorkService;
+using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Commands;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.Tasks;
 using Welbetor.LS.ICM.OperationWindowICM.Views;
 using Welbetor.LS.ICM.Util;
@@ -340,6 +342,429 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public Action<MainViewModel> SetDataContextViewerViewModel { get; set; }
 
         /// <summary>
+        /// 指定した計測フォルダをメジャメントビューアーで表示する。
+        /// </summary>
+        public void ReadMeasurementViewer()
+        {
+            // Returns quietly when the folder is missing. No error is shown and the viewer is left
+            // as it is.
+            if (!Directory.Exists(ExperimentFolderPath))
+            {
+                return;
+            }
+            // The analysis selection of the measurement being viewed is cleared first, so it does
+            // not carry over to the one being opened.
+            if (MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement != null
+                && MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement.RecordingItems != null)
+            {
+                MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement.RecordingItems.ResetAnalysisItem();
+            }
+
+            // The caller ensures SelectedItem is not null. The command's CanExecute requires it.
+            Measurement measurement = SelectedItem.Source;
+
+            // メジャメントの基準パス
+            string measurementFolderPath = System.IO.Path.Combine(ExperimentFolderPath, measurement.RecordingItems.FolderName);
+            if (!Directory.Exists(measurementFolderPath))
+            {
+                return;
+            }
+
+
+            // アナリシスの基準パス
+            string analysisFolderPath = (SelectedItem.SelectedAnalysis != null) ? SelectedItem.SelectedAnalysis.Source.Directory.FullName : null;
+
+
+            bool viewerB = false;
+            String strErr = null;
+            // Analysisの実験の表示をしようとしてみる。
+            if (analysisFolderPath != null)
+            {
+                viewerB = ReadMeasurementViewer(measurement
+                                                , measurementFolderPath
+                                                , analysisFolderPath
+                                                );
+                if (!viewerB)
+                {
+                    strErr = "Failed to open analysis.";
+                }
+            }
+
+            // うまくいかなかったらMeasurementのビューアー表示をする。
+            if(!viewerB)
+            {
+                viewerB = ReadMeasurementViewer(measurement
+                                                , measurementFolderPath
+                                                , null
+                                                );
+                if (!viewerB)
+                {
+                    strErr = "Failed to open measurement.";
+                }
+            }
+
+            // ちゃんと表示できないなら、ビューアーをダミーデータに置き換える。
+            if (!viewerB)
+            {
+                // Only when both attempts fail is the viewer reset to placeholder data.
+                MainViewModel.Current.ResetPastMeasurement();
+            }
+
+            // エラーがあるときは、エラーを表示する。
+            if (strErr != null && strErr != "")
+            {
+                MessageBox.Show(Application.Current.MainWindow,
+                                strErr, "Error",
+                                MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+        }
+
+        /// <summary>
+        /// メジャメント、アナリシスの表示をしようとしてみる。
+        /// </summary>
+        /// <param name="measurement"></param>
+        /// <param name="measurementFolderPath"></param>
+        /// <param name="analysisFolderPath"></param>
+        private bool ReadMeasurementViewer(  Measurement measurement
+                                           , String measurementFolderPath
+                                           , String analysisFolderPath)
+        {
+            bool re = true;
+
+            try
+            {
+                // The selection is set before loading, so views that read SelectedPastMeasurement
+                // during the load already see this measurement.
+                MainViewModel.Current.AnalysisListMaker.SelectedPastMeasurement = measurement;
+                MainViewModel.Current.ExperimentViewModel.Source.SelectedPastMeasurement = measurement;
+
+
+                MainPanel mainPanel = GetMainPanel();
+                MainDockPanel mainDockPanel = mainPanel.mainDockPanel;
+
+                ViewerViewModel viewerViewModel = MainViewModel.Current.ViewerViewModel;
+                ShowMeasurementResultViewerBase(ViewerMode.MeasurementResult
+                                                , measurement
+                                                , measurementFolderPath
+                                                , analysisFolderPath
+                                                , mainPanel
+                                                , mainDockPanel
+                                                , MainViewModel.Current
+                                                , viewerViewModel
+                );
+
+                SetDataContextViewerViewModel(MainViewModel.Current);
+                // Uses SelectedItem rather than the measurement parameter. Both are the same here
+                // because the caller passes SelectedItem.Source.
+                MainViewModel.Current.PropertyViewerViewModel.SetMeasurement(SelectedItem.Source);
+            }
+            catch (Exception ex)
+            {
+                string analysisPath = analysisFolderPath != null ? ", Analysis:" + analysisFolderPath : null;
+                Provider.Current.WriteLog(new HandledException()
+                {
+                    Information = "Failed to open data. Measurement:" + measurementFolderPath + analysisPath,
+                    InnerException = ex
+                });
+                re = false;
+            }
+
+            return re;
+        }
+
+        /// <summary>
+        /// MainPanel.xaml.cs に持っていた関数を、viewモデルに移動したもの。
+        /// 移動というのは、ロジック部分はそのままで、ウインドウのビジュアル描画を viewモデル（あるいはバインディングする View）でやることにして、
+        /// サイドエフェクトをなくすために、（ほとんど）すべての引数を使うようにしたもの。
+        /// バインディングできないアプリケーションの基盤部分を使っているため、
+        /// 当該基盤を使用している部分だけ、引数を指定することでサイドエフェクトを外部に出してしまっている。
+        /// </summary>
+        /// <param name="mode"></param>
+        /// <param name="measurement"></param>
+        /// <param name="measurementFolderPath"></param>
+        /// <param name="analysisFolder"></param>
+        /// <param name="mainPanel"></param>
+        /// <param name="mainDockPanel"></param>
+        /// <param name="mainViewModel"></param>
+        /// <param name="viewerViewModel"></param>
+        public void ShowMeasurementResultViewerBase(ViewerMode mode
+            , Welbetor.LS.ICM.Model.Models.Measurement measurement
+            , string measurementFolderPath
+            , String analysisFolder
+            , MainPanel mainPanel, MainDockPanel mainDockPanel
+            , MainViewModel mainViewModel, ViewerViewModel viewerViewModel)
+        {
+            // Access to the database is suppressed while the dimensions, models and current
+            // indexes are being reset. It is turned back on with a single DataBaseAccess call once
+            // everything is consistent.
+            viewerViewModel.SuppressBaseAccess = true;
+
+            MeasurementProtocol protocol;
+            ImagingResult imagingResult;
+            AnalysisResult analysisResult;
+            MeasurementContext measurementContext;
+
+            ReadMeasurementContext(measurement, measurementFolderPath, analysisFolder, out protocol, out imagingResult, out analysisResult, out measurementContext);
+
+            var measurementContextViewModel = new MeasurementContextViewModel(measurementContext);
+
+            // The plate ID is taken from the imaging result on disk, which replaces whatever the
+            // measurement held before.
+            measurement.PlateID = imagingResult.ResultInfo.PlateID;
+
+            // 解析用にプロトコルを修正（このままプロトコル変更でデータを保存してしまうと誤ったデータになるため注意）
+            MeasurementProtocol analysisProtocol = measurement.Protocol.MeasurementProtocol;
+            ProtocolProvider.CheckAndChangeAnalysisZTarget(ref analysisProtocol, measurement.MeasurementContext.OutputImageInfo);
+            ProtocolProvider.CheckAndChangeAnalysisZSeries(ref analysisProtocol, measurement.MeasurementContext.OutputImageInfo);
+
+            var imageIndex = new ImageIndex();
+
+            // Index ranges are set from the files on disk. The time range ends at the last
+            // recorded time point, which can be lower than the planned count.
+            imageIndex.SetDimensionsRange(imagingResult.ImageDataInfo.DimensionsInfo.W.Max,
+                                          measurementContext.LastTimePoint.Value,
+                                          imagingResult.ImageDataInfo.DimensionsInfo.Z.Max,
+                                          protocol.ImagingProtocol.EnabledChannels.Count,
+                                          imagingResult.ImageDataInfo.FolderDividingMethod);
+
+            // Null means there is no analysis folder, so only measurement images are read.
+            EFolderDividingMethod? analysisDividingMethod = (analysisResult == null) ? null : (EFolderDividingMethod?)imagingResult.ImageDataInfo.FolderDividingMethod;
+
+            MainViewModel.Current.ExperimentViewModel.Source.ReadRecordingItems_PastMeasurementSelected(
+                                                                        measurementFolderPath,
+                                                                        analysisFolder,
+                                                                        analysisDividingMethod,
+                                                                        imageIndex
+            );
+
+            // The Z, channel and well lookups are wired after the recording items are read, and
+            // they resolve through the measurement's imaging protocol.
+            imageIndex.GetZSlicesCountFromChannelIndexDelegate = measurement.ImagingProtocol.GetChannelsZIndexes;
+            imageIndex.GetChannelIndexMaxFromSubItemDelegate = measurement.ImagingProtocol.GetChannelIndexMaxFromSubItem;
+
+            imageIndex.GetWellNumberDelegate = measurement.ImagingProtocol.GetWellNumber;
+
+            Exception imageInfoError;
+            measurement.SetSourceImageInfoDic(imagingResult, out imageInfoError);
+
+            MainViewModel.Current.MeasurementContextViewModel.AnalysisMode.Status =
+                (analysisResult != null) ? EAnalysisMode.AnalysisPath : EAnalysisMode.MasurementPath;
+
+            var mapUISizeModel = new MapUISizeModel(measurementContext.MapViewUIMinShowSize_Pixel, measurementContext.MapViewUISize_Pixel);
+            mapUISizeModel.MeasurementContextViewModel = measurementContextViewModel;
+            mapUISizeModel.ImagingProtocolProvider = measurement.ImagingProtocol;
+
+            viewerViewModel.ResetModels();
+            viewerViewModel.ResetCursor();
+            viewerViewModel.ViewerMode = mode;
+            viewerViewModel.EnableDataBase = true;
+            viewerViewModel.EnableDataBaseZ = true;
+
+            viewerViewModel.Measurement = measurement;
+            viewerViewModel.MeasurementContextViewModel = measurementContextViewModel;
+            viewerViewModel.MapUISizeModel = mapUISizeModel;
+            // All positions are 1-based and start at the first time point, field, Z slice and
+            // area.
+            viewerViewModel.T_Current = 1;
+            viewerViewModel.F_Current = 1;
+            viewerViewModel.Z_Current = 1;
+            viewerViewModel.A_Current = 1;
+
+            if (analysisResult != null && measurement.Protocol.MeasurementProtocol.AnalysisProtocol != null)
+            {
+                ZTargetType zTarget = measurement.Protocol.MeasurementProtocol.AnalysisProtocol.AnalysisSequenceSetting.ZTarget;
+                // Throws if the analysis Z target has no entry in the conversion table.
+                viewerViewModel.ViewZImageType = ViewerViewModel.viewZTargetConvertZImageTypeDic[zTarget];
+            }
+
+            SampleContainer sampleContainer = measurementContext.SelectedSampleContainer;
+            AttachmentProvider localAtt = measurementContext.LoadedAttachment;
+
+            mainViewModel.WellAnalysisSelecterViewModel.MeasurementSetting = protocol.ImagingProtocol;
+
+            mainViewModel.WellAnalysisSelecterViewModel.Initialize(measurementContext.LoadedAttachment, measurementContext.SelectedSampleContainer, true);
+            mainViewModel.WellAnalysisSelecterViewModel.WellPlateViewModel.SetSpecialSettingPastViewer(protocol.ImagingProtocol);
+
+            mainViewModel.WellAnalysisSelecterViewModel.ListEnabledWells
+                    = viewerViewModel.MeasurementSetting.Protocol.EnabledWells;
+
+            // Viewerが開かれていた時にたくさんの数が入っているため念の為呼ぶ
+            viewerViewModel.UpdateAreasFieldsMaxOnCurrentWell();
+
+            viewerViewModel.T_Max = imagingResult.ImageDataInfo.DimensionsInfo.T.Max;
+
+            mainViewModel.WellTableViewModel.Reset();
+           mainViewModel.WellTableViewModel.Measurement = measurement;
+            mainViewModel.WellTableViewModel.InitializationWellInformation(sampleContainer, localAtt);
+
+            mainViewModel.WellTableViewModel.InitializeWellInformation_IsEnabledToIgnored();
+
+            if (!(this.IsAnalysisEnabled))
+            {
+                mainViewModel.WellTableViewModel.HideWellInformation_forNoAnalysisMode();
+            }
+            else
+            {
+                mainViewModel.WellTableViewModel.ResumeWellInformation_forNoAnalysisMode();
+            }
+            // メジャメントビューワでなおかつアナリシスモードではない時はすべて非表示にして、
+            // フィーチャー値が出てこないように見せている。
+
+            foreach (RegionAdjustItemViewModel item in viewerViewModel.RegionAdjustViewModel.RegionItems)
+            {
+                // Outside analysis mode, region visibility follows maintenance mode, which hides
+                // feature overlays for normal users. In analysis mode it is kept as it was.
+                item.IsEye = IsAnalysisEnabled ? item.IsEye : MeasurementContextViewModel.IsMaintenanceMode;
+            }
+            foreach (MeasurementListItemViewModel listViewModel
+                   in MainViewModel.Current.MeasurementListViewModel.Measurements)
+            {
+                listViewModel.IsAnalysisEnabled = this.IsAnalysisEnabled;
+            }
+            mainViewModel.FeatureTableViewModel.ResetData();
+            mainViewModel.FeatureTableViewModel.Measurement = measurement;
+            mainViewModel.AnalysisDataExportViewModel.Measurement = measurement;
+            mainViewModel.AnalysisProtocolViewModel.Measurement = measurement;
+            mainViewModel.ImageAnalysisViewModel.SetMeasurement(measurement, true);
+
+            mainViewModel.PostprocessListViewModel.Measurement = measurement;
+
+            // The well plate selector is shown only for multi-well protocols. It is never hidden
+            // here, so the state left from an earlier measurement stays.
+            if (measurement.Protocol.MeasurementProtocol.ImagingProtocol.Wells.Count() > 1)
+            {
+                viewerViewModel.WellPlateVisibility = System.Windows.Visibility.Visible;
+            }
+            // ウェルプレート
+            if (sampleContainer is IWellHandling)
+            {
+                viewerViewModel.WellRowColVisibility = System.Windows.Visibility.Visible;
+
+                // スペシャル設定の時の判定
+                // 全ウェルがとりあえず同じZスライスかどうかみてみる
+                if (protocol.ImagingProtocol.Wells.UsesSameSettingParWell)
+                {
+                    // 念の為判定
+                    bool isOn = true;
+                    List<int> sliceList = new List<int>();
+                    // Passes a 1-based position within the enabled wells, with -1 for the field.
+                    protocol.ImagingProtocol.EnabledWells.ForEach(w => sliceList.Add(protocol.ImagingProtocol.GetZStackSlicesWellFieldIndex(protocol.ImagingProtocol.EnabledWells.IndexOf(w) + 1 , -1)));
+                    foreach(int check in sliceList)
+                    {
+                        if(check != sliceList.First())
+                        {
+                            isOn = false;
+                            break;
+                        }
+                    }
+                    if(isOn)
+                    {
+                        viewerViewModel.WellPlateViewerVisibility = System.Windows.Visibility.Visible;
+                    }
+                }
+
+            }
+            viewerViewModel.W_Max = mainViewModel.WellAnalysisSelecterViewModel.ListEnabledWells.Count;
+            // Throws if no well is enabled. A measurement is expected to have at least one.
+            viewerViewModel.W_Enabled_Current = mainViewModel.WellAnalysisSelecterViewModel.ListEnabledWells.First().Number;
+            viewerViewModel.W_Current = 1;
+
+
+            // Database access is turned back on only after the well counts and current indexes are
+            // valid.
+            viewerViewModel.SuppressBaseAccess = false;
+            viewerViewModel.DataBaseAccess();
+
+
+            // The current area is the first area of the shared setting, or of the first enabled
+            // well. The sub-item lookup below depends on it.
+            if (protocol.ImagingProtocol.Wells.UsesSameSettingParWell)
+            {
+                protocol.ImagingProtocol.CurrentArea
+                    = protocol.ImagingProtocol.Wells.SameSetting.Areas.First();
+            }
+            else
+            {
+                protocol.ImagingProtocol.CurrentArea
+                    = protocol.ImagingProtocol.EnabledWells.First().Areas.First();
+            }
+            //
+            // Zスライス数決定ブロック
+            // チャンネル単位の設定 => サブ行単位で上書き設定
+            //
+            MeasurementSettingSubItem subItem = protocol.ImagingProtocol.GetCurrentSubItem();
+            // The per-sub-item setting overrides the protocol-wide one. If every channel is
+            // single-plane, the viewer shows one slice whatever the slice count says.
+            if (subItem != null)
+            {
+                if (IsAllChannelCenter1(subItem.Channels))
+                {
+                    viewerViewModel.Z_Max = 1;
+                }
+                else
+                {
+                    viewerViewModel.Z_Max = subItem.ZSetting.Slices;
+                }
+            }
+            else
+            {
+                if (IsAllChannelCenter1(protocol.ImagingProtocol.EnabledChannels))
+                {
+                    viewerViewModel.Z_Max = 1;
+                }
+                else
+                {
+                    viewerViewModel.Z_Max = protocol.ImagingProtocol.ZSetting.Slices;
+                }
+            }
+            mainViewModel.GateTableViewModel.MeasurementProtocol = measurement.Protocol.MeasurementProtocol;
+            mainViewModel.GateTableViewModel.UpdateGateTable();
+
+            mainViewModel.ThumbnailChartViewModel1.Measurement = measurement;
+            mainViewModel.ThumbnailChartViewModel1.UpdateColumnList();
+            mainViewModel.ThumbnailChartViewModel2.Measurement = measurement;
+            mainViewModel.ThumbnailChartViewModel2.UpdateColumnList();
+            mainViewModel.ThumbnailChartViewModel3.Measurement = measurement;
+            mainViewModel.ThumbnailChartViewModel3.UpdateColumnList();
+
+            mainViewModel.GateChartScatterViewModel.MeasurementProtocol = measurement.Protocol.MeasurementProtocol;
+            mainViewModel.GateChartScatterViewModel.FeatureDataBase = measurement.RecordingItems.FeatureDataBase;
+            mainViewModel.GateChartScatterViewModel.InitializeColumnList();
+
+            // 過去のマップ画像を表示
+            mainViewModel.PastMapViewerViewModel.Initialize();
+
+
+            viewerViewModel.PastMapViewerVisibility = System.Windows.Visibility.Visible;
+
+            mainDockPanel.AllMapViewer.PastMapViewer.MUISModel = mapUISizeModel;
+            mainDockPanel.AllMapViewer.PastMapViewer.ImagingProtocolProvider = measurement.ImagingProtocol;
+            // 上記と同じ所を結線する
+            mainViewModel.PastMapViewerViewModel.MeasurementSetting = measurement.ImagingProtocol.Protocol;
+
+            mainViewModel.PastMapViewerViewModel.MUISModel = mapUISizeModel;
+
+
+            var cvMapUiSizeModel = new MapUISizeModel(measurementContext.MapViewUIMinShowSize_Pixel, measurementContext.MapViewUISize_Pixel);
+            cvMapUiSizeModel.MeasurementContextViewModel = measurementContextViewModel;
+            cvMapUiSizeModel.ImagingProtocolProvider = measurement.ImagingProtocol;
+            mainViewModel.PastMapViewerViewModel.CVMapViewModel.TemporaryMUISModel = cvMapUiSizeModel;
+            
+            mainViewModel.PastMapViewerViewModel.MeasurementContextViewModel = measurementContextViewModel;
+            mainDockPanel.AllMapViewer.PastMapViewer.MeasurementContextViewModel = measurementContextViewModel;
+
+            mainViewModel.PastMapViewerViewModel.RecSetViewModel.PastMapViewerInitialize();
+            // The map is drawn for the first enabled well, before any background reading of the
+            // map file.
+            mainViewModel.PastMapViewerViewModel.MapUpdate(viewerViewModel.W_Enabled_Current);
+
+
+            // メジャメントビューワを表示した時に、検査タブにはいるか
+            MainViewModel.Current.RaiseTabVisiblePropertyChanged();
+            MainViewModel.Current.MainCommands.UpdateCommnads();
+        }
+
+        /// <summary>
         /// Rebuilds a measurement context from the files in the measurement folder and stores it on
         /// the measurement. The protocol must be read first, because protocolFolder is the base for
         /// the attachment and container paths. A null analysisFolder gives a null AnalysisResult.
@@ -400,6 +825,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             measurement.MeasurementContext = measurementContext;
         }
 
+        private bool IsAllChannelCenter1(List<Channel> channels)
+        {
+            // True for an empty list, and the caller then treats the Z max as 1.
+            return channels.All(ch =>
+            {
+                return ch.ZParameter.ZStackMode == EChannelZStackMode.Center1;
+            });
+        }
+
         ICommand selectExperimentFolderCommand;
 
         public ICommand SelectExperimentFolderCommand
@@ -449,6 +883,29 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
             }
         }
+
+        private DelegateCommand readRecordingDataCommand;
+
+        #region ReadRecordingDataCommand
+
+        public ICommand ReadRecordingDataCommand
+        {
+            get
+            {
+                if (readRecordingDataCommand == null)
+                {
+                    readRecordingDataCommand = new DelegateCommand(
+                        ReadMeasurementViewer,   // 当該コマンドを実行する場合に呼び出されるメソッド
+                        () =>   // 当該コマンドを実行可能かを判定するメソッド
+                        {
+                            return SelectedItem != null;
+                        }
+                    );
+                }
+                return readRecordingDataCommand;
+            }
+        }
+        #endregion
 
 
 

@@ -55,6 +55,9 @@ namespace ICM.Tests.Analysis
             this.measurement.RecordingItems.SetImagingItems(this.folder, "M1", EFolderDividingMethod.None);
             // The measurement list has read the measurement's analyses: none yet.
             this.measurement.Analyses = new Analyses();
+            // The measurement list's opener (MeasurementListViewModel.ReadMeasurementViewer) sets the
+            // experiment's and the analysis list maker's past measurement; Mono cannot load that view
+            // model (its GetMainPanel field is a Func of the WPF MainPanel), so the test sets them as it does.
             this.appModel.Experiment.SelectedPastMeasurement = this.measurement;
 
             Write(1, 1, (x, y) => x >= 4 && x <= 6 && y >= 4 && y <= 6 ? 1000 : 0);
@@ -86,7 +89,9 @@ namespace ICM.Tests.Analysis
         public void PastAnalysis_WritesTheSpotsTheirFeaturesLinksAndStatistics()
         {
             var progress = new List<int>();
-            var sequence = new AnalysisListMaker().MakeAnalysisSequence(EAnalysisMode.PastAnalyze, this.measurement, () => false, (done, total) => progress.Add(done * 100 / total));
+            // The maker analyses only the past measurement the opener handed it: one with none refuses.
+            Assert.Throws<InvalidOperationException>(() => new AnalysisListMaker().MakeAnalysisSequence(EAnalysisMode.PastAnalyze, this.measurement, () => false));
+            var sequence = new AnalysisListMaker { SelectedPastMeasurement = this.measurement }.MakeAnalysisSequence(EAnalysisMode.PastAnalyze, this.measurement, () => false, (done, total) => progress.Add(done * 100 / total));
             sequence.Exec();
 
             var db = this.measurement.RecordingItems.FeatureDataBase;
