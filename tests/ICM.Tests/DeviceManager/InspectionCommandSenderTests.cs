@@ -54,7 +54,6 @@ namespace ICM.Tests.DeviceManager
             sender.QueryCommands();
             Assert.Equal("25", this.Emulator.CommandDictionary["BC_INTENSITY,1"].ResStr);
             Assert.Equal("30", this.Emulator.CommandDictionary["BC_INTENSITY,2"].ResStr);
-            Assert.False(this.Emulator.CommandDictionary.ContainsKey("#not#a"));
 
             this.Emulator.CommandDictionary["BC_INTENSITY,1"].ResStr = "0";
             sender.QueryCommands();

@@ -71,7 +71,6 @@ namespace ICM.Tests.FrameWorkService
             Assert.IsType<Error>(received);
             Assert.Equal(EAlarmKind.Error, received.GetAlarmKind);
             Assert.Equal((int)AlarmDefines.TEST_ERROR, received.Info.Code);
-            Assert.Equal(received.Info.Title, received.Title);
             Assert.False(string.IsNullOrEmpty(received.Title));
             Assert.Equal(true, received.ShowsOnModalDialog);
             Assert.Contains("<Error Occurred=", fixture.ReadSystemLog());

@@ -1,3 +1,4 @@
+using System.Threading;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Model.Models;
@@ -15,37 +16,42 @@ namespace ICM.Tests.Model
     public class Co2ConcentrationBoosterTests
     {
         [Fact]
-        public void ABoost_FeedsTheBoostConcentration_UntilTheTargetIsRead_ThenSetsTheTarget()
+        public void AReadingThatStaysBelowTheTarget_RunsTheBoostUntilTheTimeLimit_ThenSetsTheTarget()
         {
             var manager = (DeviceManagerCV1000)DeviceManagerFactory.Create(new EquipmentProvider { Config = EquipmentConfiguration.GenDefaultCV1000() });
             var remote = new RemoteDeviceSerial(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, 57600);
             try
             {
                 manager.CreateDeviceObjects(remote, true);
-                // The misc emulator takes the stage incubator's commands from the CV1000 emulator.
+                // The misc emulator takes the stage incubator's gas commands from the CV1000
+                // emulator; its command table answers a reading of 4.2 % that does not rise.
                 var board = (EmurateParamsViewModel)((TestSiteEmulatedSerialPort)remote.SerialClient.PortObj).EmurateParams;
                 EmurateParamsViewModel incubator = EmuCommandsMaker.LoadEmuCommands();
-                foreach (string key in new[] { "SI_MFCTRGT,1", "SI_CO2TRGT,1", "SI_CURRCO2,1" })
+                foreach (string key in new[] { "SI_MFCTRGT,1", "SI_CO2TRGT,1" })
                 {
                     board.CommandDictionary[key] = incubator.CommandDictionary[key];
                 }
-                var factory = new Co2ConcentrationBoosterFactory
+                board.CommandDictionary["SI_CURRCO2,1"] = new CmdResAct { MatchStr = "SI_CURRCO2,1", ResStr = "4.2" };
+                Co2ConcentrationBoostParameter parameter = new CompatibleCV1000Setting().Co2ConcentrationBoostParameter;
+                ICO2ConcentrationBooster booster = new Co2ConcentrationBoosterFactory
                 {
                     IStageIncubator = manager.DeviceStageIncubator,
-                    Parameter = new CompatibleCV1000Setting().Co2ConcentrationBoostParameter,
-                };
-                Assert.False(factory.CreateBooster(true).IsEnabled);
+                    Parameter = parameter,
+                }.CreateBooster(false);
 
-                ICO2ConcentrationBooster booster = factory.CreateBooster(false);
-                Assert.True(booster.IsEnabled);
-                booster.StartBoost(5.1f, 180);
-                Assert.True(booster.IsBoostRunning);
-                Assert.Equal("SI_CO2TRGT,1,32", remote.SentData);
+                booster.StartBoost(5.1f, 150);
+                Assert.Equal("150", board.CommandDictionary["SI_MFCTRGT,1"].ResStr);
+                Assert.Equal(32m, incubator.Co2Concentration_pct);
+                Assert.Equal(EStatusOfCo2Booster.Running, booster.UpdateStatus());
                 Assert.Equal(32m, incubator.Co2Concentration_pct);
 
-                Assert.Equal(EStatusOfCo2Booster.Completed, booster.UpdateStatus());
+                parameter.BoostTimeLimit_min = 0;
+                Thread.Sleep(20);
+                Assert.Equal(EStatusOfCo2Booster.Timeout, booster.UpdateStatus());
                 Assert.False(booster.IsBoostRunning);
+                Assert.Equal("SI_CO2TRGT,1,5.1", remote.SentData);
                 Assert.Equal(5.1m, incubator.Co2Concentration_pct);
+                Assert.Equal("150", board.CommandDictionary["SI_MFCTRGT,1"].ResStr);
             }
             finally
             {

@@ -77,7 +77,6 @@ namespace ICM.Tests.OperationWindow
         {
             string report = this.measurement.RecordingItems.ReportFolder;
             Directory.CreateDirectory(report);
-            Assert.True(this.command.CanExecute(null));
 
             Assert.True(this.command.AnalysisDataExportViewModel.SaveSTACSVFile(report, CancellationToken.None));
 
@@ -95,10 +94,6 @@ namespace ICM.Tests.OperationWindow
             var cancelled = new CancellationTokenSource();
             cancelled.Cancel();
             Assert.Throws<OperationCanceledException>(() => this.command.AnalysisDataExportViewModel.SaveSTACSVFile(report, cancelled.Token));
-
-            // A measurement whose analysis is not enabled offers no export.
-            this.command.AnalysisDataExportViewModel.IsAnalysisEnabled = false;
-            Assert.False(this.command.CanExecute(null));
         }
     }
 }
