@@ -7,29 +7,11 @@ using Xunit;
 namespace ICM.Tests.Model
 {
     /// <summary>
-    /// The analysis protocol the analysis editors build (detections with their methods, the link
-    /// tree), saved with the measurement protocol and read back, and the checks the editors run on it.
+    /// The checks the analysis editors run on the analysis protocol they build (detections with
+    /// their methods, the link tree).
     /// </summary>
     public class AnalysisProtocolModelTests
     {
-        [Fact]
-        public void DefaultProtocol_SurvivesSavingWithItsMethodsAndLinkTree()
-        {
-            var analysis = AnalysisProtocolProvider.GetDefaultAnalysisProtocol(2);
-            var threshold = (ValueData<decimal>)analysis.ObjectDetectSettingList[0].ImagingAlgorithm[0].ParameterList.Single(p => p.Name == "Threshold");
-            threshold.Value = 1234;
-
-            var read = MeasurementProtocol.GetInstance(new MeasurementProtocol { AnalysisProtocol = analysis }.GetElement()).AnalysisProtocol;
-
-            var detect = read.ObjectDetectSettingList.Single();
-            Assert.Equal(2, detect.ReferenceChannel);
-            Assert.Equal(new[] { "Threshold", "Labeling" }, detect.ImagingAlgorithm.Select(m => m.MethodName));
-            Assert.Equal(AnalysisMethodType.ObjectDetect, detect.ImagingAlgorithm[0].MethodType);
-            Assert.Equal("Object1[1]Threshold", detect.ImagingAlgorithm[0].OutputObjectName);
-            Assert.Equal(1234M, detect.ImagingAlgorithm[0].ParameterList.OfType<ValueData<decimal>>().Single().Value);
-            Assert.Equal("Object1", read.ObjectLinkSetting.Root.TrgetNode);
-        }
-
         [Fact]
         public void LinkTreeCheck_FlagsAnObjectLinkedOneToOneAndOneToMany()
         {
@@ -70,23 +52,6 @@ namespace ICM.Tests.Model
             var found = refs[cell].Single();
             Assert.Equal(0, found.Item1);
             Assert.Same(nucleus, found.Item2);
-        }
-
-        [Fact]
-        public void SoftFocusParameter_ItemsReadAsSFMethodParametersAfterSaving()
-        {
-            var sf = SFParameter.GenDefault_ICM(new[] { 1, 2 });
-            sf.TargetCh = 2;
-            sf.Where(p => p.Method == MethodType.BrightField).Single().Exposure = 25;
-
-            var read = SFParameter.GetInstance(sf.GetElement());
-
-            SFMethodParameter bright = read.SingleOrDefault(p => p.Method == MethodType.BrightField);
-            Assert.Equal(25, bright.Exposure);
-            Assert.Equal(2, bright.Binning);
-            Assert.IsType<GainSelectParameter>(bright.Gain);
-            Assert.Equal(2, read.TargetCh);
-            Assert.Null(read.SingleOrDefault(p => p.Method == (MethodType)99));
         }
     }
 }

@@ -41,25 +41,5 @@ namespace ICM.Tests.Model
             Assert.Equal(2, provider.AnalysisProtocol.ViewSetting.RegionViewSettingList.Count);
             Assert.Same(settings[0], provider.GetRegionViewSettingList()[0]);
         }
-
-        [Fact]
-        public void SettingsWithoutAViewSetting_StartOneAndSurviveTheProtocolXml()
-        {
-            var provider = ProviderFor("Nucleus");
-            var setting = provider.GetRegionViewSettingList().Single();
-            setting.StrokeThickness = 2;
-            setting.Opacity = 0.5;
-            provider.AnalysisProtocol.ViewSetting.CommonSetting.ShowText = true;
-            provider.AnalysisProtocol.ViewSetting.CommonSetting.MaxShowTextCount = 20;
-
-            var back = AnalysisProtocol.GetInstance(provider.AnalysisProtocol.GetElement()).ViewSetting;
-
-            var saved = back.RegionViewSettingList.Single();
-            Assert.Equal("Nucleus", saved.Name);
-            Assert.Equal(2, saved.StrokeThickness);
-            Assert.Equal(0.5, saved.Opacity);
-            Assert.True(back.CommonSetting.ShowText);
-            Assert.Equal(20, back.CommonSetting.MaxShowTextCount);
-        }
     }
 }

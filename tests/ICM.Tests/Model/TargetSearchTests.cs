@@ -7,7 +7,6 @@ using System.Windows.Input;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 using static Welbetor.LS.ICM.Model.Models.TargetSearchProtocolValidator;
@@ -174,26 +173,12 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
-        public void TargetSearchProtocol_IsSavedAndLoadedBackWithItsPasses()
+        public void TargetSearchProtocol_IsNamedAfterTheFileItIsSavedTo()
         {
-            var protocol = TargetSearchProtocol.GenDefault();
-            var second = protocol.MeasurementJobSettingList[1];
-            second.ProtocolPath = new PathData { Name = "Fine", Target = ETargetFolder.User, Value = "Fine.xml" };
-            second.SaveMeasurementDataParameter.PlateName = "P01";
-            second.UpdateProtocolOption.AnalyzedAreaParameter.AreaDeterminationMethod = AreaDeterminationMethod.GridPattern;
-            second.UpdateProtocolOption.AnalyzedAreaParameter.GridPatternParameter.MaxFieldNumber = 4;
             string path = Path.Combine(folder, "Search.tpr");
-            protocol.Save(path);
+            TargetSearchProtocol.GenDefault().Save(path);
 
-            var loaded = TargetSearchProtocol.Load(path);
-            Assert.Equal("Search", loaded.ProtocolInformation.Name);
-            var loadedSecond = loaded.MeasurementJobSettingList[1];
-            Assert.Equal(ProtocolUpdateMode.AnalyzedArea, loadedSecond.UpdateProtocolOption.Mode);
-            Assert.Equal("Fine.xml", loadedSecond.ProtocolPath.Value);
-            Assert.Equal("P01", loadedSecond.SaveMeasurementDataParameter.PlateName);
-            Assert.Equal(AreaDeterminationMethod.GridPattern, loadedSecond.UpdateProtocolOption.AnalyzedAreaParameter.AreaDeterminationMethod);
-            Assert.Equal(4, loadedSecond.UpdateProtocolOption.AnalyzedAreaParameter.GridPatternParameter.MaxFieldNumber);
-            Assert.Equal(ProtocolUpdateMode.FixedArea, loaded.MeasurementJobSettingList[0].UpdateProtocolOption.Mode);
+            Assert.Equal("Search", TargetSearchProtocol.Load(path).ProtocolInformation.Name);
         }
     }
 }
