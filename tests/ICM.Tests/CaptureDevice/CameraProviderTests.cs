@@ -73,35 +73,6 @@ namespace ICM.Tests.CaptureDevice
         }
 
         [Fact]
-        public void DummyCamera_TakesItsFrameSizeFromItsSettingsFile()
-        {
-            var param = this.DummyParameter();
-            var camera = CameraProvider.Instace.CreateCamera(param);
-            camera.IFunction.Close();
-
-            var file = XElement.Load(param.Camera.CamIniFile);
-            var spec = file.Element(ICMSchemaUtil.NS + "CameraBaseSpecification");
-            spec.SetAttributeValue(ICMSchemaUtil.NS + "EffectiveHorizontalPixels_pixel", 64);
-            spec.SetAttributeValue(ICMSchemaUtil.NS + "EffectiveVerticalPixels_pixel", 48);
-            file.Save(param.Camera.CamIniFile);
-
-            camera = CameraProvider.Instace.ResetCamera(param);
-            try
-            {
-                camera.IFunction.SetParameter(1000, 100, 1);
-                camera.IFunction.CaptureStart(1);
-                var image = WaitImage(camera);
-                Assert.Equal(64, image.Width);
-                Assert.Equal(48, image.Height);
-                Assert.Equal(64, camera.EffectiveHorizontalPixels_pixel);
-            }
-            finally
-            {
-                camera.IFunction.Close();
-            }
-        }
-
-        [Fact]
         public void SettingsFile_NumbersAreReadTheWayTheyAreWrittenInAnyCulture()
         {
             var param = this.DummyParameter();

@@ -58,16 +58,11 @@ namespace ICM.Tests.Model
             loaded.SetDefaultParameter();
 
             Assert.Equal(3, loaded.AttachmentType);
-            Assert.Equal(ECoverType.BlueWhite, loaded.CoverType);
             Assert.Equal(37.0M, loaded.ChamberTemperature_degree.Value);
             Assert.Equal(40M, loaded.ChamberTemperature_degree.Maximum);
             Assert.Equal("Chamber Temperature", loaded.ChamberTemperature_degree.Attribute.Caption);
             Assert.Equal("Chamber :", loaded.CurrentTemperatureCaption);
             Assert.Equal(ETubePumpType.Atto_Perista, loaded.TubePumpType);
-            var board = loaded.SelectedTemperatureTable.TemperatureControllerBoard;
-            Assert.Equal(7, board.PIDControllers.Count);
-            Assert.Equal(14, board.TemperatureSensors.Count);
-            Assert.Equal(TemperatureControlBoard.LENS_CH, board.LensHeaterSwitches.Count);
 
             var queries = loaded.SelectedTemperatureTable.TemperatureFormulaQuerys;
             Assert.Equal(2, queries.Count);

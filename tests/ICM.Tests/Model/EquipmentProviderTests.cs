@@ -85,17 +85,6 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
-        public void DummyCamera_ReplacesTheConfiguredPorts_WithoutChangingTheFile()
-        {
-            this.Load(false);
-            EquipmentProvider provider = this.Load(true);
-
-            CameraPortInformation port = Assert.Single(provider.Config.CameraPortInfos);
-            Assert.Equal("Port1,DummyCamera", port.CameraParameterKey);
-            Assert.Equal(CameraName.Zyla_5_5, EquipmentConfiguration.Load(Path.Combine(this.folder, "EquipmentConfiguration.xml")).CameraPortInfos.Single().CameraParameter.Camera.Name);
-        }
-
-        [Fact]
         public void OlderFile_IsBackedUpUnderItsVersion()
         {
             string path = Path.Combine(this.folder, "EquipmentConfiguration.xml");

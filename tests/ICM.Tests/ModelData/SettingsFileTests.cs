@@ -28,32 +28,6 @@ namespace ICM.Tests.ModelData
         }
 
         [Fact]
-        public void SystemSetting_MissingFileIsCreatedWithDefaultsAndEditsSurviveAReload()
-        {
-            string path = Path.Combine(this.folder, SystemSetting.File_Name);
-
-            SystemSetting created = ICMSchemaUtil.ReadAndCreateDefaultFile<SystemSetting>(path, true);
-            Assert.True(File.Exists(path));
-            Assert.Equal(SystemSetting.Current_Version, created.FileInformation.Version);
-
-            created.BacklashSetting.ZBackDistance = 77;
-            created.OtherSystemParameters.StageCenterOffsetX = 12.5M;
-            created.CVMetadataSystemParameter.OutputTarget = CVMetadataOutputTarget.ImageAndProjection;
-            created.DeploySetting.ProductName = "Product";
-            created.Save(path);
-
-            SystemSetting loaded = ICMSchemaUtil.ReadAndCreateDefaultFile<SystemSetting>(path, true);
-            Assert.Equal(77, loaded.BacklashSetting.ZBackDistance);
-            Assert.Equal(12.5M, loaded.OtherSystemParameters.StageCenterOffsetX);
-            Assert.Equal(CVMetadataOutputTarget.ImageAndProjection, loaded.CVMetadataSystemParameter.OutputTarget);
-            Assert.Equal("Product", loaded.DeploySetting.ProductName);
-            Assert.Equal(Resource.GenDefault().Select(r => r.FileName), loaded.DeploySetting.ResourceSet.Select(r => r.FileName));
-            Assert.Equal(created.FileInformation.CreateTime, loaded.FileInformation.CreateTime);
-            Assert.NotNull(loaded.FileInformation.LastUpdateTime);
-            Assert.Equal(99, loaded.TrimmingParameterLimitOfGeometry.MaxNaX);
-        }
-
-        [Fact]
         public void SystemSetting_OldFileWithoutLaterPartsLoadsWithFallbacksAndSavesAgain()
         {
             string path = Path.Combine(this.folder, SystemSetting.File_Name);

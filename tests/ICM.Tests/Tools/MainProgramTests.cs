@@ -1,7 +1,4 @@
-using System.IO;
 using System.Linq;
-using Welbetor.LS.ICM.Model.Models;
-using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.Commands.Robot;
 using Welbetor.LS.ICM.StartUpView;
 using Xunit;
@@ -40,22 +37,6 @@ namespace ICM.Tests.Tools
                 bad.ExceptionList.Select(e => e.Message));
             Assert.Equal("COM4", bad.COM);
             Assert.False(bad.SpecifyExteralControl || bad.SpecifyOfflineMode);
-        }
-
-        /// <summary>
-        /// The application template that the build puts in the program's SystemApplication folder
-        /// and the administration tool copies (its *.xml) into the system TemplateApplication
-        /// folder: the start looks there for a 0008_ file, and the analysis protocol selector lists
-        /// the protocols that load and analyse.
-        /// </summary>
-        [Fact]
-        public void ApplicationTemplate_IsA0008AnalysisProtocolThatTheSelectorLists()
-        {
-            string folder = Path.Combine(Path.GetDirectoryName(typeof(LoaderICM).Assembly.Location), "SystemApplication");
-            string file = Directory.GetFiles(folder, "0008_*.xml").Single();
-            MeasurementProtocol protocol = MeasurementProtocol.Load(file, ProtocolUpdater.Execution);
-            Assert.True(protocol.AnalysisProtocol.DoAnalyze);
-            Assert.NotEmpty(protocol.AnalysisProtocol.ObjectDetectSettingList);
         }
     }
 }

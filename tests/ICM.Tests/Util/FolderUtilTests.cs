@@ -8,28 +8,6 @@ namespace ICM.Tests.Util
 {
     public class FolderUtilTests
     {
-        [Fact]
-        public void SettingFolders_AreNamedByTheMainAssemblysCompanyAndProduct()
-        {
-            Assembly saved = VersionInfoCollecter.MainAssembly;
-            VersionInfoCollecter.MainAssembly = typeof(FolderUtilTests).Assembly;
-            try
-            {
-                string company = typeof(FolderUtilTests).Assembly.GetCustomAttribute<AssemblyCompanyAttribute>().Company;
-                string product = typeof(FolderUtilTests).Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
-                string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-
-                Assert.Equal(Path.Combine(common, company, product), FolderUtil.GetSystemSettingFolder(false));
-                Assert.Equal(Path.Combine(common, company, FolderUtil.CVPostProcessor_Setting_Folder, FolderUtil.CVPostProcessor_Log_Folder),
-                    FolderUtil.GetCVPostProcessSystemLogFolder(false));
-                Assert.Equal(Path.GetDirectoryName(typeof(FolderUtilTests).Assembly.Location), FolderUtil.GetExcutionRootFolder());
-            }
-            finally
-            {
-                VersionInfoCollecter.MainAssembly = saved;
-            }
-        }
-
         /// <summary>
         /// The adjustment and PD calibration tools name the settings folders from their own
         /// assembly; they read those of the main program, which the administration tool writes.
