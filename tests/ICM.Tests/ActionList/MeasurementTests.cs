@@ -25,8 +25,10 @@ using Xunit;
 namespace ICM.Tests.ActionList
 {
     /// <summary>
-    /// One recording as the program runs it: the models, the device set on the emulated controller
-    /// board and the dummy camera joined as the loader joins them, the protocol's action list made
+    /// One recording as the program runs it: the models, loaded and joined as the start loads them
+    /// (AppModel.LoadSettingFromFile, from the settings folders named after this test assembly, as
+    /// AppModelSettingsTests does), the device set on the emulated controller board and the dummy
+    /// camera joined as the loader joins them, the protocol's action list made
     /// by ActionListMaker (one well, one area of two fields, two channels, a Z stack of three) and
     /// executed, the images handed through ImageAcquisition to the image writer, then read back
     /// from the measurement folder through the image store.
@@ -35,6 +37,7 @@ namespace ICM.Tests.ActionList
     public class MeasurementTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+        private readonly Assembly savedMainAssembly = VersionInfoCollecter.MainAssembly;
         private readonly AppModel appModel;
         private readonly ConnectionManager connection;
         private readonly ImageAcquisition acquisition;
@@ -43,15 +46,12 @@ namespace ICM.Tests.ActionList
         public MeasurementTests(ProviderFixture fixture)
         {
             Directory.CreateDirectory(this.folder);
-            this.appModel = new AppModel
-            {
-                SettingProvider = new SettingProvider { System = SystemSetting.GenDefault(), User = UserSetting.GenDefault() },
-                EquipmentProvider = this.LoadEquipment(),
-            };
+            VersionInfoCollecter.MainAssembly = typeof(MeasurementTests).Assembly;
+            Directory.Delete(FolderUtil.GetSystemSettingFolder(true), true);
+            Directory.Delete(FolderUtil.GetUserSettingFolder(), true);
+            this.appModel = new AppModel();
+            this.LoadEquipment();
             var config = this.appModel.EquipmentProvider.Config;
-            FieldStageWrap.MicronParPulse = config.MotorsSpecification.XYStageResolution;
-            ZPositionMotorWrap.MicronParPulse = config.MotorsSpecification.ZMotorResolution;
-            ChannelCamportInfoWrap.EquipmentConfiguration = config;
 
             this.appModel.CreateDefaultExperiment(this.folder);
             MeasurementProtocol protocol = this.Protocol();
@@ -83,17 +83,21 @@ namespace ICM.Tests.ActionList
             this.connection.DisconnectOtherDevices();
             this.connection.PortClose();
             CameraAssignManager.Current.CloseAllCamera();
+            VersionInfoCollecter.MainAssembly = this.savedMainAssembly;
             Directory.Delete(this.folder, true);
         }
 
-        /// <summary>The equipment of the first start, two lasers with their filters, no AF unit, the dummy camera at 64 x 48.</summary>
-        private EquipmentProvider LoadEquipment()
+        /// <summary>
+        /// The settings and equipment of the first start with the user's dummy camera on, as the start
+        /// loads and joins them: two lasers with their filters, no AF unit, the dummy camera at 64 x 48.
+        /// </summary>
+        private void LoadEquipment()
         {
-            var provider = new EquipmentProvider();
-            Func<string, string> sub = name => Directory.CreateDirectory(Path.Combine(this.folder, name)).FullName;
-            provider.LoadEquipmentFiles(Path.Combine(this.folder, "EquipmentConfiguration.xml"), sub("Attachment"), sub("Container"), sub("UserContainer"),
-                Path.Combine(this.folder, "ObjectiveLensCalibrationList.xml"), Path.Combine(this.folder, "AutoFocusParameterList.xml"),
-                Path.Combine(this.folder, "LaserCalibrationList.xml"), true, ZPositions.GenDefault());
+            UserSetting user = UserSetting.GenDefault();
+            user.DebugParameter.UseDummyCamera = true;
+            user.Save(this.appModel.UserSettingPath);
+            this.appModel.LoadSettingFromFile();
+            EquipmentProvider provider = this.appModel.EquipmentProvider;
             provider.Config.OptionUnitsICM.IsAutoFocusUnit = false;
             provider.Config.EmissionFilters.Add(EmissionFilter.GenDefault_BP525_50());
 
@@ -105,7 +109,6 @@ namespace ICM.Tests.ActionList
             spec.SetAttributeValue(ICMSchemaUtil.NS + "EffectiveVerticalPixels_pixel", 48);
             file.Save(camera.Camera.CamIniFile);
             provider.Config.CameraPortInfos[0].CameraParameter = camera;
-            return provider;
         }
 
         /// <summary>Well 1, one area of two fields, the first two channels over a Z stack of three slices 2 um apart.</summary>

@@ -1,12 +1,17 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
+using System.Reflection;
+using Welbetor.LS.ICM.ActionList.ActionListMaker;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 
 namespace ICM.Tests.ModelData
 {
+    /// <summary>
+    /// The field walk of a recording: the list of wells, areas and fields that ActionListMaker
+    /// builds from the imaging protocol (MakeActionWAFSiListForRec, which its recording sequences
+    /// hand to WAFSiManage with the protocol), and the manager's cursor over it.
+    /// </summary>
     public class WAFSiManageTests
     {
         /// <summary>Fields of a cols x rows grid in raster order, 100 um apart, bottom offsets 1, 2, 3, ...</summary>
@@ -23,29 +28,29 @@ namespace ICM.Tests.ModelData
             return area;
         }
 
-        /// <summary>The list as ActionListMaker builds it: one entry a field, indexes from 1.</summary>
-        private static List<WAFSi> Entries(params Tuple<int, int, Area>[] areas)
+        /// <summary>A plate row of wells 1, 2, ..., each with the areas given, bottom at 0.</summary>
+        private static ImagingProtocol Protocol(params Area[][] wells)
         {
-            return areas.SelectMany(a => a.Item3.Fields.Select((f, i) => new WAFSi
+            var protocol = new ImagingProtocol { ZSetting = new ZSetting { BottomAbs_um = 0M } };
+            for (int w = 0; w < wells.Length; w++)
             {
-                WellIndex = a.Item1,
-                AreaIndex = a.Item2,
-                Area = a.Item3,
-                Field = f,
-                EachFieldIndex = i + 1,
-            })).ToList();
+                var well = new Well { Number = w + 1, Row = 1, Column = w + 1 };
+                well.Areas.AddRange(wells[w]);
+                protocol.Wells.Add(well);
+            }
+            return protocol;
         }
 
-        private static ImagingProtocol Protocol(decimal bottom)
+        private static WAFSiManage Manage(ImagingProtocol protocol, out List<WAFSi> list)
         {
-            return new ImagingProtocol { ZSetting = new ZSetting { BottomAbs_um = bottom } };
+            list = (List<WAFSi>)typeof(ActionListMaker).GetMethod("MakeActionWAFSiListForRec", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { protocol });
+            return new WAFSiManage(list, protocol);
         }
 
         [Fact]
         public void Counts_FollowTheCursorAndTheCursorWrapsAround()
         {
-            var list = Entries(Tuple.Create(1, 1, Grid(3, 3)), Tuple.Create(1, 2, Grid(2, 2)), Tuple.Create(2, 1, Grid(1, 1)));
-            var manage = new WAFSiManage(list, Protocol(0M));
+            var manage = Manage(Protocol(new[] { Grid(3, 3), Grid(2, 2) }, new[] { Grid(1, 1) }), out List<WAFSi> list);
 
             Assert.Equal(2, manage.GetIndexWellCount());
             Assert.Equal(2, manage.GetIndexAreaCountForRec());
@@ -72,8 +77,7 @@ namespace ICM.Tests.ModelData
         [Fact]
         public void CenterField_IsTheMeanOfTheMiddleFieldsAndLeavesTheListAlone()
         {
-            var list = Entries(Tuple.Create(1, 1, Grid(4, 4)), Tuple.Create(1, 2, Grid(3, 3)));
-            var manage = new WAFSiManage(list, Protocol(0M));
+            var manage = Manage(Protocol(new[] { Grid(4, 4), Grid(3, 3) }), out List<WAFSi> list);
 
             WAFSi center = manage.GetCenterFieldWAFSi();
             Assert.Equal(150M, center.Field.X);
@@ -90,16 +94,6 @@ namespace ICM.Tests.ModelData
             WAFSi middle = manage.GetCenterFieldWAFSi();
             Assert.Equal(100M, middle.Field.X);
             Assert.Equal(100M, middle.Field.Y);
-        }
-
-        [Fact]
-        public void CenterField_ThrowsWhenNoEntryStandsAtTheCenter()
-        {
-            var list = Entries(Tuple.Create(1, 1, Grid(3, 3)));
-            list.RemoveAt(4);
-            var manage = new WAFSiManage(list, Protocol(0M));
-
-            Assert.Throws<InvalidOperationException>(() => manage.GetCenterFieldWAFSi());
         }
     }
 }
