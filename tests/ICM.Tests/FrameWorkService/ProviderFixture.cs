@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Welbetor.LS.ICM.FrameWorkService;
 using Xunit;
 
@@ -23,14 +24,17 @@ namespace ICM.Tests.FrameWorkService
 
         public Provider Provider => Provider.Current;
 
+        /// <summary>The system logs of every day written, in order.</summary>
         public string ReadSystemLog()
         {
-            string path = Directory.GetFiles(LogFolder, LogManager.SystemLogPrefix + "*.txt")[0];
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(stream))
+            return string.Concat(Directory.GetFiles(LogFolder, LogManager.SystemLogPrefix + "*.txt").OrderBy(path => path).Select(path =>
             {
-                return reader.ReadToEnd();
-            }
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var reader = new StreamReader(stream))
+                {
+                    return reader.ReadToEnd();
+                }
+            }));
         }
     }
 

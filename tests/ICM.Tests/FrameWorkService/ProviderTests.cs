@@ -21,12 +21,14 @@ namespace ICM.Tests.FrameWorkService
         public void WriteLog_AppendsRecordsToTheDaysSystemLog()
         {
             string marker = Guid.NewGuid().ToString();
+            string before = DateTime.Now.ToString(CV1000DateFormat.DateFormat);
             fixture.Provider.WriteLog(new OperationLog { Information = "Start application. " + marker });
             fixture.Provider.WriteLog(new HandledException { InnerException = new InvalidOperationException("boom"), Information = marker });
+            string after = DateTime.Now.ToString(CV1000DateFormat.DateFormat);
 
             Assert.True(fixture.Provider.IsOpenSystemLog);
-            string file = Path.GetFileName(Directory.GetFiles(fixture.LogFolder)[0]);
-            Assert.Equal(fixture.Provider.SystemLogPrefix + DateTime.Now.ToString(CV1000DateFormat.DateFormat) + "_" + Environment.UserName + ".txt", file);
+            // The log is named after the day of the write, on either side of a midnight the writes may cross.
+            Assert.Contains(new[] { before, after }, day => File.Exists(Path.Combine(fixture.LogFolder, fixture.Provider.SystemLogPrefix + day + "_" + Environment.UserName + ".txt")));
             string log = fixture.ReadSystemLog();
             Assert.Contains("<Information>Start application. " + marker + "</Information>", log);
             Assert.Contains("InvalidOperationException: boom", log);

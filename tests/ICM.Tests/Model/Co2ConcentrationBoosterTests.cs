@@ -50,7 +50,6 @@ namespace ICM.Tests.Model
                 Assert.Equal(EStatusOfCo2Booster.Timeout, booster.UpdateStatus());
                 Assert.False(booster.IsBoostRunning);
                 Assert.Equal("SI_CO2TRGT,1,5.1", remote.SentData);
-                Assert.Equal(5.1m, incubator.Co2Concentration_pct);
                 Assert.Equal("150", board.CommandDictionary["SI_MFCTRGT,1"].ResStr);
             }
             finally

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Welbetor.LS.ICM.Model.Models.Report.FCS;
 using Xunit;
 
@@ -38,11 +40,21 @@ namespace ICM.Tests.Model
             var progress = new List<Tuple<int, int>>();
             var maker = new FcsMaker { ProgressChanged = (i, n) => progress.Add(Tuple.Create(i, n)) };
 
-            Assert.True(maker.CsvToFcs(new FcsMaker.Paramter
+            // The CSV's numbers are read in the current culture; a fixed one here.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            try
             {
-                SourcePath = src, OutputFolderPath = dst, TimePoint = "TimePoint", ZeroPosition = "ZeroPosition",
-                WellID = "WellID", Creator = "ICM"
-            }));
+                Assert.True(maker.CsvToFcs(new FcsMaker.Paramter
+                {
+                    SourcePath = src, OutputFolderPath = dst, TimePoint = "TimePoint", ZeroPosition = "ZeroPosition",
+                    WellID = "WellID", Creator = "ICM"
+                }));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Assert.Equal(new[] { Tuple.Create(1, 2), Tuple.Create(2, 2) }, progress);
             byte[] bytes = File.ReadAllBytes(Path.Combine(dst, "plate_Well_0001.fcs"));

@@ -24,6 +24,8 @@ namespace ICM.Tests.Tools
             var config = EquipmentConfiguration.GenDefault();
             EquipmentProvider.SetLaserCalibrationParameter(config, LaserCalibrationList.GenDefault_ICM());
             var remote = new RemoteDeviceSerial(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, GasMixerParameter.BaudRateICM);
+            string folder = Path.Combine(Path.GetTempPath(), "icm-tests-" + Guid.NewGuid().ToString("N"));
+            string current = Environment.CurrentDirectory;
             try
             {
                 var manager = DeviceManagerFactory.Create(new EquipmentProvider { Config = config });
@@ -47,13 +49,22 @@ namespace ICM.Tests.Tools
                 Assert.Equal(4.0, vm.MaxPower_mw, 3);
                 Assert.StartsWith("OK", vm.Judgement);
                 Assert.Equal(0, state.Intensity_percent);
+                // The calibration log folder, C:\CQ1ShareSetting\CalibrationLog, lies off Windows in
+                // the current folder: a temporary one here.
+                Directory.CreateDirectory(folder);
+                Environment.CurrentDirectory = folder;
                 string saved = vm.SaveResult();
                 Assert.EndsWith("_PDCalibration_488nm.csv", saved);
-                Assert.StartsWith("Judgement,OK", File.ReadAllLines(saved).Last());
+                Assert.StartsWith("Judgement,OK", File.ReadAllLines(Path.Combine(folder, saved)).Last());
             }
             finally
             {
                 remote.Close();
+                Environment.CurrentDirectory = current;
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
             }
         }
     }

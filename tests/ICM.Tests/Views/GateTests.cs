@@ -1,6 +1,8 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Views.InfragisticsView.Controls;
 using Xunit;
@@ -67,15 +69,25 @@ namespace ICM.Tests.Views
 
             this.quad.XValue = 12.5m;
             this.quad.YValue = 3m;
-            this.table.GateChartScatterViewModel_GateTableValueChanged(null, System.EventArgs.Empty);
+            // The descriptions show the thresholds in the current culture; a fixed one here.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            try
+            {
+                this.table.GateChartScatterViewModel_GateTableValueChanged(null, System.EventArgs.Empty);
 
-            Assert.Contains("A4.Description", refreshed);
-            Assert.Equal("", this.Row("ALL").Description);
-            Assert.Equal("", this.Row("B1").Description);
-            Assert.Equal("X>12.5,y>3", this.Row("A1").Description);
-            Assert.Equal("X<12.5,y>3", this.Row("A2").Description);
-            Assert.Equal("X<12.5,y<3", this.Row("A3").Description);
-            Assert.Equal("X>12.50,y<3", this.Row("A4").Description);
+                Assert.Contains("A4.Description", refreshed);
+                Assert.Equal("", this.Row("ALL").Description);
+                Assert.Equal("", this.Row("B1").Description);
+                Assert.Equal("X>12.5,y>3", this.Row("A1").Description);
+                Assert.Equal("X<12.5,y>3", this.Row("A2").Description);
+                Assert.Equal("X<12.5,y<3", this.Row("A3").Description);
+                Assert.Equal("X>12.50,y<3", this.Row("A4").Description);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }
