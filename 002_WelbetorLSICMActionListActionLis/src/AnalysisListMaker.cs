@@ -67,7 +67,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionListMaker
                     context.AnalysisEndTime = null;
                     context.HasAnalysisCompleted = null;
                     context.AnalysisResult = null;
-                    new MeasurementResultMaker().SaveAnalysisResult(GetAnalysisFolder(measurement), false, measurement, appModel.SettingProvider, false);
+                    new MeasurementResultsWriter().SaveFilesOfAnalysisStart(measurement.ExperimentFolderPath, measurement, appModel.SettingProvider, EMeasurementStatus.AnalyzingOnly);
                 }
                 analyzer = new ImageAnalyzer(protocol.AnalysisProtocol, protocol.ImagingProtocol, items.FeatureDataBase,
                     ImageAnalyzer.CreateUnitConverters(protocol.ImagingProtocol), measurement.SourceImageInfoDic)

@@ -125,20 +125,24 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
             var detected = Detect(stacks, null);
             ObjectLinkSetting link = this.protocol.ObjectLinkSetting;
             var rows = link?.Root != null && detected.ContainsKey(link.Root.TrgetNode) ? MakeLinkRows(link, detected) : null;
+            long[] linkIDs = null;
             if (this.featureDB != null)
             {
                 Area area = this.imaging.Wells.GetAreaFromFieldIndex(well, description.F);
                 int areaIndex = area == null ? 1 : this.imaging.Wells.GetSettingWell(well).Areas.IndexOf(area) + 1;
-                Write(detected, rows, stacks, well, description.F, areaIndex, description.T, GetTime(description));
+                linkIDs = Write(detected, rows, stacks, well, description.F, areaIndex, description.T, GetTime(description));
             }
             if (this.RegionPathCreator != null && this.ResultToWriter != null)
             {
+                LinkTrees trees = MakeLinkTrees(link, rows, detected, linkIDs);
                 foreach (var objects in detected.Values)
                 {
+                    YRegions regions = MakeRegions(objects.Setting, objects.Labels, objects.IDs, objects.Linked);
+                    regions.LinkTrees = trees;
                     this.ResultToWriter(new RegionData
                     {
                         FilePath = this.RegionPathCreator.CreateFilePath(well.Number, description.F, description.T, objects.Setting.Name),
-                        Regions = MakeRegions(objects.Setting, objects.Labels, objects.IDs, objects.Linked),
+                        Regions = regions,
                     });
                 }
             }
@@ -412,6 +416,52 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
             return linked.OrderBy(c => Distance(child.Centroids[c], parent.Centroids[p])).ToList();
         }
 
+        /// <summary>
+        /// The link trees every region file of the field carries (empty without links): a tree a root
+        /// object, its nodes holding their objects' region labels and feature IDs (their positions + 1
+        /// without a database), found by the root object's ID, by its link objects' IDs and by each
+        /// node's region labels; a node is found by its child positions from the root.
+        /// </summary>
+        private static LinkTrees MakeLinkTrees(ObjectLinkSetting link, List<Dictionary<string, int>> rows, Dictionary<string, Detected> detected, long[] linkIDs)
+        {
+            var trees = new LinkTrees();
+            if (rows == null)
+            {
+                return trees;
+            }
+            trees.LinkNameToDetectNameDic = link.GetNodes().ToDictionary(node => node.Name, node => node.TrgetNode);
+            trees.TreeFromNodeOIDDic = link.GetNodes().ToDictionary(node => node.Name, node => new Dictionary<int, LinkTree>());
+            trees.NodePath[link.Root.Name] = new List<int>();
+            foreach (SubLinkSetting sub in link.SubLinkList)
+            {
+                trees.NodePath[sub.Name] = trees.NodePath[sub.ParentNode].Concat(new[] { link.SubLinkList.TakeWhile(s => s != sub).Count(s => s.ParentNode == sub.ParentNode) }).ToList();
+            }
+            Func<string, int, int> objectID = (name, index) => (int)(detected[trees.LinkNameToDetectNameDic[name]].IDs?[index] ?? index + 1);
+            foreach (var root in Enumerable.Range(0, rows.Count).GroupBy(row => rows[row][link.Root.Name]))
+            {
+                var tree = new LinkTree { UniqueID = (int)(linkIDs?[root.First()] ?? root.First() + 1), Name = link.Name, ObjectID = objectID(link.Root.Name, root.Key) };
+                Func<string, LinkTreeNode> makeNode = null;
+                makeNode = name =>
+                {
+                    List<int> objects = root.Select(row => rows[row][name]).Where(index => index >= 0).Distinct().ToList();
+                    objects.ForEach(index => trees.TreeFromNodeOIDDic[name][index + 1] = tree);
+                    return new LinkTreeNode
+                    {
+                        ObjectIndices = objects.Select(index => index + 1).ToList(),
+                        UniqueIndices = objects.Select(index => objectID(name, index)).ToList(),
+                        Children = link.SubLinkList.Where(sub => sub.ParentNode == name).Select(sub => makeNode(sub.Name)).ToList(),
+                    };
+                };
+                tree.Root = makeNode(link.Root.Name);
+                trees.TreeFromLinkOIDDic[tree.ObjectID] = tree;
+                foreach (int row in root)
+                {
+                    trees.TreeFromLinkUIDDic[(int)(linkIDs?[row] ?? row + 1)] = tree;
+                }
+            }
+            return trees;
+        }
+
         private static double Distance(Point3D a, Point3D b)
         {
             return Math.Sqrt(((a.X - b.X) * (a.X - b.X)) + ((a.Y - b.Y) * (a.Y - b.Y)) + ((a.Z - b.Z) * (a.Z - b.Z)));
@@ -421,7 +471,8 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
 
         #region Feature database
 
-        private void Write(Dictionary<string, Detected> detected, List<Dictionary<string, int>> rows, ChannelImageStack<YCVImage> stacks, Well well, int field, int areaIndex, int timePoint, DateTime time)
+        /// <summary>Writes the field's objects, links and the well's statistics; answers the link objects' IDs (null without links)</summary>
+        private long[] Write(Dictionary<string, Detected> detected, List<Dictionary<string, int>> rows, ChannelImageStack<YCVImage> stacks, Well well, int field, int areaIndex, int timePoint, DateTime time)
         {
             int wellID = this.featureDB.GetWellID(MeasurementID, well.Column, well.Row);
             if (wellID < 0)
@@ -442,10 +493,11 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
             }
 
             ObjectLinkSetting link = this.protocol.ObjectLinkSetting;
+            long[] ids = null;
             if (rows != null)
             {
                 Detected root = detected[link.Root.TrgetNode];
-                long[] ids = insert(link.Name, rows.Select(row => root.ZIndex[row[link.Root.Name]]).ToArray(), (target, i) => target.FeatureType == Count_Feature
+                ids = insert(link.Name, rows.Select(row => root.ZIndex[row[link.Root.Name]]).ToArray(), (target, i) => target.FeatureType == Count_Feature
                     ? rows[i].Values.Count(index => index >= 0) : GetFeature(root, rows[i][link.Root.Name], target, stacks));
                 if (ids.Length > 0)
                 {
@@ -462,6 +514,7 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
 
             DateTime first = this.firstTime ?? (this.firstTime = time).Value;
             Check(this.featureDB.CalcTimeSTAData(MeasurementID, well.Column, well.Row, timePoint, new DateTimeOffset(time), (int)(time - first).TotalSeconds), "calculate the statistics of the well");
+            return ids;
         }
 
         /// <summary>Writes the objects of a table of the field and answers their IDs, in order</summary>

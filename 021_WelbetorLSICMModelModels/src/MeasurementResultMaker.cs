@@ -166,7 +166,7 @@ namespace Welbetor.LS.ICM.Model.Models
 
         /// <summary>
         /// 書き出した測定(dest)の画像の組の OME-XML を、選んだ種類(スライス、MIP、SUM)ごとに書く。画像はフォルダの中の
-        /// 画像ファイルの名前(W0001F0001T0001Z001C1.tif、投影は _MIP / _SUM)から、大きさは最初の画像から、
+        /// 画像ファイルの名前(W0001F0001T0001Z001C1.tif、投影は Z000 / ZSUM)から、大きさは最初の画像から、
         /// 画素の大きさは ImagingResult.xml のチャネルの情報から、装置の型は測定の状態(無ければ書き出した装置構成)から取る。setting は使わない。組の UUID は測定のもの(MIP と SUM は別)。
         /// </summary>
         public void MakeOMEFromCustomExport(string dest, Measurement measurement, EquipmentProvider equipmentProvider, SettingProvider setting, bool isSlices, bool isMIP, bool isSUM)

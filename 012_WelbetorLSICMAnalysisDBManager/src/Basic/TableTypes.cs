@@ -17,10 +17,14 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         ObjectData,
         ObectLinkData,
         TimeSTAData,
-        Object,
-        ObjectLink,
-        MeasuredObject,
-        ARSLink,
+        /// <summary>オブジェクトのテーブル(ObjectData の別名: 出力や特徴量表が読む名前)</summary>
+        Object = ObjectData,
+        /// <summary>リンクのテーブル(ObectLinkData の別名)</summary>
+        ObjectLink = ObectLinkData,
+        /// <summary>計測したオブジェクトのテーブル(ObjectData の別名: グラフが読む名前)</summary>
+        MeasuredObject = ObjectData,
+        /// <summary>リンクのテーブル(ObectLinkData の別名: 特徴量表が読む名前)</summary>
+        ARSLink = ObectLinkData,
     }
 
     /// <summary>

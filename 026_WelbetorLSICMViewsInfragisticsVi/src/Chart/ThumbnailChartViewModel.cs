@@ -729,7 +729,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             FieldIndexCounters.Clear();
 
             if (FeatureDataBase == null)  return;
-            var searchObject = FeatureDataBase.GetTableInfo().Where(item => { return item.OriginalType == EOriginalTableType.ObjectData;});
+            var searchObject = FeatureDataBase.GetTableInfo().Where(item => { return item.OriginalType == EOriginalTableType.MeasuredObject;});
             List<TableInfo> tmpList = searchObject.ToList();
             TableList = tmpList;
             // First() throws when the database has no measured-object table.

@@ -35,7 +35,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         /// <summary>画像ファイルのフルパス</summary>
         public string FileNameFullPath { get; set; }
 
-        /// <summary>測定フォルダから見た画像ファイルのパス(先頭がウェルのフォルダ)</summary>
+        /// <summary>測定フォルダから見た画像ファイルのパス(例: Image\Well0001\W0001F0001T0001Z001C1.tif)</summary>
         public string FileNameRelativePath { get; set; }
 
         /// <summary>ビニング</summary>

@@ -112,7 +112,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         }
 
         /// <summary>
-        /// 測定フォルダ(プレビューはその Preview フォルダ、プレビューでなければ Preview フォルダの外)にある画像のうち、カーソルが指すものの付帯情報(ファイル名から読んだもの)。
+        /// 測定フォルダの画像のフォルダ(プレビューはその Preview フォルダ、プレビューでなければ ImageUtility.CreateCVFolderName の Image か Projection)にある画像のうち、カーソルが指すものの付帯情報(ファイル名から読んだもの)。
         /// 指定の無い次元(null)はすべて、ウェルは番号か通し番号で指す。投影画像(Mip/Sum)は Z を持たない。
         /// プレビューでは PreviewWellIndex / PreviewFieldIndex があればそのウェル番号・フィールドを指す。
         /// チャネルは番号(ChannelNumber)か、見つかったチャネル番号の小さい順の位置(ChannelIndex)で指す。
@@ -124,7 +124,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
             {
                 return new List<ImageDescription>();
             }
-            string folder = cursor.IsPreviewMode ? Path.Combine(this.SourceFolder, ImageFileNameCreator.Preview_Folder_Name) : this.SourceFolder;
+            bool isMip = cursor.Mip == true;
+            bool isSum = cursor.Sum == true;
+            bool isProjection = isMip || isSum;
+            string folder = Path.Combine(this.SourceFolder, cursor.IsPreviewMode ? ImageFileNameCreator.Preview_Folder_Name
+                : ImageUtility.CreateCVFolderName(0, 0, 0, 0, 0, isProjection, EFolderDividingMethod.None));
             if (!Directory.Exists(folder))
             {
                 return new List<ImageDescription>();
@@ -136,12 +140,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
                 wellNumber = cursor.PreviewWellIndex ?? wellNumber;
                 field = cursor.PreviewFieldIndex ?? field;
             }
-            bool isMip = cursor.Mip == true;
-            bool isSum = cursor.Sum == true;
-            bool isProjection = isMip || isSum;
-            string previewFolder = Path.Combine(this.SourceFolder, ImageFileNameCreator.Preview_Folder_Name) + Path.DirectorySeparatorChar;
             var found = Directory.EnumerateFiles(folder, "*" + ImageUtility.Extension, SearchOption.AllDirectories)
-                .Where(path => cursor.IsPreviewMode || !path.StartsWith(previewFolder, StringComparison.OrdinalIgnoreCase))
                 .Select(ImageUtility.ParseFileName)
                 .Where(d => d != null
                     && (wellNumber == null || d.WellNumber == wellNumber)

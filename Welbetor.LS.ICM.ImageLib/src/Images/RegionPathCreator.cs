@@ -23,11 +23,11 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>
         /// ウェル、フィールド、タイムポイント、検出対象の名前ごとの領域ファイルのパス
-        /// (例: W0001F0002T0003_Nucleus.rgn)。画像と同じにフォルダを分ける。
+        /// (例: W0001F0002T0003_Nucleus.rgn)。画像の分割と同じフォルダに分ける。
         /// </summary>
         public string CreateFilePath(int wellNumber, int fieldIndex, int timePointIndex, string objectName)
         {
-            return Path.Combine(this.folder, ImageUtility.CreateCVFolderName(wellNumber, fieldIndex, timePointIndex, 0, 0, false, this.FolderDividingMethod), "W" + wellNumber.ToString("0000") + "F" + fieldIndex.ToString("0000") + "T" + timePointIndex.ToString("0000") + "_" + objectName + ".rgn");
+            return Path.Combine(this.folder, ImageUtility.CreateDividingFolderName(wellNumber, fieldIndex, timePointIndex, this.FolderDividingMethod), "W" + wellNumber.ToString("0000") + "F" + fieldIndex.ToString("0000") + "T" + timePointIndex.ToString("0000") + "_" + objectName + ".rgn");
         }
     }
 }

@@ -1,5 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
 using System.Windows.Media.Imaging;
 using BitMiracle.LibTiff.Classic;
 
@@ -45,7 +49,7 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         }
 
         /// <summary>
-        /// 16bit(または 8bit)グレーの TIFF を読む
+        /// 16bit(または 8bit)グレーの TIFF を読む(ImageDescription タグの説明があれば付帯情報に読む)
         /// </summary>
         public static YCVImage Read(string path, out TiffCompressOption compress)
         {
@@ -83,8 +87,46 @@ namespace Welbetor.LS.ICM.ImageLib.Images
                         }
                     }
                 }
+                FieldValue[] descriptionField = tiff.GetField(TiffTag.IMAGEDESCRIPTION);
+                if (descriptionField != null)
+                {
+                    ReadDescription(descriptionField[0].ToString(), image.Description);
+                }
                 image.Description.FileNameFullPath = path;
                 return image;
+            }
+        }
+
+        /// <summary>
+        /// 画像と一緒に書いた説明を付帯情報に読む: 付帯情報の XML(属性が付帯情報の項目)か、画像 1 枚の OME-XML
+        /// (位置はその TiffData のファイル名から、撮影日時、UUID、面の座標と露光時間)。
+        /// </summary>
+        private static void ReadDescription(string text, ImageDescription description)
+        {
+            XElement root = XElement.Parse(text);
+            XNamespace ns = root.Name.Namespace;
+            if (root.Name.LocalName == "OME")
+            {
+                XElement uuid = root.Descendants(ns + "UUID").First();
+                ImageDescription position = ImageUtility.ParseFileName((string)uuid.Attribute("FileName"));
+                XElement plane = root.Descendants(ns + "Plane").First();
+                Func<string, decimal> number = name => decimal.Parse((string)plane.Attribute(name), CultureInfo.InvariantCulture);
+                root = new XElement(ns + "ImageDescription",
+                    new XAttribute(nameof(ImageDescription.TimeStamp), root.Descendants(ns + "AcquisitionDate").First().Value),
+                    new XAttribute(nameof(ImageDescription.UUID), uuid.Value.Replace("urn:uuid:", "")),
+                    new XAttribute(nameof(ImageDescription.CenterPositionX), number("PositionX")), new XAttribute(nameof(ImageDescription.CenterPositionY), number("PositionY")),
+                    new XAttribute(nameof(ImageDescription.PositionZ), number("PositionZ")), new XAttribute(nameof(ImageDescription.ExpotureTime_ms), number("ExposureTime") * 1000));
+                foreach (string name in new[] { "WellNumber", "F", "T", "Z", "ChannelNumber", "C", "Mip", "Sum" })
+                {
+                    root.SetAttributeValue(name, typeof(ImageDescription).GetProperty(name).GetValue(position, null));
+                }
+            }
+            foreach (XAttribute attribute in root.Attributes().Where(a => !a.IsNamespaceDeclaration))
+            {
+                var property = typeof(ImageDescription).GetProperty(attribute.Name.LocalName);
+                Type type = property.PropertyType;
+                property.SetValue(description, type == typeof(DateTime) ? XmlConvert.ToDateTime(attribute.Value, XmlDateTimeSerializationMode.RoundtripKind)
+                    : type == typeof(Guid) ? Guid.Parse(attribute.Value) : Convert.ChangeType(attribute.Value, type, CultureInfo.InvariantCulture), null);
             }
         }
 

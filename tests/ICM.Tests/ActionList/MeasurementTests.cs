@@ -240,7 +240,7 @@ namespace ICM.Tests.ActionList
             XNamespace ns = OMEImageDescriptionMaker.OME_Namespace;
             XElement pixels = XElement.Parse(ome).Element(ns + "Image").Element(ns + "Pixels");
             Assert.Equal(("64", "48", "1"), (pixels.Attribute("SizeX").Value, pixels.Attribute("SizeY").Value, pixels.Attribute("SizeZ").Value));
-            Assert.Equal(Path.GetFileName(image.Description.FileNameFullPath), pixels.Element(ns + "TiffData").Element(ns + "UUID").Attribute("FileName").Value);
+            Assert.Equal("Image/" + Path.GetFileName(image.Description.FileNameFullPath), pixels.Element(ns + "TiffData").Element(ns + "UUID").Attribute("FileName").Value);
 
             new MeasurementResultMaker().MakeOMEFromCustomExport(folder, measurement, this.appModel.EquipmentProvider, setting, true, false, false);
             var exported = XElement.Load(Path.Combine(folder, MeasurementResultMaker.OME_Slice_File_Name)).Elements(ns + "Image").ToList();

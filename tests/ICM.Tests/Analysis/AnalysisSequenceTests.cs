@@ -51,10 +51,12 @@ namespace ICM.Tests.Analysis
             imaging.Wells.Add(new Well { Number = 1, Row = 2, Column = 3, Areas = { new Area { Fields = { new Field() } } } });
 
             this.measurement = new Measurement { GetExperimentFolderPath = () => this.folder };
-            this.measurement.Protocol.MeasurementProtocol = new MeasurementProtocol { ImagingProtocol = imaging, AnalysisProtocol = analysis };
+            this.measurement.Protocol.MeasurementProtocol = new MeasurementProtocol { ImagingProtocol = imaging, AnalysisProtocol = analysis, MeasurementTarget = new MeasurementTarget { EnvironmentSetting = new EnvironmentSetting() } };
             this.measurement.RecordingItems.SetImagingItems(this.folder, "M1", EFolderDividingMethod.None);
             // The measurement list has read the measurement's analyses: none yet.
             this.measurement.Analyses = new Analyses();
+            // The target and context a past measurement has (its protocol file; the measurement list restores its attachment and container).
+            this.measurement.MeasurementContext = new MeasurementContext { LoadedAttachment = new AttachmentProvider { Attachment = Attachment.GenDefault_1Dish() }, SelectedSampleContainer = Dish.GenDefault_81158() };
             this.appModel.Experiment.SelectedPastMeasurement = this.measurement;
 
             Write(1, 1, (x, y) => x >= 4 && x <= 6 && y >= 4 && y <= 6 ? 1000 : 0);

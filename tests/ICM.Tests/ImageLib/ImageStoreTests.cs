@@ -60,7 +60,7 @@ namespace ICM.Tests.ImageLib
         [Fact]
         public void TheViewersCursor_PicksTheFilesOfAChannelThePreviewFieldAndAReducedScale()
         {
-            foreach (var name in new[] { "W0001F001T0001Z002C3.tif", "W0001F001T0001Z001C3.tif", "W0001F001T0001Z001C1.tif", "W0002F001T0001Z001C3.tif", "Preview/W0001F004T0001Z001C1.tif" })
+            foreach (var name in new[] { "Image/W0001F001T0001Z002C3.tif", "Image/W0001F001T0001Z001C3.tif", "Image/W0001F001T0001Z001C1.tif", "Image/W0002F001T0001Z001C3.tif", "Preview/W0001F004T0001Z001C1.tif" })
             {
                 YCVImage image = Ramp(4, 2);
                 image.Description.FileNameFullPath = Path.Combine(this.folder, name);
@@ -70,7 +70,7 @@ namespace ICM.Tests.ImageLib
 
             // The second channel of those recorded (numbers 1 and 3) at well 1, field 1, time point 1, in Z order.
             var names = database.ImageIndex.GetImageFileNames(new ImageCursor { WellNumber = 1, FieldIndex = 1, TimePointIndex = 1, ChannelIndex = 2 });
-            Assert.Equal(new[] { "W0001F001T0001Z001C3.tif", "W0001F001T0001Z002C3.tif" }, names);
+            Assert.Equal(new[] { "Image/W0001F001T0001Z001C3.tif", "Image/W0001F001T0001Z002C3.tif" }, names);
 
             // A preview cursor reads the preview's own field, and the reduced scale halves the image.
             var preview = database.GetImage(new ImageCursor { IsPreviewMode = true, FieldIndex = 1, PreviewFieldIndex = 4 }, 2, YCVImageLoader.BinningMethod.Average).Single();
