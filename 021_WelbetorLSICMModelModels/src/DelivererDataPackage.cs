@@ -100,8 +100,8 @@ namespace Welbetor.LS.ICM.Model.Models
         public int SkipCount { get; set; }
 
         /// <summary>
-        /// Sets where the writer's image is saved: the full path and the path from the measurement
-        /// folder (the folder's last part and the file name).
+        /// Sets where the writer's image is saved: the full path and, for a recording, the path from the
+        /// measurement folder (fileName, as the recording's ImageFileNameCreator gives it).
         /// </summary>
         public void SetImagePath(string fileName, string folderPath)
         {

@@ -16,13 +16,14 @@ namespace Welbetor.LS.ICM.ImageLib.Images
         public EFolderDividingMethod FolderDividingMethod { get; }
 
         /// <summary>
-        /// 記録する画像の置き場所(experimentFolder\folderName の下)と、ファイル名
+        /// 記録する画像の測定フォルダ(experimentFolder\folderName)と、そこから見たファイルのパス
+        /// (ImageUtility の置き場所とファイル名: 例 Image\Well0001\W0001F0001T0001Z001C1.tif)
         /// </summary>
         public string CreateFilePathRec(string experimentFolder, string folderName, ImageDescription description, int fieldCount, out string fileName)
         {
-            fileName = ImageUtility.GetFileName(description);
-            return Path.Combine(experimentFolder, folderName, ImageUtility.CreateCVFolderName(description.WellNumber, description.F, description.T,
-                description.Z, description.ChannelNumber, description.Mip || description.Sum, this.FolderDividingMethod));
+            fileName = Path.Combine(ImageUtility.CreateCVFolderName(description.WellNumber, description.F, description.T,
+                description.Z, description.ChannelNumber, description.Mip || description.Sum, this.FolderDividingMethod), ImageUtility.GetFileName(description));
+            return Path.Combine(experimentFolder, folderName);
         }
 
         /// <summary>

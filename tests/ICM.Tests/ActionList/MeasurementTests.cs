@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
 using System.Xml.Linq;
 using ICM.Tests.FrameWorkService;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
@@ -14,10 +16,12 @@ using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Model.Models.R104;
+using Welbetor.LS.ICM.Model.Models.Report.ICEFormat;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Utility.CV8kMetadataCreator;
 using Xunit;
@@ -159,6 +163,56 @@ namespace ICM.Tests.ActionList
             var expected = from f in new[] { 1, 2 } from z in new[] { 1, 2, 3 } from c in new[] { 1, 2 } select (f, z, c);
             Assert.Equal(expected, images.Select(i => (i.Description.F, i.Description.Z, i.Description.ChannelNumber)));
             Assert.Equal(2, this.Images.GetImage(new ImageCursor { WellIndex = 1, FieldIndex = 2, TimePointIndex = 1, Zindex = 3 }).Count);
+        }
+
+        [DllImport("libc")]
+        private static extern int symlink(string target, string linkPath);
+
+        [Fact]
+        public void TheICEExport_OfARecordingsPastAnalysis_FindsItsImagesAndNamesFilesThatExist()
+        {
+            SettingProvider setting = this.appModel.SettingProvider;
+            setting.User.OtherUserParameters.FolderDividingMethod = EFolderDividingMethod.WellSeparate;
+            Experiment experiment = this.appModel.Experiment;
+            Measurement measurement = experiment.CurrentMeasurement;
+            measurement.MeasurementContext.SelectedSampleContainer = this.appModel.EquipmentProvider.ContainersInformation.WellPlates.First();
+            this.Record(() => false, () => new MeasurementResultsWriter().SaveFilesOfMeasurementStart(experiment, measurement, this.appModel.EquipmentProvider, setting,
+                new EnvironmentController(EnvironmentControlParameter.GenDefault()), this.acquisition));
+            string folder = Path.Combine(experiment.ExperimentFolderPath, measurement.RecordingItems.FolderName);
+            new MeasurementResultMaker().SaveImagingResult(folder, measurement.PlateID, true, measurement, this.appModel.EquipmentProvider, setting, null, null, this.acquisition);
+            // Opened as a past measurement (the acquired-data list has read its analyses: none) and analysed again.
+            experiment.SelectedPastMeasurement = measurement;
+            measurement.Analyses = new Analyses();
+            new AnalysisListMaker().MakeAnalysisSequence(EAnalysisMode.PastAnalyze, measurement, () => false).Exec();
+            if (Path.DirectorySeparatorChar == '/')
+            {
+                // Under Mono the reader's Windows relative folders (..\..\Image) are one name each: link them to the folders they name.
+                foreach (string name in new[] { ICMReader.DIR_MEASUREMENTDATA_REL, ICMReader.DIR_IMAGE_REL, ICMReader.DIR_PROJECTION_IMAGE_REL })
+                {
+                    symlink(name.Replace('\\', '/'), Path.Combine(folder, measurement.RecordingItems.AnalysisRelativePath, name));
+                }
+            }
+
+            // The parameters MakeICECommandModel builds (all wells, all time points); the masks and their image references need WPF.
+            var parameter = new ICEXParameter
+            {
+                ExperimentFolderPath = measurement.ExperimentFolderPath,
+                RecordingItems = measurement.RecordingItems,
+                OutputFolderPath = measurement.RecordingItems.ReportFolder,
+                SubFolderPrefix = EFeatureTableRange.All + "_" + EFeatureTimepointSelection.Total,
+                SelectedProjectionPrefix = "_SelectedProjection",
+                WholePlateFilePrefix = "[" + measurement.RecordingItems.FolderName + "]",
+            };
+            parameter.AddTargetWell(1, 1);
+            Directory.CreateDirectory(parameter.OutputFolderPath);
+            ICEXporter.Run(parameter, CancellationToken.None, null);
+
+            string document = Directory.GetFiles(parameter.OutputFolderPath, "*DataDirectoryFile*", SearchOption.AllDirectories).Single();
+            List<string> references = XElement.Load(document).Descendants(ICEWriter.NS + ICEWriter.TAG_URL)
+                .Select(url => ((string)url.Attribute(ICEWriter.ATTR_URL) ?? url.Value).Replace("file://", "")).ToList();
+            // Both recorded fields are exported (W0001F0001T0001Object1.celldata, ...), and every file the document names exists.
+            Assert.Equal(new[] { "F0001", "F0002" }, references.Select(reference => Path.GetFileName(reference).Substring(5, 5)).Distinct().OrderBy(field => field));
+            Assert.All(references, reference => Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(document), reference)), reference));
         }
 
         [Fact]

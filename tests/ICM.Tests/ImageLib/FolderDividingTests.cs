@@ -33,8 +33,8 @@ namespace ICM.Tests.ImageLib
             items.SetImagingItems(this.folder, "M1", method);
             var image = new ImageDescription { WellNumber = 2, F = 3, T = 4, Z = 1, ChannelNumber = 1 };
             string measurement = Path.Combine(this.folder, "M1");
-            Assert.Equal(Path.Combine(measurement, "Image", subFolder), items.ImageFileNameCreator.CreateFilePathRec(this.folder, "M1", image, 1, out string fileName));
-            Assert.Equal("W0002F0003T0004Z001C1.tif", fileName);
+            Assert.Equal(measurement, items.ImageFileNameCreator.CreateFilePathRec(this.folder, "M1", image, 1, out string fileName));
+            Assert.Equal(Path.Combine("Image", subFolder, "W0002F0003T0004Z001C1.tif"), fileName);
 
             items.SetAnalysisItems(measurement, "Analysis_1", false);
             Assert.Equal(Path.Combine(measurement, "Analysis_1", "Region", subFolder, "W0002F0003T0004_Cells.rgn"), items.RegionPathCreator.CreateFilePath(2, 3, 4, "Cells"));
