@@ -19,12 +19,13 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
         internal static readonly ColumnDefine CFieldIndex = new ColumnDefine("FieldIndex", typeof(int));
         internal static readonly ColumnDefine CAreaIndex = new ColumnDefine("AreaIndex", typeof(int));
         internal static readonly ColumnDefine CZIndex = new ColumnDefine("ZIndex", typeof(int));
+        internal static readonly ColumnDefine CObjectNumber = new ColumnDefine("ObjectNumber", typeof(int));
 
         /// <summary>テーブル名の接尾辞</summary>
         public const string Suffix_Table_Name = "ObjectData";
         internal const string Table_Version = "1.0";
 
-        private static readonly ColumnDefine[] FixedColumns = { CWellID, CTimePoint, CFieldIndex, CAreaIndex, CZIndex };
+        private static readonly ColumnDefine[] FixedColumns = { CWellID, CTimePoint, CFieldIndex, CAreaIndex, CZIndex, CObjectNumber };
 
         /// <summary>
         /// FeatureDBが破棄済みのときに返す、どの行でもないデータ
@@ -51,6 +52,9 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
 
         /// <summary>フィールドインデックス</summary>
         public int FieldIndex => Convert.ToInt32(DataDic[CFieldIndex.Name], CultureInfo.InvariantCulture);
+
+        /// <summary>視野内のオブジェクト番号(領域ファイルの領域ラベル。リンクオブジェクトは起点オブジェクトの番号)</summary>
+        public long ObjectNumber => Convert.ToInt64(DataDic[CObjectNumber.Name], CultureInfo.InvariantCulture);
 
         internal static TableStructure GetTableStructure(string objectName, List<ColumnInfo> featureList)
         {

@@ -419,8 +419,9 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
         /// <summary>
         /// The link trees every region file of the field carries (empty without links): a tree a root
         /// object, its nodes holding their objects' region labels and feature IDs (their positions + 1
-        /// without a database), found by the root object's ID, by its link objects' IDs and by each
-        /// node's region labels; a node is found by its child positions from the root.
+        /// without a database), found by the root object's number (its region label, the ObjectNumber of it
+        /// and of its link objects), by its link objects' IDs and by each node's region labels; a node is
+        /// found by its child positions from the root.
         /// </summary>
         private static LinkTrees MakeLinkTrees(ObjectLinkSetting link, List<Dictionary<string, int>> rows, Dictionary<string, Detected> detected, long[] linkIDs)
         {
@@ -439,7 +440,7 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
             Func<string, int, int> objectID = (name, index) => (int)(detected[trees.LinkNameToDetectNameDic[name]].IDs?[index] ?? index + 1);
             foreach (var root in Enumerable.Range(0, rows.Count).GroupBy(row => rows[row][link.Root.Name]))
             {
-                var tree = new LinkTree { UniqueID = (int)(linkIDs?[root.First()] ?? root.First() + 1), Name = link.Name, ObjectID = objectID(link.Root.Name, root.Key) };
+                var tree = new LinkTree { UniqueID = (int)(linkIDs?[root.First()] ?? root.First() + 1), Name = link.Name, ObjectID = root.Key + 1 };
                 Func<string, LinkTreeNode> makeNode = null;
                 makeNode = name =>
                 {
@@ -481,15 +482,17 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
                 wellID = (int)Check(this.featureDB.InsertWellInfo(MeasurementID, well.Column, well.Row, caption, 0, null, null), "add the well").AutoSetID.Value;
             }
             var place = new Dictionary<string, object> { { "WellID", wellID }, { "TimePoint", timePoint }, { "FieldIndex", field }, { "AreaIndex", areaIndex } };
-            Func<string, int[], Func<FeatureTarget, int, double?>, long[]> insert = (name, zIndex, feature) =>
+            // An object's number in the field is the label of its region (a link object's, its root object's).
+            Func<string, int[], int[], Func<FeatureTarget, int, double?>, long[]> insert = (name, zIndex, number, feature) =>
             {
                 var values = GetTargets(name).ToDictionary(target => GetColumnName(target), target => (Array)Enumerable.Range(0, zIndex.Length).Select(i => feature(target, i)).ToArray());
                 values["ZIndex"] = zIndex;
+                values["ObjectNumber"] = number;
                 return Insert(name, place, values, well, field, timePoint);
             };
             foreach (Detected objects in detected.Values)
             {
-                objects.IDs = insert(objects.Setting.Name, objects.ZIndex, (target, i) => GetFeature(objects, i, target, stacks));
+                objects.IDs = insert(objects.Setting.Name, objects.ZIndex, Enumerable.Range(1, objects.Count).ToArray(), (target, i) => GetFeature(objects, i, target, stacks));
             }
 
             ObjectLinkSetting link = this.protocol.ObjectLinkSetting;
@@ -497,7 +500,7 @@ namespace Welbetor.LS.ICM.Model.Models.Analysis
             if (rows != null)
             {
                 Detected root = detected[link.Root.TrgetNode];
-                ids = insert(link.Name, rows.Select(row => root.ZIndex[row[link.Root.Name]]).ToArray(), (target, i) => target.FeatureType == Count_Feature
+                ids = insert(link.Name, rows.Select(row => root.ZIndex[row[link.Root.Name]]).ToArray(), rows.Select(row => row[link.Root.Name] + 1).ToArray(), (target, i) => target.FeatureType == Count_Feature
                     ? rows[i].Values.Count(index => index >= 0) : GetFeature(root, rows[i][link.Root.Name], target, stacks));
                 if (ids.Length > 0)
                 {

@@ -293,7 +293,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                                     changeObejectData.Value.FieldIndex,
                                     selectedTableName,
                                     objectName,
-                                    changeObejectData.Value.ID,
+                                    changeObejectData.Value.ObjectNumber,
                                     changeObejectData.Value.ID);
                         item_chartConponentViewModel.OutstandChart(changeObejectData.Value.TimePoint, changeObejectData.Value.WellID, changeObejectData.Value.ID);
 

@@ -37,7 +37,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
         }
 
         /// <summary>
-        /// リンク先オブジェクトの番号(特徴量テーブルの ID)から、そのオブジェクトを起点とする木
+        /// リンク先オブジェクトの番号(視野内の番号 = 領域ラベル、ObjectData.ObjectNumber)から、そのオブジェクトを起点とする木
         /// </summary>
         public Dictionary<int, LinkTree> TreeFromLinkOIDDic { get; set; } = new Dictionary<int, LinkTree>();
 

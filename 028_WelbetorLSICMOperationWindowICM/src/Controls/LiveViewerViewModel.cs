@@ -729,8 +729,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             if (Regions == null || Regions.Count == 0) {
                 return;
             }            
-            // Each object ID is used as the region ID to look up.
-            var reginIds = (from data in ObjectDatas select data.ID);
+            // Each ObjectNumber is used as the region ID to look up.
+            var reginIds = (from data in ObjectDatas select data.ObjectNumber);
             var selectRegions = Regions.GetRegionViewModels(ObjectName, reginIds.ToList());
 
             var selectedItemList = new HashSet<RegionViewModel>();

@@ -1102,7 +1102,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             {
                 // Regions are matched by object number within ObjectName; regions not listed are
                 // collapsed.
-                IEnumerable<long> ListObjectNum = ObjectDatas.Select(data => data.ID);
+                IEnumerable<long> ListObjectNum = ObjectDatas.Select(data => data.ObjectNumber);
                 foreach (RegionViewModel regionViewModel in Regions.GetRegionViewModels(ObjectName, ListObjectNum.ToList()))
                 {
                     selectItems.Add(regionViewModel);

@@ -183,9 +183,14 @@ namespace ICM.Tests.ActionList
                 new EnvironmentController(EnvironmentControlParameter.GenDefault()), this.acquisition));
             string folder = Path.Combine(experiment.ExperimentFolderPath, measurement.RecordingItems.FolderName);
             new MeasurementResultMaker().SaveImagingResult(folder, measurement.PlateID, true, measurement, this.appModel.EquipmentProvider, setting, null, null, this.acquisition);
-            // Opened as a past measurement (the acquired-data list's opener sets both past measurements and has read its analyses: none) and analysed again.
+            // Opened as a past measurement (the acquired-data list's opener sets both past measurements and has read its analyses: none) and analysed again,
+            // a second or more after the recording began: both analysis folders are named after the second they start in.
+            Thread.Sleep(1000);
             experiment.SelectedPastMeasurement = measurement;
             measurement.Analyses = new Analyses();
+            // The dummy camera's gradient over 140 is four bands a field.
+            AnalysisProtocol analysis = measurement.Protocol.MeasurementProtocol.AnalysisProtocol;
+            ((ValueData<decimal>)analysis.ObjectDetectSettingList[0].ImagingAlgorithm[0].ParameterList.Single(p => p.Name == "Threshold")).Value = 140;
             new AnalysisListMaker { SelectedPastMeasurement = measurement }.MakeAnalysisSequence(EAnalysisMode.PastAnalyze, measurement, () => false).Exec();
             if (Path.DirectorySeparatorChar == '/')
             {
@@ -216,6 +221,9 @@ namespace ICM.Tests.ActionList
             // Both recorded fields are exported (W0001F0001T0001Object1.celldata, ...), and every file the document names exists.
             Assert.Equal(new[] { "F0001", "F0002" }, references.Select(reference => Path.GetFileName(reference).Substring(5, 5)).Distinct().OrderBy(field => field));
             Assert.All(references, reference => Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(document), reference)), reference));
+            // The export's masks find field 2's objects by their number among its region file's labels (1, 2, ...), each label the region of that object.
+            Assert.Equal(measurement.RecordingItems.RegionDataBase.GetYRegions(new ImageCursor { WellNumber = 1, FieldIndex = 2, TimePointIndex = 1 }, analysis.ObjectDetectSettingList).Single().Select(r => r.Label + ":" + r.ObjectDataID),
+                measurement.RecordingItems.FeatureDataBase.SelectObjectInField("Object1", 1, 1, 1, 2, 1, null).OrderBy(o => o.ID).Select(o => o.ObjectNumber + ":" + o.ID));
         }
 
         [Fact]

@@ -41,8 +41,8 @@ namespace ICM.Tests.Analysis
                 var well = db.InsertWellInfo(1, 3, 2, "B3", 0, "HeLa", null);
                 Assert.True(well.Result);
                 int wellID = (int)well.AutoSetID.Value;
-                Assert.True(db.InsertData("NucleusObjectData", Place(wellID, 1), new Dictionary<string, Array>() { { "Area", new double[] { 60, 10, 20 } } }).Result);
-                Assert.True(db.InsertData("NucleusObjectData", Place(wellID, 2), new Dictionary<string, Array>() { { "Area", new double[] { 5 } } }).Result);
+                Assert.True(db.InsertData("NucleusObjectData", Place(wellID, 1), new Dictionary<string, Array>() { { "Area", new double[] { 60, 10, 20 } }, { "ObjectNumber", new[] { 1, 2, 3 } } }).Result);
+                Assert.True(db.InsertData("NucleusObjectData", Place(wellID, 2), new Dictionary<string, Array>() { { "Area", new double[] { 5 } }, { "ObjectNumber", new[] { 1 } } }).Result);
                 Assert.True(db.CalcTimeSTAData(1, 3, 2, 1, new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), 0).Result);
                 // A second calculation replaces the statistics of the same well and time point.
                 Assert.True(db.CalcTimeSTAData(1, 3, 2, 1, new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero), 0).Result);
@@ -87,7 +87,7 @@ namespace ICM.Tests.Analysis
             {
                 Assert.True(db.Initialize(protocol).Result);
                 int wellID = (int)db.InsertWellInfo(1, 1, 1, "A1", 0, null, null).AutoSetID.Value;
-                Assert.True(db.InsertData("CellObjectData", Place(wellID, 1), new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } } }).Result);
+                Assert.True(db.InsertData("CellObjectData", Place(wellID, 1), new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } }, { "ObjectNumber", new[] { 1, 2 } } }).Result);
                 Assert.True(db.InsertData("CellLinkData", null, new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } }, { "NucleusID", new long[] { 5, -1 } } }).Result);
 
                 Assert.True(db.RemoveNoLinkObjectOfFeatureDB(wellID, 1, 1).Result);

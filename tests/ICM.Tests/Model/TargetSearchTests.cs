@@ -129,6 +129,7 @@ namespace ICM.Tests.Model
                     { "CentroidX", new double[] { 200, 10, 390 } },
                     { "CentroidY", new double[] { 150, 20, 290 } },
                     { "Area", new double[] { 50, 80, 10 } },
+                    { "ObjectNumber", new[] { 1, 2, 3 } },
                 }).Result);
             }
             var context = model.MeasurementContextViewModel;

@@ -62,7 +62,7 @@ namespace ICM.Tests.OperationWindow
         private void Insert(FeatureDB db, int wellID, int timePoint, params double[] areas)
         {
             var place = new Dictionary<string, object> { { "WellID", wellID }, { "TimePoint", timePoint }, { "FieldIndex", 1 }, { "AreaIndex", 1 }, { "ZIndex", 1 } };
-            Assert.True(db.InsertData("Object1ObjectData", place, new Dictionary<string, Array> { { "Area", areas } }).Result);
+            Assert.True(db.InsertData("Object1ObjectData", place, new Dictionary<string, Array> { { "Area", areas }, { "ObjectNumber", Enumerable.Range(1, areas.Length).ToArray() } }).Result);
             Assert.True(db.CalcTimeSTAData(1, 3, 2, timePoint, new DateTimeOffset(2026, 1, timePoint, 0, 0, 0, TimeSpan.Zero), 0).Result);
         }
 

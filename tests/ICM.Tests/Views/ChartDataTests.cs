@@ -25,7 +25,7 @@ namespace ICM.Tests.Views
 
         private static void AddNuclei(FeatureDB db, int wellID, int timePoint, int field, params double[] areas)
         {
-            Assert.True(db.InsertData("NucleusObjectData", Place(wellID, timePoint, field), new Dictionary<string, Array>() { { "Area", areas } }).Result);
+            Assert.True(db.InsertData("NucleusObjectData", Place(wellID, timePoint, field), new Dictionary<string, Array>() { { "Area", areas }, { "ObjectNumber", Enumerable.Range(1, areas.Length).ToArray() } }).Result);
         }
 
         [Fact]

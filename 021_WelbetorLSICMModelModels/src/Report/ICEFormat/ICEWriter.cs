@@ -742,9 +742,9 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                 foreach (ObjectData feature in featureValues)
                 {
                     index++;
-                    if (regionMap.ContainsKey(feature.ID))
+                    if (regionMap.ContainsKey(feature.ObjectNumber))
                     {
-                        this.FillRegionInMask(regionMap[feature.ID], zIndex, index, offsetX, offsetY);
+                        this.FillRegionInMask(regionMap[feature.ObjectNumber], zIndex, index, offsetX, offsetY);
                     }
                 }
             }

@@ -862,12 +862,12 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                     foreach (var sib in this.GetFeatureValues(tableInfo, indices))
                     {
                         // ObjectNumber is cast to int to match the dictionary key type.
-                        if (!regions.LinkTrees.TreeFromLinkOIDDic.ContainsKey((int)sib.ID))
+                        if (!regions.LinkTrees.TreeFromLinkOIDDic.ContainsKey((int)sib.ObjectNumber))
                         {
                             continue;
                         }
 
-                        var linkTree = regions.LinkTrees.TreeFromLinkOIDDic[(int)sib.ID];
+                        var linkTree = regions.LinkTrees.TreeFromLinkOIDDic[(int)sib.ObjectNumber];
 
                         foreach (var nodePath in paths)
                         {
@@ -884,7 +884,7 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                             var index = node.ObjectIndices[0];
                             if (regionDic.ContainsKey(index))
                             {
-                                linkedObjectDictionary[sib.ID] = regionDic[index];
+                                linkedObjectDictionary[sib.ObjectNumber] = regionDic[index];
                             }
                         }
                     }
