@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 
 namespace Welbetor.LS.ICM.Models.ModelData.Schema
 {
@@ -101,22 +102,47 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     {
         public ZTargetType ZTarget { get; set; }
 
-        public SeriesSetting ZSeries { get; set; } = new SeriesSetting();
+        [XmlIgnore]
+        public SeriesSetting ZSeries { get; set; } = new SeriesSetting { Name = SeriesSetting.Z_Name };
 
         /// <summary> 解析するタイムポイントの系列 </summary>
-        public SeriesSetting TSeries { get; set; } = new SeriesSetting();
+        [XmlIgnore]
+        public SeriesSetting TSeries { get; set; } = new SeriesSetting { Name = SeriesSetting.T_Name };
+
+        /// <summary> ファイルでの Z と T の系列(名前 Z、T の SeriesSetting 要素を包む要素なしで並べる) </summary>
+        [XmlElement]
+        public SeriesSetting[] SeriesSettingList
+        {
+            get { return new[] { ZSeries, TSeries }; }
+            set
+            {
+                foreach (SeriesSetting series in value)
+                {
+                    if (series.Name == SeriesSetting.T_Name) TSeries = series; else ZSeries = series;
+                }
+            }
+        }
 
         /// <summary> 視野ごとに解析するか(false: 測定の終わりにまとめて解析する) </summary>
         public bool FiledAnalysis { get; set; }
     }
 
     /// <summary>
-    /// 系列の指定("1,3,5-7" のような番号の並び。Reset_Value はすべて)
+    /// 系列の指定("1,3,5" のような番号の並び。Reset_Value(空)はすべて)
     /// </summary>
     public class SeriesSetting
     {
         /// <summary> すべてを指す値 </summary>
-        public const string Reset_Value = "All";
+        public const string Reset_Value = "";
+
+        /// <summary> Z の系列の名前 </summary>
+        public const string Z_Name = "Z";
+
+        /// <summary> T の系列の名前 </summary>
+        public const string T_Name = "T";
+
+        /// <summary> 系列の名前(Z_Name または T_Name) </summary>
+        public string Name { get; set; }
 
         /// <summary> 指定の文字列 </summary>
         public string Items { get; set; } = Reset_Value;
@@ -143,23 +169,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// 番号の並びを指定の文字列にする(続く番号は "5-7" にまとめる。例: 1, 3, 5, 6, 7 は "1,3,5-7")。空なら空文字列(すべて)。
+        /// 番号の並びを指定の文字列にする(昇順にカンマで区切る。ICE の出力 ICMReader が一つずつ整数として読む。例: 5, 1, 3 は "1,3,5")。空なら空文字列(すべて)。
         /// </summary>
         public static string ConvertToSting(int[] values)
         {
-            var sorted = (values ?? new int[0]).Distinct().OrderBy(v => v).ToList();
-            var parts = new List<string>();
-            for (int i = 0; i < sorted.Count;)
-            {
-                int j = i;
-                while (j + 1 < sorted.Count && sorted[j + 1] == sorted[j] + 1)
-                {
-                    j++;
-                }
-                parts.Add(j > i ? sorted[i] + "-" + sorted[j] : sorted[i].ToString());
-                i = j + 1;
-            }
-            return string.Join(",", parts);
+            return string.Join(",", (values ?? new int[0]).Distinct().OrderBy(v => v));
         }
 
         /// <summary>
@@ -216,7 +230,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary>木の根のノード</summary>
         public RootLinkSetting Root { get; set; }
 
-        /// <summary>根の下のノード(親が先に並ぶ。各ノードは ParentNode で親のノード名を指す)</summary>
+        /// <summary>根の下のノード(親が先に並ぶ。各ノードは ParentNode で親のノード名を指す。ファイルでは包む要素なしの SubLinkSetting 要素)</summary>
+        [XmlElement]
         public List<SubLinkSetting> SubLinkList { get; set; } = new List<SubLinkSetting>();
 
         /// <summary>木のノード(根、下位のノードの順)</summary>

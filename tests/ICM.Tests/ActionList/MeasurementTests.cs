@@ -5,7 +5,9 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using ICM.Tests.FrameWorkService;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
 using Welbetor.LS.ICM.ActionList.ActionListMaker;
@@ -221,6 +223,11 @@ namespace ICM.Tests.ActionList
             // Both recorded fields are exported (W0001F0001T0001Object1.celldata, ...), and every file the document names exists.
             Assert.Equal(new[] { "F0001", "F0002" }, references.Select(reference => Path.GetFileName(reference).Substring(5, 5)).Distinct().OrderBy(field => field));
             Assert.All(references, reference => Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(document), reference)), reference));
+            // The analysis's series lie where the export's reader looks for them (its Z series goes with the masks), "all" the empty list it reads as all.
+            var names = new XmlNamespaceManager(new NameTable());
+            names.AddNamespace(ICMReader.XMLNS_PREFIX, ICMReader.XMLNS_URI);
+            Assert.Equal(new[] { "Z=", "T=" }, XElement.Load(Path.Combine(folder, measurement.RecordingItems.AnalysisRelativePath, ICMReader.XML_MEASUREMENT_PROTOCOL)).XPathSelectElements(ICMReader.XPATH_SERIESSETTING, names)
+                .Select(series => (string)series.Attribute(ICMReader.NS + ICMReader.ATTR_SERIES_NAME) + "=" + (string)series.Attribute(ICMReader.NS + ICMReader.ATTR_SERIES_ITEMS)));
             // The export's masks find field 2's objects by their number among its region file's labels (1, 2, ...), each label the region of that object.
             Assert.Equal(measurement.RecordingItems.RegionDataBase.GetYRegions(new ImageCursor { WellNumber = 1, FieldIndex = 2, TimePointIndex = 1 }, analysis.ObjectDetectSettingList).Single().Select(r => r.Label + ":" + r.ObjectDataID),
                 measurement.RecordingItems.FeatureDataBase.SelectObjectInField("Object1", 1, 1, 1, 2, 1, null).OrderBy(o => o.ID).Select(o => o.ObjectNumber + ":" + o.ID));

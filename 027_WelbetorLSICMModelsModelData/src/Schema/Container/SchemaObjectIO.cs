@@ -14,7 +14,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// <summary>
     /// 試料容器・アタッチメント定義の XML 入出力。公開の読み書き可能なプロパティ
     /// (<see cref="XmlIgnoreAttribute"/> を除く)を、単純型は属性、クラスは子要素、リストは項目要素(クラスは型名、単純型は Item。
-    /// プロパティ名が項目の型名と同じリストは包む要素なしで並べる)として書く。
+    /// プロパティ名が項目の型名と同じリストと XmlElement の付いたリストは包む要素なしで並べる)として書く。
     /// 宣言型と実際の型が異なるときは Type 属性に型名を書き、読込時にその型で生成する。
     /// </summary>
     internal static class SchemaObjectIO
@@ -51,7 +51,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 else if (GetItemType(propertyType) is Type itemType)
                 {
                     string itemName = ItemName(itemType);
-                    var list = property.Name == itemName ? element : new XElement(ns + property.Name);
+                    var list = IsUnwrapped(property, itemName) ? element : new XElement(ns + property.Name);
                     foreach (object item in (IEnumerable)value)
                     {
                         list.Add(IsSimple(itemType) ? new XElement(ns + itemName, ToText(item)) : ToElement(item, itemName, itemType));
@@ -96,7 +96,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 }
 
                 Type itemType = GetItemType(propertyType);
-                XElement child = itemType != null && property.Name == ItemName(itemType) ? element : element.Element(ns + property.Name);
+                XElement child = itemType != null && IsUnwrapped(property, ItemName(itemType)) ? element : element.Element(ns + property.Name);
                 if (child == null)
                 {
                     continue;
@@ -146,6 +146,14 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         private static string ItemName(Type itemType)
         {
             return IsSimple(itemType) ? ItemElement : itemType.Name;
+        }
+
+        /// <summary>
+        /// 包む要素なしで項目を並べるリスト: プロパティ名が項目の名前と同じもの、または XmlElement の付いたもの(XmlSerializer と同じ)。
+        /// </summary>
+        private static bool IsUnwrapped(PropertyInfo property, string itemName)
+        {
+            return property.Name == itemName || property.IsDefined(typeof(XmlElementAttribute), true);
         }
 
         private static Type GetItemType(Type type)
