@@ -71,7 +71,7 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// 解析する Z(対象と系列)とタイムポイントの系列を設定する。系列は "1,3,5-7" の形(空はすべて)。
+        /// 解析する Z(対象と系列)とタイムポイントの系列を設定する。系列は "1,3,5" の形(番号をカンマで区切る。空はすべて)。
         /// </summary>
         public void UpdateUpdateAnalysisSequenceSetting(bool filedAnalysis, ZTargetType zTarget, string zSeriesItems, string tSeriesItems, bool isChangedOnlySeries)
         {
@@ -143,16 +143,13 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// 検出対象 objectDetectSetting だけを結ぶリンク
+        /// 検出対象 objectDetectSetting だけを結ぶリンク(根のノードはリンクの編集画面と同じく GetLinkName で名付ける: Link1)
         /// </summary>
         public static ObjectLinkSetting GetDefaultObjectLinkSetting(string linkName, string linkCaption, ObjectDetectSetting objectDetectSetting)
         {
-            return new ObjectLinkSetting
-            {
-                Name = linkName,
-                Caption = linkCaption,
-                Root = new RootLinkSetting { Name = objectDetectSetting.Name, Caption = objectDetectSetting.Caption, TrgetNode = objectDetectSetting.Name },
-            };
+            var link = new ObjectLinkSetting { Name = linkName, Caption = linkCaption };
+            link.Root = new RootLinkSetting { Name = AnalysisProtocolNameManager.GetLinkName(new AnalysisProtocol { ObjectLinkSetting = link }), Caption = objectDetectSetting.Caption, TrgetNode = objectDetectSetting.Name };
+            return link;
         }
 
         /// <summary>

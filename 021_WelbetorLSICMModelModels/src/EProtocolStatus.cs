@@ -8,7 +8,6 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>今のプロトコル(まだ実行していない)。初期値</summary>
         Idle,
         Draft,
-        History,
         Unready,
         /// <summary>保存済みの測定結果を見ている(装置を使わない)</summary>
         HDD,
@@ -16,5 +15,7 @@ namespace Welbetor.LS.ICM.Model.Models
         Progress,
         Valid,
         Unknown,
+        /// <summary>保存済みの測定結果を見ている(HDD の別名: 解析するウェルの選択が読む名前)</summary>
+        History = HDD,
     }
 }

@@ -268,6 +268,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            // A new cell sampling marker is placed at the centre of the viewport.
+            if (e.NewValue is LiveViewerViewModel viewModel)
+            {
+                viewModel.GetCenterOfImageViewArea = this.GetCenterOfImageViewArea;
+            }
         }
 
         public Size GetScrollViewerViewPort()

@@ -375,6 +375,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             string analysisFolderPath = (SelectedItem.SelectedAnalysis != null) ? SelectedItem.SelectedAnalysis.Source.Directory.FullName : null;
 
 
+            // The program now shows a saved measurement (HDD). Set before the viewer is filled: the
+            // change of state clears the viewer (MeasurementViewModel's ResetViewItems). When
+            // neither can be shown, ResetPastMeasurement below returns the state to Idle.
+            MainViewModel.Current.ChangeProtocolMode(EProtocolStatus.HDD);
+
             bool viewerB = false;
             String strErr = null;
             // Analysisの実験の表示をしようとしてみる。

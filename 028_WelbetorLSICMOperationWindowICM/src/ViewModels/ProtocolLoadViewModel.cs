@@ -116,8 +116,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 selectedProtocol = value;
                 RaisePropertyChanged(nameof(SelectedProtocol));
                 // Load and Delete can run only with a selection; MVVM Light's commands are not re-queried by WPF.
-                loadProtocolFileCommand?.RaiseCanExecuteChanged();
-                deleteProtocolFileCommand?.RaiseCanExecuteChanged();
+                LoadProtocolFileCommand.RaiseCanExecuteChanged();
+                ((RelayCommand<ProtocolFileInfo>)DeleteProtocolFileCommand).RaiseCanExecuteChanged();
             }
         }
         #endregion

@@ -148,7 +148,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
         {
             get;
             set;
-        } = 1;
+        }
 
         private int dataProgressValue;
         public int DataProgressValue
@@ -403,6 +403,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views
             this.BiningNumberList.Add(20);
             this.BiningNumberList.Add(40);
             this.BiningNumberList.Add(100);
+            this.BiningNumber = 1;
 
             ///フォルダを作る    ⇒　ユーザー設定フォルダ配下に作る
             if (Directory.Exists(FolderUtil.GetUserSettingFolder()))

@@ -99,16 +99,29 @@ namespace Welbetor.LS.ICM.ImageLib.Images
 
         /// <summary>
         /// 画像と一緒に書いた説明を付帯情報に読む: 付帯情報の XML(属性が付帯情報の項目)か、画像 1 枚の OME-XML
-        /// (位置はその TiffData のファイル名から、撮影日時、UUID、面の座標と露光時間)。
+        /// (位置はその TiffData のファイル名から、撮影日時、UUID、面の座標と露光時間)。このプログラムが書かない説明
+        /// (ImageJ の "ImageJ=..."、付帯情報に無い属性、W..F..T..Z..C の名前でないファイル名の OME-XML)は読まない。
         /// </summary>
         private static void ReadDescription(string text, ImageDescription description)
         {
-            XElement root = XElement.Parse(text);
+            XElement root;
+            try
+            {
+                root = XElement.Parse(text);
+            }
+            catch (XmlException)
+            {
+                return;
+            }
             XNamespace ns = root.Name.Namespace;
             if (root.Name.LocalName == "OME")
             {
-                XElement uuid = root.Descendants(ns + "UUID").First();
-                ImageDescription position = ImageUtility.ParseFileName((string)uuid.Attribute("FileName"));
+                XElement uuid = root.Descendants(ns + "UUID").FirstOrDefault();
+                ImageDescription position = ImageUtility.ParseFileName((string)uuid?.Attribute("FileName") ?? "");
+                if (position == null)
+                {
+                    return;
+                }
                 XElement plane = root.Descendants(ns + "Plane").First();
                 Func<string, decimal> number = name => decimal.Parse((string)plane.Attribute(name), CultureInfo.InvariantCulture);
                 root = new XElement(ns + "ImageDescription",
@@ -121,7 +134,12 @@ namespace Welbetor.LS.ICM.ImageLib.Images
                     root.SetAttributeValue(name, typeof(ImageDescription).GetProperty(name).GetValue(position, null));
                 }
             }
-            foreach (XAttribute attribute in root.Attributes().Where(a => !a.IsNamespaceDeclaration))
+            var attributes = root.Attributes().Where(a => !a.IsNamespaceDeclaration).ToList();
+            if (root.Name.LocalName != nameof(ImageDescription) || attributes.Any(a => typeof(ImageDescription).GetProperty(a.Name.LocalName) == null))
+            {
+                return;
+            }
+            foreach (XAttribute attribute in attributes)
             {
                 var property = typeof(ImageDescription).GetProperty(attribute.Name.LocalName);
                 Type type = property.PropertyType;

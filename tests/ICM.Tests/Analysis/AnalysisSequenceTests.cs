@@ -42,7 +42,7 @@ namespace ICM.Tests.Analysis
             spot.ImagingAlgorithm.RemoveAt(1);
             ((ValueData<decimal>)spot.ImagingAlgorithm[0].ParameterList.Single(p => p.Name == "Threshold")).Value = 500;
             analysis.ObjectDetectSettingList.Add(spot);
-            var link = AnalysisProtocolProvider.GetDefaultSubLinkSetting("Link1", spot);
+            var link = AnalysisProtocolProvider.GetDefaultSubLinkSetting(AnalysisProtocolNameManager.GetLinkName(analysis), spot);
             link.ParentNode = analysis.ObjectLinkSetting.Root.Name;
             analysis.ObjectLinkSetting.SubLinkList.Add(link);
             analysis.FeatureSetting.FeatureTargetList.Add(new FeatureTarget { TargetNode = "Object1", FeatureType = "Area" });
@@ -112,6 +112,11 @@ namespace ICM.Tests.Analysis
             Assert.Equal(new[] { 100 }, progress);
             var regions = this.measurement.RecordingItems.RegionDataBase.GetYRegions(new ImageCursor { WellNumber = 1, FieldIndex = 1, TimePointIndex = 1 }, this.measurement.Protocol.MeasurementProtocol.AnalysisProtocol.ObjectDetectSettingList.Take(1).ToList());
             Assert.Equal(objects.Select(o => (int)o.ID).OrderBy(id => id), regions.Single().Select(r => r.ObjectDataID.Value).OrderBy(id => id));
+            // The link's nodes are named as the link editor names them (the shipped template's too), so the viewers' and the
+            // scatter chart's region look-up (RegionsViewModel.GetRegionViewModels, WPF) takes the detection for no link node.
+            Assert.DoesNotContain("Object1", regions.Single().LinkTrees.LinkNameToDetectNameDic.Keys);
+            string template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SystemApplication", "0008_ObjectCount.xml");
+            Assert.Equal(AnalysisProtocolProvider.GetDefaultAnalysisProtocol(1).ObjectLinkSetting.Root.Name, MeasurementProtocol.Load(template, ProtocolUpdater.Execution).AnalysisProtocol.ObjectLinkSetting.Root.Name);
             Assert.Equal(this.measurement.RecordingItems.AnalysisRelativePath, Path.Combine("Analyses", this.measurement.Analyses.Single().Directory.Name));
         }
 
