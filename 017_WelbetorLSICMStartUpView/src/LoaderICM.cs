@@ -454,6 +454,7 @@ namespace Welbetor.LS.ICM.StartUpView
             // Live delivery is enabled only after the acquisition object is wired into the
             // commands and the action list maker.
             imageAquisition.Deliverer.IsDelivarableToLiveImage = true;
+            imageAquisition.Deliverer.IsDelivarableToBroadRangePreviewImages = true;
 
             MainViewModel.Current.ActionListMaker = actionListMaker;
 

@@ -20,9 +20,10 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>実験フォルダパスの最大長</summary>
         public const int Max_Experiment_Folder_Length = 100;
 
-        /// <summary>Each map image the writer enters in the map database adds its Preview folder to MapDirData.</summary>
+        /// <summary>Each map image the writer enters in the map database (empty at first) adds its Preview folder to MapDirData.</summary>
         public Experiment()
         {
+            this.mapDirectoryDataBase.Initialize();
             this.mapDirectoryDataBase.SendMapIndex = image => this.AddMapDir(image.Description.WellNumber, image.Description.Mip);
         }
 

@@ -51,9 +51,9 @@ namespace Welbetor.LS.ICM.Model.Models
         {
             int wellNumber = ycvImage.Description.WellNumber;
             string filePath = ycvImage.Description.FileNameRelativePath;
-            // Takes the text before the first backslash, so "W0001\img.tif" gives "W0001"; a path
-            // with no backslash yields the whole name.
-            string folder = filePath.Split('\\')[0]; //１つ目の要素にWell情報が入っている
+            // Takes the text before the first folder separator (the one ImageDeliverer's Path.Combine
+            // puts), so on Windows "W0001\img.tif" gives "W0001"; a path with none yields the whole name.
+            string folder = filePath.Split(Path.DirectorySeparatorChar)[0]; //１つ目の要素にWell情報が入っている
 
             // Magnification combines the lens value with the calibration row, e.g. 10 × 2 gives
             // 20.

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Welbetor.LS.ICM.WindowsAPI
@@ -12,10 +13,11 @@ namespace Welbetor.LS.ICM.WindowsAPI
         private static extern int link(string oldpath, string newpath);
 
         /// <summary>
-        /// existingFile を指すハードリンク newFile を作る(同じボリューム上に限る)。作れたら true。
+        /// existingFile を指すハードリンク newFile を作る(同じボリューム上に限る。newFile のフォルダは無ければ作る)。作れたら true。
         /// </summary>
         public static bool HardLink(string existingFile, string newFile)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(newFile));
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 return CreateHardLink(newFile, existingFile, IntPtr.Zero);

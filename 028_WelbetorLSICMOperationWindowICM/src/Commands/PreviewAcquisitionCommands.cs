@@ -65,6 +65,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 IRecordable worker = main.MainCommands.MeasurementSequencer;
                 bool isSnap = IsSnap(parameter);
                 bool isMultiColor = IsMultiColor(parameter, protocol);
+                context.LaserMode = isMultiColor ? LaserMode.Multicolor : LaserMode.Monochromatic;
+                // マップ(と全色の現在エリア)の画像は Map フォルダに書き、マップ画像の一覧に載せる(ImageDeliverer.DeliverToMapImages)。
+                if (RecordingMode == ERecordingMode.Map || (RecordingMode == ERecordingMode.CurrentArea && isMultiColor))
+                {
+                    main.AppModel.Experiment.MakeRecordingItems(RecordingMode);
+                    main.MainCommands.ImageAcquisition.Deliverer.IsDelivarableToImageWriter = true;
+                }
                 ActionComponent sequence = main.ActionListMaker.MakeSequenceZFirstPriority(
                     SequenceMode, isMultiColor, isSnap, isSnap ? GetSnapMode(parameter) : (SnapMode?)null, worker.IsStopActionCompositeFunc);
 
@@ -78,6 +85,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 {
                     worker.Work = null;
                     worker.CompletedWork = null;
+                    main.MainCommands.ImageAcquisition.Deliverer.IsDelivarableToImageWriter = false;
                     context.RecordingMode.Status = previousMode;
                     OnCompleted();
                     ExitAcquision();
@@ -86,6 +94,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             }
             catch (Exception ex)
             {
+                main.MainCommands.ImageAcquisition.Deliverer.IsDelivarableToImageWriter = false;
                 context.RecordingMode.Status = previousMode;
                 Provider.Current.WriteLog(new HandledException { Information = "Error " + GetType().Name, InnerException = ex });
                 main.ShowMessageBox(Application.Current.MainWindow, ex.Message, GetType().Name, MessageBoxButton.OK, MessageBoxImage.Error, false);

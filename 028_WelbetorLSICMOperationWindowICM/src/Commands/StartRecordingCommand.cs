@@ -50,6 +50,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
         public const string Retry_Measurement_Parameter = "Retry Measurement";
 
+        /// <summary>The action list's mode for a recording: every field of the protocol's wells, as the pre-recording's is DensityMapPreview.</summary>
+        public const ERecordingMode SequenceMode = ERecordingMode.DensityMapRecording;
+
         /// <summary>
         /// Start needs a selected container, at least one non-ignored well and all channels
         /// available. It also needs an objective lens, at least one field, equipment Ready,
@@ -707,10 +710,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 }
                 job.Acts.Add(() =>
                 {
-                    var recordingMode = MainViewModel.Current.MeasurementContextViewModel.RecordingMode.Status;
                     ActionComponent sequence = measurementSetting.Protocol.ImagingOption.PriorityMode == EPriorityMode.ChannelPriority
-                        ? MainViewModel.Current.ActionListMaker.MakeSequenceCHFirstPriority(recordingMode, worker.IsStopActionCompositeFunc)
-                        : MainViewModel.Current.ActionListMaker.MakeSequenceZFirstPriority(recordingMode, true, false, null, worker.IsStopActionCompositeFunc);
+                        ? MainViewModel.Current.ActionListMaker.MakeSequenceCHFirstPriority(SequenceMode, worker.IsStopActionCompositeFunc)
+                        : MainViewModel.Current.ActionListMaker.MakeSequenceZFirstPriority(SequenceMode, true, false, null, worker.IsStopActionCompositeFunc);
                     sequence.Exec();
                 });
                 job.Acts.Add(QueryEnvInfoAndGC);

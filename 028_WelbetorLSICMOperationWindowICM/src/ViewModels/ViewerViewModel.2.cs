@@ -584,7 +584,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {            
             // Z_maxが正しく取られていることを確認
             if (
-                  (this.ViewerMode == ViewerMode.Preview && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording)) 
+                  (this.ViewerMode == ViewerMode.Preview && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec)) 
                || this.ViewerMode == ViewerMode.MeasurementResult || this.ViewerMode == ViewerMode.MeasurementResultOffline)
             {
                 Z_Max = MeasurementSetting.Protocol
@@ -615,7 +615,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private void SetZMaxCurrentWellField()
         {
             // Z_maxが正しく取られていることを確認
-            if ((this.ViewerMode == ViewerMode.Preview && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording))
+            if ((this.ViewerMode == ViewerMode.Preview && (/*2841 append*/measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec))
                  || (this.ViewerMode == ViewerMode.MeasurementResult || this.ViewerMode == ViewerMode.MeasurementResultOffline))
             {
                 this.Z_Max = this.MeasurementSetting.Protocol
@@ -731,7 +731,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // (stack recordings excepted). The check ensures wIndex is at most Count but not that
             // it is at least 1, so wIndex 0 throws on the lookups below.
             if (this.MeasurementViewModel == null || (this.MeasurementViewModel != null && (this.MeasurementViewModel.MeasurementStatus.IsIdleOrPausedOrRecordingIdle()
-                && (this.ViewerMode != ViewerMode.Preview || (measurementContextViewModel != null && (measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording)))))
+                && (this.ViewerMode != ViewerMode.Preview || (measurementContextViewModel != null && (measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec)))))
                 && ListEnabledWells != null && ListEnabledWells.Count >= wIndex)
             {
                 Well currentWell;
@@ -741,7 +741,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     currentWell = this.MeasurementSetting.Protocol.Wells.SameSetting;
                 }
                 //アレイスキャン中はAreaのベースの青枠を記録枠から取る // 2841
-                else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording)
+                else if (measurementContextViewModel.RecordingMode.Status == ERecordingMode.StackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.TSLZStackRecording || measurementContextViewModel.RecordingMode.Status == ERecordingMode.Rec)
                 {
                     // During stack recordings the well comes from the protocol's enabled wells.
                     // Otherwise it comes from the selector's list.

@@ -413,6 +413,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     case ERecordingMode.LiveImageOnly:
                     case ERecordingMode.TimeSeriesImageOnly:
                     case ERecordingMode.SinglZSeriesImage:
+                    // The previews (and the idle live view) the program takes: their images are in the preview data.
+                    case ERecordingMode.Undetermined:
+                    case ERecordingMode.Snap:
+                    case ERecordingMode.Map:
+                    case ERecordingMode.CurrentArea:
+                    case ERecordingMode.OneField:
+                    case ERecordingMode.PreRec:
+                    case ERecordingMode.ZSearching:
+                    case ERecordingMode.Stitch:
                         // These modes read from the in-memory preview data rather than the image
                         // database.
                         img = measurementPreviewData.GetImage(cursor);
@@ -423,6 +432,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         break;
                     case ERecordingMode.TimeSeriesImageOnlyLast:
                     case ERecordingMode.ZSeriesImageOnlyLast:
+                    // A recording writes the measurement's image database, and its regions once analysed.
+                    case ERecordingMode.Rec:
                         img = this.GetImageFromImageDataBase(cursor);
                         // Regions are read only when requested and when an analysis protocol
                         // exists with an analysis mode other than None. Otherwise Regions and

@@ -23,6 +23,7 @@ using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Utility.CV8kMetadataCreator;
@@ -35,8 +36,8 @@ namespace ICM.Tests.ActionList
     /// (AppModel.LoadSettingFromFile, from the settings folders named after this test assembly, as
     /// AppModelSettingsTests does), the device set on the emulated controller board and the dummy
     /// camera joined as the loader joins them, the protocol's action list made
-    /// by ActionListMaker (one well, one area of two fields, two channels, a Z stack of three) and
-    /// executed, the images handed through ImageAcquisition to the image writer, then read back
+    /// by ActionListMaker in the mode the recording command hands it (one well, one area of two
+    /// fields, two channels, a Z stack of three) and executed, the images handed through ImageAcquisition to the image writer, then read back
     /// from the measurement folder through the image store.
     /// </summary>
     [Collection("Provider")]
@@ -147,7 +148,7 @@ namespace ICM.Tests.ActionList
             this.acquisition.Deliverer.IsDelivarableToImageWriter = true;
             saveStartFiles?.Invoke();
 
-            ActionComposite list = this.maker.MakeSequenceZFirstPriority(ERecordingMode.DensityMapRecording, true, false, null, isCancelledPending);
+            ActionComposite list = this.maker.MakeSequenceZFirstPriority(StartRecordingCommand.SequenceMode, true, false, null, isCancelledPending);
             ExecResult result = list.Exec();
             this.acquisition.WaitTaskCompletion();
             this.acquisition.Deliverer.IsDelivarableToImageWriter = false;
@@ -168,6 +169,57 @@ namespace ICM.Tests.ActionList
             var expected = from f in new[] { 1, 2 } from z in new[] { 1, 2, 3 } from c in new[] { 1, 2 } select (f, z, c);
             Assert.Equal(expected, images.Select(i => (i.Description.F, i.Description.Z, i.Description.ChannelNumber)));
             Assert.Equal(2, this.Images.GetImage(new ImageCursor { WellIndex = 1, FieldIndex = 2, TimePointIndex = 1, Zindex = 3 }).Count);
+        }
+
+        [Fact]
+        public void AMapsImages_LandInThePreviewMapFolder_AreListedByFolder_AndGoWithTheNextRecordingAndExperimentFolder()
+        {
+            var context = this.appModel.MeasurementContextViewModel;
+            Experiment experiment = this.appModel.Experiment;
+            ImageDeliverer deliverer = this.acquisition.Deliverer;
+            // Joined as the loader joins the deliveries, and as StartMapAcquisionCommand starts a map of two fields (one slice, one channel).
+            deliverer.IsDelivarableToBroadRangePreviewImages = true;
+            context.RecordingMode.Status = ERecordingMode.Map;
+            context.MeasurementPrevirewData.BroadRangePreviewArea = new Area { Fields = { new Field { X = -50 }, new Field { X = 50 } } };
+            this.acquisition.ResetSequentialAcquisitionSetting();
+            experiment.MakeRecordingItems(ERecordingMode.Map);
+            deliverer.IsDelivarableToImageWriter = true;
+            Assert.Equal(EResult.OK, this.maker.MakeSequenceZFirstPriority(ERecordingMode.PreviewImage, false, true, SnapMode.Center, () => false).Exec().Result);
+            this.acquisition.WaitTaskCompletion();
+            // The live images' path fills the stacks and hands each field's MIP on (SaveMapImage) on the WPF dispatcher, which
+            // Mono cannot load: its event is raised here for both fields, with images described as it describes them.
+            var raiseMapImage = (Delegate)typeof(ImageDeliverer).GetField("deliverEventMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(deliverer);
+            foreach (int field in new[] { 1, 2 })
+            {
+                context.FootPrintCursor.F = field;
+                var mip = new[] { new YCVImage(64, 48), new YCVImage(64, 48) };
+                Array.ForEach(mip, image => deliverer.FillImageDescriptionDelig(image, ZImageType.MIP, context.FootPrintCursor));
+                raiseMapImage.DynamicInvoke(deliverer, new ImageDelivererEventArgs { ImageForViewer = new DelivererDataPackage(0) { Image = mip[0] }, ImageForWriter = new DelivererDataPackage(0) { Image = mip[1] } });
+            }
+            deliverer.IsDelivarableToImageWriter = false;
+            context.RecordingMode.Status = ERecordingMode.Undetermined;
+
+            // Each map's images go to a folder of the Preview folder's Map folder named after the map's start, listed once.
+            Func<string, string[]> images = map => Directory.GetFiles(map, "*.tif", SearchOption.AllDirectories).Select(file => file.Substring(map.Length + 1)).OrderBy(file => file).ToArray();
+            string mapFolder = experiment.CurrentMeasurement.RecordingItems.MapFolder;
+            string saved = experiment.MapDirectoryDataBase.CurrentSaveImageFolder;
+            Assert.Equal(Path.Combine(experiment.ExperimentFolderPath, "Preview", "Map"), mapFolder);
+            string[] files = images(mapFolder);
+            Assert.Equal(new[] { "F0001", "F0002" }, files.Select(file => Path.GetFileName(file).Substring(5, 5)));
+            Assert.All(files, file => Assert.Equal(saved, Path.GetDirectoryName(file)));
+            MapRecord record = Assert.Single(experiment.MapDirectoryDataBase.MapDirectory);
+            Assert.Equal((saved, 1), (record.FolderPath, record.Well));
+
+            // The next recording's end links the map and its list into its own Map folder (MeasurementResultsWriter's CopyMapFolder).
+            this.Record(() => false);
+            string recordingMap = experiment.CurrentMeasurement.RecordingItems.MapFolder;
+            experiment.CopyMapFolder();
+            Assert.Equal(files, images(recordingMap));
+            Assert.Equal(saved, XElement.Load(Path.Combine(recordingMap, "MapDirectory.xml")).Element("MapRecord").Attribute("FolderPath").Value);
+            // Another experiment folder takes the map along (MapDirectoryDataBase.CopyMapDirecotry).
+            string next = Directory.CreateDirectory(Path.Combine(this.folder, "Next")).FullName;
+            experiment.ExperimentFolderPath = next;
+            Assert.Equal(files, images(Path.Combine(next, "Preview", "Map")));
         }
 
         [DllImport("libc")]
