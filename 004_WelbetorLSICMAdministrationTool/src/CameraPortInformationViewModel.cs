@@ -250,7 +250,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                     var channel  = _source.Number;
 
                     if (grabberName == GrabberName.Clp1GrabberCOM ||
-                        grabberName == GrabberName.Clp1GrabberDATFullDuplex)
+                        grabberName == GrabberName.Clp1GrabberDATFullDuplex || grabberName == GrabberName.SLE64)
                     {
                         // Camera Link Cameraは、カメラ固有を使わず汎用設定を利用する方針へ
                         CameraProviderItems.DeviceInterfaceType _;
@@ -273,7 +273,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                             throw new ArgumentOutOfRangeException("Can't found: DCAM Device:" + cameraName.ToString());
                         }
                     }
-                    else if (grabberName == GrabberName.AndorSDK3Grabber)
+                    else if (grabberName == GrabberName.AndorSDK3Grabber || grabberName == GrabberName.Zyla_5_5)
                     {
                         var camList = CameraParameterFactory.GetAndorSDK3CameraParameter();
                         if (camList.Count != 0)
@@ -287,7 +287,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                             throw new ArgumentOutOfRangeException("Can't found: Andor Device:" + cameraName.ToString());
                         }
                     }
-                    else if (grabberName == GrabberName.DummyFrameGrabber)
+                    else if (grabberName == GrabberName.DummyFrameGrabber || grabberName == GrabberName.Nodevice)
                     {
                         // 設定あとで確認
                         _source.CameraParameter = CameraParameterFactory.CreateDummyCameraParameter();
@@ -345,7 +345,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 
                 fileExt = ".ini";
             }
-            else if (grabberName == GrabberName.Clp1GrabberDATFullDuplex)
+            else if (grabberName == GrabberName.Clp1GrabberDATFullDuplex || grabberName == GrabberName.SLE64)
             {
                 deviceName = CameraProviderItems.DeviceInterfaceName.BITRAN;
 

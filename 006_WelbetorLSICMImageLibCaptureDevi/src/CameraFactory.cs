@@ -199,7 +199,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
                 camFunc = accessor;
                 camProp = accessor;
             }
-            else if (param.Camera.Name == CameraName.Zyla4p2)
+            else if (param.Camera.Name == CameraName.Zyla4p2 || param.Camera.Name == CameraName.Zyla_5_5)
             {
                 // Zyla is the only model here that uses GainSelect; its dark-frame settings
                 // therefore go in the string gain list, not the percent list.

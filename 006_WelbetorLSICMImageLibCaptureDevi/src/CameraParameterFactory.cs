@@ -65,8 +65,9 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
         }
 
         /// <summary>
-        /// DCAM で見つかったカメラのパラメータ(DCAM が使えない・カメラが無い時は空)。
-        /// 機種は DCAM の機種名から決める(分からない時は ORCA-Flash4.0)。
+        /// DCAM で見つかったカメラのパラメータ(DCAM が使えない・カメラが無い時は空)。カメラ設定ファイルは
+        /// システムコンフィグレーションフォルダの Camera\機種名\機種名.xml。
+        /// 機種は DCAM の機種名から決める(分からない時は ORCA-Flash4.0 V2)。
         /// </summary>
         /// <param name="isIPC">DCAM を FrameGrabber.exe のプロセスで動かす</param>
         public static List<CameraParameter> GetDcamCameraParameter(bool isIPC)
@@ -83,10 +84,12 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
                 {
                     var param = new CameraParameter();
                     param.Grabber.Name = GrabberName.DCamSDK4GrabberTB;
+                    param.Grabber.DeviceInterfaceType = DeviceInterfaceType.DCAM;
                     param.Grabber.Dcam.information = DcamWrapper.GetModelInfo(i, ",");
                     param.Grabber.Dcam.IsIPC = isIPC;
-                    param.Camera.Name = param.Grabber.Dcam.information.Contains("C14440") ? CameraName.ORCA_Fusion
-                        : param.Grabber.Dcam.information.Contains("C11440-22CU") ? CameraName.ORCA_Flash4V2 : CameraName.ORCA_Flash_40;
+                    param.Camera.Name = param.Grabber.Dcam.information.Contains("C14440") ? CameraName.ORCA_Fusion : CameraName.ORCA_Flash4V2;
+                    param.Camera.DataForlder = FolderUtil.GetSystemConfiguration(true);
+                    param.Camera.CamIniFileRelativePath = Path.Combine(GetCameraDirectoryOfRelativePath(param.Camera.Name), param.Camera.Name + ".xml");
                     list.Add(param);
                 }
                 DcamSdk.DcamUninit();
@@ -100,6 +103,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
 
         /// <summary>
         /// Andor SDK3 で見つかったカメラのパラメータ(SDK が使えない・カメラが無い時は空)。番号は CameraLink.DeviceID に持つ。
+        /// カメラ設定ファイルは DCAM と同じ場所。
         /// </summary>
         public static List<CameraParameter> GetAndorSDK3CameraParameter()
         {
@@ -117,7 +121,10 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
                     {
                         var param = new CameraParameter();
                         param.Camera.Name = CameraName.Zyla_5_5;
+                        param.Camera.DataForlder = FolderUtil.GetSystemConfiguration(true);
+                        param.Camera.CamIniFileRelativePath = Path.Combine(GetCameraDirectoryOfRelativePath(param.Camera.Name), param.Camera.Name + ".xml");
                         param.Grabber.Name = GrabberName.AndorSDK3Grabber;
+                        param.Grabber.DeviceInterfaceType = DeviceInterfaceType.Andor;
                         param.Grabber.CameraLink.DeviceID = i;
                         list.Add(param);
                     }

@@ -70,12 +70,12 @@ namespace Welbetor.LS.ICM.Devices.DeviceCV1k
         }
 
         /// <summary>
-        /// 温度センサーの状態コードを状態に直す(0 正常、1 準備中、2 未接続、3 緊急、4 故障、
-        /// 5 メモリ未実装、それ以外は不明)。
+        /// 温度センサーの状態コードを状態に直す(0 正常、1 未接続、2 緊急、3 故障、4 メモリ未実装、
+        /// それ以外は不明)。
         /// </summary>
         public static EThermoSensorStatus ToThermoSensorStatus(int code)
         {
-            if (code < 0 || code > 5)
+            if (code < 0 || code > 4)
             {
                 return EThermoSensorStatus.UnknownError;
             }

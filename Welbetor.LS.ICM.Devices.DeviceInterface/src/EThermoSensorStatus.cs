@@ -8,7 +8,8 @@ namespace Welbetor.LS.ICM.Devices.DeviceInterface
         /// <summary>未取得</summary>
         NULL,
         NORMAL,
-        Ready,
+        /// <summary>正常(NORMAL の別名: 温度検査が待つ名前)</summary>
+        Ready = NORMAL,
         NotFound,
         Emergency,
         Fatal,

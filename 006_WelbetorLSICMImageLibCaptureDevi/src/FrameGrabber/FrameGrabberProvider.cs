@@ -36,12 +36,12 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber
                 //Keyanceを生成
                 return IPM_Win55DeviceProvider.Instace.CreateGrabberDevice(param);
             }
-            else if (param.Grabber.Name == GrabberName.DCam)
+            else if (param.Grabber.Name == GrabberName.DCam || param.Grabber.Name == GrabberName.DCamSDK4GrabberTB)
             {
                 //DCAMを生成
                 return Dcam.Provider.Instance.CreateGrabberDevice(param);
             }
-            else if (param.Grabber.Name == GrabberName.SC3400)
+            else if (param.Grabber.Name == GrabberName.SC3400 || param.Grabber.Name == GrabberName.AndorSDK3Grabber || param.Grabber.Name == GrabberName.Zyla_5_5)
             {
                 //AndorSDK3を生成
                 return AndorSDK3.GrabberDevice.Provider.Instance.CreateGrabberDevice(param);

@@ -555,6 +555,10 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             {
                   var item_chartConponentViewModel = (sender as XamDataChart).DataContext as ChartConponentViewModel;
                   AddStackedFragmentSeries(item_chartConponentViewModel);
+                  // A click on an object in the viewer shades its bin with this chart's strip.
+                  ChartInfoStripsBehavior chartInfoStripsBehavior = (ChartInfoStripsBehavior)(sender as XamDataChart).FindName("chartInfoStripsBehavior");
+                  item_chartConponentViewModel.GetInfoStrip = index => chartInfoStripsBehavior.InfoStrips[index];
+                  item_chartConponentViewModel.UpdateInfoStrip = chartInfoStripsBehavior.RefreshStrips;
             }
             /// <summary>
             /// Adds one StackedFragmentSeries per data series, using the colour at the same index.

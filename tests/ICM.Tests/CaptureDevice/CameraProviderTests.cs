@@ -6,6 +6,7 @@ using ICM.Tests.FrameWorkService;
 using Welbetor.LS.ICM.ImageLib.CaptureDevice;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
+using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Util;
 using Xunit;
 
@@ -201,6 +202,32 @@ namespace ICM.Tests.CaptureDevice
             {
                 second.IFunction.Close();
             }
+        }
+
+        /// <summary>
+        /// The cameras the program configures are built as their kind and opened through their
+        /// SDK: the default ICM port (camera and grabber Zyla_5_5) as the Zyla through Andor SDK3,
+        /// a camera as DCAM discovery names it (grabber DCamSDK4GrabberTB) as the ORCA through
+        /// DCAM. Neither SDK is installed here: the Zyla's open ends at the SDK's initialization, the
+        /// ORCA's at the DCAM grabber, which finds no camera.
+        /// </summary>
+        [Fact]
+        public void ConfiguredCameras_AreBuiltAsTheirKindAndOpenedThroughTheirSdk()
+        {
+            var zyla = EquipmentProvider.GenDefaultEquipmentConfigurationICM().CameraPortInfos[0].CameraParameter;
+            zyla.Camera.CamIniFile = Path.Combine(this.folder, "Zyla_5_5.xml");
+            var camera = CameraFactory.CreateInstance(zyla);
+            Assert.Equal(2560, camera.EffectiveHorizontalPixels_pixel);
+            Assert.StartsWith("AndorSDK3 AT_InitialiseLibrary", Assert.Throws<InvalidOperationException>(() => camera.IFunction.Open()).Message);
+
+            var orca = new CameraParameter();
+            orca.Camera.Name = CameraName.ORCA_Flash4V2;
+            orca.Camera.CamIniFile = Path.Combine(this.folder, "ORCA_Flash4V2.xml");
+            orca.Grabber.Name = GrabberName.DCamSDK4GrabberTB;
+            orca.Grabber.Dcam.IsIPC = false;
+            camera = CameraFactory.CreateInstance(orca);
+            Assert.Equal(2048, camera.EffectiveHorizontalPixels_pixel);
+            Assert.Equal("can't findDCamSDK4GrabberTBdevice", Assert.Throws<ArgumentOutOfRangeException>(() => camera.IFunction.Open()).ParamName);
         }
     }
 }

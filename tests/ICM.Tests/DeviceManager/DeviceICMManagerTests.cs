@@ -76,7 +76,7 @@ namespace ICM.Tests.DeviceManager
             var controller = this.manager.DeviceTemperatureControl2;
             float temperature;
             EThermoSensorStatus status;
-            SetReply("TC_CURRTEMP,7", "25.0,2");
+            SetReply("TC_CURRTEMP,7", "25.0,1");
             controller.GetCurrentTemperature(7, out temperature, out status);
             Assert.Equal(EThermoSensorStatus.NotFound, status);
             SetReply("TC_CURRTEMP,7", "25.0,9");

@@ -19,8 +19,11 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
                 case GrabberName.Keyance:
                     return IPM_Win55.DeviceFactory.CreateGrabberDevice(param);
                 case GrabberName.DCam:
+                case GrabberName.DCamSDK4GrabberTB:
                     return new Dcam.DcamGrabber(param);
                 case GrabberName.SC3400:
+                case GrabberName.AndorSDK3Grabber:
+                case GrabberName.Zyla_5_5:
                     return new AndorSDK3.GrabberDevice.AndorGrabber(param);
                 default:
                     throw new ArgumentOutOfRangeException("CreateGrabberDevice: GrabberName " + param.Grabber.Name + " is error");

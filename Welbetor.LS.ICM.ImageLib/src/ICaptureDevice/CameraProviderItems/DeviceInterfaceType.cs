@@ -11,7 +11,8 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems
         Serial,
         DCAM,
         Andor,
-        Zyla_5_5,
+        /// <summary>Zyla 5.5 の接続(Andor SDK3 でつなぐので Andor の別名)</summary>
+        Zyla_5_5 = Andor,
 #pragma warning restore 1591
     }
 }
