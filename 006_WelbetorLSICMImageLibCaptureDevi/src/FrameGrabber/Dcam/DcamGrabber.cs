@@ -32,6 +32,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             {
                 throw new ArgumentOutOfRangeException("can't find" + param.Grabber.Name + param.Grabber.Dcam.information + "device");
             }
+            // Open でバッファを確保して取り込みを始めたので、LockData が読むバッファの番号の順を先頭から作る
+            DcamWrapper.ResetBufferQueue(this.deviceID);
             this.item.FlipRotateType = param.ImageRotation.ToRotateFlipType();
             // デリゲートはフィールドで保持し、取り込みスレッドから呼ばれる間は回収されないようにする
             this.channelCallback = this.OnChannelEvent;
