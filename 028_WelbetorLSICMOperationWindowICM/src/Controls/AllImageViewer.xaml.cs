@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -15,6 +16,18 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public AllImageViewer()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The viewer model reads, draws and exports for the tab in view. The selectors inside the
+        /// tabs raise SelectionChanged too: only the tab control's own change is the tab's.
+        /// </summary>
+        private void tabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == this.tabControl)
+            {
+                (this.DataContext as ViewerViewModel)?.TabSelectionChangedProcess(this.tabControl.SelectedIndex);
+            }
         }
 
         /// <summary>

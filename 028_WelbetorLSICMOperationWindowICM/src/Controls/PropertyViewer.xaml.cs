@@ -1,4 +1,6 @@
 using System.Windows.Controls;
+using System.Windows.Input;
+using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 
 namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 {
@@ -11,6 +13,20 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public PropertyViewer()
         {
             InitializeComponent();
+        }
+
+        private void Description_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            (this.DataContext as PropertyViewerViewModel)?.BeginEdit();
+        }
+
+        private void Description_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            var viewModel = this.DataContext as PropertyViewerViewModel;
+            if (viewModel != null && viewModel.Modified())
+            {
+                viewModel.SaveDescription();
+            }
         }
     }
 }
