@@ -419,6 +419,8 @@ namespace Welbetor.LS.ICM.StartUpView
 
             MainViewModel.Current.DeviceManager = deviceManager;
             MainViewModel.Current.AppModel = appModel;
+            // The CO2 switch follows the gas mixer's port as the connection manager reconnects it.
+            conManager.OtherDeviceConnectionChanged += MainViewModel.Current.EquipmentStatusViewModel.ConnectionManager_OtherDeviceConnectionChanged;
 
             #region 測定制御
 

@@ -85,6 +85,12 @@ namespace Welbetor.LS.ICM.Model.Commands
             if (parameter as string != ParamStrOilPos)
             {
                 MainViewModel.Current.MeasurementViewModel.OnMeasurementSettingReloaded();
+                // The revolver holds the lens now: the lens list, the container's bottom offset and
+                // the lens's followers (Z range, the channels it allows) take it.
+                if (LastResult?.Result == EResult.OK)
+                {
+                    MainViewModel.Current.MeasurementViewModel.ObjectiveLensSelectCompleted(MainViewModel.Current.DeviceManager.MSRevolverModel.CurrentObjectiveLens);
+                }
             }
         }
     }

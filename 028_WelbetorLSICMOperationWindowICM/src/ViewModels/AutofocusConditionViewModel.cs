@@ -378,7 +378,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.InitializeLaserAFType(this.SourceFocusSettingArias.Target.LaserAFType, container);
                 // The command checks its parameter only for null. The type it applies comes from
                 // SelectedLaserAFType.
-                this.laserAFModeSelectCommand.Execute(new System.Tuple<LaserAFType, string>(this.SourceFocusSettingArias.Target.LaserAFType, this.SourceFocusSettingArias.Target.LaserAFType.ToString()));
+                this.LaserAFModeSelectCommand.Execute(new System.Tuple<LaserAFType, string>(this.SourceFocusSettingArias.Target.LaserAFType, this.SourceFocusSettingArias.Target.LaserAFType.ToString()));
             }
             else
             {
@@ -405,7 +405,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             System.Tuple<LaserAFType, string> selectedLaserAFType = this.LaserAFTypeDic.SingleOrDefault((item) => item.Item1 == this.SourceFocusSettingArias.Target.LaserAFType);
 
             this.SelectedLaserAFType = (selectedLaserAFType != null) ? selectedLaserAFType : this.LaserAFTypeDic.FirstOrDefault();
-            this.laserAFModeSelectCommand.Execute(new System.Tuple<LaserAFType, string>(this.SourceFocusSettingArias.Target.LaserAFType, this.SourceFocusSettingArias.Target.LaserAFType.ToString()));
+            this.LaserAFModeSelectCommand.Execute(new System.Tuple<LaserAFType, string>(this.SourceFocusSettingArias.Target.LaserAFType, this.SourceFocusSettingArias.Target.LaserAFType.ToString()));
 
             // The field is set directly, so a type that is not listed leaves the selection null
             // without changing the model.

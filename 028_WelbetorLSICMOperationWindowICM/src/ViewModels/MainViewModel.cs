@@ -297,6 +297,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.ZRangeViewModel.ZProfileViewModel.MeasurementViewModel = this.MeasurementViewModel;
             this.ZRangeViewModel.ZProfileViewModel.ZeroPositionUnderMarginFromObsOrg = this.ZRangeViewModel.ZeroPositionUnderMarginFromObsOrg;
             this.AutofocusConditionViewModel = new AutofocusConditionViewModel(new AliasObject<FocusSetting>() { TargetObjectProvider = this.MeasurementViewModel });
+            // The laser AF list follows the container, a loaded protocol and the lens.
+            context.SampleContainerSelected += this.AutofocusConditionViewModel.MeasurementContextViewModel_SampleContainerSelected;
+            this.MeasurementViewModel.MeasurementSettingReloaded += this.AutofocusConditionViewModel.MeasurementViewModel_MeasurementSettingReloaded;
+            this.MeasurementViewModel.CurrentObjectiveLensChanged2 += this.AutofocusConditionViewModel.MeasurementViewModel_CurrentObjectiveLensChanged2;
             this.OutputFileSettingViewModel = new OutputFileSettingViewModel(new AliasObject<SaveImageFileInfo>() { TargetObjectProvider = this.MeasurementViewModel });
             this.ChannelAcquisitionSettingViewModel = new ChannelAcquisitionSettingViewModel(protocolAlias, model.EquipmentProvider, model.SettingProvider.User, context)
             {
@@ -311,6 +315,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.TimelapsConditionViewModel.GetDeviceMaxFPS = this.ReadDeviceMaxFPS;
             this.TimelapsConditionViewModel.UpdateCanExcute = () => this.MainCommands.UpdateCommnads();
             this.TimelapsConditionViewModel.MeasurementStatus = context.MeasurementStatus;
+            this.ChannelAcquisitionSettingViewModel.GetCalculatedMinExposure = this.TimelapsConditionViewModel.GetMinExposure;
+            this.ChannelAcquisitionSettingViewModel.GetCalculatedMaxExposure = this.TimelapsConditionViewModel.GetMaxExposure;
             this.ZRangeViewModel.NumberOfSlicesChanged = (slices, fromSampleSearch) => this.TimelapsConditionViewModel.UpdateEstimateIndexes();
             this.MeasurementViewModel.MeasurementSettingReloaded += this.TimelapsConditionViewModel.SourceReloaded;
             // The channel list of the image tab follows the protocol, and is built once for the one loaded at start.
@@ -318,6 +324,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.MeasurementViewModel.MeasurementSettingReloadedCompleted += this.ChannelAcquisitionSettingViewModel.MeasurementViewModel_MeasurementSettingReloadedComplete;
             this.MeasurementViewModel.ChannelRegisted += this.ChannelAcquisitionSettingViewModel.ChannelRegisted;
             this.MeasurementViewModel.MeasurementStatusChanged += this.ChannelAcquisitionSettingViewModel.measurementViewModel_MeasurementStatusChanged;
+            // The channels the lens allows, once the revolver holds it (the protocol load takes this handler off and on again).
+            this.MeasurementViewModel.CurrentObjectiveLensChangeCompleted += this.ChannelAcquisitionSettingViewModel.OnCurrentObjectiveLensChangeCompleted;
+            // At connection the lens the revolver holds becomes the selected one.
+            this.ConnectionManagerViewModel.Connected += (sender, arg) => this.ReadObjectiveLens();
             this.ChannelAcquisitionSettingViewModel.UpdateMeasurementSetting();
             // The map's imaging areas are the areas of the measurement window's protocol.
             this.MapViewModel.RecSetViewModel.MainViewModel = this;
@@ -331,6 +341,26 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.FieldOverViewModel.MapViewModel = this.MapViewModel;
             this.FieldOverViewModel.RecSetViewModel = this.MapViewModel.RecSetViewModel;
             this.FieldOverViewModel.MeasurementViewModel = this.MeasurementViewModel;
+            // The part of each well the lens may image, computed again when the container or the
+            // lens changes; the field overview's limits follow it.
+            this.MapUISizeModel.MeasurementViewModel = this.MeasurementViewModel;
+            this.MapUISizeModel.MeasurementContextViewModel = context;
+            this.MapRestrictedModel.MeasurementViewModel = this.MeasurementViewModel;
+            this.MapRestrictedModel.MeasurementContextViewModel = context;
+            this.MapRestrictedModel.MUISModel = this.MapUISizeModel;
+            this.MapRestrictedModel.RestrictDicCalcCompleted += this.FieldOverViewModel.MapRestrictChanged;
+            this.MeasurementViewModel.CurrentObjectiveLensChanged += (sender, e) => this.MapRestrictedModel.Calc_RestrictDic(true);
+            context.SampleContainerSelected += (sender, container) => this.MapRestrictedModel.Calc_RestrictDic(true);
+            // The image tab's well plate shows the current protocol's wells (taken again before its
+            // own reload handler reads them) and the measurement window's current well; the map's
+            // areas follow the current well.
+            WellPlateViewModel wellPlate = this.WellSelecterViewModel.WellPlateViewModel;
+            this.MeasurementViewModel.MeasurementSettingReloaded += (sender, e) => wellPlate.MeasurementSetting = this.MeasurementSetting.Protocol;
+            wellPlate.MeasurementSetting = this.MeasurementSetting.Protocol;
+            wellPlate.MeasurementViewModel = this.MeasurementViewModel;
+            wellPlate.MeasurementContextViewModel = context;
+            this.MapViewModel.RecSetViewModel.AllWellAllAreaCleared += wellPlate.RecSetViewModel_AllWellAllAreaCleared;
+            this.MeasurementViewModel.CurrentWellChanged += this.MapViewModel.RecSetViewModel.WellPlateViewModel_CurrentWellChanged;
             this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
             this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
 
@@ -389,6 +419,22 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.actionListMaker.MakeReadCameraMaxFPS(fps => maxFPS = fps, channel).Exec();
             }
             return maxFPS;
+        }
+
+        /// <summary>
+        /// Reads the lens the revolver holds and selects it. A revolver position that holds no lens
+        /// of the configuration leaves the selection as it is.
+        /// </summary>
+        private void ReadObjectiveLens()
+        {
+            try
+            {
+                this.actionListMaker.MakeReadObjectiveLens(this.MeasurementViewModel.UpdateObjectiveLensSelection, this.EquipmentProvider.OptionUnits.IsTemperatureControlUnit).Exec();
+            }
+            catch (ActionList.ActionComponents.LensNotMountedException exception)
+            {
+                Provider.Current.WriteLog(new HandledException() { Information = "ReadObjectiveLens", InnerException = exception });
+            }
         }
 
         #endregion
