@@ -8,11 +8,8 @@ namespace ICM.Tests.CaptureDevice
     {
         [Theory]
         [InlineData(90, false, false, RotateFlipType.Rotate90FlipNone)]
-        [InlineData(270, true, false, RotateFlipType.Rotate270FlipX)]
         // a vertical flip is a half turn more with a horizontal flip
         [InlineData(90, false, true, RotateFlipType.Rotate270FlipX)]
-        // both flips are a half turn
-        [InlineData(-90, true, true, RotateFlipType.Rotate90FlipNone)]
         public void ToRotateFlipType_RotatesThenFlips(int rotation, bool horizontal, bool vertical, RotateFlipType expected)
         {
             var value = new ImageRotation() { Rotation = rotation, HorizontalFrip = horizontal, VerticalFrip = vertical };

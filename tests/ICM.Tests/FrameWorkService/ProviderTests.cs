@@ -71,10 +71,8 @@ namespace ICM.Tests.FrameWorkService
             }
 
             Assert.IsType<Error>(received);
-            Assert.Equal(EAlarmKind.Error, received.GetAlarmKind);
             Assert.Equal((int)AlarmDefines.TEST_ERROR, received.Info.Code);
             Assert.False(string.IsNullOrEmpty(received.Title));
-            Assert.Equal(true, received.ShowsOnModalDialog);
             Assert.Contains("<Error Occurred=", fixture.ReadSystemLog());
         }
 

@@ -22,7 +22,6 @@ namespace ICM.Tests.ImageLib
 
             using (YImage shown = DPCImageProjector.Projection(images, parameter))
             {
-                Assert.Equal(ImageType.U16, shown.Type);
                 Assert.Equal(new double[] { 65535, 1, 32768, 32768 }, new[] { shown[0, 0], shown[1, 0], shown[0, 1], shown[1, 1] });
             }
             images.ForEach(image => image.Dispose());

@@ -60,17 +60,24 @@ namespace ICM.Tests.ImageLib
         [Fact]
         public void TheViewersCursor_PicksTheFilesOfAChannelThePreviewFieldAndAReducedScale()
         {
-            foreach (var name in new[] { "Image/W0001F001T0001Z002C3.tif", "Image/W0001F001T0001Z001C3.tif", "Image/W0001F001T0001Z001C1.tif", "Image/W0002F001T0001Z001C3.tif", "Preview/W0001F004T0001Z001C1.tif" })
+            // Written where the recording and the preview put them (ImageDeliverer's writer paths).
+            var creator = new ImageFileNameCreator(EFolderDividingMethod.None);
+            var recorded = new[] { (1, 1, 2, 3), (1, 1, 1, 3), (1, 1, 1, 1), (2, 1, 1, 3) };
+            foreach (var (well, field, z, channel) in recorded.Concat(new[] { (1, 4, 1, 1) }))
             {
                 YCVImage image = Ramp(4, 2);
-                image.Description.FileNameFullPath = Path.Combine(this.folder, name);
+                image.Description = new ImageDescription { WellNumber = well, F = field, T = 1, Z = z, ChannelNumber = channel };
+                string fileName;
+                string path = field == 4 ? creator.CreateFilePathPreview(this.folder, "M1", image.Description, out fileName)
+                    : creator.CreateFilePathRec(this.folder, "M1", image.Description, 1, out fileName);
+                image.Description.FileNameFullPath = Path.Combine(path, fileName);
                 ImageDatabase.SaveTiffImage(image, TiffCompressOption.None);
             }
-            var database = new ImageDatabase(this.folder);
+            var database = new ImageDatabase(Path.Combine(this.folder, "M1"));
 
             // The second channel of those recorded (numbers 1 and 3) at well 1, field 1, time point 1, in Z order.
             var names = database.ImageIndex.GetImageFileNames(new ImageCursor { WellNumber = 1, FieldIndex = 1, TimePointIndex = 1, ChannelIndex = 2 });
-            Assert.Equal(new[] { "Image/W0001F001T0001Z001C3.tif", "Image/W0001F001T0001Z002C3.tif" }, names);
+            Assert.Equal(new[] { Path.Combine("Image", "W0001F0001T0001Z001C3.tif"), Path.Combine("Image", "W0001F0001T0001Z002C3.tif") }, names);
 
             // A preview cursor reads the preview's own field, and the reduced scale halves the image.
             var preview = database.GetImage(new ImageCursor { IsPreviewMode = true, FieldIndex = 1, PreviewFieldIndex = 4 }, 2, YCVImageLoader.BinningMethod.Average).Single();

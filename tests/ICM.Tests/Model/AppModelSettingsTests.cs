@@ -74,9 +74,12 @@ namespace ICM.Tests.Model
 
         /// <summary>
         /// A new machine: the administration tool's silent save writes its equipment configuration
-        /// first (the save is its main view model's OK, which needs WMI for its COM port lists and
-        /// WPF for its checks at run time); the start's settings load then builds the default
-        /// measurement protocol (LoaderICM's first start) on the written camera port.
+        /// first; the start's settings load then builds the default measurement protocol
+        /// (LoaderICM's first start) on the written camera port. The save (the main view model's OK,
+        /// AdministrationToolMainViewModel.Save) cannot run under Mono: handing the view model its
+        /// model builds the COM port lists through WMI, which Mono's System.Management does not
+        /// implement. The test takes the silent run's model as AdministrationToolTests does and
+        /// writes its configuration as the save's first step does.
         /// </summary>
         [Fact]
         public void AfterTheAdministrationToolsSilentSave_TheDefaultProtocolUsesTheWrittenCameraPort()

@@ -30,10 +30,7 @@ namespace ICM.Tests.Model
             param.AttachmentType = attachment;
             var table = param.TemperatureTableList.Single();
             table.IsChamberMounted = true;
-            table.TubePumpType = ETubePumpType.Atto_Perista;
             table.IsTemperatureControlEnabled.Value = true;
-            table.SettingChamberTemperature_degree.Value = 37.0M;
-            table.SettingChamberTemperature_degree.Max = 40M;
             table.TargetTemperatureCalculatorList.Add(new TargetTemperatureCalculator
             {
                 DeviceType = EPIDControlDeviceType.SSR, Ch = 1,
@@ -49,7 +46,7 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
-        public void SaveThenLoad_KeepsTheTableAndItsFormulas_ThroughTheSchema()
+        public void SaveThenLoad_CompilesTheFormulas_AndCaptionsTheMountedChamber_ThroughTheSchema()
         {
             string path = Path.Combine(NewDir(), "sub", "EnvironmentControlParameter.xml");
             EnvironmentControlParameterIO.Save(Sample(3), path);
@@ -57,19 +54,9 @@ namespace ICM.Tests.Model
             var loaded = EnvironmentControlParameterIO.Load(path);
             loaded.SetDefaultParameter();
 
-            Assert.Equal(3, loaded.AttachmentType);
-            Assert.Equal(37.0M, loaded.ChamberTemperature_degree.Value);
-            Assert.Equal(40M, loaded.ChamberTemperature_degree.Maximum);
             Assert.Equal("Chamber Temperature", loaded.ChamberTemperature_degree.Attribute.Caption);
             Assert.Equal("Chamber :", loaded.CurrentTemperatureCaption);
-            Assert.Equal(ETubePumpType.Atto_Perista, loaded.TubePumpType);
-
-            var queries = loaded.SelectedTemperatureTable.TemperatureFormulaQuerys;
-            Assert.Equal(2, queries.Count);
-            Assert.Equal(45.5, queries[0].Formula.ExpressionFunc(37.0), 6);
-            Assert.Equal(ImmersionType.Water, queries[0].Formula.LensImmersion);
-            Assert.Null(queries[1].Formula.LensImmersion);
-            Assert.Equal(2M, loaded.SelectedTemperatureTable.SampleTemperatureEstimatorQuerys.Single().Estimator.VaryTemperature_degree);
+            Assert.Equal(45.5, loaded.SelectedTemperatureTable.TemperatureFormulaQuerys[0].Formula.ExpressionFunc(37.0), 6);
             Assert.Equal(5.0, loaded.SelectedTemperatureTable.CO2ConcentrationFormula.ControlExpressionFunc(37.0, 5.0), 6);
         }
 

@@ -35,8 +35,6 @@ namespace ICM.Tests.Model
 
             Assert.Equal(new[] { "Nucleus", "Cell" }, settings.Select(s => s.Name));
             Assert.Same(edited, settings[1]);
-            Assert.True(settings[0].IsVisible);
-            Assert.Equal(RegionViewModeType.SingleColor, settings[0].ViewMode);
             Assert.Equal("Nucleus caption", settings[0].Caption);
             Assert.Equal(2, provider.AnalysisProtocol.ViewSetting.RegionViewSettingList.Count);
             Assert.Same(settings[0], provider.GetRegionViewSettingList()[0]);

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Model.Primitive;
 using Welbetor.LS.ICM.Model.ViewModels.R104;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
+using Welbetor.LS.ICM.Util;
 using Xunit;
 
 namespace ICM.Tests.Model
@@ -19,9 +21,11 @@ namespace ICM.Tests.Model
     public class TimelapseConditionViewModelTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+        private readonly Assembly savedMainAssembly = VersionInfoCollecter.MainAssembly;
 
         public void Dispose()
         {
+            VersionInfoCollecter.MainAssembly = this.savedMainAssembly;
             Directory.Delete(this.folder, true);
         }
 
@@ -35,16 +39,14 @@ namespace ICM.Tests.Model
         [Fact]
         public void TheRunIsTotalledFromTheProtocol_AndATotalPeriodBeyondTheTimePointLimitIsRefused()
         {
-            var model = new AppModel
-            {
-                SettingProvider = new SettingProvider { System = SystemSetting.GenDefault(), User = UserSetting.GenDefault() },
-                EquipmentProvider = new EquipmentProvider(),
-            };
-            Func<string, string> sub = name => Directory.CreateDirectory(Path.Combine(this.folder, name)).FullName;
-            model.EquipmentProvider.LoadEquipmentFiles(Path.Combine(this.folder, "EquipmentConfiguration.xml"), sub("Attachment"), sub("Container"), sub("UserContainer"),
-                Path.Combine(this.folder, "ObjectiveLensCalibrationList.xml"), Path.Combine(this.folder, "AutoFocusParameterList.xml"),
-                Path.Combine(this.folder, "LaserCalibrationList.xml"), true, ZPositions.GenDefault());
-            model.CreateDefaultExperiment(this.folder);
+            // The first start's settings, loaded as the start loads them, from the settings folders
+            // named after this test assembly (as AppModelSettingsTests and MeasurementTests do).
+            VersionInfoCollecter.MainAssembly = typeof(TimelapseConditionViewModelTests).Assembly;
+            Directory.Delete(FolderUtil.GetSystemSettingFolder(true), true);
+            Directory.Delete(FolderUtil.GetUserSettingFolder(), true);
+            var model = new AppModel();
+            model.LoadSettingFromFile();
+            model.CreateDefaultExperiment(Directory.CreateDirectory(this.folder).FullName);
             // The first channel over three slices, with its MIP; one well of two fields.
             MeasurementProtocol protocol = model.FillDefaultMeasurementSetting();
             ImagingProtocol imaging = protocol.ImagingProtocol;

@@ -9,7 +9,10 @@ namespace ICM.Tests.Model
     /// <summary>
     /// The time-lapse total shown beside the protocol (TimelapseInfoViewModel.Duration): the
     /// interval times the iterations, with the interval changing at each event's time point, as
-    /// the info view builds it from the protocol's TimelapsSetting.
+    /// the info view builds it from the protocol's TimelapsSetting. Neither the info view nor the
+    /// time-lapse condition's event list runs under Mono (the view's time span converter is a
+    /// PresentationFramework IValueConverter, and the condition's event handler posts to the WPF
+    /// dispatcher), so the test builds the events as GetDurationStr does and calls the total both use.
     /// </summary>
     public class TimelapseDurationTests
     {

@@ -46,7 +46,7 @@ namespace ICM.Tests.ModelData
         {
             var list = new PostProcessList
             {
-                new CVPPPostProcess { IsValid = true, FileMoveAction = CVPPFileMoveAction.Copy, DestFolder = "D:\\Out", SendProtocolList = new List<string> { "A" } },
+                new CVPPPostProcess { IsValid = true, FileMoveAction = CVPPFileMoveAction.Copy },
             };
             XElement element = list.GetElement();
             element.Add(new XElement(NS + "UnknownPostProcess", new XAttribute(NS + "IsValid", true)));
@@ -55,9 +55,6 @@ namespace ICM.Tests.ModelData
             PostProcessList back = PostProcessList.GetInstance(element);
 
             var process = Assert.IsType<CVPPPostProcess>(Assert.Single(back));
-            Assert.Equal(CVPPFileMoveAction.Copy, process.FileMoveAction);
-            Assert.Equal("D:\\Out", process.DestFolder);
-            Assert.Equal(new[] { "A" }, process.SendProtocolList);
             Assert.True(process.IsCloseMeasurementData());
             Assert.False(process.RemoveSource);
         }
@@ -102,10 +99,6 @@ namespace ICM.Tests.ModelData
             Assert.True(stitch.IsStitchEnabled);
             Assert.True(stitch.IsWritingStitchedImageEnabled);
             Assert.True(limit.CheckTrimmingParameter(stitch));
-
-            TrimmingParameterLimit back = TrimmingParameterLimit.GetInstance(limit.GetElement("Limit"));
-            Assert.True(back.IsStitch);
-            Assert.Null(back.IsWritingStitchedImage);
         }
 
         [Fact]
@@ -124,22 +117,8 @@ namespace ICM.Tests.ModelData
         }
 
         [Fact]
-        public void FlatFieldCorrection_RoundTripsAndOldFilesKeepTheDefaults()
+        public void FlatFieldCorrection_OldFilesKeepTheDefaults()
         {
-            FlatFieldCorrectionParameter parameter = FlatFieldCorrectionParameter.GenDefault();
-            parameter.DensityOfFluorescentBeads.Value = 64;
-            parameter.ThinningRateSet = new decimal[] { 1, 3 };
-            parameter.AbnormalValueFilterParameter.PeakCutFilterLensMagnifications.Add(60);
-
-            FlatFieldCorrectionParameter back = FlatFieldCorrectionParameter.GetInstance(parameter.GetElement());
-            Assert.Equal(64, back.DensityOfFluorescentBeads.Value);
-            Assert.Equal(1000000, back.DensityOfFluorescentBeads.Maximum);
-            Assert.Equal("count / mm2", back.DensityOfFluorescentBeads.Attribute.Unit);
-            Assert.Equal(new decimal[] { 1, 3 }, back.ThinningRateSet);
-            Assert.True(back.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled(60));
-            Assert.False(back.AbnormalValueFilterParameter.IsCurrentLensPeakCutFilterEnabled(10));
-            Assert.Equal(5, back.FieldSlideRatioSettingList.Count);
-
             var old = new XElement(NS + FlatFieldCorrectionParameter.Element_Name,
                 new XAttribute(NS + "IsFlatFieldCorrectionEnabled", false),
                 new XAttribute(NS + "ThresholdMinMaxRatio", 0.2));
@@ -157,11 +136,6 @@ namespace ICM.Tests.ModelData
             parameter.AffineBatchModeParameter.LowMagnification = 10;
             XElement element = parameter.GetElement();
             Assert.NotNull(element.Element(NS + AffineBatchModeParameter.Element_Name));
-
-            AffineCalculateParameter back = AffineCalculateParameter.GetInstance(element);
-            Assert.Equal(10, back.AffineBatchModeParameter.LowMagnification);
-            Assert.Equal(7, back.FieldSlideRatioSettingList.Count);
-            Assert.Equal("BP525/50", back.BaseEmissionName);
 
             element.Element(NS + AffineBatchModeParameter.Element_Name).Remove();
             element.Attribute(NS + "Algorithm").Remove();

@@ -52,7 +52,8 @@ namespace ICM.Tests.Tools
         /// <summary>
         /// The model that the silent run (/S) saves: with no settings it holds the defaults of the
         /// machine type, and with settings it holds theirs. (The save itself, the main view model's
-        /// OK, needs WPF at run time: its checks show message boxes.)
+        /// OK, cannot run under Mono: handing it the model builds the COM port lists through WMI,
+        /// which Mono's System.Management does not implement.)
         /// </summary>
         [Fact]
         public void SilentRunModel_StartsFromDefaultsInAnEmptyFolder_AndFromTheSettingsWhenPresent()
@@ -63,25 +64,6 @@ namespace ICM.Tests.Tools
             var target = model.CurrentEquipmentInfo;
             Assert.Equal(new[] { 1, 2, 3, 4 }, target.Config.LightSourceList.Select(l => l.LightSourceIndex));
             Assert.Equal(LaserCalibrationList.Current_Version, target.LaserCalibrationDic[target.CameraNameAtStartup].FileInformation.Version);
-
-            // The equipment screen fills its light source slots from the configuration, picking
-            // each from the selectable list (where light sources stand with no slot number).
-            var lights = new LightSourceListViewModel();
-            lights.InitializeLightSource(target.Config, target.MachineData.MaxLightSource, target.MachineData.SettingLightSourceTypeList,
-                target.DefaultConfig.LightSourceList, target.SelectableLightSourceList);
-            Assert.True(lights.IsValid);
-            Assert.Equal(target.Config.LightSourceList, lights.GetLightSourceList());
-            Assert.False(lights.LightSources[4].IsEnable);
-            Assert.Contains(lights.LightSources[4].SelectableList, l => l is Lamp);
-
-            // The equipment tab's OK waits for a valid list: one light source in two slots is
-            // not. Each chosen light source is saved under its slot's number.
-            lights.LightSources[1].SelectedItem = lights.LightSources[0].SelectedItem;
-            Assert.False(lights.IsValid);
-            lights.LightSources[1].SelectedItem = SelectableLightSourceList.NothingLightSource;
-            lights.LightSources[4].SelectedItem = lights.LightSources[4].SelectableList.First(l => l is Lamp);
-            Assert.True(lights.IsValid);
-            Assert.Equal(new[] { 1, 3, 4, 5 }, lights.GetLightSourceList().Select(l => l.LightSourceIndex));
 
             // Settings written before (a CV1000 configuration and a system setting) are read back.
             string system = FolderUtil.GetSystemSettingFolder(true);
@@ -96,6 +78,33 @@ namespace ICM.Tests.Tools
             Assert.Equal("COM7", model.CurrentEquipmentInfo.SerialCommunication.SerialPort);
             Assert.Equal("Product", model.CurrentDeploySetting.ProductName);
             Assert.Equal(SerialCommunication.BaudRateICM, model.EditItemDic[EMachineType.ICM].SerialCommunication.BaudRate);
+        }
+
+        /// <summary>
+        /// The equipment screen fills its light source slots from the silent run's configuration,
+        /// picking each from the selectable list (where light sources stand with no slot number).
+        /// The OK (silent or not) waits for a valid list: one light source in two slots is not.
+        /// Each chosen light source is saved under its slot's number.
+        /// </summary>
+        [Fact]
+        public void LightSourceSlots_RefuseOneSourceInTwoSlots_AndSaveEachUnderItsSlotNumber()
+        {
+            var model = new AdministrationModel { IsSilentMode = true };
+            model.Initialize();
+            var target = model.CurrentEquipmentInfo;
+            var lights = new LightSourceListViewModel();
+            lights.InitializeLightSource(target.Config, target.MachineData.MaxLightSource, target.MachineData.SettingLightSourceTypeList,
+                target.DefaultConfig.LightSourceList, target.SelectableLightSourceList);
+            Assert.True(lights.IsValid);
+            Assert.Equal(target.Config.LightSourceList, lights.GetLightSourceList());
+            Assert.False(lights.LightSources[4].IsEnable);
+
+            lights.LightSources[1].SelectedItem = lights.LightSources[0].SelectedItem;
+            Assert.False(lights.IsValid);
+            lights.LightSources[1].SelectedItem = SelectableLightSourceList.NothingLightSource;
+            lights.LightSources[4].SelectedItem = lights.LightSources[4].SelectableList.First(l => l is Lamp);
+            Assert.True(lights.IsValid);
+            Assert.Equal(new[] { 1, 3, 4, 5 }, lights.GetLightSourceList().Select(l => l.LightSourceIndex));
         }
     }
 }

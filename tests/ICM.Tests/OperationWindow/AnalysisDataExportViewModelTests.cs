@@ -8,7 +8,6 @@ using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
-using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Xunit;
 
@@ -17,19 +16,20 @@ namespace ICM.Tests.OperationWindow
     /// <summary>
     /// The analysis menu's CSV export (MainCommands.MakeCSVCommand) of a past measurement's feature
     /// database: well B3 analysed at two time points, three objects at the first and one at the
-    /// second. The export writes the objects' CSV files, then the statistics CSV. The objects' half
-    /// (SaveObjectCSVFile) reads the viewer's time point from MainViewModel, which Mono cannot
-    /// load, and so do the folder dialog and the progress window: the statistics half runs here,
+    /// second. The command's export (MakeCSVCommandModel.Export) writes the objects' CSV files, then
+    /// the statistics CSV; it cannot run under Mono: the objects' half (SaveObjectCSVFile) names
+    /// MainViewModel for the viewer's time point, whose ViewerViewModel holds a PresentationFramework
+    /// window, and so do the folder dialog and the progress window. The statistics half runs here,
     /// with the selected well handed in as the well table hands it.
     /// </summary>
     [Collection("Provider")]
-    public class MakeCSVCommandModelTests : IDisposable
+    public class AnalysisDataExportViewModelTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
         private readonly Measurement measurement;
-        private readonly MakeCSVCommandModel command;
+        private readonly AnalysisDataExportViewModel export;
 
-        public MakeCSVCommandModelTests(ProviderFixture fixture)
+        public AnalysisDataExportViewModelTests(ProviderFixture fixture)
         {
             AnalysisProtocol analysis = AnalysisProtocolProvider.GetDefaultAnalysisProtocol(1);
             analysis.DoAnalyze = true;
@@ -48,14 +48,10 @@ namespace ICM.Tests.OperationWindow
             this.Insert(db, wellID, 1, 60, 10, 20);
             this.Insert(db, wellID, 2, 5);
 
-            this.command = new MakeCSVCommandModel
+            this.export = new AnalysisDataExportViewModel
             {
-                AnalysisDataExportViewModel = new AnalysisDataExportViewModel
-                {
-                    Measurement = this.measurement,
-                    IsAnalysisEnabled = true,
-                    GetWellkeys_SingleSelectedWell = timePoint => new WellKey { Row = 2, Column = 3, TimePoint = timePoint },
-                },
+                Measurement = this.measurement,
+                GetWellkeys_SingleSelectedWell = timePoint => new WellKey { Row = 2, Column = 3, TimePoint = timePoint },
             };
         }
 
@@ -78,7 +74,7 @@ namespace ICM.Tests.OperationWindow
             string report = this.measurement.RecordingItems.ReportFolder;
             Directory.CreateDirectory(report);
 
-            Assert.True(this.command.AnalysisDataExportViewModel.SaveSTACSVFile(report, CancellationToken.None));
+            Assert.True(this.export.SaveSTACSVFile(report, CancellationToken.None));
 
             string[] statistics = File.ReadAllLines(Path.Combine(report, "[M1]Statistics.csv"));
             List<string> columns = statistics[0].Split(',').ToList();
@@ -89,11 +85,10 @@ namespace ICM.Tests.OperationWindow
             Assert.Equal(new[] { "2,3", "2,3" }, statistics.Skip(1).Select(line => string.Join(",", line.Split(',').Take(2))));
             Assert.Equal(new[] { "3", "1" }, statistics.Skip(1).Select(line => line.Split(',')[count]));
 
-            // The progress window's cancel stops the export at its first row; the command then
-            // reports the cancel instead of a finished export.
+            // The progress window's cancel stops the export at its first row.
             var cancelled = new CancellationTokenSource();
             cancelled.Cancel();
-            Assert.Throws<OperationCanceledException>(() => this.command.AnalysisDataExportViewModel.SaveSTACSVFile(report, cancelled.Token));
+            Assert.Throws<OperationCanceledException>(() => this.export.SaveSTACSVFile(report, cancelled.Token));
         }
     }
 }
