@@ -64,6 +64,8 @@ namespace Welbetor.LS.ICM.Util
                 }
             }
 
+            // 初めて書く設定ファイル(カメラ設定の Camera\機種名\ など)のフォルダは作る
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             SerializeXML(path, doc);
         }
 

@@ -209,13 +209,14 @@ namespace ICM.Tests.CaptureDevice
         /// SDK: the default ICM port (camera and grabber Zyla_5_5) as the Zyla through Andor SDK3,
         /// a camera as DCAM discovery names it (grabber DCamSDK4GrabberTB) as the ORCA through
         /// DCAM. Neither SDK is installed here: the Zyla's open ends at the SDK's initialization, the
-        /// ORCA's at the DCAM grabber, which finds no camera.
+        /// ORCA's at the DCAM grabber, which finds no camera. The Zyla's settings file is written
+        /// first, in its own Camera\&lt;model&gt; folder, which a new machine does not have yet.
         /// </summary>
         [Fact]
         public void ConfiguredCameras_AreBuiltAsTheirKindAndOpenedThroughTheirSdk()
         {
             var zyla = EquipmentProvider.GenDefaultEquipmentConfigurationICM().CameraPortInfos[0].CameraParameter;
-            zyla.Camera.CamIniFile = Path.Combine(this.folder, "Zyla_5_5.xml");
+            zyla.Camera.CamIniFile = Path.Combine(this.folder, "Camera", "Zyla_5_5", "Zyla_5_5.xml");
             var camera = CameraFactory.CreateInstance(zyla);
             Assert.Equal(2560, camera.EffectiveHorizontalPixels_pixel);
             Assert.StartsWith("AndorSDK3 AT_InitialiseLibrary", Assert.Throws<InvalidOperationException>(() => camera.IFunction.Open()).Message);
