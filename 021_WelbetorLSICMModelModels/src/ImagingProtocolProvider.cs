@@ -719,7 +719,9 @@ namespace Welbetor.LS.ICM.Model.Models
                 }
             }
             else if (attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0] == HolderItemType.PlateAdapter ||
-                attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0] == HolderItemType.NonStandardCoverGlassChamber)
+                attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0] == HolderItemType.NonStandardCoverGlassChamber ||
+                attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0] == HolderItemType.Dish ||
+                attachmentProvider.AdditionalAttachment.UsableContainerTypeList[0] == HolderItemType.Dish60mm)
             {
 
                 // Each holder provides one well, numbered along a single row, with its centre

@@ -350,7 +350,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.MapRestrictedModel.MUISModel = this.MapUISizeModel;
             this.MapRestrictedModel.RestrictDicCalcCompleted += this.FieldOverViewModel.MapRestrictChanged;
             this.MeasurementViewModel.CurrentObjectiveLensChanged += (sender, e) => this.MapRestrictedModel.Calc_RestrictDic(true);
-            context.SampleContainerSelected += (sender, container) => this.MapRestrictedModel.Calc_RestrictDic(true);
             // The image tab's well plate shows the current protocol's wells (taken again before its
             // own reload handler reads them) and the measurement window's current well; the map's
             // areas follow the current well.
@@ -359,8 +358,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             wellPlate.MeasurementSetting = this.MeasurementSetting.Protocol;
             wellPlate.MeasurementViewModel = this.MeasurementViewModel;
             wellPlate.MeasurementContextViewModel = context;
+            this.MapViewModel.RecSetViewModel.CurrentAreaFieldChanged += wellPlate.RecSetViewModel_CurrentAreaFieldChanged;
             this.MapViewModel.RecSetViewModel.AllWellAllAreaCleared += wellPlate.RecSetViewModel_AllWellAllAreaCleared;
             this.MeasurementViewModel.CurrentWellChanged += this.MapViewModel.RecSetViewModel.WellPlateViewModel_CurrentWellChanged;
+            // A chosen container gets the protocol's wells (whose centres a protocol load keeps),
+            // the map its size and areas, and the plate its buttons with its first well current;
+            // the restriction is then computed for them.
+            context.SampleContainerSelected += (sender, container) =>
+            {
+                this.MeasurementSetting.InitializeWells(container, context.AttachmentProvider, model.EquipmentProvider.MachineType);
+                this.MapViewModel.Initialize(false, false);
+                wellPlate.WellPlateControlIntialize(container, context.AttachmentProvider);
+                this.MapRestrictedModel.Calc_RestrictDic(true);
+            };
             this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
             this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
 

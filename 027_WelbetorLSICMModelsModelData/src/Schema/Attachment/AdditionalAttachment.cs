@@ -177,8 +177,15 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public static AdditionalAttachment GenDefault_Left_Dish_Jig() { return Create("Left_Dish_Jig", "Left Dish Jig", HolderItemType.Dish, EWellCountMethod.Single, -30m); }
 
-        public static AdditionalAttachment GenDefault_Center_Slide_Jig() { return Create("Center_Slide_Jig", "Center Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 38m); }
+        /// <summary> 治具はスライド1枚を置き場所なしで載せる(ウェルはホルダーの中心に1つ) </summary>
+        public static AdditionalAttachment GenDefault_Center_Slide_Jig() { return WithoutSites(Create("Center_Slide_Jig", "Center Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 38m)); }
 
-        public static AdditionalAttachment GenDefault_Right_Slide_Jig() { return Create("Right_Slide_Jig", "Right Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 60m); }
+        public static AdditionalAttachment GenDefault_Right_Slide_Jig() { return WithoutSites(Create("Right_Slide_Jig", "Right Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 60m)); }
+
+        private static AdditionalAttachment WithoutSites(AdditionalAttachment item)
+        {
+            item.HolderInfoList.ForEach(holder => holder.ContainerSites.Clear());
+            return item;
+        }
     }
 }
