@@ -17,8 +17,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
         public object Convert(object value, Type targetType,
             object parameter, System.Globalization.CultureInfo culture)
         {
-            // Rounds to whole milliseconds with banker's rounding, as in the decimal converter.
-            return (decimal)(int)(Math.Round(((TimeSpan)value).TotalMilliseconds, 0));
+            // Rounds to whole milliseconds with banker's rounding, as in the decimal converter, and
+            // gives the double that ConvertBack takes.
+            return (double)(int)(Math.Round(((TimeSpan)value).TotalMilliseconds, 0));
         }
 
         /// <summary>
