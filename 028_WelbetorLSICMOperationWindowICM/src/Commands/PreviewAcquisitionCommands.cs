@@ -139,12 +139,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         protected override ERecordingMode SequenceMode => ERecordingMode.PreviewImage;
     }
 
-    /// <summary>現在エリアを、プロトコルの Z スタックで撮る。</summary>
+    /// <summary>現在エリアを、プロトコルの Z スタックで撮る。"SamePlaceColor"(マップの 2 つ目のボタン)は有効な全チャンネルで撮り、マップに残す。</summary>
     public class StartCurrentAreaAcquisionCommand : PreviewAcquisitionCommandBase
     {
         protected override ERecordingMode RecordingMode => ERecordingMode.CurrentArea;
         protected override ERecordingMode SequenceMode => ERecordingMode.Snap;
         protected override bool IsSnap(object parameter) => false;
+        protected override bool IsMultiColor(object parameter, Models.ModelData.Schema.ImagingProtocol protocol)
+            => parameter as string == StartOneClickAcquisionCommand.ParamSamePlaceColor;
     }
 
     /// <summary>

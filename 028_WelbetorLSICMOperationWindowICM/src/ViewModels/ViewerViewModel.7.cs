@@ -217,7 +217,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             else if (this.ViewerMode == ViewerMode.MeasurementResult
                 || this.ViewerMode == ViewerMode.MeasurementResultOffline
                 || this.MeasurementViewModel.RecordingMode == ERecordingMode.ZSeriesImageOnlyLast
-                || this.MeasurementViewModel.RecordingMode == ERecordingMode.TimeSeriesImageOnlyLast)
+                || this.MeasurementViewModel.RecordingMode == ERecordingMode.TimeSeriesImageOnlyLast
+                // A recording's areas are the protocol's, as GetImage reads its images from the image database.
+                || this.MeasurementViewModel.RecordingMode == ERecordingMode.Rec)
             {
                 try
                 {
@@ -247,7 +249,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else if (this.MeasurementViewModel.RecordingMode == ERecordingMode.LiveImageOnly
                 || this.MeasurementViewModel.RecordingMode == ERecordingMode.TimeSeriesImageOnly
-                || this.MeasurementViewModel.RecordingMode == ERecordingMode.SinglZSeriesImage)
+                || this.MeasurementViewModel.RecordingMode == ERecordingMode.SinglZSeriesImage
+                // The previews (and the idle live view) the program takes, whose images GetImage reads from the preview data.
+                || new[] { ERecordingMode.Undetermined, ERecordingMode.Snap, ERecordingMode.Map, ERecordingMode.CurrentArea,
+                    ERecordingMode.OneField, ERecordingMode.PreRec, ERecordingMode.ZSearching, ERecordingMode.Stitch }.Contains(this.MeasurementViewModel.RecordingMode))
             {
                 area = MeasurementSetting.Protocol.OneArea;
                 // Single-area modes expose only field 1.
@@ -432,8 +437,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         break;
                     case ERecordingMode.TimeSeriesImageOnlyLast:
                     case ERecordingMode.ZSeriesImageOnlyLast:
-                    // A recording writes the measurement's image database, and its regions once analysed.
+                    // A recording writes the measurement's image database (its Image folders, not the Preview folder
+                    // the live images' cursor names), and its regions once analysed.
                     case ERecordingMode.Rec:
+                        cursor.IsPreviewMode = false;
                         img = this.GetImageFromImageDataBase(cursor);
                         // Regions are read only when requested and when an analysis protocol
                         // exists with an analysis mode other than None. Otherwise Regions and

@@ -222,6 +222,64 @@ namespace ICM.Tests.ActionList
             Assert.Equal(files, images(Path.Combine(next, "Preview", "Map")));
         }
 
+        [Fact]
+        public void ACurrentAreaInAllColours_TakesEveryEnabledChannelIntoTheMapFolder_InOneColourOnlyTheSelectedAndNoMap()
+        {
+            var context = this.appModel.MeasurementContextViewModel;
+            Experiment experiment = this.appModel.Experiment;
+            ImageDeliverer deliverer = this.acquisition.Deliverer;
+            ImagingProtocol protocol = experiment.CurrentImagingProtocol;
+            deliverer.IsDelivarableToBroadRangePreviewImages = true;
+            var command = new StartCurrentAreaAcquisionCommand();
+            Func<string, object[], object> call = (name, args) => typeof(StartCurrentAreaAcquisionCommand).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(command, args);
+            var raiseMapImage = (Delegate)typeof(ImageDeliverer).GetField("deliverEventMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(deliverer);
+            var channels = new SortedSet<int>();
+            // Each image the viewer gets; at a channel's last slice the live images' path (SaveMapImage, on the WPF dispatcher
+            // Mono cannot load) hands its MIP to the map when the deliverer's CheackSaveMapImage says so: raised here as there.
+            context.MeasurementPrevirewData.MapImageUpdated += cursor =>
+            {
+                channels.Add(cursor.CurrentChannel.Number);
+                if (deliverer.CheackSaveMapImage(cursor))
+                {
+                    var mip = new[] { new YCVImage(64, 48), new YCVImage(64, 48) };
+                    Array.ForEach(mip, image => deliverer.FillImageDescriptionDelig(image, ZImageType.MIP, cursor));
+                    raiseMapImage.DynamicInvoke(deliverer, new ImageDelivererEventArgs { ImageForViewer = new DelivererDataPackage(0) { Image = mip[0] }, ImageForWriter = new DelivererDataPackage(0) { Image = mip[1] } });
+                }
+            };
+            // The map's first current-area button (no parameter), then its second (MapView's btnStartCurrentArea2), started as the
+            // command's Execute starts them (it reads MainViewModel, which Mono cannot load).
+            foreach (string parameter in new[] { null, "SamePlaceColor" })
+            {
+                channels.Clear();
+                bool isMultiColor = (bool)call("IsMultiColor", new object[] { parameter, protocol });
+                context.RecordingMode.Status = ERecordingMode.CurrentArea;
+                call("PrepareFootPrintCursor", new object[] { context.FootPrintCursor, protocol, parameter });
+                context.LaserMode = isMultiColor ? LaserMode.Multicolor : LaserMode.Monochromatic;
+                if (isMultiColor)
+                {
+                    experiment.MakeRecordingItems(ERecordingMode.CurrentArea);
+                    deliverer.IsDelivarableToImageWriter = true;
+                }
+                this.acquisition.ResetSequentialAcquisitionSetting();
+                Assert.Equal(EResult.OK, this.maker.MakeSequenceZFirstPriority(ERecordingMode.Snap, isMultiColor, false, null, () => false).Exec().Result);
+                this.acquisition.WaitTaskCompletion();
+                deliverer.IsDelivarableToImageWriter = false;
+                context.RecordingMode.Status = ERecordingMode.Undetermined;
+                if (parameter == null)
+                {
+                    Assert.Equal(new[] { 1 }, channels);
+                    Assert.Empty(experiment.MapDirectoryDataBase.MapDirectory);
+                }
+            }
+
+            // All colours: both enabled channels, each field's MIP of each in the map's folder of the Preview folder's Map folder.
+            Assert.Equal(new[] { 1, 2 }, channels);
+            string saved = Path.Combine(experiment.CurrentMeasurement.RecordingItems.MapFolder, experiment.MapDirectoryDataBase.CurrentSaveImageFolder);
+            Assert.Equal(new[] { "F0001T0001Z000C1", "F0001T0001Z000C2", "F0002T0001Z000C1", "F0002T0001Z000C2" },
+                Directory.GetFiles(saved).Select(file => Path.GetFileNameWithoutExtension(file).Substring(5)).OrderBy(name => name));
+            Assert.Single(experiment.MapDirectoryDataBase.MapDirectory);
+        }
+
         [DllImport("libc")]
         private static extern int symlink(string target, string linkPath);
 
