@@ -373,6 +373,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             };
             this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
             this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
+            // A chosen or loaded container shows its details and enables Edit and Delete.
+            context.SampleContainerSelected += (sender, container) => this.SampleContainerImfomationViewModel.SampleContainerSelected();
 
             this.ExperimentViewModel.Source = model.Experiment;
             this.MainCommands.AppModel = model;
