@@ -24,6 +24,7 @@ using Welbetor.LS.ICM.Models.ModelData;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM.Commands;
+using Welbetor.LS.ICM.OperationWindowICM.Tasks;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Welbetor.LS.ICM.Util;
 using Welbetor.LS.ICM.Utility.CV8kMetadataCreator;
@@ -136,7 +137,7 @@ namespace ICM.Tests.ActionList
         }
 
         /// <summary>Starts a recording as the recording command does, runs the list and waits for the writer.</summary>
-        private ExecResult Record(Func<bool> isCancelledPending, Action saveStartFiles = null)
+        private ExecResult Record(Func<bool> isCancelledPending, Action saveStartFiles = null, Action beforeWriterStops = null)
         {
             var context = this.appModel.MeasurementContextViewModel;
             context.RecordingMode.Status = ERecordingMode.Rec;
@@ -151,6 +152,7 @@ namespace ICM.Tests.ActionList
             ActionComposite list = this.maker.MakeSequenceZFirstPriority(StartRecordingCommand.SequenceMode, true, false, null, isCancelledPending);
             ExecResult result = list.Exec();
             this.acquisition.WaitTaskCompletion();
+            beforeWriterStops?.Invoke();
             this.acquisition.Deliverer.IsDelivarableToImageWriter = false;
             return result;
         }
@@ -283,6 +285,65 @@ namespace ICM.Tests.ActionList
             // The export's masks find field 2's objects by their number among its region file's labels (1, 2, ...), each label the region of that object.
             Assert.Equal(measurement.RecordingItems.RegionDataBase.GetYRegions(new ImageCursor { WellNumber = 1, FieldIndex = 2, TimePointIndex = 1 }, analysis.ObjectDetectSettingList).Single().Select(r => r.Label + ":" + r.ObjectDataID),
                 measurement.RecordingItems.FeatureDataBase.SelectObjectInField("Object1", 1, 1, 1, 2, 1, null).OrderBy(o => o.ID).Select(o => o.ObjectNumber + ":" + o.ID));
+        }
+
+        /// <summary>
+        /// The acquired-data list's custom export (MeasurementListViewModel.MakeCustomExport) of a recording of slices
+        /// and MIPs, with the settings window's Slices unchecked. Its folder dialog, the window and the completion
+        /// (Application.Current) need WPF: the options go to the exporter as the list hands them. The recording's MIPs
+        /// are made on the viewer's dispatcher path, and the export's folder copy (CopyDirectory, whose error path shows a
+        /// message box) cannot load under Mono: each stack's MIP goes to the projection writer as SaveMipImage hands it,
+        /// and the recording's Calibration folder is removed.
+        /// </summary>
+        [Fact]
+        public void ACustomExportWithMIPOnly_WritesTheRecordingsMIPsAndNoSlices()
+        {
+            SettingProvider setting = this.appModel.SettingProvider;
+            Experiment experiment = this.appModel.Experiment;
+            Measurement measurement = experiment.CurrentMeasurement;
+            measurement.MeasurementContext.SelectedSampleContainer = this.appModel.EquipmentProvider.ContainersInformation.WellPlates.First();
+            experiment.CurrentImagingProtocol.ImageFileInfo.ExistsMIP = true;
+            ImageDeliverer deliverer = this.acquisition.Deliverer;
+            this.Record(() => false, () => new MeasurementResultsWriter().SaveFilesOfMeasurementStart(experiment, measurement, this.appModel.EquipmentProvider, setting,
+                new EnvironmentController(EnvironmentControlParameter.GenDefault()), this.acquisition), () =>
+                {
+                    var raiseProjection = (Delegate)typeof(ImageDeliverer).GetField("deliverEventProjection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(deliverer);
+                    foreach (var stack in this.Images.GetImage(new ImageCursor { WellIndex = 1, TimePointIndex = 1 }).GroupBy(image => (image.Description.F, image.Description.ChannelNumber)))
+                    {
+                        var projection = new ImageStackProjection();
+                        stack.ToList().ForEach(slice => projection.Add(slice, true, false));
+                        // The stack's last slice described as the MIP (FillImageDescriptionDelig's MIP marks).
+                        projection.MipImage.Description.Mip = true;
+                        projection.MipImage.Description.Z = 0;
+                        var package = new DelivererDataPackage(0) { Image = projection.MipImage };
+                        raiseProjection.DynamicInvoke(deliverer, new ImageDelivererEventArgs { FootPrintCursor = this.appModel.MeasurementContextViewModel.FootPrintCursor, ImageForViewer = package, ImageForWriter = package });
+                    }
+                    this.acquisition.WaitTaskCompletion();
+                });
+            string folder = Path.Combine(experiment.ExperimentFolderPath, measurement.RecordingItems.FolderName);
+            new MeasurementResultMaker().SaveImagingResult(folder, measurement.PlateID, true, measurement, this.appModel.EquipmentProvider, setting, null, null, this.acquisition);
+            Directory.Delete(Path.Combine(folder, "Calibration"), true);
+
+            var files = new MeasurementFiles { Measurement = measurement };
+            files.OpenMeasurementData(new DirectoryInfo(folder));
+            SaveImageFileInfo saved = files.OutputImageInfo.ImageFileInfo;
+            var option = new MeasurementCustomExportSettingViewModel { Exist3D = saved.ExistsSlice, ExistMIP = saved.ExistsMIP, ExistSUM = saved.ExistsSUM, ImageCompressParameter = setting.User.ImageCompressParameter };
+            option.IsSlices = false;
+            var exporter = new MeasurementCustomExporter { SettingProvider = setting };
+            string destination = Path.Combine(this.folder, "Export");
+            // The completion goes to the thread pool, not to the test's context, where it would stop at Application.Current.
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            exporter.ExportAsync(new List<MeasurementExportInfo> { new MeasurementExportInfo { Source = folder, Destination = destination, StartTIndex = 1, MeasurementFiles = files } }, option);
+            SynchronizationContext.SetSynchronizationContext(context);
+            while (exporter.IsProcessing)
+            {
+                Thread.Sleep(10);
+            }
+
+            Assert.Equal(new[] { "F0001T0001Z000C1", "F0001T0001Z000C2", "F0002T0001Z000C1", "F0002T0001Z000C2" },
+                Directory.GetFiles(destination, "*.tif", SearchOption.AllDirectories).Select(file => Path.GetFileNameWithoutExtension(file).Substring(5)).OrderBy(name => name));
+            Assert.False(OutputImageInfo.Load(Path.Combine(destination, "OutputImageInfo.xml")).ImageFileInfo.ExistsSlice);
         }
 
         [Fact]
