@@ -133,8 +133,8 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 var grabberNameList = Enum.GetNames(typeof(CameraProviderItems.GrabberName));
                 foreach (var item in grabberNameList)
                 {
-                    // Dummy and LightSheetScope grabbers are never offered, so the
-                    // DummyFrameGrabber branch in GetSource is not reached from this list.
+                    // Dummy and LightSheetScope grabbers are never offered; the DummyFrameGrabber
+                    // branch in GetSource is reached from this list through Nodevice.
                     if (item == CameraProviderItems.GrabberName.DummyFrameGrabber.ToString() || 
                         item == CameraProviderItems.GrabberName.LightSheetScope.ToString())
                     {
@@ -250,7 +250,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                     var channel  = _source.Number;
 
                     if (grabberName == GrabberName.Clp1GrabberCOM ||
-                        grabberName == GrabberName.Clp1GrabberDATFullDuplex || grabberName == GrabberName.SLE64)
+                        grabberName == GrabberName.Clp1GrabberDATFullDuplex)
                     {
                         // Camera Link Cameraは、カメラ固有を使わず汎用設定を利用する方針へ
                         CameraProviderItems.DeviceInterfaceType _;
@@ -345,7 +345,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 
                 fileExt = ".ini";
             }
-            else if (grabberName == GrabberName.Clp1GrabberDATFullDuplex || grabberName == GrabberName.SLE64)
+            else if (grabberName == GrabberName.Clp1GrabberDATFullDuplex)
             {
                 deviceName = CameraProviderItems.DeviceInterfaceName.BITRAN;
 

@@ -298,7 +298,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.ZRangeViewModel.ZProfileViewModel.ZeroPositionUnderMarginFromObsOrg = this.ZRangeViewModel.ZeroPositionUnderMarginFromObsOrg;
             this.AutofocusConditionViewModel = new AutofocusConditionViewModel(new AliasObject<FocusSetting>() { TargetObjectProvider = this.MeasurementViewModel });
             // The laser AF list follows the container, a loaded protocol and the lens.
-            context.SampleContainerSelected += this.AutofocusConditionViewModel.MeasurementContextViewModel_SampleContainerSelected;
             this.MeasurementViewModel.MeasurementSettingReloaded += this.AutofocusConditionViewModel.MeasurementViewModel_MeasurementSettingReloaded;
             this.MeasurementViewModel.CurrentObjectiveLensChanged2 += this.AutofocusConditionViewModel.MeasurementViewModel_CurrentObjectiveLensChanged2;
             this.OutputFileSettingViewModel = new OutputFileSettingViewModel(new AliasObject<SaveImageFileInfo>() { TargetObjectProvider = this.MeasurementViewModel });
@@ -371,6 +370,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 wellPlate.WellPlateControlIntialize(container, context.AttachmentProvider);
                 this.MapRestrictedModel.Calc_RestrictDic(true);
             };
+            context.SampleContainerSelected += this.AutofocusConditionViewModel.MeasurementContextViewModel_SampleContainerSelected;
             this.EquipmentStatusViewModel = new EquipmentStatusViewModel(context.EquipmentStatusMonitor, null);
             this.SampleContainerImfomationViewModel = new SampleContainerImfomationViewModel(this);
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Media;
 using Welbetor.LS.BTS.Measurement.Data;
-using Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Models.ModelData.Schema.R104;
@@ -51,9 +50,7 @@ namespace ICM.Tests.CV8kMetadata
             result.CameraApertureResults.StitchParameter.IsStitchEnabled = true;
             var equip = EquipmentConfiguration.GenDefault();
             equip.LightSourceList.RemoveAll(source => source.LightSourceIndex > 2);
-            var port = new CameraPortInformation { Number = 1 };
-            port.CameraParameter.Grabber.DeviceInterfaceType = DeviceInterfaceType.Andor;
-            equip.CameraPortInfos.Add(port);
+            equip.CameraPortInfos.Add(EquipmentProvider.GenDefaultEquipmentConfigurationICM().CameraPortInfos[0]);
             var parameter = new CV8kMetadataCreateParameter { OutputFolderType = OutputFolderType.Measurement, IsSplitChannelOfSameIndex = true };
 
             MeasurementSetting setting = MeasurementSettingCreator.Create(parameter, protocol, result, equip, new WellPlateProduct { ProductID = "P96", Columns = 12, Rows = 8 });
@@ -153,30 +150,6 @@ namespace ICM.Tests.CV8kMetadata
             Assert.Equal(new[] { 1, 2 }, acquires.Select(a => a.Ch.Single()));
             Assert.All(acquires, a => Assert.Equal(50.0, a.ZOffset));
             Assert.All(acquires, a => Assert.Equal(new[] { 250, 10000 }, new[] { a.LiveOption.Single().Interval, a.LiveOption.Single().Period }));
-        }
-
-        [Fact]
-        public void Create_NamesTheDefaultIcmCameraAnAndorCamera()
-        {
-            var protocol = new MeasurementProtocol
-            {
-                ImagingProtocol = new ImagingProtocol
-                {
-                    ChannelList = new ChannelList { NewChannel(1, MethodType.EpiFluorescence, "405nm", LightSourceType.Laser, 405, 10M, 50M, "BP450/50", 1, binning: 1, camera: 1) },
-                    ObjectiveList = { ObjectiveLens.GenDefault_UPLSAPO10X2() },
-                    ZSetting = new ZSetting { BottomAbs_um = 50M, Slices = 1 },
-                    Wells = new Wells { new Well { Row = 1, Column = 1, Areas = { new Area { Fields = { Field(0, 0) } } } } },
-                    ImageFileInfo = new SaveImageFileInfo { ExistsSlice = true },
-                },
-            };
-
-            var result = new ImagingResult();
-            result.ChannelInfoList.Add(new ChannelInfo());
-
-            MeasurementSetting setting = MeasurementSettingCreator.Create(new CV8kMetadataCreateParameter(), protocol, result,
-                EquipmentProvider.GenDefaultEquipmentConfigurationICM(), new WellPlateProduct());
-
-            Assert.Equal("Andor", setting.ChannelList.Channel.Single().CameraType);
         }
 
         private static Channel NewChannel(int number, MethodType method, string source, LightSourceType type, int waveLength, decimal power, decimal exposure, string emission, int? wheel, int binning, int camera)

@@ -76,6 +76,8 @@ namespace ICM.Tests.DeviceManager
             var controller = this.manager.DeviceTemperatureControl2;
             float temperature;
             EThermoSensorStatus status;
+            controller.GetCurrentTemperature(1, out temperature, out status);
+            Assert.Equal(EThermoSensorStatus.Ready, status);
             SetReply("TC_CURRTEMP,7", "25.0,1");
             controller.GetCurrentTemperature(7, out temperature, out status);
             Assert.Equal(EThermoSensorStatus.NotFound, status);

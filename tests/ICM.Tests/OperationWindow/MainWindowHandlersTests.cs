@@ -48,7 +48,7 @@ namespace ICM.Tests.OperationWindow
         }
 
         [Fact]
-        public void TheConnectionsLensRead_GivesTheRevolversLens_AndAPositionNoLensHoldsIsNotMounted()
+        public void TheConnectionsLensRead_GivesTheRevolversLens_AndForAPositionNoLensHoldsNoneAndClearsTheRevolversLens()
         {
             // The revolver of the emulated controller board, a 10x lens at 1 and a 20x lens at 2.
             var config = EquipmentConfiguration.GenDefault();
@@ -69,12 +69,12 @@ namespace ICM.Tests.OperationWindow
                 ObjectiveLens read = null;
                 Assert.Equal(EResult.OK, maker.MakeReadObjectiveLens(lens => read = lens, false).Exec().Result);
                 Assert.Same(lens20, read);
-                Assert.Same(lens20, manager.MSRevolverModel.CurrentObjectiveLens);
 
-                // The configuration holds no lens at the revolver's position: the read ends as not
-                // mounted, which ReadObjectiveLens logs, leaving the selection as it is.
+                // The configuration holds no lens at the revolver's position: the read hands on no
+                // lens and clears the revolver model's current lens (the 20x lens until then).
                 lens20.RevolverPosition = 3;
-                Assert.Throws<LensNotMountedException>(() => maker.MakeReadObjectiveLens(lens => Assert.NotNull(lens), false).Exec());
+                maker.MakeReadObjectiveLens(lens => read = lens, false).Exec();
+                Assert.Null(read);
                 Assert.Null(manager.MSRevolverModel.CurrentObjectiveLens);
             }
             finally

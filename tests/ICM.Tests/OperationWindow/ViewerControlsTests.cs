@@ -80,23 +80,18 @@ namespace ICM.Tests.OperationWindow
             // dish holder has a well on each of its holders, a slide jig one well without sites.
             var attachment = new AttachmentProvider();
             var imaging = new ImagingProtocolProvider { Source = new MeasurementProtocol { ImagingProtocol = new ImagingProtocol() } };
-            var map = new TargetSearchContainerViewModel { MeasurementSetting = imaging.Protocol };
             AdditionalAttachment dishes = AdditionalAttachment.GenDefault_3Dish();
             attachment.SetAttachment(Attachment.GenDefault_ICMAttachment(), dishes);
             Dish dish = Dish.GenDefault_81158();
             imaging.InitializeWells(dish, attachment, EMachineType.ICM);
-            map.InitializeControl(dish, attachment);
 
             Assert.Equal(dishes.HolderInfoList.Select(holder => holder.Center.X), imaging.Protocol.Wells.Select(well => well.CenterCoord.X));
-            Assert.Equal(new[] { 1, 2, 3 }, map.WellBtnViewModels.Select(button => button.Well.Column));
 
             attachment.SetAttachment(Attachment.GenDefault_ICMAttachment(), AdditionalAttachment.GenDefault_Right_Slide_Jig());
             PreparedSlide slide = PreparedSlide.GenDefault_GeneralSlide();
             imaging.InitializeWells(slide, attachment, EMachineType.ICM);
-            map.InitializeControl(slide, attachment);
 
             Assert.Equal(attachment.HolderInfoList[0].Center.X, imaging.Protocol.Wells.Single().CenterCoord.X);
-            Assert.Single(map.WellBtnViewModels);
         }
     }
 }

@@ -4,11 +4,8 @@ using System.Linq;
 using System.Windows;
 using Welbetor.LS.ICM.AdjustmentTool.Model;
 using Welbetor.LS.ICM.AdjustmentTool.ViewModel;
-using Welbetor.LS.ICM.Devices.DeviceInterface;
-using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.ImageLib.Images;
-using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 
@@ -88,39 +85,6 @@ namespace ICM.Tests.Tools
             finally
             {
                 vm.Close();
-            }
-        }
-
-        /// <summary>
-        /// The temperature inspection (TemperatureInspectionModel.StartInspection) reads both
-        /// sensors through the tool's device manager once a minute and fails at once on a status
-        /// other than Ready: the ICM board's healthy sensor (code 0, as the emulator answers) reads
-        /// Ready, and an error code does not. (The inspection itself waits a minute a reading.)
-        /// </summary>
-        [Fact]
-        public void TemperatureInspection_ReadsTheHealthySensorAsReady_AndAnErrorCodeNot()
-        {
-            var manager = DeviceManagerFactory.Create(new EquipmentProvider { Config = EquipmentConfiguration.GenDefault() },
-                new SettingProvider { System = SystemSetting.GenDefault() });
-            var connection = new ConnectionManager(manager);
-            connection.InitMeasurementSite(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, GasMixerParameter.BaudRateICM, true);
-            try
-            {
-                var sensors = new TemperatureInspectionModel(manager).DeviceManager.DeviceTemperatureControl2;
-                float temperature;
-                EThermoSensorStatus status;
-                sensors.GetCurrentTemperature(1, out temperature, out status);
-                Assert.Equal(EThermoSensorStatus.Ready, status);
-
-                var emulator = (EmurateParamsViewModel)((TestSiteEmulatedSerialPort)manager.RemoteDevice.SerialClient.PortObj).EmurateParams;
-                emulator.CommandDictionary["TC_CURRTEMP,2"] = new CmdResAct { MatchStr = "TC_CURRTEMP,2", ResStr = "25.0,2" };
-                sensors.GetCurrentTemperature(2, out temperature, out status);
-                Assert.NotEqual(EThermoSensorStatus.Ready, status);
-            }
-            finally
-            {
-                connection.DisconnectOtherDevices();
-                connection.PortClose();
             }
         }
     }

@@ -175,12 +175,12 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         public static AdditionalAttachment GenDefault_Dish60mm() { return Create(ID_Dish60mm, "60mm Dish Holder", HolderItemType.Dish60mm, EWellCountMethod.Single, 30m); }
 
-        public static AdditionalAttachment GenDefault_Left_Dish_Jig() { return Create("Left_Dish_Jig", "Left Dish Jig", HolderItemType.Dish, EWellCountMethod.Single, -30m); }
+        public static AdditionalAttachment GenDefault_Left_Dish_Jig() { return Create(ID_Left_Dish_Jig, "Left Dish Jig", HolderItemType.Dish, EWellCountMethod.Single, -30m); }
 
         /// <summary> 治具はスライド1枚を置き場所なしで載せる(ウェルはホルダーの中心に1つ) </summary>
-        public static AdditionalAttachment GenDefault_Center_Slide_Jig() { return WithoutSites(Create("Center_Slide_Jig", "Center Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 38m)); }
+        public static AdditionalAttachment GenDefault_Center_Slide_Jig() { return WithoutSites(Create(ID_Center_Slide_Jig, "Center Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 38m)); }
 
-        public static AdditionalAttachment GenDefault_Right_Slide_Jig() { return WithoutSites(Create("Right_Slide_Jig", "Right Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 60m)); }
+        public static AdditionalAttachment GenDefault_Right_Slide_Jig() { return WithoutSites(Create(ID_Right_Slide_Jig, "Right Slide Jig", HolderItemType.PreparedSlide, EWellCountMethod.Single, 60m)); }
 
         private static AdditionalAttachment WithoutSites(AdditionalAttachment item)
         {
