@@ -11,6 +11,7 @@ using Welbetor.LS.ICM.Model.Models.Analysis;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Xunit;
 
 namespace ICM.Tests.Analysis
@@ -118,6 +119,39 @@ namespace ICM.Tests.Analysis
             string template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SystemApplication", "0008_ObjectCount.xml");
             Assert.Equal(AnalysisProtocolProvider.GetDefaultAnalysisProtocol(1).ObjectLinkSetting.Root.Name, MeasurementProtocol.Load(template, ProtocolUpdater.Execution).AnalysisProtocol.ObjectLinkSetting.Root.Name);
             Assert.Equal(this.measurement.RecordingItems.AnalysisRelativePath, Path.Combine("Analyses", this.measurement.Analyses.Single().Directory.Name));
+        }
+
+        [Fact]
+        public void ADetectionEditedInTheEditor_IsTheOneThePastAnalysisRuns()
+        {
+            // The bar brighter, and a 2 x 2 dot as bright on the left edge.
+            Write(2, 1, (x, y) => (x >= 20 && x <= 24 && y >= 10 && y <= 11) || (x <= 1 && y >= 20 && y <= 21) ? 1500 : 0);
+            // The detections as ImageAnalysisViewModel makes them for the Analysis tab and opens them in the editor
+            // (Mono cannot load it: its msgDlg is a WPF window); the method choice offers ExcludeEdge.
+            var selectable = new[] { new ImagingMethodViewModel(ImagingMethodInfoProvider.GetImagingMethodInfo("ExcludeEdge").ToImagingMethod()) };
+            int index = 1;
+            var detections = this.measurement.Protocol.MeasurementProtocol.AnalysisProtocol.ObjectDetectSettingList
+                .Select(setting => new ObjectDetectSettingViewModel(setting, index++, this.measurement.Protocol.Imaging, Enumerable.Empty<WorkingDataViewModel>, selectable, () => { }, work => { })).ToList();
+            foreach (var detection in detections)
+            {
+                detection.MakeMethodGroupToEditing();
+                detection.IsEditingMode = true;
+            }
+            // The editor: the threshold's box, then ExcludeEdge chosen and added.
+            var groups = detections[0].MethodGroups;
+            ((NumericValueDataViewModel)groups.Single(g => g.AnalysisMethodTypes.Contains(AnalysisMethodType.ObjectDetect))[0].Parameters.Single()).Value = 1200;
+            var binarize = groups.Single(g => g.AnalysisMethodTypes.Contains(AnalysisMethodType.Binarize));
+            binarize.SelectedImagingMethodViewModel = binarize.SelectableMethods.Single();
+            binarize.AddCommand.Execute(binarize.SelectedImagingMethodViewModel);
+            // OK (OKClickCommand): every detection verified commits its editing copies.
+            Assert.True(detections.All(detection => detection.Verified));
+            detections.ForEach(detection => detection.CommitEditingToSource());
+
+            new AnalysisListMaker { SelectedPastMeasurement = this.measurement }.MakeAnalysisSequence(EAnalysisMode.PastAnalyze, this.measurement, () => false).Exec();
+
+            // Above 1200 the bar and the dot, the dot on the edge excluded (the spot and the bar at 1000 before).
+            var objects = this.measurement.RecordingItems.FeatureDataBase.SelectObjectInField("Object1", 1, 3, 2, 1, 1, null);
+            Assert.Equal(new[] { 10.0 }, objects.Select(o => (double)o.DataDic["Area"]));
         }
 
         [Fact]

@@ -92,6 +92,18 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
             this.DialogResult = false;
         }
 
+        /// <summary>
+        /// The chosen input becomes the method's Input. The list is rebuilt (cleared) whenever a method
+        /// is added, removed or moved, which empties the selection: that is not written back.
+        /// </summary>
+        private void InputComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.AddedItems.Count > 0)
+            {
+                ((ImagingMethodViewModel)((ComboBox)sender).DataContext).Input = (WorkingDataViewModel)e.AddedItems[0];
+            }
+        }
+
         private void regionViewControl_Mouse_LeftClick(object arg1, RegionViewModel arg2)
         {
         }
