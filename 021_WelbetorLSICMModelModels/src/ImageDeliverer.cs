@@ -120,7 +120,7 @@ namespace Welbetor.LS.ICM.Model.Models
 
     #region SaveImgeInfo
 
-    private SaveImageFileInfo previewSaveImageFileInfo = SaveImageFileInfo.GenDefault();
+    private SaveImageFileInfo previewSaveImageFileInfo = new SaveImageFileInfo { ExistsMIP = true };
     public MeasurementContextViewModel MeasurementContextViewModel
     {
       get { return measurementContext; }

@@ -494,8 +494,8 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// A cell search needs its protocol file, the object link and the gate that pick the
-        /// cells.
+        /// A cell search needs its protocol file and the object link that picks the cells; no gate
+        /// means all objects of the link.
         /// </summary>
         public Tuple<bool, string> ValidationCellSearchPostProcess(CellSearchPostProcess postProcess)
         {
@@ -504,8 +504,8 @@ namespace Welbetor.LS.ICM.Model.Models
             string path = CellPathfinderSetting.GetPath(postProcess.ProtocolPath);
             if (path == null || !File.Exists(path))
                 return Tuple.Create(false, "The analysis protocol is not found." + Environment.NewLine + "[" + (path ?? "") + "]");
-            if (string.IsNullOrEmpty(postProcess.LinkName) || string.IsNullOrEmpty(postProcess.GateName))
-                return Tuple.Create(false, "Select the object link and the gate.");
+            if (string.IsNullOrEmpty(postProcess.LinkName))
+                return Tuple.Create(false, "Select the object link.");
             return Tuple.Create(true, (string)null);
         }
 

@@ -157,6 +157,49 @@ namespace ICM.Tests.ActionList
             return result;
         }
 
+        /// <summary>
+        /// The live images' path as the loader joins it (IsDelivarableToLiveImage): DeliverToLiveImage hands each shown image to
+        /// DeliverToLiveImageMainthread on the WPF dispatcher, and that method ends with the viewer's update there, so Mono can
+        /// compile neither. Its lines before that update run here as there (no flat-field correction, no soft focus): the place's
+        /// stacks cleared, each channel's stacks filled with the image kinds the deliverer's SaveImgeInfo names, then its
+        /// projections, analysis and map handed on by the deliverer's own methods.
+        /// </summary>
+        private void JoinTheLiveImagesPath(ImageDeliverer deliverer)
+        {
+            Func<string, object, object> call = (name, arg) => typeof(ImageDeliverer).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(deliverer, new[] { arg });
+            var place = (W: 0, T: 0, F: 0);
+            Action<object, ImageDelivererEventArgs> live = (sender, e) =>
+            {
+                FootPrintCursor fp = e.FootPrintCursor;
+                var data = this.appModel.MeasurementContextViewModel.MeasurementPrevirewData;
+                int ch = fp.CurrentChannel.Number;
+                if (place != (fp.W, fp.T, fp.F))
+                {
+                    place = (fp.W, fp.T, fp.F);
+                    data.ClearChannelImageStacks();
+                }
+                if (!data.ChannelImageStacks.ContainsKey(ch))
+                {
+                    int dark = (int)fp.CurrentChannel.CameraSetting.Camera.DarkCharge_ADU;
+                    data.ChannelImageStacks[ch] = new ImageStackProjection { DarkOffsetValue = dark };
+                    data.ChannelOriginalImageStacks[ch] = new ImageStackProjection { DarkOffsetValue = dark };
+                }
+                data.ChannelImageStacks[ch].DarkImage = e.ImageForViewer.DarkImage;
+                data.ChannelOriginalImageStacks[ch].DarkImage = e.ImageForWriter.DarkImage;
+                data.ChannelImageStacks[ch].Add(e.ImageForViewer.Image, deliverer.SaveImgeInfo.ExistsMIP, deliverer.SaveImgeInfo.ExistsSUM);
+                data.ChannelOriginalImageStacks[ch].Add(e.ImageForWriter.Image, deliverer.SaveImgeInfo.ExistsMIP, deliverer.SaveImgeInfo.ExistsSUM);
+                if ((bool)call("CheakSaveMipImage", fp))
+                {
+                    if (deliverer.SaveImgeInfo.ExistsMIP) call("SaveMipImage", fp);
+                    if (deliverer.SaveImgeInfo.ExistsSUM) call("SaveSUMImage", fp);
+                }
+                if ((bool)call("CheakAnalysisImage", fp)) call("AnalysisImages", data);
+                if (deliverer.CheackSaveMapImage(fp)) call("SaveMapImage", fp);
+            };
+            EventInfo ui = typeof(ImageDeliverer).GetEvent("deliverEventUI", BindingFlags.NonPublic | BindingFlags.Instance);
+            ui.GetAddMethod(true).Invoke(deliverer, new object[] { Delegate.CreateDelegate(ui.EventHandlerType, live.Target, live.Method) });
+        }
+
         private ImageDatabase Images => this.appModel.Experiment.CurrentMeasurement.RecordingItems.ImageDatabase;
 
         [Fact]
@@ -186,18 +229,9 @@ namespace ICM.Tests.ActionList
             this.acquisition.ResetSequentialAcquisitionSetting();
             experiment.MakeRecordingItems(ERecordingMode.Map);
             deliverer.IsDelivarableToImageWriter = true;
+            this.JoinTheLiveImagesPath(deliverer);
             Assert.Equal(EResult.OK, this.maker.MakeSequenceZFirstPriority(ERecordingMode.PreviewImage, false, true, SnapMode.Center, () => false).Exec().Result);
             this.acquisition.WaitTaskCompletion();
-            // The live images' path fills the stacks and hands each field's MIP on (SaveMapImage) on the WPF dispatcher, which
-            // Mono cannot load: its event is raised here for both fields, with images described as it describes them.
-            var raiseMapImage = (Delegate)typeof(ImageDeliverer).GetField("deliverEventMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(deliverer);
-            foreach (int field in new[] { 1, 2 })
-            {
-                context.FootPrintCursor.F = field;
-                var mip = new[] { new YCVImage(64, 48), new YCVImage(64, 48) };
-                Array.ForEach(mip, image => deliverer.FillImageDescriptionDelig(image, ZImageType.MIP, context.FootPrintCursor));
-                raiseMapImage.DynamicInvoke(deliverer, new ImageDelivererEventArgs { ImageForViewer = new DelivererDataPackage(0) { Image = mip[0] }, ImageForWriter = new DelivererDataPackage(0) { Image = mip[1] } });
-            }
             deliverer.IsDelivarableToImageWriter = false;
             context.RecordingMode.Status = ERecordingMode.Undetermined;
 
@@ -234,20 +268,9 @@ namespace ICM.Tests.ActionList
             deliverer.IsDelivarableToBroadRangePreviewImages = true;
             var command = new StartCurrentAreaAcquisionCommand();
             Func<string, object[], object> call = (name, args) => typeof(StartCurrentAreaAcquisionCommand).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(command, args);
-            var raiseMapImage = (Delegate)typeof(ImageDeliverer).GetField("deliverEventMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(deliverer);
+            this.JoinTheLiveImagesPath(deliverer);
             var channels = new SortedSet<int>();
-            // Each image the viewer gets; at a channel's last slice the live images' path (SaveMapImage, on the WPF dispatcher
-            // Mono cannot load) hands its MIP to the map when the deliverer's CheackSaveMapImage says so: raised here as there.
-            context.MeasurementPrevirewData.MapImageUpdated += cursor =>
-            {
-                channels.Add(cursor.CurrentChannel.Number);
-                if (deliverer.CheackSaveMapImage(cursor))
-                {
-                    var mip = new[] { new YCVImage(64, 48), new YCVImage(64, 48) };
-                    Array.ForEach(mip, image => deliverer.FillImageDescriptionDelig(image, ZImageType.MIP, cursor));
-                    raiseMapImage.DynamicInvoke(deliverer, new ImageDelivererEventArgs { ImageForViewer = new DelivererDataPackage(0) { Image = mip[0] }, ImageForWriter = new DelivererDataPackage(0) { Image = mip[1] } });
-                }
-            };
+            context.MeasurementPrevirewData.MapImageUpdated += cursor => channels.Add(cursor.CurrentChannel.Number);
             // The map's first current-area button (no parameter), then its second (MapView's btnStartCurrentArea2), started as the
             // command's Execute starts them (it reads MainViewModel, which Mono cannot load).
             foreach (string parameter in new[] { null, "SamePlaceColor" })

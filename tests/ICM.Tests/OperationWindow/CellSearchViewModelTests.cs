@@ -62,6 +62,9 @@ namespace ICM.Tests.OperationWindow
             Assert.Equal("CellSearch", setting.ProtocolPath.Name);
             Assert.Equal(file, CellPathfinderSetting.GetPath(setting.ProtocolPath));
             Assert.True(cellSearch.IsEnabledEdit);
+            // The pick's link with no gate (all its objects, the view's Gate "All") may start.
+            cellSearch.LinkName = "Cell";
+            Assert.Equal(Tuple.Create(true, (string)null), model.PostprocessProvider.ValidationCellSearchPostProcess(setting));
         }
     }
 }
