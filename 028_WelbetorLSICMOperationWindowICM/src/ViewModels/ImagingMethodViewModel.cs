@@ -93,6 +93,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.UsableWorkingImages.Add(i);
             }
             this.RaisePropertyChanged("UsableWorkingImages");
+            // The choice lost its selection with the clear: the held input is shown again.
+            this.RaisePropertyChanged("Input");
 
 
 
@@ -110,6 +112,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.UsableWorkingImages2.Add(i);
             }
             this.RaisePropertyChanged("UsableWorkingImages2");
+            this.RaisePropertyChanged("Input2");
         }
 
         ObservableCollection<WorkingDataViewModel> glovalWorkingImages = new ObservableCollection<WorkingDataViewModel>();

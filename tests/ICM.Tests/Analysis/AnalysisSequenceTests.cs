@@ -127,8 +127,8 @@ namespace ICM.Tests.Analysis
             // The bar brighter, and a 2 x 2 dot as bright on the left edge.
             Write(2, 1, (x, y) => (x >= 20 && x <= 24 && y >= 10 && y <= 11) || (x <= 1 && y >= 20 && y <= 21) ? 1500 : 0);
             // The detections as ImageAnalysisViewModel makes them for the Analysis tab and opens them in the editor
-            // (Mono cannot load it: its msgDlg is a WPF window); the method choice offers ExcludeEdge.
-            var selectable = new[] { new ImagingMethodViewModel(ImagingMethodInfoProvider.GetImagingMethodInfo("ExcludeEdge").ToImagingMethod()) };
+            // (Mono cannot load it: its msgDlg is a WPF window); the method choice offers ExcludeEdge and And.
+            var selectable = new[] { "ExcludeEdge", "And" }.Select(name => new ImagingMethodViewModel(ImagingMethodInfoProvider.GetImagingMethodInfo(name).ToImagingMethod())).ToArray();
             int index = 1;
             var detections = this.measurement.Protocol.MeasurementProtocol.AnalysisProtocol.ObjectDetectSettingList
                 .Select(setting => new ObjectDetectSettingViewModel(setting, index++, this.measurement.Protocol.Imaging, Enumerable.Empty<WorkingDataViewModel>, selectable, () => { }, work => { })).ToList();
@@ -137,12 +137,19 @@ namespace ICM.Tests.Analysis
                 detection.MakeMethodGroupToEditing();
                 detection.IsEditingMode = true;
             }
-            // The editor: the threshold's box, then ExcludeEdge chosen and added.
+            // The editor: the threshold's box, an And (of the previous output with itself), then ExcludeEdge chosen and added.
             var groups = detections[0].MethodGroups;
             ((NumericValueDataViewModel)groups.Single(g => g.AnalysisMethodTypes.Contains(AnalysisMethodType.ObjectDetect))[0].Parameters.Single()).Value = 1200;
+            var merge = groups.Single(g => g.AnalysisMethodTypes.Contains(AnalysisMethodType.ObjectSynthesis));
+            merge.AddCommand.Execute(merge.SelectableMethods.Single());
+            var shown = new List<string>();
+            merge[0].PropertyChanged += (s, e) => { if (e.PropertyName == "Input" && merge[0].UsableWorkingImages.Contains(merge[0].Input) || e.PropertyName == "Input2" && merge[0].UsableWorkingImages2.Contains(merge[0].Input2)) shown.Add(e.PropertyName); };
             var binarize = groups.Single(g => g.AnalysisMethodTypes.Contains(AnalysisMethodType.Binarize));
             binarize.SelectedImagingMethodViewModel = binarize.SelectableMethods.Single();
             binarize.AddCommand.Execute(binarize.SelectedImagingMethodViewModel);
+            // The Add rebuilds every method's input choices: the And's held inputs are raised again from the refilled
+            // lists, so the editor's one-way choices show them (blank before).
+            Assert.Equal(new[] { "Input", "Input2" }, shown);
             // OK (OKClickCommand): every detection verified commits its editing copies.
             Assert.True(detections.All(detection => detection.Verified));
             detections.ForEach(detection => detection.CommitEditingToSource());

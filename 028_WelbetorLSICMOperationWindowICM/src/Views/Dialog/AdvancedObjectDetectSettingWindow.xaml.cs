@@ -94,13 +94,38 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Views.Dialog
 
         /// <summary>
         /// The chosen input becomes the method's Input. The list is rebuilt (cleared) whenever a method
-        /// is added, removed or moved, which empties the selection: that is not written back.
+        /// is added, removed or moved, which empties the selection: that is not written back, and the
+        /// method raises its Input again once the list is refilled, which selects it anew.
         /// </summary>
         private void InputComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (e.AddedItems.Count > 0)
             {
                 ((ImagingMethodViewModel)((ComboBox)sender).DataContext).Input = (WorkingDataViewModel)e.AddedItems[0];
+            }
+        }
+
+        /// <summary>
+        /// The second input of a two-input method (And, Or), written back as the first is.
+        /// </summary>
+        private void Input2ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.AddedItems.Count > 0)
+            {
+                ((ImagingMethodViewModel)((ComboBox)sender).DataContext).Input2 = (WorkingDataViewModel)e.AddedItems[0];
+            }
+        }
+
+        /// <summary>
+        /// The method picked in its group's list is reported to the group: Add puts the next method
+        /// after it. The input lists' selection changes bubble up here too and are passed over.
+        /// </summary>
+        private void MethodListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == sender && e.AddedItems.Count > 0)
+            {
+                var method = (ImagingMethodViewModel)e.AddedItems[0];
+                method.NotifyOnSelected(method);
             }
         }
 
