@@ -90,12 +90,12 @@ namespace Welbetor.LS.ICM.Model.Models
 
         #region "static menbers"
         /// <summary>
-        /// Flat-field correction applies only when the setting asks for it and the channel is an
-        /// observation channel.
+        /// Flat-field correction applies only when the setting asks for it and the channel is one
+        /// the flat-field calibration makes a shading file for.
         /// </summary>
         public static bool FlatFieldCorrctionCanExecute(Channel ch, FlatFieldCorrectSetting setting)
         {
-            return setting.DoCorrection && ch.Method == MethodType.Observation;
+            return setting.DoCorrection && FlatFieldCalibrationParameter.IsCalibrationExecutable(ch);
         }
 
         /// <summary>

@@ -855,8 +855,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         SD = 8,
         /// <summary>Widefield imaging.</summary>
         Widefield = 9,
-        /// <summary>Observation channel (the channel flat-field correction applies to).</summary>
-        Observation = 10,
         /// <summary>DPC (differential phase contrast) made from bright-field images (CE bright field).</summary>
         DPC = 11,
         /// <summary>Chosen automatically (the base method of the affine calculation).</summary>

@@ -872,8 +872,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // A null emission name yields no base channel, which Execute reports as an error.
             if (baseEmissionName == null) return null;
 
-            // Several matches are resolved by the lowest filter wheel index, then position.
-            return channelList.Where((ch) => ch.Method == method && ch.Emission.Name == baseEmissionName)
+            // The window's base methods (AutoSelect, Manual) are no channel's method: they take the
+            // base emission alone. Several matches are resolved by the lowest filter wheel index, then position.
+            return channelList.Where((ch) => (ch.Method == method || method == MethodType.AutoSelect || method == MethodType.Manual) && ch.Emission.Name == baseEmissionName)
                               .OrderBy((ch) => ch.Emission.FilterWheelIndex)
                               .ThenBy((ch) => ch.Emission.FilterWheelPosition)
                               .FirstOrDefault();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
@@ -68,6 +69,21 @@ namespace ICM.Tests.Model
             Assert.Same(dishes, catalogue.GetAdditionalAttachment(reference, this.folder));
             reference.DataHash = "1";
             Assert.Null(catalogue.GetAdditionalAttachment(reference, this.folder));
+        }
+
+        [Fact]
+        public void TheMeasurementContext_IsSavedWithItsAttachmentsGuideWallAndItsPlate()
+        {
+            // The flat-field calibration saves the context at its end (XmlSerializer).
+            var context = new MeasurementContext { SelectedSampleContainer = Microplate.GenDefault_6007430() };
+            context.LoadedAttachment.SetAttachment(Attachment.GenDefault_ICMAttachment(), null);
+
+            context.Save(this.folder);
+
+            XElement saved = XElement.Load(File.OpenRead(Path.Combine(this.folder, "MeasurementContext.xml")));
+            XElement wall = saved.Descendants().Single(e => e.Name.LocalName == "GuideWall");
+            Assert.Equal("8.88", wall.Attributes().Single(a => a.Name.LocalName == "Right").Value);
+            Assert.StartsWith(typeof(Microplate).FullName, (string)saved.Element("SelectedSampleContainer").Attribute("Type"));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Media.Imaging;
 using Welbetor.LS.ICM.ImageLib.Images;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 
 namespace ICM.Tests.Model
@@ -49,6 +50,17 @@ namespace ICM.Tests.Model
 
             Assert.Equal(7, mask.data[5]);
             Assert.All(mask.data.Where((v, i) => i != 5), v => Assert.Equal(1100, v));
+        }
+
+        [Fact]
+        public void TheCorrection_AppliesToTheChannelsTheCalibrationMakesAShadingFileFor()
+        {
+            var setting = new FlatFieldCorrectSetting { DoCorrection = true };
+            var channel = new Channel { IsEnabled = true, Method = MethodType.ConfocalFluorescence, LightSource = new LightSourceParameter { Name = "405nm" } };
+            Assert.True(FlatFieldCorrection.FlatFieldCorrctionCanExecute(channel, setting));
+
+            channel.Method = MethodType.BrightField;
+            Assert.False(FlatFieldCorrection.FlatFieldCorrctionCanExecute(channel, setting));
         }
     }
 }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
+using System.Xml.Schema;
 using System.Xml.Serialization;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Util;
@@ -13,9 +15,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     /// <summary>
     /// 装置定義ファイル(試料容器・アタッチメント)の共通部分。ファイル情報、読込パス、
     /// プロトコルからの参照を照合する内容のハッシュ値と、ファイルの入出力を持つ。
+    /// XmlSerializer(測定情報の保存)でも、ファイルと同じ要素の内容で読み書きする。
     /// </summary>
     [Serializable]
-    public abstract class DefinitionFileBase
+    public abstract class DefinitionFileBase : IXmlSerializable
     {
         /// <summary> 構造バージョン </summary>
         private const string Struct_Version = "1.0";
@@ -95,6 +98,30 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public XElement GetElement()
         {
             return SchemaObjectIO.ToElement(this, this.RootElementName, this.RootType);
+        }
+
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        public void ReadXml(XmlReader reader)
+        {
+            SchemaObjectIO.Fill((XElement)XNode.ReadFrom(reader), this);
+        }
+
+        public void WriteXml(XmlWriter writer)
+        {
+            XElement element = this.GetElement();
+            foreach (XAttribute attribute in element.Attributes())
+            {
+                writer.WriteAttributeString(attribute.Name.LocalName, attribute.Name.NamespaceName, attribute.Value);
+            }
+
+            foreach (XNode node in element.Nodes())
+            {
+                node.WriteTo(writer);
+            }
         }
 
         /// <summary>

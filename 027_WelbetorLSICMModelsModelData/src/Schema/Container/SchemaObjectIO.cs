@@ -76,12 +76,18 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public static object FromElement(XElement element, Type declaredType)
         {
-            XNamespace ns = ICMSchemaUtil.NS;
             string typeName = (string)element.Attribute(TypeAttribute);
             Type type = typeName == null ? declaredType : Type.GetType(typeName, true);
-            object target = Activator.CreateInstance(type, true);
+            return Fill(element, Activator.CreateInstance(type, true));
+        }
 
-            foreach (PropertyInfo property in GetProperties(type))
+        /// <summary>
+        /// 要素の項目を既存のオブジェクトに読み込む。
+        /// </summary>
+        public static object Fill(XElement element, object target)
+        {
+            XNamespace ns = ICMSchemaUtil.NS;
+            foreach (PropertyInfo property in GetProperties(target.GetType()))
             {
                 Type propertyType = property.PropertyType;
                 if (IsSimple(propertyType))
