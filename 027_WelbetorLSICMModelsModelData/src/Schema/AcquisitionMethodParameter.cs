@@ -117,21 +117,21 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
     {
         public const string Element_Name = "ZSearchParameter";
 
-        private static readonly MethodType[] SearchMethods =
-            { MethodType.ConfocalFluorescence, MethodType.EpiFluorescence, MethodType.PhaseContrast, MethodType.BrightField };
-
-        /// <summary> One parameter each method: power 10 %, exposure 100 ms, the largest binning the camera offers </summary>
+        /// <summary>
+        /// One parameter each method (a channel's method, None included): power 10 %, exposure 100 ms, the largest binning the camera
+        /// offers, gain 0 (the first choice of a camera choosing its gain by index, the value 0 of one setting it by value)
+        /// </summary>
         private static ZSearchParameter GenDefault(int[] availableBinnings)
         {
             int binning = availableBinnings != null && availableBinnings.Length > 0 ? availableBinnings.Max() : 1;
             var parameter = new ZSearchParameter();
-            parameter.AddRange(SearchMethods.Select(method => new AcquisitionMethodParameter
+            parameter.AddRange(Enum.GetValues(typeof(MethodType)).Cast<MethodType>().Select(method => new AcquisitionMethodParameter
             {
                 Method = method,
                 Power = 10,
                 Exposure = 100,
                 Binning = binning,
-                GainValue = new GainValueParameter(),
+                GainSelect = new GainSelectParameter { Index = 0 },
             }));
             return parameter;
         }

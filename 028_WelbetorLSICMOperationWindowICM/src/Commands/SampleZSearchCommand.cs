@@ -326,15 +326,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // saved and reselected at the end.
             Channel sfCh = (Channel)this.ImagingProtocolProvider.SelectedChannel.Clone();
             sfCh.IsEnabled = true;
-            sfCh.ZParameter.ZStackMode = EChannelZStackMode.Center1;
+            sfCh.ZParameter.ZStackMode = EChannelZStackMode.All;
 
             //装置から取得できるBinning
             var param = Welbetor.LS.ICM.Model.Models.AppModel.CurrentInstance.Experiment.CurrentImagingProtocol.FocusSetting
                 .ZSearchParameter.SingleOrDefault(p => p.Method == sfCh.Method.AsBase());
 
             // If the experiment has no parameter for this method, one comes from the machine
-            // defaults. CQ-series defaults use the camera's available binnings. First throws if no
-            // default matches the method.
+            // defaults, which hold every method. CQ-series defaults use the camera's available binnings.
             if (param == null)
             {
                 var supportedBinning = sfCh.CameraSetting.Camera.IProperty.AvailableBinnings;

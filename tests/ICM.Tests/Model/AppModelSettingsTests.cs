@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Welbetor.LS.ICM.AdministrationTool;
+using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
@@ -96,6 +97,25 @@ namespace ICM.Tests.Model
 
             Assert.NotEmpty(channels);
             Assert.All(channels, ch => Assert.Equal(port, ch.CameraSetting.Key));
+        }
+
+        /// <summary>
+        /// The sample Z search on the default protocol's channels (SampleZSearchCommand.SetupTheMeasurementSetting, which Mono
+        /// cannot load: it reads the ZRangeViewModel): with no search parameter in the protocol it takes the machine's default
+        /// for the channel's method (:337-343) and copies its gain by value (Analog) or by index (Digital), else throws (:349-360).
+        /// </summary>
+        [Fact]
+        public void TheSampleZSearch_HasADefaultParameterForEachDefaultChannel_WithAGainItsCameraTakes()
+        {
+            var model = new AppModel();
+            model.LoadSettingFromFile();
+
+            foreach (Channel ch in model.FillDefaultMeasurementSetting().ImagingProtocol.ChannelList)
+            {
+                AcquisitionMethodParameter param = ZSearchParameter.GenDefault_ICM(new[] { 1, 2, 4 }).First(p => p.Method == ch.Method);
+                Assert.Equal(CameraParameter.ECameraGainType.Digital, ch.CameraSetting.Gain.Type);
+                Assert.Equal(0, param.Gain.Index);
+            }
         }
     }
 }

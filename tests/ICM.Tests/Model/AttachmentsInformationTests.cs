@@ -44,6 +44,11 @@ namespace ICM.Tests.Model
             Assert.Equal(110m, standard.HolderInfoList[0].LensAccessWindowSize.X);
             Assert.Equal(8.88m, standard.HolderInfoList[0].GuideWallAll.Right);
 
+            // Without a gasket table a container registers on the holding surface (AttachmentProvider.cs:193-205).
+            var provider = new AttachmentProvider();
+            provider.SetAttachment(standard, null);
+            Assert.Equal(provider.BottomFromJigObsOrg_mm + Dish.GeneralDishesBottomOffset_mm + 1.0m, provider.GetSampleHoldingSurfaceDifferenceFromJig_mm(null));
+
             // (GeAdditionalAttachmentListFromID warns through a WPF message box, which Mono lacks.)
             AdditionalAttachment slides = loaded.AdditionalAttachmentList.Single(a => a.ID == AdditionalAttachment.ID_4Slide);
             Assert.Equal(4, slides.HolderInfoList[0].ContainerSites.Count);

@@ -96,8 +96,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 }
 
                 Type itemType = GetItemType(propertyType);
-                XElement child = itemType != null && IsUnwrapped(property, ItemName(itemType)) ? element : element.Element(ns + property.Name);
-                if (child == null)
+                bool unwrapped = itemType != null && IsUnwrapped(property, ItemName(itemType));
+                XElement child = unwrapped ? element : element.Element(ns + property.Name);
+                // An unwrapped list without items is as absent as a missing element: it keeps its value (a null array stays null).
+                if (child == null || (unwrapped && child.Element(ns + ItemName(itemType)) == null))
                 {
                     continue;
                 }

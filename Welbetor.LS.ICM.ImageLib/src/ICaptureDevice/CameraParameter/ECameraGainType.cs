@@ -21,13 +21,14 @@ namespace Welbetor.LS.ICM.ImageLib.ICaptureDevice
             InvolatileString,
             Absolute,
             Relative,
-            Analog,
-            Digital,
             Manual,
             CMOS,
             QE,
             HighDynamicRange,
             SingleGainWithPublicGainCoeffcient,
+            // Other names of PhysicalValue (a gain set by value) and Index (a gain chosen by index)
+            Analog = PhysicalValue,
+            Digital = Index,
 #pragma warning restore 1591
         }
     }
