@@ -31,8 +31,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> Where the laser AF takes its focus </summary>
         public LaserAFType LaserAFType { get; set; }
 
-        /// <summary> AF を行う場所 </summary>
-        public FocusLocationType AFFocusLocation { get; set; } = FocusLocationType.EveryField;
+        /// <summary> AF を行う場所: the AF mode's; Center of Area (UseNeighbor) once an area at its centre, the others at every field </summary>
+        public FocusLocationType AFFocusLocation => this.LaserAFType == LaserAFType.UseNeighbor ? FocusLocationType.CenterArea : FocusLocationType.EveryField;
 
         /// <summary> 画像で焦点を探す(Z サーチ)範囲[um] </summary>
         public decimal ImageFocusRange { get; set; } = Default_ImageFocusRange;
@@ -51,7 +51,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         private const int Default_ImageFocusSlices = 21;
 
         /// <summary>
-        /// xmlからインスタンスを生成する(IsUseAF, IsAutoFocusEnabled, AFFocusLocation, IsSoftFocusRunEveryTimepoint 他の追加の項目は省略可)
+        /// xmlからインスタンスを生成する(IsUseAF, IsAutoFocusEnabled, IsSoftFocusRunEveryTimepoint 他の追加の項目は省略可)
         /// </summary>
         public static FocusSetting GetInstance(XElement element)
         {
@@ -71,8 +71,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                     : (LaserAFType)System.Enum.Parse(typeof(LaserAFType), element.Attribute(ns + nameof(LaserAFType)).Value),
                 ZSearchParameter = element.Element(ns + ZSearchParameter.Element_Name) == null ? new ZSearchParameter()
                     : ZSearchParameter.GetInstance(element.Element(ns + ZSearchParameter.Element_Name)),
-                AFFocusLocation = element.Attribute(ns + nameof(AFFocusLocation)) is XAttribute location
-                    ? (FocusLocationType)Enum.Parse(typeof(FocusLocationType), location.Value) : FocusLocationType.EveryField,
             };
         }
 
@@ -90,7 +88,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(LaserAFType), this.LaserAFType);
             element.SetAttributeValue(ns + nameof(ImageFocusRange), this.ImageFocusRange);
             element.SetAttributeValue(ns + nameof(ImageFocusSlices), this.ImageFocusSlices);
-            element.SetAttributeValue(ns + nameof(AFFocusLocation), this.AFFocusLocation);
             element.Add(this.SFParameter.GetElement());
             element.Add(this.PredictionAFParameter.GetElement());
             element.Add(this.ZSearchParameter.GetElement());

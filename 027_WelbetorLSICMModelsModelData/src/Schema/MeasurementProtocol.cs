@@ -70,7 +70,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public bool IsValid { get; set; }
 
         /// <summary> プロトコルのファイル情報(名前など) </summary>
-        public FileInformation ProtocolInformation { get; set; }
+        public FileInformation ProtocolInformation { get; set; } = new FileInformation { Version = "1.0" };
 
         /// <summary>
         /// CellPathfinder で解析する後処理(後処理の並び順。無ければ空)
@@ -161,6 +161,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public static MeasurementProtocol GetInstance(XElement element)
         {
             XNamespace ns = ICMSchemaUtil.NS;
+            if (element.Name != ns + Element_Name)
+            {
+                throw new FormatException(element.Name + " is no " + Element_Name);
+            }
             XElement target = element.Element(ns + MeasurementTarget.Element_Name);
             XElement cellSampling = element.Element(ns + CellSamplingTarget_Element_Name);
             XElement imaging = element.Element(ns + ImagingProtocol.Element_Name);

@@ -430,6 +430,24 @@ namespace ICM.Tests.ActionList
         }
 
         [Fact]
+        public void CenterOfAreaAsTheAFMode_FocusesTheRecordingOnceAtTheAreasCentre()
+        {
+            // The AF unit fitted, a plate chosen and Center of Area picked in the image tab's AF
+            // mode box, which writes the protocol's LaserAFType (AutofocusConditionViewModel).
+            this.appModel.EquipmentProvider.Config.OptionUnitsICM.IsAutoFocusUnit = true;
+            this.appModel.Experiment.CurrentMeasurement.MeasurementContext.SelectedSampleContainer = this.appModel.EquipmentProvider.ContainersInformation.WellPlates.First();
+            this.appModel.Experiment.CurrentImagingProtocol.FocusSetting.LaserAFType = LaserAFType.UseNeighbor;
+            var actions = typeof(ActionComposite).GetProperty("Actions", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<ActionComponent, IEnumerable<ActionComponent>> items = null;
+            items = a => new[] { a }.Concat(a is ActionComposite c ? ((IEnumerable<ActionComponent>)actions.GetValue(c)).SelectMany(items) : Enumerable.Empty<ActionComponent>());
+
+            var list = this.maker.MakeSequenceZFirstPriority(StartRecordingCommand.SequenceMode, true, false, null, () => false);
+
+            Assert.Equal(new[] { typeof(ActionItemCenterAreaMove), typeof(ActionItemAutoFocusCurrentField) },
+                items(list).Where(a => a is ActionItemCenterAreaMove || a is ActionItemAutoFocusCurrentField).Select(a => a.GetType()));
+        }
+
+        [Fact]
         public void ACancelInTheMiddle_StopsTheListAndReportsTheAbort()
         {
             ExecResult result = this.Record(() => this.appModel.MeasurementContextViewModel.FootPrintCursor.F == 2);

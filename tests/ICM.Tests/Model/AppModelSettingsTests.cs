@@ -5,6 +5,7 @@ using System.Reflection;
 using Welbetor.LS.ICM.AdministrationTool;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
+using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.Util;
 using Xunit;
 
@@ -96,6 +97,32 @@ namespace ICM.Tests.Model
 
             Assert.NotEmpty(channels);
             Assert.All(channels, ch => Assert.Equal(port, ch.CameraSetting.Key));
+        }
+
+        /// <summary>
+        /// The protocol tab's Save as on the default protocol of the first start: the dialog's
+        /// description and the save's own naming (SaveMeasurementProtocolCommand.UpdateProtocolInfo;
+        /// the command's Execute reads MainViewModel, which Mono cannot make), then the load reads it
+        /// back; a plain XML file is refused as no protocol (null) before its version is checked.
+        /// </summary>
+        [Fact]
+        public void TheDefaultProtocol_SavedAs_LoadsBackUnderItsName_AndAPlainXmlFileIsNoProtocol()
+        {
+            var model = new AppModel();
+            model.LoadSettingFromFile();
+            MeasurementProtocol protocol = model.FillDefaultMeasurementSetting();
+            string path = Path.Combine(FolderUtil.GetUserProtocol(), "Run48.xml");
+
+            protocol.ProtocolInformation.Description = "first start";
+            typeof(SaveMeasurementProtocolCommand).GetMethod("UpdateProtocolInfo", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new SaveMeasurementProtocolCommand(), new object[] { protocol, path, null });
+            protocol.Save(path);
+            string notes = Path.Combine(FolderUtil.GetUserProtocol(), "notes.xml");
+            File.WriteAllText(notes, "<Notes><Line>Plate 7</Line></Notes>");
+
+            FileInformation loaded = ProtocolProvider.LoadProtocol(path).ProtocolInformation;
+            Assert.Equal(("Run48", "first start"), (loaded.Name, loaded.Description));
+            Assert.Null(ProtocolProvider.LoadProtocol(notes));
         }
     }
 }
