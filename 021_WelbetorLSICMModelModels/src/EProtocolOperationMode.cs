@@ -9,9 +9,10 @@ namespace Welbetor.LS.ICM.Model.Models
         TargetSearch,
         Maintenance,
         HandMeasurement,
-        AutoExchange,
         CellQuarryMode,
         ExperimentRecording,
         Edit,
+        /// <summary>ターゲットサーチのプロトコルを読み込んだ連続測定(ターゲットサーチと同じ)</summary>
+        AutoExchange = TargetSearch,
     }
 }

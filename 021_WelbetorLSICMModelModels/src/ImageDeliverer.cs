@@ -708,8 +708,8 @@ namespace Welbetor.LS.ICM.Model.Models
     /// <summary>
     /// Decides whether this image redraws the viewer, writing the answer into the cursor's
     /// IsForceImageUpdate. Outside interval time-lapse, every image redraws. Inside it, a redraw
-    /// happens on a well, area or field change, at the first or last time point, or when the cursor
-    /// already asked for one.
+    /// happens on a well, area or field change, at the first or last time point, for the rest of a
+    /// time point already shown, or when the cursor already asked for one.
     /// </summary>
     private void SetImageUpdateFlg(YCVImage img, FootPrintCursor footPrintCursor)
     {
@@ -719,7 +719,7 @@ namespace Welbetor.LS.ICM.Model.Models
         {
           footPrintCursor.IsForceImageUpdate = true;
         }
-        else if (footPrintCursor.T == 1 || footPrintCursor.T == footPrintCursor.T_Count || footPrintCursor.IsForceImageUpdate)
+        else if (footPrintCursor.T == 1 || footPrintCursor.T == footPrintCursor.T_Count || footPrintCursor.IsForceImageUpdate || footPrintCursor.T == previousTimePointIndex)
         {
           footPrintCursor.IsForceImageUpdate = true;
         }

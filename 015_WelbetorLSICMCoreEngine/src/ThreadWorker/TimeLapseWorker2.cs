@@ -386,13 +386,15 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
             #endregion job実行有無の事前確認等(hearin処理)
 
             processingStatus = EProcessingStatus.Busy;//処理中
-            // NextBeginTime is anchored to MeasurementStartTime so overruns do not shift later
-            // slots. With a 10-minute Interval, while job 3 runs the next start is start + 30 min;
+            // NextBeginTime is the previous job's planned start plus Interval (MeasurementStartTime
+            // for the first job after a start or resume), so overruns do not shift later slots and
+            // an Interval changed at a time point counts from there on. With a 10-minute Interval,
+            // while job 3 runs the next start is start + 30 min;
             // after resuming at job 5 it is the new start + 10 min, then + 20 min during job 6.
             TimeSpan toNextTime;
             #region 次のシーケンス実行時刻を決定しつつ、Timerのintervalを設定し、Timer開始
             //初めてのシーケンスの開始時間を基準にする
-            NextBeginTime = MeasurementStartTime.AddMilliseconds(Interval.TotalMilliseconds * (currentJobNumber - (resumedJobNumber > 0 ? resumedJobNumber - 1 : 0)));//resumeJobNumの値には、初回1プラスされている事を考慮し、「-1」をしているが、resumeJobNumが"0"だったら、そもそも再開していないので、「-0」をするように調整。
+            NextBeginTime = (currentJobNumber == Math.Max(resumedJobNumber, 1) ? MeasurementStartTime : NextBeginTime).Add(Interval);
             job.NextBeginTime = this.NextBeginTime;
 
             job.Begin = DateTime.Now;

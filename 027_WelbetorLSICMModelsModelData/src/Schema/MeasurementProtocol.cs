@@ -73,11 +73,11 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public FileInformation ProtocolInformation { get; set; }
 
         /// <summary>
-        /// CellPathfinder で解析する後処理(後処理の並び順。無ければ空)
+        /// CellPathfinder で解析する、有効な後処理(後処理の並び順。無ければ空)
         /// </summary>
         public List<CellPathfinderPostProcess> GetCellPathfinderAnalysisWithProcess()
         {
-            return this.PostProcessList?.OfType<CellPathfinderPostProcess>().ToList() ?? new List<CellPathfinderPostProcess>();
+            return this.PostProcessList?.OfType<CellPathfinderPostProcess>().Where(process => process.IsValid).ToList() ?? new List<CellPathfinderPostProcess>();
         }
 
         /// <summary>

@@ -618,6 +618,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             SaveAFDataToCSV(MeasurementContextViewModel.FootPrintCursor.T - 1);
 
             ImagingProtocol protocol = Experiment.CurrentMeasurement.Protocol.MeasurementProtocol.ImagingProtocol;
+            // An interval-change event of this time point sets the wait before the next one.
+            var intervalEvent = protocol.TimelapsSetting.TimelapsEventList.FirstOrDefault(evt => evt.NumberTrigger == MeasurementContextViewModel.FootPrintCursor.T);
+            if (intervalEvent != null) TimelapseWorker.Interval = intervalEvent.ChangingInterval;
             // Storage is checked for one more time point only, not for the rest of the run.
             int timeCount = 1;
             if (EstimateIndexCalculater.IsEnoughStorageFree(protocol, Experiment, timeCount, out double checkMi_free, out double checkMi_required) == false)

@@ -665,6 +665,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             cur.AcqSetting = AcquisitionSetting.RegenerateSetting(settingCache.Protocol.AcquisitionSetting, settingCache.Protocol.EnabledChannels.ToList(), MainViewModel.Current.EquipmentProvider.Config.CameraPortInfos.Count);
             cur.T_Count = settingCache.Protocol.TimelapsSetting.SelectedIteration;
             cur.InitToFirst();
+            // The worker's TimePointCountUp raises T before each time point: the first is T0001.
+            cur.T = 0;
 
             var jobs = MakeTimelapsSequence(true, worker);
             worker.TimelapsJobs = jobs;
@@ -688,8 +690,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         }
 
         /// <summary>
-        /// One job per time point still to take: all of them at a fresh start, from the paused one
-        /// on resume (the cursor's T counts the started time points from 1). Each job runs the
+        /// One job per time point still to take: all of them at a fresh start, those after the
+        /// paused one on resume (the cursor's T counts the started time points). Each job runs the
         /// prediction AF when the protocol uses it, the acquisition of every well, field, channel
         /// and slice in the protocol's priority, then queries the environment; the incubator wait
         /// follows each job, and the first job initializes the top stage heater.
@@ -698,7 +700,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             var measurementSetting = MainViewModel.Current.MeasurementSetting;
             var cursor = MainViewModel.Current.MeasurementContextViewModel.FootPrintCursor;
-            int count = isFirst ? cursor.T_Count : cursor.T_Count - (cursor.T - 1);
+            int count = isFirst ? cursor.T_Count : cursor.T_Count - cursor.T;
             var jobs = new List<Job>();
             for (int i = 0; i < count; i++)
             {

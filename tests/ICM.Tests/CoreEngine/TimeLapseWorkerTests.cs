@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
+using System.Windows.Threading;
 using Welbetor.LS.ICM.CoreEngine.ThreadWorker;
 using Xunit;
 
@@ -76,6 +77,34 @@ namespace ICM.Tests.CoreEngine
 
             Assert.Same(failure, reported);
             Assert.Equal(new[] { "blocking", "completed" }, this.log);
+        }
+
+        /// <summary>
+        /// The recording's TimePointCountUp handler gives the worker the interval of an
+        /// interval-change event of the time point starting (here 0.1 s, from time point 2 on
+        /// 0.3 s): the time points follow as the time-lapse's estimate puts them, at 0, 0.1 and
+        /// 0.4 s. The worker's timer runs on a thread with a dispatcher, as the window's.
+        /// </summary>
+        [Fact]
+        public void AnIntervalChangedAtATimePoint_CountsFromThatTimePointOn()
+        {
+            var jobs = new List<Job> { MakeJob("J1"), MakeJob("J2"), MakeJob("J3") };
+            var ended = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                var worker = new TimeLapseWorker { Interval = TimeSpan.FromMilliseconds(100), TimelapsJobs = jobs };
+                int timePoint = 0;
+                worker.TimePointCountUp += (s, e) => { if (++timePoint == 2) worker.Interval = TimeSpan.FromMilliseconds(300); };
+                var dispatcher = Dispatcher.CurrentDispatcher;
+                worker.Completed += (s, e) => { ended.Set(); dispatcher.InvokeShutdown(); };
+                worker.StartMeasurement();
+                Dispatcher.Run();
+            }) { IsBackground = true };
+            thread.Start();
+
+            Assert.True(ended.Wait(TimeSpan.FromSeconds(20)), "the time-lapse did not end");
+            var start = jobs[0].NextBeginTime.AddMilliseconds(-100);
+            Assert.Equal(new double[] { 100, 400, 700 }, jobs.Select(job => (job.NextBeginTime - start).TotalMilliseconds));
         }
 
         [Fact]

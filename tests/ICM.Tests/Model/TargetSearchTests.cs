@@ -152,7 +152,7 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
-        public void Validation_APassFeedingAnAnalyzedAreaPassNeedsAnAnalysisAndOneTimePoint()
+        public void Validation_APassFeedingAnAnalyzedAreaPassNeedsAnAnalysisAndOneTimePoint_PostProcessesOffCountNot()
         {
             var first = new MeasurementJobSetting();
             var second = new MeasurementJobSetting { UpdateProtocolOption = new UpdateProtocolOption { Mode = ProtocolUpdateMode.AnalyzedArea } };
@@ -162,7 +162,9 @@ namespace ICM.Tests.Model
             imaging.ObjectiveList.Add(lens);
             imaging.ChannelList.Add(new Channel { Number = 1, LightSource = new LightSourceParameter { Name = "405" }, Emission = new EmissionFilterSetting { Name = "BP447/60" } });
             imaging.TimelapsSetting.Iteration = 3;
-            new MeasurementProtocol { ImagingProtocol = imaging }.Save(path);
+            // The CellPathfinder and cell search post-processes every protocol holds, both off.
+            var postProcesses = new PostProcessList { CellPathfinderPostProcess.GenDefault(), CellSearchPostProcess.GenDefault() };
+            new MeasurementProtocol { ImagingProtocol = imaging, PostProcessList = postProcesses }.Save(path);
             first.ProtocolPath = MeasurementJobSetting.GetPathData(path);
 
             var provider = new TargetSearchProtocolProvider(null);
