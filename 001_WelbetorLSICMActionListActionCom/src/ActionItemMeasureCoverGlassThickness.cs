@@ -242,7 +242,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                     LensImmersion = ImmersionType.Dry,
                     Surface = ESurface.GlassUpper,
                     PeakN = 2,
-                    PeakDetectionMode = EPeakDetectionMode.MaxPeak,
+                    PeakDetectionMode = EPeakDetectionMode.Double,
                 };
 
                 AFSurfaceDetectionProcess process = new AFSurfaceDetectionProcess();

@@ -10,6 +10,26 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
     public class BeamModel
     {
         public Dictionary<int, EachBeamModel> Beams { get; set; }
+
+        /// <summary>
+        /// Adds each beam's emission time [ms], from UnderEmission true until it is set again, to
+        /// Provider.Current.LaserTotalEmissionTimeDic under its light source index (0 until then).
+        /// </summary>
+        public void RecordEmissionTime()
+        {
+            var totals = Welbetor.LS.ICM.FrameWorkService.Provider.Current.LaserTotalEmissionTimeDic;
+            foreach (var beam in Beams)
+            {
+                DateTime? since = null;
+                if (!totals.ContainsKey(beam.Key)) { totals[beam.Key] = 0; }
+                beam.Value.UnderEmissionStateChanged += (sender, arg) =>
+                {
+                    var now = DateTime.Now;
+                    if (since.HasValue) { totals[beam.Key] += (long)(now - since.Value).TotalMilliseconds; }
+                    since = beam.Value.UnderEmission == true ? now : (DateTime?)null;
+                };
+            }
+        }
     }
 
     public class EachBeamModel

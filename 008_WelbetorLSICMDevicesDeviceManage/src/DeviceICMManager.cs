@@ -311,6 +311,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
                 var i = item.LightSourceIndex;
                 BeamModel.Beams[i] = new EachBeamModel();
             }
+            BeamModel.RecordEmissionTime();
         }
     }
 }

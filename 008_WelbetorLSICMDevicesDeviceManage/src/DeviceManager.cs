@@ -239,6 +239,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
                 var i = item.LightSourceIndex;
                 BeamModel.Beams[i] = new EachBeamModel();
             }
+            BeamModel.RecordEmissionTime();
         }
         private MSRevolverModel mSRevolverModel = new MSRevolverModel();
         public MSRevolverModel MSRevolverModel

@@ -257,9 +257,6 @@ namespace Welbetor.LS.ICM.Model.Commands
         public MeasurementContextViewModel MeasurementContextViewModel { get; set; }
         public MeasurementViewModel MeasurementViewModel { get; set; }
 
-        /// <summary>最後に測った厚さ(μm)</summary>
-        public decimal? LastThickness { get; private set; }
-
         public override bool CanExecute(object parameter)
         {
             return MeasurementViewModel != null
@@ -270,8 +267,8 @@ namespace Welbetor.LS.ICM.Model.Commands
 
         protected override ActionComponent MakeAction(object parameter)
         {
-            LastThickness = null;
-            return ActionListMaker.MakeActionItemMeasureCoverGlassThickness(thickness => LastThickness = thickness);
+            var container = MeasurementContextViewModel.SelectedSampleContainer;
+            return ActionListMaker.MakeActionItemMeasureCoverGlassThickness(thickness => container.CoverGlassThickness_mm = thickness);
         }
     }
 

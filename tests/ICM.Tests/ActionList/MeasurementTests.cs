@@ -430,6 +430,36 @@ namespace ICM.Tests.ActionList
         }
 
         [Fact]
+        public void ARecording_AddsEachLasersTimeUnderEmission_ToTheTotalsTheSelfDiagnosisReads()
+        {
+            var emission = Welbetor.LS.ICM.FrameWorkService.Provider.Current.LaserTotalEmissionTimeDic;
+            var lights = this.appModel.Experiment.CurrentImagingProtocol.ChannelList.Where(c => c.IsEnabled).Select(c => c.LightSource).ToList();
+            lights.ForEach(l => l.Exposure = 20);
+            var before = lights.ToDictionary(l => l.LightSourceIndex, l => emission[l.LightSourceIndex]);
+
+            this.Record(() => false);
+
+            // Each laser is on from its exciter's on to its off around each of its six 20 ms exposures.
+            Assert.All(before, kv => Assert.InRange(emission[kv.Key] - kv.Value, 6 * 20, 60000));
+        }
+
+        [Fact]
+        public void MeasuringTheCoverGlass_GivesTheThicknessBetweenItsTwoAFPeaks()
+        {
+            this.appModel.MeasurementContextViewModel.Source.SelectedSampleContainer = this.appModel.EquipmentProvider.ContainersInformation.WellPlates.First();
+            var emulator = (EmurateParamsViewModel)((TestSiteEmulatedSerialPort)this.maker.MeasurementManager.RemoteDevice.SerialClient.PortObj).EmurateParams;
+            int[] position = { 170000, 171116 }, intensity = { 7000, 9000 };
+            emulator.GetAFPeakPosition = n => n <= 2 ? position[n - 1] : 0;
+            emulator.GetAFPeakIntensity = n => n <= 2 ? intensity[n - 1] : 0;
+            decimal? thickness = null;
+
+            this.maker.MakeActionItemMeasureCoverGlassThickness(t => thickness = t).Exec();
+
+            // The glass's two surfaces 1116 pulses apart, optical distance times the plate's index 1.523.
+            Assert.Equal(1116 * ZPositionMotorWrap.MicronParPulse * 1.523m / 1000, thickness);
+        }
+
+        [Fact]
         public void ACancelInTheMiddle_StopsTheListAndReportsTheAbort()
         {
             ExecResult result = this.Record(() => this.appModel.MeasurementContextViewModel.FootPrintCursor.F == 2);

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Welbetor.LS.ICM.Devices.DeviceInterface;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Model.Models.ECParam;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 
@@ -84,6 +86,22 @@ namespace ICM.Tests.DeviceManager
             SetReply("TC_CURRTEMP,7", "25.0,9");
             controller.GetCurrentTemperature(7, out temperature, out status);
             Assert.Equal(EThermoSensorStatus.UnknownError, status);
+        }
+
+        [Fact]
+        public void TheShippedTemperatureTable_IsTheStartsChoice_AndSendsTheSetTemperatureToBothHeaters()
+        {
+            // The table folder the main program's build puts next to it (and so next to the tests).
+            EnvironmentControlSchemaBase.XmlSchemaSetFileInfo = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, EnvironmentControlSchemaBase.File_Name));
+            var provider = new EnvironmentControllerProvidor { WorkingDirectory = new DirectoryInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, EnvironmentController.ClassName)) };
+
+            var result = provider.GetController(new EnvironmentControllerGetterArgments { CoverType = ECoverType.GloveBox, AttachmentType = -1, EnvironmentControlTableType = 1 });
+            result.Controller.TemperatureControllerDevice = this.manager.DeviceTemperatureControl2;
+            result.Controller.SetTemperature(32.5f);
+
+            Assert.False(result.HasError);
+            Assert.True(result.Controller.GetAccessor().IsVariableTemperatureSettingEnabled);
+            Assert.Equal(new[] { "1", "32.5", "1", "32.5" }, new[] { "TC_SSRCTRLON,1", "TC_SSRTRGTTEMP,1", "TC_SSRCTRLON,2", "TC_SSRTRGTTEMP,2" }.Select(c => this.Emulator.CommandDictionary[c].ResStr));
         }
 
         [Fact]
