@@ -31,8 +31,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> Where the laser AF takes its focus </summary>
         public LaserAFType LaserAFType { get; set; }
 
-        /// <summary> AF を行う場所: the AF mode's; Center of Area (UseNeighbor) once an area at its centre, the others at every field </summary>
-        public FocusLocationType AFFocusLocation => this.LaserAFType == LaserAFType.UseNeighbor ? FocusLocationType.CenterArea : FocusLocationType.EveryField;
+        /// <summary> AF を行う場所: the AF mode's; Center of Well (UseCenter) and Center of Area (UseNeighbor) once an area at its centre, the others at every field </summary>
+        public FocusLocationType AFFocusLocation => this.LaserAFType == LaserAFType.UseCenter || this.LaserAFType == LaserAFType.UseNeighbor ? FocusLocationType.CenterArea : FocusLocationType.EveryField;
 
         /// <summary> 画像で焦点を探す(Z サーチ)範囲[um] </summary>
         public decimal ImageFocusRange { get; set; } = Default_ImageFocusRange;
