@@ -93,6 +93,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.UsableWorkingImages.Add(i);
             }
             this.RaisePropertyChanged("UsableWorkingImages");
+            this.RaisePropertyChanged("InputChoices");
             // The choice lost its selection with the clear: the held input is shown again.
             this.RaisePropertyChanged("Input");
 
@@ -112,8 +113,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.UsableWorkingImages2.Add(i);
             }
             this.RaisePropertyChanged("UsableWorkingImages2");
+            this.RaisePropertyChanged("Input2Choices");
             this.RaisePropertyChanged("Input2");
         }
+
+        /// <summary>
+        /// The editor's input choices: this detection's usable outputs, then the channel sources and
+        /// the earlier detections' outputs (each chosen one is written back by its name).
+        /// </summary>
+        public List<WorkingDataViewModel> InputChoices => this.UsableWorkingImages.Concat(this.GlovalWorkingImages).ToList();
+        public List<WorkingDataViewModel> Input2Choices => this.UsableWorkingImages2.Concat(this.GlovalWorkingImages2).ToList();
 
         ObservableCollection<WorkingDataViewModel> glovalWorkingImages = new ObservableCollection<WorkingDataViewModel>();
         ObservableCollection<WorkingDataViewModel> glovalWorkingImages2 = new ObservableCollection<WorkingDataViewModel>();
@@ -224,6 +233,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.GlovalWorkingImages.Add(i);
             }
             this.RaisePropertyChanged("GlovalWorkingImages");
+            this.RaisePropertyChanged("InputChoices");
+            this.RaisePropertyChanged("Input");
 
             var imagelist2 = allList
                 .Where(wi => (wi.AnalysisObjectType & (this.RequiredInputType2)) > 0
@@ -234,6 +245,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.GlovalWorkingImages2.Add(i);
             }
             this.RaisePropertyChanged("GlovalWorkingImages2");
+            this.RaisePropertyChanged("Input2Choices");
+            this.RaisePropertyChanged("Input2");
         }
 
         public EAnalysisObjectType RequiredInputType { get; private set; }

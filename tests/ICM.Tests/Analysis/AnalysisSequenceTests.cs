@@ -162,6 +162,35 @@ namespace ICM.Tests.Analysis
         }
 
         [Fact]
+        public void AChannelSourceAndAnEarlierDetectionsResult_AreInputChoicesThePastAnalysisRuns()
+        {
+            // The detections as ImageAnalysisViewModel makes and opens them, with its working images while editing
+            // (GetGlovalWorkingImages: the methods' outputs, the detections' results, the channel sources).
+            var detections = new List<ObjectDetectSettingViewModel>();
+            var sources = new[] { 1, 2 }.Select(ch => new WorkingDataViewModel { AnalysisObjectType = EAnalysisObjectType.Virtual, WorkType = EWorkType.ChannelSource, SourceChannelNo = ch }).ToList();
+            Func<IEnumerable<ImagingMethodViewModel>> methods = () => detections.SelectMany(d => d.MethodGroups).SelectMany(g => g);
+            var and = new[] { new ImagingMethodViewModel(ImagingMethodInfoProvider.GetImagingMethodInfo("And").ToImagingMethod()) };
+            foreach (var setting in this.measurement.Protocol.MeasurementProtocol.AnalysisProtocol.ObjectDetectSettingList)
+            {
+                detections.Add(new ObjectDetectSettingViewModel(setting, detections.Count + 1, this.measurement.Protocol.Imaging,
+                    () => methods().Select(me => me.Output).Concat(detections.Select(d => d.ResultImageViewModel)).Concat(sources), and, () => methods().ToList().ForEach(me => me.UpdateGlovalWorkingImages()), work => { }));
+            }
+            detections.ForEach(detection => { detection.MakeMethodGroupToEditing(); detection.IsEditingMode = true; });
+            // Object2 (channel 2 at 500): its threshold's input chosen as channel 1's source, then an And added, its Input2 Object1's result.
+            var threshold = detections[1].MethodGroups.SelectMany(g => g).Single();
+            threshold.Input = threshold.InputChoices.Single(w => w.Name == "SrcCh1");
+            var merge = detections[1].MethodGroups.Single(g => g.AnalysisMethodTypes.Contains(AnalysisMethodType.ObjectSynthesis));
+            merge.AddCommand.Execute(merge.SelectableMethods.Single());
+            merge[0].Input2 = merge[0].Input2Choices.Single(w => w.Name == "Object1");
+            detections.ForEach(detection => detection.CommitEditingToSource());
+
+            new AnalysisListMaker { SelectedPastMeasurement = this.measurement }.MakeAnalysisSequence(EAnalysisMode.PastAnalyze, this.measurement, () => false).Exec();
+
+            // Channel 1 above 500 inside Object1's spot and bar: both (channel 2's spot alone before).
+            Assert.Equal(2, this.measurement.RecordingItems.FeatureDataBase.SelectObjectInField("Object2", 1, 3, 2, 1, 1, null).Count());
+        }
+
+        [Fact]
         public void MethodPreview_GivesEachMethodsOutput()
         {
             var outputs = new List<MethodPreviewCallbackInfo>();
