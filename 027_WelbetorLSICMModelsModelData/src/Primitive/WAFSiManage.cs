@@ -73,6 +73,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Primitive
                     item.Area.ZBottomOffset = item.Area.BottomAbs_um.HasValue
                          ? new ZPosition { Value_um = (decimal)item.Area.BottomAbs_um }
                          : zposFromMeasurementSetting;
+                    item.Field.BottomOffset = item.Area.ZBottomOffset;
                 }
             }
         }

@@ -217,6 +217,16 @@ namespace ICM.Tests.ActionList
         }
 
         [Fact]
+        public void ARecordingsStack_StartsAtTheProtocolsZBottom()
+        {
+            this.appModel.Experiment.CurrentImagingProtocol.ZSetting.BottomAbs_um = -20M;
+            this.Record(() => false);
+
+            var images = this.Images.GetImage(new ImageCursor { WellIndex = 1, FieldIndex = 2, TimePointIndex = 1, ChannelNumber = 1 });
+            Assert.Equal(new[] { -20M, -18M, -16M }, images.Select(image => YCVImageLoader.LoadFromTiffFileOrg(image.Description.FileNameFullPath).Description.PositionZ));
+        }
+
+        [Fact]
         public void AMapsImages_LandInThePreviewMapFolder_AreListedByFolder_AndGoWithTheNextRecordingAndExperimentFolder()
         {
             var context = this.appModel.MeasurementContextViewModel;

@@ -14,7 +14,7 @@ namespace ICM.Tests.ModelData
     /// </summary>
     public class WAFSiManageTests
     {
-        /// <summary>Fields of a cols x rows grid in raster order, 100 um apart, bottom offsets 1, 2, 3, ...</summary>
+        /// <summary>Fields of a cols x rows grid in raster order, 100 um apart.</summary>
         private static Area Grid(int cols, int rows, decimal? bottomAbs = null)
         {
             var area = new Area { BottomAbs_um = bottomAbs };
@@ -22,7 +22,7 @@ namespace ICM.Tests.ModelData
             {
                 for (int c = 0; c < cols; c++)
                 {
-                    area.Fields.Add(new Field { X = c * 100, Y = r * 100, BottomOffset = new ZPosition { Value_um = area.Fields.Count + 1 } });
+                    area.Fields.Add(new Field { X = c * 100, Y = r * 100 });
                 }
             }
             return area;
@@ -78,6 +78,11 @@ namespace ICM.Tests.ModelData
         public void CenterField_IsTheMeanOfTheMiddleFieldsAndLeavesTheListAlone()
         {
             var manage = Manage(Protocol(new[] { Grid(4, 4), Grid(3, 3) }), out List<WAFSi> list);
+            // Bottom offsets 1, 2, 3, ... as the image AF sets them field by field during a recording.
+            for (int i = 0; i < 16; i++)
+            {
+                list[i].Field.BottomOffset = new ZPosition { Value_um = i + 1 };
+            }
 
             WAFSi center = manage.GetCenterFieldWAFSi();
             Assert.Equal(150M, center.Field.X);
