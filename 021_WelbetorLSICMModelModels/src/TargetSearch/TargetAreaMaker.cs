@@ -207,7 +207,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 {
                     continue;
                 }
-                areas.Add(new Area { Fields = fields, ZBottomOffset = target.SourceArea.ZBottomOffset, Label = "Target" + (areas.Count + 1) });
+                areas.Add(new Area { Fields = fields, ZBottomOffset = target.SourceArea.ZBottomOffset, BottomAbs_um = fields[0].BottomOffset.Value_um, Label = "Target" + (areas.Count + 1) });
             }
             return areas;
         }

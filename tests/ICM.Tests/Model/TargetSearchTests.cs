@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Input;
+using Welbetor.LS.ICM.ActionList.ActionListMaker;
 using Welbetor.LS.ICM.Analysis.DBManager;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Model.Models;
+using Welbetor.LS.ICM.Models.ModelData.Primitive;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 using static Welbetor.LS.ICM.Model.Models.TargetSearchProtocolValidator;
@@ -95,6 +98,8 @@ namespace ICM.Tests.Model
             var parameter = second.UpdateProtocolOption.AnalyzedAreaParameter;
             parameter.ObjectCenterParameter.IsLimitMaxNumAreas = true;
             parameter.ObjectCenterParameter.LimitMaxNumAreasCount = 2;
+            parameter.ObjectCenterParameter.IsOptimizedZCalculation = true;
+            parameter.ObjectCenterParameter.ZBottomOffset = 5;
 
             var model = new AppModel { SettingProvider = new SettingProvider { System = SystemSetting.GenDefault(), User = UserSetting.GenDefault() } };
             model.CreateDefaultExperiment(folder);
@@ -146,6 +151,11 @@ namespace ICM.Tests.Model
             Assert.False(next[0].IsIgnore);
             Assert.Empty(next[1].Areas);
             Assert.True(next[1].IsIgnore);
+            // The recording's field walk keeps the targets' Z bottom: the source field's (0) plus
+            // the optimized 5 um, not the second protocol's bottom (0).
+            var list = (List<WAFSi>)typeof(ActionListMaker).GetMethod("MakeActionWAFSiListForRec", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { window.Loaded[1].ImagingProtocol });
+            new WAFSiManage(list, window.Loaded[1].ImagingProtocol);
+            Assert.All(list, item => Assert.Equal(5m, item.Field.BottomOffset.Value_um));
 
             context.MeasurementStatus.Status = EMeasurementStatus.Idle;
             Assert.True(search.ResultAtLast.IsCompleted);
