@@ -47,6 +47,9 @@ namespace Welbetor.LS.ICM.Model.Models
 
         public decimal FieldHeight_um { get; internal set; }
 
+        /// <summary>The imaging protocol of the last run, its fields at the Z bottom they were recorded at</summary>
+        public ImagingProtocol RunImagingProtocol { get; internal set; }
+
         public bool IsCompleted { get; internal set; }
 
         internal void ResetResult()

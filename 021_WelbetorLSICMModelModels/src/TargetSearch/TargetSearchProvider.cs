@@ -219,7 +219,7 @@ namespace Welbetor.LS.ICM.Model.Models
                 {
                     throw new InvalidOperationException("The analysis of the previous pass gives no target positions.");
                 }
-                var targets = TargetAreaMaker.CollectTargets(previousImaging, featureDB, features, previous.FieldWidth_um, previous.FieldHeight_um, previousImaging.TimelapsSetting.SelectedIteration);
+                var targets = TargetAreaMaker.CollectTargets(previous.RunImagingProtocol ?? previousImaging, featureDB, features, previous.FieldWidth_um, previous.FieldHeight_um, previousImaging.TimelapsSetting.SelectedIteration);
                 this.GetAttachmentProvider(job, out var container);
                 count = TargetAreaMaker.MakeAreas(protocol.ImagingProtocol.Wells, targets, option.AnalyzedAreaParameter, previous.FieldWidth_um * ratio, previous.FieldHeight_um * ratio, container);
             }
@@ -397,6 +397,7 @@ namespace Welbetor.LS.ICM.Model.Models
             job.MeasurementFolderPath = measurement.RecordingItemsFolderName;
             job.FeatureDBPath = this.GetFeatureDBPath(measurement, job.MeasurementFolderPath);
             var imaging = this.appModel.Experiment.CurrentProtocol.Imaging.Protocol;
+            job.RunImagingProtocol = imaging;
             var channel = imaging.EnabledChannels.FirstOrDefault();
             var camera = channel?.CameraSetting.Camera;
             if (camera != null)

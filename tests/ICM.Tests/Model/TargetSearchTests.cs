@@ -112,6 +112,8 @@ namespace ICM.Tests.Model
             // The window's thread runs each step the search posts; here they run at once.
             SynchronizationContext.SetSynchronizationContext(null);
             search.StartSequentialMeasurement();
+            // Its recording leaves the field at the Z bottom it was recorded at (-20 um).
+            window.Loaded[0].ImagingProtocol.Wells[0].Areas[0].Fields[0].BottomOffset = new ZPosition { Value_um = -20 };
 
             // The first pass's CellPathfinder analysis found three nuclei in well 1 and none in well 2.
             var setting = model.SettingProvider.System.CellPathfinderSetting;
@@ -151,11 +153,11 @@ namespace ICM.Tests.Model
             Assert.False(next[0].IsIgnore);
             Assert.Empty(next[1].Areas);
             Assert.True(next[1].IsIgnore);
-            // The recording's field walk keeps the targets' Z bottom: the source field's (0) plus
+            // The recording's field walk keeps the targets' Z bottom: the source field's (-20) plus
             // the optimized 5 um, not the second protocol's bottom (0).
             var list = (List<WAFSi>)typeof(ActionListMaker).GetMethod("MakeActionWAFSiListForRec", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { window.Loaded[1].ImagingProtocol });
             new WAFSiManage(list, window.Loaded[1].ImagingProtocol);
-            Assert.All(list, item => Assert.Equal(5m, item.Field.BottomOffset.Value_um));
+            Assert.All(list, item => Assert.Equal(-15m, item.Field.BottomOffset.Value_um));
 
             context.MeasurementStatus.Status = EMeasurementStatus.Idle;
             Assert.True(search.ResultAtLast.IsCompleted);
