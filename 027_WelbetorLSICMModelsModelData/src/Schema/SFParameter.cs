@@ -25,8 +25,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// <summary> 探索のスライス数 </summary>
         public int SFSlices { get; set; }
 
-        /// <summary> ソフトウェアフォーカスを行う場所 </summary>
-        public FocusLocationType SFFocusLocation { get; set; } = FocusLocationType.EveryField;
+        /// <summary> ソフトウェアフォーカスを行う場所: the image AF mode's; Center of Area (useneighbor) and Center of Well (use3point) once an area at its centre, Every Field at every field </summary>
+        public FocusLocationType SFFocusLocation => this.ImageAFType == ImageAFType.useneighbor || this.ImageAFType == ImageAFType.use3point ? FocusLocationType.CenterArea : FocusLocationType.EveryField;
 
         /// <summary> 画像 AF の焦点の取り方 </summary>
         public ImageAFType ImageAFType { get; set; }
@@ -83,7 +83,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         }
 
         /// <summary>
-        /// xmlからインスタンスを生成する(SFFocusLocation, ImageAFType は省略可、他の属性は必須)
+        /// xmlからインスタンスを生成する(ImageAFType は省略可、他の属性は必須)
         /// </summary>
         public static SFParameter GetInstance(XElement element)
         {
@@ -93,8 +93,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
                 TargetCh = (int)element.Attribute(ns + nameof(TargetCh)),
                 SFRange = (decimal)element.Attribute(ns + nameof(SFRange)),
                 SFSlices = (int)element.Attribute(ns + nameof(SFSlices)),
-                SFFocusLocation = element.Attribute(ns + nameof(SFFocusLocation)) is XAttribute location
-                    ? (FocusLocationType)Enum.Parse(typeof(FocusLocationType), location.Value) : FocusLocationType.EveryField,
                 ImageAFType = element.Attribute(ns + nameof(ImageAFType)) is XAttribute imageAF
                     ? (ImageAFType)Enum.Parse(typeof(ImageAFType), imageAF.Value) : default(ImageAFType),
             };
@@ -109,7 +107,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + nameof(TargetCh), this.TargetCh);
             element.SetAttributeValue(ns + nameof(SFRange), this.SFRange);
             element.SetAttributeValue(ns + nameof(SFSlices), this.SFSlices);
-            element.SetAttributeValue(ns + nameof(SFFocusLocation), this.SFFocusLocation);
             element.SetAttributeValue(ns + nameof(ImageAFType), this.ImageAFType);
             element.Add(this.Cast<SFMethodParameter>().Select(item => item.GetElement()));
             return element;
@@ -121,7 +118,6 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             clone.TargetCh = this.TargetCh;
             clone.SFRange = this.SFRange;
             clone.SFSlices = this.SFSlices;
-            clone.SFFocusLocation = this.SFFocusLocation;
             clone.ImageAFType = this.ImageAFType;
             return clone;
         }

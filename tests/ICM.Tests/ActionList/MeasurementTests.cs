@@ -471,6 +471,26 @@ namespace ICM.Tests.ActionList
         }
 
         [Fact]
+        public void CenterOfAreaAsTheImageAFMode_FocusesTheImageOnceAtTheAreasCentre()
+        {
+            // Image AF on and Center of Area picked in the image tab (AutofocusConditionViewModel
+            // writes the protocol's IsSoftFocusEnabled and SFParameter.ImageAFType).
+            this.appModel.EquipmentProvider.Config.OptionUnitsICM.IsAutoFocusUnit = true;
+            this.appModel.Experiment.CurrentMeasurement.MeasurementContext.SelectedSampleContainer = this.appModel.EquipmentProvider.ContainersInformation.WellPlates.First();
+            this.appModel.Experiment.CurrentImagingProtocol.FocusSetting.IsSoftFocusEnabled = true;
+            this.appModel.Experiment.CurrentImagingProtocol.FocusSetting.SFParameter.ImageAFType = ImageAFType.useneighbor;
+            var actions = typeof(ActionComposite).GetProperty("Actions", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<ActionComponent, IEnumerable<ActionComponent>> items = null;
+            items = a => new[] { a }.Concat(a is ActionComposite c ? ((IEnumerable<ActionComponent>)actions.GetValue(c)).SelectMany(items) : Enumerable.Empty<ActionComponent>());
+
+            var list = this.maker.MakeSequenceZFirstPriority(StartRecordingCommand.SequenceMode, true, false, null, () => false);
+
+            // At the area's centre the laser AF, then the image AF; the laser AF (Every Field) again at each field.
+            Assert.Equal(new[] { typeof(ActionItemCenterAreaMove), typeof(ActionItemAutoFocusCurrentField), typeof(ActionItemSoftFocus), typeof(ActionItemAutoFocusCurrentField) },
+                items(list).Where(a => a is ActionItemCenterAreaMove || a is ActionItemAutoFocusCurrentField || a is ActionItemSoftFocus).Select(a => a.GetType()));
+        }
+
+        [Fact]
         public void ARecording_AddsEachLasersTimeUnderEmission_ToTheTotalsTheSelfDiagnosisReads()
         {
             var emission = Welbetor.LS.ICM.FrameWorkService.Provider.Current.LaserTotalEmissionTimeDic;
