@@ -17,7 +17,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         public bool IsSoftFocusEnabled { get; set; }
 
         /// <summary> ソフトウェアフォーカスのパラメータ </summary>
-        public SFParameter SFParameter { get; set; } = new SFParameter();
+        public SFParameter SFParameter { get; set; } = SFParameter.GenDefault_ICM(null);
 
         /// <summary> レーザー AF を使うかどうか </summary>
         public bool IsUseAF { get; set; }
@@ -99,7 +99,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public static FocusSetting GenDefault_CV1000()
         {
-            return new FocusSetting { IsSoftFocusEnabled = true };
+            return new FocusSetting { IsSoftFocusEnabled = true, SFParameter = SFParameter.GenDefault_CV1000() };
         }
 
         /// <summary>

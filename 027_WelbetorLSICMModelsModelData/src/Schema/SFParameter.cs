@@ -66,7 +66,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
 
         private static SFParameter GenDefault(int binning, Func<IGainParameter> gain)
         {
-            var parameter = new SFParameter();
+            var parameter = new SFParameter { SFRange = 20M, SFSlices = 11 };
             parameter.AddRange(Enum.GetValues(typeof(MethodType)).Cast<MethodType>()
                 .Select(method => new SFMethodParameter { Method = method, Power = 50M, Exposure = 100, Binning = binning, Gain = gain() }));
             return parameter;

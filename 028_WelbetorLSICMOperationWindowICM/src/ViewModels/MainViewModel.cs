@@ -297,6 +297,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.ZRangeViewModel.ZProfileViewModel.MeasurementViewModel = this.MeasurementViewModel;
             this.ZRangeViewModel.ZProfileViewModel.ZeroPositionUnderMarginFromObsOrg = this.ZRangeViewModel.ZeroPositionUnderMarginFromObsOrg;
             this.AutofocusConditionViewModel = new AutofocusConditionViewModel(new AliasObject<FocusSetting>() { TargetObjectProvider = this.MeasurementViewModel });
+            this.AutofocusConditionViewModel.ZSoftwareFocusViewModel.MeasurementViewModel = this.MeasurementViewModel;
             // The laser AF list follows the container, a loaded protocol and the lens.
             this.MeasurementViewModel.MeasurementSettingReloaded += this.AutofocusConditionViewModel.MeasurementViewModel_MeasurementSettingReloaded;
             this.MeasurementViewModel.CurrentObjectiveLensChanged2 += this.AutofocusConditionViewModel.MeasurementViewModel_CurrentObjectiveLensChanged2;

@@ -491,6 +491,20 @@ namespace ICM.Tests.ActionList
         }
 
         [Fact]
+        public void TheImageAFTickedOnTheProtocolTheStartFills_FocusesTheRecordingsFields()
+        {
+            // Image AF ticked in the image tab; its channel box selects the first channel (ZSoftwareFocusViewModel.UpdateChannel);
+            // its range and slices left as the start's protocol holds them.
+            this.appModel.EquipmentProvider.Config.OptionUnitsICM.IsAutoFocusUnit = true;
+            FocusSetting focus = this.appModel.Experiment.CurrentImagingProtocol.FocusSetting;
+            focus.IsSoftFocusEnabled = true;
+            focus.SFParameter.TargetCh = 1;
+            this.JoinTheLiveImagesPath(this.acquisition.Deliverer);
+
+            Assert.Equal(EResult.OK, this.Record(() => false).Result);
+        }
+
+        [Fact]
         public void ARecording_AddsEachLasersTimeUnderEmission_ToTheTotalsTheSelfDiagnosisReads()
         {
             var emission = Welbetor.LS.ICM.FrameWorkService.Provider.Current.LaserTotalEmissionTimeDic;
