@@ -48,6 +48,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             MoveTo(center.Field);
             ZPositionMotorWrap.CurrentFieldsZBottomOffset_um = center.Field.BottomOffset.Value_um;
             this.FootPrintCursor.CurrentField = center.Field;
+            if (this.FootPrintCursor.CurrentArea != center.Area) this.FootPrintCursor.CurrentArea = center.Area;
             return base.Exec();
         }
     }

@@ -160,9 +160,10 @@ namespace ICM.Tests.ActionList
         /// <summary>
         /// The live images' path as the loader joins it (IsDelivarableToLiveImage): DeliverToLiveImage hands each shown image to
         /// DeliverToLiveImageMainthread on the WPF dispatcher, and that method ends with the viewer's update there, so Mono can
-        /// compile neither. Its lines before that update run here as there (no flat-field correction, no soft focus): the place's
-        /// stacks cleared, each channel's stacks filled with the image kinds the deliverer's SaveImgeInfo names, then its
-        /// projections, analysis and map handed on by the deliverer's own methods.
+        /// compile neither. Its lines before that update run here as there (no flat-field correction; of the soft focus only its
+        /// last slice turning the context's cursor's soft focus off): the place's stacks cleared, each channel's stacks filled
+        /// with the image kinds the deliverer's SaveImgeInfo names, then its projections, analysis and map handed on by the
+        /// deliverer's own methods.
         /// </summary>
         private void JoinTheLiveImagesPath(ImageDeliverer deliverer)
         {
@@ -171,6 +172,10 @@ namespace ICM.Tests.ActionList
             Action<object, ImageDelivererEventArgs> live = (sender, e) =>
             {
                 FootPrintCursor fp = e.FootPrintCursor;
+                if (fp.IsSoftFocus && fp.Z == this.appModel.Experiment.CurrentImagingProtocol.FocusSetting.SFParameter.SFSlices)
+                {
+                    this.appModel.MeasurementContextViewModel.FootPrintCursor.IsSoftFocus = false;
+                }
                 var data = this.appModel.MeasurementContextViewModel.MeasurementPrevirewData;
                 int ch = fp.CurrentChannel.Number;
                 if (place != (fp.W, fp.T, fp.F))
@@ -498,6 +503,38 @@ namespace ICM.Tests.ActionList
             // At the area's centre the laser AF, then the image AF; the laser AF (Every Field) again at each field.
             Assert.Equal(new[] { typeof(ActionItemCenterAreaMove), typeof(ActionItemAutoFocusCurrentField), typeof(ActionItemSoftFocus), typeof(ActionItemAutoFocusCurrentField) },
                 items(list).Where(a => a is ActionItemCenterAreaMove || a is ActionItemAutoFocusCurrentField || a is ActionItemSoftFocus).Select(a => a.GetType()));
+        }
+
+        [Fact]
+        public void CenterOfAreaImageAF_ScansAndImagesEachAreaFromItsOwnBottom()
+        {
+            // A Z stack of 15 um from -30 um; a second area with its own bottom of -80 um (as a target
+            // search's area carries one); image AF on ch2 over 30 um in 7 slices at each area's centre
+            // (the laser AF at Center of Area too, which no container leaves out; so does the lens's top, at Z0).
+            this.appModel.EquipmentProvider.Config.OptionUnitsICM.IsAutoFocusUnit = true;
+            ImagingProtocol protocol = this.appModel.Experiment.CurrentImagingProtocol;
+            protocol.ZSetting = new ZSetting { Slices = 3, Range = 15, StepHeight_um = 7.5M, BottomAbs_um = -30M };
+            protocol.Wells.First().Areas.Add(new Area { BottomAbs_um = -80M, Fields = { new Field { X = -100, Y = 300 }, new Field { X = 100, Y = 300 } } });
+            FocusSetting focus = protocol.FocusSetting;
+            focus.SFParameter.TargetCh = 2;
+            focus.SFParameter.SFRange = 30;
+            focus.SFParameter.SFSlices = 7;
+            focus.SFParameter.ImageAFType = ImageAFType.useneighbor;
+            focus.LaserAFType = LaserAFType.UseNeighbor;
+            this.JoinTheLiveImagesPath(this.acquisition.Deliverer);
+            // A recording before, without image AF, leaves area 2 as the cursor's area.
+            focus.IsSoftFocusEnabled = false;
+            this.Record(() => false);
+            focus.IsSoftFocusEnabled = true;
+
+            Assert.Equal(EResult.OK, this.Record(() => false).Result);
+
+            // The Dummy camera's frames do not change with Z: each answer is its scan's first slice
+            // (the area's bottom + 7.5 - 15), less a tenth of the stack's range.
+            Func<int, IEnumerable<decimal>> z = f => this.Images.GetImage(new ImageCursor { WellIndex = 1, FieldIndex = f, TimePointIndex = 1, ChannelNumber = 1 })
+                .Select(image => YCVImageLoader.LoadFromTiffFileOrg(image.Description.FileNameFullPath).Description.PositionZ);
+            Assert.Equal(new[] { -39M, -31.5M, -24M }, z(2));
+            Assert.Equal(new[] { -89M, -81.5M, -74M }, z(3));
         }
 
         [Fact]
