@@ -49,6 +49,13 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
             ZPositionMotorWrap.CurrentFieldsZBottomOffset_um = center.Field.BottomOffset.Value_um;
             this.FootPrintCursor.CurrentField = center.Field;
             if (this.FootPrintCursor.CurrentArea != center.Area) this.FootPrintCursor.CurrentArea = center.Area;
+            // The image AF's images are described by the cursor's place, as ActionItemFields sets it; its well
+            // is the one giving the settings.
+            this.FootPrintCursor.A = center.AreaIndex;
+            this.FootPrintCursor.W = center.WellIndex;
+            this.FootPrintCursor.Row = center.Well.Row;
+            this.FootPrintCursor.Col = center.Well.Column;
+            this.FootPrintCursor.CurrentWell = center.UsesSameSettingParWell ? center.SameSettingUsingWell : center.Well;
             return base.Exec();
         }
     }

@@ -522,10 +522,9 @@ namespace ICM.Tests.ActionList
             focus.SFParameter.ImageAFType = ImageAFType.useneighbor;
             focus.LaserAFType = LaserAFType.UseNeighbor;
             this.JoinTheLiveImagesPath(this.acquisition.Deliverer);
-            // A recording before, without image AF, leaves area 2 as the cursor's area.
-            focus.IsSoftFocusEnabled = false;
-            this.Record(() => false);
             focus.IsSoftFocusEnabled = true;
+            // The first recording after the start has no well on the cursor; it leaves area 2 as the cursor's area.
+            Assert.Equal(EResult.OK, this.Record(() => false).Result);
 
             Assert.Equal(EResult.OK, this.Record(() => false).Result);
 
