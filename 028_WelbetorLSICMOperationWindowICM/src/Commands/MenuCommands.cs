@@ -587,6 +587,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                             AppModel.SettingProvider.User.OtherUserParameters.IsUsingFast100TimeLapseEnabled = actires.IsFast100Enabled;
                             AppModel.SettingProvider.User.OtherUserParameters.IsUsingCEBrightFieldEnabled = actires.IsCEBrightFieldEnabled;
                             AppModel.SettingProvider.User.OtherUserParameters.IsUsingImagingRangeSearchEnabled = actires.IsImagingRangeSearchEnabled;
+                            // The Protocol tab's Sequential mode box is enabled by this flag.
+                            MainViewModel.Current.ProtocolCVViewModel.RaisePropertyChanged(nameof(ProtocolCVViewModel.IsUsingImagingRangeSearchEnabled));
                         }
                         else if (isShutDown)
                         {

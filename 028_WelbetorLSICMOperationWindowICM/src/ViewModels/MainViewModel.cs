@@ -415,6 +415,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.ProtocolCVViewModel.TargetSearchSettingControlViewModel = this.TargetSearchSettingControlViewModel;
             this.ProtocolCVViewModel.TargetSearchProtocolLoadViewModel = this.TargetSearchProtocolLoadViewModel;
             this.ProtocolCVViewModel.ProtocolLoadViewModel = this.ProtocolLoadViewModel;
+            // Both lists read the containers from the equipment and follow the context's holder and interlock.
+            this.ProtocolLoadViewModel.EquipmentProvider = this.EquipmentProvider;
+            this.ProtocolLoadViewModel.MeasurementContextViewModel = context;
+            this.TargetSearchProtocolLoadViewModel.EquipmentProvider = this.EquipmentProvider;
+            this.TargetSearchProtocolLoadViewModel.MeasurementContextViewModel = context;
             this.ProtocolCVViewModel.ExperimentViewModel = this.ExperimentViewModel;
             this.ProtocolCVViewModel.MeasurementContextViewModel = context;
             this.ProtocolCVViewModel.TargetSearchProvider = targetSearch;
