@@ -1102,7 +1102,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 return new AFPeaks() { Pattern = EPattern.Error };
             }
 
-            string logString = "AFResult," + afPeaks.MainResult.P.ToString() + ",raw," + afPeaks.ResultSurface.ToString() + "," + afPeaks.Pattern.ToString() + "," + afPeaks.PeakDetectionMode.ToString();
+            string logString = "AFResult," + getPulseAfr(afPeaks).ToString() + ",raw," + afPeaks.ResultSurface.ToString() + "," + afPeaks.Pattern.ToString() + "," + afPeaks.PeakDetectionMode.ToString();
 
             Provider.Current.WriteLog(new ComLog
             {
