@@ -237,8 +237,8 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                     // -100 both give -100.
                     if ((DoXYBackLashControl == true) && (DoEveryTimeXYBackLashControl == true))
                     {
-                        back_x_pulse = -XYBackDistance_pulse;
-                        back_y_pulse = -XYBackDistance_pulse;
+                        back_x_pulse = -Math.Abs(XYBackDistance_pulse);
+                        back_y_pulse = -Math.Abs(XYBackDistance_pulse);
 
                         StageMove(FieldStageWrap.GetStageX_pulse(field) + back_x_pulse
                             , FieldStageWrap.GetStageY_pulse(field) + back_y_pulse);
@@ -246,8 +246,8 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                     }
                     else if ((DoXYBackLashControl == true) && (isNegativeDirX || isNegativeDirY))
                     {
-                        back_x_pulse = -XYBackDistance_pulse;
-                        back_y_pulse = -XYBackDistance_pulse;
+                        back_x_pulse = -Math.Abs(XYBackDistance_pulse);
+                        back_y_pulse = -Math.Abs(XYBackDistance_pulse);
 
                         StageMove(FieldStageWrap.GetStageX_pulse(field) + back_x_pulse
                             , FieldStageWrap.GetStageY_pulse(field) + back_y_pulse);

@@ -590,6 +590,20 @@ namespace ICM.Tests.ActionList
         }
 
         [Fact]
+        public void ABackDistanceSetAsANegativeNumber_StillStepsBackOnTheMinusSideBeforeEachField()
+        {
+            BacklashSetting backlash = this.appModel.SettingProvider.System.BacklashSetting;
+            backlash.DoXYBacklash = true;
+            backlash.DoEveryTimeXYBacklash = true;
+            backlash.XYBackDistance = -300;
+
+            this.Record(() => false);
+
+            StageModel stage = this.maker.MeasurementManager.StageModel;
+            Assert.Equal((stage.CurrentX_Pulse - 300, stage.CurrentY_Pulse - 300), (stage.OldX_Pulse, stage.OldY_Pulse));
+        }
+
+        [Fact]
         public void TheResultsWriter_DescribesTheRecordingInItsResultFiles()
         {
             SettingProvider setting = this.appModel.SettingProvider;
