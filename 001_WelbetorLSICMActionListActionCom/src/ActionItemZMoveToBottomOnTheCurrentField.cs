@@ -20,7 +20,8 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
 			try
 			{
 				// ベースポジションを、MSで使っているものではなく、ZStackパラメータを使用して取得する
-				if ( this.ZSetting.Slices == 1 && !this.FootPrintCursor.IsSoftFocus )
+				var zSetting = ( this.FootPrintCursor.CurrentMeasurementSettingSubItem == null ? this.ZSetting : this.FootPrintCursor.CurrentMeasurementSettingSubItem.ZSetting );
+				if ( zSetting.Slices == 1 && !this.FootPrintCursor.IsSoftFocus )
 				{
 					// The sub item's Z setting takes priority over the step's own. Example: a
 					// range of 20 um gives an offset of 10 um.
