@@ -120,6 +120,7 @@ namespace Welbetor.LS.ICM.AdjustmentTool {
             System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
             if (Welbetor.LS.ICM.Util.PrevProcessInstance.Exists()) {
                 Welbetor.LS.ICM.Util.PrevProcessInstance.ActivatePrevious(1);
+                this.AppShutDown();
             }
             else {
                 try {
