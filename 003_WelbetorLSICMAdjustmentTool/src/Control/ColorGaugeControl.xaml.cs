@@ -179,7 +179,7 @@ namespace Welbetor.LS.ICM.AdjustmentTool.Control
             this.conertData = convRgb;
 
             // 同色長取得
-            int dataLength = convRgb.GetLength(0);
+            int dataLength = convRgb == null ? 0 : convRgb.GetLength(0);
             // Less than one RGB pixel, so the grid and labels are left as they were.
             if (dataLength < 3)
             {
