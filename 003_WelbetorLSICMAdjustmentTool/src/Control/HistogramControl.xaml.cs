@@ -59,12 +59,12 @@ namespace Welbetor.LS.ICM.AdjustmentTool.Control
             //配列上、最後に1か所中途半端に入るのを回避
             int lastCnt = 0;
             // The last column takes all data from width * range + minContrast to the end,
-            // replacing its regular sum.
+            // adding it to its regular sum.
             for (int i = (width * range) + minContrast; i < histogram.Data.Count(); i++)
             {
                 lastCnt += histogram.Data[i];
             }
-            histo[width - 1] = lastCnt;
+            histo[width - 1] += lastCnt;
             double maxValue = histo.Max();
             // Scales the tallest column to the full canvas height.
             double ratio = height / maxValue;
