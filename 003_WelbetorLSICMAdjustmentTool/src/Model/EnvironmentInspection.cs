@@ -230,6 +230,7 @@ namespace Welbetor.LS.ICM.AdjustmentTool.Model
                         // Unlike StartInspection, the dummy loop records the error and keeps
                         // going. A UserStop later overwrites it.
                         result = EnvironmentInspectionResult.Exception;
+                        count++;
                     }
                 }
             }
