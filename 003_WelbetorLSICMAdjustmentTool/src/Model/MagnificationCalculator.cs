@@ -113,7 +113,7 @@ namespace Welbetor.LS.ICM.AdjustmentTool.Model
                 if (max_sigma2 < sigma2)
                 {
                     max_sigma2 = sigma2;
-                    thresh = i;
+                    thresh = i + 1;
                 }
             }
 

@@ -38,6 +38,24 @@ namespace ICM.Tests.Tools
         }
 
         [Fact]
+        public void Magnification_FindsTheTicks_OfAnImageWithTwoGrayLevels()
+        {
+            // Dark ticks of three rows at one gray level every 40 px on a bright background: the
+            // threshold must put the dark level itself among the ticks.
+            var image = new YCVImage(100, 200);
+            for (int y = 0; y < image.Height; y++)
+            {
+                for (int x = 0; x < image.Width; x++)
+                {
+                    int row = y % 40;
+                    image.data[y * image.Width + x] = (ushort)(row >= 19 && row <= 21 ? 100 : 1000);
+                }
+            }
+
+            Assert.Equal(1.04, MagnificationCalculator.Calc(10, 25, 6.5, image, new Rect(10, 10, 80, 185)), 6);
+        }
+
+        [Fact]
         public void PseudoColor_RunsFromBlueThroughGreenToRed_OverEveryChunk()
         {
             var source = new ushort[100001];
