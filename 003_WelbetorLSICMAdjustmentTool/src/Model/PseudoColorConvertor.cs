@@ -85,9 +85,9 @@ namespace Welbetor.LS.ICM.AdjustmentTool.Model
             // instead of working out the colour each time.
             for (int i = 0; i < (int)range + 1; i++)
             {
-                // Snaps i onto the levelRatio grid and scales it to 0..255. With levelRatio 1 this
-                // is (i + 0.5) * ratio.
-                double level = ((i / levelRatio) + 0.5) * levelRatio * ratio;
+                // Snaps i onto the middle of its levelRatio band and scales it to 0..255. With
+                // levelRatio 1 this is (i + 0.5) * ratio.
+                double level = (Math.Floor(i / levelRatio) + 0.5) * levelRatio * ratio;
 
                 // Blue falls, green rises, then red rises across four bands split at 63, 127 and
                 // 191, which gives a blue, cyan, green, yellow, red scale.

@@ -72,6 +72,20 @@ namespace ICM.Tests.Tools
             Assert.Equal(new byte[] { 255, 0, 0 }, rgb.Skip(300000).Take(3));
         }
 
+        [Fact]
+        public void PseudoColor_WithAStepCount_PaintsEachBandInOneColour()
+        {
+            // 0..100 in 5 steps: bands 25 wide, each painted with the colour of its middle.
+            var source = new double[,] { { 1, 20, 24, 30 } };
+
+            byte[] rgb = new PseudoColorConvertor().Convert(source, 0, 100, 5);
+
+            Assert.Equal(new byte[] { 0, 127, 255 }, rgb.Take(3));
+            Assert.Equal(new byte[] { 0, 127, 255 }, rgb.Skip(3).Take(3));
+            Assert.Equal(new byte[] { 0, 127, 255 }, rgb.Skip(6).Take(3));
+            Assert.Equal(new byte[] { 0, 255, 125 }, rgb.Skip(9).Take(3));
+        }
+
         /// <summary>
         /// Each line goes out as the command sender's worker sends it (its Start shows a message box
         /// on an empty text, so it needs WPF at run time).
