@@ -760,9 +760,8 @@ namespace Welbetor.LS.ICM.AdjustmentTool.Model
         }
 
         /// <summary>
-        /// For a chosen centre, returns only four rectangles: the centre, top-right, bottom-left
-        /// and bottom-right. The top-left block is left out, so indices do not line up with
-        /// blockIntensity.
+        /// For a chosen centre, returns the five rectangles in the same order as blockIntensity:
+        /// centre, top-left, top-right, bottom-left, bottom-right.
         /// </summary>
         public List<Rect> GetShadingRect(int width, int height, double x, double y, double margin)
         {
@@ -780,15 +779,15 @@ namespace Welbetor.LS.ICM.AdjustmentTool.Model
             int centerX = (int)(Math.Round(x, MidpointRounding.AwayFromZero) - stX);
             int centerY = (int)(Math.Round(y, MidpointRounding.AwayFromZero) - stY);
 
-            // When the centre block crosses the right or bottom edge, the width becomes the
-            // overhang instead of the visible part. The position is clamped at 0 but the size is
-            // not reduced.
-            int width2 = centerX + calcPixelSizeWidth > width ? (centerX + calcPixelSizeWidth) - width : calcPixelSizeWidth;
-            int height2 = centerY + calcPixelSizeHeight > height ? (centerY + calcPixelSizeHeight) - height : calcPixelSizeHeight;
+            // When the centre block crosses an image edge, the size is reduced to the visible
+            // part and the position is clamped at 0.
+            int width2 = Math.Max(0, Math.Min(centerX + calcPixelSizeWidth, width) - Math.Max(centerX, 0));
+            int height2 = Math.Max(0, Math.Min(centerY + calcPixelSizeHeight, height) - Math.Max(centerY, 0));
 
             return new List<Rect>()
             {
                 new Rect(centerX > 0 ? centerX : 0,centerY > 0 ? centerY : 0,width2,height2)
+                ,new Rect(stX,stY,calcPixelSizeWidth,calcPixelSizeHeight)
                 ,new Rect(stNumX,stY,calcPixelSizeWidth,calcPixelSizeHeight)
                 ,new Rect(stX,stNumY,calcPixelSizeWidth,calcPixelSizeHeight)
                 ,new Rect(stNumX,stNumY,calcPixelSizeWidth,calcPixelSizeHeight)
