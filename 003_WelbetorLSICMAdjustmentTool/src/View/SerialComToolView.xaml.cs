@@ -123,7 +123,7 @@ namespace Welbetor.LS.ICM.AdjustmentTool.View
                 // Replaces the partly typed word before the caret with the full command name.
                 textBox.Text = textBox.Text.Remove(caretIndex - current.Length, current.Length).Insert(caretIndex - current.Length, insertText);
 
-                textBox.CaretIndex = caretIndex + insertText.Length;
+                textBox.CaretIndex = caretIndex - current.Length + insertText.Length;
                 popup.IsOpen = false;
                 textBox.Focus();
 
@@ -169,7 +169,7 @@ namespace Welbetor.LS.ICM.AdjustmentTool.View
 
                 textBox.Text = textBox.Text.Remove(caretIndex - current.Length, current.Length).Insert(caretIndex - current.Length, insertText);
 
-                textBox.CaretIndex = caretIndex + insertText.Length;
+                textBox.CaretIndex = caretIndex - current.Length + insertText.Length;
                 popup2.IsOpen = false;
                 textBox.Focus();
 
