@@ -613,6 +613,7 @@ namespace Welbetor.LS.ICM.AdjustmentTool.ViewModel
                                 this.DeviceManager.DeviceZMotor.SetPos(IZMotor_Pos.UP);
                                 this.DeviceManager.DeviceStage.SetPos(0, IStage_Pos.EYEPIECE_CHANGE_POSITION);
                                 this.ZMoterOutput = DeviceManager.DeviceZMotor.GetMove();
+                                this.DrawLensPosition();
                             };
 
                             WarningWindow window = new WarningWindow(message, action)
