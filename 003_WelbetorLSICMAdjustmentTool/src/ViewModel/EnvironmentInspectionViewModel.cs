@@ -1061,9 +1061,13 @@ namespace Welbetor.LS.ICM.AdjustmentTool.ViewModel
                 {
                     addOffsetTempCommand = new RelayCommand(() =>
                     {
-                        // Throws if the OffsetTemp text is empty or not a number in the current
-                        // culture.
-                        this.OffseTempFloat += float.Parse(this.offsetTemp);
+                        // Nothing is added if the OffsetTemp text is empty or not a number in the
+                        // current culture.
+                        float addValue;
+                        if (float.TryParse(this.offsetTemp, out addValue))
+                        {
+                            this.OffseTempFloat += addValue;
+                        }
                     }, () => true);
                 }
                 return addOffsetTempCommand;
@@ -1643,8 +1647,8 @@ namespace Welbetor.LS.ICM.AdjustmentTool.ViewModel
             if (this.tempTestIsChecked == true && !isCQGASMXOnly)
             {
                 this.TempInspectionResult = EnvironmentInspectionModel.tempTestResult.ToString();
-                // Only the Seconds component of the TimeSpan is shown, so 2 min 5 s displays as 5.
-                this.SettingTime = EnvironmentInspectionModel.settingTime.Seconds.ToString();
+                // The whole TimeSpan is shown in seconds, so 2 min 5 s displays as 125.
+                this.SettingTime = ((int)EnvironmentInspectionModel.settingTime.TotalSeconds).ToString();
                 this.ThreeSigma = EnvironmentInspectionModel.threeSigma.ToString("0.00");
                 this.OffsetTemp = EnvironmentInspectionModel.offsetTemp.ToString("0.00");
             }
