@@ -35,7 +35,8 @@ namespace Welbetor.LS.ICM.AdjustmentTool.ViewModel
             set
             {
                 this.isCheckingToleranceShading = value;
-                this.RaisePropertyChanged(nameof(this.Source));
+                this.RaisePropertyChanged(nameof(this.IsCheckingToleranceShading));
+                this.RaisePropertyChanged(nameof(this.ToleranceShading));
             }
         }
 
