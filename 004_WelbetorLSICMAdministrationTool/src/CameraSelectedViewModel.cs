@@ -104,9 +104,9 @@ namespace Welbetor.LS.ICM.AdministrationTool
             }
 
             var selectedCameraView = GetSelectedCameraPortInformation(source);
-            // No known camera matched, so Manual is added before being selected; otherwise the
-            // selection would not be in the list.
-            if (selectedCameraView == CameraSelectorItemViewModel.manual_mode)
+            // No known camera matched or maintenance mode is on, so Manual is added before being
+            // selected; otherwise the selection would not be in the list.
+            if (selectedCameraView == CameraSelectorItemViewModel.manual_mode || isMaintenanceMode)
             {
                 AddManualMode();
             }
