@@ -254,7 +254,7 @@ namespace Welbetor.LS.ICM.AdministrationTool
                 selectableEmissionFilterList.EmissionFilterList = emissionFilterListEditorViewModel.GetEmissionFilterBaseList();
 
                 // 透過フィルタを参照してるものの名前を変更
-                foreach (var filter in EmissionFilters)
+                foreach (var filter in EmissionFilters.Select(f => new { f.IsEnable, f.Name, f.SelectedItem }).ToList())
                 {
                     if (filter.IsEnable)
                     {
@@ -262,7 +262,10 @@ namespace Welbetor.LS.ICM.AdministrationTool
                             aEditFilter => aEditFilter.Used && aEditFilter.BeforeName == filter.Name);
                         // This renames the shared selected instance, so the rebuild below writes
                         // the new name back out.
-                        filter.SelectedItem.Name = editFilter.Name;
+                        if (editFilter != null)
+                        {
+                            filter.SelectedItem.Name = editFilter.Name;
+                        }
                     }
                 }
 
