@@ -97,6 +97,11 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice
         {
             // Dropping the entry makes GetCamera build, open and initialise a new accessor instead
             // of reusing the old one.
+            CameraAccessor old = null;
+            if (cameras.TryGetValue(param, out old) && null != old && old.IFunction.GetStatus() != ECameraStatus.Closed)
+            {
+                old.IFunction.Close();
+            }
             cameras.Remove(param);
             return GetCamera(param);
         }

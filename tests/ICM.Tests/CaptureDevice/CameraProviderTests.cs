@@ -204,6 +204,33 @@ namespace ICM.Tests.CaptureDevice
             }
         }
 
+        [Fact]
+        public void ResetCamera_ClosesTheOpenCameraItReplaces()
+        {
+            var param = this.DummyParameter();
+            var first = CameraProvider.Instace.GetCamera(param);
+            var second = CameraProvider.Instace.ResetCamera(param);
+            CameraAccessor third = null;
+            try
+            {
+                Assert.NotSame(first, second);
+                Assert.True(first.IProperty.IsClosed);
+
+                // a camera that is capturing is open as well
+                second.IFunction.SetParameter(1000, 100, 8);
+                second.IFunction.CaptureStart();
+                WaitImage(second);
+                third = CameraProvider.Instace.ResetCamera(param);
+                Assert.True(second.IProperty.IsClosed);
+                Assert.False(third.IProperty.IsClosed);
+            }
+            finally
+            {
+                second.IFunction.Close();
+                third?.IFunction.Close();
+            }
+        }
+
         /// <summary>
         /// The cameras the program configures are built as their kind and opened through their
         /// SDK: the default ICM port (camera and grabber Zyla_5_5) as the Zyla through Andor SDK3,
