@@ -233,7 +233,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.AcapLib2
                                             if (AcapLib2.AcapSetInfo(this.hDevice, (int)this.channel, 0x100a, 0, 1) != 0)
                                             {
                                                 // 画像バッファの登録
-                                                this.fixedFrameBuffer = new ushort[this.item.frameWidth * this.item.frameHeight];
+                                                this.fixedFrameBuffer = new ushort[this.item.frameWidth * this.item.frameHeight * Math.Max(1, (this.item.frameBitPerPix + 15) / 16)];
                                                 // The handle is freed in Close. Calling Open again
                                                 // without Close would overwrite gch and leave the
                                                 // earlier pin in place.
@@ -307,19 +307,19 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.AcapLib2
         /// </summary>
         public void Close()
         {
+            // ボードのクローズ
+            if (this.hDevice != -1)
+            {
+                // hDevice is reset to -1 here, so a second Close does not call AcapClose again.
+                AcapLib2.AcapClose(this.hDevice, (int)this.channel);
+                this.hDevice = -1;
+            }
+
             // gch is freed but _pImgBuf is not cleared, so it can still hold the old address after
             // Close.
             if (this.gch.IsAllocated)
             {
                 this.gch.Free();
-            }
-
-            // ボードのクローズ
-            if (this.hDevice != -1)
-            {
-                // hDevice is not reset to -1 here, so a second Close calls AcapClose again with
-                // the same handle.
-                AcapLib2.AcapClose(this.hDevice, (int)this.channel);
             }
         }
 
