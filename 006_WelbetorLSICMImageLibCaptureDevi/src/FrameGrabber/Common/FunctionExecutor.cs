@@ -77,10 +77,10 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
         {
             lock (syncObj)
             {
-                // Both events are reset so a signal left over from an earlier timed-out call
-                // cannot wake the worker or satisfy this wait.
+                // areIn is reset and areOut is replaced so a signal left over from an earlier
+                // timed-out call cannot wake the worker or satisfy this wait.
                 areIn.Reset();
-                areOut.Reset();
+                areOut = new AutoResetEvent(false);
                 // The delegates are stored in fields before areIn is set, because the worker reads
                 // them only after it wakes.
                 this.CanExecute = canExecute;
@@ -100,7 +100,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Common
                     // 処理中断（タイムアウト）
                     Provider.Current.WriteLog(new TraceLog() { Information = "Error: AndorApiExecutor timeout" });
                     // On timeout the worker may still be running the function and may set areOut
-                    // later; the Reset at the start of the next call discards that signal.
+                    // later; the next call waits on a new event, so that signal is ignored.
                     return false;
                 }
             }
