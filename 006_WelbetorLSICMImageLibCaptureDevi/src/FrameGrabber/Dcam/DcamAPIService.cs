@@ -152,7 +152,17 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             pFrame.buf = this.sharePointer;
             // If OpenBuffer was never called or failed, sharePointer is zero and the driver
             // receives a null buffer.
-            return DcamApiDll.dcambuf_lockframe(h, ref pFrame);
+            DCAMERR err = DcamApiDll.dcambuf_lockframe(h, ref pFrame);
+            // The driver returns its own frame pointer; copy the frame into the shared block.
+            if (this.view != null && pFrame.buf != IntPtr.Zero && pFrame.buf != this.sharePointer)
+            {
+                unsafe
+                {
+                    Buffer.MemoryCopy((void*)pFrame.buf, (void*)this.sharePointer, this.view.Capacity, (long)pFrame.rowbytes * pFrame.height);
+                }
+                pFrame.buf = this.sharePointer;
+            }
+            return err;
         }
 
         /// <summary>
