@@ -19,6 +19,14 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
         object syncObj = new object();
 
         /// <summary>
+        /// Guards the call number, the function and the recorded result shared with the worker.
+        /// </summary>
+        object stateObj = new object();
+        int callId;
+        int doneId;
+        bool doneResult;
+
+        /// <summary>
         /// FuncToDo
         /// </summary>
         Func<bool> Func;
@@ -56,22 +64,32 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
                 // timed out.
                 areIn.Reset();
                 areOut.Reset();
-                this.Func = func;
+                int id;
+                lock (stateObj)
+                {
+                    id = ++callId;
+                    this.Func = func;
+                }
 
                 // cantWaitしているスレッドに通知
                 areIn.Set();
 
                 // 出力用のイベントハンドルを調べる
-                if (areOut.WaitOne(timeout))
+                while (areOut.WaitOne(timeout))
                 {
-                    // DCAMの処理正常終了
-                    return true;
+                    lock (stateObj)
+                    {
+                        if (doneId == id)
+                        {
+                            // DCAMの処理終了
+                            return doneResult;
+                        }
+                    }
                 }
-                else
                 {
                     // DCAMの処理中断（タイムアウト）
                     Provider.Current.WriteLog(new TraceLog() { Information = "Error: DcamApiExecutor timeout" });
-                    // The function may still finish later; the next call's Reset discards its late
+                    // The function may still finish later; the next call ignores its late
                     // areOut signal.
                     return false;
                 }
@@ -83,12 +101,21 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 
             while (areIn.WaitOne())
             {
+                int id;
+                Func<bool> func;
+                lock (stateObj)
+                {
+                    id = callId;
+                    func = Func;
+                }
+                bool result = false;
                 try
                 {
                     // funcをRunスレッド上で実行
                     // if false, there could be some trouble in SDK.
-                    if (Func.Invoke() == false)
+                    if (func.Invoke() == false)
                         throw new Exception("Exception: DcamApiExecutor Run() Method Return false");
+                    result = true;
                 }
                 catch (Exception e)
                 {
@@ -101,7 +128,12 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
                 finally
                 {
                     // This is set in finally so the caller is released on both success and
-                    // failure; Invoke still returns true after a failure.
+                    // failure; Invoke returns the recorded result.
+                    lock (stateObj)
+                    {
+                        doneId = id;
+                        doneResult = result;
+                    }
                     areOut.Set();
                 }
             }
