@@ -87,7 +87,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 
 			DCAM_TRIGMODE mode = DCAM_TRIGMODE.DCAM_TRIGMODE_SOFTWARE;
 			// Only the INTERNAL and SOFTWARE trigger modes pick a loop. With any other mode,
-			// actionDelegate stays null while capture is still started.
+			// no capture is started.
 			if (!DcamSdk.DcamGetTriggerMode(this.pHandle, ref mode))
 			{
 				Provider.Current.WriteLog(new TraceLog { Information = "Error: CreateGrabberTherad() get trigger mode", });
@@ -106,6 +106,12 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 				this.acqMode = mode;
 				isinternal = false;
 				actionDelegate = this.GrabThread;
+			}
+
+			if (actionDelegate == null)
+			{
+				Provider.Current.WriteLog(new TraceLog { Information = "Error: CreateGrabberThread() unsupported trigger mode", });
+				return;
 			}
 
 			if (!this.StartCapturing(isinternal, this.bufcount))
@@ -418,6 +424,11 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 			if (this.acqMode != mode)
 			{
 				this.ExitGrabberThread();
+				if (this.grabberTask != null)
+				{
+					Task.WaitAny(this.grabberTask);
+				}
+
 				this.CreateGrabberThread(false);
 			}
 			else
@@ -562,10 +573,12 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 				// (exposure and image transfer to pc memory)
 				else if (this.CaptureFrame(ref dwEvent))
 				{
+					this.IsliveFinished = true;
 					continue;
 				}
 
 				this.GrabErrorHandling(dwEvent, ref lostcounter);
+				this.IsliveFinished = true;
 			}
 		}
 
@@ -580,11 +593,11 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 					int lostcounter = 0;
 					uint dwEvent = (uint)DCAM_EVENT.DCAM_EVENT_FRAMEEND;
 
-					// Frames are pulled until GrabStop sets IsLiveCancel, a buffer overflow
-					// occurs, or an error that GrabErrorHandling does not treat as recoverable.
+					// Frames are pulled until GrabStop sets IsLiveCancel, a snap has its frames, a
+					// buffer overflow occurs, or an error that GrabErrorHandling does not treat as recoverable.
 					while (this.pHandle != IntPtr.Zero)
 					{
-						if (this.IsLiveCancel)
+						if (this.IsLiveCancel || (!this.islive && this.capturedFrameCount >= this.nInputNum))
 						{
 							break;
 						}
