@@ -43,8 +43,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             string result;
             DcamSdk.DcamGetModelInfo(iDevice, (int)DCAMIDSTR.VENDOR, sBuf);
             // Each field is followed by the delimiter, including the last one. With "," the result
-            // looks like "vendor,model,id,bus,", and Open compares its infoStr against this exact
-            // form.
+            // looks like "vendor,model,id,bus,", and Open compares its infoStr against this form
+            // field by field.
             result = sBuf.ToString() + delimiterStr;
 
             DcamSdk.DcamGetModelInfo(iDevice, (int)DCAMIDSTR.MODEL, sBuf);
@@ -109,10 +109,10 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             // index is opened first.
             for (int iCamera = 0; iCamera < Provider.Instance.DeviceCount; iCamera++)
             {
-                // The match is an exact ordinal-culture string compare against the comma-delimited
-                // GetModelInfo text, trailing comma included. Partial matches do not open a
-                // device.
-                if (infoStr.CompareTo(GetModelInfo(iCamera, ",")) == 0)
+                // The match is a field-by-field compare against the comma-delimited GetModelInfo
+                // text. Empty fields in infoStr match any value, and an empty infoStr matches
+                // every camera.
+                if (IsMatchInfo(infoStr, GetModelInfo(iCamera, ",")))
                 {
                     IntPtr pHandle = IntPtr.Zero;
                     if (DcamSdk.DcamOpen(ref pHandle, iCamera))
@@ -148,6 +148,19 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
 
             // 見つからない
             return -1;
+        }
+
+        internal static bool IsMatchInfo(string infoStr, string modelInfo)
+        {
+            if (string.IsNullOrEmpty(infoStr)) return true;
+            var want = infoStr.Split(',');
+            var have = modelInfo.Split(',');
+            for (int i = 0; i < want.Length; i++)
+            {
+                if (want[i] == "") continue;
+                if (i >= have.Length || want[i] != have[i]) return false;
+            }
+            return true;
         }
 
         private static bool InitSetting(IntPtr phandle)
