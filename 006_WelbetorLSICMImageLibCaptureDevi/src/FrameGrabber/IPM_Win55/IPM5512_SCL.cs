@@ -64,6 +64,10 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.IPM_Win55
         /// コールバック 処理速度100usecはかかるみたい
         /// </summary>
         CameraFunction.CallBackDelegate callback;
+        /// <summary>
+        /// ボードに登録したデリゲートの参照保持
+        /// </summary>
+        private IPM_Win55.CameraFunction.CallBackDelegate nativeCallback;
         private System.Diagnostics.Stopwatch stopWatch = new System.Diagnostics.Stopwatch();
 
         #endregion
@@ -184,7 +188,8 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.IPM_Win55
                                     UInt32 lastCallback = (IPM_Win55.CallBack.END | IPM_Win55.CallBack.RECV);
                                     // Only this delegate is passed to native code; if it is
                                     // collected, the board would call through a stale pointer.
-                                    if (IPM_Win55.IPM_Win55Wrapper.IpmRegistCallback(hDevice, this.Channel, lastCallback, new IPM_Win55.CameraFunction.CallBackDelegate(CallBack)) != 0)
+                                    nativeCallback = new IPM_Win55.CameraFunction.CallBackDelegate(CallBack);
+                                    if (IPM_Win55.IPM_Win55Wrapper.IpmRegistCallback(hDevice, this.Channel, lastCallback, nativeCallback) != 0)
                                     {
                                         //正常終了
                                         return;
