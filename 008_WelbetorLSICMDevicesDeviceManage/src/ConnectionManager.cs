@@ -23,6 +23,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
         /// again when done, so only one pass runs at a time.
         /// </summary>
         protected internal readonly ManualResetEvent otherDevicesProcessing = new ManualResetEvent(true);
+        private readonly object otherDevicesGate = new object();
 
         public ConnectionManager(IDeviceManageable mgr)
         {
@@ -166,11 +167,16 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
         /// </summary>
         public bool ReconnectOtherDevices(int wait_ms = 0)
         {
-            if (!otherDevicesProcessing.WaitOne(wait_ms)) return false;
-            otherDevicesProcessing.Reset();
+            lock (otherDevicesGate)
+            {
+                if (!otherDevicesProcessing.WaitOne(wait_ms)) return false;
+                otherDevicesProcessing.Reset();
+            }
+            try
+            {
             // Only closed devices are tried, each in its own task, and the call blocks until all
             // of them finish.
-            Task.WaitAll(OtherDevices.Where(x => !x.Device.IsOpen).Select(status => Task.Run(() =>
+            Task.WaitAll(OtherDevices.Where(x => x.Device != null && !x.Device.IsOpen).Select(status => Task.Run(() =>
             {
                 var dev = status.Device;
                 try
@@ -192,16 +198,23 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
                     }
                 }
             })).ToArray());
-            // Not reached if a handler of OtherDeviceConnectionChanged throws, because WaitAll
-            // rethrows; later passes then wait on a reset event.
-            otherDevicesProcessing.Set();
+            }
+            finally
+            {
+                // Also reached if a handler of OtherDeviceConnectionChanged throws and WaitAll
+                // rethrows, so later passes are not left waiting on a reset event.
+                otherDevicesProcessing.Set();
+            }
             return true;
         }
 
         public bool DisconnectOtherDevices(int wait_ms = 0)
         {
-            if (!otherDevicesProcessing.WaitOne(wait_ms)) return false;
-            otherDevicesProcessing.Reset();
+            lock (otherDevicesGate)
+            {
+                if (!otherDevicesProcessing.WaitOne(wait_ms)) return false;
+                otherDevicesProcessing.Reset();
+            }
             // Only open devices are disconnected; the failure of one is logged and does not stop
             // the others.
             Task.WaitAll(OtherDevices.Where(x => x.Device?.IsOpen ?? false).Select(status => Task.Run(() =>

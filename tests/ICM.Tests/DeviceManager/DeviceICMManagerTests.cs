@@ -197,6 +197,37 @@ namespace ICM.Tests.DeviceManager
         }
 
         [Fact]
+        public void ReconnectOtherDevices_AHandlerThatThrowsDoesNotBlockLaterPasses()
+        {
+            var mixer = (IGasMixer)this.manager.GetOtherDevices(typeof(IGasMixer)).Single();
+            this.manager.ConnectOtherDevice();
+            mixer.Disconnect();
+            Action<ISerialDevice> failing = device => { throw new InvalidOperationException("handler"); };
+            this.connection.OtherDeviceConnectionChanged += failing;
+            Assert.Throws<AggregateException>(() => this.connection.ReconnectOtherDevices());
+            this.connection.OtherDeviceConnectionChanged -= failing;
+
+            Assert.True(this.connection.DisconnectOtherDevices());
+            Assert.False(mixer.IsOpen);
+            Assert.True(this.connection.ReconnectOtherDevices());
+            Assert.True(mixer.IsOpen);
+        }
+
+        [Fact]
+        public void ReconnectOtherDevices_ReadBeforeTheGasMixerIsMade_SkipsIt()
+        {
+            var config = EquipmentConfiguration.GenDefault();
+            config.OptionUnitsICM.IsGasMixerUnit = true;
+            var manager = DeviceManagerFactory.Create(
+                new EquipmentProvider { Config = config },
+                new SettingProvider { System = SystemSetting.GenDefault() });
+            var connection = new ConnectionManager(manager);
+
+            Assert.True(connection.ReconnectOtherDevices());
+            Assert.True(connection.ReconnectOtherDevices());
+        }
+
+        [Fact]
         public void WithoutTheGasMixerUnit_NoOtherDeviceIsMade()
         {
             var manager = DeviceManagerFactory.Create(
