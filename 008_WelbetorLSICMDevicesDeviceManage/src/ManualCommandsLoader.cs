@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -82,8 +83,8 @@ namespace Welbetor.LS.ICM.Devices.DeviceManager
             double? retval = null;
             Tuple<string, string> var = variables.SingleOrDefault(ip => ip.Item1 == name);
             double doubleValue;
-            // Parsed with the current culture, so the decimal separator depends on the machine.
-            if (var != null && Double.TryParse(var.Item2, out doubleValue))
+            // Parsed with the invariant culture, so the decimal separator is always a dot.
+            if (var != null && Double.TryParse(var.Item2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out doubleValue))
             {
                 retval = doubleValue;
             }

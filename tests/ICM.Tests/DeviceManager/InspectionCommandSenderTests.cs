@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
 using Xunit;
@@ -58,6 +60,22 @@ namespace ICM.Tests.DeviceManager
             this.Emulator.CommandDictionary["BC_INTENSITY,1"].ResStr = "0";
             sender.QueryCommands();
             Assert.Equal("0", this.Emulator.CommandDictionary["BC_INTENSITY,1"].ResStr);
+        }
+
+        [Fact]
+        public void Interval_IsReadWithADecimalPointInAnyCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var sender = Load("#Interval_min=2.5", "BC_INTENSITY,3,40");
+                Assert.Equal(TimeSpan.FromMinutes(2.5), sender.QueryInterval);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
