@@ -124,7 +124,7 @@ namespace Welbetor.LS.ICM.ExternalController
 
                     // Both queries share a 30 s limit. On timeout or error, canExecute stays false
                     // and forces a relaunch with an empty mode argument.
-                    using (var task = Task.Run(() =>
+                    var task = Task.Run(() =>
                     {
                         var canExecute = false;
                         var arguments = string.Empty;
@@ -136,7 +136,7 @@ namespace Welbetor.LS.ICM.ExternalController
                         catch
                         { }
                         return Tuple.Create(canExecute, arguments);
-                    }))
+                    });
                     {
                         if (task.Wait(timeout))
                         {
@@ -164,7 +164,7 @@ namespace Welbetor.LS.ICM.ExternalController
                                 var internalAddr = ConnectionManagerHolder.Instance.InternalDeviceControl.Address;
                                 var errorAct = ConnectionManagerHolder.Instance.InternalDeviceControl.ErrorAct;
 
-                                using (var task = Task.Run(() =>
+                                var exitTask = Task.Run(() =>
                                 {
                                     try
                                     {
@@ -172,9 +172,9 @@ namespace Welbetor.LS.ICM.ExternalController
                                     }
                                     catch
                                     { }
-                                }))
+                                });
                                 {
-                                    var isShutdownSucceed = task.Wait(timeout);
+                                    var isShutdownSucceed = exitTask.Wait(timeout);
                                     // The proxy is dropped whether or not ApplicationExit
                                     // returned, since its channel goes with the exiting process.
                                     ConnectionManagerHolder.Instance.AbortInternalDeviceControl();
@@ -295,7 +295,7 @@ namespace Welbetor.LS.ICM.ExternalController
             var timeout = TimeSpan.FromSeconds(30);
             var modeArg = string.Empty;
 
-            using (var task = Task.Run(() =>
+            var task = Task.Run(() =>
             {
                 var ret = string.Empty;
                 try
@@ -305,7 +305,7 @@ namespace Welbetor.LS.ICM.ExternalController
                 catch
                 { }
                 return ret;
-            }))
+            });
             {
                 if (task.Wait(timeout))
                 {
