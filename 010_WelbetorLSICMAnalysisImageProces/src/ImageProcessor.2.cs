@@ -121,8 +121,8 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
                                         {
                                             srcData[col] = fillupValue;
                                             blobsArea[labelInfo]++;
-                                            sumX[labelInfo] += col;
-                                            sumY[labelInfo] += row;
+                                            sumX[labelInfo] += col + (int)minX;
+                                            sumY[labelInfo] += row + (int)minY;
                                             sumZ[labelInfo] += z;
                                         }
                                     }
@@ -224,6 +224,8 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
             pixelRate.Y = 1;
             pixelRate.Z = 1;
 
+            try
+            {
             // Every extent is queried again after the previous filter, because filtering shrinks
             // the per-object arrays and the indices must match the current ZstackLink.
             var minX = GetMinX(ImgDest);
@@ -241,8 +243,11 @@ namespace Welbetor.LS.ICM.Analysis.ImageProcessing
 
             var maxY = GetMaxY(ImgDest);
             FilterByFeature(ImgDest, maxY, Double.MinValue, ImgDest.Height - 2);
-
-            pixelRate = srcPixelRate;
+            }
+            finally
+            {
+                pixelRate = srcPixelRate;
+            }
         }
 
         /// <summary>
