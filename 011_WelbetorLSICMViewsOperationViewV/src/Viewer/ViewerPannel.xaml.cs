@@ -23,12 +23,13 @@ namespace Welbetor.LS.ICM.Views.OperationView.Views.Viewer
 
         /// <summary>
         /// Hands this panel's ViewerShow to the new view model so LayoutChanged events can open
-        /// viewers here. A DataContext that is null or of another type makes the cast yield null
-        /// and the assignment throws.
+        /// viewers here. A DataContext that is null or of another type is left alone.
         /// </summary>
         private void UserControl_DataContextChanged_1(object sender, DependencyPropertyChangedEventArgs e)
         {
-            (e.NewValue as ViewerPannelViewModel).ViewerShow = ViewerShow;
+            ViewerPannelViewModel viewModel = e.NewValue as ViewerPannelViewModel;
+            if (viewModel != null)
+                viewModel.ViewerShow = ViewerShow;
 
         }
 
