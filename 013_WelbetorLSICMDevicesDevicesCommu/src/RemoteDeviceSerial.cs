@@ -339,6 +339,13 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
     public void SendBaseCommand(out RemoteDeviceBaseCommandResult result, string command,
       int? timeout = null, params object[] args)
     {
+      // Time predictable
+      if (IsTimePredictable)
+      {
+        result = null;
+        return;
+      }
+
       // syncRoot is static, so base commands are serialized across every RemoteDeviceSerial
       // instance, not just per port.
       lock (syncRoot)

@@ -55,6 +55,17 @@ namespace ICM.Tests.DevicesCommunication
         }
 
         [Fact]
+        public void SendBaseCommand_TimePredictable_SendsNothingAndSucceeds()
+        {
+            var predicting = new RemoteDeviceSerial(new DeviceControlStatus { IsTimePredictable = true }, TestSiteEmulatedSerialPort.ICM_MiscDeviceName, 57600);
+
+            RemoteDeviceBaseCommandResult result;
+            predicting.SendBaseCommand(out result, "ST_MOVE", null, 1, 12345);
+            Assert.Null(result);
+            Assert.Null(predicting.SerialClient);
+        }
+
+        [Fact]
         public void TrySendBaseCommand_ClosedPort_ThrowsRemoteDeviceExceptionUntilReopened()
         {
             device.Close();
