@@ -202,7 +202,7 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
 
             try
             {
-                propReplyMessage = _portObj.ReadLine();
+                propReplyMessage = ReadLine();
                 if (propIsTraceable)
                 {
                     Provider.Current.WriteLog(new ComLog() { Direction = ComLog.EDirection.Send, Message = sndMsg, Peer = Peer });
@@ -295,7 +295,7 @@ namespace Welbetor.LS.ICM.Devices.DevicesCommunication
 
             try
             {
-                propReplyMessage = _portObj.ReadLine();
+                propReplyMessage = ReadLine();
                 if (propIsTraceable)
                 {
                     Provider.Current.WriteLog(new ComLog() { Direction = ComLog.EDirection.Receive, Message = propReplyMessage, Peer = Peer });
