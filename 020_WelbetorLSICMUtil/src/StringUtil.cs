@@ -49,7 +49,7 @@ namespace Welbetor.LS.ICM.Util
             for (int i = 0; i < mod; i++)
             {
                 // 先頭に「00」を入れて処理
-                int append = bytes[i] << ((3 - i) * 8);
+                int append = bytes[i] << ((mod - 1 - i) * 8);
                 hash = hash + append;
             }
 
