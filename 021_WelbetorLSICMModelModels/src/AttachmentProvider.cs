@@ -195,9 +195,11 @@ namespace Welbetor.LS.ICM.Model.Models
             if (this.CoverGlassChamberGasket != null)
             {
                 var gasketType = AppModel.CurrentInstance.MeasurementContextViewModel.CoverGlassChamberGasketType;
-                // SingleOrDefault throws if two entries share the gasket type and yields null when
-                // none match, which then fails on the property read.
-                returnHeightDiff_mm = this.CoverGlassChamberGasket.SingleOrDefault(g => g.GasketType == gasketType).SampleHoldingSurfaceFromBottom_mm;
+                // SingleOrDefault throws if two entries share the gasket type; when none match
+                // the holder surface height is kept.
+                var gasket = this.CoverGlassChamberGasket.SingleOrDefault(g => g.GasketType == gasketType);
+                if (gasket != null)
+                    returnHeightDiff_mm = gasket.SampleHoldingSurfaceFromBottom_mm;
             }
 
             // Example: depth 10 mm gives -10; adding the dish bottom offset and a 1.2 mm surface
