@@ -228,17 +228,38 @@ namespace Welbetor.LS.ICM.Model.Models
         /// <summary>
         /// Gets or sets the list of firm versions.
         /// </summary>
+        [XmlIgnore]
         public List<FirmQueryItem> FirmVersions { get => firmVersions; set => firmVersions = value; }
 
         /// <summary>
-        /// Gets or sets the list of firm queries.
+        /// XML form of FirmVersions. The whole list is replaced when read, so the defaults are not kept.
         /// </summary>
-        public List<FirmQueryItem> FirmQueryItems { get => firmQueryItems; set => firmQueryItems = value; }
+        [XmlArray("FirmVersions")]
+        public FirmQueryItem[] FirmVersionsXml { get => firmVersions?.ToArray(); set => firmVersions = value == null ? null : new List<FirmQueryItem>(value); }
 
         /// <summary>
         /// Gets or sets the list of firm queries.
         /// </summary>
+        [XmlIgnore]
+        public List<FirmQueryItem> FirmQueryItems { get => firmQueryItems; set => firmQueryItems = value; }
+
+        /// <summary>
+        /// XML form of FirmQueryItems. The whole list is replaced when read, so the defaults are not kept.
+        /// </summary>
+        [XmlArray("FirmQueryItems")]
+        public FirmQueryItem[] FirmQueryItemsXml { get => firmQueryItems?.ToArray(); set => firmQueryItems = value == null ? null : new List<FirmQueryItem>(value); }
+
+        /// <summary>
+        /// Gets or sets the list of firm queries.
+        /// </summary>
+        [XmlIgnore]
         public List<FirmQueryItem> FirmQueryItemsSI { get => firmQueryItemsSI; set => firmQueryItemsSI = value; }
+
+        /// <summary>
+        /// XML form of FirmQueryItemsSI. The whole list is replaced when read, so the defaults are not kept.
+        /// </summary>
+        [XmlArray("FirmQueryItemsSI")]
+        public FirmQueryItem[] FirmQueryItemsSIXml { get => firmQueryItemsSI?.ToArray(); set => firmQueryItemsSI = value == null ? null : new List<FirmQueryItem>(value); }
     }
 
     /// <summary>
