@@ -94,9 +94,9 @@ namespace Welbetor.LS.ICM.Model.Models.ECParam
             {
                 if (xDoc == null)
                 {
-                    // The first file becomes the base document, and the next line appends its own
-                    // elements again, so the first file's content appears twice in the result.
+                    // The first file becomes the base document; later files are appended to it.
                     xDoc = EnvironmentControlParameterIO.LoadXDoc(file);
+                    continue;
                 }
                 // If a file disappears between enumeration and loading, LoadXDoc returns null and
                 // this line throws.
