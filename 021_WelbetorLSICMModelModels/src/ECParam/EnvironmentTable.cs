@@ -250,9 +250,8 @@ namespace Welbetor.LS.ICM.Model.Models.ECParam
             {
                 element.Add(calc.GetXElement(ns));
             }
-            // Reads the field directly; it is null only if null was assigned through the setter,
-            // and then this loop throws.
-            foreach(var estimator in this.sampleTemperatureEstimatorList)
+            // Reads through the property, which creates an empty list when none is set.
+            foreach(var estimator in this.SampleTemperatureEstimatorList)
             {
                 element.Add(estimator.GetXElement(ns));
             }

@@ -61,6 +61,20 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
+        public void SaveThenLoad_KeepsATableMadeWithTheConstructor_WhoseEstimatorListWasNeverRead()
+        {
+            var param = Sample(0);
+            param.TemperatureTableList.Add(new EnvironmentTable { TemperatureControllerBoard = TemperatureControlBoard.GenDefault(), IsStageIncubationEnabled = true, Description = "stage" });
+            string path = Path.Combine(NewDir(), "EnvironmentControlParameter.xml");
+
+            EnvironmentControlParameterIO.Save(param, path);
+
+            var loaded = EnvironmentControlParameterIO.Load(path);
+            Assert.Equal(new[] { 1, 0 }, loaded.TemperatureTableList.Select(t => t.SampleTemperatureEstimatorList.Count));
+            Assert.Equal("stage", loaded.TemperatureTableList[1].Description);
+        }
+
+        [Fact]
         public void Save_RefusesAParameterTheSchemaRejects_AndWritesNothing()
         {
             var param = Sample(0);
