@@ -304,13 +304,13 @@ namespace Welbetor.LS.ICM.Model.Models
                 // table type survive.
                 return r.Parameter.EnvironmentControlTableType == tblTypes.Max();
             });
-            if(recentResults==null)
+            var list = recentResults.ToList();
+            if(list.Count != 1)
             {
                 return GetUnknownAttachmentParameter(arg);
             }
-            var list = recentResults.ToList();
             // Single requires exactly one released table at the highest table type. No tables, or
-            // a tie, throws here.
+            // a tie, fall back to the unknown parameter above.
             var newest = list.Single();
             newest.Message = $"Recent temperature-table type '{newest.Parameter.EnvironmentControlTableType.ToString()}' has been selected.";
             return newest;

@@ -103,6 +103,25 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
+        public void GetController_TwoReleasedTablesOfTheHighestType_FallsBackToTheDefaultWithAWarning()
+        {
+            string dir = NewDir();
+            foreach (string name in new[] { "a.xml", "b.xml" })
+            {
+                var param = Sample(2);
+                param.EnvironmentControlTableType = 2;
+                EnvironmentControlParameterIO.Save(param, Path.Combine(dir, name));
+            }
+            var provider = new EnvironmentControllerProvidor { WorkingDirectory = new DirectoryInfo(dir) };
+
+            var result = provider.GetController(new EnvironmentControllerGetterArgments { CoverType = ECoverType.BlueWhite, AttachmentType = 2, EnvironmentControlTableType = 3 });
+
+            Assert.True(result.HasWarning);
+            Assert.Equal("Warning: Internal default parameter has been selected.", result.Message);
+            Assert.Equal(-1, result.Controller.Parameter.AttachmentType);
+        }
+
+        [Fact]
         public void SetDefaultParameter_SelectsTheTableWithoutStageIncubation()
         {
             var param = Sample(0);
