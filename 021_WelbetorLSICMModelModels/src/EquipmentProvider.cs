@@ -490,7 +490,7 @@ namespace Welbetor.LS.ICM.Model.Models
                                                                                                                       )
                                                                                     );
 
-            cParameter.CameraParameterKey = $"Port1," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.EImagingDevice.CMOS58.ToString() + " 2560 x 2160," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName.Zyla_5_5.ToString() + ",S.No.xxx,";
+            cParameter.CameraParameterKey = $"Port1," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.EImagingDevice.CMOS58.ToString() + " 2560 x 2160," + Welbetor.LS.ICM.ImageLib.ICaptureDevice.CameraProviderItems.CameraName.C9100_13.ToString() + ",S.No.xxx,";
             return cParameter;
         }
 
