@@ -191,7 +191,7 @@ namespace Welbetor.LS.ICM.Model.Models
         private void SaveEquipmentConfigurationFiles(string measurementFolder, EquipmentConfiguration config, MeasurementProtocol protocol)
         {
             // This builds a second configuration from the element of the source, so the relative
-            // paths are set on it; the grabber list of the source is still cleared below.
+            // paths are set on it; the grabber list of the destination is cleared below.
             var destConfig = EquipmentConfiguration.GetInstance(config.GetElement());
 
             var enableChannels = protocol.ImagingProtocol.EnabledChannels;
@@ -220,9 +220,9 @@ namespace Welbetor.LS.ICM.Model.Models
                 {
                     // 計測時にFullPathが入ってしまっているので、保存時にFileNameのみにする
                     var fullPathList = sourceCameraPort.CameraParameter.Grabber.CameraLink.IniFileList;
-                    // The paths are read from IniFileList, while the list of the source is
+                    // The paths are read from IniFileList, while the list of the destination is
                     // cleared, so during saving only file names end up in the destination.
-                    sourceCameraPort.CameraParameter.Grabber.CameraLink.IniFileRelativePathList.Clear();
+                    destCameraPert.CameraParameter.Grabber.CameraLink.IniFileRelativePathList.Clear();
 
                     foreach (string iniFilePath in fullPathList)
                     {
