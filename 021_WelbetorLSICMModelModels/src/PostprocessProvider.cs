@@ -350,7 +350,12 @@ namespace Welbetor.LS.ICM.Model.Models
             this.DisposeWorker(worker);
 
             this.isRunning = false;
-            var status = this.isStop ? "Stop" : "Exit";
+            if (result != null && !result.Item1)
+            {
+                var error = result.Item2 != null ? result.Item2.ToString() : "";
+                Provider.Current.WriteLog(new TraceLog() { Information = "Error Post-Acquisition Worker:" + error });
+            }
+            var status = (result != null && !result.Item1) ? "Error" : (this.isStop ? "Stop" : "Exit");
             Provider.Current.WriteLog(new TraceLog() { Information = status + " Post-Acquisition Worker" });
             // BackgroundWorker raises this on the context that started it, so a start from the UI
             // thread runs the callback on the UI thread.
