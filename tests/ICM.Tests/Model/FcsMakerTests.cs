@@ -78,5 +78,34 @@ namespace ICM.Tests.Model
             Assert.Equal("00000000", Encoding.ASCII.GetString(bytes, dataLast + 1, bytes.Length - dataLast - 1));
             Assert.True(File.Exists(Path.Combine(dst, "plate_Well_0002.fcs")));
         }
+
+        [Fact]
+        public void CsvToFcs_AWellWhoseEndDataGainsADigit_WritesTextOffsetsThatMatchTheHeader()
+        {
+            // 61 events of two parameters: the first-pass data end is three digits, the final
+            // one four.
+            string src = NewDir(), dst = NewDir();
+            var csv = new StringBuilder("WellID,TimePoint,ZeroPosition,Area\n");
+            for (int i = 0; i < 61; i++) csv.Append("1," + i + ",0," + (100 + i) + "\n");
+            File.WriteAllText(Path.Combine(src, "plate.csv"), csv.ToString());
+
+            Assert.True(new FcsMaker { ProgressChanged = (i, n) => { } }.CsvToFcs(new FcsMaker.Paramter
+            {
+                SourcePath = src, OutputFolderPath = dst, TimePoint = "TimePoint", ZeroPosition = "ZeroPosition",
+                WellID = "WellID", Creator = "ICM"
+            }));
+
+            byte[] bytes = File.ReadAllBytes(Path.Combine(dst, "plate_Well_0001.fcs"));
+            string header = Encoding.ASCII.GetString(bytes, 0, 58);
+            int textFirst = int.Parse(header.Substring(10, 8)), textLast = int.Parse(header.Substring(18, 8));
+            int dataFirst = int.Parse(header.Substring(26, 8)), dataLast = int.Parse(header.Substring(34, 8));
+            var kw = Keywords(Encoding.ASCII.GetString(bytes, textFirst, textLast - textFirst + 1));
+            Assert.Equal(textLast.ToString(), kw["$ENDSTEXT"]);
+            Assert.Equal(dataFirst.ToString(), kw["$BEGINDATA"]);
+            Assert.Equal(dataLast.ToString(), kw["$ENDDATA"]);
+            Assert.Equal(61 * 2 * 4, dataLast - dataFirst + 1);
+            Assert.Equal(160f, BitConverter.ToSingle(bytes, dataLast - 3));
+        }
+
     }
 }

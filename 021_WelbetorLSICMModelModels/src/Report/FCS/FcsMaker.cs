@@ -284,8 +284,8 @@ namespace Welbetor.LS.ICM.Model.Models.Report.FCS
                 int BeginDataCarry;
                 // The offsets are written into the text segment they locate, so each number's
                 // digit count lengthens the text. This adds the expected digits to the empty
-                // first-pass length, then adds a carry when a sum has more digits than the header
-                // length.
+                // first-pass length, then adds a carry for any digits the final numbers gain beyond
+                // that estimate.
                 HeaderDigits = fcsHeaderPack.Length.ToString().Length;
                 TextLastPos = fcsHeaderPack.Length + fcsTextPack.Length - 1;
                 DataFirstPos = fcsHeaderPack.Length + fcsTextPack.Length;
@@ -298,10 +298,17 @@ namespace Welbetor.LS.ICM.Model.Models.Report.FCS
                 EndsTextValue = TextLastPos + HeaderDigits + DataFirstDigits + DataLastDigits;
                 BeginDataValue = DataFirstPos + HeaderDigits + DataFirstDigits + DataLastDigits;
                 EndDataValue = DataLastPos + HeaderDigits + DataFirstDigits + DataLastDigits;
-                // The carry is the digit count beyond three; it is measured against HeaderDigits,
-                // not the digits of each value.
-                EndsTextCarry = EndsTextValue.ToString().Length - HeaderDigits;
-                BeginDataCarry = BeginDataValue.ToString().Length - HeaderDigits;
+                // The carry is the extra digits the three offsets need beyond the first estimate,
+                // found by repeating the count until it no longer changes.
+                int addedDigits = HeaderDigits + DataFirstDigits + DataLastDigits;
+                int prevDigits;
+                do
+                {
+                    prevDigits = addedDigits;
+                    addedDigits = (TextLastPos + prevDigits).ToString().Length + (DataFirstPos + prevDigits).ToString().Length + (DataLastPos + prevDigits).ToString().Length;
+                } while (addedDigits != prevDigits);
+                EndsTextCarry = addedDigits - (HeaderDigits + DataFirstDigits + DataLastDigits);
+                BeginDataCarry = EndsTextCarry;
 
                 Fcsdataset.Text = new FcsText();
                 Fcsdataset.Text.Creator = fcstext.Creator;
