@@ -107,5 +107,21 @@ namespace ICM.Tests.Model
             Assert.Equal(160f, BitConverter.ToSingle(bytes, dataLast - 3));
         }
 
+        [Fact]
+        public void CsvLoad_TakesTheColumnNamesFromTheFirstLine_AfterABlankLineOrWithoutRows()
+        {
+            string dir = NewDir();
+            string blankFirst = Path.Combine(dir, "blank.csv"), headerOnly = Path.Combine(dir, "header.csv");
+            File.WriteAllText(blankFirst, "\nWellID,Area\n1,2\n");
+            File.WriteAllText(headerOnly, "WellID,Area\n");
+
+            var table = FileLoader.CsvLoad(blankFirst, CancellationToken.None);
+            Assert.Equal(new[] { "WellID", "Area" }, table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new object[] { "1", "2" }, Assert.Single(table.Rows.Cast<System.Data.DataRow>()).ItemArray);
+
+            table = FileLoader.CsvLoad(headerOnly, CancellationToken.None);
+            Assert.Equal(new[] { "WellID", "Area" }, table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
+            Assert.Empty(table.Rows);
+        }
     }
 }

@@ -37,8 +37,8 @@ namespace Welbetor.LS.ICM.Model.Models.Report.FCS
 
                     string[] fields = parser.ReadFields();
 
-                    // 1行目（読込後の行番号が2）でcsvカラム名を取得し、DataColumnを作る
-                    if (parser.LineNumber == 2)
+                    // 1行目でcsvカラム名を取得し、DataColumnを作る
+                    if (loadData.Columns.Count == 0)
                     {
                         foreach (string f in fields)
                         {
