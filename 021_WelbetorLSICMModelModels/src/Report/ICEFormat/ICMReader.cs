@@ -741,6 +741,7 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                 if (isZSeriesEnable)
                 {
                     dz = GetSeriesStepHeight(zSeriesList);
+                    slices = zSeriesList.Count();
                 }
                 // A single plane at the stack centre. Example: bottom 100, dz 2, Slices 11 give
                 // 100 + 2*10/2 = 110.
