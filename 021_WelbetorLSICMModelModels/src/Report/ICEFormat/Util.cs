@@ -79,7 +79,7 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
         /// <summary>
         /// Runs beforeAcion, then mainAction, then afterAction, all sharing one cookie through ref.
         /// afterAction always runs on the dispatcher thread, even when mainAction throws; that
-        /// exception then stays on the pool thread.
+        /// exception is caught on the pool thread and not passed on.
         /// </summary>
         public static void RunWorker<T>(T defaultValue, RefAction<T> beforeAcion, RefAction<T> mainAction, RefAction<T> afterAction)
         {
@@ -98,6 +98,9 @@ namespace Welbetor.LS.ICM.Model.Models.Report.ICEFormat
                     try
                     {
                         mainAction(ref cookie);
+                    }
+                    catch (Exception)
+                    {
                     }
                     finally
                     {
