@@ -121,11 +121,11 @@ namespace Welbetor.LS.ICM.Model.Models.Report
                         }
                                                 
                         OperatingSystem os = Environment.OSVersion;
-                        // Major version 6 with minor 1 means Windows 7; a higher minor gets the
+                        // Major version 6 with minor 1 means Windows 7; a higher version gets the
                         // larger limits, anything older throws.
                         if (os.Platform == PlatformID.Win32NT && os.Version.Major >= 6)
                         {
-                            if (os.Version.Minor > 1)
+                            if (os.Version.Major > 6 || os.Version.Minor > 1)
                             {
                                 //Windows8/8.1
                                 ret.MaxWidth = 4096;
@@ -165,20 +165,21 @@ namespace Welbetor.LS.ICM.Model.Models.Report
         /// <param name="data"></param>
         public void AddMovieFrame(System.IO.Stream data)
         {
-            // Runs iteration times per source frame; totalFrameNum is advanced once per written
-            // copy.
-            for (int i = 1; i <= iteration;
-                i++, totalFrameNum++)
+            // The bitmap is decoded from the stream once and written for every repeat.
+            using (System.Drawing.Bitmap orgSrc = new System.Drawing.Bitmap(data))
             {
-                // A new bitmap is decoded from the stream on each repeat.
-                using (System.Drawing.Bitmap orgSrc = new System.Drawing.Bitmap(data))
+                if (manager.VIDEO_ENCODING_FORMAT == Definitions.MFVideoFormat_H264) 
                 {
-                    if (manager.VIDEO_ENCODING_FORMAT == Definitions.MFVideoFormat_H264) 
-                    {
-                        // Rotate180FlipX is equivalent to a vertical flip, giving H264 the
-                        // opposite row order from WMV.
-                        orgSrc.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipX);
-                    }
+                    // Rotate180FlipX is equivalent to a vertical flip, giving H264 the
+                    // opposite row order from WMV.
+                    orgSrc.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipX);
+                }
+
+                // Runs iteration times per source frame; totalFrameNum is advanced once per written
+                // copy.
+                for (int i = 1; i <= iteration;
+                    i++, totalFrameNum++)
+                {
                     
                     int canvasWidth = orgSrc.Width;
                     int canvasHeight = orgSrc.Height;
@@ -302,6 +303,7 @@ namespace Welbetor.LS.ICM.Model.Models.Report
                     var encoder = new PngBitmapEncoder();
                     encoder.Frames.Add(frame);
                     encoder.Save(ms);
+                    ms.Position = 0;
 
                     this.AddMovieFrame(ms);
                 }
