@@ -44,6 +44,7 @@ namespace Welbetor.LS.ICM.Model.Models
             });
             // This runs after the margins and after the log of the system minimums it is about to
             // apply.
+            isPreviousMinThreadSetting = null;
             SetThreadPoolMinThreads();
         }
 
