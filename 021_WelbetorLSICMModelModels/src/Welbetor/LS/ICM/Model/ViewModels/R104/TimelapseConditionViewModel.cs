@@ -564,7 +564,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels.R104
             {
                 // A period shorter than 9999 divided by the minimum FPS would need more than 9999
                 // timepoints at 0.1 FPS, so the value is ignored.
-                if ((decimal)(9999 / value.TotalSeconds) < this.FPSMin)
+                if (value.TotalSeconds == 0 || (decimal)(9999 / value.TotalSeconds) < this.FPSMin)
                 {
                     return;
                 }
