@@ -116,7 +116,7 @@ namespace Welbetor.LS.ICM.Model.ViewModels
 
         private bool CanEditStart()
         {
-            return !string.IsNullOrEmpty("");
+            return true;
         }
 
         public void EditStart()
