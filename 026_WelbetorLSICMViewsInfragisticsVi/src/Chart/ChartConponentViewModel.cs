@@ -1074,8 +1074,14 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                 List<HistFeature> Histfeatures = new List<HistFeature>();
                 foreach (HistFeature item in HistFeatures)
                     Histfeatures.Add(item);
-                // If no bin contains the cell, tmp is null and tmp.Data below throws.
+                // If no bin contains the cell, tmp is null and nothing is highlighted.
                 var tmp = Histfeatures.Find(i => i.Data[wellInfoIndex].Exists(ii => ii.ID == (int)uniqID));
+                if (tmp == null)
+                {
+                    HighlightVisibilityX = Visibility.Collapsed;
+                    HighlightVisibilityY = Visibility.Collapsed;
+                    return;
+                }
                 IndexHistFeatureData = Histfeatures.FindIndex(i => i.Data[wellInfoIndex].Exists(ii => ii.ID == (int)uniqID));
                 IndexWellInfo = wellInfoIndex;
                 // 情報を作る
