@@ -333,9 +333,9 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                   NumericYAxis numericYAxis = dataTemplate.FindName("scatterYAxis", contentPresenter) as NumericYAxis;
 
                   // Loaded can fire again on the same chart, for example after a template swap or
-                  // scrolling. A chart that already holds three or more series is left as it is,
-                  // so series are not added twice.
-                  if (xamDataChart.Series.Count >= 3)
+                  // scrolling. A chart that already holds scatter series is left as it is, so
+                  // series are not added twice.
+                  if (xamDataChart.Series.OfType<HighDensityScatterSeries>().Any())
                         return;
                   xamDataChart.DataContext = item;
                   for (int i = 0; i < numberOfSeries; i++)
