@@ -41,11 +41,11 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             UserInterval = interval;
 
             // Both the auto case and a zero interval in manual mode end as no user interval:
-            // HasUserInterval true is sent with UserInterval NaN, leaving the inner axis to choose
+            // HasUserInterval false is sent with UserInterval NaN, leaving the inner axis to choose
             // spacing.
             if (isAutoInterval || (!isAutoInterval && interval == 0))
             {
-                IsAutoInterval = false;
+                IsAutoInterval = true;
                 UserInterval = double.NaN;
             }
         }
