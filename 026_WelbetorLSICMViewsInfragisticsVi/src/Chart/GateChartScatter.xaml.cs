@@ -30,7 +30,11 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
         private void UserControl_DataContextChanged_1(object sender, DependencyPropertyChangedEventArgs e)
         {
 
-            (this.DataContext as GateChartScatterViewModel).AddPoint = AddPoist;
+            var viewModel = this.DataContext as GateChartScatterViewModel;
+            if (viewModel != null)
+            {
+                viewModel.AddPoint = AddPoist;
+            }
         }
 
 
