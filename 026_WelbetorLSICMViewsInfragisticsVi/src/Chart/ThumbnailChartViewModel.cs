@@ -732,7 +732,12 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             var searchObject = FeatureDataBase.GetTableInfo().Where(item => { return item.OriginalType == EOriginalTableType.MeasuredObject;});
             List<TableInfo> tmpList = searchObject.ToList();
             TableList = tmpList;
-            // First() throws when the database has no measured-object table.
+            // A database without a measured-object table leaves the lists empty.
+            if (tmpList.Count == 0)
+            {
+                ClearColumnList();
+                return;
+            }
             SelectedTableInfo = tmpList.First();
             if (!XColumnsList.Contains(SelectedXColumnInfo))
             {
@@ -1074,6 +1079,10 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
                 // again.
                 IsBusy = false;
                 DataBaseAccess();
+            }
+            catch (Exception)
+            {
+                IsBusy = false;
             }
         }
 
@@ -1557,7 +1566,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
         /// </summary>
         private void ChangeResolution()
         {
-            if (ChartThumbnailVM.ChartConponentVMs.Count == 0) { return; }
+            if (ChartThumbnailVM.ChartConponentVMs.Count == 0 || ThumbnailMode != ThumbnailMode.Histogram) { return; }
 
             foreach (ChartConponentViewModel chartComponentVM in ChartThumbnailVM.ChartConponentVMs)
             {
@@ -1656,7 +1665,7 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Chart
             }
             else
             {
-                chartConponentVM = ChartThumbnailVM.ChartConponentVMs[0];
+                chartConponentVM = ChartThumbnailVM.ChartConponentVMs.FirstOrDefault();
             }
             // Highlights only when the object belongs to the table currently shown.
             if (chartConponentVM != null && selectedTableInfo.Name == tableName)
