@@ -25,10 +25,14 @@ namespace Welbetor.LS.ICM.Views.InfragisticsView.Controls
         private void UserControl_DataContextChanged_1(object sender, DependencyPropertyChangedEventArgs e)
         {
             // The view model stores this delegate and calls it to push a rebuilt row list into the
-            // grid; if the DataContext is not a GateTableViewModel the cast yields null and this
-            // line throws.
+            // grid; if the DataContext is not a GateTableViewModel the cast yields null and the
+            // delegate is not handed over.
             Action<IEnumerable> action = new Action<IEnumerable>(this.SetItemsSourece);
-            (this.DataContext as GateTableViewModel).SetItemsSource = action;
+            GateTableViewModel viewModel = this.DataContext as GateTableViewModel;
+            if (viewModel != null)
+            {
+                viewModel.SetItemsSource = action;
+            }
         }
 
         private void OnSampleLoaded(object sender, RoutedEventArgs e)
