@@ -168,9 +168,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
             // Regionの詳細情報としてのZ輪郭線の出力
             foreach (Outline outline in this.ObjectOutline)
             {
-                // Throws on a null outline, so regions read from streams with empty outlines
-                // cannot be written back as they are.
-                outline.SetStream(stream);
+                // A null outline has size 0 and writes no bytes, matching GetInstanceFromBinary.
+                outline?.SetStream(stream);
             }
 
             // このRegion情報の出力
@@ -245,7 +244,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
             foreach (Outline otl in this.ObjectOutline)
             {
                 addressInfo.ZRegionsAddress[buf].Address = offset;
-                addressInfo.ZRegionsAddress[buf].Size = otl.Sizeof();
+                addressInfo.ZRegionsAddress[buf].Size = otl == null ? 0 : otl.Sizeof();
                 offset += addressInfo.ZRegionsAddress[buf].Size;
                 buf++;
             }

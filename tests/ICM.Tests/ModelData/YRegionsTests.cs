@@ -64,5 +64,29 @@ namespace ICM.Tests.ModelData
         {
             Assert.Throws<FileNotFoundException>(() => YRegions.Load(Path.Combine(this.folder, "none.rgn")));
         }
+
+        [Fact]
+        public void SaveThenLoad_KeepsAnEmptyOutlineSlot_AndSavesItAgain()
+        {
+            string path = Path.Combine(this.folder, "slices.rgn");
+            var regions = new YRegions();
+            regions.Add(new YRegion
+            {
+                Label = 1,
+                ObjectDataID = 1,
+                Depth = 2,
+                ObjectOutline = new List<Outline> { new Outline { LocationBaseX = 3, LocationBaseY = 4, Width = 5, Height = 6 }, null },
+            });
+            regions.Save(path);
+
+            YRegion loaded = Assert.Single(YRegions.Load(path, false, false));
+            Assert.Equal(2, loaded.ObjectOutline.Count);
+            Assert.Equal(5, loaded.ObjectOutline[0].Width);
+            Assert.Null(loaded.ObjectOutline[1]);
+
+            // A region read with an empty slot is written back as it is.
+            YRegions.Load(path, false, false).Save(path);
+            Assert.Null(Assert.Single(YRegions.Load(path, false, false)).ObjectOutline[1]);
+        }
     }
 }
