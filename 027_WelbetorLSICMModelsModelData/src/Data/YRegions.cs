@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using Welbetor.LS.ICM.Models.ModelData.Primitive;
@@ -163,6 +164,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
             }
 
             ManualResetEvent doneTreeLoadEvents = null;
+            ExceptionDispatchInfo treeLoadError = null;
             if (version >= Version2 && loadLinkTree)
             {
                 var position = dataStream.Position;
@@ -179,6 +181,10 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
                         {
                             LoadLinkTreeBinary(linkDataBinary, ref regions, addressInfo);
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        treeLoadError = ExceptionDispatchInfo.Capture(ex);
                     }
                     finally
                     {
@@ -215,6 +221,8 @@ namespace Welbetor.LS.ICM.Models.ModelData.Data
             brStream.Dispose();
             dataStream.Close();
             dataStream.Dispose();
+
+            treeLoadError?.Throw();
 
             return regions;
         }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using Ionic.Zip;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Xunit;
 
@@ -63,6 +65,31 @@ namespace ICM.Tests.ModelData
         public void Load_OfAMissingFileThrows()
         {
             Assert.Throws<FileNotFoundException>(() => YRegions.Load(Path.Combine(this.folder, "none.rgn")));
+        }
+
+        [Fact]
+        public void Load_OfAFileWithABrokenLinkTreeThrowsToTheCaller()
+        {
+            string saved = Path.Combine(this.folder, "saved.rgn");
+            Sample().Save(saved);
+            byte[] payload;
+            using (var zip = ZipFile.Read(saved))
+            using (var stream = new MemoryStream())
+            {
+                zip.Entries.First().Extract(stream);
+                payload = stream.ToArray();
+            }
+
+            // The link tree XML ends the payload; without its last '>' it is not well formed.
+            payload[payload.Length - 1] = (byte)' ';
+            string path = Path.Combine(this.folder, "broken.rgn");
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry("Regions", payload);
+                zip.Save(path);
+            }
+
+            Assert.Throws<XmlException>(() => YRegions.Load(path));
         }
 
         [Fact]
