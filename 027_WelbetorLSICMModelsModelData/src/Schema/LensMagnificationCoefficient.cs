@@ -88,7 +88,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
         /// </summary>
         public override int GetHashCode()
         {
-            return id.GetHashCode() ^ name.GetHashCode();
+            return (id == null ? 0 : id.GetHashCode()) ^ (name == null ? 0 : name.GetHashCode());
         }
 
         public override bool Equals(object obj)
