@@ -147,7 +147,7 @@ namespace Welbetor.LS.ICM.Models.ModelData.Schema
             element.SetAttributeValue(ns + "Name", this.Name);
             // The file name is written as element text. A null FileName would give an empty
             // element, which reads back as an empty string, not null.
-            element.Value = this.FileName;
+            element.Value = this.FileName ?? string.Empty;
 
             return element;
         }

@@ -163,5 +163,15 @@ namespace ICM.Tests.ModelData
             protocol.Wells.SameSetting = new Well { Areas = { area(6) } };
             Assert.Equal(12, ImagingProtocol.GetTotalField(protocol));
         }
+
+        [Fact]
+        public void Resource_WithoutAFileNameIsWrittenAsAnEmptyElement()
+        {
+            XElement element = new Resource { Name = "Icon" }.GetElement();
+
+            Resource read = Resource.GetInstance(element);
+            Assert.Equal("Icon", read.Name);
+            Assert.Equal(string.Empty, read.FileName);
+        }
     }
 }
