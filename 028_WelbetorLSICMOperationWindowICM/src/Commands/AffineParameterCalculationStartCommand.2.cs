@@ -214,8 +214,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 ViewModels.MainViewModel.Current.MenuCommands.LoadMeasurementProtocol.Execute(calibrationProtocolPath);
                 ViewModels.MainViewModel.Current.SuppressMessageWindow = false;
 
-                // If recording cannot start, the temporary settings stay in place, because only
-                // the ExitRecording handler restores them.
+                // If recording cannot start, the saved settings are put back here. Otherwise the
+                // ExitRecording handler restores them.
                 if (ViewModels.MainViewModel.Current.MainCommands.StartRecording.CanExecute(parameter))
                 {
                     ObjectiveLens objectiveLens = MeasurementSetting.ObjectiveList.FirstOrDefault();
@@ -227,6 +227,22 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     AddEvent();
 
                     ViewModels.MainViewModel.Current.MainCommands.StartRecording.Execute("Acquire Fields");
+                }
+                else
+                {
+                    this.experiment.ExperimentFolderPath = this.TempExprimentFolderPath;
+                    this.SettingProvider.User.OtherUserParameters.FolderDividingMethod = this.TempFolderDividingMethod;
+                    AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.ExperimentOption;
+                    ViewModels.MainViewModel.Current.SuppressMessageWindow = true;
+                    ViewModels.MainViewModel.Current.MenuCommands.LoadMeasurementProtocol.Execute(this.UserMesFilePath);
+                    ViewModels.MainViewModel.Current.SuppressMessageWindow = false;
+                    this.Status = EImageCalibrationStatus.Error;
+                    if (this.WaitHandleForBatch != null)
+                    {
+                        if (BatchFinished != null)
+                            BatchFinished(new CalibrationResult() { Status = CalibrationResult.EResultPattern.Error });
+                        this.WaitHandleForBatch.Set();
+                    }
                 }
             }
         }
@@ -662,7 +678,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 // images.
                 GC.Collect();
                 AffineParameterReport report = analyzer.Analyze(param);
-                Application.Current.Dispatcher.Invoke(() => { analyzer.WriteResult(report); });
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => { analyzer.WriteResult(report); }));
                 if (report.Exception != null)
                     RiseException_NotEnoughContrast(report.Exception.Message);
 
