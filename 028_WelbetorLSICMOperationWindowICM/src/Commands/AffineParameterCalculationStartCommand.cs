@@ -290,6 +290,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             FlatFieldCalibrationStartCommand.LoadMeasurementProtocol(mesPath);
 
             CommandResult result = null;
+            this.TempUserText = experiment.UserFolderName;
             if (recCommand.CanExecute(parameter))
             {
                 // 対物レンズ
@@ -632,7 +633,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     // Closing the dialog blocks inside this callback until the calculation thread
                     // sets the event in its finally block, so the dialog cannot finish closing
                     // while parameters are still being computed or saved.
-                    autoResetEvent.WaitOne();
+                    WaitServingDispatcherCalls(autoResetEvent);
                 };
 
                 Action calculateAffineParameterAction = () =>
@@ -721,6 +722,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     msgdlg.Close();
                     completedAct(result);
                 }
+            }
+        }
+
+        private static void WaitServingDispatcherCalls(WaitHandle handle)
+        {
+            while (!handle.WaitOne(10))
+            {
+                var frame = new DispatcherFrame();
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => frame.Continue = false));
+                Dispatcher.PushFrame(frame);
             }
         }
 
