@@ -465,12 +465,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             using (var waitHandle = szsc.WaitHandleForBatch = new AutoResetEvent(false))
             {
                 exception = null;
+                var searchStarted = false;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     try
                     {
                         if (szsc.CanExecute(null))
+                        {
                             szsc.Execute(null);
+                            searchStarted = true;
+                        }
                     }
                     catch (Exception e)
                     {
@@ -483,7 +487,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 }
                 // This wait has no timeout and no status check. It returns only when the Z search
                 // signals the event.
-                szsc.WaitHandleForBatch.WaitOne();
+                if (searchStarted)
+                {
+                    szsc.WaitHandleForBatch.WaitOne();
+                }
             }
             szsc.WaitHandleForBatch = null;
             exception = null;
