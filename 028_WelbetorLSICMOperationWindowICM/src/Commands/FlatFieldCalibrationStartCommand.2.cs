@@ -200,6 +200,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 AddEvent();
                 MainViewModel.Current.MainCommands.StartRecording.Execute("Acquire 16 Fields");
             }
+            else
+            {
+                FlatFieldCorrector.WorkDirectory = FlatFieldCorrector.DefaultWorkDirectory;
+                AppModel.CurrentInstance.SettingProvider.StitchParameter.FlatFieldCorrectionMode = EFlatFieldCorrection.NO;
+                experiment.ExperimentFolderPath = tmpExprimentFolderPath;
+                MainViewModel.Current.MenuCommands.LoadMeasurementProtocol.Execute(userMesFilePath);
+                Status = EImageCalibrationStatus.Error;
+                if (Mode == EImageCalibrationMode.Batch && WaitHandleForBatch != null)
+                {
+                    BatchFinished?.Invoke(new CalibrationResult() { Status = CalibrationResult.EResultPattern.Error });
+                    WaitHandleForBatch.Set();
+                }
+            }
         }
 
         public AutoResetEvent WaitHandleForBatch { get; set; } = null;
@@ -867,11 +880,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     shadingAnalizer.WriteShadingResult(analizerOutput);
                 };
                 // Closing the dialog with Cancel sets the flag before the close callback blocks
-                // the UI thread on waitEvent, so skipping Invoke here keeps the worker from
-                // waiting on a UI thread that is waiting on it.
+                // the UI thread on waitEvent, so skipping the write, or abandoning it while still
+                // queued, keeps the worker from waiting on a UI thread that is waiting on it.
                 if(!CancelBtnPushed)
                 {
-                    Application.Current.Dispatcher.Invoke(cleanWrite);
+                    var operation = Application.Current.Dispatcher.BeginInvoke(cleanWrite);
+                    while ((operation.Status == System.Windows.Threading.DispatcherOperationStatus.Pending
+                            || operation.Status == System.Windows.Threading.DispatcherOperationStatus.Executing)
+                           && !(CancelBtnPushed && operation.Abort()))
+                    {
+                        operation.Wait(TimeSpan.FromMilliseconds(100));
+                    }
                 }
             }
             else if(analizerOutput.Error.Contains(ShadingAnalyzer_Spline.overMaskSizeLimit))
