@@ -1001,8 +1001,20 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     if (!CancelBtnPushed)
                     {
                         // The result is written on the UI thread, and is skipped once cancel is
-                        // set.
-                        Application.Current.Dispatcher.Invoke(action);
+                        // set. An error in the write still reaches this worker.
+                        var op = Application.Current.Dispatcher.InvokeAsync(action);
+                        while (op.Wait(TimeSpan.FromMilliseconds(100)) != System.Windows.Threading.DispatcherOperationStatus.Completed
+                            && op.Status != System.Windows.Threading.DispatcherOperationStatus.Aborted)
+                        {
+                            if (CancelBtnPushed && op.Abort())
+                            {
+                                break;
+                            }
+                        }
+                        if (op.Status == System.Windows.Threading.DispatcherOperationStatus.Completed)
+                        {
+                            op.Task.GetAwaiter().GetResult();
+                        }
                     }
 
                     return output;
