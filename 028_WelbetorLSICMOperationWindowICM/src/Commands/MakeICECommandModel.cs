@@ -306,7 +306,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 long enc = spInfo.Exists ? 0 : (imgInfo.Exists ? imgInfo.Length : 0);
                 // An existing output file is never overwritten, so repeated runs into the same
                 // folder skip projections already written.
-                if (!estimate && ! spInfo.Exists)
+                if (!estimate && ! spInfo.Exists && imgInfo.Exists)
                 {
                     var map = FeatureTableViewModel.Measurement.Protocol.Imaging.Protocol.EnabledChannels;
                     var sy = new KeyValuePair<string, ImageCursor>(img_p, SelectedProjectionImageConverter.GetCursor(img_p));
