@@ -162,6 +162,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             IsBusy = true;
             //ファイル出力先
             string outputFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CVSysRep");
+            try
+            {
             await Task.Run(() =>
             {
 
@@ -351,9 +353,18 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
 
             });
+            }
+            catch (Exception ex)
+            {
+                Provider.Current.WriteLog(new HandledException() { Information = "Exception to make system analysis report", InnerException = ex });
+                return;
+            }
+            finally
+            {
             // After the await this runs again on the UI thread, which re-enables the command
             // before the folder opens.
             IsBusy = false;
+            }
 
             //フォルダを開く
 
