@@ -1859,7 +1859,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                                 this.gmComToolView.Show();
                             }
                         },
-                         () => { return this.gmComToolView == null && this.ConnectionManagerViewModel.Source.ExtendedDeviceManager.DeviceGasMixer != null; }
+                         () => { return this.gmComToolView == null && this.ConnectionManagerViewModel.Source.ExtendedDeviceManager?.DeviceGasMixer != null; }
                 ));
             }
         }
