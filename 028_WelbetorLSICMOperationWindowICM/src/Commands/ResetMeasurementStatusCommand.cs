@@ -16,7 +16,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         /// <returns></returns>
         public bool CanExecute(string measurementPath)
         {
-            // A null path skips the folder check and only needs a loaded viewer measurement.
+            // A null path skips the folder check and only needs a loaded viewer measurement and an experiment.
             bool isSelectedMeasurement = false;
             if (measurementPath != null
                 && Welbetor.LS.ICM.OperationWindowICM.ViewModels.MainViewModel.Current.MainCommands.Experiment != null
@@ -28,7 +28,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 isSelectedMeasurement = measurementPath == Path.Combine(MainViewModel.Current.MainCommands.Experiment.ExperimentFolderPath, MainViewModel.Current.MainCommands.Experiment.CurrentMeasurement.RecordingItems.FolderName);
             }
 
-            return MainViewModel.Current.ViewerViewModel.Measurement != null && (measurementPath == null || isSelectedMeasurement);
+            return MainViewModel.Current.ViewerViewModel.Measurement != null
+                && MainViewModel.Current.MainCommands.Experiment != null
+                && (measurementPath == null || isSelectedMeasurement);
         }
 
         /// <summary>
