@@ -133,6 +133,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                 System.Windows.MessageBox.Show(errorMessage);
 
                 Provider.Current.WriteLog(new Welbetor.LS.ICM.FrameWorkService.HandledException { Information = errorMessage, InnerException = ex });
+
+                SetDoorLock(false);
+                if (!String.IsNullOrEmpty(previous_output_folderpath))
+                {
+                    this.SetOutPutPath(previous_output_folderpath, false);
+                    previous_output_folderpath = String.Empty;
+                }
             }
             finally
             {
@@ -1111,6 +1118,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             using (szsc.WaitHandleForBatch = new AutoResetEvent(false))
             {
                 ex2 = null;
+                bool executed = false;
 
                 System.Windows.Application.Current.Dispatcher.Invoke(
                  new Action(
@@ -1120,6 +1128,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                  {
                      if (szsc.CanExecute(null))
                      {
+                         executed = true;
                          szsc.Execute(null);
                      }
                  }
@@ -1135,7 +1144,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                 }
 
                 // 終わるのを待つ(コモンダイアログなら終わるのを待つ)
-                szsc.WaitHandleForBatch.WaitOne();
+                if (executed)
+                {
+                    szsc.WaitHandleForBatch.WaitOne();
+                }
             }
 
             szsc.WaitHandleForBatch = null;
