@@ -1456,6 +1456,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
             SampleZSearchCommand szsc = MainViewModel.Current.MainCommands.SampleZSearchCommand;
             using (var spezsc = szsc.WaitHandleForBatch = new AutoResetEvent(false))
             {
+                var isExecuted = false;
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                {
                    try
@@ -1463,6 +1464,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                        if (szsc.CanExecute(null))
                        {
                            szsc.Execute(null);
+                           isExecuted = true;
                        }
                    }
                    catch (Exception ex)
@@ -1471,7 +1473,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                    }
                }));
                 if (exception != null) { throw exception; }
-                szsc.WaitHandleForBatch.WaitOne();
+                if (isExecuted)
+                {
+                    szsc.WaitHandleForBatch.WaitOne();
+                }
             }
             szsc.WaitHandleForBatch = null;
 
@@ -1904,7 +1909,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
         private string GetDoorStatus(string methodName)
         {
             var ps = new List<Parameter>();
-            ps.Add(new Parameter { Item = MeasurementContextViewModel.MeasurementStatus.Status == EMeasurementStatus.Error ? ECoverDoorStatus.Close.ToString() : ECoverDoorStatus.Open.ToString(), ItemElementName = ItemChoiceType.ParaValue, name = methodName, parameterType = AllowedType.ParaString, parameterTypeSpecified = true });
+            ps.Add(new Parameter { Item = MeasurementContextViewModel.InterlockStatus.Status == EInterlockStatus.Cleared ? ECoverDoorStatus.Close.ToString() : ECoverDoorStatus.Open.ToString(), ItemElementName = ItemChoiceType.ParaValue, name = methodName, parameterType = AllowedType.ParaString, parameterTypeSpecified = true });
 
             var res = new ResponseData();
             res.Items = new object[] { new ParameterSet { Parameter = ps.ToArray() } };
