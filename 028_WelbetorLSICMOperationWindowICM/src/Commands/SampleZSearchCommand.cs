@@ -211,12 +211,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             //画像ビューアークリア
             MainViewModel.Current.MainCommands.ResetAnalysisStatusCommand.Execute(false);
 
-            //ZRange算出及び、画像解析にて使用するチャンネルの設定
-            SetupTheMeasurementSetting();
-
             //操作ウィンドウ関係のクリア
             try
             {
+                //ZRange算出及び、画像解析にて使用するチャンネルの設定
+                SetupTheMeasurementSetting();
+
                 MeasurementContextViewModel.MeasurementPrevirewData.ClearChannelImageStacks();
 
                 MeasurementContextViewModel.FootPrintCursor.W_Count = 1;
@@ -314,6 +314,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
         {
             // Each value overwritten for the search is saved first. RestoreMeasurementSetting puts
             // back exactly these.
+            previousSelectedChannel = this.ImagingProtocolProvider.SelectedChannel;
+            previous_MeasurementSetting_SelectedWell_IsEnabled = this.MeasurementSetting.SelectedWell.IsEnabled;
+            prevTimelapsCondition_Iteration = this.MeasurementSetting.TimelapsSetting.Iteration;
             prevCenterAbs_um = ZRangeViewModel.CenterAbs_um;
             previousZRange = ZRangeViewModel.Range_um;
             previousNSlices = ZRangeViewModel.NumberOfSlices;
@@ -339,7 +342,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 var supportedBinning = sfCh.CameraSetting.Camera.IProperty.AvailableBinnings;
                 param = ((currentEquipmentProvider.MachineType.IsCQSeries())
                     ? ZSearchParameter.GenDefault_ICM(supportedBinning)
-                    : ZSearchParameter.GenDefault_CV1000()).First(p => p.Method == sfCh.Method)
+                    : ZSearchParameter.GenDefault_CV1000()).First(p => p.Method == sfCh.Method.AsBase())
                     ;
             }
 
@@ -362,14 +365,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             sfCh.LightSource.Power = param.Power;
             sfCh.LightSource.Exposure = param.Exposure;
 
-            previousSelectedChannel = this.ImagingProtocolProvider.SelectedChannel;
             this.ImagingProtocolProvider.SelectedChannel = sfCh;
 
-            previous_MeasurementSetting_SelectedWell_IsEnabled = this.MeasurementSetting.SelectedWell.IsEnabled;
             // The selected well is forced on for the search and put back at the end.
             this.MeasurementSetting.SelectedWell.IsEnabled = true;
 
-            prevTimelapsCondition_Iteration = this.MeasurementSetting.TimelapsSetting.Iteration;
             // The search acquires a single time-lapse iteration.
             this.MeasurementSetting.TimelapsSetting.Iteration = 1;
         }
