@@ -78,6 +78,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
             // 協定名,Timestamp,協定変更回数の更新をしてから保存
             MeasurementProtocol protocol = GetTargetMeasurementProtocol();
+            if (protocol == null)
+            {
+                return;
+            }
             // This must run before the save so the written file carries the new name and
             // timestamps. It reads any existing file at path before that file is overwritten.
             UpdateProtocolInfo(protocol, path);
