@@ -64,6 +64,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
 
         private ViewModels.DishInfoViewModel previousDishInfoViewModel;
 
+        private ObjectiveLensViewModel previousObjectiveLensViewModel;
+
         /// <summary>
         /// The command is enabled only in these measurement states.
         /// </summary>
@@ -408,7 +410,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             // changes them.
             ObjectiveLens previousObjectiveLens = ViewModels.MainViewModel.Current.MeasurementViewModel.CurrentObjectiveLens.Source;
 
-            ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.Single(lens => lens.Source.ProductInformation.Name == previousObjectiveLens.ProductInformation.Name);
+            previousObjectiveLensViewModel = ViewModels.MainViewModel.Current.MeasurementViewModel.ObjectiveLenses.Single(lens => lens.Source.ProductInformation.Name == previousObjectiveLens.ProductInformation.Name);
             previousDishInfoViewModel = ViewModels.MainViewModel.Current.SampleContainerImfomationViewModel.DishInfoViewModel;
 
             previousUseAF = ViewModels.MainViewModel.Current.AutofocusConditionViewModel.UseAF;
@@ -1508,6 +1510,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                         {
                             sampleZSearchCommand.Execute(null);
                         }
+                        else
+                        {
+                            ex = new Exception("Self-Diagnosis Error, sample Z search cannot be executed.");
+                        }
                     }
                     catch (Exception e)
                     {
@@ -1651,6 +1657,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 ViewModels.MainViewModel.Current.AutofocusConditionViewModel.UseAF = previousUseAF;
                 EquipmentConfiguration.OptionUnitsICM.IsAutoFocusUnit = previousAFUnitMount;
                 ViewModels.MainViewModel.Current.SampleContainerImfomationViewModel.DishInfoViewModel = previousDishInfoViewModel;
+                if (previousObjectiveLensViewModel != null)
+                {
+                    ViewModels.MainViewModel.Current.MeasurementViewModel.SelectObjectiveLens(previousObjectiveLensViewModel.Source, true);
+                }
             }));
 
             Application.Current.Dispatcher.Invoke(new Action(() =>
