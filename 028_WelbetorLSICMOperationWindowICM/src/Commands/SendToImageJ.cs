@@ -465,7 +465,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             Func<bool> funcForStitiching = () =>
             {
                 bool flg = true;
-                if (channelSet.ImageExistsQuery.ImageFilePaths.Count() == 0) flg = false;
+                if (channelSet.ImageExistsQuery.ImageFilePaths.Count() == 0) return false;
                 // Stitching further requires that the first image of the channel carries an ROI in
                 // its TIFF description, and that file is read from disk on every evaluation.
                 if (!YCVImageLoader.LoadFromTiffFileOrg(channelSet.ImageExistsQuery.ImageFilePaths.First()).Description.IsRoiEnabled) flg = false;
@@ -763,7 +763,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 List<string> imageFilePathsProj = ViewerViewModel.Measurement.RecordingItems.ImageDatabase.ImageIndex.GetImageFileNames(new ImageCursor
                 {
-                    WellIndex = wellNumber,
+                    WellIndex = wellIndex,
                     FieldIndex = fieldIndex,
                     TimePointIndex = timeIndex,
                     Mip = ViewerViewModel.ViewZImageType == ZImageType.MIP,
@@ -1204,9 +1204,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             {
                 if (param.IsCV1000 == true)
                 {
-                    // On CV1000, any resource line containing "Misc2" is skipped. Otherwise only
-                    // lines containing "Misc2_CV1000" are skipped.
-                    if (oneline.Contains("Misc2")) continue;
+                    // On CV1000, resource lines containing "Misc2" are skipped unless they contain
+                    // "Misc2_CV1000". Otherwise only lines containing "Misc2_CV1000" are skipped.
+                    if (oneline.Contains("Misc2") && !oneline.Contains("Misc2_CV1000")) continue;
                 }
                 else
                 {

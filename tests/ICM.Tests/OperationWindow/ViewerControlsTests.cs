@@ -4,6 +4,7 @@ using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.OperationWindowICM;
+using Welbetor.LS.ICM.OperationWindowICM.Commands;
 using Welbetor.LS.ICM.OperationWindowICM.Controls;
 using Welbetor.LS.ICM.OperationWindowICM.ViewModels;
 using Xunit;
@@ -92,6 +93,18 @@ namespace ICM.Tests.OperationWindow
             imaging.InitializeWells(slide, attachment, EMachineType.ICM);
 
             Assert.Equal(attachment.HolderInfoList[0].Center.X, imaging.Protocol.Wells.Single().CenterCoord.X);
+        }
+
+        [Fact]
+        public void SendToImageJ_StitchingButton_IsOffForAVisibleChannelWithoutImages()
+        {
+            // A channel shown in the viewer that has no image in the current well and field, in
+            // the single-plane view and in the projection view.
+            var channel = new Channel { Number = 1, ZParameter = new ZParameter { ZStackMode = EChannelZStackMode.All } };
+            var set = new ViewerRecChannelSet { RecChannel = channel, ViewChannel = channel, ImageExistsQuery = new ImageExistsQuery { ChannelNumber = 1 } };
+
+            Assert.False(SendToImageJ.GetEnableFlugByChannel(ESendToIJMode.IJStitiching, false, set, ViewerTabSelection.Area));
+            Assert.False(SendToImageJ.GetEnableFlugByChannel(ESendToIJMode.IJStitiching, true, set, ViewerTabSelection.Area));
         }
     }
 }
