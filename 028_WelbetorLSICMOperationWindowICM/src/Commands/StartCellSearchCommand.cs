@@ -616,8 +616,17 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 MainViewModel.Current.WellTableViewModel.UpdateUIElementByMouseDrag();
             };
             // CreateAnalysisData runs inside Task.Run, so the view models are updated on the UI
-            // thread.
-            Application.Current.Dispatcher.Invoke(act);
+            // thread. A Cancel blocks the UI thread until this worker ends, so the worker stops
+            // waiting then and the update runs after it; an error in the update reaches the worker.
+            var op = Application.Current.Dispatcher.InvokeAsync(act);
+            while (op.Wait(TimeSpan.FromMilliseconds(100)) != System.Windows.Threading.DispatcherOperationStatus.Completed
+                && op.Status != System.Windows.Threading.DispatcherOperationStatus.Aborted && !CancelBtnPushed)
+            {
+            }
+            if (op.Status == System.Windows.Threading.DispatcherOperationStatus.Completed)
+            {
+                op.Task.GetAwaiter().GetResult();
+            }
         }
         #endregion
 
