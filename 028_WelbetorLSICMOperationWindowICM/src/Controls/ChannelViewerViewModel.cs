@@ -689,7 +689,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             {
                 view.BmpSource = view.RedrawBitmap(MeasurementSetting.ChannelList);
             }
-            if (this.ChannelImageViewmodels.First() != null)
+            if (this.ChannelImageViewmodels.FirstOrDefault() != null)
             {
                 UpdateScaleBar(this.ChannelImageViewmodels.First().ImageWidth, this.ChannelImageViewmodels.First().ImageHeight, this.ChannelImageViewmodels.First().ScaleX);
             }
@@ -874,6 +874,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public void ImageMouseMove(Point p, ChannelImageViewModel channelIVM, double Width, double Height)
         {
             //画像データ、輝度情報取得前にビューに表示されている画像をディクショナリ格納
+            if (channelIVM.ColorImageStack.ChannelImageDic.Count == 0) return;
             var ChannelImage = channelIVM.ColorImageStack.ChannelImageDic.First().Value;
             //視野全体の情報を格納
             double IVWidth = ChannelImage.Width;
