@@ -104,7 +104,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             // Names with no registered action are ignored. A null or empty PropertyName, which
             // signals that all properties changed, matches no entry unless an action is registered
             // under that key.
-            if (PropertyChangedNameDic.ContainsKey(args.PropertyName))
+            if (args.PropertyName != null && PropertyChangedNameDic.ContainsKey(args.PropertyName))
             {
                 PropertyChangedNameDic[args.PropertyName].Invoke();
             }
