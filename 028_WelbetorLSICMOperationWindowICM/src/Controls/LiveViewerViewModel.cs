@@ -1233,6 +1233,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             viewer.ScaleBarContainer = new ObservableCollection<ScaleBarControlViewModel>();
             viewer.TextBlockContainer = new ObservableCollection<ViewerTextBoxViewModel>();
             viewer.TimeStampContainer = new ObservableCollection<TimeStampControlViewModel>();
+            viewer.toolOperationDic = null;
             viewer.InfoImageMouseChanged = (sender, arg) => { };
             // The control that uses the copy is expected to assign its own navigation delegates.
             viewer.MoveCenterOfImage = null;
