@@ -912,7 +912,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 MeasurementSetting.CurrentWell = MeasurementSetting.Wells.First();
             }
 
-            this.PropertyChanged(this, new PropertyChangedEventArgs("CurrentListAreaViewModel"));
+            this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(this.CurrentAreaViewModels)));
         }
 
         public void MeasuremetnSettingLoadedIinitialize()
