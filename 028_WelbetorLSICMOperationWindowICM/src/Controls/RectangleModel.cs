@@ -33,11 +33,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             set
             {
-                // BottomRightX depends on TopLeftX but is not raised here, while Width is raised
+                // BottomRightX depends on TopLeftX and is raised here, while Width is raised
                 // even though it does not change.
                 topLeftX = value;
                 RaisePropertyChanged("TopLeftX");
                 RaisePropertyChanged("Width");
+                RaisePropertyChanged("BottomRightX");
             }
         }
 
@@ -50,10 +51,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             set
             {
-                // BottomRightY depends on TopLeftY but is not raised here, while Height is raised.
+                // BottomRightY depends on TopLeftY and is raised here, while Height is raised.
                 topLeftY = value;
                 RaisePropertyChanged("TopLeftY");
                 RaisePropertyChanged("Height");
+                RaisePropertyChanged("BottomRightY");
             }
         }
 
