@@ -139,7 +139,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             foreach (var item in RegionItems)
             {
                 // Detaches old items so their later edits no longer reach UpdateRegion.
-                item.UpdateRegionView = null;
+                item.UpdateRegionView = () => { };
             }
             RegionItems.Clear();
             var newRI = new List<RegionAdjustItemViewModel>();
