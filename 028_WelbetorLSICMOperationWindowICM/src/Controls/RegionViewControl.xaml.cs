@@ -506,6 +506,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 int baseIpos = i * outline.Width;
 
                 int viewBaseIpos = (outline.LocationBaseY + i) / regionBitmapBinning;
+                if (viewBaseIpos >= height)
+                    continue;
                 int viewBaseYpos = viewBaseIpos * width;
 
                 for (int j = 0; j < outline.Width; j++)
@@ -516,7 +518,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                         // binning 2, x 10 and 11 both map to 5. The last write wins.
                         int viewXpos = (j + outline.LocationBaseX) / regionBitmapBinning;
 
-                        imagePointer[viewBaseYpos + viewXpos] = regionColor;
+                        if (viewXpos < width)
+                            imagePointer[viewBaseYpos + viewXpos] = regionColor;
                     }
                 }
             }
@@ -783,6 +786,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
                 // viewはBitmap 1pixel = 2bit
                 int viewBaseIpos = (outline.LocationBaseY + i) / RegionBitmapBinning;
+                if (viewBaseIpos >= height)
+                    continue;
                 int viewBaseYpos = viewBaseIpos * stride;
 
                 for (int j = 0; j < outline.Width; j++)
@@ -791,6 +796,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                     {
                         // viewはBitmap 1pixel = 2bit
                         int viewXpos = (outline.LocationBaseX + j) / RegionBitmapBinning;
+                        if (viewXpos >= width)
+                            continue;
 
                         // Four pixels per byte: the byte is x / 4, and pixel x % 4 sits at bits
                         // 7-6 down to 1-0. Example: x 6 with writeColor 0b10 gives byte 1,
@@ -1060,7 +1067,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             // 0.25 and binning 4. ViewScale 0.01 stops at 1/16 and gives 16.
             double bitmapBinning = Math.Pow(2, -Math.Log(BinningSize, 2)) * ViewScale;
 
-            if (bitmapBinning > 1)
+            if (bitmapBinning >= 1)
             {
                 RegionBitmapBinning = 1;
                 return;
