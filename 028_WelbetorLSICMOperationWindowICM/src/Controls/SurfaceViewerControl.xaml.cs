@@ -213,6 +213,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 return;
             }
 
+            this.SurfaceViewerViewModel.SelectedRegion(region);
             string name = region.ParentSource.ObjectName;
             uint label = region.SourceObject.Label;
             int measurementID = 0;
@@ -227,6 +228,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            // A selected region is brought into view by this control.
+            if (e.NewValue is SurfaceViewerViewModel viewModel)
+            {
+                viewModel.MoveToSingleRegion = this.ScrollChangeToRegion;
+            }
         }
 
         #region パブリックメソッド
