@@ -580,6 +580,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         #region Measurement
         private List<WriteableBitmap> imagesStack = new List<WriteableBitmap>();
+        private List<YCVImage> shownImages;
 
         /// <summary>
         /// Must run before the per-slice DataBaseImageUpdate calls, and PostDataBaseImageUpdate
@@ -589,6 +590,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         public void PreDataBaseImageUpdate()
         {
             this.imagesStack.Clear();
+            this.shownImages = null;
 
             ICameraAccessor camera = MeasurementSetting.ChannelList.First().CameraSetting.Camera;
             int width = camera.EffectiveHorizontalPixels_pixel;
@@ -634,6 +636,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 if (zIndex == MainViewModel.Current.ViewerViewModel.Z_Current)
                 {
                     this.BmpSource = bitmap;
+                    this.shownImages = new List<YCVImage>(databaseimages);
                 }
                 // imagesStack holds one composite per call that had images, in call order. The
                 // surface cuts index it by slice number, so slice k is found at index k only if
@@ -670,6 +673,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         public void PostDataBaseImageUpdate()
         {
+            this.colorImageStack.ChannelImageDic.Clear();
+            if (this.shownImages != null)
+            {
+                foreach (YCVImage itemImage in this.shownImages)
+                {
+                    this.colorImageStack.ChannelImageDic[itemImage.Description.ChannelNumber] = itemImage;
+                }
+            }
+
             UpdateImageByChannel();
 
             XYSurfaceImage((WriteableBitmap)this.XYWriteableBitmap);
@@ -691,6 +703,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void UpdateSurfaceImage()
         {
+            if (this.XZWriteableBitmap == null || this.YZWriteableBitmap == null) return;
             XZSurfaceImage((WriteableBitmap)this.XZWriteableBitmap, this.SurfaceY);
             YZSurfaceImage((WriteableBitmap)this.YZWriteableBitmap, this.SurfaceX);
         }
@@ -699,6 +712,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         {
             // Z_Current counts from 1, while imagesStack counts from 0.
             int z = MainViewModel.Current.ViewerViewModel.Z_Current - 1;
+            if (z >= this.imagesStack.Count) return;
             int* source = (int*)this.imagesStack[z].BackBuffer.ToPointer() ;
 
             // Back-buffer writes happen between Lock and Unlock. AddDirtyRect marks the whole
@@ -738,7 +752,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             int w = MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel;
             int h = MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel;
 
-            for (int x = 0; x < this.ZPixel; x++)
+            for (int x = 0; x < this.ZPixel && x < this.imagesStack.Count; x++)
             {
                 int* source = (int*)this.imagesStack[x].BackBuffer.ToPointer();
 
@@ -765,7 +779,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             int w = MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel;
             int h = MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel;
 
-            for (int z = 0; z < this.ZPixel; z++)
+            for (int z = 0; z < this.ZPixel && z < this.imagesStack.Count; z++)
             {
                 int* source = (int*)this.imagesStack[z].BackBuffer.ToPointer();
 
