@@ -326,8 +326,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             var presenter = (ContentPresenter)itemControl.ItemContainerGenerator.ContainerFromIndex(thumbVM.Index - 1);
             var scrollViewer = (ScrollViewer)presenter.ContentTemplate.FindName("scrollViewer", presenter);
 
-            int measuredWidth = ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel;
-            int measuredHeight = ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel;
+            int measuredWidth = ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel / ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Binning;
+            int measuredHeight = ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel / ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Binning;
 
             Double ScaleTo;
             if (vm.Outline.IsEmpty())
