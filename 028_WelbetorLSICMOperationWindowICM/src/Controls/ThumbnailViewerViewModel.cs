@@ -120,7 +120,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             set
             {
                 isLock = value;
-                RaisePropertyChanged("IsRock");
+                RaisePropertyChanged("IsLock");
             }
         }
 
@@ -829,7 +829,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             ImageCursor ret = new ImageCursor();
             ret.TimePointIndex = ViewerViewModel.T_Current;
             ThumbnailImageViewModel container = imageTileDic[index];
-            ret.WellIndex = MeasurementSetting.GetWellIndex(container.IndexX, container.IndexY);
+            ret.WellIndex = MeasurementSetting.GetWellIndex(container.Col, container.Row);
             ret.FieldIndex = container.F;
             ret.Zindex = container.Z;
             ret.ZMax = container.Z_Max;
