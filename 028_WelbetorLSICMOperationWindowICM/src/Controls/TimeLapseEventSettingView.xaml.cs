@@ -18,6 +18,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            TimelapseConditionViewModel oldViewModel = e.OldValue as TimelapseConditionViewModel;
+            if (oldViewModel != null)
+            {
+                for (int i = this.InputBindings.Count - 1; i >= 0; i--)
+                {
+                    ICommand command = this.InputBindings[i].Command;
+                    if (ReferenceEquals(command, oldViewModel.Add) || ReferenceEquals(command, oldViewModel.Remove))
+                    {
+                        this.InputBindings.RemoveAt(i);
+                    }
+                }
+            }
+
             // Only a TimelapseConditionViewModel supplies the Add and Remove commands, so any
             // other data context gets no shortcuts.
             if (e.NewValue != null && e.NewValue is TimelapseConditionViewModel)
