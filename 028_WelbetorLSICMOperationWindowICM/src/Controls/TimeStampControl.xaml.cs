@@ -51,7 +51,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             if (xAdjust > max_width) { xAdjust = max_width; }
             if (xAdjust < 0) { xAdjust = 0; }
-            if (yAdjust + this.borderContent.ActualHeight > max_height) { yAdjust = max_height - this.borderContent.ActualHeight; }
+            if (yAdjust > max_height) { yAdjust = max_height; }
             if (yAdjust < 0) { yAdjust = 0; }
 
             Canvas.SetTop(this.borderContent, yAdjust);
