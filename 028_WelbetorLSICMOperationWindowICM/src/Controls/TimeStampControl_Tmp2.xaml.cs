@@ -193,8 +193,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                     this.FontWeight = FontWeights.Normal;
                     this.FontStyle = FontStyles.Normal;
                 }
-                if (font.Style.ToString().Contains("Bold")) this.FontWeight = FontWeights.Bold;
-                if (font.Style.ToString().Contains("Italic")) this.FontStyle = FontStyles.Italic;
+                this.FontWeight = font.Style.ToString().Contains("Bold") ? FontWeights.Bold : FontWeights.Normal;
+                this.FontStyle = font.Style.ToString().Contains("Italic") ? FontStyles.Italic : FontStyles.Normal;
             }
         }
 
