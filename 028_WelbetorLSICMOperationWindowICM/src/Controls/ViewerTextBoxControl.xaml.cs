@@ -50,7 +50,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             if (xAdjust > max_width) { xAdjust = max_width; }
             // The zero floor comes last, so a note wider than the tab lands at 0.
             if (xAdjust < 0) { xAdjust = 0; }
-            if (yAdjust + this.borderContent.ActualHeight > max_height) { yAdjust = max_height - this.borderContent.ActualHeight; }
+            if (yAdjust > max_height) { yAdjust = max_height; }
             if (yAdjust < 0) { yAdjust = 0; }
 
             Canvas.SetTop(this.borderContent,yAdjust);
@@ -183,6 +183,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                         // Style is a flags enum whose ToString gives text like "Bold, Italic", so
                         // each flag is tested by substring. "Regular" appears only when no flag is
                         // set.
+                        target.FontWeight = FontWeights.Normal;
+                        target.FontStyle = FontStyles.Normal;
                         if (f.Style.ToString().Contains("Regular"))
                         {
                             target.FontWeight = FontWeights.Normal;
