@@ -270,9 +270,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         //ユーザー選択wellの描画
         public void UpdateWellViewerModel(SampleContainer sampleContainer, EAttachmentType sampleHolderType)
         {
-            // This empties tile images but keeps the tiles. Only CloseingViewerWindow empties
-            // imageTileVMs and imageTileDic, so the tiles added below are appended to any that
-            // already exist.
+            // This empties tile images. For a well plate, imageTileVMs and imageTileDic are then
+            // emptied and rebuilt below.
             this.WellPlateViewerDataClear();
 
             if (sampleContainer is IWellHandling)
@@ -294,6 +293,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
                 var wellwidth = (WELLPLATE_WIDTH - margin * 1.5) / wellplate.ColumnCount;
                 var wellHeght = wellwidth * cameraHeight / cameraWidth;
+
+                this.imageTileVMs.Clear();
+                this.imageTileDic.Clear();
 
                 foreach (var well in MeasurementSetting.Wells)
                 {
