@@ -279,7 +279,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             if (FeatureDB != null)
             {
                 this.StaColumnsList = GetSTAColumnList();
-                if (!this.StaColumnsList.Contains(this.SelectedStaColumn)) this.SelectedStaColumn = StaColumnsList.First();
+                if (!this.StaColumnsList.Contains(this.SelectedStaColumn)) this.SelectedStaColumn = StaColumnsList.FirstOrDefault();
             }
             else this.ClearColumns();
 
@@ -550,7 +550,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
             List<TimeSTAData> staData = FeatureDB.SelectTimeSTAData(1, col, row, timePoint);
 
-            FeatureDBAcessBase(staData);
+            if (SelectedStaColumn != null) FeatureDBAcessBase(staData);
             UpdateHeatMapColor();
 
             WellTableWellContentViewModel wellVM = WellTableWellContentViewModels.Where(item => item.Row == row && item.Col == col).Single();
