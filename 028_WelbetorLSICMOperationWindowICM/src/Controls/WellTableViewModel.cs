@@ -260,7 +260,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 // first column is selected, which triggers a reload.
                 if (!StaColumnsList.Contains(SelectedStaColumn))
                 {
-                    SelectedStaColumn = StaColumnsList.First();
+                    SelectedStaColumn = StaColumnsList.FirstOrDefault();
                 }
             }
             else
