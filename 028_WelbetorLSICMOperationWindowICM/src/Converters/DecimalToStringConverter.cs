@@ -38,8 +38,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
         {
             string s = (string)value;
             decimal d;
-            // If parsing fails, d stays 0, so invalid text is written back as 0.
-            decimal.TryParse(s, out d);
+            // If parsing fails, the source keeps its current value.
+            if (!decimal.TryParse(s, out d))
+                return Binding.DoNothing;
             return d;
         }
     }
