@@ -51,11 +51,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
 
       int result = -1;
       int start = StepMin;
-      // Returns the first step i whose ConvBack(i) is above input. With the example above,
-      // Conv(75) = 56. Inputs at or above ConvBack(StepMax - 1), here 95, give StepMax.
+      // Returns the first step i whose ConvBack(i + 1) is above input. With the example above,
+      // Conv(75) = 55. Inputs at or above ConvBack(StepMax), here 100, give StepMax.
       for (int i = 0; i < StepMax; i++)
       {
-        int end = ConvBack(i);
+        int end = ConvBack(i + 1);
         if (start <= input && input < end)
         {
           result = i;
@@ -133,7 +133,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
     {
       ParameterCheck();
       int val = (int)value;
-      // Gives a fraction of StepMax from 0 to 1, e.g. Conv(75) / 60 ≈ 0.93.
+      // Gives a fraction of StepMax from 0 to 1, e.g. Conv(75) / 60 ≈ 0.92.
       return (double)Conv(val) / StepMax;
     }
 
