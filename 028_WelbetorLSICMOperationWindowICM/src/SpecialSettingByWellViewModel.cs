@@ -59,6 +59,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM
                 {
                     var _subItemVm = new SubItemViewModel();
                     _subItemVm.Source = item;
+                    _subItemVm.ListNumber = SubItemViewModels.Count;
                     SubItemViewModels.Add(_subItemVm);
                 }
             }
