@@ -124,7 +124,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
             // Stitching takes effect only when it is both allowed and selected; with stitching off
             // the overlap in pixels is 0, so tiles are only placed side by side.
             IsStich = Option.IsEnabledStich && Option.IsStich;
-            StichParameterPixel = Option.IsStich ? Option.StichPixelParameter : 0;
+            StichParameterPixel = IsStich ? Option.StichPixelParameter : 0;
             TargetImageOfXYTille = Option.TargetImageOfXYTille;
             ChannelNumber = Option.SelectedChannelNumber;
         }
