@@ -132,9 +132,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
 
 
     /// <summary>
-    /// A folder that does not exist counts as deleted. An IOException from the delete is only
-    /// logged here and never reaches the error list, but UnauthorizedAccessException goes up to the
-    /// caller.
+    /// A folder that does not exist counts as deleted. An IOException from the delete is logged
+    /// here and then goes up to the caller, as does UnauthorizedAccessException.
     /// </summary>
     private void DeleteMeasurementFolder(string measurementFolder, Func<bool> CancellationPending)
     {
@@ -149,6 +148,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
         catch (IOException exp)
         {
           Provider.Current.WriteLog(new TraceLog() { ClassName = GetType().ToString(), MethodName = "TreatmentMapImageFiles()", Information = exp.ToString() });
+          throw;
         }
       }
     }
