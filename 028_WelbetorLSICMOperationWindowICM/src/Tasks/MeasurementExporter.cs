@@ -95,6 +95,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
       }
 
 
+      if (e.Error != null)
+      {
+        exceptions.Add(new Tuple<string, Exception>(ExportingRoot, e.Error));
+        Provider.Current.WriteLog(new HandledException() { InnerException = e.Error, Information = e.Error.ToString() });
+        Completed("Completed", exceptions);
+        return;
+      }
       exceptions = e.Result is List<Tuple<string, Exception>> ? (List<Tuple<string, Exception>>)e.Result : null;
       Completed("Completed", exceptions);
     }
