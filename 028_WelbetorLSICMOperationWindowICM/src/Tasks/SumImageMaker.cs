@@ -114,6 +114,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
                 return;
             }
 
+            if (e.Error != null)
+            {
+                errors.Add(new Tuple<string, Exception>(null, e.Error));
+                Completed("Completed", errors);
+                return;
+            }
+
             // e.Result holds the per-folder error list set at the end of bw_DoWork.
             errors = (e.Result is List<Tuple<string, Exception>>) ? (List<Tuple<string, Exception>>)e.Result : null;
             Completed("Completed", errors);
@@ -234,7 +241,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
                             }
                             else
                             {
-                                imageStackProjection.DarkImage = flatDic[c];
+                                YCVImage flatImage;
+                                imageStackProjection.DarkImage = flatDic.TryGetValue(c, out flatImage) ? flatImage : null;
+                                // A channel with a zero offset has no dark image and subtracts nothing.
+                                imageStackProjection.DarkOffsetValue = 0;
                             }
                             MakeSumImageCommon(sourceDirName, folderDividingMethod, minBaseIntensityOffset, t, wellInfo, f, c, dimensions.Z.Max, isFlatFieldCalibration, compressOption);
                         }
@@ -311,6 +321,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
                 return;
             }
 
+            imageStackProjection.Clear();
             foreach (var img in zImages)
             {
                 imageStackProjection.Add(img);
