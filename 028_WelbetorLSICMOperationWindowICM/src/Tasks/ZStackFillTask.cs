@@ -72,6 +72,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Tasks
     private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
       Application.Current.MainWindow.Cursor = Cursors.Arrow;
+      if (e.Error != null)
+      {
+        Provider.Current.WriteLog(new OperationLog() { Information = "FillAllZStack failed: " + e.Error });
+        Completed("Failed: " + e.Error.Message);
+        return;
+      }
       Completed(e.Cancelled ? "Cancelled" : "Completed");
     }
 
