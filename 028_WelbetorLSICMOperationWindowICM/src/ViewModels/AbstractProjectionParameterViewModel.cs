@@ -169,8 +169,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels {
                 }
             UpdateImage(doTopImage, doBottomImage, doProjectionImage, forceAutoContrast);
             }
-            // CanOperation becomes true after the first completed pass and stays true.
-            if(!canOperation.HasValue || !canOperation.Value) {
+            // CanOperation becomes true after the first pass that completes without an error and stays true.
+            if(e.Error == null && (!canOperation.HasValue || !canOperation.Value)) {
                 CanOperation = true;
             }
             // This runs the disposal that Dispose put off because the worker was busy.
