@@ -113,7 +113,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // this channel.
                 selectedChannel = value;
 
-                RaisePropertyChanged(nameof(selectedChannel));
+                RaisePropertyChanged(nameof(SelectedChannel));
 
                 RaisePropertyChanged(nameof(GainValue));
                 RaisePropertyChanged(nameof(Exposure));
