@@ -434,7 +434,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             this.SelectedProtocol = GetSelectedProtocol(selectedProtocolViewModel, protocolPath);
 
             // 次のアクションの選択可能なプロトコルを更新し、現在選択しているプロトコルで更新する
-            if (NextSetting != null && nestSettingSelectedSelectedProtocolViewModel != null)
+            if (NextSetting != null && nestSettingSelectedSelectedProtocolViewModel != null
+                && NextSetting.SelectionProtocolList.Contains(nestSettingSelectedSelectedProtocolViewModel))
             {
                 // Putting the saved choice back runs the next step's SelectedProtocol setter,
                 // which refreshes the step after it. The cascade runs down the chain and stops at
