@@ -558,9 +558,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // A 2048 x 2048 image with skipCount 16 is read at every 17th pixel, about 246,724
                 // samples.
                 int skipCount = histParamList[i].skipCount + 1;
+                int rowWidth = histParamList[i].width;
                 for (int p = 0; p < pixelCount; p += skipCount)
                 {
-                    hist.Add(imageList[i][p]);
+                    // p is a pixel position; each row starts at row * stride bytes.
+                    byte* row = (byte*)imageList[i] + (long)(p / rowWidth) * histParamList[i].stride;
+                    hist.Add(((float*)row)[p % rowWidth]);
                 }
             }
             // The bounds are taken as sorted positions: minEnd truncates and maxEnd rounds. With

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Welbetor.LS.ICM.ImageLib.ICaptureDevice;
 using Welbetor.LS.ICM.Model.Models;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
@@ -13,8 +15,9 @@ namespace ICM.Tests.OperationWindow
 {
     /// <summary>
     /// Control-side logic of the main window that runs without WPF: the scale bar a viewer lays
-    /// over its image, and the well map with its row and column labels. (The converters all
-    /// implement PresentationFramework's IValueConverter, which Mono cannot load.)
+    /// over its image, the well map with its row and column labels, and the automatic contrast
+    /// bounds a viewer takes from an image. (The converters all implement PresentationFramework's
+    /// IValueConverter, which Mono cannot load.)
     /// </summary>
     public class ViewerControlsTests
     {
@@ -105,6 +108,30 @@ namespace ICM.Tests.OperationWindow
 
             Assert.False(SendToImageJ.GetEnableFlugByChannel(ESendToIJMode.IJStitiching, false, set, ViewerTabSelection.Area));
             Assert.False(SendToImageJ.GetEnableFlugByChannel(ESendToIJMode.IJStitiching, true, set, ViewerTabSelection.Area));
+        }
+
+        [Fact]
+        public void Contrast_FloatImageWithPaddedRows_SamplesEveryRowAndNoPadding()
+        {
+            // A 4 x 3 float image whose rows are 24 bytes apart: two padding floats end each row.
+            const float pad = 9999f;
+            float[] buffer =
+            {
+                10, 20, 30, 40, pad, pad,
+                50, 60, 70, 80, pad, pad,
+                90, 100, 110, 120, pad, pad,
+            };
+            GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            try
+            {
+                float[] contrast = AdjustmentOfContrast.GetContrastValueF32(handle.AddrOfPinnedObject(), 4, 3, 6 * sizeof(float), System.Windows.Media.Colors.White, 0);
+
+                Assert.Equal(new[] { 10f, 120f }, contrast);
+            }
+            finally
+            {
+                handle.Free();
+            }
         }
     }
 }
