@@ -116,7 +116,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 this.isPreviewEnabled = value;
                 
-                this.RaisePropertyChanging("IsPreviewEnabled");
+                this.RaisePropertyChanged("IsPreviewEnabled");
             }
         }
 
