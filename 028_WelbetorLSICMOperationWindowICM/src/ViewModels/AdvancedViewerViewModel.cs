@@ -99,7 +99,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else
             {
-                var settingInAll = mSet.Wells.Where(w=>w.IsEnabled).ToArray();
+                var settingInAll = mSet.Wells.Where(w=>w.IsEnabled && w.IsIgnore == false).ToArray();
                 return settingInAll[wIndex].GetFieldsTotalCount();
             }
         }
