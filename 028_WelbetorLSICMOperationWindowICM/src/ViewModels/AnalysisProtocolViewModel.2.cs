@@ -717,11 +717,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         // Only saved time points that are still within 1..max are kept, so a stale
                         // selection beyond the acquired range is dropped. For example, with max =
                         // 5 and saved values {2, 4, 7}, dataList becomes {2, 4}. The first and
-                        // last entries of that list become the range bounds, which means at least
-                        // one saved value must fall inside 1..max.
-                        this.EditTSeriesVM.FirstValue = dataList[0];
-                        this.EditTSeriesVM.LastValue = dataList[dataList.Count - 1];
-                        this.EditTSeriesVM.ApplyFromCode(dataList);
+                        // last entries of that list become the range bounds. When no saved value
+                        // falls inside 1..max, the default full range is kept.
+                        if (dataList.Count > 0)
+                        {
+                            this.EditTSeriesVM.FirstValue = dataList[0];
+                            this.EditTSeriesVM.LastValue = dataList[dataList.Count - 1];
+                            this.EditTSeriesVM.ApplyFromCode(dataList);
+                        }
                     }
                 }
             }
