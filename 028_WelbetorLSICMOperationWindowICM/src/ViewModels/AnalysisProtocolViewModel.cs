@@ -1028,15 +1028,18 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     && analysisProtocolProvider.AnalysisProtocol.AnalysisSequenceSetting.TSeries.ItemValues != null)
                 {
                     // Keeps only stored time points within 1..lastIndex, in ascending order. For
-                    // example, a stored {2, 5, 8} with lastIndex 4 gives {2}. The code expects the
-                    // intersection to be non-empty, because intersect[0] is read.
+                    // example, a stored {2, 5, 8} with lastIndex 4 gives {2}. An empty
+                    // intersection leaves the editor at its full range.
                     var all = Enumerable.Range(1, lastIndex);
                     var curr = analysisProtocolProvider.AnalysisProtocol.AnalysisSequenceSetting.TSeries.ItemValues;
                     var intersect = all.Intersect(curr).ToList();
 
-                    EditTSeriesVM.FirstValue = intersect[0];
-                    EditTSeriesVM.LastValue = intersect[intersect.Count - 1];
-                    EditTSeriesVM.ApplyFromCode(intersect);
+                    if (intersect.Count > 0)
+                    {
+                        EditTSeriesVM.FirstValue = intersect[0];
+                        EditTSeriesVM.LastValue = intersect[intersect.Count - 1];
+                        EditTSeriesVM.ApplyFromCode(intersect);
+                    }
                 }
             }
         }
