@@ -506,6 +506,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                     this.IgnoreWells.Clear();
                                     wells.ForEach((well) => this.IgnoreWells.Add(well));
 
+                                    if (this.PreAFPointsSettingViewModel is null)
+                                    {
+                                        break;
+                                    }
+
                                     this.PreAFPointsSettingViewModel.UpdateIgnoreWellPlateViewModelAll(this.IgnoreWells);
 
                                     // With no stored wells, they are seeded from the plate view
