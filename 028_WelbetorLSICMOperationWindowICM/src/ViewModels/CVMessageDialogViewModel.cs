@@ -81,9 +81,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 var systemInfomation = Directory.EnumerateFileSystemEntries(USER_WORK, $"*{this.SYSTEM_INFOMATION_NAME}*", SearchOption.TopDirectoryOnly);
                 File.Copy(systemInfomation.First(), Path.Combine(folderPath, Path.GetFileName(systemInfomation.First())), true);
                 File.Copy(Path.Combine(FolderUtil.GetAppStartupFolder(), this.SYSTEM_INFOMATION_STYLESHEET), Path.Combine(folderPath, this.SYSTEM_INFOMATION_STYLESHEET), true);
-                // Unlike the copies above, this one does not overwrite. An existing target file
-                // raises IOException.
-                File.Copy(this.WorkSyslogPathFile, Path.Combine(folderPath, this.OUTPUTLOG_FILEPREFIX + this.TargetLogName));
+                // Like the copies above, this one overwrites an existing target file.
+                File.Copy(this.WorkSyslogPathFile, Path.Combine(folderPath, this.OUTPUTLOG_FILEPREFIX + this.TargetLogName), true);
 
                 // コメント用ファイル作成
                 using (var sw = new StreamWriter(Path.Combine(folderPath, LocalizeResource.Properties.Resources.DIALOG_ALARM_BTN_OutputLog_COMMENTTEXT + ".txt"), false, Encoding.UTF8))
