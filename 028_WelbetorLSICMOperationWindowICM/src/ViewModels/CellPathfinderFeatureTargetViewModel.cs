@@ -439,7 +439,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     // Removing the handler means the gate view models no longer reference this
                     // instance.
-                    item.Gate.SelectionChanged -= GateViewModel_SelectionChanged;
+                    if (item.Gate != null)
+                        item.Gate.SelectionChanged -= GateViewModel_SelectionChanged;
                 }
                 linkTreeList = null;
             }
