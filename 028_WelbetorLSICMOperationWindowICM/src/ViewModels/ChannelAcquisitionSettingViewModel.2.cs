@@ -447,9 +447,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 					this.ChannelViews.Add(channelView);
 				}
 				// Writes the backing field directly, so no callbacks are attached and the model's
-				// selected channel is not updated here. ChannelViews[0] throws if the protocol has
+				// selected channel is not updated here. The selection is null if the protocol has
 				// no channels.
-				this.selectedChannelView = this.ChannelViews[0];
+				this.selectedChannelView = this.ChannelViews.FirstOrDefault();
 			}
 			else
 			{
@@ -514,7 +514,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 			// Number is gone leaves the selection unchanged.
 			if (preSelected == null)
 			{
-				this.SelectedChannelView = this.ChannelViews.Last();
+				if (this.ChannelViews.Count > 0)
+				{
+					this.SelectedChannelView = this.ChannelViews.Last();
+				}
 			}
 			else
 			{
@@ -722,8 +725,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 		/// </summary>
 		private void ResetBinningSelector()
 		{
-			// Requires at least one channel view, because First throws on an empty collection.
+			// Does nothing while there is no channel view.
 			// Binning is taken from the first channel and applied to all channels.
+			if (this.ChannelViews.Count == 0)
+			{
+				return;
+			}
 			CameraSetting cameraSetting = this.ChannelViews.First().SourceChannel.CameraSetting;
 			this.BinningTypes
 				 = CreateBinningSelector(cameraSetting);
