@@ -354,9 +354,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 this.uiWidth_pixel = value;
                 this.RaisePropertyChanged("UIWidth_pixel");
-                // Only the maximum position is raised here; the minimum position and width are not
-                // re-raised when the width changes.
+                // All marker positions and the band width are re-raised when the width changes.
+                this.RaisePropertyChanged("UIContrastMinPos");
                 this.RaisePropertyChanged("UIContrastMaxPos");
+                this.RaisePropertyChanged("UIContrastWidth");
             }
         }
 
