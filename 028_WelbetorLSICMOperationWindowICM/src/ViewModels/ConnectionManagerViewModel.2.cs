@@ -102,7 +102,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             // DoWork stores the exception that ended the attempt here. Null means the device check
             // passed and initialization did not throw.
-            var res = (Exception)e.Result;
+            var res = e.Cancelled ? null : (Exception)e.Result;
             if (res == null && !e.Cancelled)
             {
                 MainViewModel.Current.MeasurementContextViewModel.EcquipmentStatus.Status = EEcquipmentStatus.Connected;
@@ -130,18 +130,18 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
             }
 
-            if (res == null)
+            if (res == null && !e.Cancelled)
             {
-                // Connected is raised whenever no exception was stored, including after a
-                // cancelled run, where DoWork returns without a result.
+                // Connected is raised only when no exception was stored and the run was not
+                // cancelled.
                 this.Connected(this, e);
             }
 
             if (this.IsEnteringResumeConnection)
             {
-                // This balances the increment in CheckAndTransit, so the resume flag clears once
-                // the reconnection has finished.
-                Interlocked.Decrement(ref this.EnteringResumeConnectionCount);
+                // This clears every increment made in CheckAndTransit, so the resume flag clears
+                // once the reconnection has finished.
+                Interlocked.Exchange(ref this.EnteringResumeConnectionCount, 0);
             }
         }
 
@@ -257,7 +257,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         private void connectionWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             // Serial Connection
-            Thread.CurrentThread.Name = "ConnectionWorker";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "ConnectionWorker";
             try
             {
                 var useDummyDevices = AppModel.CurrentInstance.SettingProvider.User.DebugParameter.UseDummySerialDevices;
@@ -319,6 +320,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 if (this.ConnectionWorker.CancellationPending == true)
                 {
+                    e.Cancel = true;
                     return;
                 }
 
