@@ -326,6 +326,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 if (this.ConnectionWorker.CancellationPending)
                 { 
+                    e.Result = new OperationCanceledException();
                     return; 
                 }
                 int timeout_ms = 5000;
