@@ -597,9 +597,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             // Restores the focus height to the displayed center Z. Going through the ZValue setter
             // schedules a preview when the value changed.
-            if (zValue != posZ)
+            if (posZ.HasValue && zValue != posZ.Value)
             {
-                ZValue = (decimal)posZ;
+                ZValue = posZ.Value;
             }
         }
 
