@@ -139,8 +139,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels {
                     }
 
                     var avg = sum / (width * height);
-                    var unbiasVariance = sum - 1 == 0 ? 0 : 1d / (sum - 1);
-                    var contrast = (sumPow / sum - avg * avg) * sum * unbiasVariance;
+                    var unbiasVariance = width * height - 1 == 0 ? 0 : 1d / (width * height - 1);
+                    var contrast = (sumPow / (width * height) - avg * avg) * (width * height) * unbiasVariance;
 
                     // Negative scores count as 0, so they never replace the default pair.
                     if(contrast < 0) {

@@ -27,6 +27,20 @@ namespace ICM.Tests.ImageLib
             images.ForEach(image => image.Dispose());
         }
 
+        [Fact]
+        public void ZSearch_PicksThePairWhoseDifferenceVariesMost()
+        {
+            // z1 - z2 is {2, 2, 2, 3} (sample variance 0.25); z2 - z3 is {1, -1, 1, -1} (4/3).
+            var slices = new Dictionary<int, ushort[]>
+            {
+                { 1, new ushort[] { 102, 102, 102, 103 } },
+                { 2, new ushort[] { 100, 100, 100, 100 } },
+                { 3, new ushort[] { 99, 101, 99, 101 } },
+            };
+
+            Assert.Equal(new[] { 2, 3 }, DPCImageProjector.SearchZIndex(z => Image(slices[z]), 1, 3, 1));
+        }
+
         private static YImage Image(params ushort[] pixels)
         {
             var image = new YImage(ImageType.U16, 2, 2);
