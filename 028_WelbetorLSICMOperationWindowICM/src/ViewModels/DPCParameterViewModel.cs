@@ -795,7 +795,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // Only the first top source image is used. With none loaded, NormalizeEnergy is left
             // unchanged.
-            YImage image = this.topImage.ViewImageSourceList.FirstOrDefault();
+            YImage image = this.topImage.ViewImageSourceList?.FirstOrDefault();
             if (image != null)
             {
                 var imageData = image.ImageData;
