@@ -287,8 +287,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             OuterDiameter_mm = editingCopy.OuterDiameter_mm;
             ObservableCircleDiameter_mm = editingCopy.ObservableCircleDiameter_mm;
             BottomOffset_mm = editingCopy.BottomOffset_mm;
-            // Only the listed fields are copied back; RingType and LaserAFDetection edits are not,
-            // so they stay on the copy.
+            // Only the listed fields are copied back, RingType included. IsBottomDetect carries
+            // the LaserAFDetection edit, as both stand for the same LaserAFDetectType.
+            RingType = editingCopy.RingType;
             IsBottomDetect = editingCopy.IsBottomDetect;
 
             IsEditMode = false;
