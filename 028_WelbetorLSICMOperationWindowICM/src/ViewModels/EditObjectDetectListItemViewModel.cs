@@ -106,7 +106,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // Changing the channel writes straight into the working setting, and this requires
                 // Source to be set first. Initialize and AddSetting assign Source before
                 // SelectedChannel.
-                this.source.ReferenceChannel = this.selectedChannel.Number;
+                if (this.selectedChannel != null)
+                {
+                    this.source.ReferenceChannel = this.selectedChannel.Number;
+                }
             }
         }
         public ObservableCollection<Channel> SelectableChannelList
