@@ -513,10 +513,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     {
                         case SeriesSamplintType.Skip:
                             // A skip of N keeps one value and then passes over N values. Example:
-                            // skip 2 from 1 to 10 gives 1, 4, 7, 10. A SkipValue of -1 gives a
-                            // step of 0, and the loop never ends. A SkipValue below -1 gives a
-                            // negative step and an endless loop.
-                            int skipStep = this.SkipValue + 1;
+                            // skip 2 from 1 to 10 gives 1, 4, 7, 10. A SkipValue of -1 or below
+                            // is treated as a skip of 0, so the step is never below 1.
+                            int skipStep = Math.Max(1, this.SkipValue + 1);
                             // The bound is inclusive, so LastValue is taken only when it falls on
                             // a step.
                             for (int i = this.FirstValue; i <= this.LastValue; i += skipStep)
