@@ -348,11 +348,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                 // This runs on the Task.Run worker, so the question box is
                                 // marshalled to the UI thread. It is owned by the progress dialog
                                 // so that it appears above it.
-                                Application.Current.Dispatcher.Invoke((Action<string>)((mes) =>
+                                var mes = ls.Name + ": " + ex.Message + Environment.NewLine + "Do you want to continue the laser calibration of the next?";
+                                Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     res = MessageBox.Show(msgdlg, mes, title, MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.Yes);
-                                }),
-                                ls.Name + ": " + ex.Message + Environment.NewLine + "Do you want to continue the laser calibration of the next?");
+                                }, DispatcherPriority.Send, ct);
                                 // "Yes" moves on to the next Epi light source. "No" stops
                                 // calibrating the remaining ones. Either way the exception is kept
                                 // for the final summary.
@@ -1804,15 +1804,16 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 MethodName = System.Reflection.MethodBase.GetCurrentMethod().Name,
                 Information = parameter.ToString()
             });
-            // Both values only reapply chamber control, which changes only the temperature
-            // controller. The CO2 on/off state is read elsewhere.
+            // Both values reapply chamber control and then the CO2 controller setup.
             if (parameter == "ON")
             {
                 this.SetChanberControl();
+                this.SetCO2Controller();
             }
             else if (parameter == "OFF")
             {
                 this.SetChanberControl();
+                this.SetCO2Controller();
             }
         }
 
@@ -3428,9 +3429,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// <param name="e">The <see cref="EventArgs"/> instance containing the event data.</param>
         private void EnvironmentTimer_Tick(object sender, EventArgs e)
         {
-            // Renames the thread-pool thread on each tick. This is visible in debugger and log
-            // output only.
-            System.Threading.Thread.CurrentThread.Name = "EnvironmentTimer_Tick TID=" + System.Threading.Thread.CurrentThread.ManagedThreadId;
+            // Names the thread-pool thread the first time a tick runs on it. This is visible in
+            // debugger and log output only.
+            if (System.Threading.Thread.CurrentThread.Name == null)
+            {
+                System.Threading.Thread.CurrentThread.Name = "EnvironmentTimer_Tick TID=" + System.Threading.Thread.CurrentThread.ManagedThreadId;
+            }
             // Skips a tick while the previous one is still running, because the period can be
             // shorter than a device poll. The check and the increment are separate steps.
             if (IsRunningEnvironmentTimer_Tick)
