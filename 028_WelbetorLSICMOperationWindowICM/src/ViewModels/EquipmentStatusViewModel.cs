@@ -2078,7 +2078,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     addtionalAttachmentID = GetAddtionalAttachmentID(additionalId);
                 }
             }
-            catch { }
+            catch
+            {
+                // On ISI an unloaded attachment answers SYS_SITYPE with an error, so there a failed
+                // read means removal. Elsewhere it is a failed read and the attachment is kept.
+                if (MainViewModel.Current.EquipmentProvider.AttachmentsInformation.FilterMode != EMachineType.ISI)
+                {
+                    return;
+                }
+            }
             this.SetAttachment(incubatorType, addtionalAttachmentID);
         }
 
@@ -2792,7 +2800,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     return;
                 }
 
-                Thread.CurrentThread.Name = "EnvironmentTimer_Tick TID=" + Thread.CurrentThread.ManagedThreadId.ToString();
+                if (Thread.CurrentThread.Name == null)
+                {
+                    Thread.CurrentThread.Name = "EnvironmentTimer_Tick TID=" + Thread.CurrentThread.ManagedThreadId.ToString();
+                }
                 if (IsRunningEnvironmentTimer_Tick) // avoid double start
                 {
                     return;
