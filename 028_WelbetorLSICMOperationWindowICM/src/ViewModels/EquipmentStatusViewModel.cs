@@ -2608,7 +2608,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     if (this.IsCO2ToggleSwitchState)
                     {
-                        this.IsCO2ToggleSwitchState = false;
+                        // Only the shown state goes off; the controlled flag is kept for when the
+                        // mixer is back.
+                        this.CO2Stability = CO2Stability.Uncontrolled;
                         CurrentCO2Concentration_percent = null;
                     }
                     Provider.Current.WriteLog(new OperationLog() { Information = "CO2 : Gas mixer unit not connected." });

@@ -981,7 +981,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     this.CO2Stability = CO2Stability.Uncontrolled;
                 }
-                IsCO2Controlled = true;
+                IsCO2Controlled = value;
             }
         }
         public bool IsCO2ToggleSwitchStateEnable
@@ -2314,9 +2314,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         protected virtual void SetCO2ControllerWithTryCatch()
         {
             var ep = MainViewModel.Current.EquipmentProvider;
-            // The check goes through ExtDevice's gas mixer for both machine types, so nothing is
+            // The check goes through the gas mixer of the machine type in use, so nothing is
             // sent unless that mixer port is open.
-            if (!ep.OptionUnits.IsCO2ControlUnit || !ExtDevice.DeviceGasMixer.IsOpen)
+            if (!ep.OptionUnits.IsCO2ControlUnit || !(ep.MachineType.IsCQV() ? ExtDevice.DeviceGasMixer is { IsOpen: true } : Device?.GasMixer is { IsOpen: true }))
             {
                 return;
             }
