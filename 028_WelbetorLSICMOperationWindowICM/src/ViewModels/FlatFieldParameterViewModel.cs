@@ -125,7 +125,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             set
             {
                 scaleOfSlideRatio = value;
-                RaisePropertyChanged("SlideRatio");
+                RaisePropertyChanged(nameof(ScaleOfSlideRatio));
             }
         }
         public NumericSettingItemBase<int> DensityOfFluorescentBeads
