@@ -633,8 +633,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var cln = (ImagingMethodViewModel)this.MemberwiseClone();
             cln.InstanceSerialNo = ++totalInstanceNewCount;
             cln.output = (WorkingDataViewModel)this.output.Clone();
-            // The copy starts with no errors even if the original's inputs are LostReference.
-            cln.errors = new Dictionary<string, string>();
+            cln.usableWorkingImages = new ObservableCollection<WorkingDataViewModel>(this.usableWorkingImages);
+            cln.usableWorkingImages2 = new ObservableCollection<WorkingDataViewModel>(this.usableWorkingImages2);
+            cln.glovalWorkingImages = new ObservableCollection<WorkingDataViewModel>(this.glovalWorkingImages);
+            cln.glovalWorkingImages2 = new ObservableCollection<WorkingDataViewModel>(this.glovalWorkingImages2);
+            // The copy starts with the same input errors as the original.
+            cln.errors = new Dictionary<string, string>(this.errors);
             cln.Source = this.Source.Clone() as ImagingMethod;
 
             cln.Parameters = new ObservableCollection<object>();
