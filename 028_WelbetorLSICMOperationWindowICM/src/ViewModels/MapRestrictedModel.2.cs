@@ -240,8 +240,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels {
             var attachmentBottomHitPos = MainViewModel.Current.LensMovingRangeCalculator.GetAttachmentBasalBottomLensTopHitPosMOrg(lens.Source, attachment);
             var lensTopHitPos = this.LensMovingRangeCalculator.GetAFTopLimMOrg(lens.Source, attachment, container);//今のところ液浸/非液浸共にAFリミットを利用。
             bool guideWallDataIsNull = attachment.Attachment.HolderInfoList[0].GuideWallAll == null;
-            bool zIsNullOfGuideWallData = attachment.Attachment.HolderInfoList[0].GuideWallAll.Z == null;
-            if ( guideWallDataIsNull ) {
+            bool zIsNullOfGuideWallData = guideWallDataIsNull || attachment.Attachment.HolderInfoList[0].GuideWallAll.Z == null;
+            if ( !guideWallDataIsNull ) {
                 if(zIsNullOfGuideWallData == false) {
                     return lensTopHitPos.Milli > attachmentBottomHitPos.Milli + (decimal)attachment.Attachment.HolderInfoList[0].GuideWallAll.Z + this.LensMovingRangeCalculator.AttachmentBottomZLensClearance.Milli;
                 }
@@ -454,7 +454,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels {
                     // SingleOrDefault throws if two gaskets share the type and returns null if
                     // none matches.
                     var galset = chamber.CoverGlassChamberGasket.SingleOrDefault(g => g.GasketType == galsetType);
-                    if (galset.LensAccessWindowSize != null)
+                    if (galset != null && galset.LensAccessWindowSize != null)
                         holderInfo = galset;
                 }
 
