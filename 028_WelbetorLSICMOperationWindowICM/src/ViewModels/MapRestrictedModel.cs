@@ -559,7 +559,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 sameSettingRect = Rect.Empty;
                 return null;
             }
-            var l = mapRestricedInfoDic.Where(item => item.Value.HasRectangleInfo).ToList();
+            var l = mapRestricedInfoDic.Where(item => item.Value != null && item.Value.HasRectangleInfo).ToList();
             Rect? baseRect = null;
             Rect? rect = null;
             if (l.Count > 0)
@@ -624,8 +624,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else
             {
-                orgX = 0 - (double)sampleContainer.Width_mm / 5 * 4 + (double)sampleContainer.ObservableAreaRectX_mm;
-                orgY = 0 - (double)sampleContainer.Depth_mm / 5 * 4 + (double)sampleContainer.ObservableAreaRectY_mm;
+                orgX = 0 - (double)sampleContainer.Width_mm / 2 + (double)sampleContainer.ObservableAreaRectX_mm;
+                orgY = 0 - (double)sampleContainer.Depth_mm / 2 + (double)sampleContainer.ObservableAreaRectY_mm;
                 w = (double)sampleContainer.ObservableAreaRectWidth_mm;
                 h = (double)sampleContainer.ObservableAreaRectHeight_mm;
             }
