@@ -291,7 +291,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     CameraUIXsize_pixel = MapViewUISize_Pixel * CameraEffectiveXsize_um / TotalMagnification / (realSCLenghtX_um);
                     CameraUIYsize_pixel = MapViewUISize_Pixel * CameraEffectiveYsize_um / TotalMagnification / (realSCLenghtX_um);
                 }
-                else
+                else if (MeasurementContextViewModel.SelectedSampleContainer is S.IWellHandling)
                 {
                     double tmpGapSizeX_um =
                             (double)(MeasurementContextViewModel.SelectedSampleContainer as S.IWellHandling)
