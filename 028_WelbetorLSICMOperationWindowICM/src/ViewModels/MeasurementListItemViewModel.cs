@@ -881,6 +881,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 analysisList[0].IsSelected = true;
                 SelectedAnalysis = analysisList[0];
             }
+            else
+            {
+                SelectedAnalysis = null;
+            }
 
             RaisePropertyChanged("CanSelecteAnalysisData");
         }
