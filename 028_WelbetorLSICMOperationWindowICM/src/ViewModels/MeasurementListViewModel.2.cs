@@ -1617,8 +1617,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 if (selectedBtn == EDialogButton.Cancel)
                 {
-                    // Cancel here calls the custom exporter, not SumImageMaker.
-                    MeasurementCustomExporter.CancelExport();
+                    // Cancel here stops the sum image task.
+                    SumImageMaker.CancelExport();
                 }
             });
 
