@@ -1632,7 +1632,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
 
                 // Without timelapse conversion every measurement starts at 1.
-                info.StartTIndex = isEnalbedTimelapsConvert ? StartTimeIndexAddvalue : 1;
+                info.StartTIndex = isEnalbedTimelapsConvert && measurementCustomExportSettingViewModel.IsTimelapsConvert ? StartTimeIndexAddvalue : 1;
                 info.MeasurementFiles = measurementFiles;
 
                 measurementExportInfoList.Add(info);
