@@ -2598,7 +2598,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 ClosedCallbackDelegate = (sender, selectedBtn) =>
                 {
                     if (selectedBtn == EDialogButton.Close)
-                        MeasurementCustomExporter.CancelExport();
+                        SumImageMaker.CancelExport();
                 }
             };
 
