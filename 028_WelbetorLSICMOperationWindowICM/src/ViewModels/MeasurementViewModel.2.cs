@@ -150,7 +150,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 this.CurrentMagnificationRatio = this.GetLensMagnificationRatio();
                 MainViewModel.Current.ViewerViewModel.ResetModels();
                 RaisePropertyChanged("CurrentObjectiveLens");
-                RaisePropertyChanged("IsIdleOrPauseLensAndSampleContainerSelected");
+                RaisePropertyChanged("IsIdleLensAndSampleContainerSelected");
+                RaisePropertyChanged("IsEnabledOnIdleAndPauseAndPreview");
 
                 //UIモードを１回にして、再取込ボタンを状態と同じになるようにさせる
                 SourceMeasurementContextViewModel.RecordingMode.Status = ERecordingMode.Settings;
