@@ -249,7 +249,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 MainViewModel.Current.ViewerViewModel.ResetModels();
                 this.SelectObjectiveLens(oldObjectiveLens, this.currentObjectiveLens);
                 this.RaisePropertyChanged("CurrentObjectiveLens");
-                this.RaisePropertyChanged("IsIdleOrPauseLensAndSampleContainerSelected");
+                this.RaisePropertyChanged("IsIdleLensAndSampleContainerSelected");
 
                 // Every assignment, including the same lens, resets the recording mode to
                 // Initialized.
