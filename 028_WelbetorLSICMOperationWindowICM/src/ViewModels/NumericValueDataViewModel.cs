@@ -183,13 +183,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// <returns></returns>
         private bool setValueInt(decimal _value)
         {
-            // Adds one half and truncates, which rounds positive halves up (2.5 becomes 3) but
-            // rounds negatives toward zero (-2.5 becomes -2, -2.7 becomes -2).
-            var _valueInt = (int)(_value + (decimal).5);
+            // Rounds to the nearest integer, with halves away from zero (2.5 becomes 3, -2.5
+            // becomes -3).
+            var _valueInt = (int)Math.Round(_value, MidpointRounding.AwayFromZero);
             (val as ValueData<int>).Value = _valueInt;
-            // The constraint is checked against the unrounded decimal, so a value such as 2.4 can
-            // pass or fail even though 2 is what gets stored.
-            return Constraint(_value);
+            // The constraint is checked against the integer that gets stored.
+            return Constraint(_valueInt);
         }
 
         /// <summary>
