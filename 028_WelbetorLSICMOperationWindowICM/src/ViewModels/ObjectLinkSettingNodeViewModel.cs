@@ -84,6 +84,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     // With a null source the value is dropped and no change is raised.
                     source.Caption = value;
                     RaisePropertyChanged(nameof(Caption));
+                    RaisePropertyChanged(nameof(Description));
                 }
             }
         }
