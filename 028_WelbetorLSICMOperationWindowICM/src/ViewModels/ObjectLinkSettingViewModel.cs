@@ -261,8 +261,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             List<ObjectDetectSetting> objSettingList = provider?.AnalysisProtocol?.ObjectDetectSettingList;
 
             var queue = new Queue<ObjectLinkSettingNodeViewModel>();
-            // TreeRoot is null when the tree is empty, so this enqueues null and the first Dequeue
-            // yields it.
+            // TreeRoot is null when the tree is empty, and then there is nothing to update.
+            if (TreeRoot == null)
+            {
+                return;
+            }
             queue.Enqueue(TreeRoot);
             while (queue.Count > 0)
             {
