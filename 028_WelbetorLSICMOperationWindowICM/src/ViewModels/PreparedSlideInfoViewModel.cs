@@ -522,14 +522,20 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var posX = field.X;
             var posY = field.Y;
             // The first field is moved to (0, 0) for the test. Its coordinates and the
-            // field-centre offset are put back afterwards. If Exec throws, nothing is restored.
+            // field-centre offset are put back afterwards, even if Exec throws.
             field.X = 0;
             field.Y = 0;
             var backup = FieldStageWrap.FieldCenterOffset_mm;
-            MainViewModel.Current.ActionListMaker.MakeActionListOneField(MainViewModel.Current.MeasurementSetting.Protocol.OneArea).Exec();
-            FieldStageWrap.FieldCenterOffset_mm = backup;
-            field.X = posX;
-            field.Y = posY;
+            try
+            {
+                MainViewModel.Current.ActionListMaker.MakeActionListOneField(MainViewModel.Current.MeasurementSetting.Protocol.OneArea).Exec();
+            }
+            finally
+            {
+                FieldStageWrap.FieldCenterOffset_mm = backup;
+                field.X = posX;
+                field.Y = posY;
+            }
         }
         #endregion
 
@@ -561,8 +567,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public void CommitEditMode()
         {
             // Source must switch back to the original before the values are copied. Each setter
-            // then writes into the original and raises its change. X is set before width, so X is
-            // clamped against the old width and the original's margins.
+            // then writes into the original and raises its change. X is set after width and slide
+            // size, so X is clamped against the edited width and slide size.
             Source = previousSourceValue;
             ProductID = editingCopy.ProductID;
             Manufacturer = editingCopy.Manufacturer;
@@ -571,13 +577,13 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             CoverGlassMaterial = editingCopy.CoverGlassMaterial;
             MediumRefractiveIndex = editingCopy.MediumRefractiveIndex;
             ID_Number = editingCopy.ID_Number;
-            ObservableAreaRectX_mm = editingCopy.ObservableAreaRectX_mm;
             ObservableAreaRectY_mm = editingCopy.ObservableAreaRectY_mm;
             ObservableAreaRectWidth_mm = editingCopy.ObservableAreaRectWidth_mm;
             // Setting the height re-centres Y vertically, overriding the Y copied just above.
             ObservableAreaRectHeight_mm = editingCopy.ObservableAreaRectHeight_mm;
             SlideGlassWidth_mm = editingCopy.Width_mm;
             SlideGlassHeight_mm = editingCopy.Depth_mm;
+            ObservableAreaRectX_mm = editingCopy.ObservableAreaRectX_mm;
             CoverGlassZOffset_mm = editingCopy.CoverGlassZOffset_mm;
             IsEditMode = false;
         }
