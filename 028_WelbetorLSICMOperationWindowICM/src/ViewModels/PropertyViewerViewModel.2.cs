@@ -410,10 +410,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                             string line = sr.ReadLine();
                             StringBuilder sb = new StringBuilder(line);
                             //要素が終わるまで行を読み続ける
-                            while ((line != null && !line.Contains("</") && !line.Contains("/>")) || line.Last() != '>')
+                            while (line != null && ((!line.Contains("</") && !line.Contains("/>")) || line.Last() != '>'))
                             {
                                 line = sr.ReadLine();
                                 sb.Append(line);
+                            }
+                            if (line == null)
+                            {
+                                break;
                             }
                             // Each joined record must be a single well-formed element; otherwise
                             // XElement.Parse throws.
