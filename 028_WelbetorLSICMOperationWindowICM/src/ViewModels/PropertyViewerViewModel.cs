@@ -404,6 +404,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // Any change rebuilds the whole view list, so sender and e are not inspected.
             UpdateReportImages(this.sourceReportImages);
+            this.CanReportData = this.ReportImages!=null && this.ReportImages.Count > 0;
             this.RaisePropertyChanged(() => this.ReportFolder);
             this.RaisePropertyChanged(() => this.IsExistsReportFolder);
         }
@@ -569,11 +570,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         var textB = new StringBuilder(text);
                         // && binds tighter than ||. Lines are joined until one holds a closing tag
                         // and ends with '>'. Lines are joined without separators, and a record
-                        // left open at end of file makes Last() throw on null.
-                        while(text != null && !text.Contains("</") && !text.Contains("/>") || text.Last()!='>')
+                        // left open at end of file is skipped.
+                        while(text != null && (!text.Contains("</") && !text.Contains("/>") || text.Last()!='>'))
                         {
                             text = sr.ReadLine();
                             textB.Append(text);
+                        }
+                        if (text == null)
+                        {
+                            break;
                         }
                         // Each joined record is parsed on its own, and malformed XML throws
                         // XmlException.

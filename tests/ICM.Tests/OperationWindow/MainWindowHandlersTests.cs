@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Welbetor.LS.ICM.ActionList.ActionComponents;
 using Welbetor.LS.ICM.ActionList.ActionListMaker;
@@ -81,6 +82,33 @@ namespace ICM.Tests.OperationWindow
             {
                 connection.DisconnectOtherDevices();
                 connection.PortClose();
+            }
+        }
+
+        [Fact]
+        public void PickingAMeasurement_ListsItsLog_AlsoWhenTheLogEndsWithABlankLine()
+        {
+            // The measurement list hands the picked measurement to the property viewer, which lists
+            // the records of its Log folder's measurement logs; this log's last record is followed
+            // by a blank line.
+            string experiment = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
+            string log = Path.Combine(experiment, "M1", "Log");
+            Directory.CreateDirectory(log);
+            try
+            {
+                File.WriteAllText(Path.Combine(log, "MeasurementLog1.txt"),
+                    "<OperationLog TimeStamp=\"2026-12-14T10:00:00\" Kind=\"Warning\"><Information>measured</Information></OperationLog>\r\n\r\n");
+                var measurement = new Measurement { GetExperimentFolderPath = () => experiment };
+                measurement.RecordingItems.FolderName = "M1";
+                var viewer = new PropertyViewerViewModel();
+
+                viewer.SetMeasurement(measurement);
+
+                Assert.Equal(new[] { "measured" }, viewer.MessageListViewModel.MessageList.Select(row => row.Message));
+            }
+            finally
+            {
+                Directory.Delete(experiment, true);
             }
         }
     }
