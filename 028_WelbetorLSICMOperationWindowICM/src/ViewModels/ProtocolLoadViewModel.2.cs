@@ -163,7 +163,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // Load is only allowed under some interlock states, so the button state is
             // re-evaluated on every status change.
-            loadProtocolFileCommand.RaiseCanExecuteChanged();
+            if (loadProtocolFileCommand != null)
+            {
+                loadProtocolFileCommand.RaiseCanExecuteChanged();
+            }
         }
 
         /// <summary>
