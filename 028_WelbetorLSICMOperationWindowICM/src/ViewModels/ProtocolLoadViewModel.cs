@@ -204,7 +204,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public void UpdateLoadedAttachment()
         {
-            Action action = () => { RaisePropertyChanged("LoadedSample"); };
+            Action action = () => { RaisePropertyChanged("LoadedSample"); RaisePropertyChanged("LoadedAttachment"); };
             // On a background thread the notification is sent to the UI dispatcher and waits for
             // it. Otherwise it runs inline, which includes the case where there is no WPF
             // Application.
