@@ -219,6 +219,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 if (ViewModels.MainViewModel.Current.EquipmentProvider.MachineType == EMachineType.CV1000)
                 {
+                    SetOptionVisibilityCV1000(mainViewModel.MeasurementContextViewModel.AttachmentProvider.Attachment);
                     ChangeSamleContainerViewInfoCV1000();
                 }
             }
@@ -372,6 +373,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         IsEnabledToSelectSampleContainaer = chamber.AttachmentType == EAttachmentType.CoverGlassOrSlideGlassChamber || chamber.AttachmentType == EAttachmentType.PreparedSlide;
                         IsEnabledToSelectGasket = false;
                         IsMeasuredPreparedSlide = true;
+                        IsMeasuredCoverGlassChamber = false;
                         SetChamberTitle(chamber.AttachmentType);
                         break;
                     case EAttachmentType.CoverGlassChamber:
@@ -520,10 +522,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     } },
                     { typeof(CoverGlassChamber), () =>
                     {
+                        Application.Current.Dispatcher.Invoke(new Action(UpdateCoverGlassChamberViewModels));
                         this.CoverGlassChamberInfoViewModel = CoverGlassChamberInfoViewModels.SingleOrDefault(vm => vm.Source == protocolSampleContainer as CoverGlassChamber);
                     } },
                     { typeof(PreparedSlide), () =>
                     {
+                        Application.Current.Dispatcher.Invoke(new Action(UpdateSlidesInfoViewModels));
                         this.SlidesInfoViewModel = SlidesInfoViewModels.SingleOrDefault(vm =>vm.Source == protocolSampleContainer as PreparedSlide);
                     } },
                     { typeof(Microplate), () =>
