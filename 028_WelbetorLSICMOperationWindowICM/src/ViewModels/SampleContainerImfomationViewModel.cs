@@ -176,6 +176,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else if (MainViewModel.Current.EquipmentProvider.MachineType == EMachineType.CV1000)
             {
+                this.SetOptionVisibilityCV1000(this.mainViewModel.MeasurementContextViewModel.AttachmentProvider.Attachment);
                 this.ChangeSamleContainerViewInfoCV1000();
 
             }
@@ -439,7 +440,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                             // vm.Source is the protocol object, so the reference lookups in
                             // find_dic can match it. SingleOrDefault throws if two view models
                             // share the found source.
-                            this.dishInfoViewModels.SingleOrDefault(vm => vm.Source == found).Source = protocol;
+                            var foundVm = this.dishInfoViewModels.SingleOrDefault(vm => vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             int index = DishesInfomation.Dishes.IndexOf(found);
                             DishesInfomation.Dishes.Remove(found);
                             DishesInfomation.Dishes.Insert(index, protocol);
