@@ -272,7 +272,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public unsafe static void CreateContrastImage(int width, int height, ScreenImageParameter parameter, double min, double max, ref WriteableBitmap bitmap)
         {
             WriteableBitmap outImage = bitmap;
-            if (width >= 0)
+            if (width > 0)
             {
                 if (bitmap == null)
                 {
@@ -318,7 +318,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     for (int j = 0; j < width; j++)
                     {
-                        int temp = (int)(((double)j * cw + min + cMin) / ch);
+                        int temp = (int)(((double)j * cw + usedMin + cMin) / ch);
                         // There are 3 bytes per pixel because the bitmap is Rgb24 and the LUT was
                         // built for RGB.
                         byte* tempPtr = outputImagePointer + j * 3 + i * outputImageStride;
