@@ -77,6 +77,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             get { return this.Source.RowCount; }
             set
             {
+                if (IsEditMode && value <= 0)
+                {
+                    this.RaisePropertyChanged("RowCount");
+                    return;
+                }
                 this.Source.RowCount = value;
                 this.RaisePropertyChanged("RowCount");
                 this.RaisePropertyChanged("WellCount");
@@ -100,6 +105,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             get { return this.Source.ColumnCount; }
             set
             {
+                if (IsEditMode && value <= 0)
+                {
+                    this.RaisePropertyChanged("ColumnCount");
+                    return;
+                }
                 this.Source.ColumnCount = value;
                 this.RaisePropertyChanged("ColumnCount");
                 this.RaisePropertyChanged("WellCount");
