@@ -981,8 +981,8 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
         /// </summary>
         private void StageMoveBackAfterAFRetry(Field field)
         {
-            int backX_Pulse = FieldStageWrap.GetStageX_pulse(field) - this.XYBackDistance_pulse;
-            int backY_Pulse = FieldStageWrap.GetStageY_pulse(field) - this.XYBackDistance_pulse;
+            int backX_Pulse = FieldStageWrap.GetStageX_pulse(field) - Math.Abs(this.XYBackDistance_pulse);
+            int backY_Pulse = FieldStageWrap.GetStageY_pulse(field) - Math.Abs(this.XYBackDistance_pulse);
             this.StageMoveBase(backX_Pulse, backY_Pulse);
 
             backX_Pulse = FieldStageWrap.GetStageX_pulse(field);
