@@ -140,7 +140,7 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             else
             {
                 // This is reached only when no connected model string matches the requested
-                // information exactly.
+                // information field by field, as DcamWrapper.Open matches it.
                 throw new ArgumentOutOfRangeException("can't find" + param.Grabber.Name + param.Grabber.Dcam.information + "device");
             }
         }
@@ -177,10 +177,9 @@ namespace Welbetor.LS.ICM.ImageLib.CaptureDevice.FrameGrabber.Dcam
             // found.
             for (int indexDevice = 0; indexDevice < m_nDevice; indexDevice++)
             {
-                // The comparison is exact and culture-sensitive, so the requested information must
-                // match the comma-joined model string returned for that index.
-                int compareResult = param.Grabber.Dcam.information.CompareTo(DcamWrapper.GetModelInfo(indexDevice, ","));
-                if (compareResult == 0)
+                // The requested information is matched field by field against the comma-joined
+                // model string returned for that index, as DcamWrapper.Open matches it.
+                if (DcamWrapper.IsMatchInfo(param.Grabber.Dcam.information, DcamWrapper.GetModelInfo(indexDevice, ",")))
                 {
                     return false;
                 }
