@@ -210,6 +210,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             LoadMeasurementProtocol(setCalibrationMeasurementProtocol_path);
             //計測スタート
             CommandResult result = null;
+            this.TempUserText = experiment.UserFolderName;
 
             var com=recCommand;
             if (com.CanExecute(parameter))
