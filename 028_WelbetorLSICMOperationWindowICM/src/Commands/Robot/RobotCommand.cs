@@ -205,6 +205,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                 var message = LocalizeResources.MSG_ROBOT_Error + ex.Message;
                 MessageBox.Show(message);
                 Provider.Current.WriteLog(new HandledException { Information = message, InnerException = ex });
+                SetDoorLock(!MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPaused());
             }
             finally
             {
