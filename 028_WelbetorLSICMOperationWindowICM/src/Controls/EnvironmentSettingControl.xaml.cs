@@ -58,7 +58,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         private void vm_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Property names without an entry in the table are ignored.
-            if (this.PropertyChangedNameDic.ContainsKey(e.PropertyName))
+            if (e.PropertyName != null && this.PropertyChangedNameDic.ContainsKey(e.PropertyName))
             {
                 this.PropertyChangedNameDic[e.PropertyName]();
             }
