@@ -330,7 +330,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void vm_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (this.PropertyChangedNameDic.ContainsKey(e.PropertyName))
+            if (e.PropertyName != null && this.PropertyChangedNameDic.ContainsKey(e.PropertyName))
             {
                 this.PropertyChangedNameDic[e.PropertyName]();
             }
