@@ -319,7 +319,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
         /// </summary>
         private void vm_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (this.PropertyChangedNameDic.ContainsKey(e.PropertyName))
+            if (e.PropertyName != null && this.PropertyChangedNameDic.ContainsKey(e.PropertyName))
             {
                 this.PropertyChangedNameDic[e.PropertyName]();
             }
