@@ -125,7 +125,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             foreach (var item in RegionItems)
             {
                 // Detaches the old items so they no longer call UpdateRegion.
-                item.UpdateRegionView = null;
+                item.UpdateRegionView = () => { };
             }
             // Empties the old list in place, so anything still holding it sees no items.
             RegionItems.Clear();
