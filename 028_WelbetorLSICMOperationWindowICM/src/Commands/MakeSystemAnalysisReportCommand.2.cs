@@ -170,6 +170,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 string outputFolder = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CVSysRep");
                 // File gathering, msinfo32 and zipping run off the UI thread; the msinfo32 step
                 // blocks this task until that process exits.
+                try
+                {
                 await Task.Run((Action)(() =>
                 {
                     System.IO.Directory.CreateDirectory(outputFolder);
@@ -366,6 +368,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 }
                 )
                 );
+                }
+                catch (Exception ex)
+                {
+                    FrameWorkService.Provider.Current.WriteLog(new HandledException() { Information = "Exception to make system analysis report", InnerException = ex });
+                    return;
+                }
                 // Runs only after the awaited task has written both packages.
                 Welbetor.LS.ICM.Util.ExplorerLauncher.Launch(outputFolder);
             }
