@@ -42,6 +42,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             });
 
             MeasurementProtocol protocol = GetTargetMeasurementProtocol();
+            if (protocol == null)
+            {
+                return;
+            }
 
             // パスを決定
             string path = null;
