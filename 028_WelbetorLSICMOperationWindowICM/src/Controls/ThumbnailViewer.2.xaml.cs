@@ -357,8 +357,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             var uiContent = (ContentPresenter)itemControl.ItemContainerGenerator.ContainerFromIndex(thumbVM.Index - 1);
             var scrollViewer = (ScrollViewer)uiContent.ContentTemplate.FindName("scrollViewer", uiContent);
 
-            var maxX = this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel;
-            var maxY = this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel;
+            var maxX = this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveHorizontalPixels_pixel / this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Binning;
+            var maxY = this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Camera.EffectiveVerticalPixels_pixel / this.ThumbnailViewerViewModel.MeasurementSetting.ChannelList.First().CameraSetting.Binning;
             var scale = 0.0;
             if (vm.Outline.IsEmpty())
             {
