@@ -19,9 +19,20 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Bindings are added on every DataContext change and never removed, so each new
-            // TimelapseConditionViewModel adds another pair of Ctrl+Plus and Ctrl+Minus bindings.
-            // Any other DataContext adds nothing.
+            // The old view model's Ctrl+Plus and Ctrl+Minus bindings are removed, and a new
+            // TimelapseConditionViewModel adds its own pair. Any other DataContext adds nothing.
+            TimelapseConditionViewModel oldViewModel = e.OldValue as TimelapseConditionViewModel;
+            if (oldViewModel != null)
+            {
+                for (int i = InputBindings.Count - 1; i >= 0; i--)
+                {
+                    ICommand command = InputBindings[i].Command;
+                    if (ReferenceEquals(command, oldViewModel.Add) || ReferenceEquals(command, oldViewModel.Remove))
+                    {
+                        InputBindings.RemoveAt(i);
+                    }
+                }
+            }
             if (e.NewValue != null && e.NewValue is TimelapseConditionViewModel)
             {
                 TimelapseConditionViewModel timelapseConditionViewModel = e.NewValue as TimelapseConditionViewModel;
