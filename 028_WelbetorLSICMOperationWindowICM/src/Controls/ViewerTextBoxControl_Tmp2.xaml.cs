@@ -174,15 +174,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 var font = fontDlg.Font;
                 TBBox.FontFamily = new System.Windows.Media.FontFamily(font.FontFamily.GetName(0));
                 TBBox.FontSize = font.Size;
-                // Regular resets both weight and style first. Bold and Italic are then applied on
-                // their own, so "Bold, Italic" sets both.
+                // Regular resets both weight and style first. Bold and Italic then each set or
+                // clear their own part, so "Bold, Italic" sets both and "Bold" clears italic.
                 if (font.Style.ToString().Contains("Regular"))
                 {
                     TBBox.FontWeight = FontWeights.Normal;
                     TBBox.FontStyle = FontStyles.Normal;
                 }
-                if (font.Style.ToString().Contains("Bold")) TBBox.FontWeight = FontWeights.Bold;
-                if (font.Style.ToString().Contains("Italic")) TBBox.FontStyle = FontStyles.Italic;
+                TBBox.FontWeight = font.Style.ToString().Contains("Bold") ? FontWeights.Bold : FontWeights.Normal;
+                TBBox.FontStyle = font.Style.ToString().Contains("Italic") ? FontStyles.Italic : FontStyles.Normal;
             }
         }
 
