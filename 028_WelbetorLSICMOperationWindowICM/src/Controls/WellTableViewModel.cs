@@ -566,7 +566,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             }
 
             var staData = FeatureDB.SelectTimeSTAData(1, col, row, timePoint);
-            FeatureDBAcessBase(staData);
+            if (SelectedStaColumn != null) FeatureDBAcessBase(staData);
 
             UpdateHeatMapColor();
 
