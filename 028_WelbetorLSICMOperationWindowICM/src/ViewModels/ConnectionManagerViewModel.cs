@@ -254,7 +254,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         void connectionWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            Thread.CurrentThread.Name = "ConnectionWorker";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "ConnectionWorker";
             var isDummy = AppModel.CurrentInstance.SettingProvider.User.DebugParameter.UseDummySerialDevices;
             var COM = AppModel.CurrentInstance.SettingProvider.System.SerialCommunication.SerialPort;
             var baudrate = AppModel.CurrentInstance.SettingProvider.System.SerialCommunication.BaudRate;
