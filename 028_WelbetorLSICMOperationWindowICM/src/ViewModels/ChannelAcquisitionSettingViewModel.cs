@@ -398,11 +398,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             // This writes the backing field directly, so the setter's side effects do not run
             // here. The selection that counts is made below from preSelected, which was captured
             // before the rebuild.
-            if (subItem == null) this.selectedChannelView = this.ChannelViews[0];
+            if (subItem == null) this.selectedChannelView = this.ChannelViews.FirstOrDefault();
 
             // Gain and binning selectors are rebuilt only after all views exist, because
-            // ResetBinningSelector reads the first view's camera setting. The code from here on
-            // indexes ChannelViews[0] and First(), so at least one channel is assumed.
+            // ResetBinningSelector reads the first view's camera setting. With no channel view,
+            // nothing is selected and the binning selector is left as it is.
             foreach (var item in this.ChannelViews)
                 item.ResetGainSelecter();
             this.ResetBinningSelector();
@@ -447,7 +447,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             if (preSelected == null)
             {
                 // With no earlier selection, the last channel becomes selected.
-                this.SelectedChannelView = this.ChannelViews.Last();
+                if (this.ChannelViews.Count > 0) this.SelectedChannelView = this.ChannelViews.Last();
             }
             else
             {
@@ -854,6 +854,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         private void ResetBinningSelector()
         {
+            if (this.ChannelViews.Count == 0) return;
             this.BinningTypes = CreateBinningSelector(this.ChannelViews.First().SourceChannel.CameraSetting);
 
             // This query is deferred and is evaluated again by Count and by Single below.
