@@ -710,7 +710,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                     });
                                     exceptions.Add(new Tuple<string, Exception>(ls.Name, ex));
                                     var res = System.Windows.MessageBoxResult.No;
-                                    Application.Current.Dispatcher.Invoke(new Action<string>((mes) =>
+                                    var mes = ls.Name + ": " + ex.Message + Environment.NewLine + Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MSG_EquipmentStatusL_CalibrationContinueMSG;
+                                    Application.Current.Dispatcher.Invoke(() =>
                                     {
                                         res = MessageBox.Show(msgdlg,
                                             mes,
@@ -718,7 +719,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                             MessageBoxButton.YesNo,
                                             MessageBoxImage.Error,
                                             MessageBoxResult.Yes);
-                                    }), ls.Name + ": " + ex.Message + Environment.NewLine + Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MSG_EquipmentStatusL_CalibrationContinueMSG);
+                                    }, DispatcherPriority.Send, ct);
                                     if (res == MessageBoxResult.Yes)
                                     {
                                         continue;
