@@ -123,7 +123,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             set
             {
                 scaleOfSlideRatio = value;
-                RaisePropertyChanged("SlideRatio");
+                RaisePropertyChanged("ScaleOfSlideRatio");
             }
         }
 
