@@ -353,11 +353,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels {
 
             // Unlike InitializeAnalysisList, this selects the first analysis whenever any exist,
             // whether or not IsAnalysisEnabled is set. A removed analysis that was selected is
-            // replaced by the first one. If the list becomes empty, SelectedAnalysis keeps its old
-            // value.
+            // replaced by the first one. If the list becomes empty, SelectedAnalysis is cleared.
             if ( analysisList.Count > 0 ) {
                 analysisList[ 0 ].IsSelected = true;
                 SelectedAnalysis = analysisList[ 0 ];
+            } else {
+                SelectedAnalysis = null;
             }
             RaisePropertyChanged( "CanSelecteAnalysisData" );
         }
