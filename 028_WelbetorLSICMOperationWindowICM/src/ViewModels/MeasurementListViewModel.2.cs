@@ -1431,10 +1431,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     exportInfo.Destination = Path.Combine(exportingRoot, mesFiles.Measurement.RecordingItems.FolderName + "Export_" + tileFolderRoot);
                 }
 
-                // The flag tested here is whether a conversion is possible, not whether the user
-                // chose it. So the stacked start indexes are used whenever the measurements allow
-                // a timelapse conversion.
-                if (isEnalbedTimelapsConvert)
+                // The stacked start indexes are used only when a timelapse conversion is possible
+                // and the user chose it.
+                if (isEnalbedTimelapsConvert && measurementCustomExportSettingViewModel.IsTimelapsConvert)
                 {
                     exportInfo.StartTIndex = beginTimeIndex;
                 }
@@ -1451,8 +1450,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 // StartTIndex is 1 + 10 = 11.
                 int oneCellTimeCount = mesFiles.ImagingResult.ImageDataInfo.DimensionsInfo.T.Max - mesFiles.ImagingResult.ImageDataInfo.DimensionsInfo.T.Min + 1;
                 // The running start index is advanced for every measurement, but it is only used
-                // when a timelapse conversion is possible. Otherwise every export starts at index
-                // 1.
+                // for a chosen timelapse conversion. Otherwise every export starts at index 1.
                 beginTimeIndex += oneCellTimeCount;
             }
 
