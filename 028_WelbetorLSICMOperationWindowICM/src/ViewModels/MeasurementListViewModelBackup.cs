@@ -2345,8 +2345,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             string TimelapsConvertStampText = "TimelapseConvert_" + nowstamptext;
             string exportStampText = "Export_" + nowstamptext;
 
-            // StartTIndex counts on across folders only when timelapse conversion is possible,
-            // even if the user did not choose it. For example, T ranges of 1..10 and 1..5 give
+            // StartTIndex counts on across folders only when timelapse conversion is possible
+            // and the user chose it. For example, T ranges of 1..10 and 1..5 give
             // start indexes 1 and 11, and a third folder would start at 16. Otherwise every folder
             // starts at 1.
             int lastIndex = 1;
@@ -2381,7 +2381,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 }
 
                 // Without timelapse conversion, every folder restarts its time index at 1.
-                if (isEnalbedTimelapsConvert)
+                if (isEnalbedTimelapsConvert && measurementCustomExportSettingViewModel.IsTimelapsConvert)
                 {
                     minfo.StartTIndex = lastIndex;
                 }
