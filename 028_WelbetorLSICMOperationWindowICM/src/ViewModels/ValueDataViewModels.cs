@@ -117,12 +117,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
         private bool setValueInt(decimal _value)
         {
-            // Adding 0.5 before the cast rounds positive halves up, e.g. 2.5 becomes 3 and 2.4
-            // becomes 2.
-            const decimal delta = 0.5m;
-            var v = (int)(_value + delta);
+            // Rounds to the nearest integer, with halves away from zero, e.g. 2.5 becomes 3 and
+            // -2.5 becomes -3.
+            var v = (int)Math.Round(_value, MidpointRounding.AwayFromZero);
             ((ValueData<int>)val).Value = v;
-            return Constraint(_value);
+            return Constraint(v);
         }
         private bool setValueDouble(decimal _value)
         {
