@@ -54,6 +54,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     // trimmed.
                     Source.Caption = value;
                     RaisePropertyChanged("Caption");
+                    RaisePropertyChanged("Description");
                 }
             }
         }
