@@ -119,6 +119,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             Action a = () =>
                 {
                     RaisePropertyChanged("LoadedSample");
+                    RaisePropertyChanged("LoadedAttachment");
                 };
 
             // Property changes from a background thread are marshalled to the UI dispatcher
