@@ -349,6 +349,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         this.IsEnabledToSelectSampleContainaer = (chamber.AttachmentType == EAttachmentType.CoverGlassChamber || chamber.AttachmentType == EAttachmentType.ChamberGlass_8_Wells);
                         this.IsEnabledToSelectGasket = false;
                         this.IsMeasuredPreparedSlide = true;
+                        this.IsMeasuredCoverGlassChamber = false;
                         this.SetChamberTitle(chamber.AttachmentType);
                         break;
                     case EAttachmentType.ChamberGlass:
@@ -461,7 +462,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            this.dish60mmInfoViewModels.SingleOrDefault(vm => vm.Source == found).Source = protocol;
+                            var foundVm = this.dish60mmInfoViewModels.SingleOrDefault(vm => vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             int index = DishesInfomation.Dish60mms.IndexOf(found);
                             DishesInfomation.Dish60mms.Remove(found);
                             DishesInfomation.Dish60mms.Insert(index, protocol);
@@ -478,7 +483,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            this.coverGlassChamberInfoViewModels.SingleOrDefault(vm => vm.Source == found).Source = protocol;
+                            var foundVm = this.coverGlassChamberInfoViewModels.SingleOrDefault(vm => vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             int index = DishesInfomation.CoverGlassChambers.IndexOf(found);
                             DishesInfomation.CoverGlassChambers.Remove(found);
                             DishesInfomation.CoverGlassChambers.Insert(index, protocol);
@@ -495,7 +504,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            this.slidesInfoViewModels.SingleOrDefault(vm => vm.Source == found).Source = protocol;
+                            var foundVm = this.slidesInfoViewModels.SingleOrDefault(vm => vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             int index = DishesInfomation.PreparedSlides.IndexOf(found);
                             DishesInfomation.PreparedSlides.Remove(found);
                             DishesInfomation.PreparedSlides.Insert(index, protocol);
@@ -512,7 +525,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            this.wellPlateInfoViewModels.SingleOrDefault(vm => vm.Source == found).Source = protocol;
+                            var foundVm = this.wellPlateInfoViewModels.SingleOrDefault(vm => vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             int index = DishesInfomation.WellPlates.IndexOf(found);
                             DishesInfomation.WellPlates.Remove(found);
                             DishesInfomation.WellPlates.Insert(index, protocol);
@@ -544,6 +561,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 },
                 { typeof(CoverGlassChamber), () =>
                     {
+                        Application.Current.Dispatcher.Invoke(new Action(this.UpdateCoverGlassChamberViewModels));
                         this.CoverGlassChamberInfoViewModel = this.CoverGlassChamberInfoViewModels.SingleOrDefault(vm => vm.Source == protocolSampleContainer as CoverGlassChamber);
                         return this.CoverGlassChamberInfoViewModel != null;
                     }
@@ -551,6 +569,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 },
                 { typeof(PreparedSlide), () =>
                     {
+                        Application.Current.Dispatcher.Invoke(new Action(this.UpdateSlidesInfoViewModels));
                         this.SlidesInfoViewModel = this.SlidesInfoViewModels.SingleOrDefault(vm => vm.Source == protocolSampleContainer as PreparedSlide);
                         return this.SlidesInfoViewModel != null;
                     }
