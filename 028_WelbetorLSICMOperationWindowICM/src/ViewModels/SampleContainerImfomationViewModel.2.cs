@@ -434,7 +434,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                             // The view model is repointed to the protocol object, so the selection
                             // below can find it by reference. Replacing at the same index keeps
                             // the list order.
-                            dishInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = dishInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.Dishes.IndexOf(found);
                             DishesInfomation.Dishes.Remove(found);
                             DishesInfomation.Dishes.Insert(index, protocol);
@@ -450,7 +454,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            dish60mmInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = dish60mmInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.Dish60mms.IndexOf(found);
                             DishesInfomation.Dish60mms.Remove(found);
                             DishesInfomation.Dish60mms.Insert(index, protocol);
@@ -466,7 +474,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            this.coverGlassChamberInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = this.coverGlassChamberInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.CoverGlassChambers.IndexOf(found);
                             DishesInfomation.CoverGlassChambers.Remove(found);
                             DishesInfomation.CoverGlassChambers.Insert(index, protocol);
@@ -482,7 +494,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            slidesInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = slidesInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.PreparedSlides.IndexOf(found);
                             DishesInfomation.PreparedSlides.Remove(found);
                             DishesInfomation.PreparedSlides.Insert(index, protocol);
@@ -498,7 +514,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            wellPlateInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = wellPlateInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.WellPlates.IndexOf(found);
                             DishesInfomation.WellPlates.Remove(found);
                             DishesInfomation.WellPlates.Insert(index, protocol);
