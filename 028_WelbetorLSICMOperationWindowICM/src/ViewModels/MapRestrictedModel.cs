@@ -746,7 +746,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     var gasketType = AppModel.CurrentInstance.MeasurementContextViewModel.CoverGlassChamberGasketType;
                     var gasket = chamber.CoverGlassChamberGasket.SingleOrDefault(g => (g.GasketType == gasketType));
-                    size = gasket.LensAccessWindowSize != null ? gasket.LensAccessWindowSize : size;
+                    size = gasket != null && gasket.LensAccessWindowSize != null ? gasket.LensAccessWindowSize : size;
                 }
                 var sizeX = ((size.X / 2.0M));
                 var sizeY = ((size.Y / 2.0M));
