@@ -981,8 +981,8 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
         /// </summary>
         private void StageMoveBackAfterAFRetry(Field field)
         {
-            int backX_Pulse = FieldStageWrap.GetStageX_pulse(field) - this.XYBackDistance_pulse;
-            int backY_Pulse = FieldStageWrap.GetStageY_pulse(field) - this.XYBackDistance_pulse;
+            int backX_Pulse = FieldStageWrap.GetStageX_pulse(field) - Math.Abs(this.XYBackDistance_pulse);
+            int backY_Pulse = FieldStageWrap.GetStageY_pulse(field) - Math.Abs(this.XYBackDistance_pulse);
             this.StageMoveBase(backX_Pulse, backY_Pulse);
 
             backX_Pulse = FieldStageWrap.GetStageX_pulse(field);
@@ -1102,7 +1102,7 @@ namespace Welbetor.LS.ICM.ActionList.ActionComponents
                 return new AFPeaks() { Pattern = EPattern.Error };
             }
 
-            string logString = "AFResult," + afPeaks.MainResult.P.ToString() + ",raw," + afPeaks.ResultSurface.ToString() + "," + afPeaks.Pattern.ToString() + "," + afPeaks.PeakDetectionMode.ToString();
+            string logString = "AFResult," + getPulseAfr(afPeaks).ToString() + ",raw," + afPeaks.ResultSurface.ToString() + "," + afPeaks.Pattern.ToString() + "," + afPeaks.PeakDetectionMode.ToString();
 
             Provider.Current.WriteLog(new ComLog
             {

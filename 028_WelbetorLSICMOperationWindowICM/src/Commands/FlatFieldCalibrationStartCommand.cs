@@ -210,6 +210,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             LoadMeasurementProtocol(setCalibrationMeasurementProtocol_path);
             //計測スタート
             CommandResult result = null;
+            this.TempUserText = experiment.UserFolderName;
 
             var com=recCommand;
             if (com.CanExecute(parameter))
@@ -1001,8 +1002,20 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                     if (!CancelBtnPushed)
                     {
                         // The result is written on the UI thread, and is skipped once cancel is
-                        // set.
-                        Application.Current.Dispatcher.Invoke(action);
+                        // set. An error in the write still reaches this worker.
+                        var op = Application.Current.Dispatcher.InvokeAsync(action);
+                        while (op.Wait(TimeSpan.FromMilliseconds(100)) != System.Windows.Threading.DispatcherOperationStatus.Completed
+                            && op.Status != System.Windows.Threading.DispatcherOperationStatus.Aborted)
+                        {
+                            if (CancelBtnPushed && op.Abort())
+                            {
+                                break;
+                            }
+                        }
+                        if (op.Status == System.Windows.Threading.DispatcherOperationStatus.Completed)
+                        {
+                            op.Task.GetAwaiter().GetResult();
+                        }
                     }
 
                     return output;

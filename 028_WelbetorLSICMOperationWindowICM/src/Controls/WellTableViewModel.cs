@@ -260,7 +260,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
                 // first column is selected, which triggers a reload.
                 if (!StaColumnsList.Contains(SelectedStaColumn))
                 {
-                    SelectedStaColumn = StaColumnsList.First();
+                    SelectedStaColumn = StaColumnsList.FirstOrDefault();
                 }
             }
             else
@@ -566,7 +566,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls
             }
 
             var staData = FeatureDB.SelectTimeSTAData(1, col, row, timePoint);
-            FeatureDBAcessBase(staData);
+            if (SelectedStaColumn != null) FeatureDBAcessBase(staData);
 
             UpdateHeatMapColor();
 

@@ -710,7 +710,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                     });
                                     exceptions.Add(new Tuple<string, Exception>(ls.Name, ex));
                                     var res = System.Windows.MessageBoxResult.No;
-                                    Application.Current.Dispatcher.Invoke(new Action<string>((mes) =>
+                                    var mes = ls.Name + ": " + ex.Message + Environment.NewLine + Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MSG_EquipmentStatusL_CalibrationContinueMSG;
+                                    Application.Current.Dispatcher.Invoke(() =>
                                     {
                                         res = MessageBox.Show(msgdlg,
                                             mes,
@@ -718,7 +719,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                                             MessageBoxButton.YesNo,
                                             MessageBoxImage.Error,
                                             MessageBoxResult.Yes);
-                                    }), ls.Name + ": " + ex.Message + Environment.NewLine + Welbetor.LS.ICM.LocalizeResource.Properties.Resources.MSG_EquipmentStatusL_CalibrationContinueMSG);
+                                    }, DispatcherPriority.Send, ct);
                                     if (res == MessageBoxResult.Yes)
                                     {
                                         continue;
@@ -2078,7 +2079,15 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     addtionalAttachmentID = GetAddtionalAttachmentID(additionalId);
                 }
             }
-            catch { }
+            catch
+            {
+                // On ISI an unloaded attachment answers SYS_SITYPE with an error, so there a failed
+                // read means removal. Elsewhere it is a failed read and the attachment is kept.
+                if (MainViewModel.Current.EquipmentProvider.AttachmentsInformation.FilterMode != EMachineType.ISI)
+                {
+                    return;
+                }
+            }
             this.SetAttachment(incubatorType, addtionalAttachmentID);
         }
 
@@ -2600,7 +2609,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     if (this.IsCO2ToggleSwitchState)
                     {
-                        this.IsCO2ToggleSwitchState = false;
+                        // Only the shown state goes off; the controlled flag is kept for when the
+                        // mixer is back.
+                        this.CO2Stability = CO2Stability.Uncontrolled;
                         CurrentCO2Concentration_percent = null;
                     }
                     Provider.Current.WriteLog(new OperationLog() { Information = "CO2 : Gas mixer unit not connected." });
@@ -2792,7 +2803,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     return;
                 }
 
-                Thread.CurrentThread.Name = "EnvironmentTimer_Tick TID=" + Thread.CurrentThread.ManagedThreadId.ToString();
+                if (Thread.CurrentThread.Name == null)
+                {
+                    Thread.CurrentThread.Name = "EnvironmentTimer_Tick TID=" + Thread.CurrentThread.ManagedThreadId.ToString();
+                }
                 if (IsRunningEnvironmentTimer_Tick) // avoid double start
                 {
                     return;

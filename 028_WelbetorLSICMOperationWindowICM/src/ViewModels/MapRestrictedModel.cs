@@ -559,7 +559,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 sameSettingRect = Rect.Empty;
                 return null;
             }
-            var l = mapRestricedInfoDic.Where(item => item.Value.HasRectangleInfo).ToList();
+            var l = mapRestricedInfoDic.Where(item => item.Value != null && item.Value.HasRectangleInfo).ToList();
             Rect? baseRect = null;
             Rect? rect = null;
             if (l.Count > 0)
@@ -624,8 +624,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             else
             {
-                orgX = 0 - (double)sampleContainer.Width_mm / 5 * 4 + (double)sampleContainer.ObservableAreaRectX_mm;
-                orgY = 0 - (double)sampleContainer.Depth_mm / 5 * 4 + (double)sampleContainer.ObservableAreaRectY_mm;
+                orgX = 0 - (double)sampleContainer.Width_mm / 2 + (double)sampleContainer.ObservableAreaRectX_mm;
+                orgY = 0 - (double)sampleContainer.Depth_mm / 2 + (double)sampleContainer.ObservableAreaRectY_mm;
                 w = (double)sampleContainer.ObservableAreaRectWidth_mm;
                 h = (double)sampleContainer.ObservableAreaRectHeight_mm;
             }
@@ -746,7 +746,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 {
                     var gasketType = AppModel.CurrentInstance.MeasurementContextViewModel.CoverGlassChamberGasketType;
                     var gasket = chamber.CoverGlassChamberGasket.SingleOrDefault(g => (g.GasketType == gasketType));
-                    size = gasket.LensAccessWindowSize != null ? gasket.LensAccessWindowSize : size;
+                    size = gasket != null && gasket.LensAccessWindowSize != null ? gasket.LensAccessWindowSize : size;
                 }
                 var sizeX = ((size.X / 2.0M));
                 var sizeY = ((size.Y / 2.0M));

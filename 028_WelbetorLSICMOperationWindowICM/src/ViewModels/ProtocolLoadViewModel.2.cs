@@ -119,6 +119,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             Action a = () =>
                 {
                     RaisePropertyChanged("LoadedSample");
+                    RaisePropertyChanged("LoadedAttachment");
                 };
 
             // Property changes from a background thread are marshalled to the UI dispatcher
@@ -163,7 +164,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         {
             // Load is only allowed under some interlock states, so the button state is
             // re-evaluated on every status change.
-            loadProtocolFileCommand.RaiseCanExecuteChanged();
+            if (loadProtocolFileCommand != null)
+            {
+                loadProtocolFileCommand.RaiseCanExecuteChanged();
+            }
         }
 
         /// <summary>

@@ -219,6 +219,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             {
                 if (ViewModels.MainViewModel.Current.EquipmentProvider.MachineType == EMachineType.CV1000)
                 {
+                    SetOptionVisibilityCV1000(mainViewModel.MeasurementContextViewModel.AttachmentProvider.Attachment);
                     ChangeSamleContainerViewInfoCV1000();
                 }
             }
@@ -372,6 +373,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         IsEnabledToSelectSampleContainaer = chamber.AttachmentType == EAttachmentType.CoverGlassOrSlideGlassChamber || chamber.AttachmentType == EAttachmentType.PreparedSlide;
                         IsEnabledToSelectGasket = false;
                         IsMeasuredPreparedSlide = true;
+                        IsMeasuredCoverGlassChamber = false;
                         SetChamberTitle(chamber.AttachmentType);
                         break;
                     case EAttachmentType.CoverGlassChamber:
@@ -432,7 +434,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                             // The view model is repointed to the protocol object, so the selection
                             // below can find it by reference. Replacing at the same index keeps
                             // the list order.
-                            dishInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = dishInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.Dishes.IndexOf(found);
                             DishesInfomation.Dishes.Remove(found);
                             DishesInfomation.Dishes.Insert(index, protocol);
@@ -448,7 +454,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            dish60mmInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = dish60mmInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.Dish60mms.IndexOf(found);
                             DishesInfomation.Dish60mms.Remove(found);
                             DishesInfomation.Dish60mms.Insert(index, protocol);
@@ -464,7 +474,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            this.coverGlassChamberInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = this.coverGlassChamberInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.CoverGlassChambers.IndexOf(found);
                             DishesInfomation.CoverGlassChambers.Remove(found);
                             DishesInfomation.CoverGlassChambers.Insert(index, protocol);
@@ -480,7 +494,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            slidesInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = slidesInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.PreparedSlides.IndexOf(found);
                             DishesInfomation.PreparedSlides.Remove(found);
                             DishesInfomation.PreparedSlides.Insert(index, protocol);
@@ -496,7 +514,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                         }
                         else
                         {
-                            wellPlateInfoViewModels.SingleOrDefault(vm =>vm.Source == found).Source = protocol;
+                            var foundVm = wellPlateInfoViewModels.SingleOrDefault(vm =>vm.Source == found);
+                            if (foundVm != null)
+                            {
+                                foundVm.Source = protocol;
+                            }
                             var index = DishesInfomation.WellPlates.IndexOf(found);
                             DishesInfomation.WellPlates.Remove(found);
                             DishesInfomation.WellPlates.Insert(index, protocol);
@@ -520,10 +542,12 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                     } },
                     { typeof(CoverGlassChamber), () =>
                     {
+                        Application.Current.Dispatcher.Invoke(new Action(UpdateCoverGlassChamberViewModels));
                         this.CoverGlassChamberInfoViewModel = CoverGlassChamberInfoViewModels.SingleOrDefault(vm => vm.Source == protocolSampleContainer as CoverGlassChamber);
                     } },
                     { typeof(PreparedSlide), () =>
                     {
+                        Application.Current.Dispatcher.Invoke(new Action(UpdateSlidesInfoViewModels));
                         this.SlidesInfoViewModel = SlidesInfoViewModels.SingleOrDefault(vm =>vm.Source == protocolSampleContainer as PreparedSlide);
                     } },
                     { typeof(Microplate), () =>

@@ -61,6 +61,20 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
+        public void SaveThenLoad_KeepsATableMadeWithTheConstructor_WhoseEstimatorListWasNeverRead()
+        {
+            var param = Sample(0);
+            param.TemperatureTableList.Add(new EnvironmentTable { TemperatureControllerBoard = TemperatureControlBoard.GenDefault(), IsStageIncubationEnabled = true, Description = "stage" });
+            string path = Path.Combine(NewDir(), "EnvironmentControlParameter.xml");
+
+            EnvironmentControlParameterIO.Save(param, path);
+
+            var loaded = EnvironmentControlParameterIO.Load(path);
+            Assert.Equal(new[] { 1, 0 }, loaded.TemperatureTableList.Select(t => t.SampleTemperatureEstimatorList.Count));
+            Assert.Equal("stage", loaded.TemperatureTableList[1].Description);
+        }
+
+        [Fact]
         public void Save_RefusesAParameterTheSchemaRejects_AndWritesNothing()
         {
             var param = Sample(0);
@@ -86,6 +100,25 @@ namespace ICM.Tests.Model
             Assert.Equal("a2.xml", found.Where(r => new EnvironmentControlParameterAbstractComparer2().Equals(target, r.Parameter)).Single().ResultFileInfo.Name);
             Assert.DoesNotContain(found, r => new EnvironmentControlParameterAbstractComparer1().Equals(new EnvironmentControlParameter { CoverType = ECoverType.CQ1, AttachmentType = 2 }, r.Parameter));
             Assert.Empty(EnvironmentControlParameterIO.SearchAll(Path.Combine(dir, "none")));
+        }
+
+        [Fact]
+        public void GetController_TwoReleasedTablesOfTheHighestType_FallsBackToTheDefaultWithAWarning()
+        {
+            string dir = NewDir();
+            foreach (string name in new[] { "a.xml", "b.xml" })
+            {
+                var param = Sample(2);
+                param.EnvironmentControlTableType = 2;
+                EnvironmentControlParameterIO.Save(param, Path.Combine(dir, name));
+            }
+            var provider = new EnvironmentControllerProvidor { WorkingDirectory = new DirectoryInfo(dir) };
+
+            var result = provider.GetController(new EnvironmentControllerGetterArgments { CoverType = ECoverType.BlueWhite, AttachmentType = 2, EnvironmentControlTableType = 3 });
+
+            Assert.True(result.HasWarning);
+            Assert.Equal("Warning: Internal default parameter has been selected.", result.Message);
+            Assert.Equal(-1, result.Controller.Parameter.AttachmentType);
         }
 
         [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using Ionic.Zip;
 using Welbetor.LS.ICM.Models.ModelData.Data;
 using Xunit;
 
@@ -63,6 +65,55 @@ namespace ICM.Tests.ModelData
         public void Load_OfAMissingFileThrows()
         {
             Assert.Throws<FileNotFoundException>(() => YRegions.Load(Path.Combine(this.folder, "none.rgn")));
+        }
+
+        [Fact]
+        public void Load_OfAFileWithABrokenLinkTreeThrowsToTheCaller()
+        {
+            string saved = Path.Combine(this.folder, "saved.rgn");
+            Sample().Save(saved);
+            byte[] payload;
+            using (var zip = ZipFile.Read(saved))
+            using (var stream = new MemoryStream())
+            {
+                zip.Entries.First().Extract(stream);
+                payload = stream.ToArray();
+            }
+
+            // The link tree XML ends the payload; without its last '>' it is not well formed.
+            payload[payload.Length - 1] = (byte)' ';
+            string path = Path.Combine(this.folder, "broken.rgn");
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry("Regions", payload);
+                zip.Save(path);
+            }
+
+            Assert.Throws<XmlException>(() => YRegions.Load(path));
+        }
+
+        [Fact]
+        public void SaveThenLoad_KeepsAnEmptyOutlineSlot_AndSavesItAgain()
+        {
+            string path = Path.Combine(this.folder, "slices.rgn");
+            var regions = new YRegions();
+            regions.Add(new YRegion
+            {
+                Label = 1,
+                ObjectDataID = 1,
+                Depth = 2,
+                ObjectOutline = new List<Outline> { new Outline { LocationBaseX = 3, LocationBaseY = 4, Width = 5, Height = 6 }, null },
+            });
+            regions.Save(path);
+
+            YRegion loaded = Assert.Single(YRegions.Load(path, false, false));
+            Assert.Equal(2, loaded.ObjectOutline.Count);
+            Assert.Equal(5, loaded.ObjectOutline[0].Width);
+            Assert.Null(loaded.ObjectOutline[1]);
+
+            // A region read with an empty slot is written back as it is.
+            YRegions.Load(path, false, false).Save(path);
+            Assert.Null(Assert.Single(YRegions.Load(path, false, false)).ObjectOutline[1]);
         }
     }
 }
