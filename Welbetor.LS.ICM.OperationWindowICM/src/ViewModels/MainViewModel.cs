@@ -34,7 +34,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
     /// The main window's view model: the one instance (Current) that holds the window's view
     /// models and commands. The view models that need no model are made with it; those bound to
     /// the protocol, the measurement context and the equipment are made when the start-up
-    /// (017's LoaderICM) hands over the AppModel. The device manager and the action and analysis
+    /// (LoaderICM) hands over the AppModel. The device manager and the action and analysis
     /// list makers are handed over the same way and passed on to the commands.
     /// </summary>
     public class MainViewModel : ViewModelBase
