@@ -1248,7 +1248,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             this.ImageAcquisition.EndAcquireFieldImage -= this.LiveRecordingWorker.BlockingWorkForFastTimelapse;
 
             // Analysis type acquires in Analysis mode; every other type uses Live mode.
-            this.ImageAcquisition.AcquisitionMode = mes.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Live ? Model.Models.R104.EAcquisitionMode.Live : Model.Models.R104.EAcquisitionMode.Live;
+            this.ImageAcquisition.AcquisitionMode = Model.Models.R104.EAcquisitionMode.Live;
             this.ImageAcquisition.CanNextAcquisitionExecuteFunc = this.LiveRecordingWorker.CanNextTimeLapExecute;
             this.ImageAcquisition.ExecuteNextAcquisition = this.LiveRecordingWorker.RunNextTimeLap;
             this.ImageAcquisition.IsEnoughToAcquireed = this.LiveRecordingWorker.IsEnoughToAcquireed;
