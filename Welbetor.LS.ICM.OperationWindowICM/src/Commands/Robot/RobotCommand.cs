@@ -197,7 +197,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands.Robot
                     SetExperimentFolderPath(previousOutputFolder.ExperimentFolder, false);
                     SetTargetSearchFolderPath(previousOutputFolder.TargetSearchFolder, false);
                 }
-                var lockDoor = MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPaused()? false : true;
+                var lockDoor = !MeasurementContextViewModel.MeasurementStatus.Status.IsIdleOrPaused();
                 SetDoorLock(lockDoor);
             }
             catch (Exception ex)
