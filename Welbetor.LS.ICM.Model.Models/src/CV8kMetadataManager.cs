@@ -177,7 +177,7 @@ namespace Welbetor.LS.ICM.Model.Models
         }
 
         /// <summary>
-        /// 画像の種類のチャネル番号のずれ(この出力先の対象でなければ -1)。測定設定(007 MeasurementSettingCreator)と同じく、
+        /// 画像の種類のチャネル番号のずれ(この出力先の対象でなければ -1)。測定設定(CV8kMetadataCreator の MeasurementSettingCreator)と同じく、
         /// Z が 1 枚ならずれ無し、それ以外はスライス、MIP、SUM の順に、この出力先で保存する種類の並びの位置にチャネル数を掛ける。
         /// </summary>
         private int GetChannelOffset(ImageDescription description)

@@ -3,7 +3,7 @@ using GalaSoft.MvvmLight.Command;
 namespace Welbetor.LS.ICM.Model.Commands
 {
     /// <summary>
-    /// The model's command type, as 011's Views.OperationView.Commands.DelegateCommand: MVVM
+    /// The model's command type, as Views.OperationView.Commands.DelegateCommand: MVVM
     /// Light's RelayCommand&lt;T&gt; under the name the view models use.
     /// </summary>
     public class DelegateCommand<T> : RelayCommand<T>
