@@ -25,7 +25,7 @@ namespace Correction
         public int MaxIntensity { get; set; } = ushort.MaxValue;
 
         /// <summary>Value of the shading images that stands for 1</summary>
-        public int ShadingDivValue { get; set; } = 10000;
+        public int ShadingDivValue { get; set; } = ShadingAnalyzer_Spline.ShadingDivValue;
 
         /// <summary>Side of the square that opens the bead mask (removes specks smaller than it)</summary>
         public int MorphologyPixel { get; set; }
