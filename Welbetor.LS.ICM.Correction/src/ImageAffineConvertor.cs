@@ -27,17 +27,15 @@ namespace Welbetor.LS.ICM.Correction
         public unsafe void Convert(ushort* source, int width, int height, List<double[,]> matrices, int index, ushort* destination, PixelInterpolationEnum interpolation)
         {
             double[,] m = matrices[index];
-            ushort* src = source;
-            ushort* dst = destination;
             Parallel.For(0, height, y =>
             {
                 for (int x = 0; x < width; x++)
                 {
                     double sx = m[0, 0] * x + m[0, 1] * y + m[0, 2];
                     double sy = m[1, 0] * x + m[1, 1] * y + m[1, 2];
-                    dst[y * width + x] = interpolation == PixelInterpolationEnum.Q0
-                        ? Nearest(src, width, height, sx, sy)
-                        : Bilinear(src, width, height, sx, sy);
+                    destination[y * width + x] = interpolation == PixelInterpolationEnum.Q0
+                        ? Nearest(source, width, height, sx, sy)
+                        : Bilinear(source, width, height, sx, sy);
                 }
             });
         }
