@@ -34,7 +34,7 @@ namespace Welbetor.LS.ICM.Devices.DeviceCV1k
 
         public void SetPos(IZMotor.Z_Pos pos)
         {
-            SetPos((IZMotor_Pos)(int)pos);
+            SetPos((IZMotor_Pos)pos);
         }
 
         public void SetSpeed(int speed)
