@@ -82,15 +82,15 @@ namespace OpenCvSharp
         /// </summary>
         public static double Threshold(IplImage src, IplImage dst, double threshold, double maxValue, ThresholdType type)
         {
-            var cvType = (Cv4.ThresholdTypes)(int)type;
+            var cvType = (Cv4.ThresholdTypes)type;
             if (src.Mat.Type() == dst.Mat.Type())
             {
                 return Cv4.Cv2.Threshold(src.Mat, dst.Mat, threshold, maxValue, cvType);
             }
-            using (var tmp = new Cv4.Mat())
+            using (var thresholded = new Cv4.Mat())
             {
-                double ret = Cv4.Cv2.Threshold(src.Mat, tmp, threshold, maxValue, cvType);
-                tmp.ConvertTo(dst.Mat, dst.Mat.Type());
+                double ret = Cv4.Cv2.Threshold(src.Mat, thresholded, threshold, maxValue, cvType);
+                thresholded.ConvertTo(dst.Mat, dst.Mat.Type());
                 return ret;
             }
         }
