@@ -185,7 +185,7 @@ namespace ICM.Tests.ActionList
                 }
                 if (!data.ChannelImageStacks.ContainsKey(ch))
                 {
-                    int dark = (int)fp.CurrentChannel.CameraSetting.Camera.DarkCharge_ADU;
+                    int dark = fp.CurrentChannel.CameraSetting.Camera.DarkCharge_ADU;
                     data.ChannelImageStacks[ch] = new ImageStackProjection { DarkOffsetValue = dark };
                     data.ChannelOriginalImageStacks[ch] = new ImageStackProjection { DarkOffsetValue = dark };
                 }

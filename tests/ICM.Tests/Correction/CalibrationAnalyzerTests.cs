@@ -69,7 +69,7 @@ namespace ICM.Tests.Correction
             Assert.Equal(ShadingAnalyzer_Spline.ShadingDivValue, shading.data.Max());
             foreach (var (x, y) in new[] { (48, 32), (10, 10), (85, 55), (48, 5) })
             {
-                Assert.InRange(shading.data[y * width + x] / 10000.0, illumination(x, y) - 0.05, illumination(x, y) + 0.05);
+                Assert.InRange(shading.data[y * width + x] / (double)ShadingAnalyzer_Spline.ShadingDivValue, illumination(x, y) - 0.05, illumination(x, y) + 0.05);
             }
             Assert.Contains("min/max", new ShadingRepoter().GetShadingEvaluationStatisticsReport_Spline(output));
 

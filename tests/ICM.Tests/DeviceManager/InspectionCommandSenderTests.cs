@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Welbetor.LS.ICM.Devices.DeviceManager;
 using Welbetor.LS.ICM.Devices.DevicesCommunication;
+using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Xunit;
 
 namespace ICM.Tests.DeviceManager
@@ -16,7 +17,7 @@ namespace ICM.Tests.DeviceManager
     public class InspectionCommandSenderTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "ICMTests_" + Guid.NewGuid().ToString("N"));
-        private readonly RemoteDeviceSerial remote = new RemoteDeviceSerial(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, 115200);
+        private readonly RemoteDeviceSerial remote = new RemoteDeviceSerial(TestSiteEmulatedSerialPort.ICM_MiscDeviceName, GasMixerParameter.BaudRateICM);
 
         public InspectionCommandSenderTests()
         {

@@ -83,11 +83,11 @@ namespace ICM.Tests.ExternalController
             ConnectScheduler<IEventServiceV1>(scheduler);
             var task = "<ContinuationTask />";
 
-            var ret = new EventReceiverService2().ErrorEvent(7, new SiLAReturnValue { returnCode = 1000 }, ref task);
+            var ret = new EventReceiverService2().ErrorEvent(7, new SiLAReturnValue { returnCode = (int)ReturnCodes.Other }, ref task);
 
             Assert.Equal(7, scheduler.LastRequestID);
             Assert.Equal("<SelectedTask>RETRY</SelectedTask>", task);
-            Assert.Equal(1, ret.returnCode);
+            Assert.Equal((int)ReturnCodes.Ok, ret.returnCode);
         }
 
         [Fact]
@@ -145,7 +145,7 @@ namespace ICM.Tests.ExternalController
             {
                 LastRequestID = requestID;
                 continuationTask = "<SelectedTask>RETRY</SelectedTask>";
-                return new SiLAReturnValue { returnCode = 1 };
+                return new SiLAReturnValue { returnCode = (int)ReturnCodes.Ok };
             }
         }
 
@@ -159,13 +159,13 @@ namespace ICM.Tests.ExternalController
             {
                 StatusDeviceID = deviceID;
                 StatusMessage = returnValue.message;
-                return new SiLAReturnValue { returnCode = 1 };
+                return new SiLAReturnValue { returnCode = (int)ReturnCodes.Ok };
             }
             public SiLAReturnValue ResponseEvent(int requestID, SiLAReturnValue returnValue, string responseData) => null;
             public SiLAReturnValue ErrorEvent(int requestID, SiLAReturnValue returnValue, ref string continuationTask)
             {
                 continuationTask += requestID;
-                return new SiLAReturnValue { returnCode = 1 };
+                return new SiLAReturnValue { returnCode = (int)ReturnCodes.Ok };
             }
         }
     }
