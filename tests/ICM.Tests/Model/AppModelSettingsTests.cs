@@ -103,7 +103,7 @@ namespace ICM.Tests.Model
         /// <summary>
         /// The sample Z search on the default protocol's channels (SampleZSearchCommand.SetupTheMeasurementSetting, which Mono
         /// cannot load: it reads the ZRangeViewModel): with no search parameter in the protocol it takes the machine's default
-        /// for the channel's method (:337-343) and copies its gain by value (Analog) or by index (Digital), else throws (:349-360).
+        /// for the channel's method and copies its gain by value (Analog) or by index (Digital), else throws.
         /// </summary>
         [Fact]
         public void TheSampleZSearch_HasADefaultParameterForEachDefaultChannel_WithAGainItsCameraTakes()

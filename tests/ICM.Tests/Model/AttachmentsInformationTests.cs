@@ -45,7 +45,7 @@ namespace ICM.Tests.Model
             Assert.Equal(110m, standard.HolderInfoList[0].LensAccessWindowSize.X);
             Assert.Equal(8.88m, standard.HolderInfoList[0].GuideWallAll.Right);
 
-            // Without a gasket table a container registers on the holding surface (AttachmentProvider.cs:193-205).
+            // Without a gasket table a container registers on the holding surface (AttachmentProvider.GetSampleHoldingSurfaceDifferenceFromJig_mm).
             var provider = new AttachmentProvider();
             provider.SetAttachment(standard, null);
             Assert.Equal(provider.BottomFromJigObsOrg_mm + Dish.GeneralDishesBottomOffset_mm + 1.0m, provider.GetSampleHoldingSurfaceDifferenceFromJig_mm(null));
