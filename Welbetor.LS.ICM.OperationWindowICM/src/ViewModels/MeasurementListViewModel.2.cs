@@ -342,7 +342,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         public Func<MainPanel> GetMainPanel { get; set; }
         public Action<MainViewModel> SetDataContextViewerViewModel { get; set; }
 
-            // Left here from ShowMeasurementResultViewerBase (now in MeasurementListViewModel.cs); README says why.
             // 解析用フォルダ内にプロトコルが存在しない4.0.0以前のデータに対する対応
 #pragma warning disable 612
             if (protocol.StructVersion == "0")
@@ -352,7 +351,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
 #pragma warning restore 612
 
-            // Left here from ShowMeasurementResultViewerBase (now in MeasurementListViewModel.cs); README says why.
             string XMLFolder
                 = Path.Combine(measurementFolderPath, "Map", "MapDirectory.xml");
 
