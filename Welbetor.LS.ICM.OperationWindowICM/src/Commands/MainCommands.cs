@@ -1247,7 +1247,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
             this.ImageAcquisition.BeginAcqireFieldImage -= this.LiveRecordingWorker.RestartMeasurement;
             this.ImageAcquisition.EndAcquireFieldImage -= this.LiveRecordingWorker.BlockingWorkForFastTimelapse;
 
-            // Analysis type acquires in Analysis mode; every other type uses Live mode.
             this.ImageAcquisition.AcquisitionMode = Model.Models.R104.EAcquisitionMode.Live;
             this.ImageAcquisition.CanNextAcquisitionExecuteFunc = this.LiveRecordingWorker.CanNextTimeLapExecute;
             this.ImageAcquisition.ExecuteNextAcquisition = this.LiveRecordingWorker.RunNextTimeLap;
