@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using Welbetor.LS.ICM.Models.ModelData.Schema;
 using Welbetor.LS.ICM.Util;
 
@@ -8,6 +9,9 @@ namespace Welbetor.LS.ICM.CalibrationProtocolUpdater
 {
     public class CalibrationProtocolUpdater
     {
+        // The first protocol that failed to save; Exec reports it once the others are saved.
+        private ExceptionDispatchInfo saveError;
+
         /// <summary>
         /// Returns (success, message, exception); the exception is null on success and for expected
         /// InnerException failures, so only unexpected errors carry one.
@@ -21,6 +25,7 @@ namespace Welbetor.LS.ICM.CalibrationProtocolUpdater
             var ret = true;
             var msg = "Completed";
             Exception exc = null;
+            this.saveError = null;
 
             try
             {
@@ -46,6 +51,7 @@ namespace Welbetor.LS.ICM.CalibrationProtocolUpdater
                 UpdateProtocol(target, util);
 
                 SaveProtocols(outputFolder, target);
+                this.saveError?.Throw();
             }
             catch (InnerException e)
             {
@@ -166,8 +172,7 @@ namespace Welbetor.LS.ICM.CalibrationProtocolUpdater
             {
                 dir.Create();
             }
-            // A protocol that fails to save is skipped without stopping the others or changing the
-            // returned result.
+            // A protocol that fails to save does not stop the others; Exec then returns its error.
             foreach (var pair in target.UpdateProtocolDic)
             {
                 try {
@@ -176,8 +181,9 @@ namespace Welbetor.LS.ICM.CalibrationProtocolUpdater
                     pair.Value.StructVersion = "4.0";
                     ICMSchemaUtil.Save(path, pair.Value.GetElement(), typeof(MeasurementProtocol).Name);
                 }
-                catch
+                catch (Exception e)
                 {
+                    this.saveError = this.saveError ?? ExceptionDispatchInfo.Capture(e);
                 }
             }
             foreach (var tar in target.SubFolderList)

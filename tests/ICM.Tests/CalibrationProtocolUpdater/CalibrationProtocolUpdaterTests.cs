@@ -111,6 +111,23 @@ namespace ICM.Tests.CalibrationProtocolUpdater
             Assert.Empty(Directory.GetFiles(this.OutputFolder));
         }
 
+        [Fact]
+        public void Exec_AProtocolThatCannotBeSaved_FailsTheRunAndTheOthersAreStillSaved()
+        {
+            EquipmentConfiguration.GenDefault().Save(this.ConfigPath);
+            NewProtocol(NewChannel(1, 2, 488, "BP525/50")).Save(Path.Combine(this.BaseFolder, "A.xml"));
+            NewProtocol(NewChannel(1, 2, 488, "BP525/50")).Save(Path.Combine(this.BaseFolder, "B.xml"));
+            // A folder stands where A.xml is to be written.
+            Directory.CreateDirectory(Path.Combine(this.OutputFolder, "A.xml"));
+
+            var result = new Updater().Exec(this.BaseFolder, this.OutputFolder, this.ConfigPath);
+
+            Assert.False(result.Item1);
+            Assert.NotNull(result.Item3);
+            Assert.Equal(result.Item3.Message, result.Item2);
+            Assert.Equal("4.0", MeasurementProtocol.Load(Path.Combine(this.OutputFolder, "B.xml")).StructVersion);
+        }
+
         private static MeasurementProtocol NewProtocol(params Channel[] channels)
         {
             var list = new ChannelList();
