@@ -1646,9 +1646,8 @@ namespace Welbetor.LS.ICM.Analysis.DBManager
     /// <summary>Object data also exists without Link information. It is necessary to remove them.</summary>
     public ResultObj RemoveNoLinkObject(int wellID, int field, int timepoint)
     {
-      // Result stays at its default until a delete runs. When every group has nothing to remove,
-      // the returned Result is never set here.
-      ResultObj returnResult = new ResultObj();
+      // Result stays true when every group has nothing to remove.
+      ResultObj returnResult = new ResultObj() { Result = true };
 
       List<LinkInfo> LinkInfoList = this.GetLinkInfo();
       List<TableInfo> objTables = this.GetTableInfo(EOriginalTableType.ObjectData);

@@ -91,6 +91,8 @@ namespace ICM.Tests.Analysis
                 Assert.True(db.InsertData("CellLinkData", null, new Dictionary<string, Array>() { { "ID", new long[] { 1, 2 } }, { "NucleusID", new long[] { 5, -1 } } }).Result);
 
                 Assert.True(db.RemoveNoLinkObjectOfFeatureDB(wellID, 1, 1).Result);
+                // Nothing is left to remove: that is no failure.
+                Assert.True(db.RemoveNoLinkObjectOfFeatureDB(wellID, 1, 1).Result);
 
                 var cell = db.SelectObjectInWell("Cell", 1, 1, 1, 1, null, true).Single();
                 Assert.Equal(1L, cell.ID);
