@@ -308,13 +308,13 @@ namespace Welbetor.LS.ICM.CoreEngine.ThreadWorker
         /// </summary>
         public void StopMeasurementImmediately()
         {
-            // The status is left unchanged; the completion handler decides what follows the
-            // cancellation.
+            // After the cancel, StopMeasurement ends the run as a plain stop does: at once with
+            // StopCompleted while no job runs, else through the completion handler's Completed.
             this.timer.Stop();
             this.timer.IsEnabled = false;//動作中断
 
             CancelBackgroundWorker();
-          
+            StopMeasurement();
         }
 
         public void CancelBackgroundWorker()

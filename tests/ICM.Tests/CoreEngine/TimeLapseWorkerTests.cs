@@ -117,5 +117,31 @@ namespace ICM.Tests.CoreEngine
 
             Assert.Equal(new[] { "J1.1", "J1.2", "J1 after", "blocking", "completed" }, this.log);
         }
+
+        /// <summary>
+        /// An immediate stop cancels the running job after its step and ends the run; while no
+        /// job runs (here paused) it ends the run at once with StopCompleted.
+        /// </summary>
+        [Fact]
+        public void StopImmediately_EndsTheRun_DuringAJobOrWhilePaused()
+        {
+            Run(worker =>
+            {
+                worker.TimelapsJobs = new List<Job> { MakeJob("J1", () => { Log("J1.1"); worker.StopMeasurementImmediately(); }), MakeJob("J2") };
+            });
+            Assert.Equal(new[] { "J1.1", "J1 after", "blocking", "completed" }, this.log);
+
+            var paused = new ManualResetEventSlim();
+            var stopped = new ManualResetEventSlim();
+            var pausedWorker = new TimeLapseWorker { Interval = TimeSpan.FromHours(1) };
+            pausedWorker.TimelapsJobs = new List<Job> { MakeJob("J1", () => pausedWorker.PauseMeasurement()), MakeJob("J2") };
+            pausedWorker.Paused += (s, e) => paused.Set();
+            pausedWorker.StopCompleted += (s, e) => stopped.Set();
+            pausedWorker.StartMeasurement();
+            Assert.True(paused.Wait(TimeSpan.FromSeconds(20)), "the time-lapse did not pause");
+            pausedWorker.StopMeasurementImmediately();
+            Assert.True(stopped.IsSet, "the stop was not reported");
+            Assert.Equal(EProcessingStatus.Idle, SharedPropertyForRecording.ProcessingStatus);
+        }
     }
 }
