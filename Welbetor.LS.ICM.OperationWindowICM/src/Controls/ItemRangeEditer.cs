@@ -26,6 +26,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
             // stays inherited, so bindings a parent places on this control still resolve against
             // the parent's data.
             this.mainPanel.DataContext = this;
+            // ValueMin and ValueMax edit the list in place, so each control gets its own {0, 1}
+            // rather than the one list the metadata default shares between all controls.
+            this.SetCurrentValue(ValueProperty, new List<decimal>() { 0, 1 });
         }
 
         #region [static dependency property]
