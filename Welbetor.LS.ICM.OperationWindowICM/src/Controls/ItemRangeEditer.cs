@@ -147,6 +147,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
                 this.Value = list;
                 PropertyChanged(this, new PropertyChangedEventArgs(nameof(this.Value)));
                 PropertyChanged(this, new PropertyChangedEventArgs(nameof(this.ValueMin)));
+                PropertyChanged(this, new PropertyChangedEventArgs(nameof(this.ValueMax)));
             }
         }
         /// <summary>
@@ -163,6 +164,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Controls {
                 this.Value = list;
                 PropertyChanged(this, new PropertyChangedEventArgs(nameof(this.Value)));
                 PropertyChanged(this, new PropertyChangedEventArgs(nameof(this.ValueMax)));
+                PropertyChanged(this, new PropertyChangedEventArgs(nameof(this.ValueMin)));
             }
         }
 
