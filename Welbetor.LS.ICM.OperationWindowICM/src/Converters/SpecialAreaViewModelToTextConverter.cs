@@ -35,9 +35,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
             {
                 return null;
             }
-            AreaViewModel parameterArea = value as AreaViewModel;
-            // Only areas whose sub item has a Source get a label; without one the result is null.
-            if (parameterArea.SubItemViewModel == null || parameterArea.SubItemViewModel.Source == null)
+            AreaViewModel parameterArea = value as AreaViewModel ?? ((AliasObject<AreaViewModel>)value).Target;
+            // Only areas whose sub item has a Source get a label; without one, or when an alias has
+            // no current area, the result is null.
+            if (parameterArea?.SubItemViewModel == null || parameterArea.SubItemViewModel.Source == null)
             {
                 return null;
             }

@@ -36,9 +36,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
             {
                 return null;
             }
-            WellBtnViewModel parameterArea = value as WellBtnViewModel;
-            // Only wells whose sub item has a Source get a label; otherwise the result is null.
-            if (parameterArea.SubItemViewModel == null || parameterArea.SubItemViewModel.Source == null)
+            WellBtnViewModel parameterArea = value as WellBtnViewModel ?? ((AliasObject<WellBtnViewModel>)value).Target;
+            // Only wells whose sub item has a Source get a label; otherwise, or when an alias has
+            // no current well, the result is null.
+            if (parameterArea?.SubItemViewModel == null || parameterArea.SubItemViewModel.Source == null)
             {
                 return null;
             }
