@@ -98,9 +98,6 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// </summary>
         public decimal GetRadiusNearCertainHeight(decimal heightFromLensBottom_mm, decimal clearance)
         {
-            // The clearance argument is overwritten here, so every call uses 0.5 mm whatever is
-            // passed in.
-            clearance = 5/10m;
             var linears = new List<linearFunc>();
             var radiuss = new List<decimal>();
             linears.Add(new linearFunc()
@@ -145,7 +142,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 decimal x1 = heightFromLensBottom_mm;
                 // For each segment, points are taken at a perpendicular distance of clearance from
                 // its line. Moving clearance along the normal changes the line's y by
-                // clearance*sqrt(a²+1). For a = 1 that is 0.5*1.414 ≈ 0.707 mm.
+                // clearance*sqrt(a²+1). For a = 1 and a clearance of 0.5 mm that is 0.5*1.414 ≈
+                // 0.707 mm.
                 decimal y1 = func.a * x1 + func.b;
                 //clearanceのｙ方向の長さ
                 decimal clearance_y = clearance * (decimal)Math.Sqrt((double)(func.a * func.a + 1));

@@ -16,8 +16,9 @@ namespace ICM.Tests.OperationWindow
     /// <summary>
     /// Control-side logic of the main window that runs without WPF: the scale bar a viewer lays
     /// over its image, the well map with its row and column labels, and the automatic contrast
-    /// bounds a viewer takes from an image. (The converters all implement PresentationFramework's
-    /// IValueConverter, which Mono cannot load.)
+    /// bounds a viewer takes from an image, and the room a lens's outline needs that the map's
+    /// restrictions take. (The converters all implement PresentationFramework's IValueConverter,
+    /// which Mono cannot load.)
     /// </summary>
     public class ViewerControlsTests
     {
@@ -132,6 +133,27 @@ namespace ICM.Tests.OperationWindow
             {
                 handle.Free();
             }
+        }
+
+        [Fact]
+        public void LensOutline_RoomNearAHeight_KeepsTheClearanceAsked()
+        {
+            // A tip 4 mm wide up to 2 mm, then a cone out to 12 mm at 6 mm: at 4 mm the radius is
+            // 4 mm on a 45° flank, so a 1 mm clearance normal to it needs 1 mm * √2 beyond it.
+            var lens = new ObjectiveLensViewModel
+            {
+                Source = new ObjectiveLens
+                {
+                    ObjectiveLensShapeInfoList =
+                    {
+                        new ObjectiveLensShapeInfo { Height = 2m, Diameter = 4m },
+                        new ObjectiveLensShapeInfo { Height = 6m, Diameter = 12m },
+                    },
+                },
+            };
+
+            Assert.Equal(4m, lens.GetRadiusToCertainHeight(4m));
+            Assert.Equal(Math.Sqrt(2), (double)lens.GetRadiusNearCertainHeight(4m, 1m), 6);
         }
     }
 }
