@@ -136,19 +136,19 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             }
             set
             {
-                // Only a change of value acts: turning true adds the live image handler and
-                // turning false removes it. measurementPreviewData must be set before the flag is
-                // changed.
+                // Only a change of value acts: turning true removes the live image handler and
+                // turning false adds it again. measurementPreviewData must be set before the flag
+                // is changed.
                 if (isSuspendLiveImageUpdatedEvent != value)
                 {
                     isSuspendLiveImageUpdatedEvent = value;
                     if (isSuspendLiveImageUpdatedEvent)
                     {
-                        measurementPreviewData.LiveImageUpdated += measurementPreviewData_LiveImageUpdated;
+                        measurementPreviewData.LiveImageUpdated -= measurementPreviewData_LiveImageUpdated;
                     }
                     else
                     {
-                        measurementPreviewData.LiveImageUpdated -= measurementPreviewData_LiveImageUpdated;
+                        measurementPreviewData.LiveImageUpdated += measurementPreviewData_LiveImageUpdated;
                     }
                 }
             }
