@@ -1870,11 +1870,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                         // Enabled exactly when the sample Z search command is.
                         return MainViewModel.Current.MainCommands.SampleZSearchCommand.CanExecute(null);
                     });
+                    MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.SatusChanged += (sender, arg) =>
+                    {
+                        setCenterCommand.RaiseCanExecuteChanged();
+                    };
                 }
-                MainViewModel.Current.MeasurementContextViewModel.MeasurementStatus.SatusChanged += (sender, arg) =>
-                {
-                    setCenterCommand.RaiseCanExecuteChanged();
-                };
 
  
                 return setCenterCommand;
