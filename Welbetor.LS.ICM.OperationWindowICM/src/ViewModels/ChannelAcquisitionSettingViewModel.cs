@@ -539,15 +539,14 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             // CE Bright Field channels are kept only when all of these hold: magnification 10 to
             // 20 inclusive, a non-phase lens, Normal time-lapse and the user option turned on. For
-            // example, a 40x lens or a phase lens drops every CE_BrightField channel. When all
-            // conditions hold, filteredChannels is the caller's list itself rather than a copy, so
-            // the RemoveAll below edits that list in place.
+            // example, a 40x lens or a phase lens drops every CE_BrightField channel. Either way
+            // filteredChannels is a copy, so the RemoveAll below leaves the caller's list as it was.
             var filteredChannels = lens.Magnification >= 10
                 && lens.Magnification <= 20
                 && lens.Purpose != PurposeType.PH
                 && protocol.TimelapsSetting.TimelapseSelectType == ETimelapseSelectType.Normal
                 && isUsingCEBrightFieldEnabled
-                ? channels
+                ? channels.ToList()
                 : channels.Where(x => x.Method != MethodType.DPC).ToList();
 
             // IsUniformizer is compared with true, so both null and false count as no uniformizer.
