@@ -295,8 +295,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         #endregion
         #region 名前
         /// <summary>
-        /// One reference from the owning row to another row. It is shared between a row and its
-        /// copies, so flags computed for one owner are visible to all of them.
+        /// One reference from the owning row to another row. A copied row gets its own entries,
+        /// so the flags computed for one owner are not seen by another.
         /// </summary>
         public class RefObjectDetectSetting : ViewModelBase
         {

@@ -485,10 +485,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
             foreach (EditObjectDetectListItemViewModel.RefObjectDetectSetting refObjectDetectSetting in this.selectedItem.RefObjectList)
             {
-                // Reference entries are shared with the original, not duplicated. Recomputing
-                // flags for the copy also rewrites them for the original. At the end of the list,
-                // every still-present target counts as earlier.
-                item.RefObjectList.Add(refObjectDetectSetting);
+                // The copy gets its own entries for the same targets, so recomputing its flags
+                // leaves the original's as they were. At the end of the list, every still-present
+                // target counts as earlier.
+                item.RefObjectList.Add(new EditObjectDetectListItemViewModel.RefObjectDetectSetting() { Source = refObjectDetectSetting.Source });
             }
             item.UpdateSpecifiedReference();
 
