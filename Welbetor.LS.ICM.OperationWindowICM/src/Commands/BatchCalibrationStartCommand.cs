@@ -164,11 +164,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Commands
                 // Read before RemoveAllAreaCommand runs, since that command clears the areas.
                 // First() throws if the area has no fields.
                 var centerField = ImagingProtocol.OneArea.Fields.First();
-                MainViewModel.Current.MapViewModel.RemoveAllAreaCommand.Execute(null);
-                // The user's protocol is saved here and reloaded after every calibration and at
-                // the end. This file is overwritten on each run.
+                // The user's protocol is saved here, with its areas, and reloaded after every
+                // calibration and at the end. This file is overwritten on each run.
                 var userMesFilePath = Path.Combine(FolderUtil.GetCalibrationFolder(), "UserSettingForBatchCalibration.xml");
                 MainViewModel.Current.ProtocolProvider.MeasurementProtocol.Save(userMesFilePath);
+                MainViewModel.Current.MapViewModel.RemoveAllAreaCommand.Execute(null);
 
                 var results = new List<CalibrationResult>();
                 var stop = false;
