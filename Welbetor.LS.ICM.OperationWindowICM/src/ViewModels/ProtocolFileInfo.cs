@@ -39,10 +39,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 if (measurementProtocol == null && !string.IsNullOrEmpty(FileNameFullPath))
                 {
                     measurementProtocol = Models.ModelData.Schema.MeasurementProtocol.Load(FileNameFullPath, ProtocolUpdater.Execution);
-                    // After loading, the attachment and container paths are always replaced with
-                    // fixed values, whatever the file held.
-                    measurementProtocol.MeasurementTarget.AttachmentPath = new PathData() { Name = "AttachmentPath", Target = ETargetFolder.MeasurementCondition, Value = "Dish1" };
-                    measurementProtocol.MeasurementTarget.ContainerPath = new PathData() { Name = "ContainerPath", Target = ETargetFolder.MeasurementCondition, Value = "IBIDI" };
+                    // A file without attachment or container paths gets fixed ones; a file's own
+                    // paths are kept.
+                    measurementProtocol.MeasurementTarget.AttachmentPath = measurementProtocol.MeasurementTarget.AttachmentPath ?? new PathData() { Name = "AttachmentPath", Target = ETargetFolder.MeasurementCondition, Value = "Dish1" };
+                    measurementProtocol.MeasurementTarget.ContainerPath = measurementProtocol.MeasurementTarget.ContainerPath ?? new PathData() { Name = "ContainerPath", Target = ETargetFolder.MeasurementCondition, Value = "IBIDI" };
                 }
                 return measurementProtocol;
             }
