@@ -16,7 +16,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
             if (!((value is AreaViewModel)) &&
                 !(value is AliasObject<AreaViewModel>))
                 return null;
-            var viewModel = value as AreaViewModel;
+            var viewModel = value as AreaViewModel ?? ((AliasObject<AreaViewModel>)value).Target;
 
             // Example: StartNumber 5 with label "A" gives "  Field 5  A". The leading spaces are
             // part of the display text.
@@ -41,9 +41,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
             if (!((value is AreaViewModel)) &&
                 !(value is AliasObject<AreaViewModel>))
                 return null;
-            var viewModel = value as AreaViewModel;
+            var viewModel = value as AreaViewModel ?? ((AliasObject<AreaViewModel>)value).Target;
             // No text is shown unless the sub item and its source both exist.
-            if (viewModel.SubItemViewModel == null)
+            if (viewModel?.SubItemViewModel == null)
                 return null;
             if (viewModel.SubItemViewModel.Source == null)
                 return null;
@@ -70,9 +70,9 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
             if (!((value is WellBtnViewModel)) &&
                 !(value is AliasObject<WellBtnViewModel>))
                 return null;
-            var viewModel = value as WellBtnViewModel;
+            var viewModel = value as WellBtnViewModel ?? ((AliasObject<WellBtnViewModel>)value).Target;
             // As for areas, a well shows text only when the sub item and its source both exist.
-            if (viewModel.SubItemViewModel == null)
+            if (viewModel?.SubItemViewModel == null)
                 return null;
             if (viewModel.SubItemViewModel.Source == null)
                 return null;

@@ -35,7 +35,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.Converters
             {
                 return null;
             }
-            AreaViewModel parameterArea = value as AreaViewModel;            
+            AreaViewModel parameterArea = value as AreaViewModel ?? ((AliasObject<AreaViewModel>)value).Target;            
 
             // The leading and middle double spaces are part of the display text. Example:
             // StartNumber 2 and Label "Edge" give "  Field 2  Edge".
