@@ -38,7 +38,7 @@ namespace Welbetor.LS.ICM.Model.Models
             {
                 // Example: 0.17 mm / 1.5 = 0.1133 mm; at 0.5 µm per pulse that truncates to 226
                 // pulses.
-                cgOptThick_pulse = AFCalcUtil.MmToPulse(sample.SampleThickness_mm / AFCalcUtil.GetRefractiveIndex(sample));
+                cgOptThick_pulse = AFCalcUtil.MmToPulse(sample.CoverGlassThickness_mm / AFCalcUtil.GetRefractiveIndex(sample));
             }
             else
             {

@@ -56,6 +56,13 @@ namespace ICM.Tests.Model
 
             var upper = detector.Process(Logic(ESurface.GlassUpper, EPeakDetectionMode.Double), Lens, dish);
             Assert.Equal(25226, upper.MainResult.P);
+
+            // The pair is sought at the cover glass's distance: 0.5 mm of glass is 656 pulses, so
+            // the pair must lie 328..1312 pulses apart, whatever the sample thickness says.
+            dish.CoverGlassThickness_mm = 0.5m;
+            AFPeaks thick = Detector((25000, 8000), (25656, 7000)).Process(Logic(ESurface.GlassUpper, EPeakDetectionMode.Double), Lens, dish);
+            Assert.Equal(EPattern.Fine, thick.Pattern);
+            Assert.Equal(25656, thick.MainResult.P);
         }
 
         [Fact]
