@@ -774,10 +774,9 @@ namespace Welbetor.LS.ICM.Model.Models.R104
             
 
             // Set initial camera setting key
-            bool found = true;
-            // found starts as true, and the loop below clears it only when a port's key is also
-            // null, so any non-null key is replaced by the first port's key.
-            if (this.SourceChannel.CameraSetting.Key == null)
+            bool found = false;
+            // A null key, or one that no port offers, is replaced by the first port's key.
+            if (this.SourceChannel.CameraSetting.Key != null)
             {
                 // チャンネル設定で選択されているカメラは、使えるポートリストの中にはいない。
                 // チャンネルの作成直後だけ見られる挙動。
@@ -785,12 +784,12 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                 {
                     if (camInfo.CameraParameterKey == this.SourceChannel.CameraSetting.Key)
                     {
-                        found = false;
+                        found = true;
                         break;
                     }
                 }
             }
-            if (found)
+            if (!found)
             {
                 // First() throws when the config lists no camera ports.
                 this.SourceChannel.CameraSetting.Key = equipmentProvider.Config.CameraPortInfos.First().CameraParameterKey;

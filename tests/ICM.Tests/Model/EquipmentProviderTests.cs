@@ -11,7 +11,8 @@ namespace ICM.Tests.Model
 {
     /// <summary>
     /// The equipment files read at start-up through EquipmentProvider.LoadEquipmentFiles, as
-    /// AppModel.LoadSettingFromFile calls it, and the AF parameter chosen for a lens.
+    /// AppModel.LoadSettingFromFile calls it, the AF parameter chosen for a lens, and a channel
+    /// edited against the provider's configuration, as the channel setting window edits it.
     /// </summary>
     [Collection("Provider")]
     public class EquipmentProviderTests : IDisposable
@@ -82,6 +83,28 @@ namespace ICM.Tests.Model
             Assert.Equal(5, AFConditionProvider.GetAutoFocusParameterOfLensFunc(lens, 2, true, false, new Dish()).GAIN);
             Assert.Equal(2, provider.GetAutoFocusParameterOfLens(lens, 3, false, false, new Dish()).GAIN);
             Assert.Throws<KeyNotFoundException>(() => provider.GetAutoFocusParameterOfLens(ObjectiveLens.GenDefault_UPLXAPO10X(), 1, false, false, new Dish()));
+        }
+
+        [Fact]
+        public void AChannelEditedWithTheProvider_KeepsItsCameraPort()
+        {
+            var provider = new EquipmentProvider { Config = EquipmentProvider.GenDefaultEquipmentConfigurationICM() };
+            string first = provider.Config.CameraPortInfos[0].CameraParameterKey;
+            string second = "Port2" + first.Substring(first.IndexOf(','));
+            provider.Config.CameraPortInfos.Add(new CameraPortInformation { Number = 2, CameraParameterKey = second });
+            Func<string, Channel> channel = key => new Channel
+            {
+                LightSource = provider.Config.LightSourceList[0].ToLightSourceParameter(),
+                Emission = provider.Config.EmissionFilters[0].ToEmissionFilterSetting(),
+                CameraSetting = new CameraSetting { Key = key },
+            };
+
+            var onSecond = new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(channel(second), provider);
+            Assert.Equal(second, onSecond.CameraParameterKey);
+
+            // A channel without a camera, or with one no port offers, takes the first port's.
+            Assert.Equal(first, new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(channel(null), provider).CameraParameterKey);
+            Assert.Equal(first, new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(channel("Port3" + first.Substring(first.IndexOf(','))), provider).CameraParameterKey);
         }
 
         [Fact]
