@@ -664,10 +664,6 @@ namespace Welbetor.LS.ICM.Model.Models.R104
 
         private Dictionary<string, string> _errors = new Dictionary<string, string>();
 
-        /// <summary>
-        /// Only this constructor creates the cache timer; on an instance built with the other
-        /// constructor, setting Exposure throws NullReferenceException.
-        /// </summary>
         public ChannelViewModel(Channel channel)
         {
             this.SourceChannel = channel;
@@ -690,6 +686,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         /// bright field when the user has turned the CE bright field on.
         /// </summary>
         public ChannelViewModel(Channel channel, EquipmentProvider equipmentProvider, UserSetting userSetting)
+            : this(channel)
         {
             this.SourceChannel = channel;
 

@@ -86,7 +86,7 @@ namespace ICM.Tests.Model
         }
 
         [Fact]
-        public void AChannelEditedWithTheProvider_KeepsItsCameraPort()
+        public void AChannelEditedWithTheProvider_KeepsItsCameraPort_AndTakesAnExposure()
         {
             var provider = new EquipmentProvider { Config = EquipmentProvider.GenDefaultEquipmentConfigurationICM() };
             string first = provider.Config.CameraPortInfos[0].CameraParameterKey;
@@ -101,6 +101,8 @@ namespace ICM.Tests.Model
 
             var onSecond = new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(channel(second), provider);
             Assert.Equal(second, onSecond.CameraParameterKey);
+            onSecond.Exposure = 200;
+            Assert.Equal(200, onSecond.SourceChannel.LightSource.Exposure);
 
             // A channel without a camera, or with one no port offers, takes the first port's.
             Assert.Equal(first, new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(channel(null), provider).CameraParameterKey);
