@@ -664,10 +664,6 @@ namespace Welbetor.LS.ICM.Model.Models.R104
 
         private Dictionary<string, string> _errors = new Dictionary<string, string>();
 
-        /// <summary>
-        /// Only this constructor creates the cache timer; on an instance built with the other
-        /// constructor, setting Exposure throws NullReferenceException.
-        /// </summary>
         public ChannelViewModel(Channel channel)
         {
             this.SourceChannel = channel;
@@ -690,6 +686,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
         /// bright field when the user has turned the CE bright field on.
         /// </summary>
         public ChannelViewModel(Channel channel, EquipmentProvider equipmentProvider, UserSetting userSetting)
+            : this(channel)
         {
             this.SourceChannel = channel;
 
@@ -774,10 +771,9 @@ namespace Welbetor.LS.ICM.Model.Models.R104
             
 
             // Set initial camera setting key
-            bool found = true;
-            // found starts as true, and the loop below clears it only when a port's key is also
-            // null, so any non-null key is replaced by the first port's key.
-            if (this.SourceChannel.CameraSetting.Key == null)
+            bool found = false;
+            // A null key, or one that no port offers, is replaced by the first port's key.
+            if (this.SourceChannel.CameraSetting.Key != null)
             {
                 // チャンネル設定で選択されているカメラは、使えるポートリストの中にはいない。
                 // チャンネルの作成直後だけ見られる挙動。
@@ -785,12 +781,12 @@ namespace Welbetor.LS.ICM.Model.Models.R104
                 {
                     if (camInfo.CameraParameterKey == this.SourceChannel.CameraSetting.Key)
                     {
-                        found = false;
+                        found = true;
                         break;
                     }
                 }
             }
-            if (found)
+            if (!found)
             {
                 // First() throws when the config lists no camera ports.
                 this.SourceChannel.CameraSetting.Key = equipmentProvider.Config.CameraPortInfos.First().CameraParameterKey;
