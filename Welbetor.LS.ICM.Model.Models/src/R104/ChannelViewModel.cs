@@ -698,9 +698,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
             foreach (var filter in editEquipmentConfig.EmissionFilters)
             {
                 this.EmissionFilters.Add(filter.ToEmissionFilterSetting());
-                // Reads Emission before any null check, so a channel without an emission filter
-                // throws here.
-                if (this.EmissionFilters[this.EmissionFilters.Count - 1].Name == this.Emission.Name)
+                if (this.EmissionFilters[this.EmissionFilters.Count - 1].Name == this.Emission?.Name)
                 {
                     this.EmissionFilters[this.EmissionFilters.Count - 1] = this.Emission;
                     exist = true;
@@ -717,7 +715,7 @@ namespace Welbetor.LS.ICM.Model.Models.R104
             foreach (var lightsource in editEquipmentConfig.LightSourceList)
             {
                 this.LightSources.Add(lightsource.ToLightSourceParameter());
-                if (this.LightSources[this.LightSources.Count - 1].LightSourceIndex == this.Excitation.LightSourceIndex)
+                if (this.LightSources[this.LightSources.Count - 1].LightSourceIndex == this.Excitation?.LightSourceIndex)
                 {
                     this.LightSources[this.LightSources.Count - 1] = this.Excitation;
                     exist = true;

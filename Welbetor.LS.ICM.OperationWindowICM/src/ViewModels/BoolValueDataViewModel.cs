@@ -102,9 +102,10 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         /// <returns></returns>
         public object Clone()
         {
-            // The clone shares val and inf with the original, so setting Value on either changes
-            // both.
+            // The model is copied, so setting Value on the clone leaves the original's flag. inf
+            // stays shared with the original.
             BoolValueDataViewModel clone = (BoolValueDataViewModel)base.MemberwiseClone();
+            clone.val = (ValueData<bool>)val.Clone();
 
             return clone;
         }

@@ -499,9 +499,11 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
 
         public object Clone()
         {
-            // The clone shares val and inf with the source, so setting Value on either changes the
-            // same flag.
-            return (BoolValueDataViewModel)MemberwiseClone();
+            // The model is copied, so setting Value on the clone leaves the source's flag. inf
+            // stays shared with the source.
+            var clone = (BoolValueDataViewModel)MemberwiseClone();
+            clone.val = (ValueData<bool>)val.Clone();
+            return clone;
         }
 
         #region IValueDataの実装

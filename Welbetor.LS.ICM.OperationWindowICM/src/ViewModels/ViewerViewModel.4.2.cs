@@ -897,7 +897,7 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                    }
                    else
                    {
-                       for (int i = 0; i < setting.ExpressItems.Count; i++)
+                       foreach (int i in Enumerable.Range(0, setting.ExpressItems.Count))
                        {
                            if (setting._IsArrayCreatedEachGroup)
                            {

@@ -604,9 +604,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
                 cursorForTimeStampOrigin.TimePointIndex = 1;
                 if (tabSelection == ViewerTabSelection.Thumbnail)
                 {
-                    // When tiles exist, at least one must have a bitmap, because First with a
-                    // predicate throws if none matches.
-                    var thumbnailImageViewModel = ThumbnailViewerViewModel.ImageTileVMs.Count > 0 ? ThumbnailViewerViewModel.ImageTileVMs.First(vm => vm.BmpSource != null) : null;
+                    // While no tile has a bitmap yet, the cursor's values are used.
+                    var thumbnailImageViewModel = ThumbnailViewerViewModel.ImageTileVMs.Count > 0 ? ThumbnailViewerViewModel.ImageTileVMs.FirstOrDefault(vm => vm.BmpSource != null) : null;
                     if (thumbnailImageViewModel != null)
                     {
                         cursorForTimeStampOrigin.WellIndex = thumbnailImageViewModel.EnableWellIndex;

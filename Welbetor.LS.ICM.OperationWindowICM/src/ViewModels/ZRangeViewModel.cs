@@ -346,8 +346,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
         }
 
         /// <summary>
-        /// Both lens events lead here. The limits are recomputed while the old lens is still
-        /// assigned; if that lens is null, UpdateTopBottomLimitsOffset returns without change.
+        /// Both lens events lead here. The new lens is assigned first, so the limits are recomputed
+        /// and the range clamped for it.
         /// </summary>
         private void measurementViewModel_CurrentObjectiveLensChangeCompleted(object sender, EventArgs e)
         {
@@ -355,8 +355,8 @@ namespace Welbetor.LS.ICM.OperationWindowICM.ViewModels
             var nextObjectiveLens = MeasurementViewModel.CurrentObjectiveLens == null ? null : MeasurementViewModel.CurrentObjectiveLens.Source;
             if (CurrentObjectiveLens != nextObjectiveLens)
             {
-                UpdateTopBottomLimitsOffset();
                 CurrentObjectiveLens = nextObjectiveLens;
+                UpdateTopBottomLimitsOffset();
             }
             // In stage adjust mode the centre is reset to 0 after each lens event.
             if (IsStageAdjustMode) SetCenterAbs_um(0);

@@ -107,6 +107,15 @@ namespace ICM.Tests.Model
             // A channel without a camera, or with one no port offers, takes the first port's.
             Assert.Equal(first, new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(channel(null), provider).CameraParameterKey);
             Assert.Equal(first, new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(channel("Port3" + first.Substring(first.IndexOf(','))), provider).CameraParameterKey);
+
+            // A filter and light source this machine lacks are cleared, and the channel opens again.
+            Channel missing = channel(first);
+            missing.Emission.Name = "Removed";
+            missing.LightSource.LightSourceIndex = 99;
+            new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(missing, provider);
+            var reopened = new Welbetor.LS.ICM.Model.Models.R104.ChannelViewModel(missing, provider);
+            Assert.Null(reopened.Emission);
+            Assert.Null(reopened.Excitation);
         }
 
         [Fact]
